@@ -1,0 +1,11 @@
+/*
+ * Kinds of strategy, numbered from zero in declaration order, EntryPreset first.
+ */
+namespace Lynx.Trading.Contracts;
+
+public enum StrategyKind
+{
+    EntryPreset,
+    Chase,
+    DynamicExit
+}

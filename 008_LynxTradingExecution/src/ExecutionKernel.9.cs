@@ -1,0 +1,332 @@
+/*
+ * Plans one step of a chase or trailing/decay strategy under the kernel's gate lock, so reading
+ * and saving strategy state happen in a single step. An explicit stop is handled first, through
+ * emergency chase cleanup, cancellation of a live entry, or moving to Stopping with native
+ * protection kept. The code then advances the elapsed clock and checks the entry order against
+ * venue fill and position evidence. Once the entry is filled and verified, it moves the strategy
+ * to Activating. In later steps it derives a trailing stop and a decaying take-profit from fresh
+ * market data, and returns at most one action for the caller to carry out.
+ */
+using System;
+using Lynx.Trading.Contracts;
+
+namespace Lynx.Trading.Execution;
+
+public sealed partial class ExecutionKernel : IDisposable
+{
+    public StrategyDecision PlanStrategyStep(string id, bool stop = false)
+    {
+        // Every read of strategies, orders, fills, positions and protections below happens under
+        // this lock, so a step sees one consistent snapshot and its saves are not interleaved with
+        // another step's.
+        lock (gate)
+        {
+            if (!strategies.TryGetValue(id, out var state)) return NoStrategy(null, ExecutionError.UnsupportedScope);
+            var r = state.Record;
+            var reg = r.Registration;
+            var set = reg.Settings;
+            // The monotonic clock feeds the elapsed accounting and the Next/deadline comparisons;
+            // wall-clock time is not used here.
+            long now = clock.MonotonicMilliseconds;
+            if (ModeConfigurationFence(reg.Target.Instrument)) return NoStrategy(state, ExecutionError.ModeConfigurationFence);
+            // Single-writer atomic sequence: new live stop requests emergency entry-order discovery
+            // before it may be seen by the ordinary runner. The bounded discovery and the stop save
+            // occur inside this same admission and do not create a separate actor/runtime.
+            if (stop && set.Kind == StrategyKind.ChaseDecay && r.ActivePosition == null)
+            {
+                // Any result other than AcceptedWork aborts the step with that same error, so a
+                // stop that cannot be persisted never falls through to ordinary planning.
+                var requested = RequestChaseStop(transport.Context, generation, id);
+                if (requested.Error != ExecutionError.AcceptedWork) return NoStrategy(state, requested.Error);
+            }
+            // Once a chase stop is persisted, its cleanup runs on every step until
+            // PlanChaseStopCleanup stops returning a decision. The record is then reloaded and
+            // stop cleared, so the explicit-stop branches below do not run a second time.
+            if (ChaseEntryStopRequested(state))
+            {
+                if (stopped || admissionClosed) return NoStrategy(state, ExecutionError.ExecutionClosed);
+                // A restart between the persisted stop flag and the normal cleanup attempt must not
+                // drop the mandatory terminal-order action. Reconcile and first execute the exact
+                // owned cancel/discovery handoff in this already-atomic Stopping path.
+                if (PlanChaseStopCleanup(state) is { } cleanup) return cleanup;
+                r = state.Record;
+                stop = false;
+            }
+            // Explicit stop of an unfilled entry that is waiting in Reviewing; any pending command
+            // must first reconcile away.
+            if (stop && r.Phase == StrategyPhase.Reviewing && r.ActivePosition == null && !state.Busy &&
+                r.CurrentEntryTarget != null)
+            {
+                if (r.PendingCommandId != null)
+                {
+                    RefreshStrategyPrimitive(state);
+                    r = state.Record;
+                    if (r.PendingCommandId != null) return NoStrategy(state, ExecutionError.ActiveWork);
+                }
+                if (!orders.TryGetValue(r.CurrentEntryTarget.Value, out var order)) return NoStrategy(state, ExecutionError.ActiveWork);
+                // An entry that is already terminal, or that was never placed natively because its
+                // receipt was rejected, needs no cancel, so the strategy goes straight to
+                // Stopping.
+                if (order.Terminal || (order.NativeId == null && operations.TryGetValue(r.CurrentEntryTarget.Value, out var op) && op.Receipt?.Status == ReceiptStatus.Rejected))
+                {
+                    SaveStrategy(state, StrategyPhase.Stopping, "Explicit stop of terminal or unsent entry strategy.");
+                    return NoStrategy(state);
+                }
+                // A cancel can only target an order with a native id from this generation that is
+                // not awaiting recovery; anything else is reported as active work.
+                if (order.RecoveryRequired || order.NativeId == null || order.Generation != generation)
+                    return NoStrategy(state, ExecutionError.ActiveWork);
+                // Fresh recovery of an accepted remainder must still pass through its persisted
+                // cancel mutation. Never revert directly to Created; otherwise restart/else-branch
+                // can dispatch the recovered order without a saga record and a concurrent fill can
+                // complete the strategy before this stop action is ever returned.
+                if (!SaveStrategy(state, StrategyPhase.Entering, "Explicit stop of freshly recovered entry remainder.")) return NoStrategy(state, ExecutionError.DuplicateOrConflict);
+                // Binds the strategy to the current generation so the generation check below
+                // accepts its later steps.
+                state.Generation = generation;
+                return new StrategyDecision { View = new StrategyView(state.Record, true), Action = StrategyAction.CancelEntry, Entry = new ExecutionOrderView(order) };
+            }
+            // With a position open, an explicit stop keeps the pending action and command id and
+            // leaves the native stop and take orders in place.
+            if (stop && r.Phase != StrategyPhase.Submitting && r.Phase != StrategyPhase.Stopping &&
+                r.Phase != StrategyPhase.Completed && r.ActivePosition != null && !state.Busy)
+            {
+                SaveStrategy(state, StrategyPhase.Stopping, "Explicit stop after review; native protection retained.", r.Action, r.PendingCommandId);
+                return NoStrategy(state);
+            }
+            // Strategies from an older generation, or any step after shutdown or closed admission,
+            // are refused.
+            if (state.Generation != generation || stopped || admissionClosed) return NoStrategy(state, ExecutionError.ExecutionClosed);
+            // These phases, or a busy state, are not planned by this path and are refused with the
+            // fence error.
+            if (state.Busy || r.Phase == StrategyPhase.Submitting || r.Phase == StrategyPhase.Reviewing ||
+                r.Phase == StrategyPhase.Completed || r.Phase == StrategyPhase.Stopping) return NoStrategy(state, ExecutionError.ModeConfigurationFence);
+            // First resolve already persisted flat-protection cancellations. A clean entry
+            // cancellation remains the interrupt fallback, but must not wipe out an owned
+            // command before it has reconciled to a terminal native cancellation.
+            if (r.PendingCommandId != null && TryCompleteFlatProtectionStrategy(state)) return NoStrategy(state);
+            // Refreshes once; a command still pending afterwards blocks the step, so two commands
+            // never overlap.
+            if (r.PendingCommandId != null)
+            {
+                RefreshStrategyPrimitive(state);
+                r = state.Record;
+                if (r.PendingCommandId != null) return NoStrategy(state, ExecutionError.ActiveWork);
+            }
+            // A monotonic time below the last recorded tick means the clock cannot be trusted, so
+            // the strategy is parked in Reviewing.
+            if (now < state.Tick)
+            {
+                SaveStrategy(state, StrategyPhase.Reviewing, "Clock regressed.");
+                return NoStrategy(state, ExecutionError.ActiveWork);
+            }
+            long elapsed = r.ElapsedMilliseconds;
+            // Elapsed time accrues only while Activating or Chasing; checked arithmetic throws
+            // instead of wrapping. Example: elapsed 4000, Tick 10000, now 10500 gives 4500.
+            if (r.Phase == StrategyPhase.Activating || r.Phase == StrategyPhase.Chasing) elapsed = checked(elapsed + now - state.Tick);
+            state.Tick = now;
+            // The new elapsed value is persisted before any decision is made, so a failed save
+            // aborts the step rather than acting on unsaved time.
+            if (!SaveStrategy(state, r.Phase, r.Reason, elapsed: elapsed)) return NoStrategy(state, ExecutionError.DuplicateOrConflict);
+            r = state.Record;
+            // Null when there is no entry target or the kernel holds no order for it.
+            var entry = r.CurrentEntryTarget is { } orderKey && orders.TryGetValue(orderKey, out var current) ? new ExecutionOrderView(current) : null;
+            // A live entry is cancelled on stop, or while chasing once it is partly filled or
+            // elapsed reaches ChaseTimeoutMilliseconds (for example, 30000 of 30000).
+            if ((r.Phase == StrategyPhase.Entering || r.Phase == StrategyPhase.Chasing) && entry != null && !entry.Terminal &&
+                (stop || (r.Phase == StrategyPhase.Chasing && (entry.Filled > 0m || elapsed >= set.ChaseTimeoutMilliseconds))))
+                return new StrategyDecision { View = new StrategyView(r, true), Action = StrategyAction.CancelEntry, Entry = entry };
+            // A stop with nothing to cancel only moves the strategy to Stopping.
+            if (stop)
+            {
+                SaveStrategy(state, StrategyPhase.Stopping, "Stopped; native protection retained.");
+                return NoStrategy(state);
+            }
+            if (r.Phase == StrategyPhase.Entering || r.Phase == StrategyPhase.Chasing)
+            {
+                if (entry == null || entry.RecoveryRequired) return NoStrategy(state, ExecutionError.ActiveWork);
+                if (entry.Terminal)
+                {
+                    if (entry.Lifecycle == OrderLifecycle.Rejected)
+                    { SaveStrategy(state, StrategyPhase.Reviewing, "Entry rejected."); return NoStrategy(state, ExecutionError.PolicyNoAction); }
+                    // A terminal entry counts only when its cumulative quantity is final, or it
+                    // was released with a known quantity equal to its fill. A fill record must
+                    // also match this generation, be unexpired and final, and agree on native
+                    // order id, filled amount, target and position mode.
+                    if (!entry.FinalCumulativeQuantity &&
+                        (entry.Lifecycle != OrderLifecycle.Released || entry.KnownQuantity is not decimal eknown || eknown != entry.Filled) ||
+                        !strategyFills.TryGetValue(entry.Target, out var actualFill) || actualFill.Generation != generation ||
+                        actualFill.DeadlineMilliseconds <= now || !actualFill.FinalCumulativeQuantity ||
+                        actualFill.NativeOrderId != entry.NativeOrderId || actualFill.CumulativeFilled != entry.Filled ||
+                        !actualFill.Target.Equals(reg.Target) || actualFill.PositionMode != reg.PositionMode)
+                        return NoStrategy(state, ExecutionError.ActiveWork);
+                    // A final zero fill means no position exists, so the strategy simply
+                    // completes.
+                    if (actualFill.CumulativeFilled == 0m) { SaveStrategy(state, StrategyPhase.Completed, "Entry terminal with final zero fill."); return NoStrategy(state); }
+                    // A chase-only strategy, with no trailing and no automatic decay, has nothing
+                    // to manage after the fill and completes.
+                    if (set.Kind == StrategyKind.ChaseDecay && !set.Trailing && (!set.Decay || set.ManualTakeProfit))
+                    { SaveStrategy(state, StrategyPhase.Completed, "Chase entry terminal with attributed actual fill."); return NoStrategy(state); }
+                        // The venue position must be ready and match the fill's quantity, average
+                        // price and native binding. This position becomes the record's active
+                        // position at Activating.
+                        if (!strategyPositions.TryGetValue(reg.Target, out var prematurePosition) ||
+                            !StrategyPositionReady(prematurePosition) || prematurePosition.Quantity != actualFill.CumulativeFilled ||
+                            prematurePosition.ActualEntryPrice != actualFill.ActualAverageFillPrice ||
+                            prematurePosition.NativePositionBinding != actualFill.NativePositionBinding)
+                            return NoStrategy(state, ExecutionError.ActiveWork);
+                    var stopIdentity = reg.StopIdentity; var takeIdentity = reg.TakeIdentity;
+                    // Starting from the registered identities, each ready and non-removed observed
+                    // protection for this target fills its role. A second, different identity for
+                    // the same role stops the step with the fence error.
+                    foreach (var protection in observedProtection.Values)
+                    {
+                        if (!protection.Observation.Identity.Target.Equals(reg.Target) || !ObservedProtectionReady(protection) || protection.Observation.Removed) continue;
+                        if (protection.Observation.Identity.Role == PositionProtectionRole.StopLoss)
+                        {
+                            if (stopIdentity != null && !stopIdentity.Equals(protection.Observation.Identity))
+                                return NoStrategy(state, ExecutionError.ModeConfigurationFence);
+                            stopIdentity = protection.Observation.Identity;
+                        }
+                        else
+                        {
+                            if (takeIdentity != null && !takeIdentity.Equals(protection.Observation.Identity))
+                                return NoStrategy(state, ExecutionError.ModeConfigurationFence);
+                            takeIdentity = protection.Observation.Identity;
+                        }
+                    }
+                    // Trailing needs a confirmed stop-loss and automatic decay needs a confirmed
+                    // take-profit before activation.
+                    if ((set.Trailing && (!StrategyRole(reg.Target, PositionProtectionRole.StopLoss, stopIdentity, out _))) ||
+                        (set.Decay && !set.ManualTakeProfit && !StrategyRole(reg.Target, PositionProtectionRole.TakeProfit, takeIdentity, out _)))
+                        return NoStrategy(state, ExecutionError.ActiveWork);
+                    // Native review is complete when the native identity named only in the
+                    // persisted actual activation binding is proven live and unacknowledged.
+                    state.Tick = now;
+                    // Stores the verified position and the chosen native identities; later steps
+                    // compare live evidence against these.
+                    SaveStrategy(state, StrategyPhase.Activating, "Actual terminal fill and native protection verified.", position: prematurePosition, nativeStop: stopIdentity, nativeTake: takeIdentity);
+                    return NoStrategy(state);
+                }
+                else if (r.Phase == StrategyPhase.Chasing && now >= state.Next)
+                {
+                    // Repricing needs an unexpired two-sided quote from this generation.
+                    if (!strategyMarkets.TryGetValue(reg.Target.Instrument, out var market) || market.Generation != generation ||
+                        market.DeadlineMilliseconds <= now || market.Bid == null || market.Ask == null)
+                        return NoStrategy(state, ExecutionError.ActiveWork);
+                    // An IOC chase policy is only run against an entry that is actually IOC.
+                    if (set.ChasePolicy == StrategyChaseExecutionPolicy.Ioc && entry.ActualLimitExecutionPolicy != LimitExecutionPolicy.Ioc)
+                        return NoStrategy(state, ExecutionError.ActiveWork);
+                    bool buy = reg.Target.Side == PositionSide.Long;
+                    // A buy rests below the bid and a sell above the ask. Example: long, bid 100,
+                    // ChaseOffsetPercent 0.5 gives 99.5.
+                    decimal request = buy ? market.Bid.Value * (1m - set.ChaseOffsetPercent / 100m) : market.Ask.Value * (1m + set.ChaseOffsetPercent / 100m);
+                    // The chase never goes past ChaseBound. With a bound of 99, a long request of
+                    // 99.5 is skipped for this step.
+                    if (buy ? request > r.ChaseBound : request < r.ChaseBound)
+                        return NoStrategy(state);
+                    var tick = transport.GetCapabilities(reg.Target.Instrument).PriceTick;
+                    // Snaps to the price tick away from the market, floor for buys and ceiling for
+                    // sells. Example: 99.57 with tick 0.1 becomes 99.5 for a buy.
+                    request = (buy ? decimal.Floor(request / tick) : decimal.Ceiling(request / tick)) * tick;
+                    // Skips a replace that would not change the native price.
+                    if (request == entry.NativePrice) return NoStrategy(state);
+                    return new StrategyDecision { View = new StrategyView(r, true), Action = StrategyAction.ReplaceEntry, Price = request, Entry = entry, Market = market };
+                }
+                return NoStrategy(state);
+            }
+            // From here the strategy is managing an open position; a ready venue position is
+            // required.
+            if (!strategyPositions.TryGetValue(reg.Target, out var actual) || !StrategyPositionReady(actual)) return NoStrategy(state, ExecutionError.ActiveWork);
+            // A zero quantity counts only with a zero proof attached; otherwise it falls through
+            // to the mismatch check.
+            if (actual.Quantity == 0m && actual.ZeroProof is not null)
+            { SaveStrategy(state, StrategyPhase.Completed, "Authoritative zero position."); return NoStrategy(state); }
+            // Any drift from the recorded position, in size, price, binding or mode, sends the
+            // strategy to Reviewing instead of adjusting protection.
+            if (r.ActivePosition is null || actual.Quantity != r.ActivePosition.Quantity || actual.ActualEntryPrice != r.ActivePosition.ActualEntryPrice ||
+                actual.NativePositionBinding != r.ActivePosition.NativePositionBinding || actual.PositionMode != reg.PositionMode)
+            { SaveStrategy(state, StrategyPhase.Reviewing, "Actual position changed."); return NoStrategy(state, ExecutionError.ActualOutcomeConflict); }
+            // Next gates how often protection is re-evaluated.
+            if (now < state.Next) return NoStrategy(state, ExecutionError.ActiveWork);
+            if (!strategyMarkets.TryGetValue(reg.Target.Instrument, out var mark) || mark.Generation != generation || mark.DeadlineMilliseconds <= now)
+                return NoStrategy(state, ExecutionError.ActiveWork);
+            ProtectionObservation? stopObserved = null, takeObserved = null;
+            if ((set.Trailing && (!StrategyRole(reg.Target, PositionProtectionRole.StopLoss, r.StopIdentity, out stopObserved))) ||
+                (set.Decay && !set.ManualTakeProfit && !StrategyRole(reg.Target, PositionProtectionRole.TakeProfit, r.TakeIdentity, out takeObserved)))
+                return NoStrategy(state, ExecutionError.ActiveWork);
+            // A nonzero expected trigger that differs from the live one means someone else moved
+            // the order, so the strategy stops adjusting it.
+            if ((stopObserved is not null && r.ExpectedStopLoss > 0m && stopObserved.Trigger != r.ExpectedStopLoss) ||
+                (takeObserved is not null && r.ExpectedTakeProfit > 0m && takeObserved.Trigger != r.ExpectedTakeProfit))
+            { SaveStrategy(state, StrategyPhase.Reviewing, "Native protection changed outside strategy."); return NoStrategy(state, ExecutionError.ModeConfigurationFence); }
+            bool long_ = reg.Target.Side == PositionSide.Long;
+            decimal entryPrice = actual.ActualEntryPrice!.Value;
+            // Each reference price follows the order's trigger basis; a null price means that
+            // basis has no mark yet.
+            decimal? triggerRef = stopObserved == null ? null : mark.Price(stopObserved.Basis!.Value);
+            decimal? takeRef = takeObserved == null ? null : mark.Price(takeObserved.Basis!.Value);
+            if ((stopObserved != null && triggerRef == null) || (takeObserved != null && takeRef == null))
+                return NoStrategy(state, ExecutionError.ActiveWork);
+            // Best is the favourable extreme: it starts from the first reference, then keeps the
+            // max for longs and the min for shorts. It stays unchanged when no stop is observed.
+            decimal best = triggerRef is null ? r.BestPrice : r.BestPrice == 0m ? triggerRef.Value : long_ ? Math.Max(r.BestPrice, triggerRef.Value) : Math.Min(r.BestPrice, triggerRef.Value);
+            // The first take-profit is kept as the decay anchor, so the decay interpolates from it
+            // and does not compound across steps.
+            decimal tp = r.InitialTakeProfit > 0m ? r.InitialTakeProfit : takeObserved?.Trigger ?? 0m;
+            decimal tp2 = takeObserved?.Trigger ?? 0m;
+            decimal trigger = stopObserved?.Trigger ?? 0m;
+            if (takeObserved != null && elapsed - r.ActivationElapsedMilliseconds >= set.DecayDelayMilliseconds)
+            {
+                // Progress is clamped to 1. Example: 5000 ms past the delay over a 10000 ms
+                // duration gives 0.5.
+                decimal progress = Math.Min(1m, (elapsed - r.ActivationElapsedMilliseconds - set.DecayDelayMilliseconds) / (decimal)set.DecayDurationMilliseconds);
+                // Example: long, entry 100, DecayTargetPercent 2 gives 102. This is clamped so it
+                // never lies beyond the anchor.
+                decimal target = entryPrice * (1m + (long_ ? 1 : -1) * set.DecayTargetPercent / 100m);
+                target = long_ ? Math.Min(tp, target) : Math.Max(tp, target);
+                tp2 = tp + (target - tp) * progress;
+                // With anchor 110, target 102 and progress 0.5, tp2 becomes 106. For a long it
+                // never rises above the live trigger, so the decay only tightens.
+                tp2 = long_ ? Math.Min(takeObserved.Trigger!.Value, tp2) : Math.Max(takeObserved.Trigger!.Value, tp2);
+            }
+            // Trailing starts only after best moves ActivationPercent in favour. Example: entry
+            // 100 and 3% needs best of at least 103.
+            if (stopObserved != null && (long_ ? best >= entryPrice * (1m + set.ActivationPercent / 100m)
+                : best <= entryPrice * (1m - set.ActivationPercent / 100m)))
+            {
+                // Example: best 105 and DistancePercent 1 gives 103.95. Taking the max for longs
+                // and the min for shorts means the stop only tightens.
+                decimal candidate = best * (1m + (long_ ? -1 : 1) * set.DistancePercent / 100m);
+                trigger = long_ ? Math.Max(trigger, candidate) : Math.Min(trigger, candidate);
+            }
+            IPositionProtectionTransport? observedTransport = transport as IPositionProtectionTransport;
+            decimal triggerTick = observedTransport?.GetProtectionCapabilities(
+                reg.Target.Instrument, stopObserved is null ? PositionProtectionRole.TakeProfit : PositionProtectionRole.StopLoss,
+                reg.PositionMode).TriggerTick ?? 0m;
+            // The tick comes from the stop role when a stop is observed, otherwise from the take
+            // role. A missing protection transport or a non-positive tick is a contract error.
+            if (triggerTick <= 0m) return NoStrategy(state, ExecutionError.InvalidContract);
+            // Protection wire triggers must also satisfy the venue tick grid.
+            trigger = trigger > 0m ? (long_ ? decimal.Floor(trigger / triggerTick) : decimal.Ceiling(trigger / triggerTick)) * triggerTick : 0m;
+            // Takes round the other way from stops: up for longs and down for shorts. Example:
+            // with tick 0.5, a long stop of 103.95 floors to 103.5.
+            tp2 = tp2 > 0m ? (long_ ? decimal.Ceiling(tp2 / triggerTick) : decimal.Floor(tp2 / triggerTick)) * triggerTick : 0m;
+            // Saves the best price, the anchor and the currently observed triggers; the newly
+            // computed prices travel only in the returned decision.
+            if (!SaveStrategy(state, r.Phase, r.Reason, best: best, initialTarget: tp, trigger: stopObserved?.Trigger, tp: takeObserved?.Trigger))
+                return NoStrategy(state, ExecutionError.DuplicateOrConflict);
+            var result = new StrategyDecision { View = new StrategyView(state.Record, true), Market = mark, Position = actual };
+            // Priority order is exit, then stop update, then take update. Exit fires when the
+            // reference reaches tp2. A stop update is sent only if it changed and still lies on
+            // the safe side of the reference, below it for longs.
+            if (takeObserved != null && (long_ ? takeRef!.Value >= tp2 : takeRef!.Value <= tp2))
+            { result.Action = StrategyAction.Exit; result.Price = tp2; }
+            else if (stopObserved != null && trigger != stopObserved.Trigger && (long_ ? trigger < triggerRef!.Value : trigger > triggerRef!.Value))
+            { result.Action = StrategyAction.UpdateStopLoss; result.Price = trigger; result.Basis = stopObserved.Basis!.Value; result.Identity = stopObserved.Identity; }
+            else if (takeObserved != null && tp2 != takeObserved.Trigger)
+            { result.Action = StrategyAction.UpdateTakeProfit; result.Price = tp2; result.Basis = takeObserved.Basis!.Value; result.Identity = takeObserved.Identity; }
+            return result;
+        }
+    }
+}
