@@ -45,7 +45,7 @@ namespace Lynx.Trading
         {
             // The range test relies on the numeric order of PositionScope, so only values from
             // Financial through Short inclusive are accepted.
-            if (scope < PositionScope.Financial || scope > PositionScope.Short) throw new ArgumentOutOfRangeException(nameof(scope));
+            if (scope < PositionScope.Net || scope > PositionScope.Short) throw new ArgumentOutOfRangeException(nameof(scope));
             Scope = scope;
             // A null or empty exchangeId is stored as null, meaning no expectation.
             // Whitespace-only text is not empty, so it reaches IdentityText.Required and throws.
@@ -69,11 +69,11 @@ namespace Lynx.Trading
             // Financial scope and a null ExchangeId act as wildcards. For example, Financial
             // merged with Long gives Long, Long with Short throws, ID "A" with null gives "A", and
             // "A" with "B" throws.
-            if ((Scope != PositionScope.Financial && other.Scope != PositionScope.Financial && Scope != other.Scope) ||
+            if ((Scope != PositionScope.Net && other.Scope != PositionScope.Net && Scope != other.Scope) ||
                 (ExchangeId is not null && other.ExchangeId is not null && ExchangeId != other.ExchangeId)) throw new InvalidOperationException("Position association changed.");
             // The result is rebuilt through the constructor, so the merged values are validated
             // again.
-            return new PositionAssociation(Scope == PositionScope.Financial ? other.Scope : Scope, ExchangeId ?? other.ExchangeId);
+            return new PositionAssociation(Scope == PositionScope.Net ? other.Scope : Scope, ExchangeId ?? other.ExchangeId);
         }
         /// <summary>
         /// Equality is exact, so a Financial association never equals a Long one even though Merge

@@ -975,6 +975,7 @@ namespace Lynx.Trading.Execution
                     ? new ObservedOrderInventory(Context, Generation, revision, "PAPER-BOOK", snapshotOrders.Select(Observation), false)
                     : new ObservedOrderInventory(Context, Generation, revision, "PAPER-BOOK", Array.Empty<ObservedOrderAdoption>(), false);
                 var snapshot = new PaperExecutionSnapshot(
+                    f,
                     facts,
                     account,
                     plurality,

@@ -276,7 +276,7 @@ namespace Lynx.Trading.Contracts
         {
             AccountConfigurationOperation.SetPositionMode => intent.RequestedPositionMode == PositionMode,
             AccountConfigurationOperation.SetMarginMode => PositionMode == intent.PositionMode && ActualMarginMode == intent.RequestedMarginMode,
-            AccountConfigurationOperation.SetLeverage => PositionMode == intent.PositionMode && (Scope == AccountConfigurationScope.InstrumentLeg
+            AccountConfigurationOperation.SetLeverage => PositionMode == intent.PositionMode && (Scope == AccountConfigurationScope.PositionLeg
                 ? ActualLegLeverage == intent.RequestedLeverage : Scope == AccountConfigurationScope.InstrumentShared ? ActualSharedLeverage == intent.RequestedLeverage
                 : ActualLongLeverage == intent.RequestedLeverage && ActualShortLeverage == intent.RequestedLeverage),
             _ => false

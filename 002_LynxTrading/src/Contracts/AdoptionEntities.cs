@@ -136,7 +136,7 @@ public sealed class ObservedOrderAdoption
             || !Enum.IsDefined(typeof(ObservedOrderRole), role)
             || !Enum.IsDefined(typeof(PositionSide), side)
             || !Enum.IsDefined(typeof(OrderLifecycle), lifecycle)
-            || lifecycle == OrderLifecycle.Unknown
+            || lifecycle == OrderLifecycle.Pending
             || quantity is <= 0
             || price is <= 0
             || filled < 0
@@ -233,7 +233,7 @@ public sealed class AdoptedOrderRecord
         if (observation is null || !target.IsValid || !target.Context.Equals(observation.Context)
             || !target.Instrument.Equals(observation.Instrument)
             || !Enum.IsDefined(typeof(OrderLifecycle), lifecycle)
-            || lifecycle == OrderLifecycle.Unknown || filled < observation.Filled
+            || lifecycle == OrderLifecycle.Pending || filled < observation.Filled
             || filled > observation.Quantity)
             throw new ArgumentException("Invalid adopted order record.");
         // Missing current terms fall back to the observed ones. The resolved terms are then
@@ -282,9 +282,9 @@ public static class ObservedOrderIdentity
             && (!old.NativeIdIsLifetimeUnique || next.NativeIdIsLifetimeUnique)
             && (old.NativeClientOrderId is null || next.NativeClientOrderId == old.NativeClientOrderId)
             && (old.NativeCreationToken is null || next.NativeCreationToken == old.NativeCreationToken)
-            && (old.Side == PositionSide.None || next.Side == old.Side)
+            && (old.Side == PositionSide.Unknown || next.Side == old.Side)
             && (old.Role == ObservedOrderRole.Unknown || next.Role == old.Role)
-            && (old.Kind == ObservedOrderKind.Unknown || next.Kind == old.Kind);
+            && (old.Kind == ObservedOrderKind.Other || next.Kind == old.Kind);
     /// <summary>
     /// Filled, Cancelled and Rejected count as terminal; every other state does not.
     /// </summary>

@@ -34,7 +34,7 @@ public sealed class EntryReplaceRequest
             parent.Protection == null ||
             (parent.Protection.StopLoss == null && parent.Protection.TakeProfit == null) ||
             parent.Basis?.PositionMode != TradingPositionMode.OneWay ||
-            parent.Amend.Origin != ExecutionOrderOrigin.Dispatched ||
+            parent.Amend.Origin != ExecutionOrderOrigin.TerminalCommand ||
             parent.Amend.Kind != ObservedOrderKind.Limit || parent.Amend.Role != ObservedOrderRole.Entry ||
             parent.Amend.CapturedFilled != 0m || parent.Quantity != parent.Amend.OriginalQuantity)
         {
@@ -47,7 +47,7 @@ public sealed class EntryReplaceRequest
             parent.Amend.ReplacementOrderId,
             parent.Amend.ReplacementOrderId,
             parent.Generation,
-            ExecutionPrimitive.Entry,
+            ExecutionPrimitive.Limit,
             parent.Side,
             parent.Quantity,
             parent.Price,
@@ -119,7 +119,7 @@ public sealed class EntryReplaceRequest
             replacement.Side == Parent.Side && replacement.Quantity == Parent.Quantity &&
             replacement.Price == Parent.Price &&
             replacement.LimitExecutionPolicy == Parent.LimitExecutionPolicy &&
-            replacement.Filled <= Parent.Quantity && replacement.Lifecycle != OrderLifecycle.Unknown &&
+            replacement.Filled <= Parent.Quantity && replacement.Lifecycle != OrderLifecycle.Pending &&
             replacement.Lifecycle != OrderLifecycle.Rejected &&
             (replacement.Lifecycle != OrderLifecycle.Cancelled || replacement.FinalCumulativeQuantity) &&
             proof.ReplacementPositionMode == TradingPositionMode.OneWay &&

@@ -59,7 +59,7 @@ public sealed class LimitAmendment
             !id.Instrument.Equals(replacementOrderId.Instrument) || id.Equals(originalTarget) ||
             id.Equals(cancelCommandId) || id.Equals(replacementOrderId) ||
             originalTarget.Equals(cancelCommandId) || originalTarget.Equals(replacementOrderId) ||
-            cancelCommandId.Equals(replacementOrderId) || route == AmendRoute.None ||
+            cancelCommandId.Equals(replacementOrderId) || route == AmendRoute.Unsupported ||
             !Enum.IsDefined(typeof(AmendRoute), route) || !Enum.IsDefined(typeof(ExecutionOrderOrigin), origin) ||
             !Enum.IsDefined(typeof(ObservedOrderKind), kind) || !Enum.IsDefined(typeof(ObservedOrderRole), role) ||
             originalQuantity <= 0m || originalPrice <= 0m || capturedFilled < 0m ||
@@ -89,7 +89,7 @@ public sealed class LimitAmendment
         // native entry replacements. It must match the captured order's scope, native ID, kind,
         // role, quantity and price, with a known side and a fill no larger than CapturedFilled.
         if (originalObservation != null && (!(origin == ExecutionOrderOrigin.ExternalObserved ||
-            (route == AmendRoute.NativeEntryReplace && origin == ExecutionOrderOrigin.Dispatched)) ||
+            (route == AmendRoute.NativeEntryReplace && origin == ExecutionOrderOrigin.TerminalCommand)) ||
             !originalObservation.Context.Equals(originalTarget.Context) ||
             !originalObservation.Instrument.Equals(originalTarget.Instrument) ||
             originalObservation.NativeOrderId != NativeOrderId || originalObservation.Kind != kind ||

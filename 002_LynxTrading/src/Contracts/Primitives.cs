@@ -43,12 +43,12 @@ public sealed class ExecutionCommand
     /// Any primitive other than Entry, CloseLimit or AmendLimit yields null. For example, a
     /// CloseLimit at 25 gives 25, while a CloseMarket at 25 gives null.
     /// </summary>
-    public decimal? LimitPrice => Primitive is ExecutionPrimitive.Entry or ExecutionPrimitive.CloseLimit or
+    public decimal? LimitPrice => Primitive is ExecutionPrimitive.Limit or ExecutionPrimitive.CloseLimit or
         ExecutionPrimitive.AmendLimit ? Price : null;
     /// <summary>
     /// AmendLimit and Cancel count as neither entry nor reducing, so IsOrder is false for them.
     /// </summary>
-    public bool IsEntry => Primitive is ExecutionPrimitive.Entry or ExecutionPrimitive.Market;
+    public bool IsEntry => Primitive is ExecutionPrimitive.Limit or ExecutionPrimitive.Market;
     public bool IsReducing => Primitive is ExecutionPrimitive.CloseMarket or ExecutionPrimitive.CloseLimit;
     public bool IsOrder => IsEntry || IsReducing;
     public PositionReduction Reduction { get; }
@@ -88,7 +88,7 @@ public sealed class ExecutionCommand
         // PostOnly is accepted only on Entry and AmendLimit.
         if (!Enum.IsDefined(typeof(LimitExecutionPolicy), limitExecutionPolicy) ||
             (limitExecutionPolicy == LimitExecutionPolicy.PostOnly &&
-             primitive != ExecutionPrimitive.Entry && primitive != ExecutionPrimitive.AmendLimit))
+             primitive != ExecutionPrimitive.Limit && primitive != ExecutionPrimitive.AmendLimit))
         {
             throw new ArgumentException("Post-only is an explicit LIMIT entry/amend policy.");
         }
@@ -104,7 +104,7 @@ public sealed class ExecutionCommand
         {
             throw new ArgumentException("Observed order metadata cannot be dispatched as a command.");
         }
-        if (primitive is ExecutionPrimitive.Entry or ExecutionPrimitive.Market)
+        if (primitive is ExecutionPrimitive.Limit or ExecutionPrimitive.Market)
         {
             if (!id.Equals(target) || quantity <= 0m || price <= 0m || side == PositionSide.Unknown)
             {
@@ -160,7 +160,7 @@ public sealed class ExecutionCommand
         // DesiredPrice, sized at most the unfilled remainder. For example, a desired total of 10
         // with 4 captured filled allows up to 6.
         if (amend != null && primitive != ExecutionPrimitive.AmendLimit &&
-            (primitive != ExecutionPrimitive.Entry || !id.Equals(amend.ReplacementOrderId) ||
+            (primitive != ExecutionPrimitive.Limit || !id.Equals(amend.ReplacementOrderId) ||
              amend.Route is not AmendRoute.CancelReplace and not AmendRoute.NativeEntryReplace ||
              price != amend.DesiredPrice ||
              quantity > amend.DesiredTotalQuantity - amend.CapturedFilled))

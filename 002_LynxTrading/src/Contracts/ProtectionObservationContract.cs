@@ -168,7 +168,7 @@ public sealed class ProtectionObservation
                     return Guarantee == ReductionGuarantee.NativeLegClose && NativeLegManaged;
                 return false;
             }
-            if (Kind != ProtectionNativeKind.ConditionalOrder) return false;
+            if (Kind != ProtectionNativeKind.ConditionalMarket) return false;
             if (Guarantee != ReductionGuarantee.NativeReduceOnly ||
                 Identity.PositionMode != TradingPositionMode.OneWay ||
                 Identity.NativePositionBinding != "BOTH" || ReduceOnly != true) return false;

@@ -64,7 +64,7 @@ public sealed class StrategyEntryFillEvidence
             throw new ArgumentException("Invalid actual attributed entry execution.");
         // The fill must name a concrete position mode, so NotApplicable and undefined values
         // throw. ObservedAt and FinalCumulativeQuantity are taken without checks.
-        if (positionMode == TradingPositionMode.NotApplicable || !Enum.IsDefined(typeof(TradingPositionMode), positionMode))
+        if (positionMode == TradingPositionMode.Unknown || !Enum.IsDefined(typeof(TradingPositionMode), positionMode))
             throw new ArgumentException("Missing actual fill position mode.");
         CommandId = commandId; Target = target; PositionMode = positionMode; Generation = generation;
         Revision = revision; DeadlineMilliseconds = deadlineMilliseconds; NativeOrderId = nativeOrderId;
@@ -104,7 +104,7 @@ public sealed class StrategyRegistration
         // generation and mode, and hold a positive quantity. For any other kind, an entry command
         // id is required instead.
         if (string.IsNullOrWhiteSpace(strategyId) || strategyId.Length > 128 || !target.IsValid || generation <= 0
-            || positionMode == TradingPositionMode.NotApplicable || !Enum.IsDefined(typeof(TradingPositionMode), positionMode)
+            || positionMode == TradingPositionMode.Unknown || !Enum.IsDefined(typeof(TradingPositionMode), positionMode)
             || (entryCommandId is not null && (!entryCommandId.Value.Context.Equals(target.Context)
                 || !entryCommandId.Value.Instrument.Equals(target.Instrument)))
             || (settings.Kind == StrategyKind.DynamicExit

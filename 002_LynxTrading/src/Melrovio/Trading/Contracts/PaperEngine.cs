@@ -11,7 +11,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Melrovio.Trading.Contracts
+namespace Lynx.Trading.Contracts
 {
     /// <summary>Actual emulation market snapshot.</summary>
     public sealed class PaperMarketFrame

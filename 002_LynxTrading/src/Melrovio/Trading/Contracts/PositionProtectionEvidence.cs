@@ -6,7 +6,7 @@
  */
 using System;
 
-namespace Melrovio.Trading.Contracts
+namespace Lynx.Trading.Contracts
 {
     public sealed class PositionProtectionEvidence
     {
@@ -83,7 +83,7 @@ namespace Melrovio.Trading.Contracts
             // Non-snapshot evidence is timed by its source time, which must not precede the
             // intent's creation and must be strictly later than any floor. Snapshot evidence is
             // timed by its observation time instead.
-            if (e.Authority != OrderEvidenceAuthority.Snapshot)
+            if (e.Authority != OrderEvidenceAuthority.AuthoritativeQuery)
                 return e.SourceTime.HasValue && e.SourceTime.Value >= i.CreatedAt && (!i.SourceTimeFloor.HasValue || e.SourceTime.Value > i.SourceTimeFloor.Value);
             return e.ObservedAt >= i.CreatedAt;
         }

@@ -4,7 +4,7 @@
  */
 using System;
 
-namespace Melrovio.Trading.Contracts {
+namespace Lynx.Trading.Contracts {
     public sealed class PositionProtectionRecord {
         public PositionProtectionRecord(PositionProtectionIntent intent, JournalCheckpoint checkpoint, DispatchReceipt receipt = null, PositionProtectionEvidence evidence = null, PositionProtectionWorkflow workflow = PositionProtectionWorkflow.None, bool legacyProof = false, bool protocolFault = false) {
             // A null intent throws ArgumentNullException before any other check runs.
