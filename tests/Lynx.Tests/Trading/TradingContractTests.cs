@@ -43,4 +43,22 @@ public class TradingContractTests
         Assert.Throws<InvalidOperationException>(() => longA.Merge(new PositionAssociation(PositionScope.Short)));
         Assert.Throws<ArgumentOutOfRangeException>(() => new PositionAssociation(PositionScope.Unknown));
     }
+    [Fact]
+    public void ProtectionEvidenceMatchesOnlyItsIntent()
+    {
+        var context = Context(TradingMode.Real);
+        var id = new OrderKey(context, Btc, "SL1");
+        var target = new PositionKey(context, Btc, PositionSide.Long);
+        var created = DateTimeOffset.UtcNow;
+        var intent = new PositionProtectionIntent(id, target, 1, 1, 0.5m, TradingPositionMode.Hedge, PositionProtectionRole.StopLoss,
+            PositionProtectionAction.Set, 58000m, ProtectionTriggerBasis.Mark, null, 5000, created, null, 0.1m, 0.001m,
+            PositionProtectionRoute.NativeConditionalCreate);
+        PositionProtectionEvidence Evidence(decimal trigger, DateTimeOffset? source, bool legManaged = true) => new PositionProtectionEvidence(id, target, 1, 1,
+            PositionProtectionRole.StopLoss, TradingPositionMode.Hedge, "N1", 0.5m, trigger, ProtectionTriggerBasis.Mark, ReductionGuarantee.NativeLegClose,
+            false, OrderEvidenceAuthority.AuthoritativePrivateEvent, source, created.AddSeconds(1), nativeLegManaged: legManaged);
+        Assert.True(PositionProtectionEvidencePolicy.Matches(intent, Evidence(58000m, created.AddMilliseconds(10))));
+        Assert.False(PositionProtectionEvidencePolicy.Matches(intent, Evidence(57000m, created.AddMilliseconds(10))));
+        Assert.False(PositionProtectionEvidencePolicy.Matches(intent, Evidence(58000m, created.AddSeconds(-1))));
+        Assert.False(PositionProtectionEvidencePolicy.Matches(intent, Evidence(58000m, created.AddMilliseconds(10), legManaged: false)));
+    }
 }
