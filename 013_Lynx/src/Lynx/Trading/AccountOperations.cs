@@ -40,9 +40,9 @@ namespace Lynx.Trading
             // time, so two plans built from the same snapshot never share an Id.
             Id = Guid.NewGuid().ToString("N");
             // Construction is refused unless the snapshot exists, its context accepts the fallback
-            // instrument, the mode is Demo and coverage is RestAccount.
+            // instrument, the mode is Real and coverage is RestAccount.
             if (snapshot == null || !snapshot.Context.Accepts(fallback) ||
-                snapshot.Context.Mode != TradingMode.Demo ||
+                snapshot.Context.Mode != TradingMode.Real ||
                 snapshot.Coverage != AccountSnapshotCoverage.RestAccount)
                 throw new ArgumentException("A complete original account is required.");
             Context = snapshot.Context;
@@ -327,9 +327,9 @@ namespace Lynx.Trading
         public Lease Acquire(InstrumentKey instrument, MarketDataUse use)
         {
             if (!instrument.IsValid) throw new ArgumentException("Invalid instrument.", "instrument");
-            // The range check relies on the enum ordering between Chart and Subscribe; use is kept
+            // The range check relies on the enum ordering between Chart and Prefetch; use is kept
             // on the lease but does not affect the count.
-            if (use < MarketDataUse.Chart || use > MarketDataUse.Subscribe)
+            if (use < MarketDataUse.Chart || use > MarketDataUse.Prefetch)
                 throw new ArgumentOutOfRangeException("use");
             // Checked arithmetic throws rather than wrapping past int.MaxValue leases.
             counts[instrument] = checked(Count(instrument) + 1);

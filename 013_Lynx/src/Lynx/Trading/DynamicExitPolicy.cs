@@ -156,7 +156,7 @@ namespace Lynx.Trading
         /// Requires a positive position with an entry price and an exchange id. Every enabled
         /// feature needs existing protection: a stop for trailing and a take-profit for decay.
         /// </summary>
-        public DynamicExitStrategy(AccountPosition position, DynamicExitSettings settings, long startedMs, string runId, bool recovered = false, decimal? savedBest = null, decimal? initialTake = null, DynamicExitPriceBasis stopBasis = DynamicExitPriceBasis.Last, DynamicExitPriceBasis takeBasis = DynamicExitPriceBasis.Last, TradingPositionMode positionMode = TradingPositionMode.Unspecified)
+        public DynamicExitStrategy(AccountPosition position, DynamicExitSettings settings, long startedMs, string runId, bool recovered = false, decimal? savedBest = null, decimal? initialTake = null, DynamicExitPriceBasis stopBasis = DynamicExitPriceBasis.Last, DynamicExitPriceBasis takeBasis = DynamicExitPriceBasis.Last, TradingPositionMode positionMode = TradingPositionMode.Unknown)
         {
             if (position == null || string.IsNullOrWhiteSpace(position.ExchangeId) || position.Quantity <= 0 || !(position.EntryPrice > 0) || startedMs <= 0 || string.IsNullOrWhiteSpace(runId) || !(settings.Trailing || settings.Decay) || settings.Trailing && !(position.StopLoss > 0) || settings.Decay && !(position.TakeProfit > 0)) throw new ArgumentException("Strategy requires an exact position and observed protection.");
             if (!Enum.IsDefined(typeof(DynamicExitPriceBasis), stopBasis) || !Enum.IsDefined(typeof(DynamicExitPriceBasis), takeBasis)) throw new ArgumentException("Invalid price basis.");
@@ -212,11 +212,11 @@ namespace Lynx.Trading
             return Phase == DynamicExitPhase.Executing
                 && command.Intent.Context.Equals(Position.Context)
                 && command.Intent.Instrument.Equals(Position.Instrument)
-                && (PositionMode == TradingPositionMode.Unspecified || command.ExpectedPositionMode == PositionMode)
+                && (PositionMode == TradingPositionMode.Unknown || command.ExpectedPositionMode == PositionMode)
                 && command.Side == Position.Side
                 && command.ExchangeObjectId == ExchangeId
                 && command.ExpectedAccountRevision == executingPlan.Revision
-                && (executingExit ? command.Kind == TradingCommandKind.CloseLimit && command.Quantity == Quantity && command.Price == executingTarget : command.Kind == (executingStop ? TradingCommandKind.StopLoss : TradingCommandKind.TakeProfit) && (executingStop ? command.StopLoss : command.TakeProfit) == executingTarget);
+                && (executingExit ? command.Kind == TradingCommandKind.CloseLimit && command.Quantity == Quantity && command.Price == executingTarget : command.Kind == (executingStop ? TradingCommandKind.SetStopLoss : TradingCommandKind.SetTakeProfit) && (executingStop ? command.StopLoss : command.TakeProfit) == executingTarget);
         }
 
         /// <summary>
@@ -240,7 +240,7 @@ namespace Lynx.Trading
         {
             if (Phase != DynamicExitPhase.Executing) throw new InvalidOperationException("No executing strategy command.");
             if (outcome == TradingCommandOutcome.Unknown) { MarkUnknown(); return; }
-            if (outcome != TradingCommandOutcome.Accepted) { RequireReview("Command rejected; explicit review required."); return; }
+            if (outcome != TradingCommandOutcome.Confirmed) { RequireReview("Command rejected; explicit review required."); return; }
             // Open rows for this position, or an empty array when the snapshot is missing or for
             // another account.
             var rows = snapshot == null || !snapshot.Context.Equals(Position.Context) ? Array.Empty<AccountPosition>() : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(snapshot.Positions, p => p.Key.Equals(Position) && p.Quantity > 0));
@@ -253,7 +253,7 @@ namespace Lynx.Trading
                 // Looks for the close limit: open status, same client id, quantity and price, and
                 // reducing the position. With no position mode that means an explicit ReduceOnly,
                 // otherwise PositionOrderPolicy decides.
-                var orders = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(snapshot.Orders, o => o.Instrument.Equals(Position.Instrument) && o.ClientId == executingClient && o.OrderType == "LIMIT" && (o.NativeStatus == "NEW" || o.NativeStatus == "PARTIALLY_FILLED") && (PositionMode == TradingPositionMode.Unspecified ? o.ReduceOnly == true : PositionOrderPolicy.Reduces(PositionMode, Position.Side, ExchangeId, o.Position, o.Side, o.ReduceOnly)) && o.Quantity == Quantity && o.Price == executingTarget && o.FilledQuantity >= 0 && o.FilledQuantity <= Quantity));
+                var orders = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(snapshot.Orders, o => o.Instrument.Equals(Position.Instrument) && o.ClientId == executingClient && o.OrderType == "LIMIT" && (o.NativeStatus == "NEW" || o.NativeStatus == "PARTIALLY_FILLED") && (PositionMode == TradingPositionMode.Unknown ? o.ReduceOnly == true : PositionOrderPolicy.Reduces(PositionMode, Position.Side, ExchangeId, o.Position, o.Side, o.ReduceOnly)) && o.Quantity == Quantity && o.Price == executingTarget && o.FilledQuantity >= 0 && o.FilledQuantity <= Quantity));
                 // The position must be unchanged apart from a quantity that has not grown, and
                 // exactly one matching order must exist. Anything else is treated as uncertain.
                 if (rows.Length != 1 || rows[0].ExchangeId != ExchangeId || rows[0].EntryPrice != Entry || rows[0].Quantity > Quantity || orders.Length != 1) { MarkUnknown(); return; }

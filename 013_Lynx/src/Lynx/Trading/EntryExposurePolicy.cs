@@ -24,7 +24,7 @@ namespace Lynx.Trading
             // The order being replaced, if any, is left out so a replacement does not block
             // itself.
             var sameInstrumentOrders = snapshot.Orders.Where(o => o.Instrument.Equals(instrument) && (replacingOrderId == null || o.ExchangeId != replacingOrderId));
-            if (mode == TradingPositionMode.Combined)
+            if (mode == TradingPositionMode.OneWay)
             {
                 if (sameInstrumentPositions.Any() || sameInstrumentOrders.Any())
                     throw new InvalidOperationException("Manage existing instrument exposure first.");

@@ -21,7 +21,7 @@ namespace Lynx.Trading
             // Only entry commands with a known revision, leverage and position mode qualify. The
             // creation time must be finite and non-negative.
             if ((command.Kind != TradingCommandKind.MarketEntry && command.Kind != TradingCommandKind.LimitEntry)
-                || command.ExpectedAccountRevision <= 0 || command.ExpectedLeverage <= 0 || command.ExpectedPositionMode == TradingPositionMode.Unspecified
+                || command.ExpectedAccountRevision <= 0 || command.ExpectedLeverage <= 0 || command.ExpectedPositionMode == TradingPositionMode.Unknown
                 || double.IsNaN(created) || double.IsInfinity(created) || created < 0)
                 throw new ArgumentException("Invalid entry preparation evidence.");
             this.command = command;

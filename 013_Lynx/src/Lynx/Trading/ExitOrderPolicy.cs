@@ -20,7 +20,7 @@ namespace Lynx.Trading
             var opposite = position.Key.Side == PositionSide.Long ? PositionScope.Short : PositionScope.Long;
             // In Combined mode any LIMIT whose ReduceOnly is true or null blocks placement. In
             // other modes any LIMIT not scoped to the opposite side blocks it.
-            if (existing.Any(o => mode == TradingPositionMode.Combined ? o.ReduceOnly != false : o.Position.Scope != opposite))
+            if (existing.Any(o => mode == TradingPositionMode.OneWay ? o.ReduceOnly != false : o.Position.Scope != opposite))
                 throw new InvalidOperationException("Cancel the existing same-side or unclassified exit limit before placing another.");
         }
     }

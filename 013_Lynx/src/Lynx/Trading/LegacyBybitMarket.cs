@@ -11,7 +11,7 @@ namespace Lynx.Trading
     /// </summary>
     public static class LegacyBybitMarket
     {
-        public static readonly VenueKey Venue = new VenueKey("BYBIT", ExchangeEnvironment.Real);
+        public static readonly VenueKey Venue = new VenueKey("BYBIT", ExchangeEnvironment.Mainnet);
         public static InstrumentKey Instrument(string symbol)
         {
             var s = (symbol ?? string.Empty).Trim();

@@ -18,7 +18,7 @@ namespace Lynx.Trading
         public decimal Price { get; }
         public LimitDisplayState State { get; }
         public bool Fresh { get; }
-        public bool AwaitingExchange => State == LimitDisplayState.Pending || State == LimitDisplayState.Sending;
+        public bool AwaitingExchange => State == LimitDisplayState.Checking || State == LimitDisplayState.Sending;
         public bool RequiresReview => State == LimitDisplayState.Unknown;
 
         public LimitOrderPresentation(OrderKey key, decimal price, LimitDisplayState state, bool fresh = true, string exchangeClientId = null, string exchangeOrderId = null)

@@ -18,7 +18,7 @@ namespace Lynx.Trading
             if (orderSide != (side == PositionSide.Long ? "SELL" : "BUY"))
                 return false;
             if (mode == TradingPositionMode.OneWay)
-                return association.Scope == PositionScope.OneWay && reduceOnly == true;
+                return association.Scope == PositionScope.Net && reduceOnly == true;
             return association.MatchesHedgePosition(side, positionId);
         }
     }

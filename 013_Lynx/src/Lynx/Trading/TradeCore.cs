@@ -37,7 +37,7 @@ namespace Lynx.Trading
         public string Digest { get; }
 
         public BatchPlan(TabAccountView view, bool close,
-            TradingPositionMode mode = TradingPositionMode.AllInSymbol,
+            TradingPositionMode mode = TradingPositionMode.Unknown,
             PositionSide? side = null, bool preserveUnclassified = false)
         {
             // Only a real-mode view whose snapshot has RestAccount coverage is accepted. Paper
@@ -45,18 +45,18 @@ namespace Lynx.Trading
             if (view == null || view.Snapshot.Context.Mode != TradingMode.Real ||
                 view.Snapshot.Coverage != AccountSnapshotCoverage.RestAccount)
                 throw new ArgumentException("A complete real account scope is required.");
-            if (mode != TradingPositionMode.AllInSymbol && mode != TradingPositionMode.Side &&
-                mode != TradingPositionMode.OneWayPosition)
+            if (mode != TradingPositionMode.Unknown && mode != TradingPositionMode.Hedge &&
+                mode != TradingPositionMode.OneWay)
                 throw new ArgumentException("Invalid batch mode.");
-            if (side.HasValue && (mode != TradingPositionMode.Side ||
+            if (side.HasValue && (mode != TradingPositionMode.Hedge ||
                     (side.Value != PositionSide.Long && side.Value != PositionSide.Short)))
                 throw new ArgumentException("Explicit side scope requires Hedge LONG/SHORT.");
             // This checks every order in the view, not only filtered ones. An order tied to
             // neither hedge side could not be placed in either side's scope, so side scoping is
             // refused outright.
             if (side.HasValue && view.Orders.Any(o =>
-                    o.Position.Scope != PositionScope.HedgeLong &&
-                    o.Position.Scope != PositionScope.HedgeShort))
+                    o.Position.Scope != PositionScope.Long &&
+                    o.Position.Scope != PositionScope.Short))
                 throw new InvalidOperationException("Unknown order association blocks side scope.");
             // Scope must be assigned before the filters below, because both InScope overloads read
             // Scope.Side.
@@ -91,7 +91,7 @@ namespace Lynx.Trading
             // Without a side every order passes. With Long, only HedgeLong orders pass; with
             // Short, only HedgeShort.
             return !Scope.Side.HasValue || order.Position.Scope ==
-                (Scope.Side == PositionSide.Long ? PositionScope.HedgeLong : PositionScope.HedgeShort);
+                (Scope.Side == PositionSide.Long ? PositionScope.Long : PositionScope.Short);
         }
         public bool InScope(AccountPosition position)
         {
@@ -107,9 +107,9 @@ namespace Lynx.Trading
         /// </summary>
         public static BatchOrderClass Classify(AccountOrder o)
         {
-            if (o.Position.Scope == PositionScope.HedgeLong || o.Position.Scope == PositionScope.HedgeShort)
+            if (o.Position.Scope == PositionScope.Long || o.Position.Scope == PositionScope.Short)
             {
-                bool exit = string.Equals(o.Side, o.Position.Scope == PositionScope.HedgeLong ? "SELL" : "BUY",
+                bool exit = string.Equals(o.Side, o.Position.Scope == PositionScope.Long ? "SELL" : "BUY",
                     StringComparison.OrdinalIgnoreCase);
                 if (o.OrderType == "STOP_MARKET" || o.OrderType == "TAKE_PROFIT_MARKET" ||
                     o.OrderType == "STOP" || o.OrderType == "TAKE_PROFIT" ||
@@ -288,7 +288,7 @@ namespace Lynx.Trading
             decimal quantity = 0m, decimal price = 0m, decimal stopLoss = 0m, decimal takeProfit = 0m,
             string exchangeObjectId = null, int expectedLeverage = 0, long expectedAccountRevision = 0L,
             string protectionOrderId = null, string protectionTriggerBy = null,
-            TradingPositionMode expectedPositionMode = TradingPositionMode.AllInSymbol)
+            TradingPositionMode expectedPositionMode = TradingPositionMode.Unknown)
         {
             // Zero is the accepted default for every amount, leverage and revision. Negative
             // amounts are all reported under the name "quantity", and leverage must lie in

@@ -192,7 +192,7 @@ namespace Lynx.Trading
             // the store's clock.
             if (!context.IsValid || revision <= 0 || double.IsNaN(observedAt) || double.IsInfinity(observedAt) || observedAt < 0) throw new ArgumentException("Invalid account observation.");
             // Only the two REST coverage values are accepted.
-            if (coverage != AccountSnapshotCoverage.Rest && coverage != AccountSnapshotCoverage.RestAccount) throw new ArgumentOutOfRangeException("coverage");
+            if (coverage != AccountSnapshotCoverage.Observed && coverage != AccountSnapshotCoverage.RestAccount) throw new ArgumentOutOfRangeException("coverage");
             Context = context; Revision = revision; ObservedAt = observedAt; Coverage = coverage;
             // Each row list is copied before the checks below, so later changes to the caller's
             // collections cannot alter what was checked.

@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 
-namespace Melrovio.Trading
+namespace Lynx.Trading
 {
     public enum MarketDataUse { Chart, Trading, Prefetch }
 

@@ -5,7 +5,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Melrovio.Trading
+namespace Lynx.Trading
 {
     public enum TradingCommandKind
     {

@@ -2,7 +2,7 @@
  * Enumerations for order classes, snapshot coverage, dynamic exit phases, limit display states and
  * exit price basis; their declaration order fixes the underlying values.
  */
-namespace Melrovio.Trading
+namespace Lynx.Trading
 {
     public enum BatchOrderClass { Entry, Exit, Protection, Unknown }
     public enum AccountSnapshotCoverage { Observed, RestAccount }

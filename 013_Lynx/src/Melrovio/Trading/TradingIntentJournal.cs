@@ -13,7 +13,7 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace Melrovio.Trading
+namespace Lynx.Trading
 {
     /// <summary>Append-only outcome-unknown ledger for irreversible entry intents.</summary>
     public sealed class TradingIntentJournal : IDisposable
