@@ -13,9 +13,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Melrovio.TrainerUpdates;
-static class MelrovioUpdater {
-    const string ProfileName="Melrovio Trainer";
+using Lynx.TrainerUpdates;
+static class LynxUpdater {
+    const string ProfileName="Lynx Trainer";
     /// <summary>
     /// Shared with Log, which runs on the worker thread and updates the label through the window.
     /// </summary>
@@ -51,7 +51,7 @@ static class MelrovioUpdater {
         // or the updater exits silently.
         if(!string.Equals(root.TrimEnd(Path.DirectorySeparatorChar),owningRoot,StringComparison.OrdinalIgnoreCase)) return;
         Application.EnableVisualStyles();
-        progressWindow=new Form{Text="Melrovio Trainer update",ClientSize=new System.Drawing.Size(440,90),FormBorderStyle=FormBorderStyle.FixedDialog,ControlBox=false,StartPosition=FormStartPosition.CenterScreen,BackColor=System.Drawing.Color.FromArgb(8,13,16),UseWaitCursor=true};
+        progressWindow=new Form{Text="Lynx Trainer update",ClientSize=new System.Drawing.Size(440,90),FormBorderStyle=FormBorderStyle.FixedDialog,ControlBox=false,StartPosition=FormStartPosition.CenterScreen,BackColor=System.Drawing.Color.FromArgb(8,13,16),UseWaitCursor=true};
         using(progressWindow)
         {
             progressLabel=new Label{Text="Preparing update...",ForeColor=System.Drawing.Color.Gainsboro,Location=new System.Drawing.Point(18,20),Size=new System.Drawing.Size(404,56)};
@@ -118,13 +118,13 @@ static class MelrovioUpdater {
             // Failures while rolling back or relaunching are swallowed, so the warning below is
             // still shown.
             try { if(activated) UpdateCore.Rollback(root,"Update failed: "+exception.Message); if(exclusive) StartLauncher(root); } catch {}
-            MessageBox.Show("The update was not completed. The previous version is preserved.\n\n"+exception.Message,"Melrovio Trainer update",MessageBoxButtons.OK,MessageBoxIcon.Warning);
+            MessageBox.Show("The update was not completed. The previous version is preserved.\n\n"+exception.Message,"Lynx Trainer update",MessageBoxButtons.OK,MessageBoxIcon.Warning);
         }
     }
     internal static bool HasRunningTerminal(string root) {
         // The trailing separator keeps "C:\App" from matching a process under "C:\App2".
         string prefix=root.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
-        foreach(string name in new[]{"Melrovio.Trainer","Melrovio.Trainer.Start"})
+        foreach(string name in new[]{"Lynx.Trainer","Lynx.Trainer.Start"})
             foreach(var process in Process.GetProcessesByName(name)) using(process) { try { if(MayBeRunningTerminal(process.Id,prefix)) return true; } catch(InvalidOperationException) {} }
         return false;
     }
@@ -158,7 +158,7 @@ static class MelrovioUpdater {
         var destination=Path.Combine(root,"backups",DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N"));
         CopyData(source,destination); Log(root,"User data backup completed");
     }
-    static string UserDataRoot=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"AppData","LocalLow","Melrovio",ProfileName,"TickTerminalBench");
+    static string UserDataRoot=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"AppData","LocalLow","Lynx",ProfileName,"TickTerminalBench");
     /// <summary>
     /// Skips diagnostics just as CopyData does, so the space estimate covers what is actually
     /// copied. It returns 0 for a missing folder.
@@ -188,7 +188,7 @@ static class MelrovioUpdater {
     }
     static void StartLauncher(string root) {
         // Runs the launcher from the root, without the shell.
-        Process.Start(new ProcessStartInfo(Path.Combine(root,"Melrovio.Trainer.Start.exe")){WorkingDirectory=root,UseShellExecute=false});
+        Process.Start(new ProcessStartInfo(Path.Combine(root,"Lynx.Trainer.Start.exe")){WorkingDirectory=root,UseShellExecute=false});
     }
     static void Log(string root,string text) {
         // Log is called from the worker thread, so the label is changed through BeginInvoke. If
