@@ -156,7 +156,7 @@ namespace Lynx.Trading.Persistence
             // instrument whose receipt native ID or own client ID matches this evidence is a
             // collision.
             foreach (JournalRecord c in s.Latest.Values)
-                if ((c.Command.Primitive == ExecutionPrimitive.SubmitLimit
+                if ((c.Command.Primitive == ExecutionPrimitive.Limit
                     || c.Command.Primitive == ExecutionPrimitive.AmendLimit)
                     && c.Command.Target.Equals(record.Target)) { }
                 else if (c.Command.Id.Instrument.Equals(record.Target.Instrument)
@@ -239,7 +239,7 @@ namespace Lynx.Trading.Persistence
             // receipt carries the adoption's native order ID.
             foreach (AdoptedOrderRecord adopted in s.Adoptions.Values)
                 if (adopted.Target.Instrument.Equals(record.Command.Id.Instrument)
-                    && !((record.Command.Primitive == ExecutionPrimitive.SubmitLimit
+                    && !((record.Command.Primitive == ExecutionPrimitive.Limit
                         || record.Command.Primitive == ExecutionPrimitive.AmendLimit)
                         && record.Command.Target.Equals(adopted.Target))
                     && (adopted.Target.Equals(record.Command.Id)
@@ -494,7 +494,7 @@ namespace Lynx.Trading.Persistence
                 // Cancel-replace: the pair must have gone past dispatch. The confirmation must
                 // also match the request rebuilt from the command together with the pair result
                 // stored on the receipt.
-                if (owner.Receipt.Status == ReceiptStatus.FailedBeforeDispatch
+                if (owner.Receipt.Status == ReceiptStatus.NotSent
                     || !new EntryReplaceRequest(owner.Command)
                         .MatchesConfirmation(record, owner.Receipt.EntryReplace))
                     throw new InvalidDataException("Changed native pair tuple.");
@@ -534,9 +534,9 @@ namespace Lynx.Trading.Persistence
             }
             // Same-ID amendments need a Completed or CompletedRepairable receipt and may not carry
             // a replacement child.
-            if (owner.Command.Amend.Route != AmendRoute.SameOrderId
-                || owner.Receipt.Status != ReceiptStatus.Completed
-                && owner.Receipt.Status != ReceiptStatus.CompletedRepairable
+            if (owner.Command.Amend.Route != AmendRoute.NativeAtomic
+                || owner.Receipt.Status != ReceiptStatus.Accepted
+                && owner.Receipt.Status != ReceiptStatus.Unknown
                 || record.ReplacementEvidence != null)
                 throw new InvalidDataException("Invalid same-ID amendment proof.");
             LimitAmendment amend = owner.Command.Amend;
@@ -942,8 +942,8 @@ namespace Lynx.Trading.Persistence
             // own Proves check must accept the intent.
             if (r.Evidence != null
                 && (r.Checkpoint != JournalCheckpoint.Completed
-                    || r.Receipt.Status != ReceiptStatus.Completed
-                        && r.Receipt.Status != ReceiptStatus.CompletedRepairable
+                    || r.Receipt.Status != ReceiptStatus.Accepted
+                        && r.Receipt.Status != ReceiptStatus.Unknown
                     || !r.Evidence.Proves(r.Intent)))
                 throw new InvalidDataException("Invalid actual configuration proof.");
         }
@@ -1061,7 +1061,7 @@ namespace Lynx.Trading.Persistence
             if (!r.ReadBoolean()) return null;
             return new AccountConfigurationMutationReadiness(
                 target.Context, scope,
-                scope == AccountConfigurationScope.Account ? (InstrumentKey?)null
+                scope == AccountConfigurationScope.AccountGlobal ? (InstrumentKey?)null
                     : target.Instrument,
                 r.ReadInt64(), r.ReadInt64(), r.ReadInt64(), r.ReadInt64(),
                 r.ReadString(), r.ReadBoolean(), r.ReadBoolean(),
@@ -1186,7 +1186,7 @@ namespace Lynx.Trading.Persistence
         /// it reuses the journal's protection encoding.
         /// </summary>
         internal static byte[] EncodePaperProtection(PositionProtectionIntent i)
-        { return EncodeProtection(new PositionProtectionRecord(i, JournalCheckpoint.Reserved, null, null, PositionProtectionWorkflow.NativeOrder, false, false)); }
+        { return EncodeProtection(new PositionProtectionRecord(i, JournalCheckpoint.Reserved, null, null, PositionProtectionWorkflow.None, false, false)); }
         /// <summary>
         /// Throws when the bytes are not a protection frame. Only the intent is returned.
         /// </summary>
@@ -1226,7 +1226,7 @@ namespace Lynx.Trading.Persistence
                 if (s.Latest.ContainsKey(intent.Id) || s.Adoptions.ContainsKey(intent.Id)
                     || s.Protections.ContainsKey(intent.Id) || s.Configurations.ContainsKey(intent.Id)) return false;
                 PositionProtectionRecord record = new PositionProtectionRecord(intent,
-                    JournalCheckpoint.Reserved, null, null, PositionProtectionWorkflow.NativeOrder, false, false);
+                    JournalCheckpoint.Reserved, null, null, PositionProtectionWorkflow.None, false, false);
                 ValidateProtectionRecord(s, record);
                 AppendProtection(s, record);
                 return true;
@@ -1292,14 +1292,14 @@ namespace Lynx.Trading.Persistence
             {
                 // A later checkpoint must preserve the original intent and
                 // any resolved receipt, proof and protocol fault.
-                if (Convert.ToBase64String(EncodeProtection(new PositionProtectionRecord(previous.Intent, JournalCheckpoint.Reserved, null, null, PositionProtectionWorkflow.NativeOrder, false, false)))
-                    != Convert.ToBase64String(EncodeProtection(new PositionProtectionRecord(next.Intent, JournalCheckpoint.Reserved, null, null, PositionProtectionWorkflow.NativeOrder, false, false)))
+                if (Convert.ToBase64String(EncodeProtection(new PositionProtectionRecord(previous.Intent, JournalCheckpoint.Reserved, null, null, PositionProtectionWorkflow.None, false, false)))
+                    != Convert.ToBase64String(EncodeProtection(new PositionProtectionRecord(next.Intent, JournalCheckpoint.Reserved, null, null, PositionProtectionWorkflow.None, false, false)))
                     || next.Checkpoint < previous.Checkpoint || next.Checkpoint == JournalCheckpoint.Reserved)
                     throw new InvalidDataException("Changed protection intent/checkpoint.");
                 // A completed receipt is fixed unless its status is CompletedRepairable, which is
                 // the only status a later receipt may replace.
                 if (previous.Checkpoint == JournalCheckpoint.Completed
-                    && previous.Receipt.Status != ReceiptStatus.CompletedRepairable
+                    && previous.Receipt.Status != ReceiptStatus.Unknown
                     && (next.Receipt == null || previous.Receipt.Status != next.Receipt.Status
                         || previous.Receipt.Error != next.Receipt.Error
                         || previous.Receipt.NativeOrderId != next.Receipt.NativeOrderId
@@ -1320,8 +1320,8 @@ namespace Lynx.Trading.Persistence
                 // policy for this intent. When the receipt names a native ID, the evidence must be
                 // about that same order.
                 if (next.Checkpoint != JournalCheckpoint.Completed
-                    || next.Receipt.Status != ReceiptStatus.Completed
-                        && next.Receipt.Status != ReceiptStatus.CompletedRepairable
+                    || next.Receipt.Status != ReceiptStatus.Accepted
+                        && next.Receipt.Status != ReceiptStatus.Unknown
                     || !PositionProtectionEvidencePolicy.Matches(intent, proof, next.LegacyProof)
                     || next.Receipt.NativeOrderId != null
                         && next.Receipt.NativeOrderId != proof.NativeId)
@@ -1329,7 +1329,7 @@ namespace Lynx.Trading.Persistence
                 // A cancel-replace parent is proved only through its replacement child. The child
                 // must already exist, point back to this parent, and carry proof with the same
                 // native ID, coverage and trigger.
-                if (intent.Route == PositionProtectionRoute.CancelReplaceBeforeRenew)
+                if (intent.Route == PositionProtectionRoute.CancelReplace)
                 {
                     PositionProtectionRecord child;
                     if (!intent.ReplacementCommandId.HasValue
@@ -1350,7 +1350,7 @@ namespace Lynx.Trading.Persistence
                 // Any child must name a cancel-replace parent and share its target, role,
                 // generation, guarantee, coverage and position mode.
                 if (!s.Protections.TryGetValue(child.ParentId.Value, out parent)
-                    || parent.Intent.Route != PositionProtectionRoute.CancelReplaceBeforeRenew
+                    || parent.Intent.Route != PositionProtectionRoute.CancelReplace
                     || !parent.Intent.Target.Equals(child.Target) || parent.Intent.Role != child.Role
                     || parent.Intent.Generation != child.Generation
                     || parent.Intent.Guarantee != child.Guarantee
@@ -1365,7 +1365,7 @@ namespace Lynx.Trading.Persistence
                     // Cancel permanently inherits native identity/trigger and
                     // never consumes human input.
                     if (child.Action != PositionProtectionAction.Remove
-                        || child.Route != PositionProtectionRoute.Native
+                        || child.Route != PositionProtectionRoute.NativeConditionalCancel
                         || child.PreviousNativeId != prior.PreviousNativeId
                         || child.PositionRevision != prior.PositionRevision
                         || child.CoverageQuantity != prior.CoverageQuantity
@@ -1383,8 +1383,8 @@ namespace Lynx.Trading.Persistence
                     // cancel's final cumulative fill is 5. The child's PreviousFilled is then 5
                     // and its coverage must be 10 − (5 − 2) = 7. The fill match and the
                     // protocol-fault bar apply only to the child's Reserved frame.
-                    if (child.Action != PositionProtectionAction.Add ||
-                        child.Route != PositionProtectionRoute.ReplaceAfterCancel
+                    if (child.Action != PositionProtectionAction.Set ||
+                        child.Route != PositionProtectionRoute.NativeConditionalCreate
                         || !prior.CancelCommandId.HasValue
                         || !s.Protections.TryGetValue(prior.CancelCommandId.Value, out cancel)
                         || cancel.Evidence == null
@@ -1574,7 +1574,7 @@ namespace Lynx.Trading.Persistence
                     }
                     // Defaults for 1.0.0 frames, which have no workflow or fault fields, are
                     // NativeOrder, legacy and no fault.
-                    PositionProtectionWorkflow workflow = PositionProtectionWorkflow.NativeOrder;
+                    PositionProtectionWorkflow workflow = PositionProtectionWorkflow.None;
                     bool legacy = ver == "1.0.0";
                     bool protocolFault = false;
                     if (ver != "1.0.0")
@@ -1613,7 +1613,7 @@ namespace Lynx.Trading.Persistence
                         }
                         // Defaults used when the frame carries no purpose, observation or
                         // zero-proof fields.
-                        ProtectionCommandPurpose purpose = ProtectionCommandPurpose.IntegrityReplacement;
+                        ProtectionCommandPurpose purpose = ProtectionCommandPurpose.ManagePosition;
                         ProtectionObservation observedProtection = null;
                         AuthoritativeZeroPositionEvidence zeroProof = null;
                         if (ver == ProtectionVersion)
@@ -1811,17 +1811,17 @@ namespace Lynx.Trading.Persistence
             // Rejects an undefined proof kind, and the EmptyRetCode0 kind without Native
             // authority.
             if (!Enum.IsDefined(typeof(ZeroPositionProofKind), kind)
-                || (kind == ZeroPositionProofKind.EmptyRetCode0
-                    && authority != OrderEvidenceAuthority.Native))
+                || (kind == ZeroPositionProofKind.CompleteScopedOpenPositionSnapshot
+                    && authority != OrderEvidenceAuthority.AuthoritativeQuery))
                 throw new InvalidDataException("Invalid zero proof kind.");
             // Kinds other than LegacyPostfill are rebuilt through the complete-snapshot factory.
             // LegacyPostfill uses the direct constructor with the stored authority.
-            return kind != ZeroPositionProofKind.LegacyPostfill
+            return kind != ZeroPositionProofKind.ExplicitZeroNativeRow
                 ? AuthoritativeZeroPositionEvidence.FromCompleteScopedOpenPositionSnapshot(
                     key, mode, generation, revision, deadline, binding, source,
                     observedAt, symbol, true, true, true, 0)
                 : new AuthoritativeZeroPositionEvidence(key, mode, generation,
-                    revision, deadline, binding, source, authority, observedAt);
+                    revision, deadline, binding, source, authority, observedAt, 0m, true);
         }
 
         /// <summary>
@@ -1906,17 +1906,17 @@ namespace Lynx.Trading.Persistence
             {
                 // Ordinary updates may skip revisions, because only a higher revision is required.
                 // Preset selections must be exactly one higher.
-                bool selectedOnly = r.Action == StrategyAction.SelectPresetSettings
-                    || r.Action == StrategyAction.SelectAutomaticTargetPreset;
+                bool selectedOnly = r.Action == StrategyAction.EnableDecayPreset
+                    || r.Action == StrategyAction.EnableTrailingPreset;
                 if (r.Revision <= old.Revision || (selectedOnly
                         ? !ValidSelectedPresetTransition(old, r)
                         : !SameStrategyRegistration(old.Registration, r.Registration))
                     || r.ElapsedMilliseconds < old.ElapsedMilliseconds
-                    || old.Phase == StrategyPhase.LockedForProtection && r.Phase != StrategyPhase.LockedForProtection)
+                    || old.Phase == StrategyPhase.Completed && r.Phase != StrategyPhase.Completed)
                     throw new InvalidDataException("Changed/regressed durable strategy.");
             }
-            else if (r.Revision != 1 || r.Action == StrategyAction.SelectPresetSettings
-                || r.Action == StrategyAction.SelectAutomaticTargetPreset)
+            else if (r.Revision != 1 || r.Action == StrategyAction.EnableDecayPreset
+                || r.Action == StrategyAction.EnableTrailingPreset)
                 throw new InvalidDataException("Missing initial strategy revision.");
         }
 
@@ -1948,16 +1948,16 @@ namespace Lynx.Trading.Persistence
             // pending command on either side. There must also be an active position, the old
             // action must be Adopt or a preset selection, and position, entry target, best price
             // and chase bound must be unchanged.
-            bool auto = next.Action == StrategyAction.SelectAutomaticTargetPreset;
+            bool auto = next.Action == StrategyAction.EnableTrailingPreset;
             StrategyRegistration oldRegistration = old.Registration;
             StrategyRegistration nextRegistration = next.Registration;
             StrategySettings oldSettings = oldRegistration.Settings;
             StrategySettings nextSettings = nextRegistration.Settings;
-            if (next.Revision != old.Revision + 1 || old.Phase != StrategyPhase.Protecting
-                || next.Phase != StrategyPhase.Protecting
+            if (next.Revision != old.Revision + 1 || old.Phase != StrategyPhase.Active
+                || next.Phase != StrategyPhase.Active
                 || old.PendingCommandId.HasValue || next.PendingCommandId.HasValue
                 || old.ActivePosition == null
-                || (old.Action != StrategyAction.Adopt && old.Action != StrategyAction.SelectPresetSettings && old.Action != StrategyAction.SelectAutomaticTargetPreset)
+                || (old.Action != StrategyAction.None && old.Action != StrategyAction.EnableDecayPreset && old.Action != StrategyAction.EnableTrailingPreset)
                 || !SameStrategyPosition(old.ActivePosition, next.ActivePosition)
                 || !Nullable.Equals(old.CurrentEntryTarget, next.CurrentEntryTarget)
                 || next.BestPrice != old.BestPrice
@@ -2375,7 +2375,7 @@ namespace Lynx.Trading.Persistence
                     && (next.Receipt == null || !next.Receipt.CommandId.Equals(next.Command.Id)))
                 throw new InvalidOperationException("Invalid journal transition or changed command.");
             if (previous.Checkpoint == JournalCheckpoint.Completed
-                && previous.Receipt.Status != ReceiptStatus.CompletedRepairable)
+                && previous.Receipt.Status != ReceiptStatus.Unknown)
                 throw new InvalidOperationException("Resolved command checkpoint cannot change.");
         }
 
@@ -2688,9 +2688,9 @@ namespace Lynx.Trading.Persistence
                     PositionSide side = (PositionSide)reader.ReadInt32();
                     // Version bans keep primitives that a version could not have written out of
                     // older frames.
-                    if (version == "1.0.0" && primitive == ExecutionPrimitive.SubmitMarket)
+                    if (version == "1.0.0" && primitive == ExecutionPrimitive.Market)
                         throw new InvalidDataException("MARKET does not belong to legacy v1.0 journal schema.");
-                    if ((version == "1.0.0" || version == "1.1.0") && (primitive == ExecutionPrimitive.ClosePosition || primitive == ExecutionPrimitive.ClosePositionFraction))
+                    if ((version == "1.0.0" || version == "1.1.0") && (primitive == ExecutionPrimitive.CloseMarket || primitive == ExecutionPrimitive.CloseLimit))
                         throw new InvalidDataException("Close does not belong to legacy journal schema.");
                     decimal quantity = reader.ReadDecimal(), price = reader.ReadDecimal();
                     DateTimeOffset expiresAt = DateTimeOffset.FromUnixTimeMilliseconds(reader.ReadInt64());
@@ -2741,7 +2741,7 @@ namespace Lynx.Trading.Persistence
                     LimitExecutionPolicy executionPolicy = version == "1.5.0"
                         || version == "1.6.0" || version == "1.7.0"
                         ? (LimitExecutionPolicy)reader.ReadInt32()
-                        : LimitExecutionPolicy.GoodTillCancel;
+                        : LimitExecutionPolicy.Gtc;
                     ExecutionCommand command = new ExecutionCommand(id, target, generation,
                         primitive, side, quantity, price, expiresAt,
                         revision, deadline, protection, basis, reduction, expectedRole,

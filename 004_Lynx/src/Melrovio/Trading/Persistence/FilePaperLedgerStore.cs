@@ -11,9 +11,9 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using Melrovio.Trading.Contracts;
+using Lynx.Trading.Contracts;
 
-namespace Melrovio.Trading.Persistence
+namespace Lynx.Trading.Persistence
 {
     public sealed class FilePaperLedgerStore : IPaperLedgerStore, IDisposable, IPaperLedgerIntentCodec
     {
@@ -39,7 +39,7 @@ namespace Melrovio.Trading.Persistence
         public FilePaperLedgerStore(string directory, TradingContext context, string sessionId, Action<string> commitProbe = null, bool requireExisting = false)
         {
             // Only Paper mode is accepted, and session ids are limited to 64 characters.
-            if (string.IsNullOrWhiteSpace(directory) || !context.IsValid || context.Mode != TradingMode.Paper || string.IsNullOrWhiteSpace(sessionId) || sessionId.Length > 64) throw new ArgumentException("Invalid Paper ledger scope.");
+            if (string.IsNullOrWhiteSpace(directory) || !context.IsValid || context.Mode != TradingMode.Emulation || string.IsNullOrWhiteSpace(sessionId) || sessionId.Length > 64) throw new ArgumentException("Invalid Paper ledger scope.");
             Context = context; SessionId = sessionId; this.commitProbe = commitProbe;
             byte[] scope;
             using (var scopeBytes = new MemoryStream())
