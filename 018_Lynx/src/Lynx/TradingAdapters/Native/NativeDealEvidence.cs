@@ -274,7 +274,7 @@ namespace Lynx.TradingAdapters.Native
        if (!capture.Equals(read?.Capture)) throw new PendingRead(NativeDealPendingReason.CaptureSuperseded); if (read.SourceTime.HasValue && Clock.MonotonicMilliseconds >= read.DeadlineMilliseconds) throw new PendingRead(NativeDealPendingReason.Expired); result = read; }}
    catch (PendingRead stale) { result = NativeDealEvidence.Pending(capture, stale.Reason); }
    catch (FormatException) { result = NativeDealEvidence.Pending(capture, NativeDealPendingReason.MalformedResponse); }
-   catch (OperationCanceledException) { result = NativeDealEvidence.Pending(capture, lifetime.IsCancellationRequested ? NativeDealPendingReason.ShuttingDown : NativeDealPendingReason.Expired); }
+   catch (OperationCanceledException) { result = NativeDealEvidence.Pending(capture, lifetime.IsCancellationRequested ? NativeDealPendingReason.ScopeChanged : NativeDealPendingReason.Expired); }
    catch (Exception) { result = NativeDealEvidence.Pending(capture, NativeDealPendingReason.ReadFailed); }
    // Completing the task and removing the entry happen under one lock. A new caller therefore
    // either joins a task that is already finished or starts a fresh read, never a half-removed

@@ -64,14 +64,14 @@ namespace Lynx.TradingAdapters.Native
             // "TAKE_PROFIT" also gives StopLimit. BingX "TRAILING_TP_SL" is conditional but
             // matches no listed type, so its kind is Unknown.
             var kind = bybit
-                ? typeName == "Limit" ? (stopBranch ? ObservedOrderKind.StopLimit : ObservedOrderKind.Limit)
-                  : typeName == "Market" ? (stopBranch ? ObservedOrderKind.StopMarket : ObservedOrderKind.Market)
-                  : ObservedOrderKind.Unknown
+                ? typeName == "Limit" ? (stopBranch ? ObservedOrderKind.ConditionalLimit : ObservedOrderKind.Limit)
+                  : typeName == "Market" ? (stopBranch ? ObservedOrderKind.ConditionalMarket : ObservedOrderKind.Market)
+                  : ObservedOrderKind.Other
                 : typeName == "LIMIT" ? ObservedOrderKind.Limit
                   : typeName == "MARKET" ? ObservedOrderKind.Market
-                  : typeName is "STOP" or "TAKE_PROFIT" or "TRIGGER_LIMIT" ? ObservedOrderKind.StopLimit
+                  : typeName is "STOP" or "TAKE_PROFIT" or "TRIGGER_LIMIT" ? ObservedOrderKind.ConditionalLimit
                   : typeName is "STOP_MARKET" or "TAKE_PROFIT_MARKET" or "TRIGGER_MARKET" or "TRAILING_STOP_MARKET"
-                    ? ObservedOrderKind.StopMarket : ObservedOrderKind.Unknown;
+                    ? ObservedOrderKind.ConditionalMarket : ObservedOrderKind.Other;
             // The first matching branch wins, so reduceOnly is reported only for orders with no
             // conditional role. For example, a reduce-only stop loss is reported as StopLoss.
             var role = ObservedOrderRole.Unknown;
@@ -79,15 +79,15 @@ namespace Lynx.TradingAdapters.Native
             {
                 if (stopOrderType is "StopLoss" or "PartialStopLoss") role = ObservedOrderRole.StopLoss;
                 else if (stopOrderType is "TakeProfit" or "PartialTakeProfit") role = ObservedOrderRole.TakeProfit;
-                else if (stopOrderType == "TrailingStop") role = ObservedOrderRole.TrailingStop;
-                else if (stopBranch) role = ObservedOrderRole.StandaloneConditional;
-                else if (NativeJson.Text(row, "reduceOnly") == "true") role = ObservedOrderRole.ReduceOnly;
+                else if (stopOrderType == "TrailingStop") role = ObservedOrderRole.OtherProtection;
+                else if (stopBranch) role = ObservedOrderRole.Conditional;
+                else if (NativeJson.Text(row, "reduceOnly") == "true") role = ObservedOrderRole.ReduceOnlyClose;
             }
             else if (typeName is "STOP" or "STOP_MARKET") role = ObservedOrderRole.StopLoss;
             else if (typeName is "TAKE_PROFIT" or "TAKE_PROFIT_MARKET") role = ObservedOrderRole.TakeProfit;
-            else if (typeName is "TRAILING_STOP_MARKET" or "TRAILING_TP_SL") role = ObservedOrderRole.TrailingStop;
-            else if (typeName is "TRIGGER_LIMIT" or "TRIGGER_MARKET") role = ObservedOrderRole.StandaloneConditional;
-            else if (NativeJson.Text(row, "reduceOnly") == "true") role = ObservedOrderRole.ReduceOnly;
+            else if (typeName is "TRAILING_STOP_MARKET" or "TRAILING_TP_SL") role = ObservedOrderRole.OtherProtection;
+            else if (typeName is "TRIGGER_LIMIT" or "TRIGGER_MARKET") role = ObservedOrderRole.Conditional;
+            else if (NativeJson.Text(row, "reduceOnly") == "true") role = ObservedOrderRole.ReduceOnlyClose;
             var sideText = NativeJson.Text(row, "side");
             var side = sideText is "Buy" or "BUY" ? PositionSide.Long :
                        sideText is "Sell" or "SELL" ? PositionSide.Short : PositionSide.Unknown;
@@ -98,7 +98,7 @@ namespace Lynx.TradingAdapters.Native
             {
                 "New" or "NEW" or "Triggered" => OrderLifecycle.Accepted,
                 "Untriggered" or "PENDING" => OrderLifecycle.Pending,
-                "PartiallyFilled" or "PARTIALLY_FILLED" => OrderLifecycle.PartiallyFilled,
+                "PartiallyFilled" or "PARTIALLY_FILLED" => OrderLifecycle.Partial,
                 "Filled" or "FILLED" => OrderLifecycle.Filled,
                 "Cancelled" or "PartiallyFilledCanceled" or "Deactivated" or "CANCELED" or "CANCELLED" or "EXPIRED"
                     => OrderLifecycle.Cancelled,
@@ -112,7 +112,7 @@ namespace Lynx.TradingAdapters.Native
             {
                 var timeInForce = NativeJson.Text(row, "timeInForce");
                 if (timeInForce == "PostOnly") policy = LimitExecutionPolicy.PostOnly;
-                else if (timeInForce == "GTC") policy = LimitExecutionPolicy.Normal;
+                else if (timeInForce == "GTC") policy = LimitExecutionPolicy.Gtc;
             }
             // The source time prefers "updatedTime" and falls back to "updateTime". Quantity and
             // price use the non-negative helper, but the filled amount is read directly with no
@@ -126,7 +126,7 @@ namespace Lynx.TradingAdapters.Native
         }
         public static ObservedOrderAdoption Bybit(TradingContext context, long generation, long revision,
             string source, DateTimeOffset observed, XElement row, string market,
-            OrderEvidenceAuthority authority = OrderEvidenceAuthority.OrderMessage) =>
+            OrderEvidenceAuthority authority = OrderEvidenceAuthority.AuthoritativeQuery) =>
             Map(context, generation, revision, source, observed, row, market, true, authority);
         /// <summary>
         /// BingX rows always map to the "LINEAR" market and order-message authority, and the caller
@@ -135,6 +135,6 @@ namespace Lynx.TradingAdapters.Native
         public static ObservedOrderAdoption BingX(TradingContext context, long generation, long revision,
             string source, DateTimeOffset observed, XElement row) =>
             Map(context, generation, revision, source, observed, row, "LINEAR", false,
-                OrderEvidenceAuthority.OrderMessage);
+                OrderEvidenceAuthority.AuthoritativeQuery);
     }
 }

@@ -127,7 +127,7 @@ namespace Lynx.TradingAdapters.Native
         /// </summary>
         public static bool Bybit(XElement row, out LimitExecutionPolicy policy)
         {
-            policy = LimitExecutionPolicy.Normal;
+            policy = LimitExecutionPolicy.Gtc;
             try
             {
                 // positionIdx must be number-typed as well as read as "0", so a string "0" fails.
@@ -209,7 +209,7 @@ namespace Lynx.TradingAdapters.Native
             LimitExecutionPolicy policy) => new(value.Context, value.Instrument, value.Generation, value.Revision,
             value.Source, value.SourceTime, value.ObservedTime, value.Authority, value.NativeOrderId,
             value.NativeClientOrderId, value.NativeCreationToken, value.NativeIdIsLifetimeUnique,
-            value.Kind, ObservedOrderRole.Normal, value.Side, value.Quantity, value.Price, value.Filled,
+            value.Kind, ObservedOrderRole.Entry, value.Side, value.Quantity, value.Price, value.Filled,
             value.Lifecycle, value.FinalCumulativeQuantity, policy, proof);
     }
 }

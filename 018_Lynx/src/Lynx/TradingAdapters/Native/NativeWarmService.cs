@@ -80,7 +80,7 @@ public abstract class NativeWarmService : INativeAccountObservationSource, IDisp
     /// <summary>
     /// Warm read per instrument created by RefreshAsync; StopAndDrainAsync waits on all of them.
     /// </summary>
-    private readonly Dictionary<InstrumentKey, PreparationFacts> pending = new();
+    private readonly Dictionary<InstrumentKey, Task<PreparationFacts>> pending = new();
     /// <summary>
     /// Published facts per instrument; DirtyReadiness replaces entries with masked copies rather
     /// than removing them.
@@ -270,7 +270,7 @@ public abstract class NativeWarmService : INativeAccountObservationSource, IDisp
     {
         lock (gate)
         {
-            if (Volatile.Read(ref disposed) == 0 && CurrentLease() && Context.Mode == TradingMode.Live
+            if (Volatile.Read(ref disposed) == 0 && CurrentLease() && Context.Mode == TradingMode.Real
                 && Context.Equals(context) && Generation == generation
                 && Context.Accepts(instrument)
                 && passivePositions.TryGetValue(instrument, out value)
@@ -293,7 +293,7 @@ public abstract class NativeWarmService : INativeAccountObservationSource, IDisp
         // Argument checks run before taking the lock; only live mode, accepted instruments and
         // market type LINEAR pass.
         token.ThrowIfCancellationRequested();
-        if (Context.Mode != TradingMode.Live || !Context.Accepts(instrument)
+        if (Context.Mode != TradingMode.Real || !Context.Accepts(instrument)
             || instrument.MarketType != "LINEAR")
             throw new ArgumentException("Foreign passive instrument");
         Task<NativePassiveAccountSnapshot> task;
@@ -331,7 +331,7 @@ public abstract class NativeWarmService : INativeAccountObservationSource, IDisp
         lock (gate)
         {
             Check(token);
-            if (Context.Mode != TradingMode.Live || accountAdmissionsClosed)
+            if (Context.Mode != TradingMode.Real || accountAdmissionsClosed)
                 throw new InvalidOperationException("Passive balance read admissions closed");
             // A fresh cached observation answers at once, without touching the shared read.
             if (TryGetAccountObservation(Context, Generation, out var account))

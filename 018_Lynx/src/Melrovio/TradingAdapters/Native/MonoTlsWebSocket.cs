@@ -16,7 +16,7 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Melrovio.TradingAdapters.Native;
+namespace Lynx.TradingAdapters.Native;
 
 internal static class MonoTlsWebSocket
 {

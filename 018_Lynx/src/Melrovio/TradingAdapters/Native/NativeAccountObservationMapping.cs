@@ -10,9 +10,9 @@
 using System;
 using System.Linq;
 using System.Xml.Linq;
-using Melrovio.Trading;
+using Lynx.Trading;
 
-namespace Melrovio.TradingAdapters.Native;
+namespace Lynx.TradingAdapters.Native;
 
 public sealed class NativeAccountObservation
 {
@@ -32,7 +32,7 @@ public sealed class NativeAccountObservation
     /// Requires a valid demo-mode context, positive generation and revision, and a deadline
     /// strictly after a non-negative start. For example, start 0 with deadline 0 throws.
     /// </summary>
-    internal NativeAccountObservation(TradingContext context, long generation, long revision, DateTimeOffset observed, long start, long deadline, string source, string asset, string availableAsset, decimal? wallet, decimal? equity, decimal? available) { if (!context.IsValid || context.Mode != TradingMode.Demo || generation <= 0 || revision <= 0 || start < 0 || deadline <= start) throw new ArgumentException("Invalid native account metadata"); Context = context; Generation = generation; Revision = revision; ObservedAt = observed; ObservedMilliseconds = start; DeadlineMilliseconds = deadline; Source = source; Asset = asset; AvailableMarginAsset = availableAsset; Wallet = wallet; Equity = equity; AvailableMargin = available; }
+    internal NativeAccountObservation(TradingContext context, long generation, long revision, DateTimeOffset observed, long start, long deadline, string source, string asset, string availableAsset, decimal? wallet, decimal? equity, decimal? available) { if (!context.IsValid || context.Mode != TradingMode.Real || generation <= 0 || revision <= 0 || start < 0 || deadline <= start) throw new ArgumentException("Invalid native account metadata"); Context = context; Generation = generation; Revision = revision; ObservedAt = observed; ObservedMilliseconds = start; DeadlineMilliseconds = deadline; Source = source; Asset = asset; AvailableMarginAsset = availableAsset; Wallet = wallet; Equity = equity; AvailableMargin = available; }
 }
 
 public static class NativeAccountObservationMapping
@@ -76,7 +76,7 @@ public static class NativeAccountObservationMapping
         if (array.Any(row => NativeJson.Text(row, "asset") != "USDT" && NativeJson.Text(row, "asset") != "VST") || array.GroupBy(row => NativeJson.Text(row, "asset")).Any(group => group.Count() > 1)) throw new FormatException("Foreign/duplicate settlement balance");
         // The venue environment is checked separately from the context's trading mode, so a
         // demo-mode context may point at a live venue, and there VST is refused.
-        bool demo = context.Connection.Venue.Environment == ExchangeEnvironment.Demo;
+        bool demo = context.Connection.Venue.Environment == ExchangeEnvironment.Testnet;
         if (!demo && array.Any(row => NativeJson.Text(row, "asset") == "VST")) throw new FormatException("Demo asset in live account");
         // In a demo venue VST wins when present. Data holding both USDT and VST rows yields the
         // VST row, and data holding only USDT uses the USDT row.

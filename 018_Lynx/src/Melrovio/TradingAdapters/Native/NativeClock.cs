@@ -9,8 +9,8 @@
 using System;
 using System.Linq;
 using System.Threading;
-using Melrovio.Trading.Contracts;
-namespace Melrovio.TradingAdapters.Native
+using Lynx.Trading.Contracts;
+namespace Lynx.TradingAdapters.Native
 {
  public sealed class NativeQuotaScheduler
  {
