@@ -422,9 +422,9 @@ namespace Lynx.TradingV2
                 // clean once reconciled, fresh and verified.
                 bool positionClean = o.Reconciled && o.FreshCapacity && o.PositionVerified && (o.PositionQuantity == 0m || (o.PositionAveragePrice > 0m && o.TpCovered == o.PositionQuantity && o.SlCovered == o.PositionQuantity));
                 // Terminal reads are counted up to 5. The fifth unclean one settles as
-                // UnprotectedOrConflict instead of Pending.
+                // Unverified instead of Pending.
                 operation.TerminalReads = Math.Min(5, operation.TerminalReads + 1);
-                operation.Reconciliation = positionClean ? A02Reconciliation.Clean : operation.TerminalReads >= 5 ? A02Reconciliation.UnprotectedOrConflict : A02Reconciliation.Pending;
+                operation.Reconciliation = positionClean ? A02Reconciliation.Complete : operation.TerminalReads >= 5 ? A02Reconciliation.Unverified : A02Reconciliation.Pending;
                 operation.Message += "; position/protection outcome " + operation.Reconciliation;
                 // The reservation is freed only once the outcome is settled and the observation
                 // reports reconciled, fresh capacity.

@@ -57,7 +57,13 @@ namespace Lynx.TradingV2
         /// Only the testnet scope goes to the testnet host. Every other environment value, which
         /// A02Scope limits to mainnet, goes to the live host.
         /// </summary>
-        public string OriginalEndpoint => Terms.Capture.Scope.Environment == "testnet" ? "https://api-testnet.bybit.com/v5/order/create" : "https://api.bybit.com/v5/order/create";
+        public string OriginalEndpoint => BaseUrl(Terms.Capture.Scope.Environment) + "/v5/order/create";
+
+        /// <summary>
+        /// The LYNX_BYBIT_API_URL environment variable, when set, points both hosts at another
+        /// address, such as a local stand-in of the exchange.
+        /// </summary>
+        internal static string BaseUrl(string environment) => (Environment.GetEnvironmentVariable("LYNX_BYBIT_API_URL") ?? (environment == "testnet" ? "https://api-testnet.bybit.com" : "https://api.bybit.com")).TrimEnd('/');
 
         public A02CreateRequest(PreparedTerms terms, long timestamp, string apiKey, string signature)
 
@@ -123,7 +129,7 @@ namespace Lynx.TradingV2
 
             message.Headers.TryAddWithoutValidation("X-BAPI-TIMESTAMP", request.TimestampMs.ToString());
 
-            message.Headers.TryAddWithoutValidation("X-BAPI-RECV-WINDOW", ReceiveWindowMs.ToString());
+            message.Headers.TryAddWithoutValidation("X-BAPI-RECV-WINDOW", A02CreateRequest.ReceiveWindowMs.ToString());
 
             message.Headers.TryAddWithoutValidation("X-BAPI-SIGN", request.Signature);
 

@@ -1,0 +1,14 @@
+// Stand-in for the Unity engine (UnityEngine): Debug writes the player log lines to stdout (Log,
+// LogWarning) and stderr (LogError, LogException), as a player started with -logFile - does.
+using System;
+
+namespace UnityEngine
+{
+    public static class Debug
+    {
+        public static void Log(object message) => Console.Out.WriteLine(message);
+        public static void LogWarning(object message) => Console.Out.WriteLine("Warning: " + message);
+        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
+        public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
+    }
+}
