@@ -167,7 +167,7 @@ public readonly struct MarketTradeEnvelope : IEquatable<MarketTradeEnvelope>
         long ingestSequence,
         out MarketTradeEnvelope trade,
         out string reason,
-        ExchangeEnvironment environment = ExchangeEnvironment.LiveStable,
+        ExchangeEnvironment environment = ExchangeEnvironment.Mainnet,
         bool preserveSymbolCase = false)
     {
         // Assigned first so every early return leaves the out value as an invalid default.
