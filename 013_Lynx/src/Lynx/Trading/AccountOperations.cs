@@ -32,6 +32,8 @@ namespace Lynx.Trading
         /// Recomputed on every access by summing each plan's Orders count.
         /// </summary>
         public int OrderCount => Plans.Sum(p => p.Orders.Count);
+        /// <summary>Command identity of the whole cancel, keyed on the first plan's instrument.</summary>
+        public OrderKey Intent => new OrderKey(Context, Plans[0].Scope.Instrument, Id);
 
         public AccountCancelPlan(TradingAccountSnapshot snapshot, InstrumentKey fallback,
             TradingPositionMode mode = TradingPositionMode.OneWay)

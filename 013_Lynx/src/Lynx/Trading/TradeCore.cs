@@ -130,6 +130,15 @@ namespace Lynx.Trading
             return BatchOrderClass.Unknown;
         }
         /// <summary>
+        /// An exit or protection order only reduces a position, so a cancel + close batch leaves
+        /// it working until the positions are closed.
+        /// </summary>
+        public static bool IsReduceOrder(AccountOrder order)
+        {
+            BatchOrderClass c = Classify(order);
+            return c == BatchOrderClass.Exit || c == BatchOrderClass.Protection;
+        }
+        /// <summary>
         /// Refines Protection against the planned positions. It stays Protection if it sells
         /// against a long, buys against a short, or is reduce-only. Otherwise a non-reduce-only
         /// trigger order becomes Entry. Example: a long position and a BUY STOP_MARKET with
@@ -328,6 +337,11 @@ namespace Lynx.Trading
             Intent = intent;
             Outcome = outcome;
             Message = message;
+        }
+        /// <summary>A command refused by local validation; nothing was sent.</summary>
+        public static TradingCommandResult ValidationRejected(OrderKey intent, string message)
+        {
+            return new TradingCommandResult(intent, TradingCommandOutcome.Rejected, message);
         }
     }
 
