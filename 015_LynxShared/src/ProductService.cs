@@ -61,7 +61,7 @@ public sealed class ProductService(LocalStore store, AccountService account, IAn
         {
             // With no install folder, only the terminal can still show Running, and only through
             // the window probe, because a copy may be running from another location.
-            product.State = product.Product == LynxProduct.Terminal && TerminalRunning() ? ProductLaunchState.Running : ProductLaunchState.Missing;
+            product.State = product.Product == LynxProduct.Terminal && TerminalRunning() ? ProductLaunchState.Running : ProductLaunchState.NotInstalled;
             return;
         }
 
@@ -85,7 +85,7 @@ public sealed class ProductService(LocalStore store, AccountService account, IAn
         // then missing, then update available, else ready.
         product.State = product.Product == LynxProduct.Terminal && TerminalRunning() ? ProductLaunchState.Running
             : IsRunning(product) ? ProductLaunchState.Running
-            : !product.Installed ? ProductLaunchState.Missing
+            : !product.Installed ? ProductLaunchState.NotInstalled
             : product.UpdateAvailable ? ProductLaunchState.UpdateAvailable : ProductLaunchState.Ready;
     }
 
@@ -165,19 +165,7 @@ public sealed class ProductService(LocalStore store, AccountService account, IAn
         using TerminalAccountLaunch pipe = new(log.Track);
         // The handoff carries the session token and the device id and is stamped to expire 90
         // seconds after creation, in round-trip ISO 8601 format.
-        LauncherAccountHandoff handoff = new()
-        {
-            schema = 1,
-            product = "Terminal",
-            origin = store.Preferences.ApiUrl,
-            email = account.Email,
-            token = account.SessionToken,
-            deviceId = store.Preferences.DeviceId,
-            installation = product.InstallPath,
-            expiresAt = DateTimeOffset.UtcNow.AddSeconds(90).ToString("O"),
-            welcomeHandled = true,
-            tradingContext = ""
-        };
+        LauncherAccountHandoff handoff = Handoff(product, "", null, null);
         // The pipe worker is started before the process so the server side exists by the time the
         // terminal connects.
         Task<TradingContextSelection> worker = pipe.CheckPersonalAndSelectAsync(handoff, revision, select);
@@ -193,6 +181,54 @@ public sealed class ProductService(LocalStore store, AccountService account, IAn
                                 ?? throw new InvalidOperationException("Не удалось запустить безопасную проверку Terminal.");
         return await worker;
     }
+
+    /// <summary>
+    /// Starts the product, or brings a running terminal forward. The terminal needs a session,
+    /// which it receives over its own account pipe, with the Profit Days contract and attempt when
+    /// given; the launch counts only once the terminal acknowledges it. The trainer gets the
+    /// starter episode as its argument for a first episode.
+    /// </summary>
+    public async Task LaunchAsync(ProductState product, bool firstEpisode = false, string contractId = "", string attemptId = "")
+    {
+        Refresh(product);
+        if (product.Product == LynxProduct.Terminal && product.State == ProductLaunchState.Running) { ActivateTerminal(); return; }
+        if (!product.Installed) throw new InvalidOperationException("Продукт не установлен. Укажите папку установки в Настройках → Пути.");
+        ProcessStartInfo startInfo = new(product.Executable) { WorkingDirectory = product.InstallPath, UseShellExecute = false };
+        if (product.Product == LynxProduct.Trainer)
+        {
+            if (firstEpisode) startInfo.ArgumentList.Add(FindStarter(product.InstallPath, store.Preferences.StarterClip));
+            using Process trainer = Process.Start(startInfo) ?? throw new InvalidOperationException("Не удалось запустить Trainer.");
+            log.Track("product_launched", product.Product + (firstEpisode ? " first_episode" : ""));
+            return;
+        }
+        if (!account.Authenticated) throw new InvalidOperationException("Для запуска Terminal войдите в аккаунт Lynx.");
+        bool profitDays = contractId.Length > 0 || attemptId.Length > 0;
+        if (profitDays && !SupportsProfitDaysAcknowledgement(product.InstallPath))
+            throw new InvalidOperationException("Эта сборка Terminal не подтверждает контракт и попытку Profit Days. Обновите Terminal.");
+        using TerminalAccountLaunch pipe = new(log.Track);
+        LauncherAccountHandoff handoff = profitDays ? Handoff(product, "PROFIT_DAYS", contractId, attemptId) : Handoff(product, "", null, null);
+        Task worker = pipe.TransferAsync(handoff);
+        startInfo.Environment[LauncherAccountHandoff.EnvironmentKey] = pipe.PipeName;
+        using Process process = Process.Start(startInfo) ?? throw new InvalidOperationException("Не удалось запустить Terminal.");
+        await worker;
+        log.Track("product_launched", product.Product.ToString());
+    }
+
+    private LauncherAccountHandoff Handoff(ProductState product, string tradingContext, string? contractId, string? attemptId) => new()
+    {
+        schema = 1,
+        product = "Terminal",
+        origin = store.Preferences.ApiUrl,
+        email = account.Email,
+        token = account.SessionToken,
+        deviceId = store.Preferences.DeviceId,
+        installation = product.InstallPath,
+        expiresAt = DateTimeOffset.UtcNow.AddSeconds(90).ToString("O"),
+        welcomeHandled = true,
+        tradingContext = tradingContext,
+        contractId = contractId,
+        attemptId = attemptId
+    };
 
     /// <summary>
     /// Same probe as the other build-info checks, keyed on TradingContextVersion; the install path
@@ -287,7 +323,7 @@ public sealed class ProductService(LocalStore store, AccountService account, IAn
         UpdateConfig config = UpdateCore.Config(product.InstallPath);
         SignedRelease signed = await UpdateCore.FetchAsync(http, config, ct);
         long initialHighest = UpdateCore.State(product.InstallPath).HighestSequence;
-        Release release = UpdateCore.Verify(signed, config, initialHighest, DateTime.UtcNow, expiryExempt: false);
+        Release release = UpdateCore.Verify(signed, config, initialHighest, DateTime.UtcNow, requireNew: false);
         InstallState state = UpdateCore.State(product.InstallPath);
         // An update is available only if its sequence beats both the configured starting sequence
         // and the recorded highest. For example, with an initial sequence of 10 and a highest of
@@ -365,7 +401,7 @@ public sealed class ProductService(LocalStore store, AccountService account, IAn
         try
         {
             SignedRelease signed = await UpdateCore.FetchAsync(http, config, ct);
-            Release release = UpdateCore.Verify(signed, config, 0, DateTime.UtcNow, expiryExempt: false);
+            Release release = UpdateCore.Verify(signed, config, 0, DateTime.UtcNow);
             string setupName = "LynxSetup-" + release.DirectoryName;
             UpdateConfig setupConfig = new()
             {
@@ -375,7 +411,7 @@ public sealed class ProductService(LocalStore store, AccountService account, IAn
                 ManifestUrl = new Uri(new Uri(release.Url), setupName + ".json").AbsoluteUri
             };
             SignedRelease setupSigned = await UpdateCore.FetchAsync(http, setupConfig, ct);
-            Release setup = UpdateCore.Verify(setupSigned, setupConfig, 0, DateTime.UtcNow, expiryExempt: false);
+            Release setup = UpdateCore.Verify(setupSigned, setupConfig, 0, DateTime.UtcNow);
             string setupUrl = new Uri(new Uri(release.Url), setupName + ".exe").AbsoluteUri;
             // Ties the separately signed setup to the verified release by sequence, version and
             // exact URL, so a setup from another release is refused.

@@ -1,0 +1,137 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using Lynx.Shared;
+using Lynx.Stubs;
+using Xunit;
+
+namespace Lynx.Tests.Shared;
+
+/// <summary>AccountService against the account server stand-in, codes read from its log.</summary>
+public sealed class AccountServiceTests : IDisposable
+{
+    private readonly string root = Directory.CreateTempSubdirectory("lynx-account-").FullName;
+    private readonly LynxBackend backend;
+    private readonly LocalStore store;
+
+    public AccountServiceTests()
+    {
+        var port = new TcpListener(IPAddress.Loopback, 0);
+        port.Start(); int number = ((IPEndPoint)port.LocalEndpoint).Port; port.Stop();
+        backend = new LynxBackend(number, Path.Combine(root, "backend.log"));
+        backend.Start();
+        store = new LocalStore(Path.Combine(root, "store"));
+        store.Preferences.ApiUrl = backend.Url;
+    }
+
+    public void Dispose() { backend.Dispose(); Directory.Delete(root, true); }
+
+    private string LoggedCode(string email) =>
+        File.ReadLines(Path.Combine(root, "backend.log")).Last(line => line.Contains(" code " + email + " ")).Split(' ')[^1];
+
+    private async Task<AccountService> SignedIn(string email = "trader@example.com")
+    {
+        var account = new AccountService(store);
+        await account.SendCodeAsync(email);
+        await account.SignInAsync(email, LoggedCode(email));
+        return account;
+    }
+
+    [Fact]
+    public async Task SignIn_restore_and_sign_out()
+    {
+        var account = new AccountService(store);
+        Assert.False(await account.RestoreAsync());
+        await account.SendCodeAsync("trader@example.com");
+        await Assert.ThrowsAsync<AccountSessionException>(() => account.SignInAsync("trader@example.com", "not-the-code"));
+        Assert.False(account.Authenticated);
+        await account.SignInAsync("trader@example.com", LoggedCode("trader@example.com"));
+        Assert.True(account.Authenticated);
+        Assert.True(await account.RestoreAsync());
+
+        var profile = await account.GetProfileAsync();
+        Assert.Equal("trader@example.com", profile.Email);
+        Assert.True(account.Overview.IsMember);
+        Assert.False(account.Overview.SubscriptionActive);
+
+        account.SignOut();
+        Assert.False(account.Authenticated);
+        Assert.False(await account.RestoreAsync());
+        await Assert.ThrowsAsync<AccountSessionException>(() => account.GetProfileAsync());
+    }
+
+    [Fact]
+    public async Task Testing_programme_submits_the_current_stage()
+    {
+        var account = await SignedIn();
+        Assert.Equal("NOT_ENROLLED", (await account.GetTestingAsync()).Status);
+        backend.EnrolTesting("trader@example.com", new JsonObject
+        {
+            ["status"] = "ACTIVE", ["earnedTestingLc"] = "3", ["pendingTestingLc"] = "1", ["allowedActions"] = new JsonArray("SUBMIT_MILESTONE"),
+            ["milestones"] = new JsonArray(
+                new JsonObject { ["id"] = "m2", ["name"] = "Практика", ["status"] = "IN_PROGRESS", ["sortOrder"] = 2 },
+                new JsonObject { ["id"] = "m1", ["name"] = "Введение", ["status"] = "APPROVED", ["sortOrder"] = 1 })
+        });
+        var programme = await account.GetTestingAsync();
+        Assert.Equal(["m1", "m2"], programme.Stages.Select(s => s.Id));
+        Assert.Equal("m2", programme.Current!.Id);
+        await account.SubmitAsync("m2", "notes");
+        Assert.Equal("SUBMITTED", (await account.GetTestingAsync()).Stages[1].Status);
+        await Assert.ThrowsAsync<HttpRequestException>(() => account.SubmitAsync("m1", "again"));
+    }
+
+    [Fact]
+    public async Task Trading_context_is_selected_against_the_server_revision()
+    {
+        var account = await SignedIn();
+        var start = await account.GetTradingContextAsync();
+        Assert.Equal(("UNSELECTED", 0L), (start.ContextType, start.SelectionRevision));
+        var cards = await account.GetTradingContractsAsync();
+        Assert.Equal(["personal", "profit-days"], cards.Select(c => c.Id));
+        var personal = cards[0];
+
+        var selected = await account.SelectTradingContextAsync("r1", 0, "PERSONAL", personal.ContractId, "", null);
+        Assert.True(selected.Ready);
+        Assert.Equal(1, selected.SelectionRevision);
+        var stale = await Assert.ThrowsAsync<TradingContractApiException>(() => account.SelectTradingContextAsync("r2", 0, "PERSONAL", personal.ContractId, "", null));
+        Assert.Equal("SELECTION_REVISION_CONFLICT", stale.Code);
+    }
+
+    [Fact]
+    public async Task Profit_days_accept_activate_select_and_finish()
+    {
+        var account = await SignedIn();
+        var offered = (await account.GetProfitDaysAsync())!;
+        Assert.True(offered.CanActivate);
+        var refused = await Assert.ThrowsAsync<TradingContractApiException>(() => account.ActivateProfitDaysAsync(offered.ContractId, offered.CurrentVersion));
+        Assert.Equal(HttpStatusCode.Conflict, refused.StatusCode);
+
+        await account.AcceptProfitDaysVersionAsync(offered.ContractId, offered.CurrentVersion);
+        await account.ActivateProfitDaysAsync(offered.ContractId, offered.CurrentVersion);
+        var active = (await account.GetProfitDaysAsync())!;
+        Assert.True(active.CanTrade && active.CanFinish && active.Preview && !active.MonetaryEligible);
+        Assert.Equal(active.AttemptId, await account.GetActiveProfitDaysAttemptIdAsync(active.ContractId));
+
+        // Choosing Profit Days as the first context needs the terminal's personal check ticket.
+        var unchecked_ = await Assert.ThrowsAsync<TradingContractApiException>(() => account.SelectTradingContextAsync("p1", 0, "PROFIT_DAYS", active.ContractId, active.AttemptId, null));
+        Assert.Equal("PERSONAL_STATE_UNKNOWN", unchecked_.Code);
+        var selection = await account.SelectTradingContextAsync("p2", 0, "PROFIT_DAYS", active.ContractId, active.AttemptId, "tcp_1");
+        Assert.True(selection.Ready);
+
+        // An answer lost on the way leaves a pending finish, which is reconciled under its own id.
+        backend.Stop();
+        await Assert.ThrowsAsync<HttpRequestException>(() => account.FinishProfitDaysAsync(active, selection));
+        Assert.True(account.HasPendingFinish(active));
+        backend.Start();
+        var before = (await account.GetProfitDaysAsync())!;
+        Assert.NotNull(await account.ReconcileFinishAsync(before));
+        Assert.False(account.HasPendingFinish(before));
+
+        var finished = (await account.GetProfitDaysAsync())!;
+        Assert.True(finished.HasFinalResult && !finished.CanTrade && !finished.CanFinish);
+        var after = await account.GetTradingContextAsync();
+        Assert.Equal(("BLOCKED", "CONTRACT_NOT_ACTIVE"), (after.Availability, after.UnavailableReason));
+        Assert.True(finished.CanViewSelectedLifecycle(after));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => account.GetActiveProfitDaysAttemptIdAsync(finished.ContractId));
+    }
+}
