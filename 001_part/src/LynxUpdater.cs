@@ -117,6 +117,8 @@ internal static class LynxUpdater
         if (path.StartsWith(@"\\?\", StringComparison.Ordinal))
             return path;
         string full = Path.GetFullPath(path);
+        // The \\?\ prefix is Windows-only; on other systems the full path is used as it is.
+        if (Path.DirectorySeparatorChar != '\\') return full;
         if (!full.StartsWith(@"\\", StringComparison.Ordinal))
             return @"\\?\" + full;
         return @"\\?\UNC\" + full.Substring(2);

@@ -36,6 +36,8 @@ static class LynxUpdater {
     internal static string LongPath(string path) {
         if(path.StartsWith(@"\\?\",StringComparison.Ordinal)) return path;
         string full=Path.GetFullPath(path);
+        // The \\?\ prefix is Windows-only; on other systems the full path is used as it is.
+        if(Path.DirectorySeparatorChar!='\\') return full;
         return full.StartsWith(@"\\",StringComparison.Ordinal)? @"\\?\UNC\"+full.Substring(2) : @"\\?\"+full;
     }
     [STAThread]
