@@ -50,6 +50,27 @@ public class PersistenceTests
     }
 
     [Fact]
+    public void JournalReservesANativePairsLegsButNotASequentialReplacementsCancel()
+    {
+        var context = Context(TradingMode.Real);
+        OrderKey Key(string id) => new OrderKey(context, Btc, id);
+        var expires = DateTimeOffset.FromUnixTimeMilliseconds(1_700_000_000_000);
+        ExecutionCommand Amend(string id, AmendRoute route) => new ExecutionCommand(Key(id), Key("O1"), 1, ExecutionPrimitive.AmendLimit,
+            PositionSide.Long, 1m, 101m, expires, basis: new PreparationBasis(5m, TradingPositionMode.OneWay, 0.001m, 0.1m, 1m),
+            amend: new LimitAmendment(Key(id), Key("O1"), Key(id + "-cancel"), Key(id + "-child"), "N1", route,
+                ExecutionOrderOrigin.TerminalCommand, ObservedOrderKind.Limit, ObservedOrderRole.Entry, 1m, 100m, 0m, 1m, 101m));
+        ExecutionCommand Cancel(string id) => new ExecutionCommand(Key(id), Key("O1"), 1, ExecutionPrimitive.Cancel, PositionSide.Long, 0m, 0m, expires);
+        var journal = new FileExecutionJournal(NewDirectory());
+        using (journal.AcquireWriter(context))
+        {
+            Assert.True(journal.TryReserve(Amend("A1", AmendRoute.CancelReplace)));
+            Assert.True(journal.TryReserve(Cancel("A1-cancel")));
+            Assert.True(journal.TryReserve(Amend("A2", AmendRoute.NativeEntryReplace)));
+            Assert.Throws<InvalidDataException>(() => journal.TryReserve(Cancel("A2-cancel")));
+        }
+    }
+
+    [Fact]
     public void PaperLedgerReloadsItsCheckpointAndRefusesStaleOrTamperedOnes()
     {
         string directory = NewDirectory();

@@ -201,7 +201,7 @@ namespace Lynx.Trading.Persistence
                 // ID.
                 LimitAmendment a = old.Command.Amend;
                 if (old.Command.Primitive != ExecutionPrimitive.AmendLimit || a == null
-                    || a.Route != AmendRoute.CancelReplace) continue;
+                    || a.Route != AmendRoute.NativeEntryReplace) continue;
                 if (a.CancelCommandId.Equals(record.Command.Id)
                     || a.ReplacementOrderId.Equals(record.Command.Id))
                     throw new InvalidDataException(
@@ -212,7 +212,7 @@ namespace Lynx.Trading.Persistence
             // command's own ID lets a later checkpoint of the same pair pass this check again.
             if (record.Command.Primitive == ExecutionPrimitive.AmendLimit
                 && record.Command.Amend != null
-                && record.Command.Amend.Route == AmendRoute.CancelReplace)
+                && record.Command.Amend.Route == AmendRoute.NativeEntryReplace)
                 foreach (OrderKey logical in new[]
                     { record.Command.Amend.CancelCommandId,
                       record.Command.Amend.ReplacementOrderId })
@@ -224,7 +224,7 @@ namespace Lynx.Trading.Persistence
                         if (!old.Command.Id.Equals(record.Command.Id)
                             && old.Command.Primitive == ExecutionPrimitive.AmendLimit
                             && old.Command.Amend != null
-                            && old.Command.Amend.Route == AmendRoute.CancelReplace
+                            && old.Command.Amend.Route == AmendRoute.NativeEntryReplace
                             && (old.Command.Amend.CancelCommandId.Equals(logical)
                                 || old.Command.Amend.ReplacementOrderId.Equals(logical)))
                             throw new InvalidDataException("Pair logical identity reused.");
@@ -489,7 +489,7 @@ namespace Lynx.Trading.Persistence
                 || owner.Checkpoint != JournalCheckpoint.Completed
                 || !owner.Command.Target.Equals(record.Target))
                 throw new InvalidDataException("Missing native amendment before terms proof.");
-            if (owner.Command.Amend.Route == AmendRoute.CancelReplace)
+            if (owner.Command.Amend.Route == AmendRoute.NativeEntryReplace)
             {
                 // Cancel-replace: the pair must have gone past dispatch. The confirmation must
                 // also match the request rebuilt from the command together with the pair result
@@ -2747,7 +2747,7 @@ namespace Lynx.Trading.Persistence
                         revision, deadline, protection, basis, reduction, expectedRole,
                         amend, executionPolicy);
                     // A cancel-replace route is accepted only in 1.7.0 frames.
-                    if (version != "1.7.0" && amend?.Route == AmendRoute.CancelReplace)
+                    if (version != "1.7.0" && amend?.Route == AmendRoute.NativeEntryReplace)
                         throw new InvalidDataException("Paired route does not belong to legacy schema.");
                     if (version == "1.7.0")
                     {
@@ -2756,7 +2756,7 @@ namespace Lynx.Trading.Persistence
                         {
                             // A pair result needs a receipt and a cancel-replace AmendLimit
                             // command. The receipt is then rebuilt with the result attached.
-                            if (receipt == null || amend?.Route != AmendRoute.CancelReplace
+                            if (receipt == null || amend?.Route != AmendRoute.NativeEntryReplace
                                 || primitive != ExecutionPrimitive.AmendLimit)
                                 throw new InvalidDataException("Orphan paired outcome.");
                             receipt = new DispatchReceipt(receipt.CommandId, receipt.Status,
