@@ -26,7 +26,7 @@ public sealed partial class ExecutionKernel : IDisposable
         return BeginStrategyAction(new StrategyDecision
         {
             View = view,
-            Action = StrategyAction.Enter,
+            Action = StrategyAction.Entry,
             Market = market
         },
         command.Id,
@@ -54,10 +54,10 @@ public sealed partial class ExecutionKernel : IDisposable
                 && !state.Busy
                 && state.Record.Revision == decision.View.Record.Revision
                 && commandId.Context.Equals(transport.Context)
-                && (!ChaseEntryStopRequested(state) || decision.Action == StrategyAction.Cancel)
+                && (!ChaseEntryStopRequested(state) || decision.Action == StrategyAction.StopEntry)
                 && SaveStrategy(
                     state,
-                    StrategyPhase.Arming,
+                    StrategyPhase.AwaitingPrimitiveEvidence,
                     "Financial primitive reserved.",
                     decision.Action,
                     commandId))
@@ -109,14 +109,14 @@ public sealed partial class ExecutionKernel : IDisposable
             {
                 SaveStrategy(
                     state,
-                    StrategyPhase.ReconciliationRequired,
+                    StrategyPhase.ReviewRequired,
                     "Financial outcome unknown; no automatic replay.",
                     state.Record.Action,
                     receipt.CommandId);
             }
             else if (receipt.Status == ReceiptStatus.Rejected
                 && operations.TryGetValue(receipt.CommandId, out var operation)
-                && operation.Command.Amend?.Route == AmendRoute.MultiCliReplacement
+                && operation.Command.Amend?.Route == AmendRoute.NativeEntryReplace
                 && !EntryReplaceCompletionProven(operation))
             {
                 // A rejected multi-order replacement whose original order's final quantity is not
@@ -124,7 +124,7 @@ public sealed partial class ExecutionKernel : IDisposable
                 // be matched.
                 SaveStrategy(
                     state,
-                    StrategyPhase.Cooldown,
+                    StrategyPhase.Unknown,
                     "Native pair rejected; original final quantity proof pending.",
                     state.Record.Action,
                     receipt.CommandId);
@@ -134,7 +134,7 @@ public sealed partial class ExecutionKernel : IDisposable
                 // Any other non-accepted status goes to Cooldown without an action or command id.
                 SaveStrategy(
                     state,
-                    StrategyPhase.Cooldown,
+                    StrategyPhase.Unknown,
                     "Financial primitive did not complete.");
             }
         }
@@ -152,7 +152,7 @@ public sealed partial class ExecutionKernel : IDisposable
         var target = record.Registration.Target;
         if (clock.MonotonicMilliseconds < state.Tick
             || record.ActivePosition is null
-            || record.Action is not StrategyAction.Stop and not StrategyAction.Take
+            || record.Action is not StrategyAction.TrailStop and not StrategyAction.DecayTake
             || record.PendingCommandId is not { } operationId
             || !protectionOperations.TryGetValue(operationId, out var protectionOperation)
             || protectionOperation.InFlight
@@ -178,7 +178,7 @@ public sealed partial class ExecutionKernel : IDisposable
 
         // Picks the identity for the action's role. If the receipt names a native order id, it
         // must equal that identity's id.
-        var identity = record.Action == StrategyAction.Stop ? record.StopIdentity : record.TakeIdentity;
+        var identity = record.Action == StrategyAction.TrailStop ? record.StopIdentity : record.TakeIdentity;
         if (identity is null || protectionOperation.Record.Receipt.NativeOrderId is { } receiptDependency
             && receiptDependency != identity.NativeOrderId)
         {
@@ -201,7 +201,7 @@ public sealed partial class ExecutionKernel : IDisposable
             }
         }
 
-        return SaveStrategy(state, StrategyPhase.Complete,
+        return SaveStrategy(state, StrategyPhase.Completed,
             "External authoritative flat position and original protection cleanup verified.");
     }
 
@@ -220,8 +220,8 @@ public sealed partial class ExecutionKernel : IDisposable
         var record = state.Record;
         if (record.PendingCommandId is not { } operationId)
             return;
-        var protectionProtectedExit = record.Action is StrategyAction.Stop or StrategyAction.Take;
-        var reconciling = record.Phase is StrategyPhase.Cooldown or StrategyPhase.ReconciliationRequired;
+        var protectionProtectedExit = record.Action is StrategyAction.TrailStop or StrategyAction.DecayTake;
+        var reconciling = record.Phase is StrategyPhase.Unknown or StrategyPhase.ReviewRequired;
         if (protectionProtectedExit)
         {
             if (!protectionOperations.TryGetValue(operationId, out var operation))
@@ -232,7 +232,7 @@ public sealed partial class ExecutionKernel : IDisposable
             foreach (var candidate in views)
                 if (candidate.Intent.Id.Equals(operationId))
                     view = candidate;
-            if (view is null || view.Status != PositionProtectionStatus.Verified || !view.IdentityVerified)
+            if (view is null || view.Status != PositionProtectionStatus.Confirmed || !view.IdentityVerified)
                 return;
             var intent = view.Intent;
             NativeProtectionIdentity? exact = null;
@@ -254,12 +254,12 @@ public sealed partial class ExecutionKernel : IDisposable
                 return;
             SaveStrategy(
                 state,
-                reconciling ? StrategyPhase.Cooldown : StrategyPhase.ManagingPosition,
+                reconciling ? StrategyPhase.Unknown : StrategyPhase.Active,
                 "Native protection change verified.",
-                expectedStop: record.Action == StrategyAction.Stop ? intent.Trigger : null,
-                expectedTake: record.Action == StrategyAction.Take ? intent.Trigger : null,
-                stopIdentity: record.Action == StrategyAction.Stop ? exact : null,
-                takeIdentity: record.Action == StrategyAction.Take ? exact : null);
+                stop: record.Action == StrategyAction.TrailStop ? intent.Trigger : null,
+                take: record.Action == StrategyAction.DecayTake ? intent.Trigger : null,
+                stopId: record.Action == StrategyAction.TrailStop ? exact : null,
+                takeId: record.Action == StrategyAction.DecayTake ? exact : null);
             return;
         }
         // Execution actions advance only after the dispatch receipt was accepted.
@@ -268,32 +268,32 @@ public sealed partial class ExecutionKernel : IDisposable
             return;
         // A ChaseEnter strategy goes on to manage its entry order, while other kinds only observe.
         // Fills are attributed later.
-        if (record.Action == StrategyAction.Enter)
+        if (record.Action == StrategyAction.Entry)
             SaveStrategy(
                 state,
-                reconciling ? StrategyPhase.Cooldown
-                    : record.Registration.Settings.Kind == StrategyKind.ChaseEnter
-                        ? StrategyPhase.ManagingEntry : StrategyPhase.OwnedObserving,
+                reconciling ? StrategyPhase.Unknown
+                    : record.Registration.Settings.Kind == StrategyKind.Chase
+                        ? StrategyPhase.Chasing : StrategyPhase.WaitingEntry,
                 "Entry primitive accepted; actual fills pending.");
-        else if (record.Action == StrategyAction.Amend)
+        else if (record.Action == StrategyAction.Reprice)
         {
-            if (GetAmendStatus(operationId) != AmendStatus.Verified)
+            if (GetAmendStatus(operationId) != AmendStatus.Accepted)
                 return;
             // Replacement routes verify the new order id, and in-place amends verify the original
             // target. The order must carry a native id, be free of recovery or amend uncertainty,
             // and show exactly the commanded price.
-            var target = executionOperation.Command.Amend!.Route is AmendRoute.TerminalReplacement or AmendRoute.MultiCliReplacement
+            var target = executionOperation.Command.Amend!.Route is AmendRoute.CancelReplace or AmendRoute.NativeEntryReplace
                 ? executionOperation.Command.Amend.ReplacementOrderId : executionOperation.Command.Target;
             if (!orders.TryGetValue(target, out var order) || order.RecoveryRequired
                 || order.AmendUncertain || order.NativePrice != executionOperation.Command.Price || order.NativeId is null)
                 return;
             SaveStrategy(
                 state,
-                reconciling ? StrategyPhase.Cooldown : StrategyPhase.ManagingEntry,
+                reconciling ? StrategyPhase.Unknown : StrategyPhase.Chasing,
                 "Native limit reprice verified.",
-                replacementOrderId: target);
+                entry: target);
         }
-        else if (record.Action == StrategyAction.Cancel)
+        else if (record.Action == StrategyAction.StopEntry)
         {
             // A cancel is settled only when the order is terminal and its cumulative quantity is
             // final.
@@ -301,15 +301,15 @@ public sealed partial class ExecutionKernel : IDisposable
                 return;
             SaveStrategy(
                 state,
-                reconciling ? StrategyPhase.Cooldown : StrategyPhase.OwnedObserving,
+                reconciling ? StrategyPhase.Unknown : StrategyPhase.WaitingEntry,
                 "Entry remainder terminal; awaiting actual fill attribution.");
         }
-        else if (record.Action == StrategyAction.Flatten
+        else if (record.Action == StrategyAction.CrossedExit
             && strategyPositions.TryGetValue(record.Registration.Target, out var position)
             && StrategyPositionReady(position) && position.Quantity == 0m && position.ZeroProof is not null)
             SaveStrategy(
                 state,
-                StrategyPhase.Complete,
+                StrategyPhase.Completed,
                 "Actual reducing close and authoritative flat proof.");
     }
 
@@ -323,18 +323,18 @@ public sealed partial class ExecutionKernel : IDisposable
             return ExecutionError.None;
         // A strategy from an older generation cannot dispatch.
         if (!strategies.TryGetValue(decision.View.StrategyId, out var state) || state.Generation != generation)
-            return ExecutionError.ConcurrencyConflict;
+            return ExecutionError.Conflict;
         // While a chase stop is requested, only cancellations may proceed.
         if (ChaseEntryStopRequested(state))
-            return cancellation ? ExecutionError.None : ExecutionError.ConcurrencyConflict;
+            return cancellation ? ExecutionError.None : ExecutionError.Conflict;
         // Once CompleteStrategyAction or a refresh has moved the phase on from Arming, resending
         // is refused.
-        if (state.Record.Phase != StrategyPhase.Arming)
-            return ExecutionError.ConcurrencyConflict;
+        if (state.Record.Phase != StrategyPhase.AwaitingPrimitiveEvidence)
+            return ExecutionError.Conflict;
         // Cancellations need no market or position evidence.
-        if (cancellation || decision.Action == StrategyAction.Cancel)
+        if (cancellation || decision.Action == StrategyAction.StopEntry)
             return ExecutionError.None;
-        if (decision.Action == StrategyAction.Enter && state.Record.Registration.Settings.Kind != StrategyKind.ChaseEnter)
+        if (decision.Action == StrategyAction.Entry && state.Record.Registration.Settings.Kind != StrategyKind.Chase)
         {
             // A non-chase entry needs no market evidence. Tick records the dispatch time, and
             // TryCompleteFlatProtectionStrategy waits for that time.
@@ -347,15 +347,15 @@ public sealed partial class ExecutionKernel : IDisposable
             || !strategyMarkets.TryGetValue(decision.Market.Instrument, out var market)
             || market.Generation != generation || market.Source != decision.Market.Source
             || market.Revision != decision.Market.Revision)
-            return ExecutionError.StaleEvidence;
-        if (decision.Action == StrategyAction.Enter)
+            return ExecutionError.NotReady;
+        if (decision.Action == StrategyAction.Entry)
         {
             // A chase entry restarts the cadence from now.
             state.Tick = clock.MonotonicMilliseconds;
             state.Next = checked(state.Tick + state.Record.Registration.Settings.CadenceMilliseconds);
             return ExecutionError.None;
         }
-        else if (decision.Action == StrategyAction.Amend)
+        else if (decision.Action == StrategyAction.Reprice)
         {
             // A reprice is refused once the entry has any fill or the chase has timed out. For
             // example, with Tick 1,000, now 4,000, elapsed 2,000 and timeout 5,000, the sum is
@@ -363,14 +363,14 @@ public sealed partial class ExecutionKernel : IDisposable
             if (!orders.TryGetValue(decision.Entry!.Target, out var entryOrder) || entryOrder.Filled != 0m
                 || clock.MonotonicMilliseconds - state.Tick + state.Record.ElapsedMilliseconds
                     >= state.Record.Registration.Settings.ChaseTimeoutMilliseconds)
-                return ExecutionError.ConcurrencyConflict;
+                return ExecutionError.Conflict;
         }
         else if (decision.Position is null || !strategyPositions.TryGetValue(decision.Position.Target, out var position)
             || !StrategyPositionReady(position) || position.PositionRevision != decision.Position.PositionRevision
             || position.Quantity != decision.Position.Quantity
             || position.ActualEntryPrice != decision.Position.ActualEntryPrice
             || position.NativePositionBinding != decision.Position.NativePositionBinding)
-            return ExecutionError.PositionMismatch;
+            return ExecutionError.PositionChanged;
         // A referenced protection order must still be observed and present, with the trigger
         // expected for its role and the decided basis.
         if (decision.Identity is not null)
@@ -378,10 +378,10 @@ public sealed partial class ExecutionKernel : IDisposable
             if (!observedProtection.TryGetValue(decision.Identity, out var observed)
                 || !ObservedProtectionReady(observed)
                 || observed.Observation.Removed
-                || observed.Observation.Trigger != (decision.Identity.Role == PositionProtectionRole.Stop
+                || observed.Observation.Trigger != (decision.Identity.Role == PositionProtectionRole.StopLoss
                     ? state.Record.ExpectedStopLoss : state.Record.ExpectedTakeProfit)
                 || observed.Observation.Basis != decision.Basis)
-                return ExecutionError.ConcurrencyConflict;
+                return ExecutionError.Conflict;
         }
         return ExecutionError.None;
     }

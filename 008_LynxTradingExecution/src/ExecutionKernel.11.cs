@@ -152,29 +152,29 @@ namespace Lynx.Trading.Execution
         {
             if (command.DeadlineMilliseconds <= clock.MonotonicMilliseconds)
                 return ExecutionError.Expired;
-            if (command.Generation != generation) return ExecutionError.Stopped;
+            if (command.Generation != generation) return ExecutionError.SessionChanged;
             if (sessionPermission == null || !sessionPermission.AllowsWrite(
-                clock.MonotonicMilliseconds)) return ExecutionError.Unauthorized;
+                clock.MonotonicMilliseconds)) return ExecutionError.NotReady;
             var reduction = command.Reduction;
             if (reduction == null || !capabilities.SupportsClose(
                 command.Primitive, reduction.PositionMode))
-                return ExecutionError.CapabilityUnavailable;
+                return ExecutionError.Unsupported;
             ExecutionPositionObservation observation;
             // With no observation the close cannot be sized, so it is reported as
             // QuantityConflict, not Unauthorized.
             if (!positions.TryGetValue(reduction.Target, out observation))
-                return ExecutionError.QuantityConflict;
+                return ExecutionError.PositionChanged;
             // An observation from another generation or past its own deadline is treated as
             // lacking authority rather than as a quantity mismatch.
             if (observation.Generation != generation ||
                 observation.DeadlineMilliseconds <= clock.MonotonicMilliseconds)
-                return ExecutionError.Unauthorized;
+                return ExecutionError.NotReady;
             // The observation must be in the same position mode, at least as new as the revision
             // the command was prepared against, and hold at least the requested quantity.
             if (observation.PositionMode != reduction.PositionMode ||
                 observation.Revision < reduction.ObservationRevision ||
                 observation.Quantity < command.Quantity)
-                return ExecutionError.QuantityConflict;
+                return ExecutionError.PositionChanged;
             // The step and tick the command was prepared with must equal the live capabilities.
             // Quantity must sit on the step grid and notional inside the minimum and maximum.
             // Example: step 0.01 with quantity 1.005 leaves remainder 0.005 and fails. The tick
@@ -188,7 +188,7 @@ namespace Lynx.Trading.Execution
                 command.Quantity < capabilities.MinimumCloseQuantity ||
                 command.Quantity * command.Price < capabilities.MinimumCloseNotional ||
                 command.Quantity * command.Price > capabilities.MaximumNotional)
-                return ExecutionError.InvalidPreparation;
+                return ExecutionError.InvalidPlan;
             // Each other commitment on the same target subtracts its unfilled exposure: the full
             // quantity while live, only the fill once terminal, less CoveredFilled and never below
             // zero. Example: position 10 and another live close of 4 with 1 covered leave 7, so a
@@ -203,12 +203,12 @@ namespace Lynx.Trading.Execution
                     !orders.TryGetValue(pair.Key, out order))
                     continue;
                 // A competing close whose outcome is unknown blocks sizing entirely.
-                if (order.RecoveryRequired) return ExecutionError.ResultUnknown;
+                if (order.RecoveryRequired) return ExecutionError.Conflict;
                 available -= Math.Max(0m,
                     (order.Terminal ? order.Filled : order.Command.Quantity) -
                     pair.Value.CoveredFilled);
             }
-            if (command.Quantity > available) return ExecutionError.QuantityConflict;
+            if (command.Quantity > available) return ExecutionError.PositionChanged;
             return ExecutionError.None;
         }
 
@@ -221,14 +221,14 @@ namespace Lynx.Trading.Execution
             ExecutionCapabilities capabilities, PreparationFacts evidence)
         {
             if (UnregisteredChaseAmend(command))
-                return ExecutionError.ResultUnknown;
+                return ExecutionError.Conflict;
             if (StopsChaseExposure(command))
-                return ExecutionError.ResultUnknown;
+                return ExecutionError.Conflict;
             var correlation = ValidateStrategyCommand(command.Id,
                 command.Primitive == ExecutionPrimitive.Cancel);
             if (correlation != ExecutionError.None) return correlation;
             if (ModeConfigurationFence(command.Id.Instrument))
-                return ExecutionError.ResultUnknown;
+                return ExecutionError.Conflict;
             // Cancels skip configuration checks. Reducing commands use the account-level close
             // check; everything else uses the instrument configuration fence.
             if (command.Primitive != ExecutionPrimitive.Cancel)
@@ -236,9 +236,9 @@ namespace Lynx.Trading.Execution
                 if (command.IsReducing ? AccountConfigurationBlocksClose(
                         command.Id.Instrument) :
                     ConfigurationFence(command.Id.Instrument))
-                    return ExecutionError.ResultUnknown;
+                    return ExecutionError.Conflict;
             }
-            if (command.Primitive == ExecutionPrimitive.Amend)
+            if (command.Primitive == ExecutionPrimitive.AmendLimit)
                 return ValidateAmend(command, capabilities, evidence);
             // A cancel that is the cancel leg of a pending cancel-replace amend first revalidates
             // that amend, and it is refused if the amend no longer validates.
@@ -324,7 +324,7 @@ namespace Lynx.Trading.Execution
                 foreach (var queue in queues.Values)
                     foreach (var queued in queue)
                         Complete(queued, new DispatchReceipt(queued.Command.Id,
-                            ReceiptStatus.NotDispatched, ExecutionError.Stopped));
+                            ReceiptStatus.NotSent, ExecutionError.SessionChanged));
                 queues.Clear();
             }
         }
@@ -347,7 +347,7 @@ namespace Lynx.Trading.Execution
                 if (changed) RememberAppliedCancellation(state, value);
                 if (changed) ReleaseTerminalClose(state);
                 if (changed) PersistAdoption(state);
-                if (changed) TraceOrder(state, ExecutionTraceStage.Settled);
+                if (changed) TraceOrder(state, ExecutionTraceStage.EventApplied);
                 // A terminal order with nothing filled no longer needs margin; a partially filled
                 // one keeps its reservation.
                 if (changed && state.Terminal && state.Filled == 0m)
@@ -355,7 +355,7 @@ namespace Lynx.Trading.Execution
                 Operation operation;
                 // An order command whose lifecycle is now known frees its target, letting the next
                 // queued command for it dispatch. Busy cancels and amends are not released here.
-                if (changed && state.Lifecycle != OrderLifecycle.Unknown &&
+                if (changed && state.Lifecycle != OrderLifecycle.Pending &&
                     busy.TryGetValue(value.Target, out operation) && operation.Command.IsOrder)
                     busy.Remove(value.Target);
                 // Waiters are woken on every accepted event, changed or not.
@@ -384,23 +384,23 @@ namespace Lynx.Trading.Execution
                 // amend.
                 if (entryReplaceIds.ContainsKey(command.Id))
                     return Task.FromResult(new DispatchReceipt(command.Id,
-                        ReceiptStatus.NotDispatched, ExecutionError.ResultUnknown,
+                        ReceiptStatus.NotSent, ExecutionError.Conflict,
                         "Pair child/logical cancel cannot be independently submitted."));
                 if (operations.TryGetValue(command.Id, out operation)) return operation.Completion.Task;
                 if (configurations.ContainsKey(command.Id))
                     return Task.FromResult(new DispatchReceipt(command.Id,
-                        ReceiptStatus.NotDispatched, ExecutionError.ResultUnknown));
+                        ReceiptStatus.NotSent, ExecutionError.Conflict));
                 if (admissionClosed)
                     return Task.FromResult(new DispatchReceipt(command.Id,
-                        ReceiptStatus.NotDispatched, ExecutionError.Stopped,
+                        ReceiptStatus.NotSent, ExecutionError.SessionChanged,
                         "Kernel admission closed for drain."));
                 // The cap counts every operation in the history, completed ones too, so reaching
                 // it refuses all new commands.
                 if (operations.Count >= commandCapacity)
                     return Task.FromResult(new DispatchReceipt(command.Id,
-                        ReceiptStatus.NotDispatched, ExecutionError.Unauthorized,
+                        ReceiptStatus.NotSent, ExecutionError.NotReady,
                         "Kernel history capacity reached; archive safely before admitting new commands."));
-                Trace(command, ExecutionTraceStage.Admitted);
+                Trace(command, ExecutionTraceStage.Input);
                 operation = new Operation(command)
                 {
                     Cancellation = cancellation,
@@ -410,16 +410,16 @@ namespace Lynx.Trading.Execution
                 {
                     // A cancel-replace amend needs both child ids unused in the history and in the
                     // child reservations; otherwise it is refused before anything is reserved.
-                    if (command.Primitive == ExecutionPrimitive.Amend &&
-                        command.Amend.Route == AmendRoute.CancelReplaceAllowed)
+                    if (command.Primitive == ExecutionPrimitive.AmendLimit &&
+                        command.Amend.Route == AmendRoute.NativeEntryReplace)
                         foreach (var childId in new[] {
                             command.Amend.CancelCommandId,
                             command.Amend.ReplacementOrderId })
                             if (operations.ContainsKey(childId) ||
                                 entryReplaceIds.ContainsKey(childId))
                                 return Task.FromResult(new DispatchReceipt(
-                                    command.Id, ReceiptStatus.NotDispatched,
-                                    ExecutionError.ResultUnknown));
+                                    command.Id, ReceiptStatus.NotSent,
+                                    ExecutionError.Conflict));
                     // Any failure here, including a journal exception, sets the persistence fault
                     // and refuses the command with JournalWriteFailed before it enters operations.
                     if (!journal.TryReserve(command)) throw new InvalidOperationException(
@@ -430,13 +430,13 @@ namespace Lynx.Trading.Execution
                 {
                     releasePersistenceFault = true;
                     return Task.FromResult(new DispatchReceipt(command.Id,
-                        ReceiptStatus.NotDispatched, ExecutionError.JournalWriteFailed,
+                        ReceiptStatus.NotSent, ExecutionError.JournalUnavailable,
                         cause.Message));
                 }
                 // From here the operation is in the history, so every later refusal goes through
                 // Complete and is journaled.
                 operations.Add(command.Id, operation);
-                Trace(command, ExecutionTraceStage.Reserved);
+                Trace(command, ExecutionTraceStage.Journal);
                 if (command.IsOrder)
                 {
                     // An order key already tracked is refused rather than overwriting the existing
@@ -444,7 +444,7 @@ namespace Lynx.Trading.Execution
                     if (orders.ContainsKey(command.Target))
                     {
                         Complete(operation, new DispatchReceipt(command.Id,
-                            ReceiptStatus.NotDispatched, ExecutionError.ResultUnknown));
+                            ReceiptStatus.NotSent, ExecutionError.Conflict));
                         return operation.Completion.Task;
                     }
                     orders.Add(command.Target, new OrderState(command));
@@ -505,13 +505,13 @@ namespace Lynx.Trading.Execution
                     if (head.Completion.Task.IsCompleted) { queue.Dequeue(); continue; }
                     // Generation is checked before deadline and cancellation, so a stale command
                     // reports Stopped even if it also expired.
-                    var error = command.Generation != generation ? ExecutionError.Stopped :
+                    var error = command.Generation != generation ? ExecutionError.SessionChanged :
                         command.DeadlineMilliseconds <= clock.MonotonicMilliseconds ? ExecutionError.Expired :
-                        head.Cancellation.IsCancellationRequested ? ExecutionError.ResultUnknown : ExecutionError.None;
+                        head.Cancellation.IsCancellationRequested ? ExecutionError.Conflict : ExecutionError.None;
                     if (error != ExecutionError.None)
                     {
                         queue.Dequeue();
-                        Complete(head, new DispatchReceipt(command.Id, ReceiptStatus.NotDispatched, error));
+                        Complete(head, new DispatchReceipt(command.Id, ReceiptStatus.NotSent, error));
                         continue;
                     }
                     // A busy target ends the loop and leaves the head queued until the in-flight
@@ -525,7 +525,7 @@ namespace Lynx.Trading.Execution
                     {
                         queue.Dequeue();
                         Complete(head, new DispatchReceipt(command.Id,
-                            ReceiptStatus.NotDispatched, ExecutionError.ResultUnknown,
+                            ReceiptStatus.NotSent, ExecutionError.Conflict,
                             "Target is fenced by CancelReplace."));
                         continue;
                     }
@@ -537,15 +537,15 @@ namespace Lynx.Trading.Execution
                     try { capabilities = transport.GetCapabilities(command.Id.Instrument); }
                     catch { capabilities = null; }
                     error = capabilities == null
-                        ? ExecutionError.CapabilityUnavailable
+                        ? ExecutionError.Unsupported
                         : ValidateCommand(command, capabilities, evidence);
                     if (error != ExecutionError.None)
                     {
                         queue.Dequeue();
-                        Complete(head, new DispatchReceipt(command.Id, ReceiptStatus.NotDispatched, error));
+                        Complete(head, new DispatchReceipt(command.Id, ReceiptStatus.NotSent, error));
                         continue;
                     }
-                    if (command.Primitive == ExecutionPrimitive.Amend)
+                    if (command.Primitive == ExecutionPrimitive.AmendLimit)
                         authenticatedTarget = command.Amend.NativeOrderId;
                     else if (command.Primitive == ExecutionPrimitive.Cancel)
                     {
@@ -554,28 +554,28 @@ namespace Lynx.Trading.Execution
                         {
                             queue.Dequeue();
                             Complete(head, new DispatchReceipt(command.Id,
-                                ReceiptStatus.NotDispatched, ExecutionError.ResultUnknown));
+                                ReceiptStatus.NotSent, ExecutionError.Conflict));
                             continue;
                         }
                         if (state.Terminal)
                         {
                             queue.Dequeue();
                             Complete(head, new DispatchReceipt(command.Id,
-                                ReceiptStatus.NotDispatched, ExecutionError.Duplicate));
+                                ReceiptStatus.NotSent, ExecutionError.TerminalTarget));
                             continue;
                         }
                         if (state.Command == null && !ExternalCancelAllowed(state, command))
                         {
                             queue.Dequeue();
                             Complete(head, new DispatchReceipt(command.Id,
-                                ReceiptStatus.NotDispatched, ExecutionError.ResultUnknown));
+                                ReceiptStatus.NotSent, ExecutionError.Conflict));
                             continue;
                         }
                         // Unknown or recovering order state, or a missing native id when the venue
                         // cannot cancel by client id, leaves the cancel queued for a later pump
                         // instead of refusing it.
                         if (state.RecoveryRequired ||
-                            state.Lifecycle == OrderLifecycle.Unknown ||
+                            state.Lifecycle == OrderLifecycle.Pending ||
                             (state.NativeId == null && !capabilities.CancelByClientId))
                             break;
                         authenticatedTarget = state.NativeId;
@@ -598,7 +598,7 @@ namespace Lynx.Trading.Execution
                         {
                             queue.Dequeue();
                             Complete(head, new DispatchReceipt(command.Id,
-                                ReceiptStatus.NotDispatched, ExecutionError.Unauthorized,
+                                ReceiptStatus.NotSent, ExecutionError.NotReady,
                                 "Available margin is reserved by another intent."));
                             continue;
                         }
@@ -611,10 +611,10 @@ namespace Lynx.Trading.Execution
                             new CloseCommitment(command.Reduction.Target);
                     // An entry-limit amend adds only a positive margin delta to the target's
                     // existing reservation; a decrease reserves nothing.
-                    if (command.Primitive == ExecutionPrimitive.Amend &&
-                        (command.Amend.Route == AmendRoute.InPlaceAllowed ||
-                         command.Amend.Route == AmendRoute.CancelReplaceAllowed) &&
-                        command.Amend.Role == ObservedOrderRole.EntryLimit)
+                    if (command.Primitive == ExecutionPrimitive.AmendLimit &&
+                        (command.Amend.Route == AmendRoute.NativeAtomic ||
+                         command.Amend.Route == AmendRoute.NativeEntryReplace) &&
+                        command.Amend.Role == ObservedOrderRole.Entry)
                     {
                         head.AmendMarginDelta = LimitAmendPreparation.DeltaMargin(
                             command.Quantity, command.Price,
@@ -631,12 +631,12 @@ namespace Lynx.Trading.Execution
                     // The command is journaled before any external effect. If that write fails,
                     // the command is completed as NotDispatched and the next head is tried.
                     try { journal.Commit(new JournalRecord(command,
-                        JournalCheckpoint.PersistedBeforeDispatch)); }
+                        JournalCheckpoint.Dispatching)); }
                     catch
                     {
                         queue.Dequeue();
                         Complete(head, new DispatchReceipt(command.Id,
-                            ReceiptStatus.NotDispatched, ExecutionError.JournalWriteFailed));
+                            ReceiptStatus.NotSent, ExecutionError.JournalUnavailable));
                         continue;
                     }
                     queue.Dequeue();
@@ -644,21 +644,21 @@ namespace Lynx.Trading.Execution
                     // A cancel-replace amend fences the target instead of marking it busy, so its
                     // cancel leg can still pass through this queue. Every other dispatched command
                     // makes the target busy.
-                    if (command.Primitive == ExecutionPrimitive.Amend &&
+                    if (command.Primitive == ExecutionPrimitive.AmendLimit &&
                         command.Amend.Route == AmendRoute.CancelReplace)
                     {
                         amendFences.Add(target, head);
-                        head.AmendStage = AmendStatus.CancelRequested;
+                        head.AmendStage = AmendStatus.Cancelling;
                     }
                     else
                     {
                         busy.Add(target, head);
-                        if (command.Primitive == ExecutionPrimitive.Amend)
-                            head.AmendStage = AmendStatus.InPlaceRequested;
+                        if (command.Primitive == ExecutionPrimitive.AmendLimit)
+                            head.AmendStage = AmendStatus.Amending;
                     }
                     inFlight.Add(head);
                     dispatchable = head;
-                    Trace(command, ExecutionTraceStage.Dispatched);
+                    Trace(command, ExecutionTraceStage.Dispatch);
                     break;
                 }
                 if (queue.Count == 0) queues.Remove(target);
@@ -667,11 +667,55 @@ namespace Lynx.Trading.Execution
             // native id chosen above, which is null for entries and closes.
             if (dispatchable != null)
             {
-                if (dispatchable.Command.Primitive == ExecutionPrimitive.Amend &&
+                if (dispatchable.Command.Primitive == ExecutionPrimitive.AmendLimit &&
                     dispatchable.Command.Amend.Route == AmendRoute.CancelReplace)
                     RunCancelReplace(dispatchable);
                 else Dispatch(dispatchable, authenticatedTarget);
             }
+        }
+
+        /// <summary>
+        /// Sends one operation that Pump marked dispatched, outside the lock. The transport calls
+        /// AuthorizeWrite before it writes. A null, foreign or undefined receipt, or one that claims
+        /// more than NotSent without authorization, becomes Unknown when the write was authorized
+        /// and NotSent otherwise; a throwing transport is handled the same way. The receipt is then
+        /// completed under the lock, the target is freed unless an order's lifecycle is still
+        /// Pending, and the target is pumped again.
+        /// </summary>
+        private async Task Dispatch(Operation op, string nativeTargetId)
+        {
+            DispatchReceipt receipt;
+            try
+            {
+                receipt = await transport.DispatchAsync(op.Command, nativeTargetId,
+                    () => AuthorizeWrite(op), op.Cancellation).ConfigureAwait(false);
+                if (receipt == null || !receipt.CommandId.Equals(op.Command.Id) ||
+                    !Enum.IsDefined(typeof(ReceiptStatus), receipt.Status) ||
+                    (!op.WriteAuthorized && receipt.Status != ReceiptStatus.NotSent))
+                    receipt = new DispatchReceipt(op.Command.Id,
+                        op.WriteAuthorized ? ReceiptStatus.Unknown : ReceiptStatus.NotSent,
+                        op.WriteAuthorized ? ExecutionError.TransportAmbiguous : ExecutionError.InvalidPlan);
+            }
+            catch
+            {
+                receipt = new DispatchReceipt(op.Command.Id,
+                    op.WriteAuthorized ? ReceiptStatus.Unknown : ReceiptStatus.NotSent,
+                    op.WriteAuthorized ? ExecutionError.TransportAmbiguous : ExecutionError.NotReady);
+            }
+            Trace(op.Command, ExecutionTraceStage.TransportSend);
+            lock (gate)
+            {
+                Complete(op, NormalizeEntryReplaceReceipt(op, receipt));
+                inFlight.Remove(op);
+                Operation holder;
+                OrderState state;
+                if (busy.TryGetValue(op.Command.Target, out holder) && holder == op &&
+                    (!op.Command.IsOrder || (orders.TryGetValue(op.Command.Target, out state) &&
+                     state.Lifecycle != OrderLifecycle.Pending)))
+                    busy.Remove(op.Command.Target);
+                Trace(op.Command, ExecutionTraceStage.Ack);
+            }
+            Pump(op.Command.Target);
         }
 
         /// <summary>
@@ -684,15 +728,15 @@ namespace Lynx.Trading.Execution
         {
             lock (gate)
             {
-                if (stopped || op.Command.Generation != generation) return ExecutionError.Stopped;
-                if (op.Cancellation.IsCancellationRequested) return ExecutionError.ResultUnknown;
-                if (op.WriteAuthorized) return ExecutionError.ResultUnknown;
+                if (stopped || op.Command.Generation != generation) return ExecutionError.SessionChanged;
+                if (op.Cancellation.IsCancellationRequested) return ExecutionError.Conflict;
+                if (op.WriteAuthorized) return ExecutionError.Conflict;
                 OrderState state;
                 if (op.Command.Primitive == ExecutionPrimitive.Cancel &&
                     orders.TryGetValue(op.Command.Target, out state) && (state.Terminal ||
                     state.RecoveryRequired || (state.Command == null &&
                     !ExternalCancelAllowed(state, op.Command))))
-                    return state.Terminal ? ExecutionError.Duplicate : ExecutionError.Unauthorized;
+                    return state.Terminal ? ExecutionError.TerminalTarget : ExecutionError.NotReady;
                 PreparationFacts evidence;
                 facts.TryGetValue(op.Command.Id.Instrument, out evidence);
                 var result = ValidateCommand(op.Command,
@@ -710,7 +754,7 @@ namespace Lynx.Trading.Execution
         {
             try
             {
-                var record = new JournalRecord(op.Command, JournalCheckpoint.ReceiptCommitted, receipt);
+                var record = new JournalRecord(op.Command, JournalCheckpoint.Completed, receipt);
                 journal.Commit(record);
                 PublishCommittedEntryReplace(record);
             }
@@ -718,21 +762,21 @@ namespace Lynx.Trading.Execution
             {
                 releasePersistenceFault = true;
                 receipt = new DispatchReceipt(op.Command.Id, op.Dispatched
-                    ? ReceiptStatus.DispatchedUncertain : ReceiptStatus.NotDispatched,
-                    ExecutionError.JournalWriteFailed);
+                    ? ReceiptStatus.Unknown : ReceiptStatus.NotSent,
+                    ExecutionError.JournalUnavailable);
             }
             op.Receipt = receipt;
             ApplyAmendReceipt(op, receipt);
             op.Completion.TrySetResult(op.Receipt);
             // Entry margin is released only when the command was never sent or was rejected.
             // Accepted entries keep it until Apply sees a terminal unfilled order.
-            if (op.Command.IsEntry && (receipt.Status == ReceiptStatus.NotDispatched ||
+            if (op.Command.IsEntry && (receipt.Status == ReceiptStatus.NotSent ||
                 receipt.Status == ReceiptStatus.Rejected))
                 marginReservations.Remove(op.Command.Target);
             // A close commitment is dropped only when its order exists with nothing filled; any
             // fill keeps it counting against the position.
             if (op.Command.IsReducing &&
-                (receipt.Status == ReceiptStatus.NotDispatched ||
+                (receipt.Status == ReceiptStatus.NotSent ||
                  receipt.Status == ReceiptStatus.Rejected))
             {
                 OrderState order;
@@ -751,13 +795,13 @@ namespace Lynx.Trading.Execution
         /// </summary>
         private static void ApplyReceipt(OrderState state, Operation op, DispatchReceipt receipt)
         {
-            if (receipt.Status == ReceiptStatus.DispatchedUncertain) state.RecoveryRequired = true;
+            if (receipt.Status == ReceiptStatus.Unknown) state.RecoveryRequired = true;
             if (!op.Command.IsOrder) return;
             if (!state.BindNative(receipt.NativeOrderId)) return;
-            if (receipt.Status == ReceiptStatus.Accepted && state.Lifecycle == OrderLifecycle.Unknown)
-                state.Lifecycle = OrderLifecycle.Acknowledged;
-            if (receipt.Status == ReceiptStatus.Rejected || receipt.Status == ReceiptStatus.NotDispatched)
-                if (state.Lifecycle == OrderLifecycle.Unknown) state.Lifecycle = OrderLifecycle.Rejected;
+            if (receipt.Status == ReceiptStatus.Accepted && state.Lifecycle == OrderLifecycle.Pending)
+                state.Lifecycle = OrderLifecycle.Accepted;
+            if (receipt.Status == ReceiptStatus.Rejected || receipt.Status == ReceiptStatus.NotSent)
+                if (state.Lifecycle == OrderLifecycle.Pending) state.Lifecycle = OrderLifecycle.Rejected;
         }
     }
 

@@ -32,7 +32,7 @@ void ReleaseTerminalClose(OrderState state)
 /// </summary>
 void RememberAppliedCancellation(OrderState state,ExecutionEvent e)
 {
-    if(e.Kind==ExecutionEventKind.Canceled&&state.Lifecycle==OrderLifecycle.Cancelled&&!state.ProtocolFault&&
+    if(e.Kind==ExecutionEventKind.Cancelled&&state.Lifecycle==OrderLifecycle.Cancelled&&!state.ProtocolFault&&
         !state.AmendUncertain&&!string.IsNullOrEmpty(e.NativeOrderId)&&state.NativeId==e.NativeOrderId&&state.Filled==e.CumulativeFilled)
             appliedCancellationProofs[state.Target]=e;
 }
@@ -45,8 +45,8 @@ void RememberAppliedCancellation(OrderState state,ExecutionEvent e)
 /// </summary>
 bool RepeatedCancellationProof(Operation op,OrderState state,DispatchReceipt receipt,ExecutionEvent e)
 {
-    if(op.Command.Primitive!=ExecutionPrimitive.CancelOrder||receipt.Status!=ReceiptStatus.Succeeded||
-        e.Kind!=ExecutionEventKind.Canceled||state.Lifecycle!=OrderLifecycle.Cancelled||state.ProtocolFault||
+    if(op.Command.Primitive!=ExecutionPrimitive.Cancel||receipt.Status!=ReceiptStatus.Accepted||
+        e.Kind!=ExecutionEventKind.Cancelled||state.Lifecycle!=OrderLifecycle.Cancelled||state.ProtocolFault||
         state.AmendUncertain||state.Filled!=e.CumulativeFilled||string.IsNullOrEmpty(e.NativeOrderId)||
         receipt.NativeOrderId!=e.NativeOrderId||state.NativeId!=e.NativeOrderId||
         !appliedCancellationProofs.TryGetValue(state.Target,out var retained))return false;
@@ -70,18 +70,18 @@ public void ResolveUnknown(OrderKey commandId,DispatchReceipt receipt,ExecutionE
 {
     lock(gate){ThrowIfStopped();
         if(receipt==null||evidence==null||!receipt.CommandId.Equals(commandId)||receipt.Status==ReceiptStatus.Unknown||
-            receipt.Status==ReceiptStatus.PreflightFailed||!operations.TryGetValue(commandId,out var op)||op.Receipt?.Status!=ReceiptStatus.Unknown||
+            receipt.Status==ReceiptStatus.NotSent||!operations.TryGetValue(commandId,out var op)||op.Receipt?.Status!=ReceiptStatus.Unknown||
             evidence.Generation!=generation||!op.Command.Target.Equals(evidence.Target)||!orders.TryGetValue(evidence.Target,out var state))
             throw new InvalidOperationException("Invalid targeted recovery evidence.");
         if(receipt.Status==ReceiptStatus.Rejected&&evidence.Kind!=ExecutionEventKind.Rejected)throw new InvalidOperationException("Rejection requires explicit rejection evidence.");
-        if(op.Command.Primitive==ExecutionPrimitive.CancelOrder&&receipt.Status==ReceiptStatus.Succeeded&&evidence.Kind!=ExecutionEventKind.Canceled)throw new InvalidOperationException("Unknown cancel requires explicit cancellation evidence.");
+        if(op.Command.Primitive==ExecutionPrimitive.Cancel&&receipt.Status==ReceiptStatus.Accepted&&evidence.Kind!=ExecutionEventKind.Cancelled)throw new InvalidOperationException("Unknown cancel requires explicit cancellation evidence.");
         if(op.Command.Primitive==ExecutionPrimitive.AmendLimit)throw new InvalidOperationException("Amendment requires positive native quantity/price evidence; lifecycle alone is insufficient.");
         // A replayed proof skips BindNative and Apply so the order is not changed twice. Adoption
         // is then persisted only if RecoveryRequired flips.
         bool repeatedCancelProof=RepeatedCancellationProof(op,state,receipt,evidence);
         if(!repeatedCancelProof&&(!state.BindNative(receipt.NativeOrderId)||!state.Apply(evidence)))throw new InvalidOperationException("Recovery correlation mismatch or duplicate evidence.");
         if(!repeatedCancelProof)RememberAppliedCancellation(state,evidence);
-        try{journal.Commit(new JournalRecord(op.Command,JournalCheckpoint.Terminal,receipt));}
+        try{journal.Commit(new JournalRecord(op.Command,JournalCheckpoint.Completed,receipt));}
         catch{releasePersistenceFault=true;throw;}
         bool adoptionChanged=state.RecoveryRequired;
         op.Receipt=receipt;
@@ -90,7 +90,7 @@ public void ResolveUnknown(OrderKey commandId,DispatchReceipt receipt,ExecutionE
         state.RecoveryRequired=state.ProtocolFault||state.AmendUncertain||state.Command==null&&(!state.IdentityVerified||state.IdentityConflict);
         if(!repeatedCancelProof||adoptionChanged!=state.RecoveryRequired)PersistAdoption(state);
         ApplyReceipt(state,op,receipt);
-        Trace(op.Command,ExecutionTraceStage.Terminal);
+        Trace(op.Command,ExecutionTraceStage.Reconcile);
         ReleaseTerminalClose(state);
         RefreshReconciledChaseStops();
         SignalAmendWaiters();SignalProtectionWaiters();}Pump(evidence.Target);}
@@ -108,7 +108,7 @@ public bool Reconcile(ExecutionEvent evidence)
         applied=state.Apply(evidence);if(applied)RememberAppliedCancellation(state,evidence);
         if(applied)ReleaseTerminalClose(state);
         if(applied&&(!state.KnownQuantity.HasValue||evidence.CumulativeFilled<=state.KnownQuantity.Value)){state.RecoveryRequired=state.ProtocolFault||state.AmendUncertain||state.Command==null&&(!state.IdentityVerified||state.IdentityConflict);PersistAdoption(state);
-        TraceOrder(state,ExecutionTraceStage.Terminal);
+        TraceOrder(state,ExecutionTraceStage.Reconcile);
         // Margin is freed only for orders that ended with nothing filled.
         if(state.Terminal&&state.Filled==0)marginReservations.Remove(evidence.Target);}
         if(applied)RefreshReconciledChaseStops();
@@ -155,18 +155,18 @@ bool OrdinaryOperationSettled(Operation op)
     if(receipt==null)return false;
     if(op.Command.Primitive==ExecutionPrimitive.AmendLimit&&op.Command.Amend.Route==AmendRoute.CancelReplace)
         return EntryReplaceCompletionProven(op);
-    if((receipt.Status==ReceiptStatus.Succeeded||receipt.Status==ReceiptStatus.Unknown)&&
-        op.Command.Primitive==ExecutionPrimitive.AmendLimit&&op.Command.Amend.Route==AmendRoute.ModifyOrder)
+    if((receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Unknown)&&
+        op.Command.Primitive==ExecutionPrimitive.AmendLimit&&op.Command.Amend.Route==AmendRoute.NativeAtomic)
         return AmendCompletionProven(op);
-    if(receipt.Error==ExecutionError.WriteFenceUncertain)return false;
+    if(receipt.Error==ExecutionError.TransportAmbiguous)return false;
     // Rejection and preflight failure settle at once; Unknown and other non-success statuses do
     // not.
-    if(receipt.Status==ReceiptStatus.Rejected||receipt.Status==ReceiptStatus.PreflightFailed)return true;
-    if(receipt.Status!=ReceiptStatus.Succeeded)return false;
+    if(receipt.Status==ReceiptStatus.Rejected||receipt.Status==ReceiptStatus.NotSent)return true;
+    if(receipt.Status!=ReceiptStatus.Accepted)return false;
     // A successful cancel settles when its order is terminal without fault or conflict. It also
     // settles when an amendment that uses this command as its CancelCommandId has proven composed
     // completion.
-    if(op.Command.Primitive==ExecutionPrimitive.CancelOrder)
+    if(op.Command.Primitive==ExecutionPrimitive.Cancel)
     {
         if(orders.TryGetValue(op.Command.Target,out var canceledState)&&canceledState.Terminal&&!canceledState.ProtocolFault&&!canceledState.IdentityConflict)return true;
         foreach(var candidate in operations.Values)
@@ -192,7 +192,7 @@ public void Dispose()
         if(stopped)return;
         if(inFlight.Count!=0||protectionInFlight!=0||configurationInFlight!=0)
             throw new InvalidOperationException("Drain in-flight writes before releasing the writer lease.");
-        foreach(var q in queues.Values)foreach(var op in q)Complete(op,new DispatchReceipt(op.Command.Id,ReceiptStatus.PreflightFailed,ExecutionError.ScopeMismatch));
+        foreach(var q in queues.Values)foreach(var op in q)Complete(op,new DispatchReceipt(op.Command.Id,ReceiptStatus.NotSent,ExecutionError.SessionChanged));
         queues.Clear();admissionClosed=true;
         bool clean=ManagedOwnerSettled();
         stopped=true;
@@ -276,7 +276,7 @@ public void Dispose()
         internal CancellationTokenSource FinalQueryCancellation;
         internal readonly TaskCompletionSource<DispatchReceipt> Completion =
             new(TaskCreationOptions.RunContinuationsAsynchronously);
-        internal AmendStatus AmendStage=AmendStatus.Idle;
+        internal AmendStatus AmendStage=AmendStatus.None;
         internal Operation(ExecutionCommand command){Command=command;}
     }
 }

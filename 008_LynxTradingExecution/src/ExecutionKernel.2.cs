@@ -28,20 +28,20 @@ namespace Lynx.Trading.Execution
             LimitAmendment amend = command.Amend;
             // A deadline equal to the current monotonic time already counts as expired.
             if (command.DeadlineMilliseconds <= clock.MonotonicMilliseconds)
-                return ExecutionError.CapabilityDeadlineExpired;
+                return ExecutionError.Expired;
             if (command.Generation != generation)
-                return ExecutionError.OutcomeConflict;
+                return ExecutionError.SessionChanged;
             // A missing session permission is treated the same way as one that refuses writes at
             // the current time.
             if (sessionPermission == null || !sessionPermission.AllowsWrite(
                 clock.MonotonicMilliseconds))
-                return ExecutionError.RecoveryRequired;
+                return ExecutionError.NotReady;
             // ReduceAndReplace needs the amend journal, because RestoreAmendments reloads the
             // confirmations for that route from it.
-            if (amend.Route == AmendRoute.ReduceAndReplace &&
+            if (amend.Route == AmendRoute.NativeAtomic &&
                 !(journal is IExecutionAmendJournal))
                 return ExecutionError.Unsupported;
-            if (amend.Route == AmendRoute.EntryReplace &&
+            if (amend.Route == AmendRoute.NativeEntryReplace &&
                 (amend.OriginalObservation == null ||
                 !TryCaptureEntryReplaceEligibility(command, out
                     EntryReplaceEligibility preflight)))
@@ -58,18 +58,18 @@ namespace Lynx.Trading.Execution
             // other case it must equal the amend role. For example, with role EntryIntent, kind
             // Ordinary and expected null, the check passes; with any other role and expected null,
             // null differs from the role and InvalidQuantity is returned.
-            if (!(amend.Role == ObservedOrderRole.EntryIntent &&
-                amend.Kind == ObservedOrderKind.Ordinary &&
+            if (!(amend.Role == ObservedOrderRole.Entry &&
+                amend.Kind == ObservedOrderKind.Limit &&
                 command.ExpectedObservedRole == null) &&
                 command.ExpectedObservedRole != amend.Role)
-                return ExecutionError.InvalidQuantity;
+                return ExecutionError.InvalidPlan;
             if (!orders.TryGetValue(command.Target, out OrderState state))
-                return ExecutionError.UnknownTarget;
+                return ExecutionError.Conflict;
             if (state.Terminal)
-                return ExecutionError.AlreadyTerminal;
+                return ExecutionError.TerminalTarget;
             if (state.RecoveryRequired || state.AmendUncertain ||
-                state.Lifecycle == OrderLifecycle.Unknown)
-                return ExecutionError.RecoveryRequired;
+                state.Lifecycle == OrderLifecycle.Pending)
+                return ExecutionError.NotReady;
             // The amend must describe the order exactly as it is tracked. Fills may have grown
             // since the amend was captured, but a Filled value below the captured fill is
             // rejected.
@@ -79,19 +79,19 @@ namespace Lynx.Trading.Execution
                 state.Side != command.Side || state.Role != amend.Role ||
                 state.Kind != amend.Kind || state.Origin != amend.Origin ||
                 state.Filled < amend.CapturedFilled)
-                return ExecutionError.UnknownTarget;
+                return ExecutionError.Conflict;
             // An order with no owning command was not created through a command here, so its
             // identity must be verified and free of conflict.
             if (state.Command == null)
             {
                 if (!state.IdentityVerified || state.IdentityConflict)
-                    return ExecutionError.UnknownTarget;
+                    return ExecutionError.Conflict;
             }
             // For an adopted external order, the observation the amend was built from must share
             // the command's generation and the current category, must not be newer than the
             // current observation, and must carry the same execution policy. The target must also
             // still be supported at the current time.
-            if (amend.Origin == ExecutionOrderOrigin.ExternalAdopted)
+            if (amend.Origin == ExecutionOrderOrigin.ExternalObserved)
             {
                 ObservedOrderAdoption current = state.Observation;
                 if (amend.OriginalObservation?.Generation != command.Generation ||
@@ -104,7 +104,7 @@ namespace Lynx.Trading.Execution
                     !LimitAmendPreparation.SupportsTarget(caps, amend.Route, new
                         ExecutionOrderView(state), clock.UtcNow,
                         clock.MonotonicMilliseconds))
-                    return ExecutionError.UnknownTarget;
+                    return ExecutionError.Conflict;
                 // Adopted amends also need one-way position mode and may not outlive the deadline
                 // or the ValidUntil of the original ordinary-limit proof.
                 if (evidence?.PositionMode != TradingPositionMode.OneWay ||
@@ -113,17 +113,17 @@ namespace Lynx.Trading.Execution
                             .DeadlineMilliseconds ||
                     command.ExpiresAt >
                         amend.OriginalObservation.OrdinaryLimitProof.ValidUntil)
-                    return ExecutionError.InvalidQuantity;
+                    return ExecutionError.InvalidPlan;
             }
             // The new size must stay above what has already filled and must not exceed the
             // original size. With an original of 10 and 4 filled, a size of 4 or 11 is rejected
             // and sizes 5 through 10 pass.
             if (state.Filled >= command.Quantity ||
                 command.Quantity > amend.OriginalQuantity)
-                return ExecutionError.InvalidQuantity;
+                return ExecutionError.InvalidPlan;
             if (!LimitAmendPreparation.Fresh(evidence, command.Target,
                 generation, clock.MonotonicMilliseconds))
-                return ExecutionError.RecoveryRequired;
+                return ExecutionError.NotReady;
             // The basis the command was priced with must still match the evidence and the
             // capabilities, and the command cannot cite an evidence revision newer than the one
             // held.
@@ -132,7 +132,7 @@ namespace Lynx.Trading.Execution
                 command.Basis.PositionMode != evidence.PositionMode ||
                 command.Basis.QuantityStep != caps.QuantityStep ||
                 command.Basis.PriceTick != caps.PriceTick)
-                return ExecutionError.InvalidQuantity;
+                return ExecutionError.InvalidPlan;
             // For example, with a step of 0.01, a quantity of 1.005 leaves 0.005 and is rejected,
             // and the notional is quantity times price, checked against both bounds.
             if (command.Quantity % caps.QuantityStep != 0m ||
@@ -140,8 +140,8 @@ namespace Lynx.Trading.Execution
                 command.Quantity < caps.MinimumQuantity ||
                 command.Quantity * command.Price < caps.MinimumNotional ||
                 command.Quantity * command.Price > caps.MaximumNotional)
-                return ExecutionError.InvalidQuantity;
-            if (amend.Role == ObservedOrderRole.EntryIntent)
+                return ExecutionError.InvalidPlan;
+            if (amend.Role == ObservedOrderRole.Entry)
             {
                 // When no available margin is reported, the value counts as zero.
                 decimal available = evidence.AvailableMargin.GetValueOrDefault();
@@ -150,7 +150,7 @@ namespace Lynx.Trading.Execution
                     amend.OriginalPrice, state.Filled, command.Basis);
                 // A zero delta needs no margin, so the reservations are never consulted.
                 if (required == 0m)
-                    return ExecutionError.Success;
+                    return ExecutionError.None;
                 // The reservation for this target includes this operation's own delta, which
                 // ApplyAmendReceipt later releases, so the delta is added back to keep the command
                 // from being charged twice.
@@ -165,13 +165,13 @@ namespace Lynx.Trading.Execution
                 {
                     available -= pair.Value;
                     if (available < required)
-                        return ExecutionError.RecoveryRequired;
+                        return ExecutionError.NotReady;
                 }
                 // This catches the case where there are no reservations at all.
                 if (required > available)
-                    return ExecutionError.RecoveryRequired;
+                    return ExecutionError.NotReady;
             }
-            return ExecutionError.Success;
+            return ExecutionError.None;
         }
         /// <summary>
         /// Only a CreateOrder that carries an amend is checked, which is the create half of a
@@ -182,10 +182,10 @@ namespace Lynx.Trading.Execution
         {
             var amend = command.Amend;
             if (amend == null || command.Primitive !=
-                ExecutionPrimitive.CreateOrder)
-                return ExecutionError.Success;
-            if (amend.Route == AmendRoute.EntryReplace) return
-                ExecutionError.UnknownTarget;
+                ExecutionPrimitive.Limit)
+                return ExecutionError.None;
+            if (amend.Route == AmendRoute.NativeEntryReplace) return
+                ExecutionError.Conflict;
             // The parent amend must still be pending in this generation and must hold the fence
             // for the original target. The original order must be cancelled with a final
             // cumulative quantity, carry no fault, recovery or uncertainty flag, and keep the same
@@ -196,21 +196,21 @@ namespace Lynx.Trading.Execution
                 !amendFences.TryGetValue(amend.OriginalTarget, out Operation
                     fence) || !ReferenceEquals(fence, origin) ||
                 !orders.TryGetValue(amend.OriginalTarget, out OrderState state)
-                || state.Lifecycle != OrderLifecycle.Canceled ||
+                || state.Lifecycle != OrderLifecycle.Cancelled ||
                 !state.FinalCumulativeQuantity || state.ProtocolFault ||
                 state.RecoveryRequired || state.AmendUncertain ||
                 state.NativeId != amend.NativeOrderId ||
                 state.Role != amend.Role || state.Origin != amend.Origin)
-                return ExecutionError.UnknownTarget;
+                return ExecutionError.Conflict;
             // With a desired total of 10 and 3 already filled, the replacement must be for exactly
             // 7.
             if (state.Filled + command.Quantity !=
                 amend.DesiredTotalQuantity)
-                return ExecutionError.InvalidQuantity;
+                return ExecutionError.InvalidPlan;
             // An adopted original must have a fresh ordinary proof from this generation whose
             // identifiers match the verified observation, including a non-null creation token. The
             // same policy and one-way mode are also required.
-            if (amend.Origin == ExecutionOrderOrigin.ExternalAdopted)
+            if (amend.Origin == ExecutionOrderOrigin.ExternalObserved)
             {
                 ObservedOrderAdoption terminal = amend.OriginalObservation;
                 ObservedOrderAdoption verified = state.Observation;
@@ -228,14 +228,14 @@ namespace Lynx.Trading.Execution
                     command.LimitExecutionPolicy !=
                         terminal.LimitExecutionPolicy ||
                     command.Basis?.PositionMode != TradingPositionMode.OneWay)
-                    return ExecutionError.UnknownTarget;
+                    return ExecutionError.Conflict;
             }
             // The live capabilities of the instrument are checked for the superseding route.
             if (!LimitAmendPreparation.Supports(transport.GetCapabilities(
-                command.Id.Instrument), AmendRoute.SupersedingCancelCreate,
+                command.Id.Instrument), AmendRoute.CancelReplace,
                 amend.Origin, amend.Kind, amend.Role, command.Protection))
                 return ExecutionError.Unsupported;
-            return ExecutionError.Success;
+            return ExecutionError.None;
         }
         /// <summary>
         /// EntryReplace amends are handed off entirely. Only ReduceAndReplace amends on a tracked
@@ -244,16 +244,16 @@ namespace Lynx.Trading.Execution
         private void ApplyAmendReceipt(Operation op, DispatchReceipt receipt)
         {
             if (op.Command.Primitive == ExecutionPrimitive.AmendLimit &&
-                op.Command.Amend.Route == AmendRoute.EntryReplace)
+                op.Command.Amend.Route == AmendRoute.NativeEntryReplace)
             {
                 ApplyEntryReplaceReceipt(op, receipt);
                 return;
             }
             if (op.Command.Primitive != ExecutionPrimitive.AmendLimit ||
-                op.Command.Amend.Route != AmendRoute.ReduceAndReplace ||
+                op.Command.Amend.Route != AmendRoute.NativeAtomic ||
                 !orders.TryGetValue(op.Command.Target, out OrderState state))
                 return;
-            if (receipt.Status == ReceiptStatus.Uncertain)
+            if (receipt.Status == ReceiptStatus.Unknown)
             {
                 state.AmendUncertain = true;
                 state.RecoveryRequired = true;
@@ -273,7 +273,7 @@ namespace Lynx.Trading.Execution
             }
             // An already-applied receipt with no stored confirmation marks the terms as uncertain
             // but, unlike an uncertain receipt, does not set RecoveryRequired here.
-            if (receipt.Status == ReceiptStatus.AlreadyApplied &&
+            if (receipt.Status == ReceiptStatus.NotSent &&
                 !amendConfirmations.ContainsKey(op.Command.Id))
                 state.AmendUncertain = true;
             // A terminal observation is preferred over the adoption snapshot, and either one is
@@ -291,10 +291,10 @@ namespace Lynx.Trading.Execution
             foreach (Operation op in operations.Values)
                 if (op.Command.Primitive == ExecutionPrimitive.AmendLimit &&
                     op.Command.Amend.Route ==
-                        AmendRoute.ReduceAndReplace &&
+                        AmendRoute.NativeAtomic &&
                     op.Command.Target.Equals(state.Target) &&
-                    (op.Receipt?.Status == ReceiptStatus.Uncertain ||
-                    op.Receipt?.Status == ReceiptStatus.AlreadyApplied) &&
+                    (op.Receipt?.Status == ReceiptStatus.Unknown ||
+                    op.Receipt?.Status == ReceiptStatus.NotSent) &&
                     !amendConfirmations.ContainsKey(op.Command.Id))
                     ReconcileAmend(op.Command.Id, evidence);
         }
@@ -328,7 +328,7 @@ namespace Lynx.Trading.Execution
             var pairs = new List<Operation>();
             foreach (Operation op in operations.Values)
                 if (op.Command.Primitive == ExecutionPrimitive.AmendLimit &&
-                    op.Command.Amend.Route == AmendRoute.EntryReplace)
+                    op.Command.Amend.Route == AmendRoute.NativeEntryReplace)
                 {
                     ReserveEntryReplaceIds(op.Command);
                     pairs.Add(op);
@@ -358,7 +358,7 @@ namespace Lynx.Trading.Execution
                     if (amendConfirmations.TryGetValue(origin.Command.Id,
                         out pairedConfirmation))
                         ProjectEntryReplaceProof(origin, pairedConfirmation,
-                            restore: true);
+                            restoring: true);
                     pairs.RemoveAt(index);
                     pairMoved = true;
                 }
@@ -372,21 +372,21 @@ namespace Lynx.Trading.Execution
             foreach (Operation op in new List<Operation>(operations.Values))
                 if (op.Command.Primitive == ExecutionPrimitive.AmendLimit &&
                     orders.TryGetValue(op.Command.Target, out OrderState owner) &&
-                    op.Command.Amend.Route != AmendRoute.EntryReplace)
+                    op.Command.Amend.Route != AmendRoute.NativeEntryReplace)
                 {
                     // An uncertain receipt on any remaining route, or an unconfirmed
                     // already-applied ReduceAndReplace, flags the order. An entry intent also gets
                     // a decimal.MaxValue reservation, which blocks later positive-margin amends
                     // until a receipt releases it.
-                    if (op.Receipt?.Status == ReceiptStatus.Uncertain ||
-                        op.Command.Amend.Route == AmendRoute.ReduceAndReplace &&
-                        op.Receipt?.Status == ReceiptStatus.AlreadyApplied &&
+                    if (op.Receipt?.Status == ReceiptStatus.Unknown ||
+                        op.Command.Amend.Route == AmendRoute.NativeAtomic &&
+                        op.Receipt?.Status == ReceiptStatus.NotSent &&
                         !amendConfirmations.ContainsKey(op.Command.Id))
                     {
                         owner.AmendUncertain = true;
                         owner.RecoveryRequired = true;
                         if (op.Command.Amend.Role ==
-                            ObservedOrderRole.EntryIntent)
+                            ObservedOrderRole.Entry)
                             marginReservations[op.Command.Target] = decimal.MaxValue;
                     }
                     // Confirmed amends are replayed only on orders that this kernel owns through a
@@ -458,10 +458,10 @@ namespace Lynx.Trading.Execution
                         fenced.AmendStopError =
                             fenced.Command.Generation != generation ||
                             admissionClosed ?
-                                ExecutionError.OutcomeConflict :
+                                ExecutionError.SessionChanged :
                             fenced.Cancellation.IsCancellationRequested ?
-                                ExecutionError.UnknownTarget :
-                                ExecutionError.CapabilityDeadlineExpired;
+                                ExecutionError.Conflict :
+                                ExecutionError.Expired;
                         fenced.CancelObserved.TrySetResult(false);
                         fenced.FinalQueryCancellation?.Cancel();
                         continue;
@@ -472,7 +472,7 @@ namespace Lynx.Trading.Execution
                         continue;
                     // True is reported only for the same cancelled state that ValidateReplacement
                     // demands of the original order.
-                    if (state.Lifecycle == OrderLifecycle.Canceled &&
+                    if (state.Lifecycle == OrderLifecycle.Cancelled &&
                         state.FinalCumulativeQuantity &&
                         !state.RecoveryRequired &&
                         state.NativeId == fenced.Command.Amend.NativeOrderId)
@@ -481,10 +481,10 @@ namespace Lynx.Trading.Execution
                         fenced.FinalQueryCancellation?.Cancel();
                     }
                     else if (state.Terminal &&
-                        state.Lifecycle != OrderLifecycle.Canceled ||
+                        state.Lifecycle != OrderLifecycle.Cancelled ||
                         state.ProtocolFault)
                     {
-                        fenced.AmendStopError = ExecutionError.AlreadyTerminal;
+                        fenced.AmendStopError = ExecutionError.TerminalTarget;
                         fenced.CancelObserved.TrySetResult(false);
                         fenced.FinalQueryCancellation?.Cancel();
                     }

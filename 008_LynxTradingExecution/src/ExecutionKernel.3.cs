@@ -42,7 +42,7 @@ public sealed partial class ExecutionKernel : IDisposable
                 command.ExpiresAt,
                 command.EvidenceRevision,
                 command.DeadlineMilliseconds,
-                role: amend.Role);
+                expectedObservedRole: amend.Role);
             var cancelReceipt = await SubmitAsync(cancel, parent.Cancellation).ConfigureAwait(false);
             // Any non-accepted cancel status ends the amendment with that status and error copied
             // to the parent, and no replacement is prepared.
@@ -61,7 +61,7 @@ public sealed partial class ExecutionKernel : IDisposable
             // the await below from running inline inside whatever call completes `CancelObserved`.
             lock (gate)
             {
-                parent.AmendStage = AmendStatus.AwaitingTerminalObservation;
+                parent.AmendStage = AmendStatus.AwaitingCancellation;
                 parent.CancelObserved =
                     new TaskCompletionSource<bool>(
                         TaskCreationOptions.RunContinuationsAsynchronously);
@@ -80,7 +80,7 @@ public sealed partial class ExecutionKernel : IDisposable
             {
                 receipt = new DispatchReceipt(
                     command.Id,
-                    ReceiptStatus.MutationUnknown,
+                    ReceiptStatus.Unknown,
                     parent.AmendStopError,
                     "Cancellation accepted; final cancellation not proven before replacement.");
                 return;
@@ -165,7 +165,7 @@ public sealed partial class ExecutionKernel : IDisposable
                 }
                 // The stage moves to ReplacementInProgress whether or not a replacement was
                 // prepared.
-                parent.AmendStage = AmendStatus.ReplacementInProgress;
+                parent.AmendStage = AmendStatus.Replacing;
             }
             // When the fill already reaches the desired total, the amendment counts as Accepted
             // and reports the amend's native order id.
@@ -184,7 +184,7 @@ public sealed partial class ExecutionKernel : IDisposable
                 receipt = new DispatchReceipt(
                     command.Id,
                     ReceiptStatus.Rejected,
-                    ExecutionError.PreparationRejected,
+                    ExecutionError.InvalidPlan,
                     "Original cancelled; replacement not prepared from current cached facts.");
                 return;
             }
@@ -194,7 +194,7 @@ public sealed partial class ExecutionKernel : IDisposable
                 .ConfigureAwait(false);
             receipt = new DispatchReceipt(
                 command.Id,
-                replacementReceipt.Status == ReceiptStatus.None
+                replacementReceipt.Status == ReceiptStatus.NotSent
                     ? ReceiptStatus.Rejected
                     : replacementReceipt.Status,
                 replacementReceipt.Error,
@@ -208,8 +208,8 @@ public sealed partial class ExecutionKernel : IDisposable
             // leg is sent again.
             receipt = new DispatchReceipt(
                 parent.Command.Id,
-                ReceiptStatus.MutationUnknown,
-                ExecutionError.SequenceFailure,
+                ReceiptStatus.Unknown,
+                ExecutionError.Conflict,
                 "CancelReplace stopped without resend.");
         }
         finally
@@ -265,7 +265,7 @@ public sealed partial class ExecutionKernel : IDisposable
             if (observed?.Target.Equals(parent.Command.Target) == true &&
                 observed.Generation == parent.Command.Generation &&
                 observed.NativeOrderId == parent.Command.Amend!.NativeOrderId &&
-                observed.Kind == ExecutionEventKind.Closed &&
+                observed.Kind == ExecutionEventKind.Cancelled &&
                 observed.FinalCumulativeQuantity)
                 Reconcile(observed);
         }
@@ -300,10 +300,10 @@ public sealed partial class ExecutionKernel : IDisposable
             ThrowIfStopped();
             if (evidence is null || evidence.Generation != generation ||
                 !operations.TryGetValue(commandId, out var operation) ||
-                (operation.Receipt?.Status != ReceiptStatus.MutationUnknown &&
+                (operation.Receipt?.Status != ReceiptStatus.Unknown &&
                     operation.Receipt?.Status != ReceiptStatus.Accepted) ||
-                operation.Command.Primitive != ExecutionPrimitive.Amend ||
-                operation.Command.Amend!.Route != AmendRoute.Native ||
+                operation.Command.Primitive != ExecutionPrimitive.AmendLimit ||
+                operation.Command.Amend!.Route != AmendRoute.NativeAtomic ||
                 !orders.TryGetValue(operation.Command.Target, out var current) ||
                 !evidence.Context.Equals(commandId.Context) ||
                 !evidence.Instrument.Equals(commandId.Instrument) ||
@@ -311,9 +311,9 @@ public sealed partial class ExecutionKernel : IDisposable
                 evidence.Quantity != operation.Command.Quantity ||
                 evidence.Price != operation.Command.Price ||
                 (operation.Command.LimitExecutionPolicy ==
-                    LimitExecutionPolicy.OrdinaryPostOnly &&
+                    LimitExecutionPolicy.PostOnly &&
                     evidence.LimitExecutionPolicy !=
-                        LimitExecutionPolicy.OrdinaryPostOnly) ||
+                        LimitExecutionPolicy.PostOnly) ||
                 evidence.Kind != operation.Command.Amend.Kind ||
                 evidence.Role != operation.Command.Amend.Role ||
                 evidence.Side != operation.Command.Side ||
@@ -322,7 +322,7 @@ public sealed partial class ExecutionKernel : IDisposable
                 return false;
             // External ordinary orders also need evidence in the same external category as the
             // original observation and an ordinary-limit proof that is fresh at the current clock.
-            if (operation.Command.Amend.Origin == ExecutionOrderOrigin.ExternalOrdinary &&
+            if (operation.Command.Amend.Origin == ExecutionOrderOrigin.ExternalObserved &&
                 (!LimitAmendPreparation.SameExternalCategory(
                     operation.Command.Amend.OriginalObservation,
                     evidence) ||
@@ -354,7 +354,7 @@ public sealed partial class ExecutionKernel : IDisposable
             // than the amend's floor (or there is no floor) and no newer than the order's latest
             // source time. With floor 100 and latest 120, evidence at 110 passes and evidence at
             // 90 is rejected.
-            if (evidence.Authority == OrderEvidenceAuthority.WebSocketTrading &&
+            if (evidence.Authority == OrderEvidenceAuthority.AuthoritativePrivateEvent &&
                 evidence.SourceTime is not null &&
                 (operation.Command.Amend.SourceTimeFloor is null ||
                     evidence.SourceTime <=
@@ -372,7 +372,7 @@ public sealed partial class ExecutionKernel : IDisposable
             try
             {
                 amendJournal.CommitAmendConfirmation(confirmation);
-                if (operation.Receipt.Status == ReceiptStatus.MutationUnknown)
+                if (operation.Receipt.Status == ReceiptStatus.Unknown)
                 {
                     var receipt = new DispatchReceipt(
                         commandId,
@@ -382,7 +382,7 @@ public sealed partial class ExecutionKernel : IDisposable
                         evidence.NativeOrderId);
                     journal.Commit(new JournalRecord(
                         operation.Command,
-                        JournalCheckpoint.Settled,
+                        JournalCheckpoint.Completed,
                         receipt));
                     operation.Receipt = receipt;
                 }
@@ -430,14 +430,14 @@ public sealed partial class ExecutionKernel : IDisposable
         foreach (var op in configurations.Values)
         {
             var r = op.Record;
-            if (op.InFlight || r.Checkpoint != JournalCheckpoint.Settled ||
+            if (op.InFlight || r.Checkpoint != JournalCheckpoint.Completed ||
                 r.Receipt is not { } receipt)
                 return false;
             if ((r.Evidence?.Proves(r.Intent) != true ||
                     (receipt.Status != ReceiptStatus.Accepted &&
-                        receipt.Status != ReceiptStatus.MutationUnknown)) &&
-                (receipt.Error == ExecutionError.TargetUnknown ||
-                    receipt.Status is not (ReceiptStatus.None or ReceiptStatus.Rejected)))
+                        receipt.Status != ReceiptStatus.Unknown)) &&
+                (receipt.Error == ExecutionError.TerminalTarget ||
+                    receipt.Status is not (ReceiptStatus.NotSent or ReceiptStatus.Rejected)))
                 return false;
         }
         return true;
@@ -459,22 +459,22 @@ public sealed partial class ExecutionKernel : IDisposable
                 configurations.ContainsKey(record.Intent.Id) ||
                 configurations.Count >= commandCapacity)
                 throw new InvalidOperationException("Invalid configuration recovery.");
-            var receipt = record.Checkpoint == JournalCheckpoint.Settled
+            var receipt = record.Checkpoint == JournalCheckpoint.Completed
                 ? record.Receipt
                 : new DispatchReceipt(
                     record.Intent.Id,
-                    ReceiptStatus.MutationUnknown,
-                    ExecutionError.SequenceFailure);
+                    ReceiptStatus.Unknown,
+                    ExecutionError.Conflict);
             if (receipt is null)
                 throw new InvalidOperationException("Missing configuration receipt.");
             var execution = new ConfigurationOperation(
                 new AccountConfigurationRecord(
                     record.Intent,
-                    JournalCheckpoint.Settled,
+                    JournalCheckpoint.Completed,
                     receipt,
                     record.Evidence),
                 clock.UtcNow);
-            if (record.Checkpoint != JournalCheckpoint.Settled)
+            if (record.Checkpoint != JournalCheckpoint.Completed)
                 configurationJournal.CommitAccountConfiguration(execution.Record);
             execution.Completion.SetResult(receipt);
             configurations.Add(record.Intent.Id, execution);
@@ -489,7 +489,7 @@ public sealed partial class ExecutionKernel : IDisposable
         AccountConfigurationIntent intent,
         InstrumentKey instrument
     ) =>
-        intent.Capabilities.Scope == AccountConfigurationScope.Account ||
+        intent.Capabilities.Scope == AccountConfigurationScope.AccountGlobal ||
         intent.Target.Instrument.Equals(instrument);
     /// <summary>
     /// An operation is unresolved while in flight, or while unverified with a missing, Accepted or
@@ -503,7 +503,7 @@ public sealed partial class ExecutionKernel : IDisposable
         (!operation.Verified &&
             (operation.Record.Receipt is null ||
                 operation.Record.Receipt.Status == ReceiptStatus.Accepted ||
-                operation.Record.Receipt.Status == ReceiptStatus.MutationUnknown));
+                operation.Record.Receipt.Status == ReceiptStatus.Unknown));
     /// <summary>
     /// Only the current operation per instrument is consulted, not every journaled one.
     /// </summary>
@@ -521,7 +521,7 @@ public sealed partial class ExecutionKernel : IDisposable
     private bool ModeConfigurationFence(InstrumentKey instrument)
     {
         foreach (var operation in currentConfiguration.Values)
-            if (operation.Record.Intent.Operation != AccountConfigurationOperation.Leverage &&
+            if (operation.Record.Intent.Operation != AccountConfigurationOperation.SetLeverage &&
                 ConfigurationAffects(operation.Record.Intent, instrument) &&
                 ConfigurationUnresolved(operation))
                 return true;
@@ -545,7 +545,7 @@ public sealed partial class ExecutionKernel : IDisposable
                 if (ConfigurationAffects(operation.Record.Intent, instrument) &&
                     (operation.InFlight ||
                         (operation.Record.Intent.Operation !=
-                            AccountConfigurationOperation.Leverage &&
+                            AccountConfigurationOperation.SetLeverage &&
                             ConfigurationUnresolved(operation))))
                     return true;
             return false;
@@ -612,7 +612,7 @@ public sealed partial class ExecutionKernel : IDisposable
     /// </summary>
     private static InstrumentKey? ConfigurationExtent(
         AccountConfigurationIntent intent
-    ) => intent.Capabilities.Scope != AccountConfigurationScope.Account
+    ) => intent.Capabilities.Scope != AccountConfigurationScope.AccountGlobal
             ? intent.Target.Instrument
             : null;
     /// <summary>
@@ -672,7 +672,7 @@ public sealed partial class ExecutionKernel : IDisposable
         IAccountConfigurationTransport port,
         AccountConfigurationIntent intent
     ) =>
-        intent.Operation == AccountConfigurationOperation.Leverage
+        intent.Operation == AccountConfigurationOperation.SetLeverage
             ? port.GetAccountConfigurationCapabilities(
                 intent.Target,
                 intent.PositionMode)
@@ -707,7 +707,7 @@ public sealed partial class ExecutionKernel : IDisposable
                     identity.NativePositionBinding !=
                         evidence.NativePositionBinding ||
                     (identity.Coverage !=
-                        PositionProtectionCoverage.PositionWide &&
+                        PositionProtectionCoverage.NativeWholePosition &&
                         identity.NativeOrderId != evidence.NativeId)))
                 continue;
             if (!identity.Target.Equals(intent.Target) ||

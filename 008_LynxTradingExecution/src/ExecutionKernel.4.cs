@@ -39,54 +39,54 @@ namespace Lynx.Trading.Execution
             if (mutationReadiness == null ||
                 !mutationReadiness.Matches(i.Capabilities) ||
                 !mutationReadiness.Ready(clock.MonotonicMilliseconds))
-                return ExecutionError.CapabilityUnproven;
+                return ExecutionError.Unsupported;
             // Any nonzero quantity blocks, long or short; a position entry with zero quantity
             // passes.
             foreach (var p in positions)
                 if (ConfigurationAffects(i, p.Key.Instrument) &&
                     p.Value.Quantity != 0m)
-                    return ExecutionError.RecoveryRequired;
+                    return ExecutionError.Conflict;
             foreach (var o in orders.Values)
                 if (ConfigurationAffects(i, o.Target.Instrument) &&
                     (!new ExecutionOrderView(o).Terminal || o.RecoveryRequired))
-                    return ExecutionError.RecoveryRequired;
+                    return ExecutionError.Conflict;
             // A command passes only when Rejected, or when Accepted and its order is known and
             // terminal; no receipt, Authorized, or Accepted with a missing order all block.
             foreach (var op in operations.Values)
                 if (ConfigurationAffects(i, op.Command.Id.Instrument) &&
                     (op.Receipt == null ||
-                    op.Receipt.Status == ReceiptStatus.Authorized ||
+                    op.Receipt.Status == ReceiptStatus.Unknown ||
                     (op.Receipt.Status == ReceiptStatus.Accepted &&
                     (!orders.TryGetValue(op.Command.Target, out var order) ||
                     !new ExecutionOrderView(order).Terminal))))
-                    return ExecutionError.RecoveryRequired;
+                    return ExecutionError.Conflict;
             // An Authorized protection receipt means the send may have happened, so it passes only
             // once its removal is proven.
             foreach (var p in protectionOperations.Values)
                 if (ConfigurationAffects(i, p.Record.Intent.Target.Instrument) &&
                     (p.InFlight || p.Record.Receipt == null ||
-                    (p.Record.Receipt.Status == ReceiptStatus.Authorized &&
+                    (p.Record.Receipt.Status == ReceiptStatus.Unknown &&
                     !ConfigurationProtectionRemovalProven(p))))
-                    return ExecutionError.RecoveryRequired;
+                    return ExecutionError.Conflict;
             // Only Accepted current protection is checked here; it blocks until its removal is
             // proven.
             foreach (var p in currentProtection.Values)
                 if (ConfigurationAffects(i, p.Record.Intent.Target.Instrument) &&
                     p.Record.Receipt?.Status == ReceiptStatus.Accepted &&
                     !ConfigurationProtectionRemovalProven(p))
-                    return ExecutionError.RecoveryRequired;
+                    return ExecutionError.Conflict;
             // Protection seen on the exchange blocks unless the observation says removed or
             // removal is separately proven.
             foreach (var p in observedProtection.Values)
                 if (ConfigurationAffects(i, p.Observation.Identity.Target.Instrument) &&
                     !p.Observation.Removed &&
                     !ObservationRemovalProven(p.Observation.Identity))
-                    return ExecutionError.RecoveryRequired;
+                    return ExecutionError.Conflict;
             foreach (var s in strategies.Values)
                 if (ConfigurationAffects(i, s.Record.Registration.Target.Instrument) &&
                     s.Record.Phase != StrategyPhase.Stopped &&
-                    s.Record.Phase != StrategyPhase.Quarantined)
-                    return ExecutionError.RecoveryRequired;
+                    s.Record.Phase != StrategyPhase.ReviewRequired)
+                    return ExecutionError.Conflict;
             return ExecutionError.None;
         }
 
@@ -98,7 +98,7 @@ namespace Lynx.Trading.Execution
             // Null is reported as InvalidOrder here, whereas SubmitAccountConfigurationAsync
             // throws for null.
             lock (gate)
-                return i == null ? ExecutionError.InvalidOrder :
+                return i == null ? ExecutionError.InvalidPlan :
                     ValidateConfiguration(i);
         }
 
@@ -111,54 +111,54 @@ namespace Lynx.Trading.Execution
         private ExecutionError ValidateConfiguration(
             AccountConfigurationIntent i)
         {
-            if (stopped || admissionClosed) return ExecutionError.OwnershipLost;
+            if (stopped || admissionClosed) return ExecutionError.SessionChanged;
             if (!i.Id.Context.Equals(transport.Context) ||
                 i.Generation != generation)
-                return ExecutionError.OperatorActionRequired;
+                return ExecutionError.NotReady;
             // A deadline equal to now is already expired; for example, a deadline of 5000 with the
             // clock at 5000 gives Timeout.
             if (i.DeadlineMilliseconds <= clock.MonotonicMilliseconds)
-                return ExecutionError.Timeout;
+                return ExecutionError.Expired;
             if (sessionPermission == null ||
                 !sessionPermission.AllowsWrite(clock.MonotonicMilliseconds))
-                return ExecutionError.OwnershipLost;
+                return ExecutionError.SessionChanged;
             // Both the transport and the journal must implement the configuration interfaces; the
             // later direct casts in submit, dispatch and evidence handling rely on this check
             // having passed.
             var config = transport as IAccountConfigurationTransport;
             if (config == null ||
                 !(journal is IAccountConfigurationJournal))
-                return ExecutionError.CapabilityUnproven;
+                return ExecutionError.Unsupported;
             // A null capability snapshot, an unsupported operation or limits that differ from
             // those the intent was built with all count as unproven.
             var c = ConfigurationCapabilities(config, i);
             if (c == null ||
                 !c.Supports(i.Operation) ||
                 !SameConfigurationLimits(i.Capabilities, c))
-                return ExecutionError.CapabilityUnproven;
+                return ExecutionError.Unsupported;
             if (c.DeadlineMilliseconds <= clock.MonotonicMilliseconds ||
                 c.Generation != generation)
-                return ExecutionError.OwnershipLost;
+                return ExecutionError.SessionChanged;
             // A missing requested leverage reaches AllowsLeverage as 0.
             if (i.Operation ==
-                AccountConfigurationOperation.SetInstrumentLeverage &&
+                AccountConfigurationOperation.SetLeverage &&
                 !c.AllowsLeverage(i.RequestedLeverage.GetValueOrDefault()))
-                return ExecutionError.InvalidOrder;
+                return ExecutionError.InvalidPlan;
             // The target position must be known, belong to the current generation and not be
             // expired.
             if (!positions.TryGetValue(i.Target,
                 out var position) ||
                 position.Generation != generation ||
                 position.DeadlineMilliseconds <= clock.MonotonicMilliseconds)
-                return ExecutionError.OwnershipLost;
+                return ExecutionError.SessionChanged;
             // A mode or revision mismatch means the position changed after the intent was built.
             if (position.PositionMode != i.PositionMode ||
                 position.Revision != i.PositionRevision)
-                return ExecutionError.OwnershipChanged;
+                return ExecutionError.PositionChanged;
             // Any in-flight order command or protection send blocks every configuration change,
             // whatever its instrument.
             if (inFlight.Count != 0 || protectionInFlight != 0)
-                return ExecutionError.RecoveryRequired;
+                return ExecutionError.Conflict;
             // The intent's own id is skipped, so checking the same intent again inside the
             // authorization callback does not fence itself. Overlap is tested in both directions
             // because the two intents may cover different extents.
@@ -169,9 +169,9 @@ namespace Lynx.Trading.Execution
                     i.Target.Instrument) ||
                     ConfigurationAffects(i,
                     op.Record.Intent.Target.Instrument)))
-                    return ExecutionError.RecoveryRequired;
+                    return ExecutionError.Conflict;
             // Leverage changes skip the mode checks entirely.
-            if (i.Operation != AccountConfigurationOperation.SetInstrumentLeverage)
+            if (i.Operation != AccountConfigurationOperation.SetLeverage)
             {
                 var modeResult = ValidateModeMutation(i);
                 if (modeResult != ExecutionError.None) return modeResult;
@@ -198,30 +198,30 @@ namespace Lynx.Trading.Execution
                 // An exception from validation becomes CapabilityUnproven instead of escaping the
                 // lock.
                 try { validation = ValidateConfiguration(intent); }
-                catch { validation = ExecutionError.CapabilityUnproven; }
+                catch { validation = ExecutionError.Unsupported; }
                 // An id already used by an order, command or protection forces RecoveryRequired,
                 // even if validation passed.
                 if (operations.ContainsKey(intent.Id) ||
                     orders.ContainsKey(intent.Id) ||
                     protectionOperations.ContainsKey(intent.Id))
-                    validation = ExecutionError.RecoveryRequired;
+                    validation = ExecutionError.Conflict;
                 // The limit counts all three command kinds together. With capacity 100, 60
                 // configurations, 30 commands and 10 protections give 100 and the intent is
                 // refused.
                 if (configurations.Count + operations.Count +
                     protectionOperations.Count >= commandCapacity)
-                    validation = ExecutionError.OwnershipLost;
+                    validation = ExecutionError.SessionChanged;
                 // These rejections are never added to configurations, so the same id is evaluated
                 // afresh later. Cancellation is reported as OwnershipLost and replaces the
                 // validation reason.
                 if (validation != ExecutionError.None || cancellation.IsCancellationRequested)
                     return Task.FromResult(new DispatchReceipt(
-                        intent.Id, ReceiptStatus.Rejected,
-                        cancellation.IsCancellationRequested ? ExecutionError.OwnershipLost : validation,
+                        intent.Id, ReceiptStatus.NotSent,
+                        cancellation.IsCancellationRequested ? ExecutionError.SessionChanged : validation,
                         null, null, null));
                 op = new ConfigurationOperation(
                     new AccountConfigurationRecord(
-                    intent, JournalCheckpoint.Received, null, null),
+                    intent, JournalCheckpoint.Reserved, null, null),
                     clock.UtcNow);
                 try
                 {
@@ -230,7 +230,7 @@ namespace Lynx.Trading.Execution
                     // registered in memory.
                     if (!configurationJournal.TryReserveAccountConfiguration(intent))
                         return Task.FromResult(new DispatchReceipt(
-                            intent.Id, ReceiptStatus.Rejected, ExecutionError.RecoveryRequired,
+                            intent.Id, ReceiptStatus.NotSent, ExecutionError.Conflict,
                             null, null, null));
                     // Registered before the Declared commit, so a commit failure below leaves a
                     // Finished, rejected operation under this id.
@@ -247,7 +247,7 @@ namespace Lynx.Trading.Execution
                         currentConfiguration.Remove(key);
                     currentConfiguration[intent.Target.Instrument] = op;
                     op.Record = new AccountConfigurationRecord(intent,
-                        JournalCheckpoint.Declared, null, null);
+                        JournalCheckpoint.Dispatching, null, null);
                     configurationJournal.CommitAccountConfiguration(op.Record);
                     // InFlight and the counter are set only after Declared is committed; the catch
                     // path never increments, so the decrement in DispatchConfiguration stays
@@ -260,9 +260,9 @@ namespace Lynx.Trading.Execution
                     // The failure is resolved at once as PersistenceUnavailable and nothing is
                     // sent.
                     releasePersistenceFault = true;
-                    var f = new DispatchReceipt(intent.Id, ReceiptStatus.Rejected,
-                        ExecutionError.PersistenceUnavailable, null, null, null);
-                    op.Record = new AccountConfigurationRecord(intent, JournalCheckpoint.Finished, f, null);
+                    var f = new DispatchReceipt(intent.Id, ReceiptStatus.NotSent,
+                        ExecutionError.JournalUnavailable, null, null, null);
+                    op.Record = new AccountConfigurationRecord(intent, JournalCheckpoint.Completed, f, null);
                     op.Completion.TrySetResult(f);
                     return op.Completion.Task;
                 }
@@ -288,8 +288,8 @@ namespace Lynx.Trading.Execution
                         {
                             // A second invocation is refused, so a transport can obtain
                             // authorization at most once per operation.
-                            if (op.Authorized) return ExecutionError.RecoveryRequired;
-                            if (cancellation.IsCancellationRequested) return ExecutionError.OwnershipLost;
+                            if (op.Authorized) return ExecutionError.Conflict;
+                            if (cancellation.IsCancellationRequested) return ExecutionError.SessionChanged;
                             var v = ValidateConfiguration(op.Record.Intent);
                             if (v == ExecutionError.None)
                             {
@@ -306,20 +306,20 @@ namespace Lynx.Trading.Execution
                 // happened; an unauthorized one becomes Rejected with InvalidOrder.
                 if (result == null || !result.CommandId.Equals(op.Record.Intent.Id) ||
                     !Enum.IsDefined(typeof(ReceiptStatus), result.Status) ||
-                    (!op.Authorized && result.Status != ReceiptStatus.Rejected))
+                    (!op.Authorized && result.Status != ReceiptStatus.NotSent))
                     result = new DispatchReceipt(op.Record.Intent.Id,
-                        op.Authorized ? ReceiptStatus.Authorized : ReceiptStatus.Rejected,
-                        op.Authorized ? ExecutionError.OutcomeUnknown :
-                        ExecutionError.InvalidOrder, null, null, null);
+                        op.Authorized ? ReceiptStatus.Unknown : ReceiptStatus.NotSent,
+                        op.Authorized ? ExecutionError.TransportAmbiguous :
+                        ExecutionError.InvalidPlan, null, null, null);
             }
             catch
             {
                 // A throwing transport is handled the same way, except that an unauthorized
                 // operation is reported as OwnershipLost.
                 result = new DispatchReceipt(op.Record.Intent.Id,
-                    op.Authorized ? ReceiptStatus.Authorized : ReceiptStatus.Rejected,
-                    op.Authorized ? ExecutionError.OutcomeUnknown :
-                    ExecutionError.OwnershipLost, null, null, null);
+                    op.Authorized ? ReceiptStatus.Unknown : ReceiptStatus.NotSent,
+                    op.Authorized ? ExecutionError.TransportAmbiguous :
+                    ExecutionError.SessionChanged, null, null, null);
             }
             lock (gate)
             {
@@ -329,7 +329,7 @@ namespace Lynx.Trading.Execution
                     // ApplyConfigurationEvidence needs an Accepted or Authorized receipt already
                     // recorded.
                     var finished = new AccountConfigurationRecord(op.Record.Intent,
-                        JournalCheckpoint.Finished, result, null);
+                        JournalCheckpoint.Completed, result, null);
                     ((IAccountConfigurationJournal)journal)
                         .CommitAccountConfiguration(finished);
                     op.Record = finished;
@@ -346,10 +346,10 @@ namespace Lynx.Trading.Execution
                     releasePersistenceFault = true;
                     op.Verified = false;
                     op.Record = new AccountConfigurationRecord(op.Record.Intent,
-                        JournalCheckpoint.Finished,
+                        JournalCheckpoint.Completed,
                         new DispatchReceipt(op.Record.Intent.Id,
-                        op.Authorized ? ReceiptStatus.Authorized : ReceiptStatus.Rejected,
-                        ExecutionError.PersistenceUnavailable, null, null, null), null);
+                        op.Authorized ? ReceiptStatus.Unknown : ReceiptStatus.NotSent,
+                        ExecutionError.JournalUnavailable, null, null, null), null);
                 }
                 // Both paths clear InFlight and decrement the counter before completing, so
                 // continuations see a settled operation.
@@ -374,7 +374,7 @@ namespace Lynx.Trading.Execution
                 e.Proves(op.Record.Intent) &&
                 e.Generation == generation &&
                 e.DeadlineMilliseconds > clock.MonotonicMilliseconds &&
-                (e.Authority == OrderEvidenceAuthority.None
+                (e.Authority == OrderEvidenceAuthority.AuthoritativeQuery
                     ? e.ObservedAt >= op.EvidenceAfter
                     : (e.SourceTime.HasValue &&
                     e.SourceTime.Value >= op.EvidenceAfter)) &&
@@ -394,7 +394,7 @@ namespace Lynx.Trading.Execution
             if (!ConfigurationEvidenceValid(op, e) ||
                 op.Record.Receipt == null ||
                 (op.Record.Receipt.Status != ReceiptStatus.Accepted &&
-                op.Record.Receipt.Status != ReceiptStatus.Authorized))
+                op.Record.Receipt.Status != ReceiptStatus.Unknown))
                 return false;
             var previous = op.Record.Evidence;
             // A switch between two known margin modes invalidates dependents; Unknown on either
@@ -410,7 +410,7 @@ namespace Lynx.Trading.Execution
                 // The journal is written before memory changes; on failure the earlier record
                 // stays and Verified is cleared.
                 var verified = new AccountConfigurationRecord(
-                    op.Record.Intent, JournalCheckpoint.Finished,
+                    op.Record.Intent, JournalCheckpoint.Completed,
                     op.Record.Receipt, e);
                 ((IAccountConfigurationJournal)journal)
                     .CommitAccountConfiguration(verified);
@@ -486,7 +486,7 @@ namespace Lynx.Trading.Execution
                         clock.MonotonicMilliseconds &&
                         evidence.Scope == i.Capabilities.Scope &&
                         evidence.NativeBinding == i.Capabilities.NativeBinding &&
-                        (evidence.Authority == OrderEvidenceAuthority.None
+                        (evidence.Authority == OrderEvidenceAuthority.AuthoritativeQuery
                             ? evidence.ObservedAt >= op.EvidenceAfter
                             : (evidence.SourceTime.HasValue &&
                               evidence.SourceTime.Value >= op.EvidenceAfter)) &&
@@ -551,21 +551,21 @@ namespace Lynx.Trading.Execution
                     // proof needs recovery, other evidence is stale, and the rest is unverified.
                     // For example, Accepted with expired evidence gives Stale, while Authorized
                     // with the same evidence gives RecoveryRequired.
-                    var status = op.InFlight ? AccountConfigurationStatus.InFlight :
+                    var status = op.InFlight ? AccountConfigurationStatus.Pending :
+                        record.Receipt?.Status == ReceiptStatus.NotSent ?
+                        AccountConfigurationStatus.NotSent :
                         record.Receipt?.Status == ReceiptStatus.Rejected ?
                         AccountConfigurationStatus.Rejected :
-                        record.Receipt?.Status == ReceiptStatus.Unknown ?
-                        AccountConfigurationStatus.Unknown :
                         op.Verified && record.Evidence != null &&
                         record.Evidence.Generation == generation &&
                         record.Evidence.DeadlineMilliseconds >
                         clock.MonotonicMilliseconds ?
-                        AccountConfigurationStatus.Verified :
-                        record.Receipt?.Status == ReceiptStatus.Authorized ?
-                        AccountConfigurationStatus.RecoveryRequired :
+                        AccountConfigurationStatus.Confirmed :
+                        record.Receipt?.Status == ReceiptStatus.Unknown ?
+                        AccountConfigurationStatus.Unknown :
                         record.Evidence != null ?
                         AccountConfigurationStatus.Stale :
-                        AccountConfigurationStatus.Unverified;
+                        AccountConfigurationStatus.AcceptedPendingEvidence;
                     r.Add(new AccountConfigurationView(record, status, current));
                 }
                 return r.AsReadOnly();
@@ -606,21 +606,21 @@ namespace Lynx.Trading.Execution
                 // becomes Authorized with OutcomeUnknown. Nothing is resent.
                 var receipt = record.Receipt ?? new DispatchReceipt(
                     record.Intent.Id,
-                    record.Checkpoint == JournalCheckpoint.Received
-                        ? ReceiptStatus.Rejected : ReceiptStatus.Authorized,
-                    record.Checkpoint == JournalCheckpoint.Received
-                        ? ExecutionError.Timeout
-                        : ExecutionError.OutcomeUnknown,
+                    record.Checkpoint == JournalCheckpoint.Reserved
+                        ? ReceiptStatus.NotSent : ReceiptStatus.Unknown,
+                    record.Checkpoint == JournalCheckpoint.Reserved
+                        ? ExecutionError.Expired
+                        : ExecutionError.TransportAmbiguous,
                     "Recovered protection never auto-resends.", null, null);
                 op.Record = new PositionProtectionRecord(record.Intent, record.Checkpoint,
                     receipt, record.Evidence, record.Workflow, record.LegacyProof,
                     record.ProtocolFault);
                 // Unfinished records are committed as Finished, with evidence dropped and
                 // LegacyProof false, so the next restart loads them closed.
-                if (record.Checkpoint != JournalCheckpoint.Finished)
+                if (record.Checkpoint != JournalCheckpoint.Completed)
                 {
                     op.Record = new PositionProtectionRecord(record.Intent,
-                        JournalCheckpoint.Finished, receipt, null, record.Workflow,
+                        JournalCheckpoint.Completed, receipt, null, record.Workflow,
                         false, record.ProtocolFault);
                     protectionJournal.CommitProtection(op.Record);
                 }

@@ -31,22 +31,22 @@ namespace Lynx.Trading.Execution {
                     // Refused, Rejected and Unknown map directly, and any other receipt status
                     // counts as Accepted.
                     var status = p.Receipt == null
-                        ? PositionProtectionStatus.Requested
-                        : p.Receipt.Status == ReceiptStatus.Refused ? PositionProtectionStatus.Refused
+                        ? PositionProtectionStatus.Pending
+                        : p.Receipt.Status == ReceiptStatus.NotSent ? PositionProtectionStatus.NotSent
                         : p.Receipt.Status == ReceiptStatus.Rejected ? PositionProtectionStatus.Rejected
                         : p.Receipt.Status == ReceiptStatus.Unknown ? PositionProtectionStatus.Unknown
-                        : PositionProtectionStatus.Accepted;
+                        : PositionProtectionStatus.AcceptedPendingEvidence;
                     if (p.Workflow == PositionProtectionWorkflow.AwaitingCancellation && op.InFlight)
-                        status = PositionProtectionStatus.Cancelling;
-                    if (p.Workflow == PositionProtectionWorkflow.CreatePending && op.InFlight)
-                        status = PositionProtectionStatus.ReplacementWaiting;
+                        status = PositionProtectionStatus.AwaitingCancellation;
+                    if (p.Workflow == PositionProtectionWorkflow.Replacing && op.InFlight)
+                        status = PositionProtectionStatus.Replacing;
                     // A change whose original is Cancelled, or whose create is no longer in flight
                     // without an accepted receipt, has no known outcome and reports
                     // TerminalUnknown.
-                    if (p.Workflow == PositionProtectionWorkflow.Cancelled ||
-                        (p.Workflow == PositionProtectionWorkflow.CreatePending && !op.InFlight &&
+                    if (p.Workflow == PositionProtectionWorkflow.CancelledGap ||
+                        (p.Workflow == PositionProtectionWorkflow.Replacing && !op.InFlight &&
                          p.Receipt?.Status != ReceiptStatus.Accepted))
-                        status = PositionProtectionStatus.TerminalUnknown;
+                        status = PositionProtectionStatus.CancelledGap;
                     var current = false;
                     ProtectionOperation cur;
                     // Only the operation registered for its ProtectionKey is current; an older
@@ -79,9 +79,9 @@ namespace Lynx.Trading.Execution {
                             (p.Evidence.Removed ||
                              positions[p.Intent.Target].Quantity == p.Evidence.CoverageQuantity)
                             ? p.Evidence.Removed
-                                ? PositionProtectionStatus.RemovedVerified
-                                : PositionProtectionStatus.ActiveVerified
-                            : PositionProtectionStatus.StaleOrGapReported;
+                                ? PositionProtectionStatus.Removed
+                                : PositionProtectionStatus.Confirmed
+                            : PositionProtectionStatus.Stale;
                     }
                     // Cancel and replacement children are found by the command IDs stored on the
                     // intent; an ID with no registered operation leaves the reference null.
@@ -92,9 +92,9 @@ namespace Lynx.Trading.Execution {
                         protectionOperations.TryGetValue(p.Intent.ReplacementCommandId.Value, out replacementOp);
                     // finalRemoved means the cancel child reported removal while this protection
                     // is not verified active.
-                    var finalRemoved = cancelOp != null && cancelOp.Record.Evidence?.Removed == true && status != PositionProtectionStatus.ActiveVerified;
+                    var finalRemoved = cancelOp != null && cancelOp.Record.Evidence?.Removed == true && status != PositionProtectionStatus.Confirmed;
                     if (finalRemoved && !op.InFlight && p.Receipt?.Status != ReceiptStatus.Accepted)
-                        status = PositionProtectionStatus.TerminalUnknown;
+                        status = PositionProtectionStatus.CancelledGap;
                     // The last flag reports whether a fresh create may follow the protection gap.
                     result.Add(new PositionProtectionView(p.Intent, p.Receipt, p.Evidence, status,
                         current, verified, finalRemoved, p.Workflow,
@@ -116,7 +116,7 @@ namespace Lynx.Trading.Execution {
         ExecutionError ValidateProtectionChild(PositionProtectionIntent i, ProtectionOperation parent) {
             if (i.ParentId == null || !i.ParentId.Value.Equals(parent.Record.Intent.Id) ||
                 !parent.InFlight || parent.Restored || parent.CancellationProtocolFault)
-                return ExecutionError.Contradictory;
+                return ExecutionError.Conflict;
             var p = parent.Record.Intent;
             var capabilities = ((IPositionProtectionTransport)transport).GetProtectionCapabilities(
                 p.Target.Instrument, p.Role, p.PositionMode);
@@ -125,17 +125,17 @@ namespace Lynx.Trading.Execution {
             // tick.
             if (capabilities == null ||
                 !capabilities.Supports(PositionProtectionAction.Change, p.PositionMode, p.Basis) ||
-                capabilities.ChangeRoute != PositionProtectionRoute.CancelCreateRace ||
+                capabilities.ChangeRoute != PositionProtectionRoute.CancelReplace ||
                 capabilities.Guarantee != p.Guarantee ||
                 capabilities.Coverage != p.Coverage ||
                 capabilities.QuantityStep != p.QuantityStep ||
                 capabilities.TriggerTick != p.TriggerTick)
-                return ExecutionError.IncapableAdapter;
+                return ExecutionError.Unsupported;
             // A cancel child must carry the parent's CancelCommandId and the same previous native
             // ID.
-            if (i.Action == PositionProtectionAction.Cancel) {
+            if (i.Action == PositionProtectionAction.Remove) {
                 if (!p.CancelCommandId.Equals(i.Id) || i.PreviousNativeId != p.PreviousNativeId)
-                    return ExecutionError.InvalidOperation;
+                    return ExecutionError.InvalidPlan;
                 var previous = parent.Previous;
                 // When the parent captured an observed protection, the result depends only on that
                 // check, and the previous-operation comparison below is skipped.
@@ -147,14 +147,14 @@ namespace Lynx.Trading.Execution {
                     previous.Record.Evidence.NativeId != p.PreviousNativeId ||
                     previous.Record.Evidence.CoverageQuantity != p.PreviousRemainingQuantity ||
                     previous.Record.Evidence.Filled != p.PreviousFilled)
-                    return ExecutionError.Contradictory;
+                    return ExecutionError.Conflict;
                 return ExecutionError.None;
             }
             // A create child must be the registered replacement command, and the cancel child must
             // exist.
-            if (i.Action != PositionProtectionAction.Create || !p.ReplacementCommandId.Equals(i.Id) ||
+            if (i.Action != PositionProtectionAction.Set || !p.ReplacementCommandId.Equals(i.Id) ||
                 p.CancelCommandId == null || !protectionOperations.TryGetValue(p.CancelCommandId.Value, out var cancel))
-                return ExecutionError.InvalidOperation;
+                return ExecutionError.InvalidPlan;
             var cancelEvidence = cancel.Record.Evidence;
             // A create is valid only after the cancel child's authoritative final removal. Its
             // quantity is the parent coverage minus the fills since the change began. Example:
@@ -164,7 +164,7 @@ namespace Lynx.Trading.Execution {
                 cancelEvidence.Filled != i.PreviousFilled || cancel.CancellationProtocolFault ||
                 i.CoverageQuantity != p.CoverageQuantity - (cancelEvidence.Filled - p.PreviousFilled) ||
                 i.Trigger != p.Trigger || i.Basis != p.Basis)
-                return ExecutionError.Contradictory;
+                return ExecutionError.Conflict;
             return ExecutionError.None;
         }
 
@@ -201,13 +201,13 @@ namespace Lynx.Trading.Execution {
                     cancel = new PositionProtectionIntent(intent.CancelCommandId.Value,
                         intent.Target, intent.Generation, intent.PositionRevision,
                         intent.CoverageQuantity, intent.PositionMode, intent.Role,
-                        PositionProtectionAction.Cancel, null, intent.PreviousBasis,
+                        PositionProtectionAction.Remove, null, intent.PreviousBasis,
                         intent.PreviousNativeId, intent.DeadlineMilliseconds,
                         clock.UtcNow, intent.SourceTimeFloor, intent.TriggerTick,
-                        intent.QuantityStep, PositionProtectionRoute.DirectCancel,
+                        intent.QuantityStep, PositionProtectionRoute.NativeConditionalCancel,
                         intent.Coverage, intent.Guarantee, intent.Id, null, null,
                         intent.PreviousRemainingQuantity, intent.PreviousFilled, null,
-                        ProtectionCommandPurpose.Standard, intent.ObservedProtection, null);
+                        ProtectionCommandPurpose.ManagePosition, intent.ObservedProtection, null);
                 }
                 var task = SubmitProtection(cancel, cancellation, parent).ConfigureAwait(false);
                 terminal = await task;
@@ -233,12 +233,12 @@ namespace Lynx.Trading.Execution {
                             cancelRecord.Restored || parent.CancellationProtocolFault ||
                             final.Filled < intent.PreviousFilled) {
                             result = new DispatchReceipt(intent.Id, ReceiptStatus.Unknown,
-                                ExecutionError.TerminalUnknown,
+                                ExecutionError.TransportAmbiguous,
                                 "No authoritative final cancellation; replacement not sent.", null);
                         } else {
                             // Cancelled is journaled before admission is checked, so the record
                             // shows the original is gone even when no replacement follows.
-                            SetProtectionWorkflow(parent, PositionProtectionWorkflow.Cancelled);
+                            SetProtectionWorkflow(parent, PositionProtectionWorkflow.CancelledGap);
                             var replacementQuantity = intent.CoverageQuantity - (final.Filled - intent.PreviousFilled);
                             ExecutionPositionObservation position;
                             // A closed admission, a cancelled token, a changed generation or a
@@ -249,7 +249,7 @@ namespace Lynx.Trading.Execution {
                                 intent.Generation != generation ||
                                 clock.MonotonicMilliseconds >= intent.DeadlineMilliseconds) {
                                 result = new DispatchReceipt(intent.Id, ReceiptStatus.Rejected,
-                                    intent.Generation != generation ? ExecutionError.StaleGeneration : ExecutionError.AdmissionClosed,
+                                    intent.Generation != generation ? ExecutionError.SessionChanged : ExecutionError.NotReady,
                                     "Protection cancelled; replacement admission closed.", null);
                             } else if (replacementQuantity <= 0m || !positions.TryGetValue(intent.Target, out position) ||
                                 position.Quantity != replacementQuantity || position.PositionMode != intent.PositionMode ||
@@ -262,7 +262,7 @@ namespace Lynx.Trading.Execution {
                                 // the intent's revision, which shows the position data already
                                 // include those fills.
                                 result = new DispatchReceipt(intent.Id, ReceiptStatus.Rejected,
-                                    ExecutionError.CapabilityUnavailable,
+                                    ExecutionError.NativeRejected,
                                     "Protection cancelled; current position cannot authorize replacement.", null);
                             } else {
                                 // The replacement takes the live generation and position revision,
@@ -272,16 +272,16 @@ namespace Lynx.Trading.Execution {
                                 replacement = new PositionProtectionIntent(intent.ReplacementCommandId.Value,
                                     intent.Target, generation, position.Revision,
                                     replacementQuantity, position.PositionMode, intent.Role,
-                                    PositionProtectionAction.Create, intent.Trigger, intent.Basis, null,
+                                    PositionProtectionAction.Set, intent.Trigger, intent.Basis, null,
                                     intent.DeadlineMilliseconds, clock.UtcNow, final.SourceTime,
                                     intent.TriggerTick, intent.QuantityStep,
-                                    PositionProtectionRoute.DirectCreate, intent.Coverage,
+                                    PositionProtectionRoute.NativeConditionalCreate, intent.Coverage,
                                     intent.Guarantee, intent.Id, null, null,
                                     0m, final.Filled, null,
-                                    ProtectionCommandPurpose.Standard, null, null);
+                                    ProtectionCommandPurpose.ManagePosition, null, null);
                                 // CreatePending is committed before the create is submitted
                                 // outside the lock.
-                                SetProtectionWorkflow(parent, PositionProtectionWorkflow.CreatePending);
+                                SetProtectionWorkflow(parent, PositionProtectionWorkflow.Replacing);
                             }
                         }
                     }
@@ -291,7 +291,7 @@ namespace Lynx.Trading.Execution {
                         // A Refused replacement is reported as Rejected on the parent, and the
                         // replacement's native order ID is carried through.
                         result = new DispatchReceipt(intent.Id,
-                            replacementReceipt.Status == ReceiptStatus.Refused
+                            replacementReceipt.Status == ReceiptStatus.NotSent
                                 ? ReceiptStatus.Rejected : replacementReceipt.Status,
                             replacementReceipt.Error,
                             "Original protection cancelled; replacement: " + replacementReceipt.Reason,
@@ -300,23 +300,23 @@ namespace Lynx.Trading.Execution {
                         // any other outcome leaves it Cancelled.
                         lock (gate) SetProtectionWorkflow(parent,
                             replacementReceipt.Status == ReceiptStatus.Accepted
-                                ? PositionProtectionWorkflow.ReplacementVerified
-                                : PositionProtectionWorkflow.Cancelled);
+                                ? PositionProtectionWorkflow.ReplacementAccepted
+                                : PositionProtectionWorkflow.CancelledGap);
                     }
                 }
             } catch {
                 // Any exception, including a failed journal commit, resolves the change as Unknown
                 // with PersistenceFault.
                 result = new DispatchReceipt(intent.Id, ReceiptStatus.Unknown,
-                    ExecutionError.PersistenceFault, "Protection workflow requires recovery; never replay.", null);
+                    ExecutionError.JournalUnavailable, "Protection workflow requires recovery; never replay.", null);
             }
             lock (gate) {
                 // This fallback covers any path that left result unset.
-                result = result ?? new DispatchReceipt(intent.Id, ReceiptStatus.Unknown, ExecutionError.TerminalUnknown);
+                result = result ?? new DispatchReceipt(intent.Id, ReceiptStatus.Unknown, ExecutionError.TransportAmbiguous);
                 try {
                     // The resolved record drops the evidence and keeps the current workflow and
                     // fault flag.
-                    var committed = new PositionProtectionRecord(intent, JournalCheckpoint.ReductionResolved,
+                    var committed = new PositionProtectionRecord(intent, JournalCheckpoint.Completed,
                         result, null, parent.Record.Workflow, false, parent.CancellationProtocolFault);
                     ((IPositionProtectionJournal)journal).CommitProtection(committed);
                     parent.Record = committed;
@@ -328,8 +328,8 @@ namespace Lynx.Trading.Execution {
                 } catch {
                     // If the journal write fails, the in-memory record alone becomes Unknown with
                     // PersistenceFault.
-                    parent.Record = new PositionProtectionRecord(intent, JournalCheckpoint.ReductionResolved,
-                        new DispatchReceipt(intent.Id, ReceiptStatus.Unknown, ExecutionError.PersistenceFault),
+                    parent.Record = new PositionProtectionRecord(intent, JournalCheckpoint.Completed,
+                        new DispatchReceipt(intent.Id, ReceiptStatus.Unknown, ExecutionError.JournalUnavailable),
                         null, parent.Record.Workflow, false, parent.CancellationProtocolFault);
                 }
                 // The in-flight count is released and the previous protection is restored before
@@ -355,11 +355,24 @@ namespace Lynx.Trading.Execution {
                 var evidence = await finalProtectionQuery.QueryProtectionAsync(
                     cancel, cancel.Generation, cancellation).ConfigureAwait(false);
                 if (cancellation.IsCancellationRequested || evidence == null ||
-                    evidence.Authority != OrderEvidenceAuthority.Authoritative ||
+                    evidence.Authority != OrderEvidenceAuthority.AuthoritativeQuery ||
                     evidence.ObservedAt < started || !evidence.FinalCumulativeQuantity)
                     return;
                 ReconcileProtection(evidence);
             } catch { }
+        }
+
+        /// <summary>
+        /// Waits for the final state of a cancel child, like the amend wait: the transport is
+        /// queried only while the wait is open and a protection query exists, the waiters are then
+        /// signalled, and the result is whatever completes FinalCancellation.
+        /// </summary>
+        private async Task WaitForProtectionCancellation(ProtectionOperation parent,
+            PositionProtectionIntent cancel, CancellationToken cancellation) {
+            if (!parent.FinalCancellation.Task.IsCompleted && finalProtectionQuery != null)
+                await QueryFinalProtection(parent, cancel, cancellation).ConfigureAwait(false);
+            lock (gate) SignalProtectionWaiters();
+            await parent.FinalCancellation.Task.ConfigureAwait(false);
         }
 
         /// <summary>
@@ -371,7 +384,7 @@ namespace Lynx.Trading.Execution {
         private void SignalProtectionWaiters() {
             foreach (var op in protectionOrder) {
                 if (!op.InFlight) continue;
-                if (op.Record.Intent.Route != PositionProtectionRoute.CancelCreateRace)
+                if (op.Record.Intent.Route != PositionProtectionRoute.CancelReplace)
                     continue;
                 if (admissionClosed || op.Restored || op.Record.Intent.Generation != generation ||
                     clock.MonotonicMilliseconds >= op.Record.Intent.DeadlineMilliseconds ||
@@ -408,7 +421,7 @@ namespace Lynx.Trading.Execution {
                 // A parent that already resolved as Unknown is moved to Cancelled once the cancel
                 // reports removal; journal failures are ignored here.
                 if (!parent.InFlight && parent.Record.Receipt?.Status == ReceiptStatus.Unknown && child.Record.Evidence.Removed) {
-                    try { SetProtectionWorkflow(parent, PositionProtectionWorkflow.Cancelled); }
+                    try { SetProtectionWorkflow(parent, PositionProtectionWorkflow.CancelledGap); }
                     catch { }
                 }
                 return;
@@ -417,7 +430,7 @@ namespace Lynx.Trading.Execution {
             // Unknown receipt.
             if (p.ReplacementCommandId != null &&
                 p.ReplacementCommandId.Value.Equals(child.Record.Intent.Id) &&
-                parent.Record.Checkpoint == JournalCheckpoint.ReductionResolved &&
+                parent.Record.Checkpoint == JournalCheckpoint.Completed &&
                 (parent.Record.Receipt.Status == ReceiptStatus.Accepted ||
                  parent.Record.Receipt.Status == ReceiptStatus.Unknown)) {
                 // Replacement evidence that names the native order meant to be cancelled marks a
@@ -445,7 +458,7 @@ namespace Lynx.Trading.Execution {
             if (op.Parent != null) {
                 op.Parent.CancellationProtocolFault = true;
                 op.Parent.Restored = true;
-                try { SetProtectionWorkflow(op.Parent, PositionProtectionWorkflow.Cancelled); }
+                try { SetProtectionWorkflow(op.Parent, PositionProtectionWorkflow.CancelledGap); }
                 catch { }
                 op.Parent.FinalCancellation.TrySetResult(false);
             }
@@ -461,7 +474,7 @@ namespace Lynx.Trading.Execution {
                 ProtectionOperation op;
                 if (!protectionOperations.TryGetValue(commandId, out op)) return null;
                 var p = op.Record.Intent;
-                if (p.Route == PositionProtectionRoute.CancelCreateRace) {
+                if (p.Route == PositionProtectionRoute.CancelReplace) {
                     if (p.ReplacementCommandId != null && protectionOperations.TryGetValue(
                         p.ReplacementCommandId.Value, out var repl) &&
                         (repl.Record.Receipt?.Status == ReceiptStatus.Accepted ||
@@ -484,7 +497,7 @@ namespace Lynx.Trading.Execution {
             var p = op.Record.Intent;
             if (op.InFlight || op.CancellationProtocolFault ||
                 op.Record.Receipt?.Status != ReceiptStatus.Rejected ||
-                p.Route != PositionProtectionRoute.CancelCreateRace)
+                p.Route != PositionProtectionRoute.CancelReplace)
                 return false;
             if (p.CancelCommandId == null ||
                 !protectionOperations.TryGetValue(p.CancelCommandId.Value, out var cancel) ||
@@ -494,7 +507,7 @@ namespace Lynx.Trading.Execution {
                 return false;
             if (p.ReplacementCommandId != null &&
                 protectionOperations.TryGetValue(p.ReplacementCommandId.Value, out var replacement))
-                return replacement.Record.Receipt?.Status == ReceiptStatus.Refused ||
+                return replacement.Record.Receipt?.Status == ReceiptStatus.NotSent ||
                     replacement.Record.Receipt?.Status == ReceiptStatus.Rejected;
             return true;
         }

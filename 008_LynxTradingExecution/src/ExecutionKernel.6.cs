@@ -33,9 +33,9 @@ namespace Lynx.Trading.Execution
             // passes one or asks to clear it, and a WaitingForFill phase becomes Stopping.
             if (ChaseEntryStopRequested(s) && position == null)
             {
-                action = StrategyAction.Close;
+                action = StrategyAction.StopEntry;
                 if (!clearPending && !pending.HasValue) pending = s.Record.PendingCommandId;
-                if (phase == StrategyPhase.WaitingForFill) phase = StrategyPhase.Stopping;
+                if (phase == StrategyPhase.Chasing) phase = StrategyPhase.Stopped;
             }
             StrategyRecord next = CopyStrategy(s.Record, phase, reason, action, pending, entry, elapsed, best,
                 initialTake, stop, take, position, stopId, takeId);
@@ -74,10 +74,10 @@ namespace Lynx.Trading.Execution
                     foreach (StrategyState state in strategies.Values)
                     {
                         if (state.Record.Registration.Target.Instrument.Equals(e.Instrument) &&
-                            state.Record.Phase != StrategyPhase.Terminal && state.Record.Phase != StrategyPhase.Abandoned &&
-                            state.Record.Phase != StrategyPhase.Cancelled)
+                            state.Record.Phase != StrategyPhase.Completed && state.Record.Phase != StrategyPhase.Unknown &&
+                            state.Record.Phase != StrategyPhase.ReviewRequired)
                         {
-                            SaveStrategy(state, StrategyPhase.Stopping, "Market evidence source changed.", state.Record.Action,
+                            SaveStrategy(state, StrategyPhase.Stopped, "Market evidence source changed.", state.Record.Action,
                                 state.Record.PendingCommandId);
                         }
                     }
@@ -164,40 +164,40 @@ namespace Lynx.Trading.Execution
             lock (gate)
             {
                 if (stopped || admissionClosed || registration == null || registration.Generation != generation || !registration.Target.Context.Equals(transport.Context))
-                    return new StrategyStepResult(null, ExecutionError.AdmissionClosed, null, null);
+                    return new StrategyStepResult(null, ExecutionError.SessionChanged, null, null);
                 if (ModeConfigurationFence(registration.Target.Instrument))
-                    return new StrategyStepResult(null, ExecutionError.ConfigurationConflict, null, null);
+                    return new StrategyStepResult(null, ExecutionError.Conflict, null, null);
                 if (!(journal is IExecutionStrategyJournal durable))
-                    return new StrategyStepResult(null, ExecutionError.UnsupportedPrimitive, null, null);
+                    return new StrategyStepResult(null, ExecutionError.Unsupported, null, null);
                 // Terminal strategies still block a new registration on the same target; only
                 // Cancelled and Abandoned ones free it.
                 foreach (StrategyState existing in strategies.Values)
                 {
                     if (existing.Record.Registration.Target.Equals(registration.Target) &&
-                        existing.Record.Phase != StrategyPhase.Cancelled && existing.Record.Phase != StrategyPhase.Abandoned)
+                        existing.Record.Phase != StrategyPhase.ReviewRequired && existing.Record.Phase != StrategyPhase.Unknown)
                     {
                         return new StrategyStepResult(new StrategyView(existing.Record, true),
-                            ExecutionError.ConfigurationConflict, null, null);
+                            ExecutionError.Conflict, null, null);
                     }
                 }
                 StrategySettings s = registration.Settings;
                 decimal chaseStop = default;
-                if (s.Kind == StrategyKind.ChaseEntry)
+                if (s.Kind == StrategyKind.Chase)
                 {
                     // The entry must be a new order whose limit policy matches the chase policy:
                     // Deadline requires DeadlineBound, and any other chase policy requires
                     // MarketableResidualRest.
-                    if (entry == null || entry.Primitive != ExecutionPrimitive.NewOrder || entry.LimitExecutionPolicy !=
-                        (s.ChasePolicy == StrategyChaseExecutionPolicy.Deadline
-                            ? ExecutionPolicy.DeadlineBound : ExecutionPolicy.MarketableResidualRest))
+                    if (entry == null || entry.Primitive != ExecutionPrimitive.Limit || entry.LimitExecutionPolicy !=
+                        (s.ChasePolicy == StrategyChaseExecutionPolicy.MakerOnly
+                            ? LimitExecutionPolicy.PostOnly : LimitExecutionPolicy.Gtc))
                     {
-                        return new StrategyStepResult(null, ExecutionError.UnsupportedPrimitive, null, null);
+                        return new StrategyStepResult(null, ExecutionError.Unsupported, null, null);
                     }
                     if (!strategyMarkets.TryGetValue(registration.Target.Instrument, out StrategyMarketEvidence market) ||
                         market.DeadlineMilliseconds <= clock.MonotonicMilliseconds || !market.Bid.HasValue ||
                         !market.Ask.HasValue)
                     {
-                        return new StrategyStepResult(null, ExecutionError.PendingExecutionFact, null, null);
+                        return new StrategyStepResult(null, ExecutionError.NotReady, null, null);
                     }
                     // Example: a long target with ask 100 and ChaseMaximumRisePercent 2 gives 100
                     // × (1 − 0.02) = 98. A short target with bid 100 gives 102.
@@ -207,12 +207,12 @@ namespace Lynx.Trading.Execution
                     // The entry must be marketable at registration: a long price at or above the
                     // ask, a short price at or below the bid.
                     if (registration.Target.Side == PositionSide.Long ? entry.Price < market.Ask.Value :
-                        entry.Price > market.Bid.Value) return new StrategyStepResult(null, ExecutionError.SpecificationMismatch, null, null);
+                        entry.Price > market.Bid.Value) return new StrategyStepResult(null, ExecutionError.InvalidPlan, null, null);
                 }
                 StrategyRegistration durableRegistration = registration;
                 long durableGeneration = 1;
-                StrategyPhase initialPhase = s.Kind == StrategyKind.PositionManagement ? StrategyPhase.PositionAttached :
-                    s.Kind == StrategyKind.ChaseEntry ? StrategyPhase.WaitingForFill : StrategyPhase.WaitingForPosition;
+                StrategyPhase initialPhase = s.Kind == StrategyKind.DynamicExit ? StrategyPhase.Active :
+                    s.Kind == StrategyKind.Chase ? StrategyPhase.Chasing : StrategyPhase.WaitingEntry;
                 StrategyAction initialAction = StrategyAction.None;
                 OrderKey? durableEntry = registration.EntryCommandId;
                 decimal durableChaseStop = chaseStop;
@@ -224,12 +224,12 @@ namespace Lynx.Trading.Execution
                 StrategyRecord durableRecord = new StrategyRecord(durableRegistration, durableGeneration,
                     initialPhase, initialAction, null, durableEntry, 0, 0m, 0m, 0m, 0m, durableChaseStop,
                     null, durablePosition, durableStop, durableTake, 0);
-                if (s.Kind == StrategyKind.PositionManagement)
+                if (s.Kind == StrategyKind.DynamicExit)
                 {
                     // Position management cannot start until its initial position evidence matches
                     // the engine's live capture.
                     if (!StrategyPositionReady(registration.InitialPosition))
-                        return new StrategyStepResult(null, ExecutionError.PendingExecutionFact, null, null);
+                        return new StrategyStepResult(null, ExecutionError.NotReady, null, null);
                     // A stop is captured only for trailing, and a take only when decay is on
                     // without a manual take profit. A role that is not needed may have an
                     // unverified or missing identity.
@@ -237,16 +237,16 @@ namespace Lynx.Trading.Execution
                     bool needsTakeCapture = s.Decay && !s.ManualTakeProfit;
                     ProtectionObservation observedStop = null;
                     ProtectionObservation observedTake = null;
-                    if (((needsStopCapture && !StrategyRole(registration.Target, PositionProtectionRole.Stop, registration.StopIdentity, out observedStop)) ||
+                    if (((needsStopCapture && !StrategyRole(registration.Target, PositionProtectionRole.StopLoss, registration.StopIdentity, out observedStop)) ||
                          (needsTakeCapture && !StrategyRole(registration.Target, PositionProtectionRole.TakeProfit, registration.TakeIdentity, out observedTake))))
-                        return new StrategyStepResult(null, ExecutionError.PendingExecutionFact, null, null);
+                        return new StrategyStepResult(null, ExecutionError.NotReady, null, null);
                     // Stop/take identities must belong to the actual registered position capture.
                     if ((observedStop != null && observedStop.Identity.NativePositionBinding != registration.InitialPosition.NativePositionBinding) ||
                         (observedTake != null && observedTake.Identity.NativePositionBinding != registration.InitialPosition.NativePositionBinding))
-                        return new StrategyStepResult(null, ExecutionError.ConfigurationConflict, null, null);
+                        return new StrategyStepResult(null, ExecutionError.Conflict, null, null);
                     durableRegistration = registration;
                     durableGeneration = 1;
-                    initialPhase = StrategyPhase.PositionAttached;
+                    initialPhase = StrategyPhase.Active;
                     initialAction = StrategyAction.None;
                     durableEntry = null;
                     // The initial take and the current take both start from the observed take
@@ -263,8 +263,8 @@ namespace Lynx.Trading.Execution
                         durablePosition, durableStop, durableTake, 0);
                 }
                 // Persist the initial record before it becomes visible to reads or mutations.
-                try { if (!durable.TryRegisterStrategy(durableRecord)) return new StrategyStepResult(null, ExecutionError.ConfigurationConflict, null, null); }
-                catch { releasePersistenceFault = true; return new StrategyStepResult(null, ExecutionError.PersistenceUnavailable, null, null); }
+                try { if (!durable.TryRegisterStrategy(durableRecord)) return new StrategyStepResult(null, ExecutionError.Conflict, null, null); }
+                catch { releasePersistenceFault = true; return new StrategyStepResult(null, ExecutionError.JournalUnavailable, null, null); }
                 // Added to memory only after the journal accepted the record, so a rejected or
                 // failed registration leaves no in-memory trace.
                 StrategyState state = new StrategyState
@@ -317,7 +317,7 @@ namespace Lynx.Trading.Execution
                 TryCaptureObservedProtection(target, role, null, out observation, out _, out _) &&
                 observation.Identity.Equals(identity) && !observation.Removed && observation.Trigger > 0m &&
                 observation.Basis.HasValue &&
-                (observation.Identity.Coverage == PositionProtectionCoverage.PositionBound ||
+                (observation.Identity.Coverage == PositionProtectionCoverage.NativeWholePosition ||
                  (positions.TryGetValue(target, out ExecutionPositionObservation currentPosition) &&
                   observation.CoverageQuantity == currentPosition.Quantity));
         }

@@ -26,7 +26,7 @@ public sealed partial class ExecutionKernel : IDisposable {
             // looked up yet.
             if (stopped || admissionClosed || !context.Equals(transport.Context) || capturedGeneration != generation ||
                 !context.Accepts(instrument)) {
-                return new StrategyStepResult(null, ExecutionError.AuthenticationRequired, null, null);
+                return new StrategyStepResult(null, ExecutionError.SessionChanged, null, null);
             }
 
             StrategyState s;
@@ -40,31 +40,31 @@ public sealed partial class ExecutionKernel : IDisposable {
             }
 
             if (string.IsNullOrWhiteSpace(strategyId) || !strategies.TryGetValue(strategyId, out s)) {
-                return new StrategyStepResult(null, ExecutionError.InvalidArgument, null, null);
+                return new StrategyStepResult(null, ExecutionError.InvalidPlan, null, null);
             }
 
             var record = s.Record;
             var registration = record.Registration;
             var settings = registration.Settings;
             if (releasePersistenceFault) {
-                return Denied(ExecutionError.Persistence);
+                return Denied(ExecutionError.JournalUnavailable);
             }
 
             if (!registration.Target.Context.Equals(context) || !registration.Target.Instrument.Equals(instrument) ||
                 s.Generation != generation) {
-                return Denied(ExecutionError.AuthenticationRequired);
+                return Denied(ExecutionError.SessionChanged);
             }
 
             // Any in-flight work makes the caller's intent stale: a revision mismatch, a busy
             // flag, a pending command, a phase other than InPosition, or a requested entry stop.
             if (expectedRevision != record.Revision || s.Busy || record.PendingCommandId != null ||
-                record.Phase != StrategyPhase.InPosition || s.EntryStopRequested || ChaseEntryStopRequested(s) ||
+                record.Phase != StrategyPhase.Active || s.EntryStopRequested || ChaseEntryStopRequested(s) ||
                 ConfigurationFence(instrument)) {
-                return Denied(ExecutionError.StaleIntent);
+                return Denied(ExecutionError.Conflict);
             }
 
             if (preset == null || positionEvidence == null || selectedIdentity == null) {
-                return Denied(ExecutionError.InvalidArgument);
+                return Denied(ExecutionError.InvalidPlan);
             }
 
             var dispatchNow = clock.MonotonicMilliseconds;
@@ -89,7 +89,7 @@ public sealed partial class ExecutionKernel : IDisposable {
             if (capturedPosition.Quantity <= 0 || capturedPosition.Quantity != record.ActivePosition.Quantity ||
                 capturedPosition.ActualEntryPrice != record.ActivePosition.ActualEntryPrice ||
                 capturedPosition.NativePositionBinding != record.ActivePosition.NativePositionBinding) {
-                return Denied(ExecutionError.ProtectionUnverified);
+                return Denied(ExecutionError.PositionChanged);
             }
 
             // Market data must belong to this generation and must not have passed its deadline at
@@ -99,15 +99,15 @@ public sealed partial class ExecutionKernel : IDisposable {
                 return Denied(ExecutionError.NotReady);
             }
 
-            var isStop = preset.Axis == StrategyExitPresetAxis.Stop;
-            var role = isStop ? PositionProtectionRole.Stop : PositionProtectionRole.TakeProfit;
+            var isStop = preset.Axis == StrategyExitPresetAxis.Trailing;
+            var role = isStop ? PositionProtectionRole.StopLoss : PositionProtectionRole.TakeProfit;
             // Despite its name, this is the recorded identity for the same role as the preset.
             // When one is already recorded, the selected identity must be exactly that one.
             var otherIdentity = isStop ? record.StopIdentity : record.TakeIdentity;
             if (!selectedIdentity.Target.Equals(registration.Target) || selectedIdentity.Role != role ||
                 selectedIdentity.PositionMode != registration.PositionMode ||
                 (otherIdentity != null && !otherIdentity.Equals(selectedIdentity))) {
-                return Denied(ExecutionError.StaleIntent);
+                return Denied(ExecutionError.Conflict);
             }
 
             // The selected protection must be capturable against the position's native binding,
@@ -123,11 +123,11 @@ public sealed partial class ExecutionKernel : IDisposable {
             // expected stop is recorded (non-zero), the live trigger must equal it, so a stop that
             // moved outside this record is treated as stale.
             if (settings.Trailing) {
-                if (!CapturePresetRole(registration.Target, PositionProtectionRole.Stop, record.StopIdentity,
+                if (!CapturePresetRole(registration.Target, PositionProtectionRole.StopLoss, record.StopIdentity,
                         capturedPosition.NativePositionBinding, out otherObserved) ||
                     !market.Price(otherObserved.Basis.Value).HasValue ||
                     record.ExpectedStopLoss > 0m && otherObserved.Trigger != record.ExpectedStopLoss) {
-                    return Denied(ExecutionError.StaleIntent);
+                    return Denied(ExecutionError.Conflict);
                 }
             }
 
@@ -138,7 +138,7 @@ public sealed partial class ExecutionKernel : IDisposable {
                         capturedPosition.NativePositionBinding, out take) ||
                     !market.Price(take.Basis.Value).HasValue ||
                     record.ExpectedTakeProfit > 0m && take.Trigger != record.ExpectedTakeProfit) {
-                    return Denied(ExecutionError.StaleIntent);
+                    return Denied(ExecutionError.Conflict);
                 }
             }
 
@@ -183,8 +183,8 @@ public sealed partial class ExecutionKernel : IDisposable {
             // The new revision clears the pending command and queues a cancel of the role being
             // replaced. When decay is newly enabled, both the initial and the expected take-profit
             // are set to the selected trigger.
-            var next = new StrategyRecord(adopted, checked(record.Revision + 1), StrategyPhase.InPosition,
-                isStop ? StrategyAction.CancelStop : StrategyAction.CancelTakeProfit, null, record.CurrentEntryTarget,
+            var next = new StrategyRecord(adopted, checked(record.Revision + 1), StrategyPhase.Active,
+                isStop ? StrategyAction.EnableTrailingPreset : StrategyAction.EnableDecayPreset, null, record.CurrentEntryTarget,
                 positionUpdated, record.BestPrice, decayEnabled ? selected.Trigger.Value : record.InitialTakeProfit,
                 isStop ? selected.Trigger.Value : record.ExpectedStopLoss,
                 decayEnabled ? selected.Trigger.Value : record.ExpectedTakeProfit, record.ChaseBound,
@@ -200,7 +200,7 @@ public sealed partial class ExecutionKernel : IDisposable {
                 // fail early at the persistence or stale-intent checks.
                 releasePersistenceFault = true;
                 s.Busy = true;
-                return Denied(ExecutionError.Persistence);
+                return Denied(ExecutionError.JournalUnavailable);
             }
 
             // Record and tick are replaced together, so the next elapsed-time calculation starts
@@ -247,21 +247,21 @@ public sealed partial class ExecutionKernel : IDisposable {
         lock (gate) {
             if (stopped || admissionClosed || !expectedContext.Equals(transport.Context) ||
                 expectedGeneration != generation) {
-                return new StrategyStepResult(null, ExecutionError.AuthenticationRequired, null, null);
+                return new StrategyStepResult(null, ExecutionError.SessionChanged, null, null);
             }
 
             if (strategyId == null || !strategies.TryGetValue(strategyId, out var s)) {
-                return new StrategyStepResult(null, ExecutionError.InvalidArgument, null, null);
+                return new StrategyStepResult(null, ExecutionError.InvalidPlan, null, null);
             }
 
             var r = s.Record;
             if (!r.Registration.Target.Context.Equals(expectedContext)) {
-                return new StrategyStepResult(new StrategyView(r, true), ExecutionError.AuthenticationRequired, null,
+                return new StrategyStepResult(new StrategyView(r, true), ExecutionError.SessionChanged, null,
                     null);
             }
 
             if (r.Registration.Settings.Kind != StrategyKind.Chase || r.ActivePosition != null) {
-                return new StrategyStepResult(new StrategyView(r, true), ExecutionError.InvalidState, null, null);
+                return new StrategyStepResult(new StrategyView(r, true), ExecutionError.Unsupported, null, null);
             }
 
             // The flag is set before the save and stays set even if the save fails, so the stop
@@ -275,7 +275,7 @@ public sealed partial class ExecutionKernel : IDisposable {
                     if (o.Command.Primitive == ExecutionPrimitive.Cancel &&
                         o.Command.Target.Equals(r.CurrentEntryTarget.Value) &&
                         (o.Receipt == null || o.Receipt.Status == ReceiptStatus.Accepted ||
-                         o.Receipt.Status == ReceiptStatus.Submitted)) {
+                         o.Receipt.Status == ReceiptStatus.Unknown)) {
                         command = o.Command.Id;
                         break;
                     }
@@ -288,19 +288,19 @@ public sealed partial class ExecutionKernel : IDisposable {
                 // Terminal, Stopping and Filled phases are kept as they are. Any other phase
                 // becomes EntryCancelling, or Stopping when the adopted cancel is already
                 // submitted.
-                var phase = r.Phase == StrategyPhase.Terminal || r.Phase == StrategyPhase.Stopping ||
-                            r.Phase == StrategyPhase.Filled
+                var phase = r.Phase == StrategyPhase.Completed || r.Phase == StrategyPhase.Stopped ||
+                            r.Phase == StrategyPhase.ReviewRequired
                     ? r.Phase
-                    : StrategyPhase.EntryCancelling;
+                    : StrategyPhase.AwaitingPrimitiveEvidence;
                 if (command != null && operations.TryGetValue(command.Value, out Operation cancellationOperation) &&
-                    cancellationOperation.Receipt?.Status == ReceiptStatus.Submitted) {
-                    phase = StrategyPhase.Stopping;
+                    cancellationOperation.Receipt?.Status == ReceiptStatus.Unknown) {
+                    phase = StrategyPhase.Stopped;
                 }
 
                 if (!SaveStrategy(s, phase, "Chase entry stop requested; financial outcome retained.",
                         StrategyAction.StopEntry, command, null, null, null, null, null, null, null, null, null,
                         false)) {
-                    return new StrategyStepResult(new StrategyView(s.Record, true), ExecutionError.Persistence, null,
+                    return new StrategyStepResult(new StrategyView(s.Record, true), ExecutionError.JournalUnavailable, null,
                         null);
                 }
             }
@@ -329,11 +329,11 @@ public sealed partial class ExecutionKernel : IDisposable {
 
         var r = s.Record;
         // A pending command or a submitted cancel means the result is still outstanding.
-        if (r.PendingCommandId != null || r.Phase == StrategyPhase.Stopping) {
+        if (r.PendingCommandId != null || r.Phase == StrategyPhase.Stopped) {
             return NoStrategy(s, ExecutionError.NotReady);
         }
 
-        if (r.Phase == StrategyPhase.Terminal || r.Phase == StrategyPhase.Filled) {
+        if (r.Phase == StrategyPhase.Completed || r.Phase == StrategyPhase.ReviewRequired) {
             return NoStrategy(s);
         }
 
@@ -347,15 +347,15 @@ public sealed partial class ExecutionKernel : IDisposable {
         // authorized to write, or when its outcome is unknown but the order is untracked, needs no
         // recovery and has no protocol fault.
         if (operations.TryGetValue(entry.Target, out Operation openOperation) &&
-            openOperation.Receipt != null && openOperation.Receipt.Error != ExecutionError.Persistence &&
+            openOperation.Receipt != null && openOperation.Receipt.Error != ExecutionError.JournalUnavailable &&
             entry.Filled == decimal.Zero &&
-            (openOperation.Receipt.Status == ReceiptStatus.None && !openOperation.WriteAuthorized ||
-             openOperation.Receipt.Status == ReceiptStatus.Unknown && entry.Lifecycle == OrderLifecycle.Untracked &&
+            (openOperation.Receipt.Status == ReceiptStatus.NotSent && !openOperation.WriteAuthorized ||
+             openOperation.Receipt.Status == ReceiptStatus.Rejected && entry.Lifecycle == OrderLifecycle.Rejected &&
              !entry.RecoveryRequired && !entry.ProtocolFault)) {
-            if (!SaveStrategy(s, StrategyPhase.Terminal,
+            if (!SaveStrategy(s, StrategyPhase.Completed,
                     "Stopped entry has a known unsent or rejected zero-exposure outcome.", null, null, null, null, null,
                     null, null, null, null, null, null, true)) {
-                return NoStrategy(s, ExecutionError.Persistence);
+                return NoStrategy(s, ExecutionError.JournalUnavailable);
             }
 
             return NoStrategy(s);
@@ -372,16 +372,16 @@ public sealed partial class ExecutionKernel : IDisposable {
         // the phase is saved to follow that cancel and the method waits.
         foreach (var o in operations.Values) {
             if (o.Command.Primitive == ExecutionPrimitive.Cancel && o.Command.Target.Equals(entry.Target) &&
-                (o.Receipt == null || o.Receipt.Status == ReceiptStatus.Submitted ||
+                (o.Receipt == null || o.Receipt.Status == ReceiptStatus.Unknown ||
                  o.Receipt.Status == ReceiptStatus.Accepted)) {
                 if (!entry.Terminal || !entry.FinalCumulativeQuantity) {
                     if (!SaveStrategy(s,
-                            o.Receipt?.Status == ReceiptStatus.Submitted
-                                ? StrategyPhase.Stopping
-                                : StrategyPhase.EntryCancelling,
+                            o.Receipt?.Status == ReceiptStatus.Unknown
+                                ? StrategyPhase.Stopped
+                                : StrategyPhase.AwaitingPrimitiveEvidence,
                             "Existing cancellation retained by entry stop request.", null, o.Command.Id, null, null,
                             null, null, null, null, null, null, null, false)) {
-                        return NoStrategy(s, ExecutionError.Persistence);
+                        return NoStrategy(s, ExecutionError.JournalUnavailable);
                     }
 
                     return NoStrategy(s, ExecutionError.NotReady);
@@ -389,7 +389,7 @@ public sealed partial class ExecutionKernel : IDisposable {
 
                 // A terminal entry whose cancel is still submitted waits for that receipt. One
                 // that is only accepted falls through to the final save.
-                if (o.Receipt?.Status == ReceiptStatus.Submitted) {
+                if (o.Receipt?.Status == ReceiptStatus.Unknown) {
                     return NoStrategy(s, ExecutionError.NotReady);
                 }
             }
@@ -400,7 +400,7 @@ public sealed partial class ExecutionKernel : IDisposable {
         if (!SaveStrategy(s, StrategyPhase.Unknown,
                 "Entry stop awaiting exact remaining cancellation or terminal fill attribution.", null, null, null, null,
                 null, null, null, null, null, null, null, true)) {
-            return NoStrategy(s, ExecutionError.Persistence);
+            return NoStrategy(s, ExecutionError.JournalUnavailable);
         }
 
         s.Generation = generation;

@@ -25,15 +25,15 @@ public sealed partial class ExecutionKernel : IDisposable
     if (!record.PendingCommandId.HasValue
       || !operations.TryGetValue(record.PendingCommandId.Value, out var pending)
       || pending.Receipt is null
-      || pending.Receipt.Error==ExecutionError.Superseded)
+      || pending.Receipt.Error==ExecutionError.Conflict)
       return;
 
     if (pending.Receipt.Status==ReceiptStatus.Unknown)
     {
       // An unknown receipt means the original primitive may still be live, so the stop cannot
       // settle; the phase check keeps this from being saved again on every refresh.
-      if (record.Phase!=StrategyPhase.StopUnresolved)
-        SaveStrategy(s, StrategyPhase.StopUnresolved, "Stopped entry retains unknown original primitive.", null, pending.Command.Id, null, null, null, null, null, null, null, null, null, false);
+      if (record.Phase!=StrategyPhase.Unknown)
+        SaveStrategy(s, StrategyPhase.Unknown, "Stopped entry retains unknown original primitive.", null, pending.Command.Id, null, null, null, null, null, null, null, null, null, false);
       return;
     }
 
@@ -58,7 +58,7 @@ public sealed partial class ExecutionKernel : IDisposable
       // An amend starts from its original target and moves to the replacement only when the
       // replacement is proven.
       target=amend.OriginalTarget;
-      if (amend.Route==AmendRoute.Replace)
+      if (amend.Route==AmendRoute.NativeEntryReplace)
       {
         // A Replace amend must first prove completion; with replacement evidence, the replacement
         // order must be a clean order of this generation.
@@ -76,7 +76,7 @@ public sealed partial class ExecutionKernel : IDisposable
         {
           // If a placement for the replacement exists, its receipt must be definitive; an accepted
           // placement also needs a matching native id on the replacement order.
-          if (placement.Receipt is null || placement.Receipt.Status==ReceiptStatus.Unknown || placement.Receipt.Error==ExecutionError.Superseded)
+          if (placement.Receipt is null || placement.Receipt.Status==ReceiptStatus.Unknown || placement.Receipt.Error==ExecutionError.Conflict)
             return;
           if (placement.Receipt.Status==ReceiptStatus.Accepted)
           {
@@ -100,7 +100,7 @@ public sealed partial class ExecutionKernel : IDisposable
             return;
         }
       }
-      else if (pending.Receipt.Status==ReceiptStatus.Accepted && GetAmendStatus(command.Id)!=AmendStatus.Confirmed)
+      else if (pending.Receipt.Status==ReceiptStatus.Accepted && GetAmendStatus(command.Id)!=AmendStatus.Accepted)
         return;
     }
     else if (command.IsEntry)
@@ -160,7 +160,7 @@ public sealed partial class ExecutionKernel : IDisposable
     {
       var record=s.Record;
       // Only live chases count: no active position, not faulted, not completed.
-      if (record.Registration.Settings.Kind!=StrategyKind.Chase || record.ActivePosition is not null || record.Phase==StrategyPhase.Faulted || record.Phase==StrategyPhase.Completed)
+      if (record.Registration.Settings.Kind!=StrategyKind.Chase || record.ActivePosition is not null || record.Phase==StrategyPhase.ReviewRequired || record.Phase==StrategyPhase.Completed)
         continue;
 
       Operation pending=null;
@@ -180,7 +180,7 @@ public sealed partial class ExecutionKernel : IDisposable
         && order.Command.Amend.OriginalTarget.Equals(record.CurrentEntryTarget.Value)
         && operations.TryGetValue(order.Command.Amend.Id, out var amendOperation)
         && amendOperation.Command.Primitive==ExecutionPrimitive.AmendLimit
-        && amendOperation.Command.Amend?.Route is AmendRoute.CancelReplace or AmendRoute.Replace
+        && amendOperation.Command.Amend?.Route is AmendRoute.CancelReplace or AmendRoute.NativeEntryReplace
         && amendOperation.Command.Target.Equals(record.CurrentEntryTarget.Value)
         && amendOperation.Command.Amend.ReplacementOrderId.Equals(order.Target)
         && order.Command.Generation==amendOperation.Command.Generation
@@ -193,7 +193,7 @@ public sealed partial class ExecutionKernel : IDisposable
 
       // The strategy's own registered amend decision is excused when the pending command is that
       // amend and the command is the amend itself or its replacement entry.
-      if (strategyCommands.TryGetValue(command.Id, out var decision) && decision.Action==StrategyAction.AmendEntry
+      if (strategyCommands.TryGetValue(command.Id, out var decision) && decision.Action==StrategyAction.Reprice
         && decision.View.StrategyId==record.Registration.StrategyId && decision.Entry!=null
         && record.CurrentEntryTarget.HasValue && decision.Entry.Target.Equals(record.CurrentEntryTarget.Value)
         && pendingAmend is not null && command.Amend is not null

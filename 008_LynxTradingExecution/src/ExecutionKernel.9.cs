@@ -21,30 +21,30 @@ public sealed partial class ExecutionKernel : IDisposable
         // another step's.
         lock (gate)
         {
-            if (!strategies.TryGetValue(id, out var state)) return NoStrategy(null, ExecutionError.UnsupportedScope);
+            if (!strategies.TryGetValue(id, out var state)) return NoStrategy(null, ExecutionError.InvalidPlan);
             var r = state.Record;
             var reg = r.Registration;
             var set = reg.Settings;
             // The monotonic clock feeds the elapsed accounting and the Next/deadline comparisons;
             // wall-clock time is not used here.
             long now = clock.MonotonicMilliseconds;
-            if (ModeConfigurationFence(reg.Target.Instrument)) return NoStrategy(state, ExecutionError.ModeConfigurationFence);
+            if (ModeConfigurationFence(reg.Target.Instrument)) return NoStrategy(state, ExecutionError.Conflict);
             // Single-writer atomic sequence: new live stop requests emergency entry-order discovery
             // before it may be seen by the ordinary runner. The bounded discovery and the stop save
             // occur inside this same admission and do not create a separate actor/runtime.
-            if (stop && set.Kind == StrategyKind.ChaseDecay && r.ActivePosition == null)
+            if (stop && set.Kind == StrategyKind.Chase && r.ActivePosition == null)
             {
                 // Any result other than AcceptedWork aborts the step with that same error, so a
                 // stop that cannot be persisted never falls through to ordinary planning.
                 var requested = RequestChaseStop(transport.Context, generation, id);
-                if (requested.Error != ExecutionError.AcceptedWork) return NoStrategy(state, requested.Error);
+                if (requested.Error != ExecutionError.None) return NoStrategy(state, requested.Error);
             }
             // Once a chase stop is persisted, its cleanup runs on every step until
             // PlanChaseStopCleanup stops returning a decision. The record is then reloaded and
             // stop cleared, so the explicit-stop branches below do not run a second time.
             if (ChaseEntryStopRequested(state))
             {
-                if (stopped || admissionClosed) return NoStrategy(state, ExecutionError.ExecutionClosed);
+                if (stopped || admissionClosed) return NoStrategy(state, ExecutionError.SessionChanged);
                 // A restart between the persisted stop flag and the normal cleanup attempt must not
                 // drop the mandatory terminal-order action. Reconcile and first execute the exact
                 // owned cancel/discovery handoff in this already-atomic Stopping path.
@@ -54,53 +54,53 @@ public sealed partial class ExecutionKernel : IDisposable
             }
             // Explicit stop of an unfilled entry that is waiting in Reviewing; any pending command
             // must first reconcile away.
-            if (stop && r.Phase == StrategyPhase.Reviewing && r.ActivePosition == null && !state.Busy &&
+            if (stop && r.Phase == StrategyPhase.ReviewRequired && r.ActivePosition == null && !state.Busy &&
                 r.CurrentEntryTarget != null)
             {
                 if (r.PendingCommandId != null)
                 {
                     RefreshStrategyPrimitive(state);
                     r = state.Record;
-                    if (r.PendingCommandId != null) return NoStrategy(state, ExecutionError.ActiveWork);
+                    if (r.PendingCommandId != null) return NoStrategy(state, ExecutionError.NotReady);
                 }
-                if (!orders.TryGetValue(r.CurrentEntryTarget.Value, out var order)) return NoStrategy(state, ExecutionError.ActiveWork);
+                if (!orders.TryGetValue(r.CurrentEntryTarget.Value, out var order)) return NoStrategy(state, ExecutionError.NotReady);
                 // An entry that is already terminal, or that was never placed natively because its
                 // receipt was rejected, needs no cancel, so the strategy goes straight to
                 // Stopping.
                 if (order.Terminal || (order.NativeId == null && operations.TryGetValue(r.CurrentEntryTarget.Value, out var op) && op.Receipt?.Status == ReceiptStatus.Rejected))
                 {
-                    SaveStrategy(state, StrategyPhase.Stopping, "Explicit stop of terminal or unsent entry strategy.");
+                    SaveStrategy(state, StrategyPhase.Stopped, "Explicit stop of terminal or unsent entry strategy.");
                     return NoStrategy(state);
                 }
                 // A cancel can only target an order with a native id from this generation that is
                 // not awaiting recovery; anything else is reported as active work.
                 if (order.RecoveryRequired || order.NativeId == null || order.Generation != generation)
-                    return NoStrategy(state, ExecutionError.ActiveWork);
+                    return NoStrategy(state, ExecutionError.NotReady);
                 // Fresh recovery of an accepted remainder must still pass through its persisted
                 // cancel mutation. Never revert directly to Created; otherwise restart/else-branch
                 // can dispatch the recovered order without a saga record and a concurrent fill can
                 // complete the strategy before this stop action is ever returned.
-                if (!SaveStrategy(state, StrategyPhase.Entering, "Explicit stop of freshly recovered entry remainder.")) return NoStrategy(state, ExecutionError.DuplicateOrConflict);
+                if (!SaveStrategy(state, StrategyPhase.WaitingEntry, "Explicit stop of freshly recovered entry remainder.")) return NoStrategy(state, ExecutionError.JournalUnavailable);
                 // Binds the strategy to the current generation so the generation check below
                 // accepts its later steps.
                 state.Generation = generation;
-                return new StrategyDecision { View = new StrategyView(state.Record, true), Action = StrategyAction.CancelEntry, Entry = new ExecutionOrderView(order) };
+                return new StrategyDecision { View = new StrategyView(state.Record, true), Action = StrategyAction.StopEntry, Entry = new ExecutionOrderView(order) };
             }
             // With a position open, an explicit stop keeps the pending action and command id and
             // leaves the native stop and take orders in place.
-            if (stop && r.Phase != StrategyPhase.Submitting && r.Phase != StrategyPhase.Stopping &&
+            if (stop && r.Phase != StrategyPhase.AwaitingPrimitiveEvidence && r.Phase != StrategyPhase.Stopped &&
                 r.Phase != StrategyPhase.Completed && r.ActivePosition != null && !state.Busy)
             {
-                SaveStrategy(state, StrategyPhase.Stopping, "Explicit stop after review; native protection retained.", r.Action, r.PendingCommandId);
+                SaveStrategy(state, StrategyPhase.Stopped, "Explicit stop after review; native protection retained.", r.Action, r.PendingCommandId);
                 return NoStrategy(state);
             }
             // Strategies from an older generation, or any step after shutdown or closed admission,
             // are refused.
-            if (state.Generation != generation || stopped || admissionClosed) return NoStrategy(state, ExecutionError.ExecutionClosed);
+            if (state.Generation != generation || stopped || admissionClosed) return NoStrategy(state, ExecutionError.SessionChanged);
             // These phases, or a busy state, are not planned by this path and are refused with the
             // fence error.
-            if (state.Busy || r.Phase == StrategyPhase.Submitting || r.Phase == StrategyPhase.Reviewing ||
-                r.Phase == StrategyPhase.Completed || r.Phase == StrategyPhase.Stopping) return NoStrategy(state, ExecutionError.ModeConfigurationFence);
+            if (state.Busy || r.Phase == StrategyPhase.AwaitingPrimitiveEvidence || r.Phase == StrategyPhase.ReviewRequired ||
+                r.Phase == StrategyPhase.Completed || r.Phase == StrategyPhase.Stopped) return NoStrategy(state, ExecutionError.Conflict);
             // First resolve already persisted flat-protection cancellations. A clean entry
             // cancellation remains the interrupt fallback, but must not wipe out an owned
             // command before it has reconciled to a terminal native cancellation.
@@ -111,61 +111,61 @@ public sealed partial class ExecutionKernel : IDisposable
             {
                 RefreshStrategyPrimitive(state);
                 r = state.Record;
-                if (r.PendingCommandId != null) return NoStrategy(state, ExecutionError.ActiveWork);
+                if (r.PendingCommandId != null) return NoStrategy(state, ExecutionError.NotReady);
             }
             // A monotonic time below the last recorded tick means the clock cannot be trusted, so
             // the strategy is parked in Reviewing.
             if (now < state.Tick)
             {
-                SaveStrategy(state, StrategyPhase.Reviewing, "Clock regressed.");
-                return NoStrategy(state, ExecutionError.ActiveWork);
+                SaveStrategy(state, StrategyPhase.ReviewRequired, "Clock regressed.");
+                return NoStrategy(state, ExecutionError.NotReady);
             }
             long elapsed = r.ElapsedMilliseconds;
             // Elapsed time accrues only while Activating or Chasing; checked arithmetic throws
             // instead of wrapping. Example: elapsed 4000, Tick 10000, now 10500 gives 4500.
-            if (r.Phase == StrategyPhase.Activating || r.Phase == StrategyPhase.Chasing) elapsed = checked(elapsed + now - state.Tick);
+            if (r.Phase == StrategyPhase.Active || r.Phase == StrategyPhase.Chasing) elapsed = checked(elapsed + now - state.Tick);
             state.Tick = now;
             // The new elapsed value is persisted before any decision is made, so a failed save
             // aborts the step rather than acting on unsaved time.
-            if (!SaveStrategy(state, r.Phase, r.Reason, elapsed: elapsed)) return NoStrategy(state, ExecutionError.DuplicateOrConflict);
+            if (!SaveStrategy(state, r.Phase, r.Reason, elapsed: elapsed)) return NoStrategy(state, ExecutionError.JournalUnavailable);
             r = state.Record;
             // Null when there is no entry target or the kernel holds no order for it.
             var entry = r.CurrentEntryTarget is { } orderKey && orders.TryGetValue(orderKey, out var current) ? new ExecutionOrderView(current) : null;
             // A live entry is cancelled on stop, or while chasing once it is partly filled or
             // elapsed reaches ChaseTimeoutMilliseconds (for example, 30000 of 30000).
-            if ((r.Phase == StrategyPhase.Entering || r.Phase == StrategyPhase.Chasing) && entry != null && !entry.Terminal &&
+            if ((r.Phase == StrategyPhase.WaitingEntry || r.Phase == StrategyPhase.Chasing) && entry != null && !entry.Terminal &&
                 (stop || (r.Phase == StrategyPhase.Chasing && (entry.Filled > 0m || elapsed >= set.ChaseTimeoutMilliseconds))))
-                return new StrategyDecision { View = new StrategyView(r, true), Action = StrategyAction.CancelEntry, Entry = entry };
+                return new StrategyDecision { View = new StrategyView(r, true), Action = StrategyAction.StopEntry, Entry = entry };
             // A stop with nothing to cancel only moves the strategy to Stopping.
             if (stop)
             {
-                SaveStrategy(state, StrategyPhase.Stopping, "Stopped; native protection retained.");
+                SaveStrategy(state, StrategyPhase.Stopped, "Stopped; native protection retained.");
                 return NoStrategy(state);
             }
-            if (r.Phase == StrategyPhase.Entering || r.Phase == StrategyPhase.Chasing)
+            if (r.Phase == StrategyPhase.WaitingEntry || r.Phase == StrategyPhase.Chasing)
             {
-                if (entry == null || entry.RecoveryRequired) return NoStrategy(state, ExecutionError.ActiveWork);
+                if (entry == null || entry.RecoveryRequired) return NoStrategy(state, ExecutionError.NotReady);
                 if (entry.Terminal)
                 {
                     if (entry.Lifecycle == OrderLifecycle.Rejected)
-                    { SaveStrategy(state, StrategyPhase.Reviewing, "Entry rejected."); return NoStrategy(state, ExecutionError.PolicyNoAction); }
+                    { SaveStrategy(state, StrategyPhase.ReviewRequired, "Entry rejected."); return NoStrategy(state, ExecutionError.NativeRejected); }
                     // A terminal entry counts only when its cumulative quantity is final, or it
                     // was released with a known quantity equal to its fill. A fill record must
                     // also match this generation, be unexpired and final, and agree on native
                     // order id, filled amount, target and position mode.
                     if (!entry.FinalCumulativeQuantity &&
-                        (entry.Lifecycle != OrderLifecycle.Released || entry.KnownQuantity is not decimal eknown || eknown != entry.Filled) ||
+                        (entry.Lifecycle != OrderLifecycle.Cancelled || entry.KnownQuantity is not decimal eknown || eknown != entry.Filled) ||
                         !strategyFills.TryGetValue(entry.Target, out var actualFill) || actualFill.Generation != generation ||
                         actualFill.DeadlineMilliseconds <= now || !actualFill.FinalCumulativeQuantity ||
                         actualFill.NativeOrderId != entry.NativeOrderId || actualFill.CumulativeFilled != entry.Filled ||
                         !actualFill.Target.Equals(reg.Target) || actualFill.PositionMode != reg.PositionMode)
-                        return NoStrategy(state, ExecutionError.ActiveWork);
+                        return NoStrategy(state, ExecutionError.NotReady);
                     // A final zero fill means no position exists, so the strategy simply
                     // completes.
                     if (actualFill.CumulativeFilled == 0m) { SaveStrategy(state, StrategyPhase.Completed, "Entry terminal with final zero fill."); return NoStrategy(state); }
                     // A chase-only strategy, with no trailing and no automatic decay, has nothing
                     // to manage after the fill and completes.
-                    if (set.Kind == StrategyKind.ChaseDecay && !set.Trailing && (!set.Decay || set.ManualTakeProfit))
+                    if (set.Kind == StrategyKind.Chase && !set.Trailing && (!set.Decay || set.ManualTakeProfit))
                     { SaveStrategy(state, StrategyPhase.Completed, "Chase entry terminal with attributed actual fill."); return NoStrategy(state); }
                         // The venue position must be ready and match the fill's quantity, average
                         // price and native binding. This position becomes the record's active
@@ -174,7 +174,7 @@ public sealed partial class ExecutionKernel : IDisposable
                             !StrategyPositionReady(prematurePosition) || prematurePosition.Quantity != actualFill.CumulativeFilled ||
                             prematurePosition.ActualEntryPrice != actualFill.ActualAverageFillPrice ||
                             prematurePosition.NativePositionBinding != actualFill.NativePositionBinding)
-                            return NoStrategy(state, ExecutionError.ActiveWork);
+                            return NoStrategy(state, ExecutionError.NotReady);
                     var stopIdentity = reg.StopIdentity; var takeIdentity = reg.TakeIdentity;
                     // Starting from the registered identities, each ready and non-removed observed
                     // protection for this target fills its role. A second, different identity for
@@ -185,13 +185,13 @@ public sealed partial class ExecutionKernel : IDisposable
                         if (protection.Observation.Identity.Role == PositionProtectionRole.StopLoss)
                         {
                             if (stopIdentity != null && !stopIdentity.Equals(protection.Observation.Identity))
-                                return NoStrategy(state, ExecutionError.ModeConfigurationFence);
+                                return NoStrategy(state, ExecutionError.Conflict);
                             stopIdentity = protection.Observation.Identity;
                         }
                         else
                         {
                             if (takeIdentity != null && !takeIdentity.Equals(protection.Observation.Identity))
-                                return NoStrategy(state, ExecutionError.ModeConfigurationFence);
+                                return NoStrategy(state, ExecutionError.Conflict);
                             takeIdentity = protection.Observation.Identity;
                         }
                     }
@@ -199,13 +199,13 @@ public sealed partial class ExecutionKernel : IDisposable
                     // take-profit before activation.
                     if ((set.Trailing && (!StrategyRole(reg.Target, PositionProtectionRole.StopLoss, stopIdentity, out _))) ||
                         (set.Decay && !set.ManualTakeProfit && !StrategyRole(reg.Target, PositionProtectionRole.TakeProfit, takeIdentity, out _)))
-                        return NoStrategy(state, ExecutionError.ActiveWork);
+                        return NoStrategy(state, ExecutionError.NotReady);
                     // Native review is complete when the native identity named only in the
                     // persisted actual activation binding is proven live and unacknowledged.
                     state.Tick = now;
                     // Stores the verified position and the chosen native identities; later steps
                     // compare live evidence against these.
-                    SaveStrategy(state, StrategyPhase.Activating, "Actual terminal fill and native protection verified.", position: prematurePosition, nativeStop: stopIdentity, nativeTake: takeIdentity);
+                    SaveStrategy(state, StrategyPhase.Active, "Actual terminal fill and native protection verified.", position: prematurePosition, stopId: stopIdentity, takeId: takeIdentity);
                     return NoStrategy(state);
                 }
                 else if (r.Phase == StrategyPhase.Chasing && now >= state.Next)
@@ -213,10 +213,10 @@ public sealed partial class ExecutionKernel : IDisposable
                     // Repricing needs an unexpired two-sided quote from this generation.
                     if (!strategyMarkets.TryGetValue(reg.Target.Instrument, out var market) || market.Generation != generation ||
                         market.DeadlineMilliseconds <= now || market.Bid == null || market.Ask == null)
-                        return NoStrategy(state, ExecutionError.ActiveWork);
+                        return NoStrategy(state, ExecutionError.NotReady);
                     // An IOC chase policy is only run against an entry that is actually IOC.
-                    if (set.ChasePolicy == StrategyChaseExecutionPolicy.Ioc && entry.ActualLimitExecutionPolicy != LimitExecutionPolicy.Ioc)
-                        return NoStrategy(state, ExecutionError.ActiveWork);
+                    if (set.ChasePolicy == StrategyChaseExecutionPolicy.MakerOnly && entry.ActualLimitExecutionPolicy != LimitExecutionPolicy.PostOnly)
+                        return NoStrategy(state, ExecutionError.NotReady);
                     bool buy = reg.Target.Side == PositionSide.Long;
                     // A buy rests below the bid and a sell above the ask. Example: long, bid 100,
                     // ChaseOffsetPercent 0.5 gives 99.5.
@@ -231,13 +231,13 @@ public sealed partial class ExecutionKernel : IDisposable
                     request = (buy ? decimal.Floor(request / tick) : decimal.Ceiling(request / tick)) * tick;
                     // Skips a replace that would not change the native price.
                     if (request == entry.NativePrice) return NoStrategy(state);
-                    return new StrategyDecision { View = new StrategyView(r, true), Action = StrategyAction.ReplaceEntry, Price = request, Entry = entry, Market = market };
+                    return new StrategyDecision { View = new StrategyView(r, true), Action = StrategyAction.Reprice, Price = request, Entry = entry, Market = market };
                 }
                 return NoStrategy(state);
             }
             // From here the strategy is managing an open position; a ready venue position is
             // required.
-            if (!strategyPositions.TryGetValue(reg.Target, out var actual) || !StrategyPositionReady(actual)) return NoStrategy(state, ExecutionError.ActiveWork);
+            if (!strategyPositions.TryGetValue(reg.Target, out var actual) || !StrategyPositionReady(actual)) return NoStrategy(state, ExecutionError.NotReady);
             // A zero quantity counts only with a zero proof attached; otherwise it falls through
             // to the mismatch check.
             if (actual.Quantity == 0m && actual.ZeroProof is not null)
@@ -246,20 +246,20 @@ public sealed partial class ExecutionKernel : IDisposable
             // strategy to Reviewing instead of adjusting protection.
             if (r.ActivePosition is null || actual.Quantity != r.ActivePosition.Quantity || actual.ActualEntryPrice != r.ActivePosition.ActualEntryPrice ||
                 actual.NativePositionBinding != r.ActivePosition.NativePositionBinding || actual.PositionMode != reg.PositionMode)
-            { SaveStrategy(state, StrategyPhase.Reviewing, "Actual position changed."); return NoStrategy(state, ExecutionError.ActualOutcomeConflict); }
+            { SaveStrategy(state, StrategyPhase.ReviewRequired, "Actual position changed."); return NoStrategy(state, ExecutionError.PositionChanged); }
             // Next gates how often protection is re-evaluated.
-            if (now < state.Next) return NoStrategy(state, ExecutionError.ActiveWork);
+            if (now < state.Next) return NoStrategy(state, ExecutionError.NotReady);
             if (!strategyMarkets.TryGetValue(reg.Target.Instrument, out var mark) || mark.Generation != generation || mark.DeadlineMilliseconds <= now)
-                return NoStrategy(state, ExecutionError.ActiveWork);
+                return NoStrategy(state, ExecutionError.NotReady);
             ProtectionObservation? stopObserved = null, takeObserved = null;
             if ((set.Trailing && (!StrategyRole(reg.Target, PositionProtectionRole.StopLoss, r.StopIdentity, out stopObserved))) ||
                 (set.Decay && !set.ManualTakeProfit && !StrategyRole(reg.Target, PositionProtectionRole.TakeProfit, r.TakeIdentity, out takeObserved)))
-                return NoStrategy(state, ExecutionError.ActiveWork);
+                return NoStrategy(state, ExecutionError.NotReady);
             // A nonzero expected trigger that differs from the live one means someone else moved
             // the order, so the strategy stops adjusting it.
             if ((stopObserved is not null && r.ExpectedStopLoss > 0m && stopObserved.Trigger != r.ExpectedStopLoss) ||
                 (takeObserved is not null && r.ExpectedTakeProfit > 0m && takeObserved.Trigger != r.ExpectedTakeProfit))
-            { SaveStrategy(state, StrategyPhase.Reviewing, "Native protection changed outside strategy."); return NoStrategy(state, ExecutionError.ModeConfigurationFence); }
+            { SaveStrategy(state, StrategyPhase.ReviewRequired, "Native protection changed outside strategy."); return NoStrategy(state, ExecutionError.Conflict); }
             bool long_ = reg.Target.Side == PositionSide.Long;
             decimal entryPrice = actual.ActualEntryPrice!.Value;
             // Each reference price follows the order's trigger basis; a null price means that
@@ -267,7 +267,7 @@ public sealed partial class ExecutionKernel : IDisposable
             decimal? triggerRef = stopObserved == null ? null : mark.Price(stopObserved.Basis!.Value);
             decimal? takeRef = takeObserved == null ? null : mark.Price(takeObserved.Basis!.Value);
             if ((stopObserved != null && triggerRef == null) || (takeObserved != null && takeRef == null))
-                return NoStrategy(state, ExecutionError.ActiveWork);
+                return NoStrategy(state, ExecutionError.NotReady);
             // Best is the favourable extreme: it starts from the first reference, then keeps the
             // max for longs and the min for shorts. It stays unchanged when no stop is observed.
             decimal best = triggerRef is null ? r.BestPrice : r.BestPrice == 0m ? triggerRef.Value : long_ ? Math.Max(r.BestPrice, triggerRef.Value) : Math.Min(r.BestPrice, triggerRef.Value);
@@ -306,7 +306,7 @@ public sealed partial class ExecutionKernel : IDisposable
                 reg.PositionMode).TriggerTick ?? 0m;
             // The tick comes from the stop role when a stop is observed, otherwise from the take
             // role. A missing protection transport or a non-positive tick is a contract error.
-            if (triggerTick <= 0m) return NoStrategy(state, ExecutionError.InvalidContract);
+            if (triggerTick <= 0m) return NoStrategy(state, ExecutionError.Unsupported);
             // Protection wire triggers must also satisfy the venue tick grid.
             trigger = trigger > 0m ? (long_ ? decimal.Floor(trigger / triggerTick) : decimal.Ceiling(trigger / triggerTick)) * triggerTick : 0m;
             // Takes round the other way from stops: up for longs and down for shorts. Example:
@@ -314,18 +314,18 @@ public sealed partial class ExecutionKernel : IDisposable
             tp2 = tp2 > 0m ? (long_ ? decimal.Ceiling(tp2 / triggerTick) : decimal.Floor(tp2 / triggerTick)) * triggerTick : 0m;
             // Saves the best price, the anchor and the currently observed triggers; the newly
             // computed prices travel only in the returned decision.
-            if (!SaveStrategy(state, r.Phase, r.Reason, best: best, initialTarget: tp, trigger: stopObserved?.Trigger, tp: takeObserved?.Trigger))
-                return NoStrategy(state, ExecutionError.DuplicateOrConflict);
+            if (!SaveStrategy(state, r.Phase, r.Reason, best: best, initialTake: tp, stop: stopObserved?.Trigger, take: takeObserved?.Trigger))
+                return NoStrategy(state, ExecutionError.JournalUnavailable);
             var result = new StrategyDecision { View = new StrategyView(state.Record, true), Market = mark, Position = actual };
             // Priority order is exit, then stop update, then take update. Exit fires when the
             // reference reaches tp2. A stop update is sent only if it changed and still lies on
             // the safe side of the reference, below it for longs.
             if (takeObserved != null && (long_ ? takeRef!.Value >= tp2 : takeRef!.Value <= tp2))
-            { result.Action = StrategyAction.Exit; result.Price = tp2; }
+            { result.Action = StrategyAction.CrossedExit; result.Price = tp2; }
             else if (stopObserved != null && trigger != stopObserved.Trigger && (long_ ? trigger < triggerRef!.Value : trigger > triggerRef!.Value))
-            { result.Action = StrategyAction.UpdateStopLoss; result.Price = trigger; result.Basis = stopObserved.Basis!.Value; result.Identity = stopObserved.Identity; }
+            { result.Action = StrategyAction.TrailStop; result.Price = trigger; result.Basis = stopObserved.Basis!.Value; result.Identity = stopObserved.Identity; }
             else if (takeObserved != null && tp2 != takeObserved.Trigger)
-            { result.Action = StrategyAction.UpdateTakeProfit; result.Price = tp2; result.Basis = takeObserved.Basis!.Value; result.Identity = takeObserved.Identity; }
+            { result.Action = StrategyAction.DecayTake; result.Price = tp2; result.Basis = takeObserved.Basis!.Value; result.Identity = takeObserved.Identity; }
             return result;
         }
     }

@@ -118,7 +118,7 @@ public sealed partial class ExecutionKernel:IDisposable{
     // Past Start, an order keeps its obligation unless its receipt is Unknown or Rejected. An
     // entry gets a maximal margin reservation; any other order gets a close commitment on its
     // reduction target.
-    if(record.Checkpoint!=JournalCheckpoint.Start&&(record.Receipt==null||(record.Receipt.Status!=ReceiptStatus.Unknown&&record.Receipt.Status!=ReceiptStatus.Rejected))){
+    if(record.Checkpoint!=JournalCheckpoint.Reserved&&(record.Receipt==null||(record.Receipt.Status!=ReceiptStatus.NotSent&&record.Receipt.Status!=ReceiptStatus.Rejected))){
      if(operation.Command.IsEntry)marginReservations[operation.Command.Target]=decimal.MaxValue;
      else closeCommitments[operation.Command.Target]=new CloseCommitment(operation.Command.Reduction.Target);
    }
@@ -127,17 +127,17 @@ public sealed partial class ExecutionKernel:IDisposable{
    // checkpoint becomes Recovered/Timeout. The completion is resolved at once, so nothing is sent
    // again.
    DispatchReceipt receipt=record.Checkpoint==JournalCheckpoint.Completed?record.Receipt:new
-    DispatchReceipt(operation.Command.Id,record.Checkpoint==JournalCheckpoint.Start?ReceiptStatus.Unknown:ReceiptStatus.Recovered,record.Checkpoint==JournalCheckpoint.Start?ExecutionError.NotAccepted:ExecutionError.Timeout,"Recovered command never auto-resends.");
-   operation.Dispatched=record.Checkpoint!=JournalCheckpoint.Start;operation.Receipt=receipt;operation.Completion.SetResult(receipt);
+    DispatchReceipt(operation.Command.Id,record.Checkpoint==JournalCheckpoint.Reserved?ReceiptStatus.NotSent:ReceiptStatus.Unknown,record.Checkpoint==JournalCheckpoint.Reserved?ExecutionError.SessionChanged:ExecutionError.TransportAmbiguous,"Recovered command never auto-resends.");
+   operation.Dispatched=record.Checkpoint!=JournalCheckpoint.Reserved;operation.Receipt=receipt;operation.Completion.SetResult(receipt);
    // Accepted or Recovered receipts mark the order RecoveryRequired, which ResumeStrategy later
    // treats as stale for quote entries.
-   OrderState orderState;if(orders.TryGetValue(operation.Command.Target,out orderState)){ApplyReceipt(orderState,operation,receipt);if(receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Recovered)orderState.RecoveryRequired=true;}
+   OrderState orderState;if(orders.TryGetValue(operation.Command.Target,out orderState)){ApplyReceipt(orderState,operation,receipt);if(receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Unknown)orderState.RecoveryRequired=true;}
   }
   // The second pass runs once every order exists, so an amend reaches its target order state even
   // when its record came before the order's record.
   foreach(Operation operation in operations.Values){
    OrderState state;
-   if(operation.Command.Primitive==ExecutionPrimitive.Amend&&orders.TryGetValue(operation.Command.Target,out state))ApplyReceipt(state,operation,operation.Receipt);
+   if(operation.Command.Primitive==ExecutionPrimitive.AmendLimit&&orders.TryGetValue(operation.Command.Target,out state))ApplyReceipt(state,operation,operation.Receipt);
   }
  }
  /// <summary>Updates per-instrument facts and releases only covered reservations.</summary>
@@ -191,17 +191,17 @@ public sealed partial class ExecutionKernel:IDisposable{
  /// <summary>Idempotent strategy recovery requires fresh evidence and never quotes.</summary>
  public StrategyStepResult ResumeStrategy(string id){lock(gate){StrategyState state;
   // An unknown id returns NotFound with no view.
-  if(!strategies.TryGetValue(id,out state))return new StrategyStepResult(null,ExecutionError.NotFound);
+  if(!strategies.TryGetValue(id,out state))return new StrategyStepResult(null,ExecutionError.InvalidPlan);
   // A requested chase-entry stop, a configuration fence on the instrument, a pending command or a
   // Failed phase all return Fenced.
   StrategyRecord record=state.Record;if(ChaseEntryStopRequested(state)||
    ModeConfigurationFence(record.Registration.Target.Instrument)||
-   record.Phase==StrategyPhase.PendingCommand||record.Phase==StrategyPhase.Failed)
-   return new StrategyStepResult(new StrategyView(record,true),ExecutionError.Fenced);
+   record.Phase==StrategyPhase.AwaitingPrimitiveEvidence||record.Phase==StrategyPhase.ReviewRequired)
+   return new StrategyStepResult(new StrategyView(record,true),ExecutionError.Conflict);
   // A Closing strategy resumes only if its pending id names either an operation with an Accepted
   // receipt or a protection operation with an Accepted receipt and recorded evidence.
-  if(record.Phase==StrategyPhase.Closing){
-   if(record.PendingCommandId==null)return new StrategyStepResult(new StrategyView(record,true),ExecutionError.Fenced);
+  if(record.Phase==StrategyPhase.Stopped){
+   if(record.PendingCommandId==null)return new StrategyStepResult(new StrategyView(record,true),ExecutionError.Conflict);
    Operation restored;ProtectionOperation restoredProtection;
    if(!(operations.TryGetValue(record.PendingCommandId.Value,out restored)&&
     restored.Receipt!=null&&restored.Receipt.Status==ReceiptStatus.Accepted)&&
@@ -210,39 +210,39 @@ public sealed partial class ExecutionKernel:IDisposable{
     restoredProtection.Record.Receipt.Status==ReceiptStatus.Accepted&&
     restoredProtection.Record.Evidence!=null))
     return new StrategyStepResult(new StrategyView(record,true),
-     ExecutionError.Fenced);
+     ExecutionError.Conflict);
   }
   // The pending primitive is refreshed first. If a command is still pending afterwards, the result
   // is Stale.
-  if(record.PendingCommandId!=null){RefreshStrategyPrimitive(state);record=state.Record;if(record.PendingCommandId!=null)return new StrategyStepResult(new StrategyView(record,true),ExecutionError.Stale);}
-  StrategyPositionEvidence live;if(record.Registration.Settings.Kind==StrategyKind.Position&&record.ActivePosition==null)return new StrategyStepResult(new StrategyView(record,true),ExecutionError.NoPosition);
+  if(record.PendingCommandId!=null){RefreshStrategyPrimitive(state);record=state.Record;if(record.PendingCommandId!=null)return new StrategyStepResult(new StrategyView(record,true),ExecutionError.NotReady);}
+  StrategyPositionEvidence live;if(record.Registration.Settings.Kind==StrategyKind.DynamicExit&&record.ActivePosition==null)return new StrategyStepResult(new StrategyView(record,true),ExecutionError.PositionChanged);
   // A quote strategy with no position resumes as Protected only when its entry order belongs to
   // this generation, needs no recovery, and has both a native id and a terminal observation.
-  if(record.Registration.Settings.Kind==StrategyKind.Quote&&record.ActivePosition==null){OrderState entry;if(!record.CurrentEntryTarget.HasValue||!orders.TryGetValue(record.CurrentEntryTarget.Value,out entry)||entry.Generation!=generation||entry.RecoveryRequired||entry.NativeId==null||entry.TerminalObservation==null)return new StrategyStepResult(new StrategyView(record,true),ExecutionError.Stale);
-   state.Busy=false;state.Tick=clock.MonotonicMilliseconds;bool savedEntry=SaveStrategy(state,StrategyPhase.Protected,"Explicit resume of actual recovered entry; no position inferred.",null,null,null,null,null,null,null,null);
+  if(record.Registration.Settings.Kind==StrategyKind.EntryPreset&&record.ActivePosition==null){OrderState entry;if(!record.CurrentEntryTarget.HasValue||!orders.TryGetValue(record.CurrentEntryTarget.Value,out entry)||entry.Generation!=generation||entry.RecoveryRequired||entry.NativeId==null||entry.TerminalObservation==null)return new StrategyStepResult(new StrategyView(record,true),ExecutionError.NotReady);
+   state.Busy=false;state.Tick=clock.MonotonicMilliseconds;bool savedEntry=SaveStrategy(state,StrategyPhase.WaitingEntry,"Explicit resume of actual recovered entry; no position inferred.",null,null,null,null,null,null,null,null);
    // The generation is recorded only when the journal save succeeds; otherwise the result is
    // JournalUnavailable.
    if(savedEntry)state.Generation=generation;return new StrategyStepResult(new StrategyView(state.Record,true),savedEntry?ExecutionError.None:ExecutionError.JournalUnavailable);}
   // Live evidence must be ready, have positive quantity, and match the recorded quantity, entry
   // price and native binding exactly.
-  if(!strategyPositions.TryGetValue(record.Registration.Target,out live)||!StrategyPositionReady(live)||live.Quantity<=0L||record.ActivePosition==null||live.Quantity!=record.ActivePosition.Quantity||live.ActualEntryPrice!=record.ActivePosition.ActualEntryPrice||live.NativePositionBinding!=record.ActivePosition.NativePositionBinding)return new StrategyStepResult(new StrategyView(record,true),ExecutionError.Stale);
-  if(live.PositionMode!=record.Registration.PositionMode)return new StrategyStepResult(new StrategyView(record,true),ExecutionError.Stale);
+  if(!strategyPositions.TryGetValue(record.Registration.Target,out live)||!StrategyPositionReady(live)||live.Quantity<=0L||record.ActivePosition==null||live.Quantity!=record.ActivePosition.Quantity||live.ActualEntryPrice!=record.ActivePosition.ActualEntryPrice||live.NativePositionBinding!=record.ActivePosition.NativePositionBinding)return new StrategyStepResult(new StrategyView(record,true),ExecutionError.NotReady);
+  if(live.PositionMode!=record.Registration.PositionMode)return new StrategyStepResult(new StrategyView(record,true),ExecutionError.NotReady);
   // A trailing strategy needs a stop-loss observation for its recorded identity. The trigger is
   // compared only when an expected stop loss above zero is recorded.
-  if(live.PositionMode==record.Registration.PositionMode&&record.Registration.Settings.Trailing){ProtectionObservation s;if(!StrategyRole(live.Target,PositionProtectionRole.StopLoss,record.StopIdentity,out s)||(record.ExpectedStopLoss>0&&s.Trigger!=record.ExpectedStopLoss))return new StrategyStepResult(new StrategyView(record,true),ExecutionError.Stale);}
+  if(live.PositionMode==record.Registration.PositionMode&&record.Registration.Settings.Trailing){ProtectionObservation s;if(!StrategyRole(live.Target,PositionProtectionRole.StopLoss,record.StopIdentity,out s)||(record.ExpectedStopLoss>0&&s.Trigger!=record.ExpectedStopLoss))return new StrategyStepResult(new StrategyView(record,true),ExecutionError.NotReady);}
   // A decaying strategy without a manual take profit needs a matching take-profit observation,
   // checked the same way.
-  if(live.PositionMode==record.Registration.PositionMode&&record.Registration.Settings.Decay&&!record.Registration.Settings.ManualTakeProfit){ProtectionObservation s;if(!StrategyRole(live.Target,PositionProtectionRole.TakeProfit,record.TakeIdentity,out s)||(record.ExpectedTakeProfit>0&&s.Trigger!=record.ExpectedTakeProfit))return new StrategyStepResult(new StrategyView(record,true),ExecutionError.Stale);}
+  if(live.PositionMode==record.Registration.PositionMode&&record.Registration.Settings.Decay&&!record.Registration.Settings.ManualTakeProfit){ProtectionObservation s;if(!StrategyRole(live.Target,PositionProtectionRole.TakeProfit,record.TakeIdentity,out s)||(record.ExpectedTakeProfit>0&&s.Trigger!=record.ExpectedTakeProfit))return new StrategyStepResult(new StrategyView(record,true),ExecutionError.NotReady);}
   // The live evidence is saved with the Observed phase.
-  state.Busy=false;state.Tick=clock.MonotonicMilliseconds;bool saved=SaveStrategy(state,StrategyPhase.Observed,"Explicit resume with fresh position.",null,null,null,null,null,null,null,null,live);if(saved)state.Generation=generation;return new StrategyStepResult(new StrategyView(state.Record,true),saved?ExecutionError.None:ExecutionError.JournalUnavailable);}}
+  state.Busy=false;state.Tick=clock.MonotonicMilliseconds;bool saved=SaveStrategy(state,StrategyPhase.Active,"Explicit resume with fresh position.",null,null,null,null,null,null,null,null,live);if(saved)state.Generation=generation;return new StrategyStepResult(new StrategyView(state.Record,true),saved?ExecutionError.None:ExecutionError.JournalUnavailable);}}
  public bool InvalidateStrategies(TradingContext context,long capturedGeneration,InstrumentKey? instrument=null){lock(gate){
   if(!context.Equals(transport.Context)||capturedGeneration!=generation)return false;
   foreach(StrategyState state in strategies.Values){
    if(instrument.HasValue&&!state.Record.Registration.Target.Instrument.Equals(instrument.Value))continue;
    // PendingCommand, Failed and Closing strategies keep their phase; every other strategy in scope
    // is saved as Invalidated.
-   if(state.Record.Phase!=StrategyPhase.PendingCommand&&state.Record.Phase!=StrategyPhase.Failed&&state.Record.Phase!=StrategyPhase.Closing)
-    SaveStrategy(state,StrategyPhase.Invalidated,"Captured evidence invalidated.",null,null,null,null,null,null,null,null);}
+   if(state.Record.Phase!=StrategyPhase.AwaitingPrimitiveEvidence&&state.Record.Phase!=StrategyPhase.ReviewRequired&&state.Record.Phase!=StrategyPhase.Stopped)
+    SaveStrategy(state,StrategyPhase.Unknown,"Captured evidence invalidated.",null,null,null,null,null,null,null,null);}
   // Market evidence is dropped for the given instrument, or for all instruments when none is
   // given.
   if(instrument.HasValue)strategyMarkets.Remove(instrument.Value);else strategyMarkets.Clear();return true;}}

@@ -91,11 +91,11 @@ namespace Lynx.Trading.Execution
                 // another context or another generation is rejected without touching any state.
                 if (admissionClosed || observation == null || !observation.Context.Equals(transport.Context) ||
                     observation.Generation != generation)
-                    return new AdoptionResult(AdoptionStatus.Rejected, null);
+                    return new AdoptionResult(AdoptionStatus.RejectedScope, null);
                 var extension = journal as IExecutionAdoptionJournal;
                 // With no adoption journal nothing can be persisted, so the report is deferred
                 // with no target.
-                if (extension == null) return new AdoptionResult(AdoptionStatus.Deferred, null);
+                if (extension == null) return new AdoptionResult(AdoptionStatus.Unsupported, null);
                 var transportNative = transport as IExecutionNativeClientIdentity;
                 // A client id that belongs to the replacement leg of a pending entry-replace amend
                 // must not be adopted as foreign. The link counts while its operation exists,
@@ -112,7 +112,7 @@ namespace Lynx.Trading.Execution
                         string linkedClient;
                         if (transportNative.TryGetNativeClientOrderId(link.Key, out linkedClient) &&
                             linkedClient == observation.NativeClientOrderId)
-                            return new AdoptionResult(AdoptionStatus.Deferred, link.Key);
+                            return new AdoptionResult(AdoptionStatus.Unsupported, link.Key);
                     }
                 }
                 // Holds the one foreign order, with no command, whose native id matches and whose
@@ -139,17 +139,17 @@ namespace Lynx.Trading.Execution
                     // unknown without contradicting them. Such a report cannot re-prove the order,
                     // so it becomes the terminal report, invalidates the proof and defers with
                     // recovery required.
-                    if (state.Origin == ExecutionOrderOrigin.Ordinary && nativeMatch &&
+                    if (state.Origin == ExecutionOrderOrigin.ExternalObserved && nativeMatch &&
                         prior?.NativeCreationToken != null &&
                         prior.NativeCreationToken == observation.NativeCreationToken &&
                         prior.NativeClientOrderId == observation.NativeClientOrderId &&
                         (prior.OrdinaryLimitProof?.Ordinary == true || state.OrdinaryProofInvalidated) &&
                         observation.OrdinaryLimitProof == null &&
                         (observation.Role == ObservedOrderRole.Unknown ||
-                         observation.Kind == ObservedOrderKind.Unknown || observation.Side == PositionSide.None) &&
+                         observation.Kind == ObservedOrderKind.Other || observation.Side == PositionSide.Unknown) &&
                         (observation.Role == ObservedOrderRole.Unknown || observation.Role == state.Role) &&
-                        (observation.Kind == ObservedOrderKind.Unknown || observation.Kind == state.Kind) &&
-                        (observation.Side == PositionSide.None || observation.Side == state.Side))
+                        (observation.Kind == ObservedOrderKind.Other || observation.Kind == state.Kind) &&
+                        (observation.Side == PositionSide.Unknown || observation.Side == state.Side))
                     {
                         var evidenceKey = Tuple.Create(state.Target, observation.Source);
                         long priorRevision;
@@ -158,33 +158,33 @@ namespace Lynx.Trading.Execution
                         // returns Stale.
                         if (adoptionRevisions.TryGetValue(evidenceKey, out priorRevision) &&
                             observation.Revision <= priorRevision)
-                            return new AdoptionResult(AdoptionStatus.Stale, state.Target);
+                            return new AdoptionResult(AdoptionStatus.IgnoredStale, state.Target);
                         // Even a report judged stale by its source time may carry newer fills, so
                         // those are merged before returning Stale.
                         if (StalePrivateTerms(state, observation))
                         {
                             ApplyStaleObservedFills(state, observation);
-                            return new AdoptionResult(AdoptionStatus.Stale, state.Target);
+                            return new AdoptionResult(AdoptionStatus.IgnoredStale, state.Target);
                         }
                         state.TerminalObservation = observation;
                         state.OrdinaryProofInvalidated = true;
                         state.IdentityVerified = false;
                         state.RecoveryRequired = true;
                         adoptionRevisions[evidenceKey] = observation.Revision;
-                        return new AdoptionResult(AdoptionStatus.Deferred, state.Target);
+                        return new AdoptionResult(AdoptionStatus.Unsupported, state.Target);
                     }
                     if (state.Command != null)
                     {
                         // Any concrete side, role or kind that differs from the owned command's
                         // quarantines the order; unknown values are tolerated.
-                        if ((observation.Side != PositionSide.None && observation.Side != state.Side) ||
+                        if ((observation.Side != PositionSide.Unknown && observation.Side != state.Side) ||
                             (observation.Role != ObservedOrderRole.Unknown &&
                              observation.Role != state.Role) ||
-                            (observation.Kind != ObservedOrderKind.Unknown &&
+                            (observation.Kind != ObservedOrderKind.Other &&
                              observation.Kind != state.Kind))
                         {
                             state.RecoveryRequired = true;
-                            return new AdoptionResult(AdoptionStatus.Quarantined, state.Target);
+                            return new AdoptionResult(AdoptionStatus.Conflict, state.Target);
                         }
                         // The first native id is bound only when the client id matches the one the
                         // transport registered for this command.
@@ -202,17 +202,17 @@ namespace Lynx.Trading.Execution
                                 !ObservedOrderIdentity.Compatible(state.TerminalObservation, observation))
                             {
                                 state.RecoveryRequired = true;
-                                return new AdoptionResult(AdoptionStatus.Quarantined, state.Target);
+                                return new AdoptionResult(AdoptionStatus.Conflict, state.Target);
                             }
                             var evidenceKey = Tuple.Create(state.Target, observation.Source);
                             long priorRevision;
                             if (adoptionRevisions.TryGetValue(evidenceKey, out priorRevision) &&
                                 observation.Revision <= priorRevision)
-                                return new AdoptionResult(AdoptionStatus.Stale, state.Target);
+                                return new AdoptionResult(AdoptionStatus.IgnoredStale, state.Target);
                             if (StalePrivateTerms(state, observation))
                             {
                                 ApplyStaleObservedFills(state, observation);
-                                return new AdoptionResult(AdoptionStatus.Stale, state.Target);
+                                return new AdoptionResult(AdoptionStatus.IgnoredStale, state.Target);
                             }
                             string expectedClient = null;
                             bool hasClient = false;
@@ -226,19 +226,19 @@ namespace Lynx.Trading.Execution
                                                 out expectedClient) &&
                                             !string.IsNullOrWhiteSpace(expectedClient);
                             }
-                            catch { return new AdoptionResult(AdoptionStatus.Deferred, state.Target); }
+                            catch { return new AdoptionResult(AdoptionStatus.Unsupported, state.Target); }
                             if (hasClient && observation.NativeClientOrderId != null &&
                                 expectedClient != observation.NativeClientOrderId)
                             {
                                 state.RecoveryRequired = true;
-                                return new AdoptionResult(AdoptionStatus.Quarantined, state.Target);
+                                return new AdoptionResult(AdoptionStatus.Conflict, state.Target);
                             }
                             bool verifiedClient = hasClient && observation.NativeClientOrderId == expectedClient;
                             // With no earlier terminal report, a bare native-id match is trusted
                             // only if the client id is verified or the native id is unique for the
                             // venue's lifetime. Otherwise the report waits.
                             if (state.TerminalObservation == null && !verifiedClient && !observation.NativeIdIsLifetimeUnique)
-                                return new AdoptionResult(AdoptionStatus.Deferred, state.Target);
+                                return new AdoptionResult(AdoptionStatus.Unsupported, state.Target);
                             state.TerminalObservation = observation;
                             ApplyOwnedObservation(state, observation);
                             // A fresh ordinary proof that agrees with kind, role, side, known
@@ -260,12 +260,12 @@ namespace Lynx.Trading.Execution
                             adoptionRevisions[evidenceKey] = observation.Revision;
                             ConfirmObservedAmend(state, observation);
                             SignalAmendWaiters();
-                            return new AdoptionResult(AdoptionStatus.OwnedOrder, state.Target);
+                            return new AdoptionResult(AdoptionStatus.AlreadyTracked, state.Target);
                         }
                         // The owned order matched by client id only, and the native id still
                         // differs after any binding, so the two cannot both be right.
                         state.RecoveryRequired = true;
-                        return new AdoptionResult(AdoptionStatus.Quarantined, state.Target);
+                        return new AdoptionResult(AdoptionStatus.Conflict, state.Target);
                     }
                     else if (nativeMatch && ObservedOrderIdentity.Compatible(state.Adoption.Observation, observation) &&
                              (exact == null || ReferenceEquals(exact, state)))
@@ -279,30 +279,30 @@ namespace Lynx.Trading.Execution
                         state.IdentityConflict = true;
                         state.IdentityVerified = false;
                         state.RecoveryRequired = true;
-                        return new AdoptionResult(AdoptionStatus.Quarantined, state.Target);
+                        return new AdoptionResult(AdoptionStatus.Conflict, state.Target);
                     }
                 }
 
                 if (exact != null && exact.IdentityConflict)
-                    return new AdoptionResult(AdoptionStatus.Quarantined, exact.Target);
+                    return new AdoptionResult(AdoptionStatus.Conflict, exact.Target);
                 if (exact != null && StalePrivateTerms(exact, observation))
                 {
                     ApplyStaleObservedFills(exact, observation);
-                    return new AdoptionResult(AdoptionStatus.Stale, exact.Target);
+                    return new AdoptionResult(AdoptionStatus.IgnoredStale, exact.Target);
                 }
                 // Adopting a report, new or exact, needs a creation token or a native id that is
                 // unique for its lifetime; without either, the order could be mistaken for
                 // another.
                 if (observation.NativeCreationToken == null && !observation.NativeIdIsLifetimeUnique)
-                    return new AdoptionResult(AdoptionStatus.Deferred, null);
+                    return new AdoptionResult(AdoptionStatus.Unsupported, null);
                 long priorForeign;
                 if (exact != null && adoptionRevisions.TryGetValue(Tuple.Create(exact.Target, observation.Source), out priorForeign) &&
                     observation.Revision <= priorForeign)
-                    return new AdoptionResult(AdoptionStatus.Stale, exact.Target);
+                    return new AdoptionResult(AdoptionStatus.IgnoredStale, exact.Target);
                 // Capacity only blocks new entries; updating an exact match is still allowed at
                 // the limit.
                 if (exact == null && orders.Count >= commandCapacity)
-                    return new AdoptionResult(AdoptionStatus.Deferred, null);
+                    return new AdoptionResult(AdoptionStatus.Unsupported, null);
                 AdoptedOrderRecord record;
                 // InvalidDataException from the journal is treated as an identity conflict and
                 // returns Quarantined. Any other failure returns PersistenceQuarantined. Both set
@@ -312,9 +312,9 @@ namespace Lynx.Trading.Execution
                 {
                     releasePersistenceFault = true;
                     if (exact != null) { exact.IdentityConflict = true; exact.IdentityVerified = false; exact.RecoveryRequired = true; }
-                    return new AdoptionResult(AdoptionStatus.Quarantined, exact?.Target);
+                    return new AdoptionResult(AdoptionStatus.Conflict, exact?.Target);
                 }
-                catch { releasePersistenceFault = true; if (exact != null) { exact.IdentityVerified = false; exact.RecoveryRequired = true; } return new AdoptionResult(AdoptionStatus.PersistenceQuarantined, exact?.Target); }
+                catch { releasePersistenceFault = true; if (exact != null) { exact.IdentityVerified = false; exact.RecoveryRequired = true; } return new AdoptionResult(AdoptionStatus.JournalUnavailable, exact?.Target); }
                 if (exact == null)
                 {
                     orders.Add(record.Target, new OrderState(record, generation, true));
@@ -355,7 +355,7 @@ namespace Lynx.Trading.Execution
                 ConfirmObservedAmend(orders[record.Target], observation);
                 SignalAmendWaiters();
                 return new AdoptionResult(
-                    exact == null ? AdoptionStatus.NewOrder : AdoptionStatus.ExactMatch, record.Target);
+                    exact == null ? AdoptionStatus.Adopted : AdoptionStatus.Updated, record.Target);
             }
         }
 
@@ -428,11 +428,11 @@ namespace Lynx.Trading.Execution
             if (evidence.Price.HasValue) state.CurrentPrice = evidence.Price;
             // Lifecycle is frozen once terminal. An Unknown lifecycle moves only on terminal
             // evidence, and non-terminal evidence with fills becomes PartiallyFilled.
-            if (!state.Terminal && (state.Lifecycle != OrderLifecycle.Unknown ||
+            if (!state.Terminal && (state.Lifecycle != OrderLifecycle.Pending ||
                                     ObservedOrderIdentity.Terminal(evidence.Lifecycle)))
                 state.Lifecycle = filled > decimal.Zero &&
                                   !ObservedOrderIdentity.Terminal(evidence.Lifecycle)
-                    ? OrderLifecycle.PartiallyFilled : evidence.Lifecycle;
+                    ? OrderLifecycle.Partial : evidence.Lifecycle;
             // A final cumulative fill is accepted only for a cancellation whose reported fill
             // equals the merged fill. A report of fewer fills than already known cannot be final.
             if (!state.ProtocolFault && evidence.FinalCumulativeQuantity && state.Lifecycle == OrderLifecycle.Cancelled &&
@@ -451,7 +451,7 @@ namespace Lynx.Trading.Execution
         /// </summary>
         private static bool StalePrivateTerms(OrderState state, ObservedOrderAdoption evidence)
         {
-            if (evidence.Authority != OrderEvidenceAuthority.TransportProtocol) return false;
+            if (evidence.Authority != OrderEvidenceAuthority.AuthoritativePrivateEvent) return false;
             if (!evidence.SourceTime.HasValue) return true;
             if (!state.LatestSourceTime.HasValue) return false;
             if (evidence.SourceTime.Value < state.LatestSourceTime.Value)
@@ -481,7 +481,7 @@ namespace Lynx.Trading.Execution
                 state.RecoveryRequired = true;
             if (state.KnownQuantity.HasValue && state.Filled >= state.KnownQuantity.Value)
                 state.Lifecycle = OrderLifecycle.Filled;
-            else if (!state.Terminal) state.Lifecycle = OrderLifecycle.PartiallyFilled;
+            else if (!state.Terminal) state.Lifecycle = OrderLifecycle.Partial;
             PersistAdoption(state);
             SignalAmendWaiters();
         }
@@ -495,8 +495,8 @@ namespace Lynx.Trading.Execution
         {
             return sessionPermission != null && sessionPermission.AllowsWrite(clock.MonotonicMilliseconds) &&
                    state.IdentityVerified && !state.IdentityConflict &&
-                   ((state.Role == ObservedOrderRole.EntryPassive &&
-                     (state.Kind == ObservedOrderKind.Limit || state.Kind == ObservedOrderKind.AtTouchLimit) &&
+                   ((state.Role == ObservedOrderRole.Entry &&
+                     (state.Kind == ObservedOrderKind.Limit || state.Kind == ObservedOrderKind.ConditionalLimit) &&
                      !command.ExpectedObservedRole.HasValue) ||
                     command.ExpectedObservedRole == state.Role);
         }
@@ -545,14 +545,14 @@ namespace Lynx.Trading.Execution
         private void PublishCommittedEntryReplace(JournalRecord record)
         {
             var result = record.Receipt?.EntryReplace;
-            if (record.Command.Primitive == ExecutionPrimitive.AmendPrimary &&
-                record.Command.Amend?.Route == AmendRoute.EntryReplaceTogether &&
-                record.Checkpoint == JournalCheckpoint.TransportOutcomeKnown &&
+            if (record.Command.Primitive == ExecutionPrimitive.AmendLimit &&
+                record.Command.Amend?.Route == AmendRoute.NativeEntryReplace &&
+                record.Checkpoint == JournalCheckpoint.Completed &&
                 record.Receipt?.Status == ReceiptStatus.Accepted &&
-                record.Receipt.Error != ExecutionError.EntryReplaceQuarantined &&
+                record.Receipt.Error != ExecutionError.Conflict &&
                 (result == null ||
-                 (result.CancelStatus == EntryReplaceLegStatus.Accepted &&
-                  result.NewOrderStatus == EntryReplaceLegStatus.Accepted &&
+                 (result.CancelStatus == EntryReplaceLegStatus.Succeeded &&
+                  result.NewOrderStatus == EntryReplaceLegStatus.Succeeded &&
                   result.OriginalNativeOrderId == record.Command.Amend.NativeOrderId)))
                 ((IExecutionEntryReplaceEvidence)transport).RestoreEntryReplaceRecord(record);
         }
@@ -586,15 +586,15 @@ namespace Lynx.Trading.Execution
                 // kind, role, side, quantity, price and policy. It must also be observed within
                 // the last 5 seconds, so T minus 6 fails, and be no older in revision or source
                 // time than the evidence already held.
-                if (command.Amend?.Route != AmendRoute.EntryReplaceTogether || state.Command == null ||
+                if (command.Amend?.Route != AmendRoute.NativeEntryReplace || state.Command == null ||
                     state.Terminal || state.RecoveryRequired || state.AmendUncertain || state.Filled != decimal.Zero ||
                     original == null || eligibility.NativeStatus != "NEW" ||
                     eligibility.DeadlineMilliseconds <= clock.MonotonicMilliseconds ||
-                    eligibility.PositionMode != TradingPositionMode.Oneway ||
+                    eligibility.PositionMode != TradingPositionMode.OneWay ||
                     !EntryReplaceRequest.SameProtection(command.Protection, eligibility.Protection) ||
                     command.Side != PositionSide.Long ||
                     command.Quantity != command.Amend.OriginalQuantity ||
-                    command.Basis?.PositionMode != TradingPositionMode.Oneway ||
+                    command.Basis?.PositionMode != TradingPositionMode.OneWay ||
                     original.Generation != generation || !original.Context.Equals(command.Id.Context) ||
                     !original.Instrument.Equals(command.Id.Instrument) ||
                     original.NativeOrderId != state.NativeId ||
@@ -602,11 +602,11 @@ namespace Lynx.Trading.Execution
                     original.NativeClientOrderId == null ||
                     original.NativeClientOrderId != RegisteredNativeClient(state.Command) ||
                     original.Kind != ObservedOrderKind.Limit ||
-                    original.Role != ObservedOrderRole.EntryPassive ||
+                    original.Role != ObservedOrderRole.Entry ||
                     original.Side != command.Side ||
                     original.Quantity != state.KnownQuantity || original.Price != state.NativePrice ||
                     original.LimitExecutionPolicy != command.LimitExecutionPolicy ||
-                    original.Filled != decimal.Zero || original.Lifecycle != OrderLifecycle.Resting ||
+                    original.Filled != decimal.Zero || original.Lifecycle != OrderLifecycle.Accepted ||
                     original.ObservedTime > clock.UtcNow ||
                     original.ObservedTime < clock.UtcNow.AddSeconds(-5d) ||
                     (original.NativeCreationToken == null && !original.NativeIdIsLifetimeUnique) ||

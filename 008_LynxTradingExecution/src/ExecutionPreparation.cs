@@ -47,7 +47,7 @@ namespace Lynx.Trading.Execution
             // A market close uses the reference unchanged. For a limit close, a reducing buy
             // floors to the tick and a reducing sell ceils. Example with tick 0.5 and reference
             // 100.3: a buy prices at 100.0 and a sell at 100.5.
-            decimal price = primitive == ExecutionPrimitive.ReduceMarket ? priceOrReference :
+            decimal price = primitive == ExecutionPrimitive.CloseMarket ? priceOrReference :
                 (reducing == PositionSide.Long ? decimal.Floor(priceOrReference / capabilities.PriceTick) : decimal.Ceiling(priceOrReference / capabilities.PriceTick)) * capabilities.PriceTick;
             // Closes use their own minimum quantity and notional limits rather than the entry
             // minimums, but they share the maximum notional limit.
@@ -65,7 +65,7 @@ namespace Lynx.Trading.Execution
                 position.Revision, Math.Min(deadlineMilliseconds, position.DeadlineMilliseconds), null, null, reduction);
             // Observer failures are swallowed, so tracing can never prevent a prepared command
             // from being returned.
-            try { observer?.Record(intent, generation, ExecutionTraceStage.Command); } catch { }
+            try { observer?.Record(intent, generation, ExecutionTraceStage.Plan); } catch { }
             return command;
         }
 
@@ -73,11 +73,11 @@ namespace Lynx.Trading.Execution
         public static ExecutionCommand PrepareLimit(OrderKey intent, long generation, PositionSide side, decimal requestedQuantity,
             decimal requestedPrice, DateTimeOffset expiresAt, PreparationFacts facts, ExecutionCapabilities capabilities, DateTimeOffset now, TradingPositionMode expectedMode,
             decimal marginHeadroom = 1.05m, long monotonicNow = 0, long deadlineMilliseconds = 0,
-            ProtectionAttachment protection = null, IExecutionObserver observer = null, LimitExecutionPolicy limitExecutionPolicy = LimitExecutionPolicy.None)
+            ProtectionAttachment protection = null, IExecutionObserver observer = null, LimitExecutionPolicy limitExecutionPolicy = LimitExecutionPolicy.Gtc)
         {
             // The limit execution policy is passed through here. PrepareMarket does not pass one,
-            // so market commands always carry the default policy None.
-            return PrepareEntry(ExecutionPrimitive.PostOnlyLimit, intent, generation, side, requestedQuantity, requestedPrice,
+            // so market commands always carry the default policy Gtc.
+            return PrepareEntry(ExecutionPrimitive.Limit, intent, generation, side, requestedQuantity, requestedPrice,
                 expiresAt, facts, capabilities, now, expectedMode, marginHeadroom, monotonicNow, deadlineMilliseconds,
                 protection, observer, limitExecutionPolicy);
         }
@@ -99,7 +99,7 @@ namespace Lynx.Trading.Execution
         private static ExecutionCommand PrepareEntry(ExecutionPrimitive primitive, OrderKey intent, long generation, PositionSide side,
             decimal requestedQuantity, decimal requestedPrice, DateTimeOffset expiresAt, PreparationFacts facts, ExecutionCapabilities capabilities,
             DateTimeOffset now, TradingPositionMode expectedMode, decimal marginHeadroom, long monotonicNow, long deadlineMilliseconds,
-            ProtectionAttachment protection, IExecutionObserver observer = null, LimitExecutionPolicy limitExecutionPolicy = LimitExecutionPolicy.None)
+            ProtectionAttachment protection, IExecutionObserver observer = null, LimitExecutionPolicy limitExecutionPolicy = LimitExecutionPolicy.Gtc)
         {
             if (facts == null || capabilities == null || !intent.IsValid || !facts.Context.Equals(intent.Context) ||
                 !facts.Instrument.Equals(intent.Instrument) || facts.Generation != generation)
@@ -120,7 +120,7 @@ namespace Lynx.Trading.Execution
             // and the native post-only capability.
             if (limitExecutionPolicy == LimitExecutionPolicy.PostOnly)
             {
-                if (primitive != ExecutionPrimitive.PostOnlyLimit || !capabilities.PostOnlyLimit)
+                if (primitive != ExecutionPrimitive.Limit || !capabilities.PostOnlyLimit)
                     throw new NotSupportedException("Native post-only guarantee unavailable.");
             }
 
@@ -164,7 +164,7 @@ namespace Lynx.Trading.Execution
             var command = new ExecutionCommand(intent, intent, generation, primitive, side, quantity, price, expiry, facts.Revision, deadlineMilliseconds, protection,
                 new PreparationBasis(facts.Leverage, facts.PositionMode, capabilities.QuantityStep, capabilities.PriceTick, marginHeadroom), null,
                 limitExecutionPolicy: limitExecutionPolicy);
-            try { observer?.Record(intent, generation, ExecutionTraceStage.Command); } catch { }
+            try { observer?.Record(intent, generation, ExecutionTraceStage.Plan); } catch { }
             return command;
         }
 
@@ -181,35 +181,35 @@ namespace Lynx.Trading.Execution
             // without looking at the facts at all.
             if (permission != null)
             {
-                if (!permission.Context.Equals(command.Id.Context) || permission.Generation != command.Generation) return ExecutionError.GenerationMismatch;
-                if (!permission.AllowsWrite(monotonicNow)) return ExecutionError.OperatorUnavailable;
-                if (command.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly && capabilities?.PostOnlyLimit != true) return ExecutionError.StaleEvidence;
+                if (!permission.Context.Equals(command.Id.Context) || permission.Generation != command.Generation) return ExecutionError.SessionChanged;
+                if (!permission.AllowsWrite(monotonicNow)) return ExecutionError.NotReady;
+                if (command.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly && capabilities?.PostOnlyLimit != true) return ExecutionError.Unsupported;
                 if (command.Primitive == ExecutionPrimitive.Cancel)
                 {
-                    if (!capabilities.Cancel) return ExecutionError.StaleEvidence;
+                    if (!capabilities.Cancel) return ExecutionError.Unsupported;
                     return ExecutionError.None;
                 }
             }
-            else if (explicitPermissionRequired) return ExecutionError.OperatorUnavailable;
+            else if (explicitPermissionRequired) return ExecutionError.NotReady;
             // Without a permission, or for any command other than Cancel, facts are required.
-            if (facts == null) return ExecutionError.OperatorUnavailable;
-            if (!facts.Context.Equals(command.Id.Context) || !facts.Instrument.Equals(command.Id.Instrument) || facts.Generation != command.Generation) return ExecutionError.GenerationMismatch;
-            if (!facts.TransportReady || !facts.Entitled) return ExecutionError.OperatorUnavailable;
-            if (command.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly && capabilities?.PostOnlyLimit != true) return ExecutionError.StaleEvidence;
+            if (facts == null) return ExecutionError.NotReady;
+            if (!facts.Context.Equals(command.Id.Context) || !facts.Instrument.Equals(command.Id.Instrument) || facts.Generation != command.Generation) return ExecutionError.SessionChanged;
+            if (!facts.TransportReady || !facts.Entitled) return ExecutionError.NotReady;
+            if (command.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly && capabilities?.PostOnlyLimit != true) return ExecutionError.Unsupported;
             // A Cancel sent without a permission still needs matching facts, transport and
             // entitlement, but no sizing.
             if (command.Primitive == ExecutionPrimitive.Cancel)
             {
-                if (!capabilities.Cancel) return ExecutionError.StaleEvidence;
+                if (!capabilities.Cancel) return ExecutionError.Unsupported;
                 return ExecutionError.None;
             }
-            if (!(command.Primitive == ExecutionPrimitive.Market ? capabilities.Market : capabilities.Limit)) return ExecutionError.StaleEvidence;
+            if (!(command.Primitive == ExecutionPrimitive.Market ? capabilities.Market : capabilities.Limit)) return ExecutionError.Unsupported;
             // Only a command built on a newer revision than the current facts counts as expired.
             // Older revisions go on to the basis and re-preparation checks.
             if (command.EvidenceRevision > facts.Revision) return ExecutionError.Expired;
             if (command.Basis == null || command.Basis.Leverage != facts.Leverage || command.Basis.PositionMode != facts.PositionMode ||
                 command.Basis.QuantityStep != capabilities.QuantityStep || command.Basis.PriceTick != capabilities.PriceTick)
-                return ExecutionError.StalePreparationBasis;
+                return ExecutionError.InvalidPlan;
             try
             {
                 // Runs PrepareEntry again with the command's own quantity and price. These are
@@ -220,10 +220,10 @@ namespace Lynx.Trading.Execution
                     command.ExpiresAt, facts, capabilities, now, command.Basis.PositionMode, command.Basis.MarginHeadroom, monotonicNow, command.DeadlineMilliseconds, command.Protection);
                 // Any difference in rounded quantity or price means the step or tick no longer
                 // reproduces the command.
-                return command.Quantity == reprepared.Quantity && command.Price == reprepared.Price ? ExecutionError.None : ExecutionError.StalePreparationBasis;
+                return command.Quantity == reprepared.Quantity && command.Price == reprepared.Price ? ExecutionError.None : ExecutionError.InvalidPlan;
             }
-            catch (InvalidOperationException) { return ExecutionError.OperatorUnavailable; }
-            catch (OverflowException) { return ExecutionError.StalePreparationBasis; }
+            catch (InvalidOperationException) { return ExecutionError.NotReady; }
+            catch (OverflowException) { return ExecutionError.InvalidPlan; }
         }
     }
 }

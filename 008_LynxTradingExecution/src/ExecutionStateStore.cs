@@ -34,16 +34,16 @@ public sealed class ExecutionOrderView
  public ProtectionAttachment? AttachedProtection{get;}
  public LimitExecutionPolicy? LimitExecutionPolicy{get;}
  public LimitExecutionPolicy? ActualLimitExecutionPolicy=>Observation?.LimitExecutionPolicy;
- public bool StrategyOwned=>Origin==ExecutionOrderOrigin.Strategy;
+ public bool StrategyOwned=>Origin==ExecutionOrderOrigin.TerminalCommand;
  public PositionSide Side{get;}
  public ExecutionPrimitive Primitive{get;}
- public bool IsEntry=>Primitive==ExecutionPrimitive.Entry||Primitive==ExecutionPrimitive.ProtectedEntry;
- public bool IsReducing=>Primitive==ExecutionPrimitive.ReduceOnly||Primitive==ExecutionPrimitive.GuaranteedClose;
+ public bool IsEntry=>Primitive==ExecutionPrimitive.Limit||Primitive==ExecutionPrimitive.Market;
+ public bool IsReducing=>Primitive==ExecutionPrimitive.CloseMarket||Primitive==ExecutionPrimitive.CloseLimit;
  public PositionReduction? Reduction{get;}
  /// <summary>
  /// Stop-market orders report no limit price.
  /// </summary>
- public decimal? LimitPrice=>OrderKind==ObservedOrderKind.Limit||OrderKind==ObservedOrderKind.StopLimit?NativePrice:null;
+ public decimal? LimitPrice=>OrderKind==ObservedOrderKind.Limit||OrderKind==ObservedOrderKind.ConditionalLimit?NativePrice:null;
  public decimal RiskReferencePrice=>Price;
  public decimal Filled{get;}
  public string? NativeOrderId{get;}
@@ -54,7 +54,7 @@ public sealed class ExecutionOrderView
   // Quantity and Price fall back to zero when unknown; KnownQuantity and NativePrice keep the
   // null.
   Target=state.Target;Generation=state.Generation;KnownQuantity=state.KnownQuantity;NativePrice=state.NativePrice;Quantity=KnownQuantity??0;Price=NativePrice??0;Side=state.Side;
-  Primitive=state.Command?.Primitive??ExecutionPrimitive.Observed;Reduction=state.Command?.Reduction;Origin=state.Origin;
+  Primitive=state.Command?.Primitive??ExecutionPrimitive.ObservedOrder;Reduction=state.Command?.Reduction;Origin=state.Origin;
   // Command-backed orders always count as verified; adopted ones need verification with no
   // recorded identity conflict.
   OrderKind=state.Kind;Role=state.Role;IdentityVerified=state.Command!=null||(state.IdentityVerified&&!state.IdentityConflict);
@@ -89,7 +89,7 @@ internal sealed class OrderState
  /// An amend command carries the origin of the order it amends, other commands are strategy-owned,
  /// and no command means external.
  /// </summary>
- internal ExecutionOrderOrigin Origin=>Command?.Amend?.Origin??(Command!=null?ExecutionOrderOrigin.Strategy:ExecutionOrderOrigin.ExternalObserved);
+ internal ExecutionOrderOrigin Origin=>Command?.Amend?.Origin??(Command!=null?ExecutionOrderOrigin.TerminalCommand:ExecutionOrderOrigin.ExternalObserved);
  internal OrderKey Target=>Command?.Target??Adoption!.Target;
  internal decimal? KnownQuantity=>CurrentQuantity;
  internal decimal? NativePrice=>CurrentPrice;
@@ -98,7 +98,7 @@ internal sealed class OrderState
  /// <summary>
  /// Entry and GuaranteedClose map to limit, and every other primitive maps to stop-market.
  /// </summary>
- internal ObservedOrderKind Kind=>Command==null?Adoption!.Observation.Kind:(Command.Primitive is ExecutionPrimitive.Entry or ExecutionPrimitive.GuaranteedClose?ObservedOrderKind.Limit:ObservedOrderKind.StopMarket);
+ internal ObservedOrderKind Kind=>Command==null?Adoption!.Observation.Kind:(Command.Primitive is ExecutionPrimitive.Limit or ExecutionPrimitive.CloseLimit?ObservedOrderKind.Limit:ObservedOrderKind.Market);
  /// <summary>
  /// The amendment's role wins, then reducing commands become stop-loss, and everything else is
  /// entry.
@@ -113,7 +113,7 @@ internal sealed class OrderState
  /// </summary>
  internal OrderState(AdoptedOrderRecord record,long generation,bool verified)
  {Adoption=record;CurrentQuantity=record.CurrentQuantity;CurrentPrice=record.CurrentPrice;LatestSourceTime=record.Observation.SourceTime;FinalCumulativeQuantity=record.FinalCumulativeQuantity;FinalCancellationFilled=record.Filled;Generation=generation;Lifecycle=record.Lifecycle;Filled=record.Filled;NativeId=record.Observation.NativeOrderId;IdentityVerified=verified;RecoveryRequired=!verified;}
- internal OrderState(ExecutionCommand command){Command=command;CurrentQuantity=command.Quantity;CurrentPrice=command.Price;Generation=command.Generation;Lifecycle=OrderLifecycle.Planned;}
+ internal OrderState(ExecutionCommand command){Command=command;CurrentQuantity=command.Quantity;CurrentPrice=command.Price;Generation=command.Generation;Lifecycle=OrderLifecycle.Pending;}
  /// <summary>
  /// An empty id leaves the binding unchanged and succeeds. A conflicting id is refused, flags
  /// recovery, and for adopted orders records an identity conflict.
@@ -152,24 +152,24 @@ internal sealed class OrderState
   if(KnownQuantity!=null&&Filled>KnownQuantity.Value)RecoveryRequired=true;
   // A full fill ends as Filled whatever the event kind; known 5 with cumulative 5 gives Filled.
   if(KnownQuantity!=null&&Filled>=KnownQuantity.Value){Lifecycle=OrderLifecycle.Filled;return true;}
-  if(stale){if(Filled>0m&&!Terminal)Lifecycle=OrderLifecycle.PartiallyFilled;return true;}
+  if(stale){if(Filled>0m&&!Terminal)Lifecycle=OrderLifecycle.Partial;return true;}
   switch(value.Kind)
   {
-   case ExecutionEventKind.Accepted:if(Lifecycle==OrderLifecycle.Planned)Lifecycle=OrderLifecycle.Pending;break;
+   case ExecutionEventKind.Acknowledged:if(Lifecycle==OrderLifecycle.Pending)Lifecycle=OrderLifecycle.Accepted;break;
    // A Partial event with zero fill stays Partial, and any positive fill is turned into
    // PartiallyFilled below.
-   case ExecutionEventKind.Partial:if(!Terminal&&Lifecycle!=OrderLifecycle.PartiallyFilled)Lifecycle=OrderLifecycle.Partial;if(Lifecycle==OrderLifecycle.Rejected)RecoveryRequired=true;break;
+   case ExecutionEventKind.Working:if(!Terminal&&Lifecycle!=OrderLifecycle.Partial)Lifecycle=OrderLifecycle.Working;if(Lifecycle==OrderLifecycle.Rejected)RecoveryRequired=true;break;
    // Cancelled overrides prior state. The final quantity is recorded only when the event's
    // cumulative fill equals the tracked fill.
    case ExecutionEventKind.Cancelled:if(Lifecycle==OrderLifecycle.Rejected)RecoveryRequired=true;Lifecycle=OrderLifecycle.Cancelled;if(!ProtocolFault&&value.FinalCumulativeQuantity&&KnownQuantity!=null&&value.CumulativeFilled==Filled&&Filled<=KnownQuantity.Value){FinalCumulativeQuantity=true;FinalCancellationFilled=Filled;}break;
    case ExecutionEventKind.Rejected:
     // A rejection after fills or cancellation keeps the state and flags recovery instead.
-    if(Filled>0m||Lifecycle==OrderLifecycle.Partial||Lifecycle==OrderLifecycle.Cancelled)RecoveryRequired=true;
+    if(Filled>0m||Lifecycle==OrderLifecycle.Working||Lifecycle==OrderLifecycle.Cancelled)RecoveryRequired=true;
     else if(!Terminal)Lifecycle=OrderLifecycle.Rejected;
     break;
   }
   // Any fill on a live order leaves it PartiallyFilled, replacing Pending or Partial.
-  if(Filled>0m&&!Terminal)Lifecycle=OrderLifecycle.PartiallyFilled;
+  if(Filled>0m&&!Terminal)Lifecycle=OrderLifecycle.Partial;
   return true;
  }
  internal bool Terminal=>Lifecycle is OrderLifecycle.Filled or OrderLifecycle.Cancelled or OrderLifecycle.Rejected;

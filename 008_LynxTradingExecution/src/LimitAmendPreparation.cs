@@ -25,7 +25,7 @@ ExecutionOrderView? target, DateTimeOffset now, long monotonicNow)
 {
 if(target==null || !Supports(caps,route,target.Origin,target.OrderKind,target.Role,target.AttachedProtection)) return false;
 if(target.Origin!=ExecutionOrderOrigin.ExternalObserved) return true;
-var observed=target.Observation;if(target.IdentityVerified && target.TermsConfirmed && !target.Terminal && !target.RecoveryRequired && target.Lifecycle!=OrderLifecycle.Planned && target.OrderKind==ObservedOrderKind.Limit && target.Role==ObservedOrderRole.Entry && target.AttachedProtection==null && observed!=null && observed.Context.Equals(target.Target.Context) && observed.Instrument.Equals(target.Target.Instrument) && observed.Generation==target.Generation && observed.NativeOrderId==target.NativeOrderId && observed.NativeCreationToken!=null && observed.Side==target.Side && observed.Kind==ObservedOrderKind.Limit && observed.Role==ObservedOrderRole.Entry && observed.Quantity==target.KnownQuantity && observed.Price==target.NativePrice && observed.Filled<=target.Filled && observed.LimitExecutionPolicy is {} policy && (policy==LimitExecutionPolicy.Standard || caps!.PostOnlyLimit) && (observed.OrdinaryLimitProof?.Ordinary??false))return observed.OrdinaryLimitProof.Fresh(now,monotonicNow);
+var observed=target.Observation;if(target.IdentityVerified && target.TermsConfirmed && !target.Terminal && !target.RecoveryRequired && target.Lifecycle!=OrderLifecycle.Pending && target.OrderKind==ObservedOrderKind.Limit && target.Role==ObservedOrderRole.Entry && target.AttachedProtection==null && observed!=null && observed.Context.Equals(target.Target.Context) && observed.Instrument.Equals(target.Target.Instrument) && observed.Generation==target.Generation && observed.NativeOrderId==target.NativeOrderId && observed.NativeCreationToken!=null && observed.Side==target.Side && observed.Kind==ObservedOrderKind.Limit && observed.Role==ObservedOrderRole.Entry && observed.Quantity==target.KnownQuantity && observed.Price==target.NativePrice && observed.Filled<=target.Filled && observed.LimitExecutionPolicy is {} policy && (policy==LimitExecutionPolicy.Gtc || caps!.PostOnlyLimit) && (observed.OrdinaryLimitProof?.Ordinary??false))return observed.OrdinaryLimitProof.Fresh(now,monotonicNow);
 return false;
 }
 /// <summary>
@@ -49,11 +49,11 @@ static public bool Supports(ExecutionCapabilities? caps,AmendRoute route,Executi
 {
 // These are shared gates: capabilities with entry rules, a limit or stop-limit kind, and
 // AmendExternal for external orders.
-if(caps==null||!caps.HasEntryRules||((kind!=ObservedOrderKind.Limit&&kind!=ObservedOrderKind.StopLimit)||(origin==ExecutionOrderOrigin.ExternalObserved&&!caps.AmendExternal))) return false;
-if(route==AmendRoute.ReplaceNative){
+if(caps==null||!caps.HasEntryRules||((kind!=ObservedOrderKind.Limit&&kind!=ObservedOrderKind.ConditionalLimit)||(origin==ExecutionOrderOrigin.ExternalObserved&&!caps.AmendExternal))) return false;
+if(route==AmendRoute.NativeEntryReplace){
 // Native replace ends here; only a strategy-owned limit entry carrying a stop-loss or take-profit
 // that the venue can attach qualifies.
-return caps.NativeEntryReplace&&origin==ExecutionOrderOrigin.Strategy&&kind==ObservedOrderKind.Limit&&role==ObservedOrderRole.Entry&&protection is {} p&&(p.StopLoss!=null||p.TakeProfit!=null)&&caps.SupportsProtection(p);
+return caps.NativeEntryReplace&&origin==ExecutionOrderOrigin.TerminalCommand&&kind==ObservedOrderKind.Limit&&role==ObservedOrderRole.Entry&&protection is {} p&&(p.StopLoss!=null||p.TakeProfit!=null)&&caps.SupportsProtection(p);
 }
 // NativeAtomic needs only NativeAtomicAmend. Any other route must be CancelReplace with cancel,
 // limit and final-cancellation-quantity support, so an unknown route fails.
@@ -61,10 +61,10 @@ if(route==AmendRoute.NativeAtomic?!caps.NativeAtomicAmend:(route!=AmendRoute.Can
 if(protection!=null){if(!caps.AmendAttachedProtection||(route==AmendRoute.CancelReplace&&!caps.SupportsProtection(protection)))return false;}
 // An entry stop-limit is amendable only atomically and with AmendProtection.
 if(role==ObservedOrderRole.Entry)return kind==ObservedOrderKind.Limit||(route==AmendRoute.NativeAtomic&&caps.AmendProtection);
-if(role==ObservedOrderRole.None)return false; // exact executable role required
+if(role==ObservedOrderRole.Unknown)return false; // exact executable role required
 // Non-entry roles are amended only atomically on a venue with some reduction guarantee; stop-loss
 // then needs AmendReducing and any other role needs AmendProtection.
-if(route!=AmendRoute.NativeAtomic||caps.ReductionGuarantee==ReductionGuarantee.None)return false;
+if(route!=AmendRoute.NativeAtomic||caps.ReductionGuarantee==ReductionGuarantee.Unsupported)return false;
 return role==ObservedOrderRole.StopLoss?caps.AmendReducing:caps.AmendProtection;
 }
 /// <summary>
@@ -74,10 +74,10 @@ static public ExecutionCommand Prepare(OrderKey id,long generation,ExecutionOrde
  DateTimeOffset expiry,long deadline,PreparationFacts facts,ExecutionCapabilities caps,long monotonicNow,
 ObservedOrderRole? expectedRole=null,AmendRoute? requestedRoute=null,IExecutionClock? clock=null)
 {
-if(target==null||target.Generation!=generation||!id.Context.Equals(target.Target.Context)||!id.Instrument.Equals(target.Target.Instrument)||target.Terminal||target.RecoveryRequired||!target.TermsConfirmed||target.Lifecycle==OrderLifecycle.Planned||target.NativeOrderId==null||target.KnownQuantity==null||target.NativePrice==null||target.Side==PositionSide.None)throw new InvalidOperationException("Amend target identity/terms unavailable.");
+if(target==null||target.Generation!=generation||!id.Context.Equals(target.Target.Context)||!id.Instrument.Equals(target.Target.Instrument)||target.Terminal||target.RecoveryRequired||!target.TermsConfirmed||target.Lifecycle==OrderLifecycle.Pending||target.NativeOrderId==null||target.KnownQuantity==null||target.NativePrice==null||target.Side==PositionSide.Unknown)throw new InvalidOperationException("Amend target identity/terms unavailable.");
 // With no requested route, a protected order uses native replace if the venue offers it; otherwise
 // native atomic is preferred, then cancel-replace.
-AmendRoute route=requestedRoute??(caps?.NativeEntryReplace==true&&target.AttachedProtection!=null?AmendRoute.ReplaceNative:caps?.NativeAtomicAmend==true?AmendRoute.NativeAtomic:AmendRoute.CancelReplace);
+AmendRoute route=requestedRoute??(caps?.NativeEntryReplace==true&&target.AttachedProtection!=null?AmendRoute.NativeEntryReplace:caps?.NativeAtomicAmend==true?AmendRoute.NativeAtomic:AmendRoute.CancelReplace);
 if(!Supports(caps,route,target.Origin,target.OrderKind,target.Role,target.AttachedProtection))throw new NotSupportedException("Explicit amend route/category capability unavailable.");
 if(target.Origin==ExecutionOrderOrigin.ExternalObserved)
 {
@@ -93,7 +93,7 @@ if(!Fresh(facts,id,generation,monotonicNow)||deadline<=monotonicNow)throw new In
 // Quantity always rounds down to the step. Price rounds down for a long and up otherwise, so with
 // tick 0.5 a price of 100.7 becomes 100.5 long and 101.0 short.
 quantity=decimal.Floor(quantity/caps.QuantityStep)*caps.QuantityStep;price=(target.Side==PositionSide.Long?decimal.Floor(price/caps.PriceTick):decimal.Ceiling(price/caps.PriceTick))*caps.PriceTick;
-if(route==AmendRoute.ReplaceNative&&(target.Side!=PositionSide.Long||facts!.PositionMode!=TradingPositionMode.OneWay||target.Filled!=0m||quantity!=target.KnownQuantity!.Value||target.Target.Context.Connection.Venue.Exchange!="BINGX"||target.Target.Instrument.MarketType!="LINEAR"||!target.Target.Instrument.Symbol.EndsWith("-USDT",StringComparison.Ordinal)))throw new NotSupportedException("Protected replacement supports own LONG USDT OneWay native NEW with zero fill and unchanged quantity only.");
+if(route==AmendRoute.NativeEntryReplace&&(target.Side!=PositionSide.Long||facts!.PositionMode!=TradingPositionMode.OneWay||target.Filled!=0m||quantity!=target.KnownQuantity!.Value||target.Target.Context.Connection.Venue.Exchange!="BINGX"||target.Target.Instrument.MarketType!="LINEAR"||!target.Target.Instrument.Symbol.EndsWith("-USDT",StringComparison.Ordinal)))throw new NotSupportedException("Protected replacement supports own LONG USDT OneWay native NEW with zero fill and unchanged quantity only.");
 // The new quantity must exceed the filled part without exceeding the known quantity; with known
 // 10, filled 3 and step 1, 3 fails and 4 through 10 pass.
 if(quantity<=target.Filled||quantity>target.KnownQuantity!.Value||quantity<caps.MinimumQuantity||price<=0m||quantity*price<caps.MinimumNotional||quantity*price>caps.MaximumNotional)throw new ArgumentException("Amend cannot increase total quantity or violate rules.");

@@ -25,8 +25,8 @@ namespace Lynx.Trading.Execution
         private void ReserveEntryReplaceIds(Contracts.ExecutionCommand command)
         {
             Contracts.LimitAmendment amend = command.Amend;
-            if (amend == null || amend.Route != Contracts.AmendRoute.VenueEntryReplace ||
-                command.Primitive != Contracts.ExecutionPrimitive.SubmitOrder) return;
+            if (amend == null || amend.Route != Contracts.AmendRoute.NativeEntryReplace ||
+                command.Primitive != Contracts.ExecutionPrimitive.AmendLimit) return;
             foreach (OrderKey key in new[] { amend.CancelCommandId, amend.ReplacementOrderId })
             {
                 OrderKey owner;
@@ -49,37 +49,37 @@ namespace Lynx.Trading.Execution
             Contracts.DispatchReceipt receipt)
         {
             Contracts.LimitAmendment amend = op.Command.Amend;
-            if (amend == null || amend.Route != Contracts.AmendRoute.VenueEntryReplace ||
-                op.Command.Primitive != Contracts.ExecutionPrimitive.SubmitOrder) return receipt;
+            if (amend == null || amend.Route != Contracts.AmendRoute.NativeEntryReplace ||
+                op.Command.Primitive != Contracts.ExecutionPrimitive.AmendLimit) return receipt;
             Contracts.EntryReplaceResult r = receipt.EntryReplace;
             // An Uncommitted receipt is kept only when nothing was write-authorized and no pair
             // result came back; otherwise it falls through and ends as Indeterminate.
-            if (receipt.Status == Contracts.ReceiptStatus.Uncommitted && !op.WriteAuthorized && r == null)
+            if (receipt.Status == Contracts.ReceiptStatus.NotSent && !op.WriteAuthorized && r == null)
                 return receipt;
-            if (receipt.Status == Contracts.ReceiptStatus.Indeterminate)
+            if (receipt.Status == Contracts.ReceiptStatus.Unknown)
                 return receipt;
             // committedPair needs an exact match on the original native id, while completePair
             // also accepts a null one. For example, a Confirmed receipt with both legs Accepted is
             // not a complete pair, so it is downgraded to Indeterminate.
             bool committedPair = r != null &&
-                r.CancelStatus == Contracts.EntryReplaceLegStatus.Accepted &&
-                r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Accepted &&
+                r.CancelStatus == Contracts.EntryReplaceLegStatus.Succeeded &&
+                r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Succeeded &&
                 r.OriginalNativeOrderId == op.Command.Amend.NativeOrderId;
             bool completePair = r != null &&
                 (r.OriginalNativeOrderId == null || r.OriginalNativeOrderId == op.Command.Amend.NativeOrderId) &&
-                ((r.CancelStatus == Contracts.EntryReplaceLegStatus.Uncertain &&
-                  r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Confirmed) ||
-                 (r.CancelStatus == Contracts.EntryReplaceLegStatus.Accepted &&
-                  (r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Uncertain || r.NewOrderStatus ==
-                   Contracts.EntryReplaceLegStatus.Confirmed)));
+                ((r.CancelStatus == Contracts.EntryReplaceLegStatus.Unknown &&
+                  r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Succeeded) ||
+                 (r.CancelStatus == Contracts.EntryReplaceLegStatus.Succeeded &&
+                  (r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Unknown || r.NewOrderStatus ==
+                   Contracts.EntryReplaceLegStatus.Succeeded)));
             if (op.WriteAuthorized &&
                 (receipt.Status == Contracts.ReceiptStatus.Accepted && committedPair ||
-                 receipt.Status == Contracts.ReceiptStatus.Confirmed && completePair))
+                 receipt.Status == Contracts.ReceiptStatus.Accepted && completePair))
                 return receipt;
             // The pair result r is carried into the Indeterminate receipt so later reconciliation
             // can match proof against what the venue reported.
-            return new Contracts.DispatchReceipt(op.Command.Id, Contracts.ReceiptStatus.Indeterminate,
-                Contracts.ExecutionError.EntryReplaceIncomplete, "Missing or contradictory native pair result.", null, r);
+            return new Contracts.DispatchReceipt(op.Command.Id, Contracts.ReceiptStatus.Unknown,
+                Contracts.ExecutionError.TransportAmbiguous, "Missing or contradictory native pair result.", null, r);
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace Lynx.Trading.Execution
                 orders.Add(child.Id, new OrderState(child)
                 {
                     Generation = generation, NativeId = nativeId,
-                    Lifecycle = Contracts.OrderLifecycle.Submitted, AmendUncertain = true, RecoveryRequired = true
+                    Lifecycle = Contracts.OrderLifecycle.Accepted, AmendUncertain = true, RecoveryRequired = true
                 });
             }
             else if (!orders.TryGetValue(child.Id, out OrderState existing) || existing.NativeId != nativeId)
@@ -125,21 +125,21 @@ namespace Lynx.Trading.Execution
             // With no order state for the target, nothing is applied.
             if (!orders.TryGetValue(op.Command.Target, out OrderState state)) return;
             Contracts.EntryReplaceResult r = receipt.EntryReplace;
-            bool acceptedPair = receipt.Status == Contracts.ReceiptStatus.Uncommitted ||
-                receipt.Status == Contracts.ReceiptStatus.Confirmed && r != null &&
-                r.CancelStatus == Contracts.EntryReplaceLegStatus.Uncertain &&
-                r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Confirmed;
+            bool acceptedPair = receipt.Status == Contracts.ReceiptStatus.NotSent ||
+                receipt.Status == Contracts.ReceiptStatus.Accepted && r != null &&
+                r.CancelStatus == Contracts.EntryReplaceLegStatus.Unknown &&
+                r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Succeeded;
             if (!acceptedPair && !amendConfirmations.ContainsKey(op.Command.Id))
             {
                 state.AmendUncertain = true; state.RecoveryRequired = true;
                 // An Indeterminate outcome reserves the maximum margin on the original until proof
                 // arrives.
-                if (receipt.Status == Contracts.ReceiptStatus.Indeterminate) marginReservations[state.Target] = decimal.MaxValue;
+                if (receipt.Status == Contracts.ReceiptStatus.Unknown) marginReservations[state.Target] = decimal.MaxValue;
             }
             // A binding mismatch stops here, before any child is created or margin is released.
-            if (receipt.Error == Contracts.ExecutionError.AmendBindingMismatch) return;
+            if (receipt.Error == Contracts.ExecutionError.Conflict) return;
             if (receipt.Status == Contracts.ReceiptStatus.Accepted && r != null &&
-                r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Accepted)
+                r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Succeeded)
                 MaterializeEntryReplaceChild(op, r.ReplacementNativeOrderId);
             // Releases the amend's margin delta, floored at zero. For example, reserved 150 and
             // delta 40 leave 110, while delta 200 gives 0 and removes the entry.
@@ -158,12 +158,12 @@ namespace Lynx.Trading.Execution
         /// </summary>
         private bool EntryReplaceCompletionProven(Operation op)
         {
-            if (op.Receipt?.Error == Contracts.ExecutionError.AmendBindingMismatch) return false;
+            if (op.Receipt?.Error == Contracts.ExecutionError.Conflict) return false;
             Contracts.EntryReplaceResult r = op.Receipt?.EntryReplace;
-            if (op.Receipt?.Status == Contracts.ReceiptStatus.Uncommitted) return true;
-            if (op.Receipt?.Status == Contracts.ReceiptStatus.Confirmed && r != null &&
-                r.CancelStatus == Contracts.EntryReplaceLegStatus.Uncertain &&
-                r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Confirmed) return true;
+            if (op.Receipt?.Status == Contracts.ReceiptStatus.NotSent) return true;
+            if (op.Receipt?.Status == Contracts.ReceiptStatus.Accepted && r != null &&
+                r.CancelStatus == Contracts.EntryReplaceLegStatus.Unknown &&
+                r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Succeeded) return true;
             return amendConfirmations.TryGetValue(op.Command.Id, out Contracts.AmendConfirmationRecord proof) &&
                 new Contracts.EntryReplaceRequest(op.Command).MatchesConfirmation(proof, r);
         }
@@ -227,10 +227,10 @@ namespace Lynx.Trading.Execution
             {
                 ThrowIfStopped();
                 if (proof == null || !operations.TryGetValue(commandId, out Operation op) ||
-                    op.Command.Primitive != Contracts.ExecutionPrimitive.SubmitOrder ||
-                    op.Command.Amend.Route != Contracts.AmendRoute.VenueEntryReplace ||
-                    op.Receipt == null || op.Receipt.Status == Contracts.ReceiptStatus.Uncommitted ||
-                    op.Receipt.Error == Contracts.ExecutionError.AmendBindingMismatch ||
+                    op.Command.Primitive != Contracts.ExecutionPrimitive.AmendLimit ||
+                    op.Command.Amend.Route != Contracts.AmendRoute.NativeEntryReplace ||
+                    op.Receipt == null || op.Receipt.Status == Contracts.ReceiptStatus.NotSent ||
+                    op.Receipt.Error == Contracts.ExecutionError.Conflict ||
                     !(journal is Contracts.IExecutionAmendJournal amendJournal) ||
                     proof.Evidence.Generation != generation || proof.Evidence.ObservedTime < op.StartedAt ||
                     proof.Evidence.ObservedTime > clock.UtcNow || proof.Evidence.ObservedTime < clock.UtcNow.AddSeconds(-5) ||
@@ -272,14 +272,14 @@ namespace Lynx.Trading.Execution
                     // becomes Confirmed with PostCommitAfterRestart and the original pair result;
                     // with it, it becomes Accepted with both legs Accepted and native ids from the
                     // evidence.
-                    if (op.Receipt.Status == Contracts.ReceiptStatus.Indeterminate)
+                    if (op.Receipt.Status == Contracts.ReceiptStatus.Unknown)
                     {
                         Contracts.EntryReplaceResult result = rep == null ? op.Receipt.EntryReplace :
-                            new Contracts.EntryReplaceResult(Contracts.EntryReplaceLegStatus.Accepted,
-                                Contracts.EntryReplaceLegStatus.Accepted, proof.Evidence.NativeOrderId, rep.NativeOrderId);
+                            new Contracts.EntryReplaceResult(Contracts.EntryReplaceLegStatus.Succeeded,
+                                Contracts.EntryReplaceLegStatus.Succeeded, proof.Evidence.NativeOrderId, rep.NativeOrderId);
                         var receipt = new Contracts.DispatchReceipt(commandId,
-                            rep == null ? Contracts.ReceiptStatus.Confirmed : Contracts.ReceiptStatus.Accepted,
-                            rep == null ? Contracts.ExecutionError.PostCommitAfterRestart : Contracts.ExecutionError.None,
+                            rep == null ? Contracts.ReceiptStatus.Accepted : Contracts.ReceiptStatus.Accepted,
+                            rep == null ? Contracts.ExecutionError.SessionChanged : Contracts.ExecutionError.None,
                             "Authoritative scoped pair outcome verified.", op.Command.Amend.NativeOrderId, result);
                         var record = new Contracts.JournalRecord(op.Command, Contracts.JournalCheckpoint.Completed, receipt);
                         // The completed record is committed before it is published, and op.Receipt
@@ -318,10 +318,10 @@ namespace Lynx.Trading.Execution
                 observation.Role != amend.Role ||
                 observation.Side != request.Side ||
                 observation.Filled < amend.CapturedFilled ||
-                request.LimitExecutionPolicy == Contracts.LimitExecutionPolicy.ExternalLimit &&
-                observation.LimitExecutionPolicy != Contracts.LimitExecutionPolicy.ExternalLimit)
+                request.LimitExecutionPolicy == Contracts.LimitExecutionPolicy.PostOnly &&
+                observation.LimitExecutionPolicy != Contracts.LimitExecutionPolicy.PostOnly)
                 return false;
-            return amend.Origin != Contracts.ExecutionOrderOrigin.External ||
+            return amend.Origin != Contracts.ExecutionOrderOrigin.ExternalObserved ||
                    LimitAmendPreparation.SameExternalCategory(amend.OriginalObservation, observation);
         }
 
@@ -334,16 +334,16 @@ namespace Lynx.Trading.Execution
         {
             Contracts.LimitAmendment amend = op.Command.Amend;
             Operation canceller;
-            if (amend.Route != Contracts.AmendRoute.SequentialReplacement ||
+            if (amend.Route != Contracts.AmendRoute.CancelReplace ||
                 op.Receipt?.Status != Contracts.ReceiptStatus.Accepted ||
                 !operations.TryGetValue(amend.CancelCommandId, out canceller) ||
                 canceller.Command.Primitive != Contracts.ExecutionPrimitive.Cancel ||
                 !canceller.Command.Target.Equals(amend.OriginalTarget) ||
                 canceller.Command.Generation != op.Command.Generation ||
                 canceller.Receipt?.Status != Contracts.ReceiptStatus.Accepted ||
-                canceller.Receipt.Error == Contracts.ExecutionError.AmendBindingMismatch ||
+                canceller.Receipt.Error == Contracts.ExecutionError.Conflict ||
                 (canceller.Receipt.NativeOrderId != null && canceller.Receipt.NativeOrderId != amend.NativeOrderId) ||
-                op.Receipt.Error == Contracts.ExecutionError.AmendBindingMismatch)
+                op.Receipt.Error == Contracts.ExecutionError.Conflict)
                 return false;
             Operation replacement;
             if (!operations.TryGetValue(amend.ReplacementOrderId, out replacement))
@@ -383,8 +383,8 @@ namespace Lynx.Trading.Execution
                 left.DesiredPrice != right.DesiredPrice ||
                 left.SourceTimeFloor != right.SourceTimeFloor) return false;
             return left.OriginalObservation == null ? right.OriginalObservation == null :
-                left.Route == Contracts.AmendRoute.VenueEntryReplace &&
-                left.Origin == Contracts.ExecutionOrderOrigin.Strategy ?
+                left.Route == Contracts.AmendRoute.NativeEntryReplace &&
+                left.Origin == Contracts.ExecutionOrderOrigin.TerminalCommand ?
                 SameEntryReplaceObservation(left.OriginalObservation, right.OriginalObservation) :
                 LimitAmendPreparation.SameExternalCategory(left.OriginalObservation, right.OriginalObservation);
         }
@@ -421,15 +421,15 @@ namespace Lynx.Trading.Execution
             lock (gate)
             {
                 if (!operations.TryGetValue(id, out Operation op) ||
-                    op.Command.Primitive != Contracts.ExecutionPrimitive.SubmitOrder) return Contracts.AmendStatus.NotAmend;
+                    op.Command.Primitive != Contracts.ExecutionPrimitive.AmendLimit) return Contracts.AmendStatus.None;
                 if (op.Receipt == null) return op.AmendStage;
                 if (op.Receipt.Status == Contracts.ReceiptStatus.Accepted)
-                    return (op.Command.Amend.Route == Contracts.AmendRoute.Atomic ||
-                            op.Command.Amend.Route == Contracts.AmendRoute.VenueEntryReplace) &&
-                            !amendConfirmations.ContainsKey(id) ? Contracts.AmendStatus.OriginalAlreadyMutated :
-                        Contracts.AmendStatus.Committed;
-                if (op.Receipt.Status == Contracts.ReceiptStatus.Confirmed) return Contracts.AmendStatus.Confirmed;
-                if (op.Receipt.Status == Contracts.ReceiptStatus.Indeterminate) return Contracts.AmendStatus.Uncertain;
+                    return (op.Command.Amend.Route == Contracts.AmendRoute.NativeAtomic ||
+                            op.Command.Amend.Route == Contracts.AmendRoute.NativeEntryReplace) &&
+                            !amendConfirmations.ContainsKey(id) ? Contracts.AmendStatus.AcceptedPendingEvidence :
+                        Contracts.AmendStatus.Accepted;
+                if (op.Receipt.Status == Contracts.ReceiptStatus.Accepted) return Contracts.AmendStatus.Accepted;
+                if (op.Receipt.Status == Contracts.ReceiptStatus.Unknown) return Contracts.AmendStatus.Unknown;
                 return Contracts.AmendStatus.Rejected;
             }
         }
@@ -442,7 +442,7 @@ namespace Lynx.Trading.Execution
             Contracts.ExecutionCapabilities caps, Contracts.PreparationFacts evidence)
         {
             try { return ValidateAmendCore(command, caps, evidence); }
-            catch (OverflowException) { return Contracts.ExecutionError.CapabilityUnsupported; }
+            catch (OverflowException) { return Contracts.ExecutionError.Unsupported; }
         }
     }
 }

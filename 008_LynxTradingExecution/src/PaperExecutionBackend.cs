@@ -103,8 +103,8 @@ namespace Lynx.Trading.Execution
                 // ids collects every journaled ID for the final test that no stored receipt is
                 // absent from the journal; ok starts false when either list is null.
                 var ids = new HashSet<OrderKey>(); bool ok = commands != null && protection != null;
-                if (commands != null) foreach (var r in commands) { ids.Add(r.Command.Id); if (receipts.ContainsKey(r.Command.Id)) ok &= intentDigests.TryGetValue(r.Command.Id, out var d) && Same(d, Digest(codec.EncodeCommand(r.Command))) && ReceiptCompatible(r.Receipt, receipts[r.Command.Id]); else ok &= r.Checkpoint == JournalCheckpoint.AttemptBegan && r.Receipt?.Status == ReceiptStatus.Denied; }
-                if (protection != null) foreach (var r in protection) { ids.Add(r.Intent.Id); if (receipts.ContainsKey(r.Intent.Id)) ok &= intentDigests.TryGetValue(r.Intent.Id, out var d) && Same(d, Digest(codec.EncodeProtection(r.Intent))) && ReceiptCompatible(r.Receipt, receipts[r.Intent.Id]); else ok &= r.Checkpoint == JournalCheckpoint.AttemptBegan && r.Receipt?.Status == ReceiptStatus.Denied; }
+                if (commands != null) foreach (var r in commands) { ids.Add(r.Command.Id); if (receipts.ContainsKey(r.Command.Id)) ok &= intentDigests.TryGetValue(r.Command.Id, out var d) && Same(d, Digest(codec.EncodeCommand(r.Command))) && ReceiptCompatible(r.Receipt, receipts[r.Command.Id]); else ok &= r.Checkpoint == JournalCheckpoint.Completed && r.Receipt?.Status == ReceiptStatus.NotSent; }
+                if (protection != null) foreach (var r in protection) { ids.Add(r.Intent.Id); if (receipts.ContainsKey(r.Intent.Id)) ok &= intentDigests.TryGetValue(r.Intent.Id, out var d) && Same(d, Digest(codec.EncodeProtection(r.Intent))) && ReceiptCompatible(r.Receipt, receipts[r.Intent.Id]); else ok &= r.Checkpoint == JournalCheckpoint.Completed && r.Receipt?.Status == ReceiptStatus.NotSent; }
                 // lineageVerified is what TryArmRestoredSession and
                 // AuthorizeRestoredMarketLifetime wait for; on failure truth is cleared and arming
                 // revoked, so the session cannot become tradable again.
@@ -179,7 +179,7 @@ namespace Lynx.Trading.Execution
             // The store receives the last committed revision as the expected one; an exception
             // from Commit leaves the outcome unknown.
             try { ledger.Commit(ledgerRevision, new PaperLedgerCheckpoint(Context, SimulationSessionId, candidate.revision, candidate.lastClock, tx, "1.0.0", bytes)); }
-            catch { ledgerFenced = true; armed = false; truth = false; nativeDeadline = 0; snapshots.Clear(); var b2 = new Batch { AcceptedMarket = false, Receipt = batch.Receipt == null ? null : new DispatchReceipt(batch.Receipt.CommandId, ReceiptStatus.InDoubt, ExecutionError.CommitAmbiguous, "Actual Paper commit ambiguous; recovery required.") }; Refresh(b2); return b2; }
+            catch { ledgerFenced = true; armed = false; truth = false; nativeDeadline = 0; snapshots.Clear(); var b2 = new Batch { AcceptedMarket = false, Receipt = batch.Receipt == null ? null : new DispatchReceipt(batch.Receipt.CommandId, ReceiptStatus.Unknown, ExecutionError.TransportAmbiguous, "Actual Paper commit ambiguous; recovery required.") }; Refresh(b2); return b2; }
             // On success this instance adopts exactly the committed bytes; the candidate's
             // snapshots and fills are discarded and rebuilt from this instance, while the
             // candidate's events stay in the batch.
@@ -193,7 +193,7 @@ namespace Lynx.Trading.Execution
         private bool Duplicate(OrderKey id, byte[] bytes, out Batch result)
         {
             result = null; if (!receipts.TryGetValue(id, out var r)) return false;
-            result = new Batch { Receipt = intentDigests.TryGetValue(id, out var d) && Same(d, Digest(bytes)) ? r : Denied(id, ExecutionError.ExecutionConflict, "Immutable financial ID payload differs.") };
+            result = new Batch { Receipt = intentDigests.TryGetValue(id, out var d) && Same(d, Digest(bytes)) ? r : Denied(id, ExecutionError.Conflict, "Immutable financial ID payload differs.") };
             return true;
         }
         /// <summary>
@@ -207,17 +207,17 @@ namespace Lynx.Trading.Execution
         {
             if (ledger == null) return ExecuteInMemory(c, authorize, cancellation);
             var bytes = codec.EncodeCommand(c); long expected; ExecutionError permission;
-            lock (Gate) { if (Duplicate(c.Id, bytes, out var d)) return d; if (ledgerFenced || !armed) return new Batch { Receipt = Denied(c.Id, ExecutionError.RecoveryRequired) }; expected = revision; }
+            lock (Gate) { if (Duplicate(c.Id, bytes, out var d)) return d; if (ledgerFenced || !armed) return new Batch { Receipt = Denied(c.Id, ExecutionError.NotReady) }; expected = revision; }
             // A cancelled token skips authorize entirely and yields RecoveryRequired.
-            permission = cancellation.IsCancellationRequested ? ExecutionError.RecoveryRequired : authorize();
+            permission = cancellation.IsCancellationRequested ? ExecutionError.NotReady : authorize();
             lock (Gate)
             {
-                if (Duplicate(c.Id, bytes, out var d)) return d; if (expected != revision || permission != ExecutionError.None) return new Batch { Receipt = Denied(c.Id, permission == ExecutionError.None ? ExecutionError.ExecutionConflict : permission) };
+                if (Duplicate(c.Id, bytes, out var d)) return d; if (expected != revision || permission != ExecutionError.None) return new Batch { Receipt = Denied(c.Id, permission == ExecutionError.None ? ExecutionError.Conflict : permission) };
                 var candidate = Candidate(); var b = candidate.ExecuteAdmitted(c, expected, permission, cancellation);
                 // Only Accepted and Unsafe outcomes keep a digest, matching the only receipt kinds
                 // DecodeState accepts; denials leave no receipt, so the same ID can be submitted
                 // again.
-                if (b.Receipt.Status == ReceiptStatus.Accepted || b.Receipt.Status == ReceiptStatus.Unsafe) candidate.intentDigests[c.Id] = Digest(bytes);
+                if (b.Receipt.Status == ReceiptStatus.Accepted || b.Receipt.Status == ReceiptStatus.Rejected) candidate.intentDigests[c.Id] = Digest(bytes);
                 return CommitCandidate(candidate, b, "command:" + c.Id.ClientOrderId);
             }
         }
@@ -229,13 +229,13 @@ namespace Lynx.Trading.Execution
         {
             if (ledger == null) return ExecuteProtectionInMemory(i, authorize, cancellation);
             var bytes = codec.EncodeProtection(i); long expected; ExecutionError permission;
-            lock (Gate) { if (Duplicate(i.Id, bytes, out var d)) return d; if (ledgerFenced || !armed) return new Batch { Receipt = Denied(i.Id, ExecutionError.RecoveryRequired) }; expected = revision; }
-            permission = cancellation.IsCancellationRequested ? ExecutionError.RecoveryRequired : authorize();
+            lock (Gate) { if (Duplicate(i.Id, bytes, out var d)) return d; if (ledgerFenced || !armed) return new Batch { Receipt = Denied(i.Id, ExecutionError.NotReady) }; expected = revision; }
+            permission = cancellation.IsCancellationRequested ? ExecutionError.NotReady : authorize();
             lock (Gate)
             {
-                if (Duplicate(i.Id, bytes, out var d)) return d; if (expected != revision || permission != ExecutionError.None) return new Batch { Receipt = Denied(i.Id, permission == ExecutionError.None ? ExecutionError.ExecutionConflict : permission) };
+                if (Duplicate(i.Id, bytes, out var d)) return d; if (expected != revision || permission != ExecutionError.None) return new Batch { Receipt = Denied(i.Id, permission == ExecutionError.None ? ExecutionError.Conflict : permission) };
                 var candidate = Candidate(); var b = candidate.ExecuteProtectionAdmitted(i, expected, permission, cancellation);
-                if (b.Receipt.Status == ReceiptStatus.Accepted || b.Receipt.Status == ReceiptStatus.Unsafe) candidate.intentDigests[i.Id] = Digest(bytes);
+                if (b.Receipt.Status == ReceiptStatus.Accepted || b.Receipt.Status == ReceiptStatus.Rejected) candidate.intentDigests[i.Id] = Digest(bytes);
                 return CommitCandidate(candidate, b, "protection:" + i.Id.ClientOrderId);
             }
         }
@@ -313,7 +313,7 @@ namespace Lynx.Trading.Execution
                 for (int n = Count(r); n > 0; n--) { var t = PositionKey(r); var identity = new NativeProtectionIdentity(t, (PositionProtectionRole)r.ReadInt32(), (TradingPositionMode)r.ReadInt32(), (PositionProtectionCoverage)r.ReadInt32(), r.ReadString(), r.ReadString(), r.ReadString(), r.ReadBoolean()); var role = new Role { Identity = identity, Trigger = r.ReadDecimal(), Filled = r.ReadDecimal(), Basis = (ProtectionTriggerBasis)r.ReadInt32(), Removed = r.ReadBoolean(), Parent = Empty(r.ReadString()) }; if (r.ReadBoolean()) role.Intent = codec.DecodeProtection(Blob(r)); if (role.Filled < 0 || role.Trigger <= 0 || !positions.ContainsKey(t)) throw new InvalidDataException("Invalid actual Paper role."); roles.Add(identity, role); } receipts.Clear(); intentDigests.Clear();
                 // Every stored receipt must be Accepted or Unsafe and carry a 32-byte digest, the
                 // SHA-256 size Digest produces.
-                for (int n = Count(r); n > 0; n--) { var key = Key(r); var receipt = new DispatchReceipt(key, (ReceiptStatus)r.ReadInt32(), (ExecutionError)r.ReadInt32(), Empty(r.ReadString()), Empty(r.ReadString())); var digest = Blob(r); if (digest.Length != 32 || (receipt.Status != ReceiptStatus.Accepted && receipt.Status != ReceiptStatus.Unsafe)) throw new InvalidDataException("Invalid actual Paper receipt digest."); receipts.Add(key, receipt); intentDigests.Add(key, digest); } lastFrames.Clear(); markets.Clear(); bidLeft.Clear(); askLeft.Clear(); consumedTradeRevisions.Clear(); snapshots.Clear();
+                for (int n = Count(r); n > 0; n--) { var key = Key(r); var receipt = new DispatchReceipt(key, (ReceiptStatus)r.ReadInt32(), (ExecutionError)r.ReadInt32(), Empty(r.ReadString()), Empty(r.ReadString())); var digest = Blob(r); if (digest.Length != 32 || (receipt.Status != ReceiptStatus.Accepted && receipt.Status != ReceiptStatus.Rejected)) throw new InvalidDataException("Invalid actual Paper receipt digest."); receipts.Add(key, receipt); intentDigests.Add(key, digest); } lastFrames.Clear(); markets.Clear(); bidLeft.Clear(); askLeft.Clear(); consumedTradeRevisions.Clear(); snapshots.Clear();
                 // Frames are rebuilt with this context, and the flag decides whether each is also
                 // a live market; a consumed revision of 0 means none. The final checks need the
                 // stream fully read, revision of at least 1 and the balance identity. For example,
@@ -327,7 +327,7 @@ namespace Lynx.Trading.Execution
         /// A journal receipt that is null or InDoubt fits any stored receipt; otherwise status and
         /// native order ID must both match, since &amp;&amp; binds tighter than ||.
         /// </summary>
-        private static bool ReceiptCompatible(DispatchReceipt common, DispatchReceipt actual) => common == null || common.Status == ReceiptStatus.InDoubt || common.Status == actual.Status && common.NativeOrderId == actual.NativeOrderId;
+        private static bool ReceiptCompatible(DispatchReceipt common, DispatchReceipt actual) => common == null || common.Status == ReceiptStatus.Unknown || common.Status == actual.Status && common.NativeOrderId == actual.NativeOrderId;
         /// <summary>
         /// Field-by-field rule equality, used to confirm restored rules equal the constructor's.
         /// </summary>
@@ -465,7 +465,7 @@ namespace Lynx.Trading.Execution
         /// </summary>
         public PaperExecutionBackend(TradingContext context, IExecutionClock clock, long generation, PaperAccountSettings settings, IEnumerable<PaperInstrumentRules> rules, string simulationSessionId, IPaperLedgerStore ledger = null, IPaperLedgerIntentCodec intentCodec = null)
         {
-            if (context.Mode != TradingMode.LowRiskMarketPaper || !context.IsValid || generation <= 0 || string.IsNullOrWhiteSpace(simulationSessionId) || simulationSessionId.Length > 64) throw new ArgumentException("Paper requires a new scoped simulation session.");
+            if (context.Mode != TradingMode.Emulation || !context.IsValid || generation <= 0 || string.IsNullOrWhiteSpace(simulationSessionId) || simulationSessionId.Length > 64) throw new ArgumentException("Paper requires a new scoped simulation session.");
             Context = context; this.clock = clock ?? throw new ArgumentNullException(nameof(clock)); this.settings = settings ?? throw new ArgumentNullException(nameof(settings)); Generation = generation; SimulationSessionId = simulationSessionId; balance = settings.OpeningBalance; lastClock = clock.MonotonicMilliseconds;
             if (rules == null) throw new ArgumentNullException(nameof(rules)); foreach (var r in rules) { if (r == null || RiskCeiling(r) < r.MinimumNotional || !context.Accepts(r.Instrument) || this.rules.ContainsKey(r.Instrument)) throw new ArgumentException("Foreign/duplicate paper rules."); this.rules.Add(r.Instrument, r); foreach (var side in new[] { PositionSide.Long, PositionSide.Short }) positions.Add(new PositionKey(context, r.Instrument, side), new Position()); }
             if (this.rules.Count == 0) throw new ArgumentException("Missing paper instruments.");
@@ -487,11 +487,11 @@ namespace Lynx.Trading.Execution
         /// as maximum notional and Last and Mark as trigger bases; an unknown one gets cancel-only
         /// capabilities.
         /// </summary>
-        internal ExecutionCapabilities Capabilities(InstrumentKey instrument) { lock (Gate) return rules.TryGetValue(instrument, out var r) ? new ExecutionCapabilities(true, true, true, r.QuantityStep, r.PriceTick, r.MinimumQuantity, r.MinimumNotional, RiskCeiling(r), true, new[] { ProtectionTriggerBasis.Last, ProtectionTriggerBasis.Mark }, true, true, true, ReductionGuarantee.None, false, r.QuantityStep, 0m, true, false, true, false, true, false, true, true, false) : ExecutionCapabilities.ForCancelOnly(false, false); }
+        internal ExecutionCapabilities Capabilities(InstrumentKey instrument) { lock (Gate) return rules.TryGetValue(instrument, out var r) ? new ExecutionCapabilities(true, true, true, r.QuantityStep, r.PriceTick, r.MinimumQuantity, r.MinimumNotional, RiskCeiling(r), true, new[] { ProtectionTriggerBasis.Last, ProtectionTriggerBasis.Mark }, true, true, true, ReductionGuarantee.Unsupported, false, r.QuantityStep, 0m, true, false, true, false, true, false, true, true, false) : ExecutionCapabilities.ForCancelOnly(false, false); }
         /// <summary>
         /// The hedged flag follows the requested position mode; unknown instruments yield null.
         /// </summary>
-        internal PositionProtectionCapabilities ProtectionCapabilities(InstrumentKey instrument, TradingPositionMode mode) { lock (Gate) return rules.TryGetValue(instrument, out var r) ? new PositionProtectionCapabilities(true, true, true, mode == TradingPositionMode.Hedged, false, ReductionGuarantee.None, r.PriceTick, r.QuantityStep, new[] { ProtectionTriggerBasis.Last, ProtectionTriggerBasis.Mark }) : null; }
+        internal PositionProtectionCapabilities ProtectionCapabilities(InstrumentKey instrument, TradingPositionMode mode) { lock (Gate) return rules.TryGetValue(instrument, out var r) ? new PositionProtectionCapabilities(true, true, true, mode == TradingPositionMode.Hedge, false, ReductionGuarantee.Unsupported, r.PriceTick, r.QuantityStep, new[] { ProtectionTriggerBasis.Last, ProtectionTriggerBasis.Mark }) : null; }
         /// <summary>
         /// Trading on an instrument needs truth, arming, no revocation, a clock not behind
         /// lastClock and a live market frame whose deadline is still ahead.
@@ -543,7 +543,7 @@ namespace Lynx.Trading.Execution
         /// their reduction.
         /// </summary>
         PositionKey Target(Order o) => !o.Command.IsReducing ? new PositionKey(Context, o.Command.Id.Instrument, o.Command.Side) : o.Command.Reduction.Target;
-        DispatchReceipt Denied(OrderKey id, ExecutionError error, string reason = null) => new DispatchReceipt(id, ReceiptStatus.Denied, error, reason);
+        DispatchReceipt Denied(OrderKey id, ExecutionError error, string reason = null) => new DispatchReceipt(id, ReceiptStatus.NotSent, error, reason);
         /// <summary>
         /// In memory, a known ID replays its stored receipt without comparing payloads; authorize
         /// runs outside Gate and ExecuteAdmitted rechecks the revision.
@@ -551,7 +551,7 @@ namespace Lynx.Trading.Execution
         internal Batch ExecuteInMemory(ExecutionCommand c, Func<ExecutionError> authorize, CancellationToken cancellation)
         {
             long expected; lock (Gate) { if (receipts.TryGetValue(c.Id, out var d)) return new Batch { Receipt = d }; expected = revision; }
-            var permission = cancellation.IsCancellationRequested ? ExecutionError.RecoveryRequired : authorize();
+            var permission = cancellation.IsCancellationRequested ? ExecutionError.NotReady : authorize();
             return ExecuteAdmitted(c, expected, permission, cancellation);
         }
         /// <summary>
@@ -566,50 +566,50 @@ namespace Lynx.Trading.Execution
                 var b = new Batch(); if (receipts.TryGetValue(c.Id, out var d)) { b.Receipt = d; return b; }
                 // A command for another generation, context or an unregistered instrument is
                 // denied as WrongAccount.
-                if (c.Generation != Generation || !c.Id.Context.Equals(Context) || !rules.ContainsKey(c.Id.Instrument)) { b.Receipt = Denied(c.Id, ExecutionError.WrongAccount); return b; }
+                if (c.Generation != Generation || !c.Id.Context.Equals(Context) || !rules.ContainsKey(c.Id.Instrument)) { b.Receipt = Denied(c.Id, ExecutionError.SessionChanged); return b; }
                 // Cancels only need truth and a non-regressed clock, so open orders can be
                 // cancelled while the market is stale or the session is unarmed; everything else
                 // needs Ready. An expired deadline or a cancelled token denies as
                 // RecoveryRequired.
-                if ((c.Primitive == ExecutionPrimitive.CancelByVenueId ? !(truth && clock.MonotonicMilliseconds >= lastClock) : !Ready(c.Id.Instrument)) || c.DeadlineMilliseconds <= clock.MonotonicMilliseconds || cancellation.IsCancellationRequested) { b.Receipt = Denied(c.Id, ExecutionError.RecoveryRequired); return b; }
+                if ((c.Primitive == ExecutionPrimitive.Cancel ? !(truth && clock.MonotonicMilliseconds >= lastClock) : !Ready(c.Id.Instrument)) || c.DeadlineMilliseconds <= clock.MonotonicMilliseconds || cancellation.IsCancellationRequested) { b.Receipt = Denied(c.Id, ExecutionError.NotReady); return b; }
                 // A change since the revision was read, or a refused authorization, denies the
                 // command; the authorization error is passed through.
-                if (expected != revision || permission != ExecutionError.None) { b.Receipt = Denied(c.Id, permission == ExecutionError.None ? ExecutionError.ExecutionConflict : permission); return b; }
+                if (expected != revision || permission != ExecutionError.None) { b.Receipt = Denied(c.Id, permission == ExecutionError.None ? ExecutionError.Conflict : permission); return b; }
                 // Market and close IOC primitives are capped by the market quantity limit,
                 // everything else by the limit quantity limit.
-                var r = rules[c.Id.Instrument]; var cap = c.Primitive == ExecutionPrimitive.MarketImmediateOrCancel || c.Primitive == ExecutionPrimitive.CloseImmediateOrCancel ? r.MaximumMarketQuantity : r.MaximumLimitQuantity;
-                if ((c.IsOrder || c.Primitive == ExecutionPrimitive.Modify) && cap.HasValue && c.Quantity > cap.Value) { b.Receipt = Denied(c.Id, ExecutionError.InvalidQuantity, "Actual quantity maximum exceeded."); return b; }
+                var r = rules[c.Id.Instrument]; var cap = c.Primitive == ExecutionPrimitive.Market || c.Primitive == ExecutionPrimitive.CloseMarket ? r.MaximumMarketQuantity : r.MaximumLimitQuantity;
+                if ((c.IsOrder || c.Primitive == ExecutionPrimitive.AmendLimit) && cap.HasValue && c.Quantity > cap.Value) { b.Receipt = Denied(c.Id, ExecutionError.InvalidPlan, "Actual quantity maximum exceeded."); return b; }
                 // New exposure is refused while any open position's market is unready, since
                 // equity and margin could not be valued.
-                if (c.IsEntry && !MarginReady()) { b.Receipt = Denied(c.Id, ExecutionError.RecoveryRequired); return b; }
+                if (c.IsEntry && !MarginReady()) { b.Receipt = Denied(c.Id, ExecutionError.NotReady); return b; }
                 // An entry must state the account's position mode and leverage in its basis.
-                if (c.IsEntry && (c.Basis == null || c.Basis.PositionMode != settings.PositionMode || c.Basis.Leverage != settings.Leverage)) { b.Receipt = Denied(c.Id, ExecutionError.InvalidQuantity); return b; }
+                if (c.IsEntry && (c.Basis == null || c.Basis.PositionMode != settings.PositionMode || c.Basis.Leverage != settings.Leverage)) { b.Receipt = Denied(c.Id, ExecutionError.InvalidPlan); return b; }
                 // Quantities must be positive multiples of the step and prices positive; only
                 // limit, PostOnly and modify prices must sit on the tick. Entries must also meet
                 // minimum quantity and notional and stay within the risk ceiling, measured at the
                 // command price.
-                if ((c.IsOrder || c.Primitive == ExecutionPrimitive.Modify) && (c.Quantity <= 0 || c.Quantity % r.QuantityStep != 0 || c.Price <= 0 || ((c.Primitive == ExecutionPrimitive.Limit || c.Primitive == ExecutionPrimitive.PostOnlyRejectIfCrossing || c.Primitive == ExecutionPrimitive.Modify) && c.Price % r.PriceTick != 0) || (c.IsEntry && (c.Quantity < r.MinimumQuantity || c.Quantity * c.Price < r.MinimumNotional || c.Quantity * c.Price > RiskCeiling(r))))) { b.Receipt = Denied(c.Id, ExecutionError.InvalidQuantity); return b; }
-                if (c.Primitive == ExecutionPrimitive.CancelByVenueId)
+                if ((c.IsOrder || c.Primitive == ExecutionPrimitive.AmendLimit) && (c.Quantity <= 0 || c.Quantity % r.QuantityStep != 0 || c.Price <= 0 || ((c.Primitive == ExecutionPrimitive.Limit || c.Primitive == ExecutionPrimitive.CloseLimit || c.Primitive == ExecutionPrimitive.AmendLimit) && c.Price % r.PriceTick != 0) || (c.IsEntry && (c.Quantity < r.MinimumQuantity || c.Quantity * c.Price < r.MinimumNotional || c.Quantity * c.Price > RiskCeiling(r))))) { b.Receipt = Denied(c.Id, ExecutionError.InvalidPlan); return b; }
+                if (c.Primitive == ExecutionPrimitive.Cancel)
                 {
                     // Only a known, non-terminal order can be cancelled.
-                    if (!orders.TryGetValue(c.Target, out var o) || o.Terminal) { b.Receipt = Denied(c.Id, ExecutionError.UnknownOrder); return b; }
+                    if (!orders.TryGetValue(c.Target, out var o) || o.Terminal) { b.Receipt = Denied(c.Id, ExecutionError.TerminalTarget); return b; }
                     // A cancel completes immediately and is final.
-                    o.Lifecycle = OrderLifecycle.CancelConfirmed; o.Final = true; revision++; Event(o, b, ExecutionEventKind.CancelConfirmed);
+                    o.Lifecycle = OrderLifecycle.Cancelled; o.Final = true; revision++; Event(o, b, ExecutionEventKind.Cancelled);
                     b.Receipt = new DispatchReceipt(c.Id, ReceiptStatus.Accepted, ExecutionError.None, nativeOrderId: o.Native);
                 }
-                else if (c.Primitive == ExecutionPrimitive.Modify)
+                else if (c.Primitive == ExecutionPrimitive.AmendLimit)
                 {
                     // An amendment must name the order's native ID, original quantity and price,
                     // use the CancelReplace route and keep its execution policy. It may only
                     // shrink or reprice: the new quantity must exceed what is filled and not
                     // exceed the current quantity.
-                    if (!orders.TryGetValue(c.Target, out var o) || o.Terminal || c.Quantity <= o.Filled || o.Native != c.Amend.NativeOrderId || o.Quantity != c.Amend.OriginalQuantity || o.Price != c.Amend.OriginalPrice || c.Quantity > o.Quantity || c.Amend.Route != AmendRoute.CancelReplace || c.LimitExecutionPolicy != o.Command.LimitExecutionPolicy) { b.Receipt = Denied(c.Id, ExecutionError.ExecutionConflict); return b; }
+                    if (!orders.TryGetValue(c.Target, out var o) || o.Terminal || c.Quantity <= o.Filled || o.Native != c.Amend.NativeOrderId || o.Quantity != c.Amend.OriginalQuantity || o.Price != c.Amend.OriginalPrice || c.Quantity > o.Quantity || c.Amend.Route != AmendRoute.CancelReplace || c.LimitExecutionPolicy != o.Command.LimitExecutionPolicy) { b.Receipt = Denied(c.Id, ExecutionError.Conflict); return b; }
                     // A PostOnly amendment that would cross is answered Unsafe and its receipt
                     // stored, with no change to the order.
-                    var m0 = markets[c.Id.Instrument]; if (c.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly && Cross(c.Side, c.Price, m0)) { b.Receipt = new DispatchReceipt(c.Id, ReceiptStatus.Unsafe, ExecutionError.PostOnlyWouldCross, "Crossing paper PostOnly amendment."); receipts[c.Id] = b.Receipt; return b; }
+                    var m0 = markets[c.Id.Instrument]; if (c.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly && Cross(c.Side, c.Price, m0)) { b.Receipt = new DispatchReceipt(c.Id, ReceiptStatus.Rejected, ExecutionError.NativeRejected, "Crossing paper PostOnly amendment."); receipts[c.Id] = b.Receipt; return b; }
                     // The new remaining size must be fundable with the order's own reservation
                     // excluded from Available.
-                    if (o.Command.IsEntry && (c.Quantity - o.Filled) * c.Price / settings.Leverage + Fee((c.Quantity - o.Filled) * c.Price, false) > Available(o)) { b.Receipt = Denied(c.Id, ExecutionError.RecoveryRequired); return b; }
+                    if (o.Command.IsEntry && (c.Quantity - o.Filled) * c.Price / settings.Leverage + Fee((c.Quantity - o.Filled) * c.Price, false) > Available(o)) { b.Receipt = Denied(c.Id, ExecutionError.NotReady); return b; }
                     // A new priority from serial sends the amended order to the back of the queue,
                     // and it may fill at once if it now crosses.
                     o.Quantity = c.Quantity; o.Price = c.Price; o.Priority = ++serial; revision++; Marketable(o, b);
@@ -619,34 +619,34 @@ namespace Lynx.Trading.Execution
                 {
                     // Market and close IOC orders always take liquidity; limits take liquidity
                     // only when their price reaches the opposite quote.
-                    var m = markets[c.Id.Instrument]; bool cross = c.Primitive == ExecutionPrimitive.MarketImmediateOrCancel || c.Primitive == ExecutionPrimitive.CloseImmediateOrCancel || Cross(c.Side, c.Price, m);
+                    var m = markets[c.Id.Instrument]; bool cross = c.Primitive == ExecutionPrimitive.Market || c.Primitive == ExecutionPrimitive.CloseMarket || Cross(c.Side, c.Price, m);
                     // A PostOnly order that would cross is answered Unsafe and its receipt stored,
                     // with no order created.
-                    if (c.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly && cross) { b.Receipt = new DispatchReceipt(c.Id, ReceiptStatus.Unsafe, ExecutionError.PostOnlyWouldCross, "Crossing paper PostOnly order."); receipts[c.Id] = b.Receipt; return b; }
+                    if (c.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly && cross) { b.Receipt = new DispatchReceipt(c.Id, ReceiptStatus.Rejected, ExecutionError.NativeRejected, "Crossing paper PostOnly order."); receipts[c.Id] = b.Receipt; return b; }
                     var target = c.IsReducing ? c.Reduction.Target : new PositionKey(Context, c.Id.Instrument, c.Side);
                     // An entry is refused while the opposite side of the same instrument has an
                     // open position or an open entry order, so an instrument never builds long and
                     // short exposure at once.
-                    if (c.IsEntry && (positions[new PositionKey(Context, c.Id.Instrument, c.Side == PositionSide.Long ? PositionSide.Short : PositionSide.Long)].Quantity > 0 || orders.Values.Any(o => !o.Terminal && o.Command.IsEntry && o.Command.Id.Instrument.Equals(c.Id.Instrument) && o.Command.Side != c.Side))) { b.Receipt = Denied(c.Id, ExecutionError.ExecutionConflict); return b; }
+                    if (c.IsEntry && (positions[new PositionKey(Context, c.Id.Instrument, c.Side == PositionSide.Long ? PositionSide.Short : PositionSide.Long)].Quantity > 0 || orders.Values.Any(o => !o.Terminal && o.Command.IsEntry && o.Command.Id.Instrument.Equals(c.Id.Instrument) && o.Command.Side != c.Side))) { b.Receipt = Denied(c.Id, ExecutionError.Conflict); return b; }
                     // Crossing entries are checked at the quote they would fill against, ask for
                     // longs and bid for shorts; resting ones at their limit price.
                     var price = cross ? (c.Side == PositionSide.Long ? m.Ask : m.Bid) : c.Price;
-                    if (c.IsEntry && c.Quantity * price > RiskCeiling(r)) { b.Receipt = Denied(c.Id, ExecutionError.InvalidQuantity); return b; }
+                    if (c.IsEntry && c.Quantity * price > RiskCeiling(r)) { b.Receipt = Denied(c.Id, ExecutionError.InvalidPlan); return b; }
                     // The entry's margin plus taker fee must fit within Available.
-                    if (c.IsEntry && c.Quantity * price / settings.Leverage + Fee(c.Quantity * price, false) > Available()) { b.Receipt = Denied(c.Id, ExecutionError.RecoveryRequired); return b; }
+                    if (c.IsEntry && c.Quantity * price / settings.Leverage + Fee(c.Quantity * price, false) > Available()) { b.Receipt = Denied(c.Id, ExecutionError.NotReady); return b; }
                     // A reducing order must target an open position whose quantity equals the
                     // quantity the caller observed, under the account's position mode.
-                    if (c.IsReducing && (positions[target].Quantity <= 0 || positions[target].Quantity != c.Reduction.ObservedQuantity || c.Reduction.PositionMode != settings.PositionMode)) { b.Receipt = Denied(c.Id, ExecutionError.PositionRiskRequiresReconcile); return b; }
+                    if (c.IsReducing && (positions[target].Quantity <= 0 || positions[target].Quantity != c.Reduction.ObservedQuantity || c.Reduction.PositionMode != settings.PositionMode)) { b.Receipt = Denied(c.Id, ExecutionError.PositionChanged); return b; }
                     // The native, client and token IDs take three consecutive serial values, and
                     // the order's priority is the last of them, so later orders rank behind
                     // earlier ones.
                     var o = new Order { Command = c, Native = NextIdentity(), Client = NextIdentity(), Token = NextIdentity(), Priority = serial, Admitted = clock.MonotonicMilliseconds, Quantity = c.Quantity, Price = c.Price }; orders.Add(c.Id, o); revision++; Event(o, b, ExecutionEventKind.Acknowledged); Marketable(o, b);
                     // Whatever an IOC order did not fill at once is cancelled and made final in
                     // the same call.
-                    if (c.Primitive == ExecutionPrimitive.MarketImmediateOrCancel || c.Primitive == ExecutionPrimitive.CloseImmediateOrCancel) { if (!o.Terminal) { o.Lifecycle = OrderLifecycle.CancelConfirmed; o.Final = true; Event(o, b, ExecutionEventKind.CancelConfirmed); } }
+                    if (c.Primitive == ExecutionPrimitive.Market || c.Primitive == ExecutionPrimitive.CloseMarket) { if (!o.Terminal) { o.Lifecycle = OrderLifecycle.Cancelled; o.Final = true; Event(o, b, ExecutionEventKind.Cancelled); } }
                     b.Receipt = new DispatchReceipt(c.Id, ReceiptStatus.Accepted, ExecutionError.None, nativeOrderId: o.Native);
                 }
-                else { b.Receipt = Denied(c.Id, ExecutionError.UnknownVenueRule); return b; }
+                else { b.Receipt = Denied(c.Id, ExecutionError.Unsupported); return b; }
                 // Success stores the receipt, records the clock and opens a 5000 ms native
                 // deadline before snapshots are rebuilt; checked throws on overflow.
                 receipts[c.Id] = b.Receipt; lastClock = clock.MonotonicMilliseconds; nativeDeadline = checked(lastClock + 5000); Refresh(b);
@@ -665,7 +665,7 @@ namespace Lynx.Trading.Execution
         /// </summary>
         void Marketable(Order o, Batch b)
         {
-            var instrument = o.Command.Id.Instrument; var m = markets[instrument]; if (o.Terminal || o.Command.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly || o.Command.Primitive != ExecutionPrimitive.MarketImmediateOrCancel && o.Command.Primitive != ExecutionPrimitive.CloseImmediateOrCancel && !Cross(o.Command.Side, o.Price, m)) return;
+            var instrument = o.Command.Id.Instrument; var m = markets[instrument]; if (o.Terminal || o.Command.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly || o.Command.Primitive != ExecutionPrimitive.Market && o.Command.Primitive != ExecutionPrimitive.CloseMarket && !Cross(o.Command.Side, o.Price, m)) return;
             bool taker = o.Command.Side == PositionSide.Long;
             // Long orders consume ask quantity and short orders bid quantity.
             var availableLiquidity = taker ? askLeft[instrument] : bidLeft[instrument];
@@ -700,7 +700,7 @@ namespace Lynx.Trading.Execution
             else { var r2 = exact * (price - p.Entry) * (target.Side == PositionSide.Long ? 1 : -1); balance += r2; realized += r2; p.Quantity -= exact; if (p.Quantity == 0) p.Entry = 0; }
             // Lifecycle becomes Filled once Filled equals Quantity and PartiallyFilled otherwise,
             // and each fill emits a Fill event.
-            o.Filled += exact; o.FillNotional += exact * price; o.Lifecycle = o.Filled == o.Quantity ? OrderLifecycle.Filled : OrderLifecycle.PartiallyFilled; revision++; Event(o, b, ExecutionEventKind.Fill);
+            o.Filled += exact; o.FillNotional += exact * price; o.Lifecycle = o.Filled == o.Quantity ? OrderLifecycle.Filled : OrderLifecycle.Partial; revision++; Event(o, b, ExecutionEventKind.Fill);
             // Protection requested on an entry attaches on its fills; Attach ignores a role that
             // is already active.
             if (o.Command.IsEntry && o.Command.Protection != null) { if (o.Command.Protection.StopLoss.HasValue) Attach(o, PositionProtectionRole.StopLoss, o.Command.Protection.StopLoss.Value); if (o.Command.Protection.TakeProfit.HasValue) Attach(o, PositionProtectionRole.TakeProfit, o.Command.Protection.TakeProfit.Value); }
@@ -713,7 +713,7 @@ namespace Lynx.Trading.Execution
         /// built from the native ID and revision, so repeated queries consume no serial. Only a
         /// final cancel is flagged final.
         /// </summary>
-        void Event(Order o, Batch b, ExecutionEventKind kind, bool readOnly = false) => b.Events.Add(new ExecutionEvent(o.Command.Target, Generation, readOnly ? "paper.query." + o.Native + "." + revision : NextIdentity(), "PAPER-BOOK", kind, o.Filled, clock.UtcNow, clock.UtcNow, o.Native, revision, null, kind == ExecutionEventKind.CancelConfirmed && o.Final));
+        void Event(Order o, Batch b, ExecutionEventKind kind, bool readOnly = false) => b.Events.Add(new ExecutionEvent(o.Command.Target, Generation, readOnly ? "paper.query." + o.Native + "." + revision : NextIdentity(), "PAPER-BOOK", kind, o.Filled, clock.UtcNow, clock.UtcNow, o.Native, revision, null, kind == ExecutionEventKind.Cancelled && o.Final));
         /// <summary>
         /// Creates the stop-loss or take-profit role an entry command asked for. It allows one
         /// active role per target and role kind and records the entry's native ID as parent.
@@ -721,7 +721,7 @@ namespace Lynx.Trading.Execution
         void Attach(Order o, PositionProtectionRole role, decimal trigger)
         {
             var target = Target(o); if (roles.Values.FirstOrDefault(x => !x.Removed && x.Identity.Target.Equals(target) && x.Identity.Role == role) != null) return;
-            var id = new NativeProtectionIdentity(target, role, settings.PositionMode, PositionProtectionCoverage.KnownPositionVerified, "BOTH", NextIdentity(), NextIdentity());
+            var id = new NativeProtectionIdentity(target, role, settings.PositionMode, PositionProtectionCoverage.NativeWholePosition, "BOTH", NextIdentity(), NextIdentity());
             roles.Add(id, new Role { Identity = id, Trigger = trigger, Basis = o.Command.Protection.TriggerBasis, Parent = o.Native });
         }
         /// <summary>
@@ -731,7 +731,7 @@ namespace Lynx.Trading.Execution
         void Flat(PositionKey target, Batch batch)
         {
             foreach (var z in roles.Values.Where(x => x.Identity.Target.Equals(target))) z.Removed = true;
-            foreach (var z in orders.Values.Where(x => !x.Terminal && x.Command.IsReducing && Target(x).Equals(target))) { z.Lifecycle = OrderLifecycle.CancelConfirmed; z.Final = true; Event(z, batch, ExecutionEventKind.CancelConfirmed); }
+            foreach (var z in orders.Values.Where(x => !x.Terminal && x.Command.IsReducing && Target(x).Equals(target))) { z.Lifecycle = OrderLifecycle.Cancelled; z.Final = true; Event(z, batch, ExecutionEventKind.Cancelled); }
         }
         /// <summary>
         /// Applies one market frame, then, only when armed and truthful, runs protection triggers,
@@ -828,7 +828,7 @@ namespace Lynx.Trading.Execution
         internal Batch ExecuteProtectionInMemory(PositionProtectionIntent i, Func<ExecutionError> authorize, CancellationToken cancellation)
         {
             long expected; lock (Gate) { if (receipts.TryGetValue(i.Id, out var d)) return new Batch { Receipt = d }; expected = revision; }
-            var permission = cancellation.IsCancellationRequested ? ExecutionError.RecoveryRequired : authorize();
+            var permission = cancellation.IsCancellationRequested ? ExecutionError.NotReady : authorize();
             return ExecuteProtectionAdmitted(i, expected, permission, cancellation);
         }
         /// <summary>
@@ -846,7 +846,7 @@ namespace Lynx.Trading.Execution
                 // whole steps. Create needs no matching active role; other actions need one,
                 // optionally narrowed by PreviousNativeId. A missing trigger keeps the current
                 // one.
-                var b = new Batch(); if (receipts.TryGetValue(i.Id, out var d)) { b.Receipt = d; return b; } if (!i.Target.Context.Equals(Context) || i.Generation != Generation || !Ready(i.Target.Instrument) || i.DeadlineMilliseconds <= clock.MonotonicMilliseconds || cancellation.IsCancellationRequested) { b.Receipt = Denied(i.Id, ExecutionError.RecoveryRequired); return b; } if (expected != revision || permission != ExecutionError.None) { b.Receipt = Denied(i.Id, permission == ExecutionError.None ? ExecutionError.ExecutionConflict : permission); return b; } if (i.PositionMode != settings.PositionMode || (int)i.Route != (i.Action == PositionProtectionAction.Create ? 2 : i.Action == PositionProtectionAction.Clear ? 4 : 3)) { b.Receipt = Denied(i.Id, ExecutionError.UnknownVenueRule); return b; } var r = rules[i.Target.Instrument]; if (i.Trigger.HasValue && (i.Trigger <= 0 || i.Trigger.Value % r.PriceTick != 0) || i.Purpose != ProtectionCommandPurpose.Clear && (positions[i.Target].Quantity != i.CoverageQuantity || i.CoverageQuantity <= 0 || i.CoverageQuantity % r.QuantityStep != 0)) { b.Receipt = Denied(i.Id, ExecutionError.PositionRiskRequiresReconcile); return b; } var current = roles.Values.FirstOrDefault(x => !x.Removed && x.Identity.Target.Equals(i.Target) && x.Identity.Role == i.Role && (i.PreviousNativeId == null || x.Identity.NativeOrderId == i.PreviousNativeId)); if (i.Action == PositionProtectionAction.Create) { if (current != null) { b.Receipt = Denied(i.Id, ExecutionError.ExecutionConflict); return b; } var id = new NativeProtectionIdentity(i.Target, i.Role, settings.PositionMode, PositionProtectionCoverage.KnownPositionVerified, "BOTH", NextIdentity(), NextIdentity()); current = new Role { Identity = id }; roles.Add(id, current); } else if (current == null) { b.Receipt = Denied(i.Id, ExecutionError.ExecutionConflict); return b; } current.Intent = i; current.Removed = i.Action == PositionProtectionAction.Clear; current.Trigger = i.Trigger ?? current.Trigger; current.Basis = i.Basis; revision++; b.Receipt = new DispatchReceipt(i.Id, ReceiptStatus.Accepted, ExecutionError.None, nativeOrderId: current.Identity.NativeOrderId); receipts[i.Id] = b.Receipt; b.Protection.Add(ProtectionEvidence(current)); nativeDeadline = checked(clock.MonotonicMilliseconds + 5000); Refresh(b);
+                var b = new Batch(); if (receipts.TryGetValue(i.Id, out var d)) { b.Receipt = d; return b; } if (!i.Target.Context.Equals(Context) || i.Generation != Generation || !Ready(i.Target.Instrument) || i.DeadlineMilliseconds <= clock.MonotonicMilliseconds || cancellation.IsCancellationRequested) { b.Receipt = Denied(i.Id, ExecutionError.NotReady); return b; } if (expected != revision || permission != ExecutionError.None) { b.Receipt = Denied(i.Id, permission == ExecutionError.None ? ExecutionError.Conflict : permission); return b; } if (i.PositionMode != settings.PositionMode || (int)i.Route != (i.Action == PositionProtectionAction.Set ? 2 : i.Action == PositionProtectionAction.Remove ? 4 : 3)) { b.Receipt = Denied(i.Id, ExecutionError.Unsupported); return b; } var r = rules[i.Target.Instrument]; if (i.Trigger.HasValue && (i.Trigger <= 0 || i.Trigger.Value % r.PriceTick != 0) || i.Purpose != ProtectionCommandPurpose.RemoveFlatOrphan && (positions[i.Target].Quantity != i.CoverageQuantity || i.CoverageQuantity <= 0 || i.CoverageQuantity % r.QuantityStep != 0)) { b.Receipt = Denied(i.Id, ExecutionError.PositionChanged); return b; } var current = roles.Values.FirstOrDefault(x => !x.Removed && x.Identity.Target.Equals(i.Target) && x.Identity.Role == i.Role && (i.PreviousNativeId == null || x.Identity.NativeOrderId == i.PreviousNativeId)); if (i.Action == PositionProtectionAction.Set) { if (current != null) { b.Receipt = Denied(i.Id, ExecutionError.Conflict); return b; } var id = new NativeProtectionIdentity(i.Target, i.Role, settings.PositionMode, PositionProtectionCoverage.NativeWholePosition, "BOTH", NextIdentity(), NextIdentity()); current = new Role { Identity = id }; roles.Add(id, current); } else if (current == null) { b.Receipt = Denied(i.Id, ExecutionError.Conflict); return b; } current.Intent = i; current.Removed = i.Action == PositionProtectionAction.Remove; current.Trigger = i.Trigger ?? current.Trigger; current.Basis = i.Basis; revision++; b.Receipt = new DispatchReceipt(i.Id, ReceiptStatus.Accepted, ExecutionError.None, nativeOrderId: current.Identity.NativeOrderId); receipts[i.Id] = b.Receipt; b.Protection.Add(ProtectionEvidence(current)); nativeDeadline = checked(clock.MonotonicMilliseconds + 5000); Refresh(b);
                 return b;
             }
         }
@@ -856,18 +856,18 @@ namespace Lynx.Trading.Execution
         /// </summary>
         PositionProtectionEvidence ProtectionEvidence(Role role)
         {
-            var i = role.Intent; var target = role.Identity.Target; return new PositionProtectionEvidence(i.Id, target, Generation, revision, role.Identity.Role, settings.PositionMode, role.Identity.NativeOrderId, role.Removed ? 0 : positions[role.Identity.Target].Quantity, role.Removed ? (decimal?)null : role.Trigger, role.Basis, ReductionGuarantee.None, role.Removed, OrderEvidenceAuthority.VenueLive, clock.UtcNow, clock.UtcNow, PositionProtectionCoverage.KnownPositionVerified, target.Side == PositionSide.Long ? PositionSide.Short : PositionSide.Long, true, false, role.Filled, role.Removed, false, "BOTH");
+            var i = role.Intent; var target = role.Identity.Target; return new PositionProtectionEvidence(i.Id, target, Generation, revision, role.Identity.Role, settings.PositionMode, role.Identity.NativeOrderId, role.Removed ? 0 : positions[role.Identity.Target].Quantity, role.Removed ? (decimal?)null : role.Trigger, role.Basis, ReductionGuarantee.Unsupported, role.Removed, OrderEvidenceAuthority.AuthoritativeQuery, clock.UtcNow, clock.UtcNow, PositionProtectionCoverage.NativeWholePosition, target.Side == PositionSide.Long ? PositionSide.Short : PositionSide.Long, true, false, role.Filled, role.Removed, false, "BOTH");
         }
         /// <summary>
         /// IOC primitives report as market orders and everything else as limit; an execution policy
         /// is reported only for Limit orders.
         /// </summary>
-        ObservedOrderAdoption Observation(Order o) => new ObservedOrderAdoption(Context, o.Command.Id.Instrument, Generation, revision, "PAPER-BOOK", clock.UtcNow, clock.UtcNow, OrderEvidenceAuthority.VenueLive, o.Native, o.Client, o.Token, true, o.Command.Primitive == ExecutionPrimitive.MarketImmediateOrCancel || o.Command.Primitive == ExecutionPrimitive.CloseImmediateOrCancel ? ObservedOrderKind.Market : ObservedOrderKind.Limit, o.Command.IsReducing ? ObservedOrderRole.PositionReducing : ObservedOrderRole.Entry, o.Command.Side, o.Quantity, o.Price, o.Filled, o.Lifecycle, o.Final, o.Command.Primitive == ExecutionPrimitive.Limit ? (LimitExecutionPolicy?)o.Command.LimitExecutionPolicy : (LimitExecutionPolicy?)null);
+        ObservedOrderAdoption Observation(Order o) => new ObservedOrderAdoption(Context, o.Command.Id.Instrument, Generation, revision, "PAPER-BOOK", clock.UtcNow, clock.UtcNow, OrderEvidenceAuthority.AuthoritativeQuery, o.Native, o.Client, o.Token, true, o.Command.Primitive == ExecutionPrimitive.Market || o.Command.Primitive == ExecutionPrimitive.CloseMarket ? ObservedOrderKind.Market : ObservedOrderKind.Limit, o.Command.IsReducing ? ObservedOrderRole.ReduceOnlyClose : ObservedOrderRole.Entry, o.Command.Side, o.Quantity, o.Price, o.Filled, o.Lifecycle, o.Final, o.Command.Primitive == ExecutionPrimitive.Limit ? (LimitExecutionPolicy?)o.Command.LimitExecutionPolicy : (LimitExecutionPolicy?)null);
         /// <summary>
         /// The average fill price is fill notional over filled quantity, for example 330 over 3
         /// gives 110; an order counts as complete when filled or final.
         /// </summary>
-        StrategyEntryFillEvidence FillEvidence(Order o, long deadline) => new StrategyEntryFillEvidence(o.Command.Target, Target(o), settings.PositionMode, Generation, revision, deadline, o.Native, "BOTH", o.Filled, o.Filled > 0 ? o.FillNotional / o.Filled : (decimal?)null, o.Lifecycle == OrderLifecycle.Filled || o.Final, "PAPER-BOOK", OrderEvidenceAuthority.VenueLive, clock.UtcNow, clock.UtcNow);
+        StrategyEntryFillEvidence FillEvidence(Order o, long deadline) => new StrategyEntryFillEvidence(o.Command.Target, Target(o), settings.PositionMode, Generation, revision, deadline, o.Native, "BOTH", o.Filled, o.Filled > 0 ? o.FillNotional / o.Filled : (decimal?)null, o.Lifecycle == OrderLifecycle.Filled || o.Final, "PAPER-BOOK", OrderEvidenceAuthority.AuthoritativeQuery, clock.UtcNow, clock.UtcNow);
         /// <summary>
         /// Rebuilds the snapshot of every instrument that has a last frame, replacing the cache and
         /// appending to the batch; instruments never quoted get none.
@@ -923,7 +923,7 @@ namespace Lynx.Trading.Execution
                         {
                             // Flat positions also get authoritative zero evidence, linked into the
                             // position evidence below.
-                            zero = new AuthoritativeZeroPositionEvidence(position.Key, settings.PositionMode, Generation, revision, shared, "BOTH", "PAPER-BOOK", OrderEvidenceAuthority.VenueLive, clock.UtcNow, 0, true);
+                            zero = new AuthoritativeZeroPositionEvidence(position.Key, settings.PositionMode, Generation, revision, shared, "BOTH", "PAPER-BOOK", OrderEvidenceAuthority.AuthoritativeQuery, clock.UtcNow, 0, true);
                             zeroPositions.Add(zero);
                         }
                         accountPositions.Add(new StrategyPositionEvidence(
@@ -938,7 +938,7 @@ namespace Lynx.Trading.Execution
                             "PAPER-BOOK",
                             clock.UtcNow,
                             zero,
-                            OrderEvidenceAuthority.VenueLive));
+                            OrderEvidenceAuthority.AuthoritativeQuery));
                     }
                     // Removed roles are still listed, with zero quantity and no trigger.
                     foreach (var role in roles.Values.Where(x => x.Identity.Target.Instrument.Equals(instrument)))
@@ -947,8 +947,8 @@ namespace Lynx.Trading.Execution
                         // OwnSubmission for those created by an intent.
                         protectionObservations.Add(new ProtectionObservation(
                             role.Identity,
-                            ProtectionNativeKind.AtomicBracket,
-                            role.Parent == null ? ProtectionObservationOrigin.OwnSubmission : ProtectionObservationOrigin.ParentCommand,
+                            ProtectionNativeKind.ConditionalMarket,
+                            role.Parent == null ? ProtectionObservationOrigin.NativeObserved : ProtectionObservationOrigin.Attached,
                             Generation,
                             revision,
                             revision,
@@ -956,12 +956,12 @@ namespace Lynx.Trading.Execution
                             "PAPER-BOOK",
                             clock.UtcNow,
                             clock.UtcNow,
-                            OrderEvidenceAuthority.VenueLive,
+                            OrderEvidenceAuthority.AuthoritativeQuery,
                             role.Removed ? 0 : positions[role.Identity.Target].Quantity,
                             role.Filled,
                             role.Removed ? (decimal?)null : role.Trigger,
                             role.Basis,
-                            ReductionGuarantee.None,
+                            ReductionGuarantee.Unsupported,
                             role.Identity.Target.Side == PositionSide.Long ? PositionSide.Short : PositionSide.Long,
                             true,
                             false,
@@ -1003,7 +1003,7 @@ namespace Lynx.Trading.Execution
         /// Fill if anything filled, else Acknowledged; empty without truth or for another
         /// generation.
         /// </summary>
-        internal IReadOnlyList<ExecutionEvent> QueryOrder(OrderKey key, long generation) { lock (Gate) { if (!truth || generation != Generation || !orders.TryGetValue(key, out var o)) return Array.Empty<ExecutionEvent>(); var b = new Batch(); Event(o, b, o.Lifecycle == OrderLifecycle.CancelConfirmed ? ExecutionEventKind.CancelConfirmed : o.Filled > 0 ? ExecutionEventKind.Fill : ExecutionEventKind.Acknowledged, true); return b.Events.AsReadOnly(); } }
+        internal IReadOnlyList<ExecutionEvent> QueryOrder(OrderKey key, long generation) { lock (Gate) { if (!truth || generation != Generation || !orders.TryGetValue(key, out var o)) return Array.Empty<ExecutionEvent>(); var b = new Batch(); Event(o, b, o.Lifecycle == OrderLifecycle.Cancelled ? ExecutionEventKind.Cancelled : o.Filled > 0 ? ExecutionEventKind.Fill : ExecutionEventKind.Acknowledged, true); return b.Events.AsReadOnly(); } }
         /// <summary>
         /// Finds the role created by this intent ID; roles attached from entry commands cannot be
         /// found this way.
@@ -1018,7 +1018,7 @@ namespace Lynx.Trading.Execution
         /// New orders start NativelyAccepted; Terminal covers Filled, CancelConfirmed and
         /// VenueExpired and decides which orders still reserve margin or can match.
         /// </summary>
-        internal sealed class Order { internal ExecutionCommand Command; internal string Native, Client, Token; internal long Priority, Admitted; internal decimal Quantity, Price, Filled, FillNotional; internal OrderLifecycle Lifecycle = OrderLifecycle.NativelyAccepted; internal bool Final; internal bool Terminal => Lifecycle == OrderLifecycle.Filled || Lifecycle == OrderLifecycle.CancelConfirmed || Lifecycle == OrderLifecycle.VenueExpired; }
+        internal sealed class Order { internal ExecutionCommand Command; internal string Native, Client, Token; internal long Priority, Admitted; internal decimal Quantity, Price, Filled, FillNotional; internal OrderLifecycle Lifecycle = OrderLifecycle.Accepted; internal bool Final; internal bool Terminal => Lifecycle == OrderLifecycle.Filled || Lifecycle == OrderLifecycle.Cancelled || Lifecycle == OrderLifecycle.Rejected; }
         /// <summary>
         /// Entry is 0 whenever Quantity is 0; Fill and Trigger reset it on going flat.
         /// </summary>

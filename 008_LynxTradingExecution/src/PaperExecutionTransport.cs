@@ -102,7 +102,7 @@ public sealed class PaperExecutionTransport : IExecutionTransport, IExecutionEve
   public bool TryGetNativeClientOrderId(OrderKey intent, out string nativeClientOrderId) => backend.Client(intent, out nativeClientOrderId);
 
   public Task<DispatchReceipt> DispatchAsync(
-      ExecutionCommand command, string nativeTargetId, Func<ExecutionError?> authorizeWrite, CancellationToken cancellation)
+      ExecutionCommand command, string nativeTargetId, Func<ExecutionError> authorizeWrite, CancellationToken cancellation)
   {
     if (command is null || authorizeWrite is null) throw new ArgumentNullException();
     // The backend runs the command synchronously, so the returned task is already complete and any
@@ -111,7 +111,7 @@ public sealed class PaperExecutionTransport : IExecutionTransport, IExecutionEve
     Publish(batch);
     return Task.FromResult(batch.Receipt);
   }
-  public Task<DispatchReceipt> DispatchProtectionAsync(PositionProtectionIntent intent, Func<ExecutionError?> authorizeWrite, CancellationToken cancellation)
+  public Task<DispatchReceipt> DispatchProtectionAsync(PositionProtectionIntent intent, Func<ExecutionError> authorizeWrite, CancellationToken cancellation)
   {
     if (intent is null || authorizeWrite is null) throw new ArgumentNullException();
     var batch = backend.ExecuteProtection(intent, authorizeWrite, cancellation);
