@@ -33,7 +33,7 @@ public class TradingCoreTests
     [Fact]
     public void IntentJournalKeepsAnUnknownIntentPendingAcrossRestart()
     {
-        string path = Path.Combine(Path.GetTempPath(), "lynx-core-" + Guid.NewGuid().ToString("N"), "intents.tsv");
+        string directory = Path.Combine(Path.GetTempPath(), "lynx-core-" + Guid.NewGuid().ToString("N")), path = Path.Combine(directory, "intents.tsv");
         using (var journal = new TradingIntentJournal(path))
         {
             Assert.True(journal.TryReserve("A1", "BTCUSDT", "T1", (101.5m, 2m)));
@@ -55,6 +55,7 @@ public class TradingCoreTests
             Assert.False(journal.HasUnresolved);
         File.AppendAllText(path, "A3\tBTCUSDT\tPENDING");
         Assert.Throws<IOException>(() => new TradingIntentJournal(path));
+        Directory.Delete(directory, true);
     }
 
     [Fact]

@@ -5,12 +5,14 @@ using Xunit;
 
 namespace Lynx.Tests.Persistence;
 
-public class PersistenceTests
+public class PersistenceTests : IDisposable
 {
+    readonly string root = Path.Combine(Path.GetTempPath(), "lynx-persistence-" + Guid.NewGuid().ToString("N"));
+    public void Dispose() { if (Directory.Exists(root)) Directory.Delete(root, true); }
     static readonly VenueKey Venue = new VenueKey("BYBIT", ExchangeEnvironment.Mainnet);
     static readonly InstrumentKey Btc = new InstrumentKey(Venue, "LINEAR", "BTCUSDT");
     static TradingContext Context(TradingMode mode) => new TradingContext(new ConnectionId(Venue, "main"), mode);
-    static string NewDirectory() => Path.Combine(Path.GetTempPath(), "lynx-persistence-" + Guid.NewGuid().ToString("N"));
+    string NewDirectory() => Path.Combine(root, Guid.NewGuid().ToString("N"));
 
     [Fact]
     public void ExecutionJournalReplaysAfterACrashAndAdmitsOneWriter()
