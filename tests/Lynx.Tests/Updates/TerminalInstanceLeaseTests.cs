@@ -13,9 +13,15 @@ public class TerminalInstanceLeaseTests
         Assert.True(first.TryAcquire());
         // A mutex is re-entrant on its owning thread, so the second launch runs on another one.
         bool second = true;
-        var other = new Thread(() => { using var lease = new TerminalInstanceLease(name); second = lease.TryAcquire(); });
+        Exception error = null;
+        var other = new Thread(() =>
+        {
+            try { using var lease = new TerminalInstanceLease(name); second = lease.TryAcquire(); }
+            catch (Exception e) { error = e; }
+        });
         other.Start();
         other.Join();
         Assert.False(second);
+        Assert.Null(error);
     }
 }
