@@ -110,8 +110,8 @@ namespace Lynx.Trading.Application
                 // when it stopped at BeforeDispatch, or when it reached TransportResult with a
                 // receipt other than Accepted. Accepted results are skipped.
                 if(transport is IExecutionEntryReplaceEvidence replaceEvidence)foreach(JournalRecord record in journal.Load(Context))
-                    if(record.Command.Primitive==ExecutionPrimitive.AmendOrder&&record.Command.Amend!.Route==AmendRoute.ReplaceEntry
-                        &&(record.Checkpoint==JournalCheckpoint.BeforeDispatch||record.Checkpoint==JournalCheckpoint.TransportResult&&record.Receipt!.Status!=ReceiptStatus.Accepted))
+                    if(record.Command.Primitive==ExecutionPrimitive.AmendLimit&&record.Command.Amend!.Route==AmendRoute.NativeEntryReplace
+                        &&(record.Checkpoint==JournalCheckpoint.Dispatching||record.Checkpoint==JournalCheckpoint.Completed&&record.Receipt!.Status!=ReceiptStatus.Accepted))
                         replaceEvidence.RestoreEntryReplaceRecord(record);
                 // Only one paper guard runs. The ledger guard gets both the journal records and
                 // the protection records, or an empty array when the journal keeps no protection.
@@ -182,23 +182,23 @@ namespace Lynx.Trading.Application
         /// account configuration test, not by any pending configuration.
         /// </summary>
         public LocalPreparationResult PrepareClose(CapturedExecutionScope scope,string intentId,PositionKey target,ExecutionPrimitive primitive,decimal fraction,decimal priceOrReference,long lifetimeMilliseconds)
-        { lock(gate){ if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return Failure(ExecutionError.StaleGeneration);
-                if(kernel.AccountConfigurationBlocksClose(scope.Instrument)) return Failure(ExecutionError.AmbiguousTarget);
-                if(sessionPermission==null||!SessionAllowsWrite())return Failure(ExecutionError.SessionPermissionUnavailable);
-                if(!target.IsValid||!target.Context.Equals(scope.Context)||!target.Instrument.Equals(scope.Instrument))return Failure(ExecutionError.UnsupportedPreparation);
+        { lock(gate){ if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return Failure(ExecutionError.SessionChanged);
+                if(kernel.AccountConfigurationBlocksClose(scope.Instrument)) return Failure(ExecutionError.Conflict);
+                if(sessionPermission==null||!SessionAllowsWrite())return Failure(ExecutionError.NotReady);
+                if(!target.IsValid||!target.Context.Equals(scope.Context)||!target.Instrument.Equals(scope.Instrument))return Failure(ExecutionError.InvalidPlan);
                 // An intent id that OrderKey rejects becomes UnsupportedPreparation instead of an
                 // exception. The admission trace is recorded only after a valid key exists.
-                OrderKey id; try{id=new OrderKey(scope.Context,scope.Instrument,intentId);}catch(ArgumentException){return Failure(ExecutionError.UnsupportedPreparation);}
-                observer.Record(id,scope.Generation,ExecutionTraceStage.ApplicationAdmission);
+                OrderKey id; try{id=new OrderKey(scope.Context,scope.Instrument,intentId);}catch(ArgumentException){return Failure(ExecutionError.InvalidPlan);}
+                observer.Record(id,scope.Generation,ExecutionTraceStage.Input);
                 if(lifetimeMilliseconds<=0)return Failure(ExecutionError.Expired);
                 // Both a missing position and a zero quantity report InsufficientPosition.
-                if(!kernel.TryGetPosition(target,out ExecutionPositionObservation? position)||position!.Quantity==0)return Failure(ExecutionError.InsufficientPosition);
+                if(!kernel.TryGetPosition(target,out ExecutionPositionObservation? position)||position!.Quantity==0)return Failure(ExecutionError.PositionChanged);
                 // The deadline uses checked arithmetic, so a monotonic time near long.MaxValue
                 // overflows and is reported as UnsupportedPreparation. Capabilities may be null
                 // and are passed through to ExecutionPreparation.
                 try{ExecutionCapabilities? capabilities=transport.GetCapabilities(scope.Instrument);return new LocalPreparationResult(ExecutionPreparation.PrepareClose(id,scope.Generation,position,primitive,fraction,priceOrReference,clock.UtcNow.AddMilliseconds(lifetimeMilliseconds),clock.MonotonicMilliseconds,checked(clock.MonotonicMilliseconds+lifetimeMilliseconds),capabilities,observer),ExecutionError.None);}
-                catch(NotSupportedException){return Failure(ExecutionError.UnsupportedCapability);}catch(ArgumentException){return Failure(ExecutionError.UnsupportedPreparation);}catch(OverflowException){return Failure(ExecutionError.UnsupportedPreparation);}catch(InvalidOperationException){return Failure(ExecutionError.SessionPermissionUnavailable);} }}
-        public LocalPreparationResult PrepareLimit(CapturedExecutionScope scope,string intentId,PositionSide side,decimal quantity,decimal price,long lifetimeMilliseconds,TradingPositionMode expectedMode,ProtectionAttachment? protection=null,decimal marginHeadroom=1.05m,LimitExecutionPolicy limitExecutionPolicy=LimitExecutionPolicy.Standard)
+                catch(NotSupportedException){return Failure(ExecutionError.Unsupported);}catch(ArgumentException){return Failure(ExecutionError.InvalidPlan);}catch(OverflowException){return Failure(ExecutionError.InvalidPlan);}catch(InvalidOperationException){return Failure(ExecutionError.NotReady);} }}
+        public LocalPreparationResult PrepareLimit(CapturedExecutionScope scope,string intentId,PositionSide side,decimal quantity,decimal price,long lifetimeMilliseconds,TradingPositionMode expectedMode,ProtectionAttachment? protection=null,decimal marginHeadroom=1.05m,LimitExecutionPolicy limitExecutionPolicy=LimitExecutionPolicy.Gtc)
             => PrepareEntry(ExecutionPrimitive.Limit,scope,intentId,side,quantity,price,lifetimeMilliseconds,expectedMode,protection,marginHeadroom,limitExecutionPolicy);
         /// <summary>
         /// Market entries have no limit policy parameter, so PrepareEntry receives its Standard
@@ -211,52 +211,52 @@ namespace Lynx.Trading.Application
         /// no permission call has happened, but entries are blocked while any account configuration
         /// is pending for the instrument.
         /// </summary>
-        private LocalPreparationResult PrepareEntry(ExecutionPrimitive primitive,CapturedExecutionScope scope,string intentId,PositionSide side,decimal quantity,decimal price,long lifetimeMilliseconds,TradingPositionMode expectedMode,ProtectionAttachment? protection,decimal marginHeadroom,LimitExecutionPolicy limitExecutionPolicy=LimitExecutionPolicy.Standard)
-        { lock(gate){ if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return Failure(ExecutionError.StaleGeneration);
-                if(kernel.AccountConfigurationPending(scope.Instrument))return Failure(ExecutionError.AmbiguousTarget);
-                if(!SessionAllowsWrite())return Failure(ExecutionError.SessionPermissionUnavailable);
-                OrderKey id; try{id=new OrderKey(scope.Context,scope.Instrument,intentId);}catch(ArgumentException){return Failure(ExecutionError.UnsupportedPreparation);}
-                observer.Record(id,scope.Generation,ExecutionTraceStage.ApplicationAdmission);
+        private LocalPreparationResult PrepareEntry(ExecutionPrimitive primitive,CapturedExecutionScope scope,string intentId,PositionSide side,decimal quantity,decimal price,long lifetimeMilliseconds,TradingPositionMode expectedMode,ProtectionAttachment? protection,decimal marginHeadroom,LimitExecutionPolicy limitExecutionPolicy=LimitExecutionPolicy.Gtc)
+        { lock(gate){ if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return Failure(ExecutionError.SessionChanged);
+                if(kernel.AccountConfigurationPending(scope.Instrument))return Failure(ExecutionError.Conflict);
+                if(!SessionAllowsWrite())return Failure(ExecutionError.NotReady);
+                OrderKey id; try{id=new OrderKey(scope.Context,scope.Instrument,intentId);}catch(ArgumentException){return Failure(ExecutionError.InvalidPlan);}
+                observer.Record(id,scope.Generation,ExecutionTraceStage.Input);
                 // Missing facts for the instrument report SessionPermissionUnavailable, the same
                 // error as a missing permission.
-                if(lifetimeMilliseconds<=0)return Failure(ExecutionError.Expired); if(!facts.TryGetValue(scope.Instrument,out PreparationFacts? prepared))return Failure(ExecutionError.SessionPermissionUnavailable);
+                if(lifetimeMilliseconds<=0)return Failure(ExecutionError.Expired); if(!facts.TryGetValue(scope.Instrument,out PreparationFacts? prepared))return Failure(ExecutionError.NotReady);
                 // The deadline is computed before the capability lookup, so overflow is reported
                 // first. Capabilities must exist, must support the chosen primitive and the
                 // requested protection, and PostOnly is accepted only for a Limit primitive on a
                 // venue flagged PostOnlyLimit.
-                try{long deadline=checked(clock.MonotonicMilliseconds+lifetimeMilliseconds);ExecutionCapabilities? capabilities=transport.GetCapabilities(scope.Instrument);if(capabilities==null)return Failure(ExecutionError.UnsupportedCapability);if((primitive==ExecutionPrimitive.Market?!capabilities.Market:!capabilities.Limit)||!capabilities.SupportsProtection(protection))return Failure(ExecutionError.UnsupportedCapability);if(limitExecutionPolicy==LimitExecutionPolicy.PostOnly&&(primitive!=ExecutionPrimitive.Limit||!capabilities.PostOnlyLimit))return Failure(ExecutionError.UnsupportedCapability);return new LocalPreparationResult(primitive==ExecutionPrimitive.Market?ExecutionPreparation.PrepareMarket(id,scope.Generation,side,quantity,price,clock.UtcNow.AddMilliseconds(lifetimeMilliseconds),prepared!,capabilities,clock.UtcNow,expectedMode,marginHeadroom,clock.MonotonicMilliseconds,deadline,protection,observer):ExecutionPreparation.PrepareLimit(id,scope.Generation,side,quantity,price,clock.UtcNow.AddMilliseconds(lifetimeMilliseconds),prepared!,capabilities,clock.UtcNow,expectedMode,marginHeadroom,clock.MonotonicMilliseconds,deadline,protection,observer,limitExecutionPolicy),ExecutionError.None);}
-                catch(OverflowException){return Failure(ExecutionError.UnsupportedPreparation);}catch(ArgumentException){return Failure(ExecutionError.UnsupportedPreparation);}catch(InvalidOperationException){return Failure(ExecutionError.SessionPermissionUnavailable);} }}
+                try{long deadline=checked(clock.MonotonicMilliseconds+lifetimeMilliseconds);ExecutionCapabilities? capabilities=transport.GetCapabilities(scope.Instrument);if(capabilities==null)return Failure(ExecutionError.Unsupported);if((primitive==ExecutionPrimitive.Market?!capabilities.Market:!capabilities.Limit)||!capabilities.SupportsProtection(protection))return Failure(ExecutionError.Unsupported);if(limitExecutionPolicy==LimitExecutionPolicy.PostOnly&&(primitive!=ExecutionPrimitive.Limit||!capabilities.PostOnlyLimit))return Failure(ExecutionError.Unsupported);return new LocalPreparationResult(primitive==ExecutionPrimitive.Market?ExecutionPreparation.PrepareMarket(id,scope.Generation,side,quantity,price,clock.UtcNow.AddMilliseconds(lifetimeMilliseconds),prepared!,capabilities,clock.UtcNow,expectedMode,marginHeadroom,clock.MonotonicMilliseconds,deadline,protection,observer):ExecutionPreparation.PrepareLimit(id,scope.Generation,side,quantity,price,clock.UtcNow.AddMilliseconds(lifetimeMilliseconds),prepared!,capabilities,clock.UtcNow,expectedMode,marginHeadroom,clock.MonotonicMilliseconds,deadline,protection,observer,limitExecutionPolicy),ExecutionError.None);}
+                catch(OverflowException){return Failure(ExecutionError.InvalidPlan);}catch(ArgumentException){return Failure(ExecutionError.InvalidPlan);}catch(InvalidOperationException){return Failure(ExecutionError.NotReady);} }}
         /// <summary>
         /// Cancels an order already known to the kernel. The captured view must come from the same
         /// context, instrument and generation as the scope, and the kernel's current view of that
         /// target is what gets cancelled.
         /// </summary>
         public LocalPreparationResult PrepareCancel(CapturedExecutionScope scope,string commandId,ExecutionOrderView capturedTarget,long lifetimeMilliseconds,ObservedOrderRole? expectedObservedRole = null)
-        { lock(gate){ if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return Failure(ExecutionError.StaleGeneration);
-                if(!SessionAllowsWrite())return Failure(ExecutionError.SessionPermissionUnavailable);
-                if(capturedTarget==null||!capturedTarget.Target.Context.Equals(scope.Context)||!capturedTarget.Target.Instrument.Equals(scope.Instrument)||capturedTarget.Generation!=scope.Generation)return Failure(ExecutionError.UnsupportedPreparation);
-                OrderKey id; try{id=new OrderKey(scope.Context,scope.Instrument,commandId);}catch(ArgumentException){return Failure(ExecutionError.UnsupportedPreparation);}
-                observer.Record(id,scope.Generation,ExecutionTraceStage.ApplicationAdmission);
+        { lock(gate){ if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return Failure(ExecutionError.SessionChanged);
+                if(!SessionAllowsWrite())return Failure(ExecutionError.NotReady);
+                if(capturedTarget==null||!capturedTarget.Target.Context.Equals(scope.Context)||!capturedTarget.Target.Instrument.Equals(scope.Instrument)||capturedTarget.Generation!=scope.Generation)return Failure(ExecutionError.InvalidPlan);
+                OrderKey id; try{id=new OrderKey(scope.Context,scope.Instrument,commandId);}catch(ArgumentException){return Failure(ExecutionError.InvalidPlan);}
+                observer.Record(id,scope.Generation,ExecutionTraceStage.Input);
                 if(lifetimeMilliseconds<=0)return Failure(ExecutionError.Expired);
                 // Looks up the kernel's current view by target key. A target the kernel no longer
                 // lists reports AmbiguousTarget, not TerminalTarget.
                 ExecutionOrderView? live=null; foreach(ExecutionOrderView candidate in kernel.Snapshot())if(candidate.Target.Equals(capturedTarget.Target)){live=candidate;break;}
-                if(live==null)return Failure(ExecutionError.AmbiguousTarget);
+                if(live==null)return Failure(ExecutionError.Conflict);
                 if(live.Terminal)return Failure(ExecutionError.TerminalTarget);
                 // Any exception from the capability lookup, null capabilities, or Cancel not set
                 // to true all report UnsupportedCapability.
-                try{if(transport.GetCapabilities(scope.Instrument)?.Cancel!=true)return Failure(ExecutionError.UnsupportedCapability);}catch{return Failure(ExecutionError.UnsupportedCapability);}
+                try{if(transport.GetCapabilities(scope.Instrument)?.Cancel!=true)return Failure(ExecutionError.Unsupported);}catch{return Failure(ExecutionError.Unsupported);}
                 // Orders that were only observed need a verified identity, no pending recovery and
                 // a stored permission. They also need either an Entry limit or market order with
                 // no expected role, or an expected role equal to the live role. Example: an
                 // observed stop cancelled with a null expected role is refused.
-                if(live.Origin==ExecutionOrderOrigin.ObservedOnly&&!(live.IdentityVerified&&!live.RecoveryRequired&&sessionPermission!=null&&((live.Role==ObservedOrderRole.Entry&&(live.OrderKind==ObservedOrderKind.Limit||live.OrderKind==ObservedOrderKind.Market)&&expectedObservedRole==null)||expectedObservedRole==live.Role)))return Failure(ExecutionError.AmbiguousTarget);
+                if(live.Origin==ExecutionOrderOrigin.ExternalObserved&&!(live.IdentityVerified&&!live.RecoveryRequired&&sessionPermission!=null&&((live.Role==ObservedOrderRole.Entry&&(live.OrderKind==ObservedOrderKind.Limit||live.OrderKind==ObservedOrderKind.Market)&&expectedObservedRole==null)||expectedObservedRole==live.Role)))return Failure(ExecutionError.Conflict);
                 // A cancel carries zero quantity and price, evidence revision 0 and no protection
                 // or basis. It keeps the live side and the expected observed role, so the kernel
                 // can match the response.
                 try{ExecutionCommand command=new ExecutionCommand(id,live.Target,scope.Generation,ExecutionPrimitive.Cancel,live.Side,0m,0m,clock.UtcNow.AddMilliseconds(lifetimeMilliseconds),0,checked(clock.MonotonicMilliseconds+lifetimeMilliseconds),null,null,null,expectedObservedRole);
-                observer.Record(id,scope.Generation,ExecutionTraceStage.CommandPreparation);
-                return new LocalPreparationResult(command,ExecutionError.None);}catch(ArgumentException){return Failure(ExecutionError.UnsupportedPreparation);}catch(OverflowException){return Failure(ExecutionError.UnsupportedPreparation);} }}
+                observer.Record(id,scope.Generation,ExecutionTraceStage.Plan);
+                return new LocalPreparationResult(command,ExecutionError.None);}catch(ArgumentException){return Failure(ExecutionError.InvalidPlan);}catch(OverflowException){return Failure(ExecutionError.InvalidPlan);} }}
         private static LocalPreparationResult Failure(ExecutionError error)=>new LocalPreparationResult(null,error);
         /// <summary>
         /// A move is an amend that keeps the captured known quantity. A null target passes quantity
@@ -268,14 +268,14 @@ namespace Lynx.Trading.Application
         /// up the live one, and it requires an explicitly stored permission.
         /// </summary>
         public LocalPreparationResult PrepareAmend(CapturedExecutionScope scope,string commandId,ExecutionOrderView target,decimal newTotalQuantity,decimal newPrice,long lifetimeMilliseconds,ObservedOrderRole? expectedRole = null,AmendRoute? route = null)
-        { lock(gate){ if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return Failure(ExecutionError.StaleGeneration);
-                if(sessionPermission==null||!SessionAllowsWrite())return Failure(ExecutionError.SessionPermissionUnavailable);
-                if(target==null||!target.Target.Context.Equals(scope.Context)||!target.Target.Instrument.Equals(scope.Instrument)||target.Generation!=scope.Generation)return Failure(ExecutionError.UnsupportedPreparation);
+        { lock(gate){ if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return Failure(ExecutionError.SessionChanged);
+                if(sessionPermission==null||!SessionAllowsWrite())return Failure(ExecutionError.NotReady);
+                if(target==null||!target.Target.Context.Equals(scope.Context)||!target.Target.Instrument.Equals(scope.Instrument)||target.Generation!=scope.Generation)return Failure(ExecutionError.InvalidPlan);
                 if(target.Terminal)return Failure(ExecutionError.TerminalTarget);if(lifetimeMilliseconds<=0)return Failure(ExecutionError.Expired);
                 // Optimistic check: the live view must still have the captured native price,
                 // quantity, native id, role and origin. Any drift reports AmbiguousTarget, so the
                 // caller has to re-read before amending.
-                try{OrderKey id=new OrderKey(scope.Context,scope.Instrument,commandId);observer.Record(id,scope.Generation,ExecutionTraceStage.ApplicationAdmission);ExecutionOrderView? live=null;foreach(ExecutionOrderView view in kernel.Snapshot())if(view.Target.Equals(target.Target)){live=view;break;}if(live==null||live.NativePrice!=target.NativePrice||live.KnownQuantity!=target.KnownQuantity||live.NativeOrderId!=target.NativeOrderId||live.Role!=target.Role||live.Origin!=target.Origin)return Failure(ExecutionError.AmbiguousTarget);
+                try{OrderKey id=new OrderKey(scope.Context,scope.Instrument,commandId);observer.Record(id,scope.Generation,ExecutionTraceStage.Input);ExecutionOrderView? live=null;foreach(ExecutionOrderView view in kernel.Snapshot())if(view.Target.Equals(target.Target)){live=view;break;}if(live==null||live.NativePrice!=target.NativePrice||live.KnownQuantity!=target.KnownQuantity||live.NativeOrderId!=target.NativeOrderId||live.Role!=target.Role||live.Origin!=target.Origin)return Failure(ExecutionError.Conflict);
                     // Facts are optional here, and null is passed when none are cached. The route
                     // may be null on input; the route on the returned amendment decides the step
                     // below.
@@ -284,14 +284,14 @@ namespace Lynx.Trading.Application
                     // rebuilt with the eligibility's original as its last field, and the deadline
                     // becomes the earlier of the two: for example, a command deadline of 5000 and
                     // an eligibility deadline of 3000 give 3000.
-                    if(command.Amend!.Route==AmendRoute.ReplaceEntry)
-                    { if(!kernel.TryCaptureEntryReplaceEligibility(command,out EntryReplaceEligibility eligibility)) return Failure(ExecutionError.UnsupportedCapability);
+                    if(command.Amend!.Route==AmendRoute.NativeEntryReplace)
+                    { if(!kernel.TryCaptureEntryReplaceEligibility(command,out EntryReplaceEligibility eligibility)) return Failure(ExecutionError.Unsupported);
                       LimitAmendment amend=command.Amend!;
                       LimitAmendment replace=new LimitAmendment(amend.Id,amend.OriginalTarget,amend.CancelCommandId,amend.ReplacementOrderId,amend.NativeOrderId,amend.Route,amend.Origin,amend.Kind,amend.Role,amend.OriginalQuantity,amend.OriginalPrice,amend.CapturedFilled,amend.DesiredTotalQuantity,amend.DesiredPrice,amend.SourceTimeFloor,eligibility.Original);
                       command=new ExecutionCommand(command.Id,command.Target,command.Generation,command.Primitive,command.Side,command.Quantity,command.Price,command.ExpiresAt,command.EvidenceRevision,Math.Min(command.DeadlineMilliseconds,eligibility.DeadlineMilliseconds),command.Protection,command.Basis,null,command.ExpectedObservedRole,replace,command.LimitExecutionPolicy);
                     }
-                    observer.Record(id,scope.Generation,ExecutionTraceStage.CommandPreparation);return new LocalPreparationResult(command,ExecutionError.None);}
-                catch(NotSupportedException){return Failure(ExecutionError.UnsupportedCapability);}catch(ArgumentException){return Failure(ExecutionError.UnsupportedPreparation);}catch(OverflowException){return Failure(ExecutionError.UnsupportedPreparation);}catch(InvalidOperationException){return Failure(ExecutionError.SessionPermissionUnavailable);} }}
+                    observer.Record(id,scope.Generation,ExecutionTraceStage.Plan);return new LocalPreparationResult(command,ExecutionError.None);}
+                catch(NotSupportedException){return Failure(ExecutionError.Unsupported);}catch(ArgumentException){return Failure(ExecutionError.InvalidPlan);}catch(OverflowException){return Failure(ExecutionError.InvalidPlan);}catch(InvalidOperationException){return Failure(ExecutionError.NotReady);} }}
         /// <summary>
         /// Reconciliation of amends and entry replaces is accepted only while Active, not during a
         /// drain.
@@ -306,7 +306,7 @@ namespace Lynx.Trading.Application
         /// </summary>
         public Task<TargetedRecoveryResult> RecoverEntryReplaceAsync(CapturedExecutionScope scope,OrderKey commandId,CancellationToken cancellation=default)
         { ExecutionCommand? command=null; lock(gate){ if(lifecycle!=ExecutionApplicationLifecycle.Active)return Task.FromResult(new TargetedRecoveryResult(RecoveryOutcome.Stopped,0));if(!Current(scope)||!commandId.Context.Equals(scope.Context)||!commandId.Instrument.Equals(scope.Instrument))return Task.FromResult(new TargetedRecoveryResult(RecoveryOutcome.SessionChanged,0));foreach(ExecutionCommand candidate in kernel.SnapshotCommands())if(candidate.Id.Equals(commandId)){command=candidate;break;}
-                if(command==null||command.Primitive!=ExecutionPrimitive.AmendOrder||command.Amend!.Route!=AmendRoute.ReplaceEntry||!(transport is IExecutionEntryReplaceEvidence))return Task.FromResult(new TargetedRecoveryResult(RecoveryOutcome.InvalidEvidence,0));
+                if(command==null||command.Primitive!=ExecutionPrimitive.AmendLimit||command.Amend!.Route!=AmendRoute.NativeEntryReplace||!(transport is IExecutionEntryReplaceEvidence))return Task.FromResult(new TargetedRecoveryResult(RecoveryOutcome.InvalidEvidence,0));
                 if(kernel.TryGetReceipt(command.Id,out DispatchReceipt? receipt)&&receipt!.Status==ReceiptStatus.Accepted)return Task.FromResult(new TargetedRecoveryResult(RecoveryOutcome.InvalidEvidence,0));Task<TargetedRecoveryResult> task=RecoverEntryReplace(scope,command,cancellation);Track(task);return task;}}
         /// <summary>
         /// Any query failure, including cancellation by the caller or by a drain, becomes
@@ -314,7 +314,7 @@ namespace Lynx.Trading.Application
         /// because either may have changed while the query ran. A null proof means NoEvidence.
         /// </summary>
         private async Task<TargetedRecoveryResult> RecoverEntryReplace(CapturedExecutionScope scope,ExecutionCommand command,CancellationToken cancellation)
-        { using CancellationTokenSource linked=CancellationTokenSource.CreateLinkedTokenSource(cancellation,recoveryCancellation.Token); AmendConfirmationRecord? proof; try{proof=await ((IExecutionEntryReplaceEvidence)transport).QueryEntryReplaceAsync(command,scope.Generation,linked.Token).ConfigureAwait(false);}catch{return new TargetedRecoveryResult(RecoveryOutcome.QueryFailed,0);} lock(gate){if(lifecycle!=ExecutionApplicationLifecycle.Active)return new TargetedRecoveryResult(RecoveryOutcome.Stopped,0);if(!Current(scope))return new TargetedRecoveryResult(RecoveryOutcome.SessionChanged,0);if(proof==null)return new TargetedRecoveryResult(RecoveryOutcome.NoEvidence,0);return new TargetedRecoveryResult(kernel.ReconcileEntryReplace(command.Id,proof)?RecoveryOutcome.Reconciled:RecoveryOutcome.InvalidEvidence,0);}}
+        { using CancellationTokenSource linked=CancellationTokenSource.CreateLinkedTokenSource(cancellation,recoveryCancellation.Token); AmendConfirmationRecord? proof; try{proof=await ((IExecutionEntryReplaceEvidence)transport).QueryEntryReplaceAsync(command,scope.Generation,linked.Token).ConfigureAwait(false);}catch{return new TargetedRecoveryResult(RecoveryOutcome.QueryFailed,0);} lock(gate){if(lifecycle!=ExecutionApplicationLifecycle.Active)return new TargetedRecoveryResult(RecoveryOutcome.Stopped,0);if(!Current(scope))return new TargetedRecoveryResult(RecoveryOutcome.SessionChanged,0);if(proof==null)return new TargetedRecoveryResult(RecoveryOutcome.NoEvidence,0);return new TargetedRecoveryResult(kernel.ReconcileEntryReplace(command.Id,proof)?RecoveryOutcome.Applied:RecoveryOutcome.InvalidEvidence,0);}}
         /// <summary>
         /// A null or foreign-context command throws before the lock is taken. When the kernel
         /// already holds a receipt for this id and the lifecycle is Active, the call goes straight
@@ -325,12 +325,12 @@ namespace Lynx.Trading.Application
             { if(lifecycle==ExecutionApplicationLifecycle.Active&&kernel.TryGetReceipt(command.Id,out DispatchReceipt? cached))return kernel.SubmitAsync(command,cancellation);
                 // Stale or closed submissions never reach the kernel. They get an already
                 // completed receipt marked Accepted with the error StaleGeneration.
-                if(lifecycle!=ExecutionApplicationLifecycle.Active||command.Generation!=generation)return Task.FromResult(new DispatchReceipt(command.Id,ReceiptStatus.Accepted,ExecutionError.StaleGeneration));
+                if(lifecycle!=ExecutionApplicationLifecycle.Active||command.Generation!=generation)return Task.FromResult(new DispatchReceipt(command.Id,ReceiptStatus.Accepted,ExecutionError.SessionChanged));
                 // Only a new command id counts against the projection cap. At 10000 entries a new
                 // id gets a completed receipt with SessionPermissionUnavailable, while ids already
                 // present are still submitted.
                 if(!commands.ContainsKey(command.Id))
-                { if(commands.Count>=MaxCommandProjection)return Task.FromResult(new DispatchReceipt(command.Id,ReceiptStatus.Accepted,ExecutionError.SessionPermissionUnavailable,"Application command projection capacity reached."));commands.Add(command.Id,command);}Task<DispatchReceipt> task=kernel.SubmitAsync(command,cancellation);Track(task);return task;}}
+                { if(commands.Count>=MaxCommandProjection)return Task.FromResult(new DispatchReceipt(command.Id,ReceiptStatus.Accepted,ExecutionError.NotReady,"Application command projection capacity reached."));commands.Add(command.Id,command);}Task<DispatchReceipt> task=kernel.SubmitAsync(command,cancellation);Track(task);return task;}}
         /// <summary>
         /// Only unfinished tasks are tracked. HashSet.Add returning false stops a second
         /// continuation for the same task, and the continuation removes the task under the lock on
@@ -344,7 +344,7 @@ namespace Lynx.Trading.Application
         private void OnEvent(ExecutionEvent value){lock(gate){if(lifecycle!=ExecutionApplicationLifecycle.Released)kernel.Apply(value);}}
         public AdoptionResult Adopt(ObservedOrderAdoption observation)
         { lock(gate)
-            { return lifecycle==ExecutionApplicationLifecycle.Active?kernel.Adopt(observation):new AdoptionResult(AdoptionStatus.StaleGeneration); }
+            { return lifecycle==ExecutionApplicationLifecycle.Active?kernel.Adopt(observation):new AdoptionResult(AdoptionStatus.RejectedScope); }
         }
         /// <summary>
         /// Each inventory source must send strictly rising revisions. Example: after revision 3
@@ -353,7 +353,7 @@ namespace Lynx.Trading.Application
         /// an empty inventory returns an empty list.
         /// </summary>
         public IReadOnlyList<AdoptionResult> AdoptInventory(ObservedOrderInventory? inventory)
-        { lock(gate) { List<AdoptionResult> results=new List<AdoptionResult>(); if(inventory==null||lifecycle!=ExecutionApplicationLifecycle.Active||!inventory.Context.Equals(Context)||inventory.Generation!=generation){results.Add(new AdoptionResult(AdoptionStatus.StaleGeneration));return results.AsReadOnly();} if(inventoryRevisions.TryGetValue(inventory.Source,out long latest)&&inventory.Revision<=latest){results.Add(new AdoptionResult(AdoptionStatus.AlreadyAdopted));return results.AsReadOnly();} inventoryRevisions[inventory.Source]=inventory.Revision; foreach(ObservedOrderAdoption observation in inventory.Orders) results.Add(kernel.Adopt(observation)); return results.AsReadOnly(); } }
+        { lock(gate) { List<AdoptionResult> results=new List<AdoptionResult>(); if(inventory==null||lifecycle!=ExecutionApplicationLifecycle.Active||!inventory.Context.Equals(Context)||inventory.Generation!=generation){results.Add(new AdoptionResult(AdoptionStatus.RejectedScope));return results.AsReadOnly();} if(inventoryRevisions.TryGetValue(inventory.Source,out long latest)&&inventory.Revision<=latest){results.Add(new AdoptionResult(AdoptionStatus.IgnoredStale));return results.AsReadOnly();} inventoryRevisions[inventory.Source]=inventory.Revision; foreach(ObservedOrderAdoption observation in inventory.Orders) results.Add(kernel.Adopt(observation)); return results.AsReadOnly(); } }
         /// <summary>
         /// Context and generation go to the kernel unchecked here, and the kernel decides whether
         /// they match.
@@ -378,11 +378,11 @@ namespace Lynx.Trading.Application
                 // A cancel with no receipt is Unknown. Receipt status Unknown maps to
                 // FlushUncertain, Rejected to RejectedAuthoritative, Accepted to
                 // AcceptedPendingEvent, and any other status to Inactive.
-                if(command.Primitive==ExecutionPrimitive.Cancel){cancel=receipt==null?CancelProjectionStatus.Unknown:receipt.Status==ReceiptStatus.Unknown?CancelProjectionStatus.FlushUncertain:receipt.Status==ReceiptStatus.Rejected?CancelProjectionStatus.RejectedAuthoritative:receipt.Status==ReceiptStatus.Accepted?CancelProjectionStatus.AcceptedPendingEvent:CancelProjectionStatus.Inactive;
+                if(command.Primitive==ExecutionPrimitive.Cancel){cancel=receipt==null?CancelProjectionStatus.Requested:receipt.Status==ReceiptStatus.Unknown?CancelProjectionStatus.Unknown:receipt.Status==ReceiptStatus.Rejected?CancelProjectionStatus.Rejected:receipt.Status==ReceiptStatus.Accepted?CancelProjectionStatus.AcceptedPendingEvent:CancelProjectionStatus.NotSent;
                     // Only AcceptedPendingEvent and Unknown are raised to TerminalObserved when
                     // the live view of the same target is terminal. FlushUncertain and the other
                     // statuses stay as they are.
-                    if(cancel==CancelProjectionStatus.AcceptedPendingEvent||cancel==CancelProjectionStatus.Unknown)foreach(ExecutionOrderView view in live)if(view.Target.Equals(command.Target)&&view.Terminal){cancel=CancelProjectionStatus.TerminalObserved;break;}}
+                    if(cancel==CancelProjectionStatus.AcceptedPendingEvent||cancel==CancelProjectionStatus.Requested)foreach(ExecutionOrderView view in live)if(view.Target.Equals(command.Target)&&view.Terminal){cancel=CancelProjectionStatus.TerminalObserved;break;}}
                 // Every command view is stamped with the instance's current generation, not the
                 // generation stored on the command.
                 views.Add(new ExecutionApplicationCommandView(command,receipt,cancel,generation,kernel.GetAmendStatus(command.Id)));} return new ExecutionApplicationView(Context,generation,lifecycle,live,new ReadOnlyCollection<ExecutionApplicationCommandView>(views));}
@@ -405,7 +405,7 @@ namespace Lynx.Trading.Application
             lock(gate)
             { if(lifecycle!=ExecutionApplicationLifecycle.Active)return new TargetedRecoveryResult(RecoveryOutcome.Stopped,0); if(!Current(scope))return new TargetedRecoveryResult(RecoveryOutcome.SessionChanged,0); if(observations==null||observations.Count==0)return new TargetedRecoveryResult(RecoveryOutcome.NoEvidence,0);foreach(ExecutionEvent value in observations)if(value==null||!value.Target.Equals(target)||value.Generation!=scope.Generation)return new TargetedRecoveryResult(RecoveryOutcome.InvalidEvidence,0);int applied=0; foreach(ExecutionEvent value in observations)
                 { bool unknownResolved=false;if(unknownCommandId!=null&&kernel.TryGetReceipt(unknownCommandId.Value,out DispatchReceipt? receipt)&&receipt!.Status==ReceiptStatus.Unknown)
-                    {bool exact=unknownCommandId.Value.Equals(target);ReceiptStatus? status=exact&&value.Kind==ExecutionEventKind.PrimitiveSucceeded&&value.CumulativeFilled==0m?ReceiptStatus.Rejected:exact&&value.Kind!=ExecutionEventKind.PrimitiveSucceeded?ReceiptStatus.OutsideDispatch:!exact&&value.Kind==ExecutionEventKind.Fill?ReceiptStatus.OutsideDispatch:null;
+                    {bool exact=unknownCommandId.Value.Equals(target);ReceiptStatus? status=exact&&value.Kind==ExecutionEventKind.Rejected&&value.CumulativeFilled==0m?ReceiptStatus.Rejected:exact&&value.Kind!=ExecutionEventKind.Rejected?ReceiptStatus.Accepted:!exact&&value.Kind==ExecutionEventKind.Fill?ReceiptStatus.Accepted:null;
                     // A resolution counts as one applied event. InvalidOperationException from the
                     // kernel gives InvalidEvidence and any other exception gives QueryFailed, both
                     // with the count so far, and events applied earlier stay applied.
@@ -416,7 +416,7 @@ namespace Lynx.Trading.Application
                 }
                 // Example: three valid events of which the kernel accepts one give Reconciled with
                 // 1, and none accepted gives NoEvidence with 0.
-                return new TargetedRecoveryResult(applied==0?RecoveryOutcome.NoEvidence:RecoveryOutcome.Reconciled,applied); }
+                return new TargetedRecoveryResult(applied==0?RecoveryOutcome.NoEvidence:RecoveryOutcome.Applied,applied); }
         }
         /// <summary>
         /// Safe to call more than once: later calls return the same task, or a completed task once
@@ -464,7 +464,7 @@ namespace Lynx.Trading.Application
         /// recorded.
         /// </summary>
         private sealed class InputObserver:IExecutionObserver
-        { private const int MaxTraceEntries=8192;private readonly IExecutionObserver? target;private readonly object gate=new object();private readonly HashSet<Tuple<OrderKey,long>> input=new HashSet<Tuple<OrderKey,long>>();private readonly Queue<Tuple<OrderKey,long>> retention=new Queue<Tuple<OrderKey,long>>();internal InputObserver(IExecutionObserver? target){this.target=target;}public void Record(OrderKey id,long generation,ExecutionTraceStage stage){if(target==null)return;lock(gate){if(stage==ExecutionTraceStage.ApplicationAdmission){var key=Tuple.Create(id,generation);if(!input.Add(key))return;retention.Enqueue(key);if(retention.Count>MaxTraceEntries)input.Remove(retention.Dequeue());}try{target.Record(id,generation,stage);}catch{}}}}
+        { private const int MaxTraceEntries=8192;private readonly IExecutionObserver? target;private readonly object gate=new object();private readonly HashSet<Tuple<OrderKey,long>> input=new HashSet<Tuple<OrderKey,long>>();private readonly Queue<Tuple<OrderKey,long>> retention=new Queue<Tuple<OrderKey,long>>();internal InputObserver(IExecutionObserver? target){this.target=target;}public void Record(OrderKey id,long generation,ExecutionTraceStage stage){if(target==null)return;lock(gate){if(stage==ExecutionTraceStage.Input){var key=Tuple.Create(id,generation);if(!input.Add(key))return;retention.Enqueue(key);if(retention.Count>MaxTraceEntries)input.Remove(retention.Dequeue());}try{target.Record(id,generation,stage);}catch{}}}}
         /// <summary>
         /// Configuration evidence is received only when the event source also implements the
         /// account configuration interface.
@@ -485,47 +485,47 @@ namespace Lynx.Trading.Application
         /// </summary>
         public AccountConfigurationPreparationResult PrepareAccountConfiguration(CapturedExecutionScope scope,string commandId,PositionKey target,AccountConfigurationOperation operation,decimal? requestedLeverage,TradingMarginMode? requestedMarginMode,TradingPositionMode? requestedPositionMode,long lifetimeMilliseconds)
         { lock(gate)
-            { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return new AccountConfigurationPreparationResult(null,ExecutionError.StaleGeneration);
+            { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return new AccountConfigurationPreparationResult(null,ExecutionError.SessionChanged);
                 // Also rejects lifetimes of zero or less and operation values outside the enum,
                 // before any transport check.
-                if(!target.IsValid||!target.Context.Equals(scope.Context)||!target.Instrument.Equals(scope.Instrument)||lifetimeMilliseconds<=0||!Enum.IsDefined(typeof(AccountConfigurationOperation),operation))return new AccountConfigurationPreparationResult(null,ExecutionError.UnsupportedPreparation);
-                if(!(transport is IAccountConfigurationTransport port))return new AccountConfigurationPreparationResult(null,ExecutionError.UnsupportedCapability);
+                if(!target.IsValid||!target.Context.Equals(scope.Context)||!target.Instrument.Equals(scope.Instrument)||lifetimeMilliseconds<=0||!Enum.IsDefined(typeof(AccountConfigurationOperation),operation))return new AccountConfigurationPreparationResult(null,ExecutionError.InvalidPlan);
+                if(!(transport is IAccountConfigurationTransport port))return new AccountConfigurationPreparationResult(null,ExecutionError.Unsupported);
                 // Needs write permission and a kernel position from the current generation whose
                 // deadline has not passed. Any of these missing reports
                 // SessionPermissionUnavailable.
-                if(!SessionAllowsWrite()||!kernel.TryGetPosition(target,out ExecutionPositionObservation? position)||position!.Generation!=generation||position.DeadlineMilliseconds<=clock.MonotonicMilliseconds)return new AccountConfigurationPreparationResult(null,ExecutionError.SessionPermissionUnavailable);
+                if(!SessionAllowsWrite()||!kernel.TryGetPosition(target,out ExecutionPositionObservation? position)||position!.Generation!=generation||position.DeadlineMilliseconds<=clock.MonotonicMilliseconds)return new AccountConfigurationPreparationResult(null,ExecutionError.NotReady);
                 AccountConfigurationCapabilities? capabilities;
                 // Leverage uses the base capability call. Other operations need the extra
                 // operation-capabilities interface, and without it capabilities are null, which
                 // reports UnsupportedCapability like any exception thrown here.
-                try{capabilities=operation==AccountConfigurationOperation.Leverage?port.GetAccountConfigurationCapabilities(target,position.PositionMode):(port as IAccountConfigurationOperationCapabilities)?.GetAccountConfigurationCapabilities(target,position.PositionMode,operation);} catch{return new AccountConfigurationPreparationResult(null,ExecutionError.UnsupportedCapability);}
-                if(capabilities==null||!capabilities.Supports(operation))return new AccountConfigurationPreparationResult(null,ExecutionError.UnsupportedCapability);
+                try{capabilities=operation==AccountConfigurationOperation.SetLeverage?port.GetAccountConfigurationCapabilities(target,position.PositionMode):(port as IAccountConfigurationOperationCapabilities)?.GetAccountConfigurationCapabilities(target,position.PositionMode,operation);} catch{return new AccountConfigurationPreparationResult(null,ExecutionError.Unsupported);}
+                if(capabilities==null||!capabilities.Supports(operation))return new AccountConfigurationPreparationResult(null,ExecutionError.Unsupported);
                 // The returned capabilities must echo the same target, generation and position
                 // mode and must not have expired. This stops a stale or mismatched answer from
                 // backing the intent.
-                if(!capabilities.Target.Equals(target)||capabilities.Generation!=generation||capabilities.PositionMode!=position.PositionMode||capabilities.DeadlineMilliseconds<=clock.MonotonicMilliseconds)return new AccountConfigurationPreparationResult(null,ExecutionError.SessionPermissionUnavailable);
+                if(!capabilities.Target.Equals(target)||capabilities.Generation!=generation||capabilities.PositionMode!=position.PositionMode||capabilities.DeadlineMilliseconds<=clock.MonotonicMilliseconds)return new AccountConfigurationPreparationResult(null,ExecutionError.NotReady);
                 // A leverage change needs a requested value that the capabilities allow. The
                 // margin and position mode fields are not checked here.
-                if(operation==AccountConfigurationOperation.Leverage&&(requestedLeverage==null||!capabilities.AllowsLeverage(requestedLeverage.Value))) return new AccountConfigurationPreparationResult(null,ExecutionError.UnsupportedPreparation);
-                if(kernel.AccountConfigurationPending(scope.Instrument))return new AccountConfigurationPreparationResult(null,ExecutionError.AmbiguousTarget);
+                if(operation==AccountConfigurationOperation.SetLeverage&&(requestedLeverage==null||!capabilities.AllowsLeverage(requestedLeverage.Value))) return new AccountConfigurationPreparationResult(null,ExecutionError.InvalidPlan);
+                if(kernel.AccountConfigurationPending(scope.Instrument))return new AccountConfigurationPreparationResult(null,ExecutionError.Conflict);
                 try{AccountConfigurationIntent intent=new AccountConfigurationIntent(new OrderKey(scope.Context,scope.Instrument,commandId),capabilities,position.Revision,checked(clock.MonotonicMilliseconds+lifetimeMilliseconds),clock.UtcNow,operation,requestedLeverage,requestedMarginMode,requestedPositionMode);
                     // Only non-leverage operations also go through the kernel's mutation
                     // admission, which can veto them with its own error.
-                    if(operation!=AccountConfigurationOperation.Leverage){ExecutionError mutation=kernel.ConfigurationMutationAdmission(intent);if(mutation!=ExecutionError.None)return new AccountConfigurationPreparationResult(null,mutation);}
-                    return new AccountConfigurationPreparationResult(intent,ExecutionError.None);}catch(ArgumentException){return new AccountConfigurationPreparationResult(null,ExecutionError.UnsupportedPreparation);}catch(OverflowException){return new AccountConfigurationPreparationResult(null,ExecutionError.UnsupportedPreparation);} } }
+                    if(operation!=AccountConfigurationOperation.SetLeverage){ExecutionError mutation=kernel.ConfigurationMutationAdmission(intent);if(mutation!=ExecutionError.None)return new AccountConfigurationPreparationResult(null,mutation);}
+                    return new AccountConfigurationPreparationResult(intent,ExecutionError.None);}catch(ArgumentException){return new AccountConfigurationPreparationResult(null,ExecutionError.InvalidPlan);}catch(OverflowException){return new AccountConfigurationPreparationResult(null,ExecutionError.InvalidPlan);} } }
         /// <summary>
         /// A null intent throws. No scope or generation check is made here, only the lifecycle.
         /// </summary>
         public Task<DispatchReceipt> SubmitAccountConfigurationAsync(AccountConfigurationIntent intent,CancellationToken cancellation=default)
         { if(intent==null)throw new ArgumentNullException(nameof(intent));
             lock(gate)
-            { if(lifecycle!=ExecutionApplicationLifecycle.Active)return Task.FromResult(new DispatchReceipt(intent.Id,ReceiptStatus.Accepted,ExecutionError.SessionPermissionUnavailable));
+            { if(lifecycle!=ExecutionApplicationLifecycle.Active)return Task.FromResult(new DispatchReceipt(intent.Id,ReceiptStatus.Accepted,ExecutionError.NotReady));
                 // For an intent in this context, cached facts are dropped before dispatch: all
                 // instruments for an account-scoped change, otherwise only the target instrument.
                 // PrepareEntry therefore reports SessionPermissionUnavailable until new facts
                 // arrive.
                 if(intent.Id.Context.Equals(Context))
-                    if(intent.Capabilities.Scope==AccountConfigurationScope.Account)facts.Clear();else facts.Remove(intent.Target.Instrument);
+                    if(intent.Capabilities.Scope==AccountConfigurationScope.AccountGlobal)facts.Clear();else facts.Remove(intent.Target.Instrument);
                 Task<DispatchReceipt> task=kernel.SubmitAccountConfigurationAsync(intent,cancellation);Track(task);return task; } }
         public bool ReconcileAccountConfiguration(AccountConfigurationEvidence evidence)
         { lock(gate)return lifecycle!=ExecutionApplicationLifecycle.Released&&kernel.ReconcileAccountConfiguration(evidence); }
@@ -554,7 +554,7 @@ namespace Lynx.Trading.Application
             // Evidence that is null, from another generation, not from the execution transport,
             // observed before the query started, or refused by the kernel invalidates the
             // instrument's configuration.
-            lock(gate){if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope)||linked.IsCancellationRequested)return false;if(evidence==null||evidence.Generation!=scope.Generation||evidence.Authority!=OrderEvidenceAuthority.ExecutionTransport||evidence.ObservedAt<started||!kernel.ReconcileAccountConfiguration(evidence)){kernel.InvalidateAccountConfiguration(scope.Context,scope.Generation,scope.Instrument);return false;}return true;} }
+            lock(gate){if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope)||linked.IsCancellationRequested)return false;if(evidence==null||evidence.Generation!=scope.Generation||evidence.Authority!=OrderEvidenceAuthority.AuthoritativeQuery||evidence.ObservedAt<started||!kernel.ReconcileAccountConfiguration(evidence)){kernel.InvalidateAccountConfiguration(scope.Context,scope.Generation,scope.Instrument);return false;}return true;} }
         private void SubscribeProtection()
         { if(source is IPositionProtectionEventSource e)e.ProtectionReceived+=OnProtection; }
         private void UnsubscribeProtection()
@@ -576,72 +576,72 @@ namespace Lynx.Trading.Application
         /// </summary>
         public PositionProtectionPreparationResult PrepareProtection(CapturedExecutionScope scope,string commandId,PositionKey target,PositionProtectionRole role,PositionProtectionAction action,decimal? trigger,ProtectionTriggerBasis basis,long lifetimeMilliseconds,NativeProtectionIdentity? exactIdentity)
         { lock(gate)
-            { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return new PositionProtectionPreparationResult(null,ExecutionError.StaleGeneration);
+            { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return new PositionProtectionPreparationResult(null,ExecutionError.SessionChanged);
                 // Protection changes are blocked while any account configuration is pending for
                 // the instrument.
-                if(kernel.AccountConfigurationPending(scope.Instrument))return new PositionProtectionPreparationResult(null,ExecutionError.AmbiguousTarget);
+                if(kernel.AccountConfigurationPending(scope.Instrument))return new PositionProtectionPreparationResult(null,ExecutionError.Conflict);
                 // Cancel must carry no trigger, and every other action needs a trigger above zero:
                 // for example Set with trigger 0 fails. Undefined role, action or basis values
                 // also fail.
-                if(!target.IsValid||!target.Context.Equals(scope.Context)||!target.Instrument.Equals(scope.Instrument)||lifetimeMilliseconds<=0||!Enum.IsDefined(typeof(PositionProtectionRole),role)||!Enum.IsDefined(typeof(PositionProtectionAction),action)||!Enum.IsDefined(typeof(ProtectionTriggerBasis),basis)||(action==PositionProtectionAction.Cancel?trigger!=null:(trigger==null||trigger.Value<=0m)))return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedPreparation);
+                if(!target.IsValid||!target.Context.Equals(scope.Context)||!target.Instrument.Equals(scope.Instrument)||lifetimeMilliseconds<=0||!Enum.IsDefined(typeof(PositionProtectionRole),role)||!Enum.IsDefined(typeof(PositionProtectionAction),action)||!Enum.IsDefined(typeof(ProtectionTriggerBasis),basis)||(action==PositionProtectionAction.Remove?trigger!=null:(trigger==null||trigger.Value<=0m)))return new PositionProtectionPreparationResult(null,ExecutionError.InvalidPlan);
                 // Needs a stored permission that allows writing now. Without any permission calls,
                 // SessionAllowsWrite would pass, but this check does not.
-                if(sessionPermission==null||!sessionPermission.AllowsWrite(clock.MonotonicMilliseconds))return new PositionProtectionPreparationResult(null,ExecutionError.SessionPermissionUnavailable);
-                if(!(transport is IPositionProtectionTransport port))return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedCapability);
+                if(sessionPermission==null||!sessionPermission.AllowsWrite(clock.MonotonicMilliseconds))return new PositionProtectionPreparationResult(null,ExecutionError.NotReady);
+                if(!(transport is IPositionProtectionTransport port))return new PositionProtectionPreparationResult(null,ExecutionError.Unsupported);
                 // The position must have quantity above zero, the current generation and an
                 // unexpired deadline.
-                if(!kernel.TryGetPosition(target,out ExecutionPositionObservation? position)||position!.Quantity<=0m||position.Generation!=generation||position.DeadlineMilliseconds<=clock.MonotonicMilliseconds)return new PositionProtectionPreparationResult(null,ExecutionError.SessionPermissionUnavailable);
-                PositionProtectionCapabilities? capabilities;try{capabilities=port.GetProtectionCapabilities(scope.Instrument,role,position.PositionMode);}catch{return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedCapability);}
-                if(capabilities==null||!capabilities.Supports(action,position.PositionMode,basis))return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedCapability);
+                if(!kernel.TryGetPosition(target,out ExecutionPositionObservation? position)||position!.Quantity<=0m||position.Generation!=generation||position.DeadlineMilliseconds<=clock.MonotonicMilliseconds)return new PositionProtectionPreparationResult(null,ExecutionError.NotReady);
+                PositionProtectionCapabilities? capabilities;try{capabilities=port.GetProtectionCapabilities(scope.Instrument,role,position.PositionMode);}catch{return new PositionProtectionPreparationResult(null,ExecutionError.Unsupported);}
+                if(capabilities==null||!capabilities.Supports(action,position.PositionMode,basis))return new PositionProtectionPreparationResult(null,ExecutionError.Unsupported);
                 // Quantity and trigger must be whole multiples of the venue steps. Example:
                 // quantity 0.3 with step 0.1 passes, but trigger 100.05 with tick 0.1 leaves 0.05
                 // and fails.
-                if(position.Quantity%capabilities.QuantityStep!=0m||(trigger!=null&&trigger.Value%capabilities.TriggerTick!=0m))return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedPreparation);
+                if(position.Quantity%capabilities.QuantityStep!=0m||(trigger!=null&&trigger.Value%capabilities.TriggerTick!=0m))return new PositionProtectionPreparationResult(null,ExecutionError.InvalidPlan);
                 // When several current views match the target and role, the last one listed wins.
                 PositionProtectionView? observedProtection=null;foreach(PositionProtectionView view in kernel.SnapshotProtection())if(view.IsCurrent&&view.Intent.Target.Equals(target)&&view.Intent.Role==role)observedProtection=view;
                 ProtectionObservation? adoption=null;
-                if(exactIdentity!=null&&(!exactIdentity.Target.Equals(target)||exactIdentity.Role!=role))return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedPreparation);
+                if(exactIdentity!=null&&(!exactIdentity.Target.Equals(target)||exactIdentity.Role!=role))return new PositionProtectionPreparationResult(null,ExecutionError.InvalidPlan);
                 // Observed protection is captured when an exact identity is named, when no current
                 // view exists, or when the kernel reports an observed candidate.
                 if(exactIdentity!=null||observedProtection==null||kernel.HasObservedProtectionCandidate(target,role))
                 { bool captured=kernel.TryCaptureObservedProtection(target,role,exactIdentity,out adoption,out _,out ExecutionError discoveryError);
                   if(!captured)
-                    { if(action!=PositionProtectionAction.Place||discoveryError==ExecutionError.AmbiguousTarget||exactIdentity!=null||kernel.HasObservedProtectionCandidate(target,role))return new PositionProtectionPreparationResult(null,discoveryError); }
+                    { if(action!=PositionProtectionAction.Set||discoveryError==ExecutionError.Conflict||exactIdentity!=null||kernel.HasObservedProtectionCandidate(target,role))return new PositionProtectionPreparationResult(null,discoveryError); }
                   // A captured order blocks Place as AmbiguousTarget, because something already
                   // exists. Other actions need its guarantee and coverage to match the
                   // capabilities, or they fail with UnsupportedCapability.
                   if(captured)
-                  { if(action==PositionProtectionAction.Place||adoption!.Guarantee!=capabilities.Guarantee||adoption.Identity.Coverage!=capabilities.Coverage)return new PositionProtectionPreparationResult(null,action==PositionProtectionAction.Place?ExecutionError.AmbiguousTarget:ExecutionError.UnsupportedCapability); }
+                  { if(action==PositionProtectionAction.Set||adoption!.Guarantee!=capabilities.Guarantee||adoption.Identity.Coverage!=capabilities.Coverage)return new PositionProtectionPreparationResult(null,action==PositionProtectionAction.Set?ExecutionError.Conflict:ExecutionError.Unsupported); }
                 }
                 // Uncertain, conflicting or recovery-required views, and an observed but
                 // unverified view with nothing captured, all report AmbiguousTarget.
                 if(observedProtection!=null)
-                { if(observedProtection.Status==PositionProtectionStatus.Uncertain||observedProtection.Status==PositionProtectionStatus.Conflicting||observedProtection.Status==PositionProtectionStatus.RecoveryRequired||(adoption==null&&observedProtection.Status==PositionProtectionStatus.Observed&&!observedProtection.IdentityVerified))
-                    return new PositionProtectionPreparationResult(null,ExecutionError.AmbiguousTarget); }
+                { if(observedProtection.Status==PositionProtectionStatus.Unknown||observedProtection.Status==PositionProtectionStatus.Stale||observedProtection.Status==PositionProtectionStatus.CancelledGap||(adoption==null&&observedProtection.Status==PositionProtectionStatus.Confirmed&&!observedProtection.IdentityVerified))
+                    return new PositionProtectionPreparationResult(null,ExecutionError.Conflict); }
                 // With nothing captured, Place is allowed only when there is no view, the view is
                 // Absent, or it can be set after a gap. Set and Cancel need a verified view whose
                 // evidence is not marked removed.
-                if(adoption==null){if(action==PositionProtectionAction.Place?(observedProtection!=null&&observedProtection.Status!=PositionProtectionStatus.Absent&&!observedProtection.CanSetAfterGap):(observedProtection==null||!observedProtection.IdentityVerified||observedProtection.Evidence.Removed))return new PositionProtectionPreparationResult(null,ExecutionError.AmbiguousTarget);}
+                if(adoption==null){if(action==PositionProtectionAction.Set?(observedProtection!=null&&observedProtection.Status!=PositionProtectionStatus.Removed&&!observedProtection.CanSetAfterGap):(observedProtection==null||!observedProtection.IdentityVerified||observedProtection.Evidence.Removed))return new PositionProtectionPreparationResult(null,ExecutionError.Conflict);}
                 // The native id comes from the captured order, else from the observed evidence,
                 // and is null for Place. The cancel-replace route derives two child keys by
                 // appending ".cancel" and ".replace" to the command id, and coverage and filled
                 // default to 0.
                 try{OrderKey id=new OrderKey(scope.Context,scope.Instrument,commandId);
-                    PositionProtectionIntent intent=new PositionProtectionIntent(id,target,generation,position.Revision,position.Quantity,position.PositionMode,role,action,trigger,basis,action!=PositionProtectionAction.Place?(adoption==null?observedProtection?.Evidence?.NativeId:adoption.Identity.NativeOrderId):null,checked(clock.MonotonicMilliseconds+lifetimeMilliseconds),clock.UtcNow,adoption?.SourceTime??observedProtection?.Evidence?.SourceTime,capabilities.TriggerTick,capabilities.QuantityStep,capabilities.RouteFor(action),capabilities.Coverage,capabilities.Guarantee,null,
+                    PositionProtectionIntent intent=new PositionProtectionIntent(id,target,generation,position.Revision,position.Quantity,position.PositionMode,role,action,trigger,basis,action!=PositionProtectionAction.Set?(adoption==null?observedProtection?.Evidence?.NativeId:adoption.Identity.NativeOrderId):null,checked(clock.MonotonicMilliseconds+lifetimeMilliseconds),clock.UtcNow,adoption?.SourceTime??observedProtection?.Evidence?.SourceTime,capabilities.TriggerTick,capabilities.QuantityStep,capabilities.RouteFor(action),capabilities.Coverage,capabilities.Guarantee,null,
                         capabilities.RouteFor(action)==PositionProtectionRoute.CancelReplace?new OrderKey(scope.Context,scope.Instrument,commandId+".cancel"):(OrderKey?)null,
                         capabilities.RouteFor(action)==PositionProtectionRoute.CancelReplace?new OrderKey(scope.Context,scope.Instrument,commandId+".replace"):(OrderKey?)null,
-                        adoption?.CoverageQuantity??observedProtection?.Evidence?.CoverageQuantity??0m,adoption?.Filled??observedProtection?.Evidence?.Filled??0m,adoption?.Basis??observedProtection?.Evidence?.Basis,ProtectionCommandPurpose.Standard,adoption,null);
+                        adoption?.CoverageQuantity??observedProtection?.Evidence?.CoverageQuantity??0m,adoption?.Filled??observedProtection?.Evidence?.Filled??0m,adoption?.Basis??observedProtection?.Evidence?.Basis,ProtectionCommandPurpose.ManagePosition,adoption,null);
                     // Both trace stages are recorded together, because preparation and admission
                     // happen in this single call.
-                    observer.Record(id,generation,ExecutionTraceStage.ApplicationAdmission);observer.Record(id,generation,ExecutionTraceStage.CommandPreparation);return new PositionProtectionPreparationResult(intent,ExecutionError.None);}
-                catch(ArgumentException){return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedPreparation);}
-                catch(OverflowException){return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedPreparation);} } }
+                    observer.Record(id,generation,ExecutionTraceStage.Input);observer.Record(id,generation,ExecutionTraceStage.Plan);return new PositionProtectionPreparationResult(intent,ExecutionError.None);}
+                catch(ArgumentException){return new PositionProtectionPreparationResult(null,ExecutionError.InvalidPlan);}
+                catch(OverflowException){return new PositionProtectionPreparationResult(null,ExecutionError.InvalidPlan);} } }
         /// <summary>
         /// A null intent throws. When not Active the intent gets a completed receipt marked
         /// Accepted with SessionPermissionUnavailable and never reaches the kernel.
         /// </summary>
         public Task<DispatchReceipt> SubmitProtectionAsync(PositionProtectionIntent intent,CancellationToken cancellation=default)
-        { if(intent==null)throw new ArgumentNullException(nameof(intent));lock(gate){if(lifecycle!=ExecutionApplicationLifecycle.Active)return Task.FromResult(new DispatchReceipt(intent.Id,ReceiptStatus.Accepted,ExecutionError.SessionPermissionUnavailable));Task<DispatchReceipt> task=kernel.SubmitProtectionAsync(intent,cancellation);Track(task);return task;} }
+        { if(intent==null)throw new ArgumentNullException(nameof(intent));lock(gate){if(lifecycle!=ExecutionApplicationLifecycle.Active)return Task.FromResult(new DispatchReceipt(intent.Id,ReceiptStatus.Accepted,ExecutionError.NotReady));Task<DispatchReceipt> task=kernel.SubmitProtectionAsync(intent,cancellation);Track(task);return task;} }
         public IReadOnlyList<PositionProtectionView> SnapshotProtection(){lock(gate)return kernel.SnapshotProtection();}
         public bool ReconcileProtection(PositionProtectionEvidence evidence){lock(gate)return lifecycle!=ExecutionApplicationLifecycle.Released&&kernel.ReconcileProtection(evidence);}
         public bool InvalidateProtection(TradingContext context,long capturedGeneration,InstrumentKey? instrument = null){lock(gate)return lifecycle!=ExecutionApplicationLifecycle.Released&&kernel.InvalidateProtection(context,capturedGeneration,instrument);}
@@ -664,7 +664,7 @@ namespace Lynx.Trading.Application
             // Succeeds only while Active, with the scope current and not cancelled, and with
             // evidence from the execution transport observed no earlier than the query start that
             // the kernel then accepts.
-            lock(gate)return lifecycle==ExecutionApplicationLifecycle.Active&&Current(scope)&&!linked.IsCancellationRequested&&evidence!=null&&evidence.ObservedAt>=queryStartedAt&&evidence.Authority==OrderEvidenceAuthority.ExecutionTransport&&kernel.ReconcileProtection(evidence); }
+            lock(gate)return lifecycle==ExecutionApplicationLifecycle.Active&&Current(scope)&&!linked.IsCancellationRequested&&evidence!=null&&evidence.ObservedAt>=queryStartedAt&&evidence.Authority==OrderEvidenceAuthority.AuthoritativeQuery&&kernel.ReconcileProtection(evidence); }
         private void SubscribeProtectionObservation()
         { if(source is IPositionProtectionObservationSource e)e.ProtectionInventoryReceived+=OnProtectionInventory; }
         private void UnsubscribeProtectionObservation()
@@ -676,7 +676,7 @@ namespace Lynx.Trading.Application
         /// without calling the kernel.
         /// </summary>
         public ProtectionAdoptionStatus AdoptProtection(ProtectionObservation observation)
-        { lock(gate)return lifecycle==ExecutionApplicationLifecycle.Active?kernel.AdoptProtection(observation):ProtectionAdoptionStatus.StaleGeneration; }
+        { lock(gate)return lifecycle==ExecutionApplicationLifecycle.Active?kernel.AdoptProtection(observation):ProtectionAdoptionStatus.RejectedScope; }
         /// <summary>
         /// The whole inventory is validated before anything is applied: any null entry, foreign
         /// context or other generation rejects all of it. Once applied it returns true even if the
@@ -713,7 +713,7 @@ namespace Lynx.Trading.Application
             try{inventory=await ((IPositionProtectionDiscoveryQuery)query).QueryProtectionInventoryAsync(readScope,linked.Token).ConfigureAwait(false);}
             catch{lock(gate)if(lifecycle==ExecutionApplicationLifecycle.Active&&Current(scope))kernel.InvalidateObservedProtection(scope.Context,scope.Generation,scope.Instrument);return false;}
             lock(gate)
-            { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope)||linked.IsCancellationRequested)return false; if(inventory==null){kernel.InvalidateObservedProtection(scope.Context,scope.Generation,scope.Instrument);return false;} foreach(ProtectionObservation observation in inventory.Observations)if(observation==null||!observation.Identity.Target.Equals(readScope.Target)||observation.Identity.PositionMode!=readScope.PositionMode||(readScope.Role!=null&&observation.Identity.Role!=readScope.Role)||(readScope.ExactIdentity!=null&&!observation.Identity.Equals(readScope.ExactIdentity))||observation.Authority!=OrderEvidenceAuthority.ExecutionTransport||observation.ObservedAt<started){kernel.InvalidateObservedProtection(scope.Context,scope.Generation,scope.Instrument);return false;} foreach(AuthoritativeZeroPositionEvidence zero in inventory.ZeroPositions)if(zero==null||!zero.Target.Equals(readScope.Target)||zero.PositionMode!=readScope.PositionMode||zero.ObservedAt<started||zero.Authority!=OrderEvidenceAuthority.ExecutionTransport){kernel.InvalidateObservedProtection(scope.Context,scope.Generation,scope.Instrument);return false;} if(!inventory.Context.Equals(scope.Context)||inventory.Generation!=scope.Generation){kernel.InvalidateObservedProtection(scope.Context,scope.Generation,scope.Instrument);return false;} return AdoptProtectionInventory(inventory); }
+            { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope)||linked.IsCancellationRequested)return false; if(inventory==null){kernel.InvalidateObservedProtection(scope.Context,scope.Generation,scope.Instrument);return false;} foreach(ProtectionObservation observation in inventory.Observations)if(observation==null||!observation.Identity.Target.Equals(readScope.Target)||observation.Identity.PositionMode!=readScope.PositionMode||(readScope.Role!=null&&observation.Identity.Role!=readScope.Role)||(readScope.ExactIdentity!=null&&!observation.Identity.Equals(readScope.ExactIdentity))||observation.Authority!=OrderEvidenceAuthority.AuthoritativeQuery||observation.ObservedAt<started){kernel.InvalidateObservedProtection(scope.Context,scope.Generation,scope.Instrument);return false;} foreach(AuthoritativeZeroPositionEvidence zero in inventory.ZeroPositions)if(zero==null||!zero.Target.Equals(readScope.Target)||zero.PositionMode!=readScope.PositionMode||zero.ObservedAt<started||zero.Authority!=OrderEvidenceAuthority.AuthoritativeQuery){kernel.InvalidateObservedProtection(scope.Context,scope.Generation,scope.Instrument);return false;} if(!inventory.Context.Equals(scope.Context)||inventory.Generation!=scope.Generation){kernel.InvalidateObservedProtection(scope.Context,scope.Generation,scope.Instrument);return false;} return AdoptProtectionInventory(inventory); }
         }
         /// <summary>
         /// Removes an observed protection order only while the kernel holds zero-position evidence
@@ -722,29 +722,29 @@ namespace Lynx.Trading.Application
         /// </summary>
         public PositionProtectionPreparationResult PrepareFlatOrphanRemoval(CapturedExecutionScope scope,string commandId,NativeProtectionIdentity identity,long lifetimeMilliseconds)
         { lock(gate)
-            { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return new PositionProtectionPreparationResult(null,ExecutionError.StaleGeneration);
-                if(kernel.AccountConfigurationPending(scope.Instrument))return new PositionProtectionPreparationResult(null,ExecutionError.AmbiguousTarget);
-                if(identity==null||!identity.Target.Context.Equals(scope.Context)||!identity.Target.Instrument.Equals(scope.Instrument)||lifetimeMilliseconds<=0)return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedPreparation);
-                if(sessionPermission==null||!sessionPermission.AllowsWrite(clock.MonotonicMilliseconds))return new PositionProtectionPreparationResult(null,ExecutionError.SessionPermissionUnavailable);
+            { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return new PositionProtectionPreparationResult(null,ExecutionError.SessionChanged);
+                if(kernel.AccountConfigurationPending(scope.Instrument))return new PositionProtectionPreparationResult(null,ExecutionError.Conflict);
+                if(identity==null||!identity.Target.Context.Equals(scope.Context)||!identity.Target.Instrument.Equals(scope.Instrument)||lifetimeMilliseconds<=0)return new PositionProtectionPreparationResult(null,ExecutionError.InvalidPlan);
+                if(sessionPermission==null||!sessionPermission.AllowsWrite(clock.MonotonicMilliseconds))return new PositionProtectionPreparationResult(null,ExecutionError.NotReady);
                 // Capture must find the named order, and its error is returned unchanged when it
                 // does not.
                 if(!kernel.TryCaptureObservedProtection(identity.Target,identity.Role,identity,out ProtectionObservation? observation,out AuthoritativeZeroPositionEvidence? zero,out ExecutionError captureError))return new PositionProtectionPreparationResult(null,captureError);
                 // Without zero-position evidence the position is not known to be empty, which is
                 // reported as SessionPermissionUnavailable.
-                if(zero==null)return new PositionProtectionPreparationResult(null,ExecutionError.SessionPermissionUnavailable);
+                if(zero==null)return new PositionProtectionPreparationResult(null,ExecutionError.NotReady);
                 // Complete coverage is allowed only when the observed coverage quantity is zero.
                 // Any other amount reports InsufficientPosition.
-                if(identity.Coverage==PositionProtectionCoverage.Complete&&observation!.CoverageQuantity!=0m)return new PositionProtectionPreparationResult(null,ExecutionError.InsufficientPosition);
-                if(!(transport is IPositionProtectionTransport port))return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedCapability);
-                PositionProtectionCapabilities? capabilities;try{capabilities=port.GetProtectionCapabilities(scope.Instrument,identity.Role,identity.PositionMode);}catch{return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedCapability);}
+                if(identity.Coverage==PositionProtectionCoverage.NativeWholePosition&&observation!.CoverageQuantity!=0m)return new PositionProtectionPreparationResult(null,ExecutionError.PositionChanged);
+                if(!(transport is IPositionProtectionTransport port))return new PositionProtectionPreparationResult(null,ExecutionError.Unsupported);
+                PositionProtectionCapabilities? capabilities;try{capabilities=port.GetProtectionCapabilities(scope.Instrument,identity.Role,identity.PositionMode);}catch{return new PositionProtectionPreparationResult(null,ExecutionError.Unsupported);}
                 // The observed order must have a basis, the capabilities must support Cancel for
                 // its position mode and basis, and coverage and guarantee must match the
                 // capabilities.
-                if(capabilities==null||observation!.Basis==null||!capabilities.Supports(PositionProtectionAction.Cancel,identity.PositionMode,observation.Basis.Value)||capabilities.Coverage!=identity.Coverage||capabilities.Guarantee!=observation.Guarantee)return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedCapability);
-                try{OrderKey id=new OrderKey(scope.Context,scope.Instrument,commandId);PositionProtectionIntent intent=new PositionProtectionIntent(id,identity.Target,generation,zero.PositionRevision,0m,identity.PositionMode,identity.Role,PositionProtectionAction.Cancel,null,observation.Basis.Value,identity.NativeOrderId,checked(clock.MonotonicMilliseconds+lifetimeMilliseconds),clock.UtcNow,observation.SourceTime,capabilities.TriggerTick,capabilities.QuantityStep,capabilities.RemoveRoute,capabilities.Coverage,capabilities.Guarantee,null,null,null,observation.CoverageQuantity,observation.Filled,observation.Basis,ProtectionCommandPurpose.OrphanRemoval,observation,zero);
-                    observer.Record(id,generation,ExecutionTraceStage.ApplicationAdmission);observer.Record(id,generation,ExecutionTraceStage.CommandPreparation);return new PositionProtectionPreparationResult(intent,ExecutionError.None);}
-                catch(ArgumentException){return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedPreparation);}
-                catch(OverflowException){return new PositionProtectionPreparationResult(null,ExecutionError.UnsupportedPreparation);} } }
+                if(capabilities==null||observation!.Basis==null||!capabilities.Supports(PositionProtectionAction.Remove,identity.PositionMode,observation.Basis.Value)||capabilities.Coverage!=identity.Coverage||capabilities.Guarantee!=observation.Guarantee)return new PositionProtectionPreparationResult(null,ExecutionError.Unsupported);
+                try{OrderKey id=new OrderKey(scope.Context,scope.Instrument,commandId);PositionProtectionIntent intent=new PositionProtectionIntent(id,identity.Target,generation,zero.PositionRevision,0m,identity.PositionMode,identity.Role,PositionProtectionAction.Remove,null,observation.Basis.Value,identity.NativeOrderId,checked(clock.MonotonicMilliseconds+lifetimeMilliseconds),clock.UtcNow,observation.SourceTime,capabilities.TriggerTick,capabilities.QuantityStep,capabilities.RemoveRoute,capabilities.Coverage,capabilities.Guarantee,null,null,null,observation.CoverageQuantity,observation.Filled,observation.Basis,ProtectionCommandPurpose.RemoveFlatOrphan,observation,zero);
+                    observer.Record(id,generation,ExecutionTraceStage.Input);observer.Record(id,generation,ExecutionTraceStage.Plan);return new PositionProtectionPreparationResult(intent,ExecutionError.None);}
+                catch(ArgumentException){return new PositionProtectionPreparationResult(null,ExecutionError.InvalidPlan);}
+                catch(OverflowException){return new PositionProtectionPreparationResult(null,ExecutionError.InvalidPlan);} } }
         /// <summary>
         /// Strategy evidence is received only when the event source also implements the strategy
         /// evidence interface.
@@ -771,14 +771,14 @@ namespace Lynx.Trading.Application
         /// </summary>
         public Task<StrategyStepResult> StartEntryStrategyAsync(CapturedExecutionScope scope,string strategyId,ExecutionCommand entryCommand,StrategySettings settings,StrategyMarketEvidence? marketEvidence,CancellationToken cancellation=default)
         {
-            lock(gate) { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return Task.FromResult(new StrategyStepResult(null,ExecutionError.StaleGeneration,null,null));if(entryCommand==null||settings==null||settings.Kind==StrategyKind.Position||!entryCommand.IsEntry||!entryCommand.Id.Context.Equals(scope.Context)||!entryCommand.Id.Instrument.Equals(scope.Instrument)||entryCommand.Generation!=scope.Generation||entryCommand.Basis==null)return Task.FromResult(new StrategyStepResult(null,ExecutionError.UnsupportedPreparation,null,null));
+            lock(gate) { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return Task.FromResult(new StrategyStepResult(null,ExecutionError.SessionChanged,null,null));if(entryCommand==null||settings==null||settings.Kind==StrategyKind.DynamicExit||!entryCommand.IsEntry||!entryCommand.Id.Context.Equals(scope.Context)||!entryCommand.Id.Instrument.Equals(scope.Instrument)||entryCommand.Generation!=scope.Generation||entryCommand.Basis==null)return Task.FromResult(new StrategyStepResult(null,ExecutionError.InvalidPlan,null,null));
                 // Market evidence reaches the kernel before registration and stays there even if
                 // registration fails. The strategy's position key uses the entry command's side
                 // and the position mode from its basis.
-                if(marketEvidence!=null)kernel.ObserveStrategyMarket(marketEvidence);StrategyRegistration registration;try{registration=new StrategyRegistration(strategyId,new PositionKey(scope.Context,scope.Instrument,entryCommand.Side),scope.Generation,entryCommand.Basis.PositionMode,settings,clock.UtcNow,entryCommand.Id);}catch(ArgumentException){return Task.FromResult(new StrategyStepResult(null,ExecutionError.UnsupportedPreparation,null,null));}
+                if(marketEvidence!=null)kernel.ObserveStrategyMarket(marketEvidence);StrategyRegistration registration;try{registration=new StrategyRegistration(strategyId,new PositionKey(scope.Context,scope.Instrument,entryCommand.Side),scope.Generation,entryCommand.Basis.PositionMode,settings,clock.UtcNow,entryCommand.Id);}catch(ArgumentException){return Task.FromResult(new StrategyStepResult(null,ExecutionError.InvalidPlan,null,null));}
                 // A failed registration returns the kernel's own result. When the entry cannot
                 // begin, the result is DuplicateCommand carrying the registered view.
-                StrategyStepResult registered=kernel.RegisterStrategy(registration,entryCommand);if(registered.Error!=ExecutionError.None)return Task.FromResult(registered);if(!kernel.BeginStrategyEntry(registered.View!,entryCommand,marketEvidence))return Task.FromResult(new StrategyStepResult(registered.View,ExecutionError.DuplicateCommand,null,null));Task<StrategyStepResult> task=SubmitStrategyEntry(strategyId,entryCommand,cancellation);Track(task);return task; }}
+                StrategyStepResult registered=kernel.RegisterStrategy(registration,entryCommand);if(registered.Error!=ExecutionError.None)return Task.FromResult(registered);if(!kernel.BeginStrategyEntry(registered.View!,entryCommand,marketEvidence))return Task.FromResult(new StrategyStepResult(registered.View,ExecutionError.JournalUnavailable,null,null));Task<StrategyStepResult> task=SubmitStrategyEntry(strategyId,entryCommand,cancellation);Track(task);return task; }}
         /// <summary>
         /// Goes through SubmitAsync, so the projection, stale-generation and cap checks apply. The
         /// strategy action is completed with whatever receipt comes back, without a lifecycle
@@ -790,21 +790,21 @@ namespace Lynx.Trading.Application
         /// evidence reaches the kernel first, and optional stop and target identities are recorded
         /// with the registration.
         /// </summary>
-        public StrategyStepResult StartPositionStrategy(CapturedExecutionScope scope,string strategyId,StrategyPositionEvidence positionEvidence,StrategySettings settings,NativeProtectionIdentity? stopIdentity=null,NativeProtectionIdentity? takeIdentity=null) {lock(gate) { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return new StrategyStepResult(null,ExecutionError.StaleGeneration,null,null);if(positionEvidence==null||settings==null||settings.Kind!=StrategyKind.Position||!positionEvidence.Target.Context.Equals(scope.Context)||!positionEvidence.Target.Instrument.Equals(scope.Instrument))return new StrategyStepResult(null,ExecutionError.UnsupportedPreparation,null,null);
-                kernel.ObserveStrategyPosition(positionEvidence);try{return kernel.RegisterStrategy(new StrategyRegistration(strategyId,positionEvidence.Target,scope.Generation,positionEvidence.PositionMode,settings,clock.UtcNow,null,stopIdentity,takeIdentity,positionEvidence),null);}catch(ArgumentException){return new StrategyStepResult(null,ExecutionError.UnsupportedPreparation,null,null);}} }
+        public StrategyStepResult StartPositionStrategy(CapturedExecutionScope scope,string strategyId,StrategyPositionEvidence positionEvidence,StrategySettings settings,NativeProtectionIdentity? stopIdentity=null,NativeProtectionIdentity? takeIdentity=null) {lock(gate) { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return new StrategyStepResult(null,ExecutionError.SessionChanged,null,null);if(positionEvidence==null||settings==null||settings.Kind!=StrategyKind.DynamicExit||!positionEvidence.Target.Context.Equals(scope.Context)||!positionEvidence.Target.Instrument.Equals(scope.Instrument))return new StrategyStepResult(null,ExecutionError.InvalidPlan,null,null);
+                kernel.ObserveStrategyPosition(positionEvidence);try{return kernel.RegisterStrategy(new StrategyRegistration(strategyId,positionEvidence.Target,scope.Generation,positionEvidence.PositionMode,settings,clock.UtcNow,null,stopIdentity,takeIdentity,positionEvidence),null);}catch(ArgumentException){return new StrategyStepResult(null,ExecutionError.InvalidPlan,null,null);}} }
         /// <summary>
         /// Linear search by ordinal string equality. Returns null when no strategy has this id.
         /// </summary>
         private StrategyView? FindStrategy(string id){foreach(StrategyView view in kernel.SnapshotStrategies())if(view.StrategyId==id)return view;return null;}
         public StrategyStepResult EnablePositionExitPreset(CapturedExecutionScope scope,string strategyId,long expectedRevision,StrategyPositionEvidence positionEvidence,StrategyExitPreset preset,NativeProtectionIdentity? selectedIdentity)
         { lock(gate)
-            { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return new StrategyStepResult(null,ExecutionError.StaleGeneration,null,null);
+            { if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope))return new StrategyStepResult(null,ExecutionError.SessionChanged,null,null);
                 return kernel.EnablePositionExitPreset(scope.Context,scope.Generation,scope.Instrument,strategyId,expectedRevision,positionEvidence,preset,selectedIdentity); } }
         /// <summary>
         /// The strategy is looked up before the lifecycle check, so the stale result can still
         /// carry its view.
         /// </summary>
-        public StrategyStepResult RequestChaseStop(CapturedExecutionScope scope,string strategyId) { lock(gate){StrategyView? captured=FindStrategy(strategyId);if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope)||captured==null||!captured.Target.Context.Equals(scope.Context)||!captured.Target.Instrument.Equals(scope.Instrument))return new StrategyStepResult(captured,ExecutionError.StaleGeneration,null,null);return kernel.RequestChaseStop(scope.Context,scope.Generation,strategyId);} }
+        public StrategyStepResult RequestChaseStop(CapturedExecutionScope scope,string strategyId) { lock(gate){StrategyView? captured=FindStrategy(strategyId);if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope)||captured==null||!captured.Target.Context.Equals(scope.Context)||!captured.Target.Instrument.Equals(scope.Instrument))return new StrategyStepResult(captured,ExecutionError.SessionChanged,null,null);return kernel.RequestChaseStop(scope.Context,scope.Generation,strategyId);} }
         public Task<StrategyStepResult> StepStrategyAsync(CapturedExecutionScope scope,string strategyId,CancellationToken cancellation=default) => StepStrategy(scope,strategyId,false,cancellation);
         public Task<StrategyStepResult> StopStrategyAsync(CapturedExecutionScope scope,string strategyId,CancellationToken cancellation=default) => StepStrategy(scope,strategyId,true,cancellation);
         /// <summary>
@@ -814,7 +814,7 @@ namespace Lynx.Trading.Application
         /// </summary>
         private Task<StrategyStepResult> StepStrategy(CapturedExecutionScope scope,string id,bool stop,CancellationToken cancellation)
         { lock(gate)
-            { StrategyView? captured=FindStrategy(id);if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope)||captured==null||!captured.Target.Context.Equals(scope.Context)||!captured.Target.Instrument.Equals(scope.Instrument))return Task.FromResult(new StrategyStepResult(captured,ExecutionError.StaleGeneration,null,null));
+            { StrategyView? captured=FindStrategy(id);if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope)||captured==null||!captured.Target.Context.Equals(scope.Context)||!captured.Target.Instrument.Equals(scope.Instrument))return Task.FromResult(new StrategyStepResult(captured,ExecutionError.SessionChanged,null,null));
                 StrategyDecision decision=kernel.PlanStrategyStep(id,stop);if(decision.Error!=ExecutionError.None||decision.Action==StrategyAction.None)return Task.FromResult(new StrategyStepResult(decision.View,decision.Error,null,null));
                 // Each step gets a fresh id of "strategy." followed by 32 hex digits. The command
                 // lifetime comes from the registered settings.
@@ -822,14 +822,14 @@ namespace Lynx.Trading.Application
                 // Arming a stop or target prepares a protection Set carrying the decision's price,
                 // basis and identity. MoveEntry and CancelEntry act on the decision's entry view,
                 // and every other action closes the whole position at market with fraction 1.
-                if(decision.Action==StrategyAction.ArmStop||decision.Action==StrategyAction.ArmTarget){PositionProtectionPreparationResult protect=PrepareProtection(scope,commandId,captured.Target,decision.Action==StrategyAction.ArmStop?PositionProtectionRole.StopLoss:PositionProtectionRole.TakeProfit,PositionProtectionAction.Set,decision.Price,decision.Basis,lifetime,decision.Identity);protection=protect.Intent;prepared=protect.Error;}
-                else if(decision.Action==StrategyAction.MoveEntry){LocalPreparationResult p=PrepareMove(scope,commandId,decision.Entry!,decision.Price,lifetime);command=p.Command;prepared=p.Error;}
-                else if(decision.Action==StrategyAction.CancelEntry){LocalPreparationResult p=PrepareCancel(scope,commandId,decision.Entry!,lifetime);command=p.Command;prepared=p.Error;}
-                else{LocalPreparationResult p=PrepareClose(scope,commandId,captured.Target,ExecutionPrimitive.MarketClose,1m,decision.Price,lifetime);command=p.Command;prepared=p.Error;}
+                if(decision.Action==StrategyAction.TrailStop||decision.Action==StrategyAction.DecayTake){PositionProtectionPreparationResult protect=PrepareProtection(scope,commandId,captured.Target,decision.Action==StrategyAction.TrailStop?PositionProtectionRole.StopLoss:PositionProtectionRole.TakeProfit,PositionProtectionAction.Change,decision.Price,decision.Basis,lifetime,decision.Identity);protection=protect.Intent;prepared=protect.Error;}
+                else if(decision.Action==StrategyAction.Reprice){LocalPreparationResult p=PrepareMove(scope,commandId,decision.Entry!,decision.Price,lifetime);command=p.Command;prepared=p.Error;}
+                else if(decision.Action==StrategyAction.StopEntry){LocalPreparationResult p=PrepareCancel(scope,commandId,decision.Entry!,lifetime);command=p.Command;prepared=p.Error;}
+                else{LocalPreparationResult p=PrepareClose(scope,commandId,captured.Target,ExecutionPrimitive.CloseMarket,1m,decision.Price,lifetime);command=p.Command;prepared=p.Error;}
                 if(prepared!=ExecutionError.None)return Task.FromResult(new StrategyStepResult(FindStrategy(id),prepared,null,null));
                 // The kernel tracks the action under the protection id when there is one,
                 // otherwise under the command id. If it refuses, the result is DuplicateCommand.
-                OrderKey commandKey=(protection?.Id??command!.Id);if(!kernel.BeginStrategyAction(decision,commandKey,command,protection))return Task.FromResult(new StrategyStepResult(FindStrategy(id),ExecutionError.DuplicateCommand,null,null));
+                OrderKey commandKey=(protection?.Id??command!.Id);if(!kernel.BeginStrategyAction(decision,commandKey,command,protection))return Task.FromResult(new StrategyStepResult(FindStrategy(id),ExecutionError.JournalUnavailable,null,null));
                 Task<StrategyStepResult> task=SubmitStrategyPrimitive(id,command,protection,cancellation);Track(task);return task; } }
         /// <summary>
         /// Protection goes through SubmitProtectionAsync and commands through SubmitAsync. The
@@ -839,7 +839,7 @@ namespace Lynx.Trading.Application
         /// <summary>
         /// Only the instrument is compared with the scope here, not the context.
         /// </summary>
-        public StrategyStepResult ResumeStrategy(CapturedExecutionScope scope,string strategyId) { lock(gate){StrategyView? captured=FindStrategy(strategyId);if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope)||captured==null||!captured.Target.Instrument.Equals(scope.Instrument))return new StrategyStepResult(captured,ExecutionError.StaleGeneration,null,null);return kernel.ResumeStrategy(strategyId);} }
+        public StrategyStepResult ResumeStrategy(CapturedExecutionScope scope,string strategyId) { lock(gate){StrategyView? captured=FindStrategy(strategyId);if(lifecycle!=ExecutionApplicationLifecycle.Active||!Current(scope)||captured==null||!captured.Target.Instrument.Equals(scope.Instrument))return new StrategyStepResult(captured,ExecutionError.SessionChanged,null,null);return kernel.ResumeStrategy(strategyId);} }
         /// <summary>
         /// Returns false at once when not Active, when the scope is stale, when the strategy is
         /// missing or on another instrument, or when the query cannot read strategy evidence.
