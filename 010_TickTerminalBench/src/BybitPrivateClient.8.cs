@@ -15,7 +15,7 @@ using System.Numerics;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using Lynx.ChartData.CanonicalMarketStore;
+using Lynx.ChartData.Canonical;
 using Lynx.ChartData.Contracts;
 using Lynx.Trading;
 using Lynx.Trading.Application;

@@ -6,12 +6,7 @@
 using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Net.Sockets;
-using Lynx.Accounts;
-using Lynx.ChartData.CanonicalMarketStore;
-using Lynx.TradingV2.Candles;
-using Lynx.TradingV2.Model;
-using Lynx.TradingV2.Symbols;
-using Lynx.Cache.Contracts;
+using Lynx.ChartData.Canonical;
 using TickMarketLive.Integrations.CacheStreaming;
 using UnityEngine;
 using UnityEngine.Networking;

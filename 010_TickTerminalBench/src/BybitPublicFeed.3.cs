@@ -19,7 +19,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Lynx.Trading.Contracts;
-using TickTerminalBench.Api;
 using UnityEngine;
 
 namespace TickTerminalBench

@@ -15,8 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Net.WebSockets;
 using System.Text;
-using TickTerminalBench.Settings;
-using TickTerminalBench.Rendering;
 using UnityEngine;
 
 namespace TickTerminalBench

@@ -20,7 +20,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Lynx.Cache.Streaming;
-using Lynx.Protocol;
 using UnityEngine.Networking;
 using Lynx.Trading;
 using Object = UnityEngine.Object;

@@ -10,7 +10,7 @@
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Lynx.ChartData.CanonicalMarketStore;
+using Lynx.ChartData.Canonical;
 using Lynx.ChartData.Contracts;
 using Lynx.Cache.Streaming;
 using Lynx.Trading;

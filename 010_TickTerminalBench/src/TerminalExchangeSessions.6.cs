@@ -15,7 +15,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Lynx.Cache.Streaming;
-using Lynx.ChartData.CanonicalMarketStore;
+using Lynx.ChartData.Canonical;
 using Lynx.ChartData.Contracts;
 using Lynx.Trading;
 using Lynx.Trading.Contracts;

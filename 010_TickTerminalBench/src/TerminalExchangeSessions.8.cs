@@ -20,7 +20,6 @@ using TickTerminalBench.BingX;
 using Lynx.Trading;
 using Lynx.Trading.Contracts;
 using Lynx.Trading.Persistence;
-using TickTerminalBench.Telemetry;
 using UnityEngine;
 
 namespace TickTerminalBench

@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Lynx.ChartData.CanonicalMarketStore;
+using Lynx.ChartData.Canonical;
 using Lynx.ChartData.Contracts;
 using Lynx.Trading;
 using Lynx.Trading.Contracts;

@@ -18,7 +18,6 @@ using Lynx.Trading;
 using Lynx.Trading.Application;
 using Lynx.Trading.Persistence;
 using TickTerminalBench;
-using TickTerminalBench.Bybit;
 
 namespace TickTerminalBench {
 public sealed partial class TerminalOverlay : MonoBehaviour

@@ -11,7 +11,6 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using Lynx.Trading.Contracts;
-using Lynx.TradingV2.App;
 using LynxTrading.V2;
 using Bybit.Adapter.App;
 using BingX.Adapter.App;
@@ -19,7 +18,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Lynx.ChartData.Contracts;
 
-using BybitInstrument = Lynx.Trading.Contracts.InstrumentRuleSnapshot;
 
 namespace TickTerminalBench
 {

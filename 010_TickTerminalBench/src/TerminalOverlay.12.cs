@@ -18,7 +18,6 @@ using System.Net.Mail;
 using Lynx.ChartData.Contracts;
 using Lynx.Trading;
 using Lynx.Trading.Contracts;
-using Lynx.Trading.Native;
 using LynxIndicators.Core;
 using LynxWindows;
 using UnityEngine;

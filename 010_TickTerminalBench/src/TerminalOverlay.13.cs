@@ -19,7 +19,7 @@ using System.Security.Cryptography;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
-using Lynx.Trading.Core;
+using Lynx.Trading;
 using Lynx.Trading.Application;
 using Lynx.Trading.Execution;
 using Lynx.Trading.Persistence;
@@ -27,11 +27,8 @@ using Lynx.TradingAdapters.BingX;
 using Lynx.TradingAdapters.Bybit;
 using Lynx.TradingAdapters.Native;
 using Lynx.TradingV2;
-using Lynx.TradingV2.Application;
-using Lynx.CacheStreaming.CandleTape;
-using Lynx.ChartData.CanonicalMarketStore;
+using Lynx.ChartData.Canonical;
 using Lynx.ChartData.Contracts;
-using CanonicalMarketData = Lynx.ChartData.CanonicalMarketStore;
 namespace TickTerminalBench
 {
     public sealed partial class TerminalOverlay : MonoBehaviour

@@ -18,14 +18,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Lynx.Trading;
-using TradeSide = Lynx.Trading.TradeSide;
-using FeedConnectionState = Lynx.Trading.ConnectionState;
-using ChartJump = Lynx.Trading.InteractionJump;
-using TrainingQuestion = Lynx.Trading.TrainingHistoryChallengeSpec;
-using SidePreview = Lynx.Trading.TerminalSidePreview;
-using RegretMomentType = Lynx.Trading.RegretMomentType;
 using Lynx.Trading.Contracts;
-using CORE = Lynx.Trading.CORE;
 
 namespace TickTerminalBench
 {

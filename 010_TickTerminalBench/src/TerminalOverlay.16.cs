@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 using Lynx.ChartData;
 using Lynx.Trading;
-using Lynx.Trading.Core;
 using Lynx.TradingAdapters.BingX;
 using Lynx.TradingAdapters.Bybit;
 

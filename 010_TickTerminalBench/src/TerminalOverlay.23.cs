@@ -22,7 +22,7 @@ using Lynx.Trading.Persistence;
 using Lynx.TradingAdapters.Native;
 using Lynx.TradingAdapters.Bybit;
 using Lynx.Cache.Streaming;
-using Lynx.ChartData.CanonicalMarketStore;
+using Lynx.ChartData.Canonical;
 using Lynx.ChartData.Contracts;
 using Lynx.TradingAdapters.BingX;
 

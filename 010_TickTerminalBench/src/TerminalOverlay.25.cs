@@ -10,13 +10,8 @@
 using System.Diagnostics;
 using System.Globalization;
 using Lynx.Trading;
-using Lynx.Trading.Abstractions;
 using Lynx.Trading.Application;
-using Lynx.Trading.Domain;
 using Lynx.Trading.Persistence;
-using Lynx.Trading.Runtime.Client;
-using Lynx.Trading.Venues.Bybit;
-using TickTerminalBench.ChartV2;
 using UnityEngine;
 using Event = UnityEngine.Event;
 

@@ -13,9 +13,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Lynx.Trading.Application;
-using TickTerminalBench.Indicators.Application;
-using TickTerminalBench.Indicators.Catalog;
-using TickTerminalBench.Indicators.Contracts;
 using UnityEngine;
 
 namespace TickTerminalBench

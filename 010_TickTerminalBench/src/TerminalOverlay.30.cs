@@ -1,12 +1,10 @@
 #if UNITY_STANDALONE_WIN || UNITY_WSA || UNITY_EDITOR
-using Lynx.ChartData.Binary;
-using Lynx.ChartData.CanonicalMarketStore;
+using Lynx.ChartData.Canonical;
 using Lynx.ChartData.Contracts;
 using Lynx.Cache.Streaming;
-using Lynx.Trading.Core;
+using Lynx.Trading;
 using Lynx.Trading.Contracts;
 using Lynx.TradingAdapters.BingX;
-using Lynx.TradingV2.Nonlinear;
 using Lynx.TradingAdapters.Native;
 using System;
 using System.Collections.Generic;

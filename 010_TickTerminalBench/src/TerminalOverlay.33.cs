@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using TickTerminalBench.Trading;
 using UnityEngine;
 using UnityEngine.UI;
 

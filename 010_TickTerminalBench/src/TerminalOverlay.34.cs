@@ -14,13 +14,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using Lynx.Trading.Contracts.ExchangeAdapters;
 using UnityEngine;
 using UnityEngine.UI;
 using TickTerminalBench.BingX;
-using TickTerminalBench.Demo;
-using TickTerminalBench.Terminal.Activity;
-using TickTerminalBench.Terminal.Simulation;
 using TradingV2.Native;
 
 namespace TickTerminalBench

@@ -15,7 +15,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using Lynx.Cache.Streaming;
-using Lynx.ChartData.CanonicalMarketStore;
+using Lynx.ChartData.Canonical;
 using Lynx.ChartData.Contracts;
 using Lynx.Trading.Application;
 using Lynx.Trading.Contracts;

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using Lynx.TradingV2;
-using Lynx.Trading.Contracts.Ui;
 
 namespace TickTerminalBench
 {

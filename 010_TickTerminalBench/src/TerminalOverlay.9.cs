@@ -20,7 +20,6 @@ using Lynx.Trading;
 using Lynx.Trading.Persistence;
 using Lynx.Trading.Execution;
 using UnityEngine;
-using Lynx.Trading.Strategy;
 
 namespace TickTerminalBench
 {

@@ -21,7 +21,6 @@ using UnityEngine.Networking;
 using UnityEngine.UI;
 using Lynx.Trading;
 using Lynx.Trading.Execution;
-using Lynx.Trading.Core;
 
 namespace TickTerminalBench
 {

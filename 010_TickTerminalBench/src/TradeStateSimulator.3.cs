@@ -17,7 +17,7 @@ using System.Text;
 using Lynx.Trading;
 using Lynx.Trading.Execution;
 using Lynx.ChartData.Contracts;
-using Lynx.ChartData.CanonicalMarketStore;
+using Lynx.ChartData.Canonical;
 using Lynx.Cache.Streaming;
 using UnityEngine;
 

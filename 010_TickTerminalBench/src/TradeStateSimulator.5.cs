@@ -16,10 +16,7 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Lynx.Cache;
 using Lynx.ChartData;
-using Lynx.Learning;
-using Lynx.Shared.Contracts;
 using Lynx.Trading;
-using Lynx.Trading.Infrastructure;
 using UnityEngine;
 using UnityEngine.UI;
 

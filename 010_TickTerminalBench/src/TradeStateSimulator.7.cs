@@ -16,7 +16,7 @@ using System.Globalization;
 using System.IO;
 using UnityEngine;
 using UnityEngine.Networking;
-using Lynx.Trading.Core;
+using Lynx.Trading;
 
 namespace TickTerminalBench
 {

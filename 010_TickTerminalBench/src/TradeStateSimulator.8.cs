@@ -12,14 +12,13 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using Lynx.ChartData.CanonicalMarketStore;
+using Lynx.ChartData.Canonical;
 using Lynx.Cache.Streaming;
 using Lynx.ChartData.Contracts;
 using Lynx.Trading.Contracts;
-using Lynx.Trading.Core;
+using Lynx.Trading;
 using Lynx.TradingAdapters.Bybit;
 using Lynx.TradingV2;
-using TickTerminalBench.Terminal;
 using UnityEngine;
 using UnityEngine.Serialization;
 

@@ -8,7 +8,7 @@
  * checks the quantity against contract limits. Small matcher classes hold captured values so LINQ
  * predicates can compare orders, bindings, positions and strategies.
  */
-using System; using System.Collections.Generic; using System.Diagnostics; using System.Globalization; using System.IO; using System.IO.Compression; using System.Linq; using System.Net.Http; using System.Net.WebSockets; using System.Reflection; using System.Security.Cryptography; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Xml.Linq; using Lynx.ChartData.CanonicalMarketStore; using Lynx.ChartData.Contracts; using Lynx.Trading; using Lynx.Trading.Contracts; using Lynx.TradingAdapters.Native; using Lynx.TradingAdapters.BingX; using UnityEngine;
+using System; using System.Collections.Generic; using System.Diagnostics; using System.Globalization; using System.IO; using System.IO.Compression; using System.Linq; using System.Net.Http; using System.Net.WebSockets; using System.Reflection; using System.Security.Cryptography; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Xml.Linq; using Lynx.ChartData.Canonical; using Lynx.ChartData.Contracts; using Lynx.Trading; using Lynx.Trading.Contracts; using Lynx.TradingAdapters.Native; using Lynx.TradingAdapters.BingX; using UnityEngine;
 namespace TickTerminalBench.BingX {
     public sealed partial class BingXSession:IDisposable {
         sealed partial class aep {

@@ -19,7 +19,7 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using Lynx.ChartData.CanonicalMarketStore;
+using Lynx.ChartData.Canonical;
 using Lynx.Trading;
 using Lynx.Trading.Contracts;
 using Lynx.Trading.Execution;
