@@ -41,8 +41,8 @@ public sealed class LynxBackend : IDisposable
         string logPath = Array.IndexOf(args, "--log") is var i and >= 0 ? args[i + 1] : Path.GetFullPath("lynx-backend.log");
         using var backend = new LynxBackend(port, logPath);
         backend.Start();
-        Console.WriteLine($"Lynx backend stand-in on {backend.Url}; sign-in codes go to {logPath}. Enter ends it.");
-        Console.ReadLine();
+        Console.WriteLine($"Lynx backend stand-in on {backend.Url}; sign-in codes go to {logPath}. Ctrl+C ends it.");
+        Thread.Sleep(Timeout.Infinite);
     }
 
     /// <summary>Listens (again) on the same address; the state survives a Stop.</summary>
