@@ -234,6 +234,8 @@ namespace UnityEngine
         {
             if (Event.current?.type != EventType.Repaint) return;
             Vector2 a = ToScreen(new Vector2(r.x, r.y)), b = ToScreen(new Vector2(r.xMax, r.yMax));
+            // What a group or scroll view clips away entirely is not drawn.
+            if (groups.Count > 0) { var c = groups.Peek().Value; if (Math.Max(a.x, b.x) <= c.xMin || Math.Min(a.x, b.x) >= c.xMax || Math.Max(a.y, b.y) <= c.yMin || Math.Min(a.y, b.y) >= c.yMax) return; }
             drawn.Add(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0.#}, {2:0.#}, {3:0.#}, {4:0.#}) {5}", kind, Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Abs(b.x - a.x), Math.Abs(b.y - a.y), text));
         }
 

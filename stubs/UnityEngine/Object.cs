@@ -47,7 +47,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        internal bool active = true;
+        internal bool active = true, dying;
         public Transform transform { get; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => active;
@@ -91,7 +91,7 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (destroyed) return;
+            if (dying) return; dying = true;
             foreach (var child in PlayerLoop.objects.Where(g => g.transform.parent == transform).ToArray()) child.DestroyNow();
             foreach (var c in components.ToArray()) c.DestroyNow();
             base.DestroyNow(); PlayerLoop.objects.Remove(this);
@@ -112,7 +112,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            if (this is Transform && !gameObject.destroyed) { gameObject.DestroyNow(); return; }
+            if (this is Transform && !gameObject.dying) { gameObject.DestroyNow(); return; }
             base.DestroyNow(); PlayerLoop.components.Remove(this);
         }
     }

@@ -137,7 +137,8 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         static readonly bool[] buttons = new bool[3], buttonDown = new bool[3], buttonUp = new bool[3];
         static readonly List<Action> next = new List<Action>();
-        internal static readonly List<Event> events = new List<Event>(), pending = new List<Event>();
+        internal static readonly List<Event> events = new List<Event>();
+        static readonly List<Event> pending = new List<Event>();
         public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta { get; private set; }
         public static string inputString { get; private set; } = "";
@@ -155,13 +156,13 @@ namespace UnityEngine
 
         static Event New(EventType type) => new Event { type = type, mousePosition = new Vector2(mousePosition.x, Screen.height - mousePosition.y), modifiers = Modifiers() };
 
-        /// <summary>Moves this frame's queued input into place; releases scripted for the next frame follow.</summary>
+        /// <summary>Applies the input queued for this frame; what it queues in turn (a key's release) waits for the next.</summary>
         internal static void BeginFrame()
         {
             down.Clear(); up.Clear(); Array.Clear(buttonDown, 0, 3); Array.Clear(buttonUp, 0, 3);
+            var now = next.ToArray(); next.Clear(); foreach (var a in now) a();
             events.Clear(); events.AddRange(pending); pending.Clear();
             inputString = typed; typed = ""; mouseScrollDelta = scroll; scroll = Vector2.zero;
-            var later = next.ToArray(); next.Clear(); foreach (var a in later) a();
         }
 
         /// <summary>Screen point in GUI coordinates: x right, y down from the top left.</summary>

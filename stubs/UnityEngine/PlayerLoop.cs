@@ -100,14 +100,18 @@ namespace UnityEngine
         /// <summary>
         /// One input line: "move X Y", "click X Y [COUNT]", "down X Y", "up X Y", "key NAME",
         /// "hold NAME", "release NAME", "type TEXT" or "scroll DY"; X and Y are screen pixels from
-        /// the top left. A key or click is released in the next frame.
+        /// the top left. It takes effect in the next frame; a key is released in the frame after.
         /// </summary>
         internal static void Script(string line)
         {
             var p = line.Trim().Split(new[] { ' ' }, 2); if (p[0].Length == 0) return;
-            string rest = p.Length > 1 ? p[1] : "";
+            Input.Later(() => Apply(p[0], p.Length > 1 ? p[1] : "", line));
+        }
+
+        static void Apply(string verb, string rest, string line)
+        {
             float[] n = rest.Split(' ').Select(s => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : 0f).ToArray();
-            switch (p[0])
+            switch (verb)
             {
                 case "move": Input.Move(n[0], n[1]); break;
                 case "down": Input.Move(n[0], n[1]); Input.Button(0, true); break;
