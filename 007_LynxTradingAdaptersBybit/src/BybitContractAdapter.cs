@@ -133,7 +133,7 @@ namespace Lynx.TradingAdapters.Bybit
                 // A mode switch is only built for the ManagedOriginal scope bound to
                 // "symbol:<symbol>", when the operation is supported and the target mode is OneWay
                 // or Hedge.
-                if (!(intent.Capabilities.Scope == AccountConfigurationScope.ManagedOriginal && intent.Capabilities.NativeBinding == "symbol:" + intent.Target.Instrument.Symbol &&
+                if (!(intent.Capabilities.Scope == AccountConfigurationScope.InstrumentPositionMode && intent.Capabilities.NativeBinding == "symbol:" + intent.Target.Instrument.Symbol &&
                     intent.Capabilities.Supports(intent.Operation) && intent.RequestedPositionMode is Lynx.Trading.TradingPositionMode.OneWay or Lynx.Trading.TradingPositionMode.Hedge)) throw new NotSupportedException("Only explicit original symbol mode switch supported");
                 // Hedge is sent as mode 3 and OneWay as mode 0.
                 return "{\"category\":\"linear\",\"symbol\":" + NativeJson.Quote(intent.Target.Instrument.Symbol) + ",\"mode\":" + (intent.RequestedPositionMode == Lynx.Trading.TradingPositionMode.Hedge ? "3" : "0") + "}";
@@ -141,8 +141,8 @@ namespace Lynx.TradingAdapters.Bybit
             // Leverage needs ManagedShared with binding "0" in OneWay, or ManagedHedge with
             // binding "1+2" in any other mode; any mismatch, or any other operation, throws.
             if (intent.Operation != AccountConfigurationOperation.SetLeverage || (intent.PositionMode == Lynx.Trading.TradingPositionMode.OneWay
-                ? intent.Capabilities.Scope != AccountConfigurationScope.ManagedShared || intent.Capabilities.NativeBinding != "0"
-                : intent.Capabilities.Scope != AccountConfigurationScope.ManagedHedge || intent.Capabilities.NativeBinding != "1+2")) throw new NotSupportedException("Explicit shared/paired leverage only");
+                ? intent.Capabilities.Scope != AccountConfigurationScope.InstrumentShared || intent.Capabilities.NativeBinding != "0"
+                : intent.Capabilities.Scope != AccountConfigurationScope.InstrumentBothLegs || intent.Capabilities.NativeBinding != "1+2")) throw new NotSupportedException("Explicit shared/paired leverage only");
             // The same value goes into buyLeverage and sellLeverage, so in Hedge both sides always
             // receive one common leverage.
             string value = BybitNativeSigning.Number(intent.RequestedLeverage.Value);
@@ -164,10 +164,10 @@ namespace Lynx.TradingAdapters.Bybit
             XElement account = await ProtectionRead("/v5/account/info", string.Empty, token).ConfigureAwait(false); var margin = ConfigurationMargin(account);
             string query = "category=linear&symbol=" + Uri.EscapeDataString(intent.Target.Instrument.Symbol);
             ConfigurationSettings(await ProtectionRead(margin == Lynx.Trading.Contracts.TradingMarginMode.Isolated ? "/v5/position/symbol-info" : "/v5/position/list", query, token).ConfigureAwait(false), intent.Target.Instrument.Symbol, out var modeValue, out var shared, out var buy, out var sell);
-            var extent = intent.Operation == AccountConfigurationOperation.SetPositionMode ? AccountConfigurationScope.ManagedOriginal : modeValue == Lynx.Trading.TradingPositionMode.OneWay ? AccountConfigurationScope.ManagedShared : AccountConfigurationScope.ManagedHedge;
+            var extent = intent.Operation == AccountConfigurationOperation.SetPositionMode ? AccountConfigurationScope.InstrumentPositionMode : modeValue == Lynx.Trading.TradingPositionMode.OneWay ? AccountConfigurationScope.InstrumentShared : AccountConfigurationScope.InstrumentBothLegs;
             // The evidence expires 15,000 ms after the current monotonic time.
             return new AccountConfigurationEvidence(intent.Id, intent.Target, Generation, NextConfigurationEvidenceRevision(), Clock.MonotonicMilliseconds + 15_000, modeValue, extent,
-intent.Operation == AccountConfigurationOperation.SetPositionMode ? "symbol:" + intent.Target.Instrument.Symbol : modeValue == Lynx.Trading.TradingPositionMode.OneWay ? "0" : "1+2", null, buy, sell, margin, "bybit.rest.configuration.query", Lynx.Trading.Contracts.OrderEvidenceAuthority.ProvenClientNamespace, null, Clock.UtcNow, shared);
+intent.Operation == AccountConfigurationOperation.SetPositionMode ? "symbol:" + intent.Target.Instrument.Symbol : modeValue == Lynx.Trading.TradingPositionMode.OneWay ? "0" : "1+2", null, buy, sell, margin, "bybit.rest.configuration.query", Lynx.Trading.Contracts.OrderEvidenceAuthority.AuthoritativeQuery, null, Clock.UtcNow, shared);
         }
         /// <summary>
         /// Lookup delegate handed to the deal evidence source; it returns null for an instrument
@@ -240,7 +240,7 @@ intent.Operation == AccountConfigurationOperation.SetPositionMode ? "symbol:" + 
             // The capability deadline is the earliest of the configuration, position-observation
             // and order-observation deadlines. Example: deadlines 9,000, 7,000 and 8,000 give
             // 7,000.
-            return new Lynx.Trading.Contracts.AccountConfigurationCapabilities(target, currentMode, AccountConfigurationScope.ManagedOriginal, "symbol:" + target.Instrument.Symbol, Generation,
+            return new Lynx.Trading.Contracts.AccountConfigurationCapabilities(target, currentMode, AccountConfigurationScope.InstrumentPositionMode, "symbol:" + target.Instrument.Symbol, Generation,
               metadata.Configuration.Revision, Math.Min(metadata.Configuration.DeadlineMilliseconds, Math.Min(capture.Readiness.PositionDeadlineMilliseconds, capture.Readiness.OrderDeadlineMilliseconds)), "bybit.rest.symbol-position-mode", false, 1m, 1m, 1m, false,
               true, capture.Readiness, capture.Margin);
         }
@@ -286,9 +286,9 @@ intent.Operation == AccountConfigurationOperation.SetPositionMode ? "symbol:" + 
             long orderAt = Clock.MonotonicMilliseconds;
             XElement orders = await ProtectionRead("/v5/order/realtime", query + "&openOnly=0&limit=50", token).ConfigureAwait(false);
             bool noOrders = BybitModeConfigurationSource.NoOpenOrders(orders, target.Instrument.Symbol);
-            var readiness = new Lynx.Trading.Contracts.AccountConfigurationMutationReadiness(Context, AccountConfigurationScope.ManagedOriginal, target.Instrument, Generation,
+            var readiness = new Lynx.Trading.Contracts.AccountConfigurationMutationReadiness(Context, AccountConfigurationScope.InstrumentPositionMode, target.Instrument, Generation,
 NextConfigurationEvidenceRevision(), positionAt + 5_000, positionAt, "bybit.rest.position/list.symbol", true, flat, NextConfigurationEvidenceRevision(), orderAt + 5_000, orderAt, "bybit.rest.order/realtime.symbol",
-true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contracts.AccountConfigurationAdmissionBasis.ExchangeCapability);
+true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contracts.AccountConfigurationAdmissionBasis.RejectAffectedPositionsOrOrders);
             // The readiness must already pass its own check, which is meant to fail when positions
             // or open orders remain or the windows have lapsed.
             if (!readiness.Ready(Clock.MonotonicMilliseconds)) throw new InvalidOperationException("Affected mode scope is occupied or observations expired");
@@ -300,7 +300,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
         /// </summary>
         protected override async Task<Lynx.Trading.Contracts.AccountConfigurationMutationReadiness> RefreshConfigurationMutationReadinessAsync(AccountConfigurationIntent intent, CancellationToken token)
         {
-            if (intent.Operation != AccountConfigurationOperation.SetPositionMode || intent.Capabilities.Scope != AccountConfigurationScope.ManagedOriginal) throw new NotSupportedException("Only original symbol position-mode admission proven");
+            if (intent.Operation != AccountConfigurationOperation.SetPositionMode || intent.Capabilities.Scope != AccountConfigurationScope.InstrumentPositionMode) throw new NotSupportedException("Only original symbol position-mode admission proven");
             return (await ReadModeCaptureAsync(intent.Target, intent.PositionMode, CurrentModeMetadata(intent.Target, intent.PositionMode), token).ConfigureAwait(false)).Readiness;
         }
         /// <summary>
@@ -311,10 +311,10 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
         {
             // Only the provisional native route with pending coverage and no reduction guarantee
             // is built; anything else throws.
-            if (intent.Route != PositionProtectionRoute.NativeProvisional || intent.Coverage != PositionProtectionCoverage.Pending || intent.Guarantee != ReductionGuarantee.Unguaranteed) throw new NotSupportedException("Bybit Full position slot required");
+            if (intent.Route != PositionProtectionRoute.NativePositionSlot || intent.Coverage != PositionProtectionCoverage.NativeWholePosition || intent.Guarantee != ReductionGuarantee.Unsupported) throw new NotSupportedException("Bybit Full position slot required");
             string price = intent.Role == PositionProtectionRole.StopLoss ? "stopLoss" : "takeProfit", trigger = intent.Role == PositionProtectionRole.StopLoss ? "sl" : "tp";
             // Any basis other than LastPrice or MarkPrice is sent as IndexPrice.
-            string basis = intent.Basis == ProtectionTriggerBasis.LastPrice ? "LastPrice" : intent.Basis == ProtectionTriggerBasis.MarkPrice ? "MarkPrice" : "IndexPrice";
+            string basis = intent.Basis == ProtectionTriggerBasis.Last ? "LastPrice" : intent.Basis == ProtectionTriggerBasis.Mark ? "MarkPrice" : "IndexPrice";
             string value = intent.Action == PositionProtectionAction.Remove ? "0" : BybitNativeSigning.Number(intent.Trigger.Value);
             int idx = intent.PositionMode == Lynx.Trading.TradingPositionMode.OneWay ? 0 : intent.Target.Side == Lynx.Trading.PositionSide.Long ? 1 : 2;
             return "{\"category\":\"linear\",\"symbol\":" + NativeJson.Quote(intent.Target.Instrument.Symbol) + ",\"tpslMode\":\"Full\",\"positionIdx\":" + idx + ",\"" + price + "\":" + NativeJson.Quote(value) + ",\"" + trigger + "TriggerBy\":" + NativeJson.Quote(basis) + ",\"" + trigger + "OrderType\":\"Market\"}";
@@ -323,7 +323,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
         {
             // Cancelling an orphaned child goes to order/cancel by its exact native id instead of
             // to trading-stop.
-            if (intent.Purpose == ProtectionCommandPurpose.CancelChild)
+            if (intent.Purpose == ProtectionCommandPurpose.RemoveFlatOrphan)
             {
                 if (string.IsNullOrWhiteSpace(intent.PreviousNativeId)) throw new NotSupportedException("Exact orphan child ID required");
                 string body = "{\"category\":\"linear\",\"symbol\":" + NativeJson.Quote(intent.Target.Instrument.Symbol) + ",\"orderId\":" + NativeJson.Quote(intent.PreviousNativeId) + "}";
@@ -412,8 +412,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
             // main host that matches the context's environment.
             if (context.Connection.Venue.Exchange != "BYBIT") throw new ArgumentException("Bybit context required");
             this.http = http ?? throw new ArgumentNullException(nameof(http));
-            string host = context.Connection.Venue.Environment == Lynx.Trading.ExchangeEnvironment.Testnet ? "api-testnet.bybit.com" : "api.bybit.com";
-            if (http.Origin.Host != host || !http.Origin.IsDefaultPort)
+            if (!BybitNativeHttp.IsVenueOrigin(http.Origin, context.Connection.Venue.Environment == Lynx.Trading.ExchangeEnvironment.Testnet))
                 throw new ArgumentException("Transport origin does not match captured Bybit environment");
             // Defines one shared bybit:ip quota and four per-account quotas (create, cancel,
             // query, amend) with fixed numeric limits; index 1 of every quota array below is
@@ -426,7 +425,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
         {
             // Amendments draw from the amend quota; every other command primitive keeps the base
             // selection.
-            return command.Primitive == ExecutionPrimitive.AmendPassive
+            return command.Primitive == ExecutionPrimitive.AmendLimit
                 ? new[] { "bybit:ip", "bybit:" + AccountQuota + ":amend" }
                 : base.CommandQuotas(command);
         }
@@ -438,7 +437,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
         protected override void ObserveCommandHeaders(HttpResponseMessage response, ExecutionCommand command)
         {
             base.ObserveCommandHeaders(response, command);
-            if (command.Primitive != ExecutionPrimitive.AmendPassive) return;
+            if (command.Primitive != ExecutionPrimitive.AmendLimit) return;
             if (response.Headers.TryGetValues("X-Bapi-Limit-Status", out var remaining) && remaining.FirstOrDefault() == "0")
             {
                 long wait = 1000;
@@ -480,11 +479,11 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
         public string CommandBody(ExecutionCommand command, string nativeTargetId)
         {
             var values = new List<string> { "\"category\":\"linear\"", "\"symbol\":" + NativeJson.Quote(command.Target.Instrument.Symbol) };
-            if (command.Primitive == ExecutionPrimitive.AmendPassive)
+            if (command.Primitive == ExecutionPrimitive.AmendLimit)
             {
                 // An amend needs a RestAmend route and a target id equal to the amend's own native
                 // id.
-                if (command.Amend == null || command.Amend.Route != AmendRoute.RestAmend || nativeTargetId != command.Amend.NativeOrderId) throw new ArgumentException("Unsupported native amendment identity/route");
+                if (command.Amend == null || command.Amend.Route != AmendRoute.NativeAtomic || nativeTargetId != command.Amend.NativeOrderId) throw new ArgumentException("Unsupported native amendment identity/route");
                 // Amendments are checked against the limit-order maximum only.
                 lock (nativeRulesGate) if (nativeMaximumQuantity.TryGetValue(command.Target.Instrument, out var maximum) && command.Quantity > maximum) throw new ArgumentException("Quantity exceeds native limit");
                 values.Add("\"orderId\":" + NativeJson.Quote(nativeTargetId)); values.Add("\"qty\":" + NativeJson.Quote(BybitNativeSigning.Number(command.Quantity))); values.Add("\"price\":" + NativeJson.Quote(BybitNativeSigning.Number(command.Price)));
@@ -494,16 +493,16 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
             {
                 // Market primitives are checked against the market maximum and all others against
                 // the general maximum; with no stored limit nothing is checked.
-                lock (nativeRulesGate) { var limits = command.Primitive == ExecutionPrimitive.OpenAtMarket || command.Primitive == ExecutionPrimitive.ReduceAtMarket ? nativeMaximumMarketQuantity : nativeMaximumQuantity; if (limits.TryGetValue(command.Id.Instrument, out var maximum) && command.Quantity > maximum) throw new ArgumentException("Quantity exceeds native limit"); }
+                lock (nativeRulesGate) { var limits = command.Primitive == ExecutionPrimitive.Market || command.Primitive == ExecutionPrimitive.CloseMarket ? nativeMaximumMarketQuantity : nativeMaximumQuantity; if (limits.TryGetValue(command.Id.Instrument, out var maximum) && command.Quantity > maximum) throw new ArgumentException("Quantity exceeds native limit"); }
                 // Without an observed OneWay or Hedge mode no positionIdx can be chosen, so the
                 // command is refused.
                 var mode = PositionMode(command.Id.Instrument); if (mode is not Lynx.Trading.TradingPositionMode.OneWay and not Lynx.Trading.TradingPositionMode.Hedge) throw new ArgumentException("Position mode not observed");
                 values.Add("\"orderLinkId\":" + NativeJson.Quote(NativeClientId(command.Id))); values.Add("\"side\":\"" + (command.Side == Lynx.Trading.PositionSide.Long ? "Buy" : "Sell") + "\"");
-                values.Add("\"orderType\":\"" + (command.Primitive == ExecutionPrimitive.OpenAtMarket || command.Primitive == ExecutionPrimitive.ReduceAtMarket ? "Market" : "Limit") + "\"");
+                values.Add("\"orderType\":\"" + (command.Primitive == ExecutionPrimitive.Market || command.Primitive == ExecutionPrimitive.CloseMarket ? "Market" : "Limit") + "\"");
                 // Passive orders become PostOnly when the policy is PassiveOnly and GTC otherwise;
                 // market orders carry neither time-in-force nor price.
-                if (command.Primitive == ExecutionPrimitive.OpenPassive || command.Primitive == ExecutionPrimitive.ReducePassive) values.Add("\"timeInForce\":\"" + (command.LimitExecutionPolicy == LimitExecutionPolicy.PassiveOnly ? "PostOnly" : "GTC") + "\"");
-                values.Add("\"qty\":" + NativeJson.Quote(BybitNativeSigning.Number(command.Quantity))); if (command.Primitive == ExecutionPrimitive.OpenPassive || command.Primitive == ExecutionPrimitive.ReducePassive) values.Add("\"price\":" + NativeJson.Quote(BybitNativeSigning.Number(command.Price)));
+                if (command.Primitive == ExecutionPrimitive.Limit || command.Primitive == ExecutionPrimitive.CloseLimit) values.Add("\"timeInForce\":\"" + (command.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly ? "PostOnly" : "GTC") + "\"");
+                values.Add("\"qty\":" + NativeJson.Quote(BybitNativeSigning.Number(command.Quantity))); if (command.Primitive == ExecutionPrimitive.Limit || command.Primitive == ExecutionPrimitive.CloseLimit) values.Add("\"price\":" + NativeJson.Quote(BybitNativeSigning.Number(command.Price)));
                 var positionSide = command.IsReducing ? command.Reduction.Target.Side : command.Side;
                 values.Add("\"positionIdx\":" + (mode == Lynx.Trading.TradingPositionMode.OneWay ? "0" : positionSide == Lynx.Trading.PositionSide.Long ? "1" : "2"));
                 if (command.IsReducing) values.Add("\"reduceOnly\":true");
@@ -511,7 +510,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
                 {
                     // Protection triggers default to LastPrice when the basis is neither mark nor
                     // index, and both legs share one basis.
-                    string basis = command.Protection.TriggerBasis == ProtectionTriggerBasis.MarkPrice ? "MarkPrice" : command.Protection.TriggerBasis == ProtectionTriggerBasis.IndexPrice ? "IndexPrice" : "LastPrice";
+                    string basis = command.Protection.TriggerBasis == ProtectionTriggerBasis.Mark ? "MarkPrice" : command.Protection.TriggerBasis == ProtectionTriggerBasis.Index ? "IndexPrice" : "LastPrice";
                     if (command.Protection.StopLoss != null) { values.Add("\"stopLoss\":" + NativeJson.Quote(BybitNativeSigning.Number(command.Protection.StopLoss.Value))); values.Add("\"slTriggerBy\":\"" + basis + "\""); }
                     if (command.Protection.TakeProfit != null) { values.Add("\"takeProfit\":" + NativeJson.Quote(BybitNativeSigning.Number(command.Protection.TakeProfit.Value))); values.Add("\"tpTriggerBy\":\"" + basis + "\""); }
                 }
@@ -523,7 +522,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
         /// </summary>
         protected override Task<HttpResponseMessage> SendCommandAsync(ExecutionCommand command, string nativeTargetId, CancellationToken cancellation, Action sending)
         {
-            return http.SendAsync(HttpMethod.Post, command.Primitive == ExecutionPrimitive.Cancel ? "/v5/order/cancel" : command.Primitive == ExecutionPrimitive.AmendPassive ? "/v5/order/amend" : "/v5/order/create", CommandBody(command, nativeTargetId), ServerTimestamp(), cancellation, sending);
+            return http.SendAsync(HttpMethod.Post, command.Primitive == ExecutionPrimitive.Cancel ? "/v5/order/cancel" : command.Primitive == ExecutionPrimitive.AmendLimit ? "/v5/order/amend" : "/v5/order/create", CommandBody(command, nativeTargetId), ServerTimestamp(), cancellation, sending);
         }
         /// <summary>
         /// Queries the realtime order by native id, or by client id when none is observed. Only a
@@ -566,15 +565,15 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
             {
                 // Code 10006 also suspends the command's per-account quota for 1,000 ms.
                 if (code == 10006) Scheduler.Suspend(CommandQuotas(command)[1], Clock.MonotonicMilliseconds + 1_000L);
-                if (command.Primitive == ExecutionPrimitive.OpenAtMarket && !DefinitiveMarketCreateRejection(code))
-                    return new DispatchReceipt(command.Id, ReceiptStatus.IndeterminateSuspended, ExecutionError.SuspendedOnEvidence, "Bybit code " + code, null);
-                return new DispatchReceipt(command.Id, ReceiptStatus.RejectedDeterministic, ExecutionError.ExchangeRejected, "Bybit code " + code, null);
+                if (command.Primitive == ExecutionPrimitive.Market && !DefinitiveMarketCreateRejection(code))
+                    return new DispatchReceipt(command.Id, ReceiptStatus.Unknown, ExecutionError.TransportAmbiguous, "Bybit code " + code, null);
+                return new DispatchReceipt(command.Id, ReceiptStatus.Rejected, ExecutionError.NativeRejected, "Bybit code " + code, null);
             }
             XElement result = root.Element("result"); string nativeId = NativeJson.Text(result, "orderId"), clientId = NativeJson.Text(result, "orderLinkId");
             // An acknowledgement must carry a native id that matches this order's identity and
             // symbol, and for amend or cancel it must equal the id that was targeted.
             if (string.IsNullOrEmpty(nativeId) || !MatchesNative(command.Target, nativeId, clientId, command.Target.Instrument.Symbol) || (!string.IsNullOrEmpty(nativeTargetId) && nativeId != nativeTargetId)) throw new FormatException("Uncorrelated Bybit acknowledgement");
-            return new DispatchReceipt(command.Id, ReceiptStatus.SentAccepted, ExecutionError.None, null, nativeId);
+            return new DispatchReceipt(command.Id, ReceiptStatus.Accepted, ExecutionError.None, null, nativeId);
         }
         private static bool DefinitiveMarketCreateRejection(long code)
         {
@@ -593,7 +592,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
             foreach (XElement row in root.Element("result")?.Element("list")?.Elements("item") ?? Enumerable.Empty<XElement>())
                 if (MatchesNative(target, NativeJson.Text(row, "orderId"), NativeJson.Text(row, "orderLinkId"), NativeJson.Text(row, "symbol")) && MatchesCreation(target, row, "createdTime"))
                 {
-                    ObserveStrategyEntryRow(target, row, false, "bybit.rest.order.strategy", OrderEvidenceAuthority.ProvenClientNamespace, 0, strategySourceEpoch);
+                    ObserveStrategyEntryRow(target, row, false, "bybit.rest.order.strategy", OrderEvidenceAuthority.AuthoritativeQuery, 0, strategySourceEpoch);
                     events.AddRange(OrderFacts(target, row, "bybit.rest.order"));
                 }
             return events;
@@ -609,12 +608,12 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
             string nativeId = NativeJson.Text(row, "orderId"), status = NativeJson.Text(row, "orderStatus"); long updated = NativeJson.Integer(row, "updatedTime");
             decimal cumulative = NativeJson.Decimal(row, "cumExecQty");
             string signaturePrefix = nativeId + ":" + updated.ToString(CultureInfo.InvariantCulture) + ":" + status + ":" + BybitNativeSigning.Number(cumulative);
-            if (cumulative > 0) yield return Fact(target, nativeId, signaturePrefix + ":aggregate", source, ExecutionEventKind.AggregateFill, cumulative, updated, null, false);
+            if (cumulative > 0) yield return Fact(target, nativeId, signaturePrefix + ":aggregate", source, ExecutionEventKind.CumulativeFillObservation, cumulative, updated, null, false);
             ExecutionEventKind kind;
             switch (status)
             {
                 case "New": case "PartiallyFilled": case "Filled": kind = ExecutionEventKind.Acknowledged; break;
-                case "Cancelled": case "PartiallyFilledCanceled": case "Deactivated": kind = ExecutionEventKind.Canceled; break;
+                case "Cancelled": case "PartiallyFilledCanceled": case "Deactivated": kind = ExecutionEventKind.Cancelled; break;
                 case "Rejected": kind = ExecutionEventKind.Rejected; break;
                 // An unknown status yields only the aggregate fill, if any.
                 default: yield break;
@@ -651,13 +650,13 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
                     if (order) ReceiveProtectionOrder(row);
                     if (resolved)
                     {
-                        if (topic == "order" || topic == "order.linear") { ObserveStrategyEntryRow(target, row, false, "bybit.ws.order.strategy", OrderEvidenceAuthority.ProvenNamespaceAndPrivateSession, 0, null); foreach (ExecutionEvent fact in OrderFacts(target, row, "bybit.ws.order")) Enqueue(fact);
+                        if (topic == "order" || topic == "order.linear") { ObserveStrategyEntryRow(target, row, false, "bybit.ws.order.strategy", OrderEvidenceAuthority.AuthoritativePrivateEvent, 0, null); foreach (ExecutionEvent fact in OrderFacts(target, row, "bybit.ws.order")) Enqueue(fact);
                             // With a known native id and full terms, the row is wrapped into the
                             // root/result/list/item shape of a REST reply so the query-terms path
                             // can read it. Otherwise the terms are published only when the row's
                             // orderLinkId equals the client id this adapter owns for the target.
-                            if (ObservedNativeId(target) != null && row.Element("qty") != null && row.Element("price") != null && row.Element("orderType") != null && row.Element("side") != null) PublishQueryTerms(target, new XElement("root", new XElement("result", new XElement("list", new XElement("item", row.Attributes(), row.Elements())))), Clock.UtcNow, Clock.MonotonicMilliseconds, OrderEvidenceAuthority.ProvenNamespaceAndPrivateSession);
-                            else if (row.Element("qty") != null && row.Element("price") != null && row.Element("orderType") != null && row.Element("side") != null && TryGetNativeClientOrderId(target, out var owned) && owned == NativeJson.Text(row, "orderLinkId")) PublishPrivateObservation(NativeObservedOrderMapping.Bybit(Context, Generation, NextPrivateObservationRevision(), "bybit.ws.order.terms", Clock.UtcNow, row, "LINEAR", OrderEvidenceAuthority.ProvenNamespaceAndPrivateSession)); }
+                            if (ObservedNativeId(target) != null && row.Element("qty") != null && row.Element("price") != null && row.Element("orderType") != null && row.Element("side") != null) PublishQueryTerms(target, new XElement("root", new XElement("result", new XElement("list", new XElement("item", row.Attributes(), row.Elements())))), Clock.UtcNow, Clock.MonotonicMilliseconds, OrderEvidenceAuthority.AuthoritativePrivateEvent);
+                            else if (row.Element("qty") != null && row.Element("price") != null && row.Element("orderType") != null && row.Element("side") != null && TryGetNativeClientOrderId(target, out var owned) && owned == NativeJson.Text(row, "orderLinkId")) PublishPrivateObservation(NativeObservedOrderMapping.Bybit(Context, Generation, NextPrivateObservationRevision(), "bybit.ws.order.terms", Clock.UtcNow, row, "LINEAR", OrderEvidenceAuthority.AuthoritativePrivateEvent)); }
                         else if (topic == "execution" || topic == "execution.linear")
                         {
                             // Only execType Trade rows produce trade facts, keyed by execId so
@@ -670,7 +669,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
                                 // and leavesQty 2 give 3.
                                 decimal filled = NativeJson.Decimal(row, "orderQty") - NativeJson.Decimal(row, "leavesQty");
                                 long? sequence = row.Element("seq") != null ? NativeJson.Integer(row, "seq") : (long?)null;
-                                Enqueue(Fact(target, NativeJson.Text(row, "orderId"), executionId, "bybit.ws.execution", ExecutionEventKind.Trade, filled, NativeJson.Integer(row, "execTime"), sequence, false));
+                                Enqueue(Fact(target, NativeJson.Text(row, "orderId"), executionId, "bybit.ws.execution", ExecutionEventKind.Fill, filled, NativeJson.Integer(row, "execTime"), sequence, false));
                             }
                         }
                     }

@@ -86,7 +86,7 @@ namespace Lynx.TradingAdapters.Bybit
 
         // Compares a parsed value by the complete public evidence including timestamp identity.
         private static bool EqualExecution(NativeDealExecution a,NativeDealExecution b)
-            => a.NativeOrderId==b.NativeOrderId && a.NativeClientOrderId==b.NativeClientOrderId && a.LogicalId==b.LogicalId && a.SourceTime==b.SourceTime && a.SourceSequence==b.SourceSequence && a.Side==b.Side && a.ExecutionType==b.ExecutionType && a.OrderType==b.OrderType && a.IsEntry==b.IsEntry && a.Quantity==b.Quantity && a.Price==b.Price && a.ClosedQuantity==b.ClosedQuantity && a.Fee==b.Fee && a.FeeAsset==b.FeeAsset;
+            => a.NativeOrderId==b.NativeOrderId && a.NativeClientOrderId==b.NativeClientOrderId && Nullable.Equals(a.LogicalId,b.LogicalId) && a.SourceTime==b.SourceTime && a.SourceSequence==b.SourceSequence && a.Side==b.Side && a.ExecutionType==b.ExecutionType && a.OrderType==b.OrderType && a.IsEntry==b.IsEntry && a.Quantity==b.Quantity && a.Price==b.Price && a.ClosedQuantity==b.ClosedQuantity && a.Fee==b.Fee && a.FeeAsset==b.FeeAsset;
 
         // Detects rows linked to any captured order by native order or client identifier.
         private static bool TouchesCapture(NativeDealCapture capture,XElement row,BybitContractAdapter adapter)
@@ -118,37 +118,37 @@ namespace Lynx.TradingAdapters.Bybit
                 Object(row);string type=NativeJson.Text(row,"execType");if(type=="Funding")continue;bool selected=TouchesCapture(capture,row,adapter);string id=NativeJson.Text(row,"execId");
                 // The same execId seen once as linked and once as unlinked means the read is
                 // inconsistent, so coverage is incomplete.
-                if(id.Length>0&&nonTradeIds.TryGetValue(id,out bool seenClass)&&seenClass!=selected)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.IncompleteCoverage);else if(id.Length>0)nonTradeIds[id]=selected;
+                if(id.Length>0&&nonTradeIds.TryGetValue(id,out bool seenClass)&&seenClass!=selected)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.ConflictingExecution);else if(id.Length>0)nonTradeIds[id]=selected;
                 if(!selected)
                 {
                     // Unlinked rows that carry an order id belong to other orders and are ignored.
                     // An unlinked row without one stops the whole mapping.
                     if(!string.IsNullOrWhiteSpace(NativeJson.Text(row,"orderId")))continue;
-                    return NativeDealEvidence.Pending(capture,NativeDealPendingReason.MissingTradeLinkage);
+                    return NativeDealEvidence.Pending(capture,NativeDealPendingReason.MissingOrderIdentity);
                 }
-                if(NativeJson.Text(row,"symbol")!=capture.Instrument.Symbol)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.WrongGeneration);
+                if(NativeJson.Text(row,"symbol")!=capture.Instrument.Symbol)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.ForeignLineage);
                 // The window is inclusive at both ends, so a fill exactly at WindowEnd is still
                 // accepted.
-                DateTimeOffset at=Time(row,"execTime");if(at<capture.WindowStart||at>capture.WindowEnd)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.SourcePointUncertain);
-                if(type is not ("Trade" or "AdlTrade" or "BustTrade" or "Delivery" or "Settle"))return NativeDealEvidence.Pending(capture,NativeDealPendingReason.SourcePointUncertain);
+                DateTimeOffset at=Time(row,"execTime");if(at<capture.WindowStart||at>capture.WindowEnd)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.IncompleteExecutions);
+                if(type is not ("Trade" or "AdlTrade" or "BustTrade" or "Delivery" or "Settle"))return NativeDealEvidence.Pending(capture,NativeDealPendingReason.IncompleteExecutions);
                 var match=Match(capture,row,adapter,out bool isEntry,out string? client);
-                if(match is null)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.WrongGeneration);
+                if(match is null)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.ForeignLineage);
                 string order=NativeJson.Text(row,"orderId");
                 // A captured order seen under two native order ids cannot be trusted to be one
                 // order.
-                if(orderIds.TryGetValue(match,out string? priorOrder)&&priorOrder!=order)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.IncompleteCoverage);
+                if(orderIds.TryGetValue(match,out string? priorOrder)&&priorOrder!=order)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.ConflictingExecution);
                 orderIds[match]=order;
                 // Entry fills must be on the target side, and closing fills on the opposite side.
                 // For example, with a Long target, a closing Sell decodes to Short, flips to Long
                 // and passes.
-                PositionSide side=Side(row);if((isEntry?side:side==PositionSide.Long?PositionSide.Short:PositionSide.Long)!=capture.Target.Side)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.WrongGeneration);
+                PositionSide side=Side(row);if((isEntry?side:side==PositionSide.Long?PositionSide.Short:PositionSide.Long)!=capture.Target.Side)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.ForeignLineage);
                 decimal quantity=NativeJson.Decimal(row,"execQty"),price=NativeJson.Decimal(row,"execPrice");decimal? closed=Optional(row,"closedSize");
                 // Quantity and price must be positive. closedSize is either absent or between 0
                 // and execQty. Breaking these rules throws instead of returning pending.
                 if(!(quantity>0)||!(price>0)||closed is < 0||closed>quantity)throw new FormatException("Invalid actual execution quantity");
                 // An entry that closes anything, or a close that closes less than its whole
                 // quantity, marks the cycle as not cleanly closed.
-                if((isEntry&&closed>0)||(!isEntry&&closed is not null&&closed!=quantity))return NativeDealEvidence.Pending(capture,NativeDealPendingReason.MissingClose);
+                if((isEntry&&closed>0)||(!isEntry&&closed is not null&&closed!=quantity))return NativeDealEvidence.Pending(capture,NativeDealPendingReason.MissingClosedQuantity);
                 // A close without closedSize is kept, but its quantity counts as zero below, and
                 // this reason is recorded. Later steps may replace it.
                 if(!isEntry&&closed is null)reason=NativeDealPendingReason.MissingClosedQuantity;
@@ -160,7 +160,7 @@ namespace Lynx.TradingAdapters.Bybit
                     // An exact repeat of a fill is dropped, but a different fill under the same
                     // execId makes the read inconsistent.
                     if(EqualExecution(existingValue,value))continue;
-                    return NativeDealEvidence.Pending(capture,NativeDealPendingReason.IncompleteCoverage);
+                    return NativeDealEvidence.Pending(capture,NativeDealPendingReason.ConflictingExecution);
                 }
                 executions.Add(id,value);
                 // Entries add execQty, and closes add closedSize or 0. These totals are compared
@@ -169,7 +169,7 @@ namespace Lynx.TradingAdapters.Bybit
             }
 
             // Entry and exit rows sharing a timestamp must be ordered by distinct source sequences.
-            foreach(var group in executions.Values.GroupBy(value=>value.SourceTime))if(group.Any(value=>value.IsEntry)&&group.Any(value=>!value.IsEntry)&&(group.Any(value=>value.SourceSequence is null)||group.Where(value=>value.SourceSequence is not null).GroupBy(value=>value.SourceSequence).Any(el=>el.Any(value=>value.IsEntry)&&el.Any(value=>!value.IsEntry))))return NativeDealEvidence.Pending(capture,NativeDealPendingReason.SourcePointUncertain);
+            foreach(var group in executions.Values.GroupBy(value=>value.SourceTime))if(group.Any(value=>value.IsEntry)&&group.Any(value=>!value.IsEntry)&&(group.Any(value=>value.SourceSequence is null)||group.Where(value=>value.SourceSequence is not null).GroupBy(value=>value.SourceSequence).Any(el=>el.Any(value=>value.IsEntry)&&el.Any(value=>!value.IsEntry))))return NativeDealEvidence.Pending(capture,NativeDealPendingReason.IncompleteExecutions);
             // Fills are sorted by time, then by sequence with missing sequences last, then by
             // execId. This gives a stable replay order even when sequences are missing.
             var rows=executions.Values.OrderBy(value=>value.SourceTime).ThenBy(value=>value.SourceSequence??long.MaxValue).ThenBy(value=>value.ExecutionId,StringComparer.Ordinal).ToArray();
@@ -182,8 +182,8 @@ namespace Lynx.TradingAdapters.Bybit
                 // that drives remaining below zero means the fills belong to another generation.
                 // For example, with entries 2@100 and 1@103, entryValue is 303 and the entry
                 // average is 101.
-                if(value.IsEntry){if(target)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.MissingClose);entryQuantity+=value.Quantity;entryValue+=value.Quantity*value.Price;remaining+=value.Quantity;}
-                else{decimal closed=value.ClosedQuantity ?? 0;exitQuantity+=closed;exitValue+=closed*value.Price;remaining-=closed;if(remaining<0)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.WrongGeneration);if(remaining==0&&entryQuantity>0&&closed>0)target=true;}
+                if(value.IsEntry){if(target)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.MissingClosedQuantity);entryQuantity+=value.Quantity;entryValue+=value.Quantity*value.Price;remaining+=value.Quantity;}
+                else{decimal closed=value.ClosedQuantity ?? 0;exitQuantity+=closed;exitValue+=closed*value.Price;remaining-=closed;if(remaining<0)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.ForeignLineage);if(remaining==0&&entryQuantity>0&&closed>0)target=true;}
             }
             // Each captured order must be covered exactly by its expected executed quantity.
             foreach(var order in capture.EntryOrders.Concat(capture.CloseOrders))
@@ -191,16 +191,16 @@ namespace Lynx.TradingAdapters.Bybit
                 // An order with no matched fills counts as zero supplied quantity. Only the first
                 // reason found in these checks is kept.
                 quantities.TryGetValue(order,out decimal supplied);
-                if(supplied!=order.ExpectedExecutedQuantity&&reason==0)reason=NativeDealPendingReason.SourcePointUncertain;
+                if(supplied!=order.ExpectedExecutedQuantity&&reason==0)reason=NativeDealPendingReason.IncompleteExecutions;
             }
-            if(entryQuantity==0&&reason==0)reason=NativeDealPendingReason.SourcePointUncertain;
+            if(entryQuantity==0&&reason==0)reason=NativeDealPendingReason.IncompleteExecutions;
             // A position reason replaces whatever execution reason was recorded before it.
             var position=Position(capture,positionRows,rows,out var positionReason);
             if(positionReason!=0)reason=positionReason;
             // If the position size differs from the replayed remaining size, the result is
             // MissingClose when opens and closes balance yet the position is still open. Otherwise
             // it is PositionMismatch.
-            if(position is not null&&position.Quantity!=remaining)reason=position.Quantity>0&&entryQuantity>0&&exitQuantity==entryQuantity?NativeDealPendingReason.MissingClose:NativeDealPendingReason.PositionMismatch;
+            if(position is not null&&position.Quantity!=remaining)reason=position.Quantity>0&&entryQuantity>0&&exitQuantity==entryQuantity?NativeDealPendingReason.MissingClosedQuantity:NativeDealPendingReason.PositionUnproven;
             // Summed closed quantity per native order id is the size that each closed-PnL row must
             // report.
             var byOrder=rows.Where(value=>!value.IsEntry&&value.ClosedQuantity>0).GroupBy(value=>value.NativeOrderId).ToDictionary(group=>group.Key,group=>group.Sum(value=>value.ClosedQuantity!.Value),StringComparer.Ordinal);
@@ -217,14 +217,14 @@ namespace Lynx.TradingAdapters.Bybit
         {
             // The reason starts as PositionMismatch, so every early null return reports it unless
             // a branch sets another reason.
-            reason=NativeDealPendingReason.PositionMismatch;XElement? matched=null;
+            reason=NativeDealPendingReason.PositionUnproven;XElement? matched=null;
             // positionIdx "0" means one-way and "1" or "2" mean hedge. Any other value leaves the
             // mode empty and rejects the read.
             foreach(var row in rows)
             {Object(row);string item=NativeJson.Text(row,"positionIdx"),mode=item is "0"? "OneWay":item is "1" or "2"?"Hedge":"";
              // A row for any other symbol rejects the whole position read, even if it is not the
              // bound row.
-             if(NativeJson.Text(row,"symbol")!=capture.Instrument.Symbol){reason=NativeDealPendingReason.WrongGeneration;return null;}
+             if(NativeJson.Text(row,"symbol")!=capture.Instrument.Symbol){reason=NativeDealPendingReason.ForeignLineage;return null;}
              if(mode.Length==0)return null;
              if(capture.PositionMode==TradingPositionMode.OneWay&&mode!="OneWay" || capture.PositionMode==TradingPositionMode.Hedge&&mode=="OneWay")return null;
              // Only the row whose positionIdx equals the capture's binding is kept, and a second
@@ -236,7 +236,7 @@ namespace Lynx.TradingAdapters.Bybit
             string side=NativeJson.Text(matched,"side"),exact=capture.Target.Side==PositionSide.Long?"Buy":"Sell";
              // An open position must be on the target side. A zero position may have an empty side
              // but not the opposite one.
-             if(quantity>0&&side!=exact||quantity==0&&side.Length>0&&side!=exact){reason=NativeDealPendingReason.MissingClose;return null;}
+             if(quantity>0&&side!=exact||quantity==0&&side.Length>0&&side!=exact){reason=NativeDealPendingReason.MissingClosedQuantity;return null;}
              DateTimeOffset at=Time(matched,"updatedTime");long? sequence=Sequence(matched);
              // The snapshot must not be later than WindowEnd, and not earlier than the latest
              // fill. Its sequence, when present, must not be behind any fill's sequence.
@@ -257,7 +257,7 @@ namespace Lynx.TradingAdapters.Bybit
             // Only an earlier result that was complete, flat and fully closed can be refreshed.
             // The target, generation, cycle, mode, binding and window start must be unchanged, and
             // the window end must not have shrunk.
-            if(!original.CoverageComplete||original.Position?.FlatWitness!=true||original.OpenedQuantity<=0||original.ClosedQuantity!=original.OpenedQuantity||!original.Capture.Target.Equals(capture.Target)||original.Capture.Generation!=capture.Generation||original.Capture.CycleKey!=capture.CycleKey||original.Capture.PositionMode!=capture.PositionMode||original.Capture.NativePositionBinding!=capture.NativePositionBinding||original.Capture.WindowStart!=capture.WindowStart||capture.WindowEnd<original.Capture.WindowEnd)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.RetainedReplayRequired);
+            if(!original.CoverageComplete||original.Position?.FlatWitness!=true||original.OpenedQuantity<=0||original.ClosedQuantity!=original.OpenedQuantity||!original.Capture.Target.Equals(capture.Target)||original.Capture.Generation!=capture.Generation||original.Capture.CycleKey!=capture.CycleKey||original.Capture.PositionMode!=capture.PositionMode||original.Capture.NativePositionBinding!=capture.NativePositionBinding||original.Capture.WindowStart!=capture.WindowStart||capture.WindowEnd<original.Capture.WindowEnd)return NativeDealEvidence.Pending(capture,NativeDealPendingReason.CaptureSuperseded);
             var byOrder=original.Executions.Where(value=>!value.IsEntry&&value.ClosedQuantity>0).GroupBy(value=>value.NativeOrderId).ToDictionary(group=>group.Key,group=>group.Sum(value=>value.ClosedQuantity!.Value),StringComparer.Ordinal);
             // The latest closing-fill time per order is the lower limit for each closed-PnL row's
             // update time during a refresh.
@@ -269,7 +269,7 @@ namespace Lynx.TradingAdapters.Bybit
             var result=ClosedRows(original.Capture,rows,byOrder,original.ClosedResult.Currency,pointUpper,upperBounds);
             // If the capture now expects different opened or closed quantities, the refresh
             // reports uncertainty instead of the closed-PnL result.
-            NativeDealPendingReason refreshReason=capture.ExpectedOpenedQuantity!=original.OpenedQuantity||capture.ExpectedClosedQuantity!=original.ClosedQuantity?NativeDealPendingReason.SourcePointUncertain:result.PendingReason;
+            NativeDealPendingReason refreshReason=capture.ExpectedOpenedQuantity!=original.OpenedQuantity||capture.ExpectedClosedQuantity!=original.ClosedQuantity?NativeDealPendingReason.IncompleteExecutions:result.PendingReason;
             var position=original.Position;
             // Fills, quantities and average prices are copied from the original, and the position
             // is restated with an accounting-only source label.
@@ -285,19 +285,19 @@ namespace Lynx.TradingAdapters.Bybit
         {
             // With no closing fills there is nothing to settle, so all amounts are null and the
             // fee is pending.
-            if(expected.Count==0)return new NativeDealClosedResult(null,null,null,null,currency,false,NativeDealPendingReason.MissingFee,"bybit.rest.closed-pnl;currency=bybit.rest.instruments-info.settleCoin",null);
+            if(expected.Count==0)return new NativeDealClosedResult(null,null,null,null,currency,false,NativeDealPendingReason.MissingClosedResult,"bybit.rest.closed-pnl;currency=bybit.rest.instruments-info.settleCoin",null);
             var seen=new Dictionary<string,XElement>(StringComparer.Ordinal);decimal pnl=0,gross=0,fee=0;bool completePnl=true,completeGross=true,completeFee=true;
             // In accounting mode, rows for other orders are skipped before the symbol check.
             // Otherwise any row with another symbol rejects the whole read.
             foreach(var row in rows)
-            {Object(row);string id=NativeJson.Text(row,"orderId");if(latestClose is not null&&!expected.ContainsKey(id))continue;if(NativeJson.Text(row,"symbol")!=capture.Instrument.Symbol)return new NativeDealClosedResult(null,null,null,null,currency,false,NativeDealPendingReason.WrongGeneration,"bybit.rest.closed-pnl;currency=bybit.rest.instruments-info.settleCoin",null);
+            {Object(row);string id=NativeJson.Text(row,"orderId");if(latestClose is not null&&!expected.ContainsKey(id))continue;if(NativeJson.Text(row,"symbol")!=capture.Instrument.Symbol)return new NativeDealClosedResult(null,null,null,null,currency,false,NativeDealPendingReason.ForeignLineage,"bybit.rest.closed-pnl;currency=bybit.rest.instruments-info.settleCoin",null);
                 // A closed-PnL row must be created inside the window, and updated no earlier than
                 // created and no later than the ceiling. It must be on the closing side and report
                 // exactly the summed closed size.
-                if(!expected.TryGetValue(id,out decimal closedSize)){continue;}DateTimeOffset updated=Time(row,"updatedTime"),created=Time(row,"createdTime");if(created<capture.WindowStart||created>capture.WindowEnd||updated<created||updated>updatedUpper||(latestClose is not null&&updated<latestClose[id])||Side(row)!=(capture.Target.Side==PositionSide.Long?PositionSide.Short:PositionSide.Long)||NativeJson.Decimal(row,"closedSize")!=closedSize)return new NativeDealClosedResult(null,null,null,null,currency,false,NativeDealPendingReason.ClosedPnlMismatch,"bybit.rest.closed-pnl;currency=bybit.rest.instruments-info.settleCoin",null);
+                if(!expected.TryGetValue(id,out decimal closedSize)){continue;}DateTimeOffset updated=Time(row,"updatedTime"),created=Time(row,"createdTime");if(created<capture.WindowStart||created>capture.WindowEnd||updated<created||updated>updatedUpper||(latestClose is not null&&updated<latestClose[id])||Side(row)!=(capture.Target.Side==PositionSide.Long?PositionSide.Short:PositionSide.Long)||NativeJson.Decimal(row,"closedSize")!=closedSize)return new NativeDealClosedResult(null,null,null,null,currency,false,NativeDealPendingReason.ConflictingClosedResult,"bybit.rest.closed-pnl;currency=bybit.rest.instruments-info.settleCoin",null);
                 // Each order may have only one closed-PnL row, so a repeat is accepted only when
                 // it is identical.
-                if(seen.TryGetValue(id,out var originalRow)){if(XNode.DeepEquals(originalRow,row))continue;return new NativeDealClosedResult(null,null,null,null,currency,false,NativeDealPendingReason.ClosedPnlMismatch,"bybit.rest.closed-pnl;currency=bybit.rest.instruments-info.settleCoin",null);}seen.Add(id,row);
+                if(seen.TryGetValue(id,out var originalRow)){if(XNode.DeepEquals(originalRow,row))continue;return new NativeDealClosedResult(null,null,null,null,currency,false,NativeDealPendingReason.ConflictingClosedResult,"bybit.rest.closed-pnl;currency=bybit.rest.instruments-info.settleCoin",null);}seen.Add(id,row);
                 decimal? pnlValue=Optional(row,"closedPnl");if(pnlValue is null)completePnl=false;else pnl+=pnlValue.Value;
                 // Gross profit is exit minus entry value for a Long, and entry minus exit for a
                 // Short. For example, a Long with entry value 1000 and exit value 1050 gives 50.
@@ -306,7 +306,7 @@ namespace Lynx.TradingAdapters.Bybit
             }
             // Every expected order must appear, and every row must carry closedPnl, before the
             // currency is checked. A null or empty currency gives MissingCurrency.
-            bool complete=seen.Count==expected.Count;NativeDealPendingReason reason=!complete||!completePnl?NativeDealPendingReason.MissingFee:string.IsNullOrEmpty(currency)?NativeDealPendingReason.MissingCurrency:0;
+            bool complete=seen.Count==expected.Count;NativeDealPendingReason reason=!complete||!completePnl?NativeDealPendingReason.MissingClosedResult:string.IsNullOrEmpty(currency)?NativeDealPendingReason.MissingCurrency:0;
              // Gross and fee totals are reported only when all orders were seen and that total had
              // every value present. Each total is judged separately from profit.
              return new NativeDealClosedResult(complete&&completeGross?gross:null,complete&&completeFee?fee:null,null,complete&&completePnl?pnl:null,currency,reason==0,reason,"bybit.rest.closed-pnl;currency=bybit.rest.instruments-info.settleCoin",null);

@@ -122,10 +122,10 @@ namespace Lynx.TradingAdapters.Bybit
                 // turned into a DeadlineExpired pending result by the catch below.
                 if (value.SourceTime != null &&
                     Clock.MonotonicMilliseconds >= value.DeadlineMilliseconds)
-                    throw new PendingRead(NativeDealPendingReason.DeadlineExpired);
+                    throw new PendingRead(NativeDealPendingReason.Expired);
                 // A changed identity or a lost lease makes every cached witness suspect, so the
                 // whole cache is cleared rather than one key.
-                if (value.PendingReason == NativeDealPendingReason.IdentityChanged ||
+                if (value.PendingReason == NativeDealPendingReason.ScopeChanged ||
                     !ownerCurrent()) ClearWitnesses();
                 else if (value.SourceTime != null && value.CoverageComplete &&
                     BuildWitness(value) is FlatWitness witness)
@@ -160,7 +160,7 @@ namespace Lynx.TradingAdapters.Bybit
             {
                 // IdentityChanged clears everything; any other pending reason removes only this
                 // read's own witness, and only if the stored entry is still that same object.
-                if (unavailable.Reason == NativeDealPendingReason.IdentityChanged) ClearWitnesses();
+                if (unavailable.Reason == NativeDealPendingReason.ScopeChanged) ClearWitnesses();
                 else if (published != null) lock (witnessGate)
                     {
                         var key = Tuple.Create(capture.Target, capture.CycleKey);
@@ -184,7 +184,7 @@ namespace Lynx.TradingAdapters.Bybit
             CheckCapture(scope.Capture, token);
             lock (witnessGate)
                 if (scope.Epoch != witnessEpoch || witnessDisposed != 0)
-                    throw new PendingRead(NativeDealPendingReason.IdentityChanged);
+                    throw new PendingRead(NativeDealPendingReason.ScopeChanged);
         }
         private sealed class ReadScope
         {
@@ -293,10 +293,10 @@ namespace Lynx.TradingAdapters.Bybit
                  execution.ClosedQuantity != execution.Quantity) ||
                 value.ClosedResult == null || string.IsNullOrWhiteSpace(value.ClosedResult.Currency) ||
                 (value.ClosedResult.PendingReason != NativeDealPendingReason.None &&
-                 value.ClosedResult.PendingReason != NativeDealPendingReason.FillWithoutRealizedPnl) ||
+                 value.ClosedResult.PendingReason != NativeDealPendingReason.MissingClosedResult) ||
                 (value.PendingReason != NativeDealPendingReason.None &&
-                 value.PendingReason != NativeDealPendingReason.FillWithoutRealizedPnl &&
-                 value.PendingReason != NativeDealPendingReason.SourceBehindWindow)) return null;
+                 value.PendingReason != NativeDealPendingReason.MissingClosedResult &&
+                 value.PendingReason != NativeDealPendingReason.NotReady)) return null;
             var entries = SealOrders(value, value.Capture.EntryOrders, true);
             var closes = SealOrders(value, value.Capture.CloseOrders, false);
             // The expiry is stamped at build time, so retention counts from when the witness was
@@ -360,7 +360,7 @@ namespace Lynx.TradingAdapters.Bybit
             // Waiting for quota can take a while, so the scope and then the verified clock are
             // checked before sending.
             CheckScope(scope, token);
-            if (!warm.VerifiedClock.Ready) throw new PendingRead(NativeDealPendingReason.Unauthenticated);
+            if (!warm.VerifiedClock.Ready) throw new PendingRead(NativeDealPendingReason.NotReady);
             using (var response = await http.SendAsync(HttpMethod.Get, path, query,
                 warm.VerifiedClock.Timestamp, token).ConfigureAwait(false))
             {
@@ -398,13 +398,13 @@ namespace Lynx.TradingAdapters.Bybit
                 if (code != 0)
                 {
                     if (code == 10006) quota.Suspend(key, Clock.MonotonicMilliseconds + 1000L);
-                    throw new PendingRead(NativeDealPendingReason.EvidenceUnavailable);
+                    throw new PendingRead(NativeDealPendingReason.ReadFailed);
                 }
                 long time = Integer(value, "time");
                 if (time <= 0 || time > 253402300799999) throw new FormatException("Invalid actual response timestamp");
                 // A response stamped before the scope's minimum source time cannot cover the
                 // requested window.
-                if (time < scope.MinimumSourceTime) throw new PendingRead(NativeDealPendingReason.SourceBehindWindow);
+                if (time < scope.MinimumSourceTime) throw new PendingRead(NativeDealPendingReason.NotReady);
                 return value;
             }
         }
@@ -436,7 +436,7 @@ namespace Lynx.TradingAdapters.Bybit
             {
                 // Pages is incremented after the comparison, so the 21st request on a shared
                 // budget fails as CoverageIncomplete before it is sent.
-                if (budget.Pages++ >= 20) throw new PendingRead(NativeDealPendingReason.CoverageIncomplete);
+                if (budget.Pages++ >= 20) throw new PendingRead(NativeDealPendingReason.Truncated);
                 string suffix = cursor.Length == 0 ? "" : "&cursor=" + Uri.EscapeDataString(cursor);
                 XElement envelope = await Read(scope, path, query + suffix, token).ConfigureAwait(false);
                 XElement data = envelope.Element("result");
@@ -449,21 +449,21 @@ namespace Lynx.TradingAdapters.Bybit
                 // the read is incomplete rather than malformed.
                 if (data.Element("nextPageCursor") == null ||
                     data.Element("nextPageCursor").Attribute("type")?.Value != "string")
-                    throw new PendingRead(NativeDealPendingReason.CoverageIncomplete);
+                    throw new PendingRead(NativeDealPendingReason.Truncated);
                 if (data.Element("list").Elements().Any(row => row.Name != "item"))
                     throw new FormatException("Invalid actual result array");
                 result.Rows.AddRange(data.Element("list").Elements("item"));
                 // Rows are appended before the cap check, so the row that takes the total past
                 // 2000 causes a pending result, not a truncated one.
                 budget.Rows += data.Element("list").Elements("item").Count();
-                if (budget.Rows > 2000) throw new PendingRead(NativeDealPendingReason.CoverageIncomplete);
+                if (budget.Rows > 2000) throw new PendingRead(NativeDealPendingReason.Truncated);
                 DateTimeOffset time = DateTimeOffset.FromUnixTimeMilliseconds(Integer(envelope, "time"));
                 if (time < result.SourceTime) result.SourceTime = time;
                 cursor = Text(data, "nextPageCursor");
                 // An empty cursor ends paging; a cursor seen before would loop forever, so it is
                 // treated as incomplete coverage.
                 if (cursor.Length == 0) return result;
-                if (!seen.Add(cursor)) throw new PendingRead(NativeDealPendingReason.CoverageIncomplete);
+                if (!seen.Add(cursor)) throw new PendingRead(NativeDealPendingReason.Truncated);
             }
         }
         protected override async Task<NativeDealEvidence> ReadCycleAsync(NativeDealCapture capture,
@@ -471,13 +471,13 @@ namespace Lynx.TradingAdapters.Bybit
         {
             InstrumentKey instrument = capture.Instrument;
             if (instrument.MarketType != "LINEAR" || !warm.VerifiedClock.Ready)
-                throw new PendingRead(NativeDealPendingReason.Unauthenticated);
+                throw new PendingRead(NativeDealPendingReason.NotReady);
             // Hedge mode binds long to "1" and short to "2"; one-way mode binds "0", and the
             // capture must already carry that same binding.
             string side = capture.PositionMode != TradingPositionMode.OneWay
                 ? (capture.Target.Side == PositionSide.Long ? "1" : "2") : "0";
             if (capture.NativePositionBinding != side)
-                throw new PendingRead(NativeDealPendingReason.PositionBindingChanged);
+                throw new PendingRead(NativeDealPendingReason.ScopeChanged);
             // Every order needs either a native order id or a logical id that resolves to a client
             // id agreeing with any client id it carries.
             if (capture.EntryOrders.Concat(capture.CloseOrders).Any(order =>
@@ -485,7 +485,7 @@ namespace Lynx.TradingAdapters.Bybit
                      !adapter.TryGetNativeClientOrderId(order.LogicalId.Value,
                      out string expectedClient) || (order.NativeClientOrderId != null &&
                      order.NativeClientOrderId != expectedClient))))
-                throw new PendingRead(NativeDealPendingReason.UnknownIdentityOwner);
+                throw new PendingRead(NativeDealPendingReason.MissingOrderIdentity);
             long started = Clock.MonotonicMilliseconds;
             long sourceEpoch;
             lock (witnessGate) sourceEpoch = witnessEpoch;
@@ -509,7 +509,7 @@ namespace Lynx.TradingAdapters.Bybit
                 // CoverageIncomplete.
                 for (int page = 0; pnlStart <= postCheckRenewal; ++page)
                 {
-                    if (page >= 2) throw new PendingRead(NativeDealPendingReason.CoverageIncomplete);
+                    if (page >= 2) throw new PendingRead(NativeDealPendingReason.Truncated);
                     long pnlEnd = Math.Min(postCheckRenewal, pnlStart + 604800000L);
                     var part = await Pages(witnessScope, "/v5/position/closed-pnl",
                         symbol + "&startTime=" + pnlStart.ToString(CultureInfo.InvariantCulture) +
@@ -523,7 +523,7 @@ namespace Lynx.TradingAdapters.Bybit
                 // The witness may expire while the pages are read, so its expiry is checked after
                 // the reads finish.
                 if (Clock.MonotonicMilliseconds >= witness.Expires)
-                    throw new PendingRead(NativeDealPendingReason.DeadlineExpired);
+                    throw new PendingRead(NativeDealPendingReason.Expired);
                 // The evidence deadline is the earliest of the witness expiry, the capture
                 // deadline and 15000 ms after this read started.
                 return BybitDealEvidenceMapping.Accounting(capture, witness.Evidence, pnl.Rows,

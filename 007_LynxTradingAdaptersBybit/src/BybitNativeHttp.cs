@@ -30,6 +30,12 @@ namespace Lynx.TradingAdapters.Bybit
         /// </summary>
         public BybitNativeHttp(HttpClient http,Uri origin,string key,string secret)
         { this.http=http??throw new ArgumentNullException("http"); if(origin==null||origin.Scheme!=Uri.UriSchemeHttps||origin.AbsolutePath!="/"||!string.IsNullOrEmpty(origin.Query)||!string.IsNullOrEmpty(origin.UserInfo)) throw new ArgumentException("HTTPS origin required"); this.origin=origin; this.key=key; this.secret=secret; }
+        /// <summary>
+        /// The exchange's REST origin for the environment; LYNX_BYBIT_API_URL points it at another
+        /// origin, e.g. a stand-in on this machine.
+        /// </summary>
+        public static Uri VenueOrigin(bool testnet) { string configured=Environment.GetEnvironmentVariable("LYNX_BYBIT_API_URL"); return new Uri(string.IsNullOrWhiteSpace(configured)?(testnet?"https://api-testnet.bybit.com":"https://api.bybit.com"):configured); }
+        public static bool IsVenueOrigin(Uri origin,bool testnet) { Uri venue=VenueOrigin(testnet); return origin.Host==venue.Host&&origin.Port==venue.Port; }
         public async Task<HttpResponseMessage> SendAsync(HttpMethod method,string path,string exactPayload,long verifiedTimestampMs,CancellationToken token,Action beforeDispatch=null)
         {
             if(method==null||string.IsNullOrEmpty(path)||!path.StartsWith("/v5/",StringComparison.Ordinal)||path.Contains("?")||path.Contains("#")||path.Contains("..")) throw new ArgumentException("Invalid native endpoint");

@@ -45,7 +45,9 @@ namespace Lynx.TradingAdapters.Bybit
             // cancellation or session disposal also ends it.
             deadline.CancelAfter(15000);
             try {
-            await socket.ConnectAsync(new Uri(testnet?"wss://stream-testnet.bybit.com/v5/private":"wss://stream.bybit.com/v5/private"),deadline.Token).ConfigureAwait(false);
+            // LYNX_BYBIT_WS_URL points the private stream at another address, e.g. a stand-in on this machine.
+            string configured=Environment.GetEnvironmentVariable("LYNX_BYBIT_WS_URL");
+            await socket.ConnectAsync(new Uri(!string.IsNullOrWhiteSpace(configured)?configured:testnet?"wss://stream-testnet.bybit.com/v5/private":"wss://stream.bybit.com/v5/private"),deadline.Token).ConfigureAwait(false);
             // The auth signature is lowercase hex HMAC-SHA256 of "GET/realtime" plus an expiry 10
             // seconds past the server clock, e.g. server time 1000 gives "GET/realtime11000".
             long expires=serverTimestamp()+10000; string digest;
