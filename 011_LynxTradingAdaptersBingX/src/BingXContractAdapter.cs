@@ -49,11 +49,9 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         this.http=http??throw new ArgumentNullException(nameof(http));
         // Captured parameter row scoped exchange domain and credential class
         // include environment. VST credentials use this verified host.
-        string expected=context.Connection.Venue.Environment==ExchangeEnvironment.Demo
-            ?"open-api-vst.bingx.com":"open-api.bingx.com";
-        // The host comparison is exact and the port must be the default, so a demo context cannot
-        // be paired with a transport aimed at the live host, nor the reverse.
-        if(http.Origin.Host!=expected||!http.Origin.IsDefaultPort)
+        // The host and port comparison is exact, so a demo context cannot be paired with a
+        // transport aimed at the live host, nor the reverse.
+        if(!BingXNativeHttp.IsVenueOrigin(http.Origin,context.Connection.Venue.Environment==ExchangeEnvironment.Testnet))
             throw new ArgumentException("Transport origin does not match captured BingX environment");
         // For each of three kinds, defines an IP bucket and an account bucket per 1000 ms. Create
         // and cancel get 3 per IP and 10 per account; query gets 2 per IP and 30 per account.
@@ -102,7 +100,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
     {
         string value=NativeJson.Text(root.Element("data"),"marginType");
         return value==
-            "CROSSED"?TradingMarginMode.CrossMargin:value=="ISOLATED"?TradingMarginMode.IsolatedMargin
+            "CROSSED"?TradingMarginMode.Cross:value=="ISOLATED"?TradingMarginMode.Isolated
             :throw new NotSupportedException("Separate isolated or unknown configuration unsupported");
     }
     /// <summary>
@@ -142,7 +140,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
     {
         if(intent.Operation==AccountConfigurationOperation.SetPositionMode)
         {
-            if(intent.Capabilities.Scope!=AccountConfigurationScope.WholeAccount||
+            if(intent.Capabilities.Scope!=AccountConfigurationScope.AccountGlobal||
                 intent.Capabilities.NativeBinding!=SwapBinding||
                 (intent.RequestedPositionMode!=TradingPositionMode.Hedge&&intent.RequestedPositionMode!=TradingPositionMode.OneWay))
                 throw new NotSupportedException("Original global swap mode capture required");
@@ -155,7 +153,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         // this throw. A null RequestedLeverage makes .Value throw InvalidOperationException.
         if(intent.Operation!=AccountConfigurationOperation.SetLeverage||
             intent.PositionMode!=TradingPositionMode.OneWay||
-            intent.Capabilities.Scope!=AccountConfigurationScope.WholeInstrument||
+            intent.Capabilities.Scope!=AccountConfigurationScope.InstrumentShared||
             intent.Capabilities.NativeBinding!="BOTH")
             throw new NotSupportedException("Native BOTH changes one-way shared instrument only; independent hedge settings excluded");
         return new Dictionary<string,string>
@@ -187,7 +185,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
                 // boundary. Startup memory cannot satisfy this mutation.
                 if(!globalModeCaptures.TryGetValue(intent.Target.Instrument,out var original)||
                     !finalGlobalModeCaptures.TryGetValue(intent.Id,out var refreshed))
-                    throw new BeforeSendException(ExecutionError.ConfigurationAuthorityStale);
+                    throw new BeforeSendException(ExecutionError.Expired);
                 // The witness is what ValidateConfigurationDispatchAuthority reads and what
                 // NativeConfigurationInvalidated may mark or revoke while the POST is in flight.
                 // Storing it under the gate keeps that hand-off consistent.
@@ -246,7 +244,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
     {
         if(intent.Operation==AccountConfigurationOperation.SetPositionMode)
         {
-            if(intent.Capabilities.Scope!=AccountConfigurationScope.WholeAccount||intent.Capabilities.NativeBinding!=SwapBinding) throw new NotSupportedException("Original global swap readback required");
+            if(intent.Capabilities.Scope!=AccountConfigurationScope.AccountGlobal||intent.Capabilities.NativeBinding!=SwapBinding) throw new NotSupportedException("Original global swap readback required");
             try
             {
                 using var bounded=CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -263,9 +261,9 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
                 if(actualMode==intent.RequestedPositionMode) InvalidateGlobalModeCapture();
                 return new AccountConfigurationEvidence(intent.Id,intent.Target,Generation,
                     global.Revision,global.Start+5000,actualMode,
-                    AccountConfigurationScope.WholeAccount,SwapBinding,null,null,null,
+                    AccountConfigurationScope.AccountGlobal,SwapBinding,null,null,null,
                     TradingMarginMode.Unknown,"bingx.rest.swap.global-position-mode.query",
-                    OrderEvidenceAuthority.Direct,null,Clock.UtcNow);
+                    OrderEvidenceAuthority.AuthoritativeQuery,null,Clock.UtcNow);
             }
             catch
             {
@@ -292,11 +290,11 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         var result=new AccountConfigurationEvidence(intent.Id,intent.Target,Generation,
             NextConfigurationEvidenceRevision(),Clock.MonotonicMilliseconds+15000,
             mode=="true"?TradingPositionMode.Hedge:TradingPositionMode.OneWay,
-            AccountConfigurationScope.WholeInstrument,mode=="true"?"LONG+SHORT":"BOTH",
+            AccountConfigurationScope.InstrumentShared,mode=="true"?"LONG+SHORT":"BOTH",
             null,NativeJson.Decimal(leverage.Element("data"),"longLeverage"),
             NativeJson.Decimal(leverage.Element("data"),"shortLeverage"),
             ConfigurationMargin(margin),"bingx.rest.configuration.query",
-            OrderEvidenceAuthority.Direct,null,Clock.UtcNow);
+            OrderEvidenceAuthority.AuthoritativeQuery,null,Clock.UtcNow);
         return result;
     }
     /// <summary>
@@ -336,7 +334,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
     /// </summary>
     protected override string[]? CommandQuotas(ExecutionCommand command)
     {
-        if(command.Primitive==ExecutionPrimitive.AmendEntry&&command.Amend?.Route==AmendRoute.CancelAndReplace)
+        if(command.Primitive==ExecutionPrimitive.AmendLimit&&command.Amend?.Route==AmendRoute.NativeEntryReplace)
             return ["bingx:ip:cancelReplace","bingx:"+AccountQuota+":cancelReplace"];
         return base.CommandQuotas(command);
     }
@@ -347,7 +345,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
     /// </summary>
     protected override void ObserveCommandHeaders(HttpResponseMessage response,ExecutionCommand command)
     {
-        if(command.Primitive==ExecutionPrimitive.AmendEntry&&command.Amend?.Route==AmendRoute.CancelAndReplace&&
+        if(command.Primitive==ExecutionPrimitive.AmendLimit&&command.Amend?.Route==AmendRoute.NativeEntryReplace&&
             (int)response.StatusCode==429)
             foreach(string quota in CommandQuotas(command)!)
                 Scheduler.Suspend(quota,Clock.MonotonicMilliseconds+1000);
@@ -366,7 +364,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         if(nativeTargetId!=parent.Amend!.NativeOrderId||string.IsNullOrWhiteSpace(nativeTargetId)||
             PositionMode(parent.Target.Instrument)!=TradingPositionMode.OneWay||
             parent.Price==parent.Amend.OriginalPrice||parent.Protection?.TriggerBasis==
-                ProtectionTriggerBasis.IndexPrice||
+                ProtectionTriggerBasis.Index||
             (parent.Protection?.StopLoss==null&&parent.Protection?.TakeProfit==null)||
             !TryGetNativeClientOrderId(request.Replacement.Id,out string? replacementClient)||
             string.IsNullOrWhiteSpace(replacementClient))
@@ -425,8 +423,8 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
                 "bingx.rest.order.entryReplace",observedAt,order);
             // Only a resting long limit whose role is remaining entry and which carries a creation
             // token qualifies; any other adoption yields null.
-            if(!adoption.Instrument.Equals(target.Instrument)||adoption.Kind!=ObservedOrderKind.RestingLimit||
-                adoption.Side!=PositionSide.Long||adoption.Role!=ObservedOrderRole.RemainingEntry||
+            if(!adoption.Instrument.Equals(target.Instrument)||adoption.Kind!=ObservedOrderKind.Limit||
+                adoption.Side!=PositionSide.Long||adoption.Role!=ObservedOrderRole.Entry||
                 adoption.NativeCreationToken==null) return null!;
             // A terminal native cancelReplace result proves only that this
             // target cannot be replaced. It is not protection evidence.
@@ -436,7 +434,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
                     adoption.Revision,adoption.Source,adoption.SourceTime,adoption.ObservedTime,
                     adoption.Authority,adoption.NativeOrderId,adoption.NativeClientOrderId,
                     adoption.NativeCreationToken,adoption.NativeIdIsLifetimeUnique,adoption.Kind,
-                    ObservedOrderRole.AllEntry,adoption.Side,adoption.Quantity,adoption.Price,
+                    ObservedOrderRole.Entry,adoption.Side,adoption.Quantity,adoption.Price,
                     adoption.Filled,adoption.Lifecycle,cancelled,adoption.LimitExecutionPolicy),
                 status,protection,mode,startedMilliseconds+5000);
         }
@@ -518,7 +516,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         lock(globalModeGate) globalDispatchWitnesses.TryGetValue(intent.Id,out witness);
         var original=witness?.Original;
         var last=witness?.Refreshed;
-        if(intent.Capabilities.Scope!=AccountConfigurationScope.WholeAccount||
+        if(intent.Capabilities.Scope!=AccountConfigurationScope.AccountGlobal||
             intent.Capabilities.NativeBinding!=SwapBinding||
             witness==null||witness.Revoked||original==null||last==null||
             !ReferenceEquals(original.Readiness,intent.Capabilities.MutationReadiness)||
@@ -527,7 +525,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
             !GlobalComponentsFresh(original)||!GlobalComponentsFresh(last)||
             ActualGlobalMode(original.Mode.Data)!=intent.PositionMode||
             ActualGlobalMode(last.Mode.Data)!=intent.PositionMode)
-            throw new BeforeSendException(ExecutionError.ConfigurationAuthorityStale);
+            throw new BeforeSendException(ExecutionError.Expired);
         // Read outside the gate; the comparison that follows takes the gate for the venue epoch
         // and the witness flags.
         long nativeEpoch=NativeConfigurationEpoch;
@@ -540,7 +538,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
             if(witness.Revoked||(witness.DeliberatelyInvalidated?
                 nativeEpoch!=witness.AfterNativeEpoch||!(globalModeEpoch==witness.AfterVenueEpoch)
                 :nativeEpoch!=last.NativeEpoch||globalModeEpoch!=last.Epoch||!(globalModeEpoch==original.Epoch)))
-                throw new BeforeSendException(ExecutionError.ConfigurationAuthorityLost);
+                throw new BeforeSendException(ExecutionError.SessionChanged);
         // Counts passes. NativeConfigurationInvalidated requires at least two before it treats an
         // unscoped invalidation as the expected one rather than a revocation.
         witness.Validations++;
@@ -720,7 +718,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
             Math.Min(capture.Mode.Start+5000,
                 Math.Min(capture.Readiness.PositionDeadlineMilliseconds,
                     capture.Readiness.OrderDeadlineMilliseconds)));
-        return new AccountConfigurationCapabilities(target,currentMode,AccountConfigurationScope.WholeAccount,
+        return new AccountConfigurationCapabilities(target,currentMode,AccountConfigurationScope.AccountGlobal,
             SwapBinding,Generation,capture.Mode.Revision,deadline,
             "bingx.rest.swap.global-position-mode",false,1m,1m,1m,false,true,
             capture.Readiness,TradingMarginMode.Unknown);
@@ -780,7 +778,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         AccountConfigurationIntent intent,CancellationToken token)
     {
         if(intent.Operation!=AccountConfigurationOperation.SetPositionMode||
-            intent.Capabilities.Scope!=AccountConfigurationScope.WholeAccount||
+            intent.Capabilities.Scope!=AccountConfigurationScope.AccountGlobal||
             intent.Capabilities.NativeBinding!=SwapBinding)
             throw new NotSupportedException("Original global swap mode required");
         var anchor=GlobalAnchor(intent.Target,intent.PositionMode);
@@ -841,11 +839,11 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         // later. For example, starts of 1000 and 1200 give revision 1000 and deadline 6000.
         long revision=orders.Start<twap.Start?orders.Start:twap.Start;
         var readiness=new AccountConfigurationMutationReadiness(Context,
-            AccountConfigurationScope.WholeAccount,null,Generation,positions.Revision,
+            AccountConfigurationScope.AccountGlobal,null,Generation,positions.Revision,
             positions.Start+5000,positions.Start,positions.Source,
             true,true,NextConfigurationEvidenceRevision(),revision+5000,revision,
             orders.Source+"+"+twap.Source,true,true,5000,"perpetual-swap",SwapProduct,
-            AccountConfigurationAdmissionBasis.SessionLongLease);
+            AccountConfigurationAdmissionBasis.RejectAffectedPositionsOrOrders);
         var capture=new GlobalCapture(anchor,epoch,nativeEpoch,positions,orders,twap,modeComponent,readiness);
         if(!GlobalFresh(capture)) throw new InvalidOperationException("Global observation expired or invalidated");
         return capture;
@@ -1052,21 +1050,21 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
     {
         // Exact official contract; never BTC-PERP request naming.
         if(intent.PositionMode!=TradingPositionMode.OneWay ||
-            intent.Guarantee!=ReductionGuarantee.NoFlipByVenue ||
-            intent.Coverage!=PositionProtectionCoverage.NativeCloseAllV2)
+            intent.Guarantee!=ReductionGuarantee.NativeReduceOnly ||
+            intent.Coverage!=PositionProtectionCoverage.NativeWholePosition)
             throw new NotSupportedException("BingX OneWay native reduceOnly required");
         var result=new Dictionary<string,string> {["symbol"]=intent.Target.Instrument.Symbol};
-        if(intent.Action==PositionProtectionAction.Cancel &&
-            intent.Route==PositionProtectionRoute.NativeCloseAllCancel)
+        if(intent.Action==PositionProtectionAction.Remove &&
+            intent.Route==PositionProtectionRoute.NativeConditionalCancel)
         {
             if(string.IsNullOrEmpty(intent.PreviousNativeId))
                 throw new ArgumentException("Native protection ID required");
             result.Add("orderId",intent.PreviousNativeId);
             return result;
         }
-        if(intent.Action!=PositionProtectionAction.Place ||
-            intent.Route!=PositionProtectionRoute.NativePlace ||
-            intent.Basis==ProtectionTriggerBasis.IndexPrice)
+        if(intent.Action!=PositionProtectionAction.Set ||
+            intent.Route!=PositionProtectionRoute.NativeConditionalCreate ||
+            intent.Basis==ProtectionTriggerBasis.Index)
             throw new NotSupportedException("Core composes protection replacement; no native atomic fallback");
         result.Add("side",intent.Target.Side==PositionSide.Long?"SELL":"BUY");
         result.Add("positionSide","BOTH");
@@ -1075,7 +1073,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         result.Add("quantity",BingXNativeSigning.Number(intent.CoverageQuantity));
         // A null trigger makes .Value throw InvalidOperationException before any request is sent.
         result.Add("stopPrice",BingXNativeSigning.Number(intent.Trigger!.Value));
-        result.Add("workingType",intent.Basis==ProtectionTriggerBasis.MarkPrice?"MARK_PRICE":"CONTRACT_PRICE");
+        result.Add("workingType",intent.Basis==ProtectionTriggerBasis.Mark?"MARK_PRICE":"CONTRACT_PRICE");
         return result;
     }
 
@@ -1084,7 +1082,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
     /// </summary>
     protected override Task<HttpResponseMessage> SendNativeProtectionAsync(PositionProtectionIntent intent,
         CancellationToken cancellation,Action sending)
-        => http.SendAsync(intent.Action==PositionProtectionAction.Cancel?HttpMethod.Delete:HttpMethod.Post,
+        => http.SendAsync(intent.Action==PositionProtectionAction.Remove?HttpMethod.Delete:HttpMethod.Post,
             "/openApi/swap/v2/trade/order",ProtectionParameters(intent),ServerTimestamp(),cancellation,sending);
 
     protected override Task<System.Xml.Linq.XElement> ReadNativeProtectionAsync(PositionProtectionIntent intent,string? nativeId,
@@ -1221,11 +1219,11 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
     /// </summary>
     public Dictionary<string,string> CommandParameters(ExecutionCommand command,string? nativeTargetId)
     {
-        if(command.Primitive==ExecutionPrimitive.AmendEntry&&
-            command.Amend?.Route==AmendRoute.CancelAndReplace)
+        if(command.Primitive==ExecutionPrimitive.AmendLimit&&
+            command.Amend?.Route==AmendRoute.NativeEntryReplace)
             return EntryReplaceParameters(command,nativeTargetId!);
         // Any other amend route is refused, so only cancel-and-replace amendments are sent.
-        if(command.Primitive==ExecutionPrimitive.AmendEntry)
+        if(command.Primitive==ExecutionPrimitive.AmendLimit)
             throw new NotSupportedException("BingX price amend requires proven cancellation/final-fill orchestration");
         var result=new Dictionary<string,string> {["symbol"]=command.Target.Instrument.Symbol};
         if(command.Primitive==ExecutionPrimitive.Cancel)
@@ -1248,23 +1246,23 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
                 if(mode!=TradingPositionMode.OneWay) throw new ArgumentException("BingX hedge no-flip guarantee unsupported");
                 result.Add("reduceOnly","true");
             }
-            else if(command.Amend?.Origin==ExecutionOrderOrigin.NativeFald)
+            else if(command.Amend?.Origin==ExecutionOrderOrigin.TerminalCommand)
             {
                 // Only orders whose amend origin is NativeFald carry an explicit false; other
                 // non-reducing orders omit reduceOnly.
                 result.Add("reduceOnly","false");
             }
-            result.Add("type",command.Primitive is ExecutionPrimitive.OpenMarket or ExecutionPrimitive.CloseMarket?"MARKET":"LIMIT");
+            result.Add("type",command.Primitive is ExecutionPrimitive.Market or ExecutionPrimitive.CloseMarket?"MARKET":"LIMIT");
             result.Add("quantity",BingXNativeSigning.Number(command.Quantity));
-            if(command.Primitive is ExecutionPrimitive.OpenLimit or ExecutionPrimitive.CloseLimit)
+            if(command.Primitive is ExecutionPrimitive.Limit or ExecutionPrimitive.CloseLimit)
             {
                 result.Add("timeInForce",command.LimitExecutionPolicy==LimitExecutionPolicy.PostOnly?"PostOnly":"GTC");
                 result.Add("price",BingXNativeSigning.Number(command.Price));
             }
             if(command.Protection is not null)
             {
-                string basis=command.Protection.TriggerBasis==ProtectionTriggerBasis.MarkPrice
-                    ?"MARK_PRICE":command.Protection.TriggerBasis==ProtectionTriggerBasis.IndexPrice?"INDEX_PRICE":"CONTRACT_PRICE";
+                string basis=command.Protection.TriggerBasis==ProtectionTriggerBasis.Mark
+                    ?"MARK_PRICE":command.Protection.TriggerBasis==ProtectionTriggerBasis.Index?"INDEX_PRICE":"CONTRACT_PRICE";
                 if(command.Protection.StopLoss is not null) result.Add("stopLoss",Protection("STOP_MARKET",command.Protection.StopLoss.Value,basis));
                 if(command.Protection.TakeProfit is not null) result.Add("takeProfit",Protection("TAKE_PROFIT_MARKET",command.Protection.TakeProfit.Value,basis));
             }
@@ -1286,8 +1284,8 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         string? nativeTargetId,CancellationToken cancellation,Action sending)
         => http.SendAsync(command.Primitive==ExecutionPrimitive.Cancel
                 ?HttpMethod.Delete:HttpMethod.Post,
-                command.Primitive==ExecutionPrimitive.AmendEntry&&
-                command.Amend?.Route==AmendRoute.CancelAndReplace
+                command.Primitive==ExecutionPrimitive.AmendLimit&&
+                command.Amend?.Route==AmendRoute.NativeEntryReplace
                     ?"/openApi/swap/v1/trade/cancelReplace"
                     :"/openApi/swap/v2/trade/order",CommandParameters(command,nativeTargetId),
                 ServerTimestamp(),cancellation,sending);
@@ -1318,8 +1316,8 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
     {
         // A quota rejection (code 100410) can also arrive in an HTTP 200 body,
         // so inspect the decoded body before trusting a 2xx status.
-        if(command.Primitive==ExecutionPrimitive.AmendEntry&&
-            command.Amend?.Route==AmendRoute.CancelAndReplace)
+        if(command.Primitive==ExecutionPrimitive.AmendLimit&&
+            command.Amend?.Route==AmendRoute.NativeEntryReplace)
         {
             if(NativeJson.Text(root,"code")=="100410")
                 foreach(string quota in CommandQuotas(command)!)
@@ -1336,7 +1334,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
             if(code==100410)
                 foreach(string quota in Quotas(false,command.Primitive==ExecutionPrimitive.Cancel))
                     Scheduler.Suspend(quota,Clock.MonotonicMilliseconds+1000);
-            return new DispatchReceipt(command.Id,ReceiptStatus.Rejected,ExecutionError.ExchangeRejected,"BingX code "+code,null);
+            return new DispatchReceipt(command.Id,ReceiptStatus.Rejected,ExecutionError.NativeRejected,"BingX code "+code,null);
         }
         var data=root.Element("data")?.Element("order")??root.Element("data");
         string? id=NativeId(data),client=NativeJson.Text(data,"clientOrderId"),symbol=NativeJson.Text(data,"symbol");
@@ -1366,7 +1364,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         // Creator-only proof. Consumer maps certainty to the one adapter root;
         // no second per-adapter greeting rule exists.
         ObserveStrategyEntryRow(target,data,false,"bingx.rest.order.strategy",
-            OrderEvidenceAuthority.Direct,0,strategySourceEpoch);
+            OrderEvidenceAuthority.AuthoritativeQuery,0,strategySourceEpoch);
         return Facts(target,NativeId(data)!,NativeJson.Text(data,"status"),
             NativeJson.Decimal(data,"executedQty"),NativeJson.Integer(data,"updateTime"),
             "bingx.rest.order",data!.Element("origQty") is null?null:
@@ -1395,11 +1393,11 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         // Native order-row fill authority. Fill-like states first expose
         // aggregate evidence.
         if(cumulative>0)
-            result.Add(Fact(target,id,occurrence+":aggregate",source,ExecutionEventKind.Filled,
+            result.Add(Fact(target,id,occurrence+":aggregate",source,ExecutionEventKind.CumulativeFillObservation,
                 cumulative,time));
         var kind=status switch
         {
-            "NEW" or "PENDING" or "PARTIALLY_FILLED" or "FILLED" => ExecutionEventKind.Ack,
+            "NEW" or "PENDING" or "PARTIALLY_FILLED" or "FILLED" => ExecutionEventKind.Acknowledged,
             "CANCELED" or "CANCELLED" => ExecutionEventKind.Cancelled,
             "EXPIRED" => ExecutionEventKind.Cancelled,
             "REJECTED" => ExecutionEventKind.Rejected,
@@ -1435,12 +1433,12 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
             // An unresolved order is dropped without a gap, so other clients' traffic on the same
             // account does not disturb recovery.
             if(!ResolveObserved(NativeJson.Text(data,"i"),NativeJson.Text(data,"c"),
-                NativeJson.Text(data,"s"),ref order)) return; // Foreign: no adapter/venue gap.
+                NativeJson.Text(data,"s"),out order)) return; // Foreign: no adapter/venue gap.
             if(!MatchesPrivateCreation(order,null)) return;
             // Private order-row creator is the same origin-equivalent path as
             // direct REST. No POST dispatch receipt/timeout can manufacture it.
             ObserveStrategyEntryRow(order,data,true,"bingx.ws.order.strategy",
-                OrderEvidenceAuthority.Live,NativeJson.Integer(root,"T"),null);
+                OrderEvidenceAuthority.AuthoritativePrivateEvent,NativeJson.Integer(root,"T"),null);
             // Quantity is not fill authority. Native ORDER_TRADE_UPDATE o.z is
             // documented as filled quantity.
             foreach(var fact in Facts(order,NativeJson.Text(data,"i")!,NativeJson.Text(data,"X")!,

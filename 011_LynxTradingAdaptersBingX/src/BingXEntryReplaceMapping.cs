@@ -73,17 +73,17 @@ namespace Lynx.TradingAdapters.BingX
         private static EntryReplaceLegStatus Leg(XElement data, string field)
         {
             var value = Field(data, field);
-            if (value?.Attribute("type")?.Value != "string") return EntryReplaceLegStatus.Absent;
-            return value.Value == "true" ? EntryReplaceLegStatus.Accepted
+            if (value?.Attribute("type")?.Value != "string") return EntryReplaceLegStatus.Unknown;
+            return value.Value == "true" ? EntryReplaceLegStatus.Succeeded
                 : value.Value == "false" ? EntryReplaceLegStatus.Rejected
-                : EntryReplaceLegStatus.Absent;
+                : EntryReplaceLegStatus.Unknown;
         }
 
         public static DispatchReceipt Receipt(ExecutionCommand parent, string reservedReplacementClientId, XElement root)
         {
             var request = new EntryReplaceRequest(parent);
-            var cancel = EntryReplaceLegStatus.Absent;
-            var submit = EntryReplaceLegStatus.Absent;
+            var cancel = EntryReplaceLegStatus.Unknown;
+            var submit = EntryReplaceLegStatus.Unknown;
             string cancelId = null;
             string replacementId = null;
             // Set once the cancel leg is settled, so the catch block can keep a confirmed cancel
@@ -116,58 +116,58 @@ namespace Lynx.TradingAdapters.BingX
                 UniqueFields(cancelResponse);
                 // An accepted cancel stands only when its response is an object whose orderId
                 // matches the amended order's native id.
-                if (cancel == EntryReplaceLegStatus.Accepted
+                if (cancel == EntryReplaceLegStatus.Succeeded
                     && (cancelResponse?.Attribute("type")?.Value != "object"
-                        || cancelId != request.Parent.Amend.NativeOrderId)) cancel = EntryReplaceLegStatus.Absent;
+                        || cancelId != request.Parent.Amend.NativeOrderId)) cancel = EntryReplaceLegStatus.Unknown;
                 // A mismatching orderId or cancelOrderId also clears a rejected cancel, since the
                 // reply may concern another order.
                 if ((cancelId != null && cancelId != parent.Amend.NativeOrderId)
                     || Field(cancelResponse, "cancelOrderId") != null
-                       && Text(cancelResponse, "cancelOrderId") != parent.Amend.NativeOrderId) cancel = EntryReplaceLegStatus.Absent;
-                cancelAccepted = cancel == EntryReplaceLegStatus.Accepted;
+                       && Text(cancelResponse, "cancelOrderId") != parent.Amend.NativeOrderId) cancel = EntryReplaceLegStatus.Unknown;
+                cancelAccepted = cancel == EntryReplaceLegStatus.Succeeded;
                 UniqueFields(submitResponse);
                 // A nonzero executedQty on the cancelled order makes the replacement leg
                 // inconclusive.
-                if (cancel == EntryReplaceLegStatus.Accepted && Field(cancelResponse, "executedQty") != null
-                    && NativeJson.Decimal(cancelResponse, "executedQty") != 0m) submit = EntryReplaceLegStatus.Absent;
+                if (cancel == EntryReplaceLegStatus.Succeeded && Field(cancelResponse, "executedQty") != null
+                    && NativeJson.Decimal(cancelResponse, "executedQty") != 0m) submit = EntryReplaceLegStatus.Unknown;
                 // An accepted replacement needs all of the following: an accepted cancel, an
                 // object response, and a new order id that differs from the cancelled one. It also
                 // needs the reserved client id and the instrument symbol echoed exactly, so a
                 // blank reserved id always fails.
-                if (submit == EntryReplaceLegStatus.Accepted
-                    && (cancel != EntryReplaceLegStatus.Accepted || submitResponse?.Attribute("type")?.Value != "object"
+                if (submit == EntryReplaceLegStatus.Succeeded
+                    && (cancel != EntryReplaceLegStatus.Succeeded || submitResponse?.Attribute("type")?.Value != "object"
                         || replacementId == null || replacementId == cancelId
                         || string.IsNullOrWhiteSpace(reservedReplacementClientId)
                         || Text(submitResponse, "clientOrderId") != reservedReplacementClientId
-                        || Text(submitResponse, "symbol") != parent.Target.Instrument.Symbol)) submit = EntryReplaceLegStatus.Absent;
+                        || Text(submitResponse, "symbol") != parent.Target.Instrument.Symbol)) submit = EntryReplaceLegStatus.Unknown;
                 // A rejected replacement that still reports an order id is contradictory, so it
                 // falls back to Absent.
-                if (submit == EntryReplaceLegStatus.Rejected && replacementId != null) submit = EntryReplaceLegStatus.Absent;
+                if (submit == EntryReplaceLegStatus.Rejected && replacementId != null) submit = EntryReplaceLegStatus.Unknown;
                 // When both legs are rejected and there is no new id, the replacement becomes
-                // Unknown so the pair maps to PartialFailure rather than an indeterminate result.
-                if (cancel == EntryReplaceLegStatus.Rejected && submit == EntryReplaceLegStatus.Rejected && replacementId == null) submit = EntryReplaceLegStatus.Unknown;
-                if (cancel != EntryReplaceLegStatus.Accepted && submit == EntryReplaceLegStatus.Accepted) submit = EntryReplaceLegStatus.Absent;
+                // NotAttempted so the pair maps to PartialFailure rather than an indeterminate result.
+                if (cancel == EntryReplaceLegStatus.Rejected && submit == EntryReplaceLegStatus.Rejected && replacementId == null) submit = EntryReplaceLegStatus.NotAttempted;
+                if (cancel != EntryReplaceLegStatus.Succeeded && submit == EntryReplaceLegStatus.Succeeded) submit = EntryReplaceLegStatus.Unknown;
                 // No replacement id is reported for a rejected or unknown replacement.
-                if (submit == EntryReplaceLegStatus.Rejected || submit == EntryReplaceLegStatus.Unknown) replacementId = null;
+                if (submit == EntryReplaceLegStatus.Rejected || submit == EntryReplaceLegStatus.NotAttempted) replacementId = null;
             }
             catch (Exception error) when (error is FormatException || error is InvalidOperationException)
             {
                 // Other exception types propagate to the caller. A cancel confirmed before the
                 // throw is kept, but the replacement leg is never trusted after a throw.
-                if (!cancelAccepted) cancel = EntryReplaceLegStatus.Absent;
-                submit = EntryReplaceLegStatus.Absent;
+                if (!cancelAccepted) cancel = EntryReplaceLegStatus.Unknown;
+                submit = EntryReplaceLegStatus.Unknown;
             }
 
             result = new EntryReplaceResult(cancel, submit, cancelId, replacementId);
-            // Both legs Accepted gives Accepted with no error. A Rejected cancel with an Unknown
+            // Both legs Accepted gives Accepted with no error. A Rejected cancel with a NotAttempted
             // replacement, or an Accepted cancel with a Rejected replacement, gives PartialFailure
-            // with PartialReplacement. Every other pair, such as Accepted with Absent, gives
+            // with PartialReplacement. Every other pair, such as Succeeded with Unknown, gives
             // IndeterminatePartialFailure with Timeout.
-            var accepted = cancel == EntryReplaceLegStatus.Accepted && submit == EntryReplaceLegStatus.Accepted;
-            var partial = (cancel == EntryReplaceLegStatus.Rejected && submit == EntryReplaceLegStatus.Unknown)
-                          || (cancel == EntryReplaceLegStatus.Accepted && submit == EntryReplaceLegStatus.Rejected);
-            return new DispatchReceipt(parent.Id, accepted ? ReceiptStatus.Accepted : partial ? ReceiptStatus.PartialFailure : ReceiptStatus.IndeterminatePartialFailure,
-                accepted ? ExecutionError.None : partial ? ExecutionError.PartialReplacement : ExecutionError.Timeout,
+            var accepted = cancel == EntryReplaceLegStatus.Succeeded && submit == EntryReplaceLegStatus.Succeeded;
+            var partial = (cancel == EntryReplaceLegStatus.Rejected && submit == EntryReplaceLegStatus.NotAttempted)
+                          || (cancel == EntryReplaceLegStatus.Succeeded && submit == EntryReplaceLegStatus.Rejected);
+            return new DispatchReceipt(parent.Id, accepted ? ReceiptStatus.Accepted : partial ? ReceiptStatus.Rejected : ReceiptStatus.Unknown,
+                accepted ? ExecutionError.None : partial ? ExecutionError.NativeRejected : ExecutionError.TransportAmbiguous,
                 "BingX cancelReplace paired response", null, result);
         }
 
@@ -184,8 +184,8 @@ namespace Lynx.TradingAdapters.BingX
             if (value.Attribute("type")?.Value != "object" || Text(value, "type") != expectedType)
                 throw new FormatException("Unsupported actual attachment echo");
             var raw = Text(value, "workingType");
-            var currentBasis = raw == "MARK_PRICE" ? ProtectionTriggerBasis.MarkPrice
-                : raw == "CONTRACT_PRICE" ? ProtectionTriggerBasis.ContractPrice
+            var currentBasis = raw == "MARK_PRICE" ? ProtectionTriggerBasis.Mark
+                : raw == "CONTRACT_PRICE" ? ProtectionTriggerBasis.Last
                 : throw new FormatException("Unsupported actual protection basis");
             if (basis.HasValue && basis.Value != currentBasis) throw new FormatException("Conflicting actual attachment bases");
             var trigger = NativeJson.Decimal(value, "stopPrice");

@@ -23,6 +23,12 @@ namespace Lynx.TradingAdapters.BingX
             if (origin == null || origin.Scheme != "https" || origin.AbsolutePath != "/" || !string.IsNullOrEmpty(origin.Query) || !string.IsNullOrEmpty(origin.UserInfo)) throw new ArgumentException("HTTPS origin required");
             this.origin = origin; this.key = key; this.secret = secret;
         }
+        /// <summary>
+        /// The exchange's REST origin for the live or VST demo venue; LYNX_BINGX_API_URL points it
+        /// at another origin, e.g. a stand-in on this machine.
+        /// </summary>
+        public static Uri VenueOrigin(bool demo) { string configured = Environment.GetEnvironmentVariable("LYNX_BINGX_API_URL"); return new Uri(string.IsNullOrWhiteSpace(configured) ? (demo ? "https://open-api-vst.bingx.com" : "https://open-api.bingx.com") : configured); }
+        public static bool IsVenueOrigin(Uri origin, bool demo) { Uri venue = VenueOrigin(demo); return origin.Host == venue.Host && origin.Port == venue.Port; }
         public async Task<HttpResponseMessage> GetPublicAsync(string path, IDictionary<string,string> parameters, CancellationToken token)
         {
             // Paths must sit under /openApi/ and carry no query or parent segment, because

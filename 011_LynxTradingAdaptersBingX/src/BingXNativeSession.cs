@@ -28,8 +28,11 @@ namespace Lynx.TradingAdapters.BingX
         {
             this.http = http; this.key = key; this.limiter = limiter;
             liveness = new NativeStreamLiveness(clock, 60000);
-            origin = new Uri(demo ? "https://open-api-vst.bingx.com" : "https://open-api.bingx.com");
-            privateEndpoint = demo ? "wss://vst-open-api-ws.bingx.com/swap-market" : "wss://open-api-swap.bingx.com/swap-market";
+            origin = BingXNativeHttp.VenueOrigin(demo);
+            // LYNX_BINGX_WS_URL points the private stream at another address, e.g. a stand-in on
+            // this machine.
+            privateEndpoint = Environment.GetEnvironmentVariable("LYNX_BINGX_WS_URL");
+            if (string.IsNullOrWhiteSpace(privateEndpoint)) privateEndpoint = demo ? "wss://vst-open-api-ws.bingx.com/swap-market" : "wss://open-api-swap.bingx.com/swap-market";
             // Listen key requests draw on both an IP-wide quota and one keyed by accountId.
             uidQuota = "bingx:" + accountId + ":listenKey"; limiter.Define("bingx:ip:listenKey", 2, 1000); limiter.Define(uidQuota, 2, 1000);
             socket = new NativePrivateSocket(bytes => BingXPrivateFrame.Decode(bytes, 1048576), Receive, Gap, 1048576, demo);

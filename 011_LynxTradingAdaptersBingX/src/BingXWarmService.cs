@@ -314,7 +314,7 @@ namespace Lynx.TradingAdapters.BingX
                     fills.Sum(fill => fill.SignedFee.Value) != result.Commission.Value)
                     return null;
                 if (identities.Values.Any(actual => actual.Deadline <= warm.Clock.MonotonicMilliseconds))
-                    throw new DealReadDenied(NativeDealPendingReason.Deadline);
+                    throw new DealReadDenied(NativeDealPendingReason.Expired);
                 // The confirmed result expires with the earliest witness deadline.
                 result.Deadline = identities.Values.Min(actual => actual.Deadline);
                 return result;
@@ -367,20 +367,20 @@ namespace Lynx.TradingAdapters.BingX
             {
                 token.ThrowIfCancellationRequested();
                 if (Volatile.Read(ref stopped) != 0 || !warm.CurrentLease())
-                    throw new DealReadDenied(NativeDealPendingReason.Unavailable);
+                    throw new DealReadDenied(NativeDealPendingReason.NotReady);
                 if (!capture.Context.Equals(Context) || capture.Generation != Generation ||
                     capture.Instrument.MarketType != "LINEAR" ||
                     !capture.Instrument.Symbol.EndsWith("-USDT", StringComparison.Ordinal) ||
                     capture.Target.Side != PositionSide.Long ||
                     capture.PositionMode != TradingPositionMode.OneWay ||
                     capture.NativePositionBinding != "BOTH")
-                    throw new DealReadDenied(NativeDealPendingReason.Unavailable);
+                    throw new DealReadDenied(NativeDealPendingReason.NotReady);
                 if (warm.Clock.MonotonicMilliseconds >= capture.DeadlineMilliseconds)
-                    throw new DealReadDenied(NativeDealPendingReason.Deadline);
+                    throw new DealReadDenied(NativeDealPendingReason.Expired);
                 bool live;
                 try { live = current(capture); }
                 catch { live = false; }
-                if (!live) throw new DealReadDenied(NativeDealPendingReason.Invalidated);
+                if (!live) throw new DealReadDenied(NativeDealPendingReason.ScopeChanged);
                 warm.Check(token);
                 if (!warm.VerifiedClock.Ready)
                     throw new DealReadDenied(NativeDealPendingReason.NotReady);
@@ -405,7 +405,7 @@ namespace Lynx.TradingAdapters.BingX
                 lock (gate)
                 {
                     if (stopped != 0)
-                        return Task.FromResult(NativeDealEvidence.Pending(capture, NativeDealPendingReason.Unavailable));
+                        return Task.FromResult(NativeDealEvidence.Pending(capture, NativeDealPendingReason.NotReady));
                     // A running read for this capture is reused. A completed one is replaced by a
                     // fresh read, so results are never cached between calls.
                     if (!reads.TryGetValue(capture, out task) || task.IsCompleted)
@@ -473,7 +473,7 @@ namespace Lynx.TradingAdapters.BingX
                 catch (OperationCanceledException)
                 {
                     // Both the timeout and a cancellation from Dispose are reported as Deadline.
-                    completion.TrySetResult(NativeDealEvidence.Pending(capture, NativeDealPendingReason.Deadline));
+                    completion.TrySetResult(NativeDealEvidence.Pending(capture, NativeDealPendingReason.Expired));
                 }
                 catch (DealReadDenied denied)
                 {
@@ -486,10 +486,10 @@ namespace Lynx.TradingAdapters.BingX
                     // ResultConflict, and anything else is MalformedEvidence.
                     NativeDealPendingReason reason =
                         error.Message.StartsWith("Conflicting BingX execution", StringComparison.Ordinal)
-                            ? NativeDealPendingReason.ExecutionConflict :
+                            ? NativeDealPendingReason.ConflictingExecution :
                         error.Message.StartsWith("Conflicting BingX income", StringComparison.Ordinal) ||
                         error.Message.StartsWith("Conflicting BingX closed position", StringComparison.Ordinal)
-                            ? NativeDealPendingReason.ResultConflict : NativeDealPendingReason.MalformedEvidence;
+                            ? NativeDealPendingReason.ConflictingClosedResult : NativeDealPendingReason.MalformedResponse;
                     completion.TrySetResult(NativeDealEvidence.Pending(capture, reason));
                 }
                 catch
@@ -512,7 +512,7 @@ namespace Lynx.TradingAdapters.BingX
                 // Every captured order needs a native id, because fills are matched only by that
                 // id.
                 if (orders.Any(order => order.NativeOrderId == null))
-                    return NativeDealEvidence.Pending(capture, NativeDealPendingReason.OrderIdentityMissing);
+                    return NativeDealEvidence.Pending(capture, NativeDealPendingReason.MissingOrderIdentity);
                 // guard repeats Check and also fails with Invalidated if the warm observation
                 // epoch moved since the read began, so evidence never mixes two account states.
                 long epoch = warm.ObservationEpoch;
@@ -520,7 +520,7 @@ namespace Lynx.TradingAdapters.BingX
                 {
                     Check(capture, token);
                     if (warm.ObservationEpoch != epoch)
-                        throw new DealReadDenied(NativeDealPendingReason.Invalidated);
+                        throw new DealReadDenied(NativeDealPendingReason.ScopeChanged);
                 };
                 long from = capture.WindowStart.ToUnixTimeMilliseconds(),
                     through = capture.WindowEnd.ToUnixTimeMilliseconds();
@@ -637,11 +637,11 @@ namespace Lynx.TradingAdapters.BingX
                     // which Complete reports as ReadFailed.
                     NativeDealOrder order = orders.SingleOrDefault(item => item.NativeOrderId == fill.OrderId);
                     if (order == null)
-                        return NativeDealEvidence.Pending(capture, NativeDealPendingReason.ForeignExecution);
+                        return NativeDealEvidence.Pending(capture, NativeDealPendingReason.ForeignLineage);
                     bool entry = capture.EntryOrders.Contains(order);
                     if (fill.Side != (entry ? "BUY" : "SELL") ||
                         (fill.Binding.Length > 0 && fill.Binding != capture.NativePositionBinding))
-                        return NativeDealEvidence.Pending(capture, NativeDealPendingReason.ForeignExecution);
+                        return NativeDealEvidence.Pending(capture, NativeDealPendingReason.ForeignLineage);
                     string registered = null;
                     if (order.LogicalId.HasValue)
                         adapter.TryGetNativeClientOrderId(order.LogicalId.Value, out registered);
@@ -655,7 +655,7 @@ namespace Lynx.TradingAdapters.BingX
                                 (registered != null && fill.ClientId != registered))) ||
                         (fill.ClientId.Length == 0 && order.NativeClientOrderId != null &&
                             registered != order.NativeClientOrderId))
-                        return NativeDealEvidence.Pending(capture, NativeDealPendingReason.ForeignExecution);
+                        return NativeDealEvidence.Pending(capture, NativeDealPendingReason.ForeignLineage);
                     DealReductionWitness reductionWitness;
                     // A close fill counts as a proven reduction only with BOTH binding and an
                     // unexpired witness. Only such fills get a closed quantity and the reduce-only
@@ -676,16 +676,16 @@ namespace Lynx.TradingAdapters.BingX
                 // Starts as CoverageIncomplete if fills, or income when requested, were not fully
                 // covered.
                 NativeDealPendingReason pending = !fillCoverage || (json.Item2 != null && !incomeCoverage)
-                    ? NativeDealPendingReason.CoverageIncomplete : NativeDealPendingReason.None;
+                    ? NativeDealPendingReason.Truncated : NativeDealPendingReason.None;
                 // Each order's matched fills must add up exactly to its expected executed
                 // quantity.
                 if (orders.Any(order => matched.Where(fill => fill.OrderId == order.NativeOrderId)
                         .Sum(fill => fill.Quantity) != order.ExpectedExecutedQuantity))
-                    pending = NativeDealPendingReason.ExecutionsIncomplete;
+                    pending = NativeDealPendingReason.IncompleteExecutions;
                 decimal opened = executions.Where(e => e.IsEntry).Sum(e => e.Quantity);
                 decimal closed = executions.Where(e => !e.IsEntry).Sum(e => e.Quantity);
                 if (closed > opened)
-                    return NativeDealEvidence.Pending(capture, NativeDealPendingReason.PositionMismatch);
+                    return NativeDealEvidence.Pending(capture, NativeDealPendingReason.PositionUnproven);
                 // Quantity-weighted entry price. For example, 1 at 100 and 3 at 104 give (100 +
                 // 312) / 4 = 103.
                 decimal? entryVwap = opened > 0m
@@ -695,13 +695,13 @@ namespace Lynx.TradingAdapters.BingX
                 // no replay or exit price is derived.
                 bool mixedTimes = executions.GroupBy(e => e.SourceTime)
                     .Any(group => group.Select(e => e.IsEntry).Distinct().Count() > 1);
-                if (mixedTimes) pending = NativeDealPendingReason.ExecutionsIncomplete;
+                if (mixedTimes) pending = NativeDealPendingReason.IncompleteExecutions;
                 // Without a position row the result is PositionUnavailable. With one, a cycle that
                 // has not closed yet must show exactly the opened quantity, and the position may
                 // never exceed what was opened.
-                if (position == null) pending = NativeDealPendingReason.PositionUnavailable;
+                if (position == null) pending = NativeDealPendingReason.PositionUnproven;
                 else if ((closed == 0m && position.Quantity != opened) || position.Quantity > opened)
-                    pending = NativeDealPendingReason.PositionMismatch;
+                    pending = NativeDealPendingReason.PositionUnproven;
                 // Any close without a proven closed quantity makes the reduction unproven, which
                 // suppresses the replay, the exit price and the position balance check.
                 bool unproven = executions.Any(e => !e.IsEntry && !e.ClosedQuantity.HasValue);
@@ -719,7 +719,7 @@ namespace Lynx.TradingAdapters.BingX
                             // Opening again after the position went flat would start a second
                             // cycle, so it is reported as a mismatch.
                             if (reduced && remaining == 0m)
-                                return NativeDealEvidence.Pending(capture, NativeDealPendingReason.PositionMismatch);
+                                return NativeDealEvidence.Pending(capture, NativeDealPendingReason.PositionUnproven);
                             remaining += execution.Quantity;
                             cost += execution.Quantity * execution.Price;
                         }
@@ -729,7 +729,7 @@ namespace Lynx.TradingAdapters.BingX
                             // open, is a mismatch. This also keeps cost / remaining from dividing
                             // by zero.
                             if (execution.Quantity > remaining || remaining == 0m)
-                                return NativeDealEvidence.Pending(capture, NativeDealPendingReason.PositionMismatch);
+                                return NativeDealEvidence.Pending(capture, NativeDealPendingReason.PositionUnproven);
                             decimal average = cost / remaining;
                             gross += execution.Quantity * (execution.Price - average);
                             cost -= average * execution.Quantity;
@@ -739,7 +739,7 @@ namespace Lynx.TradingAdapters.BingX
                     }
                 // With proven reductions, the live position must equal opened minus closed.
                 if (!unproven && position != null && position.Quantity != opened - actualClosed)
-                    pending = NativeDealPendingReason.PositionMismatch;
+                    pending = NativeDealPendingReason.PositionUnproven;
                 // Exit price is derived only from proven closes, with no timestamp ties and a
                 // positive closed quantity.
                 decimal? exitVwap = unproven || mixedTimes || !(actualClosed > 0m)
@@ -788,8 +788,8 @@ namespace Lynx.TradingAdapters.BingX
                         !closeIds.All(id => realized.Count(row => row.TradeId == id) == 1) ||
                         !realized.All(row => row.Asset == currency)
                         ? (decimal?)null : realized.Sum(row => row.Amount);
-                    NativeDealPendingReason netReason = currency == null ? NativeDealPendingReason.CurrencyUnknown :
-                        unproven ? NativeDealPendingReason.ReductionUnproven : NativeDealPendingReason.NetUnconfirmed;
+                    NativeDealPendingReason netReason = currency == null ? NativeDealPendingReason.MissingCurrency :
+                        unproven ? NativeDealPendingReason.MissingClosedQuantity : NativeDealPendingReason.MissingClosedResult;
                     // Gross is published only when the replay ran and no pending reason is set.
                     // The net is always left empty here, and only the native history path can fill
                     // it.
@@ -803,12 +803,12 @@ namespace Lynx.TradingAdapters.BingX
                 }
                 // An unproven reduction replaces None or NetUnconfirmed but not earlier, more
                 // specific reasons.
-                if (unproven && (pending == NativeDealPendingReason.None || pending == NativeDealPendingReason.NetUnconfirmed))
-                    pending = NativeDealPendingReason.ReductionUnproven;
+                if (unproven && (pending == NativeDealPendingReason.None || pending == NativeDealPendingReason.MissingClosedResult))
+                    pending = NativeDealPendingReason.MissingClosedQuantity;
                 // A proven close with nothing else wrong remains NetUnconfirmed until native
                 // history confirms the net.
                 if (!unproven && closed > 0m && pending == NativeDealPendingReason.None)
-                    pending = NativeDealPendingReason.NetUnconfirmed;
+                    pending = NativeDealPendingReason.MissingClosedResult;
                 guard();
                 // Every protection child that vouched for a close must still be held unchanged and
                 // not conflicting. Any change in its identity, generation, source, authority or
@@ -823,12 +823,12 @@ namespace Lynx.TradingAdapters.BingX
                             latest.Generation != used.Value.Generation ||
                             latest.Source != used.Value.Source || latest.Authority != used.Value.Authority ||
                             latest.SourceTime != used.Value.SourceTime || latest.ObservedAt != used.Value.ObservedAt)
-                            return NativeDealEvidence.Pending(capture, NativeDealPendingReason.Invalidated);
+                            return NativeDealEvidence.Pending(capture, NativeDealPendingReason.ScopeChanged);
                     }
                 // A witness that lapsed while the evidence was assembled makes the result
                 // Deadline.
                 if (witnesses.Values.Any(witness => witness.Deadline <= warm.Clock.MonotonicMilliseconds))
-                    return NativeDealEvidence.Pending(capture, NativeDealPendingReason.Deadline);
+                    return NativeDealEvidence.Pending(capture, NativeDealPendingReason.Expired);
                 // The window counts as elapsed once its end is at or before the verified exchange
                 // timestamp. Before that, later fills could still arrive.
                 bool elapsedWindow = through <= warm.VerifiedClock.Timestamp;
@@ -838,11 +838,11 @@ namespace Lynx.TradingAdapters.BingX
                     ? Math.Min(capture.DeadlineMilliseconds, witnesses.Values.Min(witness => witness.Deadline))
                     : capture.DeadlineMilliseconds;
                 if (!elapsedWindow && pending == NativeDealPendingReason.None)
-                    pending = NativeDealPendingReason.ExecutionsIncomplete;
+                    pending = NativeDealPendingReason.IncompleteExecutions;
                 // The native net is tried only when the window has elapsed, coverage is full, the
                 // cycle is otherwise NetUnconfirmed, the position row shows flat, and everything
                 // opened was proven closed.
-                if (elapsedWindow & fillCoverage & incomeCoverage && pending == NativeDealPendingReason.NetUnconfirmed &&
+                if (elapsedWindow & fillCoverage & incomeCoverage && pending == NativeDealPendingReason.MissingClosedResult &&
                     (position?.FlatWitness ?? false) && opened > 0m && actualClosed == opened && result != null)
                 {
                     BingXDealRows.ClosedPosition history = await ReadNativeNet(capture, json.Item1, matched,
@@ -852,7 +852,7 @@ namespace Lynx.TradingAdapters.BingX
                     // which invalidates the cycle.
                     lock (gate)
                         if (usedChildren.Keys.Any(key => conflictingChildren.Contains(key)))
-                            throw new DealReadDenied(NativeDealPendingReason.Invalidated);
+                            throw new DealReadDenied(NativeDealPendingReason.ScopeChanged);
                     if (history != null)
                     {
                         resultDeadline = Math.Min(resultDeadline, history.Deadline);
@@ -866,7 +866,7 @@ namespace Lynx.TradingAdapters.BingX
                             result.ReportedRealized);
                         pending = NativeDealPendingReason.None;
                     }
-                    else if (!historyCoverage) pending = NativeDealPendingReason.CoverageIncomplete;
+                    else if (!historyCoverage) pending = NativeDealPendingReason.Truncated;
                 }
                 if (position != null)
                 {
@@ -875,7 +875,7 @@ namespace Lynx.TradingAdapters.BingX
                     // 1200 ms gives a deadline of now + 3800.
                     double age = (warm.Clock.UtcNow - position.SourceTime).TotalMilliseconds;
                     if (age < 0d || age >= 5000d)
-                        return NativeDealEvidence.Pending(capture, NativeDealPendingReason.Deadline);
+                        return NativeDealEvidence.Pending(capture, NativeDealPendingReason.Expired);
                     resultDeadline = Math.Min(resultDeadline, warm.Clock.MonotonicMilliseconds + (long)(5000d - age));
                 }
                 // The deadline is also capped at now + 5000 ms. Evidence counts as complete only
@@ -1254,9 +1254,8 @@ long generation, BingXNativeHttp http,
         {
             this.http = http;
             if (adapter != null) BindAdapter(adapter);
-            demo = context.Connection.Venue.Environment == ExchangeEnvironment.BingXDemo;
-            if (context.Connection.Venue.Exchange != "BINGX" || http.Origin.Host !=
-                (demo ? "open-api-vst.bingx.com" : "open-api.bingx.com"))
+            demo = context.Connection.Venue.Environment == ExchangeEnvironment.Testnet;
+            if (context.Connection.Venue.Exchange != "BINGX" || !BingXNativeHttp.IsVenueOrigin(http.Origin, demo))
                 throw new ArgumentException("Scoped BingX origin required");
         }
         /// <summary>
