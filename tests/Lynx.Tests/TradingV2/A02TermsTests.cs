@@ -39,6 +39,15 @@ public class A02TermsTests
     }
 
     [Fact]
+    public void ServerClockIntervalGivesTheMidpointAndRefusesAStaleSample()
+    {
+        var facts = new A02Facts(Scope, Rules, "bundle", 1, true, true, true, true, true, 1000m, 0.0006m, 0, "policy", 100.0, 1000000, 1000040);
+        Assert.Equal(1000520, facts.Timestamp(100.5));
+        Assert.Throws<InvalidOperationException>(() => facts.Timestamp(105.5));
+        Assert.Throws<InvalidOperationException>(() => facts.Timestamp(99.0));
+    }
+
+    [Fact]
     public void AuthorityGrantsTheWriterLeaseToOneHolderOnly()
     {
         string dir = Path.Combine(Path.GetTempPath(), "a02-lease-" + Guid.NewGuid().ToString("N"));
