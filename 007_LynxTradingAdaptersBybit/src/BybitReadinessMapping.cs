@@ -43,7 +43,8 @@ namespace Lynx.TradingAdapters.Bybit
             // Trading status alone decides tradability; post, patch and client order replay are
             // always advertised as true.
             bool tradable=NativeJson.Text(rows[0],"status")=="Trading"; bool post=true; bool patch=true; decimal step=NativeJson.Decimal(lot,"qtyStep"); decimal tick=NativeJson.Decimal(price,"tickSize");
-            decimal minimumQuantity=NativeJson.Decimal(lot,"minOrderQty"), minimumCost=NativeJson.Decimal(lot,"minNotionalValue"); decimal minimumProtectionDistance=new decimal(-1); bool protectionSideRequired=true;
+            // The instruments reply carries no notional ceiling, so none is imposed.
+            decimal minimumQuantity=NativeJson.Decimal(lot,"minOrderQty"), minimumCost=NativeJson.Decimal(lot,"minNotionalValue"); decimal maximumNotional=decimal.MaxValue; bool protectionSideRequired=true;
             ProtectionTriggerBasis[] protectionBases=new[]{ProtectionTriggerBasis.Index,ProtectionTriggerBasis.Mark,ProtectionTriggerBasis.Last};
             // Both market flags need Trading status and a positive market maximum, e.g. a
             // maxMktOrderQty of "0" or blank leaves them false even while trading.
@@ -51,7 +52,7 @@ namespace Lynx.TradingAdapters.Bybit
             // Reduce-only orders follow Trading status, but no reduction guarantee is claimed.
             bool onlyReduceOrder=NativeJson.Text(rows[0],"status")=="Trading";ReductionGuarantee reductionScope=ReductionGuarantee.Unsupported; bool clientOrderReplay=true;
             bool entryPairedLimitExitsUnsafe=NativeJson.Text(rows[0],"status")=="Trading";
-            return new ExecutionCapabilities(tradable,post,patch,step,tick,minimumQuantity,minimumCost,minimumProtectionDistance,protectionSideRequired,protectionBases,entryAsMarket,protectionAsMarket,onlyReduceOrder,reductionScope,clientOrderReplay,null,null,entryPairedLimitExitsUnsafe);
+            return new ExecutionCapabilities(tradable,post,patch,step,tick,minimumQuantity,minimumCost,maximumNotional,protectionSideRequired,protectionBases,entryAsMarket,protectionAsMarket,onlyReduceOrder,reductionScope,clientOrderReplay,null,null,entryPairedLimitExitsUnsafe);
         }
         public static decimal? AvailableMargin(string walletJson)
         {
