@@ -487,11 +487,11 @@ namespace Lynx.Trading.Execution
         /// as maximum notional and Last and Mark as trigger bases; an unknown one gets cancel-only
         /// capabilities.
         /// </summary>
-        internal ExecutionCapabilities Capabilities(InstrumentKey instrument) { lock (Gate) return rules.TryGetValue(instrument, out var r) ? new ExecutionCapabilities(true, true, true, r.QuantityStep, r.PriceTick, r.MinimumQuantity, r.MinimumNotional, RiskCeiling(r), true, new[] { ProtectionTriggerBasis.Last, ProtectionTriggerBasis.Mark }, true, true, true, ReductionGuarantee.Unsupported, false, r.QuantityStep, 0m, true, false, true, false, true, false, true, true, false) : ExecutionCapabilities.ForCancelOnly(false, false); }
+        internal ExecutionCapabilities Capabilities(InstrumentKey instrument) { lock (Gate) return rules.TryGetValue(instrument, out var r) ? new ExecutionCapabilities(true, true, true, r.QuantityStep, r.PriceTick, r.MinimumQuantity, r.MinimumNotional, RiskCeiling(r), true, new[] { ProtectionTriggerBasis.Last, ProtectionTriggerBasis.Mark }, true, true, true, ReductionGuarantee.NativeReduceOnly, false, r.QuantityStep, 0m, true, false, true, false, true, false, true, true, false) : ExecutionCapabilities.ForCancelOnly(false, false); }
         /// <summary>
         /// The hedged flag follows the requested position mode; unknown instruments yield null.
         /// </summary>
-        internal PositionProtectionCapabilities ProtectionCapabilities(InstrumentKey instrument, TradingPositionMode mode) { lock (Gate) return rules.TryGetValue(instrument, out var r) ? new PositionProtectionCapabilities(true, true, true, mode == TradingPositionMode.Hedge, false, ReductionGuarantee.Unsupported, r.PriceTick, r.QuantityStep, new[] { ProtectionTriggerBasis.Last, ProtectionTriggerBasis.Mark }) : null; }
+        internal PositionProtectionCapabilities ProtectionCapabilities(InstrumentKey instrument, TradingPositionMode mode) { lock (Gate) return rules.TryGetValue(instrument, out var r) ? new PositionProtectionCapabilities(true, true, true, mode == TradingPositionMode.Hedge, false, ReductionGuarantee.NativeReduceOnly, r.PriceTick, r.QuantityStep, new[] { ProtectionTriggerBasis.Last, ProtectionTriggerBasis.Mark }) : null; }
         /// <summary>
         /// Trading on an instrument needs truth, arming, no revocation, a clock not behind
         /// lastClock and a live market frame whose deadline is still ahead.
@@ -699,8 +699,8 @@ namespace Lynx.Trading.Execution
             if (o.Command.IsEntry) { p.Entry = (p.Quantity * p.Entry + exact * price) / (p.Quantity + exact); p.Quantity += exact; }
             else { var r2 = exact * (price - p.Entry) * (target.Side == PositionSide.Long ? 1 : -1); balance += r2; realized += r2; p.Quantity -= exact; if (p.Quantity == 0) p.Entry = 0; }
             // Lifecycle becomes Filled once Filled equals Quantity and PartiallyFilled otherwise,
-            // and each fill emits a Fill event.
-            o.Filled += exact; o.FillNotional += exact * price; o.Lifecycle = o.Filled == o.Quantity ? OrderLifecycle.Filled : OrderLifecycle.Partial; revision++; Event(o, b, ExecutionEventKind.Fill);
+            // and each fill emits a cumulative fill observation.
+            o.Filled += exact; o.FillNotional += exact * price; o.Lifecycle = o.Filled == o.Quantity ? OrderLifecycle.Filled : OrderLifecycle.Partial; revision++; Event(o, b, ExecutionEventKind.CumulativeFillObservation);
             // Protection requested on an entry attaches on its fills; Attach ignores a role that
             // is already active.
             if (o.Command.IsEntry && o.Command.Protection != null) { if (o.Command.Protection.StopLoss.HasValue) Attach(o, PositionProtectionRole.StopLoss, o.Command.Protection.StopLoss.Value); if (o.Command.Protection.TakeProfit.HasValue) Attach(o, PositionProtectionRole.TakeProfit, o.Command.Protection.TakeProfit.Value); }
@@ -856,7 +856,7 @@ namespace Lynx.Trading.Execution
         /// </summary>
         PositionProtectionEvidence ProtectionEvidence(Role role)
         {
-            var i = role.Intent; var target = role.Identity.Target; return new PositionProtectionEvidence(i.Id, target, Generation, revision, role.Identity.Role, settings.PositionMode, role.Identity.NativeOrderId, role.Removed ? 0 : positions[role.Identity.Target].Quantity, role.Removed ? (decimal?)null : role.Trigger, role.Basis, ReductionGuarantee.Unsupported, role.Removed, OrderEvidenceAuthority.AuthoritativeQuery, clock.UtcNow, clock.UtcNow, PositionProtectionCoverage.NativeWholePosition, target.Side == PositionSide.Long ? PositionSide.Short : PositionSide.Long, true, false, role.Filled, role.Removed, false, "BOTH");
+            var i = role.Intent; var target = role.Identity.Target; return new PositionProtectionEvidence(i.Id, target, Generation, revision, role.Identity.Role, settings.PositionMode, role.Identity.NativeOrderId, role.Removed ? 0 : positions[role.Identity.Target].Quantity, role.Removed ? (decimal?)null : role.Trigger, role.Basis, ReductionGuarantee.NativeReduceOnly, role.Removed, OrderEvidenceAuthority.AuthoritativeQuery, clock.UtcNow, clock.UtcNow, PositionProtectionCoverage.NativeWholePosition, target.Side == PositionSide.Long ? PositionSide.Short : PositionSide.Long, true, false, role.Filled, role.Removed, false, "BOTH");
         }
         /// <summary>
         /// IOC primitives report as market orders and everything else as limit; an execution policy
@@ -961,7 +961,7 @@ namespace Lynx.Trading.Execution
                             role.Filled,
                             role.Removed ? (decimal?)null : role.Trigger,
                             role.Basis,
-                            ReductionGuarantee.Unsupported,
+                            ReductionGuarantee.NativeReduceOnly,
                             role.Identity.Target.Side == PositionSide.Long ? PositionSide.Short : PositionSide.Long,
                             true,
                             false,
@@ -1003,7 +1003,7 @@ namespace Lynx.Trading.Execution
         /// Fill if anything filled, else Acknowledged; empty without truth or for another
         /// generation.
         /// </summary>
-        internal IReadOnlyList<ExecutionEvent> QueryOrder(OrderKey key, long generation) { lock (Gate) { if (!truth || generation != Generation || !orders.TryGetValue(key, out var o)) return Array.Empty<ExecutionEvent>(); var b = new Batch(); Event(o, b, o.Lifecycle == OrderLifecycle.Cancelled ? ExecutionEventKind.Cancelled : o.Filled > 0 ? ExecutionEventKind.Fill : ExecutionEventKind.Acknowledged, true); return b.Events.AsReadOnly(); } }
+        internal IReadOnlyList<ExecutionEvent> QueryOrder(OrderKey key, long generation) { lock (Gate) { if (!truth || generation != Generation || !orders.TryGetValue(key, out var o)) return Array.Empty<ExecutionEvent>(); var b = new Batch(); Event(o, b, o.Lifecycle == OrderLifecycle.Cancelled ? ExecutionEventKind.Cancelled : o.Filled > 0 ? ExecutionEventKind.CumulativeFillObservation : ExecutionEventKind.Acknowledged, true); return b.Events.AsReadOnly(); } }
         /// <summary>
         /// Finds the role created by this intent ID; roles attached from entry commands cannot be
         /// found this way.
