@@ -11,7 +11,7 @@ public sealed class UserFolders;
 public sealed class StoreTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("lynx-store-").FullName;
-    private readonly string? data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
     public void Dispose() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); Directory.Delete(root, true); }
 
