@@ -76,7 +76,7 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         internal Task task;
-        public bool isDone => task == null || task.IsCompleted;
+        internal bool isDone => task == null || task.IsCompleted;
     }
 }
 
