@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Lynx.Shared;
 using Lynx.Stubs;
@@ -16,9 +15,7 @@ public sealed class AccountServiceTests : IDisposable
 
     public AccountServiceTests()
     {
-        var port = new TcpListener(IPAddress.Loopback, 0);
-        port.Start(); int number = ((IPEndPoint)port.LocalEndpoint).Port; port.Stop();
-        backend = new LynxBackend(number, Path.Combine(root, "backend.log"));
+        backend = new LynxBackend(ProductServiceTests.FreePort(), Path.Combine(root, "backend.log"));
         backend.Start();
         store = new LocalStore(Path.Combine(root, "store"));
         store.Preferences.ApiUrl = backend.Url;

@@ -169,7 +169,7 @@ public sealed class ProductServiceTests : IDisposable
         Assert.Contains("product_launched", events);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
