@@ -63,7 +63,7 @@ namespace Lynx.TradingV2
         /// The LYNX_BYBIT_API_URL environment variable, when set, points both hosts at another
         /// address, such as a local stand-in of the exchange.
         /// </summary>
-        internal static string BaseUrl(string environment) => (Environment.GetEnvironmentVariable("LYNX_BYBIT_API_URL") ?? (environment == "testnet" ? "https://api-testnet.bybit.com" : "https://api.bybit.com")).TrimEnd('/');
+        internal static string BaseUrl(string environment) { string configured = Environment.GetEnvironmentVariable("LYNX_BYBIT_API_URL"); return (string.IsNullOrWhiteSpace(configured) ? (environment == "testnet" ? "https://api-testnet.bybit.com" : "https://api.bybit.com") : configured).TrimEnd('/'); }
 
         public A02CreateRequest(PreparedTerms terms, long timestamp, string apiKey, string signature)
 

@@ -5,9 +5,16 @@ using Xunit;
 namespace Lynx.Tests.TradingV2;
 
 /// <summary>
+/// LYNX_BYBIT_API_URL is process-wide, so these tests run apart from every other test class.
+/// </summary>
+[CollectionDefinition("A02 venue", DisableParallelization = true)]
+public class A02VenueCollection { }
+
+/// <summary>
 /// The A02 path as A02UnityController joins it: sources, store, authority, transport and executor
 /// for one account, against the local venue.
 /// </summary>
+[Collection("A02 venue")]
 public class A02VenueTests : IClassFixture<BybitVenue>
 {
     readonly BybitVenue venue;
