@@ -1,0 +1,90 @@
+using System.Diagnostics;
+using Lynx.Trading;
+using Lynx.Trading.Contracts;
+using Lynx.TradingAdapters.Bybit;
+using Lynx.TradingAdapters.Native;
+using Xunit;
+
+namespace Lynx.Tests.Adapters;
+
+/// <summary>Wall time and a monotonic counter, as the terminal's clock gives them.</summary>
+sealed class RealClock : IExecutionClock
+{
+    readonly Stopwatch watch = Stopwatch.StartNew();
+    public DateTimeOffset UtcNow => DateTimeOffset.UtcNow;
+    public long MonotonicMilliseconds => 1_000 + watch.ElapsedMilliseconds;
+}
+
+/// <summary>
+/// The Bybit owner as the terminal builds it (BybitPrivateClient.CreateNativeExecutionOwner): one
+/// warm service and one adapter on one signed transport, against the local venue.
+/// </summary>
+[Collection("Venue")]
+public sealed class BybitAdapterTests : IDisposable
+{
+    static readonly VenueKey Venue = new("BYBIT", ExchangeEnvironment.Mainnet);
+    static readonly InstrumentKey Btc = new(Venue, "LINEAR", BybitVenue.Symbol);
+    static readonly TradingContext Context = new(new ConnectionId(Venue, "main"), TradingMode.Real);
+    readonly BybitVenue venue = new();
+    readonly RealClock clock = new();
+    readonly HttpClient client;
+    readonly NativeQuotaScheduler scheduler;
+    readonly BybitWarmService warm;
+    readonly BybitContractAdapter adapter;
+
+    public BybitAdapterTests()
+    {
+        client = venue.Client();
+        scheduler = new NativeQuotaScheduler(clock);
+        var http = Transport(BybitVenue.Secret);
+        warm = new BybitWarmService(Context, 1, http, clock, scheduler, "uid-1", () => true, () => true, () => true);
+        adapter = Adapter(http);
+        warm.BindAdapter(adapter);
+    }
+
+    BybitNativeHttp Transport(string secret) => new(client, BybitNativeHttp.VenueOrigin(false), BybitVenue.Key, secret);
+    BybitContractAdapter Adapter(BybitNativeHttp http) => new(Context, 1, http, clock, scheduler, () => warm.VerifiedClock.Ready,
+        () => warm.VerifiedClock.Timestamp, warm.ObservedPositionMode, null, "uid-1");
+
+    static OrderKey Key(string id) => new(Context, Btc, id);
+    Task<DispatchReceipt> Send(ExecutionCommand command, string nativeTarget = null, BybitContractAdapter through = null) =>
+        (through ?? adapter).DispatchAsync(command, nativeTarget, () => ExecutionError.None, default);
+    ExecutionCommand Entry(string id, ExecutionPrimitive primitive, decimal quantity, decimal price) =>
+        new(Key(id), Key(id), 1, primitive, PositionSide.Long, quantity, price, clock.UtcNow.AddMinutes(1));
+
+    [Fact]
+    public async Task LimitEntryIsPlacedAmendedAndCancelledAtTheVenue()
+    {
+        await warm.RefreshAsync(Btc, default);
+        var placed = await Send(Entry("E1", ExecutionPrimitive.Limit, 0.5m, 90m));
+        Assert.Equal(ReceiptStatus.Accepted, placed.Status);
+        var order = Assert.Single(venue.Orders);
+        Assert.Equal(((string)order["orderId"], "90", "Buy", "GTC"), (placed.NativeOrderId, (string)order["price"], (string)order["side"], (string)order["timeInForce"]));
+        Assert.Equal(1000m - 0.5m * 90m / 10m, venue.Available);
+
+        var change = new LimitAmendment(Key("A1"), Key("E1"), Key("X1"), Key("R1"), placed.NativeOrderId, AmendRoute.NativeAtomic,
+            ExecutionOrderOrigin.TerminalCommand, ObservedOrderKind.Limit, ObservedOrderRole.Entry, 0.5m, 90m, 0m, 0.5m, 95m);
+        var amended = await Send(new ExecutionCommand(change.Id, Key("E1"), 1, ExecutionPrimitive.AmendLimit, PositionSide.Long, 0.5m, 95m,
+            clock.UtcNow.AddMinutes(1), basis: new PreparationBasis(10m, TradingPositionMode.OneWay, 0.001m, 0.1m, 1m), amend: change), placed.NativeOrderId);
+        Assert.Equal((ReceiptStatus.Accepted, placed.NativeOrderId, "95"), (amended.Status, amended.NativeOrderId, (string)order["price"]));
+
+        var cancelled = await Send(new ExecutionCommand(Key("C1"), Key("E1"), 1, ExecutionPrimitive.Cancel, PositionSide.Long, 0m, 0m, clock.UtcNow.AddMinutes(1)), placed.NativeOrderId);
+        Assert.Equal((ReceiptStatus.Accepted, "Cancelled", 1000m), (cancelled.Status, (string)order["orderStatus"], venue.Available));
+        var query = await adapter.QueryOrderAsync(Key("E1"), 1, default);
+        Assert.Contains(query, fact => fact.Kind == ExecutionEventKind.Cancelled);
+    }
+
+    [Fact]
+    public async Task VenueRejectionsBecomeRejectedReceiptsWithTheirReason()
+    {
+        await warm.RefreshAsync(Btc, default);
+        var poor = await Send(Entry("E1", ExecutionPrimitive.Limit, 99m, 200m));
+        Assert.Equal((ReceiptStatus.Rejected, ExecutionError.NativeRejected, "Bybit code 110007"), (poor.Status, poor.Error, poor.Reason));
+
+        var unsigned = await Send(Entry("E2", ExecutionPrimitive.Limit, 0.5m, 90m), through: Adapter(Transport("other-secret")));
+        Assert.Equal((ReceiptStatus.Rejected, ExecutionError.NativeRejected, "Bybit code 10004"), (unsigned.Status, unsigned.Error, unsigned.Reason));
+        Assert.Empty(venue.Orders);
+    }
+
+    public void Dispose() { warm.Dispose(); client.Dispose(); venue.Dispose(); }
+}
