@@ -168,7 +168,7 @@ namespace TickTerminalBench
                 // Published as a globally observed catalog for this venue and environment, valid
                 // from decimalStart to 1,800,000 ms (30 minutes) later.
                 publicDecimalRules.PublishBybit(JsonUtility.ToJson(full),
-                    new VenueKey("BYBIT", testnet ? ExchangeEnvironment.Demo : ExchangeEnvironment.Live),
+                    new VenueKey("BYBIT", testnet ? ExchangeEnvironment.Testnet : ExchangeEnvironment.Mainnet),
                     decimalStart, decimalStart + 1800000L, true);
                 ApplyCatalog(full, verified: true);
                 // On success the next refresh is 600 seconds away.
@@ -343,8 +343,8 @@ namespace TickTerminalBench
             // Never answer a request whose venue/product identity is unknown.
             if (decimalRulesDisposed || instrument.Venue.Exchange != "BYBIT" ||
                 instrument.Venue.Environment !=
-                    (environmentTestnet ? Lynx.Trading.ExchangeEnvironment.Demo
-                        : Lynx.Trading.ExchangeEnvironment.Live) ||
+                    (environmentTestnet ? Lynx.Trading.ExchangeEnvironment.Testnet
+                        : Lynx.Trading.ExchangeEnvironment.Mainnet) ||
                 instrument.MarketType != "LINEAR")
                 return false;
             return publicDecimalRules.TryGet(instrument, PublicInstrumentRulesCache.MonotonicMilliseconds, out rule);
@@ -451,7 +451,7 @@ namespace TickTerminalBench
                     CatalogItem matching = reply == null || reply.retCode != 0 || reply.result?.list == null ? null : Array.Find(reply.result.list, candidate => candidate != null && candidate.symbol == normalized);
                     if (generation != environmentGeneration) return false;
                     var environment = useTestnet
-                        ? Lynx.Trading.ExchangeEnvironment.Demo : Lynx.Trading.ExchangeEnvironment.Live;
+                        ? Lynx.Trading.ExchangeEnvironment.Testnet : Lynx.Trading.ExchangeEnvironment.Mainnet;
                     var venueKey = new Lynx.Trading.VenueKey("BYBIT", environment);
                     // Published scoped to this one instrument, not as a whole catalog, with the
                     // same 30-minute window as a full refresh.

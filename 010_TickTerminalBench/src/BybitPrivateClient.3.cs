@@ -516,7 +516,7 @@ namespace TickTerminalBench
             try
             {
                 VenueKey venue = new VenueKey("BYBIT", UseTestnet ? ExchangeEnvironment.Testnet : ExchangeEnvironment.Mainnet);
-                TradingContext context = new TradingContext(new ConnectionId(venue, AccountingAccountId), TradingMode.Live);
+                TradingContext context = new TradingContext(new ConnectionId(venue, AccountingAccountId), TradingMode.Real);
                 if (orderState.TryBindAccount(context)) return true;
                 Status = "Existing account state requires reconciliation before switching account.";
             }
@@ -569,7 +569,7 @@ namespace TickTerminalBench
                 new ConnectionObservation(IsConnected, privateWebSocket != null && privateWebSocket.IsConnected, TradingEnabled));
 
             SessionLease current = exchangeSessionObserver.Lease;
-            TradingContext context = new TradingContext(connection, TradingMode.Live);
+            TradingContext context = new TradingContext(connection, TradingMode.Real);
             // The execution adapter is registered only when the lease is current, this client owns
             // the live context, and no current registration exists for the same connection, so
             // repeated calls do not register twice.
@@ -628,7 +628,7 @@ namespace TickTerminalBench
         /// </summary>
         internal bool OwnsExecutionContext(TradingContext context, int generation)
         {
-            if (generation != connectionGeneration || context.Mode != TradingMode.Live) return false;
+            if (generation != connectionGeneration || context.Mode != TradingMode.Real) return false;
             VenueKey venue = new VenueKey("BYBIT", UseTestnet ? ExchangeEnvironment.Testnet : ExchangeEnvironment.Mainnet);
             if (!context.Connection.Venue.Equals(venue) || context.Connection.ProfileId != AccountingAccountId ||
                 !(orderState?.AccountContext.Equals(context) ?? false)) return false;

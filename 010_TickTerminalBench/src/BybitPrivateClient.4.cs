@@ -422,20 +422,20 @@ namespace TickTerminalBench
             // or when the command belongs to a different account context or connection generation.
             if (routedEntryBusy || pendingMutationRequests > 0 || accountReconciliationBusy
                 || !OwnsExecutionContext(command.Intent.Context, generation))
-                return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "Bybit account changed or is busy.");
+                return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "Bybit account changed or is busy.");
             string symbol;
             if (!CanTrade(command.Intent.Instrument.Symbol, out symbol) || symbol != command.Intent.Instrument.Symbol)
-                return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, Status);
+                return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, Status);
             // The target must match the instrument and exchange ID named by the command and carry
             // a non-empty exchange ID; any nonzero quantity, price, protection or leverage makes
             // the command invalid.
-            if (command.Kind != Lynx.Trading.TradingCommandKind.CancelReplace || target == null
+            if (command.Kind != Lynx.Trading.TradingCommandKind.MoveLimit || target == null
                 || !target.Instrument.Equals(command.Intent.Instrument)
                 || target.ExchangeId != command.ExchangeObjectId
                 || string.IsNullOrEmpty(target.ExchangeId) || command.Quantity != 0 || command.Price != 0
                 || command.StopLoss != 0 || command.TakeProfit != 0
                 || command.ExpectedLeverage != 0)
-                return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "Invalid explicit cancellation target or parameters.");
+                return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "Invalid explicit cancellation target or parameters.");
             string id = BybitExecutionAdapter.ClientId(command.Intent);
             bool reserved = false;
             Lynx.Trading.TradingIntentJournal journal = null;
@@ -466,17 +466,17 @@ namespace TickTerminalBench
                         "Reconcile cancellation on the original account.");
                 // Only a definite refusal closes the journal record as NotSent; any other reply
                 // leaves it open.
-                if (ParseEntryAcknowledgement(reply, target.ClientId) == Lynx.Trading.TradingCommandOutcome.NotSent)
+                if (ParseEntryAcknowledgement(reply, target.ClientId) == Lynx.Trading.TradingCommandOutcome.Rejected)
                 {
-                    journal.Complete(id, symbol, Lynx.Trading.TradingCommandOutcome.NotSent);
-                    return Reject(Lynx.Trading.TradingCommandOutcome.NotSent,
+                    journal.Complete(id, symbol, Lynx.Trading.TradingCommandOutcome.Rejected);
+                    return Reject(Lynx.Trading.TradingCommandOutcome.Rejected,
                         "Bybit refused the cancellation request.");
                 }
                 return Reject(Lynx.Trading.TradingCommandOutcome.Unknown,
                     "Cancellation sent; waiting for the target order's final state.");
             }
-            catch (TradingNotSentException) { if (reserved) journal.Complete(id, symbol, Lynx.Trading.TradingCommandOutcome.NotSent); return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "Cancellation was not sent."); }
-            catch (Exception) { return Reject(reserved ? Lynx.Trading.TradingCommandOutcome.Unknown : Lynx.Trading.TradingCommandOutcome.NotSent, reserved ? "Cancellation requires reconciliation; no automatic retry." : "Cancellation was not sent."); }
+            catch (TradingNotSentException) { if (reserved) journal.Complete(id, symbol, Lynx.Trading.TradingCommandOutcome.Rejected); return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "Cancellation was not sent."); }
+            catch (Exception) { return Reject(reserved ? Lynx.Trading.TradingCommandOutcome.Unknown : Lynx.Trading.TradingCommandOutcome.Rejected, reserved ? "Cancellation requires reconciliation; no automatic retry." : "Cancellation was not sent."); }
             finally { routedEntryBusy = false; nextAccountReconciliation = 0; }
         }
 
@@ -533,10 +533,10 @@ namespace TickTerminalBench
             cancellation.ThrowIfCancellationRequested();
             if (routedEntryBusy || pendingMutationRequests > 0 || accountReconciliationBusy
                 || !OwnsExecutionContext(command.Intent.Context, generation))
-                return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "Bybit account changed or is busy.");
+                return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "Bybit account changed or is busy.");
             string symbol;
             if (!CanTrade(command.Intent.Instrument.Symbol, out symbol) || symbol != command.Intent.Instrument.Symbol)
-                return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, Status);
+                return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, Status);
             // The target must be a known New limit order with nothing filled, a price above zero,
             // known reduce-only and protection fields, and a side matching the command; a Long
             // command needs Buy.
@@ -547,14 +547,14 @@ namespace TickTerminalBench
                 || !target.ReduceOnly.HasValue || !target.StopLoss.HasValue || !target.TakeProfit.HasValue
                 || target.Price <= 0 || !target.Price.HasValue
                 || target.Side != (command.Side == Lynx.Trading.PositionSide.Long ? "Buy" : "Sell"))
-                return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "A known unfilled limit order is required.");
+                return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "A known unfilled limit order is required.");
             if (command.StopLoss != 0 || command.TakeProfit != 0 || command.ExpectedLeverage != 0)
-                return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "MoveLimit does not change protection or leverage.");
+                return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "MoveLimit does not change protection or leverage.");
             // A quantity of 0 keeps the order's current size. The new quantity may shrink the
             // order but never exceed its current size.
             decimal quantity = command.Quantity == 0 ? target.Quantity : command.Quantity, price = command.Price;
             if (quantity <= 0 || quantity > target.Quantity || price <= 0 || !Representable(quantity) || !Representable(price))
-                return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "Invalid exact amendment quantity or price.");
+                return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "Invalid exact amendment quantity or price.");
             // Requires fresh rules and exact multiples of the step sizes. Example: with a tick of
             // 0.1, a price of 100.05 leaves a remainder of 0.05 and is refused; a quantity of
             // 0.015 with a step of 0.001 passes.
@@ -562,7 +562,7 @@ namespace TickTerminalBench
                 || !instrumentRules.TryGetRule(symbol, out var rule)
                 || quantity % (decimal)rule.QtyStep != 0 || price % (decimal)rule.TickSize != 0
                 || rule.MaxOrderQty <= 0 || quantity > (decimal)rule.MaxOrderQty)
-                return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "Fresh rules and exact instrument increments required.");
+                return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "Fresh rules and exact instrument increments required.");
             // Reduce-only orders skip the notional, licence and protection-crossing checks below.
             if (!target.ReduceOnly.Value)
             {
@@ -574,14 +574,14 @@ namespace TickTerminalBench
                     // and 2 at 110 (220) is refused.
                     notional = quantity * price;
                     if (notional > target.Quantity * target.Price.Value)
-                        return Reject(Lynx.Trading.TradingCommandOutcome.NotSent,
+                        return Reject(Lynx.Trading.TradingCommandOutcome.Rejected,
                             "Move would increase entry notional; supply a smaller exact quantity.");
                 }
                 catch (OverflowException)
-                { return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "Order notional overflow."); }
+                { return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "Order notional overflow."); }
                 if (!instrumentRules.ValidateOrder(symbol, (float)quantity, (float)price, false, out string why)
                     || !IsOrderNotionalLicensed((float)notional, out why))
-                    return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, why);
+                    return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, why);
                 bool buy = target.Side == "Buy";
                 // For a buy, the stop must stay below the new price and the take-profit above it;
                 // a sell needs the reverse. Example: a buy with its stop at 95 moved to 94 is
@@ -590,12 +590,12 @@ namespace TickTerminalBench
                     (buy ? target.StopLoss >= price : target.StopLoss <= price)
                     || target.TakeProfit.HasValue && target.TakeProfit > 0 &&
                        (buy ? target.TakeProfit <= price : target.TakeProfit >= price))
-                    return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "New price crosses existing protection.");
+                    return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "New price crosses existing protection.");
             }
             // Checked after validation, so a no-op move is refused without anything being recorded
             // or sent.
             if (price == target.Price && quantity == target.Quantity)
-                return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "Order already has these parameters.");
+                return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "Order already has these parameters.");
             string id = BybitExecutionAdapter.ClientId(command.Intent);
             bool reserved = false; Lynx.Trading.TradingIntentJournal journal = null;
             routedEntryBusy = true;
@@ -625,13 +625,13 @@ namespace TickTerminalBench
                     return Reject(Lynx.Trading.TradingCommandOutcome.Unknown, "Reconcile the original account.");
                 // As with cancellation, only a definite refusal closes the record as NotSent;
                 // every other reply leaves it unresolved.
-                if (ParseEntryAcknowledgement(reply, target.ClientId) == Lynx.Trading.TradingCommandOutcome.NotSent)
-                { journal.Complete(id, symbol, Lynx.Trading.TradingCommandOutcome.NotSent);
-                  return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "Bybit refused amendment."); }
+                if (ParseEntryAcknowledgement(reply, target.ClientId) == Lynx.Trading.TradingCommandOutcome.Rejected)
+                { journal.Complete(id, symbol, Lynx.Trading.TradingCommandOutcome.Rejected);
+                  return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "Bybit refused amendment."); }
                 return Reject(Lynx.Trading.TradingCommandOutcome.Unknown, "Move sent; waiting for exact order state.");
             }
-            catch (TradingNotSentException) { if (reserved) journal.Complete(id, symbol, Lynx.Trading.TradingCommandOutcome.NotSent); return Reject(Lynx.Trading.TradingCommandOutcome.NotSent, "Amendment was not sent."); }
-            catch (Exception) { return Reject(reserved ? Lynx.Trading.TradingCommandOutcome.Unknown : Lynx.Trading.TradingCommandOutcome.NotSent, reserved ? "Amendment requires reconciliation; no retry." : "Amendment was not sent."); }
+            catch (TradingNotSentException) { if (reserved) journal.Complete(id, symbol, Lynx.Trading.TradingCommandOutcome.Rejected); return Reject(Lynx.Trading.TradingCommandOutcome.Rejected, "Amendment was not sent."); }
+            catch (Exception) { return Reject(reserved ? Lynx.Trading.TradingCommandOutcome.Unknown : Lynx.Trading.TradingCommandOutcome.Rejected, reserved ? "Amendment requires reconciliation; no retry." : "Amendment was not sent."); }
             finally { routedEntryBusy = false; nextAccountReconciliation = 0; }
         }
     }

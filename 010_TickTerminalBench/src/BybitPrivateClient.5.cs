@@ -79,7 +79,7 @@ namespace TickTerminalBench
                 orderState.SetOrderProtection(parsed.ClientId, target, reduceOnly, closeOnTrigger);
                 // Succeeded only when the order is still open and shows the new terms; a terminal
                 // order is recorded as Rejected even if its terms match.
-                journal.Complete(pending.Key, pending.Value, amended && !terminal ? TradingCommandOutcome.Succeeded : TradingCommandOutcome.Rejected);
+                journal.Complete(pending.Key, pending.Value, amended && !terminal ? TradingCommandOutcome.Confirmed : TradingCommandOutcome.Rejected);
                 revised();
             }
         }
@@ -132,8 +132,8 @@ namespace TickTerminalBench
             // The symbol CanTrade resolves must equal the command's symbol exactly.
             if (!CanTrade(command.Intent.Instrument.Symbol, out string symbol) || symbol != command.Intent.Instrument.Symbol)
                 return Rejected(Status);
-            bool stop = command.Kind == TradingCommandKind.StopLoss;
-            if (!stop && command.Kind != TradingCommandKind.TakeProfit) return Rejected("Unsupported protection command.");
+            bool stop = command.Kind == TradingCommandKind.SetStopLoss;
+            if (!stop && command.Kind != TradingCommandKind.SetTakeProfit) return Rejected("Unsupported protection command.");
             // Exactly one level may be set, e.g. a StopLoss command needs TakeProfit, Quantity,
             // Price and ExpectedLeverage all zero.
             if (command.Quantity != 0m || command.Price != 0m || command.ExpectedLeverage != 0 || (stop ? command.TakeProfit : command.StopLoss) != 0m)
@@ -187,13 +187,13 @@ namespace TickTerminalBench
                 // An id already known to any other routed journal is refused before anything is
                 // reserved or sent.
                 if (HasPendingRoutedEntry || RoutedJournal().Contains(id) || CancellationJournal().Contains(id) || RecordedMove(id))
-                    return Outcome(TradingCommandOutcome.Submitting, "Resolve previous commands or use a new intent ID.");
+                    return Outcome(TradingCommandOutcome.Unknown, "Resolve previous commands or use a new intent ID.");
                 journal = ProtectionJournal();
                 cancellation.ThrowIfCancellationRequested();
                 // Records the id, symbol, target key and (price, position quantity) before the
                 // request, so a failure after sending still leaves a pending record to reconcile.
                 if (!journal.TryReserve(id, symbol, key, (price, position.Quantity)))
-                    return Outcome(TradingCommandOutcome.Submitting, "Protection intent already recorded; no request sent.");
+                    return Outcome(TradingCommandOutcome.Unknown, "Protection intent already recorded; no request sent.");
                 reserved = true;
                 // Full-position protection, triggered by last price, that executes as a market
                 // order.
@@ -204,15 +204,15 @@ namespace TickTerminalBench
                 // If the account or generation changed during the await, the reply is not
                 // interpreted and the journal entry stays pending.
                 if (!OwnsExecutionContext(command.Intent.Context, generation))
-                    return Outcome(TradingCommandOutcome.Submitting, "Reconcile protection on the original account.");
+                    return Outcome(TradingCommandOutcome.Unknown, "Reconcile protection on the original account.");
                 TradingCommandOutcome ret = ParseEntryAcknowledgement(response, "");
                 // Only an explicit rejection completes the entry; every other acknowledgement
                 // waits for snapshot confirmation.
                 if (ret == TradingCommandOutcome.Rejected) { journal.Complete(id, symbol, TradingCommandOutcome.Rejected); return Rejected("Bybit refused protection change."); }
-                return Outcome(TradingCommandOutcome.Submitting, "Protection sent; waiting for position and protective order confirmation.");
+                return Outcome(TradingCommandOutcome.Unknown, "Protection sent; waiting for position and protective order confirmation.");
             }
             catch (TradingNotSentException) { if (reserved) journal.Complete(id, symbol, TradingCommandOutcome.Rejected); return Rejected("Protection request was not sent."); }
-            catch (Exception) { return Outcome(reserved ? TradingCommandOutcome.Submitting : TradingCommandOutcome.Rejected, reserved ? "Protection requires reconciliation; no automatic retry." : "Protection request was not sent."); }
+            catch (Exception) { return Outcome(reserved ? TradingCommandOutcome.Unknown : TradingCommandOutcome.Rejected, reserved ? "Protection requires reconciliation; no automatic retry." : "Protection request was not sent."); }
             finally { routedEntryBusy = false; nextAccountReconciliation = 0d; }
         }
 
@@ -248,7 +248,7 @@ namespace TickTerminalBench
                     snapshot.Orders.Any(o => o.Instrument.Equals(instrument) && o.Side == (side == PositionSide.Long ? "Sell" : "Buy") && o.NativeStatus == "Untriggered" && o.OrderType == "Market" &&
                         o.ReduceOnly == true && o.TriggerBy == "LastPrice" && o.Quantity == position.Quantity && o.FilledQuantity == 0m &&
                         o.StopOrderType == (parts[0] == "SL" ? "StopLoss" : "TakeProfit") && o.TriggerPrice == terms.Value.Price))
-                    journal.Complete(pending.Key, pending.Value, TradingCommandOutcome.Succeeded);
+                    journal.Complete(pending.Key, pending.Value, TradingCommandOutcome.Confirmed);
             }
         }
 

@@ -302,7 +302,7 @@ namespace TickTerminalBench
         {
             if (exchangeRoot == null) return;
             SessionLease x = ObservedExchangeSession;
-            if (x.IsValid) exchangeRoot.Accounts.Invalidate(x, new TradingContext(x.Connection, TradingMode.Live));
+            if (x.IsValid) exchangeRoot.Accounts.Invalidate(x, new TradingContext(x.Connection, TradingMode.Real));
             if (restAccountValid) { restAccountValid = false; nextAccountReconciliation = 0; }
         }
         /// <summary>
@@ -350,7 +350,7 @@ namespace TickTerminalBench
                 return false;
             SessionLease lease = ObservedExchangeSession;
             if (!exchangeRoot.Registry.IsCurrent(lease)) return false;
-            var context = new TradingContext(lease.Connection, TradingMode.Live);
+            var context = new TradingContext(lease.Connection, TradingMode.Real);
             int generation = connectionGeneration;
             int stream = AccountStreamGeneration;
             long revision = orderState.AccountRevision;
@@ -422,7 +422,7 @@ namespace TickTerminalBench
                         // Any status other than Rejected, including Cancelled, completes the
                         // intent as Accepted, because the exchange did receive the order.
                         journal.Complete(pending.Key, pending.Value, exchangeStatus == "Rejected"
-                            ? TradingCommandOutcome.Rejected : TradingCommandOutcome.Accepted);
+                            ? TradingCommandOutcome.Rejected : TradingCommandOutcome.Confirmed);
                         // The local update bumps AccountRevision itself, so the revision is
                         // re-captured; without this the next Assert would throw on this pass's own
                         // write.
@@ -467,7 +467,7 @@ namespace TickTerminalBench
                         // A terminal cancel completes as Accepted; an order that ended Filled or
                         // Rejected means the cancel did not take effect, so it completes as
                         // Rejected.
-                        journal.Complete(pending.Key, pending.Value, terminalCancel ? TradingCommandOutcome.Accepted : TradingCommandOutcome.Rejected);
+                        journal.Complete(pending.Key, pending.Value, terminalCancel ? TradingCommandOutcome.Confirmed : TradingCommandOutcome.Rejected);
                         revision = orderState.AccountRevision;
                     }
                 }

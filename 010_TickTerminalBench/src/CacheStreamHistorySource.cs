@@ -315,7 +315,7 @@ namespace TickTerminalBench
         /// </summary>
         private static bool IsCollectionInstrument(CatalogInstrument item)
         {
-            return item != null && item.Key.IsValid && item.exchange == item.Key.Venue.Exchange && item.environment == (int)ExchangeEnvironment.Main && item.market == "LINEAR";
+            return item != null && item.Key.IsValid && item.exchange == item.Key.Venue.Exchange && item.environment == (int)ExchangeEnvironment.Mainnet && item.market == "LINEAR";
         }
         /// <summary>
         /// Hyphens are stripped before the symbols are compared, so "BTC-USDT" is excluded just as
@@ -776,7 +776,7 @@ namespace TickTerminalBench
                         string id = ArchiveIdentity(currentStore, row.id); MarketTradeEnvelope item; string reason;
                         // The chart id is used for both id arguments. The receive time must also
                         // be a plain digit string, or Millis throws.
-                        if (!MarketTradeEnvelope.TryCreate(scope.Instrument, id, id, exchange, Millis(row.receiveMs), row.price, row.size, row.side=="B"?TradeSide.Buy:TradeSide.Sell, MarketDataOrigin.RestBackfill, scope.ChartSessionId, scope.FeedGeneration, 0, out item, out reason))
+                        if (!MarketTradeEnvelope.TryCreate(scope.Instrument, id, id, exchange, Millis(row.receiveMs), row.price, row.size, row.side=="B"?TradeSide.Buy:TradeSide.Sell, MarketDataOrigin.ProgressiveHistory, scope.ChartSessionId, scope.FeedGeneration, 0, out item, out reason))
                             throw new FormatException("Invalid archive trade.");
                         // A duplicate id is dropped without a callback, and Rows counts only
                         // trades that were added.
@@ -823,7 +823,7 @@ namespace TickTerminalBench
             // other code throws rather than guessing a side.
             if (row.Side != 66 && row.Side != 83) throw new FormatException("Unknown durable trade side.");
             string id = ArchiveIdentity(storeId, row.Id); MarketTradeEnvelope item; string reason;
-            if (!MarketTradeEnvelope.TryCreate(scope.Instrument, id, id, row.ExchangeTimeMs, receivedMs, row.Price, row.Size, row.Side == 66 ? TradeSide.Buy : TradeSide.Sell, live ? MarketDataOrigin.LiveFeed : MarketDataOrigin.RestBackfill, scope.ChartSessionId, scope.FeedGeneration, 0, out item, out reason)) throw new FormatException("Invalid durable trade.");
+            if (!MarketTradeEnvelope.TryCreate(scope.Instrument, id, id, row.ExchangeTimeMs, receivedMs, row.Price, row.Size, row.Side == 66 ? TradeSide.Buy : TradeSide.Sell, live ? MarketDataOrigin.Live : MarketDataOrigin.ProgressiveHistory, scope.ChartSessionId, scope.FeedGeneration, 0, out item, out reason)) throw new FormatException("Invalid durable trade.");
             return item;
         }
 
@@ -848,9 +848,9 @@ namespace TickTerminalBench
             using(var client = new CacheStreamClient(new CacheStreamSession(8192,256,2097152),true))
             {
                 timeout.CancelAfter(10000);
-                // tradesOnly is false and the history limit is 8192. Any failure to connect
+                // durable ids are not required and at most 8192 rows are asked for. Any failure to connect
                 // surfaces here before polling starts.
-                await client.ConnectAsync(endpoint, scope.Instrument, false, timeout.Token, historyLimit:8192,tradesOnly:false);
+                await client.ConnectAsync(endpoint, scope.Instrument, false, timeout.Token, maxRows:8192,requireDurableIds:false);
                 for(;;)
                 {
                     timeout.Token.ThrowIfCancellationRequested();
@@ -883,7 +883,7 @@ namespace TickTerminalBench
                 CacheTrade row=view.Rows[i]; if(row.Side!=66 && row.Side!=83) throw new FormatException("Unknown trade side cannot enter chart history.");
                 // Archive store cursors/ordering are intentionally not forwarded as chart identity.
                 string id="cache-"+row.Id; MarketTradeEnvelope item; string reason;
-                if(!MarketTradeEnvelope.TryCreate(scope.Instrument,id,id,row.ExchangeTimeMs,receivedMs,row.Price,row.Size,row.Side==66?TradeSide.Buy:TradeSide.Sell,MarketDataOrigin.RestBackfill,scope.ChartSessionId,scope.FeedGeneration,0,out item,out reason))
+                if(!MarketTradeEnvelope.TryCreate(scope.Instrument,id,id,row.ExchangeTimeMs,receivedMs,row.Price,row.Size,row.Side==66?TradeSide.Buy:TradeSide.Sell,MarketDataOrigin.ProgressiveHistory,scope.ChartSessionId,scope.FeedGeneration,0,out item,out reason))
                     throw new FormatException("Invalid cache history trade.");
                 rows[i]=item;
             }

@@ -68,7 +68,7 @@ namespace TickTerminalBench
             CanonicalIngestResult result = store.Ingest(envelope);
             // Only conflict and invalid outcomes touch the counters and the reason; every other
             // outcome leaves them as they were.
-            if (result.Outcome == CanonicalIngestOutcome.ConflictQuarantined) { Interlocked.Increment(ref conflicts); lastRejectReason = result.Reason; }
+            if (result.Outcome == CanonicalIngestOutcome.RejectedConflict) { Interlocked.Increment(ref conflicts); lastRejectReason = result.Reason; }
             else if (result.Outcome == CanonicalIngestOutcome.RejectedInvalid) { Interlocked.Increment(ref rejected); lastRejectReason = result.Reason; }
             return result.Outcome;
         }

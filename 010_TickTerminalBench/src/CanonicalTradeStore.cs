@@ -129,7 +129,7 @@ namespace TickTerminalBench
             }
             // Price and size are narrowed to float here. IngestCore does not read the origin name
             // passed last and rebuilds the event with the mapped source's name instead.
-            return IngestCore(new MarketTradeEvent(trade.Symbol, trade.EventTimeMs, (float)trade.Price, (float)trade.Size, trade.Side == TradeSide.Buyer, trade.ExchangeTradeId, trade.Origin.ToString()), source, true);
+            return IngestCore(new MarketTradeEvent(trade.Symbol, trade.EventTimeMs, (float)trade.Price, (float)trade.Size, trade.Side == TradeSide.Buy, trade.ExchangeTradeId, trade.Origin.ToString()), source, true);
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace TickTerminalBench
                 trade.EventTimeMs,
                 (float)trade.Price,
                 (float)trade.Size,
-                trade.Side == TradeSide.Buyer,
+                trade.Side == TradeSide.Buy,
                 trade.ExchangeTradeId,
                 trade.Origin.ToString()),
                 source, false).Outcome;
@@ -219,9 +219,9 @@ namespace TickTerminalBench
         {
             switch (origin)
             {
-                case MarketDataOrigin.LiveStream: source = CanonicalTradeSource.Live; return true;
-                case MarketDataOrigin.LocalRepair: source = CanonicalTradeSource.LocalRepair; return true;
-                case MarketDataOrigin.RemoteRepair: source = CanonicalTradeSource.RemoteRepair; return true;
+                case MarketDataOrigin.Live: source = CanonicalTradeSource.Live; return true;
+                case MarketDataOrigin.LocalCache: source = CanonicalTradeSource.LocalRepair; return true;
+                case MarketDataOrigin.RemoteCache: source = CanonicalTradeSource.RemoteRepair; return true;
                 case MarketDataOrigin.ProgressiveHistory: source = CanonicalTradeSource.ProgressiveHistory; return true;
                 case MarketDataOrigin.InactiveHotSync: source = CanonicalTradeSource.InactiveHotSync; return true;
                 case MarketDataOrigin.HotPrefetch: source = CanonicalTradeSource.HotPrefetch; return true;

@@ -36,19 +36,19 @@ namespace TickTerminalBench
             orders = snapshotOrders.Where(o => !o.Terminal &&
                                               o.Target.Context.Equals(context) &&
                                               o.Generation == generation &&
-                                              o.OrderKind == ObservedOrderKind.Entry &&
-                                              (o.Role == ObservedOrderRole.Standard ||
-                                               o.Role == ObservedOrderRole.MarketChase))
+                                              o.OrderKind == ObservedOrderKind.Limit &&
+                                              (o.Role == ObservedOrderRole.Entry ||
+                                               o.Role == ObservedOrderRole.Entry))
                                 .ToArray();
             // Only current market-chase strategies are stopped, and only those that hold no active
             // position and are not in an unknown-outcome or faulted phase.
             chases = snapshotStrategies.Where(s =>
                                 s.IsCurrent &&
                                 s.Target.Context.Equals(context) &&
-                                s.Record.Registration.Settings.Kind == StrategyKind.MarketChase &&
+                                s.Record.Registration.Settings.Kind == StrategyKind.Chase &&
                                 s.Record.ActivePosition is null &&
-                                s.Phase != StrategyPhase.UnknownOutcome &&
-                                s.Phase != StrategyPhase.Faulted)
+                                s.Phase != StrategyPhase.Unknown &&
+                                s.Phase != StrategyPhase.ReviewRequired)
                             .ToArray();
         }
 
@@ -60,8 +60,8 @@ namespace TickTerminalBench
             ExecutionApplicationView view,
             OrderKey target) => view.Commands.Any(c =>
                     c.Command.Target.Equals(target) &&
-                    (c.CancelStatus == CancelProjectionStatus.Issued ||
-                     c.CancelStatus == CancelProjectionStatus.Confirmed ||
+                    (c.CancelStatus == CancelProjectionStatus.Requested ||
+                     c.CancelStatus == CancelProjectionStatus.TerminalObserved ||
                      c.CancelStatus == CancelProjectionStatus.Unknown));
 
         internal async Task ExecuteAsync(

@@ -48,15 +48,15 @@ namespace TickTerminalBench
             Context=context;Instrument=instrument;Generation=generation;
             // Only non-terminal ReduceEntry orders are captured; an order already terminal has
             // nothing left to settle.
-            Entries=view.Orders.Where(order=>order.Target.Context.Equals(context) && order.Target.Instrument.Equals(instrument) && order.Generation==generation && order.Role==ObservedOrderRole.ReduceEntry && !order.Terminal).ToArray();
+            Entries=view.Orders.Where(order=>order.Target.Context.Equals(context) && order.Target.Instrument.Equals(instrument) && order.Generation==generation && order.Role==ObservedOrderRole.Entry && !order.Terminal).ToArray();
             // Chases that are blocked, completed or already holding an active position are left
             // out.
-            Chases=strategies.Where(strategy=>strategy.IsCurrent && strategy.Target.Context.Equals(context) && strategy.Target.Instrument.Equals(instrument) && strategy.Record.Registration.Settings.Kind==StrategyKind.FullCloseChase && strategy.Record.ActivePosition==null && strategy.Phase!=StrategyPhase.Blocked && strategy.Phase!=StrategyPhase.Completed).ToArray();
+            Chases=strategies.Where(strategy=>strategy.IsCurrent && strategy.Target.Context.Equals(context) && strategy.Target.Instrument.Equals(instrument) && strategy.Record.Registration.Settings.Kind==StrategyKind.Chase && strategy.Record.ActivePosition==null && strategy.Phase!=StrategyPhase.ReviewRequired && strategy.Phase!=StrategyPhase.Completed).ToArray();
             // Reads Entries, so it must run after Entries is assigned.
             amendments=view.Commands.Where(operation=>operation.Command.Amend!=null && Entries.Any(order=>order.Target.Equals(operation.Command.Amend.OriginalTarget)) && operation.AmendStatus!=TradingAmendStatus.Unavailable && operation.AmendStatus!=TradingAmendStatus.Missing && operation.AmendStatus!=TradingAmendStatus.Conflicted).Select(operation=>operation.Command.Id).ToArray();
             // Only the two cancel-replace routes produce a replacement order, and Distinct
             // collapses several amendments that name the same replacement.
-            replacementInitialFills=view.Commands.Where(operation=>amendments.Contains(operation.Command.Id) && (operation.Command.Amend.Route==AmendRoute.CancelReplace || operation.Command.Amend.Route==AmendRoute.CancelOnlyReplace))
+            replacementInitialFills=view.Commands.Where(operation=>amendments.Contains(operation.Command.Id) && (operation.Command.Amend.Route==AmendRoute.CancelReplace || operation.Command.Amend.Route==AmendRoute.CancelReplace))
                 .Select(operation=>operation.Command.Amend.ReplacementOrderId).Distinct().Where(id=>!Entries.Any(entry=>entry.Target.Equals(id)))
                 .ToDictionary(id=>id,id=>view.Orders.FirstOrDefault(order=>order.Target.Equals(id))?.Filled??0m);
         }
@@ -65,7 +65,7 @@ namespace TickTerminalBench
             var context=view.Context;
             // A different context, a new generation or a view that is not Ready keeps the barrier
             // closed.
-            if(!context.Equals(Context) || view.Generation!=Generation || view.Lifecycle!=ExecutionApplicationLifecycle.Ready) return false;
+            if(!context.Equals(Context) || view.Generation!=Generation || view.Lifecycle!=ExecutionApplicationLifecycle.Active) return false;
             foreach(var id in amendments)
             {
                 var operation=view.Commands.FirstOrDefault(item=>item.Command.Id.Equals(id));
@@ -73,7 +73,7 @@ namespace TickTerminalBench
                 // absent from the view counts as unsettled.
                 if(operation==null || (operation.AmendStatus!=TradingAmendStatus.Settled && operation.AmendStatus!=TradingAmendStatus.Missing && operation.AmendStatus!=TradingAmendStatus.Conflicted))return false;
                 // A settled cancel-replace also requires its replacement order to be settled.
-                if(operation.AmendStatus==TradingAmendStatus.Settled && (operation.Command.Amend.Route==AmendRoute.CancelReplace || operation.Command.Amend.Route==AmendRoute.CancelOnlyReplace)
+                if(operation.AmendStatus==TradingAmendStatus.Settled && (operation.Command.Amend.Route==AmendRoute.CancelReplace || operation.Command.Amend.Route==AmendRoute.CancelReplace)
                     && !SettledOrder(view.Orders.FirstOrDefault(order=>order.Target.Equals(operation.Command.Amend.ReplacementOrderId))))return false;
             }
             foreach(var captured in Entries)
@@ -88,8 +88,8 @@ namespace TickTerminalBench
                 var actual=strategies.FirstOrDefault(strategy=>strategy.StrategyId==captured.StrategyId && strategy.Target.Equals(captured.Target));
                 // A chase passes once it holds an active position, or ends Blocked or Completed,
                 // with no pending command. A failed, deliberating or non-current chase blocks.
-                if(actual==null || !actual.IsCurrent || actual.Phase==StrategyPhase.Failed || actual.Phase==StrategyPhase.Deliberation
-                    || actual.Record.PendingCommandId!=null || actual.Record.ActivePosition==null && actual.Phase!=StrategyPhase.Blocked && actual.Phase!=StrategyPhase.Completed)return false;
+                if(actual==null || !actual.IsCurrent || actual.Phase==StrategyPhase.Stopped || actual.Phase==StrategyPhase.AwaitingPrimitiveEvidence
+                    || actual.Record.PendingCommandId!=null || actual.Record.ActivePosition==null && actual.Phase!=StrategyPhase.ReviewRequired && actual.Phase!=StrategyPhase.Completed)return false;
             }
             return true;
         }
@@ -98,13 +98,13 @@ namespace TickTerminalBench
             // The order must be in this generation, need no recovery and be terminal. A filled
             // order needs a final cumulative quantity; a canceled one needs a known quantity equal
             // to its fill, so known 4 with filled 4 passes and filled 3 fails.
-            return actual!=null && actual.Generation==Generation && !actual.RecoveryRequired && actual.Terminal && (actual.Lifecycle!=OrderLifecycle.Filled || actual.FinalCumulativeQuantity) && (actual.Lifecycle!=OrderLifecycle.Canceled || actual.KnownQuantity.HasValue && actual.Filled==actual.KnownQuantity.Value);
+            return actual!=null && actual.Generation==Generation && !actual.RecoveryRequired && actual.Terminal && (actual.Lifecycle!=OrderLifecycle.Filled || actual.FinalCumulativeQuantity) && (actual.Lifecycle!=OrderLifecycle.Cancelled || actual.KnownQuantity.HasValue && actual.Filled==actual.KnownQuantity.Value);
         }
         internal ContractCancelBatch CapturedCancellation()
         {
             // Only entries of kind Entry are handed over for cancellation, together with every
             // captured chase.
-            return new ContractCancelBatch(Context,Generation,Entries.Where(order=>order.OrderKind==ObservedOrderKind.Entry),Chases);
+            return new ContractCancelBatch(Context,Generation,Entries.Where(order=>order.OrderKind==ObservedOrderKind.Limit),Chases);
         }
         internal bool TryEntryFillDelta(ExecutionApplicationView view,PositionSide side,out decimal delta)
         {
@@ -139,7 +139,7 @@ namespace TickTerminalBench
         {
             // An empty binding, a target outside this scope, or a current view of another
             // generation or not Ready admits no proof.
-            if(string.IsNullOrEmpty(binding) || !target.Context.Equals(Context) || !target.Instrument.Equals(Instrument) || !current.Context.Equals(Context) || current.Generation!=Generation || current.Lifecycle!=ExecutionApplicationLifecycle.Ready)return false;
+            if(string.IsNullOrEmpty(binding) || !target.Context.Equals(Context) || !target.Instrument.Equals(Instrument) || !current.Context.Equals(Context) || current.Generation!=Generation || current.Lifecycle!=ExecutionApplicationLifecycle.Active)return false;
             foreach(var proof in proofs??Array.Empty<NativeDealEvidence>())
             {
                 var capture=proof.Capture;
@@ -168,7 +168,7 @@ namespace TickTerminalBench
                         // ReduceEntry on the target side; a close must be a reducing order tied to
                         // this generation, target and mode.
                         if(row==null || row.Generation!=Generation || row.NativeOrderId!=order.NativeOrderId || !row.Target.Context.Equals(Context) || !row.Target.Instrument.Equals(Instrument) || row.Filled!=order.ExpectedExecutedQuantity || row.RecoveryRequired || !row.IdentityVerified || !row.TermsConfirmed
-                            || (entry?row.Role!=ObservedOrderRole.ReduceEntry || row.Side!=target.Side:!row.IsReducing || row.Reduction==null || row.Reduction.Generation!=Generation || !row.Reduction.Target.Equals(target) || row.Reduction.PositionMode!=mode))
+                            || (entry?row.Role!=ObservedOrderRole.Entry || row.Side!=target.Side:!row.IsReducing || row.Reduction==null || row.Reduction.Generation!=Generation || !row.Reduction.Target.Equals(target) || row.Reduction.PositionMode!=mode))
                         {isolated=false;break;}
                     }
                 }
@@ -197,11 +197,11 @@ namespace TickTerminalBench
         {
             // A missing or non-current strategy is never stepped.
             if (view==null || !view.IsCurrent || view.Phase==StrategyPhase.Completed
-                || view.Phase==StrategyPhase.Failed || view.Phase==StrategyPhase.Blocked) return false;
-            return view.Phase!=StrategyPhase.Deliberation
-                || (view.Record.Registration.Settings.Kind==StrategyKind.FullCloseChase
+                || view.Phase==StrategyPhase.Stopped || view.Phase==StrategyPhase.ReviewRequired) return false;
+            return view.Phase!=StrategyPhase.AwaitingPrimitiveEvidence
+                || (view.Record.Registration.Settings.Kind==StrategyKind.Chase
                     && view.Record.ActivePosition==null
-                    && view.Record.Action==StrategyAction.ShouldEnter);
+                    && view.Record.Action==StrategyAction.Entry);
         }
         internal static async System.Threading.Tasks.Task RunAsync(
             StrategyView captured,

@@ -94,7 +94,7 @@ namespace TickTerminalBench
                     // OrderCommandTrace.CurrentProfile is set; a later stage with no registered
                     // key leaves profile null and is only buffered.
                     if (!profiles.TryGetValue(key, out profile)
-                        && stage == ExecutionTraceStage.IntentCaptured
+                        && stage == ExecutionTraceStage.Input
                         && OrderCommandTrace.CurrentProfile != null)
                     {
                         profile = OrderCommandTrace.CurrentProfile;
@@ -113,19 +113,19 @@ namespace TickTerminalBench
                     profile.Bind(OrderCommandTrace.Scope(commandId.Context,generation));
                     switch(stage)
                     {
-                        case ExecutionTraceStage.IntentCaptured:profile.Point("S01","native_intent_captured");break;
-                        case ExecutionTraceStage.PlanPrepared:profile.Point("S03","native_plan_prepared");break;
-                        case ExecutionTraceStage.JournalDurable:profile.Point("S04","native_intent_durable");break;
-                        case ExecutionTraceStage.TransportDispatch:profile.Begin("S06");break;
+                        case ExecutionTraceStage.Input:profile.Point("S01","native_intent_captured");break;
+                        case ExecutionTraceStage.Plan:profile.Point("S03","native_plan_prepared");break;
+                        case ExecutionTraceStage.Journal:profile.Point("S04","native_intent_durable");break;
+                        case ExecutionTraceStage.Dispatch:profile.Begin("S06");break;
                         // TransportDispatched closes the S06 span opened by TransportDispatch and
                         // opens S07, which AckProcessed then closes, so the two spans meet without
                         // a gap.
-                        case ExecutionTraceStage.TransportDispatched:profile.End("S06","native_transport_dispatched");profile.Begin("S07");break;
-                        case ExecutionTraceStage.AckProcessed:profile.End("S07","native_ack");break;
+                        case ExecutionTraceStage.TransportSend:profile.End("S06","native_transport_dispatched");profile.Begin("S07");break;
+                        case ExecutionTraceStage.Ack:profile.End("S07","native_ack");break;
                         // OriginalApplied and OriginalReconciled both report a point under S08 and
                         // differ only in their label.
-                        case ExecutionTraceStage.OriginalApplied:profile.Point("S08","original_native_event_applied");break;
-                        case ExecutionTraceStage.OriginalReconciled:profile.Point("S08","original_native_reconciled");break;
+                        case ExecutionTraceStage.EventApplied:profile.Point("S08","original_native_event_applied");break;
+                        case ExecutionTraceStage.Reconcile:profile.Point("S08","original_native_reconciled");break;
                     }
                 }
                 // Persistence runs only after SetPersistentPath has been given a non-null path; a
@@ -251,15 +251,15 @@ namespace TickTerminalBench
                     var value=Duration(group,from,to);
                     json.Append(value==null?"null":value.Value.ToString(CultureInfo.InvariantCulture));
                 }
-                Metric("input_to_plan_ms",ExecutionTraceStage.IntentCaptured,ExecutionTraceStage.PlanPrepared);
-                Metric("plan_to_journal_ms",ExecutionTraceStage.PlanPrepared,ExecutionTraceStage.JournalDurable);
-                Metric("journal_to_dispatch_ms",ExecutionTraceStage.JournalDurable,ExecutionTraceStage.TransportDispatch);
-                Metric("dispatch_to_transport_ms",ExecutionTraceStage.TransportDispatch,ExecutionTraceStage.TransportDispatched);
-                Metric("transport_to_ack_ms",ExecutionTraceStage.TransportDispatched,ExecutionTraceStage.AckProcessed);
-                Metric("ack_to_apply_ms",ExecutionTraceStage.AckProcessed,ExecutionTraceStage.OriginalApplied);
+                Metric("input_to_plan_ms",ExecutionTraceStage.Input,ExecutionTraceStage.Plan);
+                Metric("plan_to_journal_ms",ExecutionTraceStage.Plan,ExecutionTraceStage.Journal);
+                Metric("journal_to_dispatch_ms",ExecutionTraceStage.Journal,ExecutionTraceStage.Dispatch);
+                Metric("dispatch_to_transport_ms",ExecutionTraceStage.Dispatch,ExecutionTraceStage.TransportSend);
+                Metric("transport_to_ack_ms",ExecutionTraceStage.TransportSend,ExecutionTraceStage.Ack);
+                Metric("ack_to_apply_ms",ExecutionTraceStage.Ack,ExecutionTraceStage.EventApplied);
                 // This metric spans the whole path from intent capture to reconciliation, so it
                 // does not equal the sum of the stage metrics above it.
-                Metric("input_to_reconcile_ms",ExecutionTraceStage.IntentCaptured,ExecutionTraceStage.OriginalReconciled);
+                Metric("input_to_reconcile_ms",ExecutionTraceStage.Input,ExecutionTraceStage.Reconcile);
                 json.Append('}');
             }
             return json.Append("]}").ToString();

@@ -83,8 +83,8 @@ namespace TickTerminalBench
             switch (CanonicalTradeSourceClassifier.FromApplySource(applySource))
             {
                 case CanonicalTradeSource.Live: origin = MarketDataOrigin.Live; return true;
-                case CanonicalTradeSource.LocalRepair: origin = MarketDataOrigin.LocalRepair; return true;
-                case CanonicalTradeSource.RemoteRepair: origin = MarketDataOrigin.RemoteRepair; return true;
+                case CanonicalTradeSource.LocalRepair: origin = MarketDataOrigin.LocalCache; return true;
+                case CanonicalTradeSource.RemoteRepair: origin = MarketDataOrigin.RemoteCache; return true;
                 case CanonicalTradeSource.ProgressiveHistory: origin = MarketDataOrigin.ProgressiveHistory; return true;
                 case CanonicalTradeSource.InactiveHotSync: origin = MarketDataOrigin.InactiveHotSync; return true;
                 case CanonicalTradeSource.HotPrefetch: origin = MarketDataOrigin.HotPrefetch; return true;

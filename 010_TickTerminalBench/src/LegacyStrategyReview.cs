@@ -112,7 +112,7 @@ namespace TickTerminalBench
                 {
                     // The environment becomes the text of a boolean so it can be compared with the
                     // saved Demo value.
-                    string version = Text(root, "Version"); string environment = source.Context.Connection.Venue.Environment == Lynx.Trading.ExchangeEnvironment.Demo ? "true" : "false";
+                    string version = Text(root, "Version"); string environment = source.Context.Connection.Venue.Environment == Lynx.Trading.ExchangeEnvironment.Testnet ? "true" : "false";
                     // Both fields are required. Version must be a number equal to 1 or 2, Demo
                     // must be a boolean that matches the current environment, and Account must
                     // match the source.

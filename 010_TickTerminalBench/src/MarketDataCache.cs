@@ -118,7 +118,7 @@ namespace TickTerminalBench
         public void RecordTrade(MarketTradeEnvelope trade)
         {
             if (!trade.IsValid) throw new ArgumentException("Invalid cached trade.");
-            RecordTrade(InstrumentStorageKey(trade.Instrument), trade.EventTimeMs, (float)trade.Price, (float)trade.Size, trade.Side == TradeSide.BuyAggressor, string.IsNullOrEmpty(trade.ExchangeTradeId) ? trade.StableKey : trade.ExchangeTradeId);
+            RecordTrade(InstrumentStorageKey(trade.Instrument), trade.EventTimeMs, (float)trade.Price, (float)trade.Size, trade.Side == TradeSide.Buy, string.IsNullOrEmpty(trade.ExchangeTradeId) ? trade.StableKey : trade.ExchangeTradeId);
         }
 
         /// <summary>
@@ -134,7 +134,7 @@ namespace TickTerminalBench
             token.ThrowIfCancellationRequested();
             var output = new List<MarketTradeEnvelope>(raw.Count);
             foreach (var item in raw)
-                if (MarketTradeEnvelope.TryCreate(scope.Instrument, item.TradeId, item.TradeId, item.TimeMs, endMs, item.Price, item.Size, item.IsBuy ? TradeSide.BuyAggressor : TradeSide.SellAggressor, MarketDataOrigin.P1Snapshot, scope.ChartSessionId, scope.FeedGeneration, 0, out var envelope, out _)) output.Add(envelope);
+                if (MarketTradeEnvelope.TryCreate(scope.Instrument, item.TradeId, item.TradeId, item.TimeMs, endMs, item.Price, item.Size, item.IsBuy ? TradeSide.Buy : TradeSide.Sell, MarketDataOrigin.Snapshot, scope.ChartSessionId, scope.FeedGeneration, 0, out var envelope, out _)) output.Add(envelope);
             return output.ToArray();
         }
 
@@ -181,7 +181,7 @@ namespace TickTerminalBench
                     // page, which skips the row.
                     if (ids.Add(envelope.ExchangeTradeId))
                     {
-                        var key = Fingerprint(envelope.EventTimeMs, (float)envelope.Price, (float)envelope.Size, envelope.Side == TradeSide.BuyAggressor);
+                        var key = Fingerprint(envelope.EventTimeMs, (float)envelope.Price, (float)envelope.Size, envelope.Side == TradeSide.Buy);
                         // A matching direct row is consumed: with two identical direct prints
                         // cached and three matching archive rows, the first two are absorbed and
                         // the third is returned.
@@ -216,7 +216,7 @@ namespace TickTerminalBench
                 // when its time lies outside the window.
                 if (!envelope.Instrument.Equals(instrument)) throw new ArgumentException("History instrument mismatch.");
                 if (envelope.EventTimeMs < afterMs || envelope.EventTimeMs > beforeMs) continue;
-                var key = Fingerprint(envelope.EventTimeMs, (float)envelope.Price, (float)envelope.Size, envelope.Side == TradeSide.BuyAggressor);
+                var key = Fingerprint(envelope.EventTimeMs, (float)envelope.Price, (float)envelope.Size, envelope.Side == TradeSide.Buy);
                 if (counts.TryGetValue(key, out var matches) && matches > 0) counts[key] = matches - 1; else output.Add(envelope);
             }
             return output.ToArray();

@@ -335,7 +335,7 @@ namespace TickTerminalBench
             if (!ExchangeDevelopment.CanUse(instrument.Venue.Exchange))
                 throw new InvalidOperationException(ExchangeDevelopment.Refusal(instrument.Venue.Exchange));
             if (!instrument.IsValid || instrument.MarketType != "LINEAR" ||
-                instrument.Venue.Environment != ExchangeEnvironment.Real ||
+                instrument.Venue.Environment != ExchangeEnvironment.Mainnet ||
                 (instrument.Venue.Exchange != "BYBIT" &&
                  instrument.Venue.Exchange != "BINGX"))
                 throw new NotSupportedException("Unsupported public chart venue.");
@@ -522,7 +522,7 @@ namespace TickTerminalBench
             // second puts a trade at 12,500 ms at 100 + 2.5 × 48 = 220.
             var visual = cache.VisualAnchorCursor + (trade.EventTimeMs - cache.VisualAnchorMs) /
                 1000f * Mathf.Max(1f, externalVisualTicksPerSecond);
-            if(trade.Origin != MarketDataOrigin.Live && trade.Origin != MarketDataOrigin.HistoricalBackfill)
+            if(trade.Origin != MarketDataOrigin.Live && trade.Origin != MarketDataOrigin.ProgressiveHistory)
                 return false;
             // The apply-source label separates live trades from progressive history in
             // diagnostics.
@@ -552,7 +552,7 @@ namespace TickTerminalBench
             // Before any tradable trade exists, backfill may drive the displayed price, but only
             // forward in time. The newest backfilled trade wins, and older ones arriving later do
             // not overwrite it.
-            if(inserted && trade.Origin==MarketDataOrigin.HistoricalBackfill && previousTradable==0 && trade.EventTimeMs>=cache.LastHistoricalDisplayTimeMs){
+            if(inserted && trade.Origin==MarketDataOrigin.ProgressiveHistory && previousTradable==0 && trade.EventTimeMs>=cache.LastHistoricalDisplayTimeMs){
                 cache.LastHistoricalDisplayTimeMs=trade.EventTimeMs;
                 cache.LastPrice=price;
             }

@@ -85,7 +85,7 @@ namespace TickTerminalBench
                 lifetimeCapture.QuoteRevision=checked(++quoteRevision); lifetimeCapture.QuoteDeadline=quote.DeadlineMilliseconds;
             }
             decimal? tradePrice = null, tradeQuantity = null;
-            PositionSide side = PositionSide.Flat;
+            PositionSide side = PositionSide.Unknown;
             long carriedTradeRevision = lifetimeCapture.TradeRevision;
             // With no print, a frame is built only if the book advanced or the quote's Revision
             // differs from the last one that produced a frame.

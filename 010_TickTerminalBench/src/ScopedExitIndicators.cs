@@ -64,7 +64,7 @@ namespace TickTerminalBench
             // age must be at least 0 and under 20, with RealOnly mode and IndependentRecovery
             // coverage.
             if (view == null || !fresh || age < 0 || age >= 20 || !view.Instrument.Equals(key) || !view.Snapshot.Context.Accepts(key) ||
-                view.Snapshot.Context.Mode != TradingMode.RealOnly || view.Snapshot.Coverage != AccountSnapshotCoverage.IndependentRecovery || leaseGeneration <= 0)
+                view.Snapshot.Context.Mode != TradingMode.Real || view.Snapshot.Coverage != AccountSnapshotCoverage.RestAccount || leaseGeneration <= 0)
                 reason = "Waiting for the original fresh account binding";
             else if (view.Positions.Count != 1) reason = view.Positions.Count == 0 ? "No position on this account instrument" : "Ambiguous position scope";
             else if (!complete || dump == null || !dump.Instrument.Equals(key) || dump.ChartSessionId != chartSession || dump.symbol != key.Symbol ||

@@ -251,7 +251,7 @@ namespace TickTerminalBench
             view=null;fresh=false;
             if(ContractExecutionEnabled && !TrainingSession.Enabled)
                 return TryReadContractTabAccount(tab,out view,out fresh);
-            if(tab?.Trading is { Mode:TradingMode.Paper })
+            if(tab?.Trading is { Mode:TradingMode.Emulation })
                 return TryReadPaperTabAccount(tab,out view,out fresh);
             if(tab?.Trading is not { } bound ||
                !Accounts.TryRead(bound,20.0,
@@ -376,7 +376,7 @@ namespace TickTerminalBench
             fresh = false;
             return bingx != null &&
                    Accounts.TryRead(
-                       new TradingContext(bingx.Connection, TradingMode.Live),
+                       new TradingContext(bingx.Connection, TradingMode.Real),
                        20.0,
                        out snapshot,
                        out fresh);
@@ -437,7 +437,7 @@ namespace TickTerminalBench
         /// </summary>
         public TradingContext? BingXContext =>
             bingx == null ? default(TradingContext?) :
-            new TradingContext(bingx.Connection, TradingMode.Live);
+            new TradingContext(bingx.Connection, TradingMode.Real);
 
         /// <summary>
         /// Detaching with no session counts as success. Otherwise detaching is refused while a
@@ -457,7 +457,7 @@ namespace TickTerminalBench
                 return false;
             }
             Registry.TryRemove(bingxLease);
-            Accounts.Remove(new TradingContext(bingx.Connection,TradingMode.Live));
+            Accounts.Remove(new TradingContext(bingx.Connection,TradingMode.Real));
             bingx.Dispose();
             bingx = null;
             bingxLease = default(SessionLease);
@@ -475,7 +475,7 @@ namespace TickTerminalBench
             if (ContractExecutionEnabled && bingx != null &&
                 (bingx.NativeAccountReadsOwned || bingx.NativeExecutionOwnerActive))
                 return await RefreshContractAccountObservationAsync(
-                    new TradingContext(bingx.Connection, TradingMode.Live));
+                    new TradingContext(bingx.Connection, TradingMode.Real));
             if (bingx == null || BingXCommandInFlight ||
                 BingXEntryReserved || executionRefreshInFlight ||
                 dynamicExitInFlight ||
@@ -500,7 +500,7 @@ namespace TickTerminalBench
                 // runs only after a successful one.
                 if (!ok)
                     Accounts.Invalidate(lease,new TradingContext(
-                        session.Connection,TradingMode.Live));
+                        session.Connection,TradingMode.Real));
                 if (ok)
                     await SynchronizeBingXProtectionAsync();
                 // Each reverification uses a new vault instance.
@@ -518,7 +518,7 @@ namespace TickTerminalBench
                 {
                     Registry.TryObserve(lease,new ConnectionObservation());
                     Accounts.Invalidate(lease,new TradingContext(
-                        session.Connection,TradingMode.Live));
+                        session.Connection,TradingMode.Real));
                 }
                 return false;
             }
@@ -774,7 +774,7 @@ namespace TickTerminalBench
                 !lane.HasCurrentSessionPermission)
                 throw new InvalidOperationException(
                     "Original closing authorization changed.");
-            if (lane.Context.Mode == TradingMode.Paper) return;
+            if (lane.Context.Mode == TradingMode.Emulation) return;
             if (!contractOwners.TryGetValue(lane.Context, out var owner) ||
                 owner.Revoked || !owner.Current() || owner.Lane != lane ||
                 owner.Generation != lane.Generation)

@@ -68,15 +68,15 @@ namespace TickTerminalBench
                 foreach (var position in plan.Positions)
                 {
                     TradingCommandResult result = await ExecuteAsync(
-                        TradingCommandKind.Close, position.ExchangeId, position.Key.Side);
-                    if (result.Outcome != TradingCommandOutcome.Succeeded)
+                        TradingCommandKind.CloseMarket, position.ExchangeId, position.Key.Side);
+                    if (result.Outcome != TradingCommandOutcome.Confirmed)
                         return Review(result.Outcome, result.Message);
                     // Checks the session's own snapshot. Any remaining position with the same
                     // exchange id or the same side stops the run as Reconciliation before more
                     // orders are cancelled.
                     if (session.AccountSnapshot.Positions.Any(q =>
                         q.ExchangeId == position.ExchangeId || q.Key.Side == position.Key.Side))
-                        return Review(TradingCommandOutcome.Reconciliation,
+                        return Review(TradingCommandOutcome.Unknown,
                             "Position still observed; cleanup not sent.");
                     closed.Add(position.ExchangeId);
                     Journal("Close reconciled", false, null, position.ExchangeId);
@@ -97,7 +97,7 @@ namespace TickTerminalBench
                     residual.Positions.Any(plan.InScope)))
                     return Review(TradingCommandOutcome.Rejected,
                         "Remaining exposure requires review.");
-                return Review(TradingCommandOutcome.Succeeded,
+                return Review(TradingCommandOutcome.Confirmed,
                     "Original symbol scope reconciled. Other symbols were not targeted.");
             }
             catch (Exception exception)
@@ -106,7 +106,7 @@ namespace TickTerminalBench
                 // command, may already have reached the exchange, so it is classed as
                 // Reconciliation, not Rejected.
                 TradingCommandOutcome outcome = dispatching ||
-                    session.Pending != null ? TradingCommandOutcome.Reconciliation
+                    session.Pending != null ? TradingCommandOutcome.Unknown
                     : TradingCommandOutcome.Rejected;
                 try
                 {
@@ -120,7 +120,7 @@ namespace TickTerminalBench
                 {
                     // If Review itself throws while journaling or saving, the result is built
                     // without a journal entry so the caller still gets an outcome.
-                    var failed = new TradingCommandResult(intent, TradingCommandOutcome.Reconciliation,
+                    var failed = new TradingCommandResult(intent, TradingCommandOutcome.Unknown,
                         "Batch journal failed; review original account. No automatic resume.");
                     LastBingXCommandResult = failed;
                     return failed;
@@ -151,12 +151,12 @@ namespace TickTerminalBench
                     o => o.ExchangeId == original.ExchangeId);
                 if (target == null || !IsBatchEntryOrder(target) ||
                     BatchPlan.OrderDigest(target) != BatchPlan.OrderDigest(original))
-                    return Review(TradingCommandOutcome.Reconciliation,
+                    return Review(TradingCommandOutcome.Unknown,
                         "Order changed; remaining operations were not sent. Review account.");
                 TradingCommandResult result = await ExecuteTabCommandAsync(
-                    Commands.Capture(Intent(TradingCommandKind.Cancel, target.ExchangeId,
+                    Commands.Capture(Intent(TradingCommandKind.CancelOrder, target.ExchangeId,
                         binding: current.Snapshot.Revision)));
-                if (result.Outcome != TradingCommandOutcome.Succeeded)
+                if (result.Outcome != TradingCommandOutcome.Confirmed)
                     return Review(result.Outcome, "Stopped: " + result.Message);
                 cancelled.Add(target.ExchangeId);
                 // reconciled is not declared in this method, so this count is state kept outside
@@ -231,9 +231,9 @@ namespace TickTerminalBench
                         return Review(TradingCommandOutcome.Rejected,
                             "Order changed; remaining operations were not sent. Review account.");
                     TradingCommandResult result = await ExecuteTabCommandAsync(
-                        Commands.Capture(Intent(TradingCommandKind.Cancel, target.ExchangeId,
+                        Commands.Capture(Intent(TradingCommandKind.CancelOrder, target.ExchangeId,
                             binding: current.Snapshot.Revision)));
-                    if (result.Outcome != TradingCommandOutcome.Succeeded)
+                    if (result.Outcome != TradingCommandOutcome.Confirmed)
                         return Review(result.Outcome, "Stopped: " + result.Message);
                     cancelledIds.Add(target.ExchangeId);
                     reconciled++;
@@ -261,15 +261,15 @@ namespace TickTerminalBench
                         return Review(TradingCommandOutcome.Rejected,
                             "Position changed; close was not sent.");
                     TradingCommandResult result = await ExecuteTabCommandAsync(
-                        Commands.Capture(Intent(TradingCommandKind.Close, target.ExchangeId,
+                        Commands.Capture(Intent(TradingCommandKind.CloseMarket, target.ExchangeId,
                             target.Key.Side, current.Snapshot.Revision)));
-                    if (result.Outcome != TradingCommandOutcome.Succeeded)
+                    if (result.Outcome != TradingCommandOutcome.Confirmed)
                         return Review(result.Outcome, "Stopped: " + result.Message);
                     closedIds.Add(target.ExchangeId);
                     closed++;
                     Journal("Close reconciled " + target.ExchangeId, false);
                 }
-                return Review(TradingCommandOutcome.Succeeded,
+                return Review(TradingCommandOutcome.Confirmed,
                     "Fixed list completed. Protection, reduce-only and unclassified orders were preserved; review remaining orders and fills.");
             }
             catch (Exception)

@@ -128,7 +128,7 @@ namespace TickTerminalBench
                 // Only terminal-created orders in the lane's current snapshot are passed to the
                 // adapter's Track; other origins are left alone.
                 foreach (ExecutionOrderView order in owner.Lane.Snapshot().Orders)
-                    if (order.Origin == ExecutionOrderOrigin.TerminalCreated)
+                    if (order.Origin == ExecutionOrderOrigin.TerminalCommand)
                         owner.Adapter.Track(order.Target);
                 // Protection inventory is ignored after permission loss or revocation; otherwise
                 // it is stamped with the local UTC time in milliseconds.

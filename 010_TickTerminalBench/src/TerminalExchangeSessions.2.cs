@@ -82,11 +82,11 @@ namespace TickTerminalBench
                 // Net mode, and is ensured only if the client owns it for its current execution
                 // generation.
                 var readContext = new TradingContext(new ConnectionId(new VenueKey("BYBIT",
-                    readBybit.UseTestnet ? ExchangeEnvironment.Testnet : ExchangeEnvironment.Live), readBybit.AccountingAccountId),
-                    TradingMode.Net);
+                    readBybit.UseTestnet ? ExchangeEnvironment.Testnet : ExchangeEnvironment.Mainnet), readBybit.AccountingAccountId),
+                    TradingMode.Real);
                 if (readBybit.OwnsExecutionContext(readContext, readBybit.ExecutionGeneration)) Ensure(readContext);
             }
-            if (bingx?.Connected == true) Ensure(new TradingContext(bingx.Connection, TradingMode.Net));
+            if (bingx?.Connected == true) Ensure(new TradingContext(bingx.Connection, TradingMode.Real));
         }
 
         /// <summary>
@@ -222,7 +222,7 @@ namespace TickTerminalBench
                 BingXCommandInFlight || BingXRefreshing || bingx!.Busy ||
                 !TryReadTabAccount(tab, out var view, out var fresh) || !fresh || !view.Snapshot.Context.Equals(BingXContext!.Value))
                 throw new InvalidOperationException("Select a fresh tab on the enabled original account.");
-            var plan = new BatchPlan(view, closePositions, bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.Net, side, false);
+            var plan = new BatchPlan(view, closePositions, bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay, side, false);
             // An empty scope is rejected: no orders, and either positions are not being closed or
             // there are none.
             if (plan.Orders.Count == 0 && (!closePositions || plan.Positions.Count == 0))
@@ -243,7 +243,7 @@ namespace TickTerminalBench
                 BingXCommandInFlight || BingXRefreshing || bingx!.Busy ||
                 !TryReadTabAccount(tab, out var view, out var fresh) || !fresh || !view.Snapshot.Context.Equals(BingXContext!.Value))
                 throw new InvalidOperationException("Select a fresh tab on the enabled original account.");
-            var plan = new BatchPlan(view, closePositions, bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.Net, side, true);
+            var plan = new BatchPlan(view, closePositions, bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay, side, true);
             var orders = plan.Orders.Where(IsBatchEntryOrder).ToArray();
             // Positions stay empty when not closing, so the scope check below depends only on
             // entry orders in that case.
@@ -331,7 +331,7 @@ namespace TickTerminalBench
             // Lets the session rebuild its chase book from the feed for a symbol on demand.
             session.RefreshChaseBookFromFeed = symbol => session.TryBuildChaseBook(symbol, out _);
             var read = await session.ReadChaseBook(tab.Instrument.Symbol);
-            if (read.Outcome != TradingCommandOutcome.Accepted || !ChaseBindingCurrent(session, tab, revision, lease))
+            if (read.Outcome != TradingCommandOutcome.Confirmed || !ChaseBindingCurrent(session, tab, revision, lease))
                 throw new InvalidOperationException(read.Message);
             // Moves the side's reference price by MaxRisePercent against the trader. For Long,
             // reference 100 with 2 percent gives 100 × 1.02 = 102, bounded by decimal.MaxValue;
@@ -432,7 +432,7 @@ namespace TickTerminalBench
             try
             {
                 var observed = await session.ObserveChase(row, !explicitStop && !session.ChaseExpired(row));
-                if (observed.Outcome != TradingCommandOutcome.Accepted)
+                if (observed.Outcome != TradingCommandOutcome.Confirmed)
                 { session.ReviewChase(row, "Child observation failed; inspect and explicitly stop, no retry."); return; }
                 // The await may outlive the binding or arming, so both are checked again before
                 // acting.
@@ -443,19 +443,19 @@ namespace TickTerminalBench
                 var action = ManagedChasePolicy.Decide(row.Terminal, row.Filled, session.ChaseReference(row.Side),
                     decimal.Parse(row.Ceiling, CultureInfo.InvariantCulture), decimal.Parse(row.Price, CultureInfo.InvariantCulture),
                     (decimal)row.Offset, session.Contract?.PricePrecision ?? 0, session.ChaseExpired(row), row.StopRequested || explicitStop, row.Side);
-                if (action == ManagedChaseAction.CompleteFilled) { session.CompleteObservedChase(row); return; }
-                if (action == ManagedChaseAction.None) return;
+                if (action == ManagedChaseAction.Complete) { session.CompleteObservedChase(row); return; }
+                if (action == ManagedChaseAction.Hold) return;
                 // The live order must match exchange id, client id and symbol; more than one match
                 // makes SingleOrDefault throw, which reaches the catch.
                 var order = session.AccountSnapshot!.Orders.SingleOrDefault(o => o.ExchangeId == row.OrderId && o.ClientId == row.ClientId && o.Instrument.Symbol == row.Symbol);
                 if (order is null) { session.ReviewChase(row, "Live original child unavailable; no replacement/cancel inferred."); return; }
                 // A replace uses the same reference, offset and ceiling formula as the initial
                 // price; a cancel sends price 0.
-                var price = action == ManagedChaseAction.Replace
+                var price = action == ManagedChaseAction.Move
                     ? ManagedChasePolicy.Price(session.ChaseReference(row.Side), (decimal)row.Offset,
                         decimal.Parse(row.Ceiling, CultureInfo.InvariantCulture), session.Contract!.PricePrecision, row.Side) : 0;
                 var command = new TradingCommand(chaseTab!.CaptureIntent(Guid.NewGuid().ToString("N")),
-                    action == ManagedChaseAction.Stop ? TradingCommandKind.CancelOrder : TradingCommandKind.ReplaceOrder,
+                    action == ManagedChaseAction.Stop ? TradingCommandKind.CancelOrder : TradingCommandKind.MoveLimit,
                     row.Side, 0, price, 0, 0, order.ExchangeId, 0, session.AccountSnapshot.Revision, null, null, row.Mode);
                 var captured = Commands.Capture(command);
                 // begun marks an open chase command, so the catch closes it as Rejected or Unknown
@@ -465,10 +465,10 @@ namespace TickTerminalBench
                 session.CompleteChaseCommand(row, result.Outcome); begun = false;
                 // An accepted cancel is confirmed by a fresh observation and a current binding
                 // before the chase completes; anything else goes to review.
-                if (result.Outcome == TradingCommandOutcome.Accepted && action == ManagedChaseAction.Stop)
+                if (result.Outcome == TradingCommandOutcome.Confirmed && action == ManagedChaseAction.Stop)
                 {
                     var closed = await session.ObserveChase(row, false);
-                    if (closed.Outcome == TradingCommandOutcome.Accepted && ChaseBindingCurrent(session, chaseTab, chaseBinding, lease)) session.CompleteObservedChase(row);
+                    if (closed.Outcome == TradingCommandOutcome.Confirmed && ChaseBindingCurrent(session, chaseTab, chaseBinding, lease)) session.CompleteObservedChase(row);
                     else session.ReviewChase(row, "Stop requires terminal child and filled position/protection verification.");
                 }
             }

@@ -98,7 +98,7 @@ namespace TickTerminalBench
                 (prepared.SmartStop == null || prepared.SmartStop.IsCurrent) &&
                 !TrainingSession.Enabled && !TerminalUpdateManager.InstallationRequested && BingXTradingEnabled &&
                 !BingXCommandInFlight && !BingXRefreshing && !bingx.Busy &&
-                (preview.Command.Kind == TradingCommandKind.EnterMarket
+                (preview.Command.Kind == TradingCommandKind.MarketEntry
                     ? bingx.Connected
                     : BingXConnected);
         }
@@ -124,8 +124,8 @@ namespace TickTerminalBench
             var preview = prepared.Preview;
             // A placing marker is shown only for a plain limit entry. Chase entries and market
             // entries get null here.
-            LimitOrderPresentation placement = prepared.ChaseSettings == null && preview.Command.Kind == TradingCommandKind.EnterLimit
-                ? BeginLimitPlacement(preview.Command.Intent, preview.Command.Price, LimitDisplayState.Placing,
+            LimitOrderPresentation placement = prepared.ChaseSettings == null && preview.Command.Kind == TradingCommandKind.LimitEntry
+                ? BeginLimitPlacement(preview.Command.Intent, preview.Command.Price, LimitDisplayState.Sending,
                     BingXExecutionAdapter.ClientId(preview.Command.Intent))
                 : null;
             // Keeps the session so that the handler below is removed from the same object it was
@@ -170,7 +170,7 @@ namespace TickTerminalBench
             // session's Hedge flag.
             var command = new TradingCommand(
                 tab.CaptureIntent(Guid.NewGuid().ToString("N")),
-                TradingCommandKind.ConfigureLeverage, side, 0m, 0m, 0m, 0m, null,
+                TradingCommandKind.SetLeverage, side, 0m, 0m, 0m, 0m, null,
                 leverage, account.Snapshot.Revision, null,
                 positionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
             preparedEntry = null;
@@ -186,7 +186,7 @@ namespace TickTerminalBench
                 throw new InvalidOperationException("Select a fresh position on the enabled original account.");
 
             var command = new TradingCommand(tab.CaptureIntent(Guid.NewGuid().ToString("N")),
-                TradingCommandKind.ClosePosition, position.Key.Side, 0m, 0m, 0m, 0m, position.ExchangeId,
+                TradingCommandKind.CloseMarket, position.Key.Side, 0m, 0m, 0m, 0m, position.ExchangeId,
                 basis: account.Snapshot.Revision,
                 positionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
             preparedEntry = null;
@@ -228,8 +228,8 @@ namespace TickTerminalBench
             if (quantity < 0m || (limit && price <= 0m)) throw new ArgumentException("Invalid exit quantity or price.");
 
             TradingCommandKind kind = limit
-                ? half ? TradingCommandKind.HalfCloseLimit : TradingCommandKind.LimitClosePosition
-                : TradingCommandKind.ClosePosition;
+                ? half ? TradingCommandKind.CloseHalfLimit : TradingCommandKind.CloseLimit
+                : TradingCommandKind.CloseMarket;
 
             // A half market exit sends half of the position quantity, so 3 becomes 1.5, while a
             // half limit exit sends zero and uses HalfCloseLimit. The quantity argument is ignored
@@ -261,7 +261,7 @@ namespace TickTerminalBench
 
             var command = new TradingCommand(tab.CaptureIntent(Guid.NewGuid().ToString("N")),
                 TradingCommandKind.MoveLimit,
-                order.Position.Scope == PositionScope.ShortSide ? PositionSide.Short : PositionSide.Long,
+                order.Position.Scope == PositionScope.Short ? PositionSide.Short : PositionSide.Long,
                 0m, price, 0m, 0m, order.ExchangeId,
                 basis: account.Snapshot.Revision,
                 positionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);

@@ -51,7 +51,7 @@ namespace TickTerminalBench {
                     // Only submitted entry orders qualify. Each must have fills and a source time,
                     // belong to the current generation, and not already be known as a completed
                     // deal entry.
-                    if (order.Origin != ExecutionOrderOrigin.Submitted
+                    if (order.Origin != ExecutionOrderOrigin.TerminalCommand
                         || order.Role != ObservedOrderRole.Entry
                         || order.Filled <= 0
                         || order.LatestSourceTime == null

@@ -329,14 +329,14 @@ namespace TickTerminalBench
             ExecutionApplicationCommandView command)
         {
             var request = command.Command.Amend;
-            if (request == null || request.Route != AmendRoute.EntryReplaceConfirmation) return false;
+            if (request == null || request.Route != AmendRoute.NativeEntryReplace) return false;
             var receipt = command.Receipt;
-            if (receipt?.EntryReplace?.NewOrderStatus == EntryReplaceLegStatus.Failed ||
+            if (receipt?.EntryReplace?.NewOrderStatus == EntryReplaceLegStatus.Rejected ||
                 receipt?.EntryReplace?.NewOrderStatus == EntryReplaceLegStatus.NotAttempted) return false;
             return command.AmendStatus != AmendStatus.None &&
-                command.AmendStatus != AmendStatus.Succeeded &&
-                command.AmendStatus != AmendStatus.RecoveryRequired &&
-                command.AmendStatus != AmendStatus.ManualActionRequired;
+                command.AmendStatus != AmendStatus.Accepted &&
+                command.AmendStatus != AmendStatus.Unknown &&
+                command.AmendStatus != AmendStatus.Rejected;
         }
 
         /// <summary>
@@ -348,23 +348,23 @@ namespace TickTerminalBench
             ExecutionApplicationCommandView command)
         {
             var request = command.Command.Amend;
-            if (request == null || request.Route != AmendRoute.EntryReplaceConfirmation)
+            if (request == null || request.Route != AmendRoute.NativeEntryReplace)
                 return null;
             var result = command.Receipt?.EntryReplace;
-            if (command.AmendStatus == AmendStatus.AbsentConfirmed)
+            if (command.AmendStatus == AmendStatus.Replacing)
                 return "Price change outcome is being reconciled; repeat submission is blocked.";
-            if (result != null && result.CancelStatus == EntryReplaceLegStatus.Failed &&
+            if (result != null && result.CancelStatus == EntryReplaceLegStatus.Rejected &&
                 result.NewOrderStatus == EntryReplaceLegStatus.NotAttempted)
                 return "Price change refused; original order retained, replacement not attempted.";
             if (result != null && result.CancelStatus == EntryReplaceLegStatus.Succeeded &&
-                (result.NewOrderStatus == EntryReplaceLegStatus.Failed ||
+                (result.NewOrderStatus == EntryReplaceLegStatus.Rejected ||
                  result.NewOrderStatus == EntryReplaceLegStatus.NotAttempted))
                 return "Exchange reported original cancellation; replacement was not placed. Final original evidence is checked separately.";
-            if (command.AmendStatus == AmendStatus.Succeeded)
+            if (command.AmendStatus == AmendStatus.Accepted)
                 return "Replacement confirmed by order evidence: " +
                     (result?.ReplacementNativeOrderId ?? "see current order");
-            if (command.AmendStatus == AmendStatus.RecoveryRequired ||
-                command.AmendStatus == AmendStatus.ManualActionRequired)
+            if (command.AmendStatus == AmendStatus.Unknown ||
+                command.AmendStatus == AmendStatus.Rejected)
                 return "Price change: " + command.AmendStatus + " / " +
                     command.Receipt?.Error;
             return "Price change submitted; awaiting actual original/replacement evidence.";
@@ -391,15 +391,15 @@ namespace TickTerminalBench
                 // identity all force Reconciling.
                 var state = ContractLimitDisplayState(order.Lifecycle,
                     order.RecoveryRequired || !lane.HasCurrentSessionPermission ||
-                    (order.Origin == ExecutionOrderOrigin.Observed && !order.IdentityVerified));
+                    (order.Origin == ExecutionOrderOrigin.ExternalObserved && !order.IdentityVerified));
                 var display = state.Value;
                 // An in-flight cancel on the same target turns the display to Reconciling.
                 foreach (var command in snapshot.Commands)
                 {
                     if (command.Command.Primitive == ExecutionPrimitive.Cancel &&
                         command.Command.Target.Equals(order.Target) &&
-                        command.CancelStatus == CancelProjectionStatus.InFlight)
-                        display = LimitDisplayState.Reconciling;
+                        command.CancelStatus == CancelProjectionStatus.Requested)
+                        display = LimitDisplayState.Checking;
                 }
                 // A native replace response is only a request outcome, not the
                 // target terms. Keep the current target stable while exact
@@ -409,7 +409,7 @@ namespace TickTerminalBench
                     // This loop runs after the cancel loop. An amend whose order price or quantity
                     // does not yet match the request therefore yields Pending even when a cancel
                     // has set Reconciling.
-                    if (command.Command.Primitive == ExecutionPrimitive.Amend &&
+                    if (command.Command.Primitive == ExecutionPrimitive.AmendLimit &&
                         command.Command.Target.Equals(order.Target))
                         display = ContractAmendDisplayState(display, command.AmendStatus,
                             order.NativePrice == command.Command.Price &&
@@ -423,8 +423,8 @@ namespace TickTerminalBench
                     ContractPlainLimitPrice(order).Value,
                     display,
                     lane.HasCurrentSessionPermission &&
-                        (order.Origin != ExecutionOrderOrigin.Observed || order.IdentityVerified),
-                    order.Origin == ExecutionOrderOrigin.Observed
+                        (order.Origin != ExecutionOrderOrigin.ExternalObserved || order.IdentityVerified),
+                    order.Origin == ExecutionOrderOrigin.ExternalObserved
                         ? order.NativeClientOrderId
                         : NativeClientIdentity.For(order.Target),
                     order.NativeOrderId);
@@ -440,11 +440,11 @@ namespace TickTerminalBench
         internal static LimitDisplayState ContractAmendDisplayState(
             LimitDisplayState current, AmendStatus amendment, bool authoritativeTermsMatch)
         {
-            if (amendment == AmendStatus.AbsentConfirmed) return LimitDisplayState.Reconciling;
-            if (amendment == AmendStatus.Succeeded || amendment == AmendStatus.None ||
-                amendment == AmendStatus.RecoveryRequired ||
-                amendment == AmendStatus.ManualActionRequired) return current;
-            return authoritativeTermsMatch ? current : LimitDisplayState.Pending;
+            if (amendment == AmendStatus.Replacing) return LimitDisplayState.Checking;
+            if (amendment == AmendStatus.Accepted || amendment == AmendStatus.None ||
+                amendment == AmendStatus.Unknown ||
+                amendment == AmendStatus.Rejected) return current;
+            return authoritativeTermsMatch ? current : LimitDisplayState.Sending;
         }
 
         /// <summary>
@@ -453,10 +453,10 @@ namespace TickTerminalBench
         /// </summary>
         internal static decimal? ContractPlainLimitPrice(ExecutionOrderView order)
         {
-            if (order.Origin == ExecutionOrderOrigin.Observed)
+            if (order.Origin == ExecutionOrderOrigin.ExternalObserved)
                 return order.OrderKind == ObservedOrderKind.Limit ? order.NativePrice : null;
-            return order.Primitive == ExecutionPrimitive.Open ||
-                   order.Primitive == ExecutionPrimitive.ProtectionClose
+            return order.Primitive == ExecutionPrimitive.Limit ||
+                   order.Primitive == ExecutionPrimitive.CloseLimit
                 ? order.LimitPrice : null;
         }
 
@@ -466,12 +466,12 @@ namespace TickTerminalBench
         /// </summary>
         internal static LimitDisplayState? ContractLimitDisplayState(OrderLifecycle state, bool recoveryRequired)
         {
-            if (state == OrderLifecycle.Filled || state == OrderLifecycle.Canceled || state == OrderLifecycle.Rejected) return null;
-            if (recoveryRequired) return LimitDisplayState.Reconciling;
-            return state == OrderLifecycle.PartiallyFilled ? LimitDisplayState.Partial :
-                state == OrderLifecycle.Submitted ? LimitDisplayState.Waiting :
-                state == OrderLifecycle.Pending ? LimitDisplayState.Pending :
-                LimitDisplayState.Open;
+            if (state == OrderLifecycle.Filled || state == OrderLifecycle.Cancelled || state == OrderLifecycle.Rejected) return null;
+            if (recoveryRequired) return LimitDisplayState.Checking;
+            return state == OrderLifecycle.Partial ? LimitDisplayState.PartiallyFilled :
+                state == OrderLifecycle.Accepted ? LimitDisplayState.Accepted :
+                state == OrderLifecycle.Pending ? LimitDisplayState.Sending :
+                LimitDisplayState.Working;
         }
 
         /// <summary>

@@ -102,7 +102,7 @@ namespace TickTerminalBench
             ContractOwner owner;
             if (tab != null && tab.Trading.HasValue && tab.Trading.Value.Accepts(tab.Instrument))
             {
-                if (tab.Trading.Value.Mode == TradingMode.Paper &&
+                if (tab.Trading.Value.Mode == TradingMode.Emulation &&
                     paperOwners.TryGetValue(tab.Instrument.Venue, out paper) &&
                     paper.Owner.Context.Equals(tab.Trading.Value))
                 {
@@ -134,7 +134,7 @@ namespace TickTerminalBench
             // Only RealAccount contexts that accept the instrument count, and Distinct merges
             // duplicates. Zero matches or two different matches both refuse, so a chart is never
             // bound to a guessed account.
-            TradingContext[] matches = configured.Where(context => context.Mode == TradingMode.RealAccount &&
+            TradingContext[] matches = configured.Where(context => context.Mode == TradingMode.Real &&
                 context.Accepts(tab.Instrument)).Distinct().ToArray();
             if (matches.Length != 1)
             {
@@ -164,7 +164,7 @@ namespace TickTerminalBench
                     ExchangeEnvironment.Testnet : ExchangeEnvironment.Mainnet);
                 TradingContext context = new TradingContext(new ConnectionId(venue,
                     bybit.AccountingAccountId),
-                    TradingMode.RealAccount);
+                    TradingMode.Real);
                 // The Bybit context is offered only while the client owns it for its current
                 // execution generation.
                 if (bybit.OwnsExecutionContext(context, bybit.ExecutionGeneration))
@@ -181,7 +181,7 @@ namespace TickTerminalBench
         /// </summary>
         private ContractOwner CaptureContractOwner(TradingContext context)
         {
-            if (context.Mode != TradingMode.RealAccount) return null;
+            if (context.Mode != TradingMode.Real) return null;
             if (!CanCaptureManagedBingX(context)) return null;
             ContractOwner owner = new ContractOwner { Context = context, Generation = 0L,
                 DiagnosticPath = OrderCommandTrace.PersistentPath(global::System.IO.Path.Combine(

@@ -86,7 +86,7 @@ namespace TickTerminalBench
                 }
                 // Activation also requires that no command or refresh began during the read, so
                 // the exit is never started alongside another order.
-                if (entry.Outcome == TradingCommandOutcome.Succeeded && BingXTradingEnabled &&
+                if (entry.Outcome == TradingCommandOutcome.Confirmed && BingXTradingEnabled &&
                     !BingXCommandInFlight && !BingXRefreshing && !executionRefreshInFlight)
                 {
                     var state = b.Session.ActivateEntryPreset(b.Row);
@@ -268,7 +268,7 @@ namespace TickTerminalBench
                 // The signed command is the target selected above from this chart's locked
                 // account; a fresh exchange snapshot must not replace the user's selection.
                 var command = new TradingCommand(
-                    tab.CaptureIntent(Guid.NewGuid().ToString("N")), marketClose ? TradingCommandKind.MarketClose : half ? TradingCommandKind.LimitHalfClose : TradingCommandKind.LimitClose, position.Key.Side, 0, marketClose ? 0 : marketPrice, 0,
+                    tab.CaptureIntent(Guid.NewGuid().ToString("N")), marketClose ? TradingCommandKind.CloseMarket : half ? TradingCommandKind.CloseHalfLimit : TradingCommandKind.CloseLimit, position.Key.Side, 0, marketClose ? 0 : marketPrice, 0,
                     0, position.ExchangeId, 0, snapshot.Revision, null, null,
                     session.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
                 // Clears any staged entry so it cannot be submitted after this exit.
@@ -412,7 +412,7 @@ namespace TickTerminalBench
             var target = PositionTargetSelection.Select(account.Positions, tab.SelectedPositionSide, bingx.Hedge);
             if (action == "close") return await CloseTabPositionAsync(tab, target);
             var order = new TradingCommand(tab.CaptureIntent(Guid.NewGuid().ToString("N")), action == "half" ?
-                TradingCommandKind.LimitHalfClose : TradingCommandKind.LimitClose, target.Key.Side, 0, 0, 0, 0,
+                TradingCommandKind.CloseHalfLimit : TradingCommandKind.CloseLimit, target.Key.Side, 0, 0, 0, 0,
                 target.ExchangeId, 0, account.Snapshot.Revision, null, null,
                 bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
             preparedEntry = null;
@@ -458,7 +458,7 @@ namespace TickTerminalBench
             return limitMove = new LimitOrderPresentation(new OrderKey(drag.Tab.Trading.Value,
                 drag.Tab.Instrument, string.IsNullOrEmpty(drag.Order.ClientId)
                     ? "exchange:" + drag.Order.ExchangeId : drag.Order.ClientId),
-                price, LimitDisplayState.Pending, true, drag.Order.ClientId, drag.Order.ExchangeId);
+                price, LimitDisplayState.Sending, true, drag.Order.ClientId, drag.Order.ExchangeId);
         }
         internal void EndLimitMove(LimitOrderPresentation visual)
         {
@@ -501,7 +501,7 @@ namespace TickTerminalBench
             if (nativeStatus == "NEW" || nativeStatus == "PENDING") return LimitDisplayState.Working;
             if (nativeStatus == "PARTIALLY_FILLED") return LimitDisplayState.PartiallyFilled;
             if (BingXProtocol.IsTerminalOrderStatus(nativeStatus)) return null;
-            return LimitDisplayState.Ambiguous;
+            return LimitDisplayState.Unknown;
         }
 
         internal BingXSession MarketSession => bingx;

@@ -52,7 +52,7 @@ namespace TickTerminalBench
                     PaperSessionAccounts.Save(PaperDirectory, paperSessionId, paperSeeds.Values.Concat(new[] { seed }));
                     paperSeeds.Add(seed.Venue, seed);
                 }
-                TradingContext ledgerContext = new TradingContext(new ConnectionId(seed.Venue, "simulation-" + paperSessionId), TradingMode.Paper);
+                TradingContext ledgerContext = new TradingContext(new ConnectionId(seed.Venue, "simulation-" + paperSessionId), TradingMode.Emulation);
                 ledger = new FilePaperLedgerStore(Path.Combine(PaperDirectory, "ledger"), ledgerContext, paperSessionId, null, restored);
                 // The session clock resumes from the ledger's saved ClockMilliseconds, or from 0
                 // when Load returns null.
@@ -106,7 +106,7 @@ namespace TickTerminalBench
                 }
                 return false;
             }
-            TradingContext context = new TradingContext(new ConnectionId(tab.Instrument.Venue, "simulation-" + paperSessionId), TradingMode.Paper);
+            TradingContext context = new TradingContext(new ConnectionId(tab.Instrument.Venue, "simulation-" + paperSessionId), TradingMode.Emulation);
             if (!paperBindings.BindPaper(tab, context)) { reason = "This chart belongs to another captured simulation session."; return false; }
             if (!TryCreatePaperRuntime(tab.Instrument, out var runtime, out reason)) return false;
             // Registration is checked against the monotonic clock each time a lane is requested. A
@@ -130,7 +130,7 @@ namespace TickTerminalBench
         {
             MarketSimulator simulator = GetComponent<MarketSimulator>();
             if (simulator != null && !runtime.Demand.ContainsKey(instrument))
-                runtime.Demand.Add(instrument, simulator.AcquireMarketData(instrument, MarketDataUse.Execution));
+                runtime.Demand.Add(instrument, simulator.AcquireMarketData(instrument, MarketDataUse.Trading));
         }
 
         /// <summary>
@@ -229,12 +229,12 @@ namespace TickTerminalBench
             // from its environment.
             if (PaperExecutionSelected)
                 foreach (VenueKey venue in paperSeeds.Keys.Where(v => v.Exchange == "BYBIT"))
-                    GetComponent<BybitInstrumentRules>()?.MaintainCatalog(venue.Environment == ExchangeEnvironment.Demo);
+                    GetComponent<BybitInstrumentRules>()?.MaintainCatalog(venue.Environment == ExchangeEnvironment.Testnet);
             // The current chart's Bybit venue is also maintained even when not yet seeded, so
             // TryGetPaperLane can find its rules.
             if (PaperExecutionSelected && simulator != null && simulator.HasActiveSymbol &&
                 simulator.CurrentInstrument.Venue.Exchange == "BYBIT")
-                GetComponent<BybitInstrumentRules>()?.MaintainCatalog(simulator.CurrentInstrument.Venue.Environment == ExchangeEnvironment.Demo);
+                GetComponent<BybitInstrumentRules>()?.MaintainCatalog(simulator.CurrentInstrument.Venue.Environment == ExchangeEnvironment.Testnet);
         }
 
         /// <summary>
@@ -243,7 +243,7 @@ namespace TickTerminalBench
         /// </summary>
         internal PaperAccountSnapshot GetPaperAccount(ChartTabContext tab)
         {
-            if (tab == null || !tab.Trading.HasValue || tab.Trading.Value.Mode != TradingMode.Paper ||
+            if (tab == null || !tab.Trading.HasValue || tab.Trading.Value.Mode != TradingMode.Emulation ||
                 !paperOwners.TryGetValue(tab.Instrument.Venue, out PaperRuntime runtime) ||
                 runtime.Owner.Context.Equals(tab.Trading.Value) == false) return null;
             return runtime.Owner.GetAccount(tab.Instrument);
@@ -256,8 +256,8 @@ namespace TickTerminalBench
             // account.
             if (paperSettings == null) return "Start simulation";
             return ContractAccountView.Portfolio(paperSeeds.Keys.Select(venue =>
-                    new TradingContext(new ConnectionId(venue, "simulation-" + paperSessionId), TradingMode.Paper)),
-                paperOwners.Values.Select(ReadPaperAccount), TradingMode.Paper, null, "USDT", equity, compact);
+                    new TradingContext(new ConnectionId(venue, "simulation-" + paperSessionId), TradingMode.Emulation)),
+                paperOwners.Values.Select(ReadPaperAccount), TradingMode.Emulation, null, "USDT", equity, compact);
         }
 
         /// <summary>
@@ -340,7 +340,7 @@ namespace TickTerminalBench
         /// </summary>
         internal static void RequireFlatObservation(TradingAccountSnapshot snapshot, bool fresh, double now)
         {
-            if (!fresh || snapshot == null || snapshot.Coverage != AccountSnapshotCoverage.Full ||
+            if (!fresh || snapshot == null || snapshot.Coverage != AccountSnapshotCoverage.RestAccount ||
                 now < snapshot.ObservedAt || now - snapshot.ObservedAt > 5d)
                 throw new InvalidOperationException("PERSONAL_PRIVATE_STATE_INCOMPLETE_OR_STALE");
             if (snapshot.Positions.Any(p => p.Quantity > 0m)) throw new InvalidOperationException("PERSONAL_POSITION_OPEN");

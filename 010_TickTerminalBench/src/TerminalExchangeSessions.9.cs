@@ -101,7 +101,7 @@ namespace TickTerminalBench
                 Tab = tab, Binding = tab.TradingRevision, Revision = view.Snapshot.Revision,
                 Started = CommandClock(), PermissionRevision = bingxPermissionRevision,
                 Lease = bingxLease,
-                Mode = bingx.Hedge ? TradingPositionMode.TwoWay : TradingPositionMode.OneWay,
+                Mode = bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay,
                 Position = position, Order = order, Stop = stop
             };
         }
@@ -166,7 +166,7 @@ namespace TickTerminalBench
                 || drag.PermissionRevision != bingxPermissionRevision
                 || bingx == null
                 || (bingx.Hedge
-                        ? TradingPositionMode.TwoWay
+                        ? TradingPositionMode.Hedge
                         : TradingPositionMode.OneWay) != drag.Mode
                 || CommandClock() - drag.Started < 0
                 || CommandClock() - drag.Started > 30
@@ -256,9 +256,9 @@ namespace TickTerminalBench
                     // checked.
                     var command = new TradingCommand(
                         selectedTab.CaptureIntent(Guid.NewGuid().ToString("N")),
-                        drag.Limit ? TradingCommandKind.ReplaceEntryLimit
-                            : drag.Stop ? TradingCommandKind.ReplaceStopLoss
-                            : TradingCommandKind.ReplaceTakeProfit, drag.Limit
+                        drag.Limit ? TradingCommandKind.MoveLimit
+                            : drag.Stop ? TradingCommandKind.SetStopLoss
+                            : TradingCommandKind.SetTakeProfit, drag.Limit
                             ? currentOrder.Position.Scope == PositionScope.Short
                                 ? PositionSide.Short : PositionSide.Long
                             : currentPosition.Key.Side, 0m,
@@ -344,7 +344,7 @@ namespace TickTerminalBench
                         + " · " + result.Message;
                     // A rejected or unknown result stops the loop, leaving its outcome and message
                     // in the status.
-                    if (result.Outcome != TradingCommandOutcome.Accepted) break;
+                    if (result.Outcome != TradingCommandOutcome.Confirmed) break;
                 }
             }
             catch (Exception e) when (e is InvalidOperationException
@@ -764,7 +764,7 @@ namespace TickTerminalBench
                 TradingCommandResult result = await SetTabLeverageAsync(tab, leverage,
                     isLong ? PositionSide.Long : PositionSide.Short);
                 EnsureBinding();
-                if (result.Outcome != TradingCommandOutcome.Accepted)
+                if (result.Outcome != TradingCommandOutcome.Confirmed)
                     throw new InvalidOperationException("Leverage was not confirmed; no entry sent. " + result.Message);
                 return await PrepareTabEntryAsync(tab, isLong, margin,
                     leverage, stopPercent, takePercent, limitPrice,

@@ -239,7 +239,7 @@ namespace TickTerminalBench
         /// later count as unfinished by default.
         /// </summary>
         internal static bool ContractStrategyUnfinished(StrategyView view) =>
-            view.Phase != StrategyPhase.RolledBack
+            view.Phase != StrategyPhase.Stopped
             && view.Phase != StrategyPhase.Completed;
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace TickTerminalBench
                 {
                     owner.StrategyDemand[key] = market.AcquireMarketData(
                         key,
-                        MarketDataUse.DashboardPrice);
+                        MarketDataUse.Chart);
                 }
             }
             owner.Instruments = desired.ToArray();
@@ -293,7 +293,7 @@ namespace TickTerminalBench
         {
             evidence = null;
             if (tab != null
-                && lane.Context.Mode == TradingMode.Paper
+                && lane.Context.Mode == TradingMode.Emulation
                 && tab.Trading is { } paperContext && paperContext.Equals(lane.Context)
                 && paperOwners.TryGetValue(tab.Instrument.Venue, out var paper)
                 && paper.Owner.Lane == lane)
@@ -453,7 +453,7 @@ namespace TickTerminalBench
             // first. Without `restart` the call then throws; with `restart` it continues and
             // replaces the binding. Bindings in other phases are replaced without a pause.
             if (dynamicExitBindings.TryGetValue(position.Key, out var bound)
-                && bound.State.Phase == DynamicExitPhase.Inactive
+                && bound.State.Phase == DynamicExitPhase.Stopped
                 && (!ReferenceEquals(bound.Tab, tab)
                     || bound.Revision != tab.TradingRevision))
                 {
@@ -561,7 +561,7 @@ namespace TickTerminalBench
                     // Only bindings whose state the session still tracks and that are still
                     // `Inactive` are kept.
                     if (!session.DynamicExits.Contains(binding.State)
-                        || binding.State.Phase != DynamicExitPhase.Inactive)
+                        || binding.State.Phase != DynamicExitPhase.Stopped)
                     {
                         dynamicExitBindings.Remove(row.Key);
                         continue;
@@ -645,19 +645,19 @@ namespace TickTerminalBench
                 var state = session.DynamicExits.SingleOrDefault(strategy =>
                     strategy.Position.Equals(key));
             if (state == null
-                || state.Phase != DynamicExitPhase.Inactive) return null;
+                || state.Phase != DynamicExitPhase.Stopped) return null;
             // Because `&&` binds tighter than `||`, trade prices are requested only when an
             // enabled leg uses the `MarketTrade` basis.
             var needsMarketTrade = state.Settings.Trailing
-                && state.StopBasis == DynamicExitPriceBasis.MarketTrade
+                && state.StopBasis == DynamicExitPriceBasis.Last
                 || state.Settings.Decay
-                && state.TakeBasis == DynamicExitPriceBasis.MarketTrade;
+                && state.TakeBasis == DynamicExitPriceBasis.Last;
             var marketRead = await session.ReadDynamicExitMarket(
                 key.Instrument.Symbol,
                 needsMarketTrade);
             // Every guard is checked again after the await, because the session, lease, tab
             // revision or busy flags may have changed while the market read ran.
-            if (marketRead.Outcome != TradingCommandOutcome.Accepted
+            if (marketRead.Outcome != TradingCommandOutcome.Confirmed
                 || !ReferenceEquals(session, bingx)
                 || !Registry.IsCurrent(lease)
                 || tab.TradingRevision != binding
@@ -716,10 +716,10 @@ namespace TickTerminalBench
             var command = new TradingCommand(
                 intent,
                 crossed
-                    ? TradingCommandKind.PreserveCrossedProtectionThenClose
+                    ? TradingCommandKind.CloseMarket
                     : moveStop
-                    ? TradingCommandKind.ModifyProtection
-                    : TradingCommandKind.TakeProfitLimitClose,
+                    ? TradingCommandKind.SetStopLoss
+                    : TradingCommandKind.SetTakeProfit,
                 key.Side,
                 crossed ? state.Quantity : 0m,
                 crossed ? displayPrice : 0m,
@@ -762,7 +762,7 @@ namespace TickTerminalBench
                 if (begun)
                 {
                     session.CompleteDynamicExit(
-                        plan, TradingCommandOutcome.Unconfirmed);
+                        plan, TradingCommandOutcome.Unknown);
                 }
                 throw;
             }
@@ -813,14 +813,14 @@ namespace TickTerminalBench
                 // Anything but `Accepted` (rejected or unconfirmed) leaves the preset for manual
                 // review.
                 if (preset != null
-                    && result.Outcome != TradingCommandOutcome.Accepted)
+                    && result.Outcome != TradingCommandOutcome.Confirmed)
                 {
                     session.ReviewEntryPreset(
                         preset,
                         "Entry rejected or unconfirmed; reconcile original intent and start presets manually.");
                 }
                 if (binding != null
-                    && result.Outcome == TradingCommandOutcome.Accepted)
+                    && result.Outcome == TradingCommandOutcome.Confirmed)
                 {
                     if (prepared.Preview.Command.Kind != TradingCommandKind.LimitEntry)
                     {

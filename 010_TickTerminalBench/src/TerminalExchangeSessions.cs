@@ -209,14 +209,14 @@ namespace TickTerminalBench
                     {
                         Progress("Dispatching symbol " + batch.Scope.Instrument.Symbol, false);
                         var submitted = await ExecuteAllOrdersAsync(tab, batch, a => ApplyBingXAccount(a), progress[batch], false);
-                        if (submitted.Outcome != TradingCommandOutcome.Success) return Progress(submitted.Outcome, submitted.Message);
+                        if (submitted.Outcome != TradingCommandOutcome.Confirmed) return Progress(submitted.Outcome, submitted.Message);
                     }
                     // Symbols with no orders still count as completed and still trigger a snapshot
                     // refresh.
                     ApplyBingXAccount(session.AccountSnapshot); completed++;
                     Progress("Symbol reconciled " + batch.Scope.Instrument.Symbol, false);
                 }
-                return Progress(TradingCommandOutcome.Success, "Fixed scope reconciled; positions were not closed. Other symbols were not targeted.");
+                return Progress(TradingCommandOutcome.Confirmed, "Fixed scope reconciled; positions were not closed. Other symbols were not targeted.");
             }
             catch (Exception error)
             {
@@ -313,15 +313,15 @@ namespace TickTerminalBench
             if (bybit != null && bybit.HasCredentials)
             {
                 var bybitContext = new TradingContext(new ConnectionId(new VenueKey("BYBIT",
-                    bybit.UseTestnet ? ExchangeEnvironment.Testnet : ExchangeEnvironment.Live),
-                    bybit.AccountingAccountId), TradingMode.Live);
+                    bybit.UseTestnet ? ExchangeEnvironment.Testnet : ExchangeEnvironment.Mainnet),
+                    bybit.AccountingAccountId), TradingMode.Real);
                 if (bybit.OwnsExecutionContext(bybitContext, bybit.ExecutionGeneration))
                     identities.Add(bybitContext);
             }
             if (BingXContext.HasValue) identities.Add(BingXContext.Value);
             return ContractAccountView.Portfolio(identities,
-                contractOwners.Values.Select(ReadNativeAccount), TradingMode.Live,
-                ExchangeEnvironment.Live, "USDT", equity, compact);
+                contractOwners.Values.Select(ReadNativeAccount), TradingMode.Real,
+                ExchangeEnvironment.Mainnet, "USDT", equity, compact);
         }
         /// <summary>
         /// Paper tabs are delegated to the paper reader. Live tabs need a current, unrevoked owner
@@ -333,7 +333,7 @@ namespace TickTerminalBench
         {
             view = null; fresh = false;
             if (tab == null || !tab.Trading.HasValue || contractShutdown) return false;
-            if (tab.Trading.Value.Mode == TradingMode.Paper)
+            if (tab.Trading.Value.Mode == TradingMode.Emulation)
                 return TryReadPaperTabAccount(tab, out view, out fresh);
             var owner = default(ContractOwner);
             if (!contractOwners.TryGetValue(tab.Trading.Value, out owner) || owner.Revoked ||
@@ -370,7 +370,7 @@ namespace TickTerminalBench
             long generation, ContractAccountView money,
             NativePassivePositionSnapshot observation, long now)
         {
-            if (tab == null || tab.Trading is not TradingContext context || context.Mode != TradingMode.Live)
+            if (tab == null || tab.Trading is not TradingContext context || context.Mode != TradingMode.Real)
                 return null;
             if (money != null && (!money.Context.Equals(context) || money.Generation != generation))
                 money = null;
@@ -397,7 +397,7 @@ namespace TickTerminalBench
                 ?? TradingAccountSnapshot.MonotonicSeconds - Math.Max(0d,
                     (now - observation.ObservedMilliseconds) / 1000d);
             var snapshot = new TradingAccountSnapshot(context, revision, observedAt,
-                AccountSnapshotCoverage.None,
+                AccountSnapshotCoverage.Observed,
                 balance == null ? Array.Empty<AccountBalance>() : new[] { balance }, positions,
                 Array.Empty<AccountOrder>());
             // Positions are complete only for a complete scoped snapshot with a known mode. For a
@@ -447,9 +447,9 @@ namespace TickTerminalBench
                 positions.Add(new AccountPosition(item.Key, authorized ? position.NativePositionBinding : null,
                     item.Value, authorized ? position.ActualEntryPrice : null, null,
                     authorized ? ProjectConfirmedProtection(protection, position,
-                        PositionProtectionRole.Take, now) : null,
+                        PositionProtectionRole.TakeProfit, now) : null,
                     authorized ? ProjectConfirmedProtection(protection, position,
-                        PositionProtectionRole.Stop, now) : null));
+                        PositionProtectionRole.StopLoss, now) : null));
             }
             // Lists non-terminal orders of the lane's generation for this instrument that have a
             // known quantity and at least one native or client identifier. An order is marked
@@ -462,7 +462,7 @@ namespace TickTerminalBench
                 var type = order.OrderKind == Lynx.Trading.Contracts.ObservedOrderKind.Limit ? "LIMIT"
                     : order.OrderKind == Lynx.Trading.Contracts.ObservedOrderKind.Market ? "MARKET" : "OTHER";
                 orders.Add(new AccountOrder(tab.Instrument, order.NativeOrderId, order.NativeClientOrderId,
-                    order.Lifecycle.ToString(), order.Side == PositionSide.Buy ? "Buy" : "Sell",
+                    order.Lifecycle.ToString(), order.Side == PositionSide.Long ? "Buy" : "Sell",
                     order.KnownQuantity.Value, order.Filled, price, type, order.Role == Lynx.Trading.Contracts.ObservedOrderRole.ReduceOnly || order.IsReducing));
             }
             var balance = money?.BalanceRow();
@@ -472,7 +472,7 @@ namespace TickTerminalBench
             if (revision <= 0) return null;
             var snapshot = new TradingAccountSnapshot(lane.Context, revision,
                 money?.ObservedAt(now, TradingAccountSnapshot.MonotonicSeconds) ?? 0d,
-                AccountSnapshotCoverage.None, balance == null ? Array.Empty<AccountBalance>() : new[] { balance }, positions, orders);
+                AccountSnapshotCoverage.Observed, balance == null ? Array.Empty<AccountBalance>() : new[] { balance }, positions, orders);
             return new TabAccountView(lane.Context, tab.Instrument, snapshot, positionsObserved, ordersObserved,
                 new AccountFundsView(money?.Asset ?? "USDT", money?.Wallet, money?.Equity, money?.AvailableMargin,
                     money?.AvailableMarginAsset));
@@ -501,7 +501,7 @@ namespace TickTerminalBench
                     || native.Generation != position.Generation || native.PositionRevision != position.PositionRevision
                     || native.DeadlineMilliseconds <= now || native.Identity.NativePositionBinding != position.NativePositionBinding
                     || native.Identity.PositionMode != position.PositionMode || !native.HasNativeGuarantee
-                    || (native.Identity.Coverage != PositionProtectionCoverage.PositionWide
+                    || (native.Identity.Coverage != PositionProtectionCoverage.NativeWholePosition
                         && native.CoverageQuantity != position.Quantity)) return null;
                 return native.Trigger;
             }
@@ -514,7 +514,7 @@ namespace TickTerminalBench
                 || evidence.Role != role || evidence.Generation != position.Generation
                 || evidence.PositionRevision != position.PositionRevision || evidence.Removed
                 || evidence.NativePositionBinding != position.NativePositionBinding || evidence.PositionMode != position.PositionMode
-                || (evidence.Coverage != PositionProtectionCoverage.PositionWide && evidence.CoverageQuantity != position.Quantity))
+                || (evidence.Coverage != PositionProtectionCoverage.NativeWholePosition && evidence.CoverageQuantity != position.Quantity))
                 return null;
             return evidence.Trigger;
         }

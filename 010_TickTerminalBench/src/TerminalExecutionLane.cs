@@ -345,11 +345,11 @@ namespace TickTerminalBench
                         // local orders pass null.
                         var cancel = PrepareCancel(Context, order.Target.Instrument,
                             Guid.NewGuid().ToString("N"), order, 3000L,
-                            order.Origin == ExecutionOrderOrigin.Observed ? order.Role : (ObservedOrderRole?)null);
+                            order.Origin == ExecutionOrderOrigin.ExternalObserved ? order.Role : (ObservedOrderRole?)null);
                         // A preparation that fails becomes a completed receipt with status None,
                         // carrying the error and reason, rather than an exception.
                         if (!cancel.Prepared) return Task.FromResult(new DispatchReceipt(order.Target,
-                            ReceiptStatus.None, cancel.Error, cancel.Reason, (string)null, (EntryReplaceResult)null));
+                            ReceiptStatus.NotSent, cancel.Error, cancel.Reason, (string)null, (EntryReplaceResult)null));
                         return SubmitAsync(cancel.Command);
                     },
                     _ => { });
@@ -743,7 +743,7 @@ namespace TickTerminalBench
                 // Observed orders already in the application are handed to the host unless the
                 // transport already knows a native client id for them.
                 foreach (var order in application.Snapshot().Orders)
-                    if (order.Origin == ExecutionOrderOrigin.Observed)
+                    if (order.Origin == ExecutionOrderOrigin.ExternalObserved)
                         RestoreNativeObservation(order.Target, order.Observation);
                 // Protection records are restored only when both the transport and the journal
                 // support them.
@@ -769,10 +769,10 @@ namespace TickTerminalBench
                     foreach (var record in journal.Load(Context))
                     {
                         if (!record.Command.IsEntry || record.Command.Basis == null) continue;
-                        if (record.Checkpoint != JournalCheckpoint.Submitting &&
-                            (record.Checkpoint != JournalCheckpoint.Terminal ||
+                        if (record.Checkpoint != JournalCheckpoint.Dispatching &&
+                            (record.Checkpoint != JournalCheckpoint.Completed ||
                              (record.Receipt?.Status != ReceiptStatus.Accepted &&
-                              record.Receipt?.Status != ReceiptStatus.Ambiguous)))
+                              record.Receipt?.Status != ReceiptStatus.Unknown)))
                             continue;
                         nativeStrategies.RestoreStrategyEntryRecord(record);
                     }
@@ -867,7 +867,7 @@ namespace TickTerminalBench
                     (instrument != null && !Context.Accepts(instrument.Value)) ||
                     dirty == NativeReadinessDirty.None) return;
                 application.InvalidateFacts(context, generation, instrument);
-                if ((dirty & NativeReadinessDirty.Position) != 0)
+                if ((dirty & NativeReadinessDirty.Positions) != 0)
                     application.InvalidatePositions(context, generation, instrument);
                 if ((dirty & NativeReadinessDirty.Configuration) != 0)
                     application.InvalidateAccountConfiguration(context, generation, instrument);
@@ -889,15 +889,15 @@ namespace TickTerminalBench
                     inventory.Generation != Generation || !(transport is NativeAdapterBase native)) return;
                 foreach (var adoption in inventory.Orders)
                 {
-                    if (adoption.Authority != OrderEvidenceAuthority.Exchange &&
-                        adoption.Authority != OrderEvidenceAuthority.External) continue;
+                    if (adoption.Authority != OrderEvidenceAuthority.AuthoritativeQuery &&
+                        adoption.Authority != OrderEvidenceAuthority.AuthoritativePrivateEvent) continue;
                     // Amends whose status is already Rejected, NotSupported or Accepted are
                     // skipped, so settled outcomes are never overwritten.
                     foreach (var captured in application.Snapshot().Commands.ToArray())
-                        if (captured.Command.Primitive == ExecutionPrimitive.AmendOrder &&
-                            captured.Command.Amend?.Route != AmendRoute.EntryReplace &&
+                        if (captured.Command.Primitive == ExecutionPrimitive.AmendLimit &&
+                            captured.Command.Amend?.Route != AmendRoute.NativeEntryReplace &&
                             captured.AmendStatus != AmendStatus.Rejected &&
-                            captured.AmendStatus != AmendStatus.NotSupported &&
+                            captured.AmendStatus != AmendStatus.NotSent &&
                             captured.AmendStatus != AmendStatus.Accepted &&
                             native.TryBindAmendEvidence(captured.Command, adoption, ref normalized))
                         {
@@ -911,8 +911,8 @@ namespace TickTerminalBench
                                     earlyAmendTerms.Remove(earlyTermsRetention.Dequeue());
                             }
                             earlyAmendTerms[captured.Command.Id] = normalized;
-                            if (captured.AmendStatus == AmendStatus.Timeout ||
-                                captured.AmendStatus == AmendStatus.Ambiguous)
+                            if (captured.AmendStatus == AmendStatus.Unknown ||
+                                captured.AmendStatus == AmendStatus.Unknown)
                                 application.ReconcileAmend(captured.Command.Id, normalized);
                         }
                 }
@@ -941,15 +941,15 @@ namespace TickTerminalBench
                     // When several amend commands bind the same adoption, the value from the last
                     // match is the one adopted.
                     foreach (var command in commands)
-                        if (command.Command.Primitive == ExecutionPrimitive.AmendOrder &&
-                            command.Command.Amend?.Route != AmendRoute.EntryReplace &&
+                        if (command.Command.Primitive == ExecutionPrimitive.AmendLimit &&
+                            command.Command.Amend?.Route != AmendRoute.NativeEntryReplace &&
                             transport is NativeAdapterBase natural &&
                             natural.TryBindAmendEvidence(command.Command, adoption,
                                 ref bound))
                         {
                             final = bound;
-                            if (command.AmendStatus == AmendStatus.Timeout ||
-                                command.AmendStatus == AmendStatus.Ambiguous)
+                            if (command.AmendStatus == AmendStatus.Unknown ||
+                                command.AmendStatus == AmendStatus.Unknown)
                                 application.ReconcileAmend(command.Command.Id, bound);
                         }
                     adoptions.Add(final);
@@ -960,14 +960,14 @@ namespace TickTerminalBench
                     inventory.Revision, inventory.Source, adoptions, inventory.Complete);
                 InventoryIssueCount = 0;
                 foreach (var result in application.AdoptInventory(restored))
-                    if (result.Status == AdoptionStatus.Ambiguous || result.Status == AdoptionStatus.ExternalConflict ||
-                        result.Status == AdoptionStatus.MalformedTerminalState || result.Status == AdoptionStatus.IdentityCollision)
+                    if (result.Status == AdoptionStatus.Conflict || result.Status == AdoptionStatus.Conflict ||
+                        result.Status == AdoptionStatus.Unsupported || result.Status == AdoptionStatus.Conflict)
                         InventoryIssueCount++;
                 // If handing an observation to the host throws, adoptions for that instrument are
                 // invalidated before the exception is rethrown, so no adopted terms are left
                 // without the host having them.
                 foreach (var view in application.Snapshot().Orders)
-                    if (view.Origin == ExecutionOrderOrigin.Observed && view.IdentityVerified &&
+                    if (view.Origin == ExecutionOrderOrigin.ExternalObserved && view.IdentityVerified &&
                         view.Observation.Generation == Generation)
                         try { RestoreNativeObservation(view.Target, view.Observation); }
                         catch { application.InvalidateAdoptions(Context, Generation,
@@ -1024,8 +1024,8 @@ namespace TickTerminalBench
                 // An order needs recovery when it is marked for recovery, is observed and not
                 // terminal, or is local, not terminal and has no recovery-ready facts.
                 bool terminalHintCandidate = order.RecoveryRequired ||
-                    (order.Origin == ExecutionOrderOrigin.Observed && !order.Terminal);
-                if (!order.Terminal && order.Origin == ExecutionOrderOrigin.Local &&
+                    (order.Origin == ExecutionOrderOrigin.ExternalObserved && !order.Terminal);
+                if (!order.Terminal && order.Origin == ExecutionOrderOrigin.TerminalCommand &&
                     (!warm.TryGetFacts(order.Target.Instrument, out var facts) || !facts.RecoveryReady))
                     terminalHintCandidate = true;
                 // An ambiguous receipt also qualifies. For a cancel, matching the command target
@@ -1036,8 +1036,8 @@ namespace TickTerminalBench
                     target = command.Command.Target;
                     if (!target.Equals(order.Target)) continue;
                     var receipt = command.Receipt;
-                    if (receipt?.Status != ReceiptStatus.Ambiguous) continue;
-                    if (command.Command.Primitive != ExecutionPrimitive.CancelOrder)
+                    if (receipt?.Status != ReceiptStatus.Unknown) continue;
+                    if (command.Command.Primitive != ExecutionPrimitive.Cancel)
                     {
                         if (!command.Command.IsOrder) continue;
                         target = command.Command.Id;
@@ -1098,8 +1098,8 @@ namespace TickTerminalBench
                                 var target = command.Command.Target;
                                 if (!target.Equals(selected.Order)) continue;
                                 var receipt = command.Receipt;
-                                if (receipt?.Status != ReceiptStatus.Ambiguous) continue;
-                                if (command.Command.Primitive != ExecutionPrimitive.CancelOrder)
+                                if (receipt?.Status != ReceiptStatus.Unknown) continue;
+                                if (command.Command.Primitive != ExecutionPrimitive.Cancel)
                                 {
                                     if (!command.Command.IsOrder) continue;
                                     target = command.Command.Id;
@@ -1127,11 +1127,11 @@ namespace TickTerminalBench
             ExecutionApplicationCommandView command,
             IReadOnlyList<ExecutionOrderView> orders)
         {
-            if (command.Command.Amend?.Route != AmendRoute.EntryReplace) return false;
-            if (command.AmendStatus == AmendStatus.Timeout || command.AmendStatus == AmendStatus.Ambiguous)
+            if (command.Command.Amend?.Route != AmendRoute.NativeEntryReplace) return false;
+            if (command.AmendStatus == AmendStatus.Unknown || command.AmendStatus == AmendStatus.Unknown)
                 return true;
             if (command.AmendStatus == AmendStatus.Accepted && (command.Receipt?.EntryReplace?.CancelStatus !=
-                EntryReplaceLegStatus.Canceled)) return true;
+                EntryReplaceLegStatus.Succeeded)) return true;
             foreach (var order in orders)
                 if (order.Target.Equals(command.Command.Target))
                     return order.RecoveryRequired || order.Terminal != true ||
@@ -1151,10 +1151,10 @@ namespace TickTerminalBench
             lock (gate)
             {
                 if (stopping || target == null || target.Terminal ||
-                    target.Origin != ExecutionOrderOrigin.Observed ||
+                    target.Origin != ExecutionOrderOrigin.ExternalObserved ||
                     !target.Target.Context.Equals(Context) ||
                     target.Generation != Generation ||
-                    target.OrderKind != Lynx.Trading.Contracts.ObservedOrderKind.OrdinaryLimit)
+                    target.OrderKind != Lynx.Trading.Contracts.ObservedOrderKind.Limit)
                     return false;
                 var now = clock.MonotonicMilliseconds;
                 var expired = new List<OrderKey>();
@@ -1200,8 +1200,8 @@ namespace TickTerminalBench
                     target.Generation != Generation) return false;
                 var capabilities = transport.GetCapabilities(target.Target.Instrument);
                 var route = capabilities?.NativeEntryReplace == true &&
-                        target.AttachedProtection != null ? AmendRoute.EntryReplace :
-                    capabilities?.NativeAtomicAmend == true ? AmendRoute.AtomicAmend :
+                        target.AttachedProtection != null ? AmendRoute.NativeEntryReplace :
+                    capabilities?.NativeAtomicAmend == true ? AmendRoute.NativeAtomic :
                         AmendRoute.CancelReplace;
                 return LimitAmendPreparation.SupportsTarget(capabilities, route, target,
                     clock.UtcNow, clock.MonotonicMilliseconds);
@@ -1260,11 +1260,11 @@ namespace TickTerminalBench
                 // Any amend on this target whose status is not Accepted, Rejected, NotSupported or
                 // None counts as in flight and blocks another edit.
                 foreach (var captured in application.Snapshot().Commands)
-                    if (captured.Command.Primitive == ExecutionPrimitive.AmendOrder &&
+                    if (captured.Command.Primitive == ExecutionPrimitive.AmendLimit &&
                         captured.Command.Target.Equals(target.Target) &&
                         captured.AmendStatus != AmendStatus.Accepted &&
                         captured.AmendStatus != AmendStatus.Rejected &&
-                        captured.AmendStatus != AmendStatus.NotSupported &&
+                        captured.AmendStatus != AmendStatus.NotSent &&
                         captured.AmendStatus != AmendStatus.None)
                         return "Amendment outcome is pending; another edit is blocked.";
                 var capabilities = transport.GetCapabilities(target.Target.Instrument);
@@ -1279,7 +1279,7 @@ namespace TickTerminalBench
                     target.AttachedProtection != null)
                 {
                     if (target.Filled != 0m) return "Price changes are available only before the first fill.";
-                    if (target.Lifecycle != OrderLifecycle.New ||
+                    if (target.Lifecycle != OrderLifecycle.Pending ||
                         !(transport is IExecutionEntryReplaceEvidence evidence))
                         return "The exchange has not confirmed a state permitting this price change.";
                     if (!warm.TryGetFacts(target.Target.Instrument, out var currentFacts))
@@ -1295,7 +1295,7 @@ namespace TickTerminalBench
                             target.KnownQuantity.Value, target.NativePrice.Value,
                             clock.UtcNow.AddMilliseconds(3000), clock.MonotonicMilliseconds + 3000,
                             currentFacts, capabilities, clock.MonotonicMilliseconds, target.Role,
-                            AmendRoute.EntryReplace, clock);
+                            AmendRoute.NativeEntryReplace, clock);
                         var eligibility = evidence.GetCachedEntryReplaceEligibility(command);
                         var original = eligibility?.Original;
                         if (original != null && original.Filled > 0m)
@@ -1329,12 +1329,12 @@ namespace TickTerminalBench
             OrderKey target)
         {
             foreach (var captured in snapshot.Commands)
-                if (captured.Command.Primitive == ExecutionPrimitive.AmendOrder &&
+                if (captured.Command.Primitive == ExecutionPrimitive.AmendLimit &&
                     captured.Command.Target.Equals(target) &&
-                    captured.Command.Amend?.Origin == ExecutionOrderOrigin.Observed &&
-                    captured.Command.Amend.Route == AmendRoute.AtomicAmend &&
-                    (captured.AmendStatus == AmendStatus.Timeout ||
-                     captured.AmendStatus == AmendStatus.Ambiguous))
+                    captured.Command.Amend?.Origin == ExecutionOrderOrigin.ExternalObserved &&
+                    captured.Command.Amend.Route == AmendRoute.NativeAtomic &&
+                    (captured.AmendStatus == AmendStatus.Unknown ||
+                     captured.AmendStatus == AmendStatus.Unknown))
                     return true;
             return false;
         }
@@ -1377,7 +1377,7 @@ namespace TickTerminalBench
                 var snapshot = application.Snapshot();
                 foreach (var order in snapshot.Orders)
                 {
-                    if (order.Origin != ExecutionOrderOrigin.Observed) continue;
+                    if (order.Origin != ExecutionOrderOrigin.ExternalObserved) continue;
                     if (PendingExternalAtomicAmend(snapshot, order.Target)) pendingAmend.Add(order);
                     else if (!order.Terminal && ordinaryLimitDemand.TryGetValue(
                         order.Target, out long expires) && expires > clock.MonotonicMilliseconds)
@@ -1410,7 +1410,7 @@ namespace TickTerminalBench
                         // Results are dropped unless they come from the exchange, belong to this
                         // context, instrument and generation, carry the same native order id and
                         // lifetime, and an inventory is currently held.
-                        if (stopping || observed == null || observed.Authority != OrderEvidenceAuthority.Exchange ||
+                        if (stopping || observed == null || observed.Authority != OrderEvidenceAuthority.AuthoritativeQuery ||
                             !observed.Context.Equals(Context) || !observed.Instrument.Equals(target.Target.Instrument) ||
                             observed.Generation != Generation || observed.NativeOrderId != target.NativeOrderId ||
                             !SameOrdinaryQueryLifetime(target, observed) ||
@@ -1424,7 +1424,7 @@ namespace TickTerminalBench
                         var result = application.Adopt(observed);
                         if (result.Target != null && result.Target.Value.Equals(target.Target) &&
                             (result.Status == AdoptionStatus.Adopted ||
-                             result.Status == AdoptionStatus.Unchanged ||
+                             result.Status == AdoptionStatus.AlreadyTracked ||
                              result.Status == AdoptionStatus.Conflict))
                         {
                             // If restoring the observation throws, adoptions for the instrument
@@ -1446,7 +1446,7 @@ namespace TickTerminalBench
         /// </summary>
         public bool HasUnresolvedOrderRecovery { get { var snapshot = Snapshot();
             foreach (var view in snapshot.Orders) if (view.RecoveryRequired) return true;
-            foreach (var captured in snapshot.Commands) if (captured.Receipt?.Status == ReceiptStatus.Ambiguous) return true;
+            foreach (var captured in snapshot.Commands) if (captured.Receipt?.Status == ReceiptStatus.Unknown) return true;
             return false; } }
         /// <summary>
         /// Under the gate: adoptions are invalidated when no inventory is held, and cached amend
@@ -1466,11 +1466,11 @@ namespace TickTerminalBench
                         // Timed-out or ambiguous amends are reconciled with the cached terms on
                         // every tick; entries are dropped once the amend is Rejected, NotSupported
                         // or Accepted.
-                        if (command.AmendStatus == AmendStatus.Timeout ||
-                            command.AmendStatus == AmendStatus.Ambiguous)
+                        if (command.AmendStatus == AmendStatus.Unknown ||
+                            command.AmendStatus == AmendStatus.Unknown)
                             application.ReconcileAmend(command.Command.Id, normalized);
                         else if (command.AmendStatus == AmendStatus.Rejected ||
-                            command.AmendStatus == AmendStatus.NotSupported ||
+                            command.AmendStatus == AmendStatus.NotSent ||
                             command.AmendStatus == AmendStatus.Accepted)
                             earlyAmendTerms.Remove(command.Command.Id);
                     }
@@ -1492,7 +1492,7 @@ namespace TickTerminalBench
         /// </summary>
         public LocalPreparationResult PrepareLimit(TradingContext capturedContext, InstrumentKey instrument, string intentId, PositionSide side, decimal requestedQuantity,
             decimal requestedPrice, TradingPositionMode expectedMode, ProtectionAttachment protection = null, long lifetimeMilliseconds = 3000L,
-            LimitExecutionPolicy limitExecutionPolicy = LimitExecutionPolicy.GoodTillCancel)
+            LimitExecutionPolicy limitExecutionPolicy = LimitExecutionPolicy.Gtc)
         { return PrepareEntry(false, capturedContext, instrument, intentId, side,
             requestedQuantity, requestedPrice, expectedMode, protection, lifetimeMilliseconds,
             limitExecutionPolicy); }
@@ -1512,7 +1512,7 @@ namespace TickTerminalBench
         /// </summary>
         private LocalPreparationResult PrepareEntry(bool market, TradingContext capturedContext, InstrumentKey instrument, string intentId, PositionSide side,
             decimal requestedQuantity, decimal requestedPrice, TradingPositionMode expectedMode, ProtectionAttachment protection, long lifetimeMilliseconds,
-            LimitExecutionPolicy limitExecutionPolicy = LimitExecutionPolicy.GoodTillCancel)
+            LimitExecutionPolicy limitExecutionPolicy = LimitExecutionPolicy.Gtc)
         {
             lock (gate)
             {
@@ -1556,7 +1556,7 @@ namespace TickTerminalBench
             ExecutionOrderView capturedTarget, long lifetimeMilliseconds = 3000L,
             ObservedOrderRole? expectedObservedRole = null)
         { lock (gate) { CheckScope(capturedContext, instrument);
-            if (capturedTarget.Origin == ExecutionOrderOrigin.Observed &&
+            if (capturedTarget.Origin == ExecutionOrderOrigin.ExternalObserved &&
                 !warm.TryGetInventory(out _)) application.InvalidateAdoptions(Context, Generation);
             if (warm.TryGetFacts(instrument, out var facts))
                 application.UpdateFacts(facts);
@@ -1576,7 +1576,7 @@ namespace TickTerminalBench
                 CheckScope(capturedContext, instrument);
                 if (capturedTarget.Role == ObservedOrderRole.Entry)
                     CheckFullCloseEntrySuppression(instrument);
-                if (capturedTarget.Origin == ExecutionOrderOrigin.Observed &&
+                if (capturedTarget.Origin == ExecutionOrderOrigin.ExternalObserved &&
                     !warm.TryGetInventory(out _)) application.InvalidateAdoptions(Context, Generation);
                 if (!warm.TryGetFacts(instrument, out var facts))
                     throw new InvalidOperationException("Order rules expired; background synchronization is required.");
@@ -1627,7 +1627,7 @@ namespace TickTerminalBench
                     // Price and quantity change together, so the atomic amend route is forced.
                     var result = application.PrepareAmend(application.Capture(instrument),
                         commandId, capturedTarget, quantity, price, lifetimeMilliseconds,
-                        capturedTarget.Role, AmendRoute.AtomicAmend);
+                        capturedTarget.Role, AmendRoute.NativeAtomic);
                     // The ceiling only moves down; a prepared decrease limits every later edit
                     // even if this one is never submitted.
                     if (result.Prepared) budget.Ceiling = Math.Min(budget.Ceiling, result.Command.Quantity);
@@ -1655,7 +1655,7 @@ namespace TickTerminalBench
                     CheckFullCloseEntrySuppression(instrument);
                 string blocked = ManualLimitEditBlockReason(capturedTarget, true);
                 if (blocked != null) throw new NotSupportedException(blocked);
-                if (capturedTarget.Origin == ExecutionOrderOrigin.Observed &&
+                if (capturedTarget.Origin == ExecutionOrderOrigin.ExternalObserved &&
                     !warm.TryGetInventory(out _)) application.InvalidateAdoptions(Context, Generation);
                 var capabilities = transport.GetCapabilities(instrument);
                 if (capabilities == null || capabilities.QuantityStep <= 0m ||
@@ -1686,9 +1686,9 @@ namespace TickTerminalBench
         {
             return (Context.Connection.Venue.Exchange == "BYBIT" ||
                     Context.Connection.Venue.Exchange == "BINGX") &&
-                target.Origin == ExecutionOrderOrigin.Local &&
+                target.Origin == ExecutionOrderOrigin.TerminalCommand &&
                 target.Role == ObservedOrderRole.Entry &&
-                target.OrderKind == ObservedOrderKind.OrdinaryLimit;
+                target.OrderKind == ObservedOrderKind.Limit;
         }
 
         /// <summary>
@@ -1706,7 +1706,7 @@ namespace TickTerminalBench
                 throw new InvalidOperationException("Original registered entry identity is unavailable.");
             var originals = application.Snapshot().Commands
                 .Where(item => item.Command.Id.Equals(target.Target) &&
-                    item.Command.IsEntry && item.Command.Primitive == ExecutionPrimitive.EnterLimit &&
+                    item.Command.IsEntry && item.Command.Primitive == ExecutionPrimitive.Limit &&
                     item.Command.Amend == null)
                 .Select(item => item.Command).ToArray();
             // Zero or several originals, a missing basis, a newer generation, non-positive terms
@@ -1908,7 +1908,7 @@ namespace TickTerminalBench
             PositionKey target, TradingPositionMode mode,
             AccountConfigurationOperation operation)
         {
-            if (operation == AccountConfigurationOperation.Leverage)
+            if (operation == AccountConfigurationOperation.SetLeverage)
                 return GetAccountConfigurationCapabilities(target, mode);
             try { return (transport as IAccountConfigurationOperationCapabilities)?
                 .GetAccountConfigurationCapabilities(target, mode, operation); }
@@ -1925,7 +1925,7 @@ namespace TickTerminalBench
             lock (gate) return !stopping && caps != null &&
                 caps.Target.Context.Equals(Context) && caps.Generation == Generation &&
                 caps.DeadlineMilliseconds > clock.MonotonicMilliseconds &&
-                caps.Supports(operation) && (operation == AccountConfigurationOperation.Leverage ||
+                caps.Supports(operation) && (operation == AccountConfigurationOperation.SetLeverage ||
                     caps.MutationReadiness?.Ready(clock.MonotonicMilliseconds) == true);
         }
         /// <summary>
@@ -1957,7 +1957,7 @@ namespace TickTerminalBench
             decimal leverage, long lifetimeMilliseconds = 3000)
         {
             return PrepareConfiguration(capturedContext, instrument, commandId, target,
-                AccountConfigurationOperation.Leverage, leverage, null, null, lifetimeMilliseconds);
+                AccountConfigurationOperation.SetLeverage, leverage, null, null, lifetimeMilliseconds);
         }
         /// <summary>
         /// Accepts only margin or position operations, each with exactly its own mode. Example:
@@ -1968,12 +1968,12 @@ namespace TickTerminalBench
             AccountConfigurationOperation operation, TradingMarginMode? marginMode,
             TradingPositionMode? positionMode, long lifetimeMilliseconds = 3000)
         {
-            if (operation != AccountConfigurationOperation.Margin &&
-                operation != AccountConfigurationOperation.Position)
+            if (operation != AccountConfigurationOperation.SetMarginMode &&
+                operation != AccountConfigurationOperation.SetPositionMode)
                 throw new ArgumentException("Select a margin or position mode operation.", nameof(operation));
-            if ((operation == AccountConfigurationOperation.Margin &&
+            if ((operation == AccountConfigurationOperation.SetMarginMode &&
                  (marginMode == null || positionMode != null)) ||
-                (operation == AccountConfigurationOperation.Position &&
+                (operation == AccountConfigurationOperation.SetPositionMode &&
                  (positionMode == null || marginMode != null)))
                 throw new ArgumentException("Configuration operation and requested mode must agree.");
             return PrepareConfiguration(capturedContext, instrument, commandId, target,
@@ -2015,7 +2015,7 @@ namespace TickTerminalBench
                 task = application.SubmitAccountConfigurationAsync(intent, cancellation); }
             var receipt = await task.ConfigureAwait(false);
             if (receipt.Status == ReceiptStatus.Accepted ||
-                receipt.Status == ReceiptStatus.Ambiguous ||
+                receipt.Status == ReceiptStatus.Unknown ||
                 receipt.Status == ReceiptStatus.Rejected)
                 lock (gate) if (!stopping) warm.Invalidate(false);
             return receipt;
@@ -2056,11 +2056,11 @@ namespace TickTerminalBench
             var recoverable = new List<AccountConfigurationView>();
             foreach (var view in SnapshotAccountConfiguration())
                 if (view.IsCurrent && view.Intent.Capabilities.Scope ==
-                        AccountConfigurationScope.Global &&
-                    view.Status != AccountConfigurationStatus.Terminal &&
-                    view.Status != AccountConfigurationStatus.RecoveryFailed &&
+                        AccountConfigurationScope.AccountGlobal &&
                     view.Status != AccountConfigurationStatus.Rejected &&
-                    view.Status != AccountConfigurationStatus.Configured)
+                    view.Status != AccountConfigurationStatus.Unknown &&
+                    view.Status != AccountConfigurationStatus.Rejected &&
+                    view.Status != AccountConfigurationStatus.Confirmed)
                     recoverable.Add(view);
             // An empty list resets the cursor, so the next unresolved intent is tried from the
             // front.
@@ -2094,12 +2094,12 @@ namespace TickTerminalBench
         {
             foreach (var view in SnapshotAccountConfiguration())
                 if (view.IsCurrent &&
-                    view.Intent.Capabilities.Scope != AccountConfigurationScope.Global &&
+                    view.Intent.Capabilities.Scope != AccountConfigurationScope.AccountGlobal &&
                     view.Intent.Target.Instrument.Equals(instrument) &&
-                    view.Status != AccountConfigurationStatus.Terminal &&
-                    view.Status != AccountConfigurationStatus.RecoveryFailed &&
                     view.Status != AccountConfigurationStatus.Rejected &&
-                    view.Status != AccountConfigurationStatus.Configured)
+                    view.Status != AccountConfigurationStatus.Unknown &&
+                    view.Status != AccountConfigurationStatus.Rejected &&
+                    view.Status != AccountConfigurationStatus.Confirmed)
                 {
                     cancellation.ThrowIfCancellationRequested();
                     if (await RecoverAccountConfigurationAsync(
@@ -2123,8 +2123,8 @@ namespace TickTerminalBench
                 // observed position mode.
                 var target = new PositionKey(Context, instrument, PositionSide.Long);
                 foreach (var operation in new[] {
-                    AccountConfigurationOperation.Position,
-                    AccountConfigurationOperation.Margin })
+                    AccountConfigurationOperation.SetPositionMode,
+                    AccountConfigurationOperation.SetMarginMode })
                 {
                     cancellation.ThrowIfCancellationRequested();
                     // An operation the transport does not support or cannot refresh yet is skipped
@@ -2212,10 +2212,10 @@ namespace TickTerminalBench
             foreach (var protection in SnapshotProtection())
                 if (protection.IsCurrent && protection.Intent.Target.Instrument.Equals(instrument) &&
                     ((positions.TryGetValue(protection.Intent.Target, out var quantity) && quantity > 0m) ||
-                     protection.Intent.Purpose == ProtectionCommandPurpose.RemoveOrphan) &&
-                    protection.Status != PositionProtectionStatus.Active &&
-                    protection.Status != PositionProtectionStatus.Terminal &&
-                    protection.Status != PositionProtectionStatus.RecoveryFailed &&
+                     protection.Intent.Purpose == ProtectionCommandPurpose.RemoveFlatOrphan) &&
+                    protection.Status != PositionProtectionStatus.Confirmed &&
+                    protection.Status != PositionProtectionStatus.Removed &&
+                    protection.Status != PositionProtectionStatus.Unknown &&
                     protection.Status != PositionProtectionStatus.Rejected)
                 {
                     cancellation.ThrowIfCancellationRequested();

@@ -29,14 +29,14 @@ namespace TickTerminalBench
         {
             // Refuses a missing tab, a context that is not in paper mode, or one that does not
             // accept the tab's instrument.
-            if (tab == null || paper.Mode != TradingMode.Paper || !paper.Accepts(tab.Instrument))
+            if (tab == null || paper.Mode != TradingMode.Emulation || !paper.Accepts(tab.Instrument))
                 return false;
             if (tab.Trading.HasValue)
             {
                 // A tab already in paper mode is left unchanged. This returns true only if it is
                 // the same paper context this class bound and the tab still holds it, so a paper
                 // binding made elsewhere is never recorded or replaced.
-                if (tab.Trading.Value.Mode == TradingMode.Paper)
+                if (tab.Trading.Value.Mode == TradingMode.Emulation)
                     return applied.TryGetValue(tab.Id, out TradingContext previous)
                         && previous.Equals(paper) && tab.Trading.Value.Equals(previous);
                 original[tab.Id] = tab.Trading;

@@ -130,7 +130,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour
         var strategy = BingxRoot.BingXDynamicExits.SingleOrDefault(s => s.Position.Equals(position.Key));
         // A Pending or Completed strategy counts as free, so both start buttons become available
         // again.
-        bool none = strategy == null || strategy.Phase == DynamicExitPhase.Pending || strategy.Phase == DynamicExitPhase.Completed;
+        bool none = strategy == null || strategy.Phase == DynamicExitPhase.Unknown || strategy.Phase == DynamicExitPhase.Stopped;
         var old = GUI.enabled;
         // The saved enabled state is ANDed in so that an outer disabled scope stays disabled. It
         // is restored after the last button.
@@ -140,11 +140,11 @@ public sealed partial class TerminalOverlay : MonoBehaviour
         // Enabled only for the UnsafeRestart phase, which also means strategy is non-null. Because
         // a disabled IMGUI button never reports a click, the strategy.Settings access on the next
         // line cannot see null.
-        GUI.enabled = old && canStart && trade != null && strategy?.Phase == DynamicExitPhase.UnsafeRestart;
+        GUI.enabled = old && canStart && trade != null && strategy?.Phase == DynamicExitPhase.ReviewRequired;
         // A restart reuses the strategy's own trailing flag rather than choosing a new mode.
         if (GUI.Button(new Rect(0, y + 32, 190, 26), "Review & restart presets", panel)) EnableBingXDynamicExit(tab, position, strategy.Settings.Trailing, true);
         // Stop remains available in every phase except Completed and Stopped, including Pending.
-        GUI.enabled = old && canStop && strategy != null && strategy.Phase != DynamicExitPhase.Completed && strategy.Phase != DynamicExitPhase.Stopped;
+        GUI.enabled = old && canStop && strategy != null && strategy.Phase != DynamicExitPhase.Stopped && strategy.Phase != DynamicExitPhase.Stopped;
         if (GUI.Button(new Rect(198, y + 32, 190, 26), "Stop automation", panel)) StopBingXDynamicExit(tab, position.Key);
         GUI.enabled = old;
         // With a strategy present, the text reads like "TRAIL UnsafeRestart · reason": active mode

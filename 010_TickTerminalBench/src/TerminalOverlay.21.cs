@@ -142,7 +142,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour
         float ownedHeight = exchangeRoot.BingXDynamicExits.Count(strategy =>
             strategy.Position.Context.Equals(context)
             && strategy.Position.Instrument.Equals(tab.Instrument)
-            && strategy.Phase != DynamicExitPhase.Confirmed
+            && strategy.Phase != DynamicExitPhase.Active
             && !view.Positions.Any(position => position.Key.Equals(strategy.Position))) * 74
             + view.Orders.Count * 156;
         // Worked example: noticeHeight 82, two positions, three orders and one orphan strategy
@@ -245,7 +245,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour
             if (TerminalExchangeSessions.IsBatchEntryOrder(localOrder)
                 && (!exchangeRoot.BingXHedgeMode || tab.SelectedPositionSide == null
                     || localOrder.Position.Scope == (tab.SelectedPositionSide == PositionSide.Long
-                        ? PositionScope.HedgeLong : PositionScope.HedgeShort)))
+                        ? PositionScope.Long : PositionScope.Short)))
             {
                 localOwnedOrders++;
             }
@@ -418,7 +418,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour
         {
             if (!strategy.Position.Context.Equals(context)
                 || !strategy.Position.Instrument.Equals(tab.Instrument)
-                || strategy.Phase == DynamicExitPhase.Confirmed
+                || strategy.Phase == DynamicExitPhase.Active
                 || view.Positions.Any(position => position.Key.Equals(strategy.Position)))
             {
                 continue;

@@ -245,7 +245,7 @@ namespace TickTerminalBench
         /// </summary>
         private Lynx.Trading.TradingContext BybitTradingPreferenceContext(){
             return new Lynx.Trading.TradingContext(new Lynx.Trading.ConnectionId(
-                new Lynx.Trading.VenueKey("BYBIT",bybitPrivate.UseTestnet?Lynx.Trading.ExchangeEnvironment.Demo:Lynx.Trading.ExchangeEnvironment.Live),
+                new Lynx.Trading.VenueKey("BYBIT",bybitPrivate.UseTestnet?Lynx.Trading.ExchangeEnvironment.Testnet:Lynx.Trading.ExchangeEnvironment.Mainnet),
                 bybitPrivate.AccountingAccountId),Lynx.Trading.TradingMode.Real);
         }
         /// <summary>

@@ -20,12 +20,6 @@ namespace TickTerminalBench
     public sealed partial class TerminalOverlay : MonoBehaviour
     {
         /// <summary>
-        /// Flipped by the TRADES HISTORY button in DrawFastOrders; the code that reads it is
-        /// elsewhere.
-        /// </summary>
-        private bool showTradeHistory;
-
-        /// <summary>
         /// Builds tickers from the flat objects inside result.list, in source order, and skips any
         /// entry that has no symbol or whose lastPrice does not parse.
         /// </summary>

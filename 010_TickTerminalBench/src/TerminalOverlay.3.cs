@@ -196,7 +196,7 @@ namespace TickTerminalBench
             try
             {
                 TradingCommandResult result = await completion;
-                if (result.Outcome != TradingCommandOutcome.Accepted)
+                if (result.Outcome != TradingCommandOutcome.Confirmed)
                 {
                     ShowBingXHotkeyNotice("BingX " + symbol + ": " +
                         result.Outcome + " · " + result.Message);
@@ -326,7 +326,7 @@ namespace TickTerminalBench
                     {
                         smartStop = CaptureTabSmartStop(tab,
                             !(BingxRoot.BingXHedgeMode &&
-                              tab.SelectedPositionSide == PositionSide.BingXShort));
+                              tab.SelectedPositionSide == PositionSide.Short));
                     }
                     // Chase actions first build a preview and then submit it; the result line uses
                     // BingxRoot.BingXChaseNotice rather than the command message. The chase uses

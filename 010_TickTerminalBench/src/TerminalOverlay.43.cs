@@ -34,7 +34,7 @@ namespace TickTerminalBench
             // EndLimitPlacement receives in the finally block.
             LimitOrderPresentation acceptance = !chase && limitPrice.HasValue
                     && root?.BingXContext is { } livePrivateContext && livePrivateContext.Accepts(tab.Instrument)
-                ? root.BeginLimitPlacement(livePrivateContext, tab.Instrument, limitPrice.Value, LimitDisplayState.Pending)
+                ? root.BeginLimitPlacement(livePrivateContext, tab.Instrument, limitPrice.Value, LimitDisplayState.Sending)
                 : null;
             var originalSession = root?.MarketSession;
             // Used both as the session's progress subscriber and, later, to report a failed market
@@ -83,7 +83,7 @@ namespace TickTerminalBench
                 if (limitPrice.HasValue || chase)
                     ShowBingXHotkeyNotice(
                         $"BingX {tab.Instrument.Symbol}: {result.Outcome} · {result.Message}");
-                else if (result.Outcome != TradingCommandOutcome.Succeeded)
+                else if (result.Outcome != TradingCommandOutcome.Confirmed)
                     OnProgress(
                         result.Outcome == TradingCommandOutcome.Rejected ? "Rejected" : "Unknown",
                         null);
@@ -217,7 +217,7 @@ namespace TickTerminalBench
             {
                 var result = await bingx.SubmitTabEntryAsync(
                     tab, prepared, accepted => onAccepted?.Invoke(accepted));
-                latency?.RequestReturned(result.Outcome == TradingCommandOutcome.Succeeded);
+                latency?.RequestReturned(result.Outcome == TradingCommandOutcome.Confirmed);
                 OrderCommandTrace.Note("entry_result", "venue=BINGX outcome=" + result.Outcome);
                 return result;
             }

@@ -84,7 +84,7 @@ namespace TickTerminalBench
                     // In live mode the order is refused unless the account leverage equals the
                     // captured or configured leverage exactly, e.g. 10 configured against 5 on the
                     // account.
-                    if (lane.Context.Mode == TradingMode.Live && facts.Leverage != (decimal)(captured?.Leverage ?? trade.defaultLeverage))
+                    if (lane.Context.Mode == TradingMode.Real && facts.Leverage != (decimal)(captured?.Leverage ?? trade.defaultLeverage))
                     {
                         ShowContractEntryNotice("Apply the configured leverage before placing this order.");
                         return;
@@ -197,13 +197,13 @@ namespace TickTerminalBench
                     LocalPreparationResult preparation = market
                         ? lane.PrepareMarket(lane.Context, tab.Instrument, intent, side, quantity, price, facts.PositionMode, protectionAttachment, lifetime)
                         : lane.PrepareLimit(lane.Context, tab.Instrument, intent, side, quantity, price, facts.PositionMode, protectionAttachment, lifetime,
-                            chase && trade.chaseSettings.CommonPolicy == default ? LimitExecutionPolicy.PostOnly : LimitExecutionPolicy.Standard);
+                            chase && trade.chaseSettings.CommonPolicy == default ? LimitExecutionPolicy.PostOnly : LimitExecutionPolicy.Gtc);
                     string label = chase ? "CHASE" : market ? "MARKET" : "LIMIT";
                     if (!preparation.Prepared)
                     {
                         // A missing-protection error is the only preparation failure that may
                         // retain captured input.
-                        if (preparation.Error == ExecutionError.ProtectionRequired && RetainUnsentContractInput(captured, lane, false))
+                        if (preparation.Error == ExecutionError.InvalidPlan && RetainUnsentContractInput(captured, lane, false))
                         {
                             return;
                         }
@@ -227,7 +227,7 @@ namespace TickTerminalBench
                         // A captured preset is copied field by field, with only the smart
                         // take-profit flag replaced.
                         StrategySettings strategySettings = preset == null
-                            ? CaptureContractStrategySettings(chase ? StrategyKind.ChaseLimit : StrategyKind.TrailingStop, smartTake, null, null)
+                            ? CaptureContractStrategySettings(chase ? StrategyKind.Chase : StrategyKind.DynamicExit, smartTake, null, null)
                             : new StrategySettings(preset.Kind, preset.Trailing, preset.ActivationPercent, preset.DistancePercent, preset.Decay, preset.DecayDelayMilliseconds, preset.DecayTargetPercent, preset.DecayDurationMilliseconds, smartTake, preset.ChasePolicy, preset.ChaseOffsetPercent, preset.ChaseMaximumRisePercent, preset.ChaseTimeoutMilliseconds, preset.CadenceMilliseconds, preset.CommandLifetimeMilliseconds);
                         StrategyStepResult step = await lane.StartEntryStrategyAsync(preparation.Command, strategySettings, strategyMarketEvidence);
                         receipt = step.Receipt;
@@ -329,10 +329,5 @@ namespace TickTerminalBench
         }
 
         enum SlotPickMode { Active, Dump }
-
-        /// <summary>
-        /// The row is passed by ref so each body can advance the caller's vertical position.
-        /// </summary>
-        delegate void TradeCardBody(ref float row, float width);
     }
 }

@@ -324,7 +324,7 @@ namespace TickTerminalBench
         {
             // Paper mode returns early and never touches contractConfigurationTabId, the notice or
             // the modes panel.
-            if (lane.Context.Mode == TradingMode.Paper)
+            if (lane.Context.Mode == TradingMode.Emulation)
             {
                 PaperAccountSnapshot localPaper = BingxRoot.GetPaperAccount(tab);
                 ContractAccountView localView = BingxRoot.GetPaperAccountView(tab);
@@ -358,9 +358,9 @@ namespace TickTerminalBench
             if (lane.TryGetPositions(tab.Instrument, out PreparationFacts currentModeFacts, out _)) modeCapabilities = lane.GetAccountConfigurationCapabilities(key, currentModeFacts.PositionMode);
             string actual = lane.TryGetFacts(tab.Instrument, out PreparationFacts facts) ? facts.Leverage.ToString(CultureInfo.InvariantCulture) + "x" : "Synchronizing";
             GUI.Label(new Rect(x + 12, 136, 436, 24), "Actual leverage: " + actual + " / Default: " + (trade == null ? "-" : trade.defaultLeverage + "x"), label);
-            string scope = modeCapabilities == null ? "Native limits unavailable" : modeCapabilities.Scope == AccountConfigurationScope.Directional ? key.Side.ToString() : "Both sides";
+            string scope = modeCapabilities == null ? "Native limits unavailable" : modeCapabilities.Scope == AccountConfigurationScope.PositionLeg ? key.Side.ToString() : "Both sides";
             GUI.Label(new Rect(x + 12, 163, 286, 24), modeCapabilities == null ? scope : scope + " / " + modeCapabilities.MinimumLeverage + "-" + modeCapabilities.MaximumLeverage + "x", muted);
-            bool enabled = GUI.enabled; GUI.enabled = enabled && !contractConfigurationSubmitting && !contractProtectionSubmitting && trade != null && modeCapabilities != null && modeCapabilities.Supports(AccountConfigurationOperation.Leverage) && modeCapabilities.AllowsLeverage(trade.defaultLeverage) && lane.HasCurrentSessionPermission;
+            bool enabled = GUI.enabled; GUI.enabled = enabled && !contractConfigurationSubmitting && !contractProtectionSubmitting && trade != null && modeCapabilities != null && modeCapabilities.Supports(AccountConfigurationOperation.SetLeverage) && modeCapabilities.AllowsLeverage(trade.defaultLeverage) && lane.HasCurrentSessionPermission;
             if (GUI.Button(new Rect(x + 306, 162, 142, 26), "Apply leverage", panel)) SendContractLeverage(tab, lane, key, trade.defaultLeverage);
             GUI.enabled = enabled;
             ContractModel.AccountConfigurationView current = null;

@@ -40,8 +40,8 @@ namespace TickTerminalBench
             TradingPositionMode current = lane.TryGetPositions(tab.Instrument, out var positions, out _)
                 ? positions.PositionMode
                 : default(TradingPositionMode);
-            var position = lane.GetAccountConfigurationCapabilities(modeTarget, current, AccountConfigurationOperation.PositionMode);
-            var margin = lane.GetAccountConfigurationCapabilities(modeTarget, current, AccountConfigurationOperation.MarginMode);
+            var position = lane.GetAccountConfigurationCapabilities(modeTarget, current, AccountConfigurationOperation.SetPositionMode);
+            var margin = lane.GetAccountConfigurationCapabilities(modeTarget, current, AccountConfigurationOperation.SetMarginMode);
             GUI.Label(new Rect(x + 12f, 240f, 436f, 44f), "Explicit exchange settings. Positions, orders and unresolved commands must be clear in the affected scope.", new GUIStyle(muted) { wordWrap = true });
             // Saves GUI.enabled, then disables both buttons while a configuration or protection
             // submission is running, while session permission is missing, or while readiness
@@ -61,10 +61,10 @@ namespace TickTerminalBench
                 GUI.enabled = canEdit;
                 if (!evidence) GUI.Label(new Rect(x + 12f, y + 60f, 436f, 24f), "Unsupported or awaiting authoritative configuration evidence.", muted);
             }
-            DrawButtons(292f, "Position: " + current, position, AccountConfigurationOperation.PositionMode, "One-way", "Hedge");
+            DrawButtons(292f, "Position: " + current, position, AccountConfigurationOperation.SetPositionMode, "One-way", "Hedge");
             // When margin capabilities are null, the caption shows "Unknown" instead of a current
             // margin mode.
-            DrawButtons(392f, "Margin: " + (margin?.CurrentMarginMode.ToString() ?? "Unknown"), margin, AccountConfigurationOperation.MarginMode, "Cross", "Isolated");
+            DrawButtons(392f, "Margin: " + (margin?.CurrentMarginMode.ToString() ?? "Unknown"), margin, AccountConfigurationOperation.SetMarginMode, "Cross", "Isolated");
         }
 
         /// <summary>
@@ -91,8 +91,8 @@ namespace TickTerminalBench
                     Guid.NewGuid().ToString("N"),
                     target,
                     operation,
-                    operation == AccountConfigurationOperation.MarginMode ? first ? TradingMarginMode.Crossed : TradingMarginMode.Isolated : default(TradingMarginMode?),
-                    operation == AccountConfigurationOperation.PositionMode ? first ? TradingPositionMode.OneWay : TradingPositionMode.Hedge : default(TradingPositionMode?),
+                    operation == AccountConfigurationOperation.SetMarginMode ? first ? TradingMarginMode.Cross : TradingMarginMode.Isolated : default(TradingMarginMode?),
+                    operation == AccountConfigurationOperation.SetPositionMode ? first ? TradingPositionMode.OneWay : TradingPositionMode.Hedge : default(TradingPositionMode?),
                     ContractInputLifetime);
                 if (!plan.Prepared) { if (TabCanReceive(tab, revision)) contractConfigurationNotice = operation + ": " + plan.Error; return; }
                 var receipt = await lane.SubmitAccountConfigurationAsync(plan.Intent, CancellationToken.None);
@@ -100,7 +100,7 @@ namespace TickTerminalBench
                 // Only Submitted or UnknownOutcome receipts are recovered. A confirmed recovery
                 // sets the notice to null, so ContractConfigurationState shows the view's own
                 // status instead of a stale message.
-                if (receipt.Status is ReceiptStatus.Submitted or ReceiptStatus.UnknownOutcome)
+                if (receipt.Status is ReceiptStatus.Accepted or ReceiptStatus.Unknown)
                 {
                     bool confirmed = await lane.RecoverAccountConfigurationAsync(plan.Intent.Id, CancellationToken.None);
                     if (TabCanReceive(tab, revision)) contractConfigurationNotice = confirmed ? null : "Actual mode not confirmed; background synchronization continues.";
@@ -122,11 +122,11 @@ namespace TickTerminalBench
         internal static string ContractConfigurationState(AccountConfigurationView view, string notice)
         {
             if (view == null) return notice ?? "Apply changes this instrument's exchange setting.";
-            string requested = view.Intent.Operation == AccountConfigurationOperation.Leverage
-                ? view.Intent.RequestedLeverage + "x" : view.Intent.Operation == AccountConfigurationOperation.MarginMode
+            string requested = view.Intent.Operation == AccountConfigurationOperation.SetLeverage
+                ? view.Intent.RequestedLeverage + "x" : view.Intent.Operation == AccountConfigurationOperation.SetMarginMode
                     ? view.Intent.RequestedMarginMode.ToString() : view.Intent.RequestedPositionMode.ToString();
             string value = view.Intent.Operation + ": " + view.Status + " / Requested: " + requested;
-            if (view.Receipt?.Status == ReceiptStatus.UnknownOutcome) value += " / Send outcome unknown";
+            if (view.Receipt?.Status == ReceiptStatus.Unknown) value += " / Send outcome unknown";
             return !view.Confirmed && !string.IsNullOrEmpty(notice) ? value + "\n" + notice : value;
         }
 
@@ -161,7 +161,7 @@ namespace TickTerminalBench
                 var receipt = await lane.SubmitAccountConfigurationAsync(plan.Intent, CancellationToken.None);
                 if (TabCanReceive(tab, revision))
                     contractConfigurationNotice = "Leverage: " + receipt.Status + " / Actual settings pending";
-                if (receipt.Status is ReceiptStatus.Submitted or ReceiptStatus.UnknownOutcome)
+                if (receipt.Status is ReceiptStatus.Accepted or ReceiptStatus.Unknown)
                 {
                     bool confirmed = await lane.RecoverAccountConfigurationAsync(plan.Intent.Id, CancellationToken.None);
                     if (TabCanReceive(tab, revision))
@@ -274,7 +274,7 @@ namespace TickTerminalBench
                 // The Market primitive only occurs for "close", which has already returned. So
                 // reaching here means a limit close, and any non-submitted receipt is reported
                 // with its status, error and reason.
-                if (receipt.Status == ReceiptStatus.Submitted && limit) trade.NotifyLimitAccepted();
+                if (receipt.Status == ReceiptStatus.Accepted && limit) trade.NotifyLimitAccepted();
                 else ShowBingXHotkeyNotice("CLOSE: " + receipt.Status + " · " + receipt.Error + " · " + receipt.Reason);
             }
             catch (Exception error) { ShowBingXHotkeyNotice(error is InvalidOperationException or ArgumentException ? error.Message : "Review the original closing outcome before retrying."); }
@@ -316,7 +316,7 @@ namespace TickTerminalBench
                 // The command id is registered against this full close before SubmitAsync runs.
                 lane.RegisterFullCloseOrder(stop, plan.Command.Id);
                 var receipt = await lane.SubmitAsync(plan.Command, CancellationToken.None);
-                if (receipt.Status != ReceiptStatus.Submitted)
+                if (receipt.Status != ReceiptStatus.Accepted)
                     throw new InvalidOperationException("CLOSE: " + receipt.Status + " · " + receipt.Error + "; review the original outcome before retrying.");
             }
             // Reached only after every target submitted. A throw part-way leaves the dispatch
@@ -391,7 +391,7 @@ namespace TickTerminalBench
                             Guid.NewGuid().ToString("N"),
                             order,
                             ContractInputLifetime,
-                            order.Origin == ExecutionOrderOrigin.Observed
+                            order.Origin == ExecutionOrderOrigin.ExternalObserved
                                 ? order.Role
                                 : default(ObservedOrderRole?));
                         // A failed preparation becomes a receipt with the default status plus the
@@ -437,7 +437,7 @@ namespace TickTerminalBench
         {
             if (margin <= 0m || actualLeverage <= 0m || sizingPrice <= 0m)
                 throw new ArgumentException("Invalid captured entry sizing.");
-            if (mode == TradingMode.Fibonacci && actualLeverage != defaultsLeverage)
+            if (mode == TradingMode.Real && actualLeverage != defaultsLeverage)
                 throw new InvalidOperationException("Apply the configured leverage before placing this order.");
             return margin * actualLeverage / sizingPrice;
         }
@@ -477,9 +477,9 @@ namespace TickTerminalBench
                 return false;
             // && binds tighter than ||, so this reads as (tracked primary) or (observed with no
             // attached protection). An observed order therefore qualifies whatever its role.
-            return order.Role == ObservedOrderRole.Primary
-                && order.Origin == ExecutionOrderOrigin.Tracked
-                || (order.Origin == ExecutionOrderOrigin.Observed && order.AttachedProtection == null);
+            return order.Role == ObservedOrderRole.Entry
+                && order.Origin == ExecutionOrderOrigin.TerminalCommand
+                || (order.Origin == ExecutionOrderOrigin.ExternalObserved && order.AttachedProtection == null);
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace TickTerminalBench
                 {
                     var command=commands.FirstOrDefault(c=>c.Command.Id.Equals(commandId));
                     if(command!=null)
-                        contractOrderNotices[order.Target]=command.AmendStatus==AmendStatus.Confirmed?"Quantity change confirmed by order evidence.":command.AmendStatus==AmendStatus.Unknown?"Outcome is being reconciled; repeat submission is blocked.":command.AmendStatus==AmendStatus.Rejected||command.AmendStatus==AmendStatus.Diverged?"Quantity: "+command.AmendStatus+" / "+command.Receipt?.Error:"Quantity change submitted; awaiting native evidence.";
+                        contractOrderNotices[order.Target]=command.AmendStatus==AmendStatus.Accepted?"Quantity change confirmed by order evidence.":command.AmendStatus==AmendStatus.Unknown?"Outcome is being reconciled; repeat submission is blocked.":command.AmendStatus==AmendStatus.Rejected||command.AmendStatus==AmendStatus.Rejected?"Quantity: "+command.AmendStatus+" / "+command.Receipt?.Error:"Quantity change submitted; awaiting native evidence.";
                 }
                 lane.RequestOrdinaryLimitObservation(order);
                 GUI.Label(new Rect(0,y,414,24),"LIMIT "+order.Side+" @ "+order.NativePrice?.ToString(CultureInfo.InvariantCulture),label);
@@ -61,7 +61,7 @@ namespace TickTerminalBench
                 // An AmendLimit counts as in flight until it is Confirmed, Rejected or Diverged.
                 // Unknown therefore keeps the button disabled, which matches the "repeat
                 // submission is blocked" notice.
-                bool submitting=commands.Any(c=>c.Command.Primitive==ExecutionPrimitive.AmendLimit&&c.Command.Target.Equals(order.Target)&&c.AmendStatus!=AmendStatus.Confirmed&&c.AmendStatus!=AmendStatus.Rejected&&c.AmendStatus!=AmendStatus.Diverged);
+                bool submitting=commands.Any(c=>c.Command.Primitive==ExecutionPrimitive.AmendLimit&&c.Command.Target.Equals(order.Target)&&c.AmendStatus!=AmendStatus.Accepted&&c.AmendStatus!=AmendStatus.Rejected&&c.AmendStatus!=AmendStatus.Rejected);
                 string editNotice=lane.ManualLimitEditBlockReason(order,true);
                 // contractOrderEdits covers the gap between the click and the command appearing in
                 // the snapshot. The remaining checks require confirmed terms, a native id, a
@@ -85,7 +85,7 @@ namespace TickTerminalBench
             }
             // Plan-modify commands are filtered to this lane's context and this instrument, the
             // same filter used for the scroll-height count.
-            var plans=commands.Where(c=>c.Command.Amend?.Route==AmendRoute.PlanModify&&c.Command.Id.Context.Equals(lane.Context)&&c.Command.Id.Instrument.Equals(tab.Instrument)).ToArray();
+            var plans=commands.Where(c=>c.Command.Amend?.Route==AmendRoute.NativeAtomic&&c.Command.Id.Context.Equals(lane.Context)&&c.Command.Id.Instrument.Equals(tab.Instrument)).ToArray();
             // Only the newest eight are shown; for example, 11 plans skip the first 3. This
             // matches the Math.Min(8, …) term in the scroll height.
             foreach(var plan in plans.Skip(Math.Max(0,plans.Length-8)))
@@ -120,7 +120,7 @@ namespace TickTerminalBench
                 var receipt=await lane.SubmitAsync(preparation.Command);
                 // Accepted and Uncertain are not final and wait for native evidence; any other
                 // status shows the receipt error.
-                if(!Stale())contractOrderNotices[captured.Target]="Quantity: "+receipt.Status+(receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Uncertain?" / awaiting native evidence":" / "+receipt.Error);
+                if(!Stale())contractOrderNotices[captured.Target]="Quantity: "+receipt.Status+(receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Unknown?" / awaiting native evidence":" / "+receipt.Error);
                 // The view is stale if the tab was switched or its trading context or revision
                 // changed. Notices are then skipped because they would describe a different view.
                 bool Stale()=>tabId!=tab.Id||tab.Trading!=context||tab.TradingRevision!=revision;
@@ -185,7 +185,7 @@ namespace TickTerminalBench
             }
             DrawContractConfigurationDetails(panelX,tab,lane);
             // Outside paper mode, the open account-modes view replaces the protection content.
-            if(contractAccountModesOpen&&lane.Context.Mode!=TradingMode.Paper){DrawContractAccountModes(panelX,tab,lane);return;}
+            if(contractAccountModesOpen&&lane.Context.Mode!=TradingMode.Emulation){DrawContractAccountModes(panelX,tab,lane);return;}
             var positionsAvailable=lane.TryGetPositions(tab.Instrument,out var facts,out var current);
             // If positions are unavailable, an empty map is used, so the position loop draws
             // nothing and facts is never read.
@@ -202,7 +202,7 @@ namespace TickTerminalBench
             int rows=0,cleanups=0,strategies=0;foreach(var pair in current)if(pair.Value>0)rows++;
             foreach(var strategy in lane.SnapshotStrategies())if(strategy.Target.Instrument.Equals(tab.Instrument))strategies++;
             foreach(var item in protection)if(item.Target.Instrument.Equals(tab.Instrument)&&item.FlatCleanupReady)cleanups++;
-            int routeOperationCount=lane.Snapshot().Commands.Count(c=>c.Command.Amend?.Route==AmendRoute.PlanModify&&c.Command.Id.Context.Equals(lane.Context)&&c.Command.Id.Instrument.Equals(tab.Instrument));
+            int routeOperationCount=lane.Snapshot().Commands.Count(c=>c.Command.Amend?.Route==AmendRoute.NativeAtomic&&c.Command.Id.Context.Equals(lane.Context)&&c.Command.Id.Instrument.Equals(tab.Instrument));
             // Content height is an estimate per item type. For example, one position and one order
             // give 204+180+116 = 500. The minimum of 264 equals the viewport, so short content
             // does not scroll.
@@ -233,16 +233,16 @@ namespace TickTerminalBench
                     // The button requires that no protection request is running, there is no
                     // conflict, and the capability supports the action with the toggled basis. Any
                     // action other than Add also needs a verified identity and an evidence basis.
-                    bool was=GUI.enabled;GUI.enabled=was&&!contractProtectionSubmitting&&!protectionConflict&&capabilities!=null&&capabilities.Supports(action,facts.PositionMode,contractProtectionBasis)&&(action==PositionProtectionAction.Add||(observation?.IdentityVerified==true&&evidenceBasis!=null));
+                    bool was=GUI.enabled;GUI.enabled=was&&!contractProtectionSubmitting&&!protectionConflict&&capabilities!=null&&capabilities.Supports(action,facts.PositionMode,contractProtectionBasis)&&(action==PositionProtectionAction.Set||(observation?.IdentityVerified==true&&evidenceBasis!=null));
                     if(GUI.Button(new Rect(0,y+54,204,26),action+" "+(role==PositionProtectionRole.StopLoss?"SL":"TP"),panel))
                     {
                         SendContractProtection(tab,lane,pair.Key,role,action,null,observation?.Identity);
                     }
                     // Removal is checked against the basis recorded in evidence, not the toggle,
                     // and that basis is passed on below.
-                    GUI.enabled=was&&!contractProtectionSubmitting&&!protectionConflict&&observation?.IdentityVerified==true&&evidenceBasis!=null&&capabilities!=null&&capabilities.Supports(PositionProtectionAction.Clear,facts.PositionMode,evidenceBasis.Value);
+                    GUI.enabled=was&&!contractProtectionSubmitting&&!protectionConflict&&observation?.IdentityVerified==true&&evidenceBasis!=null&&capabilities!=null&&capabilities.Supports(PositionProtectionAction.Remove,facts.PositionMode,evidenceBasis.Value);
                     if(GUI.Button(new Rect(210,y+54,204,26),"Remove "+(role==PositionProtectionRole.StopLoss?"SL":"TP"),panel))
-                        SendContractProtection(tab,lane,pair.Key,role,PositionProtectionAction.Clear,evidenceBasis,observation.Identity);
+                        SendContractProtection(tab,lane,pair.Key,role,PositionProtectionAction.Remove,evidenceBasis,observation.Identity);
                     GUI.enabled=was;y+=70;
                 }
                 // The strategy-start controls follow each position, with 32 units of spacing.
@@ -271,7 +271,7 @@ namespace TickTerminalBench
         {
             if(contractProtectionSubmitting)return;
             decimal? price=null;
-            if(action!=PositionProtectionAction.Clear)
+            if(action!=PositionProtectionAction.Remove)
             {
                 if(!decimal.TryParse(contractProtectionTrigger.Replace(',','.'),NumberStyles.AllowDecimalPoint,CultureInfo.InvariantCulture,out var value)||value<=0){contractProtectionNotice="Enter a positive trigger price.";return;}
                 price=value;
@@ -283,10 +283,10 @@ namespace TickTerminalBench
                 // Notices are written only if the same tab is still shown.
                 if(!plan.Prepared){if(contractProtectionTabId==tab.Id)contractProtectionNotice=role+": "+plan.Error;return;}
                 var receipt=await lane.SubmitProtectionAsync(plan.Intent);
-                if(contractProtectionTabId==tab.Id)contractProtectionNotice=role+": "+receipt.Status+(receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Uncertain?" / awaiting native evidence":" / "+receipt.Error);
+                if(contractProtectionTabId==tab.Id)contractProtectionNotice=role+": "+receipt.Status+(receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Unknown?" / awaiting native evidence":" / "+receipt.Error);
                     // After Accepted or Uncertain, recovery is awaited before finally clears the
                     // flag, so protection buttons stay disabled until it finishes.
-                    if(receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Uncertain)
+                    if(receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Unknown)
                         await lane.RecoverProtectionAsync(plan.Intent.Id);}
             catch(Exception ex){if(contractProtectionTabId==tab.Id)contractProtectionNotice="Protection: "+ex.Message;}
             finally{contractProtectionSubmitting=false;}}

@@ -44,7 +44,7 @@ namespace TickTerminalBench
         /// `CancelAndSet`.
         /// </summary>
         internal static PositionProtectionAction ContractProtectionAction(CurrentPositionProtectionView current) => current?.Removed == false && (current.Observation != null || current.Managed?.CanSetAfterGap != true)
-            ? PositionProtectionAction.CancelOnly : PositionProtectionAction.CancelAndSet;
+            ? PositionProtectionAction.Remove : PositionProtectionAction.Change;
 
         /// <summary>
         /// Picks the single protection view for one position and role, and sets `conflict` when
@@ -82,8 +82,8 @@ namespace TickTerminalBench
                 {
                     if (view.Identity?.Equals(selected.Managed.Intent.ObservedProtection?.Identity) == true ||
                         (!string.IsNullOrEmpty(view.Identity?.NativeOrderId) && view.Identity.NativeOrderId == selected.Managed.Evidence?.NativeId) ||
-                        (view.Identity?.Coverage == PositionProtectionCoverage.EntirePosition &&
-                            selected.Managed.Intent.Route == PositionProtectionRoute.ConditionalOrders)) continue;
+                        (view.Identity?.Coverage == PositionProtectionCoverage.NativeWholePosition &&
+                            selected.Managed.Intent.Route == PositionProtectionRoute.NativeConditionalCreate)) continue;
                 }
                 // An observation that is not matched either becomes the selection when nothing was
                 // chosen yet, or marks a conflict.
@@ -124,7 +124,7 @@ namespace TickTerminalBench
                     contractProtectionNotice = "Remaining protection: " + receipt.Status;
                 // Recovery runs only once the exchange outcome is verified either way. Unverified
                 // receipts leave the intent for later reconciliation.
-                if (receipt.Status == ReceiptStatus.VerifiedSuccess || receipt.Status == ReceiptStatus.VerifiedFailure)
+                if (receipt.Status == ReceiptStatus.Accepted || receipt.Status == ReceiptStatus.Rejected)
                     await lane.RecoverProtectionAsync(plan.Intent.Id);
             }
             catch (Exception exception)
@@ -149,7 +149,7 @@ namespace TickTerminalBench
                 decay ?? trade.tpDecayEnabled,
                 checked((long)(trade.tpDecayAfterSeconds * 1000f)), (decimal)trade.tpDecayToPercent,
                 checked((long)(trade.tpDecayDurationSeconds * 1000f)), manualTake,
-                trade.chaseSettings.CommonPolicy == ChaseAdvancedSettings.ExecutionPolicy.Enabled ? StrategyChaseExecutionPolicy.Enabled : StrategyChaseExecutionPolicy.Disabled,
+                trade.chaseSettings.CommonPolicy == ChaseAdvancedSettings.ExecutionPolicy.Enabled ? StrategyChaseExecutionPolicy.MakerOnly : StrategyChaseExecutionPolicy.NonCrossingGtc,
                 (decimal)trade.chaseSettings.OffsetPercent, (decimal)trade.chaseSettings.MaxRisePercent,
                 checked((long)(trade.chaseSettings.TimeoutSeconds * 1000f)), 1000L, 5000L);
 
@@ -195,9 +195,9 @@ namespace TickTerminalBench
                 lane.ObserveStrategyMarket(evidence);
                 var protections = lane.SnapshotCurrentProtection();
                 var selectedTake = SelectContractProtectionResource(
-                    protections, target, PositionProtectionRole.PositionTakeProfit, out var takeConflict);
+                    protections, target, PositionProtectionRole.TakeProfit, out var takeConflict);
                 var selectedStop = SelectContractProtectionResource(
-                    protections, target, PositionProtectionRole.PositionStopLoss, out var stopConflict);
+                    protections, target, PositionProtectionRole.StopLoss, out var stopConflict);
                 // A take-profit or stop-loss conflict blocks both automations, even though each
                 // one uses only one of the two identities.
                 if (takeConflict || stopConflict)
@@ -222,7 +222,7 @@ namespace TickTerminalBench
                 // passes the take-profit identity and decay passes the stop-loss identity.
                 var result = existing.Length != 1
                     ? lane.StartPositionStrategy(target,
-                        CaptureContractStrategySettings(StrategyKind.PositionProtection, false,
+                        CaptureContractStrategySettings(StrategyKind.DynamicExit, false,
                             trailing ? (bool?)true : null, trailing ? null : (bool?)true),
                         selectedTake?.Identity, selectedStop?.Identity)
                     : lane.EnablePositionExitPreset(existing[0],
@@ -280,7 +280,7 @@ namespace TickTerminalBench
                 if (GUI.Button(new Rect(0f, y, 204f, 26f), "Stop automation", panel))
                     ChangeContractStrategy(tab, lane, view, false);
                 GUI.enabled = oldEnabled && !contractStrategySubmitting &&
-                    view.Phase == StrategyPhase.Interrupted;
+                    view.Phase == StrategyPhase.Stopped;
                 if (GUI.Button(new Rect(210f, y, 204f, 26f), "Review & resume", panel))
                     ChangeContractStrategy(tab, lane, view, true);
                 GUI.enabled = oldEnabled;
@@ -318,7 +318,7 @@ namespace TickTerminalBench
                     {
                         var reviewed = lane.GetStrategyView(result.ReviewReceipt.ActuatorAttemptId);
                         if (reviewed != null) ShowBingXHotkeyNotice("Recovery review: " + result.ReviewReceipt.Status + " / " + result.ReviewReceipt.Detail);
-                        if (result.ReviewReceipt.Status != ReceiptStatus.VerifiedFailure)
+                        if (result.ReviewReceipt.Status != ReceiptStatus.Rejected)
                             throw new InvalidOperationException("The separately submitted recovery review has not verified failure yet.");
                     }
                     // The resume runs on the reviewed view. It also runs when no receipt was

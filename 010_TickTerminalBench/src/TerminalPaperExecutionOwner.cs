@@ -117,7 +117,7 @@ namespace TickTerminalBench
             string sessionId,
             IPaperLedgerStore ledger = null)
         {
-            if (context.Mode != TradingMode.Paper) throw new ArgumentException("Paper cannot own a Real account.");
+            if (context.Mode != TradingMode.Emulation) throw new ArgumentException("Paper cannot own a Real account.");
             if (settings == null || !settings.MaximumOrderNotional.HasValue) throw new ArgumentException("Declare the simulated order risk ceiling before starting Paper execution.");
             this.clock = clock ?? throw new ArgumentNullException(nameof(clock));
             Settings = settings;
@@ -387,7 +387,7 @@ namespace TickTerminalBench
             // For example, a cursor of 5 with 3 unfinished strategies selects index 2. The cursor
             // and the spacing have already advanced even if this view is then skipped.
             var view = unfinished[(strategyCursor++ & int.MaxValue) % unfinished.Length];
-            if (view.Phase == StrategyPhase.Finished || view.Phase == StrategyPhase.ArtifactsReady) return;
+            if (view.Phase == StrategyPhase.Completed || view.Phase == StrategyPhase.Completed) return;
             strategyStep = StepAsync(view);
         }
 

@@ -21,6 +21,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Reflection;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Lynx.Cache.Streaming;

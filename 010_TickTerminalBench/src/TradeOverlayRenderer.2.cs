@@ -331,7 +331,7 @@ namespace TickTerminalBench
                 // status remain. Verified, NotAttempted, Ambiguous and AccountRace are skipped and
                 // draw nothing.
                 if (replacement.Command.Primitive
-                        != Lynx.Trading.Contracts.ExecutionPrimitive.Amend
+                        != Lynx.Trading.Contracts.ExecutionPrimitive.AmendLimit
                     || !replacement.Command.Id.Instrument.Equals(tab.Instrument)
                     || !replacement.Command.Id.Context.Equals(lane.Context)
                     || replacement.AmendStatus ==
@@ -339,7 +339,7 @@ namespace TickTerminalBench
                     || replacement.AmendStatus ==
                         Lynx.Trading.Contracts.AmendStatus.NotAttempted
                     || replacement.AmendStatus ==
-                        Lynx.Trading.Contracts.AmendStatus.Ambiguous
+                        Lynx.Trading.Contracts.AmendStatus.Unknown
                     || replacement.AmendStatus ==
                         Lynx.Trading.Contracts.AmendStatus.AccountRace)
                     continue;
@@ -1863,8 +1863,8 @@ namespace TickTerminalBench
                         // prefix plus the exchange order id, or the client order id when that is
                         // empty.
                         if (presentation.Fresh &&
-                            (presentation.State == Lynx.Trading.LimitDisplayState.Pending
-                             || presentation.State == Lynx.Trading.LimitDisplayState.Open) &&
+                            (presentation.State == Lynx.Trading.LimitDisplayState.Sending
+                             || presentation.State == Lynx.Trading.LimitDisplayState.Working) &&
                             chart.IsPriceInView((float)presentation.Price))
                         {
                             // A transient projection is intentionally outside
@@ -1902,7 +1902,7 @@ namespace TickTerminalBench
                 // An observed limit drag previews as an amber OpenSubmitting limit line. Other
                 // exchange drags use the ghost coloured by dragTarget.
                 if (dragging && observedDrag?.Limit == true && dragPreviewPrice > 0f)
-                    AddLimitLevel(dragPreviewPrice, Lynx.Trading.LimitDisplayState.OpenSubmitting,
+                    AddLimitLevel(dragPreviewPrice, Lynx.Trading.LimitDisplayState.Sending,
                         true);
                 else if (dragging && (observedDrag != null
                     || contractDragOrder != null
@@ -2038,8 +2038,8 @@ namespace TickTerminalBench
                 unknown
                     ? Lynx.Trading.LimitDisplayState.Unknown
                     : (awaitingExchange
-                        ? Lynx.Trading.LimitDisplayState.OpenSubmitting
-                        : Lynx.Trading.LimitDisplayState.Pending),
+                        ? Lynx.Trading.LimitDisplayState.Sending
+                        : Lynx.Trading.LimitDisplayState.Sending),
                 true);
         }
 
@@ -2054,8 +2054,8 @@ namespace TickTerminalBench
             if (!chart.IsPriceInView(price)) return;
             var overlay = state == Lynx.Trading.LimitDisplayState.Unknown
                 ? TerminalTheme.Red
-                : (state == Lynx.Trading.LimitDisplayState.RequestedCanceling
-                   || state == Lynx.Trading.LimitDisplayState.OpenSubmitting
+                : (state == Lynx.Trading.LimitDisplayState.Sending
+                   || state == Lynx.Trading.LimitDisplayState.Sending
                     ? TerminalTheme.Amber : LimitColor());
             float y = chart.PriceToY(price);
             float levelStartX = chart.chartRect.xMin;

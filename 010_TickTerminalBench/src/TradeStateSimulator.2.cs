@@ -299,7 +299,7 @@ namespace TickTerminalBench
                 || actual.Quantity <= 0m
                 || actual.DeadlineMilliseconds <= now
                 || actual.ActualEntryPrice.GetValueOrDefault() <= 0m
-                || actual.Authority == OrderEvidenceAuthority.AccountExecution
+                || actual.Authority == OrderEvidenceAuthority.AuthoritativePrivateEvent
                 && actual.SourceTime == null || fills.Length == 0
                 || fills.Any(fill => !fill.Target.Equals(target)
                     || fill.Generation != actual.Generation

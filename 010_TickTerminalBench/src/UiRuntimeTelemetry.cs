@@ -15,6 +15,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace TickTerminalBench
 {

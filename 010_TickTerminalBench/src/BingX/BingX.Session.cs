@@ -61,7 +61,7 @@ namespace TickTerminalBench.BingX
 			ResolveMarketResult(p, "Exact original native market close FILLED via " + source + "; account/protection reconciliation deferred.", p.OrderId);
 			// The outcome is marked account-confirmed now, even though balance and protection
 			// reconciliation happen later.
-			reconciledOutcome = TradingCommandOutcome.CompletedAccountConfirmed;
+			reconciledOutcome = TradingCommandOutcome.Confirmed;
 			Notice = "Market close filled; account state synchronizing.";
 		}
 		bool TryObserveMarketClose(BingXPending p)
@@ -111,7 +111,7 @@ namespace TickTerminalBench.BingX
 			// A null-typed response means no income in the window and yields an empty array.
 			if (rows.Attribute("type")?.Value == "null") return Array.Empty<AccountCashFlow>();
 			if (rows.Attribute("type")?.Value != "array") throw new FormatException("Income array missing.");
-			var parsed = BingXProtocol.Rows(rows).Select(r => new AccountCashFlow(new(Connection, TradingMode.Perpetual),
+			var parsed = BingXProtocol.Rows(rows).Select(r => new AccountCashFlow(new(Connection, TradingMode.Real),
 				BingXProtocol.Text(r, "tranId"), BingXProtocol.Text(r, "symbol"), BingXProtocol.Text(r, "tradeId"),
 				BingXProtocol.Text(r, "incomeType"), BingXProtocol.Text(r, "asset"), (long)BingXProtocol.Decimal(r, "time"),
 				BingXProtocol.Decimal(r, "income"), ParsePositionAssociation(BingXProtocol.Text(r, "positionSide"), BingXProtocol.Text(r, "positionId")))).ToArray();
@@ -149,7 +149,7 @@ namespace TickTerminalBench.BingX
 		public string AccountingNotice { get; private set; }
 		public IReadOnlyList<AccountCashFlow> UnattributedFunding { get; private set; }
 		public IReadOnlyList<ClosedAccountPosition> ClosedPositions { get; private set; }
-		AccountCashFlow Income(IncomeRow r) => new(new(Connection, TradingMode.Perpetual), r.Id, r.Symbol, r.TradeId, r.Type, r.Asset, r.Time, RequiredNumber(r.Amount), new(r.Scope, r.PositionId));
+		AccountCashFlow Income(IncomeRow r) => new(new(Connection, TradingMode.Real), r.Id, r.Symbol, r.TradeId, r.Type, r.Asset, r.Time, RequiredNumber(r.Amount), new(r.Scope, r.PositionId));
 		void SaveAccounting(AccountingJournal data)
 		{
 			var json = Encoding.UTF8.GetBytes(JsonUtility.ToJson(data));
@@ -187,7 +187,7 @@ namespace TickTerminalBench.BingX
 			UnattributedFunding = data.Rows.Select(Income).Where(f => f.Type == "FUNDING_FEE" && f.Position.Scope != PositionScope.Isolated && f.Position.Scope != PositionScope.Cross).ToArray();
 			// A span is covered only when one journal window contains it; a cycle start is bounded
 			// when an earlier flat time lies in a window that reaches that start.
-			ClosedPositions = ClosedPositionAccounting.Build(new(Connection, TradingMode.Perpetual), Executions, data.Rows.Select(Income),
+			ClosedPositions = ClosedPositionAccounting.Build(new(Connection, TradingMode.Real), Executions, data.Rows.Select(Income),
 				(from, to) => data.Windows.Any(w => w.From <= from && w.Through >= to),
 				start => data.Flat.Any(t => t < start && data.Windows.Any(w => w.From <= t && w.Through >= start)),
 				asset);
@@ -202,7 +202,7 @@ namespace TickTerminalBench.BingX
 			{
 				// One row from another account or outside the window aborts the whole commit
 				// before anything is saved.
-				if (!flow.Context.Equals(new(Connection, TradingMode.Perpetual)) || flow.Time < from || flow.Time > through) throw new FormatException("Cashflow account or window mismatch.");
+				if (!flow.Context.Equals(new(Connection, TradingMode.Real)) || flow.Time < from || flow.Time > through) throw new FormatException("Cashflow account or window mismatch.");
 				var stored = new IncomeRow { Id = flow.Id, Symbol = flow.Symbol, TradeId = flow.TradeId, Type = flow.Type, Asset = flow.Asset, Time = flow.Time, Amount = BingXProtocol.Number(flow.Amount), Scope = flow.Position.Scope, PositionId = flow.Position.ExchangeId };
 				var key = flow.Type + ":" + flow.Id;
 				if (byId.TryGetValue(key, out var old))
@@ -319,7 +319,7 @@ namespace TickTerminalBench.BingX
 			Lynx.Trading.Contracts.IExecutionClock clock, Lynx.TradingAdapters.Native.NativeQuotaScheduler limiter, string nativeUid, Func<bool> currentLease,
 			Func<bool> entitled, Func<bool> recoveryReady, Lynx.Trading.Contracts.IExecutionObserver observer)
 		{
-			TradingContext context = new(Connection, TradingMode.Perpetual);
+			TradingContext context = new(Connection, TradingMode.Real);
 			BingXNativeHttp http = new(nativeHttp, new(Demo ? "https://open-api-vst.bingx.com" : "https://open-api.bingx.com"), key, secret);
 			// Shared by the warm service and adapter, so any change to the lease, activation or
 			// disposal disables both at once.
@@ -337,7 +337,7 @@ namespace TickTerminalBench.BingX
 			Lynx.TradingAdapters.Native.NativeQuotaScheduler limiter, Func<bool> currentLease, Func<InstrumentKey, TradingPositionMode> positionMode,
 			Lynx.Trading.Contracts.IExecutionObserver observer, string nativeQuotaIdentity)
 		{
-			TradingContext context = new(Connection, TradingMode.Perpetual);
+			TradingContext context = new(Connection, TradingMode.Real);
 			// A blank quota identity is refused before any client is built.
 			if (string.IsNullOrWhiteSpace(nativeQuotaIdentity)) throw new ArgumentException("Resolved venue UID quota identity required");
 			BingXNativeHttp frozen = new(http, new(Demo ? "https://open-api-vst.bingx.com" : "https://open-api.bingx.com"), key, secret);

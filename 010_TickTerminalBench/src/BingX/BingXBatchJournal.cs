@@ -61,7 +61,7 @@ namespace TickTerminalBench.BingX
         }
         static bool DirectionValid(PositionSide direction)
         {
-            return direction == PositionSide.None || direction == PositionSide.Long || direction == PositionSide.Short;
+            return direction == PositionSide.Unknown || direction == PositionSide.Long || direction == PositionSide.Short;
         }
         static Dictionary<string, Record> Last(string path, string account)
         {

@@ -73,8 +73,8 @@ namespace TickTerminalBench.BingX
                 return Reject(command, "BingX trading controls are not enabled.");
             // A nonzero expected leverage is accepted only on the two submit kinds and
             // SetLeverage; zero means no leverage was given.
-            if (command.ExpectedLeverage != 0 && command.Kind != TradingCommandKind.SubmitOrder &&
-                command.Kind != TradingCommandKind.SubmitLimitOrder && command.Kind != TradingCommandKind.SetLeverage)
+            if (command.ExpectedLeverage != 0 && command.Kind != TradingCommandKind.MarketEntry &&
+                command.Kind != TradingCommandKind.LimitEntry && command.Kind != TradingCommandKind.SetLeverage)
                 return Reject(command, "Leverage is only applicable to entry commands.");
             if (!Capabilities.Supports(command))
                 return Reject(command, "BingX operation is not implemented by this adapter.");
@@ -87,8 +87,8 @@ namespace TickTerminalBench.BingX
             BingXOperationResult operation;
             switch (command.Kind)
             {
-                case TradingCommandKind.SubmitOrder:
-                case TradingCommandKind.SubmitLimitOrder:
+                case TradingCommandKind.MarketEntry:
+                case TradingCommandKind.LimitEntry:
                     // Market and limit entries share one draft: Limit selects the order kind and
                     // Long follows a Buy side, while stop loss, take profit, leverage and position
                     // mode are carried through unchanged.
@@ -96,8 +96,8 @@ namespace TickTerminalBench.BingX
                     {
                         Symbol = symbol,
                         ClientId = clientId,
-                        Long = command.Side == PositionSide.Buy,
-                        Limit = command.Kind == TradingCommandKind.SubmitLimitOrder,
+                        Long = command.Side == PositionSide.Long,
+                        Limit = command.Kind == TradingCommandKind.LimitEntry,
                         Quantity = command.Quantity,
                         Price = command.Price,
                         Stop = command.StopLoss,
@@ -110,11 +110,11 @@ namespace TickTerminalBench.BingX
                     operation = await session.CleanupProtection(command, clientId, cancellation); break;
                 case TradingCommandKind.SetLeverage:
                     operation = await session.SetLeverage(command, clientId, cancellation); break;
-                case TradingCommandKind.MoveLimitOrder:
+                case TradingCommandKind.MoveLimit:
                     operation = await session.MoveLimit(command, clientId, cancellation); break;
                 case TradingCommandKind.SetStopLoss:
                 case TradingCommandKind.SetTakeProfit:
-                case TradingCommandKind.SetTradeProtection:
+                case TradingCommandKind.ResizeProtection:
                     try
                     {
                         operation = await session.SetProtection(command, clientId, cancellation);
@@ -126,7 +126,7 @@ namespace TickTerminalBench.BingX
                         session.ClearProtectionInput();
                     }
                     break;
-                case TradingCommandKind.CancelWorkingOrder:
+                case TradingCommandKind.CancelOrder:
                     if (string.IsNullOrEmpty(command.ExchangeObjectId))
                         return Reject(command, "An explicit order ID is required.");
                     // A positive expected revision pins the snapshot the user reviewed, and a
@@ -140,17 +140,16 @@ namespace TickTerminalBench.BingX
                         Symbol = symbol
                     }, clientId, cancellation, command.ExpectedPositionMode);
                     break;
-                case TradingCommandKind.ExitAllPositions:
-                case TradingCommandKind.ExitSymbolPosition:
+                case TradingCommandKind.CloseLimit:
                     operation = await session.Exit(command, clientId, cancellation); break;
-                case TradingCommandKind.ClosePosition:
+                case TradingCommandKind.CloseMarket:
                     // There are three paths. A positive quantity becomes an Exit. Otherwise, a
                     // captured market-close input with a pinned revision and a known position mode
                     // uses the cached close. Failing both, the position must be named by its ID.
                     if (command.Quantity > 0)
                         operation = await session.Exit(command, clientId, cancellation);
                     else if (session.HasCapturedMarketCloseInput && command.ExpectedAccountRevision > 0 &&
-                             command.ExpectedPositionMode != TradingPositionMode.Ambiguous)
+                             command.ExpectedPositionMode != TradingPositionMode.Unknown)
                         operation = await session.CloseCachedMarket(command, clientId, cancellation);
                     else
                     {
@@ -180,13 +179,13 @@ namespace TickTerminalBench.BingX
             }
 
             var message = operation.Message;
-            if (operation.Outcome == TradingCommandOutcome.Acknowledged &&
-                (command.Kind == TradingCommandKind.SubmitOrder ||
-                 command.Kind == TradingCommandKind.SubmitLimitOrder))
+            if (operation.Outcome == TradingCommandOutcome.Confirmed &&
+                (command.Kind == TradingCommandKind.MarketEntry ||
+                 command.Kind == TradingCommandKind.LimitEntry))
             {
                 // Market entries must have protection triggered on contract price and limit
                 // entries on mark price; orders with the other working type do not count.
-                var slTrigger = command.Kind == TradingCommandKind.SubmitOrder ? "CONTRACT_PRICE" : "MARK_PRICE";
+                var slTrigger = command.Kind == TradingCommandKind.MarketEntry ? "CONTRACT_PRICE" : "MARK_PRICE";
                 var position = session.AccountSnapshot?.Positions.FirstOrDefault(p =>
                     p.Key.Instrument.Equals(command.Intent.Instrument) && p.Key.Side == command.Side);
                 // A position on the same instrument and side is required, with a stop equal to the
@@ -199,11 +198,11 @@ namespace TickTerminalBench.BingX
                     position.StopLoss == command.StopLoss &&
                     session.Orders.Any(o =>
                         o.Symbol == symbol && o.Type == "STOP_MARKET" &&
-                        (!session.Hedge || o.PositionSide == (command.Side == PositionSide.Buy ? "LONG" : "SHORT")) &&
+                        (!session.Hedge || o.PositionSide == (command.Side == PositionSide.Long ? "LONG" : "SHORT")) &&
                         o.WorkingType == slTrigger && o.Trigger == command.StopLoss) &&
                     (command.TakeProfit == 0 || (position.TakeProfit == command.TakeProfit && session.Orders.Any(o =>
                         o.Symbol == symbol && o.Type == "TAKE_PROFIT_MARKET" &&
-                        (!session.Hedge || o.PositionSide == (command.Side == PositionSide.Buy ? "LONG" : "SHORT")) &&
+                        (!session.Hedge || o.PositionSide == (command.Side == PositionSide.Long ? "LONG" : "SHORT")) &&
                         o.WorkingType == slTrigger && o.Trigger == command.TakeProfit)));
                 // The session's outcome is kept either way; only the message reports whether the
                 // protection was observed.
@@ -219,6 +218,6 @@ namespace TickTerminalBench.BingX
         /// intent, so callers read them all the same way.
         /// </summary>
         static TradingCommandResult Reject(TradingCommand command, string message) =>
-            new TradingCommandResult(command.Intent, TradingCommandOutcome.BrokerRejected, message);
+            new TradingCommandResult(command.Intent, TradingCommandOutcome.Rejected, message);
     }
 }

@@ -32,7 +32,7 @@ public static class BingXMarketAdapter {
             MarketTradeEnvelope trade; string reason;
             // A buyer-maker trade means the seller took liquidity, so it maps to Sell. The trade
             // id gets a "rest-" prefix and the raw fillId is kept as the source id.
-            if (!MarketTradeEnvelope.TryCreate(scope.Instrument, "rest-" + fill, fill, time, receiveMs, (double)BingXProtocol.Decimal(row,"price"), (double)BingXProtocol.Decimal(row,"qty"), maker=="true" ? TradeSide.Sell : TradeSide.Buy, MarketDataOrigin.RestSynchronization, scope.ChartSessionId, scope.FeedGeneration, 0, out trade, out reason)) throw new FormatException("Invalid history trade.");
+            if (!MarketTradeEnvelope.TryCreate(scope.Instrument, "rest-" + fill, fill, time, receiveMs, (double)BingXProtocol.Decimal(row,"price"), (double)BingXProtocol.Decimal(row,"qty"), maker=="true" ? TradeSide.Sell : TradeSide.Buy, MarketDataOrigin.Snapshot, scope.ChartSessionId, scope.FeedGeneration, 0, out trade, out reason)) throw new FormatException("Invalid history trade.");
             // Because of short-circuiting, the fillId is recorded only for in-window rows, and the
             // first occurrence wins.
             if (time > afterMs && time < beforeMs && ordinal.Add(fill)) list.Add(trade);
@@ -46,7 +46,7 @@ public static class BingXMarketAdapter {
         // Stream rows carry no fill id here, so the id is built from connection, session and
         // sequence and is unique only while sequence is unique in that session.
         var fill = "ws-" + connectionId + "-" + scope.ChartSessionId + "-" + sequence;
-        if (!MarketTradeEnvelope.TryCreate(scope.Instrument, fill, "", (long)BingXProtocol.Decimal(row,"T"), receiveMs, (double)BingXProtocol.Decimal(row,"p"), (double)BingXProtocol.Decimal(row,"q"), maker=="true" ? TradeSide.Sell : TradeSide.Buy, MarketDataOrigin.WebSocket, scope.ChartSessionId, scope.FeedGeneration, sequence, out trade, out reason)) throw new FormatException("Invalid BingX trade.");
+        if (!MarketTradeEnvelope.TryCreate(scope.Instrument, fill, "", (long)BingXProtocol.Decimal(row,"T"), receiveMs, (double)BingXProtocol.Decimal(row,"p"), (double)BingXProtocol.Decimal(row,"q"), maker=="true" ? TradeSide.Sell : TradeSide.Buy, MarketDataOrigin.Live, scope.ChartSessionId, scope.FeedGeneration, sequence, out trade, out reason)) throw new FormatException("Invalid BingX trade.");
         return trade;
     }
     public static ExecutionBook StreamDepth(XElement root, InstrumentKey target, IMarketClock clock, long receiveMs, long sequence) {

@@ -36,7 +36,7 @@ namespace TickTerminalBench.BingX
         /// Identity every served instrument must carry; Ensure and TryGetPublicDecimalRule reject
         /// other venues and any market type other than LINEAR.
         /// </summary>
-        public static readonly VenueKey Venue = new VenueKey("BINGX", ExchangeEnvironment.ProductionReadOnly);
+        public static readonly VenueKey Venue = new VenueKey("BINGX", ExchangeEnvironment.Mainnet);
         /// <summary>
         /// Receives every trade and book; while it is null, Ensure starts nothing and Update closes
         /// every existing stream.
@@ -270,7 +270,7 @@ namespace TickTerminalBench.BingX
                             // restore in Run can find it in the saved catalog.
                             if (archiveCatalog != null && archiveCatalog.storeId == demandedStore) usable.AddRange(archiveCatalog.instruments);
                             if (!usable.Exists(x => x.Key.Equals(scope.Instrument)))
-                                usable.Add(new CacheStreamHistorySource.CatalogInstrument { exchange = "BINGX", environment = (int)ExchangeEnvironment.ProductionReadOnly, market = "LINEAR", symbol = scope.Instrument.Symbol });
+                                usable.Add(new CacheStreamHistorySource.CatalogInstrument { exchange = "BINGX", environment = (int)ExchangeEnvironment.Mainnet, market = "LINEAR", symbol = scope.Instrument.Symbol });
                             archiveCatalog = new CacheStreamHistorySource.ArchiveCatalog { version = 3, storeId = demandedStore, instruments = usable.ToArray() };
                             // Capacity/readiness must not depend on a writable catalog cache.
                             try { CacheStreamHistorySource.SaveCatalog(DataCache.RootDirectory, endpoint, archiveCatalog); }

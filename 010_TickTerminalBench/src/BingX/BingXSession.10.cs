@@ -33,7 +33,7 @@ namespace TickTerminalBench.BingX
            fzh ()
             {
                 cancellation.ThrowIfCancellationRequested();
-                var context = new TradingContext(fzf.Connection, TradingMode.Live);
+                var context = new TradingContext(fzf.Connection, TradingMode.Real);
                 // A leverage command must target this connection's live context, carry leverage
                 // from 1 to 1000 inclusive, and have zero quantity, price, stop-loss and
                 // take-profit and no exchange object id. Any other shape is rejected before any
@@ -360,7 +360,7 @@ namespace TickTerminalBench.BingX
                     preview = new BingXEntryPreview(
                         new TradingCommand(
                             intent,
-                            limitPrice.HasValue ? TradingCommandKind.Limit : TradingCommandKind.Market,
+                            limitPrice.HasValue ? TradingCommandKind.LimitEntry : TradingCommandKind.MarketEntry,
                             isLong ? PositionSide.Long : PositionSide.Short,
                             quantity,
                             limitPrice.GetValueOrDefault(),

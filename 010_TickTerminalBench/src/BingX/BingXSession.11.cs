@@ -135,10 +135,10 @@ namespace TickTerminalBench.BingX {
             ValidateDynamicExitWrite(command);
             if(!Contract.Close)throw new InvalidOperationException("Contract closing is disabled.");
             // Every kind except Close, including HalfClose, is sent as a limit order.
-            var limit=command.Kind!=TradingCommandKind.Close;
+            var limit=command.Kind!=TradingCommandKind.CloseMarket;
             // HalfClose halves the live quantity, and a zero command quantity means the whole
             // position.
-            var requested=command.Kind==TradingCommandKind.HalfClose?observed.Quantity/2:
+            var requested=command.Kind==TradingCommandKind.CloseHalfLimit?observed.Quantity/2:
                 command.Quantity==0?observed.Quantity:command.Quantity;
             if(requested<=0||requested>observed.Quantity)throw new ArgumentException("Exit quantity exceeds the position or is zero.");
             decimal precision=1;for(int i=0;i<Contract.QuantityPrecision;i++)precision*=10;

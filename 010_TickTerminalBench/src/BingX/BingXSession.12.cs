@@ -66,7 +66,7 @@ public sealed partial class BingXSession : IDisposable
             throw new InvalidOperationException("Contract closing is disabled.");
         // ClosePartially halves the live quantity; otherwise a command quantity of 0 means the
         // whole position.
-        var quantity = command.Kind == TradingCommandKind.ClosePartially
+        var quantity = command.Kind == TradingCommandKind.CloseHalfLimit
             ? current.Quantity / 2m
             : command.Quantity == 0 ? current.Quantity : command.Quantity;
         // step is 10 to the power QuantityPrecision, and Floor truncates toward zero, e.g.
@@ -107,7 +107,7 @@ public sealed partial class BingXSession : IDisposable
         // timeout or crash after sending can still be matched by client id.
         RememberIntent(clientId);
         var operation = new BingXPending { Version = 2, Mode = ObservedPositionMode,
-            Direction = command.Side, Phase = OperationJournalPhase.Initialized,
+            Direction = command.Side, Phase = OperationJournalPhase.Prepared,
             Action = "submit", Symbol = symbol, ClientId = clientId, PositionId = current.ExchangeId,
             Exit = true, ExitType = "LIMIT", ExitQuantity = BingXProtocol.Number(normalized),
             ExitPrice = BingXProtocol.Number(price) };
@@ -150,7 +150,7 @@ public sealed partial class BingXSession : IDisposable
         // unknown rather than being retried.
         if (!await ObserveLimitExit(operation).ConfigureAwait(false))
         {
-            reconciledOutcome = TradingCommandOutcome.UnknownPendingReconciliation;
+            reconciledOutcome = TradingCommandOutcome.Unknown;
             Notice = "Reducing LIMIT accepted; result unconfirmed. Do not resend; reconcile original order.";
         }
         }
@@ -220,7 +220,7 @@ public sealed partial class BingXSession : IDisposable
         RememberIntent(draft.ClientId);
         var operation = new BingXPending { Version = 2, Mode = mode,
             Direction = draft.Long ? PositionSide.Long : PositionSide.Short,
-            Phase = OperationJournalPhase.Initialized, Action = "submit", Symbol = symbol,
+            Phase = OperationJournalPhase.Prepared, Action = "submit", Symbol = symbol,
             ClientId = draft.ClientId, Entry = true, EntryType = "MARKET",
             EntryQuantity = BingXProtocol.Number(draft.Quantity),
             EntryPrice = "0", EntryStop = BingXProtocol.Number(draft.Stop),
@@ -277,8 +277,8 @@ public sealed partial class BingXSession : IDisposable
         // the operation for generic reconciliation.
         var filled = await ObserveFastMarket(operation).ConfigureAwait(false);
         reconciledOutcome = filled
-            ? TradingCommandOutcome.SubmittedAcknowledged
-            : TradingCommandOutcome.UnknownPendingReconciliation;
+            ? TradingCommandOutcome.Confirmed
+            : TradingCommandOutcome.Unknown;
         marketInputAt = -1;
         Notice = filled
             ? "Market filled; account state synchronizing."

@@ -19,7 +19,7 @@ namespace TickTerminalBench.BingX {
             internal async Task CleanupOrphan(){
                 var match=new CleanupMatch();match.cleanup=this;
                 cancellation.ThrowIfCancellationRequested();
-                var context=new TradingContext(gdf.Connection,TradingMode.Production);
+                var context=new TradingContext(gdf.Connection,TradingMode.Real);
                 // The command must be a bare cancel: all amounts zero, a LINEAR instrument, a
                 // context equal to this connection in Production mode, and an expected account
                 // revision that is positive and equal to the current snapshot's revision.
@@ -140,7 +140,7 @@ namespace TickTerminalBench.BingX {
         sealed class StrategyBindingMatch {
             public ProtectionBinding binding;
             public Func<DynamicExitStrategy,bool> matcher;
-            internal bool Matches(DynamicExitStrategy s){return s.Phase==DynamicExitPhase.Monitoring&&s.Position.Instrument.Symbol==binding.Symbol&&s.ExchangeId==binding.PositionId&&s.Position.Side==BingXSession.BindingDirection(binding);}
+            internal bool Matches(DynamicExitStrategy s){return s.Phase==DynamicExitPhase.Active&&s.Position.Instrument.Symbol==binding.Symbol&&s.ExchangeId==binding.PositionId&&s.Position.Side==BingXSession.BindingDirection(binding);}
         }
 
         sealed class SizingRequest {
@@ -186,14 +186,14 @@ namespace TickTerminalBench.BingX {
                 cancellation.ThrowIfCancellationRequested();if(!session.AccountFresh||!session.QuoteFresh)throw new InvalidOperationException("Sizing inputs became stale. Calculate again.");
                 // The preview records the price, quantity, side and mode used, so later steps can
                 // compare against them.
-                preview=new BingXSizingPreview(new TradingContext(session.Connection,TradingMode.Production),instrument,result,session.Price,quantity,entrySide,session.ObservedPositionMode);
+                preview=new BingXSizingPreview(new TradingContext(session.Connection,TradingMode.Real),instrument,result,session.Price,quantity,entrySide,session.ObservedPositionMode);
                 session.Notice="Sizing checked; no settings or exchange orders changed.";
             }
             /// <summary>
             /// Only verified positions from this connection's Production context with a known net
             /// result and positive entry notional count as history.
             /// </summary>
-            internal bool IsVerifiedClosed(ClosedAccountPosition p){return p.Verified&&p.Context.Equals(new TradingContext(session.Connection,TradingMode.Production))&&p.Net.HasValue&&p.EntryNotional>0M;}
+            internal bool IsVerifiedClosed(ClosedAccountPosition p){return p.Verified&&p.Context.Equals(new TradingContext(session.Connection,TradingMode.Real))&&p.Net.HasValue&&p.EntryNotional>0M;}
         }
 
         sealed class NativeExecutionScope {

@@ -146,13 +146,13 @@ namespace TickTerminalBench.BingX
                 }
             }
             var context = new TradingContext(Connection,
-                TradingMode.Paper);
+                TradingMode.Emulation);
             // The checked increment throws OverflowException at long.MaxValue before any state
             // changes. With accountRevision 7 the snapshot gets revision 8. A missing equity
             // element gives null, not zero.
             var result = new TradingAccountSnapshot(context,
                 checked(accountRevision + 1L), started,
-                AccountSnapshotCoverage.Complete,
+                AccountSnapshotCoverage.RestAccount,
                 new[]
                 {
                     new AccountBalance(

@@ -44,7 +44,7 @@ public sealed partial class BingXSession : IDisposable {
         // removed only later. A full journal therefore refuses even a replacement.
         if (matches.Length != 1 || dynamicExits.Any(s =>
                 s.Position.Equals(key) && s.Phase !=
-                    DynamicExitPhase.Reviewed)
+                    DynamicExitPhase.ReviewRequired)
             || dynamicExits.Count >= 256)
             throw new InvalidOperationException(
                 "Exact position required; existing strategy must be reviewed first.");
@@ -67,7 +67,7 @@ public sealed partial class BingXSession : IDisposable {
         // Only the reviewed predecessor is dropped, and only after the new state was built, so the
         // invariant of one strategy per key holds.
         dynamicExits.RemoveAll(s => s.Position.Equals(key)
-            && s.Phase == DynamicExitPhase.Reviewed);
+            && s.Phase == DynamicExitPhase.ReviewRequired);
         dynamicExits.Add(state);
         SaveDynamicExits();
         return state;
@@ -99,7 +99,7 @@ public sealed partial class BingXSession : IDisposable {
         // be rebound.
         if (matches.Length != 1 || (existing != null
             && existing.ExchangeId != positionId
-            && existing.Phase != DynamicExitPhase.Reviewed))
+            && existing.Phase != DynamicExitPhase.ReviewRequired))
             throw new InvalidOperationException(
                 "Review the original position identity first.");
         if (Orders.Any(o => o.Symbol == key.Instrument.Symbol
@@ -110,10 +110,10 @@ public sealed partial class BingXSession : IDisposable {
         // ProtectedOpen means the existing strategy still guards this same open position. Its
         // settings, start time and best price may carry over.
         var sameExecution = existing != null
-            && existing.Phase == DynamicExitPhase.ProtectedOpen;
+            && existing.Phase == DynamicExitPhase.Active;
         // Allowed cases are: no strategy, a Reviewed one, a ProtectedOpen one, or a Stopped one
         // when restart is set. Executing and Unknown always throw here.
-        if (existing != null && existing.Phase != DynamicExitPhase.Reviewed && !sameExecution
+        if (existing != null && existing.Phase != DynamicExitPhase.ReviewRequired && !sameExecution
             && !(restart && existing.Phase == DynamicExitPhase.Stopped))
             throw new InvalidOperationException(
                 "Review strategy explicitly; reconcile Unknown before stopping it.");
@@ -148,11 +148,11 @@ public sealed partial class BingXSession : IDisposable {
         // existing strategy, so both run.
         var enableTrailing = trailing
             || (existing != null
-                && existing.Phase != DynamicExitPhase.Reviewed
+                && existing.Phase != DynamicExitPhase.ReviewRequired
                 && existing.Settings.Trailing);
         var enableDecay = !trailing
             || (existing != null
-                && existing.Phase != DynamicExitPhase.Reviewed
+                && existing.Phase != DynamicExitPhase.ReviewRequired
                 && existing.Settings.Decay);
         // Supplies the values for the half that was not requested. These come from the existing
         // strategy only when continuing without restart; otherwise the preset supplies both
@@ -230,7 +230,7 @@ public sealed partial class BingXSession : IDisposable {
     internal void PauseDynamicExitBinding(PositionKey key) {
         var state = dynamicExits.SingleOrDefault(
             item => item.Position.Equals(key));
-        if (state?.Phase != DynamicExitPhase.ProtectedOpen || Busy
+        if (state?.Phase != DynamicExitPhase.Active || Busy
             || Pending != null) return;
         state.RequireReview(
             "Original chart closed or account binding changed; explicit restart required.");
@@ -245,7 +245,7 @@ public sealed partial class BingXSession : IDisposable {
     private DynamicExitPriceBasis ProtectionBasis(AccountPosition position, bool stop) {
         decimal? protection = stop ? position.StopLoss : position.TakeProfit;
         if (!protection.HasValue || protection.Value <= 0m)
-            return DynamicExitPriceBasis.LastTrade;
+            return DynamicExitPriceBasis.Last;
         var matches = AccountSnapshot.Orders.Where(o => {
             var key = o.Instrument;
             return key.Equals(position.Key.Instrument)
@@ -260,8 +260,8 @@ public sealed partial class BingXSession : IDisposable {
             throw new InvalidOperationException(
                 "Ambiguous strategy protection basis.");
         return matches[0].TriggerBy == "MARK_PRICE"
-            ? DynamicExitPriceBasis.MarkPrice
-            : DynamicExitPriceBasis.LastTrade;
+            ? DynamicExitPriceBasis.Mark
+            : DynamicExitPriceBasis.Last;
     }
 
     /// <summary>
@@ -281,9 +281,9 @@ public sealed partial class BingXSession : IDisposable {
     /// or last trade, so staleness is judged on the price actually used.
     /// </summary>
     internal decimal DynamicPrice(DynamicExitPriceBasis basis)
-        => basis == DynamicExitPriceBasis.MarkPrice ? MarkPrice : Price;
+        => basis == DynamicExitPriceBasis.Mark ? MarkPrice : Price;
     internal long DynamicPriceTime(DynamicExitPriceBasis basis)
-        => basis == DynamicExitPriceBasis.MarkPrice ? markQuoteMs : dynamicQuoteMs;
+        => basis == DynamicExitPriceBasis.Mark ? markQuoteMs : dynamicQuoteMs;
     internal long DynamicQuoteMs => dynamicQuoteMs;
     /// <summary>
     /// Refreshes the clock, contract rules and last-trade quote, then the mark quote when mark is
@@ -365,9 +365,9 @@ public sealed partial class BingXSession : IDisposable {
                 && StrategyBasisObserved(state)
                 && (command.ProtectionTriggerBy != "MARK_PRICE"
                     || (MarkFresh && markSymbol == command.Intent.Instrument.Symbol))
-                && (command.Kind != TradingCommandKind.NativeModify
+                && (command.Kind != TradingCommandKind.MoveLimit
                     || Orders.Any(o => o.Id == command.ExpectedOrderId))
-                && (command.Kind != TradingCommandKind.NativeModify
+                && (command.Kind != TradingCommandKind.MoveLimit
                     || !(state.Position.Side == PositionSide.Long
                         ? DynamicPrice(state.TakeBasis) < command.Price
                         : DynamicPrice(state.TakeBasis) > command.Price))
@@ -507,7 +507,7 @@ public sealed partial class BingXSession : IDisposable {
         if (draft.Symbol != command.Intent.Instrument.Symbol
             || draft.ClientId != BingXExecutionAdapter.ClientId(command.Intent)
             || draft.Long != (command.Side == PositionSide.Long)
-            || draft.Limit != (command.Kind == TradingCommandKind.Limit)
+            || draft.Limit != (command.Kind == TradingCommandKind.LimitEntry)
             || draft.Quantity != command.Quantity
             || draft.Price != command.Price || draft.Stop != command.StopLoss
             || draft.Take != command.TakeProfit
@@ -523,7 +523,7 @@ public sealed partial class BingXSession : IDisposable {
     /// </summary>
     internal decimal? InitialEntryRisk(AccountPosition? p)
         => p == null
-            || !p.Key.Context.Equals(new TradingContext(Connection, TradingMode.Live))
+            || !p.Key.Context.Equals(new TradingContext(Connection, TradingMode.Real))
             || !initialEntryRisks.TryGetValue(
                 p.Key.Instrument.Symbol + "|" + p.ExchangeId,
                 out var values) || values.Quantity != p.Quantity

@@ -53,7 +53,7 @@ public sealed partial class BingXSession : IDisposable {
             BingXProtocol.Decimal(leverage,"longLeverage"),BingXProtocol.Decimal(leverage,"shortLeverage"),other))return;
         resolutionEvidence="GET confirms "+(Hedge?Pending.Direction.ToString():"both-side")+" leverage target "+Pending.Leverage.ToString()+"; state observed, no repeated leverage write.";
         SavePending(null);
-        reconciledOutcome=TradingCommandOutcome.Pending;
+        reconciledOutcome=TradingCommandOutcome.Unknown;
         // The cache is stamped with the symbol, the account snapshot and a monotonic time, and
         // WarmEntryCurrent decides later whether it is still usable.
         warmEntrySymbol=symbol;warmEntryAccount=AccountSnapshot;warmEntryLeverage=leverage;warmEntryAt=TradingAccountSnapshot.MonotonicSeconds;
@@ -111,11 +111,11 @@ public sealed partial class BingXSession : IDisposable {
         ValidateEntryPreset(command,settings);
         if(!settings.Trailing&&!settings.Decay)return null;
         if(Busy||!Armed||!RecoveryReady||Pending!=null||dynamicExitJournalFailed||!command.Intent.Context.Equals(AccountSnapshot.Context)||
-            command.Kind!=TradingCommandKind.Open&&command.Kind!=TradingCommandKind.Add||command.Kind!=TradingCommandKind.Open&&!AccountFresh||
+            command.Kind!=TradingCommandKind.MarketEntry&&command.Kind!=TradingCommandKind.MarketEntry||command.Kind!=TradingCommandKind.MarketEntry&&!AccountFresh||
             command.ExpectedPositionMode!=TradingPositionMode.Unknown&&command.ExpectedPositionMode!=ObservedPositionMode||Hedge&&command.ExpectedPositionMode!=TradingPositionMode.Hedge)
             throw new InvalidOperationException("Check a new entry on the fresh original account first.");
         // An Add is checked against the exposure already held on this instrument and side.
-        if(command.Kind!=TradingCommandKind.Open)EntryExposurePolicy.Validate(AccountSnapshot,command.Intent.Instrument,ObservedPositionMode,command.Side,null);
+        if(command.Kind!=TradingCommandKind.MarketEntry)EntryExposurePolicy.Validate(AccountSnapshot,command.Intent.Instrument,ObservedPositionMode,command.Side,null);
         string client=BingXExecutionAdapter.ClientId(command.Intent);
         // Rows are keyed by the client id derived from the intent, so capturing the same entry
         // twice throws instead of tying a preset to a resent order.
@@ -197,7 +197,7 @@ public sealed partial class BingXSession : IDisposable {
     /// </summary>
     FillRow SaveRow(AccountExecution row) => new() {
         Symbol=row.Instrument.Symbol,Id=row.Id,OrderId=row.OrderId,Side=row.Side,
-        PositionSide=row.Position.Scope==PositionScope.OneWay?"BOTH":row.Position.Scope==PositionScope.Long?"LONG":row.Position.Scope==PositionScope.Short?"SHORT":null,
+        PositionSide=row.Position.Scope==PositionScope.Net?"BOTH":row.Position.Scope==PositionScope.Long?"LONG":row.Position.Scope==PositionScope.Short?"SHORT":null,
         PositionId=row.Position.ExchangeId,Time=row.Time,Price=BingXProtocol.Number(row.Price),Quantity=BingXProtocol.Number(row.Quantity),
         Fee=row.FeeCost==null?null:BingXProtocol.Number(row.FeeCost.Value),Asset=row.FeeAsset,
         Pnl=row.ReportedRealizedPnl==null?null:BingXProtocol.Number(row.ReportedRealizedPnl.Value)};
@@ -294,7 +294,7 @@ public sealed partial class BingXSession : IDisposable {
         if(!Armed||!RecoveryReady)throw new InvalidOperationException("Preview and verify recovery."); lifetime.Token.ThrowIfCancellationRequested();
         if(Pending!=null)throw new InvalidOperationException("A pending order requires reconciliation.");
         TradingAccountSnapshot before=command.ExpectedAccount;
-        if(!command.Intent.Context.Equals(before.Context)||command.Kind!=TradingCommandKind.Exit||!AccountFresh)throw new InvalidOperationException("Review a fresh exit order first.");
+        if(!command.Intent.Context.Equals(before.Context)||command.Kind!=TradingCommandKind.CloseLimit||!AccountFresh)throw new InvalidOperationException("Review a fresh exit order first.");
         if(command.ExpectedPositionMode!=TradingPositionMode.Unknown&&command.ExpectedPositionMode!=ObservedPositionMode)throw new InvalidOperationException("Account position mode changed; refresh before exit.");
         // Matches on exposure and instrument; hedge mode also matches the target scope key, and
         // one-way mode the mode's name. More than one match throws.
@@ -350,7 +350,7 @@ public sealed partial class BingXSession : IDisposable {
     /// never when a protection order id or trigger is set.
     /// </summary>
     bool CachedManualLimitExit(TradingCommand command) {
-        return (command.Kind==TradingCommandKind.LimitExit||command.Kind==TradingCommandKind.Exit&&entryRules.ContainsKey(command.Intent.Instrument.Symbol))
+        return (command.Kind==TradingCommandKind.CloseLimit||command.Kind==TradingCommandKind.CloseLimit&&entryRules.ContainsKey(command.Intent.Instrument.Symbol))
             && string.IsNullOrEmpty(command.ProtectionOrderId)&&string.IsNullOrEmpty(command.ProtectionTriggerBy);
     }
     /// <summary>
@@ -406,7 +406,7 @@ public sealed partial class BingXSession : IDisposable {
     void CompleteLimitExit(BingXPending p,XElement row,string source,long received) {
         OrderCommandTrace.Note("limit_exit_observed",$"venue=BINGX source={source} status={BingXProtocol.Text(row,"status")} received_elapsed_ms={Math.Max(0,received-exitInputAt)} native_id={OrderId(row)}");
         ResolveMarketResult(p,"Exact original reducing LIMIT "+BingXProtocol.Text(row,"status")+" via "+source+"; account/protection reconciliation deferred.",OrderId(row));
-        reconciledOutcome=TradingCommandOutcome.Pending;Notice="Reducing LIMIT "+BingXProtocol.Text(row,"status")+" observed; position closure is confirmed separately.";
+        reconciledOutcome=TradingCommandOutcome.Unknown;Notice="Reducing LIMIT "+BingXProtocol.Text(row,"status")+" observed; position closure is confirmed separately.";
     }
     /// <summary>
     /// Drains the stream once, then, while the stream is ready, polls every 10 ms for up to 1200 ms

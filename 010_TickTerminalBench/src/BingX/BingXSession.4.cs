@@ -257,7 +257,7 @@ namespace TickTerminalBench.BingX
             decimal take = takePercent == 0 ? 0
                 : decimal.Round(price * (1 + (isLong ? takePercent : -takePercent) / 100), rule.Contract.PricePrecision, MidpointRounding.AwayFromZero);
             rule.Contract.Validate(quantity, price, stop, take, isLong, maximum);
-            var command = new TradingCommand(intent, TradingCommandKind.Entry, isLong ? PositionSide.Long : PositionSide.Short,
+            var command = new TradingCommand(intent, TradingCommandKind.MarketEntry, isLong ? PositionSide.Long : PositionSide.Short,
                 quantity, 0, stop, take, null, leverage, 0, null, null, ObservedPositionMode);
             // The plan cache is bounded by clearing it when 256 plans are held. A plan dropped
             // this way makes its submit fail as stale.
@@ -443,7 +443,7 @@ namespace TickTerminalBench.BingX
                     : decimal.Round(reference * (1 + (draft.IsLong ? draft.TakePercent : -draft.TakePercent) / 100),
                                     rule.Contract.PricePrecision, MidpointRounding.AwayFromZero);
                 rule.Contract.Validate(quantity, reference, stop, take, draft.IsLong, maximum);
-                var command = new TradingCommand(key, TradingCommandKind.Entry,
+                var command = new TradingCommand(key, TradingCommandKind.MarketEntry,
                     draft.IsLong ? PositionSide.Long : PositionSide.Short, quantity, 0,
                     stop, take, positionMode: ObservedPositionMode);
                 // The intent is journaled as LocalIntent before any network call, so an
@@ -453,8 +453,8 @@ namespace TickTerminalBench.BingX
                     Account = AccountSnapshot.BroadStreamIdentity, Mode = command.PositionMode, Direction = command.Direction, ClientId = BingXExecutionAdapter.ClientId(command.Key),
                     Symbol = draft.Symbol, Action = "submit", Entry = true, EntryType = command.Type.ToString().ToUpperInvariant(),
                     EntryQuantity = BingXProtocol.Number(command.Quantity), EntryPrice = BingXProtocol.Number(command.Price),
-                    EntryStop = BingXProtocol.Number(command.StopLoss), EntryTake = BingXProtocol.Number(command.TakeProfit), Created = NowMilliseconds(), Phase = OperationJournalPhase.LocalIntent });
-                operationCommitted = false; ObserveOperationOutcome(OperationJournalPhase.LocalIntent);
+                    EntryStop = BingXProtocol.Number(command.StopLoss), EntryTake = BingXProtocol.Number(command.TakeProfit), Created = NowMilliseconds(), Phase = OperationJournalPhase.Prepared });
+                operationCommitted = false; ObserveOperationOutcome(OperationJournalPhase.Prepared);
                 // Position side is LONG or SHORT in hedge mode and BOTH in one-way mode. The
                 // stop-loss is always attached and triggers on mark price. Only an acknowledgement
                 // is requested, so the fill itself must be confirmed separately.
@@ -498,7 +498,7 @@ namespace TickTerminalBench.BingX
                     marketReconciliationRequested = true;
                     // After acceptance the journal advances to DispatchBoundary, so any later
                     // recovery treats the order as sent.
-                    ObserveOperationOutcome(OperationJournalPhase.DispatchBoundary); SavePending(Pending.With(phase: OperationJournalPhase.DispatchBoundary));
+                    ObserveOperationOutcome(OperationJournalPhase.Executing); SavePending(Pending.With(phase: OperationJournalPhase.Executing));
                     withdrawAfterFill = true;
                     MarketPresentation("REST ack; waiting for WS fill");
                     // Returns only on an exact confirmed fill. A miss throws, so the caller
@@ -532,7 +532,7 @@ namespace TickTerminalBench.BingX
         /// GTC evidence in HasLimitGtcEvidence. Decimals are stored as normalized strings.
         /// </summary>
         internal void RecordLimitProtection(string clientId, string symbol, string side, decimal stop, decimal take,
-            TradingPositionMode mode = default, PositionSide direction = PositionSide.Flat,
+            TradingPositionMode mode = default, PositionSide direction = PositionSide.Unknown,
             decimal budget = 0m, decimal quantityCeiling = 0m)
         {
             LimitPlans plans = ReadLimitPlans();
@@ -604,7 +604,7 @@ namespace TickTerminalBench.BingX
             resolutionEvidence = "Original LIMIT canceled; replacement client/order ID and price/qty/side/reduceOnly/GTC observed with status " + status + ".";
             // Clearing the journal records resolution. A REJECTED replacement maps to Rejected,
             // and every other proven status, terminal ones included, maps to Accepted.
-            SavePending(null); reconciledOutcome = status == "REJECTED" ? TradingCommandOutcome.Rejected : TradingCommandOutcome.Accepted;
+            SavePending(null); reconciledOutcome = status == "REJECTED" ? TradingCommandOutcome.Rejected : TradingCommandOutcome.Confirmed;
         }
 
         /// <summary>
@@ -680,10 +680,10 @@ namespace TickTerminalBench.BingX
         internal static bool ValidPendingIdentity(BingXPending row)
         {
             if (row == null) return false;
-            if (row.Version == 0) return row.Mode == default(TradingPositionMode) && row.Direction == PositionSide.Flat && row.Phase == OperationJournalPhase.LocalIntent;
+            if (row.Version == 0) return row.Mode == default(TradingPositionMode) && row.Direction == PositionSide.Unknown && row.Phase == OperationJournalPhase.Prepared;
             if (row.Entry && !IsHedgeEntryIdentity(row) || row.Exit && !IsHedgeExitIdentity(row)) return false;
-            if (row.Version != 2 || row.Phase != OperationJournalPhase.AcceptanceUnknown && row.Phase != OperationJournalPhase.DispatchBoundary && row.Phase != OperationJournalPhase.LocalIntent) return false;
-            if ((row.Action == "submit" || row.Action == "close" || row.Action == "protection" || row.Action == "protectionCleanup" || row.Action == "leverage") && row.Direction == PositionSide.Flat) return false;
+            if (row.Version != 2 || row.Phase != OperationJournalPhase.Executing && row.Phase != OperationJournalPhase.Executing && row.Phase != OperationJournalPhase.Prepared) return false;
+            if ((row.Action == "submit" || row.Action == "close" || row.Action == "protection" || row.Action == "protectionCleanup" || row.Action == "leverage") && row.Direction == PositionSide.Unknown) return false;
             try { new OperationPositionIdentity(row.Mode, row.Direction); return true; } catch (ArgumentException) { return false; }
         }
         /// <summary>
@@ -692,7 +692,7 @@ namespace TickTerminalBench.BingX
         /// </summary>
         internal static bool ValidResolutionIdentity(BingXResolution row)
         {
-            if (row.Version == 0) return row.Mode == default(TradingPositionMode) && row.Direction == PositionSide.Flat && row.Phase == OperationJournalPhase.LocalIntent;
+            if (row.Version == 0) return row.Mode == default(TradingPositionMode) && row.Direction == PositionSide.Unknown && row.Phase == OperationJournalPhase.Prepared;
             if (row.Version != 2 || row.Phase != OperationJournalPhase.Resolved) return false;
             try { new OperationPositionIdentity(row.Mode, row.Direction); return true; } catch (ArgumentException) { return false; }
         }
@@ -701,7 +701,7 @@ namespace TickTerminalBench.BingX
         /// </summary>
         static PositionSide ObservedOrderDirection(BingXOpenOrder order)
         {
-            return order?.PositionSide == "LONG" ? PositionSide.Long : order?.PositionSide == "SHORT" ? PositionSide.Short : PositionSide.Flat;
+            return order?.PositionSide == "LONG" ? PositionSide.Long : order?.PositionSide == "SHORT" ? PositionSide.Short : PositionSide.Unknown;
         }
         /// <summary>
         /// A journaled move is valid only with old and new ids and a positive price and quantity.
@@ -840,7 +840,7 @@ namespace TickTerminalBench.BingX
                     // If the journal is still the move, the result is proved by reconciliation.
                     // Otherwise the acknowledgement alone counts as accepted.
                     if (Pending?.Action == "moveLimit") await ReconcileLimitMove();
-                    else reconciledOutcome = TradingCommandOutcome.Accepted;
+                    else reconciledOutcome = TradingCommandOutcome.Confirmed;
                 }
                 catch (Exception exception) when (command.PositionMode == TradingPositionMode.OneWay && BingXErrorClassifier.IsDefinite(exception))
                 {

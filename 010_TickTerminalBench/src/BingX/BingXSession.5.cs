@@ -42,7 +42,7 @@ namespace TickTerminalBench.BingX
              (pending.Action == "protection" &&
               (pending.ProtectionType == "STOP_MARKET" ||
                pending.ProtectionType == "TAKE_PROFIT_MARKET") &&
-              pending.ProtectionSide == (pending.Direction == PositionSide.Buy ? "SELL" : "BUY") &&
+              pending.ProtectionSide == (pending.Direction == PositionSide.Long ? "SELL" : "BUY") &&
               decimal.TryParse(pending.ProtectionQuantity, NumberStyles.Float,
                                 CultureInfo.InvariantCulture, out var protectionQty) && protectionQty > 0m &&
               decimal.TryParse(pending.ProtectionPrice, NumberStyles.Float,
@@ -56,7 +56,7 @@ namespace TickTerminalBench.BingX
         /// </summary>
         static bool MatchesHedgeCancelOrder(BingXPending pending, XElement row) =>
             BingXProtocol.Text(row, "positionSide") ==
-                (pending.Direction == PositionSide.Buy ? "LONG" : "SHORT") &&
+                (pending.Direction == PositionSide.Long ? "LONG" : "SHORT") &&
             (string.IsNullOrEmpty(pending.PositionId) ||
              string.IsNullOrEmpty(BingXProtocol.Text(row, "positionId")) ||
              BingXProtocol.Text(row, "positionId") == pending.PositionId);
@@ -524,12 +524,12 @@ namespace TickTerminalBench.BingX
 
         void PublishPrivateProjection()
         {
-            var context = new TradingContext(Connection, TradingMode.Demo);
+            var context = new TradingContext(Connection, TradingMode.Real);
             // The revision rises by one, and checked arithmetic throws on overflow. The observed
             // time and balance totals are copied from the previous snapshot, not from the Balance
             // field.
             var snapshot = new TradingAccountSnapshot(context, checked(accountRevision + 1),
-                AccountSnapshot.ObservedAt, AccountSnapshotCoverage.PositionsOrdersAndBalances,
+                AccountSnapshot.ObservedAt, AccountSnapshotCoverage.RestAccount,
                 AccountSnapshot.Balances.Select(balance => new AccountBalance(context,
                     balance.Asset, balance.Total)),
                 Positions.Select(position => new AccountPosition(context, position.Symbol,
@@ -631,7 +631,7 @@ namespace TickTerminalBench.BingX
             OrderCommandTrace.Note("move_observed", "replacement_proof=private_ws");
             // A successful proof clears the journal and records Applied; on false the caller keeps
             // its other paths.
-            SavePending(null); reconciledOutcome = TradingCommandOutcome.Applied; return true;
+            SavePending(null); reconciledOutcome = TradingCommandOutcome.Confirmed; return true;
         }
 
         async Task<bool> TryPrivateSimpleOrder(BingXPending pending)
@@ -651,7 +651,7 @@ namespace TickTerminalBench.BingX
                         HasLimitGtcEvidence(row) &&
                         BingXProtocol.Number(row.Price) == pending.EntryPrice &&
                         BingXProtocol.Number(row.Quantity) == pending.EntryQuantity &&
-                        row.Side == (pending.Direction == PositionSide.Buy ? "BUY" : "SELL")) &&
+                        row.Side == (pending.Direction == PositionSide.Long ? "BUY" : "SELL")) &&
                     row.PositionSide == (pending.Mode == TradingPositionMode.Hedge
                         ? BingXPositionModePolicy.Hedge.NativePositionSide(pending.Direction) : "BOTH")))
                     return false;
@@ -661,7 +661,7 @@ namespace TickTerminalBench.BingX
                 return false;
             resolutionOrderId = result.Id;
             resolutionEvidence = "Private WS exact zero-fill order state observed: " + result.Status;
-            SavePending(null); reconciledOutcome = TradingCommandOutcome.Applied; return true;
+            SavePending(null); reconciledOutcome = TradingCommandOutcome.Confirmed; return true;
         }
 
         /// <summary>
@@ -670,7 +670,7 @@ namespace TickTerminalBench.BingX
         /// </summary>
         static bool OneWayReduces(BingXOpenOrder order, BingXPosition position) =>
             order.Symbol == position.Symbol &&
-            order.Side == (position.Direction == PositionSide.Buy ? "SELL" : "BUY") &&
+            order.Side == (position.Direction == PositionSide.Long ? "SELL" : "BUY") &&
             order.PositionSide == "BOTH" && order.ReduceOnly == true &&
             BingXProtocol.IsWorkingOrderStatus(order.Status);
 
@@ -693,7 +693,7 @@ namespace TickTerminalBench.BingX
         bool SameProtectionScope(BingXOpenOrder order, BingXPosition position)
         {
             return Hedge
-                ? order.PositionSide != (position.Direction == PositionSide.Buy ? "SHORT" : "LONG")
+                ? order.PositionSide != (position.Direction == PositionSide.Long ? "SHORT" : "LONG")
                 : true;
         }
 
@@ -703,7 +703,7 @@ namespace TickTerminalBench.BingX
             // need the direction's leg. A position id on the row must equal the recorded one.
             var positionSide = BingXProtocol.Text(row, "positionSide");
             if (positionSide != (pending.Mode == TradingPositionMode.OneWay
-                    ? "BOTH" : pending.Direction == PositionSide.Buy ? "LONG" : "SHORT"))
+                    ? "BOTH" : pending.Direction == PositionSide.Long ? "LONG" : "SHORT"))
                 return false;
             if (pending.Mode == TradingPositionMode.OneWay)
             {
@@ -720,7 +720,7 @@ namespace TickTerminalBench.BingX
             // Candidates include both the market type and its base type, so a STOP beside a
             // STOP_MARKET makes the result ambiguous.
             var match = orders.Where(o => o.Symbol == position.Symbol &&
-            (!hedge || o.PositionSide != (position.Direction == PositionSide.Buy ? "SHORT" : "LONG")) &&
+            (!hedge || o.PositionSide != (position.Direction == PositionSide.Long ? "SHORT" : "LONG")) &&
                 (o.Type == type || o.Type == type.Replace("_MARKET", ""))).ToArray();
             // Exactly one candidate must exist; none or several gives null.
             if (match.Length != 1) return null;

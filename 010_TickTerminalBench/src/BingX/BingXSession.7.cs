@@ -59,7 +59,7 @@ namespace TickTerminalBench.BingX
             {
                 resolutionEvidence = "Original protection no longer open in complete account snapshot; disappearance observed, cancellation vs execution not inferred.";
                 SavePending(null);
-                reconciledOutcome = Lynx.Trading.TradingCommandOutcome.Verified;
+                reconciledOutcome = Lynx.Trading.TradingCommandOutcome.Confirmed;
             }
         }
         /// <summary>
@@ -84,7 +84,7 @@ namespace TickTerminalBench.BingX
                 {
                     resolutionEvidence = "Original protection no longer open in complete account snapshot; disappearance observed, cancellation vs execution not inferred.";
                     SavePending(null);
-                    reconciledOutcome = Lynx.Trading.TradingCommandOutcome.Verified;
+                    reconciledOutcome = Lynx.Trading.TradingCommandOutcome.Confirmed;
                     ProtectionCleanupNotice = "Recorded cancellation or disappearance observation. Hard close sent.";
                     return;
                 }
@@ -162,7 +162,7 @@ namespace TickTerminalBench.BingX
             LastProtectionObservedLatencyMs = Math.Max(0, received - protectionInputAt);
             OrderCommandTrace.Note("protection_move_observed", "venue=BINGX source=" + source + " received_elapsed_ms=" + LastProtectionObservedLatencyMs + " native_id=" + next.Id);
             ResolveMarketResult(p, "Exact original protection canceled and replacement working with original leg, quantity, trigger and basis via " + source + ".", next.Id);
-            reconciledOutcome = Lynx.Trading.TradingCommandOutcome.Verified;
+            reconciledOutcome = Lynx.Trading.TradingCommandOutcome.Confirmed;
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace TickTerminalBench.BingX
         {
             get
             {
-                return AccountFresh && !chaseJournalFailed && !dynamicExitJournalFailed && !dynamicExits.Any(s => s.Phase == Lynx.Trading.DynamicExitPhase.TransitionUnknown) &&
+                return AccountFresh && !chaseJournalFailed && !dynamicExitJournalFailed && !dynamicExits.Any(s => s.Phase == Lynx.Trading.DynamicExitPhase.Unknown) &&
                        Recovery.Revision == AccountSnapshot?.Revision && !Recovery.Blocked && !Recovery.ReviewRequired;
             }
         }

@@ -146,7 +146,7 @@ namespace TickTerminalBench.BingX
             var before = accountRevision;
             await RefreshAccount();
             if (Connected && accountRevision > before) return store.Publish(lease, AccountSnapshot);
-            store.Invalidate(lease, new TradingContext(Connection, TradingMode.Native));
+            store.Invalidate(lease, new TradingContext(Connection, TradingMode.Real));
             return false;
         }
 
@@ -251,7 +251,7 @@ namespace TickTerminalBench.BingX
         {
             if (nativeExecutionOwnerActive || (contractExecutionAtCreation && !allowContractRead))
                 return NativeOwnershipRejected();
-            if (Busy || disposed) return new BingXOperationResult(TradingCommandOutcome.RejectedBeforeAccountMutation, disposed ? "BingX session is closed." : "BingX session is busy.");
+            if (Busy || disposed) return new BingXOperationResult(TradingCommandOutcome.Rejected, disposed ? "BingX session is closed." : "BingX session is busy.");
             // Busy is set before any await and cleared only in finally, so a second call during
             // this one is rejected rather than interleaved.
             Busy = true;
@@ -264,7 +264,7 @@ namespace TickTerminalBench.BingX
             // On success the outcome is computed before finally runs. An explicit
             // reconciledOutcome wins; otherwise no Pending means AcceptedAwaitingReconciliation
             // and a remaining Pending means Pending.
-            try { await action(); return new BingXOperationResult(reconciledOutcome ?? (Pending == null ? TradingCommandOutcome.AcceptedAwaitingReconciliation : TradingCommandOutcome.Pending), Notice); }
+            try { await action(); return new BingXOperationResult(reconciledOutcome ?? (Pending == null ? TradingCommandOutcome.Confirmed : TradingCommandOutcome.Unknown), Notice); }
             catch (OperationCanceledException)
             {
                 if (nativeExecutionOwnerActive) return NativeOwnershipRejected();
@@ -317,11 +317,11 @@ namespace TickTerminalBench.BingX
             }
             // Preserve an explicitly proven post-ACK outcome; only fall back to Pending/Unknown when
             // no authoritative reconciliation outcome could be established.
-            if (reconciledOutcome == TradingCommandOutcome.AcceptedAwaitingReconciliation) Notice = "Operation confirmed by account reconciliation.";
+            if (reconciledOutcome == TradingCommandOutcome.Confirmed) Notice = "Operation confirmed by account reconciliation.";
             // Reached only from the catch paths. Without a reconciled outcome, a created intent
             // means the venue may have been touched (Pending); otherwise nothing was mutated.
             return new BingXOperationResult(reconciledOutcome ??
-                    (operationCreatedIntent ? TradingCommandOutcome.Pending : TradingCommandOutcome.RejectedBeforeAccountMutation),
+                    (operationCreatedIntent ? TradingCommandOutcome.Unknown : TradingCommandOutcome.Rejected),
                 Notice);
         }
 
@@ -329,7 +329,7 @@ namespace TickTerminalBench.BingX
         /// Rejection returned whenever execution is owned by the contract session.
         /// </summary>
         private static BingXOperationResult NativeOwnershipRejected()
-            => new(TradingCommandOutcome.RejectedBeforeAccountMutation, "Trading execution is owned by the contract session.");
+            => new(TradingCommandOutcome.Rejected, "Trading execution is owned by the contract session.");
 
         /// <summary>
         /// Refreshes rules, last price and account for the symbol, then reconciles read-only unless
@@ -409,7 +409,7 @@ namespace TickTerminalBench.BingX
             // to Pending before throwing, so Run reports Pending instead of a clean rejection.
             if (recordedIntents.Contains(intent))
             {
-                reconciledOutcome = TradingCommandOutcome.Pending;
+                reconciledOutcome = TradingCommandOutcome.Unknown;
                 throw new BingXDuplicateIntentException();
             }
             var entry = Encoding.ASCII.GetBytes(intent + "\n");
@@ -484,7 +484,7 @@ namespace TickTerminalBench.BingX
                 {
                     resolutionEvidence = "Original position absent in complete account snapshot; closure effect observed, execution attribution not inferred.";
                     SavePending(null);
-                    reconciledOutcome = TradingCommandOutcome.AcceptedAwaitingReconciliation;
+                    reconciledOutcome = TradingCommandOutcome.Confirmed;
                 }
                 return;
             }
@@ -542,8 +542,8 @@ namespace TickTerminalBench.BingX
             // REJECTED maps to a rejection before account mutation; every other resolved status is
             // reported as accepted and awaiting reconciliation.
             reconciledOutcome = status == "REJECTED"
-                ? TradingCommandOutcome.RejectedBeforeAccountMutation
-                : TradingCommandOutcome.AcceptedAwaitingReconciliation;
+                ? TradingCommandOutcome.Rejected
+                : TradingCommandOutcome.Confirmed;
         }
 
         /// <summary>

@@ -495,7 +495,7 @@ namespace TickTerminalBench.BingX
 			// Breakeven and LockedProfit keep their names. Every other phase becomes
 			// "LossProtection", giving closeReason "managed-stop-loss/LossProtection".
 			if(state!=null){
-				string phase=state.Phase==DynamicExitPhase.Breakeven||state.Phase==DynamicExitPhase.LockedProfit?
+				string phase=state.Phase==DynamicExitPhase.Active||state.Phase==DynamicExitPhase.Active?
 					state.Phase.ToString():"LossProtection";
 				closeReason="managed-stop-loss/"+phase;managedStopClosePending=phase=="LossProtection";
 			}

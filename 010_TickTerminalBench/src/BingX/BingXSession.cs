@@ -64,7 +64,7 @@ namespace TickTerminalBench.BingX
                 || (nativeExecutionOwnerActive && !retainExclusiveRead))
                 throw new InvalidOperationException(
                     "Connected captured account read lease required.");
-            var context = new TradingContext(Connection, TradingMode.Live);
+            var context = new TradingContext(Connection, TradingMode.Real);
             NativeAccountReadLease lease = null;
             // Assigned in two steps so the release lambda can compare against this very lease; an
             // older lease's release therefore never clears a newer one.
@@ -482,7 +482,7 @@ namespace TickTerminalBench.BingX
             if (settings == null || !settings.Valid || ChaseUnresolved || chaseJournalFailed || !Armed || Busy
                 || Pending != null || !RecoveryReady
                 || !command.Intent.Context.Equals(AccountSnapshot.Context)
-                || command.Kind != TradingCommandKind.Submit || !AccountFresh
+                || command.Kind != TradingCommandKind.LimitEntry || !AccountFresh
                 || (command.ExpectedPositionMode != TradingPositionMode.Unknown
                     && command.ExpectedPositionMode != ObservedPositionMode)
                 || (Hedge && command.ExpectedPositionMode != TradingPositionMode.Hedge)
@@ -576,7 +576,7 @@ namespace TickTerminalBench.BingX
             {
                 // A move that failed for certain, with nothing pending and no resolution for the
                 // new client id, restores the previous child so observation continues on it.
-                if (outcome == TradingCommandOutcome.FailedConfirmed && row.Command == "move"
+                if (outcome == TradingCommandOutcome.Rejected && row.Command == "move"
                     && Pending == null && !Resolutions.Any(r => r.ClientId == row.ClientId && r.Symbol == row.Symbol))
                 { row.ClientId = row.PreviousClient; row.OrderId = row.PreviousOrder; row.Price = row.PreviousPrice; }
                 // Unknown takes precedence; a submit that failed with nothing pending is Rejected,

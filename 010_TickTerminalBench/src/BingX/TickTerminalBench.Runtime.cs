@@ -165,7 +165,7 @@ public sealed partial class BingXSession : IDisposable {
     session.RememberIntent(clientId);
     var pending = new BingXPending {
      Version = 2, Mode = session.ObservedPositionMode, Direction = command.Side,
-     Phase = Lynx.Trading.OperationJournalPhase.PreSendIntent, Action = "close",
+     Phase = Lynx.Trading.OperationJournalPhase.Prepared, Action = "close",
      Symbol = BingXProtocol.Symbol(command.Intent.Instrument.Symbol), ClientId = clientId,
      PositionId = position.ExchangeId, ExitType = "MARKET", ExitQuantity = BingXProtocol.Number(position.Quantity)
     };
@@ -198,7 +198,7 @@ public sealed partial class BingXSession : IDisposable {
      // If execution cannot be observed, the outcome stays unknown and the notice warns against
      // resending.
      if (!await session.ObserveMarketClose(pending)) {
-      session.reconciledOutcome = Lynx.Trading.TradingCommandOutcome.UnknownOutcome;
+      session.reconciledOutcome = Lynx.Trading.TradingCommandOutcome.Unknown;
       session.Notice = "Market close accepted; execution unconfirmed. Reconcile original position; do not resend.";
      }
     }

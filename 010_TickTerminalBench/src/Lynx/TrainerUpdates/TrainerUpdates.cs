@@ -270,13 +270,14 @@ namespace Lynx.TrainerUpdates {
         /// </summary>
         public static Task DownloadAsync(HttpClient http, Release release, string destination, Action<long> progress, CancellationToken token) { return DownloadPackageAsync(http, release, destination, progress, token, null, null); }
         /// <summary>
-        /// Sends the token and device id only to one fixed host on port 443, with no query or
+        /// Sends the token and device id only to one host on port 443 (or LYNX_UPDATE_HOST), with no query or
         /// fragment and a path such as /lynx/trainer/stable/Lynx-Trainer-42-1.4.0.zip, so the
         /// credentials never go to a URL this check does not pin.
         /// </summary>
         public static Task DownloadAuthenticatedAsync(HttpClient http, Release release, string destination, string authToken, string deviceId, Action<long> progress, CancellationToken token) {
             Uri url = Https(release.Url);
-            if (url.Host != "203.0.113.10" || url.Port != 443 || url.Query.Length != 0 || url.Fragment.Length != 0 || !Regex.IsMatch(url.AbsolutePath, "^/lynx/trainer/(stable|preview)/Lynx-Trainer-[0-9]+-[0-9]+\\.[0-9]+\\.[0-9]+(?:\\.[0-9]+)?\\.zip$"))
+            string updateHost = Environment.GetEnvironmentVariable("LYNX_UPDATE_HOST");
+            if (url.Host + ":" + url.Port != (String.IsNullOrWhiteSpace(updateHost) ? "203.0.113.10:443" : updateHost) || url.Query.Length != 0 || url.Fragment.Length != 0 || !Regex.IsMatch(url.AbsolutePath, "^/lynx/trainer/(stable|preview)/Lynx-Trainer-[0-9]+-[0-9]+\\.[0-9]+\\.[0-9]+(?:\\.[0-9]+)?\\.zip$"))
                 throw new InvalidDataException("Untrusted authenticated update URL");
             if (String.IsNullOrWhiteSpace(authToken) || String.IsNullOrWhiteSpace(deviceId)) throw new InvalidOperationException("Sign in with your verified email before downloading updates.");
             // The length limit and the CR/LF ban stop either value from breaking a header or

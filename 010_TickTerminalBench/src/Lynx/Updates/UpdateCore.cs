@@ -332,12 +332,13 @@ namespace Lynx.Updates
 
         public static Task DownloadAuthenticatedAsync(HttpClient http, Release release, string destination, string authToken, string deviceId, Action<long> progress, CancellationToken token)
         {
-            // Sends the bearer and device headers only to a fixed host on port 443, with no query
-            // or fragment and a path of the form /lynx/preview/Lynx-sequence-version.zip. Both
-            // values are length-limited and may not contain CR or LF, so each stays a single
-            // header line.
+            // Sends the bearer and device headers only to one host and port (203.0.113.10:443, or
+            // LYNX_UPDATE_HOST), with no query or fragment and a path of the form
+            // /lynx/preview/Lynx-sequence-version.zip. Both values are length-limited and may not
+            // contain CR or LF, so each stays a single header line.
             Uri uri = Https(release.Url);
-            if (uri.Host != "203.0.113.10" || uri.Port != 443 || uri.Query.Length != 0 || uri.Fragment.Length != 0 ||
+            string updateHost = Environment.GetEnvironmentVariable("LYNX_UPDATE_HOST");
+            if (uri.Host + ":" + uri.Port != (string.IsNullOrWhiteSpace(updateHost) ? "203.0.113.10:443" : updateHost) || uri.Query.Length != 0 || uri.Fragment.Length != 0 ||
                 !Regex.IsMatch(uri.AbsolutePath, @"^/lynx/preview/Lynx-[0-9]+-[0-9]+\.[0-9]+\.[0-9]+(?:\.[0-9]+)?\.zip$"))
                 throw new InvalidDataException("Untrusted authenticated update URL");
             if (string.IsNullOrWhiteSpace(authToken) || string.IsNullOrWhiteSpace(deviceId))

@@ -1,0 +1,150 @@
+// UnityPlayer: a stand-in for the Unity player, the host's part that Unity does for the Lynx terminal
+// (010_TickTerminalBench) and no more. It loads the terminal's assembly, runs its
+// [RuntimeInitializeOnLoadMethod] methods in Unity's order around the main scene, builds that scene
+// the way the scene file would (objects, components and the Inspector fields they are wired with),
+// then runs frames until Application.Quit or --frames N.
+//   --frames N     stop after N frames (the player then quits as a closed window does)
+//   --input FILE   input script, one line a frame: "click X Y", "key Return", "type text", "wait N", ...
+//   --screen FILE  write the last frame's drawn labels, buttons and fields with their rectangles
+// Every other argument is the terminal's; it reads them through Environment.GetCommandLineArgs().
+// A scene component whose class is not in the terminal's build yet is left out and named on stderr.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+static class Program
+{
+    static Assembly terminal;
+    static readonly List<string> missing = new List<string>();
+
+    static int Main(string[] args)
+    {
+        int frames = int.Parse(Option(args, "--frames") ?? "0");
+        string input = Option(args, "--input"), screen = Option(args, "--screen");
+        var script = new Queue<string>(input == null ? Array.Empty<string>() : File.ReadAllLines(input));
+        terminal = Assembly.Load("TickTerminalBench");
+        PlayerLoop.Boot(terminal, BuildMainScene);
+        if (missing.Count > 0) Console.Error.WriteLine("Scene components not in the build yet: " + string.Join(", ", missing.Distinct()));
+        int frame = 0, wait = 0;
+        bool running = true;
+        while (running && (frames <= 0 || frame < frames))
+        {
+            if (wait > 0) wait--;
+            else if (script.Count > 0)
+            {
+                string line = script.Dequeue().Trim();
+                if (line.StartsWith("wait ")) wait = int.Parse(line.Substring(5)) - 1;
+                else if (line.Length > 0 && !line.StartsWith("#")) PlayerLoop.Script(line);
+            }
+            running = PlayerLoop.Frame();
+            frame++;
+        }
+        if (screen != null)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(screen)));
+            File.WriteAllLines(screen, PlayerLoop.Drawn);
+        }
+        // At the frame limit the window is closed: a quit that wantsToQuit may still hold back a while.
+        for (int closing = 0; running && closing < 600; closing++)
+        {
+            if (closing % 60 == 0) Application.Quit();
+            running = PlayerLoop.Frame();
+        }
+        Console.Error.WriteLine("Player stopped after " + frame + " frames" + (PlayerLoop.Finished ? ", exit code " + PlayerLoop.ExitCode : ", quit refused"));
+        return PlayerLoop.Finished ? PlayerLoop.ExitCode : 1;
+    }
+
+    static string Option(string[] args, string name)
+    {
+        int at = Array.IndexOf(args, name);
+        return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
+    }
+
+    /// <summary>The main scene: what the scene file holds and the fields its Inspector sets.</summary>
+    static void BuildMainScene()
+    {
+        var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
+        var camera = cameraObject.AddComponent<Camera>();
+        camera.orthographic = true;
+        camera.orthographicSize = 5.2f;
+        camera.clearFlags = CameraClearFlags.SolidColor;
+        camera.backgroundColor = (Color)(Terminal("TerminalTheme")?.GetField("Background")?.GetValue(null) ?? new Color(0f, 0f, 0f, 1f));
+        cameraObject.transform.position = new Vector3(0f, 0f, -10f);
+        Add(cameraObject, "UnityEngine.AudioListener");
+
+        var core = new GameObject("Terminal core");
+        var simulator = Add(core, "MarketSimulator");
+        var trade = Add(core, "TradeStateSimulator");
+        var bybitPrivate = Add(core, "BybitPrivateClient");
+        var licenseClient = Add(core, "LicenseClient");
+        Add(core, "TerminalExchangeSessions");
+        Set(trade, "market", simulator);
+        Set(trade, "bybitPrivate", bybitPrivate);
+        Set(bybitPrivate, "licenseClient", licenseClient);
+
+        var feedObject = new GameObject("Market feed");
+        var dataCache = Add(feedObject, "MarketDataCache");
+        var bybitFeed = Add(feedObject, "BybitPublicFeed");
+        Set(bybitFeed, "simulator", simulator);
+        Set(bybitFeed, "dataCache", dataCache);
+        var binanceFeed = Add(new GameObject("Binance reference feed"), "BinanceReferencePriceFeed");
+        Set(binanceFeed, "simulator", simulator);
+
+        var canvasObject = new GameObject("Trading canvas");
+        var canvas = Add(canvasObject, "TradingCanvasRoot");
+        Component Layer(string type)
+        {
+            var layer = new GameObject(type);
+            layer.transform.SetParent(canvasObject.transform, false);
+            return Add(layer, type);
+        }
+        var chart = Layer("TickChartRenderer");
+        var depth = Layer("DepthRenderer");
+        var volume = Layer("VolumeRenderer");
+        var tradeOverlay = Layer("TradeOverlayRenderer");
+        var crosshair = Layer("CrosshairRenderer");
+        var binanceLine = Layer("BinanceReferencePriceRenderer");
+        Set(chart, "simulator", simulator); Set(chart, "bybitFeed", bybitFeed);
+        Set(depth, "simulator", simulator); Set(depth, "chart", chart);
+        Set(volume, "simulator", simulator); Set(volume, "chart", chart);
+        Set(tradeOverlay, "chart", chart); Set(tradeOverlay, "trade", trade); Set(tradeOverlay, "depth", depth); Set(tradeOverlay, "licenseClient", licenseClient);
+        Set(crosshair, "chart", chart); Set(crosshair, "trade", trade);
+        Set(binanceLine, "chart", chart); Set(binanceLine, "simulator", simulator); Set(binanceLine, "feed", binanceFeed);
+
+        var overlay = Add(new GameObject("Overlay"), "TerminalOverlay");
+        Set(overlay, "simulator", simulator); Set(overlay, "tradingCanvas", canvas); Set(overlay, "chart", chart);
+        Set(overlay, "trade", trade); Set(overlay, "depth", depth); Set(overlay, "tradeOverlay", tradeOverlay);
+        Set(overlay, "volume", volume); Set(overlay, "bybitFeed", bybitFeed); Set(overlay, "bybitPrivate", bybitPrivate);
+        Set(overlay, "binanceReferenceFeed", binanceFeed); Set(overlay, "licenseClient", licenseClient); Set(overlay, "dataCache", dataCache);
+        // Added by BybitPrivateClient.Awake; the scene points the overlay at them.
+        Set(overlay, "realOrderState", Find(core, "RealOrderStateManager"));
+        Set(overlay, "privateWebSocket", Find(core, "BybitPrivateWebSocket"));
+    }
+
+    static Type Terminal(string name) => terminal.GetType("TickTerminalBench." + name);
+
+    static Component Add(GameObject target, string typeName)
+    {
+        Type type = typeName.StartsWith("UnityEngine.") ? typeof(GameObject).Assembly.GetType(typeName) : Terminal(typeName);
+        if (type == null) { missing.Add(typeName); return null; }
+        return target.AddComponent(type);
+    }
+
+    static Component Find(GameObject target, string typeName)
+    {
+        Type type = Terminal(typeName);
+        return type == null ? null : (Component)typeof(GameObject).GetMethod("GetComponent", Type.EmptyTypes).MakeGenericMethod(type).Invoke(target, null);
+    }
+
+    /// <summary>Sets an Inspector field, as the scene file does; both ends must be in the build.</summary>
+    static void Set(Component target, string field, Component value)
+    {
+        if (target == null || value == null) return;
+        FieldInfo f = target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        if (f == null) throw new MissingFieldException(target.GetType().Name, field);
+        f.SetValue(target, value);
+    }
+}
