@@ -73,6 +73,32 @@ public class NativeAdapterBaseTests
     }
 
     [Fact]
+    public async Task LeverageIsWrittenOnlyWithTheLimitsItsCapabilitiesCameFrom()
+    {
+        PreparationFacts Limits(long revision)
+        {
+            var facet = new ReadinessFacet(true, revision, clock.UtcNow.AddSeconds(15), clock.MonotonicMilliseconds + 15000);
+            return new PreparationFacts(Native.Context, Native.Btc, 1, revision, true, true, true, facet, facet, facet, facet, facet, 1000m, 5m, TradingPositionMode.OneWay);
+        }
+        var leg = new PositionKey(Native.Context, Native.Btc, PositionSide.Long);
+        venue.ObserveLimits(Limits(7));
+        var capabilities = venue.GetAccountConfigurationCapabilities(leg, TradingPositionMode.OneWay);
+        Assert.Equal((AccountConfigurationScope.InstrumentShared, "BOTH", 7L), (capabilities.Scope, capabilities.NativeBinding, capabilities.Revision));
+        AccountConfigurationIntent Leverage(string id) => new(Native.Key(id), capabilities, 1, clock.MonotonicMilliseconds + 10000, clock.UtcNow,
+            AccountConfigurationOperation.SetLeverage, 10m);
+
+        venue.Reply("{\"code\":0,\"data\":{\"leverage\":10,\"symbol\":\"BTC-USDT\"}}");
+        var written = await venue.DispatchAccountConfigurationAsync(Leverage("L1"), () => ExecutionError.None, default);
+        Assert.Equal(ReceiptStatus.Accepted, written.Status);
+        Assert.Equal("configuration SetLeverage 10", venue.Sent.Single());
+
+        venue.ObserveLimits(Limits(8));
+        var stale = await venue.DispatchAccountConfigurationAsync(Leverage("L2"), () => ExecutionError.None, default);
+        Assert.Equal((ReceiptStatus.NotSent, ExecutionError.Expired), (stale.Status, stale.Error));
+        Assert.Single(venue.Sent);
+    }
+
+    [Fact]
     public async Task StreamAndQueryRowsResolveToTheirCommandAndAGapStopsWrites()
     {
         var entry = Native.Key("E1");

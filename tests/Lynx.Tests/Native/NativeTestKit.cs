@@ -58,6 +58,7 @@ sealed class TestVenue : NativeAdapterBase
         return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
     }
 
+    public void ObserveLimits(PreparationFacts metadata) => ObserveAccountConfigurationLimits(metadata, 1m, 100m, 1m, TradingMarginMode.Cross);
     protected override string[] Quotas(bool query, bool cancel) => new[] { "testx:" + (query ? "query" : cancel ? "cancel" : "create") };
     protected override void ValidateNativeTarget(OrderKey target)
     {

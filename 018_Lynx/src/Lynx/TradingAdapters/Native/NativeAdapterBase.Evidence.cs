@@ -415,9 +415,15 @@ namespace Lynx.TradingAdapters.Native
         /// <summary>The revision of the limits a leverage write was built from, or 0 when they are gone.</summary>
         protected virtual long ConfigurationAuthorityVersion(AccountConfigurationIntent intent) =>
             CurrentLimits(intent.Target.Instrument)?.Metadata.Configuration.Revision ?? 0L;
+        /// <summary>
+        /// The authority must still exist (a leverage write: the very limits its capabilities came from),
+        /// the capabilities must be within their deadline, and a re-read admission must still hold.
+        /// </summary>
         protected virtual void ValidateConfigurationDispatchAuthority(AccountConfigurationIntent intent, AccountConfigurationMutationReadiness refreshed)
         {
-            if (ConfigurationAuthorityVersion(intent) != intent.Capabilities.Revision || Clock.MonotonicMilliseconds >= intent.Capabilities.DeadlineMilliseconds)
+            long version = ConfigurationAuthorityVersion(intent), now = Clock.MonotonicMilliseconds;
+            if (version == 0 || (intent.Operation == AccountConfigurationOperation.SetLeverage && version != intent.Capabilities.Revision)
+                || now >= intent.Capabilities.DeadlineMilliseconds || (refreshed != null && (!refreshed.Ready(now) || !refreshed.Matches(intent.Capabilities))))
                 throw new BeforeSendException(ExecutionError.Expired);
         }
         /// <summary>Publishes an authority only if no invalidation happened since its read began.</summary>
@@ -438,9 +444,10 @@ namespace Lynx.TradingAdapters.Native
         }
         /// <summary>
         /// A mode switch first re-reads its admission (flat, no orders). In the last callback before the
-        /// POST, the authority is validated, the caller authorizes, it is validated again, and the whole
-        /// configuration epoch is advanced (a sent write voids every earlier reading) before the final
-        /// validation; a leverage write voids only its instrument.
+        /// request, the authority is validated, the caller authorizes, and it is validated again; then the
+        /// configuration epoch advances, because a write that may be sent voids every earlier reading of
+        /// its extent. An account-wide write is validated once more after that, so only its own
+        /// invalidation may have happened in between.
         /// </summary>
         public async Task<DispatchReceipt> DispatchAccountConfigurationAsync(AccountConfigurationIntent intent, Func<ExecutionError> authorizeWrite,
             CancellationToken cancellation)
@@ -454,7 +461,7 @@ namespace Lynx.TradingAdapters.Native
                 await Scheduler.AcquireAsync(ConfigurationWriteQuotas(intent.Operation), 20, cancellation).ConfigureAwait(false);
                 var refreshed = intent.Operation == AccountConfigurationOperation.SetPositionMode
                     ? await RefreshConfigurationMutationReadinessAsync(intent, cancellation).ConfigureAwait(false) : null;
-                bool global = intent.Operation == AccountConfigurationOperation.SetPositionMode;
+                bool global = intent.Capabilities.Scope == AccountConfigurationScope.AccountGlobal;
                 using (var response = await SendNativeConfigurationAsync(intent, cancellation, () =>
                        {
                            ValidateConfigurationDispatchAuthority(intent, refreshed);
@@ -490,7 +497,7 @@ namespace Lynx.TradingAdapters.Native
         {
             if (record?.Intent == null || !record.Intent.Id.Context.Equals(Context)) return;
             if (record.Checkpoint == JournalCheckpoint.Dispatching || record.Receipt?.Status == ReceiptStatus.Unknown)
-                InvalidateConfiguration(record.Intent.Operation == AccountConfigurationOperation.SetPositionMode ? (InstrumentKey?)null : record.Intent.Target.Instrument);
+                InvalidateConfiguration(record.Intent.Capabilities.Scope == AccountConfigurationScope.AccountGlobal ? (InstrumentKey?)null : record.Intent.Target.Instrument);
         }
 
         // ---- entry replacement -------------------------------------------------------------------------
