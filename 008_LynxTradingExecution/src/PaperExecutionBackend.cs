@@ -600,10 +600,10 @@ namespace Lynx.Trading.Execution
                 else if (c.Primitive == ExecutionPrimitive.AmendLimit)
                 {
                     // An amendment must name the order's native ID, original quantity and price,
-                    // use the CancelReplace route and keep its execution policy. It may only
+                    // use the native amend route and keep its execution policy. It may only
                     // shrink or reprice: the new quantity must exceed what is filled and not
                     // exceed the current quantity.
-                    if (!orders.TryGetValue(c.Target, out var o) || o.Terminal || c.Quantity <= o.Filled || o.Native != c.Amend.NativeOrderId || o.Quantity != c.Amend.OriginalQuantity || o.Price != c.Amend.OriginalPrice || c.Quantity > o.Quantity || c.Amend.Route != AmendRoute.CancelReplace || c.LimitExecutionPolicy != o.Command.LimitExecutionPolicy) { b.Receipt = Denied(c.Id, ExecutionError.Conflict); return b; }
+                    if (!orders.TryGetValue(c.Target, out var o) || o.Terminal || c.Quantity <= o.Filled || o.Native != c.Amend.NativeOrderId || o.Quantity != c.Amend.OriginalQuantity || o.Price != c.Amend.OriginalPrice || c.Quantity > o.Quantity || c.Amend.Route != AmendRoute.NativeAtomic || c.LimitExecutionPolicy != o.Command.LimitExecutionPolicy) { b.Receipt = Denied(c.Id, ExecutionError.Conflict); return b; }
                     // A PostOnly amendment that would cross is answered Unsafe and its receipt
                     // stored, with no change to the order.
                     var m0 = markets[c.Id.Instrument]; if (c.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly && Cross(c.Side, c.Price, m0)) { b.Receipt = new DispatchReceipt(c.Id, ReceiptStatus.Rejected, ExecutionError.NativeRejected, "Crossing paper PostOnly amendment."); receipts[c.Id] = b.Receipt; return b; }

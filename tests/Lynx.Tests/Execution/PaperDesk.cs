@@ -59,6 +59,16 @@ sealed class PaperDesk : IDisposable
         Permit();
     }
 
+    /// <summary>Releases the kernel and builds a new one over the same journal and exchange.</summary>
+    public void Restart()
+    {
+        App.Dispose();
+        App = null!;
+        Journal = new FileExecutionJournal(Directory);
+        App = new ExecutionApplication(Transport, Transport, Transport, Journal, Clock, 1, null, Transport);
+        Permit();
+    }
+
     public CapturedExecutionScope Scope => App.Capture(Instrument);
     public PositionKey LongPosition => new PositionKey(Context, Instrument, PositionSide.Long);
 

@@ -1,0 +1,56 @@
+using Lynx.Trading;
+using Lynx.Trading.Contracts;
+using Lynx.Trading.Execution;
+using Xunit;
+
+namespace Lynx.Tests.Execution;
+
+public class OrderChangeTests
+{
+    [Fact]
+    public async Task RestingLimitIsAmendedNativelyThenCancelled()
+    {
+        using var desk = new PaperDesk();
+        desk.Quote(100m, 100.5m);
+        var entry = await desk.EnterLimit("entry-1", 1m, 99m);
+
+        // The paper exchange amends in place; a cancel-replace route is refused before any send.
+        var replace = desk.App.PrepareMove(desk.Scope, "replace-1", desk.Order(entry.Target), 98.5m, 30000, route: AmendRoute.CancelReplace);
+        Assert.False(replace.Prepared);
+        var move = desk.App.PrepareMove(desk.Scope, "move-1", desk.Order(entry.Target), 98.5m, 30000);
+        Assert.Equal(ExecutionError.None, move.Error);
+        Assert.Equal(AmendRoute.NativeAtomic, move.Command!.Amend.Route);
+        var moved = await desk.App.SubmitAsync(move.Command);
+        Assert.True(moved.Status == ReceiptStatus.Accepted, moved.Error + " " + moved.Reason);
+        desk.Quote(100m, 100.5m);
+        Assert.Equal(98.5m, desk.Last!.Orders.Orders.Single(o => o.NativeOrderId == desk.Order(entry.Target).NativeOrderId).Price);
+
+        var cancel = desk.App.PrepareCancel(desk.Scope, "cancel-1", desk.Order(entry.Target), 30000);
+        Assert.Equal(ExecutionError.None, cancel.Error);
+        Assert.Equal(ReceiptStatus.Accepted, (await desk.App.SubmitAsync(cancel.Command!)).Status);
+        Assert.Equal(OrderLifecycle.Cancelled, desk.Order(entry.Target).Lifecycle);
+        // A crossing quote no longer fills the cancelled order.
+        desk.Quote(97m, 97.5m);
+        Assert.Equal(0m, desk.Order(entry.Target).Filled);
+    }
+
+    [Fact]
+    public async Task RestartRebuildsOrdersFromTheJournal()
+    {
+        using var desk = new PaperDesk();
+        desk.Quote(100m, 100.5m);
+        var filled = await desk.EnterLimit("filled", 1m, 100.5m);
+        var resting = await desk.EnterLimit("resting", 1m, 95m);
+        Assert.Equal(OrderLifecycle.Filled, desk.Order(filled.Target).Lifecycle);
+
+        desk.Restart();
+        var orders = desk.App.Snapshot().Orders;
+        Assert.Contains(orders, o => o.Target.Equals(filled.Target));
+        Assert.Contains(orders, o => o.Target.Equals(resting.Target));
+        // Restored accepted orders wait for fresh evidence, and a resubmitted id is never resent.
+        Assert.True(desk.Order(resting.Target).RecoveryRequired);
+        var again = await desk.App.SubmitAsync(resting);
+        Assert.Equal(ReceiptStatus.Accepted, again.Status);
+        Assert.Equal(2, desk.Last!.Orders.Orders.Count);
+    }
+}
