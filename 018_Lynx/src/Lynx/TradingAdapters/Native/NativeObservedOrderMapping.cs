@@ -129,7 +129,7 @@ namespace Lynx.TradingAdapters.Native
             OrderEvidenceAuthority authority = OrderEvidenceAuthority.AuthoritativeQuery) =>
             Map(context, generation, revision, source, observed, row, market, true, authority);
         /// <summary>
-        /// BingX rows always map to the "LINEAR" market and order-message authority, and the caller
+        /// BingX rows always map to the "LINEAR" market and query authority, and the caller
         /// cannot override either.
         /// </summary>
         public static ObservedOrderAdoption BingX(TradingContext context, long generation, long revision,

@@ -4,7 +4,7 @@
  * JSON type attribute as well as the text, so "false" as a string and false as a boolean are told
  * apart. Duplicate field names make lookups throw InvalidOperationException, and each public check
  * turns that into a false result. WithProof then rebuilds an adoption from Map with the proof, the
- * chosen policy and the Normal role.
+ * chosen policy and the Entry role.
  */
 using System;
 using System.Globalization;
@@ -122,7 +122,7 @@ namespace Lynx.TradingAdapters.Native
             return true;
         }
         /// <summary>
-        /// The policy is set to Normal before any check runs, so on a false result the out value
+        /// The policy is set to Gtc before any check runs, so on a false result the out value
         /// carries no meaning.
         /// </summary>
         public static bool Bybit(XElement row, out LimitExecutionPolicy policy)
@@ -201,7 +201,7 @@ namespace Lynx.TradingAdapters.Native
             }
         }
         /// <summary>
-        /// Copies every field of the mapped adoption but forces the role to Normal and replaces the
+        /// Copies every field of the mapped adoption but forces the role to Entry and replaces the
         /// policy and proof. The proof is therefore attached only after one of the checks above has
         /// passed.
         /// </summary>
