@@ -309,9 +309,9 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
         /// </summary>
         public string ProtectionBody(PositionProtectionIntent intent)
         {
-            // Only the provisional native route with pending coverage and no reduction guarantee
+            // Only the native position-slot route, covering the whole position that the venue closes,
             // is built; anything else throws.
-            if (intent.Route != PositionProtectionRoute.NativePositionSlot || intent.Coverage != PositionProtectionCoverage.NativeWholePosition || intent.Guarantee != ReductionGuarantee.Unsupported) throw new NotSupportedException("Bybit Full position slot required");
+            if (intent.Route != PositionProtectionRoute.NativePositionSlot || intent.Coverage != PositionProtectionCoverage.NativeWholePosition || intent.Guarantee != ReductionGuarantee.NativeLegClose) throw new NotSupportedException("Bybit Full position slot required");
             string price = intent.Role == PositionProtectionRole.StopLoss ? "stopLoss" : "takeProfit", trigger = intent.Role == PositionProtectionRole.StopLoss ? "sl" : "tp";
             // Any basis other than LastPrice or MarkPrice is sent as IndexPrice.
             string basis = intent.Basis == ProtectionTriggerBasis.Last ? "LastPrice" : intent.Basis == ProtectionTriggerBasis.Mark ? "MarkPrice" : "IndexPrice";

@@ -49,8 +49,8 @@ namespace Lynx.TradingAdapters.Bybit
             // Both market flags need Trading status and a positive market maximum, e.g. a
             // maxMktOrderQty of "0" or blank leaves them false even while trading.
             bool entryAsMarket=NativeJson.Text(rows[0],"status")=="Trading"&&maximumMarketQuantity>0m;bool protectionAsMarket=NativeJson.Text(rows[0],"status")=="Trading"&&maximumMarketQuantity>0m;
-            // Reduce-only orders follow Trading status, but no reduction guarantee is claimed.
-            bool onlyReduceOrder=NativeJson.Text(rows[0],"status")=="Trading";ReductionGuarantee reductionScope=ReductionGuarantee.Unsupported; bool clientOrderReplay=true;
+            // Reduce-only orders follow Trading status; closes are native reduce-only orders.
+            bool onlyReduceOrder=NativeJson.Text(rows[0],"status")=="Trading";ReductionGuarantee reductionScope=ReductionGuarantee.NativeReduceOnly; bool clientOrderReplay=true;
             bool entryPairedLimitExitsUnsafe=NativeJson.Text(rows[0],"status")=="Trading";
             return new ExecutionCapabilities(tradable,post,patch,step,tick,minimumQuantity,minimumCost,maximumNotional,protectionSideRequired,protectionBases,entryAsMarket,protectionAsMarket,onlyReduceOrder,reductionScope,clientOrderReplay,null,null,entryPairedLimitExitsUnsafe);
         }

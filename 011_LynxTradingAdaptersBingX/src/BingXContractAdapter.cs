@@ -1051,7 +1051,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         // Exact official contract; never BTC-PERP request naming.
         if(intent.PositionMode!=TradingPositionMode.OneWay ||
             intent.Guarantee!=ReductionGuarantee.NativeReduceOnly ||
-            intent.Coverage!=PositionProtectionCoverage.NativeWholePosition)
+            intent.Coverage!=PositionProtectionCoverage.FixedQuantity)
             throw new NotSupportedException("BingX OneWay native reduceOnly required");
         var result=new Dictionary<string,string> {["symbol"]=intent.Target.Instrument.Symbol};
         if(intent.Action==PositionProtectionAction.Remove &&
