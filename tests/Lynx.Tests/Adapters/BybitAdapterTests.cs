@@ -86,5 +86,39 @@ public sealed class BybitAdapterTests : IDisposable
         Assert.Empty(venue.Orders);
     }
 
+    [Fact]
+    public async Task MarketEntryAndMarketCloseFillAtTheVenueAndBookThePnl()
+    {
+        await warm.RefreshAsync(Btc, default);
+        Assert.Equal(ReceiptStatus.Accepted, (await Send(Entry("M1", ExecutionPrimitive.Market, 0.5m, 100m))).Status);
+        Assert.Equal(("Buy", "0.5"), ((string)venue.Positions[0]["side"], (string)venue.Positions[0]["size"]));
+        venue.Mark = 110m;
+        var position = new PositionKey(Context, Btc, PositionSide.Long);
+        var close = new ExecutionCommand(Key("X1"), Key("X1"), 1, ExecutionPrimitive.CloseMarket, PositionSide.Short, 0.5m, 110m, clock.UtcNow.AddMinutes(1),
+            reduction: new PositionReduction(position, 1, 0.5m, 1, clock.MonotonicMilliseconds + 5000, TradingPositionMode.OneWay, 1m, 0.001m, 0.1m));
+        Assert.Equal(ReceiptStatus.Accepted, (await Send(close)).Status);
+        Assert.Equal((true, "Sell", "Market"), ((bool)venue.Orders[1]["reduceOnly"], (string)venue.Orders[1]["side"], (string)venue.Orders[1]["orderType"]));
+        Assert.Empty(venue.Positions);
+        Assert.Equal(("5.0", 1005.0m), ((string)Assert.Single(venue.ClosedPnl)["closedPnl"], venue.Available));
+    }
+
+    [Fact]
+    public async Task StopLossAndTakeProfitAreSetOnThePositionSlotAndRemoved()
+    {
+        await warm.RefreshAsync(Btc, default);
+        await Send(Entry("M1", ExecutionPrimitive.Market, 0.5m, 100m));
+        var position = new PositionKey(Context, Btc, PositionSide.Long);
+        PositionProtectionIntent Intent(string id, PositionProtectionRole role, PositionProtectionAction action, decimal? trigger, ProtectionTriggerBasis basis) =>
+            new(Key(id), position, 1, 1, 0.5m, TradingPositionMode.OneWay, role, action, trigger, basis, null, clock.MonotonicMilliseconds + 10000, clock.UtcNow, null, 0.1m, 0.001m,
+                PositionProtectionRoute.NativePositionSlot, PositionProtectionCoverage.NativeWholePosition, ReductionGuarantee.NativeLegClose);
+        foreach (var intent in new[] { Intent("S1", PositionProtectionRole.StopLoss, PositionProtectionAction.Set, 90m, ProtectionTriggerBasis.Mark),
+            Intent("T1", PositionProtectionRole.TakeProfit, PositionProtectionAction.Set, 120m, ProtectionTriggerBasis.Last) })
+            Assert.Equal(ReceiptStatus.Accepted, (await adapter.DispatchProtectionAsync(intent, () => ExecutionError.None, default)).Status);
+        Assert.Equal(("90", "120"), ((string)venue.Positions[0]["stopLoss"], (string)venue.Positions[0]["takeProfit"]));
+
+        var removed = await adapter.DispatchProtectionAsync(Intent("S2", PositionProtectionRole.StopLoss, PositionProtectionAction.Remove, null, ProtectionTriggerBasis.Mark), () => ExecutionError.None, default);
+        Assert.Equal((ReceiptStatus.Accepted, "", "120"), (removed.Status, (string)venue.Positions[0]["stopLoss"], (string)venue.Positions[0]["takeProfit"]));
+    }
+
     public void Dispose() { warm.Dispose(); client.Dispose(); venue.Dispose(); }
 }
