@@ -1,7 +1,8 @@
 /*
  * Builds trading-readiness facts for one linear instrument through a fixed chain of rate-limited
  * reads: clock, instrument rules, account info, unified wallet, positions and open orders. It
- * publishes those facts selectively and passes the raw replies to the bound contract adapter.
+ * publishes those facts selectively and passes the rules, position rows and configuration replies
+ * to the bound contract adapter.
  * Private stream topics mark only the facets they can change as dirty (order: orders; execution:
  * orders and positions; position: positions and configuration; wallet: balance), so the rest of
  * the facts stay usable until the next refresh. It also serves the passive clock, wallet and
@@ -29,7 +30,8 @@ namespace Lynx.TradingAdapters.Bybit
         };
         private readonly BybitNativeHttp http;
         /// <summary>
-        /// Bound once through BindAdapter; binding a different instance later throws.
+        /// Bound once through BindAdapter, which also hands it this service's position observations;
+        /// binding a different instance later throws.
         /// </summary>
         private BybitContractAdapter adapter;
         /// <summary>
@@ -53,7 +55,7 @@ namespace Lynx.TradingAdapters.Bybit
         {
             if (value == null || !value.Context.Equals(Context) || value.Generation != Generation ||
                 (adapter != null && !ReferenceEquals(adapter, value))) throw new ArgumentException("Foreign warm adapter");
-            adapter = value;
+            adapter = value; value.BindProtectionPositions(this);
         }
         /// <summary>
         /// Throws unless this service owns the context and generation and holds a fresh position
@@ -195,6 +197,7 @@ namespace Lynx.TradingAdapters.Bybit
             Check(token);
             adapter?.ObserveNativeRules(instrument, rulesJson);
             PreparationFacts published = PublishSelective(facts, rules, legs, token, epoch, versions);
+            adapter?.ObserveProtectionPositions(published, NativeJson.Parse(positions).Element("result").Element("list").Elements("item"));
             adapter?.ObserveNativeAccountConfiguration(published, rulesJson, positions, account, positionAt, configurationObserved);
             return published;
         }
