@@ -120,5 +120,23 @@ public sealed class BybitAdapterTests : IDisposable
         Assert.Equal((ReceiptStatus.Accepted, "", "120"), (removed.Status, (string)venue.Positions[0]["stopLoss"], (string)venue.Positions[0]["takeProfit"]));
     }
 
+    [Fact]
+    public async Task LeverageAndPositionModeAreChangedAtTheVenueWhileMarginModeIsRefused()
+    {
+        await warm.RefreshAsync(Btc, default);
+        var position = new PositionKey(Context, Btc, PositionSide.Long);
+        var leverage = adapter.GetAccountConfigurationCapabilities(position, TradingPositionMode.OneWay, AccountConfigurationOperation.SetLeverage);
+        var raised = await adapter.DispatchAccountConfigurationAsync(new AccountConfigurationIntent(Key("L1"), leverage, 1, clock.MonotonicMilliseconds + 10000,
+            clock.UtcNow, AccountConfigurationOperation.SetLeverage, requestedLeverage: 20m), () => ExecutionError.None, default);
+        Assert.Equal((ReceiptStatus.Accepted, 20m), (raised.Status, venue.Leverage));
+
+        await warm.RefreshAsync(Btc, default, true);
+        var mode = await adapter.RefreshAccountConfigurationCapabilitiesAsync(position, TradingPositionMode.OneWay, AccountConfigurationOperation.SetPositionMode, default);
+        var switched = await adapter.DispatchAccountConfigurationAsync(new AccountConfigurationIntent(Key("P1"), mode, 1, clock.MonotonicMilliseconds + 10000,
+            clock.UtcNow, AccountConfigurationOperation.SetPositionMode, requestedPositionMode: TradingPositionMode.Hedge), () => ExecutionError.None, default);
+        Assert.Equal((ReceiptStatus.Accepted, 3), (switched.Status, venue.Mode));
+        Assert.Throws<NotSupportedException>(() => adapter.GetAccountConfigurationCapabilities(position, TradingPositionMode.OneWay, AccountConfigurationOperation.SetMarginMode));
+    }
+
     public void Dispose() { warm.Dispose(); client.Dispose(); venue.Dispose(); }
 }
