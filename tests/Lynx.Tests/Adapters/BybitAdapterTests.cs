@@ -138,5 +138,49 @@ public sealed class BybitAdapterTests : IDisposable
         Assert.Throws<NotSupportedException>(() => adapter.GetAccountConfigurationCapabilities(position, TradingPositionMode.OneWay, AccountConfigurationOperation.SetMarginMode));
     }
 
+    [Fact]
+    public async Task ReadinessReadsBalancePositionsAndOpenOrders()
+    {
+        await warm.RefreshAsync(Btc, default);
+        await Send(Entry("M1", ExecutionPrimitive.Market, 0.5m, 100m));
+        var resting = await Send(Entry("E1", ExecutionPrimitive.Limit, 0.5m, 90m));
+        var facts = await warm.RefreshAsync(Btc, default, true);
+        Assert.Equal((990.5m, 10m, TradingPositionMode.OneWay), (facts.AvailableMargin, facts.Leverage, facts.PositionMode));
+        Assert.Equal(0.5m, warm.PositionQuantities(Btc)[new PositionKey(Context, Btc, PositionSide.Long)]);
+        Assert.True(warm.TryGetAccountObservation(Context, 1, out var account));
+        Assert.Equal(990.5m, account.AvailableMargin);
+        var inventory = await warm.RefreshInventoryAsync(default);
+        Assert.Equal(resting.NativeOrderId, Assert.Single(inventory.Orders).NativeOrderId);
+    }
+
+    [Fact]
+    public async Task PrivateStreamEventsBecomeOrderFactsAndMarkReadinessStale()
+    {
+        await warm.RefreshAsync(Btc, default);
+        using var session = new BybitNativeSession(BybitVenue.Key, BybitVenue.Secret, () => warm.VerifiedClock.Timestamp, clock);
+        var facts = new List<ExecutionEvent>();
+        adapter.EventReceived += fact => { lock (facts) facts.Add(fact); };
+        session.JsonReceived += json => { warm.ObservePrivateJson(json, 1); adapter.ReceivePrivateJson(json, 1); };
+        await session.ConnectAsync(false, default);
+        Assert.True(session.IsReady);
+
+        var placed = await Send(Entry("M1", ExecutionPrimitive.Market, 0.5m, 100m));
+        await Until(() => { lock (facts) return facts.Any(fact => fact.Kind == ExecutionEventKind.Fill); });
+        lock (facts)
+        {
+            Assert.All(facts, fact => Assert.Equal((Key("M1"), placed.NativeOrderId), (fact.Target, fact.NativeOrderId)));
+            Assert.Contains(facts, fact => fact.Kind == ExecutionEventKind.CumulativeFillObservation && fact.CumulativeFilled == 0.5m);
+            Assert.Contains(facts, fact => fact.Kind == ExecutionEventKind.Acknowledged);
+        }
+        Assert.False(warm.TryGetFacts(Btc, out _));
+        Assert.True(warm.EntryReadinessUnavailable(Btc));
+    }
+
+    internal static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 100 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+
     public void Dispose() { warm.Dispose(); client.Dispose(); venue.Dispose(); }
 }
