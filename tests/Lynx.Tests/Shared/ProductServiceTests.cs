@@ -46,82 +46,153 @@ public sealed class ProductServiceTests : IDisposable
         return File.ReadAllText(path).Trim();
     }
 
-    [Fact]
-    public async Task Update_check_reads_a_signed_manifest()
+    /// <summary>
+    /// HTTPS on 127.0.0.1 under a certificate trusted through a scratch HOME (restored on
+    /// dispose); each request's head lines go to the answer, which gives the status and body.
+    /// </summary>
+    private sealed class LocalHttps : IDisposable
     {
-        var home = Environment.GetEnvironmentVariable("HOME");
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var names = new SubjectAlternativeNameBuilder(); names.AddIpAddress(IPAddress.Loopback);
-        request.CertificateExtensions.Add(names.Build());
-        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        using var issued = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-        using var certificate = X509CertificateLoader.LoadPkcs12(issued.Export(X509ContentType.Pfx), null);
-        using var trusted = X509CertificateLoader.LoadCertificate(issued.RawData);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        byte[] manifest = [];
-        var server = Task.Run(async () =>
+        private readonly TcpListener listener = new(IPAddress.Loopback, 0);
+        private readonly X509Certificate2 trusted;
+        private readonly string home = Environment.GetEnvironmentVariable("HOME");
+        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        public LocalHttps(string scratchHome, Func<List<string>, (int Status, byte[] Body)> answer)
         {
-            while (true)
-            {
-                using var client = await listener.AcceptTcpClientAsync();
-                using var tls = new SslStream(client.GetStream());
-                await tls.AuthenticateAsServerAsync(certificate);
-                var reader = new StreamReader(tls);
-                while (await reader.ReadLineAsync() is { Length: > 0 }) { }
-                await tls.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {manifest.Length}\r\nConnection: close\r\n\r\n").Concat(manifest).ToArray());
-            }
-        });
-        try
-        {
-            Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(root, "home")).FullName);
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var names = new SubjectAlternativeNameBuilder(); names.AddIpAddress(IPAddress.Loopback);
+            request.CertificateExtensions.Add(names.Build());
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            using var issued = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            var certificate = X509CertificateLoader.LoadPkcs12(issued.Export(X509ContentType.Pfx), null);
+            trusted = X509CertificateLoader.LoadCertificate(issued.RawData);
+            Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(scratchHome).FullName);
             using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { roots.Open(OpenFlags.ReadWrite); roots.Add(trusted); }
-            using var signer = RSA.Create(2048);
-            var parameters = signer.ExportParameters(false);
-            var install = Path.Combine(root, "terminal");
-            Directory.CreateDirectory(install);
-            File.WriteAllText(Path.Combine(install, "Lynx.exe"), "");
-            UpdateCore.WriteAtomic(Path.Combine(install, "updates.json"), new UpdateConfig
+            listener.Start();
+            _ = Task.Run(async () =>
             {
-                ManifestUrl = $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/terminal/manifest.json",
-                Modulus = Convert.ToBase64String(parameters.Modulus!), Exponent = Convert.ToBase64String(parameters.Exponent!)
-            });
-            UpdateCore.WriteAtomic(Path.Combine(install, "current.json"), new InstallState { Current = "12-1.4.0", HighestSequence = 12 });
-            store.Preferences.TerminalPath = install;
-            byte[] Signed(long sequence, string version, bool tampered = false)
-            {
-                var payload = UpdateCore.Json(new Release
+                while (true)
                 {
-                    Version = version, Sequence = sequence, Channel = "stable", Url = "https://updates.invalid/lynx/preview/Lynx-" + sequence + "-" + version + ".zip",
-                    Sha256 = new string('a', 64), Size = 10, UnpackedSize = 20, ExpiresUtc = DateTime.UtcNow.AddDays(1).ToString("O"), Notes = "Новая версия " + version, Protocol = 1, DataSchema = 1
-                });
-                var signature = signer.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                if (tampered) signature[0] ^= 1;
-                return UpdateCore.Json(new SignedRelease { Payload = Convert.ToBase64String(payload), Signature = Convert.ToBase64String(signature) });
-            }
-            var products = Products();
-            var terminal = new ProductState { Product = LynxProduct.Terminal };
-
-            manifest = Signed(12, "1.4.0");
-            await products.CheckAsync(terminal, CancellationToken.None);
-            Assert.Equal((false, ProductLaunchState.Ready, "1.4.0"), (terminal.UpdateAvailable, terminal.State, terminal.InstalledVersion));
-            Assert.Equal("Установлена актуальная версия.", terminal.Detail);
-
-            manifest = Signed(13, "1.5.0");
-            await products.CheckAsync(terminal, CancellationToken.None);
-            Assert.Equal((true, ProductLaunchState.UpdateAvailable, "1.5.0"), (terminal.UpdateAvailable, terminal.State, terminal.LatestVersion));
-            Assert.Equal("Новая версия 1.5.0", terminal.Detail);
-
-            manifest = Signed(14, "1.6.0", tampered: true);
-            await Assert.ThrowsAsync<InvalidDataException>(() => products.CheckAsync(terminal, CancellationToken.None));
+                    using var client = await listener.AcceptTcpClientAsync();
+                    using var tls = new SslStream(client.GetStream());
+                    await tls.AuthenticateAsServerAsync(certificate);
+                    var reader = new StreamReader(tls);
+                    var head = new List<string>();
+                    while (await reader.ReadLineAsync() is { Length: > 0 } line) head.Add(line);
+                    var (status, body) = answer(head);
+                    await tls.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status} {(HttpStatusCode)status}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n").Concat(body).ToArray());
+                }
+            });
         }
-        finally
+
+        public void Dispose()
         {
             using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { roots.Open(OpenFlags.ReadWrite); roots.Remove(trusted); }
             Environment.SetEnvironmentVariable("HOME", home);
             listener.Stop();
         }
+    }
+
+    /// <summary>A terminal install at 12-1.4.0 whose update channel is the manifest on this machine.</summary>
+    private string Installed(RSA signer, int port)
+    {
+        var parameters = signer.ExportParameters(false);
+        var install = Path.Combine(root, "terminal");
+        Directory.CreateDirectory(install);
+        File.WriteAllText(Path.Combine(install, "Lynx.exe"), "");
+        UpdateCore.WriteAtomic(Path.Combine(install, "updates.json"), new UpdateConfig
+        {
+            ManifestUrl = $"https://127.0.0.1:{port}/terminal/manifest.json",
+            Modulus = Convert.ToBase64String(parameters.Modulus!), Exponent = Convert.ToBase64String(parameters.Exponent!)
+        });
+        UpdateCore.WriteAtomic(Path.Combine(install, "current.json"), new InstallState { Current = "12-1.4.0", HighestSequence = 12 });
+        store.Preferences.TerminalPath = install;
+        return install;
+    }
+
+    private static byte[] Signed(RSA signer, long sequence, string version, string host = "updates.invalid", string sha256 = null, long size = 10, bool tampered = false)
+    {
+        var payload = UpdateCore.Json(new Release
+        {
+            Version = version, Sequence = sequence, Channel = "stable", Url = $"https://{host}/lynx/preview/Lynx-{sequence}-{version}.zip",
+            Sha256 = sha256 ?? new string('a', 64), Size = size, UnpackedSize = 20, ExpiresUtc = DateTime.UtcNow.AddDays(1).ToString("O"), Notes = "Новая версия " + version, Protocol = 1, DataSchema = 1
+        });
+        var signature = signer.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        if (tampered) signature[0] ^= 1;
+        return UpdateCore.Json(new SignedRelease { Payload = Convert.ToBase64String(payload), Signature = Convert.ToBase64String(signature) });
+    }
+
+    private async Task<AccountService> SignedIn(LynxBackend backend)
+    {
+        backend.Start();
+        store.Preferences.ApiUrl = backend.Url;
+        var account = new AccountService(store);
+        await account.SendCodeAsync("trader@example.com");
+        await account.SignInAsync("trader@example.com", File.ReadLines(Path.Combine(root, "backend.log")).Last().Split(' ')[^1]);
+        return account;
+    }
+
+    [Fact]
+    public async Task Update_check_reads_a_signed_manifest()
+    {
+        byte[] manifest = [];
+        using var server = new LocalHttps(Path.Combine(root, "home"), _ => (200, manifest));
+        using var signer = RSA.Create(2048);
+        Installed(signer, server.Port);
+        var products = Products();
+        var terminal = new ProductState { Product = LynxProduct.Terminal };
+
+        manifest = Signed(signer, 12, "1.4.0");
+        await products.CheckAsync(terminal, CancellationToken.None);
+        Assert.Equal((false, ProductLaunchState.Ready, "1.4.0"), (terminal.UpdateAvailable, terminal.State, terminal.InstalledVersion));
+        Assert.Equal("Установлена актуальная версия.", terminal.Detail);
+
+        manifest = Signed(signer, 13, "1.5.0");
+        await products.CheckAsync(terminal, CancellationToken.None);
+        Assert.Equal((true, ProductLaunchState.UpdateAvailable, "1.5.0"), (terminal.UpdateAvailable, terminal.State, terminal.LatestVersion));
+        Assert.Equal("Новая версия 1.5.0", terminal.Detail);
+
+        manifest = Signed(signer, 14, "1.6.0", tampered: true);
+        await Assert.ThrowsAsync<InvalidDataException>(() => products.CheckAsync(terminal, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task Update_downloads_with_the_session_and_hands_off_to_the_updater()
+    {
+        using var backend = new LynxBackend(FreePort(), Path.Combine(root, "backend.log"));
+        var account = await SignedIn(backend);
+        byte[] manifest = [], package = Encoding.UTF8.GetBytes("Lynx 1.5.0 package");
+        // The package is served only to the signed-in session's bearer token on this device.
+        using var server = new LocalHttps(Path.Combine(root, "home"), head =>
+            head[0] == "GET /terminal/manifest.json HTTP/1.1" ? (200, manifest)
+            : head[0] != "GET /lynx/preview/Lynx-13-1.5.0.zip HTTP/1.1" ? (404, [])
+            : head.Contains("Authorization: Bearer " + account.SessionToken) && head.Contains("X-Device-ID: " + store.Preferences.DeviceId) ? (200, package) : (401, []));
+        var updateHost = Environment.GetEnvironmentVariable("LYNX_UPDATE_HOST");
+        Environment.SetEnvironmentVariable("LYNX_UPDATE_HOST", "127.0.0.1:" + server.Port);
+        try
+        {
+            using var signer = RSA.Create(2048);
+            var install = Installed(signer, server.Port);
+            var runtime = Path.Combine(install, "versions", "12-1.4.0");
+            Script(runtime, "Lynx.Updater.exe", "echo \"$@\" >> \"$(dirname \"$0\")/updater.txt\"");
+            var terminal = new ProductState { Product = LynxProduct.Terminal };
+            var cache = Path.Combine(install, "update-cache");
+
+            // A package whose bytes do not match the signed hash is refused and nothing is handed on.
+            manifest = Signed(signer, 13, "1.5.0", "127.0.0.1:" + server.Port, new string('0', 64), package.Length);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Products().DownloadAsync(terminal, CancellationToken.None));
+            await Assert.ThrowsAsync<InvalidDataException>(() => Products(account).DownloadAsync(terminal, CancellationToken.None));
+            Assert.Empty(Directory.GetFiles(cache));
+
+            manifest = Signed(signer, 13, "1.5.0", "127.0.0.1:" + server.Port, Convert.ToHexString(SHA256.HashData(package)), package.Length);
+            await Products(account).DownloadAsync(terminal, CancellationToken.None);
+            Assert.Equal(package, File.ReadAllBytes(Path.Combine(cache, "13-1.5.0.zip")));
+            Assert.Equal(manifest, File.ReadAllBytes(Path.Combine(cache, "13-1.5.0.json")));
+            Assert.Equal($"--install {install} --release 13-1.5.0", await Appears(Path.Combine(runtime, "updater.txt")));
+            Assert.Contains("download_completed", events);
+        }
+        finally { Environment.SetEnvironmentVariable("LYNX_UPDATE_HOST", updateHost); }
     }
 
     [Fact]
@@ -152,11 +223,7 @@ public sealed class ProductServiceTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(() => Products().LaunchAsync(terminal));
 
         using var backend = new LynxBackend(FreePort(), Path.Combine(root, "backend.log"));
-        backend.Start();
-        store.Preferences.ApiUrl = backend.Url;
-        var account = new AccountService(store);
-        await account.SendCodeAsync("trader@example.com");
-        await account.SignInAsync("trader@example.com", File.ReadLines(Path.Combine(root, "backend.log")).Last().Split(' ')[^1]);
+        var account = await SignedIn(backend);
 
         var launch = Products(account).LaunchAsync(terminal);
         var pipe = await Appears(Path.Combine(install, "pipe.txt"));
