@@ -1175,7 +1175,9 @@ namespace Lynx.TradingAdapters.BingX
             if (!VerifiedClock.Ready) throw new InvalidOperationException("Warm verified clock before inventory");
             long deadline = Clock.MonotonicMilliseconds + 20000L, revision = NextRevision();
             string json = await Read("/openApi/swap/v2/trade/openOrders", null, false, 5, 3, token).ConfigureAwait(false);
+            // Accepts the order list either as data.orders or as data itself, like ReadWarmAsync.
             XElement data = NativeJson.Parse(json).Element("data");
+            data = data?.Element("orders") ?? data;
             if (data?.Attribute("type")?.Value != "array") throw new FormatException("Unproven account-wide openOrders array");
             var adoptions = new List<ObservedOrderAdoption>();
             var seen = new HashSet<string>(StringComparer.Ordinal);
