@@ -71,5 +71,88 @@ public sealed class BingXAdapterTests : IDisposable
         Assert.Empty(venue.Orders);
     }
 
+    [Fact]
+    public async Task MarketEntryAndMarketCloseFillAtTheVenue()
+    {
+        await warm.RefreshAsync(Btc, default);
+        Assert.Equal(ReceiptStatus.Accepted, (await Send(Entry("M1", ExecutionPrimitive.Market, 0.5m, 100m))).Status);
+        venue.Mark = 110m;
+        var close = new ExecutionCommand(Key("X1"), Key("X1"), 1, ExecutionPrimitive.CloseMarket, PositionSide.Short, 0.5m, 110m, clock.UtcNow.AddMinutes(1),
+            reduction: new PositionReduction(new PositionKey(Context, Btc, PositionSide.Long), 1, 0.5m, 1, clock.MonotonicMilliseconds + 5000, TradingPositionMode.OneWay, 1m, 0.0001m, 0.1m));
+        Assert.Equal(ReceiptStatus.Accepted, (await Send(close)).Status);
+        Assert.Equal(("SELL", "MARKET", true), ((string)venue.Orders[1]["side"], (string)venue.Orders[1]["type"], (bool)venue.Orders[1]["reduceOnly"]));
+        Assert.Equal((0m, 5.0m, 1005.0m), (venue.Position, venue.Realized, venue.Available));
+    }
+
+    [Fact]
+    public async Task StopLossIsPlacedAsReduceOnlyConditionalOrderAndCancelled()
+    {
+        await warm.RefreshAsync(Btc, default);
+        await Send(Entry("M1", ExecutionPrimitive.Market, 0.5m, 100m));
+        PositionProtectionIntent Intent(string id, PositionProtectionAction action, PositionProtectionRoute route, string previous) =>
+            new(Key(id), new PositionKey(Context, Btc, PositionSide.Long), 1, 1, 0.5m, TradingPositionMode.OneWay, PositionProtectionRole.StopLoss, action,
+                action == PositionProtectionAction.Remove ? null : 90m, ProtectionTriggerBasis.Mark, previous, clock.MonotonicMilliseconds + 10000, clock.UtcNow, null,
+                0.1m, 0.0001m, route, PositionProtectionCoverage.FixedQuantity, ReductionGuarantee.NativeReduceOnly);
+        var placed = await adapter.DispatchProtectionAsync(Intent("S1", PositionProtectionAction.Set, PositionProtectionRoute.NativeConditionalCreate, null), () => ExecutionError.None, default);
+        var stop = venue.Orders.Last();
+        Assert.Equal((ReceiptStatus.Accepted, placed.NativeOrderId), (placed.Status, (string)stop["orderId"]));
+        Assert.Equal(("STOP_MARKET", "SELL", true, "90", "MARK_PRICE"), ((string)stop["type"], (string)stop["side"], (bool)stop["reduceOnly"], (string)stop["stopPrice"], (string)stop["workingType"]));
+
+        var removed = await adapter.DispatchProtectionAsync(Intent("S2", PositionProtectionAction.Remove, PositionProtectionRoute.NativeConditionalCancel, placed.NativeOrderId), () => ExecutionError.None, default);
+        Assert.Equal((ReceiptStatus.Accepted, "CANCELLED"), (removed.Status, (string)stop["status"]));
+    }
+
+    [Fact]
+    public async Task LeverageAndPositionModeAreChangedAtTheVenueWhileMarginModeIsRefused()
+    {
+        await warm.RefreshAsync(Btc, default);
+        var position = new PositionKey(Context, Btc, PositionSide.Long);
+        var leverage = adapter.GetAccountConfigurationCapabilities(position, TradingPositionMode.OneWay, AccountConfigurationOperation.SetLeverage);
+        var raised = await adapter.DispatchAccountConfigurationAsync(new AccountConfigurationIntent(Key("L1"), leverage, 1, clock.MonotonicMilliseconds + 10000,
+            clock.UtcNow, AccountConfigurationOperation.SetLeverage, requestedLeverage: 20m), () => ExecutionError.None, default);
+        Assert.Equal((ReceiptStatus.Accepted, 20m), (raised.Status, venue.Leverage));
+
+        var observed = await warm.RefreshAsync(Btc, default, true);
+        var mode = await adapter.RefreshAccountConfigurationCapabilitiesAsync(position, TradingPositionMode.OneWay, AccountConfigurationOperation.SetPositionMode, default);
+        var switched = await adapter.DispatchAccountConfigurationAsync(new AccountConfigurationIntent(Key("P1"), mode, observed.Positions.Revision, clock.MonotonicMilliseconds + 10000,
+            clock.UtcNow, AccountConfigurationOperation.SetPositionMode, requestedPositionMode: TradingPositionMode.Hedge), () => ExecutionError.None, default);
+        Assert.Equal((ReceiptStatus.Accepted, true), (switched.Status, venue.Hedge));
+        await Assert.ThrowsAsync<NotSupportedException>(() => adapter.RefreshAccountConfigurationCapabilitiesAsync(position, TradingPositionMode.Hedge, AccountConfigurationOperation.SetMarginMode, default));
+    }
+
+    [Fact]
+    public async Task ReadinessReadsBalancePositionsAndOpenOrders()
+    {
+        await warm.RefreshAsync(Btc, default);
+        await Send(Entry("M1", ExecutionPrimitive.Market, 0.5m, 100m));
+        var resting = await Send(Entry("E1", ExecutionPrimitive.Limit, 0.5m, 90m));
+        var facts = await warm.RefreshAsync(Btc, default, true);
+        Assert.Equal((990.5m, 10m, TradingPositionMode.OneWay), (facts.AvailableMargin, facts.Leverage, facts.PositionMode));
+        Assert.Equal(0.5m, warm.PositionQuantities(Btc)[new PositionKey(Context, Btc, PositionSide.Long)]);
+        Assert.Equal(Key("E1"), Assert.Single(facts.CoveredReservations));
+        var inventory = await warm.RefreshInventoryAsync(default);
+        Assert.Equal(resting.NativeOrderId, Assert.Single(inventory.Orders).NativeOrderId);
+    }
+
+    [Fact]
+    public async Task PrivateStreamDecodesVenueFramesIntoOrderFactsAndAnswersPings()
+    {
+        await warm.RefreshAsync(Btc, default);
+        using var session = new BingXNativeSession(client, BingXVenue.Key, false, "uid-1", scheduler, clock);
+        var facts = new List<ExecutionEvent>();
+        adapter.EventReceived += fact => { lock (facts) facts.Add(fact); };
+        session.JsonReceived += json => { warm.ObservePrivateJson(json, 1); adapter.ReceivePrivateJson(json, 1); };
+        await session.ConnectAsync(default);
+        await BybitAdapterTests.Until(() => venue.StreamClients == 1);
+
+        var placed = await Send(Entry("M1", ExecutionPrimitive.Market, 0.5m, 100m));
+        await BybitAdapterTests.Until(() => { lock (facts) return facts.Any(fact => fact.Kind == ExecutionEventKind.CumulativeFillObservation); });
+        lock (facts) Assert.All(facts, fact => Assert.Equal((Key("M1"), placed.NativeOrderId), (fact.Target, fact.NativeOrderId)));
+        Assert.False(warm.TryGetFacts(Btc, out _));
+        venue.Ping();
+        await BybitAdapterTests.Until(() => venue.Heard.Contains("Pong"));
+        Assert.True(session.IsReady);
+    }
+
     public void Dispose() { warm.Dispose(); client.Dispose(); venue.Dispose(); }
 }

@@ -119,7 +119,9 @@ public sealed class BingXVenue : LocalVenue
         ["c"] = (string)order["clientOrderId"], ["i"] = long.Parse((string)order["orderId"]), ["S"] = (string)order["side"], ["o"] = (string)order["type"], ["q"] = (string)order["origQty"],
         ["p"] = (string)order["price"], ["X"] = (string)order["status"], ["z"] = (string)order["executedQty"], ["ps"] = (string)order["positionSide"] } }.ToJsonString());
 
-    protected override string Receive(string message) => null;
+    /// <summary>What the client sent on the private stream (the session's keepalive answers).</summary>
+    public readonly List<string> Heard = new();
+    protected override string Receive(string message) { Heard.Add(message); return null; }
 
     /// <summary>Sends the venue's keepalive; the session must answer it with "Pong".</summary>
     public void Ping() => Push("Ping");
