@@ -139,6 +139,25 @@ public sealed class BybitAdapterTests : IDisposable
     }
 
     [Fact]
+    public async Task ClosedTradeEvidenceReplaysTheFillsAndReadsTheVenuePnl()
+    {
+        await warm.RefreshAsync(Btc, default);
+        var start = DateTimeOffset.UtcNow.AddSeconds(-1);
+        var opened = await Send(Entry("M1", ExecutionPrimitive.Market, 0.5m, 100m));
+        venue.Mark = 110m;
+        var closed = await Send(new ExecutionCommand(Key("X1"), Key("X1"), 1, ExecutionPrimitive.CloseMarket, PositionSide.Short, 0.5m, 110m, clock.UtcNow.AddMinutes(1),
+            reduction: new PositionReduction(new PositionKey(Context, Btc, PositionSide.Long), 1, 0.5m, 1, clock.MonotonicMilliseconds + 5000, TradingPositionMode.OneWay, 1m, 0.001m, 0.1m)));
+        await Task.Delay(5);
+        var capture = new NativeDealCapture(new PositionKey(Context, Btc, PositionSide.Long), 1, "cycle-1", 1, TradingPositionMode.OneWay, "0", start, DateTimeOffset.UtcNow,
+            clock.MonotonicMilliseconds + 15000, new[] { new NativeDealOrder(Key("M1"), opened.NativeOrderId, null, 0.5m) }, new[] { new NativeDealOrder(Key("X1"), closed.NativeOrderId, null, 0.5m) });
+        using var source = adapter.CreateDealEvidenceSource(warm, "uid-1", _ => true);
+        var evidence = await source.ReadCycleInBackgroundAsync(capture, default);
+        Assert.Equal((NativeDealPendingReason.None, true, 0.5m, 0.5m), (evidence.PendingReason, evidence.ReadyToFinish, evidence.OpenedQuantity, evidence.ClosedQuantity));
+        Assert.Equal((100m, 110m), (evidence.EntryVwap, evidence.ExitVwap));
+        Assert.Equal((5.0m, 5.0m, "USDT"), (evidence.ClosedResult.NativeNet, evidence.ClosedResult.Gross, evidence.ClosedResult.Currency));
+    }
+
+    [Fact]
     public async Task ReadinessReadsBalancePositionsAndOpenOrders()
     {
         await warm.RefreshAsync(Btc, default);

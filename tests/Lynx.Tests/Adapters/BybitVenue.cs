@@ -57,8 +57,8 @@ public sealed class BybitVenue : LocalVenue
                 rows = id == null && link == null ? rows.Where(o => Open(o) == (request.Path == "/v5/order/realtime"))
                     : rows.Where(o => (id == null || (string)o["orderId"] == id) && (link == null || (string)o["orderLinkId"] == link));
                 return (200, Envelope(0, "OK", Page(rows)));
-            case "/v5/execution/list": return (200, Envelope(0, "OK", Page(Executions)));
-            case "/v5/position/closed-pnl": return (200, Envelope(0, "OK", Page(ClosedPnl)));
+            case "/v5/execution/list": return (200, Envelope(0, "OK", Page(Window(request, Executions, "execTime"))));
+            case "/v5/position/closed-pnl": return (200, Envelope(0, "OK", Page(Window(request, ClosedPnl, "updatedTime"))));
             case "/v5/order/create": return Create(body);
             case "/v5/order/amend": case "/v5/order/cancel":
                 var order = Orders.FirstOrDefault(o => Open(o) && ((string)body["orderId"] ?? (string)o["orderId"]) == (string)o["orderId"] && ((string)body["orderLinkId"] ?? (string)o["orderLinkId"]) == (string)o["orderLinkId"]);
@@ -84,8 +84,15 @@ public sealed class BybitVenue : LocalVenue
         return (404, "{}");
     }
 
+    /// <summary>Rows of the symbol whose time field lies in the request's startTime..endTime.</summary>
+    static IEnumerable<JsonObject> Window(VenueRequest request, IEnumerable<JsonObject> rows, string field) => rows.Where(r => (string)r["symbol"] == request.Param("symbol")
+        && long.Parse(r[field].ToString()) >= long.Parse(request.Param("startTime") ?? "0") && long.Parse(r[field].ToString()) <= long.Parse(request.Param("endTime") ?? long.MaxValue.ToString()));
+
+    /// <summary>When each position leg last changed.</summary>
+    readonly Dictionary<int, long> changed = new();
+
     IEnumerable<JsonObject> PositionRows() => (Mode == 0 ? new[] { 0 } : new[] { 1, 2 }).Select(idx => Positions.TryGetValue(idx, out var open) ? open
-        : new JsonObject { ["symbol"] = Symbol, ["positionIdx"] = idx, ["side"] = "", ["size"] = "0", ["avgPrice"] = "0", ["leverage"] = Text(Leverage), ["stopLoss"] = "", ["takeProfit"] = "", ["unrealisedPnl"] = "0" });
+        : new JsonObject { ["symbol"] = Symbol, ["positionIdx"] = idx, ["side"] = "", ["size"] = "0", ["avgPrice"] = "0", ["leverage"] = Text(Leverage), ["stopLoss"] = "", ["takeProfit"] = "", ["unrealisedPnl"] = "0", ["updatedTime"] = changed.GetValueOrDefault(idx, Now()).ToString() });
 
     decimal Reserve(JsonObject order) => order["reduceOnly"] is JsonValue reduce && (bool)reduce ? 0m : Number(order["leavesQty"]) * Number(order["price"]) / Leverage;
 
@@ -119,6 +126,7 @@ public sealed class BybitVenue : LocalVenue
             Available += pnl + closed * Number(position["avgPrice"]) / Leverage;
             ClosedPnl.Add(new JsonObject { ["symbol"] = Symbol, ["orderId"] = (string)order["orderId"], ["side"] = (string)order["side"], ["qty"] = Text(closed), ["closedSize"] = Text(closed),
                 ["avgEntryPrice"] = position["avgPrice"].ToString(), ["avgExitPrice"] = Text(Mark), ["closedPnl"] = Text(pnl), ["orderType"] = (string)order["orderType"], ["execType"] = "Trade",
+                ["cumEntryValue"] = Text(closed * Number(position["avgPrice"])), ["cumExitValue"] = Text(closed * Mark), ["openFee"] = "0", ["closeFee"] = "0",
                 ["createdTime"] = (string)order["createdTime"], ["updatedTime"] = Now().ToString(), ["leverage"] = Text(Leverage) });
             if (size == closed) Positions.Remove(idx); else position["size"] = Text(size - closed);
         }
@@ -129,6 +137,8 @@ public sealed class BybitVenue : LocalVenue
                 ["avgPrice"] = Text(position == null ? Mark : (size * Number(position["avgPrice"]) + quantity * Mark) / (size + quantity)), ["leverage"] = Text(Leverage),
                 ["stopLoss"] = position?["stopLoss"]?.ToString() ?? "", ["takeProfit"] = position?["takeProfit"]?.ToString() ?? "", ["unrealisedPnl"] = "0" };
         }
+        changed[idx] = Now();
+        if (Positions.TryGetValue(idx, out var moved)) moved["updatedTime"] = changed[idx].ToString();
         order["orderStatus"] = "Filled"; order["cumExecQty"] = Text(quantity); order["leavesQty"] = "0"; order["avgPrice"] = Text(Mark);
         var execution = new JsonObject { ["execId"] = Guid.NewGuid().ToString(), ["orderId"] = (string)order["orderId"], ["orderLinkId"] = (string)order["orderLinkId"], ["symbol"] = Symbol,
             ["side"] = (string)order["side"], ["orderType"] = (string)order["orderType"], ["execType"] = "Trade", ["execQty"] = Text(quantity), ["execPrice"] = Text(Mark), ["orderQty"] = Text(quantity),
