@@ -121,6 +121,27 @@ public sealed class BingXAdapterTests : IDisposable
     }
 
     [Fact]
+    public async Task ClosedTradeEvidenceReplaysTheFillsAndConfirmsTheVenueNet()
+    {
+        await warm.RefreshAsync(Btc, default);
+        var start = DateTimeOffset.UtcNow.AddSeconds(-1);
+        var opened = await Send(Entry("M1", ExecutionPrimitive.Market, 0.5m, 100m));
+        await Task.Delay(5);
+        venue.Mark = 110m;
+        var closed = await Send(new ExecutionCommand(Key("X1"), Key("X1"), 1, ExecutionPrimitive.CloseMarket, PositionSide.Short, 0.5m, 110m, clock.UtcNow.AddMinutes(1),
+            reduction: new PositionReduction(new PositionKey(Context, Btc, PositionSide.Long), 1, 0.5m, 1, clock.MonotonicMilliseconds + 5000, TradingPositionMode.OneWay, 1m, 0.0001m, 0.1m)));
+        await Task.Delay(100);
+        var capture = new NativeDealCapture(new PositionKey(Context, Btc, PositionSide.Long), 1, "cycle-1", 1, TradingPositionMode.OneWay, "BOTH", start, DateTimeOffset.UtcNow.AddMilliseconds(-50),
+            clock.MonotonicMilliseconds + 20000, new[] { new NativeDealOrder(Key("M1"), opened.NativeOrderId, null, 0.5m) }, new[] { new NativeDealOrder(Key("X1"), closed.NativeOrderId, null, 0.5m) });
+        using var source = adapter.CreateDealEvidenceSource(warm, "uid-1", _ => true);
+        var evidence = await source.ReadCycleInBackgroundAsync(capture, default);
+        Assert.Equal((NativeDealPendingReason.None, true, 0.5m, 0.5m), (evidence.PendingReason, evidence.CoverageComplete, evidence.OpenedQuantity, evidence.ClosedQuantity));
+        Assert.Equal((100m, 110m), (evidence.EntryVwap, evidence.ExitVwap));
+        // Gross 5 from the replay; fees 0.025 + 0.0275 from the venue's history net.
+        Assert.Equal((5.0m, 0.0525m, 4.9475m, true), (evidence.ClosedResult.Gross, evidence.ClosedResult.Fees, evidence.ClosedResult.NativeNet, evidence.ClosedResult.NetConfirmed));
+    }
+
+    [Fact]
     public async Task ReadinessReadsBalancePositionsAndOpenOrders()
     {
         await warm.RefreshAsync(Btc, default);

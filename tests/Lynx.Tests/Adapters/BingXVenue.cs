@@ -17,7 +17,11 @@ public sealed class BingXVenue : LocalVenue
     public decimal Available = 1000m, Mark = 100m, Leverage = 10m, Position, EntryPrice, Realized;
     public string MarginType = "CROSSED";
     public bool Hedge;
-    public readonly List<JsonObject> Orders = new(), Fills = new();
+    public readonly List<JsonObject> Orders = new(), Fills = new(), Incomes = new(), History = new();
+    /// <summary>Native id of the open position; a new one starts whenever the position opens from flat.</summary>
+    string positionId = "";
+    long opened;
+    decimal openedQuantity, fees, realized;
     public readonly HashSet<string> ListenKeys = new();
 
     public BingXVenue() : base("/swap-market")
@@ -62,7 +66,7 @@ public sealed class BingXVenue : LocalVenue
             case "GET /openApi/swap/v3/user/balance":
                 return (200, Reply(0, "", new JsonArray(new JsonObject { ["asset"] = "USDT", ["balance"] = Text(Available + Realized), ["equity"] = Text(Available + Realized), ["availableMargin"] = Text(Available) })));
             case "GET /openApi/swap/v2/user/positions":
-                return (200, Reply(0, "", Position == 0m ? new JsonArray() : new JsonArray(new JsonObject { ["symbol"] = Symbol, ["positionId"] = "P1", ["positionSide"] = "BOTH",
+                return (200, Reply(0, "", new JsonArray(new JsonObject { ["symbol"] = Symbol, ["positionId"] = positionId, ["positionSide"] = "BOTH",
                     ["positionAmt"] = Text(Position), ["avgPrice"] = Text(EntryPrice), ["leverage"] = (int)Leverage, ["unrealizedProfit"] = Text((Mark - EntryPrice) * Position), ["isolated"] = MarginType == "ISOLATED" })));
             case "GET /openApi/swap/v1/positionSide/dual": return (200, Reply(0, "", new JsonObject { ["dualSidePosition"] = Hedge ? "true" : "false" }));
             case "POST /openApi/swap/v1/positionSide/dual":
@@ -75,7 +79,10 @@ public sealed class BingXVenue : LocalVenue
             case "GET /openApi/swap/v2/trade/marginType": return (200, Reply(0, "", new JsonObject { ["marginType"] = MarginType }));
             case "GET /openApi/swap/v2/trade/openOrders": return (200, Reply(0, "", new JsonObject { ["orders"] = Rows(Orders.Where(o => Open(o) && (Get("symbol") ?? Symbol) == Symbol)) }));
             case "GET /openApi/swap/v1/twap/openOrders": return (200, Reply(0, "", new JsonObject { ["list"] = new JsonArray(), ["total"] = 0 }));
-            case "GET /openApi/swap/v2/trade/allFillOrders": return (200, Reply(0, "", new JsonObject { ["fill_orders"] = Rows(Fills) }));
+            case "GET /openApi/swap/v2/trade/allFillOrders": return (200, Reply(0, "", new JsonObject { ["fill_orders"] = Rows(Window(Fills, Get("startTs"), Get("endTs"), "time")) }));
+            case "GET /openApi/swap/v2/user/income": return (200, Reply(0, "", Rows(Window(Incomes, Get("startTime"), Get("endTime"), "time"))));
+            case "GET /openApi/swap/v2/trade/positionHistory":
+                return (200, Reply(0, "", Rows(History.Where(h => (string)h["positionId"] == Get("positionId")))));
             case "GET /openApi/swap/v2/trade/order": case "DELETE /openApi/swap/v2/trade/order":
                 var order = Orders.FirstOrDefault(o => (Get("orderId") ?? (string)o["orderId"]) == (string)o["orderId"] && (Get("clientOrderId") ?? (string)o["clientOrderId"]) == (string)o["clientOrderId"]);
                 if (order == null || request.Method == "DELETE" && !Open(order)) return (200, Reply(109414, "order not exist"));
@@ -85,6 +92,9 @@ public sealed class BingXVenue : LocalVenue
         }
         return (404, "{}");
     }
+
+    static IEnumerable<JsonObject> Window(IEnumerable<JsonObject> rows, string from, string through, string field) =>
+        rows.Where(r => (long)r[field] >= long.Parse(from ?? "0") && (long)r[field] <= long.Parse(through ?? long.MaxValue.ToString()));
 
     decimal Reserve(JsonObject order) => (string)order["type"] == "LIMIT" && !(bool)order["reduceOnly"] ? decimal.Parse((string)order["origQty"], CultureInfo.InvariantCulture) * decimal.Parse((string)order["price"], CultureInfo.InvariantCulture) / Leverage : 0m;
 
@@ -100,15 +110,27 @@ public sealed class BingXVenue : LocalVenue
         Orders.Add(order);
         if (type == "MARKET")
         {
-            decimal signed = get("side") == "BUY" ? quantity : -quantity;
+            decimal signed = get("side") == "BUY" ? quantity : -quantity, fee = -quantity * Mark * 0.0005m, pnl = 0m;
+            string trade = (Fills.Count + 1).ToString(); long now = Now();
+            if (Position == 0m) { positionId = (1_800_000_000_000_000_000L + Orders.Count).ToString(); opened = now; openedQuantity = fees = realized = 0m; }
+            order["positionID"] = positionId;
             if (Position != 0m && Math.Sign(signed) != Math.Sign(Position))
             {
-                decimal closed = Math.Min(Math.Abs(Position), quantity), pnl = (Mark - EntryPrice) * closed * Math.Sign(Position);
-                Realized += pnl; Available += pnl + closed * EntryPrice / Leverage; Position += Math.Sign(signed) * closed;
+                decimal closed = Math.Min(Math.Abs(Position), quantity); pnl = (Mark - EntryPrice) * closed * Math.Sign(Position);
+                Realized += pnl; realized += pnl; Available += pnl + closed * EntryPrice / Leverage; Position += Math.Sign(signed) * closed;
             }
-            else { EntryPrice = (Math.Abs(Position) * EntryPrice + quantity * Mark) / (Math.Abs(Position) + quantity); Position += signed; Available -= quantity * Mark / Leverage; }
+            else { EntryPrice = (Math.Abs(Position) * EntryPrice + quantity * Mark) / (Math.Abs(Position) + quantity); Position += signed; Available -= quantity * Mark / Leverage; openedQuantity += quantity; }
+            Available += fee; fees += fee;
             order["status"] = "FILLED"; order["executedQty"] = Text(quantity); order["avgPrice"] = Text(Mark);
-            Fills.Add(new JsonObject { ["symbol"] = Symbol, ["orderId"] = (string)order["orderId"], ["side"] = get("side"), ["price"] = Text(Mark), ["volume"] = Text(quantity), ["filledTm"] = Now() });
+            Fills.Add(new JsonObject { ["tradeId"] = trade, ["symbol"] = Symbol, ["orderId"] = (string)order["orderId"], ["clientOrderId"] = (string)order["clientOrderId"], ["side"] = get("side"),
+                ["positionSide"] = "BOTH", ["positionId"] = positionId, ["price"] = Text(Mark), ["qty"] = Text(quantity), ["fee"] = Text(fee), ["commissionAsset"] = "USDT", ["realizedPnl"] = Text(pnl), ["time"] = now });
+            foreach (var (kind, amount) in new[] { ("TRADING_FEE", fee), ("REALIZED_PNL", pnl) })
+                if (amount != 0m) Incomes.Add(new JsonObject { ["tranId"] = kind + trade, ["tradeId"] = trade, ["incomeType"] = kind, ["asset"] = "USDT", ["symbol"] = Symbol,
+                    ["income"] = Text(amount), ["positionSide"] = "BOTH", ["positionId"] = positionId, ["time"] = now });
+            if (Position == 0m)
+                History.Add(new JsonObject { ["positionId"] = positionId, ["symbol"] = Symbol, ["positionSide"] = "LONG", ["currency"] = "USDT", ["openTime"] = opened, ["updateTime"] = now,
+                    ["positionAmt"] = Text(openedQuantity), ["closePositionAmt"] = Text(openedQuantity), ["closeAllPositions"] = true, ["realizedProfit"] = Text(realized),
+                    ["positionCommission"] = Text(fees), ["totalFunding"] = "0", ["netProfit"] = Text(realized + fees) });
         }
         else Available -= Reserve(order);
         Push(order);
