@@ -81,7 +81,8 @@ public sealed class BingXAdapterTests : IDisposable
             reduction: new PositionReduction(new PositionKey(Context, Btc, PositionSide.Long), 1, 0.5m, 1, clock.MonotonicMilliseconds + 5000, TradingPositionMode.OneWay, 1m, 0.0001m, 0.1m));
         Assert.Equal(ReceiptStatus.Accepted, (await Send(close)).Status);
         Assert.Equal(("SELL", "MARKET", true), ((string)venue.Orders[1]["side"], (string)venue.Orders[1]["type"], (bool)venue.Orders[1]["reduceOnly"]));
-        Assert.Equal((0m, 5.0m, 1005.0m), (venue.Position, venue.Realized, venue.Available));
+        // Fees of 0.05% on each fill (0.025 and 0.0275) leave 1004.9475.
+        Assert.Equal((0m, 5.0m, 1004.9475m), (venue.Position, venue.Realized, venue.Available));
     }
 
     [Fact]
@@ -148,7 +149,7 @@ public sealed class BingXAdapterTests : IDisposable
         await Send(Entry("M1", ExecutionPrimitive.Market, 0.5m, 100m));
         var resting = await Send(Entry("E1", ExecutionPrimitive.Limit, 0.5m, 90m));
         var facts = await warm.RefreshAsync(Btc, default, true);
-        Assert.Equal((990.5m, 10m, TradingPositionMode.OneWay), (facts.AvailableMargin, facts.Leverage, facts.PositionMode));
+        Assert.Equal((990.475m, 10m, TradingPositionMode.OneWay), (facts.AvailableMargin, facts.Leverage, facts.PositionMode));
         Assert.Equal(0.5m, warm.PositionQuantities(Btc)[new PositionKey(Context, Btc, PositionSide.Long)]);
         Assert.Equal(Key("E1"), Assert.Single(facts.CoveredReservations));
         var inventory = await warm.RefreshInventoryAsync(default);
