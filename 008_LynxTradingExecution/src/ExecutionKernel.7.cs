@@ -288,13 +288,13 @@ public sealed partial class ExecutionKernel : IDisposable {
                 // Terminal, Stopping and Filled phases are kept as they are. Any other phase
                 // becomes EntryCancelling, or Stopping when the adopted cancel is already
                 // submitted.
-                var phase = r.Phase == StrategyPhase.Completed || r.Phase == StrategyPhase.Stopped ||
+                var phase = r.Phase == StrategyPhase.Completed || r.Phase == StrategyPhase.AwaitingPrimitiveEvidence ||
                             r.Phase == StrategyPhase.ReviewRequired
                     ? r.Phase
-                    : StrategyPhase.AwaitingPrimitiveEvidence;
+                    : StrategyPhase.Stopped;
                 if (command != null && operations.TryGetValue(command.Value, out Operation cancellationOperation) &&
                     cancellationOperation.Receipt?.Status == ReceiptStatus.Unknown) {
-                    phase = StrategyPhase.Stopped;
+                    phase = StrategyPhase.AwaitingPrimitiveEvidence;
                 }
 
                 if (!SaveStrategy(s, phase, "Chase entry stop requested; financial outcome retained.",
@@ -329,7 +329,7 @@ public sealed partial class ExecutionKernel : IDisposable {
 
         var r = s.Record;
         // A pending command or a submitted cancel means the result is still outstanding.
-        if (r.PendingCommandId != null || r.Phase == StrategyPhase.Stopped) {
+        if (r.PendingCommandId != null || r.Phase == StrategyPhase.AwaitingPrimitiveEvidence) {
             return NoStrategy(s, ExecutionError.NotReady);
         }
 
@@ -377,8 +377,8 @@ public sealed partial class ExecutionKernel : IDisposable {
                 if (!entry.Terminal || !entry.FinalCumulativeQuantity) {
                     if (!SaveStrategy(s,
                             o.Receipt?.Status == ReceiptStatus.Unknown
-                                ? StrategyPhase.Stopped
-                                : StrategyPhase.AwaitingPrimitiveEvidence,
+                                ? StrategyPhase.AwaitingPrimitiveEvidence
+                                : StrategyPhase.Stopped,
                             "Existing cancellation retained by entry stop request.", null, o.Command.Id, null, null,
                             null, null, null, null, null, null, null, false)) {
                         return NoStrategy(s, ExecutionError.JournalUnavailable);

@@ -88,7 +88,7 @@ public sealed partial class ExecutionKernel : IDisposable
             }
             // With a position open, an explicit stop keeps the pending action and command id and
             // leaves the native stop and take orders in place.
-            if (stop && r.Phase != StrategyPhase.AwaitingPrimitiveEvidence && r.Phase != StrategyPhase.Stopped &&
+            if (stop && r.Phase != StrategyPhase.Unknown && r.Phase != StrategyPhase.Stopped &&
                 r.Phase != StrategyPhase.Completed && r.ActivePosition != null && !state.Busy)
             {
                 SaveStrategy(state, StrategyPhase.Stopped, "Explicit stop after review; native protection retained.", r.Action, r.PendingCommandId);
@@ -99,7 +99,7 @@ public sealed partial class ExecutionKernel : IDisposable
             if (state.Generation != generation || stopped || admissionClosed) return NoStrategy(state, ExecutionError.SessionChanged);
             // These phases, or a busy state, are not planned by this path and are refused with the
             // fence error.
-            if (state.Busy || r.Phase == StrategyPhase.AwaitingPrimitiveEvidence || r.Phase == StrategyPhase.ReviewRequired ||
+            if (state.Busy || r.Phase == StrategyPhase.Unknown || r.Phase == StrategyPhase.ReviewRequired ||
                 r.Phase == StrategyPhase.Completed || r.Phase == StrategyPhase.Stopped) return NoStrategy(state, ExecutionError.Conflict);
             // First resolve already persisted flat-protection cancellations. A clean entry
             // cancellation remains the interrupt fallback, but must not wipe out an owned

@@ -23,7 +23,10 @@ public class OrderChangeTests
         var moved = await desk.App.SubmitAsync(move.Command);
         Assert.True(moved.Status == ReceiptStatus.Accepted, moved.Error + " " + moved.Reason);
         desk.Quote(100m, 100.5m);
-        Assert.Equal(98.5m, desk.Last!.Orders.Orders.Single(o => o.NativeOrderId == desk.Order(entry.Target).NativeOrderId).Price);
+        Assert.Equal(98.5m, desk.Observed(entry.Target).Price);
+        Assert.True(desk.App.ReconcileAmend(move.Command.Id, desk.Observed(entry.Target)));
+        Assert.Equal(AmendStatus.Accepted, desk.App.Snapshot().Commands.Single(c => c.Command.Id.Equals(move.Command.Id)).AmendStatus);
+        Assert.Equal(98.5m, desk.Order(entry.Target).NativePrice);
 
         var cancel = desk.App.PrepareCancel(desk.Scope, "cancel-1", desk.Order(entry.Target), 30000);
         Assert.Equal(ExecutionError.None, cancel.Error);

@@ -32,6 +32,7 @@ sealed class PaperDesk : IDisposable
     public FileExecutionJournal Journal = null!;
     public ExecutionApplication App = null!;
     public PaperExecutionSnapshot? Last;
+    public StrategyMarketEvidence? Market;
     long revision, permissionRevision;
 
     public PaperDesk(ManualClock? clock = null, string? directory = null)
@@ -76,17 +77,25 @@ sealed class PaperDesk : IDisposable
         App.UpdateSessionPermission(new ExecutionSessionPermission(Context, 1, ++permissionRevision,
             Clock.MonotonicMilliseconds + 60000, true, true, true));
 
-    /// <summary>Publishes a quote to the paper exchange, which may fill resting orders.</summary>
-    public bool Quote(decimal bid, decimal ask)
+    /// <summary>
+    /// Publishes a quote to the paper exchange, which may fill resting orders, and the same quote
+    /// (or, when given, a lagging one) to the strategies.
+    /// </summary>
+    public bool Quote(decimal bid, decimal ask, decimal? strategyBid = null, decimal? strategyAsk = null)
     {
         Clock.Advance(10);
         var frame = new PaperMarketFrame(Context, Instrument, 1, ++revision, Clock.MonotonicMilliseconds + 60000,
             "feed", "life-1", Clock.MonotonicMilliseconds, Clock.UtcNow, bid, ask, 5m, 5m, (bid + ask) / 2, (bid + ask) / 2);
         bool accepted = Transport.ObserveMarket(frame);
-        App.ObserveStrategyMarket(new StrategyMarketEvidence(Context, Instrument, 1, frame.Revision, frame.DeadlineMilliseconds,
-            frame.Source, frame.ObservedAt, bid, ask, 5m, 5m, frame.Last, frame.Mark));
+        Market = new StrategyMarketEvidence(Context, Instrument, 1, frame.Revision, frame.DeadlineMilliseconds,
+            frame.Source, frame.ObservedAt, strategyBid ?? bid, strategyAsk ?? ask, 5m, 5m, frame.Last, frame.Mark);
+        App.ObserveStrategyMarket(Market);
         return accepted;
     }
+
+    /// <summary>The exchange's latest report of a tracked order.</summary>
+    public ObservedOrderAdoption Observed(OrderKey key) =>
+        Last!.Orders.Orders.Single(o => o.NativeOrderId == Order(key).NativeOrderId);
 
     public ExecutionOrderView Order(OrderKey key) => App.Snapshot().Orders.Single(o => o.Target.Equals(key));
 

@@ -1,0 +1,41 @@
+using Lynx.Trading;
+using Lynx.Trading.Contracts;
+using Lynx.Trading.Execution;
+using Xunit;
+
+namespace Lynx.Tests.Execution;
+
+public class StrategyTests
+{
+    [Fact]
+    public async Task ChaseEntryRepricesThenStops()
+    {
+        using var desk = new PaperDesk();
+        // The strategies still see ask 100.5 while the exchange has moved to 101.
+        desk.Quote(100.6m, 101m, 100m, 100.5m);
+        var entry = desk.App.PrepareLimit(desk.Scope, "chase-entry", PositionSide.Long, 1m, 100.5m, 30000, TradingPositionMode.OneWay);
+        Assert.Equal(ExecutionError.None, entry.Error);
+        var settings = new StrategySettings(StrategyKind.Chase, cadenceMilliseconds: 100, chaseTimeoutMilliseconds: 60000, commandLifetimeMilliseconds: 30000);
+        var started = await desk.App.StartEntryStrategyAsync(desk.Scope, "chase-1", entry.Command!, settings, desk.Market);
+        Assert.True(started.Error == ExecutionError.None, started.Error.ToString());
+        Assert.Equal(OrderLifecycle.Accepted, desk.Order(entry.Command!.Target).Lifecycle);
+
+        // The first step sees the accepted entry and starts chasing; the next one, past the
+        // cadence, reprices the entry to the bid the strategies see, inside the chase bound.
+        desk.Quote(100.6m, 101m, 100.2m, 100.3m);
+        var first = await desk.App.StepStrategyAsync(desk.Scope, "chase-1");
+        Assert.Equal(StrategyPhase.Chasing, first.View!.Record.Phase);
+        desk.Clock.Advance(200);
+        desk.Quote(100.6m, 101m, 100.2m, 100.3m);
+        var step = await desk.App.StepStrategyAsync(desk.Scope, "chase-1");
+        Assert.True(step.Error == ExecutionError.None, step.Error + " " + step.View?.Record.Phase);
+        Assert.Equal(ReceiptStatus.Accepted, step.Receipt!.Status);
+        desk.Quote(100.6m, 101m, 100.2m, 100.3m);
+        Assert.Equal(100.2m, desk.Observed(entry.Command.Target).Price);
+        Assert.True(desk.App.ReconcileAmend(step.CommandId!.Value, desk.Observed(entry.Command.Target)));
+
+        var stop = await desk.App.StopStrategyAsync(desk.Scope, "chase-1");
+        Assert.True(stop.Error == ExecutionError.None, stop.Error + " " + stop.View?.Record.Phase);
+        Assert.Equal(OrderLifecycle.Cancelled, desk.Order(entry.Command.Target).Lifecycle);
+    }
+}
