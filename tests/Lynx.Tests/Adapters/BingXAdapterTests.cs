@@ -44,19 +44,25 @@ public sealed class BingXAdapterTests : IDisposable
         new(Key(id), Key(id), 1, primitive, PositionSide.Long, quantity, price, clock.UtcNow.AddMinutes(1), limitExecutionPolicy: policy);
 
     [Fact]
-    public async Task LimitEntryIsPlacedAndCancelledAtTheVenue()
+    public async Task ProtectedEntryIsRepricedByNativeCancelReplaceAndCancelled()
     {
         await warm.RefreshAsync(Btc, default);
-        var placed = await Send(Entry("E1", ExecutionPrimitive.Limit, 0.5m, 90m, LimitExecutionPolicy.PostOnly));
-        Assert.Equal(ReceiptStatus.Accepted, placed.Status);
-        var order = Assert.Single(venue.Orders);
-        Assert.Equal((placed.NativeOrderId, "90", "BUY", "BOTH", "PostOnly"),
-            ((string)order["orderId"], (string)order["price"], (string)order["side"], (string)order["positionSide"], (string)order["timeInForce"]));
+        var protection = new ProtectionAttachment(80m, null, ProtectionTriggerBasis.Mark);
+        var placed = await Send(new ExecutionCommand(Key("E1"), Key("E1"), 1, ExecutionPrimitive.Limit, PositionSide.Long, 0.5m, 90m, clock.UtcNow.AddMinutes(1),
+            protection: protection, limitExecutionPolicy: LimitExecutionPolicy.PostOnly));
+        Assert.Equal((ReceiptStatus.Accepted, "BUY", "BOTH", "PostOnly"), (placed.Status, (string)venue.Orders[0]["side"], (string)venue.Orders[0]["positionSide"], (string)venue.Orders[0]["timeInForce"]));
+        var change = new LimitAmendment(Key("A1"), Key("E1"), Key("X1"), Key("R1"), placed.NativeOrderId, AmendRoute.NativeEntryReplace,
+            ExecutionOrderOrigin.TerminalCommand, ObservedOrderKind.Limit, ObservedOrderRole.Entry, 0.5m, 90m, 0m, 0.5m, 95m);
+        var replaced = await Send(new ExecutionCommand(change.Id, Key("E1"), 1, ExecutionPrimitive.AmendLimit, PositionSide.Long, 0.5m, 95m, clock.UtcNow.AddMinutes(1),
+            protection: protection, basis: new PreparationBasis(10m, TradingPositionMode.OneWay, 0.0001m, 0.1m, 1m), amend: change, limitExecutionPolicy: LimitExecutionPolicy.PostOnly), placed.NativeOrderId);
+        Assert.Equal((ReceiptStatus.Accepted, EntryReplaceLegStatus.Succeeded, EntryReplaceLegStatus.Succeeded), (replaced.Status, replaced.EntryReplace.CancelStatus, replaced.EntryReplace.NewOrderStatus));
+        var replacement = venue.Orders.Last();
+        Assert.Equal(("CANCELLED", "NEW", "95", replaced.EntryReplace.ReplacementNativeOrderId), ((string)venue.Orders[0]["status"], (string)replacement["status"], (string)replacement["price"], (string)replacement["orderId"]));
+        Assert.Contains("\"stopPrice\":80", (string)replacement["stopLoss"]);
 
-        var cancelled = await Send(new ExecutionCommand(Key("C1"), Key("E1"), 1, ExecutionPrimitive.Cancel, PositionSide.Long, 0m, 0m, clock.UtcNow.AddMinutes(1)), placed.NativeOrderId);
-        Assert.Equal((ReceiptStatus.Accepted, "CANCELLED", 1000m), (cancelled.Status, (string)order["status"], venue.Available));
-        var query = await adapter.QueryOrderAsync(Key("E1"), 1, default);
-        Assert.Contains(query, fact => fact.Kind == ExecutionEventKind.Cancelled);
+        var cancelled = await Send(new ExecutionCommand(Key("C1"), Key("R1"), 1, ExecutionPrimitive.Cancel, PositionSide.Long, 0m, 0m, clock.UtcNow.AddMinutes(1)), (string)replacement["orderId"]);
+        Assert.Equal((ReceiptStatus.Accepted, "CANCELLED", 1000m), (cancelled.Status, (string)replacement["status"], venue.Available));
+        Assert.Contains(await adapter.QueryOrderAsync(Key("R1"), 1, default), fact => fact.Kind == ExecutionEventKind.Cancelled);
     }
 
     [Fact]

@@ -89,6 +89,18 @@ public sealed class BingXVenue : LocalVenue
                 if (request.Method == "DELETE") { order["status"] = "CANCELLED"; order["updateTime"] = Now(); Available += Reserve(order); Push(order); }
                 return (200, Reply(0, "", new JsonObject { ["order"] = order.DeepClone() }));
             case "POST /openApi/swap/v2/trade/order": return Place(Get);
+            case "POST /openApi/swap/v1/trade/cancelReplace":
+                // ONLY_NEW cancels only an untouched order; STOP_ON_FAILURE places nothing after a failed cancel.
+                var original = Orders.FirstOrDefault(o => (string)o["orderId"] == Get("cancelOrderId") && (string)o["status"] == "NEW");
+                JsonNode cancelled = null, placed = null;
+                if (original != null)
+                {
+                    original["status"] = "CANCELLED"; original["updateTime"] = Now(); Available += Reserve(original); Push(original); cancelled = original.DeepClone();
+                    int before = Orders.Count; Place(Get);
+                    if (Orders.Count > before) placed = Orders.Last().DeepClone();
+                }
+                return (200, Reply(0, "", new JsonObject { ["cancelResult"] = original != null ? "true" : "false", ["cancelMsg"] = original != null ? "" : "order not exist",
+                    ["cancelResponse"] = cancelled, ["replaceResult"] = placed != null ? "true" : "false", ["newOrderResponse"] = placed }));
         }
         return (404, "{}");
     }
