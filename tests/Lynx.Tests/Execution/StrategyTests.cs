@@ -38,4 +38,32 @@ public class StrategyTests
         Assert.True(stop.Error == ExecutionError.None, stop.Error + " " + stop.View?.Record.Phase);
         Assert.Equal(OrderLifecycle.Cancelled, desk.Order(entry.Command.Target).Lifecycle);
     }
+
+    [Fact]
+    public async Task TrailingExitMovesTheStopAfterTheMarketRises()
+    {
+        using var desk = new PaperDesk();
+        desk.Quote(100m, 100.5m);
+        await desk.EnterLimit("entry-1", 1m, 100.5m);
+        desk.Quote(100m, 100.5m);
+        var set = desk.App.PrepareProtection(desk.Scope, "sl-set", desk.LongPosition, PositionProtectionRole.StopLoss, PositionProtectionAction.Set, 95m, ProtectionTriggerBasis.Last, 30000);
+        Assert.Equal(ReceiptStatus.Accepted, (await desk.App.SubmitProtectionAsync(set.Intent!)).Status);
+        desk.Quote(100m, 100.5m);
+        var stop = desk.Last!.Protection.Observations.Single();
+        var position = desk.Last.StrategyPositions.Single(p => p.Target.Equals(desk.LongPosition));
+
+        var settings = new StrategySettings(StrategyKind.DynamicExit, trailing: true, activationPercent: 0.25m, distancePercent: 0.15m, cadenceMilliseconds: 100);
+        var started = desk.App.StartPositionStrategy(desk.Scope, "trail-1", position, settings, stop.Identity);
+        Assert.True(started.Error == ExecutionError.None, started.Error.ToString());
+
+        // Last rises to 102.25, past the 0.25 % activation, so the stop trails 0.15 % below it.
+        desk.Clock.Advance(200);
+        desk.Quote(102m, 102.5m);
+        Assert.True(await desk.App.RecoverProtectionAsync(desk.Scope, set.Intent!.Id));
+        var step = await desk.App.StepStrategyAsync(desk.Scope, "trail-1");
+        Assert.True(step.Error == ExecutionError.None && step.Receipt != null, step.Error + " " + step.View?.Record.Phase + " " + step.Receipt?.Status + " " + step.Receipt?.Reason + " " + step.View?.Record.Reason);
+        Assert.Equal(ReceiptStatus.Accepted, step.Receipt!.Status);
+        desk.Quote(102m, 102.5m);
+        Assert.Equal(102m, desk.Last!.Protection.Observations.Single().Trigger);
+    }
 }
