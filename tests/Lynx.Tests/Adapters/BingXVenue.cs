@@ -26,8 +26,8 @@ public sealed class BingXVenue : LocalVenue
 
     public BingXVenue() : base("/swap-market")
     {
-        Environment.SetEnvironmentVariable("LYNX_BINGX_API_URL", RestUrl);
-        Environment.SetEnvironmentVariable("LYNX_BINGX_WS_URL", StreamUrl);
+        Point("LYNX_BINGX_API_URL", RestUrl);
+        Point("LYNX_BINGX_WS_URL", StreamUrl);
     }
 
     static string Text(decimal value) => value.ToString(CultureInfo.InvariantCulture);

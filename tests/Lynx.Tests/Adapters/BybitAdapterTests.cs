@@ -170,6 +170,9 @@ public sealed class BybitAdapterTests : IDisposable
         Assert.Equal(990.5m, account.AvailableMargin);
         var inventory = await warm.RefreshInventoryAsync(default);
         Assert.Equal(resting.NativeOrderId, Assert.Single(inventory.Orders).NativeOrderId);
+        // The terminal's passive account view reads the same venue state through its own reads.
+        var passive = await warm.RefreshAccountInBackgroundAsync(Btc, default);
+        Assert.Equal((990.5m, 0.5m, 100m), (passive.Account.AvailableMargin, Assert.Single(passive.Positions.Legs).Quantity, passive.Positions.Legs[0].ActualEntryPrice));
     }
 
     [Fact]

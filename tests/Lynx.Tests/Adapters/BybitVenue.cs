@@ -19,8 +19,8 @@ public sealed class BybitVenue : LocalVenue
 
     public BybitVenue() : base("/v5/private")
     {
-        Environment.SetEnvironmentVariable("LYNX_BYBIT_API_URL", RestUrl);
-        Environment.SetEnvironmentVariable("LYNX_BYBIT_WS_URL", StreamUrl);
+        Point("LYNX_BYBIT_API_URL", RestUrl);
+        Point("LYNX_BYBIT_WS_URL", StreamUrl);
     }
 
     static string Text(decimal value) => value.ToString(CultureInfo.InvariantCulture);

@@ -48,6 +48,10 @@ public abstract class LocalVenue : IDisposable
         _ = Accept(rest, ServeRest); _ = Accept(stream, ServeStream);
     }
 
+    readonly List<string> settings = new();
+    /// <summary>Points a setting at this venue for the test's lifetime; Dispose clears it again.</summary>
+    protected void Point(string name, string value) { settings.Add(name); Environment.SetEnvironmentVariable(name, value); }
+
     public HttpClient Client() => new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, seen, _, _) => seen?.Thumbprint == certificate.Thumbprint });
     public int StreamClients { get { lock (sockets) return sockets.Count(s => s.State == WebSocketState.Open); } }
 
@@ -134,6 +138,7 @@ public abstract class LocalVenue : IDisposable
 
     public void Dispose()
     {
+        foreach (var name in settings) Environment.SetEnvironmentVariable(name, null);
         rest.Stop(); stream.Stop();
         lock (sockets) foreach (var socket in sockets) socket.Abort();
     }
