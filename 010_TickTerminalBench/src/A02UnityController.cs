@@ -144,7 +144,7 @@ namespace TickTerminalBench
         private string EntryProblem()
         {
             if (!Decimal(budget, out var n) || n <= 0 || !Decimal(tp, out var taking) || taking <= 0 ||
-                !Decimal(sl, out var stop) || stop <= 0 || tpBasis == A02Basis.None || slBasis == A02Basis.None)
+                !Decimal(sl, out var stop) || stop <= 0 || tpBasis == A02Basis.Unspecified || slBasis == A02Basis.Unspecified)
                 return "Set positive NOTIONAL_USDT, absolute TP + SL and both trigger bases";
             if (displayRules == null || preflightFacts == null) return factsProblem;
             if (selected == null || connected == null || selected.Environment != connected.Environment)
@@ -698,7 +698,7 @@ namespace TickTerminalBench
         /// </summary>
         private A02Basis Basis(string label, A02Basis current, float x, ref float y)
         { GUI.Label(new Rect(x, y, 145, 23), label);
-            if(GUI.Button(new Rect(x+146,y,208,23), current==A02Basis.None?"Choose explicit basis":current.ToString()))
+            if(GUI.Button(new Rect(x+146,y,208,23), current==A02Basis.Unspecified?"Choose explicit basis":current.ToString()))
             { current = (A02Basis)(((int)current + 1) % 4); settingsRevision++; }
             y+=25; return current; }
         /// <summary>

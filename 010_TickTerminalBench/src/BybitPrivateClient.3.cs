@@ -463,7 +463,7 @@ namespace TickTerminalBench
             // The cancellation is remembered before any early return, so it is recorded even when
             // no request is sent.
             RememberCancellation(order);
-            if (order.Status == RealOrderStateManager.RealOrderStatus.Submitting && string.IsNullOrEmpty(order.ExchangeOrderId))
+            if (order.Status == RealOrderStateManager.RealOrderStatus.SubmitPending && string.IsNullOrEmpty(order.ExchangeOrderId))
                 return false;
             if (generation != connectionGeneration || !CanTrade(order.Symbol, out _)) return false;
             // Pending amend requests on the symbol are cancelled before the cancel goes out.

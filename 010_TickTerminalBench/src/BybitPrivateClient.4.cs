@@ -78,7 +78,7 @@ namespace TickTerminalBench
         public static bool OrderStatusUnknown(RealOrderStateManager.RealOrderState order)
         {
             return order != null && (order.Status == RealOrderStateManager.RealOrderStatus.Error ||
-                       ((order.Status == RealOrderStateManager.RealOrderStatus.PendingSubmit ||
+                       ((order.Status == RealOrderStateManager.RealOrderStatus.SubmitPending ||
                          order.Status == RealOrderStateManager.RealOrderStatus.CancelRequested) &&
                         (order.ConfirmationUnknown ||
                          (DateTime.Now - order.UpdatedAt).TotalSeconds >= 10d)));
@@ -362,7 +362,7 @@ namespace TickTerminalBench
             if (orderState != null)
                 foreach (RealOrderStateManager.RealOrderState order in orderState.Orders)
                     if (order.ConfirmationUnknown ||
-                        order.Status == RealOrderStateManager.RealOrderStatus.PendingSubmit ||
+                        order.Status == RealOrderStateManager.RealOrderStatus.SubmitPending ||
                         order.Status == RealOrderStateManager.RealOrderStatus.Error)
                     { Status = LastResponse = "Resolve the previous order outcome first."; return false; }
             return true;

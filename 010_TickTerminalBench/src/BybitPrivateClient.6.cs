@@ -391,7 +391,7 @@ namespace TickTerminalBench
             // catches close orders that are not recorded with the CloseLimit type.
             if (orderState != null)
                 foreach (var order in orderState.Orders)
-                    if (order.Symbol == normalized && (order.OrderType == "CloseLimit" || (order.OrderLinkId ?? "").StartsWith("TTB-LCLS-", StringComparison.Ordinal)) && (order.Status == RealOrderStateManager.RealOrderStatus.Created || order.Status == RealOrderStateManager.RealOrderStatus.Accepted || order.Status == RealOrderStateManager.RealOrderStatus.PartiallyFilled || order.Status == RealOrderStateManager.RealOrderStatus.CancelRequested))
+                    if (order.Symbol == normalized && (order.OrderType == "CloseLimit" || (order.OrderLinkId ?? "").StartsWith("TTB-LCLS-", StringComparison.Ordinal)) && (order.Status == RealOrderStateManager.RealOrderStatus.SubmitPending || order.Status == RealOrderStateManager.RealOrderStatus.Accepted || order.Status == RealOrderStateManager.RealOrderStatus.PartiallyFilled || order.Status == RealOrderStateManager.RealOrderStatus.CancelRequested))
                     { Status = "A limit close is already active"; return false; }
             var position = FindOpenPosition(normalized);
             if (position == null || position.Size <= 0f || string.IsNullOrEmpty(position.Side))

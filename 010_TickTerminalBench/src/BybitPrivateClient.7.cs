@@ -66,7 +66,7 @@ namespace TickTerminalBench
         /// not yet created, or any tracked order has unknown confirmation or is still New or
         /// CancelRequested.
         /// </summary>
-        internal bool PersonalCheckPending => pendingMutationRequests > 0 || routedEntryBusy || HasPendingRoutedEntry || orderState == null || orderState.Orders.Any(o => o.ConfirmationUnknown || o.Status == RealOrderStateManager.RealOrderStatus.New || o.Status == RealOrderStateManager.RealOrderStatus.CancelRequested);
+        internal bool PersonalCheckPending => pendingMutationRequests > 0 || routedEntryBusy || HasPendingRoutedEntry || orderState == null || orderState.Orders.Any(o => o.ConfirmationUnknown || o.Status == RealOrderStateManager.RealOrderStatus.Accepted || o.Status == RealOrderStateManager.RealOrderStatus.CancelRequested);
         public string AccountReconciliationStatus { get; private set; } = "Awaiting full account reconciliation";
         readonly Dictionary<string, int> amendVersions = new Dictionary<string, int>();
         readonly Dictionary<string, CancellationTokenSource> amendPermits = new Dictionary<string, CancellationTokenSource>();

@@ -23,10 +23,8 @@ using System.Xml.Linq;
 using Lynx.TradingV2;
 using Lynx.TradingAdapters.Bybit;
 using NativeAdapter = Lynx.TradingAdapters.Native;
-using A02ExchangeSafety;
 using Lynx.Trading;
 using Lynx.Trading.Contracts;
-using TickTerminal.Persistence;
 
 namespace TickTerminalBench
 {

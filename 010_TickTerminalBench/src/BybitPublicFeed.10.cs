@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Net.Sockets;
 using Lynx.ChartData.Canonical;
-using TickMarketLive.Integrations.CacheStreaming;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;

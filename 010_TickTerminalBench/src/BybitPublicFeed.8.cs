@@ -32,7 +32,6 @@ using Lynx.Trading.Contracts;
 using Lynx.Trading.Execution;
 using Lynx.Trading.Persistence;
 using Lynx.TradingAdapters.BingX;
-using ChartLynx.Verification.DataProvenance;
 using LT = Lynx.Trading;
 using LTC = Lynx.Trading.Contracts;
 

@@ -53,7 +53,7 @@ namespace TickTerminalBench
             // out.
             Chases=strategies.Where(strategy=>strategy.IsCurrent && strategy.Target.Context.Equals(context) && strategy.Target.Instrument.Equals(instrument) && strategy.Record.Registration.Settings.Kind==StrategyKind.Chase && strategy.Record.ActivePosition==null && strategy.Phase!=StrategyPhase.ReviewRequired && strategy.Phase!=StrategyPhase.Completed).ToArray();
             // Reads Entries, so it must run after Entries is assigned.
-            amendments=view.Commands.Where(operation=>operation.Command.Amend!=null && Entries.Any(order=>order.Target.Equals(operation.Command.Amend.OriginalTarget)) && operation.AmendStatus!=TradingAmendStatus.Unavailable && operation.AmendStatus!=TradingAmendStatus.Missing && operation.AmendStatus!=TradingAmendStatus.Conflicted).Select(operation=>operation.Command.Id).ToArray();
+            amendments=view.Commands.Where(operation=>operation.Command.Amend!=null && Entries.Any(order=>order.Target.Equals(operation.Command.Amend.OriginalTarget)) && operation.AmendStatus!=TradingAmendStatus.None && operation.AmendStatus!=TradingAmendStatus.NotSent && operation.AmendStatus!=TradingAmendStatus.Rejected).Select(operation=>operation.Command.Id).ToArray();
             // Only the two cancel-replace routes produce a replacement order, and Distinct
             // collapses several amendments that name the same replacement.
             replacementInitialFills=view.Commands.Where(operation=>amendments.Contains(operation.Command.Id) && (operation.Command.Amend.Route==AmendRoute.CancelReplace || operation.Command.Amend.Route==AmendRoute.CancelReplace))
@@ -71,9 +71,9 @@ namespace TickTerminalBench
                 var operation=view.Commands.FirstOrDefault(item=>item.Command.Id.Equals(id));
                 // Each amendment must have reached Settled, Missing or Conflicted; a command
                 // absent from the view counts as unsettled.
-                if(operation==null || (operation.AmendStatus!=TradingAmendStatus.Settled && operation.AmendStatus!=TradingAmendStatus.Missing && operation.AmendStatus!=TradingAmendStatus.Conflicted))return false;
+                if(operation==null || (operation.AmendStatus!=TradingAmendStatus.Accepted && operation.AmendStatus!=TradingAmendStatus.NotSent && operation.AmendStatus!=TradingAmendStatus.Rejected))return false;
                 // A settled cancel-replace also requires its replacement order to be settled.
-                if(operation.AmendStatus==TradingAmendStatus.Settled && (operation.Command.Amend.Route==AmendRoute.CancelReplace || operation.Command.Amend.Route==AmendRoute.CancelReplace)
+                if(operation.AmendStatus==TradingAmendStatus.Accepted && (operation.Command.Amend.Route==AmendRoute.CancelReplace || operation.Command.Amend.Route==AmendRoute.CancelReplace)
                     && !SettledOrder(view.Orders.FirstOrDefault(order=>order.Target.Equals(operation.Command.Amend.ReplacementOrderId))))return false;
             }
             foreach(var captured in Entries)
@@ -125,7 +125,7 @@ namespace TickTerminalBench
                 {
                     // A missing replacement is skipped unless an amendment naming it has settled,
                     // in which case the result is false.
-                    if(view.Commands.Any(operation=>amendments.Contains(operation.Command.Id) && operation.Command.Amend.ReplacementOrderId.Equals(pair.Key) && operation.AmendStatus==TradingAmendStatus.Settled)) return false;
+                    if(view.Commands.Any(operation=>amendments.Contains(operation.Command.Id) && operation.Command.Amend.ReplacementOrderId.Equals(pair.Key) && operation.AmendStatus==TradingAmendStatus.Accepted)) return false;
                     continue;
                 }
                 // Every replacement must be settled whatever its side, but only replacements on

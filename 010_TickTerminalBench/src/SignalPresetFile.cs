@@ -125,7 +125,7 @@ namespace TickTerminalBench
                     throw new InvalidDataException("Dump Event: depth 0.3–100%, duration 1–20 seconds.");
                 // The four drop parameters must parse as strictly positive numbers; other kinds
                 // skip them.
-                if (detect.Kind == SignalDetectKind.Drops)
+                if (detect.Kind == SignalDetectKind.PriceDrop)
                 {
                     Positive(detect.DropsMaxTime, detect.DetectName + ": max analysis time");
                     Positive(detect.DropsPriceMA, detect.DetectName + ": price MA");

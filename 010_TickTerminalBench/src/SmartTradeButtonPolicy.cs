@@ -15,7 +15,7 @@ namespace TickTerminalBench
         internal static bool CommandPending(RealOrderStateManager.RealOrderState order)
         {
             if (order == null) return false;
-            if (order.Status == RealOrderStateManager.RealOrderStatus.Submitting ||
+            if (order.Status == RealOrderStateManager.RealOrderStatus.SubmitPending ||
                 order.ConfirmationUnknown) return true;
             bool closeOrStop = order.CloseOnTrigger || (
                 !string.IsNullOrEmpty(order.StopOrderType) &&

@@ -463,7 +463,7 @@ namespace TickTerminalBench
                     : order.OrderKind == Lynx.Trading.Contracts.ObservedOrderKind.Market ? "MARKET" : "OTHER";
                 orders.Add(new AccountOrder(tab.Instrument, order.NativeOrderId, order.NativeClientOrderId,
                     order.Lifecycle.ToString(), order.Side == PositionSide.Long ? "Buy" : "Sell",
-                    order.KnownQuantity.Value, order.Filled, price, type, order.Role == Lynx.Trading.Contracts.ObservedOrderRole.ReduceOnly || order.IsReducing));
+                    order.KnownQuantity.Value, order.Filled, price, type, order.Role == Lynx.Trading.Contracts.ObservedOrderRole.ReduceOnlyClose || order.IsReducing));
             }
             var balance = money?.BalanceRow();
             // As in the passive projection, the larger revision is used; when neither source has

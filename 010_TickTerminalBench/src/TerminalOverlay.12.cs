@@ -18,8 +18,6 @@ using System.Net.Mail;
 using Lynx.ChartData.Contracts;
 using Lynx.Trading;
 using Lynx.Trading.Contracts;
-using LynxIndicators.Core;
-using LynxWindows;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -276,7 +276,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour
         try
         {
             ChartTelemetry.Log("slot_lookup_start", string.Empty, "mode=" + emptySlotModeLabels[(int)mode]);
-            if (mode == SlotPickMode.ActiveSymbol)
+            if (mode == SlotPickMode.Active)
             {
                 // An empty answer here (an error, a symbol already open, or low activity) falls
                 // through to the ticker request.

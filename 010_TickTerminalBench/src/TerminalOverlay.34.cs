@@ -17,7 +17,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using TickTerminalBench.BingX;
-using TradingV2.Native;
 
 namespace TickTerminalBench
 {

@@ -12,8 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Lynx.ChartData.Contracts;
-using Lynx.Trading.Application.MarketData;
-using Lynx.Trading.Application.MarketData.Instruments;
 using UnityEngine;
 
 namespace TickTerminalBench

@@ -328,6 +328,6 @@ namespace TickTerminalBench
             public string Source;
         }
 
-        enum SlotPickMode { Active, Dump }
+        enum SlotPickMode { Active, Dump, None }
     }
 }

@@ -149,7 +149,7 @@ namespace TickTerminalBench
                 decay ?? trade.tpDecayEnabled,
                 checked((long)(trade.tpDecayAfterSeconds * 1000f)), (decimal)trade.tpDecayToPercent,
                 checked((long)(trade.tpDecayDurationSeconds * 1000f)), manualTake,
-                trade.chaseSettings.CommonPolicy == ChaseAdvancedSettings.ExecutionPolicy.Enabled ? StrategyChaseExecutionPolicy.MakerOnly : StrategyChaseExecutionPolicy.NonCrossingGtc,
+                trade.chaseSettings.CommonPolicy == CommonChaseOrderPolicy.MakerOnly ? StrategyChaseExecutionPolicy.MakerOnly : StrategyChaseExecutionPolicy.NonCrossingGtc,
                 (decimal)trade.chaseSettings.OffsetPercent, (decimal)trade.chaseSettings.MaxRisePercent,
                 checked((long)(trade.chaseSettings.TimeoutSeconds * 1000f)), 1000L, 5000L);
 

@@ -439,15 +439,15 @@ namespace TickTerminalBench
         }
 
         // Normalization statistics live outside the terminal object; this renderer only adopts the validated mode.
-        public TradeDotSizingMode TradeDotSizing { get; private set; } = TradeDotSizingMode.Constant;
+        public TradeDotSizingMode TradeDotSizing { get; private set; } = TradeDotSizingMode.Large;
         /// <summary>
         /// Values outside Constant..RelativeVolume fall back to Constant; with save set, the mode
         /// is written to PlayerPrefs under TradeDotSizingMode and flushed, which Awake reads back.
         /// </summary>
         public void SetTradeDotSizingMode(TradeDotSizingMode mode, bool save = true)
         {
-            TradeDotSizing = mode >= TradeDotSizingMode.Constant && mode <= TradeDotSizingMode.RelativeVolume
-                ? mode : TradeDotSizingMode.Constant;
+            TradeDotSizing = mode >= TradeDotSizingMode.Large && mode <= TradeDotSizingMode.RelativeVolume
+                ? mode : TradeDotSizingMode.Large;
             if (save) { PlayerPrefs.SetInt("TradeDotSizingMode", (int)TradeDotSizing); PlayerPrefs.Save(); }
         }
         /// <summary>
@@ -561,7 +561,7 @@ namespace TickTerminalBench
         private void Awake()
         {
             SetTradeDotSizingMode((TradeDotSizingMode)PlayerPrefs.GetInt(
-                "TradeDotSizingMode", (int)TradeDotSizingMode.Constant), false);
+                "TradeDotSizingMode", (int)TradeDotSizingMode.Large), false);
             showQuoteTicks = false;
             mesh = new Mesh
             {

@@ -296,7 +296,7 @@ namespace TickTerminalBench
                 if (replacement.Command.Id.Context.Equals(lane.Context)
                     && replacement.Command.Id.Instrument.Equals(tab.Instrument)
                     && replacement.Command.Amend is
-                        { Route: Lynx.Trading.Contracts.AmendRoute.ReplaceEntry })
+                        { Route: Lynx.Trading.Contracts.AmendRoute.NativeEntryReplace })
                 {
                     // Only the successor's captured non-marketable testnet
                     // request is displayed. Terminal failures remain in the
@@ -319,7 +319,7 @@ namespace TickTerminalBench
                         { successorObserved = true; break; }
                     if (successorObserved) continue;
                     if (replacement.AmendStatus ==
-                        Lynx.Trading.Contracts.AmendStatus.Outcome)
+                        Lynx.Trading.Contracts.AmendStatus.Unknown)
                         AddLimitLevel(
                             (float)replacement.Command.Price, Lynx.Trading.LimitDisplayState.Unknown,
                             false);
@@ -335,13 +335,13 @@ namespace TickTerminalBench
                     || !replacement.Command.Id.Instrument.Equals(tab.Instrument)
                     || !replacement.Command.Id.Context.Equals(lane.Context)
                     || replacement.AmendStatus ==
-                        Lynx.Trading.Contracts.AmendStatus.Verified
+                        Lynx.Trading.Contracts.AmendStatus.Accepted
                     || replacement.AmendStatus ==
-                        Lynx.Trading.Contracts.AmendStatus.NotAttempted
+                        Lynx.Trading.Contracts.AmendStatus.NotSent
                     || replacement.AmendStatus ==
                         Lynx.Trading.Contracts.AmendStatus.Unknown
                     || replacement.AmendStatus ==
-                        Lynx.Trading.Contracts.AmendStatus.AccountRace)
+                        Lynx.Trading.Contracts.AmendStatus.Rejected)
                     continue;
                 // Do not render a phantom line for a failed request; wait for
                 // the exchange's new observation line instead.
@@ -357,7 +357,7 @@ namespace TickTerminalBench
                     { amendVisible = true; break; }
                 if (amendVisible) continue;
                 if (replacement.AmendStatus ==
-                    Lynx.Trading.Contracts.AmendStatus.Outcome)
+                    Lynx.Trading.Contracts.AmendStatus.Unknown)
                     AddLimitLevel(
                         (float)replacement.Command.Price, Lynx.Trading.LimitDisplayState.Unknown,
                         false);
@@ -405,9 +405,9 @@ namespace TickTerminalBench
                 if (Current()) exchangeSessions.ProtectionDragNotice =
                     "Move: " + receipt.Status +
                     (receipt.Status ==
-                            Lynx.Trading.Contracts.ReceiptStatus.Dispatched ||
+                            Lynx.Trading.Contracts.ReceiptStatus.Accepted ||
                         receipt.Status ==
-                            Lynx.Trading.Contracts.ReceiptStatus.Duplicate
+                            Lynx.Trading.Contracts.ReceiptStatus.Unknown
                         ? " / awaiting native evidence"
                         : " / " + receipt.Error);
             }
@@ -650,7 +650,7 @@ namespace TickTerminalBench
                         tab.Instrument, protection.Role, positions.PositionMode);
                     if (basis == null || capabilities == null
                         || !capabilities.Supports(
-                            Lynx.Trading.Contracts.PositionProtectionAction.Modify,
+                            Lynx.Trading.Contracts.PositionProtectionAction.Change,
                             positions.PositionMode, basis.Value)) continue;
                     float distance = Mathf.Abs(price - (float)captured.Value);
                     if (distance > tolerance) continue;
@@ -739,7 +739,7 @@ namespace TickTerminalBench
                     capture.Target.Context, capture.Target.Instrument,
                     Guid.NewGuid().ToString("N"), capture.Target,
                     capture.Role,
-                    Lynx.Trading.Contracts.PositionProtectionAction.Modify,
+                    Lynx.Trading.Contracts.PositionProtectionAction.Change,
                     trigger, basis.Value, planNowMs, capture.Identity);
                 if (!plan.Prepared)
                 {
@@ -750,8 +750,8 @@ namespace TickTerminalBench
                 // Written before recovery, so the trader sees the receipt status while native
                 // evidence is still pending.
                 exchangeSessions.ProtectionDragNotice = "Protection move: " + receipt.Status + " / native evidence pending";
-                if (receipt.Status == Lynx.Trading.Contracts.ReceiptStatus.Dispatched
-                    || receipt.Status == Lynx.Trading.Contracts.ReceiptStatus.Duplicate)
+                if (receipt.Status == Lynx.Trading.Contracts.ReceiptStatus.Accepted
+                    || receipt.Status == Lynx.Trading.Contracts.ReceiptStatus.Unknown)
                     await lane.RecoverProtectionAsync(plan.Intent.Id);
             }
             catch (Exception error)
@@ -814,11 +814,11 @@ namespace TickTerminalBench
                     && !view.ConfirmedProtected &&
                     managed.Intent.Trigger.HasValue &&
                     (managed.Status ==
-                         Lynx.Trading.Contracts.PositionProtectionStatus.Prepared
+                         Lynx.Trading.Contracts.PositionProtectionStatus.Pending
                      || managed.Status ==
-                         Lynx.Trading.Contracts.PositionProtectionStatus.Dispatched
+                         Lynx.Trading.Contracts.PositionProtectionStatus.AcceptedPendingEvidence
                      || managed.Status ==
-                         Lynx.Trading.Contracts.PositionProtectionStatus.Duplicate
+                         Lynx.Trading.Contracts.PositionProtectionStatus.Unknown
                      || managed.Status ==
                          Lynx.Trading.Contracts.PositionProtectionStatus.Unknown))
                     AddDraggedOrderGhost((float)managed.Intent.Trigger.Value);
@@ -1649,7 +1649,7 @@ namespace TickTerminalBench
                 // measured to the display price, not the order price.
                 if ((order.Status == RealOrderStateManager.RealOrderStatus.Accepted
                     || order.Status == RealOrderStateManager.RealOrderStatus.PartiallyFilled
-                    || order.Status == RealOrderStateManager.RealOrderStatus.Submitting)
+                    || order.Status == RealOrderStateManager.RealOrderStatus.SubmitPending)
                     && !trade.IsChaseChild(order))
                 {
                     float distance = Mathf.Abs(price - trade.RealLimitDisplayPrice(order));

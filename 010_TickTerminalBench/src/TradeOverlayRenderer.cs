@@ -10,13 +10,6 @@ using Lynx.Trading;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
-using BybitWalletReader = Lynx.TradingAdapters.Bybit.BybitWalletReader;
-using BybitFillReader = Lynx.TradingAdapters.Bybit.BybitFillReader;
-using BybitOrderTypeVocabulary = Lynx.TradingAdapters.Bybit.BybitOrderTypeVocabulary;
-using BybitClassicFormOrderType = Lynx.TradingAdapters.Bybit.BybitClassicFormOrderType;
-using BybitLegacyOrderTypeCatalog = Lynx.TradingAdapters.Bybit.BybitLegacyOrderTypeCatalog;
-using BingXWalletReader = Lynx.TradingAdapters.BingX.BingXWalletReader;
-using BingXFillReader = Lynx.TradingAdapters.BingX.BingXFillReader;
 using Lynx.TradingV2;
 #if UNITY_EDITOR
 using UnityEditor;

@@ -620,7 +620,7 @@ namespace TickTerminalBench
             && string.Equals(o.Side, "Buy", StringComparison.OrdinalIgnoreCase)
             && (o.Status == RealOrderStateManager.RealOrderStatus.Error
                 || o.Status == RealOrderStateManager.RealOrderStatus.CancelRequested
-                || o.Status == RealOrderStateManager.RealOrderStatus.New
+                || o.Status == RealOrderStateManager.RealOrderStatus.Accepted
                 || o.ConfirmationUnknown);
         /// <summary>
         /// Returns true when the command is refused, after setting an 8-second feedback message.

@@ -437,7 +437,7 @@ namespace TickTerminalBench
 
         public bool RealLimitIsPending(RealOrderStateManager.RealOrderState order)
         {
-            return order.Status == RealOrderStateManager.RealOrderStatus.PendingNew ||
+            return order.Status == RealOrderStateManager.RealOrderStatus.SubmitPending ||
                 order.Status == RealOrderStateManager.RealOrderStatus.Error ||
                 order.Status == RealOrderStateManager.RealOrderStatus.CancelRequested ||
                 limitMoves.ContainsKey(order.OrderLinkId ?? "");
@@ -467,7 +467,7 @@ namespace TickTerminalBench
                 cancellingSymbols.Contains(order.Symbol) ||
                 (order.Status != RealOrderStateManager.RealOrderStatus.Accepted &&
                  order.Status != RealOrderStateManager.RealOrderStatus.PartiallyFilled &&
-                 order.Status != RealOrderStateManager.RealOrderStatus.PendingNew)) return;
+                 order.Status != RealOrderStateManager.RealOrderStatus.SubmitPending)) return;
             if (!limitMoves.TryGetValue(id, out LimitMoveIntent? intent))
                 limitMoves[id] = intent = new LimitMoveIntent();
             intent.Propose(price);
@@ -490,7 +490,7 @@ namespace TickTerminalBench
                 // timeout, the intent is left unconfirmed so the display keeps the requested
                 // price.
                 double waitUntil = Time.realtimeSinceStartupAsDouble + 15;
-                while (order.Status == RealOrderStateManager.RealOrderStatus.PendingNew && RealTradingEnabled && !cancellingSymbols.Contains(order.Symbol))
+                while (order.Status == RealOrderStateManager.RealOrderStatus.SubmitPending && RealTradingEnabled && !cancellingSymbols.Contains(order.Symbol))
                 {
                     if (Time.realtimeSinceStartupAsDouble >= waitUntil)
                     {
@@ -642,7 +642,7 @@ namespace TickTerminalBench
         {
             return order != null && string.Equals(order.Symbol, symbol, StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(order.OrderType, "Limit", StringComparison.OrdinalIgnoreCase) && order.Price > 0 &&
-                (order.Status == RealOrderStateManager.RealOrderStatus.PendingNew ||
+                (order.Status == RealOrderStateManager.RealOrderStatus.SubmitPending ||
                  order.Status == RealOrderStateManager.RealOrderStatus.Error ||
                  order.Status == RealOrderStateManager.RealOrderStatus.Accepted ||
                  order.Status == RealOrderStateManager.RealOrderStatus.PartiallyFilled ||

@@ -14,7 +14,6 @@ using UnityEngine;
 using Lynx.ChartData;
 using Lynx.ChartData.Contracts;
 using Lynx.Trading.Application;
-using Lynx.Trading.Application.Storage.TickData;
 using T = Lynx.Trading.Contracts;
 
 namespace TickTerminalBench
@@ -751,7 +750,7 @@ namespace TickTerminalBench
                 order.Status != RealOrderStateManager.RealOrderStatus.CancelRequested &&
                 order.Status != RealOrderStateManager.RealOrderStatus.Error &&
                 order.Status != RealOrderStateManager.RealOrderStatus.PartiallyFilled &&
-                order.Status != RealOrderStateManager.RealOrderStatus.Unknown) return false;
+                order.Status != RealOrderStateManager.RealOrderStatus.Error) return false;
             return string.Equals(order.OrderType, "Limit", System.StringComparison.OrdinalIgnoreCase)
                 || string.Equals(order.OrderType, "CloseLimit", System.StringComparison.OrdinalIgnoreCase);
         }

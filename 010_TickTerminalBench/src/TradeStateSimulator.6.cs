@@ -696,7 +696,7 @@ namespace TickTerminalBench
                         // The accepted sound plays for an order first seen as accepted, partly
                         // filled or filled, or for one moving out of New. A move from
                         // PartiallyFilled to Filled stays silent.
-                        if (!hadPrevious || previous == RealOrderStateManager.RealOrderStatus.New)
+                        if (!hadPrevious || previous == RealOrderStateManager.RealOrderStatus.Accepted)
                             NotifyLimitAccepted();
                     }
                     // Cancels are heard only for orders seen before.

@@ -23,6 +23,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Lynx.Trading;
 
 namespace TickTerminalBench.BingX {
     public sealed partial class BingXSession:IDisposable {
