@@ -325,12 +325,12 @@ namespace Lynx.Trading.Application
             { if(lifecycle==ExecutionApplicationLifecycle.Active&&kernel.TryGetReceipt(command.Id,out DispatchReceipt? cached))return kernel.SubmitAsync(command,cancellation);
                 // Stale or closed submissions never reach the kernel. They get an already
                 // completed receipt marked Accepted with the error StaleGeneration.
-                if(lifecycle!=ExecutionApplicationLifecycle.Active||command.Generation!=generation)return Task.FromResult(new DispatchReceipt(command.Id,ReceiptStatus.Accepted,ExecutionError.SessionChanged));
+                if(lifecycle!=ExecutionApplicationLifecycle.Active||command.Generation!=generation)return Task.FromResult(new DispatchReceipt(command.Id,ReceiptStatus.NotSent,ExecutionError.SessionChanged));
                 // Only a new command id counts against the projection cap. At 10000 entries a new
                 // id gets a completed receipt with SessionPermissionUnavailable, while ids already
                 // present are still submitted.
                 if(!commands.ContainsKey(command.Id))
-                { if(commands.Count>=MaxCommandProjection)return Task.FromResult(new DispatchReceipt(command.Id,ReceiptStatus.Accepted,ExecutionError.NotReady,"Application command projection capacity reached."));commands.Add(command.Id,command);}Task<DispatchReceipt> task=kernel.SubmitAsync(command,cancellation);Track(task);return task;}}
+                { if(commands.Count>=MaxCommandProjection)return Task.FromResult(new DispatchReceipt(command.Id,ReceiptStatus.NotSent,ExecutionError.NotReady,"Application command projection capacity reached."));commands.Add(command.Id,command);}Task<DispatchReceipt> task=kernel.SubmitAsync(command,cancellation);Track(task);return task;}}
         /// <summary>
         /// Only unfinished tasks are tracked. HashSet.Add returning false stops a second
         /// continuation for the same task, and the continuation removes the task under the lock on
@@ -519,7 +519,7 @@ namespace Lynx.Trading.Application
         public Task<DispatchReceipt> SubmitAccountConfigurationAsync(AccountConfigurationIntent intent,CancellationToken cancellation=default)
         { if(intent==null)throw new ArgumentNullException(nameof(intent));
             lock(gate)
-            { if(lifecycle!=ExecutionApplicationLifecycle.Active)return Task.FromResult(new DispatchReceipt(intent.Id,ReceiptStatus.Accepted,ExecutionError.NotReady));
+            { if(lifecycle!=ExecutionApplicationLifecycle.Active)return Task.FromResult(new DispatchReceipt(intent.Id,ReceiptStatus.NotSent,ExecutionError.NotReady));
                 // For an intent in this context, cached facts are dropped before dispatch: all
                 // instruments for an account-scoped change, otherwise only the target instrument.
                 // PrepareEntry therefore reports SessionPermissionUnavailable until new facts
@@ -641,7 +641,7 @@ namespace Lynx.Trading.Application
         /// Accepted with SessionPermissionUnavailable and never reaches the kernel.
         /// </summary>
         public Task<DispatchReceipt> SubmitProtectionAsync(PositionProtectionIntent intent,CancellationToken cancellation=default)
-        { if(intent==null)throw new ArgumentNullException(nameof(intent));lock(gate){if(lifecycle!=ExecutionApplicationLifecycle.Active)return Task.FromResult(new DispatchReceipt(intent.Id,ReceiptStatus.Accepted,ExecutionError.NotReady));Task<DispatchReceipt> task=kernel.SubmitProtectionAsync(intent,cancellation);Track(task);return task;} }
+        { if(intent==null)throw new ArgumentNullException(nameof(intent));lock(gate){if(lifecycle!=ExecutionApplicationLifecycle.Active)return Task.FromResult(new DispatchReceipt(intent.Id,ReceiptStatus.NotSent,ExecutionError.NotReady));Task<DispatchReceipt> task=kernel.SubmitProtectionAsync(intent,cancellation);Track(task);return task;} }
         public IReadOnlyList<PositionProtectionView> SnapshotProtection(){lock(gate)return kernel.SnapshotProtection();}
         public bool ReconcileProtection(PositionProtectionEvidence evidence){lock(gate)return lifecycle!=ExecutionApplicationLifecycle.Released&&kernel.ReconcileProtection(evidence);}
         public bool InvalidateProtection(TradingContext context,long capturedGeneration,InstrumentKey? instrument = null){lock(gate)return lifecycle!=ExecutionApplicationLifecycle.Released&&kernel.InvalidateProtection(context,capturedGeneration,instrument);}
