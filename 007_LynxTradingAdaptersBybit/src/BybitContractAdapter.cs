@@ -53,7 +53,7 @@ namespace Lynx.TradingAdapters.Bybit
         /// </summary>
         private readonly Dictionary<Lynx.Trading.InstrumentKey, decimal> nativeMaximumQuantity = new Dictionary<Lynx.Trading.InstrumentKey, decimal>();
         /// <summary>
-        /// Separate upper bound used for OpenAtMarket and ReduceAtMarket; same no-entry rule as
+        /// Separate upper bound used for Market and CloseMarket; same no-entry rule as
         /// above.
         /// </summary>
         private readonly Dictionary<Lynx.Trading.InstrumentKey, decimal> nativeMaximumMarketQuantity = new Dictionary<Lynx.Trading.InstrumentKey, decimal>();
@@ -130,7 +130,7 @@ namespace Lynx.TradingAdapters.Bybit
         {
             if (intent.Operation == AccountConfigurationOperation.SetPositionMode)
             {
-                // A mode switch is only built for the ManagedOriginal scope bound to
+                // A mode switch is only built for the InstrumentPositionMode scope bound to
                 // "symbol:<symbol>", when the operation is supported and the target mode is OneWay
                 // or Hedge.
                 if (!(intent.Capabilities.Scope == AccountConfigurationScope.InstrumentPositionMode && intent.Capabilities.NativeBinding == "symbol:" + intent.Target.Instrument.Symbol &&
@@ -138,7 +138,7 @@ namespace Lynx.TradingAdapters.Bybit
                 // Hedge is sent as mode 3 and OneWay as mode 0.
                 return "{\"category\":\"linear\",\"symbol\":" + NativeJson.Quote(intent.Target.Instrument.Symbol) + ",\"mode\":" + (intent.RequestedPositionMode == Lynx.Trading.TradingPositionMode.Hedge ? "3" : "0") + "}";
             }
-            // Leverage needs ManagedShared with binding "0" in OneWay, or ManagedHedge with
+            // Leverage needs InstrumentShared with binding "0" in OneWay, or InstrumentBothLegs with
             // binding "1+2" in any other mode; any mismatch, or any other operation, throws.
             if (intent.Operation != AccountConfigurationOperation.SetLeverage || (intent.PositionMode == Lynx.Trading.TradingPositionMode.OneWay
                 ? intent.Capabilities.Scope != AccountConfigurationScope.InstrumentShared || intent.Capabilities.NativeBinding != "0"
@@ -481,7 +481,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
             var values = new List<string> { "\"category\":\"linear\"", "\"symbol\":" + NativeJson.Quote(command.Target.Instrument.Symbol) };
             if (command.Primitive == ExecutionPrimitive.AmendLimit)
             {
-                // An amend needs a RestAmend route and a target id equal to the amend's own native
+                // An amend needs a NativeAtomic route and a target id equal to the amend's own native
                 // id.
                 if (command.Amend == null || command.Amend.Route != AmendRoute.NativeAtomic || nativeTargetId != command.Amend.NativeOrderId) throw new ArgumentException("Unsupported native amendment identity/route");
                 // Amendments are checked against the limit-order maximum only.
@@ -499,7 +499,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
                 var mode = PositionMode(command.Id.Instrument); if (mode is not Lynx.Trading.TradingPositionMode.OneWay and not Lynx.Trading.TradingPositionMode.Hedge) throw new ArgumentException("Position mode not observed");
                 values.Add("\"orderLinkId\":" + NativeJson.Quote(NativeClientId(command.Id))); values.Add("\"side\":\"" + (command.Side == Lynx.Trading.PositionSide.Long ? "Buy" : "Sell") + "\"");
                 values.Add("\"orderType\":\"" + (command.Primitive == ExecutionPrimitive.Market || command.Primitive == ExecutionPrimitive.CloseMarket ? "Market" : "Limit") + "\"");
-                // Passive orders become PostOnly when the policy is PassiveOnly and GTC otherwise;
+                // Passive orders become PostOnly when the policy is PostOnly and GTC otherwise;
                 // market orders carry neither time-in-force nor price.
                 if (command.Primitive == ExecutionPrimitive.Limit || command.Primitive == ExecutionPrimitive.CloseLimit) values.Add("\"timeInForce\":\"" + (command.LimitExecutionPolicy == LimitExecutionPolicy.PostOnly ? "PostOnly" : "GTC") + "\"");
                 values.Add("\"qty\":" + NativeJson.Quote(BybitNativeSigning.Number(command.Quantity))); if (command.Primitive == ExecutionPrimitive.Limit || command.Primitive == ExecutionPrimitive.CloseLimit) values.Add("\"price\":" + NativeJson.Quote(BybitNativeSigning.Number(command.Price)));
@@ -554,7 +554,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
             catch { current.Dispose(); throw; }
         }
         /// <summary>
-        /// Turns a reply into a receipt. A nonzero code on an OpenAtMarket is only a definite
+        /// Turns a reply into a receipt. A nonzero code on a Market order is only a definite
         /// rejection for the listed codes; any other such code becomes an indeterminate, suspended
         /// receipt, because a market open may already have been placed.
         /// </summary>
@@ -599,7 +599,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
         }
         /// <summary>
         /// Yields up to two facts per order row. When the cumulative fill is positive, an
-        /// AggregateFill comes first, with ":aggregate" added to the signature so the two facts
+        /// CumulativeFillObservation comes first, with ":aggregate" added to the signature so the two facts
         /// never collide. The signature joins orderId, updatedTime, status and cumulative quantity,
         /// so a row repeated unchanged produces the same signature.
         /// </summary>

@@ -93,7 +93,7 @@ namespace Lynx.TradingAdapters.Bybit
         {
             // This check is looser than Match: a link alone can select a row, and links are not
             // resolved through the adapter. A row that passes here but fails Match is reported as
-            // WrongGeneration.
+            // ForeignLineage.
             string order=NativeJson.Text(row,"orderId"),link=NativeJson.Text(row,"orderLinkId");
             foreach(var record in capture.EntryOrders.Concat(capture.CloseOrders))
             {
@@ -199,7 +199,7 @@ namespace Lynx.TradingAdapters.Bybit
             if(positionReason!=0)reason=positionReason;
             // If the position size differs from the replayed remaining size, the result is
             // MissingClose when opens and closes balance yet the position is still open. Otherwise
-            // it is PositionMismatch.
+            // it is PositionUnproven.
             if(position is not null&&position.Quantity!=remaining)reason=position.Quantity>0&&entryQuantity>0&&exitQuantity==entryQuantity?NativeDealPendingReason.MissingClosedQuantity:NativeDealPendingReason.PositionUnproven;
             // Summed closed quantity per native order id is the size that each closed-PnL row must
             // report.
@@ -215,7 +215,7 @@ namespace Lynx.TradingAdapters.Bybit
         // Selects the exact bound linear position and distinguishes genuine zero inventory from a payload ambiguity.
         private static NativeDealPosition? Position(NativeDealCapture capture,IEnumerable<XElement> rows,NativeDealExecution[] executions,out NativeDealPendingReason reason)
         {
-            // The reason starts as PositionMismatch, so every early null return reports it unless
+            // The reason starts as PositionUnproven, so every early null return reports it unless
             // a branch sets another reason.
             reason=NativeDealPendingReason.PositionUnproven;XElement? matched=null;
             // positionIdx "0" means one-way and "1" or "2" mean hedge. Any other value leaves the

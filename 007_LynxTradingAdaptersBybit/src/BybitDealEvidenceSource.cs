@@ -5,7 +5,7 @@
  * reads of a compatible capture then re-read only the closed-pnl rows and reuse the cached
  * evidence. Every request goes through the quota scheduler and a shared paging budget. A witness
  * epoch, bumped whenever the cache is cleared, makes any read that started before a clear end as
- * pending with IdentityChanged instead of publishing stale evidence.
+ * pending with ScopeChanged instead of publishing stale evidence.
  */
 using System;
 using System.Collections.Generic;
@@ -119,7 +119,7 @@ namespace Lynx.TradingAdapters.Bybit
                 // covers capture validity, cancellation, epoch and disposal.
                 CheckScope(new ReadScope(capture, epoch, 0), cancellation);
                 // Evidence that carries a source time but arrived at or after its own deadline is
-                // turned into a DeadlineExpired pending result by the catch below.
+                // turned into a Expired pending result by the catch below.
                 if (value.SourceTime != null &&
                     Clock.MonotonicMilliseconds >= value.DeadlineMilliseconds)
                     throw new PendingRead(NativeDealPendingReason.Expired);
@@ -158,7 +158,7 @@ namespace Lynx.TradingAdapters.Bybit
             }
             catch (PendingRead unavailable)
             {
-                // IdentityChanged clears everything; any other pending reason removes only this
+                // ScopeChanged clears everything; any other pending reason removes only this
                 // read's own witness, and only if the stored entry is still that same object.
                 if (unavailable.Reason == NativeDealPendingReason.ScopeChanged) ClearWitnesses();
                 else if (published != null) lock (witnessGate)
@@ -180,7 +180,7 @@ namespace Lynx.TradingAdapters.Bybit
         private void CheckScope(ReadScope scope, CancellationToken token)
         {
             // CheckCapture comes from the base class; the epoch and disposal test then turns any
-            // cache clear or disposal into IdentityChanged.
+            // cache clear or disposal into ScopeChanged.
             CheckCapture(scope.Capture, token);
             lock (witnessGate)
                 if (scope.Epoch != witnessEpoch || witnessDisposed != 0)
@@ -435,7 +435,7 @@ namespace Lynx.TradingAdapters.Bybit
             while (true)
             {
                 // Pages is incremented after the comparison, so the 21st request on a shared
-                // budget fails as CoverageIncomplete before it is sent.
+                // budget fails as Truncated before it is sent.
                 if (budget.Pages++ >= 20) throw new PendingRead(NativeDealPendingReason.Truncated);
                 string suffix = cursor.Length == 0 ? "" : "&cursor=" + Uri.EscapeDataString(cursor);
                 XElement envelope = await Read(scope, path, query + suffix, token).ConfigureAwait(false);
@@ -506,7 +506,7 @@ namespace Lynx.TradingAdapters.Bybit
                 // Closed-pnl rows are fetched from the witness's window start in chunks of at most
                 // 604800000 ms; for example, start 0 and renewal 1000000000 give chunks
                 // 0..604800000 and 604800001..1000000000, and a third chunk would be
-                // CoverageIncomplete.
+                // Truncated.
                 for (int page = 0; pnlStart <= postCheckRenewal; ++page)
                 {
                     if (page >= 2) throw new PendingRead(NativeDealPendingReason.Truncated);

@@ -389,7 +389,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
     /// Returns null, meaning eligibility is unknown, on any doubt. The code must be a single
     /// numeric 0 and data a single object, the target must have a registered client id, and the
     /// mode must be one-way. Otherwise it adopts the observed order and re-labels its role as
-    /// AllEntry, with a deadline 5000 ms after the read started. Only format, argument and
+    /// Entry, with a deadline 5000 ms after the read started. Only format, argument and
     /// invalid-operation exceptions become null; any other exception propagates.
     /// </summary>
     protected override EntryReplaceEligibility ParseNativeEntryReplaceOrder(OrderKey target,
@@ -1248,7 +1248,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
             }
             else if(command.Amend?.Origin==ExecutionOrderOrigin.TerminalCommand)
             {
-                // Only orders whose amend origin is NativeFald carry an explicit false; other
+                // Only orders whose amend origin is TerminalCommand carry an explicit false; other
                 // non-reducing orders omit reduceOnly.
                 result.Add("reduceOnly","false");
             }

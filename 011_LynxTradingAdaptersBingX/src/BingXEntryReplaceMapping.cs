@@ -68,7 +68,7 @@ namespace Lynx.TradingAdapters.BingX
 
         /// <summary>
         /// Only a string-typed "true" or "false" counts; a missing field, any other type or any
-        /// other text reads as Absent.
+        /// other text reads as Unknown.
         /// </summary>
         private static EntryReplaceLegStatus Leg(XElement data, string field)
         {
@@ -93,8 +93,8 @@ namespace Lynx.TradingAdapters.BingX
             EntryReplaceResult result;
             try
             {
-                // Anything but a numeric code of 0 lands in the catch with both legs Absent, which
-                // yields an indeterminate receipt with a Timeout error.
+                // Anything but a numeric code of 0 lands in the catch with both legs Unknown, which
+                // yields an indeterminate receipt with a TransportAmbiguous error.
                 if (Field(root, "code")?.Attribute("type")?.Value != "number" || NativeJson.Integer(root, "code") != 0L)
                     throw new FormatException("No conclusive paired envelope");
                 var data = Field(root, "data");
@@ -141,10 +141,10 @@ namespace Lynx.TradingAdapters.BingX
                         || Text(submitResponse, "clientOrderId") != reservedReplacementClientId
                         || Text(submitResponse, "symbol") != parent.Target.Instrument.Symbol)) submit = EntryReplaceLegStatus.Unknown;
                 // A rejected replacement that still reports an order id is contradictory, so it
-                // falls back to Absent.
+                // falls back to Unknown.
                 if (submit == EntryReplaceLegStatus.Rejected && replacementId != null) submit = EntryReplaceLegStatus.Unknown;
                 // When both legs are rejected and there is no new id, the replacement becomes
-                // NotAttempted so the pair maps to PartialFailure rather than an indeterminate result.
+                // NotAttempted so the pair maps to Rejected rather than an indeterminate result.
                 if (cancel == EntryReplaceLegStatus.Rejected && submit == EntryReplaceLegStatus.Rejected && replacementId == null) submit = EntryReplaceLegStatus.NotAttempted;
                 if (cancel != EntryReplaceLegStatus.Succeeded && submit == EntryReplaceLegStatus.Succeeded) submit = EntryReplaceLegStatus.Unknown;
                 // No replacement id is reported for a rejected or unknown replacement.
@@ -159,10 +159,10 @@ namespace Lynx.TradingAdapters.BingX
             }
 
             result = new EntryReplaceResult(cancel, submit, cancelId, replacementId);
-            // Both legs Accepted gives Accepted with no error. A Rejected cancel with a NotAttempted
-            // replacement, or an Accepted cancel with a Rejected replacement, gives PartialFailure
-            // with PartialReplacement. Every other pair, such as Succeeded with Unknown, gives
-            // IndeterminatePartialFailure with Timeout.
+            // Both legs Succeeded gives Accepted with no error. A Rejected cancel with a NotAttempted
+            // replacement, or a Succeeded cancel with a Rejected replacement, gives Rejected
+            // with NativeRejected. Every other pair, such as Succeeded with Unknown, gives
+            // Unknown with TransportAmbiguous.
             var accepted = cancel == EntryReplaceLegStatus.Succeeded && submit == EntryReplaceLegStatus.Succeeded;
             var partial = (cancel == EntryReplaceLegStatus.Rejected && submit == EntryReplaceLegStatus.NotAttempted)
                           || (cancel == EntryReplaceLegStatus.Succeeded && submit == EntryReplaceLegStatus.Rejected);

@@ -294,7 +294,7 @@ namespace Lynx.TradingAdapters.BingX
                 BingXDealRows.ClosedPosition result = BingXDealRows.ClosedHistory(
                     historyJson, position, capture.Instrument, out complete);
                 // Coverage is reported before the result is validated, so an incomplete history
-                // makes the caller report CoverageIncomplete even when the result is null.
+                // makes the caller report Truncated even when the result is null.
                 historyCoverage(complete);
                 // History must be complete, full and carry a net in USDT. Its open and close must
                 // equal the fill bounds and fall inside the capture window. Its quantity must
@@ -673,7 +673,7 @@ namespace Lynx.TradingAdapters.BingX
                         string.IsNullOrEmpty(fill.FeeAsset) ? null : fill.FeeAsset));
                     matched.Add(fill);
                 }
-                // Starts as CoverageIncomplete if fills, or income when requested, were not fully
+                // Starts as Truncated if fills, or income when requested, were not fully
                 // covered.
                 NativeDealPendingReason pending = !fillCoverage || (json.Item2 != null && !incomeCoverage)
                     ? NativeDealPendingReason.Truncated : NativeDealPendingReason.None;
@@ -801,11 +801,11 @@ namespace Lynx.TradingAdapters.BingX
                             : "bingx.actual-income+trade/order.nativeReduceOnly/derived-gross;native-net-absent",
                         reportedRealized);
                 }
-                // An unproven reduction replaces None or NetUnconfirmed but not earlier, more
+                // An unproven reduction replaces None or MissingClosedResult but not earlier, more
                 // specific reasons.
                 if (unproven && (pending == NativeDealPendingReason.None || pending == NativeDealPendingReason.MissingClosedResult))
                     pending = NativeDealPendingReason.MissingClosedQuantity;
-                // A proven close with nothing else wrong remains NetUnconfirmed until native
+                // A proven close with nothing else wrong remains MissingClosedResult until native
                 // history confirms the net.
                 if (!unproven && closed > 0m && pending == NativeDealPendingReason.None)
                     pending = NativeDealPendingReason.MissingClosedResult;
@@ -840,7 +840,7 @@ namespace Lynx.TradingAdapters.BingX
                 if (!elapsedWindow && pending == NativeDealPendingReason.None)
                     pending = NativeDealPendingReason.IncompleteExecutions;
                 // The native net is tried only when the window has elapsed, coverage is full, the
-                // cycle is otherwise NetUnconfirmed, the position row shows flat, and everything
+                // cycle is otherwise MissingClosedResult, the position row shows flat, and everything
                 // opened was proven closed.
                 if (elapsedWindow & fillCoverage & incomeCoverage && pending == NativeDealPendingReason.MissingClosedResult &&
                     (position?.FlatWitness ?? false) && opened > 0m && actualClosed == opened && result != null)
