@@ -43,8 +43,8 @@ public sealed class BybitAdapterTests : IDisposable
     }
 
     BybitNativeHttp Transport(string secret) => new(client, BybitNativeHttp.VenueOrigin(false), BybitVenue.Key, secret);
-    BybitContractAdapter Adapter(BybitNativeHttp http) => new(Context, 1, http, clock, scheduler, () => warm.VerifiedClock.Ready,
-        () => warm.VerifiedClock.Timestamp, warm.ObservedPositionMode, null, "uid-1");
+    BybitContractAdapter Adapter(BybitNativeHttp http, long skew = 0) => new(Context, 1, http, clock, scheduler, () => warm.VerifiedClock.Ready,
+        () => warm.VerifiedClock.Timestamp + skew, warm.ObservedPositionMode, null, "uid-1");
 
     static OrderKey Key(string id) => new(Context, Btc, id);
     Task<DispatchReceipt> Send(ExecutionCommand command, string nativeTarget = null, BybitContractAdapter through = null) =>
@@ -83,6 +83,11 @@ public sealed class BybitAdapterTests : IDisposable
 
         var unsigned = await Send(Entry("E2", ExecutionPrimitive.Limit, 0.5m, 90m), through: Adapter(Transport("other-secret")));
         Assert.Equal((ReceiptStatus.Rejected, ExecutionError.NativeRejected, "Bybit code 10004"), (unsigned.Status, unsigned.Error, unsigned.Reason));
+
+        // A market open refused with a code that does not prove it was never placed stays unknown.
+        var stale = Adapter(Transport(BybitVenue.Secret), -10_000);
+        var late = await Send(Entry("M1", ExecutionPrimitive.Market, 0.5m, 100m), through: stale);
+        Assert.Equal((ReceiptStatus.Unknown, ExecutionError.TransportAmbiguous, "Bybit code 10002"), (late.Status, late.Error, late.Reason));
         Assert.Empty(venue.Orders);
     }
 
