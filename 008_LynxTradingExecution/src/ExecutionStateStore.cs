@@ -100,10 +100,10 @@ internal sealed class OrderState
  /// </summary>
  internal ObservedOrderKind Kind=>Command==null?Adoption!.Observation.Kind:(Command.Primitive is ExecutionPrimitive.Limit or ExecutionPrimitive.CloseLimit?ObservedOrderKind.Limit:ObservedOrderKind.Market);
  /// <summary>
- /// The amendment's role wins, then reducing commands become stop-loss, and everything else is
+ /// The amendment's role wins, then reducing commands become reduce-only closes, and everything else is
  /// entry.
  /// </summary>
- internal ObservedOrderRole Role=>Command==null?Adoption!.Observation.Role:(Command.Amend is {} a?a.Role:(Command.IsReducing?ObservedOrderRole.StopLoss:ObservedOrderRole.Entry));
+ internal ObservedOrderRole Role=>Command==null?Adoption!.Observation.Role:(Command.Amend is {} a?a.Role:(Command.IsReducing?ObservedOrderRole.ReduceOnlyClose:ObservedOrderRole.Entry));
  internal OrderLifecycle Lifecycle;
  internal decimal Filled;
  internal string? NativeId;

@@ -65,7 +65,7 @@ if(role==ObservedOrderRole.Unknown)return false; // exact executable role requir
 // Non-entry roles are amended only atomically on a venue with some reduction guarantee; stop-loss
 // then needs AmendReducing and any other role needs AmendProtection.
 if(route!=AmendRoute.NativeAtomic||caps.ReductionGuarantee==ReductionGuarantee.Unsupported)return false;
-return role==ObservedOrderRole.StopLoss?caps.AmendReducing:caps.AmendProtection;
+return role==ObservedOrderRole.ReduceOnlyClose?caps.AmendReducing:caps.AmendProtection;
 }
 /// <summary>
 /// Failures throw instead of returning false, so the exception type shows which gate failed.

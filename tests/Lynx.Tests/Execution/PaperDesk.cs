@@ -61,10 +61,15 @@ sealed class PaperDesk : IDisposable
     }
 
     /// <summary>Releases the kernel and builds a new one over the same journal and exchange.</summary>
-    public void Restart()
+    public void Restart(Action<FileExecutionJournal>? whileDown = null)
     {
         App.Dispose();
         App = null!;
+        if (whileDown != null)
+        {
+            var offline = new FileExecutionJournal(Directory);
+            using (offline.AcquireWriter(Context)) whileDown(offline);
+        }
         Journal = new FileExecutionJournal(Directory);
         App = new ExecutionApplication(Transport, Transport, Transport, Journal, Clock, 1, null, Transport);
         Permit();
