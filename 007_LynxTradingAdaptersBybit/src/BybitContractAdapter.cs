@@ -631,7 +631,7 @@ true, noOrders, 5_000, "UTA2", "linear.USDT.LinearPerpetual", Lynx.Trading.Contr
         /// the session is not ready, are dropped; any exception marks a stream gap and abandons the
         /// rest of the message's rows.
         /// </summary>
-        public void ReceivePrivateJson(string json, long generation)
+        public override void ReceivePrivateJson(string json, long generation)
         {
             if (generation != Generation || !SessionReady()) return;
             string topic = null;

@@ -1416,7 +1416,7 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
     /// quantity and T the time. Any exception while handling the message marks a gap instead of
     /// propagating.
     /// </summary>
-    public void ReceivePrivateJson(string json,long generation)
+    public override void ReceivePrivateJson(string json,long generation)
     {
         // Transport must invoke this solely after its synchronous exact-listenKey
         // session observer. A race before observation has no private mapping.
