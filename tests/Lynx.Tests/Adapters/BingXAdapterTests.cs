@@ -169,7 +169,7 @@ public sealed class BingXAdapterTests : IDisposable
         using var session = new BingXNativeSession(client, BingXVenue.Key, false, "uid-1", scheduler, clock);
         var facts = new List<ExecutionEvent>();
         adapter.EventReceived += fact => { lock (facts) facts.Add(fact); };
-        session.JsonReceived += json => { warm.ObservePrivateJson(json, 1); adapter.ReceivePrivateJson(json, 1); };
+        session.JsonReceived += json => { warm.ObservePrivateJson(json, 1); adapter.RoutePrivateEvent(json); };
         await session.ConnectAsync(default);
         await BybitAdapterTests.Until(() => venue.StreamClients == 1);
 
