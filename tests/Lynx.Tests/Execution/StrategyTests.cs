@@ -66,4 +66,38 @@ public class StrategyTests
         desk.Quote(102m, 102.5m);
         Assert.Equal(102m, desk.Last!.Protection.Observations.Single().Trigger);
     }
+
+    [Fact]
+    public async Task DecayPresetLowersTheTakeProfit()
+    {
+        using var desk = new PaperDesk();
+        desk.Quote(100m, 100.5m);
+        await desk.EnterLimit("entry-1", 1m, 100.5m);
+        desk.Quote(100m, 100.5m);
+        var stop = desk.App.PrepareProtection(desk.Scope, "sl", desk.LongPosition, PositionProtectionRole.StopLoss, PositionProtectionAction.Set, 95m, ProtectionTriggerBasis.Last, 30000).Intent!;
+        Assert.Equal(ReceiptStatus.Accepted, (await desk.App.SubmitProtectionAsync(stop)).Status);
+        var take = desk.App.PrepareProtection(desk.Scope, "tp", desk.LongPosition, PositionProtectionRole.TakeProfit, PositionProtectionAction.Set, 110m, ProtectionTriggerBasis.Last, 30000).Intent!;
+        Assert.Equal(ReceiptStatus.Accepted, (await desk.App.SubmitProtectionAsync(take)).Status);
+        desk.Quote(100m, 100.5m);
+        var observed = desk.Last!.Protection.Observations;
+        var stopIdentity = observed.Single(o => o.Identity.Role == PositionProtectionRole.StopLoss).Identity;
+        var takeIdentity = observed.Single(o => o.Identity.Role == PositionProtectionRole.TakeProfit).Identity;
+        var settings = new StrategySettings(StrategyKind.DynamicExit, trailing: true, activationPercent: 5m, cadenceMilliseconds: 100);
+        var started = desk.App.StartPositionStrategy(desk.Scope, "exit-1", desk.Last.StrategyPositions.Single(p => p.Target.Equals(desk.LongPosition)), settings, stopIdentity);
+        Assert.Equal(ExecutionError.None, started.Error);
+
+        // Decay pulls the take-profit from 110 toward 0.5 % above the 100.5 entry over one second.
+        var enabled = desk.App.EnablePositionExitPreset(desk.Scope, "exit-1", started.View!.Record.Revision,
+            desk.Last.StrategyPositions.Single(p => p.Target.Equals(desk.LongPosition)), StrategyExitPreset.Decay(0, 0.5m, 1000), takeIdentity);
+        Assert.True(enabled.Error == ExecutionError.None, enabled.Error.ToString());
+        desk.Clock.Advance(2000);
+        desk.Quote(100m, 100.5m);
+        Assert.True(await desk.App.RecoverProtectionAsync(desk.Scope, stop.Id));
+        Assert.True(await desk.App.RecoverProtectionAsync(desk.Scope, take.Id));
+        var step = await desk.App.StepStrategyAsync(desk.Scope, "exit-1");
+        Assert.True(step.Error == ExecutionError.None && step.Receipt?.Status == ReceiptStatus.Accepted, step.Error + " " + step.View?.Record.Phase + " " + step.View?.Record.Reason);
+        desk.Quote(100m, 100.5m);
+        Assert.Equal(101.1m, desk.Last!.Protection.Observations.Single(o => o.Identity.Role == PositionProtectionRole.TakeProfit).Trigger);
+        Assert.Equal(95m, desk.Last.Protection.Observations.Single(o => o.Identity.Role == PositionProtectionRole.StopLoss).Trigger);
+    }
 }
