@@ -56,4 +56,33 @@ public class OrderChangeTests
         Assert.Equal(ReceiptStatus.Accepted, again.Status);
         Assert.Equal(2, desk.Last!.Orders.Orders.Count);
     }
+
+    [Fact]
+    public async Task RestartRebuildsProtectionAndStrategies()
+    {
+        using var desk = new PaperDesk();
+        desk.Quote(100m, 100.5m);
+        await desk.EnterLimit("entry-1", 1m, 100.5m);
+        desk.Quote(100m, 100.5m);
+        var stop = desk.App.PrepareProtection(desk.Scope, "sl", desk.LongPosition, PositionProtectionRole.StopLoss, PositionProtectionAction.Set, 95m, ProtectionTriggerBasis.Last, 30000).Intent!;
+        Assert.Equal(ReceiptStatus.Accepted, (await desk.App.SubmitProtectionAsync(stop)).Status);
+        desk.Quote(100m, 100.5m);
+        var settings = new StrategySettings(StrategyKind.DynamicExit, trailing: true, cadenceMilliseconds: 100);
+        Assert.Equal(ExecutionError.None, desk.App.StartPositionStrategy(desk.Scope, "exit-1",
+            desk.Last!.StrategyPositions.Single(p => p.Target.Equals(desk.LongPosition)), settings,
+            desk.Last.Protection.Observations.Single().Identity).Error);
+
+        desk.Restart();
+        var protection = desk.App.SnapshotProtection().Single(v => v.Intent.Id.Equals(stop.Id));
+        Assert.Equal(ReceiptStatus.Accepted, protection.Receipt.Status);
+        Assert.Equal(95m, protection.Evidence.Trigger);
+        // A restored strategy waits for fresh evidence before it plans again.
+        var strategy = desk.App.SnapshotStrategies().Single();
+        Assert.Equal("exit-1", strategy.StrategyId);
+        Assert.NotEqual(StrategyPhase.Active, strategy.Record.Phase);
+        desk.Quote(100m, 100.5m);
+        var resumed = desk.App.ResumeStrategy(desk.Scope, "exit-1");
+        Assert.True(resumed.Error == ExecutionError.None, resumed.Error + " " + strategy.Record.Phase);
+        Assert.Equal(StrategyPhase.Active, resumed.View!.Record.Phase);
+    }
 }
