@@ -273,7 +273,7 @@ namespace Lynx.Trading.Execution
             }
             // An already-applied receipt with no stored confirmation marks the terms as uncertain
             // but, unlike an uncertain receipt, does not set RecoveryRequired here.
-            if (receipt.Status == ReceiptStatus.NotSent &&
+            if (receipt.Status == ReceiptStatus.Accepted &&
                 !amendConfirmations.ContainsKey(op.Command.Id))
                 state.AmendUncertain = true;
             // A terminal observation is preferred over the adoption snapshot, and either one is
@@ -294,7 +294,7 @@ namespace Lynx.Trading.Execution
                         AmendRoute.NativeAtomic &&
                     op.Command.Target.Equals(state.Target) &&
                     (op.Receipt?.Status == ReceiptStatus.Unknown ||
-                    op.Receipt?.Status == ReceiptStatus.NotSent) &&
+                    op.Receipt?.Status == ReceiptStatus.Accepted) &&
                     !amendConfirmations.ContainsKey(op.Command.Id))
                     ReconcileAmend(op.Command.Id, evidence);
         }
@@ -380,7 +380,7 @@ namespace Lynx.Trading.Execution
                     // until a receipt releases it.
                     if (op.Receipt?.Status == ReceiptStatus.Unknown ||
                         op.Command.Amend.Route == AmendRoute.NativeAtomic &&
-                        op.Receipt?.Status == ReceiptStatus.NotSent &&
+                        op.Receipt?.Status == ReceiptStatus.Accepted &&
                         !amendConfirmations.ContainsKey(op.Command.Id))
                     {
                         owner.AmendUncertain = true;
