@@ -85,4 +85,47 @@ public class OrderChangeTests
         Assert.True(resumed.Error == ExecutionError.None, resumed.Error + " " + strategy.Record.Phase);
         Assert.Equal(StrategyPhase.Active, resumed.View!.Record.Phase);
     }
+
+    /// <summary>
+    /// A venue that replaces a limit by cancel and new order instead of amending it in place; its
+    /// orders and events are the paper exchange's.
+    /// </summary>
+    sealed class CancelReplaceVenue : IExecutionTransport, IPaperExecutionRecoveryGuard
+    {
+        readonly PaperDesk desk;
+        public CancelReplaceVenue(PaperDesk desk) { this.desk = desk; }
+        PaperExecutionTransport paper => desk.Transport;
+        public TradingContext Context => paper.Context;
+        public ExecutionCapabilities GetCapabilities(InstrumentKey instrument)
+        {
+            var c = paper.GetCapabilities(instrument);
+            return new ExecutionCapabilities(c.Limit, c.Cancel, c.CancelByClientId, c.QuantityStep, c.PriceTick, c.MinimumQuantity,
+                c.MinimumNotional, c.MaximumNotional, c.AttachedProtection, c.ProtectionBases, c.Market, c.CloseMarket, c.CloseLimit,
+                c.ReductionGuarantee, c.HedgeReduction, c.MinimumCloseQuantity, c.MinimumCloseNotional, false, true,
+                c.FinalCancellationQuantity, c.AmendExternal, c.AmendReducing, c.AmendProtection, c.AmendAttachedProtection, c.PostOnlyLimit);
+        }
+        public Task<DispatchReceipt> DispatchAsync(ExecutionCommand command, string nativeTargetId, Func<ExecutionError> authorizeWrite, CancellationToken cancellation) =>
+            paper.DispatchAsync(command, nativeTargetId, authorizeWrite, cancellation);
+        public void CheckRestoredCommands(IReadOnlyList<ExecutionCommand> commands) => paper.CheckRestoredCommands(commands);
+    }
+
+    [Fact]
+    public async Task RestingLimitIsMovedByCancelAndReplace()
+    {
+        using var desk = new PaperDesk();
+        desk.App.Dispose();
+        desk.Open(new PaperAccountSettings(10000m, 10m, 0.02m, 0.055m, TradingPositionMode.OneWay, 50000m), new CancelReplaceVenue(desk));
+        desk.Quote(100m, 100.5m);
+        var entry = await desk.EnterLimit("entry-1", 1m, 99m);
+        var move = desk.App.PrepareMove(desk.Scope, "move-1", desk.Order(entry.Target), 98.5m, 30000);
+        Assert.Equal(ExecutionError.None, move.Error);
+        Assert.Equal(AmendRoute.CancelReplace, move.Command!.Amend.Route);
+        var receipt = await desk.App.SubmitAsync(move.Command);
+        Assert.True(receipt.Status == ReceiptStatus.Accepted, receipt.Status + " " + receipt.Error + " " + receipt.Reason);
+        Assert.Equal(OrderLifecycle.Cancelled, desk.Order(entry.Target).Lifecycle);
+        var replacement = desk.Order(move.Command.Amend.ReplacementOrderId);
+        Assert.Equal(98.5m, replacement.Price);
+        desk.Quote(97m, 97.5m);
+        Assert.Equal(OrderLifecycle.Filled, desk.Order(replacement.Target).Lifecycle);
+    }
 }

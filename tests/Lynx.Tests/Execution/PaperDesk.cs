@@ -109,7 +109,7 @@ sealed class PaperDesk : IDisposable
         var prepared = App.PrepareLimit(Scope, id, PositionSide.Long, quantity, price, 30000, TradingPositionMode.OneWay);
         Assert.Equal(ExecutionError.None, prepared.Error);
         var receipt = await App.SubmitAsync(prepared.Command!);
-        Assert.Equal(ReceiptStatus.Accepted, receipt.Status);
+        Assert.True(receipt.Status == ReceiptStatus.Accepted, receipt.Status + " " + receipt.Error + " " + receipt.Reason);
         return prepared.Command!;
     }
 
