@@ -103,11 +103,11 @@ namespace TickTerminalBench
 
             Rect priceRect = chart.PriceRect;
             var color = feed.IsFresh
-                ? TerminalTheme.Rgb(142f, 174f, 255f, 0.72f)
-                : TerminalTheme.Rgb(142f, 174f, 255f, 0.28f);
+                ? TerminalTheme.Rgb(142, 174, 255, 0.72f)
+                : TerminalTheme.Rgb(142, 174, 255, 0.28f);
             var pointColor = feed.IsFresh
-                ? TerminalTheme.Rgb(210f, 224f, 255f, 0.86f)
-                : TerminalTheme.Rgb(142f, 174f, 255f, 0.36f);
+                ? TerminalTheme.Rgb(210, 224, 255, 0.86f)
+                : TerminalTheme.Rgb(142, 174, 255, 0.36f);
 
             Vector2 previous = Vector2.zero;
             bool hasPrevious = false;
@@ -181,7 +181,7 @@ namespace TickTerminalBench
             // transparent edge of the same hue.
             if (hasLast)
                 MeshUtil.AddDisc(vertices, indices, colors, last, MarkerRadius,
-                    pointColor, TerminalTheme.Rgb(142f, 174f, 255f, 0f));
+                    pointColor, TerminalTheme.Rgb(142, 174, 255, 0f));
 
             if (vertices.Count == 0)
             {

@@ -634,7 +634,7 @@ namespace TickTerminalBench
             {
                 // Releases the entry permit on every outcome, so a permit never outlives its
                 // request.
-                if (!string.IsNullOrEmpty(orderLinkId) && entryPermits.TryGetValue(orderLinkId, out var permit)) { entryPermits.Remove(orderLinkId); permit.Intent.Dispose(); }
+                if (!string.IsNullOrEmpty(orderLinkId) && entryPermits.TryGetValue(orderLinkId, out var permit)) { entryPermits.Remove(orderLinkId); permit.permit.Dispose(); }
             }
         }
 

@@ -89,7 +89,7 @@ namespace TickTerminalBench
         CancellationTokenSource accountRequests = new CancellationTokenSource();
         string statusValue = "API not configured";
         public string LastResponse { get; private set; } = string.Empty;
-        readonly Dictionary<string, (int, int, double)> confirmedLeverage = new Dictionary<string, (int, int, double)>();
+        readonly Dictionary<string, (int Leverage, int Generation, double At)> confirmedLeverage = new Dictionary<string, (int Leverage, int Generation, double At)>();
         [Serializable] sealed class A02UidEnvelope { public int retCode; public A02UidResult result; }
         [Serializable] sealed class A02UidResult { public long userID; }
         /// <summary>

@@ -40,7 +40,7 @@ namespace TickTerminalBench
             HttpMethod method,
             string path,
             string payload,
-            string orderLinkId,
+            string orderLinkId = "",
             CancellationToken intent = default)
         {
             if (method != HttpMethod.Get && LicenseClient.Current != null

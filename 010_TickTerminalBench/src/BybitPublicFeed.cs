@@ -695,7 +695,10 @@ namespace TickTerminalBench
                 // proof path applies to them.
                 detectSetupTransactions.Begin(
                     request,
-                    DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                    DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                    5000L,
+                    false,
+                    true);
                 // The log records identifiers that pass through SafeTelemetry before being
                 // written.
                 ChartTelemetry.Log(

@@ -795,6 +795,13 @@ namespace TickTerminalBench
         /// </summary>
         public bool HasInsufficientTemporalEvidence => IsMeasured && !HasEnoughSamples;
 
+        /// <summary>The figures as space-separated key=value pairs, the form telemetry details use.</summary>
+        public string ToTelemetryDetail() =>
+            "trades=" + TradeCount + " unique_times=" + UniqueTimeCount + " intervals=" + IntervalCount +
+            " mean_dt_ms=" + MeanDtMs + " median_dt_ms=" + MedianDtMs + " p95_dt_ms=" + P95DtMs + " std_dt_ms=" + StdDtMs +
+            " mad_dt_ms=" + MadDtMs + " max_dt_ms=" + MaxDtMs + " threshold_ms=" + AdaptiveThresholdMs +
+            " statistical_gap=" + (HasStatisticalGap ? "true" : "false");
+
         private MarketGapIntervalStatistics(
             bool isMeasured,
             int tradeCount,

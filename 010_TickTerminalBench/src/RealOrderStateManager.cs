@@ -638,7 +638,7 @@ namespace TickTerminalBench
         /// The flags only ever turn on, since they are ORed in, and the stop type is replaced only
         /// by a non-empty value.
         /// </summary>
-        public void SetOrderProtection(string linkId, string exchangeId, bool reduceOnly, bool closeOnTrigger, string stopType)
+        public void SetOrderProtection(string linkId, string exchangeId, bool reduceOnly, bool closeOnTrigger, string stopType = null)
         {
             RealOrderState order = FindOrCreateOrder(linkId, exchangeId);
             order.ReduceOnly |= reduceOnly;

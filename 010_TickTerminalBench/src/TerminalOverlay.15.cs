@@ -301,7 +301,7 @@ namespace TickTerminalBench
             BybitInstrumentRules rules = bybitPrivate?.instrumentRules;
             // Missing or stale rules end the tick. A preparation starts only on an explicit retry,
             // when the symbol changes, or 15 seconds after the last attempt.
-            if (rules == null || !rules.TryGetRule(symbol, out BybitInstrumentRules.InstrumentRule rule) || !rules.IsFresh(symbol))
+            if (rules == null || !rules.TryGetRule(symbol, out BybitInstrumentRules.InstrumentRule rule) || !rules.IsFresh(symbol, bybitPrivate.UseTestnet))
             {
                 // COR-037: rule preparation includes a bounded public REST read and
                 // is never part of a user hotkey gesture.  The UI tick only
@@ -358,7 +358,7 @@ namespace TickTerminalBench
         /// </summary>
         async Task PrepareProfitDaysPublicRulesAsync(BybitInstrumentRules rules, string symbol)
         {
-            if (!await rules.EnsureRuleAsync(symbol))
+            if (!await rules.EnsureRuleAsync(symbol, bybitPrivate != null && bybitPrivate.UseTestnet))
                 ShowBingXHotkeyNotice("PD: public instrument rules unavailable. Retry after restoring market data.");
         }
 
@@ -375,7 +375,7 @@ namespace TickTerminalBench
                 position?.positionId != positionId || position.symbol != symbol ||
                 protection?.positionId != positionId || price <= 0m) return;
             BybitInstrumentRules rules = bybitPrivate?.instrumentRules;
-            if (rules == null || !rules.TryGetRule(symbol, out BybitInstrumentRules.InstrumentRule rule) || !rules.IsFresh(symbol))
+            if (rules == null || !rules.TryGetRule(symbol, out BybitInstrumentRules.InstrumentRule rule) || !rules.IsFresh(symbol, bybitPrivate.UseTestnet))
             {
                 ShowBingXHotkeyNotice("Cannot move PD TP/SL without fresh instrument rules.");
                 return;
@@ -537,7 +537,7 @@ namespace TickTerminalBench
             if (rawLimit && commandSide != "CANCEL")
             {
                 var rules = bybitPrivate?.instrumentRules;
-                if (rules == null || !rules.TryGetRule(symbol, out var rule) || !rules.IsFresh(symbol))
+                if (rules == null || !rules.TryGetRule(symbol, out var rule) || !rules.IsFresh(symbol, bybitPrivate.UseTestnet))
                 {
                     ShowBingXHotkeyNotice("Profit Days LIMIT needs fresh Bybit instrument rules.");
                     return;

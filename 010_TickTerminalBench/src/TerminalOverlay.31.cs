@@ -549,7 +549,7 @@ namespace TickTerminalBench
         /// path. A null value is shown as empty. The field width is the preferred width, capped by
         /// the space right of the midpoint.
         /// </summary>
-        string DrawSignalSettingRow(ref float row, float width, string title, string value, string hint, float preferredFieldWidth = 120f)
+        string DrawSignalSettingRow(ref float row, float width, string title, string value, string hint = null, float preferredFieldWidth = 120f)
         {
             if (tradeDashboardDrawing || signalDashboardDrawing) return TradeField(ref row, width, title, value, hint);
             float valueX = width * .5f;

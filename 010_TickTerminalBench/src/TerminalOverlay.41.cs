@@ -41,7 +41,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour {
  }
  sealed class HotkeyGuideRow {
   public readonly string Key, Text, Detail; public readonly bool Mouse;
-  public HotkeyGuideRow(string key, string text, string detail, bool mouse = false) { Key = key; Text = text; Detail = detail; Mouse = mouse; }
+  public HotkeyGuideRow(string key, string text, string detail = "", bool mouse = false) { Key = key; Text = text; Detail = detail; Mouse = mouse; }
  }
  sealed class ManualDumpState {
   public ManualDumpMeasure Measure; public long Lifetime, Cursor; public int Session;

@@ -564,9 +564,9 @@ namespace TickTerminalBench
                     !limitMoves.TryGetValue(order.OrderLinkId, out LimitMoveIntent? current) || current != intent) return;
                 // Otherwise the intent stays unconfirmed, and RealLimitOrders clears it once the
                 // exchange price matches.
-                if (result.Confirmed || result.Stale || !IsVisibleRealLimit(order, order.Symbol))
+                if (result.confirmed || result.closed || !IsVisibleRealLimit(order, order.Symbol))
                     limitMoves.Remove(order.OrderLinkId);
-                orderFeedback = order.Symbol + " | " + result.Message;
+                orderFeedback = order.Symbol + " | " + result.message;
                 orderFeedbackUntil = Time.unscaledTime + 12;
             }
             catch (System.Exception exception)
