@@ -248,7 +248,7 @@ namespace TickTerminalBench.BingX
                             var pending = Stopwatch.StartNew();
                             while (true)
                             {
-                                var demand = await new CacheStreamHistorySource().DemandAsync(endpoint, scope.Instrument, consumer, token: token, http: http);
+                                var demand = await new CacheStreamHistorySource().DemandAsync(endpoint, scope.Instrument, consumer, false, token, http);
                                 CheckScope(stream, scope, token);
                                 demandedStore = demand.storeId;
                                 // A store id that differs from the one captured earlier for this
@@ -447,7 +447,7 @@ namespace TickTerminalBench.BingX
             while (true)
             {
                 await Task.Delay(30000, token);
-                var demand = await new CacheStreamHistorySource().DemandAsync(endpoint, scope.Instrument, consumer, token: token, http: http);
+                var demand = await new CacheStreamHistorySource().DemandAsync(endpoint, scope.Instrument, consumer, false, token, http);
                 if (demand.storeId != store) throw new IOException("Durable store changed; restart terminal to select new archive.");
                 if (!demand.ready) throw new IOException("symbol_subscription_pending");
             }
@@ -591,7 +591,7 @@ namespace TickTerminalBench.BingX
                             }
                             CheckScope(stream, scope, token);
                             stream.ServerHistory = "; archive +" + applied + " / " + quality.Pages + " pages; coverage unverified" + (quality.SourceGap ? "; source gap" : "") + (quality.RetentionTruncated ? "; retention limited" : "") + (quality.WriterFailed ? "; archive writer failed" : "");
-                        }, timeoutToken: token);
+                        }, token);
                         // Reached only after LoadRangeAsync completes; appending keeps the last
                         // page summary in the text.
                         stream.ServerHistory += "; saved range loaded";
@@ -777,16 +777,16 @@ namespace TickTerminalBench.BingX
         /// </summary>
         public CacheHealthView CacheHealth(InstrumentKey instrument)
         {
-            if (!streams.TryGetValue(instrument, out var s)) return new CacheHealthView("WARMING UP", "Waiting for market data", CacheHealthKind.Warming);
+            if (!streams.TryGetValue(instrument, out var s)) return new CacheHealthView("WARMING UP", "Waiting for market data", 1);
             var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            if (s.ArchiveFailed) return new CacheHealthView("CACHE OFFLINE", s.ArchiveStatus, CacheHealthKind.Offline);
-            if (!s.Durable || !s.ArchiveReady) return new CacheHealthView("WARMING UP", s.History + " · " + s.ArchiveStatus, CacheHealthKind.Warming);
+            if (s.ArchiveFailed) return new CacheHealthView("CACHE OFFLINE", s.ArchiveStatus, 2);
+            if (!s.Durable || !s.ArchiveReady) return new CacheHealthView("WARMING UP", s.History + " · " + s.ArchiveStatus, 1);
             // Stale when the status check is over 20 s old, no saved trade time is known, the last
             // save is over 30 s old, the last live trade is over 10 s old, the book is over 1.5 s
             // old, or lookup fell back to a saved catalog.
             var stale = now - s.ArchiveChecked > 20000 || s.LastArchiveTradeMs <= 0 || now - s.LastArchiveTradeMs > 30000 || now - s.LastTrade > 10000 || now - s.LastBook > 1500 || catalogOffline;
             var queued = DataCache != null && DataCache.HasWritePressure;
-            return new CacheHealthView(stale ? "CACHE STALE" : s.ArchiveActiveSourceGap ? "CACHE GAP" : queued ? "CACHE DELAYED" : "CACHE OK", s.ArchiveStatus + " · " + s.ServerApplied + " live rows", stale || s.ArchiveActiveSourceGap || queued ? CacheHealthKind.Warming : CacheHealthKind.Ok);
+            return new CacheHealthView(stale ? "CACHE STALE" : s.ArchiveActiveSourceGap ? "CACHE GAP" : queued ? "CACHE DELAYED" : "CACHE OK", s.ArchiveStatus + " · " + s.ServerApplied + " live rows", stale || s.ArchiveActiveSourceGap || queued ? 1 : 0);
         }
         /// <summary>
         /// Durable streams always get the full multi-part summary. Otherwise a Live status is
@@ -1226,7 +1226,7 @@ namespace TickTerminalBench.BingX
                         token.ThrowIfCancellationRequested(); if (stream.Scope.FeedGeneration != scope.FeedGeneration || stream.Scope.ChartSessionId != scope.ChartSessionId) throw new OperationCanceledException("History session changed.");
                         stream.ServerApplied = applied;
                         stream.ServerHistory = "; archive +" + applied + " / " + quality.Pages + " pages; coverage unverified" + (quality.SourceGap ? "; source gap" : "") + (quality.RetentionTruncated ? "; retention limited" : "") + (quality.WriterFailed ? "; archive writer failed" : "");
-                    }, timeoutToken: token);
+                    }, token);
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
                 catch (Exception)
