@@ -417,6 +417,7 @@ namespace TickTerminalBench
             Lynx.Trading.TradingCommand command, int generation, Lynx.Trading.AccountOrder target,
             System.Threading.CancellationToken cancellation)
         {
+            Lynx.Trading.TradingCommandResult Reject(Lynx.Trading.TradingCommandOutcome outcome, string message) => new Lynx.Trading.TradingCommandResult(command.Intent, outcome, message);
             cancellation.ThrowIfCancellationRequested();
             // Refuses while another routed command, mutation or account reconciliation is running,
             // or when the command belongs to a different account context or connection generation.
@@ -530,6 +531,7 @@ namespace TickTerminalBench
             Lynx.Trading.TradingCommand command, int generation, Lynx.Trading.AccountOrder target,
             System.Threading.CancellationToken cancellation)
         {
+            Lynx.Trading.TradingCommandResult Reject(Lynx.Trading.TradingCommandOutcome outcome, string message) => new Lynx.Trading.TradingCommandResult(command.Intent, outcome, message);
             cancellation.ThrowIfCancellationRequested();
             if (routedEntryBusy || pendingMutationRequests > 0 || accountReconciliationBusy
                 || !OwnsExecutionContext(command.Intent.Context, generation))

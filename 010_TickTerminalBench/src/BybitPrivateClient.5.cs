@@ -124,6 +124,8 @@ namespace TickTerminalBench
         /// </summary>
         internal async Task<TradingCommandResult> ExecuteProtectionCommandAsync(TradingCommand command, int generation, AccountPosition position, ExecutionBook book, CancellationToken cancellation)
         {
+            TradingCommandResult Outcome(TradingCommandOutcome outcome, string message) => new TradingCommandResult(command.Intent, outcome, message);
+            TradingCommandResult Rejected(string message) => Outcome(TradingCommandOutcome.Rejected, message);
             cancellation.ThrowIfCancellationRequested();
             // Refuses while another routed entry, mutation or reconciliation is in progress, or
             // when the context or generation no longer belongs to this client.

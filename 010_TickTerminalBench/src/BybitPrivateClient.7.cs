@@ -57,6 +57,12 @@ namespace TickTerminalBench
         private static readonly HttpClient OrderHttp = new HttpClient();
         private static readonly HttpClient UrgentHttp = new HttpClient();
         public string ApiKey { get; private set; } = string.Empty;
+        /// <summary>
+        /// The account's profile id in trading contexts and accounting records: derived from the
+        /// environment and API key as the cancel and chase accounts are, so it names the account
+        /// without revealing the key; null without a key.
+        /// </summary>
+        public string AccountingAccountId => string.IsNullOrWhiteSpace(ApiKey) ? null : Sign((UseTestnet ? "test:" : "main:") + ApiKey, "lynx-accounting-account");
         public string ApiSecret { get; private set; } = string.Empty;
         public bool UseTestnet { get; private set; } = true;
         internal bool PersonalConnectionTestBusy => connectionTestBusy;

@@ -199,13 +199,13 @@ namespace TickTerminalBench {
         }
 
         /// <summary>
-        /// Thresholds are inclusive and looser in Movement mode: 2.5 s is Good in Movement (above
+        /// Thresholds are inclusive and looser in Recall mode: 2.5 s is Good in Recall (above
         /// 1.5, at most 3) but Average in other modes (above 2, at most 3.5).
         /// </summary>
         public static string Rate(HotkeyMode mode, double seconds) {
-            double excellent = mode == HotkeyMode.Movement ? 1.5 : 1.0;
-            double good = mode == HotkeyMode.Movement ? 3 : 2;
-            double average = mode == HotkeyMode.Movement ? 5.0 : 3.5;
+            double excellent = mode == HotkeyMode.Recall ? 1.5 : 1.0;
+            double good = mode == HotkeyMode.Recall ? 3 : 2;
+            double average = mode == HotkeyMode.Recall ? 5.0 : 3.5;
             if (seconds <= excellent) return "Excellent";
             if (seconds <= good) return "Good";
             if (seconds <= average) return "Average";

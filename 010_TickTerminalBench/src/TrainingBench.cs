@@ -229,7 +229,7 @@ namespace TickTerminalBench
                 var endpoint = UnityEngine.Object.FindObjectOfType<BybitPublicFeed>();
                 // When no feed object is in the scene, a fixed loopback address is used.
                 source = new BybitTrainingCaptureSource(buffer, endpoint != null
-                    ? endpoint.goCacheV2Url : "http://127.0.0.1:4191", isolated: true);
+                    ? endpoint.goCacheV2Url : "http://127.0.0.1:4191");
             }
             else if (instrument.Venue.Equals(BingX.BingXPublicFeed.Venue))
             {

@@ -28,6 +28,23 @@ namespace TickTerminalBench.BingX
         private sealed partial class adg
         
         {
+            public BingXSession fzf;
+            public TradingCommand command;
+            public string intentId;
+            public CancellationToken cancellation;
+            /// <summary>Cached pre-write check handed to Request.</summary>
+            public Action fzg;
+
+            /// <summary>
+            /// Runs just before the leverage POST: cancellation, arming, permission and account
+            /// freshness are checked once more.
+            /// </summary>
+            internal void fzi()
+            {
+                cancellation.ThrowIfCancellationRequested();
+                if (!fzf.Armed || fzf.Permission?.Invoke() != true || !fzf.AccountFresh)
+                    throw new InvalidOperationException("Trading permission or account state changed.");
+            }
             
             internal async Task
            fzh ()

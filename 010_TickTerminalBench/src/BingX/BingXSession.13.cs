@@ -27,6 +27,10 @@ namespace TickTerminalBench.BingX
     {
         private sealed partial class adw
         {
+            public BingXSession gaz;
+            public TradingCommand command;
+            public string clientId;
+            public CancellationToken cancellation;
             /// <summary>
             /// Every throw before SavePending leaves nothing recorded. After that point, the
             /// finally block decides whether the session stays armed, based only on whether

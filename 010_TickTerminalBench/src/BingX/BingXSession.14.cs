@@ -19,44 +19,44 @@ namespace TickTerminalBench.BingX {
             internal async Task CleanupOrphan(){
                 var match=new CleanupMatch();match.cleanup=this;
                 cancellation.ThrowIfCancellationRequested();
-                var context=new TradingContext(gdf.Connection,TradingMode.Real);
+                var context=new TradingContext(session.Connection,TradingMode.Real);
                 // The command must be a bare cancel: all amounts zero, a LINEAR instrument, a
                 // context equal to this connection in Production mode, and an expected account
                 // revision that is positive and equal to the current snapshot's revision.
-                if(command.Kind!=TradingCommandKind.CancelOrder||!command.Intent.Context.Equals(context)||command.Intent.Instrument.MarketType!="LINEAR"||command.Quantity!=0M||command.Price!=0M||command.StopLoss!=0M||command.TakeProfit!=0M||command.ExpectedAccountRevision<=0||gdf.AccountSnapshot?.Revision!=command.ExpectedAccountRevision)throw new ArgumentException("Invalid orphan protection cleanup scope.");
-                if(!gdf.Armed||gdf.Permission?.Invoke()!=true||gdf.Pending!=null)throw new InvalidOperationException("Enable the original account and reconcile operations first.");
+                if(command.Kind!=TradingCommandKind.CancelOrder||!command.Intent.Context.Equals(context)||command.Intent.Instrument.MarketType!="LINEAR"||command.Quantity!=0M||command.Price!=0M||command.StopLoss!=0M||command.TakeProfit!=0M||command.ExpectedAccountRevision<=0||session.AccountSnapshot?.Revision!=command.ExpectedAccountRevision)throw new ArgumentException("Invalid orphan protection cleanup scope.");
+                if(!session.Armed||session.Permission?.Invoke()!=true||session.Pending!=null)throw new InvalidOperationException("Enable the original account and reconcile operations first.");
                 match.symbol=command.Intent.Instrument.Symbol;
                 // SingleOrDefault throws if more than one binding matches, so an ambiguous binding
                 // stops cleanup instead of choosing one.
-                match.binding=gdf.ReadProtectionBindings().Items.SingleOrDefault(match.MatchesBinding);
-                if(match.binding==null||!gdf.BindingMatchesMode(match.binding)||BingXSession.BindingDirection(match.binding)!=command.Side)throw new InvalidOperationException("Protection order has no verified original position binding.");
+                match.binding=session.ReadProtectionBindings().Items.SingleOrDefault(match.MatchesBinding);
+                if(match.binding==null||!session.BindingMatchesMode(match.binding)||BingXSession.BindingDirection(match.binding)!=command.Side)throw new InvalidOperationException("Protection order has no verified original position binding.");
                 // The position mode is captured before the refresh so that a mode change during
                 // the account reload can be detected afterwards.
-                var mode=gdf.ObservedPositionMode;
-                await gdf.SyncClock();
-                await gdf.Account(false,false,false);
-                if(gdf.Hedge)await gdf.VerifyEntryMarginMode(match.symbol,false);
+                var mode=session.ObservedPositionMode;
+                await session.SyncClock();
+                await session.Account(false,false,false);
+                if(session.Hedge)await session.VerifyEntryMarginMode(match.symbol,false);
                 // Cleanup stops if the mode changed, differs from the command's known mode, or the
                 // binding now has exposure, because cancelling protection then could leave a
                 // position unprotected.
-                if(mode!=gdf.ObservedPositionMode||(command.ExpectedPositionMode!=TradingPositionMode.Unknown&&command.ExpectedPositionMode!=mode)||!gdf.BindingMatchesMode(match.binding)||gdf.HasBindingExposure(match.binding))throw new InvalidOperationException("Position or entry exposure appeared. Orphan cleanup stopped.");
+                if(mode!=session.ObservedPositionMode||(command.ExpectedPositionMode!=TradingPositionMode.Unknown&&command.ExpectedPositionMode!=mode)||!session.BindingMatchesMode(match.binding)||session.HasBindingExposure(match.binding))throw new InvalidOperationException("Position or entry exposure appeared. Orphan cleanup stopped.");
                 // An order that is already gone is not an error: the method returns with a notice
                 // and sends nothing.
-                var order=gdf.Orders.SingleOrDefault(match.MatchesOrder);if(order==null){gdf.Notice="Tracked protection is already absent; no cancellation sent.";return;}if(!gdf.MatchesProtectionBinding(match.binding,order))throw new InvalidOperationException("Protection metadata changed. Review the exact order before cancellation.");
-                cancellation.ThrowIfCancellationRequested();if(!gdf.Armed||gdf.Permission?.Invoke()!=true||!gdf.AccountFresh)throw new InvalidOperationException("Account controls changed before cleanup.");
+                var order=session.Orders.SingleOrDefault(match.MatchesOrder);if(order==null){session.Notice="Tracked protection is already absent; no cancellation sent.";return;}if(!session.MatchesProtectionBinding(match.binding,order))throw new InvalidOperationException("Protection metadata changed. Review the exact order before cancellation.");
+                cancellation.ThrowIfCancellationRequested();if(!session.Armed||session.Permission?.Invoke()!=true||!session.AccountFresh)throw new InvalidOperationException("Account controls changed before cleanup.");
                 // The pending record is saved before the delete is sent, so an unanswered or
                 // failed request still leaves Pending set and triggers the disconnect in the
                 // finally block.
-                gdf.RememberIntent(intentId);gdf.SavePending(gdf.NewPending("protectionCleanup",match.symbol,command.Side,null,order.Id,match.binding.PositionId));
+                session.RememberIntent(intentId);session.SavePending(session.NewPending("protectionCleanup",match.symbol,command.Side,null,order.Id,match.binding.PositionId));
                 try{var parameters=BingXSession.Params("symbol",match.symbol);parameters.Add("orderId",order.Id);
-                    // gdg is assigned from gdi on first use and reused afterwards.
-                    await gdf.Request(HttpMethod.Delete,"/openApi/swap/v2/trade/order",parameters,true,gdg??(gdg=gdi));
-                    await gdf.ReconcileProtectionCleanup();
+                    // callback is assigned from EnsureCleanupAllowed on first use and reused afterwards.
+                    await session.Request(HttpMethod.Delete,"/openApi/swap/v2/trade/order",parameters,true,callback??(callback=EnsureCleanupAllowed));
+                    await session.ReconcileProtectionCleanup();
                     // Reconciliation clears Pending only when the outcome is confirmed. If it is
                     // still set, the finally block marks the session disconnected and disarmed,
                     // even when the request threw.
-                    gdf.Notice=gdf.Pending==null?"Tracked orphan protection is absent after cleanup; fills may have occurred.":"Cleanup outcome unconfirmed. Refresh status; do not resend.";
-                }finally{if(gdf.Pending!=null){gdf.Connected=false;gdf.Armed=false;}}
+                    session.Notice=session.Pending==null?"Tracked orphan protection is absent after cleanup; fills may have occurred.":"Cleanup outcome unconfirmed. Refresh status; do not resend.";
+                }finally{if(session.Pending!=null){session.Connected=false;session.Armed=false;}}
             }
         }
 
@@ -234,6 +234,8 @@ namespace TickTerminalBench.BingX {
             /// Readiness is re-evaluated on every call and also requires a ready verified clock, so
             /// a lost lease or owner disables an adapter that already exists.
             /// </summary>
+            /// <summary>Server time from the warm service's verified clock.</summary>
+            internal long gfa(){return warm.VerifiedClock.Timestamp;}
             internal bool AdapterReady(){return scope.lease.IsCurrent&&scope.session.ManagedExecutionLeaseCurrent&&scope.session.nativeExecutionOwnerActive&&scope.session.nativeExecutionOwnerReady&&warm.VerifiedClock.Ready;}
         }
     }
