@@ -81,8 +81,9 @@ namespace TickTerminalBench
                     && pendingMutationRequests == 0 && entryPermits.Count == 0);
         }
 
-        const string MainnetRestBaseUrl = "https://api.bybit.com";
-        const string TestnetRestBaseUrl = "https://api-testnet.bybit.com";
+        // The exchange's REST origins; LYNX_BYBIT_API_URL (read by 007) points both at another origin.
+        static string MainnetRestBaseUrl => BybitNativeHttp.VenueOrigin(false).GetLeftPart(UriPartial.Authority);
+        static string TestnetRestBaseUrl => BybitNativeHttp.VenueOrigin(true).GetLeftPart(UriPartial.Authority);
         const string RecvWindow = "5000";
 
         internal HttpClient TransportOverride;
@@ -205,15 +206,19 @@ namespace TickTerminalBench
                         () => IsConnected && HasCredentials && OwnsExecutionContext(context, captured)
                             && currentLease != null && currentLease(),
                         () => entitled != null && entitled(), recovered);
-                    // The adapter predicate requires entitlement and ownership of the captured
-                    // context, and before the adapter has an accepted read it also requires that
-                    // no legacy private mutation material exists.
+                    // The adapter is ready only while entitled, recovered, owning the captured
+                    // context under the caller's lease, and with the warm service's clock verified.
                     return new NativeAccountReadOwner(lease, warm, observer =>
-                        new BybitContractAdapter(http, ApiKey, ApiSecret, UseTestnet, observer,
-                            UseTestnet ? TestnetRestBaseUrl : MainnetRestBaseUrl, limiter, quota,
-                            currentLease, recovered, hasAcceptedRead => (entitled == null || entitled())
-                                && OwnsExecutionContext(context, captured)
-                                && (hasAcceptedRead || !HasLegacyPrivateMutationMaterial)));
+                    {
+                        var adapter = new BybitContractAdapter(context, generation, transport, clock, limiter,
+                            () => currentLease != null && currentLease() && (recovered == null || recovered())
+                                && (entitled == null || entitled()) && OwnsExecutionContext(context, captured)
+                                && warm.VerifiedClock.Ready,
+                            () => warm.VerifiedClock.Timestamp, warm.ObservedPositionMode, observer, quota);
+                        // The warm service hands the adapter its rules and position rows.
+                        warm.BindAdapter(adapter);
+                        return adapter;
+                    });
                 }
             }
             catch { lease.Dispose(); throw; }

@@ -138,6 +138,22 @@ namespace TickTerminalBench
         private string persistentPath;
         public void SetPersistentPath(string path)=>persistentPath=path;
 
+        /// <summary>Persists a restored observed order beside the stage samples, when a path is set.</summary>
+        public void RecordObservedOrder(OrderKey target,ObservedOrderAdoption observation)
+        {
+            if(persistentPath==null||observation==null)return;
+            try{OrderCommandTrace.Persist(persistentPath,"kind=observed_order intent="+target.ClientOrderId+" symbol="+observation.Instrument.Symbol+" "+OrderCommandTrace.Scope(observation.Context,observation.Generation)+" native="+observation.NativeOrderId+" lifecycle="+observation.Lifecycle+" role="+observation.Role);}
+            catch(Exception){lock(gate)dropped++;}
+        }
+
+        /// <summary>Persists a restored protection observation beside the stage samples, when a path is set.</summary>
+        public void RecordProtection(ProtectionObservation observation)
+        {
+            if(persistentPath==null||observation==null)return;
+            try{OrderCommandTrace.Persist(persistentPath,"kind=protection kind="+observation.Kind+" origin="+observation.Origin+" generation="+observation.Generation+" revision="+observation.Revision+" source="+observation.Source);}
+            catch(Exception){lock(gate)dropped++;}
+        }
+
         /// <summary>Returns an immutable oldest-first copy; mutation cannot update the sink.</summary>
         public IReadOnlyList<ExecutionTraceSample> Snapshot()
         {

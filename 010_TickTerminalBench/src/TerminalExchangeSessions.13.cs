@@ -30,6 +30,21 @@ namespace TickTerminalBench
         /// Never throws to its caller: the catch takes every exception and turns it into a reason
         /// and a drain call.
         /// </summary>
+        /// <summary>
+        /// The drain of outside reads handed to an exchange client at activation: the owner's
+        /// passive reads stop, a running account refresh is awaited, and the owner must still be
+        /// current and permitted afterwards.
+        /// </summary>
+        async Task AdmitNativeExecutionReadAsync(ContractOwner owner, System.Threading.CancellationToken token)
+        {
+            token.ThrowIfCancellationRequested();
+            await owner.ReadOwner.StopPassiveReadsForPromotionAsync();
+            if (owner.AccountRefresh != null) await owner.AccountRefresh;
+            token.ThrowIfCancellationRequested();
+            if (!CanPromoteContractOwner(owner) || owner.Revoked || !owner.Current())
+                throw new InvalidOperationException("Execution promotion permission changed.");
+        }
+
         async Task PromoteContractOwnerAsync(ContractOwner owner)
         {
             try
@@ -71,11 +86,13 @@ namespace TickTerminalBench
                     // still call owner.ConnectSocket and owner.SocketReady.
                     if (!AttachScriptedPrivateStartup(owner))
                     {
+                    // Auth expiries are signed against the warm service's verified exchange clock.
                     var socket = bybitClient.CreateNativePrivateSession(
-                        () => contractClock.MonotonicNanoseconds, contractClock);
+                        () => owner.Warm.VerifiedClock.Timestamp, contractClock);
                     owner.Socket = socket;
-                    owner.SocketReady = () => socket.Ready;
-                    owner.ConnectSocket = token => socket.ConnectAsync(token);
+                    owner.SocketReady = () => socket.IsReady;
+                    bool testnet = bybitClient.UseTestnet;
+                    owner.ConnectSocket = token => socket.ConnectAsync(testnet, token);
                     owner.DrainSocket = socket.StopAndDrainAsync;
                     socket.JsonReceived += json => { if (visible()) owner.Adapter.RoutePrivateEvent(json); };
                     // Gap confirmation is fire-and-forget; its task is discarded.
@@ -117,7 +134,7 @@ namespace TickTerminalBench
                     owner.Generation, () => UpdateContractPermission(owner), owner.Trace, (adopted, result) =>
                     {
                         owner.Trace.RecordObservedOrder(adopted, result);
-                        if (visible() && result.Admitted)
+                        if (visible() && result.Lifecycle is OrderLifecycle.Accepted or OrderLifecycle.Working or OrderLifecycle.Partial)
                             _ = RefreshContractInventoryAsync(owner);
                     }, aggregate =>
                     {
@@ -139,12 +156,11 @@ namespace TickTerminalBench
                         receivedLocalInstantMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                 };
                 owner.Adapter.ProtectionInventoryReceived += owner.DealProtectionReceived;
-                // Records the accepted submission phase under the original entry's owner id.
+                // Records the accepted submission phase under the original entry's id.
                 owner.Lane.OriginalEntrySubmitting += original =>
                 {
-                    InstanceInformation.SetScopedString(original.Scope.OwnerId,
-                        InstanceInformationKeys.OriginalEntrySubmissionPhase,
-                        OriginalEntryScope.PhaseAccepted);
+                    OrderCommandTrace.Persist(owner.DiagnosticPath, "kind=original_entry phase=accepted intent="
+                        + original.Id.ClientOrderId + " " + OrderCommandTrace.Scope(original.Id.Context, original.Generation));
                 };
                 // Owner state and inventory are refreshed before private authentication, which
                 // also requires a ready verified clock.

@@ -276,7 +276,7 @@ namespace TickTerminalBench
             var native = default(NativeAccountObservation);
             if (owner.Revoked || contractShutdown || owner.Current?.Invoke() != true
                 || owner.ReadOwner?.Lease.IsCurrent != true || owner.Warm == null
-                || !owner.Warm.TryGetAccountObservation(owner.Context, owner.Generation, ref native))
+                || !owner.Warm.TryGetAccountObservation(owner.Context, owner.Generation, out native))
                 return null;
             return new ContractAccountView(native.Context, native.Generation, native.Revision,
                 native.ObservedMilliseconds, native.DeadlineMilliseconds, contractClock.MonotonicMilliseconds,
@@ -344,7 +344,7 @@ namespace TickTerminalBench
             {
                 var passiveSnapshot = default(NativePassivePositionSnapshot);
                 owner.Warm.TryGetPassivePositions(owner.Context, tab.Instrument, owner.Generation,
-                    ref passiveSnapshot);
+                    out passiveSnapshot);
                 view = ProjectPassiveAccount(tab, owner.Generation, money, passiveSnapshot,
                     contractClock.MonotonicMilliseconds);
                 fresh = view != null;

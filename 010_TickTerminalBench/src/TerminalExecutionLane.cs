@@ -1878,6 +1878,16 @@ namespace TickTerminalBench
         /// </summary>
         public IReadOnlyList<PositionProtectionView> SnapshotProtection()
         { return application.SnapshotProtection(); }
+
+        /// <summary>
+        /// Hands a native protection inventory, received at the given local instant, to the
+        /// application; a stopping lane or a foreign inventory adopts nothing and returns false.
+        /// </summary>
+        public bool ObserveProtectionInventory(ProtectionObservationInventory inventory, long receivedLocalInstantMs)
+        {
+            if (stopping || inventory == null || receivedLocalInstantMs <= 0) return false;
+            return application.AdoptProtectionInventory(inventory);
+        }
         /// <summary>
         /// Reads from the application without taking the gate.
         /// </summary>

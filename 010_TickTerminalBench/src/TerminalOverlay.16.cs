@@ -47,9 +47,13 @@ namespace TickTerminalBench
             if (regretQueue.Count == 0) return;
             var job = regretQueue.Dequeue();
             regretWorkKey = job.key;
-            // Candle and cached funding-rate lookups for the entry-to-exit window run inside the
-            // lambda, so they also execute off the UI thread.
-            regretWork = Task.Run(() => RegretSnapshotJob.Build(simulator.GetTradeCandles(job.symbol), job.record, TerminalState.CachedFundingRates(job.symbol, job.record.entryTime, job.record.exitTime)));
+            // The snapshot file is read and scanned inside the lambda, off the UI thread; a read
+            // failure comes back as the error.
+            regretWork = Task.Run<(RegretMetricSnapshot metric, string error)>(() =>
+            {
+                try { return (CalculateRegretMetrics(job.record, job.snapshot), null); }
+                catch (Exception exception) { return (default(RegretMetricSnapshot), exception.GetType().Name + " " + exception.Message); }
+            });
         }
         /// <summary>
         /// Forgets the running task without waiting for it. Because regretWork becomes null,

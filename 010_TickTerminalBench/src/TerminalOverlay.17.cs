@@ -354,7 +354,7 @@ namespace TickTerminalBench
             if (smartTradeLimit && limitPrice == null)
                 ShowBingXHotkeyNotice("No tradable price for LIMIT entry.");
             else if ((TerminalExchangeSessions.ContractExecutionEnabled && !simulator.IsOfflineTraining) || (IsBingXAccountChart && trade.RealExecutionSelected))
-                RequestChartEntry(limitPrice);
+                RequestChartEntry(limitPrice, false);
             else if (smartTradeLimit) trade.PlaceLimit((float)limitPrice.Value, true);
             else trade.OpenMarket(true);
         }

@@ -199,7 +199,7 @@ namespace TickTerminalBench
             var symbolWidth = variableWidth * .31f;
             var statusWidth = variableWidth - exchangeWidth - accountWidth - symbolWidth;
             var x = rect.x + outerPadding;
-            var top = rect.y + 7, field = rect.y + 31;
+            float top = rect.y + 7, field = rect.y + 31;
             GUI.Label(new Rect(x + 2, top, 95, 18), "Date range", muted);
             // The date filter counts as active when either bound is enabled.
             var usingDateRange = historyFromEnabled || historyToEnabled;

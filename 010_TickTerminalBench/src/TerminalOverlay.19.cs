@@ -366,7 +366,7 @@ namespace TickTerminalBench
             }
             if (!activeContext || Time.unscaledTime < nextSweep) return;
             // IntervalMs is in milliseconds; 250 means a step every 0.25 seconds.
-            nextSweep = Time.unscaledTime + sweepSettings.IntervalMs / 1000f;
+            nextSweep = Time.unscaledTime + (float)(sweepSettings.IntervalMs / 1000.0);
             long started = System.Diagnostics.Stopwatch.GetTimestamp(), now = ExchangeClock.UtcNowMs;
             string symbol = simulator.CurrentSymbol;
             // The trade window starts BaselineSeconds plus 3 s plus 500 ms back. BaselineSeconds

@@ -79,7 +79,7 @@ namespace TickTerminalBench
         {
             // With contract execution on outside a training session, the BingX contract portfolio
             // is the only source, and the connection sums below are skipped.
-            if (TerminalExchangeSessions.ContractExecutionEnabled && !Lynx.Trading.TrainingSession.Enabled)
+            if (TerminalExchangeSessions.ContractExecutionEnabled && !TrainingSession.Enabled)
                 return BingxRoot != null ? BingxRoot.ContractPortfolioBalanceText(equity, compact) : "Unavailable";
             // configured counts eligible connections and available counts those that reported a
             // value, which lets the text flag a partial total.
@@ -107,7 +107,7 @@ namespace TickTerminalBench
         {
             // In contract execution with emulation on outside training, the tab is not bound to a
             // real account, so nothing is resolved.
-            if (TerminalExchangeSessions.ContractExecutionEnabled && trade?.EmulationEnabled == true && !Lynx.Trading.TrainingSession.Enabled) return;
+            if (TerminalExchangeSessions.ContractExecutionEnabled && trade?.EmulationEnabled == true && !TrainingSession.Enabled) return;
             var selected = simulator?.GetTabContext(simulator.SelectedSymbolIndex);
             // Only tabs whose instrument venue is BINGX are resolved, and the resolved account is
             // discarded here.
@@ -122,7 +122,7 @@ namespace TickTerminalBench
         {
             if (BalanceHidden) return "••••";
             if (trade == null) return "—";
-            if (TerminalExchangeSessions.ContractExecutionEnabled && trade.EmulationEnabled && !Lynx.Trading.TrainingSession.Enabled)
+            if (TerminalExchangeSessions.ContractExecutionEnabled && trade.EmulationEnabled && !TrainingSession.Enabled)
                 return BingxRoot != null ? BingxRoot.PaperPortfolioBalanceText(equity, compact) : "Unavailable";
             if (SelectedTradingModeEnabled) return RealPortfolioBalanceText(equity, compact);
             // Falls back to the emulator's own equity or balance when neither the paper portfolio

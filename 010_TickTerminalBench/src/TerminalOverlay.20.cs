@@ -339,10 +339,10 @@ namespace TickTerminalBench
                 // A limit entry without smart stop uses limitStopLossPercent; every other case
                 // uses defaultStopLossPercent. The smart-stop plan is null when smart stop is off.
                 var preview = await BingxRoot.PrepareTabEntryAsync(tab, isLong,
-                    trade.defaultOrderMarginUsd, trade.defaultLeverage,
-                    tabEntryLimit && !trade.smartStopLossEnabled ? trade.limitStopLossPercent
-                        : trade.defaultStopLossPercent,
-                    trade.defaultTakeProfitPercent, limitPrice, plan, BingXEntryPreset,
+                    (decimal)trade.defaultOrderMarginUsd, trade.defaultLeverage,
+                    (decimal)(tabEntryLimit && !trade.smartStopLossEnabled ? trade.limitStopLossPercent
+                        : trade.defaultStopLossPercent),
+                    (decimal)trade.defaultTakeProfitPercent, limitPrice, plan, BingXEntryPreset,
                     null, false);
                 // Equals compares the nullable trading bindings, so a tab that was rebound or
                 // unbound during the await fails this test.

@@ -63,14 +63,14 @@ namespace TickTerminalBench
             else if (ctrl && Input.GetKeyDown(KeyCode.C)) hotkey = "Ctrl+C";
             // A using statement accepts a null resource and then skips Dispose, so a trace scope
             // is opened only on frames where one of the listed keys went down.
-            using (hotkey == null ? null : new Lynx.Trading.Application.OrderCommandTrace(
+            using (hotkey == null ? null : new OrderCommandTrace(
                 "hotkey=" + hotkey, simulator?.CurrentSymbol))
             {
                 if (hotkey != null)
                 {
                     // The state note is written before any early return, so the trace also records
                     // hotkeys that the modal or text-edit checks below swallow.
-                    Lynx.Trading.Application.OrderCommandTrace.Note("hotkey_state",
+                    OrderCommandTrace.Note("hotkey_state",
                         "modal=" + UiModalBlocksInput + " hasPosition=" + (trade != null && trade.HasPosition) +
                         " hasChart=" + HasActiveChart());
                 }

@@ -541,9 +541,9 @@ private void DrawFastOrders(float width)
             // With no transport all timestamps are 0, and each latency line then falls back to
             // N/A.
             var timing = transport?.LatestTiming ?? (0L, 0L, 0L);
-            long exchangeMs = timing.exchangeTradeMs;
-            long receivedMs = timing.receivedMs;
-            long publishedMs = timing.publishedMs;
+            long exchangeMs = timing.exchange;
+            long receivedMs = timing.app;
+            long publishedMs = timing.local;
             // This flag is true only when the cache URL is an absolute loopback address. When it
             // is false, both latency lines report the remote clock as unknown.
             bool remoteCache = bybitFeed != null &&

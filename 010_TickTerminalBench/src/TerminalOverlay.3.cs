@@ -559,7 +559,7 @@ namespace TickTerminalBench
                     // A snapshot older than 20 seconds, or one not reported fresh, postpones
                     // closure. An unreadable account never counts as empty.
                     if (!BingxRoot.Accounts.TryRead(BingxRoot.BingXContext.Value,
-                            maximumAgeSeconds: 20, out TradingAccountSnapshot snapshot, out bool fresh) || !fresh)
+                            maxAgeSeconds: 20, out TradingAccountSnapshot snapshot, out bool fresh) || !fresh)
                     {
                         continue;
                     }

@@ -64,7 +64,7 @@ namespace TickTerminalBench
         /// count as two entries.
         /// </summary>
         private readonly HashSet<string> expandedCoinTrades = new(StringComparer.Ordinal);
-        private readonly List<(CoinTrades.Group group, int depth)> coinTradeRows = new();
+        private readonly List<(CoinTrades.Group Group, int TradeIndex)> coinTradeRows = new();
         private string connectionSearch = "";
         private string connectionActionNotice = "";
         private int connectionDetailTab = 2;
@@ -158,7 +158,7 @@ namespace TickTerminalBench
         /// <summary>
         /// A FIFO queue of trades, each tagged with its exchange and account names.
         /// </summary>
-        private readonly Queue<(string Exchange, string Account, TradeStateSimulator.TradeRecord Trade)> regretQueue = new();
+        private readonly Queue<(string key, string snapshot, TradeStateSimulator.TradeRecord record)> regretQueue = new();
         private readonly HashSet<string> regretPending = new(StringComparer.Ordinal);
         private string signalPresetNotice = "";
         private string signalSearch = "";

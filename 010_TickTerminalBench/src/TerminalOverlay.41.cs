@@ -170,7 +170,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour {
  /// <summary>
  /// These scopes bundle arguments and are passed by ref to the helpers below.
  /// </summary>
- struct ContractModeRowScope { public float x; public TerminalExecutionLane lane; public ChartTabContext tab; public InstrumentKey target; }
+ struct ContractModeRowScope { public float x; public TerminalExecutionLane lane; public ChartTabContext tab; public PositionKey target; }
  struct ConfigurationRequestScope { public ChartTabContext tab; public long revision; }
  struct ConfigurationResultScope { public ChartTabContext tab; public long revision; }
  struct ProtectionRequestScope { public ChartTabContext tab; public long tabId, revision; public TradingContext context; public InstrumentKey instrument; }

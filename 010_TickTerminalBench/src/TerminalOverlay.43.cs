@@ -200,8 +200,7 @@ namespace TickTerminalBench
                         ? trade.limitStopLossPercent
                         : trade.defaultStopLossPercent),
                     (decimal)trade.defaultTakeProfitPercent,
-                    limitPrice, smart, BingXEntryPreset,
-                    showWarnings: true);
+                    limitPrice, smart, BingXEntryPreset);
             // Preparation awaits, so the execution mode is checked again before anything is sent.
             if (!trade.RealExecutionSelected)
                 throw new InvalidOperationException("Execution mode changed during entry preparation.");

@@ -123,9 +123,9 @@ namespace TickTerminalBench
                 if(!Stale())contractOrderNotices[captured.Target]="Quantity: "+receipt.Status+(receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Unknown?" / awaiting native evidence":" / "+receipt.Error);
                 // The view is stale if the tab was switched or its trading context or revision
                 // changed. Notices are then skipped because they would describe a different view.
-                bool Stale()=>tabId!=tab.Id||tab.Trading!=context||tab.TradingRevision!=revision;
+                bool Stale()=>tabId!=tab.Id||!tab.Trading.Equals(context)||tab.TradingRevision!=revision;
             }
-            catch(Exception ex){if(tabId==tab.Id&&tab.Trading==context&&tab.TradingRevision==revision)contractOrderNotices[captured.Target]="Quantity: "+ex.Message;}
+            catch(Exception ex){if(tabId==tab.Id&&tab.Trading.Equals(context)&&tab.TradingRevision==revision)contractOrderNotices[captured.Target]="Quantity: "+ex.Message;}
             finally{contractOrderEdits.Remove(captured.Target);}
         }
         /// <summary>

@@ -380,7 +380,7 @@ private decimal? profitDaysSmartStopPrice;
         /// Task of a named tuple, so the result carries either a snapshot or an error string in one
         /// value. regretWorkKey sits beside it as a string key for that work.
         /// </summary>
-        private Task<(RegretMetricSnapshot Snapshot, string Error)> regretWork;
+        private Task<(RegretMetricSnapshot metric, string error)> regretWork;
         private string regretWorkKey;
 private string sizingFractionText, sizingCapText, sizingMarginText, sizingLeverageText, sizingCostsText;
 private TickTerminalBench.BingX.BingXSizingPreview bingxSizingPreview;

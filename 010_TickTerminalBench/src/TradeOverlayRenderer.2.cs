@@ -195,7 +195,7 @@ namespace TickTerminalBench
                 {
                     // The drag never grabs orders that the lane refuses to let the trader edit by
                     // hand.
-                    if (lane.ManualLimitEditBlockReason(order) != null)
+                    if (lane.ManualLimitEditBlockReason(order, false) != null)
                         continue;
                     decimal? captured =
                         TerminalExchangeSessions.ContractPlainLimitPrice(order);
@@ -390,7 +390,7 @@ namespace TickTerminalBench
                 // two gestures never share that value.
                 var prepared = lane.PrepareMove(
                     captured.Target.Context, captured.Target.Instrument,
-                    Guid.NewGuid().ToString("N"), captured, price, nowMs: 3000);
+                    Guid.NewGuid().ToString("N"), captured, price, lifetimeMilliseconds: 3000);
                 // A refused preparation is reported with its error and nothing is submitted.
                 if (!prepared.Prepared)
                 {
@@ -1091,7 +1091,7 @@ namespace TickTerminalBench
                 + " price=" + clickedPrice.ToString("R", System.Globalization.CultureInfo.InvariantCulture)
                 + " real=" + trade.RealTradingEnabled);
             // A double-click always places a long-side limit at the clicked price.
-            try { trade.PlaceLimit(clickedPrice, longSide: true, recordLatencyInput: false, realImmediate: false, latency); }
+            try { trade.PlaceLimit(clickedPrice, true, latency: latency); }
             finally { latency?.InputReturned(); }
             chart.ReturnToLiveEdge();
             // Reset to 0 so that a third click starts a new pair.
@@ -1196,8 +1196,8 @@ namespace TickTerminalBench
             // double-click.
             lastClickTime = float.NegativeInfinity;
             overlay.RequestChartEntry(
-                price: (decimal)chart.ScreenToPrice(Input.mousePosition),
-                smartEntry: false);
+                (decimal)chart.ScreenToPrice(Input.mousePosition),
+                false);
             chart.ReturnToLiveEdge();
         }
         /// <summary>
@@ -1235,8 +1235,8 @@ namespace TickTerminalBench
                     {
                         // "smart-entry" and "smart-chase" set smartEntry; "chase" and
                         // "smart-chase" set chase.
-                        overlay.RequestChartEntry(
-                            smartEntry: action == "smart-entry"
+                        overlay.RequestChartEntry(null,
+                            action == "smart-entry"
                                 || action == "smart-chase",
                             chase: action == "chase" || action == "smart-chase");
                         return;
@@ -1288,7 +1288,7 @@ namespace TickTerminalBench
                             instrument.Venue.Environment.ToString())
                         : null;
                 overlay.RequestChartEntry((decimal)chart.ScreenToPrice(
-                    Input.mousePosition), chase: false, smartEntry: false,
+                    Input.mousePosition), false, chase: false,
                     latency: latency);
                 // When the entry request is no longer pending, the input step is marked as
                 // returned here; a pending request is not marked by this method.

@@ -757,6 +757,26 @@ namespace TickTerminalBench
             }
         }
 
+        /// <summary>
+        /// Moves a resting paper limit to a new price: the order is rebuilt with the same settings,
+        /// so its maker progress starts again at the new level. Chase orders move themselves.
+        /// </summary>
+        public void MoveLimit(int orderId, float price)
+        {
+            if (BlockUnsupportedChartCommand()) return;
+            if (price <= 0f || float.IsNaN(price) || float.IsInfinity(price) || paperChases.ContainsKey(orderId)) return;
+            for (int index = 0; index < pendingLimits.Count; index++)
+            {
+                PaperOrder order = pendingLimits[index];
+                if (order.Id != orderId) continue;
+                pendingLimits[index] = CreatePaperOrder(order.Id, order.Symbol, order.IsLong, price, order.MarginUsd, order.Leverage,
+                    order.ChartLifetimeId, order.UseSmartStopLoss, order.StopLossPercent);
+                LogOperation("LIMIT_MOVE id=" + order.Id + " symbol=" + order.Symbol + " price=" + FormatFloat(price));
+                SaveOpenTradeState();
+                return;
+            }
+        }
+
         private bool HasChartForSymbol(string symbol)
         {
             // True only when some open tab's instrument maps to exactly this paper key; a null

@@ -881,6 +881,73 @@ namespace TickTerminalBench
         }
 
         /// <summary>
+        /// One row in TradeHeader's column order, read back by TryParseTradeRecord. Dates are
+        /// round-trip ISO, text is tab-escaped and is_real is REAL or EMU.
+        /// </summary>
+        public static string FormatTradeRecord(TradeStateSimulator.TradeRecord record)
+        {
+            return string.Join("\t", new[]
+            {
+                record.Id.ToString(CultureInfo.InvariantCulture),
+                EscapeTsv(record.Symbol),
+                record.IsLong ? "LONG" : "SHORT",
+                record.OpenedAt.ToString("O", CultureInfo.InvariantCulture),
+                record.ClosedAt.ToString("O", CultureInfo.InvariantCulture),
+                FormatFloat(record.EntryPrice),
+                FormatFloat(record.ExitPrice),
+                FormatFloat(record.MarginUsd),
+                FormatFloat(record.NotionalUsd),
+                record.Leverage.ToString(CultureInfo.InvariantCulture),
+                FormatFloat(record.PnlUsd),
+                FormatFloat(record.PnlPercent),
+                FormatFloat(record.FeeUsd),
+                EscapeTsv(record.Reason),
+                FormatFloat(record.EntryVisualIndex),
+                FormatFloat(record.ExitVisualIndex),
+                FormatFloat(record.EntryDumpRebound),
+                FormatFloat(record.EntryScamRisk),
+                FormatFloat(record.EntryDumpQualityV2),
+                FormatFloat(record.ExitDumpRebound),
+                FormatFloat(record.ExitScamRisk),
+                FormatFloat(record.ExitDumpQualityV2),
+                FormatFloat(record.EntryTiltRisk),
+                FormatFloat(record.ExitTiltRisk),
+                record.IsReal ? "REAL" : "EMU",
+                EscapeTsv(record.EntryOrderKind),
+                EscapeTsv(record.ExitOrderKind),
+                EscapeTsv(record.ContractScope),
+                EscapeTsv(record.ContractCycle),
+                EscapeTsv(record.ContractExchange)
+            });
+        }
+
+        /// <summary>
+        /// Id and symbol: the same id on another symbol is another trade.
+        /// </summary>
+        private static string BuildTradeIdentityKey(TradeStateSimulator.TradeRecord record)
+        {
+            return record.Id.ToString(CultureInfo.InvariantCulture) + "\t" + EscapeTsv((record.Symbol ?? string.Empty).Trim().ToUpperInvariant());
+        }
+
+        /// <summary>
+        /// What the trade was, whatever id it was given: symbol, side, both times and prices, and
+        /// the real/emulated flag. Legacy imports and archives match on it.
+        /// </summary>
+        private static string BuildTradeKey(TradeStateSimulator.TradeRecord record)
+        {
+            return string.Join("\t", new[]
+            {
+                EscapeTsv((record.Symbol ?? string.Empty).Trim().ToUpperInvariant()),
+                record.IsLong ? "LONG" : "SHORT",
+                record.OpenedAt.ToString("O", CultureInfo.InvariantCulture),
+                record.ClosedAt.ToString("O", CultureInfo.InvariantCulture),
+                FormatFloat(record.EntryPrice),
+                FormatFloat(record.ExitPrice),
+                record.IsReal ? "REAL" : "EMU"
+            });
+        }
+
+        /// <summary>
         /// Trims the key and replaces each character that is invalid in file names on the current
         /// platform with an underscore, so "a/b" maps to a_b.txt. Different keys can map to the
         /// same file this way.
