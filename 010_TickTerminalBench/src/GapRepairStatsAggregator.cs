@@ -4,6 +4,7 @@
  * copies the counters into an immutable struct whose rates divide by the request count.
  */
 using System;
+using System.Globalization;
 
 namespace TickTerminalBench
 {
@@ -29,6 +30,24 @@ namespace TickTerminalBench
         public float EmptyRate { get { return Rate(EmptyResponses); } }
         public float DuplicateOnlyRate { get { return Rate(DuplicateOnlyResponses); } }
         public float UsefulRate { get { return Rate(UsefulResponses); } }
+
+        /// <summary>
+        /// The counts and rates in the gap-repair summary's column order (after utc, realtime and
+        /// frame), tab-separated, rates with four decimals.
+        /// </summary>
+        public string ToTelemetryLine()
+        {
+            return string.Join("\t", new[]
+            {
+                TotalRequests.ToString(CultureInfo.InvariantCulture), Timeouts.ToString(CultureInfo.InvariantCulture),
+                EmptyResponses.ToString(CultureInfo.InvariantCulture), DuplicateOnlyResponses.ToString(CultureInfo.InvariantCulture),
+                UsefulResponses.ToString(CultureInfo.InvariantCulture),
+                TimeoutRate.ToString("0.0000", CultureInfo.InvariantCulture), EmptyRate.ToString("0.0000", CultureInfo.InvariantCulture),
+                DuplicateOnlyRate.ToString("0.0000", CultureInfo.InvariantCulture), UsefulRate.ToString("0.0000", CultureInfo.InvariantCulture),
+                ReturnedTradesTotal.ToString(CultureInfo.InvariantCulture), AppliedTradesTotal.ToString(CultureInfo.InvariantCulture),
+                RenderHealedTotal.ToString(CultureInfo.InvariantCulture)
+            });
+        }
         /// <summary>
         /// Returns 0 when nothing was counted instead of dividing by zero; 3 timeouts of 12
         /// requests gives 0.25.

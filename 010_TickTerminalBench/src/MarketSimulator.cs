@@ -1716,6 +1716,50 @@ namespace TickTerminalBench
         }
 
         /// <summary>
+        /// The counterpart of LoadTradeReplaySnapshot: copies the trade and everything the
+        /// instrument's chart holds now (ticks, quotes, liquidations, detect lines and the book)
+        /// under the trade's own replay symbol. Without an instrument the record's symbol is
+        /// resolved. Null when no chart cache exists for the instrument.
+        /// </summary>
+        public ChartReplaySnapshot CaptureTradeReplaySnapshot(TradeStateSimulator.TradeRecord record, InstrumentKey instrument = default)
+        {
+            if (!instrument.IsValid) instrument = ResolvePaperSymbol(record.Symbol);
+            if (!instrument.IsValid || !symbolCaches.TryGetValue(instrument, out var cache))
+                return null;
+            // The active chart keeps its stores and scalars on the simulator until they are saved.
+            if (cache == activeCache) SaveActiveCache();
+            var snapshot = new ChartReplaySnapshot
+            {
+                TradeId = record.Id, Symbol = record.Symbol, ReplaySymbol = TradeReplaySymbol(cache.Symbol, record.Id),
+                IsLong = record.IsLong, EntryPrice = record.EntryPrice, ExitPrice = record.ExitPrice,
+                MarginUsd = record.MarginUsd, NotionalUsd = record.NotionalUsd, Leverage = record.Leverage,
+                PnlUsd = record.PnlUsd, PnlPercent = record.PnlPercent, FeeUsd = record.FeeUsd, Reason = record.Reason,
+                OpenedAtIso = record.OpenedAt.ToString("O", CultureInfo.InvariantCulture),
+                ClosedAtIso = record.ClosedAt.ToString("O", CultureInfo.InvariantCulture),
+                EntryDumpRebound = record.EntryDumpRebound, EntryScamRisk = record.EntryScamRisk, EntryDumpQualityV2 = record.EntryDumpQualityV2,
+                ExitDumpRebound = record.ExitDumpRebound, ExitScamRisk = record.ExitScamRisk, ExitDumpQualityV2 = record.ExitDumpQualityV2,
+                EntryTiltRisk = record.EntryTiltRisk, ExitTiltRisk = record.ExitTiltRisk, IsReal = record.IsReal,
+                EntryOrderKind = record.EntryOrderKind, ExitOrderKind = record.ExitOrderKind,
+                EntryVisualIndex = record.EntryVisualIndex, ExitVisualIndex = record.ExitVisualIndex,
+                ExternalVisualCursor = cache.ExternalVisualCursor, LastPrice = cache.LastPrice,
+                SessionHigh = cache.SessionHigh, SessionLow = cache.SessionLow
+            };
+            foreach (MarketTick tick in cache.Ticks)
+                snapshot.Ticks.Add(new TickSnapshot { Time = tick.Time, Price = tick.Price, Size = tick.Size, IsBuy = tick.IsBuy, VisualIndex = tick.VisualIndex, IsAggregated = tick.IsAggregated, TradeId = tick.TradeId, TimeMs = tick.TimeMs });
+            foreach (QuoteTick quote in cache.QuoteTicks)
+                snapshot.QuoteTicks.Add(new QuoteTickSnapshot { Time = quote.Time, Price = quote.Price, VisualIndex = quote.VisualIndex });
+            foreach (LiquidationMark mark in cache.Liquidations)
+                snapshot.Liquidations.Add(new LiquidationSnapshot { Time = mark.Time, Price = mark.Price, DisplayPrice = mark.DisplayPrice, Size = mark.Size, IsLongLiquidated = mark.IsLongLiquidated, VisualIndex = mark.VisualIndex });
+            foreach (DetectLineMark line in cache.DetectLines)
+                snapshot.DetectLines.Add(new DetectLineSnapshot { Id = line.Id, Time = line.Time, DetectName = line.DetectName, StartVisualIndex = line.StartVisualIndex, EndVisualIndex = line.EndVisualIndex, StartPrice = line.StartPrice, EndPrice = line.EndPrice, StartTimeMs = line.StartTimeMs, EndTimeMs = line.EndTimeMs, MeasureDropHeight = line.MeasureDropHeight });
+            snapshot.VisualStart = snapshot.Ticks.Count > 0 ? snapshot.Ticks[0].VisualIndex : record.EntryVisualIndex;
+            snapshot.VisualEnd = snapshot.Ticks.Count > 0 ? snapshot.Ticks[snapshot.Ticks.Count - 1].VisualIndex : record.ExitVisualIndex;
+            CopyBookLevels(cache.Bids, snapshot.Bids);
+            CopyBookLevels(cache.Asks, snapshot.Asks);
+            return snapshot;
+        }
+
+        /// <summary>
         /// Builds a distinct replay symbol by appending " REPLAY #" and the id; for example, XYZ
         /// and 7 give "XYZ REPLAY #7". For a scoped paper key, the suffix goes onto the inner
         /// symbol and the key is re-encoded with the same venue and market type.
@@ -3026,6 +3070,63 @@ namespace TickTerminalBench
             cache.QuoteVisuals.Add(quote);
             cache.HasExternalData = true;
             SyncActiveCacheScalars(cache);
+        }
+
+        /// <summary>
+        /// Puts one external trade into a cache. The chart filter watcher first checks it against
+        /// the cache's session and exchange-time mapping: a rejected trade only counts (stale
+        /// session or invalid), a corrected one moves to its projected position. A trade already
+        /// seen under its dedup key is dropped. Otherwise it joins the trade events, ticks, render
+        /// store and two-second aggregates, widens the session range and sets LastPrice; only a
+        /// live trade at least as new as the last tradable one becomes the tradable price.
+        /// </summary>
+        private bool AddExternalTickToCache(SymbolMarketCache cache, float price, float size, bool isBuy, float visualIndex, float time, bool isAggregated, long timeMs, string tradeId, int chartSessionId, string applySource)
+        {
+            if (cache == null || !cache.UseExternalFeed)
+                return false;
+            ChartFilterWatcherDecision decision = ChartFilterWatcherAdapter.Decide(cache.Symbol, price, size, timeMs, visualIndex,
+                chartSessionId, cache.ChartSessionId, cache.HasVisualTimebase,
+                new MarketVisualTimebase(cache.VisualAnchorMs, cache.VisualAnchorCursor), externalVisualTicksPerSecond, applySource);
+            cache.LastFilterWatcherReason = decision.Reason;
+            if (!decision.ShouldApply)
+            {
+                if (decision.Action == ChartFilterWatcherAction.RejectStaleSession) cache.StaleSessionRejectCount++;
+                else cache.InvalidTickRejectCount++;
+                cache.FilterWatcherRejectCount++;
+                return false;
+            }
+            if (decision.IsCorrection)
+            {
+                cache.FilterWatcherCorrectionCount++;
+                visualIndex = decision.CorrectedVisualIndex;
+            }
+            if (!RememberChartTradeKey(cache, BuildChartTradeKey(tradeId, timeMs, visualIndex, price, size, isBuy)))
+                return false;
+
+            float shownTime = time >= 0f ? time : Time.time;
+            cache.TradeEvents.TryAdd(new MarketTradeEvent(cache.Symbol, timeMs, price, size, isBuy, tradeId, applySource));
+            var tick = new MarketTick(shownTime, price, size, isBuy, visualIndex, isAggregated, tradeId, timeMs);
+            cache.Ticks.Add(tick);
+            if (!cache.RenderTrades.Add(tick)) cache.RenderRejectCount++;
+            UpdateTwoSecondAggregate(cache, visualIndex, shownTime, price, size, isBuy, timeMs, tradeId);
+            cache.TotalTicksGenerated++;
+            cache.SessionHigh = cache.SessionHigh <= 0f ? price : Mathf.Max(cache.SessionHigh, price);
+            cache.SessionLow = cache.SessionLow <= 0f ? price : Mathf.Min(cache.SessionLow, price);
+            cache.LastPrice = price;
+            if (CanonicalTradeSourceClassifier.FromApplySource(applySource) == CanonicalTradeSource.Live && timeMs >= cache.LastTradablePriceTimeMs)
+            {
+                cache.LastTradablePrice = price;
+                cache.LastTradablePriceTimeMs = timeMs;
+                cache.LastTradablePriceRealtime = Time.realtimeSinceStartup;
+            }
+            cache.ExternalVisualCursor = Mathf.Max(cache.ExternalVisualCursor, visualIndex);
+            cache.HasExternalData = true;
+            cache.LastApplySource = applySource ?? string.Empty;
+            cache.LastApplySessionId = chartSessionId;
+            cache.LastApplyTimeMs = timeMs;
+            cache.LastApplyVisualIndex = visualIndex;
+            SyncActiveCacheScalars(cache);
+            return true;
         }
 
         /// <summary>

@@ -177,7 +177,7 @@ namespace TickTerminalBench
             // Sequence number of the oldest tick still held: the total generated minus the count
             // in the render buffer.
             long oldestTickSequence = simulator.TotalTicksGenerated - tickCount;
-            MarketRenderTickSnapshot ticks = simulator.BuildActiveTickRenderSnapshot(first, last, oldestTickSequence);
+            MarketTickRenderSnapshot ticks = simulator.BuildActiveTickRenderSnapshot(first, last, oldestTickSequence);
             MarketVolumeBucketBuilder.FillFromTicks(ticks, simulator.UseExternalFeed, visualStart, visualEnd,
                 firstBucket, bucketVisual, buys, sells, buckets);
         }
