@@ -144,7 +144,7 @@ static class Program
     {
         if (target == null || value == null) return;
         FieldInfo f = target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        if (f == null) throw new MissingFieldException(target.GetType().Name, field);
+        if (f == null) { Console.Error.WriteLine("Scene field missing: " + target.GetType().Name + "." + field); return; }
         f.SetValue(target, value);
     }
 }
