@@ -373,6 +373,19 @@ namespace TickTerminalBench
                 if (entry.NeedsAttention && (symbol == null || entry.Symbol == symbol)) return true;
             return false;
         }
+        /// <summary>
+        /// Names the bound account's saved chase journal for read-only review; the context must
+        /// be this client's own live account.
+        /// </summary>
+        internal LegacyStrategyReviewSource CaptureLegacyStrategyReview(Lynx.Trading.TradingContext captured)
+        {
+            if (!OwnsExecutionContext(captured, connectionGeneration))
+                throw new InvalidOperationException("Bind the original real account before reviewing its saved strategies.");
+            LoadChaseJournal();
+            if (chaseAccount == null || chaseJournalPath == null)
+                throw new InvalidOperationException("No saved strategy journal exists for this account.");
+            return new LegacyStrategyReviewSource(captured, chaseJournalPath, chaseAccount, LegacyStrategyFileKind.Bybit);
+        }
         void LoadChaseJournal()
         {
             // Follows the same per-account reload rule as the cancel journal, with its own Sign

@@ -184,7 +184,8 @@ namespace TickTerminalBench
                     e.SawPosition = true;
                     // After applying the REST values, the position is read back from order state
                     // so protection works from the merged record.
-                    orderState?.ApplyPositionUpdate(e.Symbol, row.side, size, ChaseFloat(row.avgPrice), 0f, 0f, ChaseFloat(row.takeProfit), ChaseFloat(row.stopLoss));
+                    orderState?.ApplyPositionUpdate(e.Symbol, row.side, size, ChaseFloat(row.avgPrice), 0f, 0f, ChaseFloat(row.takeProfit), ChaseFloat(row.stopLoss),
+                        0, 0f, false, 0f, false, 0f, false);
                     RealOrderStateManager.RealPositionState position = ChasePosition(e.Symbol);
                     // Protecting prevents a second protection attempt from starting while one is
                     // still awaiting the exchange.

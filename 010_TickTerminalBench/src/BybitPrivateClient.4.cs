@@ -12,6 +12,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -155,6 +156,88 @@ namespace TickTerminalBench
         }
 
         /// <summary>
+        /// Queues an unforced recovery query, due at once, for the order with this link id after
+        /// a send whose outcome was not read; an entry already tracking that order on this
+        /// connection is kept instead.
+        /// </summary>
+        void TrackOrderRecovery(string orderLinkId)
+        {
+            RealOrderStateManager.RealOrderState order = string.IsNullOrEmpty(orderLinkId) ? null : RecoveryOrder(orderLinkId);
+            if (order == null) return;
+            foreach (OrderRecovery item in orderRecoveries)
+                if (item.Generation == connectionGeneration && RecoveryOrder(item.Id, item.ExchangeId) == order) return;
+            orderRecoveries.Add(new OrderRecovery { Id = orderLinkId, Generation = connectionGeneration, Next = ExchangeClock.MonotonicMs });
+        }
+
+        /// <summary>
+        /// True while closed-trade accounting of any position is pending or being recovered.
+        /// </summary>
+        bool HasPendingAccounting => orderState != null &&
+            orderState.Positions.Any(position => position.AccountingPending || position.AccountingRecovering);
+
+        /// <summary>
+        /// Starts at most one execution recovery every 2 seconds: a confirmed-flat position whose
+        /// accounting is pending and whose closed price cannot yet be computed has its cycle's
+        /// sums rebuilt from the account's execution list. The cursor rotates so every such
+        /// position is reached in turn.
+        /// </summary>
+        void MaintainExecutionRecovery()
+        {
+            if (executionRecoveryBusy || orderState == null || ExchangeClock.MonotonicMs < nextExecutionRecovery) return;
+            var pending = orderState.Positions.Where(position => position.AccountingPending && position.ConfirmedFlat &&
+                position.CycleStartMs > 0L && !position.TryGetClosedExecutionPrice(out _)).ToList();
+            if (pending.Count == 0) return;
+            executionRecoveryCursor = (executionRecoveryCursor + 1) % pending.Count;
+            _ = RecoverExecutionsAsync(pending[executionRecoveryCursor], connectionGeneration);
+        }
+
+        async Task RecoverExecutionsAsync(RealOrderStateManager.RealPositionState position, int generation)
+        {
+            executionRecoveryBusy = true;
+            position.AccountingRecovering = true;
+            long from = position.CycleStartMs, through = position.PositionTimeMs;
+            try
+            {
+                using var timeout = new CancellationTokenSource(ExecutionRecoveryTimeout);
+                string body = await SendSignedAsync(HttpMethod.Get, "/v5/execution/list", "category=linear&symbol=" +
+                    Uri.EscapeDataString(position.Symbol) + "&startTime=" + from + "&endTime=" + through + "&limit=100", "", timeout.Token);
+                if (this == null || generation != connectionGeneration) return;
+                PrivateEventReply reply = PrivateEventReply.Parse(body);
+                bool rebuilt = IsBybitOk(body) && reply?.result?.list != null &&
+                    orderState.ApplyRecoveredExecutions(position, reply.result.list, from, through);
+                if (rebuilt) orderState.TouchAccountState();
+                ChartTelemetry.Log("execution_recovery", position.Symbol, "rebuilt=" + rebuilt);
+            }
+            catch (Exception exception)
+            { ChartTelemetry.Log("execution_recovery", position.Symbol, "stage=failed error=" + exception.GetType().Name); }
+            finally
+            {
+                position.AccountingRecovering = false;
+                executionRecoveryBusy = false;
+                nextExecutionRecovery = ExchangeClock.MonotonicMs + 2000;
+            }
+        }
+
+        /// <summary>
+        /// Reads a mutation reply: retCode 0 confirms unless it names another order link id than
+        /// the expected one; 10000 and 10016 (server error, system busy) and an unreadable reply
+        /// leave the outcome unknown; any other code is a definite refusal.
+        /// </summary>
+        static Lynx.Trading.TradingCommandOutcome ParseEntryAcknowledgement(string reply, string expectedLinkId)
+        {
+            AcknowledgementReply parsed;
+            try { parsed = string.IsNullOrEmpty(reply) || !reply.Contains("\"retCode\"") ? null : JsonUtility.FromJson<AcknowledgementReply>(reply); }
+            catch (Exception) { parsed = null; }
+            if (parsed == null || parsed.retCode == 10000 || parsed.retCode == 10016) return Lynx.Trading.TradingCommandOutcome.Unknown;
+            if (parsed.retCode != 0) return Lynx.Trading.TradingCommandOutcome.Rejected;
+            string linkId = parsed.result?.orderLinkId;
+            return string.IsNullOrEmpty(expectedLinkId) || string.IsNullOrEmpty(linkId) || linkId == expectedLinkId
+                ? Lynx.Trading.TradingCommandOutcome.Confirmed : Lynx.Trading.TradingCommandOutcome.Unknown;
+        }
+        [Serializable] sealed class AcknowledgementReply { public int retCode; public AcknowledgementResult result; }
+        [Serializable] sealed class AcknowledgementResult { public string orderId, orderLinkId; }
+
+        /// <summary>
         /// Only one position query runs at a time; a second call while one is in flight returns at
         /// once and does not queue.
         /// </summary>
@@ -185,7 +268,7 @@ namespace TickTerminalBench
                 // Applies nothing if the position was replaced, created or updated meanwhile,
                 // because the stream already holds newer data than this reply.
                 if (!ReferenceEquals(current, previous) || (current == null ? 0 : current.EventRevision) != revision) return;
-                PrivateEventReply reply = JsonUtility.FromJson<PrivateEventReply>(body);
+                PrivateEventReply reply = PrivateEventReply.Parse(body);
                 if (!IsBybitOk(body) || reply?.result?.list == null) return;
                 foreach (PrivateTradeEvent item in reply.result.list)
                 {

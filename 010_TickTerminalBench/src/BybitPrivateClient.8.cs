@@ -138,5 +138,45 @@ namespace TickTerminalBench
                 }
             }
         }
+
+        /// <summary>
+        /// Signs and sends one private request. The exchange clock is brought within its bound
+        /// first; the signature covers timestamp, key, receive window and payload, which GET
+        /// carries as its query and other methods as a JSON body. A cancelled intent or an
+        /// unusable clock before dispatch is reported as not sent. The reply text is returned
+        /// whatever its HTTP status, so the caller reads Bybit's own retCode.
+        /// </summary>
+        private async Task<string> SendSignedCoreAsync(HttpMethod method, string path, string payload,
+            string orderLinkId, CancellationToken deadline, int requestId, CancellationToken intent)
+        {
+            using (CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(deadline, intent))
+            {
+                await EnsureServerTimeAsync(linked.Token);
+                if (intent.IsCancellationRequested) throw new TradingNotSentException("Request was cancelled before dispatch.");
+                long timestamp;
+                try { timestamp = SignedTimestampMs(); }
+                catch (InvalidOperationException clock) { throw new TradingNotSentException(clock.Message); }
+                string body = payload ?? string.Empty;
+                string stamp = timestamp.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                using (var request = new HttpRequestMessage(method,
+                    BaseUrl() + path + (method == HttpMethod.Get && body.Length > 0 ? "?" + body : "")))
+                {
+                    request.Headers.Add("X-BAPI-API-KEY", ApiKey);
+                    request.Headers.Add("X-BAPI-TIMESTAMP", stamp);
+                    request.Headers.Add("X-BAPI-RECV-WINDOW", RecvWindow);
+                    request.Headers.Add("X-BAPI-SIGN", Sign(stamp + ApiKey + RecvWindow + body, ApiSecret));
+                    if (method != HttpMethod.Get)
+                        request.Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
+                    HttpClient http = TransportOverride ?? (method == HttpMethod.Get ? Http : OrderHttp);
+                    using (HttpResponseMessage response = await http.SendAsync(request, linked.Token))
+                    {
+                        string reply = await response.Content.ReadAsStringAsync();
+                        ChartTelemetry.Log("private_request", "",
+                            $"id={requestId} path={path} link={orderLinkId} stage=reply status={(int)response.StatusCode}");
+                        return reply;
+                    }
+                }
+            }
+        }
     }
 }

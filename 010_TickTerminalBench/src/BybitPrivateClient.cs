@@ -376,7 +376,7 @@ namespace TickTerminalBench
                 }
                 Assert();
                 // The reader receives Assert too, so it can abort between its own requests.
-                var reader = new BybitAccountReader(async (path, query) => await SendSignedGetWithHeadersAsync(path, query).ConfigureAwait(false),
+                var reader = new BybitAccountReader((path, query) => SendSignedAsync(HttpMethod.Get, path, query),
                     () => ExchangeClock.UtcNowMs, Assert);
 
                 string directory = orderState.AccountJournalDirectory;

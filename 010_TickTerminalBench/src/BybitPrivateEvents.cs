@@ -2,7 +2,7 @@
  * Bybit v5 private rows and their hand-off to the main thread. PrivateTradeEvent is one row of the
  * order, execution or position topic (or of the matching REST lists), with Bybit's string numbers
  * kept as strings and read through Number, TryNumber and Time. PrivateEventEnvelope is the topic
- * message around them. PrivateEventInbox carries whole messages and socket errors from the receive
+ * message around them, PrivateEventReply a signed REST list of them. PrivateEventInbox carries whole messages and socket errors from the receive
  * thread to Update; a Reset starts a new generation, and anything published under an older one is
  * dropped.
  */
@@ -86,6 +86,37 @@ namespace TickTerminalBench
                 execType, execId, orderType, Time(execTime), seq, observationSource);
             return true;
         }
+    }
+
+    /// <summary>A signed REST reply whose result lists private rows (positions, executions).</summary>
+    [Serializable]
+    public sealed class PrivateEventReply
+    {
+        public int retCode;
+        public string retMsg;
+        public PrivateEventPage result;
+
+        /// <summary>
+        /// REST lists name their category once on the page rather than on each row, so the page's
+        /// category is copied onto rows that lack one; Linear then reads alike for stream and REST
+        /// rows.
+        /// </summary>
+        public static PrivateEventReply Parse(string body)
+        {
+            PrivateEventReply reply = UnityEngine.JsonUtility.FromJson<PrivateEventReply>(body);
+            if (reply?.result?.list != null)
+                foreach (PrivateTradeEvent row in reply.result.list)
+                    if (row != null && string.IsNullOrEmpty(row.category)) row.category = reply.result.category;
+            return reply;
+        }
+    }
+
+    [Serializable]
+    public sealed class PrivateEventPage
+    {
+        public string category;
+        public string nextPageCursor;
+        public PrivateTradeEvent[] list;
     }
 
     public sealed class PrivateEventInbox

@@ -156,6 +156,19 @@ namespace TickTerminalBench
             // Uploaded in one pass; a frame with no content still replaces the previous mesh.
             mesh.Clear(); mesh.SetVertices(vertices); mesh.SetTriangles(indices, 0); mesh.SetColors(colors); mesh.RecalculateBounds();
         }
+        /// <summary>
+        /// The plain book view: a faint sell zone above the last price, a buy zone below it and a
+        /// thin marker at the price, laid out by BuildStaticZoneLayout.
+        /// </summary>
+        void AddStaticPriceZones(float left, float right)
+        {
+            if (simulator.LastPrice <= 0f) return;
+            var layout = BuildStaticZoneLayout(chart.PriceRect, left, right, chart.PriceToY(simulator.LastPrice));
+            MeshUtil.AddQuad(vertices, indices, colors, layout.SellRect, TerminalTheme.Rgb(190, 82, 88, .12f));
+            MeshUtil.AddQuad(vertices, indices, colors, layout.BuyRect, TerminalTheme.Rgb(72, 176, 124, .12f));
+            MeshUtil.AddQuad(vertices, indices, colors, layout.PriceLineRect, TerminalTheme.Rgb(210, 218, 220, .6f));
+        }
+
         public static StaticDepthZoneLayout BuildStaticZoneLayout(Rect priceRect, float left, float right, float priceY)
         {
             // Price y is clamped into the area so no zone extends outside it; sell covers price to

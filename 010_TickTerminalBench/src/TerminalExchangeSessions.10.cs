@@ -440,6 +440,27 @@ namespace TickTerminalBench
             new TradingContext(bingx.Connection, TradingMode.Real);
 
         /// <summary>
+        /// Attaches a BingX session: refused while another is attached, while the venue is not
+        /// available, or when the registry already holds its account. The session gets a lease,
+        /// its execution adapter is registered on that lease, and the caller keeps ownership of a
+        /// refused session.
+        /// </summary>
+        public bool TryAttachBingX(BingXSession session, out string reason)
+        {
+            reason = null;
+            if (session == null) { reason = "No BingX session to attach."; return false; }
+            if (bingx != null) { reason = "Disconnect the current BingX account first."; return false; }
+            if (!ExchangeDevelopment.CanUse("BINGX")) { reason = ExchangeDevelopment.Refusal("BINGX"); return false; }
+            if (!Registry.TryRegister(session.Connection, out var lease))
+            { reason = "This BingX account is already connected."; return false; }
+            bingx = session;
+            bingxLease = lease;
+            bingxRestoreNotice = null;
+            Commands.Register(lease, new BingXExecutionAdapter(session));
+            return true;
+        }
+
+        /// <summary>
         /// Detaching with no session counts as success. Otherwise detaching is refused while a
         /// refresh runs, the session is busy or it still has exposure. The lease leaves the
         /// Registry and the account entry is removed before the session is disposed, and the fields

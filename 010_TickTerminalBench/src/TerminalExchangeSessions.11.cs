@@ -49,9 +49,9 @@ namespace TickTerminalBench
                     0m,
                     0m,
                     0m,
-                    ClientOrderId: id,
-                    ExpectedAccountRevision: view.Snapshot.Revision,
-                    Mode: plan.Scope.Mode);
+                    exchangeObjectId: id,
+                    expectedAccountRevision: view.Snapshot.Revision,
+                    expectedPositionMode: plan.Scope.Mode);
                 dispatching = true;
                 // The command goes through Commands.Capture before ExecuteTabCommandAsync runs it.
                 var result = await bingx.ExecuteTabCommandAsync(bingx.Commands.Capture(command));

@@ -3,8 +3,8 @@
  * re-reading the tab's live account view before each step and stopping at the first mismatch or
  * unsuccessful command. Both overloads set the shared batchInFlight flag, install a
  * BatchBeforeSend hook on the session for the run, and clear the hook in finally. Each step
- * appends to batchJournal under an increasing batchJournalSequence. Every exit goes through
- * Review, which sets LastBingXCommandResult, writes a final entry and saves the journal; completed
+ * appends a record to the session's batch journal. Every exit goes through
+ * Review, which sets LastBingXCommandResult and writes a final record; completed
  * steps are never undone.
  */
 using System;
@@ -24,13 +24,16 @@ namespace TickTerminalBench
         /// it, the first pass cancels every planned order and the last pass finds nothing. When
         /// ownsLock is false, batchInFlight stays set for the caller.
         /// </summary>
+        /// <summary>Steps reconciled by the account-scope runs, kept across their per-symbol batches.</summary>
+        int reconciled;
+
         private async Task<TradingCommandResult> ExecuteTabBatchAsync(ChartTabContext tab,
             BatchPlan plan, Action<TradingAccountSnapshot> accountGuard,
             HashSet<string> agreedCancelled, bool ownsLock)
         {
-            IBatchTradingExchangeSession session = bingx;
+            var session = bingx;
             var lease = bingxLease;
-            LeaseRevision binding = tab.TradingRevision;
+            long binding = tab.TradingRevision;
             TradingPositionMode mode = session.Hedge
                 ? TradingPositionMode.Hedge : TradingPositionMode.OneWay;
             // A set passed in by the caller is updated in place, so ids cancelled here stay
@@ -133,10 +136,14 @@ namespace TickTerminalBench
                 session.BatchBeforeSend = null;
                 if (ownsLock) batchInFlight = false;
             }
-            TabAccountView Account() => AccountView(tab);
-            TradingCommandIntent Intent(TradingCommandKind kind, string exchangeId,
-                PositionSide side = PositionSide.Long, LeaseRevision binding = default) =>
-                new TradingCommandIntent(intent, kind, exchangeId, side, binding);
+            // The tab's live account view; a view that is no longer fresh stops the run.
+            TabAccountView Account() => TryReadTabAccount(tab, out var view, out var fresh) && fresh
+                ? view : throw new InvalidOperationException("The tab account is no longer fresh; review it.");
+            // Each step carries its own intent id under the run's, bound to the account revision it read.
+            TradingCommand Intent(TradingCommandKind kind, string exchangeId,
+                PositionSide side = PositionSide.Long, long binding = 0) =>
+                new TradingCommand(new OrderKey(intent.Context, intent.Instrument, intent.ClientOrderId + ":" + kind + ":" + exchangeId),
+                    kind, side, exchangeObjectId: exchangeId, expectedAccountRevision: binding);
             // Each close is bound to the revision of the account view read at call time.
             Task<TradingCommandResult> ExecuteAsync(TradingCommandKind kind, string exchangeId,
                 PositionSide side) => ExecuteTabCommandAsync(Commands.Capture(
@@ -163,8 +170,6 @@ namespace TickTerminalBench
                 // the run and is written into every journal entry.
                 reconciled++;
                 Journal("Entry reconciled " + target.ExchangeId, false);
-                // Saving after each cancel keeps the saved journal current if a later step throws.
-                SaveJournal();
                 return null;
             }
             TradingCommandResult Review(TradingCommandOutcome outcome, string message)
@@ -172,7 +177,6 @@ namespace TickTerminalBench
                 var result = new TradingCommandResult(intent, outcome, message);
                 LastBingXCommandResult = result;
                 Journal(result.Outcome + ": " + result.Message, true);
-                SaveJournal();
                 return result;
             }
             // Digests are read from the live view at journaling time, so an id no longer in the
@@ -183,12 +187,18 @@ namespace TickTerminalBench
                     o.ExchangeId == orderId);
                 var position = positionId == null ? null : Account().Positions.FirstOrDefault(
                     p => p.ExchangeId == positionId);
-                batchJournal.Add(new BatchJournalEntry(
-                    ++batchJournalSequence,
-                    DateTimeOffset.UtcNow, phase, orderId, positionId,
-                    order == null ? null : BatchPlan.OrderDigest(order),
-                    position == null ? null : BatchPlan.PositionDigest(position),
-                    reconciled, closed, final));
+                BingX.BingXBatchJournal.Append(session.BatchJournalPath, new BingX.BingXBatchJournal.Record
+                {
+                    Version = 2, Mode = mode, BatchId = intent.ClientOrderId,
+                    Account = plan.Scope.Context.Connection.ProfileId, Instrument = plan.Scope.Instrument.Symbol,
+                    Digest = plan.Digest, State = phase, Target = orderId ?? positionId, Revision = binding,
+                    ClosePositions = plan.ClosePositions, Terminal = final,
+                    OrderIds = orderId == null ? null : new[] { orderId },
+                    OrderDigests = order == null ? null : new[] { BatchPlan.OrderDigest(order) },
+                    PositionIds = positionId == null ? null : new[] { positionId },
+                    PositionDigests = position == null ? null : new[] { BatchPlan.PositionDigest(position) },
+                    Cancelled = cancelled.ToArray(), Closed = closed.ToArray()
+                });
             }
         }
 
@@ -202,9 +212,9 @@ namespace TickTerminalBench
         {
             // Format "N" gives 32 hex digits without hyphens, a fresh id for each run.
             var intent = tab.CaptureIntent(Guid.NewGuid().ToString("N"));
-            IBatchTradingExchangeSession session = bingx;
+            var session = bingx;
             var lease = bingxLease;
-            LeaseRevision binding = tab.TradingRevision;
+            long binding = tab.TradingRevision;
             var cancelledIds = new HashSet<string>();
             var closedIds = new HashSet<string>();
             int reconciled = 0, closed = 0;
@@ -282,24 +292,31 @@ namespace TickTerminalBench
                 session.BatchBeforeSend = null;
                 batchInFlight = false;
             }
-            TabAccountView Account() => AccountView(tab);
-            TradingCommandIntent Intent(TradingCommandKind kind, string exchangeId,
-                PositionSide side = PositionSide.Long, LeaseRevision binding = default) =>
-                new TradingCommandIntent(intent, kind, exchangeId, side, binding);
+            // The tab's live account view; a view that is no longer fresh stops the run.
+            TabAccountView Account() => TryReadTabAccount(tab, out var view, out var fresh) && fresh
+                ? view : throw new InvalidOperationException("The tab account is no longer fresh; review it.");
+            // Each step carries its own intent id under the run's, bound to the account revision it read.
+            TradingCommand Intent(TradingCommandKind kind, string exchangeId,
+                PositionSide side = PositionSide.Long, long binding = 0) =>
+                new TradingCommand(new OrderKey(intent.Context, intent.Instrument, intent.ClientOrderId + ":" + kind + ":" + exchangeId),
+                    kind, side, exchangeObjectId: exchangeId, expectedAccountRevision: binding);
             TradingCommandResult Review(TradingCommandOutcome outcome, string message)
             {
                 var result = new TradingCommandResult(intent, outcome, message);
                 LastBingXCommandResult = result;
                 Journal(result.Outcome + ": " + result.Message, true);
-                SaveJournal();
                 return result;
             }
             // Entries carry no ids or digests; the cancelled id appears only in the phase text.
             void Journal(string phase, bool final) =>
-                batchJournal.Add(new BatchJournalEntry(
-                    ++batchJournalSequence,
-                    DateTimeOffset.UtcNow, phase, null, null, null, null,
-                    reconciled, closedIds, final));
+                BingX.BingXBatchJournal.Append(session.BatchJournalPath, new BingX.BingXBatchJournal.Record
+                {
+                    Version = 2, Mode = session.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay,
+                    BatchId = intent.ClientOrderId, Account = plan.Scope.Context.Connection.ProfileId,
+                    Instrument = plan.Scope.Instrument.Symbol, Digest = plan.Digest, State = phase,
+                    Revision = binding, ClosePositions = closePositions, Terminal = final,
+                    Cancelled = cancelledIds.ToArray(), Closed = closedIds.ToArray()
+                });
         }
     }
 }

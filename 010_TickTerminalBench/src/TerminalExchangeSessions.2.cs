@@ -230,7 +230,7 @@ namespace TickTerminalBench
             // Discards any prepared entry before the batch, so PreparedEntryCurrent no longer
             // holds BingXEntryReserved.
             preparedEntry = null;
-            return ExecuteAllOrdersAsync(tab, plan, ownsLock: true);
+            return ExecuteTabBatchAsync(tab, plan, null, null, ownsLock: true);
         }
         public static bool IsBatchEntryOrder(AccountOrder order) => BatchPlan.Classify(order) == BatchOrderClass.Entry;
         /// <summary>
@@ -251,7 +251,7 @@ namespace TickTerminalBench
             if (orders.Length == 0 && positions.Length == 0)
                 throw new InvalidOperationException("No eligible entries or positions on this tab.");
             preparedEntry = null;
-            return ExecuteTabBatchAsync(tab, orders, positions, closePositions, plan);
+            return ExecuteTabBatchAsync(tab, plan, closePositions, orders, positions);
         }
         /// <summary>
         /// The quit veto is attached only while the component is enabled.
@@ -345,7 +345,7 @@ namespace TickTerminalBench
                 ceiling, session.Contract.PricePrecision, side);
             // Passes the larger of the initial price and the ceiling to preparation.
             var preview = await PrepareTabEntryAsync(tab, side == PositionSide.Long, margin, leverage, stopPercent,
-                takePercent, initialPrice, smartStop, entryPreset, Math.Max(initialPrice, ceiling), false);
+                takePercent, initialPrice, smartStop, entryPreset ?? default, Math.Max(initialPrice, ceiling), false);
             if (!ChaseBindingCurrent(session, tab, revision, lease)) throw new InvalidOperationException("Original Chase tab changed during preparation.");
             // Relies on PrepareTabEntryAsync having set preparedEntry; the chase fields are added
             // only after the final binding check.
@@ -366,7 +366,7 @@ namespace TickTerminalBench
             var tab = prepared.Tab;
             var revision = prepared.BindingRevision;
             var row = session.CaptureChase(prepared.Captured.Command, prepared.ChaseSettings!, prepared.ChaseCeiling,
-                () => ChaseBindingCurrent(session, tab, revision, lease), prepared.Preview.SizingBudget);
+                () => ChaseBindingCurrent(session, tab, revision, lease), prepared.Preview.RequestedNotional);
             chaseTab = tab; chaseBinding = revision; chaseSession = session;
             session.BeginChaseCommand(row, "submit", prepared.Captured.Command);
             TradingCommandResult result;

@@ -172,7 +172,7 @@ namespace TickTerminalBench
                 tab.CaptureIntent(Guid.NewGuid().ToString("N")),
                 TradingCommandKind.SetLeverage, side, 0m, 0m, 0m, 0m, null,
                 leverage, account.Snapshot.Revision, null,
-                positionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
+                expectedPositionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
             preparedEntry = null;
             return ExecuteTabCommandAsync(Commands.Capture(command));
         }
@@ -187,8 +187,8 @@ namespace TickTerminalBench
 
             var command = new TradingCommand(tab.CaptureIntent(Guid.NewGuid().ToString("N")),
                 TradingCommandKind.CloseMarket, position.Key.Side, 0m, 0m, 0m, 0m, position.ExchangeId,
-                basis: account.Snapshot.Revision,
-                positionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
+                expectedAccountRevision: account.Snapshot.Revision,
+                expectedPositionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
             preparedEntry = null;
             return ExecuteTabCommandAsync(Commands.Capture(command));
         }
@@ -209,8 +209,8 @@ namespace TickTerminalBench
             var command = new TradingCommand(tab.CaptureIntent(Guid.NewGuid().ToString("N")),
                 stop ? TradingCommandKind.SetStopLoss : TradingCommandKind.SetTakeProfit,
                 position.Key.Side, 0m, 0m, stop ? price : 0m, stop ? 0m : price, position.ExchangeId,
-                basis: account.Snapshot.Revision,
-                positionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
+                expectedAccountRevision: account.Snapshot.Revision,
+                expectedPositionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
             preparedEntry = null;
             return ExecuteTabCommandAsync(Commands.Capture(command));
         }
@@ -242,8 +242,8 @@ namespace TickTerminalBench
             var command = new TradingCommand(tab.CaptureIntent(Guid.NewGuid().ToString("N")),
                 kind, position.Key.Side,
                 quantity, limit ? price : 0m, 0m, 0m, position.ExchangeId,
-                basis: account.Snapshot.Revision,
-                positionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
+                expectedAccountRevision: account.Snapshot.Revision,
+                expectedPositionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
             preparedEntry = null;
             return ExecuteTabCommandAsync(Commands.Capture(command));
         }
@@ -263,8 +263,8 @@ namespace TickTerminalBench
                 TradingCommandKind.MoveLimit,
                 order.Position.Scope == PositionScope.Short ? PositionSide.Short : PositionSide.Long,
                 0m, price, 0m, 0m, order.ExchangeId,
-                basis: account.Snapshot.Revision,
-                positionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
+                expectedAccountRevision: account.Snapshot.Revision,
+                expectedPositionMode: bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
             preparedEntry = null;
             return ExecuteTabCommandAsync(Commands.Capture(command));
         }
@@ -281,8 +281,8 @@ namespace TickTerminalBench
             // side and the position mode whatever the order is.
             var command = new TradingCommand(tab.CaptureIntent(Guid.NewGuid().ToString("N")), TradingCommandKind.CancelOrder,
                 PositionSide.Long, 0m, 0m, 0m, 0m, order.ExchangeId,
-                basis: account.Snapshot.Revision,
-                positionMode: TradingPositionMode.Unknown);
+                expectedAccountRevision: account.Snapshot.Revision,
+                expectedPositionMode: TradingPositionMode.Unknown);
             preparedEntry = null;
             return ExecuteTabCommandAsync(Commands.Capture(command));
         }

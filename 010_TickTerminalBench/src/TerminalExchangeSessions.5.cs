@@ -97,7 +97,7 @@ namespace TickTerminalBench
                             !execution.IsEntry && execution.NativeOrderId == order.NativeOrderId &&
                             execution.SourceTime >= capture.WindowStart &&
                             execution.SourceTime <= capture.WindowEnd &&
-                            execution.Side == (capture.Target.Side == PositionSide.Long ? TradeDirection.Sell : TradeDirection.Buy) &&
+                            execution.Side == (capture.Target.Side == PositionSide.Long ? PositionSide.Short : PositionSide.Long) &&
                             execution.LogicalId == null && execution.ClosedQuantity == execution.Quantity).ToArray();
                         if (bound.GroupBy(execution => execution.ExecutionId)
                                 .Any(group => group.Count() != 1)) return;
@@ -286,7 +286,7 @@ namespace TickTerminalBench
                             other.Mode == observation.Identity.PositionMode &&
                             other.Binding == observation.Identity.NativePositionBinding &&
                             other.Target.Equals(observation.Identity.Target) &&
-                            other.SourceTime >= observation.SourceTime)) continue;
+                            other.QueryAnchor >= observation.SourceTime)) continue;
                         string binding;
                         // Once a protection key is bound to one cycle, other cycles can no longer
                         // claim it.
@@ -426,7 +426,7 @@ namespace TickTerminalBench
                         (order.Origin != ExecutionOrderOrigin.ExternalObserved || order.IdentityVerified),
                     order.Origin == ExecutionOrderOrigin.ExternalObserved
                         ? order.NativeClientOrderId
-                        : NativeClientIdentity.For(order.Target),
+                        : lane.NativeClientOrderId(order.Target),
                     order.NativeOrderId);
             }
         }

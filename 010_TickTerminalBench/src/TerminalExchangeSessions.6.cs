@@ -317,7 +317,7 @@ namespace TickTerminalBench
                             "Select licensed real execution and enable trading before native activation.";
                         continue;
                     }
-                    owner.Starting = StartContractOwnerAsync(owner);
+                    owner.Starting = PromoteContractOwnerAsync(owner);
                 }
                 // Upkeep starts only once startup has produced a lane.
                 if (owner.Lane == null) continue;
@@ -592,7 +592,7 @@ namespace TickTerminalBench
             // A stream gap or malformed message can never confirm execution.
             // Revoke entry capability immediately; retain the owner and
             // targeted recovery needed for reconciliation.
-            owner.Adapter?.MarkStreamGap();
+            owner.Adapter?.ConfirmGapDegradedAsync();
             owner.Warm?.Invalidate(true);
             BeginContractDrain(owner, retry: true, reason:
                 "Private stream gap; entry revoked pending drain and targeted recovery.");

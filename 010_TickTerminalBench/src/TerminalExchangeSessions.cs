@@ -102,17 +102,17 @@ namespace TickTerminalBench
                 // The contract route reads its plan back from preparedAccountCancel after
                 // preparing, so it must pass the same freshness check as a BingX plan before it is
                 // executed.
-                if (Trading != null && TabContractsOwned(tab) && contractOwners[tab.Trading.Value].Current())
+                if (tab.Trading != null && TabContractsOwned(tab) && contractOwners[tab.Trading.Value].Current())
                 {
                     PrepareContractAccountCancel(tab);
                     plan = preparedAccountCancel;
                     if (!CanSubmitAccountCancel(tab, plan))
                         return Blocked("Contract account-cancel authority is unavailable.");
-                    return await ExecuteContractAccountCancelAsync(tab, plan, TradingCommandSource.Hotkey);
+                    return await ExecuteContractAccountCancelAsync(tab, plan);
                 }
                 // Paper accounts are checked for a fresh scope and then always answered with
                 // ValidationRejected, so a paper cancel never sends anything.
-                if (tab.Instrument.Venue.Exchange == "BYBIT" && paperRestored && currentPaperSession.IsCurrent())
+                if (tab.Instrument.Venue.Exchange == "BYBIT" && paperRestored && HasPaperSession)
                 {
                     var readPaperRuntime = default(PaperRuntime);
                     if (!paperOwners.TryGetValue(tab.Instrument.Venue, out readPaperRuntime))
@@ -199,6 +199,22 @@ namespace TickTerminalBench
             var progress = plan.Plans.ToDictionary(p => p, _ => new HashSet<string>());
             int completed = 0; batchInFlight = true;
             var intent = new OrderKey(plan.Context, plan.Plans[0].Scope.Instrument, plan.Id);
+            // Each phase is appended to the session's batch journal; a final phase also becomes
+            // the last BingX command result.
+            void Progress(string phase, bool final) => BingX.BingXBatchJournal.Append(session.BatchJournalPath, new BingX.BingXBatchJournal.Record
+            {
+                Version = 2, Mode = mode, BatchId = plan.Id, Account = plan.Context.Connection.ProfileId,
+                Instrument = plan.Label, Digest = string.Join(",", plan.Plans.Select(p => p.Digest)), State = phase,
+                Revision = binding, Terminal = final, Closed = Array.Empty<string>(),
+                Cancelled = progress.Values.SelectMany(ids => ids).ToArray()
+            });
+            TradingCommandResult Finish(TradingCommandOutcome outcome, string message)
+            {
+                var result = new TradingCommandResult(intent, outcome, message);
+                LastBingXCommandResult = result;
+                Progress(outcome + ": " + message, true);
+                return result;
+            }
             try
             {
                 Progress("Planned account scope", false);
@@ -208,15 +224,15 @@ namespace TickTerminalBench
                     if (batch.Orders.Count > 0)
                     {
                         Progress("Dispatching symbol " + batch.Scope.Instrument.Symbol, false);
-                        var submitted = await ExecuteAllOrdersAsync(tab, batch, a => ApplyBingXAccount(a), progress[batch], false);
-                        if (submitted.Outcome != TradingCommandOutcome.Confirmed) return Progress(submitted.Outcome, submitted.Message);
+                        var submitted = await ExecuteTabBatchAsync(tab, batch, a => ApplyBingXAccount(a), progress[batch], false);
+                        if (submitted.Outcome != TradingCommandOutcome.Confirmed) return Finish(submitted.Outcome, submitted.Message);
                     }
                     // Symbols with no orders still count as completed and still trigger a snapshot
                     // refresh.
                     ApplyBingXAccount(session.AccountSnapshot); completed++;
                     Progress("Symbol reconciled " + batch.Scope.Instrument.Symbol, false);
                 }
-                return Progress(TradingCommandOutcome.Confirmed, "Fixed scope reconciled; positions were not closed. Other symbols were not targeted.");
+                return Finish(TradingCommandOutcome.Confirmed, "Fixed scope reconciled; positions were not closed. Other symbols were not targeted.");
             }
             catch (Exception error)
             {
@@ -226,11 +242,94 @@ namespace TickTerminalBench
                 var outcome = session.Pending != null ? TradingCommandOutcome.Unknown : TradingCommandOutcome.Rejected;
                 // The inner try covers a failure of the progress journal itself; in that case a
                 // fallback Unknown result is built and stored in LastBingXCommandResult directly.
-                try { return Progress(outcome, error is InvalidOperationException ? error.Message : "Account cancel stopped; inspect durable progress. No automatic resume."); }
+                try { return Finish(outcome, error is InvalidOperationException ? error.Message : "Account cancel stopped; inspect durable progress. No automatic resume."); }
                 catch (Exception) { var result = new TradingCommandResult(intent, TradingCommandOutcome.Unknown, "Account cancel journal unavailable; no automatic resume."); LastBingXCommandResult = result; return result; }
             }
             finally { session.BatchBeforeSend = null; batchInFlight = false; }
         }
+        /// <summary>
+        /// Publishes a BingX account snapshot for the current BingX lease; a replaced lease or no
+        /// snapshot publishes nothing.
+        /// </summary>
+        private void ApplyBingXAccount(TradingAccountSnapshot snapshot)
+        {
+            if (snapshot != null && bingx != null && Registry.IsCurrent(bingxLease)) Accounts.Publish(bingxLease, snapshot);
+        }
+
+        /// <summary>A refusal before anything was planned or sent; it names no intent.</summary>
+        private static TradingCommandResult Blocked(string message) =>
+            new TradingCommandResult(default, TradingCommandOutcome.Rejected, message);
+
+        /// <summary>True when a contract owner holds the tab's bound account.</summary>
+        private bool TabContractsOwned(ChartTabContext tab) =>
+            tab.Trading.HasValue && contractOwners.ContainsKey(tab.Trading.Value);
+
+        /// <summary>
+        /// Captures the account-cancel plan of a contract-owned tab from its own fresh account
+        /// view, in the position mode the owner observes for the tab's instrument.
+        /// </summary>
+        private void PrepareContractAccountCancel(ChartTabContext tab)
+        {
+            var owner = contractOwners[tab.Trading.Value];
+            PrepareAccountCancelForContext(tab, ReadNativeAccount(owner),
+                owner.Warm?.ObservedPositionMode(tab.Instrument) ?? TradingPositionMode.OneWay);
+        }
+
+        /// <summary>
+        /// Captures a plan as PrepareAccountCancel does, from the tab's fresh account view on the
+        /// given account. A missing, stale or foreign account, or one the plan refuses (such as a
+        /// synthetic one), throws InvalidOperationException.
+        /// </summary>
+        private void PrepareAccountCancelForContext(ChartTabContext tab, ContractAccountView account,
+            TradingPositionMode mode = TradingPositionMode.OneWay)
+        {
+            if (account == null || !tab.Trading.HasValue || !account.Context.Equals(tab.Trading.Value) ||
+                !TryReadTabAccount(tab, out var view, out var fresh) || !fresh || !view.Snapshot.Context.Equals(account.Context))
+                throw new InvalidOperationException("Enable a fresh original account before checking cancel scope.");
+            AccountCancelPlan plan;
+            try { plan = new AccountCancelPlan(view.Snapshot, tab.Instrument, mode); }
+            catch (ArgumentException error) { throw new InvalidOperationException(error.Message); }
+            preparedAccountCancel = plan;
+            accountCancelTab = tab;
+            accountCancelBinding = tab.TradingRevision;
+            accountCancelLease = bingxLease;
+            accountCancelCreated = CommandClock();
+        }
+
+        /// <summary>
+        /// Cancels the plan's orders through the owner's execution lane, one at a time, and stops
+        /// at the first order the lane no longer holds or whose cancel is not accepted.
+        /// </summary>
+        private async Task<TradingCommandResult> ExecuteContractAccountCancelAsync(ChartTabContext tab, AccountCancelPlan plan)
+        {
+            preparedAccountCancel = null;
+            var owner = contractOwners[plan.Context];
+            var lane = owner.Lane;
+            if (lane == null) return TradingCommandResult.ValidationRejected(plan.Intent, "The original execution lane is not running.");
+            int sent = 0;
+            foreach (var order in plan.Plans.SelectMany(batch => batch.Orders))
+            {
+                var target = lane.Snapshot().Orders.FirstOrDefault(view =>
+                    view.Target.Instrument.Equals(order.Instrument) &&
+                    ((order.ExchangeId != null && view.Observation?.NativeOrderId == order.ExchangeId) ||
+                     (order.ClientId != null && view.NativeClientOrderId == order.ClientId)));
+                if (target == null)
+                    return new TradingCommandResult(plan.Intent, sent == 0 ? TradingCommandOutcome.Rejected : TradingCommandOutcome.Unknown,
+                        "Order " + (order.ExchangeId ?? order.ClientId) + " is not held by the execution lane; review the account.");
+                var cancel = lane.PrepareCancel(plan.Context, order.Instrument, Guid.NewGuid().ToString("N"), target,
+                    3000L, target.Origin == ExecutionOrderOrigin.ExternalObserved ? target.Role : default(ObservedOrderRole?));
+                if (!cancel.Prepared)
+                    return new TradingCommandResult(plan.Intent, sent == 0 ? TradingCommandOutcome.Rejected : TradingCommandOutcome.Unknown, cancel.Reason);
+                var receipt = await lane.SubmitAsync(cancel.Command, owner.Stop.Token);
+                sent++;
+                if (receipt.Status != ReceiptStatus.Accepted)
+                    return new TradingCommandResult(plan.Intent, receipt.Status == ReceiptStatus.Rejected || receipt.Status == ReceiptStatus.NotSent
+                        ? TradingCommandOutcome.Rejected : TradingCommandOutcome.Unknown, receipt.Reason ?? receipt.Status.ToString());
+            }
+            return new TradingCommandResult(plan.Intent, TradingCommandOutcome.Confirmed,
+                sent + " cancellation(s) accepted for " + plan.Label + "; positions were not closed.");
+        }
+
         /// <summary>
         /// Returns null unless a paper runtime exists for the tab's venue and its owner's context
         /// equals the tab's trading context, so a tab never shows another account's paper ledger.

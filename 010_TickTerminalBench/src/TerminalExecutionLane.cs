@@ -1880,6 +1880,14 @@ namespace TickTerminalBench
         { return application.SnapshotProtection(); }
 
         /// <summary>
+        /// The native client order id the transport derived for a terminal-created order, or null
+        /// when the transport names none.
+        /// </summary>
+        internal string NativeClientOrderId(OrderKey target) =>
+            transport is IExecutionNativeClientIdentity identity &&
+            identity.TryGetNativeClientOrderId(target, out string token) ? token : null;
+
+        /// <summary>
         /// Hands a native protection inventory, received at the given local instant, to the
         /// application; a stopping lane or a foreign inventory adopts nothing and returns false.
         /// </summary>

@@ -329,6 +329,11 @@ namespace TickTerminalBench
         /// </summary>
         private static void SaveIndicatorVisibility(string key, bool value) { PlayerPrefs.SetInt(key, value ? 1 : 0); PlayerPrefs.Save(); }
         /// <summary>
+        /// Stores the preferences kept on chart components under the keys they read back on
+        /// enable: the depth panel's motion book.
+        /// </summary>
+        private void SaveUserPreferences() { if (depth != null) SaveIndicatorVisibility("BookDepthMotion", depth.showMotionBook); }
+        /// <summary>
         /// Turns the entry/exit model on or off. Saving a copy means DecisionRuntime.Settings is
         /// not edited before DecisionRuntime.Save runs. Turning the model on also turns classic
         /// off. Any exception ends up in decisionSettingsMessage, which SetClassicModel checks and

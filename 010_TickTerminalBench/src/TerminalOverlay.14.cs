@@ -472,7 +472,7 @@ namespace TickTerminalBench
                 return;
             }
             // Sends with the captured limit price and smart stop rather than current values.
-            SubmitContractChartEntry(captured.LimitPrice, captured.SmartStop, false, captured);
+            PlaceContractEntry(false, captured.LimitPrice, captured.SmartStop, captured);
         }
     }
 }

@@ -54,7 +54,7 @@ namespace TickTerminalBench
             => pendingContractInput.Cancel(captured =>
                 (!context.HasValue || captured.Context.Equals(context.Value)) &&
                 (!instrument.HasValue || captured.Instrument.Equals(instrument.Value)) &&
-                (venue == null || captured.Venue == venue),
+                (venue == null || captured.Instrument.Venue.Exchange == venue),
                 ShowContractEntryNotice,
                 "Pending entry cancelled. No order was sent.");
 

@@ -133,12 +133,12 @@ namespace TickTerminalBench
                     var preview = apply
                         ? await BingxRoot.ApplyTabSizingAsync(tab, bingxSizingPreview, settings, stop,
                             (margin, leverage) => trade.SetAccountOrderDefaults(margin, leverage),
-                            () => simulator?.GetTabContext(simulator.SelectedSymbolIndex)?.Venue.Equals(Lynx.Trading.TradingVenue.Bingx) == true)
+                            () => simulator?.GetTabContext(simulator.SelectedSymbolIndex)?.Instrument.Venue.Exchange == "BINGX")
                         : await BingxRoot.CalculateTabSizingAsync(tab, settings, stop);
                     // The selection may have changed during the await. The result is kept only if
                     // the selected tab is still on BingX; otherwise the preview is dropped and the
                     // user is asked to recalculate.
-                    if (simulator?.GetTabContext(simulator.SelectedSymbolIndex)?.Venue.Equals(Lynx.Trading.TradingVenue.Bingx) == true)
+                    if (simulator?.GetTabContext(simulator.SelectedSymbolIndex)?.Instrument.Venue.Exchange == "BINGX")
                     {
                         bingxSizingPreview = preview; bingxSizingPreviewStamp = stamp;
                         bingxSizingNotice = apply

@@ -391,6 +391,29 @@ namespace TickTerminalBench
             }
         }
 
+        /// <summary>
+        /// Writes the filtered trades, in the data store's tab-separated row layout, to
+        /// exports/trades_&lt;local time&gt;.tsv under the terminal's storage root and reports the
+        /// file or the failure under the pager.
+        /// </summary>
+        void ExportStatsHistory(List<TradeStateSimulator.TradeRecord> records)
+        {
+            try
+            {
+                string directory = System.IO.Path.Combine(TrainingSession.StorageRoot, "exports");
+                System.IO.Directory.CreateDirectory(directory);
+                string path = System.IO.Path.Combine(directory, "trades_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".tsv");
+                var lines = new List<string>(records.Count + 1) { UserDataStore.TradeHeader() };
+                foreach (var record in records) lines.Add(UserDataStore.FormatTradeRecord(record));
+                System.IO.File.WriteAllLines(path, lines);
+                statsHistoryExportMessage = "Exported " + records.Count + " trades to " + path;
+            }
+            catch (Exception exception)
+            {
+                statsHistoryExportMessage = "Export failed: " + exception.Message;
+            }
+        }
+
         void DrawStatsHistoryTableHeader(float width)
         {
             DrawSolidRect(new(0, 0, width, 25), TerminalTheme.Rgb(4, 32, 45, 1f));
@@ -400,6 +423,39 @@ namespace TickTerminalBench
             // labels; each cell's width is the gap to the next boundary.
             for (var i = 0; i < labels.Length; ++i)
                 DrawHistoryCell(StatsTradeColumns[i], 1, StatsTradeColumns[i + 1] - StatsTradeColumns[i], labels[i], muted);
+        }
+
+        /// <summary>
+        /// One closed trade in the stats table, cell for cell under DrawStatsHistoryTableHeader;
+        /// Chart replays the trade's saved chart when one exists.
+        /// </summary>
+        void DrawStatsHistoryTableRow(float y, float width, TradeStateSimulator.TradeRecord record)
+        {
+            DrawSolidRect(new Rect(0, y, width, 23), TerminalTheme.Rgb(6, 24, 33, 1f));
+            var pnlColor = record.PnlUsd >= 0 ? TerminalTheme.Green : TerminalTheme.Red;
+            var cells = new[]
+            {
+                record.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), HistoryExchange(record),
+                PaperInstrumentIdentity.Display(record.Symbol), record.IsLong ? "LONG" : "SHORT",
+                FormatPrice(record.EntryPrice), FormatPrice(record.ExitPrice), FormatCompact(record.NotionalUsd),
+                record.Leverage.ToString(System.Globalization.CultureInfo.InvariantCulture) + "x",
+                record.PnlUsd.ToString("+0.00;-0.00;0.00", System.Globalization.CultureInfo.InvariantCulture),
+                record.PnlPercent.ToString("+0.##;-0.##;0", System.Globalization.CultureInfo.InvariantCulture) + "%",
+                record.FeeUsd.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), record.Reason ?? string.Empty,
+                HistoryLocalTime(record.OpenedAt).ToString("dd.MM.yyyy HH:mm:ss"), HistoryLocalTime(record.ClosedAt).ToString("dd.MM.yyyy HH:mm:ss"),
+                FormatDuration(Mathf.Max(0, (float)(record.ClosedAt - record.OpenedAt).TotalSeconds)),
+                record.ExitTiltRisk.ToString("0", System.Globalization.CultureInfo.InvariantCulture)
+            };
+            for (var i = 0; i < cells.Length; ++i)
+            {
+                var color = i == 3 ? (record.IsLong ? TerminalTheme.Green : TerminalTheme.Red) : i == 8 || i == 9 ? pnlColor : i == 10 ? TerminalTheme.Amber : TerminalTheme.Text;
+                DrawHistoryCell(StatsTradeColumns[i], y + 1, StatsTradeColumns[i + 1] - StatsTradeColumns[i], cells[i], color, label);
+            }
+            bool enabled = GUI.enabled;
+            GUI.enabled = enabled && trade != null && trade.HasTradeChartSnapshot(record);
+            if (GUI.Button(StatsHistoryRect(StatsTradeColumns[16] + 2, y + 2, StatsTradeColumns[17] - StatsTradeColumns[16] - 6, 19), "Chart", panel))
+                trade.TryOpenTradeChartSnapshot(record);
+            GUI.enabled = enabled;
         }
 
         void DrawStatsCoinTradeRow(float y, float width, int index)

@@ -222,7 +222,7 @@ namespace TickTerminalBench
         /// Runs at most once every five seconds of real time, and only when real trading is
         /// licensed and no training session, install or enable operation is underway. Real
         /// execution mode is selected as soon as either venue is wanted and enabled. A venue that
-        /// is wanted but not yet enabled starts EnableTradingFromUiAsync.
+        /// is wanted but not yet enabled starts EnableRealTradingAsync.
         /// </summary>
         private void TickRememberedRealTrading(){
             if(TrainingSession.Enabled||TerminalUpdateManager.InstallationRequested||licenseClient?.CanUseRealTrading!=true||trade==null||tradingEnableOperation.Busy||Time.realtimeSinceStartupAsDouble<nextRememberedTradingCheck)return;
@@ -237,7 +237,7 @@ namespace TickTerminalBench
             // && binds tighter than ||, so this reads as "Bybit wanted but disabled" or "BingX
             // context present and wanted but disabled".
             if(bybitConfigured&&!bybitPrivate.TradingEnabled||sessions!=null&&sessions.BingXContext.HasValue&&RealTradingPreferences.Current.Wants(sessions.BingXContext.Value)&&!sessions.BingXTradingEnabled)
-                EnableTradingFromUiAsync(null,true);
+                _=EnableRealTradingAsync(true,null);
         }
         /// <summary>
         /// Builds the preference key: the testnet flag maps to the Demo environment and anything

@@ -419,6 +419,52 @@ private void DrawFastOrders(float width)
                 : seconds.ToString("0.0", CultureInfo.InvariantCulture) + " s";
         }
 
+        /// <summary>
+        /// Two muted lines under the feed lamp: how long ago the last tradable trade arrived, and
+        /// the chart's visual tick rate.
+        /// </summary>
+        private void DrawSidebarFeedMetrics(float x, float y)
+        {
+            if (simulator == null) return;
+            float age = simulator.LastTradablePriceAgeSeconds;
+            GUI.Label(new Rect(x, y, 164f, 18f), "Last trade " + (float.IsInfinity(age) ? "-" : age.ToString("0.0", CultureInfo.InvariantCulture) + "s ago"), muted);
+            GUI.Label(new Rect(x, y + 20f, 164f, 18f), "Visual rate " + simulator.VisualTicksPerSecond.ToString("0", CultureInfo.InvariantCulture) + "/s", muted);
+        }
+
+        /// <summary>
+        /// Closed trades of the current symbol in the current mode (real or emulation): count, win
+        /// rate and net P&amp;L, recounted once a second or when the symbol or mode changes.
+        /// </summary>
+        private void DrawSymbolHistorySummary(float x, float y)
+        {
+            if (trade == null || simulator == null) return;
+            string symbol = NormalizeSymbol(simulator.CurrentSymbol);
+            bool real = trade.RealTradingEnabled;
+            if (symbol != summarySymbol || real != summaryReal || Time.unscaledTime >= nextSymbolHistoryRefresh)
+            {
+                int count = 0, wins = 0;
+                float pnl = 0f;
+                foreach (var record in trade.TradeHistory)
+                {
+                    if (record.IsReal != real || NormalizeSymbol(record.Symbol) != symbol) continue;
+                    count++;
+                    if (record.PnlUsd > 0f) wins++;
+                    pnl += record.PnlUsd;
+                }
+                summarySymbol = symbol;
+                summaryReal = real;
+                summaryTradesText = count.ToString(CultureInfo.InvariantCulture);
+                summaryWinText = count == 0 ? "-" : (wins * 100f / count).ToString("0", CultureInfo.InvariantCulture) + "%";
+                summaryPnlText = count == 0 ? "-" : pnl.ToString("+0.00;-0.00;0.00", CultureInfo.InvariantCulture) + " USDT";
+                summaryPnlColor = count == 0 ? TerminalTheme.Muted : pnl < 0f ? TerminalTheme.Red : TerminalTheme.Green;
+                nextSymbolHistoryRefresh = Time.unscaledTime + 1f;
+            }
+            GUI.Label(new Rect(x, y, 164f, 18f), real ? "SYMBOL HISTORY · REAL" : "SYMBOL HISTORY · EMU", header);
+            DrawSymbolHistoryRow(x, y + 20f, "Trades", summaryTradesText, TerminalTheme.Text, "Closed trades on this symbol in the current mode");
+            DrawSymbolHistoryRow(x, y + 40f, "Win", summaryWinText, TerminalTheme.Text, "Share of those trades closed in profit");
+            DrawSymbolHistoryRow(x, y + 60f, "PnL", summaryPnlText, summaryPnlColor, "Net result of those trades after fees");
+        }
+
         private void DrawFeedQuality(float x, float y)
         {
             // Charts that are neither legacy nor offline training get a short data/account stub

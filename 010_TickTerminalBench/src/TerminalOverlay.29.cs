@@ -343,6 +343,91 @@ namespace TickTerminalBench
         }
 
         /// <summary>
+        /// One rail indicator in the 84-unit slot every panel uses: title, status and value, a bar
+        /// and a muted detail line. The value is also offered to the training recorder. A click on
+        /// a panel with a legend opens it.
+        /// </summary>
+        private void DrawIndicatorSlot(float x, float y, string title, string status, float percent, string value, string detail, Color color, ref bool legend)
+        {
+            Rect slot = new Rect(x, y, 164f, 82f);
+            if (Event.current.type == EventType.MouseDown && Event.current.button == 0 && slot.Contains(Event.current.mousePosition) && !legend)
+            {
+                legend = true;
+                Event.current.Use();
+            }
+            if (simulator != null) TrainingRecorder.ObserveIndicator(simulator.CurrentSymbol, title, percent, status);
+            GUI.Label(new Rect(x, y, 164f, 18f), title, header);
+            GUI.color = color;
+            GUI.Label(new Rect(x, y + 20f, 82f, 20f), status, header);
+            GUI.Label(new Rect(x + 90f, y + 20f, 74f, 20f), value, header);
+            DrawIndicatorProgressBar(x, y + 46f, 164f, 12f, percent, color);
+            GUI.color = TerminalTheme.Muted;
+            GUI.Label(new Rect(x, y + 62f, 164f, 18f), detail, muted);
+            GUI.color = Color.white;
+        }
+
+        private static string Percent(float value) => value.ToString("0", CultureInfo.InvariantCulture) + "%";
+
+        private void DrawReboundPanel(float x, float y)
+        {
+            var metric = cachedReboundMetric;
+            string status = metric.HasData ? metric.Status : "NO DATA";
+            DrawIndicatorSlot(x, y, "DUMP REBOUND", status, metric.ScorePercent, metric.HasData ? Percent(metric.ScorePercent) : "-",
+                metric.HasData ? "drop " + Percent(metric.DropPercent) + " · rec " + Percent(metric.RecoveryPercent) : "waiting for a drop",
+                GetReboundColor(status, metric.ScorePercent), ref showReboundLegend);
+        }
+
+        private void DrawExitPressurePanel(float x, float y)
+        {
+            var metric = GetCachedExitPressureMetric();
+            string status = metric.HasData ? metric.Status : "HOLD";
+            DrawIndicatorSlot(x, y, "EXIT PRESSURE", status, metric.PressurePercent, metric.HasData ? Percent(metric.PressurePercent) : "-",
+                metric.HasData ? "profit " + Percent(metric.ProfitProgressPercent) + " · flow " + Percent(metric.FlowPressurePercent) : "no trade data",
+                GetExitPressureColor(status, metric.PressurePercent), ref showExitPressureLegend);
+        }
+
+        private void DrawScamRiskPanel(float x, float y)
+        {
+            var metric = cachedScamMetric;
+            bool noLegend = false;
+            DrawIndicatorSlot(x, y, "SELL PRESSURE", metric.HasData ? metric.Status : "NO DATA", metric.ScamProbabilityPercent,
+                metric.HasData ? Percent(metric.ScamProbabilityPercent) : "-",
+                metric.HasData ? "dumps " + metric.DumpCount.ToString(CultureInfo.InvariantCulture) + " · buyback " + Percent(metric.BuybackProbabilityPercent) : "no dump history",
+                metric.HasData ? GetScamRiskColor(metric.ScamProbabilityPercent) : TerminalTheme.Muted, ref noLegend);
+        }
+
+        private void DrawTiltRiskPanel(float x, float y)
+        {
+            var metric = GetTiltRiskMetric();
+            bool noLegend = false;
+            DrawIndicatorSlot(x, y, "TILT", metric.Status ?? "CALM", metric.ScorePercent, Percent(metric.ScorePercent),
+                "losses " + metric.RecentLossStreak.ToString(CultureInfo.InvariantCulture) + " · rapid " + metric.RapidTrades.ToString(CultureInfo.InvariantCulture) + " / " + metric.RecentTrades.ToString(CultureInfo.InvariantCulture),
+                GetTiltRiskColor(metric.ScorePercent), ref noLegend);
+        }
+
+        private void DrawReboundQualityV2Panel(float x, float y, TradeStateSimulator.PaperTrade position)
+        {
+            var metric = simulator != null
+                ? simulator.CalculateReboundQualityV2Metric(position.IsLong, position.EntryPrice, position.TakeProfitPrice, position.StopLossPrice, position.EntryVisualIndex)
+                : default;
+            bool noLegend = false;
+            string status = metric.HasData ? metric.Status : "NO DATA";
+            DrawIndicatorSlot(x, y, "REBOUND QUALITY", status, metric.ScorePercent, metric.HasData ? Percent(metric.ScorePercent) : "-",
+                metric.HasData ? "profit " + Percent(metric.ProfitProgressPercent) + " · flow " + Percent(metric.FlowQualityPercent) : "no trade data",
+                GetReboundQualityV2Color(status, metric.ScorePercent), ref noLegend);
+        }
+
+        private void DrawDumpQualityV2Panel(float x, float y)
+        {
+            var metric = cachedDumpQualityV2Metric;
+            bool noLegend = false;
+            string status = metric.HasData ? metric.Status : "NO DATA";
+            DrawIndicatorSlot(x, y, "DUMP QUALITY", status, metric.ScorePercent, metric.HasData ? Percent(metric.ScorePercent) : "-",
+                metric.HasData ? "drop " + Percent(metric.DropPercent) + " · risk " + Percent(metric.ScamRiskPercent) : "waiting for a drop",
+                GetDumpQualityV2Color(metric.ScorePercent, status), ref noLegend);
+        }
+
+        /// <summary>
         /// Recomputes the tilt snapshot once a second, or at once when the history or active trade
         /// count changes. Otherwise it returns the cached snapshot. Without trade state both counts
         /// are 0 and a CALM snapshot with zero values is cached.

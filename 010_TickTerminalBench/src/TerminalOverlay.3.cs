@@ -155,7 +155,7 @@ namespace TickTerminalBench
             }
             if (TerminalExchangeSessions.ContractExecutionEnabled)
             {
-                RequestContractChartEntry(limitPrice, smartStop, chase);
+                PlaceContractEntry(chase, limitPrice, smartStop, null);
                 return;
             }
             if (chartEntryInFlight)
@@ -179,10 +179,10 @@ namespace TickTerminalBench
                 ShowBingXHotkeyNotice("No real adapter for this instrument route.");
                 return;
             }
-            // Setting the flag before ExecuteChartEntry starts means a repeated key press during
+            // Setting the flag before HandleSubmitPressed starts means a repeated key press during
             // the check lands on the "wait" notice above rather than sending a duplicate entry.
             chartEntryInFlight = true;
-            ExecuteChartEntry(tab, limitPrice, smartStop, chase, latency);
+            HandleSubmitPressed(tab, chase, limitPrice, smartStop, latency);
         }
 
         /// <summary>

@@ -183,12 +183,12 @@ namespace TickTerminalBench
             // becomes 1.
             if (int.TryParse(maxOpenChartsText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedCharts))
                 maxOpenCharts = Mathf.Clamp(parsedCharts, 1, 24);
-            // The stored policy is clamped into the range from Block to CloseUnpinnedOldest before
-            // it is handed to the toolbar, so an out-of-range stored value still selects a valid
-            // tab. The toolbar's result replaces it.
+            // The stored policy is clamped into the range from Block (0) to FIFO (1) before it is
+            // handed to the toolbar, so an out-of-range stored value still selects a valid tab.
+            // The toolbar's result replaces it.
             chartLimitPolicy = GUI.Toolbar(
                 new Rect(x + 132f, y + 144f, 120f, 26f),
-                Mathf.Clamp(chartLimitPolicy, (int)ChartLimitPolicy.Block, (int)ChartLimitPolicy.CloseUnpinnedOldest),
+                Mathf.Clamp(chartLimitPolicy, 0, 1),
                 chartLimitPolicyLabels,
                 tabInactive);
             // Data settings are written only when SAVE is pressed. The chart limit and policy
@@ -311,7 +311,43 @@ namespace TickTerminalBench
 
         void SwitchConnectionTradingMode(int connectionId)
         {
-            SwitchTradingMode();
+            ToggleExecutionMode();
+        }
+
+        /// <summary>
+        /// Turns one venue's real trading on or off: 0 is Bybit, 1 is BingX. Enabling goes through
+        /// the verified enable flow for that venue alone.
+        /// </summary>
+        void SetConnectionTrading(int connectionId, bool enabled)
+        {
+            if (enabled) _ = EnableRealTradingAsync(false, connectionId);
+            else DisableConnectionTrading(false, connectionId);
+        }
+
+        /// <summary>
+        /// Switches real trading off on every venue (or the selected one) that has it on. A manual
+        /// call also records the choice, so remembered trading does not switch it back on. The
+        /// connection notice tells what happened.
+        /// </summary>
+        void DisableConnectionTrading(bool automatic, int? selectedVenue = null)
+        {
+            var notices = new System.Collections.Generic.List<string>();
+            if ((!selectedVenue.HasValue || selectedVenue == 0) && bybitPrivate != null && bybitPrivate.TradingEnabled)
+            {
+                if (!automatic && bybitPrivate.HasCredentials) RememberTradingChoice(BybitTradingPreferenceContext(), false);
+                bool disabled = bybitPrivate.TrySetTradingMode(false, out string error);
+                if (disabled) bybitEnableLive = false;
+                notices.Add(disabled ? "Bybit: trading disabled" : "Bybit: " + error);
+            }
+            var root = BingxRoot;
+            if ((!selectedVenue.HasValue || selectedVenue == 1) && root != null && root.BingXContext.HasValue && root.BingXTradingEnabled)
+            {
+                var context = root.BingXContext.Value;
+                if (!automatic) RememberTradingChoice(context, false);
+                notices.Add(root.TrySetBingXTrading(context, false, out string error) ? "BingX: trading disabled" : "BingX: " + error);
+            }
+            connectionActionNotice = notices.Count == 0 ? "Real trading is already off." : string.Join(" · ", notices);
+            SyncStatisticsMode();
         }
 
         void DrawTradingModeToggle(Rect rect)

@@ -571,6 +571,40 @@ namespace TickTerminalBench
         }
 
         /// <summary>
+        /// An empty filter keeps every record. Otherwise the normalized text must occur in the
+        /// symbol, the side (LONG/SHORT), the close reason, the exchange or the mode (REAL/EMU).
+        /// </summary>
+        static bool MatchesHistoryFilter(TradeStateSimulator.TradeRecord record, string filter)
+        {
+            if (string.IsNullOrEmpty(filter)) return true;
+            return Lynx.Trading.PaperInstrumentIdentity.Display(record.Symbol).ToUpperInvariant().Contains(filter)
+                || (record.IsLong ? "LONG" : "SHORT").Contains(filter)
+                || (record.Reason ?? string.Empty).ToUpperInvariant().Contains(filter)
+                || HistoryExchange(record).ToUpperInvariant().Contains(filter)
+                || (record.IsReal ? "REAL" : "EMU").Contains(filter);
+        }
+
+        /// <summary>
+        /// One saved dump under the archive window's columns, with OPEN to view it and DELETE to
+        /// remove the file.
+        /// </summary>
+        void DrawTradeArchiveRow(float x, float y, float width, UserDataStore.TradeArchiveSummary archive)
+        {
+            Color netColor = archive.NetUsd >= 0f ? TerminalTheme.Green : TerminalTheme.Red;
+            DrawHistoryCell(x, y + 2f, 156f, archive.Name, label);
+            DrawHistoryCell(x + 156f, y + 2f, 170f, HistoryLocalTime(archive.From).ToString("dd.MM HH:mm") + " – " + HistoryLocalTime(archive.To).ToString("dd.MM HH:mm"), muted);
+            DrawHistoryCell(x + 326f, y + 2f, 86f, archive.NetUsd.ToString("+0.00;-0.00;0.00", CultureInfo.InvariantCulture), netColor, label);
+            DrawHistoryCell(x + 412f, y + 2f, 76f, archive.NetPercent.ToString("+0.##;-0.##;0", CultureInfo.InvariantCulture) + "%", netColor, label);
+            DrawHistoryCell(x + 488f, y + 2f, 66f, archive.WinRate.ToString("0", CultureInfo.InvariantCulture) + "%", muted);
+            DrawHistoryCell(x + 554f, y + 2f, 62f, archive.ProfitFactor.ToString("0.##", CultureInfo.InvariantCulture), muted);
+            DrawHistoryCell(x + 616f, y + 2f, 72f, archive.TradeCount.ToString(CultureInfo.InvariantCulture), muted);
+            DrawHistoryCell(x + 688f, y + 2f, 92f, archive.Discipline.ToString("0", CultureInfo.InvariantCulture), GetDisciplineColor(archive.Discipline), label);
+            DrawHistoryCell(x + 780f, y + 2f, 70f, archive.Mode, muted);
+            if (GUI.Button(new Rect(x + 856f, y + 2f, 100f, 22f), "OPEN", tabInactive)) LoadTradeArchive(archive.Path);
+            if (GUI.Button(new Rect(x + 962f, y + 2f, 100f, 22f), "DELETE", tabInactive)) UserDataStore.Instance.DeleteTradeArchive(archive.Path);
+        }
+
+        /// <summary>
         /// Tries the dd.MM.yyyy format first, then the user's culture, then the invariant culture.
         /// The first success wins.
         /// </summary>

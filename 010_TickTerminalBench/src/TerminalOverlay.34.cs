@@ -416,6 +416,13 @@ namespace TickTerminalBench
         /// returns a default snapshot, so callers see defaults until a later call finds the key in
         /// regretMetricCache.
         /// </summary>
+        /// <summary>
+        /// The trade's record key plus its close time, so a record rewritten with a new close
+        /// gets measured again.
+        /// </summary>
+        private static string BuildRegretMetricKey(TradeStateSimulator.TradeRecord record)
+            => TradeStateSimulator.BuildTradeRecordKey(record) + "|" + record.ClosedAt.Ticks.ToString(CultureInfo.InvariantCulture);
+
         private RegretMetricSnapshot GetRegretMetrics(TradeStateSimulator.TradeRecord record)
         {
             var key = BuildRegretMetricKey(record);

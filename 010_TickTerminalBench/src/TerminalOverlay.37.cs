@@ -240,6 +240,17 @@ namespace TickTerminalBench
             return string.Join(",", symbols);
         }
 
+        /// <summary>
+        /// Adds a plain exchange symbol, trimmed and upper-cased, once; blanks and scoped paper
+        /// keys of other venues are left out.
+        /// </summary>
+        private static void AddSymbol(string symbol, List<string> symbols)
+        {
+            string normalized = (symbol ?? string.Empty).Trim().ToUpperInvariant();
+            if (normalized.Length == 0 || Lynx.Trading.PaperInstrumentIdentity.IsScoped(symbol) || symbols.Contains(normalized)) return;
+            symbols.Add(normalized);
+        }
+
         private string GetMarketCacheServiceV2Path()
         {
             string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);

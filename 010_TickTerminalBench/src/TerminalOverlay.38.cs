@@ -584,6 +584,53 @@ namespace TickTerminalBench
             GUI.color = Color.white;
         }
 
+        /// <summary>
+        /// Cells of one fired detect, in DrawDetectListHeader's columns: NO CHARTS for a detect
+        /// that opens none, otherwise whether its chart is open now.
+        /// </summary>
+        private string[] DetectListCells(SignalDetectHit hit)
+        {
+            return new[]
+            {
+                hit.Time.ToString("HH:mm:ss", CultureInfo.InvariantCulture), hit.DetectName ?? string.Empty, FormatTabSymbol(hit.Symbol),
+                hit.PriceDeltaPercent.ToString("+0.##;-0.##;0", CultureInfo.InvariantCulture) + "%",
+                hit.LowMinutes.ToString("0.#", CultureInfo.InvariantCulture), hit.DayVolumeMln.ToString("0.#", CultureInfo.InvariantCulture) + "M",
+                FormatPrice(hit.LastPrice), hit.NoCharts ? "NO CHARTS" : FindSymbolTab(hit.Symbol) >= 0 ? "CHART OPEN" : "CLOSED"
+            };
+        }
+
+        private void DrawDetectListRow(float x, float y, float width, SignalDetectHit hit)
+        {
+            string[] cells = DetectListCells(hit);
+            float[] left = { 0f, 82f, 208f, 290f, 382f, 472f, 582f, 676f, width };
+            for (int i = 0; i < cells.Length; i++)
+                DrawHistoryCell(x + left[i], y + 1f, left[i + 1] - left[i] - (i == cells.Length - 1 ? 6f : 0f), cells[i],
+                    i == 3 ? (hit.PriceDeltaPercent < 0f ? TerminalTheme.Red : TerminalTheme.Green) : TerminalTheme.Text, label);
+        }
+
+        /// <summary>
+        /// The detect list for narrow panels: the same eight cells in CompactDetectColumns'
+        /// shares of the width, newest first, without a header row.
+        /// </summary>
+        private void DrawCompactDetectList(float x, float y, float width, float height)
+        {
+            Rect outer = new Rect(x, y, width, height);
+            Rect view = new Rect(0f, 0f, width - 18f, Mathf.Max(height, signalDetectHits.Count * 24f));
+            detectListScroll = GUI.BeginScrollView(outer, detectListScroll, view);
+            for (int i = signalDetectHits.Count - 1, row = 0; i >= 0; i--, row++)
+            {
+                string[] cells = DetectListCells(signalDetectHits[i]);
+                float cellX = 0f;
+                for (int c = 0; c < cells.Length; c++)
+                {
+                    float cellWidth = view.width * CompactDetectColumns[c];
+                    DrawHistoryCell(cellX, row * 24f + 1f, cellWidth, cells[c], muted);
+                    cellX += cellWidth;
+                }
+            }
+            GUI.EndScrollView();
+        }
+
         private void DrawCloseTabConfirmWindow(float width, float height)
         {
             // The modal shows only while a valid index and a non-empty symbol are both pending.

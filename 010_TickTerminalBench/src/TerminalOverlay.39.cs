@@ -210,6 +210,37 @@ namespace TickTerminalBench
         }
 
         /// <summary>
+        /// One closed trade under DrawHistoryHeader's columns. In/out shows the entry and exit
+        /// order kinds; CHART replays the trade's saved chart when one exists.
+        /// </summary>
+        private void DrawHistoryRow(float x, float y, float width, TradeStateSimulator.TradeRecord record)
+        {
+            GUI.color = TerminalTheme.Rgb(18, 22, 25, 0.9f); GUI.Box(new Rect(x, y, width, 23f), GUIContent.none, panelStatic); GUI.color = Color.white;
+            Color pnlColor = record.PnlUsd >= 0f ? TerminalTheme.Green : TerminalTheme.Red;
+            DrawHistoryCell(x, y + 1f, 48f, record.Id.ToString(CultureInfo.InvariantCulture), muted);
+            DrawHistoryCell(x + 48f, y + 1f, 90f, HistoryExchange(record), label);
+            DrawHistoryCell(x + 138f, y + 1f, 82f, FormatTabSymbol(record.Symbol), record.IsLong ? TerminalTheme.Green : TerminalTheme.Red, label);
+            DrawHistoryCell(x + 220f, y + 1f, 76f, FormatPrice(record.EntryPrice), muted);
+            DrawHistoryCell(x + 296f, y + 1f, 76f, FormatPrice(record.ExitPrice), muted);
+            DrawHistoryCell(x + 372f, y + 1f, 86f, FormatCompact(record.NotionalUsd) + "$", muted);
+            DrawHistoryCell(x + 458f, y + 1f, 54f, record.Leverage.ToString(CultureInfo.InvariantCulture) + "x", muted);
+            DrawHistoryCell(x + 512f, y + 1f, 78f, record.PnlUsd.ToString("+0.00;-0.00;0.00", CultureInfo.InvariantCulture), pnlColor, label);
+            DrawHistoryCell(x + 590f, y + 1f, 78f, record.PnlPercent.ToString("+0.##;-0.##;0", CultureInfo.InvariantCulture) + "%", pnlColor, label);
+            DrawHistoryCell(x + 668f, y + 1f, 72f, record.FeeUsd.ToString("0.####", CultureInfo.InvariantCulture), TerminalTheme.Amber, label);
+            DrawHistoryCell(x + 740f, y + 1f, 88f, record.Reason ?? string.Empty, muted);
+            DrawHistoryCell(x + 828f, y + 1f, 142f, HistoryLocalTime(record.ClosedAt).ToString("MM-dd HH:mm:ss"), muted);
+            DrawHistoryCell(x + 970f, y + 1f, 70f, (record.EntryOrderKind ?? "—") + "/" + (record.ExitOrderKind ?? "—"), muted);
+            DrawHistoryCell(x + 1040f, y + 1f, 84f, record.EntryTiltRisk.ToString("0", CultureInfo.InvariantCulture) + "→" + record.ExitTiltRisk.ToString("0", CultureInfo.InvariantCulture), GetTiltRiskColor(record.ExitTiltRisk), label);
+            bool hasChart = trade != null && trade.HasTradeChartSnapshot(record);
+            bool enabled = GUI.enabled;
+            GUI.enabled = enabled && hasChart;
+            if (GUI.Button(StatsHistoryRect(x + 1130f, y + 3f, 58f, 18f), "CHART", panel)) trade.TryOpenTradeChartSnapshot(record);
+            GUI.enabled = enabled;
+            DrawHistoryCell(x + 1194f, y + 1f, 142f, HistoryLocalTime(record.OpenedAt).ToString("MM-dd HH:mm:ss"), muted);
+            DrawHistoryCell(x + 1336f, y + 1f, 88f, FormatDuration(Mathf.Max(0f, (float)(record.ClosedAt - record.OpenedAt).TotalSeconds)), muted);
+        }
+
+        /// <summary>
         /// Rounds each metric to a whole number. For example, (12.6, 3, 88.2) gives "R13 S3 Q88".
         /// </summary>
         private static string FormatMetricTriplet(float rebound, float scam, float quality)

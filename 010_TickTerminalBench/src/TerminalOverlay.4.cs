@@ -302,6 +302,23 @@ public sealed partial class TerminalOverlay : MonoBehaviour
     }
 
     /// <summary>
+    /// Chains the seed with each record's id, symbol, close time and P&amp;L, and the count, so
+    /// any added, removed or changed record gives another value.
+    /// </summary>
+    private static long CoinTradesHash(IReadOnlyList<TradeStateSimulator.TradeRecord> records, long seed)
+    {
+        unchecked
+        {
+            long hash = seed * 31 + (records?.Count ?? 0);
+            if (records == null) return hash;
+            foreach (TradeStateSimulator.TradeRecord record in records)
+                hash = ((hash * 31 + record.Id) * 31 + StringComparer.Ordinal.GetHashCode(record.Symbol ?? string.Empty)) * 31
+                    + record.ClosedAt.Ticks * 17 + BitConverter.SingleToInt32Bits(record.PnlUsd);
+            return hash;
+        }
+    }
+
+    /// <summary>
     /// Builds coinTradeRows, the flat list DrawCoinTradeRow indexes: one header entry per group
     /// with trade index -1, followed by that group's trades when it is expanded.
     /// </summary>

@@ -1,6 +1,6 @@
 /*
  * Submits an entry placed on a chart and follows it through to a result. HandleSubmitPressed sets
- * up feedback for the trader, then starts the entry through ExecuteChartEntryAsync. It races that
+ * up feedback for the trader, then starts the entry through ExecuteBingXTradeAsync. It races that
  * work against a limit-acceptance signal, and always releases the placement, the progress
  * subscription and the in-flight flag. ExecuteBingXTradeAsync checks that real execution is
  * selected and that the chart's account matches the connected context. It then binds the account,
@@ -58,7 +58,7 @@ namespace TickTerminalBench
             {
                 // TrySetResult lets the acceptance callback fire more than once without throwing.
                 var onAcceptance = new TaskCompletionSource<LimitOrderPresentation>();
-                var running = ExecuteChartEntryAsync(
+                var running = ExecuteBingXTradeAsync(
                     tab,
                     limitPrice,
                     smartStop,

@@ -301,7 +301,7 @@ namespace TickTerminalBench
 
             if (enableRealExecution)
             {
-                await EnableTradingFromUiAsync(null, false);
+                await EnableRealTradingAsync(false, null);
                 return;
             }
 

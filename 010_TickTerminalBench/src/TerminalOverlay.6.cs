@@ -73,6 +73,15 @@ namespace TickTerminalBench
         /// true means OneWay and false means Hedge, and the requested margin mode is null. A new
         /// hyphen-free GUID ("N" format) identifies each intent.
         /// </summary>
+        /// <summary>
+        /// A late result may still write its notice only while its tab is the selected chart and
+        /// the tab's binding revision is the one captured before the await.
+        /// </summary>
+        bool TabCanReceive(ChartTabContext tab, long revision)
+            => simulator != null && simulator.HasActiveSymbol
+               && ReferenceEquals(simulator.GetTabContext(simulator.SelectedSymbolIndex), tab)
+               && tab.TradingRevision == revision;
+
         async void SendContractMode(ChartTabContext tab, TerminalExecutionLane lane, PositionKey target, AccountConfigurationOperation operation, bool first)
         {
             // A second click while a change is in flight is dropped instead of queued. The finally
@@ -196,7 +205,7 @@ namespace TickTerminalBench
                 string action = TradingHotkeyAction(key, altDown, controlDown, shiftDown);
                 if (action == "cancel") RequestContractCancel();
                 else if (action is "close" or "limit" or "half") RequestContractClose(action);
-                else if (action is "entry" or "smart-entry" or "chase" or "smart-chase") RequestContractChartEntry(null, action is "smart-entry" or "smart-chase", action is "chase" or "smart-chase");
+                else if (action is "entry" or "smart-entry" or "chase" or "smart-chase") PlaceContractEntry(action is "chase" or "smart-chase", null, action is "smart-entry" or "smart-chase", null);
                 else if (action == "trailing" || action == "decay") RequestContractDynamicExit(action == "trailing");
                 break;
             }

@@ -128,7 +128,7 @@ namespace TickTerminalBench {
 			// off while SelectedTradingModeEnabled is true.
 			if (modeControl) {
 				Rect button=new Rect(r.xMax-54,r.y+31,42,28);
-				if (GUI.Button(button,new GUIContent("","Switch between emulation and exchange trading"),GUIStyle.none)) SwitchTradingMode();
+				if (GUI.Button(button,new GUIContent("","Switch between emulation and exchange trading"),GUIStyle.none)) ToggleExecutionMode();
 				TradeIcon(button,SelectedTradingModeEnabled?"toggle-off":"toggle-on",SelectedTradingModeEnabled?TerminalTheme.Muted:TerminalTheme.Blue);
 			}
 			GUI.Label(new Rect(r.x+inset,r.y+64,r.width-inset-12,25),detail,tradeDescription);

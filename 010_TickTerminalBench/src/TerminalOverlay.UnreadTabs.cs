@@ -288,6 +288,28 @@ namespace TickTerminalBench
         }
 
         /// <summary>
+        /// The hit's time in Unix milliseconds; a time without a zone counts as local.
+        /// </summary>
+        private static long DetectHitTimeMs(SignalDetectHit hit)
+        {
+            return new DateTimeOffset(hit.Time.Kind == DateTimeKind.Utc ? hit.Time : hit.Time.ToUniversalTime()).ToUnixTimeMilliseconds();
+        }
+
+        /// <summary>
+        /// One line id per fired detect: instrument, detect name and hit time together, so a
+        /// repeated hit replaces its own line and other detects never collide with it.
+        /// </summary>
+        private static int BuildDetectLineId(SignalDetectHit hit)
+        {
+            unchecked
+            {
+                int id = StringComparer.Ordinal.GetHashCode(PaperInstrumentIdentity.Key(hit.Instrument) ?? string.Empty);
+                id = id * 31 + StringComparer.Ordinal.GetHashCode(hit.DetectName ?? string.Empty);
+                return id * 31 + DetectHitTimeMs(hit).GetHashCode();
+            }
+        }
+
+        /// <summary>
         /// Reverses the percentage move: start = last / (1 + delta / 100). Example: last 95 and
         /// delta -5 give a multiplier of 0.95 and a start of 100. A multiplier of 0.001 or less (a
         /// move of -99.9% or more) returns the last price instead of dividing; a last price of zero

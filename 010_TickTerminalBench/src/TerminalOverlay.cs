@@ -564,9 +564,15 @@ private static readonly Rect[] StatsArtworkRegions = {
 /// <summary>
 /// Eight fractions that add up to exactly 1.00 (0.07 + 0.15 + 0.14 + 0.14 + 0.13 + 0.14 + 0.14 +
 /// 0.09). Splitting a 600-pixel width by them gives widths from 42 to 90 pixels with nothing left
-/// over. Changing one value without adjusting another changes the total.
+/// over. Changing one value without adjusting another changes the total. They are the compact
+/// detect list's eight columns.
 /// </summary>
-private static readonly float[] StatsTradeColumns = { 0.07f, 0.15f, 0.14f, 0.14f, 0.13f, 0.14f, 0.14f, 0.09f };
+private static readonly float[] CompactDetectColumns = { 0.07f, 0.15f, 0.14f, 0.14f, 0.13f, 0.14f, 0.14f, 0.09f };
+/// <summary>
+/// Left edges of the stats table's 17 columns in its 1424-unit layout, plus the right edge, as the
+/// coin-series row places its cells.
+/// </summary>
+private static readonly float[] StatsTradeColumns = { 0, 55, 138, 238, 298, 386, 474, 555, 608, 695, 769, 840, 930, 1068, 1206, 1295, 1362, 1424 };
         private static bool sweepPanelOpen;
         private SweepDetector sweep;
         private SweepSettings sweepSettings;
@@ -579,6 +585,7 @@ private float nextSymbolHistoryRefresh;
 private string summarySymbol;
 private bool summaryReal;
 private Color summaryPnlColor;
+private string summaryTradesText, summaryWinText, summaryPnlText;
         private Vector2 tabAccountScroll, bingxDetailsScroll;
 private long accountPanelTabId;
 private string tabAccountNotice;

@@ -2301,6 +2301,43 @@ namespace TickTerminalBench
         }
 
         /// <summary>
+        /// True when the chart shows the record's instrument, or a replay of it.
+        /// </summary>
+        private bool IsTraceChartForRecord(TradeStateSimulator.TradeRecord record)
+            => chart != null && trade != null && trade.market != null
+                && (trade.market.IsTradeReplay
+                    || NormalizeSymbol(record.Symbol) == NormalizeSymbol(trade.market.CurrentSymbol));
+
+        /// <summary>
+        /// Stamps a closed trade once with its captured move, a child label that AnimateCelebrations
+        /// drops onto the trace's exit point: green for a profit, red for a loss.
+        /// </summary>
+        private void TrySpawnTradeCelebration(TradeStateSimulator.TradeRecord record)
+        {
+            string key = record.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + NormalizeSymbol(record.Symbol)
+                + "|" + record.ClosedAt.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            if (celebratedTradeKeys.Contains(key) || !TryGetTradeTracePoint(record, true, out _))
+                return;
+            celebratedTradeKeys.Add(key);
+            var label = new GameObject("Trade celebration " + key);
+            label.transform.SetParent(transform, false);
+            TextMesh text = label.AddComponent<TextMesh>();
+            text.text = FormatCapturedPriceMovePercent(record);
+            text.characterSize = ResolveCapturedPricePercentCharacterSize(0.1f);
+            text.color = CapturedPriceMoveColor(record);
+            celebrations.Add(new TradeCelebration
+            {
+                Key = key,
+                Record = record,
+                Text = text,
+                Transform = label.transform,
+                Start = label.transform.localPosition,
+                StartTime = Time.unscaledTime,
+                IsStopLoss = CalculateCapturedPriceMovePercent(record) < 0f
+            });
+        }
+
+        /// <summary>
         /// Walks backward so removals do not skip entries. A celebration whose exit point leaves
         /// the view is hidden and shown again when it returns. The animation is chosen by
         /// IsStopLoss and timed from StartTime in unscaled seconds.

@@ -451,7 +451,7 @@ namespace TickTerminalBench
                     || resource.Intent.Generation != capture.Generation
                     || resource.Managed?.IsCurrent != true)) continue;
                 // Any role other than StopLoss is written as the take-profit price.
-                if (resource.Role == ProtectionOrderRole.StopLoss)
+                if (resource.Role == PositionProtectionRole.StopLoss)
                     trade.StopLossPrice = (float)resource.Trigger.Value;
                 else trade.TakeProfitPrice = (float)resource.Trigger.Value;
             }

@@ -544,6 +544,18 @@ namespace TickTerminalBench
         }
 
         /// <summary>
+        /// Contract execution owns the positions; the simulator only shows the deals applied to
+        /// it, valuing each contract trade without an exchange P&amp;L at a fresh mark.
+        /// </summary>
+        private void TickContractDealPresentation()
+        {
+            foreach (PaperTrade trade in activeTrades)
+                if (!string.IsNullOrEmpty(trade.ContractScope) && !trade.HasExchangeUnrealizedPnl &&
+                    TryGetFreshPaperMark(trade.Symbol, out float mark, out _))
+                    UpdateTradeMetrics(trade, mark);
+        }
+
+        /// <summary>
         /// Chooses one of three paths per call: contract deal presentation, the real-account path,
         /// or the paper simulation. Each path ends by recalculating totals except the contract
         /// path, which returns after presenting.

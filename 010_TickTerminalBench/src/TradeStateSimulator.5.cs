@@ -666,6 +666,103 @@ namespace TickTerminalBench
                 new TradeTraceContext(market, chartSymbol);
         }
 
+        /// <summary>
+        /// One trade is one id on one symbol; runtime traces and regret metrics key on it.
+        /// </summary>
+        internal static string BuildTradeRecordKey(TradeRecord record)
+        {
+            return BuildTradeIdentityKey(record.Id, record.Symbol);
+        }
+
+        /// <summary>
+        /// Setting under which a real record keeps the account tag it was traded with.
+        /// </summary>
+        static string SizingRecordKey(TradeRecord record)
+        {
+            return "sizing_account_" + BuildTradeRecordKey(record);
+        }
+
+        /// <summary>
+        /// trade_&lt;id&gt;_&lt;symbol&gt;.json in the snapshot folder, with characters that are
+        /// invalid in file names replaced; null before storage is initialized.
+        /// </summary>
+        public string TradeChartSnapshotPath(TradeRecord record)
+        {
+            if (string.IsNullOrEmpty(tradeChartSnapshotDirectory)) return null;
+            string symbol = NormalizeSymbol(record.Symbol);
+            foreach (char invalid in Path.GetInvalidFileNameChars()) symbol = symbol.Replace(invalid, '_');
+            return Path.Combine(tradeChartSnapshotDirectory,
+                "trade_" + record.Id.ToString(CultureInfo.InvariantCulture) + "_" + symbol + ".json");
+        }
+
+        /// <summary>
+        /// Writes the chart around a closed trade so it can be replayed and measured later. A
+        /// snapshot that cannot carry the trade's drawn span is skipped and logged; write errors
+        /// only log a warning.
+        /// </summary>
+        void SaveTradeChartSnapshot(TradeRecord record, Lynx.Trading.InstrumentKey instrument = default)
+        {
+            string path = TradeChartSnapshotPath(record);
+            if (market == null || string.IsNullOrEmpty(path)) return;
+            try
+            {
+                var snapshot = market.CaptureTradeReplaySnapshot(record, instrument);
+                if (!IsTradeChartSnapshotValid(record, snapshot, out string reason))
+                {
+                    LogOperation("TRADE_CHART_SNAPSHOT_SKIPPED id=" + record.Id.ToString(CultureInfo.InvariantCulture) + " symbol=" + record.Symbol + " reason=" + reason);
+                    return;
+                }
+                File.WriteAllText(path + ".partial", JsonUtility.ToJson(snapshot));
+                if (File.Exists(path)) File.Delete(path);
+                File.Move(path + ".partial", path);
+            }
+            catch (Exception exception)
+            {
+                Debug.LogWarning("Trade chart snapshot write failed: " + exception.GetType().Name + " " + exception.Message);
+            }
+        }
+
+        /// <summary>
+        /// Stores a closed trade in the data store, where history is loaded from, and mirrors it as
+        /// a row of the legacy CSV in TradeCsvHeader's column order. A store refusal throws, so the
+        /// caller reports it.
+        /// </summary>
+        void PersistTradeRecord(TradeRecord record)
+        {
+            if (dataStore != null && !dataStore.TryInsertTradeRecord(record))
+                throw new IOException("Trade store refused the record.");
+            if (string.IsNullOrEmpty(tradeHistoryPath)) return;
+            File.AppendAllText(tradeHistoryPath, string.Join(",", new[]
+            {
+                record.Id.ToString(CultureInfo.InvariantCulture), EscapeCsv(record.Symbol), record.IsLong ? "LONG" : "SHORT",
+                record.OpenedAt.ToString("O", CultureInfo.InvariantCulture), record.ClosedAt.ToString("O", CultureInfo.InvariantCulture),
+                FormatFloat(record.EntryPrice), FormatFloat(record.ExitPrice), FormatFloat(record.MarginUsd), FormatFloat(record.NotionalUsd),
+                record.Leverage.ToString(CultureInfo.InvariantCulture), FormatFloat(record.PnlUsd), FormatFloat(record.PnlPercent),
+                FormatFloat(record.FeeUsd), EscapeCsv(record.Reason), FormatFloat(record.EntryVisualIndex), FormatFloat(record.ExitVisualIndex),
+                FormatFloat(record.EntryDumpRebound), FormatFloat(record.EntryScamRisk), FormatFloat(record.EntryDumpQualityV2),
+                FormatFloat(record.ExitDumpRebound), FormatFloat(record.ExitScamRisk), FormatFloat(record.ExitDumpQualityV2),
+                FormatFloat(record.EntryTiltRisk), FormatFloat(record.ExitTiltRisk), record.IsReal ? "REAL" : "EMU",
+                EscapeCsv(record.EntryOrderKind), EscapeCsv(record.ExitOrderKind), EscapeCsv(record.ContractScope),
+                EscapeCsv(record.ContractCycle), EscapeCsv(record.ContractExchange)
+            }) + "\n");
+        }
+
+        /// <summary>
+        /// The close commit of a local or live trade: the record is stored and mirrored, a real one
+        /// is tagged with its account and sent to the trade statistics, and its chart is saved.
+        /// Each step that fails only logs, because the close itself is already committed.
+        /// </summary>
+        void PersistClosedTradeRecord(TradeRecord record)
+        {
+            try { PersistTradeRecord(record); }
+            catch (Exception exception) { Debug.LogWarning("Closed trade persist failed: " + exception.GetType().Name + " " + exception.Message); }
+            try { TagSizingRecord(record); }
+            catch (Exception exception) { Debug.LogWarning("Closed trade tag failed: " + exception.GetType().Name); }
+            if (!TrainingSession.Enabled)
+                TradeStatsClient.Current?.Enqueue(record);
+            SaveTradeChartSnapshot(record);
+        }
+
         public bool HasTradeChartSnapshot(TradeRecord record)
         {
             return File.Exists(TradeChartSnapshotPath(record));

@@ -240,8 +240,8 @@ namespace TickTerminalBench
             // Positions without a contract scope are skipped, and the rest are processed in order
             // of close time so that trade ids rise with closing order.
             foreach (var group in System.Linq.Enumerable.OrderBy(
-                System.Linq.Enumerable.Where(closed, item => item.ContractScope != null),
-                item => item.Closed.ToUnixTimeMilliseconds()))
+                System.Linq.Enumerable.Where(closed, item => UnifiedStatsHistory.NativeScope(item) != null),
+                item => item.Closed))
             {
                 var scope = UnifiedStatsHistory.NativeScope(group);
                 // The archive lookup builds a record with id 0 and no executions only to identify
@@ -284,9 +284,9 @@ namespace TickTerminalBench
                     " venue=BINGX symbol=" + visible.Symbol +
                     " cycle=" + visible.ContractCycle);
             }
-            // Sorts the whole history by ordinal comparison of the ClosedAt text, so imported and
-            // existing records mix by that string.
-            tradeHistory.Sort((left, right) => String.CompareOrdinal(left.ClosedAt, right.ClosedAt));
+            // Sorts the whole history by close time, so imported and existing records mix in
+            // closing order.
+            tradeHistory.Sort((left, right) => DateTime.Compare(left.ClosedAt, right.ClosedAt));
         }
 
         public string BackgroundOrderSymbol

@@ -875,7 +875,7 @@ namespace TickTerminalBench
         /// Defines the 30-column order that every tab-separated reader and writer in this class
         /// relies on. The index of each name here is the index TryParseTradeRecord reads.
         /// </summary>
-        private static string TradeHeader()
+        internal static string TradeHeader()
         {
             return "trade_id\tsymbol\tside\topened_at\tclosed_at\tentry_price\texit_price\tmargin_usd\tnotional_usd\tleverage\tpnl_usd\tpnl_percent\tfee_usd\treason\tentry_visual_index\texit_visual_index\tentry_dump_rebound\tentry_scam_risk\tentry_dump_quality_v2\texit_dump_rebound\texit_scam_risk\texit_dump_quality_v2\tentry_tilt_risk\texit_tilt_risk\tis_real\tentry_order_kind\texit_order_kind\tcontract_scope\tcontract_cycle\tcontract_exchange";
         }

@@ -183,8 +183,8 @@ namespace TickTerminalBench.BingX
 			// Single throws unless the snapshot has exactly one balance; without a snapshot the
 			// asset is VST in demo and USDT otherwise.
 			var asset = AccountSnapshot?.Balances.Single().Asset ?? (Demo ? "VST" : "USDT");
-			// Funding rows with neither isolated nor cross scope are kept apart as unattributed.
-			UnattributedFunding = data.Rows.Select(Income).Where(f => f.Type == "FUNDING_FEE" && f.Position.Scope != PositionScope.Isolated && f.Position.Scope != PositionScope.Cross).ToArray();
+			// Funding rows with neither a long nor a short leg are kept apart as unattributed.
+			UnattributedFunding = data.Rows.Select(Income).Where(f => f.Type == "FUNDING_FEE" && f.Position.Scope != PositionScope.Long && f.Position.Scope != PositionScope.Short).ToArray();
 			// A span is covered only when one journal window contains it; a cycle start is bounded
 			// when an earlier flat time lies in a window that reaches that start.
 			ClosedPositions = ClosedPositionAccounting.Build(new(Connection, TradingMode.Real), Executions, data.Rows.Select(Income),

@@ -28,6 +28,23 @@ namespace TickTerminalBench.BingX
         public TradingContext Context { get; }
         public TradingCapabilities Capabilities { get; }
         public bool Supports(TradingCommandKind kind) => Capabilities.Supports(kind);
+
+        /// <summary>
+        /// One adapter per BingX session, for its live account. It supports exactly the commands
+        /// ExecuteAsync dispatches; closes may be partial.
+        /// </summary>
+        public BingXExecutionAdapter(BingXSession session)
+        {
+            this.session = session ?? throw new ArgumentNullException(nameof(session));
+            Context = new TradingContext(session.Connection, TradingMode.Real);
+            Capabilities = new TradingCapabilities(new[]
+            {
+                TradingCommandKind.MarketEntry, TradingCommandKind.LimitEntry, TradingCommandKind.CleanupProtection,
+                TradingCommandKind.SetLeverage, TradingCommandKind.MoveLimit, TradingCommandKind.SetStopLoss,
+                TradingCommandKind.SetTakeProfit, TradingCommandKind.ResizeProtection, TradingCommandKind.CancelOrder,
+                TradingCommandKind.CloseLimit, TradingCommandKind.CloseMarket
+            }, true, true);
+        }
         /// <summary>
         /// Writes exchange, environment, profile, mode, market type, symbol and client order ID
         /// (strings length-prefixed), hashes the bytes with SHA-256 and keeps the first 36 of the

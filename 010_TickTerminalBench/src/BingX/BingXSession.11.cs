@@ -30,15 +30,15 @@ namespace TickTerminalBench.BingX {
         async Task ObserveDynamicEntries() {
             // The filter runs once, and ToArray copies the result, so the awaits below can't
             // disturb the loop.
-            foreach(var row in entryPresets.Where(x=>x.Run==dynamicExitRun&&x.Phase=="Waiting"&&pending==null).ToArray()) {
+            foreach(var row in entryPresets.Where(x=>x.Run==dynamicExitRun&&x.Phase=="Waiting"&&Pending==null).ToArray()) {
                 // Cleared on every pass, so a preset carries a verified position only when this
                 // pass proves it again.
                 row.VerifiedPosition=null;
-                if(accountSnapshot!=null)BuildRecoveryReport();
+                if(AccountSnapshot!=null)BuildRecoveryReport();
                 // Every condition is re-tested after the report is built, together with arming,
                 // permission and recovery readiness. A row that no longer qualifies is skipped
                 // quietly, not sent to review.
-                if(!entryPresets.Contains(row)||row.Run!=dynamicExitRun||row.Phase!="Waiting"||pending!=null||!Armed||Permission?.Invoke()!=true||!RecoveryReady)continue;
+                if(!entryPresets.Contains(row)||row.Run!=dynamicExitRun||row.Phase!="Waiting"||Pending!=null||!Armed||Permission?.Invoke()!=true||!RecoveryReady)continue;
                 if(row.Mode!=ObservedPositionMode){ReviewEntryPreset(row,"Entry mode changed or is unknown; review before activation.");continue;}
                 row.Reason="Waiting for original entry fill and protection.";
                 XElement order;
@@ -83,20 +83,20 @@ namespace TickTerminalBench.BingX {
                 {ReviewEntryPreset(row,"Entry execution metadata differs; no position attribution inferred.");continue;}
                 // The account is refreshed unless the reused observation came from the current
                 // snapshot.
-                if(!reused||!ReferenceEquals(observedMarketAccount,accountSnapshot))await Account(true);
+                if(!reused||!ReferenceEquals(observedMarketAccount,AccountSnapshot))await Account(true);
                 // A state change during the await skips the row without review, so it is retried
                 // on a later pass.
-                if(!Armed||Permission?.Invoke()!=true||pending!=null||!AccountFresh)continue;
+                if(!Armed||Permission?.Invoke()!=true||Pending!=null||!AccountFresh)continue;
                 if(row.Mode!=ObservedPositionMode){ReviewEntryPreset(row,"Position mode changed during observation.");continue;}
                 // In one-way mode every position on the symbol counts; in hedge mode only the
                 // preset's side counts.
-                var related=accountSnapshot.Positions.Where(p=>p.Key.Instrument.Symbol==row.Symbol&&
+                var related=AccountSnapshot.Positions.Where(p=>p.Key.Instrument.Symbol==row.Symbol&&
                     (row.Mode!=TradingPositionMode.Hedge||p.Key.Side==row.Side)).ToArray();
                 // There must be one position whose side, quantity, entry price and exchange ID
                 // match the fill, and no listed order may still carry the entry's IDs.
                 if(related.Length!=1||related[0].Key.Side!=row.Side||related[0].Quantity!=executed||
                     related[0].EntryPrice!=filledPrice||string.IsNullOrEmpty(related[0].ExchangeId)||
-                    Orders.Any(candidate=>candidate.ExchangeOrderId==row.OrderId&&candidate.ClientOrderId==row.ClientId)){
+                    Orders.Any(candidate=>candidate.Id==row.OrderId&&candidate.ClientId==row.ClientId)){
                     ReviewEntryPreset(row,"Filled entry and current position differ; review before starting presets.");continue;
                 }
                 var position=related[0];
@@ -117,8 +117,8 @@ namespace TickTerminalBench.BingX {
         }
         internal async Task ClosePosition(TradingCommand command,string clientId,CancellationToken cancellation) {
             cancellation.ThrowIfCancellationRequested();
-            if(!Armed||Permission?.Invoke()!=true||pending!=null)throw new InvalidOperationException("Enable trading and reconcile pending operations first.");
-            var symbol=BingXProtocol.Symbol(command.Intent.Instrument.Symbol);var snapshot=accountSnapshot;
+            if(!Armed||Permission?.Invoke()!=true||Pending!=null)throw new InvalidOperationException("Enable trading and reconcile pending operations first.");
+            var symbol=BingXProtocol.Symbol(command.Intent.Instrument.Symbol);var snapshot=AccountSnapshot;
             // The command must have been built against the exact snapshot revision now held.
             if(command.ExpectedAccountRevision<=0||snapshot?.Revision!=command.ExpectedAccountRevision)throw new InvalidOperationException("Review the fresh original position before exit.");
             var original=snapshot.Positions.FirstOrDefault(p=>p.ExchangeId==command.ExchangeObjectId&&p.Key.Instrument.Equals(command.Intent.Instrument)&&p.Key.Side==command.Side);
@@ -178,7 +178,7 @@ namespace TickTerminalBench.BingX {
             await Reconcile();
             // A pending record that is still present after reconciling means the outcome is
             // unknown, so the notice warns against retrying.
-            Notice=pending!=null?"Exit outcome unconfirmed. Do not retry; refresh account.":"Exit order reconciled; requested quantity "+BingXProtocol.Number(quantity)+". Observed SL/TP volumes synchronize on account refresh while trading remains enabled.";
+            Notice=Pending!=null?"Exit outcome unconfirmed. Do not retry; refresh account.":"Exit order reconciled; requested quantity "+BingXProtocol.Number(quantity)+". Observed SL/TP volumes synchronize on account refresh while trading remains enabled.";
         }
         internal async Task SubmitDynamicExit(TradingCommand command,string clientId,CancellationToken cancellation) {
             cancellation.ThrowIfCancellationRequested();

@@ -116,8 +116,12 @@ public sealed partial class BingXSession : IDisposable
         {
             using var tradingWrite = OrderCommandTrace.MeasureStage("S06");
             var result = await Request(HttpMethod.Post, "/openApi/swap/v2/trade/order",
-                parameters, true, ForwardOnlyCommandIdempotency,
-                ensureProduction: false, sensitiveTransport: true).ConfigureAwait(false);
+                parameters, true, () =>
+                {
+                    cancellation.ThrowIfCancellationRequested();
+                    if (!Armed || Permission?.Invoke() != true || disposed)
+                        throw new InvalidOperationException("Trading authorization changed.");
+                }).ConfigureAwait(false);
             // Latency runs from the captured input time to the reply, before any parsing.
             LastLimitExitCommandLatencyMs = clock.ElapsedMilliseconds - exitInputAt;
             var order = result.Element("order") ?? result;
@@ -228,7 +232,7 @@ public sealed partial class BingXSession : IDisposable
         SavePending(operation);
         try
         {
-            // The delegate sits where the limit exit passes ForwardOnlyCommandIdempotency and
+            // The delegate sits where the limit exit passes its own check and
             // repeats the cancellation, authorization and exposure checks just before sending.
             var result = await Request(HttpMethod.Post, "/openApi/swap/v2/trade/order",
                     draft.Parameters(), true, () =>
@@ -237,8 +241,7 @@ public sealed partial class BingXSession : IDisposable
                         if (!Armed || Permission?.Invoke() != true || disposed)
                             throw new InvalidOperationException("Trading authorization changed.");
                         RequireNoMarketEntryExposure();
-                    },
-                    ensureProduction: false, sensitiveTransport: true)
+                    })
                 .ConfigureAwait(false);
             // Capture the instant from which local command handling returns.
             var commandAccepted = clock.ElapsedMilliseconds;

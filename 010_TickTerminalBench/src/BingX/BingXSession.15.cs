@@ -72,16 +72,16 @@ namespace TickTerminalBench.BingX
                 // Each read waits for the previous one, and the first failure stops the rest.
                 balance = await Request(HttpMethod.Get,
                     "/openApi/swap/v3/user/balance", null, true,
-                    null, reusable: false, report: false);
+                    null, false, false);
                 positions = await Request(HttpMethod.Get,
                     "/openApi/swap/v2/user/positions", null, true,
-                    null, reusable: false, report: false);
+                    null, false, false);
                 orders = await Request(HttpMethod.Get,
                     "/openApi/swap/v2/trade/openOrders", null, true,
-                    null, reusable: false, report: false);
+                    null, false, false);
                 mode = await Request(HttpMethod.Get,
                     "/openApi/swap/v1/positionSide/dual", null,
-                    true, null, reusable: false, report: false);
+                    true, null, false, false);
             }
             // Balance and available margin both come from the one settlement entry chosen with the
             // Demo flag.
@@ -146,7 +146,7 @@ namespace TickTerminalBench.BingX
                 }
             }
             var context = new TradingContext(Connection,
-                TradingMode.Emulation);
+                TradingMode.Real);
             // The checked increment throws OverflowException at long.MaxValue before any state
             // changes. With accountRevision 7 the snapshot gets revision 8. A missing equity
             // element gives null, not zero.
@@ -255,7 +255,7 @@ namespace TickTerminalBench.BingX
             // moment.
             double fenced = TradingAccountSnapshot.MonotonicSeconds;
             // A single unresolved saved entry blocks every new order.
-            foreach (var preset in entryPresets.Where(x => x.Pending))
+            foreach (var preset in entryPresets.Where(x => x.Phase == "Waiting"))
             {
                 // The query uses the converted symbol, but the response is later compared with
                 // preset.Symbol as stored.
@@ -269,7 +269,7 @@ namespace TickTerminalBench.BingX
                 // any later ones are checked.
                 var order = await Request(HttpMethod.Get,
                     "/openApi/swap/v2/trade/order", query, true,
-                    null, reusable: false, report: false);
+                    null, false, false);
                 var data = order.Element("order") ?? order;
                 var observed = OrderId(data);
                 // Starts at -1 so that only a successful parse yielding exactly zero satisfies the
@@ -296,10 +296,10 @@ namespace TickTerminalBench.BingX
             }
             var positions = await Request(HttpMethod.Get,
                 "/openApi/swap/v2/user/positions", null, true,
-                null, reusable: false, report: false);
+                null, false, false);
             var orders = await Request(HttpMethod.Get,
                 "/openApi/swap/v2/trade/openOrders", null, true,
-                null, reusable: false, report: false);
+                null, false, false);
             // Do not let arrays missing from an error variant be
             // interpreted as clean untracked flat state.
             if (positions.Attribute("type")?.Value != "array" ||

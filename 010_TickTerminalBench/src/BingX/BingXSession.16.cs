@@ -14,6 +14,8 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Lynx.Trading;
+using Lynx.TradingAdapters.BingX;
+using Lynx.TradingAdapters.Native;
 using UnityEngine;
 
 namespace TickTerminalBench.BingX
@@ -31,7 +33,9 @@ namespace TickTerminalBench.BingX
             if (string.IsNullOrEmpty(journalDirectory)) throw new ArgumentException("BingX journal directory is required.");
             Demo = demo;
             var fingerprint = BingXProtocol.Fingerprint(key, demo);
-            var venue = new VenueKey("BINGX", demo ? ExchangeEnvironment.Testnet : ExchangeEnvironment.Mainnet);
+            // The public feed's venue, so chart instruments belong to this connection; VST and
+            // Mainnet accounts differ by the fingerprint's "vst-" or "live-" profile.
+            var venue = BingXPublicFeed.Venue;
             Connection = new ConnectionId(venue, fingerprint);
             MarketClock = new VenueClock(venue);
             Directory.CreateDirectory(journalDirectory);
@@ -111,6 +115,7 @@ namespace TickTerminalBench.BingX
                 var line = Encoding.UTF8.GetBytes(JsonUtility.ToJson(row) + "\n");
                 file.Write(line, 0, line.Length); file.Flush(true);
             }
+            resolutionEvidence = null; resolutionOrderId = null;
             LoadResolutions();
         }
 
@@ -255,6 +260,252 @@ namespace TickTerminalBench.BingX
         {
             if (!intent.Context.Equals(new TradingContext(Connection, TradingMode.Real))) throw new InvalidOperationException("Sizing account binding changed.");
             return await CalculateSizing(intent.Instrument, settings, stopPercent, cancellation, side, verifiedClosed);
+        }
+
+        /// <summary>BingX instruments are keyed on the public feed's venue, as the chart tabs are.</summary>
+        static InstrumentKey Instrument(string symbol) { return new InstrumentKey(BingXPublicFeed.Venue, "LINEAR", symbol); }
+
+        AccountPosition ProjectPosition(BingXPosition p)
+        {
+            return new AccountPosition(new PositionKey(new TradingContext(Connection, TradingMode.Real), Instrument(p.Symbol), p.Direction),
+                p.Id, p.Quantity, p.Entry, p.Pnl, p.StopLoss, p.TakeProfit);
+        }
+
+        AccountOrder ProjectOrder(BingXOpenOrder o)
+        {
+            return new AccountOrder(Instrument(o.Symbol), o.Id, o.ClientId, o.Status, o.Side, o.Quantity, o.Filled, o.Price, o.Type,
+                o.ReduceOnly, o.ProtectionStopLoss, o.ProtectionTakeProfit, o.Trigger, o.WorkingType, null, ParsePositionAssociation(o.PositionSide, o.PositionId));
+        }
+
+        static bool SameAccountSymbol(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
+
+        /// <summary>
+        /// A raw private read may not overlap a command whose outcome is still open.
+        /// </summary>
+        void CheckPrivateMutationFence()
+        {
+            if (disposed) throw new InvalidOperationException("PERSONAL_BINGX_SESSION_CLOSED");
+            if (Pending != null || ChaseUnresolved) throw new InvalidOperationException("PERSONAL_BINGX_COMMAND_OUTCOME_PENDING");
+        }
+
+        /// <summary>
+        /// The stream's order is this chase's unfilled working LIMIT child: same ids, symbol, side,
+        /// position side for the mode, quantity and price.
+        /// </summary>
+        bool ExactChaseChild(ManagedChase row, BingXOpenOrder order)
+        {
+            return order != null && order.Id == row.OrderId && order.ClientId == row.ClientId && order.Symbol == row.Symbol
+                && order.Type == "LIMIT" && order.Side == (row.Side == PositionSide.Long ? "BUY" : "SELL")
+                && order.PositionSide == (row.Mode == TradingPositionMode.Hedge ? (row.Side == PositionSide.Long ? "LONG" : "SHORT") : "BOTH")
+                && BingXProtocol.IsWorkingOrderStatus(order.Status) && (order.Filled ?? 0M) == 0M
+                && order.Quantity == RequiredNumber(row.Quantity) && order.Price == RequiredNumber(row.Price);
+        }
+
+        /// <summary>One exact selected position, closed through closePosition by its id.</summary>
+        public Task<BingXOperationResult> Close(BingXPosition position, string intentId = null, CancellationToken cancellation = default,
+            decimal? expectedQuantity = null, TradingPositionMode expectedMode = TradingPositionMode.Unknown)
+        {
+            var close = new ClosePositionScope { session = this, position = position, intentId = intentId, cancellation = cancellation, expectedQuantity = expectedQuantity, expectedMode = expectedMode };
+            return Run(close.RunAsync);
+        }
+
+        /// <summary>The captured market close of the reviewed position, confirmed from its fill.</summary>
+        public Task<BingXOperationResult> CloseCachedMarket(TradingCommand command, string clientId, CancellationToken cancellation = default)
+        {
+            var close = new MarketCloseScope { session = this, command = command, clientId = clientId, cancellation = cancellation };
+            return Run(close.RunAsync);
+        }
+
+        /// <summary>Moves a resting limit with one cancel-and-replace request (adw.MoveLimit).</summary>
+        public Task<BingXOperationResult> MoveLimit(TradingCommand command, string clientId, CancellationToken cancellation = default)
+        {
+            var move = new adw { gaz = this, command = command, clientId = clientId, cancellation = cancellation };
+            return Run(move.MoveLimit, true, false);
+        }
+
+        /// <summary>A reduce-only GTC LIMIT exit of the reviewed position.</summary>
+        public Task<BingXOperationResult> Exit(TradingCommand command, string clientId, CancellationToken cancellation = default)
+        {
+            return Run(() => PlaceProtectedLimitExitAsync(command, clientId, cancellation), true, false);
+        }
+
+        /// <summary>A market entry with attached exchange protection, confirmed from its fill.</summary>
+        private Task<BingXOperationResult> SubmitCachedMarket(BingXOrderDraft draft, CancellationToken cancellation)
+        {
+            return Run(() => PlaceProtectedMarketAsync(draft, cancellation));
+        }
+
+        /// <summary>The account read; ReadAccountCore does the work.</summary>
+        private Task Account(bool reportRecovery = true, bool reuseRecentMargins = false, bool concurrentEntryReads = false)
+        {
+            return ReadAccountCore(concurrentEntryReads, reuseRecentMargins, reportRecovery);
+        }
+
+        /// <summary>
+        /// Installs a fresh private stream whose frames PrivateStreamHandler queues, then takes a REST
+        /// account read as the baseline and drains the frames queued since on top of it.
+        /// </summary>
+        public async Task EnablePrivateStateAsync()
+        {
+            if (!ownsHttp || contractExecutionAtCreation) return;
+            privateAttemptAt = unchecked((long)clock.ElapsedMilliseconds);
+            var old = privateStream;
+            privateStream = null;
+            Volatile.Write(ref privateBaseline, false);
+            while (privateFrames.TryDequeue(out _)) { }
+            Volatile.Write(ref privateQueued, 0);
+            privateOrders.Clear();
+            old?.Dispose();
+            var executionClock = new PrivateClock();
+            var stream = new BingXNativeSession(http, key, Demo, Connection.ProfileId, new NativeQuotaScheduler(executionClock), executionClock);
+            var handler = new PrivateStreamHandler { stream = stream, session = this };
+            stream.JsonReceived += handler.OnMessage;
+            stream.GapDetected += handler.OnGap;
+            privateStream = stream;
+            try
+            {
+                await stream.ConnectAsync(lifetime.Token);
+                if (privateStream != stream || !stream.IsReady) return;
+                await Account(false, false, false);
+                if (privateStream != stream || !stream.IsReady) return;
+                privateBaseline = true;
+                DrainPrivateState();
+                Volatile.Write(ref privateGap, 0);
+            }
+            catch (Exception exception)
+            {
+                if (privateStream == stream) { privateStream = null; stream.Dispose(); }
+                if (exception is OperationCanceledException) throw;
+                throw new FormatException("BingX private stream baseline failed: " + exception.Message, exception);
+            }
+        }
+
+        ProtectionBindings ReadProtectionBindings()
+        {
+            var path = journalPath + ".protection-bindings";
+            if (!File.Exists(path)) return new ProtectionBindings { Account = Connection.ProfileId };
+            if (new FileInfo(path).Length > 8 * 1024 * 1024) throw new IOException("Protection binding journal needs maintenance.");
+            var bindings = JsonUtility.FromJson<ProtectionBindings>(File.ReadAllText(path));
+            if (bindings == null || bindings.Account != Connection.ProfileId) throw new IOException("Invalid protection binding journal.");
+            return bindings;
+        }
+
+        /// <summary>Switches the journaled operation to action just before its request leaves.</summary>
+        void SetPending(TradingCommand command, string action, string intentId)
+        {
+            if (Pending == null) throw new InvalidOperationException("No pending BingX operation.");
+            Pending.Action = action; Pending.IntentId = intentId; Pending.Direction = command.Side;
+            Pending.Phase = OperationJournalPhase.Executing;
+            SavePending(Pending);
+        }
+
+        /// <summary>
+        /// The last check before a limit entry leaves: the prepared evidence must have been
+        /// consumed for this draft, and account, exposure and contract limits must still allow it.
+        /// </summary>
+        internal void ValidateEntryBeforeSend(BingXOrderDraft draft, bool prepared)
+        {
+            if (!prepared || !draft.PreparedCommand.HasValue) throw new InvalidOperationException("Check the entry again; no order sent.");
+            if (!Armed || Permission?.Invoke() != true || disposed || !AccountFresh) throw new InvalidOperationException("Trading permission or account state changed.");
+            if (!entryRules.TryGetValue(draft.Symbol, out var rule)) throw new InvalidOperationException("Instrument data is loading.");
+            EntryExposurePolicy.Validate(AccountSnapshot, draft.PreparedCommand.Value.Intent.Instrument, ObservedPositionMode, draft.Long ? PositionSide.Long : PositionSide.Short);
+            rule.Contract.Validate(draft.Quantity, draft.Price, draft.Stop, draft.Take, draft.Long, MaximumNotional?.Invoke() ?? 0M);
+        }
+
+        /// <summary>
+        /// A checked GTC LIMIT entry with attached stop and take-profit on mark price. The pending
+        /// row and the limit protection plan are saved before the request; the result is
+        /// reconciled from the account afterwards.
+        /// </summary>
+        private async Task SubmitDraft(BingXOrderDraft draft, CancellationToken cancellation)
+        {
+            cancellation.ThrowIfCancellationRequested();
+            if (draft == null || string.IsNullOrEmpty(draft.Symbol) || string.IsNullOrEmpty(draft.ClientId)) throw new ArgumentException("Check the BingX entry first.");
+            if (!Armed || Permission?.Invoke() != true || Pending != null) throw new InvalidOperationException("Enable trading and reconcile pending operations first.");
+            draft.Symbol = BingXProtocol.Symbol(draft.Symbol);
+            var mode = ObservedPositionMode;
+            var direction = draft.Long ? PositionSide.Long : PositionSide.Short;
+            if (draft.ExpectedPositionMode != TradingPositionMode.Unknown && draft.ExpectedPositionMode != mode) throw new InvalidOperationException("Captured position mode changed.");
+            draft.Hedge = mode == TradingPositionMode.Hedge;
+            var submit = new SubmitScope { session = this, draft = draft, cancellation = cancellation };
+            var check = new SubmitCheckScope { submit = submit, prepared = ConsumeEntryEvidence(draft) };
+            ValidateEntryBeforeSend(draft, check.prepared);
+            RememberIntent(draft.ClientId);
+            RecordLimitProtection(draft.ClientId, draft.Symbol, draft.Long ? "BUY" : "SELL", draft.Stop, draft.Take, mode, direction,
+                ChaseEntryBudget(draft.ClientId, draft.Quantity, draft.Price), draft.Quantity);
+            var operation = new BingXPending
+            {
+                Version = 2, Mode = mode, Direction = direction, Phase = OperationJournalPhase.Prepared, Action = "submit", Symbol = draft.Symbol,
+                ClientId = draft.ClientId, Entry = true, EntryType = "LIMIT", EntryQuantity = BingXProtocol.Number(draft.Quantity),
+                EntryPrice = BingXProtocol.Number(draft.Price), EntryStop = BingXProtocol.Number(draft.Stop), EntryTake = BingXProtocol.Number(draft.Take)
+            };
+            SavePending(operation);
+            try
+            {
+                var data = await Request(HttpMethod.Post, "/openApi/swap/v2/trade/order", draft.Parameters(), true, check.Validate);
+                PublishEntryAcceptance(draft, data);
+            }
+            catch (BingXRejectedException rejected)
+            {
+                resolutionEvidence = "BingX explicitly rejected the original LIMIT entry: " + rejected.Message;
+                SavePending(null);
+                reconciledOutcome = TradingCommandOutcome.Rejected;
+                Notice = rejected.Message;
+                return;
+            }
+            await Account(true, false, false);
+            await Reconcile();
+            Notice = Pending == null ? "Limit entry reconciled on the original account." : "Limit entry outcome unconfirmed. Refresh status; do not resend.";
+        }
+
+        string FillJournalPath { get { return journalPath + ".fills"; } }
+
+        /// <summary>Loads the saved fills of this account; a missing journal means none.</summary>
+        void LoadExecutions()
+        {
+            if (!File.Exists(FillJournalPath)) { executions = new List<AccountExecution>(); return; }
+            var journal = JsonUtility.FromJson<FillJournal>(File.ReadAllText(FillJournalPath));
+            if (journal == null || journal.Version != 1 || journal.Account != Connection.ProfileId) throw new FormatException("Fill journal scope mismatch.");
+            var context = new TradingContext(Connection, TradingMode.Real);
+            executions = journal.Rows.Select(r => new AccountExecution(context, Instrument(r.Symbol), r.Id, r.OrderId, r.Side, r.Time,
+                RequiredNumber(r.Price), RequiredNumber(r.Quantity), r.Fee == null ? (decimal?)null : RequiredNumber(r.Fee), r.Asset,
+                r.Pnl == null ? (decimal?)null : RequiredNumber(r.Pnl), ParsePositionAssociation(r.PositionSide, r.PositionId))).ToList();
+            executionsThrough = journal.Through;
+        }
+        long executionsThrough;
+
+        /// <summary>
+        /// One native fill row: tradeId, orderId, side, time, qty, price, the signed fee (a cost is
+        /// negative) and its asset, the reported realized PnL and the position leg.
+        /// </summary>
+        AccountExecution ParseExecution(System.Xml.Linq.XElement row)
+        {
+            string Alias(string a, string b) { var x = BingXProtocol.Text(row, a); return x.Length > 0 ? x : BingXProtocol.Text(row, b); }
+            decimal? fee = BingXProtocol.OptionalDecimal(row, "fee") ?? BingXProtocol.OptionalDecimal(row, "commission");
+            return new AccountExecution(new TradingContext(Connection, TradingMode.Real), Instrument(BingXProtocol.Symbol(BingXProtocol.Text(row, "symbol"))),
+                BingXProtocol.Text(row, "tradeId"), BingXProtocol.Text(row, "orderId"), BingXProtocol.Text(row, "side"),
+                (long)RequiredNumber(Alias("time", "closeTime")), RequiredNumber(BingXProtocol.Text(row, "price")), RequiredNumber(Alias("qty", "quantity")),
+                fee.HasValue ? -fee.Value : (decimal?)null, Alias("commissionAsset", "currency"), BingXProtocol.OptionalDecimal(row, "realizedPnl"),
+                ParsePositionAssociation(BingXProtocol.Text(row, "positionSide"), BingXProtocol.Text(row, "positionId")));
+        }
+
+        /// <summary>
+        /// Merges fills by id (a changed fill is refused), saves the journal and, when asked,
+        /// rebuilds closed positions from it.
+        /// </summary>
+        void CommitExecutions(IEnumerable<AccountExecution> rows, long through, bool rebuild)
+        {
+            var merged = executions.ToDictionary(e => e.Id, StringComparer.Ordinal);
+            foreach (var row in rows)
+            {
+                if (merged.TryGetValue(row.Id, out var old) && JsonUtility.ToJson(SaveRow(old)) != JsonUtility.ToJson(SaveRow(row))) throw new FormatException("Fill identity changed.");
+                merged[row.Id] = row;
+            }
+            var ordered = merged.Values.OrderBy(e => e.Time).ThenBy(e => e.Id, StringComparer.Ordinal).ToList();
+            var journal = new FillJournal { Account = Connection.ProfileId, Through = Math.Max(executionsThrough, through), Rows = ordered.Select(SaveRow).ToList() };
+            WriteJournalFile(FillJournalPath, Encoding.UTF8.GetBytes(JsonUtility.ToJson(journal)));
+            executions = ordered; executionsThrough = journal.Through;
+            if (rebuild) RebuildClosedPositions();
         }
     }
 }

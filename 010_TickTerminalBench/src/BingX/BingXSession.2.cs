@@ -61,7 +61,7 @@ public sealed partial class BingXSession : IDisposable {
         // touched, so a failure leaves the journal unchanged.
         var state = new DynamicExitStrategy(
             matches[0], settings, nowMs, dynamicExitRun,
-            protectionBasis: ProtectionBasis(matches[0], true),
+            stopBasis: ProtectionBasis(matches[0], true),
             takeBasis: ProtectionBasis(matches[0], false),
             positionMode: ObservedPositionMode);
         // Only the reviewed predecessor is dropped, and only after the new state was built, so the
@@ -174,10 +174,10 @@ public sealed partial class BingXSession : IDisposable {
         // same execution, so the trailing reference is not reset.
         var state = new DynamicExitStrategy(matches[0], settings,
             preserveDecay ? existing!.StartedMs : nowMs, dynamicExitRun,
-            best: sameExecution && !restart && existing!.Settings.Trailing
+            savedBest: sameExecution && !restart && existing!.Settings.Trailing
                 ? existing.Best : null,
             initialTake: preserveDecay ? existing!.InitialTake : null,
-            protectionBasis: ProtectionBasis(matches[0], true),
+            stopBasis: ProtectionBasis(matches[0], true),
             takeBasis: ProtectionBasis(matches[0], false),
             positionMode: ObservedPositionMode);
         projectionStage?.Dispose();
@@ -366,7 +366,7 @@ public sealed partial class BingXSession : IDisposable {
                 && (command.ProtectionTriggerBy != "MARK_PRICE"
                     || (MarkFresh && markSymbol == command.Intent.Instrument.Symbol))
                 && (command.Kind != TradingCommandKind.MoveLimit
-                    || Orders.Any(o => o.Id == command.ExpectedOrderId))
+                    || Orders.Any(o => o.Id == command.ExchangeObjectId))
                 && (command.Kind != TradingCommandKind.MoveLimit
                     || !(state.Position.Side == PositionSide.Long
                         ? DynamicPrice(state.TakeBasis) < command.Price

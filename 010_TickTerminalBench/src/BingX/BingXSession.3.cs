@@ -284,51 +284,6 @@ public sealed partial class BingXSession : IDisposable {
         }
     }
 
-    /// <summary>
-    /// Routes to ExitCachedLimit when CachedManualLimitExit holds. Otherwise it runs a MARKET exit:
-    /// check the guards, match the observed position exactly, survey open orders by client id, then
-    /// send the order and reconcile it.
-    /// </summary>
-    public Task<BingXOperationResult> Exit(TradingCommand command,string clientId,CancellationToken cancellation=default) {
-        if(!CachedManualLimitExit(command))return Run(async()=>{
-        if(!Armed||!RecoveryReady)throw new InvalidOperationException("Preview and verify recovery."); lifetime.Token.ThrowIfCancellationRequested();
-        if(Pending!=null)throw new InvalidOperationException("A pending order requires reconciliation.");
-        TradingAccountSnapshot before=command.ExpectedAccount;
-        if(!command.Intent.Context.Equals(before.Context)||command.Kind!=TradingCommandKind.CloseLimit||!AccountFresh)throw new InvalidOperationException("Review a fresh exit order first.");
-        if(command.ExpectedPositionMode!=TradingPositionMode.Unknown&&command.ExpectedPositionMode!=ObservedPositionMode)throw new InvalidOperationException("Account position mode changed; refresh before exit.");
-        // Matches on exposure and instrument; hedge mode also matches the target scope key, and
-        // one-way mode the mode's name. More than one match throws.
-        AccountPosition observed=before.Positions.SingleOrDefault(p=>p.Exposure==command.Side&&p.Instrument==command.Intent.Instrument&&(Hedge?p.ScopeKey==command.TargetScopeKey:p.ScopeKey==ObservedPositionMode.ToString()));
-        // Any difference in quantity rejects the exit; a partial close of a changed position is
-        // never sent.
-        if(observed==null||Math.Abs(observed.Quantity-command.Quantity)>decimal.Zero)throw new InvalidOperationException("Observed position quantity changed; refresh before exit.");
-        string symbol=BingXProtocol.Symbol(command.Intent.Instrument.Symbol);
-        BingXOpenOrder[] existingEntries=await ReadOpenOrders(symbol,clientId);
-        var idempotent=existingEntries.Where(o=>o.ClientId==clientId).ToArray();
-        // An open order that already carries this client id means an earlier send reached the
-        // exchange, so it is adopted as the pending command and not sent again. More than one such
-        // order, or one older than 30 days, is refused.
-        if(idempotent.Length>0){
-            if(idempotent.Length!=1||DateTimeOffset.UtcNow-idempotent[0].Time>TimeSpan.FromDays(30))throw new InvalidOperationException("Exact exit survey is incomplete or ambiguous; not resending.");
-                var p=AddPending(command,clientId,idempotent[0],before);resolutionEvidence="Preexisting exact clientOrderId "+p.OrderId+" via native LIMIT; current state unknown until reconciled.";PublishPending(p);OrderCommandTrace.Note("pending_idempotent",$"venue=BINGX order={p.OrderId} qty={p.ExitQuantity} price={p.ExitPrice}");AttemptPrivateResolution(p);await ReconcilePending(p);Preview(p.OrderId);return;
-        }
-        // The order side is opposite to the exposure (a long closes with SELL), and positionSide
-        // is LONG or SHORT in hedge mode and BOTH in one-way mode.
-        var qty=(decimal)command.Quantity;string position=Hedge?(command.Side==PositionSide.Long?"LONG":"SHORT"):"BOTH";
-        var r=await Request(HttpMethod.Post,"/openApi/swap/v2/trade/order",new(){["symbol"]=symbol,["side"]=command.Side==PositionSide.Long?"SELL":"BUY",["positionSide"]=position,
-            ["type"]="MARKET",["quantity"]=BingXProtocol.Number(qty),["clientOrderId"]=clientId},intent:"exit");
-        var resultRow=r.Element("order")??r;
-        // The pending record uses the order id from the response, status ACCEPTED, and the
-        // observed position's exchange id.
-        var p2=AddPending(command,clientId,new(BingXProtocol.Text(resultRow,"orderId"),symbol,clientId,"MARKET",command.Side==PositionSide.Long?"SELL":"BUY",position,qty,null,"ACCEPTED",DateTimeOffset.UtcNow,positionId:observed.ExchangeId),before);
-        OrderCommandTrace.Note("pending",$"venue=BINGX order={p2.OrderId} qty={p2.ExitQuantity} price={p2.ExitPrice}");
-        // The protection expectation is set first, then resolution from the stream is tried, and
-        // REST reconciliation follows.
-        ApplyExchangeProtectionExpectation(p2,command);AttemptPrivateResolution(p2);await ReconcilePending(p2);
-        Preview(p2.OrderId);},false,false);
-
-        return ExitCachedLimit(command,clientId,cancellation);
-    }
 
     internal long LimitExitInputTimestamp=>clock.ElapsedMilliseconds;
     internal void CaptureLimitExitInput() { SetLimitExitInput(clock.ElapsedMilliseconds); }
@@ -427,53 +382,5 @@ public sealed partial class BingXSession : IDisposable {
         var response=await Request(HttpMethod.Get,"/openApi/swap/v2/trade/order",q,true);var row=response.Element("order")??response;
         if(!ExactLimitExit(p,row))return false;LastLimitExitObservedLatencyMs=null;LastLimitExitObservationSource="REST_FALLBACK";
         CompleteLimitExit(p,row,"REST_FALLBACK",clock.ElapsedMilliseconds);return true;
-    }
-    /// <summary>
-    /// LIMIT exit. The linked token lets either the session lifetime or the caller cancel it. The
-    /// steps are: check the guards, sync the clock, match the position exactly, adopt an existing
-    /// order with the same client id, round the price from the cached rules, time the command, POST
-    /// a GTC LIMIT order, then confirm it from the stream or by REST.
-    /// </summary>
-    Task<BingXOperationResult> ExitCachedLimit(TradingCommand command,string clientId,CancellationToken cancellation) {
-        return Run(async()=>{
-        var token=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token,cancellation).Token;
-        token.ThrowIfCancellationRequested();if(!Armed||!RecoveryReady||Pending!=null||!AccountFresh||!command.Intent.Context.Equals(AccountSnapshot.Context))throw new InvalidOperationException("Review each current exit intent; no simultaneous confirmation allowed.");
-        await SyncClock();var before=command.ExpectedAccount;
-        if(command.ExpectedPositionMode!=TradingPositionMode.Unknown&&command.ExpectedPositionMode!=ObservedPositionMode)throw new InvalidOperationException("Account position mode changed; refresh before exit.");
-        AccountPosition observed=before.Positions.SingleOrDefault(p=>p.Exposure==command.Side&&p.Instrument==command.Intent.Instrument
-            &&(Hedge?p.ScopeKey==command.TargetScopeKey:p.ScopeKey==ObservedPositionMode.ToString()));
-        if(observed==null||Math.Abs(observed.Quantity-command.Quantity)>0)throw new InvalidOperationException("Observed position quantity changed; refresh before exit.");
-        string symbol=BingXProtocol.Symbol(command.Intent.Instrument.Symbol);
-        OrderCommandTrace.Note("limit_exit_command_input",$"venue=BINGX client_order_id={clientId} side={command.Side} quantity={command.Quantity} client_elapsed_ms={exitInputAt} raw_lib_price=0.000000000000 rounded_cached_price=work_item read post_queue_origin=none",new(command.Intent.CorrelationId));
-        BingXOpenOrder[] existing=await ReadOpenOrders(symbol,clientId);
-        foreach(var row in existing){
-            // The first open order with this client id is adopted and the method returns; one
-            // older than 30 days stops the exit instead.
-            token.ThrowIfCancellationRequested();if(row.ClientId!=clientId)continue;if(DateTimeOffset.UtcNow-row.Time>TimeSpan.FromDays(30))throw new InvalidOperationException("Exact exit survey is older than BingX's retention window; not resending.");
-            var p0=AddPending(command,clientId,row,before);PublishPending(p0);resolutionEvidence="Preexisting exact clientOrderId "+p0.OrderId+" via native state="+row.Status+".";OrderCommandTrace.Note("pending_idempotent",$"venue=BINGX order={p0.OrderId} qty={p0.ExitQuantity} price={p0.ExitPrice}");AttemptPrivateResolution(p0);await ReconcilePending(p0);Preview(p0.OrderId);return;
-        }
-        var qty=(decimal)command.Quantity;string position=Hedge?(command.Side==PositionSide.Long?"LONG":"SHORT"):"BOTH";
-        // Without cached rules for the symbol, the exit throws before any order is sent.
-        if(!entryRules.TryGetValue(command.Intent.Instrument.Symbol,out var cached))throw new InvalidOperationException("Cached BingX exit tick size is unavailable; no network read or order.");
-        decimal price=decimal.Round(0m,cached.Item1.PricePrecision);
-        // Command latency covers the time from the captured input to just before the POST.
-        LastLimitExitCommandLatencyMs=Math.Max(0,clock.ElapsedMilliseconds-exitInputAt);
-        OrderCommandTrace.Note("limit_exit_command_write",$"venue=BINGX client_order_id={clientId} side={command.Side} quantity={command.Quantity} client_elapsed_ms={exitInputAt} command_elapsed_ms={LastLimitExitCommandLatencyMs} raw_lib_price=0.000000000000 rounded_cached_price={price} read post_queue_origin=none",new(command.Intent.CorrelationId));
-        // reduceOnly is "true" in one-way mode and null in hedge mode; the response is awaited
-        // under the linked token.
-        var r=await Request(HttpMethod.Post,"/openApi/swap/v2/trade/order",new(){["symbol"]=symbol,["side"]=command.Side==PositionSide.Long?"SELL":"BUY",["positionSide"]=position,["type"]="LIMIT",
-            ["quantity"]=BingXProtocol.Number(qty),["price"]=BingXProtocol.Number(price),["timeInForce"]="GTC",["reduceOnly"]=Hedge?null:"true",["clientOrderId"]=clientId},intent:"exit",cancellation:token);
-        var row0=r.Element("order")??r;string resultId=OrderId(row0);token.ThrowIfCancellationRequested();
-        OrderCommandTrace.Note("limit_exit_response",$"venue=BINGX client_order_id={clientId} native_id={resultId} status={BingXProtocol.Text(row0,"status")} command_elapsed_ms={LastLimitExitCommandLatencyMs}");
-        // A working status is recorded as REDUCING; any other status is kept as the exchange
-        // reported it.
-        var p=AddPending(command,clientId,new BingXOpenOrder(resultId,symbol,clientId,"LIMIT",command.Side==PositionSide.Long?"SELL":"BUY",position,qty,price,BingXProtocol.IsWorkingOrderStatus(BingXProtocol.Text(row0,"status"))?"REDUCING":BingXProtocol.Text(row0,"status"),DateTimeOffset.UtcNow,
-            Increment:null,PrecisionPlaces:null,ReduceOnly:Hedge?null:true,ProtectionStopLoss:null,ProtectionTakeProfit:null,positionId:observed.ExchangeId,timeInForce:"GTC"),before);
-        OrderCommandTrace.Note("pending",$"venue=BINGX order={p.OrderId} qty={p.ExitQuantity} native_price={p.ExitPrice}");PublishPending(p);AttemptPrivateResolution(p);
-        // REST reconciliation runs only when no single matching stream update has already
-        // completed the exit; cancellation is checked again afterward.
-        if(!TryObserveLimitExit(p)) {await ReconcilePending(p);token.ThrowIfCancellationRequested();}
-        Preview(p.OrderId);
-    },true,false);
     }
 }

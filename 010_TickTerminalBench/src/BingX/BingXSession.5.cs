@@ -23,7 +23,6 @@ using UnityEngine;
 using Lynx.Trading;
 using Lynx.Trading.Contracts;
 using Lynx.TradingAdapters.BingX;
-using AdapterHealth = Lynx.Trading.Contracts.AdapterHealth;
 
 namespace TickTerminalBench.BingX
 {
@@ -229,110 +228,6 @@ namespace TickTerminalBench.BingX
         public bool PrivateReconciliationNeeded =>
             Volatile.Read(ref privateGap) != 0;
 
-        /// <summary>
-        /// Construction is side-effect free. Callers deliberately enable this
-        /// after authentication, after falling back transports, or after a
-        /// write timeout has made the account view unprovable.
-        /// </summary>
-        public async Task EnablePrivateStateAsync()
-        {
-            // Does nothing when the session does not own its HTTP transport or was created for
-            // contract execution.
-            if (!ownsHttp || contractExecutionAtCreation) return;
-            // The attempt time is stamped first, so EnsurePrivateStateAsync's 5000 ms throttle
-            // also counts attempts that fail.
-            privateAttemptAt = unchecked((long)clock.ElapsedMilliseconds);
-            // The old stream is detached, the baseline lowered, and the queue, counter and order
-            // map emptied before it is disposed, so PrivateStateReady stays false through the
-            // rebuild.
-            var old = privateStream;
-            privateStream = null;
-            Volatile.Write(ref privateBaseline, false);
-            while (privateFrames.TryDequeue(out _)) { }
-            Volatile.Write(ref privateQueued, 0);
-            privateOrders.Clear();
-            old?.Dispose();
-            var stream = new BingXNativeSession(Http, Connection, lifetime.Token,
-                (text, bytes, received) =>
-                {
-                    // Sequences come from one incrementing counter, so a higher sequence always
-                    // means a later-queued frame; the write fence relies on this.
-                    var frame = new PrivateFrame
-                    {
-                        Json = text,
-                        Received = unchecked((long)received),
-                        Sequence = unchecked((long)Interlocked.Increment(ref privateSequence)),
-                        Bytes = bytes
-                    };
-                    // Back-pressure drops the frame once 512 frames are counted or the size
-                    // estimate passes 16 MiB. The estimate charges 1024 bytes per counted frame,
-                    // again per frame in the queue, plus this frame's bytes. Example: 100 queued
-                    // gives 204800 plus the frame. A dropped frame sets the gap, since state can
-                    // no longer be proven complete.
-                    if (Volatile.Read(ref privateQueued) >= 512 ||
-                        Volatile.Read(ref privateQueued) * 1024L + checked(privateFrames.Count * 1024L) + bytes > 16777216L)
-                    {
-                        Volatile.Write(ref privateGap, 1);
-                        return 1;
-                    }
-                    privateFrames.Enqueue(frame);
-                    Interlocked.Increment(ref privateQueued);
-                    PrivateEventReceived?.Invoke(text, frame.Sequence);
-                    return 1;
-                });
-            privateStream = stream;
-            try
-            {
-                // The baseline runs in order: open the snapshot, prove dual-side mode, read
-                // orders, positions and balance, then read the account. Every read goes through
-                // this stream.
-                await stream.BeginPrivateSnapshotAsync().ConfigureAwait(true);
-                // A false or missing dualSidePosition setting aborts the baseline, because Hedge
-                // mode cannot be shown.
-                if (!BingXProtocol.Bool(await stream.ReadExchangeSettingAsync(
-                        BingXRequestSchemas.DualSidePosition).ConfigureAwait(true), "dualSidePosition"))
-                    throw new FormatException("BingX stream cannot prove Hedge account mode.");
-                var snapshot = await BingXProtocol.OpenOrdersAsync(
-                    Http, Connection, "", stream).ConfigureAwait(true);
-                var self = await Http.SendTransportAsync(Connection, BingXRequestSchemas.Account,
-                    Security.Entry(Connection.EnvironmentId, lifetime.Token), stream).ConfigureAwait(true);
-                // If another call installed a newer stream, or this one is not ready, the snapshot
-                // is discarded without applying anything.
-                if (privateStream != stream || !stream.IsReady) return;
-                // The snapshot replaces local state first; frames queued since the reset are then
-                // drained on top of it.
-                Orders = snapshot.Orders; Positions = snapshot.Positions;
-                Balance = snapshot.Balance;
-                privateFrameReceived = unchecked((long)clock.ElapsedMilliseconds);
-                OrderCommandTrace.Note("ws_snapshot", "venue=BINGX scope=private_stream");
-                Observed(ObservedPositionMode, snapshot.Balance, snapshot.Orders,
-                    snapshot.Positions, HttpRateLimitSnapshot.FromResponse(self));
-                RestoreMarketDataContextForAccountRefresh();
-                PublishCanonicalAccount(Http, mode: fresh => AccountProjectionMode
-                    (Http, Store.CurrentHealth == AdapterHealth.Healthy, fresh),
-                    private_supplement: true);
-                // The baseline is raised before the drain so frames queued during the snapshot are
-                // applied. The gap is cleared after the drain, so flags raised by those frames do
-                // not remain set.
-                privateBaseline = true;
-                DrainPrivateState();
-                Volatile.Write(ref privateGap, 0);
-            }
-            catch (Exception exception)
-            {
-                // The stream is torn down only if it is still current, so a newer stream installed
-                // meanwhile survives.
-                if (privateStream == stream)
-                {
-                    privateStream = null;
-                    stream.Dispose();
-                }
-                // Timeouts propagate unchanged. Other failures are wrapped in a FormatException
-                // that carries a sanitized message.
-                if (exception is FinancialOperationTimeoutException) throw;
-                throw new FormatException("BingX private stream baseline failed: " + BingXSession.Sanitized(exception), exception);
-            }
-        }
 
         async Task EnsurePrivateStateAsync()
         {
@@ -530,19 +425,14 @@ namespace TickTerminalBench.BingX
             // field.
             var snapshot = new TradingAccountSnapshot(context, checked(accountRevision + 1),
                 AccountSnapshot.ObservedAt, AccountSnapshotCoverage.RestAccount,
-                AccountSnapshot.Balances.Select(balance => new AccountBalance(context,
-                    balance.Asset, balance.Total)),
-                Positions.Select(position => new AccountPosition(context, position.Symbol,
-                    position.DirectionKnown ? position.Direction : PositionSide.Unknown,
-                    position.Quantity, position.Entry, position.Pnl,
-                    intentId: LocalOperationSource.ControllerIntentId(position.Id),
-                    slotId: LocalOperationSource.ControllerSlotId(position.Id))),
+                AccountSnapshot.Balances,
+                Positions.Where(position => position.Direction != PositionSide.Unknown).Select(ProjectPosition),
                 Orders.Select(ProjectOrder));
             AccountSnapshot = snapshot; accountRevision = snapshot.Revision;
             // Protection bindings are captured again from the newly published snapshot.
             CaptureObservedProtectionBindings();
             // The flag clears once any projected position has a known direction.
-            if (Positions.Any(position => position.DirectionKnown))
+            if (Positions.Any(position => position.Direction != PositionSide.Unknown))
                 unprojectedMarketExposure = false;
         }
 

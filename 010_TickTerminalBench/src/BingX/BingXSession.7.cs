@@ -91,12 +91,12 @@ namespace TickTerminalBench.BingX
                 // The beforeSend callback runs inside Request after the gate and throttle delays,
                 // just before dispatch, so Pending is switched to the cleanup action only when the
                 // cancel is really about to leave.
-                await Request(HttpMethod.Delete, "/openApi/swap/v2/trade/order", new Dictionary<string, string> { { "symbol", command.Symbol }, { "orderId", Pending.OrderId } }, true, delegate { SetPending(command, "cleanup", intentId); });
+                await Request(HttpMethod.Delete, "/openApi/swap/v2/trade/order", new Dictionary<string, string> { { "symbol", BingXProtocol.Symbol(command.Intent.Instrument.Symbol) }, { "orderId", Pending.OrderId } }, true, delegate { SetPending(command, "cleanup", intentId); });
                 resolutionEvidence = "Cancel request and protected-order disappearance recorded separately; exchange cancellation was not inferred from disappearance.";
             }
                 // This call is outside the if block and runs for every path that did not return
                 // early, including the case where no protection was pending.
-                await Request(HttpMethod.Post, "/openApi/swap/v2/trade/allOpenOrders", Params("symbol", command.Symbol));
+                await Request(HttpMethod.Post, "/openApi/swap/v2/trade/allOpenOrders", Params("symbol", BingXProtocol.Symbol(command.Intent.Instrument.Symbol)));
                 ProtectionCleanupNotice = "Received cancel-all-open-orders response. Hard close sent.";
             });
         }
@@ -188,7 +188,7 @@ namespace TickTerminalBench.BingX
             // above.
             var next = Orders.SingleOrDefault(o => o.Id == p.OrderId && o.Symbol == p.Symbol && ExactProtectionReplacement(o, p));
             if (next != null)
-            { CompleteProtectionMove(p, next, "normal_account_read", OrderCommandTrace.Now); return; }
+            { CompleteProtectionMove(p, next, "normal_account_read", clock.ElapsedMilliseconds); return; }
             // Counts orders on the same symbol, type, side and leg, requiring reduce-only in
             // one-way mode. More than one means the result cannot be matched to a single order, so
             // Pending is cleared without verification and no further move is sent.
@@ -286,30 +286,22 @@ namespace TickTerminalBench.BingX
         }
 
         /// <summary>
-        /// Builds a risk-based size preview. It refreshes clock, account and margins, and falls
-        /// back to a minimal snapshot with unknown margin mode if none exists. stopPercent is
-        /// converted to a fraction, so 1.5 becomes 0.015. The mark price is shifted one basis point
-        /// against the trade: a short uses 50,005 and any other side uses 49,995 when the price is
-        /// 50,000. The projection version is 0 when no host object is in the scene.
+        /// Builds a risk-based size preview through SizingRequest: it refreshes clock, rules,
+        /// account and quote, caps leverage by the exchange read, sizes with RiskSizing from this
+        /// account's verified closed positions and checks the quantity against contract limits.
+        /// Nothing is sent.
         /// </summary>
-        public async Task<BingXSizingPreview> CalculateSizing(Lynx.Trading.InstrumentKey instrument, RiskSizingSettings settings, double stopPercent, CancellationToken cancellation = default, Lynx.Trading.PositionSide? side = default)
+        public async Task<BingXSizingPreview> CalculateSizing(Lynx.Trading.InstrumentKey instrument, RiskSizingSettings settings, double stopPercent, CancellationToken cancellation = default, Lynx.Trading.PositionSide? side = default, Func<Lynx.Trading.ClosedAccountPosition, bool> verifiedClosed = null)
         {
-            await SyncClock();
-            await Account();
-            await RefreshMargins();
-            var sequence = Lynx.Trading.TradingAccountSnapshot.NextProjectionSequence();
-            var accountSnapshot = AccountSnapshot ?? Lynx.Trading.TradingAccountSnapshot.Create("BINGX", Demo ? Lynx.Trading.TradingEnvironment.Practice : Lynx.Trading.TradingEnvironment.Live, "configured_credential", UnityEngine.Time.realtimeSinceStartupAsDouble, accountAt, sequence, sequence, marginMode: Lynx.Trading.TradingMarginMode.Unknown, positionMode: ObservedPositionMode);
-            var request = new Lynx.Trading.SizingRequest(Demo ? Lynx.Trading.TradingEnvironment.Practice : Lynx.Trading.TradingEnvironment.Live, instrument, Lynx.Trading.EntryType.Preview, side ?? Lynx.Trading.PositionSide.Unknown, stopPercent / 100.0, accountSnapshot: accountSnapshot);
-            var quote = new Lynx.Trading.SizingQuote(request.TradeSide == Lynx.Trading.PositionSide.Short ? Price * 1.0001m : Price * 0.9999m, Price, Price, accountSnapshot.Identity, UnityEngine.Object.FindObjectOfType<Lynx.Trading.TradingApplicationHost>()?.RequireProjectionState("chart-quote:" + instrument.Symbol, Price, quoteAt).Version ?? 0);
-            var sizing = new Lynx.Trading.RiskSizer(new BingXSizingRuleTranslator()).Calculate(request, quote, settings.ToSizingSettings(), new BingXSizingCapabilityProvider());
-            // Without a loaded contract the instrument information is marked unknown rather than
-            // guessed.
-            var information = Contract == null ? Lynx.Trading.InstrumentTradingInformation.Unknown(accountSnapshot.Environment, instrument, quote.ObservedAt, quote.ProjectionVersion) : new BingXInstrumentTradingInformationProvider(Contract, UnityEngine.Object.FindObjectOfType<Lynx.Trading.TradingProductCatalog>()).Get(accountSnapshot.Environment, instrument, quote.ObservedAt, quote.ProjectionVersion);
-            var preview = Lynx.Trading.SizePreview.FromSizingResult(sizing, settings.ToSizingSettings(), accountSnapshot, quote, information, new BingXSizingCapabilityProvider());
-            // The notice is set only for incomplete sizing, exceeded risk or a trigger collision,
-            // and is cleared to null for any other result.
-            ProtectionSizingNotice = preview.State == Lynx.Trading.SizingState.Incomplete || preview.State == Lynx.Trading.SizingState.ExceededRisk || preview.TriggerCollision != Lynx.Trading.TriggerCollisionState.None ? preview.Reason : null;
-            return new BingXSizingPreview(preview, accountSnapshot, instrument);
+            if (Busy || disposed) throw new InvalidOperationException("BingX session is busy.");
+            string invalid = RiskSizing.Validate(settings);
+            if (invalid != null) throw new ArgumentException(invalid);
+            var request = new SizingRequest { session = this, instrument = instrument, captured = settings.Snapshot(), stopPercent = stopPercent, cancellation = cancellation, side = side, verifiedClosed = verifiedClosed };
+            Busy = true;
+            try { await request.Calculate(); }
+            finally { Busy = false; }
+            ProtectionSizingNotice = request.preview.Result.Valid ? null : request.preview.Result.Message;
+            return request.preview;
         }
 
         public string UnknownNotice { get; private set; }
@@ -318,7 +310,7 @@ namespace TickTerminalBench.BingX
         /// Loads the resolution journal, one JSON object per line. A missing file gives an empty
         /// list. The load throws when the file exceeds 8 MiB, when it does not end with a newline
         /// (which rejects a partially written last line), when it holds more than 10,000 entries,
-        /// or when all reports any entry.
+        /// or when any entry fails ValidResolutionIdentity.
         /// </summary>
         private void LoadResolutions()
         {
@@ -328,7 +320,7 @@ namespace TickTerminalBench.BingX
             // An empty file skips the newline check and loads as zero entries.
             using (var stream = System.IO.File.OpenRead(path)) if (stream.Length > 0) { stream.Seek(-1, System.IO.SeekOrigin.End); if (stream.ReadByte() != '\n') throw new System.IO.IOException("Incomplete resolution journal."); }
             var values = System.IO.File.ReadLines(path).Select(line => JsonUtility.FromJson<BingXResolution>(line)).ToArray();
-            if (values.Length > 10000 || values.Any(all)) throw new System.IO.IOException("Invalid resolution journal.");
+            if (values.Length > 10000 || values.Any(row => row == null || !ValidResolutionIdentity(row))) throw new System.IO.IOException("Invalid resolution journal.");
             Resolutions = values;
         }
 
@@ -521,129 +513,6 @@ namespace TickTerminalBench.BingX
             localAnchor=end;
             lastClockSync=end;
             MarketClock.Observe((long)BingXProtocol.Decimal(time,"serverTime"),marketStart,MarketClock.MonotonicMs,DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        }
-        /// <summary>
-        /// Refreshes the whole account and rebuilds the snapshot and Pending state from it. With
-        /// reportRecovery set it also rebuilds the recovery report, picks the management message,
-        /// runs Reconcile and publishes the projection.
-        /// </summary>
-        private async Task Account(bool reportRecovery=true, bool reuseRecentMargins=false, bool concurrentEntryReads=false)
-        {
-            // The previous validation flag is kept so the recovery block can tell whether this
-            // refresh cleared it.
-            var priorExecution = AccountExecutionValidation; AccountExecutionValidation = false;
-            var balance = await Request(HttpMethod.Get, "/openApi/swap/v3/user/balance", new Dictionary<string, string> { { "appid", "<app-id>" } }, true, null, concurrentEntryReads);
-            var positions = await Request(HttpMethod.Get, "/openApi/swap/v2/user/positions", Params("appid", "<app-id>"), true, null, concurrentEntryReads);
-            var orders = await Request(HttpMethod.Get, "/openApi/swap/v2/trade/openOrders", Params("appid", "<app-id>"), true, null, concurrentEntryReads);
-            Balance = BingXProtocol.Decimal(balance, "balance");
-        // Missing or unparsable fields leave these values at zero, and the fallbacks below test
-        // for that zero.
-        var pNode = BingXProtocol.Node(balance, "balance"); decimal pTotal = 0, pUnreal = 0, pMargin = 0;
-            decimal.TryParse(pNode?.Element("totalWalletBalance")?.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out pTotal);
-            decimal.TryParse(pNode?.Element("unrealizedProfit")?.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out pUnreal);
-            decimal.TryParse(pNode?.Element("positionMargin")?.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out pMargin);
-            Available = BingXProtocol.Decimal(balance, "availableMargin");
-            // Equity comes from the listed fields. If it is not positive, it is the wallet total
-            // plus unrealized profit, or, when both are zero, available plus position margin. For
-            // example, 1000 and −50 give 950; with both zero, available 800 plus margin 200 gives
-            // 1000.
-            var equity = figureNumber(balance, new[] { "equity", "marginBalance", "balance", "accountEquity" });
-            var equitySource = "MarginBalance";
-            if (equity <= 0) { equity = pTotal == 0m && pUnreal == 0m ? Available + pMargin : pTotal + pUnreal; equitySource = "BingXIdentity"; }
-            var totalWallet = pTotal == 0m ? Available : pTotal;
-            var unrealized = pTotal == 0m && pUnreal == 0m ? 0m : pUnreal;
-            var withdrawable = figureNumber(balance, new[] { "withdrawAvailable", "maxWithdraw", "availableToWithdraw" });
-            var withdrawableSource = "MarginBalance";
-            if (withdrawable <= 0) { withdrawable = Available; withdrawableSource = "BingXIdentity"; }
-            var positionMargin = figureNumber(balance, new[] { "positionMargin", "usedMargin", "margin" });
-            // Without a reported margin, it is equity minus available, floored at zero: equity 950
-            // and available 700 give 250.
-            if (positionMargin == 0m && equity > 0m) positionMargin = System.Math.Max(0m, equity - Available);
-            var maintenanceMargin = figureNumber(balance, new[] { "maintenanceMargin", "maintMargin" });
-            var marginRatio = figureNumber(balance, new[] { "marginRatio", "riskRate", "accountRisk" });
-            await Task.Delay(150);
-            var modeNode = await Request(HttpMethod.Get, "/openApi/swap/v1/positionSide/dual", Params("appid", "<app-id>"), true, null, concurrentEntryReads);
-            // Contract must already be loaded, because its symbol selects the mark-price query.
-            var quoteNode = await Request(HttpMethod.Get, "/openApi/swap/v2/quote/premiumIndex", Params("symbol", Contract.Symbol), false, null, concurrentEntryReads);
-            // The mark price is read from the "last" node when present, otherwise from the root.
-            Price = BingXProtocol.Decimal(BingXProtocol.Node(quoteNode,"last")??quoteNode,"markPrice");
-            quoteAt = clock.ElapsedMilliseconds;
-            // Zero-quantity positions are kept only in the sent-protection branch below and
-            // filtered out otherwise. Hedge here still holds the value from the previous refresh,
-            // because it is reassigned further down.
-            Positions = positions.Elements().Select(BingXParser.Position).ToArray();
-            if (Pending != null && Pending.Action == "protection" && !string.IsNullOrEmpty(Pending.OrderId) && Pending.Status == "sent")
-            {
-                var matching = Positions.Where(p => p.Symbol == Pending.Symbol && (!Hedge || p.Direction == Pending.Direction)).ToArray();
-                // Zero or several candidate positions make the mapping unproven, and the refresh
-                // stops with an exception.
-                if (matching.Length != 1) throw new InvalidOperationException("Protection mode/position mapping is unproven; parsing was not used for trading.");
-                // A single matching position with a different id means the confirmation belongs to
-                // another position, so Pending is cleared and resolved.
-                if (matching[0].Id != Pending.PositionId)
-                {
-                    SavePending(null);
-                    ResolveMarketResult(Pending, "Protection WebSocket confirmation arrived for a stale or mismatched position; no read-only control sent.", Pending.OrderId);
-                    Notice = "Protected order closed; hard close sent.";
-                }
-                else { TransitionProtectionPending(BingXProtocol.IsWorkingOrderStatus(Pending.OrderStatus) ? Audit.ProtectionRequestConfirmed : (BingXProtocol.IsFilledOrderStatus(Pending.OrderStatus) ? Audit.ProtectionFilledObserved : Audit.ProtectionStateObserved)); SavePending(Pending); _=ReadOnlyProtectionControl(Pending); }
-            }
-            else
-                Positions = Positions.Where(p => p.Quantity != 0m).ToArray();
-            Orders = orders.Elements().Select(BingXParser.Order).ToArray();
-        // Hedge mode is set only when the flag parses and is true; anything unparsable counts as
-        // one-way.
-        Hedge = BingXProtocol.TryBoolean(modeNode, "dualSidePosition", out var mode) && mode;
-        var accountAtSeconds = Lynx.Trading.TradingAccountSnapshot.MonotonicSeconds;
-        AccountSnapshot = Lynx.Trading.TradingAccountSnapshot.Create("BINGX", Demo ? Lynx.Trading.TradingEnvironment.Practice : Lynx.Trading.TradingEnvironment.Live, "configured_credential", accountAtSeconds, clock.ElapsedMilliseconds / 1000.0, Lynx.Trading.TradingAccountSnapshot.NextProjectionSequence(), Lynx.Trading.TradingAccountSnapshot.NextProjectionSequence(), totalWalletBalance: totalWallet, withdrawableBalance: withdrawable, availableBalance: Available, marginBalance: equity, positionMargin: positionMargin, maintenanceMargin: maintenanceMargin, unrealizedPnl: unrealized, marginRatio: marginRatio, marginAsset: BingXProtocol.Text(balance, "asset"), hedgeMode: ObservedPositionMode == Lynx.Trading.TradingPositionMode.Hedge, positionMode: ObservedPositionMode, marginMode: figureMarginMode(balance), totalWalletBalanceSource: "BingXIdentity", marginBalanceSource: equitySource, withdrawableSource: withdrawableSource, sourceVersion: "bingx-swap-v3-user-balance");
-            UnknownNotice = null;
-            // A non-protection command whose order id appears in the open orders is marked
-            // observed and resolved, whatever frames were missed.
-            if(Pending!=null && Pending.Action!="protection" && Pending.Action!="protection-move" && Orders.Any(o=>o.Id==Pending.OrderId))
-            {
-                Pending.Status = "observed"; SavePending(Pending); Audit.Record(journalPath, Pending.Command, "LiveOrderObserved", true, "Exact account snapshot contains the order; verification is independent of frame gaps.");
-                ResolveMarketResult(Pending, "Native BingX order observed on account snapshot; verification is independent of frame gaps.", Pending.OrderId);
-            }
-            if (Pending != null && Pending.Action == "protection-move") await ReconcileProtectionMove();
-            ClosePlanStatus = "Account refreshed; no intermediate state created.";
-            ApplyCommittedManagementState();
-            TradingGateway.PublishAccountChange(new Lynx.Trading.TradingAccountIdentity("BINGX", Demo ? Lynx.Trading.TradingEnvironment.Practice : Lynx.Trading.TradingEnvironment.Live, "configured_credential"), accountSnapshot: AccountSnapshot, exposureChanged: true);
-            // Stamped at the end, so AccountFresh measures from a completed refresh.
-            accountAt = clock.ElapsedMilliseconds;
-            // Readiness is tied to one-way mode: a hedge account sets it to false.
-            FarmReady = !Hedge;
-            if (179000 - 2000 - clock.ElapsedMilliseconds > 0 && (Pending?.Action == "protection" || Pending?.Action == "protection-move" || Pending?.Action == "cleanup" || Pending?.Status == "sent" || Pending?.Status == "ambiguous" || Pending?.Status == "reconciling" || HasExposure || Armed)) _=KeepListenKey();
-        if(reportRecovery)
-        {
-            BuildRecoveryReport();
-            // An execution in progress that lost its validation during this refresh is
-            // interrupted.
-            if (priorExecution && !AccountExecutionValidation && UnityEngine.Object.FindObjectOfType<ExecutionEngine>() is ExecutionEngine bingXExecution)
-                bingXExecution.CommandInterruptedByContextChange();
-            // The first matching case wins: blocked with review, review only, control conflict,
-            // open exposure, then armed. If none matches, ManagementState keeps its earlier value.
-            if (Pending == null && Recovery.Blocked && Recovery.ReviewRequired)
-                ManagementState = "Recovery blocked; trading disabled; confirm flatten ready for native close only. No automatic retry.";
-            else if (Pending == null && Recovery.ReviewRequired)
-                ManagementState = "Recovery safety limits exceeded; trading disabled; confirm flatten ready for native close only. No automatic retry.";
-            else if (Pending == null && Recovery.ControlConflict)
-                ManagementState = "Conflicting protection/account-close controls observed. Risk-reducing path active; flatten ready; no retry.";
-            else if (Pending == null && HasExposure)
-                ManagementState = "Open exposure after restart/reconnect; flatten ready";
-            else if (Pending == null && Armed && AccountSnapshot != null)
-                ManagementState = "Health-gated: controls armed; exact-symbol fill feed ready";
-            UnknownNotice = Pending == null ? (Recovery.Blocked || Recovery.ReviewRequired ? "Recovery review needed; trading disabled." : "No local order unknown.") : "Saved issued command+client ID. Check or reconcile exact symbol; no direct retry is offered.";
-            await Reconcile();
-            // Protection is reconciled here only once it is accepted, has an id, and has both a
-            // verified trade push and an order push.
-            if (Pending != null && Pending.Action == "protection" && Pending.Status == "accepted" && !string.IsNullOrEmpty(Pending.OrderId) && Pending.WsTradeVerified && Pending.HasLastOrderPush) await ReconcileProtection();
-            // The projection is published only when something needs showing and no private
-            // reconciliation is pending; otherwise the notice explains the pause.
-            var needsProjection = Pending == null && (Recovery.Blocked || Recovery.ReviewRequired || HasExposure || Armed);
-            if (needsProjection && !PrivateReconciliationNeeded) PublishPrivateProjection();
-            else if (needsProjection) UnknownNotice = "Recovery changed while reconciling; projection paused. No command retry sent.";
-            if (Recovery.Revision > 0) _=KeepListenKey();
-        }
         }
     }
 }

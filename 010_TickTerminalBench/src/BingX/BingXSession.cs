@@ -122,15 +122,16 @@ namespace TickTerminalBench.BingX
                     return new NativeAccountReadOwner(
                         lease,
                         warm,
-                        observer => new BingXExecutionAdapter(
-                            warm,
-                            transport,
-                            context,
-                            lease,
-                            clock,
-                            limiter,
-                            quota,
-                            observer));
+                        observer =>
+                        {
+                            // Each adapter reads only while this lease is current and takes its
+                            // timestamps from the warm service's verified clock.
+                            var adapter = new BingXContractAdapter(context, generation, transport, clock, limiter,
+                                () => lease.IsCurrent && warm.VerifiedClock.Ready, () => warm.VerifiedClock.Timestamp,
+                                warm.ObservedPositionMode, observer, quota);
+                            warm.BindAdapter(adapter);
+                            return adapter;
+                        });
                 }
             }
             catch { lease.Dispose(); throw; }
@@ -247,7 +248,7 @@ namespace TickTerminalBench.BingX
         TradingAccountSnapshot warmEntryAccount;
         JsonElement warmEntryLeverage;
         double warmEntryAt;
-        readonly Dictionary<string, (decimal Quantity, decimal Margin)> initialEntryRisks = new Dictionary<string, (decimal, decimal)>();
+        readonly Dictionary<string, (decimal Quantity, decimal RiskAmount)> initialEntryRisks = new Dictionary<string, (decimal, decimal)>();
         JsonElement observedMarketEntry;
         TradingAccountSnapshot observedMarketAccount;
         double observedMarketAt;
@@ -257,7 +258,7 @@ namespace TickTerminalBench.BingX
         long exitInputAt;
         readonly Dictionary<string, double> verifiedEntryMarginAt = new Dictionary<string, double>();
         long marketInputAt;
-        readonly Dictionary<string, (TradingCommand Command, decimal Offset, BingXContract Contract)> marketPlans = new Dictionary<string, (TradingCommand, decimal, BingXContract)>();
+        readonly Dictionary<string, (TradingCommand Command, decimal Price, BingXContract Contract)> marketPlans = new Dictionary<string, (TradingCommand, decimal, BingXContract)>();
         JsonElement lastMarketFillOrder;
         bool marketReconciliationRequested;
         bool unprojectedMarketExposure;
@@ -635,7 +636,7 @@ namespace TickTerminalBench.BingX
             if (row.Phase != "Active" || !PrivateStateReady || string.IsNullOrEmpty(row.OrderId)
                 || !privateOrders.TryGetValue(row.OrderId, out OrderObservation observation))
                 return null;
-            Lynx.TradingV2.BingXOpenOrder order = observation.Row;
+            BingXOpenOrder order = observation.Row;
             if (!ExactChaseChild(row, order)) return null;
             return new JsonElement("order",
                 new JsonElement("orderId", order.Id),

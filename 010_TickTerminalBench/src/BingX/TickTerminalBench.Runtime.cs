@@ -13,6 +13,7 @@ using System.Linq;
 namespace TickTerminalBench.BingX {
 public sealed partial class BingXSession : IDisposable {
  private sealed partial class WarmClockScope {
+  public object warm;
   internal long VerifiedTimestamp() {
    // The cast fails with InvalidCastException if warm is not a NativeWarmService.
    return ((Lynx.TradingAdapters.Native.NativeWarmService)warm).VerifiedClock.Timestamp;
