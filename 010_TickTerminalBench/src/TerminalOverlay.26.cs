@@ -228,6 +228,55 @@ public sealed partial class TerminalOverlay : MonoBehaviour
     }
 
     /// <summary>
+    /// Opens what finished search lookups found, on the frame after they finished; a miss or an
+    /// error only shows its status.
+    /// </summary>
+    private void ApplyPendingSymbolLookup()
+    {
+        while (symbolLookupResults.TryDequeue(out SymbolLookupResult result))
+            ApplyLookupResult(result, "SEARCH ");
+    }
+
+    /// <summary>
+    /// The same for empty-slot picks, whose status names the slot mode they were picked for.
+    /// </summary>
+    private void ApplyPendingSlotLookup()
+    {
+        while (slotLookupResults.TryDequeue(out SymbolLookupResult result))
+            ApplyLookupResult(result, result.HasSlotMode ? "SLOT " + emptySlotModeLabels[(int)result.SlotMode] + " " : "SLOT ");
+    }
+
+    /// <summary>
+    /// Bybit symbols open through OpenSlotSymbol (chart limit, hot snapshot, feed restart). Other
+    /// venues open their tab through the market router, within the same chart limit.
+    /// </summary>
+    private void ApplyLookupResult(SymbolLookupResult result, string statusPrefix)
+    {
+        if (string.IsNullOrEmpty(result.Symbol) || !result.Instrument.IsValid)
+        {
+            if (!string.IsNullOrEmpty(result.Status)) symbolSearchStatus = result.Status;
+            return;
+        }
+        if (result.Instrument.Venue.Equals(LegacyBybitMarket.Venue))
+        {
+            OpenSlotSymbol(result.Symbol, result.RestartFeed, statusPrefix);
+            return;
+        }
+        if (simulator == null || MarketRouter == null) return;
+        string key = PaperInstrumentIdentity.Key(result.Instrument);
+        if (simulator.SymbolCount >= Mathf.Clamp(maxOpenCharts, 1, 24) && FindSymbolTab(key) < 0)
+        {
+            symbolSearchStatus = "SLOT LIMIT " + result.Symbol;
+            return;
+        }
+        MarketRouter.Open(result.Instrument);
+        ApplyOpenChartAutoFit(false);
+        trade?.ResetTrade(true);
+        symbolSearchStatus = statusPrefix + result.Symbol;
+        EnsureFeedForCurrentSymbol(result.RestartFeed);
+    }
+
+    /// <summary>
     /// Picks from the hot BingX universe, refreshing it when no candidate is left and it is missing
     /// or stale. The preferred symbol wins, then the first candidate, then the router's active pick
     /// as a last resort.
