@@ -177,15 +177,16 @@ namespace TickTerminalBench
 
         /// <summary>
         /// Starts at most one execution recovery every 2 seconds: a confirmed-flat position whose
-        /// accounting is pending and whose closed price cannot yet be computed has its cycle's
-        /// sums rebuilt from the account's execution list. The cursor rotates so every such
-        /// position is reached in turn.
+        /// accounting is pending, whose retry is due and whose closed price cannot yet be computed
+        /// has its cycle's sums rebuilt from the account's execution list. The cursor rotates so
+        /// every such position is reached in turn.
         /// </summary>
         void MaintainExecutionRecovery()
         {
             if (executionRecoveryBusy || orderState == null || ExchangeClock.MonotonicMs < nextExecutionRecovery) return;
             var pending = orderState.Positions.Where(position => position.AccountingPending && position.ConfirmedFlat &&
-                position.CycleStartMs > 0L && !position.TryGetClosedExecutionPrice(out _)).ToList();
+                position.CycleStartMs > 0L && ExchangeClock.MonotonicMs >= position.AccountingNextAttemptMono &&
+                !position.TryGetClosedExecutionPrice(out _)).ToList();
             if (pending.Count == 0) return;
             executionRecoveryCursor = (executionRecoveryCursor + 1) % pending.Count;
             _ = RecoverExecutionsAsync(pending[executionRecoveryCursor], connectionGeneration);
@@ -195,7 +196,10 @@ namespace TickTerminalBench
         {
             executionRecoveryBusy = true;
             position.AccountingRecovering = true;
+            position.AccountingAttempts++;
+            position.AccountingAttemptMono = ExchangeClock.MonotonicMs;
             long from = position.CycleStartMs, through = position.PositionTimeMs;
+            bool rebuilt = false;
             try
             {
                 using var timeout = new CancellationTokenSource(ExecutionRecoveryTimeout);
@@ -203,7 +207,7 @@ namespace TickTerminalBench
                     Uri.EscapeDataString(position.Symbol) + "&startTime=" + from + "&endTime=" + through + "&limit=100", "", timeout.Token);
                 if (this == null || generation != connectionGeneration) return;
                 PrivateEventReply reply = PrivateEventReply.Parse(body);
-                bool rebuilt = IsBybitOk(body) && reply?.result?.list != null &&
+                rebuilt = IsBybitOk(body) && reply?.result?.list != null &&
                     orderState.ApplyRecoveredExecutions(position, reply.result.list, from, through);
                 if (rebuilt) orderState.TouchAccountState();
                 ChartTelemetry.Log("execution_recovery", position.Symbol, "rebuilt=" + rebuilt);
@@ -212,10 +216,26 @@ namespace TickTerminalBench
             { ChartTelemetry.Log("execution_recovery", position.Symbol, "stage=failed error=" + exception.GetType().Name); }
             finally
             {
+                // A failed rebuild waits 5 s per attempt so far, at most a minute, before the next.
+                position.AccountingError = rebuilt ? null : "Closed trade executions could not be rebuilt yet.";
+                position.AccountingNextAttemptMono = rebuilt ? 0L : ExchangeClock.MonotonicMs + Math.Min(60000L, 5000L * position.AccountingAttempts);
                 position.AccountingRecovering = false;
                 executionRecoveryBusy = false;
                 nextExecutionRecovery = ExchangeClock.MonotonicMs + 2000;
             }
+        }
+
+        /// <summary>
+        /// Puts a closed trade's saved accounting snapshot back into the order state and makes its
+        /// execution recovery due at once, clearing the last failure.
+        /// </summary>
+        public void RetryAccounting(RealOrderStateManager.RealPositionState snapshot)
+        {
+            if (snapshot == null || orderState == null) return;
+            orderState.RestoreAccountingSnapshot(snapshot);
+            snapshot.AccountingError = null;
+            snapshot.AccountingNextAttemptMono = 0L;
+            nextExecutionRecovery = 0L;
         }
 
         /// <summary>

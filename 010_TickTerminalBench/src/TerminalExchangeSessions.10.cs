@@ -461,6 +461,36 @@ namespace TickTerminalBench
         }
 
         /// <summary>
+        /// Moves the saved BingX profile between VST and Mainnet: the current session is detached
+        /// (refused while it has exposure or work in flight), a session for the other environment
+        /// is built from the saved keys, attached, saved and refreshed. Trading stays disabled;
+        /// the returned line replaces the connection card's status.
+        /// </summary>
+        internal async Task<string> ChangeBingXEnvironmentAsync(bool vst, BingXCredentialVault vault,
+            string journalDirectory, HttpClient transport)
+        {
+            string target = vst ? "VST" : "Mainnet";
+            if (bingxEnvironmentChangeInFlight) return "An environment change is already running.";
+            if (vault == null || !vault.TryLoad(out BingXCredentialProfile profile))
+                return "Connect BingX first; no saved profile to switch.";
+            if (bingx != null && profile.Vst == vst) return "BingX already uses " + target + ".";
+            bingxEnvironmentChangeInFlight = true;
+            try
+            {
+                string reason;
+                if (!TryDetachBingX(out reason)) return reason;
+                var session = new BingXSession(profile.ApiKey, profile.ApiSecret, vst, journalDirectory, transport);
+                if (!TryAttachBingX(session, out reason)) { session.Dispose(); return reason; }
+                vault.Save(profile.ApiKey, profile.ApiSecret, vst);
+                if (!VerifyBingXProfile(vault)) return "Switched to " + target + "; profile NOT saved.";
+            }
+            finally { bingxEnvironmentChangeInFlight = false; }
+            return await RefreshBingXAsync()
+                ? "Switched to " + target + "; trading remains disabled."
+                : "Switched to " + target + "; the account read is pending.";
+        }
+
+        /// <summary>
         /// Detaching with no session counts as success. Otherwise detaching is refused while a
         /// refresh runs, the session is busy or it still has exposure. The lease leaves the
         /// Registry and the account entry is removed before the session is disposed, and the fields

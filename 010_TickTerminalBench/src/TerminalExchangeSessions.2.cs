@@ -329,7 +329,7 @@ namespace TickTerminalBench
             var lease = bingxLease!;
             var revision = tab.TradingRevision;
             // Lets the session rebuild its chase book from the feed for a symbol on demand.
-            session.RefreshChaseBookFromFeed = symbol => session.TryBuildChaseBook(symbol, out _);
+            session.RefreshChaseBookFromFeed = symbol => TryBuildChaseBook(session, symbol);
             var read = await session.ReadChaseBook(tab.Instrument.Symbol);
             if (read.Outcome != TradingCommandOutcome.Confirmed || !ChaseBindingCurrent(session, tab, revision, lease))
                 throw new InvalidOperationException(read.Message);
@@ -359,6 +359,19 @@ namespace TickTerminalBench
         /// bracketed by Begin/CompleteChaseCommand; on an exception the outcome is Rejected if no
         /// command is pending and Unknown otherwise, and the exception propagates.
         /// </summary>
+        /// <summary>
+        /// Gives the session the typed public feed's best bid and ask for the symbol on its own
+        /// venue, with the book's age; false when the market holds no quotable book.
+        /// </summary>
+        bool TryBuildChaseBook(BingXSession session, string symbol)
+        {
+            ExecutionBook book = GetComponent<MarketSimulator>()?.GetExecutionBook(
+                new InstrumentKey(session.Connection.Venue, "LINEAR", symbol));
+            return book != null && book.Quote(false, 0d, false, false, out float bid, out _, out _) &&
+                book.Quote(true, 0d, false, false, out float ask, out _, out _) &&
+                session.UseChaseBook(symbol, (decimal)bid, (decimal)ask, book.Age);
+        }
+
         async Task<TradingCommandResult> SubmitChaseEntryAsync(PreparedTabEntry prepared)
         {
             var session = bingx!;

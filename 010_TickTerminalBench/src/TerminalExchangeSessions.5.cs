@@ -375,7 +375,7 @@ namespace TickTerminalBench
         /// instrument. The lane snapshot is taken when enumeration starts, not when this method is
         /// called.
         /// </summary>
-        private IEnumerable<LimitOrderPresentation> ReadContractLimitPresentations(ChartTabContext tab)
+        internal IEnumerable<LimitOrderPresentation> ReadTabLimitPresentations(ChartTabContext tab)
         {
             // Nothing is yielded without a view lane or a trading context on the tab.
             if (!TryGetContractViewLane(tab, out var lane) || !tab.Trading.HasValue) yield break;

@@ -444,6 +444,31 @@ namespace TickTerminalBench {
         }
 
         /// <summary>
+        /// Labels the active chart's manual measurement at its anchor: the drop to the low so far,
+        /// the fee-adjusted reward-to-risk of a long entry at the mark that targets the anchor, and
+        /// the history status. Anchors outside the visible range are not drawn.
+        /// </summary>
+        private void DrawManualDump(float scale) {
+            if (!HasActiveChart() || chart == null || Camera.main == null || simulator.IsTradeReplay ||
+                !manualDumps.TryGetValue(simulator.CurrentSymbol, out ManualDumpState state)) return;
+            if (!simulator.TryGetVisualIndexForSymbolTime(simulator.CurrentSymbol, state.Measure.AnchorTime, out float index) ||
+                index < chart.VisualStartIndex || index > chart.VisualEndIndex) return;
+            float range = Mathf.Max(1f, chart.VisualEndIndex - chart.VisualStartIndex);
+            float worldX = chart.PriceRect.xMin + (index - chart.VisualStartIndex) / range * chart.PlotWidth;
+            Vector2 anchor = WorldToGui(new Vector3(worldX, chart.PriceToY((float)state.Measure.AnchorPrice), 0f), scale);
+            if (manualDumpStyle == null) manualDumpStyle = new GUIStyle(label) { fontSize = 12, wordWrap = false };
+            string text = "DUMP " + state.Measure.Depth.ToString("0.00", CultureInfo.InvariantCulture) + "%"
+                + (state.Multiple.HasValue ? "  R/R " + state.Multiple.Value.ToString("0.0", CultureInfo.InvariantCulture) : string.Empty)
+                + (string.IsNullOrEmpty(state.Status) ? string.Empty : "  · " + state.Status);
+            Rect box = new Rect(anchor.x + 6f, anchor.y - 24f, 260f, 20f);
+            DrawSolidRect(new Rect(anchor.x - 3f, anchor.y - 3f, 6f, 6f), TerminalTheme.Amber);
+            DrawSolidRect(box, TerminalTheme.Rgb(9, 13, 15, 0.82f));
+            GUI.color = TerminalTheme.Amber;
+            GUI.Label(new Rect(box.x + 4f, box.y, box.width - 8f, box.height), new GUIContent(text, state.FeeDescription ?? string.Empty), manualDumpStyle);
+            GUI.color = Color.white;
+        }
+
+        /// <summary>
         /// Passed to trade as a delegate. It returns the anchor price of a live measurement for the
         /// symbol, or 0 when there is none or the chart lifetime has changed.
         /// </summary>

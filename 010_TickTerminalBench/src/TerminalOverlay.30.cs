@@ -282,6 +282,78 @@ namespace TickTerminalBench
                 ApplyOpenChartAutoFit(true);
         }
 
+        /// <summary>
+        /// The smart trade button in the buffer between the chart's live edge and the book. It opens
+        /// a trade when the chart has none and closes it otherwise, in the chosen Market or Limit
+        /// mode, and lights up while the KPI passes its threshold (ABSORBING rebound before entry,
+        /// TAKE PROFIT exit pressure with a position). A press counts on release over the button,
+        /// for the same tab, binding, mode and position it went down on. Returns true when the
+        /// button replaces the fast-exit buttons.
+        /// </summary>
+        private bool DrawSmartTradeButton(float scale)
+        {
+            LoadSmartTradeButtonSettings();
+            if (!smartTradeEnabled || chart == null || depth == null || trade == null || simulator?.HasActiveSymbol != true || Camera.main == null)
+                return false;
+            Rect priceRect = chart.PriceRect;
+            float worldRight = depth.LiquidityLeftX > chart.OutputX ? depth.LiquidityLeftX : priceRect.xMax;
+            if (worldRight <= chart.OutputX) return false;
+            Vector2 topLeft = WorldToGui(new Vector3(chart.OutputX, priceRect.yMax, 0f), scale);
+            Vector2 bottomRight = WorldToGui(new Vector3(worldRight, priceRect.yMin, 0f), scale);
+            float width = Mathf.Min(140f, bottomRight.x - topLeft.x - 8f);
+            if (width < 60f) return false;
+            Rect button = new Rect(topLeft.x + (bottomRight.x - topLeft.x - width) * .5f, (topLeft.y + bottomRight.y) * .5f - 30f, width, 60f);
+            float guiScale = GetGuiScale();
+            smartTradeScreenRect = new Rect(button.x * guiScale, button.y * guiScale, button.width * guiScale, button.height * guiScale);
+            smartTradeScreenFrame = Time.frameCount;
+
+            bool hasPosition = HasCurrentSymbolTrade();
+            var tab = simulator.GetTabContext(simulator.SelectedSymbolIndex);
+            var exit = GetCachedExitPressureMetric();
+            bool highlight = hasPosition
+                ? SmartTradeButtonPolicy.Highlight(true, exit.HasData, exit.Status, exit.PressurePercent, smartTradeExitThreshold)
+                : SmartTradeButtonPolicy.Highlight(false, cachedReboundMetric.HasData, cachedReboundMetric.Status, cachedReboundMetric.ScorePercent, smartTradeEntryThreshold);
+            bool flashing = Time.unscaledTime < smartTradeClickUntil && smartTradeClickTab == tab.Id;
+            var action = SmartTradeButtonPolicy.Action(hasPosition, smartTradeLimit);
+
+            Event current = Event.current;
+            if (current.type == EventType.MouseDown && current.button == 0 && button.Contains(current.mousePosition))
+            {
+                smartTradePressedTab = tab.Id; smartTradePressedRevision = tab.TradingRevision;
+                smartTradePressedLimit = smartTradeLimit; smartTradePressedPosition = hasPosition;
+                current.Use();
+            }
+            else if (current.type == EventType.MouseUp && current.button == 0 && smartTradePressedTab != 0)
+            {
+                bool same = button.Contains(current.mousePosition) && smartTradePressedTab == tab.Id && smartTradePressedRevision == tab.TradingRevision
+                    && smartTradePressedLimit == smartTradeLimit && smartTradePressedPosition == hasPosition;
+                smartTradePressedTab = 0;
+                if (same)
+                {
+                    smartTradeClickUntil = Time.unscaledTime + 0.6f; smartTradeClickTab = tab.Id; smartTradeClickAt = DateTime.Now;
+                    ExecuteSmartTradeButton(hasPosition);
+                    current.Use();
+                }
+            }
+
+            if (smartTradeCaption == null)
+            {
+                smartTradeCaption = new GUIStyle(header) { alignment = TextAnchor.MiddleCenter };
+                smartTradeSymbol = new GUIStyle(muted) { alignment = TextAnchor.MiddleCenter };
+            }
+            Color fill = action == SmartTradeAction.OpenMarket || action == SmartTradeAction.OpenLimit ? TerminalTheme.Green : TerminalTheme.Red;
+            DrawSolidRect(button, TerminalTheme.Rgb(9, 13, 15, 0.92f));
+            DrawSolidRect(new Rect(button.x, button.y, button.width, 3f), highlight || flashing ? fill : TerminalTheme.Muted);
+            GUI.color = highlight || flashing ? fill : TerminalTheme.Text;
+            string caption = action == SmartTradeAction.OpenMarket ? "BUY MARKET" : action == SmartTradeAction.OpenLimit ? "BUY LIMIT"
+                : action == SmartTradeAction.CloseMarket ? "CLOSE MARKET" : "CLOSE LIMIT";
+            GUI.Label(new Rect(button.x, button.y + 8f, button.width, 24f), caption, smartTradeCaption);
+            GUI.color = TerminalTheme.Muted;
+            GUI.Label(new Rect(button.x, button.y + 32f, button.width, 20f), FormatTabSymbol(simulator.CurrentSymbol), smartTradeSymbol);
+            GUI.color = Color.white;
+            return true;
+        }
+
         private void DrawFastExitButtons(float scale)
         {
             if (DrawSmartTradeButton(scale)) return;

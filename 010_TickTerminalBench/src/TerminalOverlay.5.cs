@@ -9,6 +9,7 @@
  * icons come from a lazily loaded sprite sheet or from cached per-name textures.
  */
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using Lynx.Trading;
 using Lynx.Trading.Contracts;
@@ -25,7 +26,7 @@ namespace TickTerminalBench
         /// </summary>
         private void DrawConnectionDetails(Rect r, ConnectionDisplay row)
         {
-            ConnectionConsoleCard(r);
+            ConnectionCard(r);
             ConnectionIconHeading(new Rect(r.x + 12, r.y + 12, r.width - 24, 24), "sliders-horizontal", "EXCHANGE DETAILS");
             GUI.Label(new Rect(r.x + 20, r.y + 54, r.width - 40, 30), row.Exchange, connectionsValueStyle);
             GUI.Label(new Rect(r.x + 20, r.y + 88, r.width - 40, 22), row.Account + " · USDT perpetuals", connectionsCopyStyle);
@@ -78,7 +79,7 @@ namespace TickTerminalBench
         }
         private void DrawConnectionWarnings(Rect r)
         {
-            ConnectionConsoleCard(r);
+            ConnectionCard(r);
             ConnectionIconHeading(new Rect(r.x + 12, r.y + 10, r.width - 24, 24), "shield-check", "SECURITY WARNINGS");
             GUI.Label(new Rect(r.x + 16, r.y + 52, r.width - 32, 50), "Keep API credentials private. Enable only the exchange permissions required for trading.", connectionsCopyStyle);
             GUI.Label(new Rect(r.x + 16, r.y + 108, r.width - 32, 50), "Mainnet and test environments are isolated. Disabling trading does not close existing positions or orders.", connectionsCopyStyle);
@@ -89,7 +90,7 @@ namespace TickTerminalBench
         /// </summary>
         private void DrawConnectionDiagnostics(Rect r, int connected, int configured)
         {
-            ConnectionConsoleCard(r);
+            ConnectionCard(r);
             ConnectionIconHeading(new Rect(r.x + 12, r.y + 10, r.width - 24, 24), "activity", "SYSTEM & DIAGNOSTICS");
             GUI.Label(new Rect(r.x + 16, r.y + 50, r.width - 32, 22), "API accounts     " + connected + " / " + configured + " connected", connectionsTextStyle);
             GUI.Label(new Rect(r.x + 16, r.y + 78, r.width - 32, 22), "License     " + (licenseClient?.Status ?? "Not verified") + " · " + ConnectionLicenseLimit, connectionsCopyStyle);
@@ -177,6 +178,128 @@ namespace TickTerminalBench
             }
             DrawConnectionsConsole(area);
         }
+        /// <summary>
+        /// The CONNECTIONS rows: Bybit (Id 0) and BingX (Id 1), which trade in this terminal, then
+        /// each roadmap exchange not integrated yet. Mainnet balances are filled only from a fresh
+        /// account reading of a live account.
+        /// </summary>
+        private List<ConnectionDisplay> ConnectionDisplays()
+        {
+            var rows = new List<ConnectionDisplay>();
+            var bybit = new ConnectionDisplay
+            {
+                Id = 0, Exchange = "Bybit", Account = bybitPrivate?.HasCredentials == true ? "Saved API key" : "Not configured",
+                Configured = bybitPrivate?.HasCredentials == true, Connected = bybitPrivate?.IsConnected == true,
+                Trading = bybitPrivate?.TradingEnabled == true, Test = bybitPrivate?.UseTestnet == true,
+                Status = bybitPrivate?.Status ?? "Not connected"
+            };
+            bybit.Environment = bybit.Test ? "Testnet" : "Mainnet";
+            if (bybit.Connected && bybitPrivate.Wallet.Ready(Time.realtimeSinceStartupAsDouble))
+            {
+                bybit.Fresh = true; bybit.Sync = "Live";
+                bybit.Balance = bybitPrivate.Wallet.Balance.ToString("0.00", CultureInfo.InvariantCulture) + " USDT";
+                if (!bybit.Test) { bybit.MainnetUsdt = (decimal)bybitPrivate.Wallet.Balance; bybit.MainnetEquity = (decimal)bybitPrivate.Wallet.Equity; }
+            }
+            rows.Add(bybit);
+            var root = BingxRoot;
+            var context = root?.BingXContext;
+            var bingx = new ConnectionDisplay
+            {
+                Id = 1, Exchange = "BingX", Account = context.HasValue ? "Saved profile" : "Not configured", Configured = context.HasValue,
+                Connected = root?.BingXConnected == true, Trading = root?.BingXTradingEnabled == true,
+                Test = context.HasValue && context.Value.Connection.Venue.Environment == ExchangeEnvironment.Testnet,
+                Status = root?.BingXStatus ?? "Not connected"
+            };
+            bingx.Environment = bingx.Test ? "VST" : "Mainnet";
+            if (context.HasValue && root.Accounts.TryRead(context.Value, 20d, out TradingAccountSnapshot snapshot, out bool fresh))
+            {
+                bingx.Fresh = fresh; bingx.Sync = fresh ? "Live" : "Stale";
+                bingx.Positions = snapshot.Positions.Count.ToString(CultureInfo.InvariantCulture);
+                bingx.Orders = snapshot.Orders.Count.ToString(CultureInfo.InvariantCulture);
+                foreach (var balance in snapshot.Balances)
+                {
+                    if (balance.Asset != "USDT") continue;
+                    bingx.Balance = balance.Wallet.ToString("0.00", CultureInfo.InvariantCulture) + " USDT";
+                    if (!bingx.Test && fresh) { bingx.MainnetUsdt = balance.Wallet; bingx.MainnetEquity = balance.Equity ?? balance.Wallet; }
+                }
+            }
+            rows.Add(bingx);
+            foreach (var entry in ExchangeRoadmap.Entries)
+            {
+                if (entry == null || string.Equals(entry.exchange, "bybit", StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(entry.exchange, "bingx", StringComparison.OrdinalIgnoreCase)) continue;
+                rows.Add(new ConnectionDisplay
+                {
+                    Id = rows.Count, Exchange = entry.exchange, Account = "-", Environment = "-",
+                    Status = ExchangeDevelopment.Label(entry.DevelopmentStatus)
+                });
+            }
+            return rows;
+        }
+
+        /// <summary>
+        /// The CONNECTIONS console: a filterable table of the exchange rows with a check box for the
+        /// two trading venues, bulk enable/disable of real trading for the checked ones, and beside
+        /// it the selected row's details, the license, diagnostics, warnings and the event journal.
+        /// </summary>
+        private void DrawConnectionsConsole(Rect area)
+        {
+            EnsureConnectionsConsoleStyles();
+            var rows = ConnectionDisplays();
+            if (!connectionConsoleInitialized) { connectionConsoleInitialized = true; connectionDetailExchange = 0; }
+            float sideWidth = Mathf.Min(360f, area.width * 0.32f);
+            Rect table = new Rect(area.x, area.y, area.width - sideWidth - 12f, area.height * 0.58f);
+            ConnectionCard(table);
+            GUI.Label(new Rect(table.x + 16, table.y + 12, 260, 30), "Exchange Connections", connectionsTitleStyle);
+            connectionExchangeFilter = GUI.Toolbar(new Rect(table.x + 16, table.y + 50, 210, 26), connectionExchangeFilter, new[] { "All", "Trading", "Roadmap" }, tabInactive);
+            connectionStateFilter = GUI.Toolbar(new Rect(table.x + 234, table.y + 50, 230, 26), connectionStateFilter, new[] { "Any", "Connected", "Not connected" }, tabInactive);
+            connectionEnvironmentFilter = GUI.Toolbar(new Rect(table.x + 472, table.y + 50, 210, 26), connectionEnvironmentFilter, new[] { "Any", "Mainnet", "Test" }, tabInactive);
+            int connected = 0, configured = 0;
+            var shown = new List<ConnectionDisplay>();
+            foreach (var row in rows)
+            {
+                if (row.Integrated && row.Configured) configured++;
+                if (row.Integrated && row.Connected) connected++;
+                if (connectionExchangeFilter == 1 && !row.Integrated || connectionExchangeFilter == 2 && row.Integrated) continue;
+                if (connectionStateFilter == 1 && !row.Connected || connectionStateFilter == 2 && row.Connected) continue;
+                if (connectionEnvironmentFilter == 1 && (!row.Integrated || row.Test) || connectionEnvironmentFilter == 2 && !row.Test) continue;
+                shown.Add(row);
+            }
+            Rect view = new Rect(table.x + 12, table.y + 90, table.width - 24, table.height - 140);
+            connectionTableScroll = GUI.BeginScrollView(view, connectionTableScroll, new Rect(0, 0, view.width - 18, Mathf.Max(view.height, shown.Count * 34f)));
+            for (int i = 0; i < shown.Count; i++)
+            {
+                var row = shown[i]; float y = i * 34f;
+                if (row.Integrated) DrawCheckbox(new Rect(4, y + 8, 18, 18), ref connectionSelection[row.Id]);
+                if (GUI.Button(new Rect(30, y, view.width - 52, 30), GUIContent.none, connectionDetailExchange == row.Id ? tabActive : panel)) connectionDetailExchange = row.Id;
+                GUI.Label(new Rect(40, y + 4, 120, 22), row.Exchange, connectionsTextStyle);
+                GUI.Label(new Rect(164, y + 4, 90, 22), row.Environment, connectionsMutedStyle);
+                ConnectionText(new Rect(258, y + 4, 150, 22), row.Integrated ? (row.Connected ? "Connected" : row.Configured ? "Not connected" : "Not configured") : row.Status, connectionsTextStyle,
+                    row.Connected ? TerminalTheme.Green : row.Integrated ? TerminalTheme.Amber : TerminalTheme.Muted);
+                GUI.Label(new Rect(412, y + 4, 110, 22), row.Integrated ? (row.Trading ? "Trading ON" : "Trading OFF") : "-", connectionsMutedStyle);
+                GUI.Label(new Rect(526, y + 4, Mathf.Max(60, view.width - 600), 22), row.Balance + " · " + row.Sync, connectionsMutedStyle);
+            }
+            GUI.EndScrollView();
+            bool anySelected = connectionSelection[0] || connectionSelection[1];
+            bool enabled = GUI.enabled;
+            GUI.enabled = enabled && anySelected && !connectionBulkBusy && !tradingEnableOperation.Busy;
+            if (GUI.Button(new Rect(table.x + 16, table.yMax - 42, 200, 30), "Enable trading", panel))
+                for (int id = 0; id < 2; id++) if (connectionSelection[id]) SetConnectionTrading(id, true);
+            if (GUI.Button(new Rect(table.x + 224, table.yMax - 42, 200, 30), "Disable trading", panel))
+                for (int id = 0; id < 2; id++) if (connectionSelection[id]) SetConnectionTrading(id, false);
+            GUI.enabled = enabled;
+            if (!string.IsNullOrEmpty(connectionActionNotice)) GUI.Label(new Rect(table.x + 440, table.yMax - 44, table.width - 456, 36), connectionActionNotice, connectionsCopyStyle);
+
+            ConnectionDisplay selected = rows.Find(row => row.Id == connectionDetailExchange) ?? rows[0];
+            float lowerY = table.yMax + 12f, lowerHeight = area.yMax - lowerY;
+            DrawConnectionDetails(new Rect(area.xMax - sideWidth, area.y, sideWidth, area.height * 0.58f), selected);
+            float third = (table.width - 24f) / 3f;
+            DrawConnectionDiagnostics(new Rect(area.x, lowerY, third, lowerHeight), connected, configured);
+            DrawConnectionWarnings(new Rect(area.x + third + 12f, lowerY, third, lowerHeight));
+            DrawConnectionJournal(new Rect(area.x + 2 * (third + 12f), lowerY, third, lowerHeight));
+            DrawConnectionLicense(new Rect(area.xMax - sideWidth, lowerY, sideWidth, lowerHeight));
+        }
+
         private void DrawConnectionLicense(Rect r)
         {
             ConnectionCard(r);

@@ -19,5 +19,15 @@ namespace TickTerminalBench.BingX
         public bool Blocked { get; }
         public bool ReviewRequired { get; }
         public IReadOnlyList<string> Items { get; }
+        /// <summary>One line for the recovery screen: what blocks, or what waits for review.</summary>
+        public string Summary
+        {
+            get
+            {
+                return Blocked ? "Recovery blocked: " + (Items.Count > 0 ? Items[0] : "account not read") + ". Trading stays disabled."
+                    : ReviewRequired ? Items.Count + " restored item(s) need review at revision " + Revision + ". Trading stays disabled until reviewed."
+                    : "Restored account reviewed at revision " + Revision + ".";
+            }
+        }
     }
 }

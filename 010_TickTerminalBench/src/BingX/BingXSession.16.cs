@@ -33,9 +33,7 @@ namespace TickTerminalBench.BingX
             if (string.IsNullOrEmpty(journalDirectory)) throw new ArgumentException("BingX journal directory is required.");
             Demo = demo;
             var fingerprint = BingXProtocol.Fingerprint(key, demo);
-            // The public feed's venue, so chart instruments belong to this connection; VST and
-            // Mainnet accounts differ by the fingerprint's "vst-" or "live-" profile.
-            var venue = BingXPublicFeed.Venue;
+            var venue = new VenueKey("BINGX", demo ? ExchangeEnvironment.Testnet : ExchangeEnvironment.Mainnet);
             Connection = new ConnectionId(venue, fingerprint);
             MarketClock = new VenueClock(venue);
             Directory.CreateDirectory(journalDirectory);
@@ -262,8 +260,8 @@ namespace TickTerminalBench.BingX
             return await CalculateSizing(intent.Instrument, settings, stopPercent, cancellation, side, verifiedClosed);
         }
 
-        /// <summary>BingX instruments are keyed on the public feed's venue, as the chart tabs are.</summary>
-        static InstrumentKey Instrument(string symbol) { return new InstrumentKey(BingXPublicFeed.Venue, "LINEAR", symbol); }
+        /// <summary>This connection's LINEAR instrument for a BingX symbol.</summary>
+        InstrumentKey Instrument(string symbol) { return new InstrumentKey(Connection.Venue, "LINEAR", symbol); }
 
         AccountPosition ProjectPosition(BingXPosition p)
         {
@@ -506,6 +504,80 @@ namespace TickTerminalBench.BingX
             WriteJournalFile(FillJournalPath, Encoding.UTF8.GetBytes(JsonUtility.ToJson(journal)));
             executions = ordered; executionsThrough = journal.Through;
             if (rebuild) RebuildClosedPositions();
+        }
+
+        /// <summary>
+        /// Checks an entry without sending it (adh.fzk): the prepared command is kept as one-shot
+        /// evidence for the submit. A leverage mismatch is rethrown for the caller to inspect.
+        /// </summary>
+        internal async Task<BingXEntryPreview> PrepareEntry(OrderKey intent, bool isLong, decimal margin, int leverage, decimal stopPercent,
+            decimal takePercent, decimal? sizingPrice = null, bool normalizeChartPrice = false, decimal? limitPrice = null,
+            SmartStopLossPlan smartStop = null, CancellationToken cancellation = default)
+        {
+            var entry = new adh
+            {
+                fzj = this, intent = intent, isLong = isLong, margin = margin, leverage = leverage, stopPercent = stopPercent,
+                takePercent = takePercent, sizingPrice = sizingPrice, normalizeChartPrice = normalizeChartPrice,
+                limitPrice = limitPrice, smartStop = smartStop, cancellation = cancellation
+            };
+            var result = await Run(entry.fzk, true);
+            if (entry.leverageMismatch != null) throw entry.leverageMismatch;
+            return entry.preview ?? throw new InvalidOperationException(result.Message);
+        }
+
+        /// <summary>Observes the waiting entry presets, this row among them, from their orders.</summary>
+        internal Task<BingXOperationResult> ObserveEntryPreset(EntryPreset row)
+        {
+            if (row == null || !entryPresets.Contains(row)) throw new InvalidOperationException("Entry preset is no longer tracked.");
+            return Run(ObserveDynamicEntries, true);
+        }
+
+        /// <summary>The saved chase journal of this account, for read-only review.</summary>
+        internal LegacyStrategyReviewSource[] CaptureLegacyStrategyReview(TradingContext captured)
+        {
+            if (!captured.Equals(new TradingContext(Connection, TradingMode.Real)))
+                throw new InvalidOperationException("Bind the original real account before reviewing its saved strategies.");
+            return new[] { new LegacyStrategyReviewSource(captured, ChasePath, Connection.ProfileId, LegacyStrategyFileKind.BingXChase) };
+        }
+
+        /// <summary>
+        /// A tracked protection whose position has closed while its order still works: a cancel of
+        /// exactly that order, pinned to the current account revision.
+        /// </summary>
+        internal TradingCommand? NextProtectionCleanup()
+        {
+            if (Pending != null || !AccountFresh || AccountSnapshot == null) return null;
+            foreach (var binding in ReadProtectionBindings().Items)
+            {
+                if (ProtectionOrderGone(binding) || !BindingMatchesMode(binding)) continue;
+                var side = BindingDirection(binding);
+                if (Positions.Any(p => p.Symbol == binding.Symbol && (p.Id == binding.PositionId || p.Direction == side))) continue;
+                return new TradingCommand(new OrderKey(new TradingContext(Connection, TradingMode.Real), Instrument(binding.Symbol), "cleanup-" + binding.OrderId),
+                    TradingCommandKind.CancelOrder, side, exchangeObjectId: binding.OrderId, expectedAccountRevision: AccountSnapshot.Revision,
+                    expectedPositionMode: ObservedPositionMode);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// A tracked standard-volume protection whose unfilled quantity no longer equals its
+        /// position: a resize of that order to the whole position at the same trigger and basis.
+        /// </summary>
+        internal TradingCommand? NextProtectionResize()
+        {
+            if (Pending != null || !AccountFresh || AccountSnapshot == null) return null;
+            foreach (var binding in ReadProtectionBindings().Items)
+            {
+                var order = Orders.FirstOrDefault(o => o.Id == binding.OrderId && o.Symbol == binding.Symbol);
+                var position = Positions.FirstOrDefault(p => p.Id == binding.PositionId && p.Symbol == binding.Symbol);
+                if (order == null || position == null || !MatchesProtectionBinding(binding, order)
+                    || !ProtectionVolumePolicy.RequiresResize(position.Quantity, order.Quantity, order.Filled)) continue;
+                bool stop = order.Type == "STOP_MARKET";
+                return new TradingCommand(new OrderKey(new TradingContext(Connection, TradingMode.Real), Instrument(position.Symbol), "resize-" + order.Id + "-" + BingXProtocol.Number(position.Quantity)),
+                    TradingCommandKind.ResizeProtection, position.Direction, position.Quantity, 0M, stop ? order.Trigger.Value : 0M, stop ? 0M : order.Trigger.Value,
+                    position.Id, 0, AccountSnapshot.Revision, order.Id, order.WorkingType, ObservedPositionMode);
+            }
+            return null;
         }
     }
 }
