@@ -129,7 +129,7 @@ static class Program
     static Component Add(GameObject target, string typeName)
     {
         Type type = typeName.StartsWith("UnityEngine.") ? typeof(GameObject).Assembly.GetType(typeName) : Terminal(typeName);
-        if (type == null) { missing.Add(typeName); return null; }
+        if (type == null || !typeof(Component).IsAssignableFrom(type)) { missing.Add(typeName); return null; }
         return target.AddComponent(type);
     }
 
