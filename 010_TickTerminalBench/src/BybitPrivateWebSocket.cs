@@ -116,7 +116,11 @@ namespace TickTerminalBench
 
             try
             {
-                await connection.ConnectAsync(new Uri(useTestnet ? TestnetEndpoint : MainnetEndpoint), token);
+                // LYNX_BYBIT_WS_URL, the setting 007's private session reads, points the stream at
+                // another address, e.g. a stand-in on this machine.
+                string configured = Environment.GetEnvironmentVariable("LYNX_BYBIT_WS_URL");
+                await connection.ConnectAsync(new Uri(!string.IsNullOrWhiteSpace(configured) ? configured
+                    : useTestnet ? TestnetEndpoint : MainnetEndpoint), token);
                 token.ThrowIfCancellationRequested();
                 await AuthenticateAsync(connection, requestKey, requestSecret, token);
                 await SubscribeAsync(connection, token);

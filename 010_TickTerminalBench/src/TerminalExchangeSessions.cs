@@ -303,8 +303,7 @@ namespace TickTerminalBench
         private async Task<TradingCommandResult> ExecuteContractAccountCancelAsync(ChartTabContext tab, AccountCancelPlan plan)
         {
             preparedAccountCancel = null;
-            var owner = contractOwners[plan.Context];
-            var lane = owner.Lane;
+            var lane = contractOwners.TryGetValue(plan.Context, out var owner) ? owner.Lane : null;
             if (lane == null) return TradingCommandResult.ValidationRejected(plan.Intent, "The original execution lane is not running.");
             int sent = 0;
             foreach (var order in plan.Plans.SelectMany(batch => batch.Orders))

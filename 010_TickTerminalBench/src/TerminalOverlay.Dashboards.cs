@@ -81,6 +81,34 @@ namespace TickTerminalBench
             GUI.Label(new Rect(r.x+56,r.y+33,r.width-68,22),subtitle,connectionCopy);
         }
 
+        /// <summary>
+        /// The detects panel of the stats dashboard: how often each detect fired this session, the
+        /// busiest first, and the latest hits with their drop.
+        /// </summary>
+        void DrawStatsDetects(Rect r)
+        {
+            StatsCard(r);
+            ConnectionText(new Rect(r.x+14,r.y+10,r.width-28,22),"DETECTS",header,StatsCyan);
+            GUI.Label(new Rect(r.x+14,r.y+33,r.width-28,22),signalDetectHits.Count+" fired this session",connectionCopy);
+            if(signalDetectHits.Count==0){GUI.Label(new Rect(r.x+14,r.y+70,r.width-28,22),"No fired detects yet.",muted);return;}
+            var counts=new Dictionary<string,int>(StringComparer.Ordinal);
+            foreach(var hit in signalDetectHits){string name=hit.DetectName??"-";counts.TryGetValue(name,out int n);counts[name]=n+1;}
+            var ranked=new List<KeyValuePair<string,int>>(counts);
+            ranked.Sort((a,b)=>b.Value.CompareTo(a.Value));
+            float y=r.y+64;
+            for(int i=0;i<ranked.Count&&i<4;i++,y+=22)
+            {
+                GUI.Label(new Rect(r.x+14,y,r.width-90,20),ranked[i].Key,label);
+                GUI.Label(new Rect(r.xMax-72,y,58,20),ranked[i].Value.ToString(CultureInfo.InvariantCulture),muted);
+            }
+            y+=8;
+            for(int i=signalDetectHits.Count-1;i>=0&&y+20<=r.yMax-8;i--,y+=20)
+            {
+                var hit=signalDetectHits[i];
+                GUI.Label(new Rect(r.x+14,y,r.width-28,20),hit.Time.ToString("HH:mm:ss",CultureInfo.InvariantCulture)+"  "+FormatTabSymbol(hit.Symbol)+"  "+hit.PriceDeltaPercent.ToString("+0.##;-0.##;0",CultureInfo.InvariantCulture)+"%",muted);
+            }
+        }
+
         void DrawStatsDashboard(Rect area)
         {
             // Profit-days stats are refreshed on every draw while that source is selected.

@@ -157,6 +157,7 @@ namespace TickTerminalBench.BingX
         void SaveDynamicExits()
         {
             var store = new DynamicExitStore { Account = Connection.ProfileId, Demo = Demo, Entries = entryPresets.ToList() };
+            store.Items.AddRange(savedDynamicExits);
             foreach (var s in dynamicExits)
                 store.Items.Add(new DynamicExitRow
                 {
@@ -172,8 +173,8 @@ namespace TickTerminalBench.BingX
         }
 
         /// <summary>
-        /// Restores the waiting entry presets. Saved exit rows need the live position to become
-        /// strategies again, so their presence alone asks for review in the recovery report.
+        /// Restores the waiting entry presets and keeps the saved exit rows until the account shows
+        /// their positions (RestoreSavedDynamicExits).
         /// </summary>
         void LoadDynamicExitJournal()
         {
@@ -183,11 +184,33 @@ namespace TickTerminalBench.BingX
                 var store = JsonUtility.FromJson<DynamicExitStore>(File.ReadAllText(DynamicExitPath));
                 if (store == null || store.Version != 2 || store.Account != Connection.ProfileId || store.Demo != Demo) throw new FormatException("Dynamic exit journal scope mismatch.");
                 entryPresets.AddRange(store.Entries ?? new List<EntryPreset>());
-                savedDynamicExitRows = store.Items?.Count ?? 0;
+                savedDynamicExits.AddRange(store.Items ?? new List<DynamicExitRow>());
             }
             catch (Exception) { dynamicExitJournalFailed = true; }
         }
-        int savedDynamicExitRows;
+        readonly List<DynamicExitRow> savedDynamicExits = new List<DynamicExitRow>();
+
+        /// <summary>
+        /// Saved exit rows come back as recovered strategies, which wait in ReviewRequired, once
+        /// the account shows their exact position; the others stay listed for review.
+        /// </summary>
+        void RestoreSavedDynamicExits()
+        {
+            if (AccountSnapshot == null) return;
+            foreach (var row in savedDynamicExits.ToArray())
+            {
+                var position = AccountSnapshot.Positions.SingleOrDefault(p => p.ExchangeId == row.PositionId && p.Key.Instrument.Symbol == row.Symbol && p.Key.Side == row.Side);
+                if (position == null || dynamicExits.Any(s => s.Position.Equals(position.Key))) continue;
+                try
+                {
+                    dynamicExits.Add(new DynamicExitStrategy(position, new DynamicExitSettings(row.Trailing, row.Activation, row.Distance, row.Decay, row.Delay, row.Target, row.Duration),
+                        row.Started, row.Run, true, string.IsNullOrEmpty(row.Best) ? (decimal?)null : RequiredNumber(row.Best),
+                        string.IsNullOrEmpty(row.InitialTake) ? (decimal?)null : RequiredNumber(row.InitialTake), row.StopBasis, row.TakeBasis, row.Mode));
+                    savedDynamicExits.Remove(row);
+                }
+                catch (ArgumentException) { }
+            }
+        }
 
         AccountingJournal LoadAccounting()
         {
@@ -219,13 +242,14 @@ namespace TickTerminalBench.BingX
         /// </summary>
         void BuildRecoveryReport()
         {
+            RestoreSavedDynamicExits();
             var items = new List<string>();
             if (Pending != null) items.Add("PENDING " + Pending.Action + " " + Pending.Symbol + " | order " + Pending.OrderId + " | " + Pending.Phase);
             foreach (var p in Positions) items.Add("POSITION " + p.Symbol + " " + p.Direction + " " + BingXProtocol.Number(p.Quantity) + " @ " + BingXProtocol.Number(p.Entry) + " | id " + p.Id);
             foreach (var o in Orders) items.Add("ORDER " + o.Symbol + " " + o.Side + " " + o.Type + " " + BingXProtocol.Number(o.Quantity) + " @ " + BingXProtocol.Number(o.Trigger ?? o.Price) + " | id " + o.Id);
             if (managedChase != null) items.Add("CHASE " + managedChase.Symbol + " " + managedChase.Phase + " | " + managedChase.Reason);
             foreach (var s in dynamicExits) items.Add("DYNAMIC EXIT " + s.Position.Instrument.Symbol + " " + s.Position.Side + " " + s.Phase + " | " + s.Reason);
-            if (savedDynamicExitRows > 0 && !recoveryReviewed) items.Add("SAVED DYNAMIC EXITS " + savedDynamicExitRows + " | restart them after review");
+            foreach (var row in savedDynamicExits) items.Add("SAVED DYNAMIC EXIT " + row.Symbol + " " + row.Side + " | position " + row.PositionId + " not open");
             if (chaseJournalFailed) items.Add("CHASE JOURNAL INVALID");
             if (dynamicExitJournalFailed) items.Add("DYNAMIC EXIT JOURNAL INVALID");
             bool blocked = AccountSnapshot == null || Pending != null || chaseJournalFailed || dynamicExitJournalFailed
@@ -466,8 +490,8 @@ namespace TickTerminalBench.BingX
             if (journal == null || journal.Version != 1 || journal.Account != Connection.ProfileId) throw new FormatException("Fill journal scope mismatch.");
             var context = new TradingContext(Connection, TradingMode.Real);
             executions = journal.Rows.Select(r => new AccountExecution(context, Instrument(r.Symbol), r.Id, r.OrderId, r.Side, r.Time,
-                RequiredNumber(r.Price), RequiredNumber(r.Quantity), r.Fee == null ? (decimal?)null : RequiredNumber(r.Fee), r.Asset,
-                r.Pnl == null ? (decimal?)null : RequiredNumber(r.Pnl), ParsePositionAssociation(r.PositionSide, r.PositionId))).ToList();
+                RequiredNumber(r.Price), RequiredNumber(r.Quantity), string.IsNullOrEmpty(r.Fee) ? (decimal?)null : RequiredNumber(r.Fee), r.Asset,
+                string.IsNullOrEmpty(r.Pnl) ? (decimal?)null : RequiredNumber(r.Pnl), ParsePositionAssociation(r.PositionSide, r.PositionId))).ToList();
             executionsThrough = journal.Through;
         }
         long executionsThrough;
