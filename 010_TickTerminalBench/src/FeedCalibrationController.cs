@@ -147,7 +147,7 @@ namespace TickTerminalBench
             // Caps the window at 760x660 and keeps a 12-pixel margin on each side of smaller
             // screens. On a 1280x720 screen the window is 760x660, placed at x 260 and y 30.
             float width = Mathf.Min(760, Screen.width - 24), height = Mathf.Min(660, Screen.height - 24);
-            GUI.ModalWindow(784921, new Rect((Screen.width - width) / 2f, (Screen.height - height) / 2f, width, height), _ =>
+            GUI.ModalWindow(784921, new Rect((Screen.width - width) / 2f, (Screen.height - height) / 2f, width, height), windowId =>
             {
                 Fill(new Rect(0, 0, width, height), Ink); Fill(new Rect(0, 0, width, 3), Cyan);
                 Text(new Rect(24, 18, width - 100, 32), confirmGuard ? "Enable Feed Capacity Guard?" : "Performance test", 22, Color.white, true);

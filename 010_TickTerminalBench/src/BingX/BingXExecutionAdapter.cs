@@ -151,6 +151,13 @@ namespace TickTerminalBench.BingX
                     if (command.ExpectedAccountRevision > 0 &&
                         session.AccountSnapshot?.Revision != command.ExpectedAccountRevision)
                         return Reject(command, "Order snapshot changed before dispatch. Review it again.");
+                    // A cancel that names a protection order removes that tracked protection from
+                    // the closed position given as the exchange object.
+                    if (!string.IsNullOrEmpty(command.ProtectionOrderId))
+                    {
+                        operation = await session.CleanupOrphanProtection(command, clientId, cancellation);
+                        break;
+                    }
                     operation = await session.Cancel(new BingXOpenOrder
                     {
                         Id = command.ExchangeObjectId,

@@ -565,8 +565,8 @@ namespace TickTerminalBench.BingX
         }
 
         /// <summary>
-        /// A tracked protection whose position has closed while its order still works: a cancel of
-        /// exactly that order, pinned to the current account revision.
+        /// A tracked protection whose position has closed while its order still works: a cancel
+        /// naming the position and that protection order, pinned to the current account revision.
         /// </summary>
         internal TradingCommand? NextProtectionCleanup()
         {
@@ -577,8 +577,8 @@ namespace TickTerminalBench.BingX
                 var side = BindingDirection(binding);
                 if (Positions.Any(p => p.Symbol == binding.Symbol && (p.Id == binding.PositionId || p.Direction == side))) continue;
                 return new TradingCommand(new OrderKey(new TradingContext(Connection, TradingMode.Real), Instrument(binding.Symbol), "cleanup-" + binding.OrderId),
-                    TradingCommandKind.CancelOrder, side, exchangeObjectId: binding.OrderId, expectedAccountRevision: AccountSnapshot.Revision,
-                    expectedPositionMode: ObservedPositionMode);
+                    TradingCommandKind.CancelOrder, side, exchangeObjectId: binding.PositionId, expectedAccountRevision: AccountSnapshot.Revision,
+                    protectionOrderId: binding.OrderId, expectedPositionMode: ObservedPositionMode);
             }
             return null;
         }
@@ -602,6 +602,13 @@ namespace TickTerminalBench.BingX
                     position.Id, 0, AccountSnapshot.Revision, order.Id, order.WorkingType, ObservedPositionMode);
             }
             return null;
+        }
+
+        /// <summary>Cancels a tracked protection left behind by a closed position (aep.CleanupOrphan).</summary>
+        public Task<BingXOperationResult> CleanupOrphanProtection(TradingCommand command, string intentId, CancellationToken cancellation = default)
+        {
+            var cleanup = new aep { session = this, command = command, intentId = intentId, cancellation = cancellation };
+            return Run(cleanup.CleanupOrphan);
         }
     }
 }
