@@ -286,9 +286,8 @@ namespace TickTerminalBench
             await nativeReadAdmission.SuspendAndDrainAsync(token);
             nativePublicLimiter = limiter;
             nativePublicClock = clock;
-            // The shared per-IP bucket allows 600 units per second with a 5000 ms ban window; each
-            // GET below draws 10.
-            limiter.Define("bybit:ip", perSecond: 600, banWindowMilliseconds: 5000);
+            // The shared per-IP bucket allows 600 units per second; each GET below draws 10.
+            limiter.Define("bybit:ip", 600, 1000L);
             nativeReadAdmission.Resume();
         }
 
@@ -458,8 +457,8 @@ namespace TickTerminalBench
                     publicDecimalRules.PublishBybit(json, venueKey,
                         decimalStart,
                         decimalStart + 1800000L,
-                        observedGlobalCatalog: false,
-                        exactInstrument: new Lynx.Trading.InstrumentKey(venueKey, "LINEAR", normalized));
+                        complete: false,
+                        exact: new Lynx.Trading.InstrumentKey(venueKey, "LINEAR", normalized));
                     if (generation != environmentGeneration || !TryCatalogRule(matching, out InstrumentRule parsed))
                     {
                         Status = "RULES MISS " + normalized;

@@ -5,7 +5,8 @@
  * server instead of an exchange. It decides what the overlay opens: without a validated, active
  * licence the workspace stays closed and no trading command passes. The server is the auth address
  * of the session (the hand-off origin, Configure, or the LYNX_ACCOUNT_URL setting); every request
- * carries the session as a Bearer token plus X-Device-ID. Sessions live for this run only.
+ * carries the session as a Bearer token plus X-Device-ID. The session token and device id are kept
+ * in the terminal's settings folder (auth_token.txt, device_id.txt) and the session is restored on start.
  */
 using System;
 using System.Collections.Generic;
@@ -112,9 +113,51 @@ namespace TickTerminalBench
             Current = this;
             string configured = Environment.GetEnvironmentVariable("LYNX_ACCOUNT_URL");
             if (string.IsNullOrWhiteSpace(AuthServiceUrl)) AuthServiceUrl = string.IsNullOrWhiteSpace(configured) ? DefaultAuthServiceUrl : configured.Trim().TrimEnd('/');
-            if (string.IsNullOrEmpty(DeviceId)) DeviceId = SystemInfo.deviceUniqueIdentifier;
+            if (string.IsNullOrEmpty(DeviceId)) DeviceId = LoadDeviceId();
             string pipe = Environment.GetEnvironmentVariable(LauncherAccountHandoff.EnvironmentKey);
             if (LauncherAccountHandoff.ValidPipeName(pipe)) { HoldInitialAccountFrame = true; _ = ReadLauncherHandoffAsync(pipe); }
+            else if (File.Exists(TokenPath)) _ = RestoreSavedSessionAsync();
+        }
+
+        /// <summary>The terminal's settings folder, where the trainer's updater also reads the sign-in.</summary>
+        private static string SettingsDirectory => Path.Combine(Application.persistentDataPath, "TickTerminalBench", "user_data", "settings");
+        private static string TokenPath => Path.Combine(SettingsDirectory, "auth_token.txt");
+
+        /// <summary>A random id made once per installation and kept beside the session.</summary>
+        private static string LoadDeviceId()
+        {
+            string path = Path.Combine(SettingsDirectory, "device_id.txt");
+            try
+            {
+                if (File.Exists(path))
+                {
+                    string saved = File.ReadAllText(path).Trim();
+                    if (saved.Length > 0) return saved;
+                }
+                Directory.CreateDirectory(SettingsDirectory);
+                string created = Guid.NewGuid().ToString("N");
+                File.WriteAllText(path, created);
+                return created;
+            }
+            catch (IOException) { return Guid.NewGuid().ToString("N"); }
+        }
+
+        private async Task RestoreSavedSessionAsync()
+        {
+            IsRecoveringSession = true;
+            try
+            {
+                AuthToken = File.ReadAllText(TokenPath).Trim();
+                await ValidateAsync();
+            }
+            catch (IOException) { AuthToken = string.Empty; }
+            finally { IsRecoveringSession = false; }
+        }
+
+        private void SaveSession()
+        {
+            try { Directory.CreateDirectory(SettingsDirectory); File.WriteAllText(TokenPath, AuthToken); }
+            catch (IOException ex) { LastReason = "Session not saved: " + ex.GetType().Name; }
         }
 
         private void OnDestroy()
@@ -222,6 +265,7 @@ namespace TickTerminalBench
                 if (string.IsNullOrEmpty(reply?.token)) { LastReason = "The server issued no session."; return false; }
                 AuthToken = reply.token;
                 AuthEmail = string.IsNullOrEmpty(reply.email) ? email.Trim() : reply.email;
+                SaveSession();
             }
             catch (Exception ex) { LastReason = ex is ServerRefusedException ? ex.Message : "Account server unavailable"; return false; }
             finally { IsAuthInFlight = false; }
@@ -338,6 +382,7 @@ namespace TickTerminalBench
         private void SignOut(string reason)
         {
             AuthToken = string.Empty; AccountAuthenticated = false; IsValidated = false; licenseStatus = string.Empty;
+            try { File.Delete(TokenPath); } catch (IOException) { }
             SelectedTradingContext = null; ProfitDaysState = null; grant = null; pending = null;
             Status = "SIGNED OUT"; LastReason = reason;
         }
