@@ -974,7 +974,7 @@ namespace TickTerminalBench
             }
             // Forced only when history was cleared; this must run before VisualIndexFromTime below
             // so the new anchor is used.
-            SetSymbolTimebase(symbol, visualAnchorMs, visualAnchorCursor, force: !retainedReadyHistory);
+            SetSymbolTimebase(symbol, visualAnchorMs, visualAnchorCursor, overwrite: !retainedReadyHistory);
             visualCursor = retainedReadyHistory
                 ? simulator.GetExternalVisualCursorForSymbol(symbol)
                 : VisualIndexFromTime(symbol, now);

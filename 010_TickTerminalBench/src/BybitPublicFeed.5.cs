@@ -441,7 +441,7 @@ namespace TickTerminalBench
             ChartTelemetry.StageOpenProfile(openProfileId, "fast_open_apply_start", symbol, "bytes=" + body.Length.ToString(CultureInfo.InvariantCulture));
             // Applies at most FastOpenDirectApplyMaxTrades trades, with zero window bounds and
             // queued replay forced.
-            int applied = ApplySnapshotTrades(symbol, generation, body, spawnCompleteTime, token, 0L, 0L, openProfileId, FastOpenDirectApplyMaxTrades, forceQueueReplay: true);
+            int applied = ApplySnapshotTrades(symbol, generation, body, spawnCompleteTime, token, 0L, 0L, openProfileId, FastOpenDirectApplyMaxTrades, true);
             ChartTelemetry.StageOpenProfile(openProfileId, "fast_open_apply_done", symbol, "applyMs=" + ChartTelemetry.Ms(applyWatch) + " trades=" + applied.ToString(CultureInfo.InvariantCulture));
             if (applied <= 0) return false;
 

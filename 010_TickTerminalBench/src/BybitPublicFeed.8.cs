@@ -256,6 +256,18 @@ namespace TickTerminalBench
         }
 
         /// <summary>
+        /// The request form: the snapshot's trades go through the repair queue under the request,
+        /// which the frame drain applies with its session and generation checks; returns how many
+        /// were queued.
+        /// </summary>
+        int ApplySnapshotTrades(TickRepairRequest request, string json, float spawnCompleteTime, CancellationToken token, int openProfileId, int maxApplied, bool newestFirst)
+        {
+            int queued = EnqueueSnapshotRepairTrades(request, json, token, maxApplied, newestFirst);
+            ChartTelemetry.StageOpenProfile(openProfileId, "snapshot_trades_queued", request.Symbol);
+            return queued;
+        }
+
+        /// <summary>
         /// Turns snapshot trades into queued repair entries and returns how many were queued.
         /// Trades outside the request's StartMs and EndMs are skipped, as are trades the simulator
         /// already holds. Detect-setup requests go to prioritySetupTrades and all others go to

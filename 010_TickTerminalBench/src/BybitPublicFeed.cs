@@ -307,7 +307,7 @@ namespace TickTerminalBench
                 {
                     // A cached symbol replays immediately; a missing one seeds
                     // its recent history.
-                    var hubSeedTask = SeedRecentTradesAsync(normalizedRequested, activeFeedGeneration, liveToken, allowRevealLimit: false, openProfileId: hubOpenProfileId, lowLatencyOpen: hubLowLatencyOpen);
+                    var hubSeedTask = SeedRecentTradesAsync(normalizedRequested, activeFeedGeneration, liveToken, openProfileId: hubOpenProfileId, lowLatencyOpen: hubLowLatencyOpen);
                     ObserveHistorySeedAsync(hubSeedTask, normalizedRequested, activeFeedGeneration);
                 }
                 else
@@ -391,7 +391,7 @@ namespace TickTerminalBench
                 // Start the history seed BEFORE the public socket connects, so
                 // it does not wait for the handshake or the first live trade.
                 ChartTelemetry.StageOpenProfile(openProfileId, "history_seed_scheduled_before_connect", subscribedSymbol, "");
-                historySeedTask = SeedRecentTradesAsync(subscribedSymbol, sessionGeneration, cts.Token, allowRevealLimit: false, openProfileId: openProfileId, lowLatencyOpen: lowLatencyOpen);
+                historySeedTask = SeedRecentTradesAsync(subscribedSymbol, sessionGeneration, cts.Token, openProfileId: openProfileId, lowLatencyOpen: lowLatencyOpen);
                 ObserveHistorySeedAsync(historySeedTask, subscribedSymbol, sessionGeneration);
             }
 

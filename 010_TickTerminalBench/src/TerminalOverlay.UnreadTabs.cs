@@ -253,6 +253,52 @@ namespace TickTerminalBench
         }
 
         /// <summary>
+        /// Takes the hits the detectors appended since the last frame. The list keeps its newest
+        /// 2000 (the trimmed count is remembered). Each new hit seeds the dump indicators, starts
+        /// its virtual decision outcome and training capture, restores a minimized window when its
+        /// detect asks to, and, unless the detect opens no charts or the chart is held, opens its
+        /// chart with the capacity observer's prediction, drop line, blinking tab, auto close and
+        /// sound.
+        /// </summary>
+        private void ApplyNewSignalHits()
+        {
+            const int MaxKeptHits = 2000;
+            if (signalDetectHits.Count > MaxKeptHits)
+            {
+                int trimmed = signalDetectHits.Count - MaxKeptHits;
+                signalDetectHits.RemoveRange(0, trimmed);
+                observedSignalTrimCount += trimmed;
+                processedSignalHitCount = Math.Max(0, processedSignalHitCount - trimmed);
+            }
+            if (processedSignalHitCount > signalDetectHits.Count) processedSignalHitCount = signalDetectHits.Count;
+            while (processedSignalHitCount < signalDetectHits.Count)
+            {
+                SignalDetectHit hit = signalDetectHits[processedSignalHitCount++];
+                QueueDumpSeed(hit);
+                DecisionRuntime.Track(hit);
+                TrainingRecorder.RecordDetection(hit.Instrument, hit.DetectName, DetectHitTimeMs(hit), hit.SampleSeconds, hit.SampleStartPrice, hit.SampleEndPrice);
+                if (hit.RestoreOnSignal) SignalWindowActivation.RestoreIfMinimized(hit.Symbol);
+                if (hit.NoCharts || simulator == null || holdChart) continue;
+                string capacityId = FeedCapacityObserver.Detect(hit.Symbol, hit.DetectName, simulator.GetCapacityRetainedTradeCount(hit.Symbol));
+                if (hit.Instrument.Venue.Equals(LegacyBybitMarket.Venue))
+                {
+                    if (!OpenSlotSymbol(hit.Symbol, true, "SIGNAL ")) continue;
+                }
+                else
+                {
+                    if (simulator.SymbolCount >= Mathf.Clamp(maxOpenCharts, 1, 24) && FindSymbolTab(PaperInstrumentIdentity.Key(hit.Instrument)) < 0) continue;
+                    MarketRouter.Open(hit.Instrument);
+                    EnsureFeedForCurrentSymbol(true);
+                }
+                FeedCapacityObserver.Opened(capacityId, hit.Symbol, simulator.GetChartSessionId(hit.Symbol));
+                AddDetectLineForHit(hit);
+                SetSignalTabBlink(hit.Symbol, hit.PriceDeltaPercent);
+                ScheduleSignalTabAutoClose(hit.Symbol, hit.AutoCloseSeconds);
+                PlayDetectChartOpenSound();
+            }
+        }
+
+        /// <summary>
         /// Turns a detect hit into a drop line on the chart of the hit's instrument. Sample prices
         /// from the hit are used when positive; otherwise the start is back-computed from the last
         /// price and percent move, and the end falls back to the last price.

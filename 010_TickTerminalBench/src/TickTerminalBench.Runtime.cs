@@ -435,7 +435,7 @@ namespace TickTerminalBench
         {
             // On go-cache the symbol change is handled by a non-forced connect call. The
             // fire-and-forget call repeats each frame until subscribedSymbol matches.
-            _ = ConnectGoCacheV2Async(simulator.CurrentSymbol, forceReconnect: false);
+            _ = ConnectGoCacheV2Async(simulator.CurrentSymbol, false);
         }
         else if (IsDirectSocketConnected && !string.IsNullOrEmpty(simulator.CurrentSymbol) &&
                  NormalizeSymbolQuery(subscribedSymbol) != NormalizeSymbolQuery(simulator.CurrentSymbol))
@@ -557,7 +557,7 @@ namespace TickTerminalBench
 
             // The active chart requires both topics, unlike warmup subscriptions, which pass
             // false.
-            await EnsureSocketSubscriptionsAsync(symbol, reconcile: true, requireBothTopics: true, cts.Token);
+            await EnsureSocketSubscriptionsAsync(symbol, true, true, cts.Token);
         }
         catch (OperationCanceledException)
         {
@@ -685,7 +685,7 @@ namespace TickTerminalBench
         if (IsConnected)
         {
             CancellationToken token = cts != null ? cts.Token : CancellationToken.None;
-            _ = EnsureSocketSubscriptionsAsync(normalized, reconcile: true, requireBothTopics: false, token);
+            _ = EnsureSocketSubscriptionsAsync(normalized, true, false, token);
             ChartTelemetry.Log("feed_trade_warmup_subscribe_requested", normalized, "mode=hub");
             return;
         }
@@ -750,7 +750,7 @@ namespace TickTerminalBench
                     WebSocketConnectTimeoutMs);
                 // The subscription sends use the timeout token, so a stalled subscribe ends the
                 // attempt like a stalled connect.
-                await EnsureSocketSubscriptionsAsync(symbol, reconcile: true, requireBothTopics: false, connectTimeout.Token);
+                await EnsureSocketSubscriptionsAsync(symbol, true, false, connectTimeout.Token);
                 SetLiveSocketStatus("WARMUP HUB " + tradeSubscribedSymbols.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 ChartTelemetry.Log("feed_trade_warmup_connect_done", symbol, "generation=" + sessionGeneration.ToString(System.Globalization.CultureInfo.InvariantCulture) + " tradeSubs=" + tradeSubscribedSymbols.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }

@@ -4,8 +4,8 @@
  * with observed outcomes, native transport schemas and the execution engine). Each job they did
  * has a current-version path that the build uses: market entry PlaceProtectedMarketAsync, limit
  * move adw.MoveLimit, limit exit PlaceProtectedLimitExitAsync, position close ClosePositionScope,
- * account read ReadAccountCore, private stream PrivateStreamHandler. This file stays out of the
- * build (TickTerminalBench.csproj Compile Remove).
+ * account read ReadAccountCore, private stream PrivateStreamHandler, sizing SizingRequest. This
+ * file stays out of the build (TickTerminalBench.csproj Compile Remove).
  */
 using System;
 using System.Collections.Generic;
@@ -766,6 +766,34 @@ namespace TickTerminalBench.BingX
                 if (exception is FinancialOperationTimeoutException) throw;
                 throw new FormatException("BingX private stream baseline failed: " + BingXSession.Sanitized(exception), exception);
             }
+        }
+
+        // moved from BingXSession.7.cs (sizing through SizingRequest/RiskSizer/SizePreview)
+        /// <summary>
+        /// Builds a risk-based size preview. It refreshes clock, account and margins, and falls
+        /// back to a minimal snapshot with unknown margin mode if none exists. stopPercent is
+        /// converted to a fraction, so 1.5 becomes 0.015. The mark price is shifted one basis point
+        /// against the trade: a short uses 50,005 and any other side uses 49,995 when the price is
+        /// 50,000. The projection version is 0 when no host object is in the scene.
+        /// </summary>
+        public async Task<BingXSizingPreview> CalculateSizing(Lynx.Trading.InstrumentKey instrument, RiskSizingSettings settings, double stopPercent, CancellationToken cancellation = default, Lynx.Trading.PositionSide? side = default)
+        {
+            await SyncClock();
+            await Account();
+            await RefreshMargins();
+            var sequence = Lynx.Trading.TradingAccountSnapshot.NextProjectionSequence();
+            var accountSnapshot = AccountSnapshot ?? Lynx.Trading.TradingAccountSnapshot.Create("BINGX", Demo ? Lynx.Trading.TradingEnvironment.Practice : Lynx.Trading.TradingEnvironment.Live, "configured_credential", UnityEngine.Time.realtimeSinceStartupAsDouble, accountAt, sequence, sequence, marginMode: Lynx.Trading.TradingMarginMode.Unknown, positionMode: ObservedPositionMode);
+            var request = new Lynx.Trading.SizingRequest(Demo ? Lynx.Trading.TradingEnvironment.Practice : Lynx.Trading.TradingEnvironment.Live, instrument, Lynx.Trading.EntryType.Preview, side ?? Lynx.Trading.PositionSide.Unknown, stopPercent / 100.0, accountSnapshot: accountSnapshot);
+            var quote = new Lynx.Trading.SizingQuote(request.TradeSide == Lynx.Trading.PositionSide.Short ? Price * 1.0001m : Price * 0.9999m, Price, Price, accountSnapshot.Identity, UnityEngine.Object.FindObjectOfType<Lynx.Trading.TradingApplicationHost>()?.RequireProjectionState("chart-quote:" + instrument.Symbol, Price, quoteAt).Version ?? 0);
+            var sizing = new Lynx.Trading.RiskSizer(new BingXSizingRuleTranslator()).Calculate(request, quote, settings.ToSizingSettings(), new BingXSizingCapabilityProvider());
+            // Without a loaded contract the instrument information is marked unknown rather than
+            // guessed.
+            var information = Contract == null ? Lynx.Trading.InstrumentTradingInformation.Unknown(accountSnapshot.Environment, instrument, quote.ObservedAt, quote.ProjectionVersion) : new BingXInstrumentTradingInformationProvider(Contract, UnityEngine.Object.FindObjectOfType<Lynx.Trading.TradingProductCatalog>()).Get(accountSnapshot.Environment, instrument, quote.ObservedAt, quote.ProjectionVersion);
+            var preview = Lynx.Trading.SizePreview.FromSizingResult(sizing, settings.ToSizingSettings(), accountSnapshot, quote, information, new BingXSizingCapabilityProvider());
+            // The notice is set only for incomplete sizing, exceeded risk or a trigger collision,
+            // and is cleared to null for any other result.
+            ProtectionSizingNotice = preview.State == Lynx.Trading.SizingState.Incomplete || preview.State == Lynx.Trading.SizingState.ExceededRisk || preview.TriggerCollision != Lynx.Trading.TriggerCollisionState.None ? preview.Reason : null;
+            return new BingXSizingPreview(preview, accountSnapshot, instrument);
         }
     }
 }
