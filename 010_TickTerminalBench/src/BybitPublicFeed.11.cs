@@ -1,0 +1,68 @@
+/*
+ * The feed's tick-repair fetch. A gap the chart sees becomes a repair request (visible positions are
+ * turned into exchange time when the gap carries none) and joins the repair queue; the queue pump
+ * hands each request to a lane, which asks the market cache service for the window's trades
+ * (history-window) and queues them as repair trades under the request. The frame drain applies them
+ * with its session checks. The lane is free again when the fetch ends, however it ends.
+ */
+using System;
+using System.Globalization;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using UnityEngine;
+
+namespace TickTerminalBench
+{
+    public sealed partial class BybitPublicFeed
+    {
+        /// <summary>Asks for the subscribed symbol's trades between two chart positions (or the gap's exchange times when known).</summary>
+        public void RequestVisibleRangeTickRepair(float visualStart, float visualEnd, long timeStartMs, long timeEndMs, string kind, string reason)
+        {
+            if (simulator == null || string.IsNullOrEmpty(subscribedSymbol)) return;
+            long startMs = timeStartMs > 0 ? timeStartMs : TimeMsFromVisualIndex(subscribedSymbol, visualStart);
+            long endMs = timeEndMs > startMs ? timeEndMs : TimeMsFromVisualIndex(subscribedSymbol, visualEnd);
+            string gapId = BuildGapId(subscribedSymbol, kind, reason, visualStart, visualEnd, timeStartMs, timeEndMs);
+            EnqueueTickRepair(subscribedSymbol, activeFeedGeneration, simulator.GetChartSessionId(subscribedSymbol), startMs, endMs,
+                950, "visible-range", true, kind, reason, gapId, BuildRepairRequestId(subscribedSymbol, startMs, endMs, "visible-range"));
+        }
+
+        private async Task RepairVisibleRangeTicksAsync(TickRepairRequest request, CancellationToken token, TickRepairLane lane)
+        {
+            try
+            {
+                if (!useExternalMarketCacheService || string.IsNullOrWhiteSpace(marketCacheServiceUrl) || !IsTickRepairRequestStillValid(request)) return;
+                string uri = marketCacheServiceUrl.Trim().TrimEnd('/') + "/api/history-window?symbol=" + Uri.EscapeDataString(request.Symbol) +
+                    "&startMs=" + request.StartMs.ToString(CultureInfo.InvariantCulture) +
+                    "&endMs=" + request.EndMs.ToString(CultureInfo.InvariantCulture) +
+                    "&segments=1&maxTrades=" + ProgressiveHistoryWindowMaxTrades.ToString(CultureInfo.InvariantCulture);
+                HttpClient http = lane == TickRepairLane.Active ? CachePriorityHttp : CacheBackgroundHttp;
+                using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(token))
+                {
+                    timeout.CancelAfter(ProgressiveHistoryWindowTimeoutMs);
+                    using (HttpResponseMessage response = await http.GetAsync(uri, timeout.Token))
+                    {
+                        string body = await ReadSnapshotContentAsStringAsync(response);
+                        if (!response.IsSuccessStatusCode || string.IsNullOrEmpty(body) || body.Contains("\"error\""))
+                        {
+                            SetRepairStatus("GAP MISS HTTP " + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture));
+                            return;
+                        }
+                        if (!IsTickRepairRequestStillValid(request)) return;
+                        int queued = EnqueueSnapshotRepairTrades(request, body, token);
+                        SetRepairStatus(queued > 0 ? "GAP FILL " + queued.ToString(CultureInfo.InvariantCulture) : "GAP EMPTY");
+                        ChartTelemetry.Log("tick_repair_response", request.Symbol, "lane=" + lane + " request=" + SafeTelemetry(request.RequestId) +
+                            " status=" + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture) + " queued=" + queued.ToString(CultureInfo.InvariantCulture));
+                    }
+                }
+            }
+            catch (OperationCanceledException) when (!token.IsCancellationRequested) { SetRepairStatus("GAP TIMEOUT"); }
+            catch (Exception ex) when (!(ex is OperationCanceledException)) { SetRepairStatus("GAP MISS " + ex.GetType().Name); }
+            finally
+            {
+                if (lane == TickRepairLane.Active) activeTickRepairInFlight = false;
+                else backgroundTickRepairInFlight = false;
+            }
+        }
+    }
+}
