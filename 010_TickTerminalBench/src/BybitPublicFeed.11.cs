@@ -6,6 +6,7 @@
  * with its session checks. The lane is free again when the fetch ends, however it ends.
  */
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Net.Http;
 using System.Threading;
@@ -25,6 +26,40 @@ namespace TickTerminalBench
             string gapId = BuildGapId(subscribedSymbol, kind, reason, visualStart, visualEnd, timeStartMs, timeEndMs);
             EnqueueTickRepair(subscribedSymbol, activeFeedGeneration, simulator.GetChartSessionId(subscribedSymbol), startMs, endMs,
                 950, "visible-range", true, kind, reason, gapId, BuildRepairRequestId(subscribedSymbol, startMs, endMs, "visible-range"));
+        }
+
+        /// <summary>A live trade of a symbol without a timebase anchors one at its own time and the symbol's current cursor.</summary>
+        private void EnsureLiveTradeTimebase(MarketInboundTrade trade)
+        {
+            if (trade.TimeMs <= 0 || simulator == null || TryGetSymbolTimebase(trade.Symbol, out _)) return;
+            SetSymbolTimebase(trade.Symbol, trade.TimeMs, simulator.GetExternalVisualCursorForSymbol(trade.Symbol), false);
+        }
+
+        /// <summary>
+        /// Counts an applied repair trade toward its request's post-apply check: every applied
+        /// trade, and as expected on screen those inside the request's recheck window (its own
+        /// window when no recheck window is set).
+        /// </summary>
+        private static void RecordRepairApplyFrameStat(ref Dictionary<string, RepairApplyFrameStats> requestStats, TickRepairRequest request, long tradeTimeMs)
+        {
+            requestStats ??= new Dictionary<string, RepairApplyFrameStats>(2, StringComparer.Ordinal);
+            string key = string.IsNullOrEmpty(request.RequestId) ? request.Key : request.RequestId;
+            requestStats.TryGetValue(key, out RepairApplyFrameStats stats);
+            stats.Request = request;
+            stats.AppliedTrades++;
+            long start = request.RecheckStartMs > 0L ? request.RecheckStartMs : request.StartMs;
+            long end = request.RecheckEndMs > 0L ? request.RecheckEndMs : request.EndMs;
+            if ((start <= 0L || tradeTimeMs >= start) && (end <= 0L || tradeTimeMs <= end)) stats.ExpectedVisibleTrades++;
+            requestStats[key] = stats;
+        }
+
+        /// <summary>The frame's apply budget per lane, logged at most every five seconds while there is work.</summary>
+        private void LogTradeApplyBudgetIfNeeded(TradeApplyScheduler.PlanResult plan)
+        {
+            if (plan.Total <= 0) return;
+            ChartTelemetry.LogThrottled("trade_apply_budget", subscribedSymbol,
+                "total=" + plan.Total + " live=" + plan.Live + " setup=" + plan.SetupFirstPaint + " repair=" + plan.Repair +
+                " history=" + plan.ActiveHistory + " inactiveHot=" + plan.InactiveHotSync + " spot=" + plan.Spot, 5f);
         }
 
         private async Task RepairVisibleRangeTicksAsync(TickRepairRequest request, CancellationToken token, TickRepairLane lane)

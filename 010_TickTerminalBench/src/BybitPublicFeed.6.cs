@@ -597,9 +597,9 @@ namespace TickTerminalBench
         }
         public CacheHealthView GetPrefetchHealth(CacheHealthView service)
         {
-            // Before any prefetch request, or when the service is already critical, the service
+            // Before any prefetch request, or when the service is already offline (severity 2), the service
             // view is returned as is.
-            if (prefetchStartedAt < 0d || service.Severity == CacheHealthSeverity.Critical)
+            if (prefetchStartedAt < 0d || service.Severity == 2)
                 return service;
             lock (hotSnapshotLock) return CacheServiceHealthMonitor.WithPrefetch(service, Time.realtimeSinceStartupAsDouble - prefetchStartedAt, hotSnapshotCompleted);
         }

@@ -723,14 +723,11 @@ namespace TickTerminalBench
         }
 
         /// <summary>
-        /// Stores a closed trade in the data store, where history is loaded from, and mirrors it as
-        /// a row of the legacy CSV in TradeCsvHeader's column order. A store refusal throws, so the
-        /// caller reports it.
+        /// Mirrors a stored trade as a row of the legacy CSV in TradeCsvHeader's column order;
+        /// write errors reach the caller.
         /// </summary>
         void PersistTradeRecord(TradeRecord record)
         {
-            if (dataStore != null && !dataStore.TryInsertTradeRecord(record))
-                throw new IOException("Trade store refused the record.");
             if (string.IsNullOrEmpty(tradeHistoryPath)) return;
             File.AppendAllText(tradeHistoryPath, string.Join(",", new[]
             {
@@ -748,12 +745,15 @@ namespace TickTerminalBench
         }
 
         /// <summary>
-        /// The close commit of a local or live trade: the record is stored and mirrored, a real one
-        /// is tagged with its account and sent to the trade statistics, and its chart is saved.
-        /// Each step that fails only logs, because the close itself is already committed.
+        /// The close commit of a local or live trade: the record goes to the data store, where
+        /// history is loaded from, and to the CSV mirror; a real one is tagged with its account
+        /// and sent to the trade statistics, and its chart is saved. Each step that fails only
+        /// logs, because the close itself is already committed.
         /// </summary>
         void PersistClosedTradeRecord(TradeRecord record)
         {
+            if (dataStore != null && !dataStore.TryInsertTradeRecord(record))
+                Debug.LogWarning("Closed trade store insert failed id=" + record.Id.ToString(CultureInfo.InvariantCulture));
             try { PersistTradeRecord(record); }
             catch (Exception exception) { Debug.LogWarning("Closed trade persist failed: " + exception.GetType().Name + " " + exception.Message); }
             try { TagSizingRecord(record); }
