@@ -363,6 +363,7 @@ namespace UnityEngine
         public static void EndScrollView() => Pop();
 
         /// <summary>Draws the window and runs its function in window coordinates; input outside it is ignored.</summary>
+        public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, GUIContent content) => ModalWindow(id, clientRect, func, content?.text);
         public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text)
         {
             Box(clientRect, text);

@@ -94,6 +94,7 @@ namespace UnityEngine
     public sealed class MeshRenderer : Renderer { }
     public sealed class TextMesh : Component
     {
+        public string text { get; set; } = "";
         public float characterSize { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
     }
