@@ -62,6 +62,87 @@ namespace TickTerminalBench
                 " history=" + plan.ActiveHistory + " inactiveHot=" + plan.InactiveHotSync + " spot=" + plan.Spot, 5f);
         }
 
+        /// <summary>The signal hit a symbol was opened from, when the signal list handed one over.</summary>
+        private bool TryGetPrioritySignalSeed(string symbol, out SignalDetectHit hit)
+        {
+            lock (prioritySignalSeedLock)
+                return prioritySignalSeeds.TryGetValue(NormalizeSymbolQuery(symbol), out hit);
+        }
+
+        /// <summary>
+        /// The cache half of a detect setup: the setup window around the seed hit (sample plus
+        /// padding) is asked for through the repair queue, so the setup shows real trades even when
+        /// the local payload is short. Nothing is asked without a seed or when hydration is not due.
+        /// </summary>
+        private void RequestPrioritySignalSetupRepair(string symbol, int generation, bool hydrate)
+        {
+            if (!hydrate || simulator == null || !TryGetPrioritySignalSeed(symbol, out SignalDetectHit hit)) return;
+            string normalized = NormalizeSymbolQuery(symbol);
+            long hitTimeMs = new DateTimeOffset(hit.Time.ToUniversalTime()).ToUnixTimeMilliseconds();
+            string detectId = hit.DetectName + "|" + hitTimeMs.ToString(CultureInfo.InvariantCulture);
+            DetectSetupRepairWindow window = DetectSetupRepairPlanner.Build(normalized, detectId, hit.DetectName, hitTimeMs, hit.SampleSeconds);
+            if (!window.IsValid) return;
+            EnqueueTickRepair(normalized, generation, simulator.GetChartSessionId(normalized), window.RequestStartMs, window.RequestEndMs,
+                1500, "detect_setup", true, "DETECT_SETUP", hit.DetectName, window.DetectId, window.DetectId + "|cache",
+                window.SampleStartMs, window.SampleEndMs);
+        }
+
+        /// <summary>
+        /// One prefetched hot-snapshot trade onto a chart that is not on screen (the warmup pump
+        /// checked its session); applied trades are also kept in the local cache.
+        /// </summary>
+        private bool ApplyHotSnapshotTrade(BybitPublicTradeParser.Trade trade, string symbol, int chartSessionId)
+        {
+            if (simulator == null || !IsChartSessionStillValid(symbol, chartSessionId)) return false;
+            simulator.EnsureExternalFeedForSymbol(symbol, "BYBIT");
+            var command = new MarketTradeApplyCommand(symbol, trade.Price, trade.Size, trade.IsBuy,
+                GetTradeVisualIndex(symbol, trade.TimeMs, false, trade.TradeId), Time.time - 10f, false,
+                trade.TimeMs, trade.TradeId, chartSessionId, "hot_snapshot");
+            bool applied = ApplyExternalTradeWithCanonicalShadow(command, 0);
+            if (applied) dataCache?.RecordTrade(symbol, trade.TimeMs, trade.Price, trade.Size, trade.IsBuy, trade.TradeId);
+            return applied;
+        }
+
+        /// <summary>A finished warmup batch: the symbol leaves the warmup set and its ticks are put in chart order.</summary>
+        private void FinishPrefetchedHotSnapshotApply(string symbol, int chartSessionId, int applied, string detail)
+        {
+            lock (hotSnapshotLock) hotSnapshotWarmupSymbols.Remove(symbol);
+            if (simulator != null && IsChartSessionStillValid(symbol, chartSessionId)) simulator.SortAndRebuildExternalTicksForSymbol(symbol);
+            ChartTelemetry.Log("chart_hot_prefetch_applied", symbol, "session=" + chartSessionId.ToString(CultureInfo.InvariantCulture) +
+                " applied=" + applied.ToString(CultureInfo.InvariantCulture) + (string.IsNullOrEmpty(detail) ? string.Empty : " " + detail));
+        }
+
+        /// <summary>
+        /// Runs the queued post-apply checks, at most eight a frame and within the budget (none
+        /// when negative): the repaired window's rendered trades are counted against what was
+        /// applied, a detect setup's transaction is settled, and each outcome is logged.
+        /// </summary>
+        private void PumpRepairPostApplyVerifications(float frameStart, ref int processedInFrame, float budgetMs)
+        {
+            for (int checkedCount = 0; checkedCount < 8; checkedCount++)
+            {
+                if (budgetMs >= 0f && (Time.realtimeSinceStartup - frameStart) * 1000f > budgetMs) return;
+                if (!repairPostApplyVerifications.TryDequeue(out RepairApplyFrameStats stats)) return;
+                TickRepairRequest request = stats.Request;
+                long start = request.RecheckStartMs > 0L ? request.RecheckStartMs : request.StartMs;
+                long end = request.RecheckEndMs > 0L ? request.RecheckEndMs : request.EndMs;
+                int rendered = simulator != null ? simulator.CountRenderTradesInTimeRange(request.Symbol, start, end) : 0;
+                bool stillValid = IsTickRepairRequestStillValid(request);
+                if (stats.DetectSetupTicket.ShouldVerify)
+                {
+                    DetectSetupTerminalResult result = detectSetupTransactions.CompleteVerification(stats.DetectSetupTicket, rendered, stillValid,
+                        DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                    ChartTelemetry.Log(DetectSetupTerminalStage(result.State), request.Symbol,
+                        "expected=" + result.ExpectedVisibleTrades + " applied=" + result.AppliedTrades + " rendered=" + result.RenderTradesInWindow +
+                        " coverage=" + result.CoverageRatio.ToString("0.###", CultureInfo.InvariantCulture) + " deadlineExpired=" + result.DeadlineExpired);
+                    continue;
+                }
+                MarketGapPostApplyVerification verification = MarketGapPostApplyVerifier.Verify(request, stats.AppliedTrades, rendered, stillValid);
+                ChartTelemetry.LogGapRepairLifecycle("post_apply_" + verification.State, request.Symbol, request.GapId, request.RequestId,
+                    request.Kind, request.Reason, request.Source, start, end, 0, stats.AppliedTrades, 0, rendered, verification.Detail);
+            }
+        }
+
         private async Task RepairVisibleRangeTicksAsync(TickRepairRequest request, CancellationToken token, TickRepairLane lane)
         {
             try
