@@ -88,16 +88,16 @@ namespace TickTerminalBench
             }
         }
 
-        /// <summary>The update entry on the workspace home: the offer when a newer release is known, otherwise nothing.</summary>
-        public void DrawWorkspaceEntry(Rect rect, bool inactive)
+        /// <summary>The update entry on the workspace home, in the caller's style: the offer when a newer release is known, otherwise nothing.</summary>
+        public void DrawWorkspaceEntry(Rect rect, GUIStyle style)
         {
             if (release == null) return;
             string caption = InstallationRequested
                 ? "DOWNLOADING " + Mathf.RoundToInt(100f * Mathf.Clamp01((float)Interlocked.Read(ref received) / Math.Max(1L, release.Size))) + "%"
                 : "UPDATE TO " + release.Version;
             bool enabled = GUI.enabled;
-            GUI.enabled = enabled && !inactive && !busy && !InstallationRequested;
-            if (GUI.Button(rect, caption)) _ = InstallAsync();
+            GUI.enabled = enabled && !busy && !InstallationRequested;
+            if (GUI.Button(rect, caption, style)) _ = InstallAsync();
             GUI.enabled = enabled;
         }
 
