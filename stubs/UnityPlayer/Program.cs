@@ -1,8 +1,9 @@
 // UnityPlayer: a stand-in for the Unity player, the host's part that Unity does for the Lynx terminal
 // (010_TickTerminalBench) and no more. It loads the terminal's assembly, runs its
 // [RuntimeInitializeOnLoadMethod] methods in Unity's order around the main scene, builds that scene
-// the way the scene file would (objects, components and the Inspector fields they are wired with),
-// then runs frames until Application.Quit or --frames N.
+// the way the scene file would (objects, components and the Inspector fields they are wired with; the
+// objects stay inactive until every field is set, so Awake sees a wired scene), then runs frames until
+// Application.Quit or --frames N.
 //   --frames N     stop after N frames (the player then quits as a closed window does)
 //   --input FILE   input script, one line a frame: "click X Y", "key Return", "type text", "wait N", ...
 //   --screen FILE  write the last frame's drawn labels, buttons and fields with their rectangles
@@ -63,10 +64,23 @@ static class Program
         return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
     }
 
+    static readonly List<GameObject> roots = new List<GameObject>();
+
+    /// <summary>A scene root, inactive until the scene is complete: as a scene file loads, every
+    /// field is set before any Awake runs.</summary>
+    static GameObject Root(string name)
+    {
+        var root = new GameObject(name);
+        root.SetActive(false);
+        roots.Add(root);
+        return root;
+    }
+
     /// <summary>The main scene: what the scene file holds and the fields its Inspector sets.</summary>
     static void BuildMainScene()
     {
-        var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
+        var cameraObject = Root("Main Camera");
+        cameraObject.tag = "MainCamera";
         var camera = cameraObject.AddComponent<Camera>();
         camera.orthographic = true;
         camera.orthographicSize = 5.2f;
@@ -75,25 +89,31 @@ static class Program
         cameraObject.transform.position = new Vector3(0f, 0f, -10f);
         Add(cameraObject, "UnityEngine.AudioListener");
 
-        var core = new GameObject("Terminal core");
+        var core = Root("Terminal core");
         var simulator = Add(core, "MarketSimulator");
         var trade = Add(core, "TradeStateSimulator");
+        var instrumentRules = Add(core, "BybitInstrumentRules");
+        var realOrderState = Add(core, "RealOrderStateManager");
+        var privateWebSocket = Add(core, "BybitPrivateWebSocket");
         var bybitPrivate = Add(core, "BybitPrivateClient");
         var licenseClient = Add(core, "LicenseClient");
         Add(core, "TerminalExchangeSessions");
         Set(trade, "market", simulator);
         Set(trade, "bybitPrivate", bybitPrivate);
         Set(bybitPrivate, "licenseClient", licenseClient);
+        Set(bybitPrivate, "instrumentRules", instrumentRules);
+        Set(bybitPrivate, "orderState", realOrderState);
+        Set(bybitPrivate, "privateWebSocket", privateWebSocket);
 
-        var feedObject = new GameObject("Market feed");
+        var feedObject = Root("Market feed");
         var dataCache = Add(feedObject, "MarketDataCache");
         var bybitFeed = Add(feedObject, "BybitPublicFeed");
         Set(bybitFeed, "simulator", simulator);
         Set(bybitFeed, "dataCache", dataCache);
-        var binanceFeed = Add(new GameObject("Binance reference feed"), "BinanceReferencePriceFeed");
+        var binanceFeed = Add(Root("Binance reference feed"), "BinanceReferencePriceFeed");
         Set(binanceFeed, "simulator", simulator);
 
-        var canvasObject = new GameObject("Trading canvas");
+        var canvasObject = Root("Trading canvas");
         var canvas = Add(canvasObject, "TradingCanvasRoot");
         Component Layer(string type)
         {
@@ -114,14 +134,21 @@ static class Program
         Set(crosshair, "chart", chart); Set(crosshair, "trade", trade);
         Set(binanceLine, "chart", chart); Set(binanceLine, "simulator", simulator); Set(binanceLine, "feed", binanceFeed);
 
-        var overlay = Add(new GameObject("Overlay"), "TerminalOverlay");
+        var overlayObject = Root("Overlay");
+        var overlay = Add(overlayObject, "TerminalOverlay");
+        var signalDetector = Add(overlayObject, "SignalDetector");
+        var dataWarmup = Add(overlayObject, "MarketDataWarmupService");
+        var pipelineHealth = Add(overlayObject, "ChartPipelineHealthMonitor");
+        var uiTelemetry = Add(overlayObject, "UiRuntimeTelemetry");
+        Set(uiTelemetry, "simulator", simulator); Set(uiTelemetry, "bybitFeed", bybitFeed); Set(uiTelemetry, "chart", chart); Set(uiTelemetry, "signalDetector", signalDetector);
         Set(overlay, "simulator", simulator); Set(overlay, "tradingCanvas", canvas); Set(overlay, "chart", chart);
         Set(overlay, "trade", trade); Set(overlay, "depth", depth); Set(overlay, "tradeOverlay", tradeOverlay);
         Set(overlay, "volume", volume); Set(overlay, "bybitFeed", bybitFeed); Set(overlay, "bybitPrivate", bybitPrivate);
         Set(overlay, "binanceReferenceFeed", binanceFeed); Set(overlay, "licenseClient", licenseClient); Set(overlay, "dataCache", dataCache);
-        // Added by BybitPrivateClient.Awake; the scene points the overlay at them.
-        Set(overlay, "realOrderState", Find(core, "RealOrderStateManager"));
-        Set(overlay, "privateWebSocket", Find(core, "BybitPrivateWebSocket"));
+        Set(overlay, "realOrderState", realOrderState);
+        Set(overlay, "privateWebSocket", privateWebSocket);
+        Set(overlay, "signalDetector", signalDetector); Set(overlay, "dataWarmup", dataWarmup); Set(overlay, "pipelineHealth", pipelineHealth);
+        foreach (var root in roots) root.SetActive(true);
     }
 
     static Type Terminal(string name) => terminal.GetType("TickTerminalBench." + name);
@@ -133,18 +160,13 @@ static class Program
         return target.AddComponent(type);
     }
 
-    static Component Find(GameObject target, string typeName)
-    {
-        Type type = Terminal(typeName);
-        return type == null ? null : (Component)typeof(GameObject).GetMethod("GetComponent", Type.EmptyTypes).MakeGenericMethod(type).Invoke(target, null);
-    }
 
     /// <summary>Sets an Inspector field, as the scene file does; both ends must be in the build.</summary>
     static void Set(Component target, string field, Component value)
     {
         if (target == null || value == null) return;
         FieldInfo f = target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        if (f == null) { Console.Error.WriteLine("Scene field missing: " + target.GetType().Name + "." + field); return; }
+        if (f == null || !f.FieldType.IsInstanceOfType(value)) { Console.Error.WriteLine("Scene field missing: " + target.GetType().Name + "." + field); return; }
         f.SetValue(target, value);
     }
 }
