@@ -1889,12 +1889,11 @@ namespace TickTerminalBench
 
         /// <summary>
         /// Hands a native protection inventory, received at the given local instant, to the
-        /// application; a stopping lane or a foreign inventory adopts nothing and returns false.
+        /// application; a stopping lane adopts nothing, and the application refuses a foreign one.
         /// </summary>
         public bool ObserveProtectionInventory(ProtectionObservationInventory inventory, long receivedLocalInstantMs)
         {
-            if (stopping || inventory == null || receivedLocalInstantMs <= 0) return false;
-            return application.AdoptProtectionInventory(inventory);
+            lock (gate) return !stopping && application.AdoptProtectionInventory(inventory);
         }
         /// <summary>
         /// Reads from the application without taking the gate.
