@@ -123,6 +123,8 @@ namespace TickTerminalBench
         private bool FindWindow()
         {
             if (window != IntPtr.Zero) return true;
+            // The window calls are user32's; outside the Windows player there is no window to find.
+            if (Application.platform != RuntimePlatform.WindowsPlayer) return false;
             uint own = (uint)Process.GetCurrentProcess().Id;
             // Walks top-level windows and keeps the first one owned by this process whose class is
             // UnityWndClass; the callback stores it in the field and returns false to stop.

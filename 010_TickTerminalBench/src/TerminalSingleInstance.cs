@@ -35,6 +35,9 @@ namespace TickTerminalBench
             // Diagnostic worker launches skip the lease entirely, which leaves it null, so Install
             // adds no guard for them.
             if (TerminalInstanceLease.IsDiagnosticWorker(Environment.GetCommandLineArgs())) return;
+            // The lease is a Windows named event; other platforms have no session-wide one, so no
+            // lease is taken there and Install adds no guard.
+            if (Application.platform != RuntimePlatform.WindowsPlayer) return;
             lease = new TerminalInstanceLease("Local\\Lynx.Terminal.Instance.v1");
             if (!lease.TryAcquire())
             {

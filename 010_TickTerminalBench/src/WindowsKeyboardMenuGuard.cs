@@ -92,6 +92,8 @@ namespace TickTerminalBench
 
         internal static void Tick()
         {
+            // The menu hook is user32's, so outside the Windows player there is nothing to guard.
+            if (Application.platform != RuntimePlatform.WindowsPlayer) return;
             if (suppressed != reported)
             {
                 reported = suppressed;
