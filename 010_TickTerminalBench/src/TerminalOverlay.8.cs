@@ -301,7 +301,7 @@ namespace TickTerminalBench
             try
             {
                 StrategyStepResult result;
-                if (!resume) result = await lane.StopPositionStrategyAsync(view, "Operator disabled the preset.");
+                if (!resume) result = await lane.StopStrategyAsync(view);
                 else
                 {
                     // Resuming first needs fresh market evidence and a dry review of the
