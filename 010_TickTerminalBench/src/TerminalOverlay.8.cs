@@ -304,27 +304,14 @@ namespace TickTerminalBench
                 if (!resume) result = await lane.StopStrategyAsync(view);
                 else
                 {
-                    // Resuming first needs fresh market evidence and a dry review of the
-                    // interrupted strategy. Nothing is resubmitted until a review has verified
-                    // that the interrupted attempt failed.
+                    // Resuming first needs fresh market evidence and the strategy's recovery
+                    // review, so the resume acts on a recovered view and a possibly live earlier
+                    // attempt is never duplicated.
                     if (!BingxRoot.TryCaptureContractStrategyMarket(tab, lane, out var evidence))
                         throw new InvalidOperationException("Fresh market evidence is required.");
                     lane.ObserveStrategyMarket(evidence);
-                    result = await lane.DryReviewInterruptedStrategyAsync(view);
-                    // When the review produced a receipt, its status is shown only if the lane
-                    // still knows the attempt. Any status other than `VerifiedFailure` aborts the
-                    // resume, so a possibly live earlier attempt is never duplicated.
-                    if (result.ReviewReceipt != null)
-                    {
-                        var reviewed = lane.GetStrategyView(result.ReviewReceipt.ActuatorAttemptId);
-                        if (reviewed != null) ShowBingXHotkeyNotice("Recovery review: " + result.ReviewReceipt.Status + " / " + result.ReviewReceipt.Detail);
-                        if (result.ReviewReceipt.Status != ReceiptStatus.Rejected)
-                            throw new InvalidOperationException("The separately submitted recovery review has not verified failure yet.");
-                    }
-                    // The resume runs on the reviewed view. It also runs when no receipt was
-                    // produced, as long as a view came back.
-                    if (result.View != null)
-                        result = await lane.ResumeVerifiedFailureStrategyAsync(result.View);
+                    await lane.RecoverStrategyAsync(view);
+                    result = lane.ResumeStrategy(view);
                 }
                 string prefix = resume ? "Resume" : "Stop";
                 ShowBingXHotkeyNotice(prefix + ": " + result.Error + " / " + result.View?.Phase);
