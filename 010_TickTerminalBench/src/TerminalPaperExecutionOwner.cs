@@ -16,6 +16,9 @@ using Lynx.Trading;
 using Lynx.Trading.Contracts;
 using Lynx.Trading.Execution;
 
+// The paper owner and its readiness view are internal; the tests drive them as the terminal does.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Lynx.Tests")]
+
 namespace TickTerminalBench
 {
     internal sealed class TerminalPaperExecutionOwner
