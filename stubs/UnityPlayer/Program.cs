@@ -87,7 +87,6 @@ static class Program
         camera.clearFlags = CameraClearFlags.SolidColor;
         camera.backgroundColor = (Color)(Terminal("TerminalTheme")?.GetField("Background")?.GetValue(null) ?? new Color(0f, 0f, 0f, 1f));
         cameraObject.transform.position = new Vector3(0f, 0f, -10f);
-        Add(cameraObject, "UnityEngine.AudioListener");
 
         var core = Root("Terminal core");
         var simulator = Add(core, "MarketSimulator");
@@ -155,7 +154,7 @@ static class Program
 
     static Component Add(GameObject target, string typeName)
     {
-        Type type = typeName.StartsWith("UnityEngine.") ? typeof(GameObject).Assembly.GetType(typeName) : Terminal(typeName);
+        Type type = Terminal(typeName);
         if (type == null || !typeof(Component).IsAssignableFrom(type)) { missing.Add(typeName); return null; }
         return target.AddComponent(type);
     }

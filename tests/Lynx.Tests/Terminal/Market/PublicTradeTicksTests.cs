@@ -1,0 +1,56 @@
+using TickTerminalBench;
+using UnityEngine;
+using Xunit;
+
+namespace Lynx.Tests.Terminal;
+
+/// <summary>A Bybit public trade message through the feed's parser into the market data cache, and back from its files.</summary>
+public sealed class PublicTradeTicksTests : IDisposable
+{
+    private readonly string root = Directory.CreateTempSubdirectory("lynx-terminal-ticks-").FullName;
+    private readonly List<GameObject> objects = [];
+
+    public void Dispose()
+    {
+        foreach (var o in objects) UnityEngine.Object.DestroyImmediate(o);
+        Directory.Delete(root, true);
+    }
+
+    private MarketDataCache Cache()
+    {
+        var feed = new GameObject("Market feed");
+        objects.Add(feed);
+        var cache = feed.AddComponent<MarketDataCache>();
+        cache.ConfigureBenchmarkStorage(root);
+        return cache;
+    }
+
+    [Fact]
+    public async Task Public_trades_become_ticks_cached_once_per_trade_and_reloaded_from_disk()
+    {
+        long t = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 5000;
+        string message = "{\"topic\":\"publicTrade.SOLUSDT\",\"type\":\"snapshot\",\"ts\":" + (t + 9) + ",\"data\":[" +
+            "{\"T\":" + t + ",\"s\":\"SOLUSDT\",\"S\":\"Buy\",\"v\":\"1.5\",\"p\":\"142.25\",\"L\":\"PlusTick\",\"i\":\"a1\",\"BT\":false}," +
+            "{\"i\":\"a2\",\"p\":\"142.2\",\"v\":\"0.4\",\"S\":\"Sell\",\"s\":\"SOLUSDT\",\"T\":" + (t + 3) + "}," +
+            "{\"T\":" + (t + 4) + ",\"s\":\"SOLUSDT\",\"S\":\"Sell\",\"i\":\"a3\"}]}";
+        var ticks = new List<BybitPublicTradeParser.Trade>();
+        Assert.Equal(2, BybitPublicTradeParser.ParseTrades(message, ticks));
+        Assert.Equal("SOLUSDT", BybitPublicTradeParser.ExtractTopicSymbol(message));
+        Assert.Equal((142.25f, 1.5f, true, t, "a1"), (ticks[0].Price, ticks[0].Size, ticks[0].IsBuy, ticks[0].TimeMs, ticks[0].TradeId));
+        Assert.Equal((142.2f, 0.4f, false, t + 3, "a2"), (ticks[1].Price, ticks[1].Size, ticks[1].IsBuy, ticks[1].TimeMs, ticks[1].TradeId));
+
+        // The feed records each tick in the cache; a repeated message adds nothing.
+        var cache = Cache();
+        foreach (var tick in ticks.Concat(ticks)) cache.RecordTrade("SOLUSDT", tick.TimeMs, tick.Price, tick.Size, tick.IsBuy, tick.TradeId);
+        var read = new List<CachedMarketTrade>();
+        Assert.Equal(2, cache.CopyRecentTrades(" solusdt", t, t + 10, read));
+        Assert.Equal(1, cache.CopyRecentTrades("SOLUSDT", t + 1, t + 10, read));
+        Assert.Equal(0, cache.CopyRecentTrades("BTCUSDT", t, t + 10, read));
+
+        cache.FlushAll();
+        Assert.True(cache.DrainWrites());
+        Assert.Equal(2, await Cache().LoadAndCopyRecentAsync("SOLUSDT", t, t + 10, read, CancellationToken.None));
+        Assert.Equal(new[] { "a1", "a2" }, read.Select(r => r.TradeId));
+        Assert.Equal((142.2f, 0.4f, false), (read[1].Price, read[1].Size, read[1].IsBuy));
+    }
+}
