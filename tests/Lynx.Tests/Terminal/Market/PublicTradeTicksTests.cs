@@ -53,4 +53,20 @@ public sealed class PublicTradeTicksTests : IDisposable
         Assert.Equal(new[] { "a1", "a2" }, read.Select(r => r.TradeId));
         Assert.Equal((142.2f, 0.4f, false), (read[1].Price, read[1].Size, read[1].IsBuy));
     }
+
+    [Fact]
+    public void Cache_snapshots_read_either_layout_and_the_go_cache_layout_alone_when_forced()
+    {
+        const string snapshot = "{\"symbol\":\"SOLUSDT\",\"trades\":[" +
+            "{\"ExchangeTime\":1700000000000,\"Price\":142.25,\"Size\":1.5,\"Side\":66,\"ID\":\"g1\"}," +
+            "{\"timeMs\":1700000000001,\"price\":\"142.2\",\"size\":\"0.4\",\"isBuy\":true,\"tradeId\":\"s1\"}," +
+            "{\"ExchangeTime\":1700000000002,\"Price\":142.3,\"Size\":0,\"Side\":83,\"ID\":\"g2\"}]}";
+        var trades = new List<BybitPublicTradeParser.Trade>();
+        Assert.Equal(3, BybitPublicTradeParser.CountSnapshotTrades(snapshot));
+        // A Go-layout print of size 0 is refused; side 66 is a buy.
+        Assert.Equal(2, BybitPublicTradeParser.ParseSnapshotTrades(snapshot, trades));
+        Assert.Equal(new[] { ("g1", true, 1700000000000L), ("s1", true, 1700000000001L) }, trades.Select(t => (t.TradeId, t.IsBuy, t.TimeMs)));
+        Assert.Equal(1, BybitPublicTradeParser.ParseSnapshotTrades(snapshot, trades, goCacheV2: true));
+        Assert.Equal("g1", trades[0].TradeId);
+    }
 }
