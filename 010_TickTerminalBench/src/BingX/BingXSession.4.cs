@@ -562,7 +562,7 @@ namespace TickTerminalBench.BingX
             if (row == null) return false;
             if (row.Version == 0) return row.Mode == default(TradingPositionMode) && row.Direction == PositionSide.Unknown && row.Phase == OperationJournalPhase.Prepared;
             if (row.Entry && !IsHedgeEntryIdentity(row) || row.Exit && !IsHedgeExitIdentity(row)) return false;
-            if (row.Version != 2 || row.Phase != OperationJournalPhase.Executing && row.Phase != OperationJournalPhase.Executing && row.Phase != OperationJournalPhase.Prepared) return false;
+            if (row.Version != 2 || row.Phase != OperationJournalPhase.Executing && row.Phase != OperationJournalPhase.Unknown && row.Phase != OperationJournalPhase.Prepared) return false;
             if ((row.Action == "submit" || row.Action == "close" || row.Action == "protection" || row.Action == "protectionCleanup" || row.Action == "leverage") && row.Direction == PositionSide.Unknown) return false;
             try { new OperationPositionIdentity(row.Mode, row.Direction); return true; } catch (ArgumentException) { return false; }
         }

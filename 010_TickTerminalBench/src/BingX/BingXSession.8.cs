@@ -338,8 +338,8 @@ namespace TickTerminalBench.BingX
         public Task<BingXOperationResult> Refresh(string symbol) => Run(async () =>
         {
             symbol = BingXProtocol.Symbol(symbol);
-            // The server clock is resynchronised at most once per minute of stopwatch time.
-            if (clock.ElapsedMilliseconds - lastClockSync > 60000) await SyncClock();
+            // The server clock is synchronised first, then again at most once per minute of stopwatch time.
+            if (serverAnchor <= 0 || clock.ElapsedMilliseconds - lastClockSync > 60000) await SyncClock();
             await EnsurePrivateStateAsync();
             await Rules(symbol); await Quote(symbol);
             await Account(true, false, false);
@@ -355,7 +355,7 @@ namespace TickTerminalBench.BingX
         /// </summary>
         public Task<BingXOperationResult> RefreshAccount() => Run(async () =>
         {
-            if (clock.ElapsedMilliseconds - lastClockSync > 60000) await SyncClock();
+            if (serverAnchor <= 0 || clock.ElapsedMilliseconds - lastClockSync > 60000) await SyncClock();
             await EnsurePrivateStateAsync(); await Account(true, false, false);
             if (!contractExecutionAtCreation) await Reconcile();
             BuildRecoveryReport();
