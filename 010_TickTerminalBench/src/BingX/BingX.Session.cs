@@ -320,7 +320,7 @@ namespace TickTerminalBench.BingX
 			Func<bool> entitled, Func<bool> recoveryReady, Lynx.Trading.Contracts.IExecutionObserver observer)
 		{
 			TradingContext context = new(Connection, TradingMode.Real);
-			BingXNativeHttp http = new(nativeHttp, new(Demo ? "https://open-api-vst.bingx.com" : "https://open-api.bingx.com"), key, secret);
+			BingXNativeHttp http = new(nativeHttp, BingXNativeHttp.VenueOrigin(Demo), key, secret);
 			// Shared by the warm service and adapter, so any change to the lease, activation or
 			// disposal disables both at once.
 			Func<bool> current = () => ManagedExecutionLeaseCurrent && nativeExecutionOwnerActive && nativeExecutionOwnerReady && !disposed && currentLease();
@@ -340,7 +340,7 @@ namespace TickTerminalBench.BingX
 			TradingContext context = new(Connection, TradingMode.Real);
 			// A blank quota identity is refused before any client is built.
 			if (string.IsNullOrWhiteSpace(nativeQuotaIdentity)) throw new ArgumentException("Resolved venue UID quota identity required");
-			BingXNativeHttp frozen = new(http, new(Demo ? "https://open-api-vst.bingx.com" : "https://open-api.bingx.com"), key, secret);
+			BingXNativeHttp frozen = new(http, BingXNativeHttp.VenueOrigin(Demo), key, secret);
 			// The adapter works only while connected, armed, permitted and synced within 120000
 			// ms; the timestamp is serverAnchor plus elapsed minus localAnchor, e.g. 1000000 +
 			// 2500 - 500 = 1002000.

@@ -453,7 +453,7 @@ namespace TickTerminalBench.BingX
                 // With no parameters the string is empty, and no "?" is appended to the URL.
                 data=string.Join("&",query.Select(v=>Uri.EscapeDataString(v.Key)+"="+Uri.EscapeDataString(v.Value)));
             }
-            using(var request=new HttpRequestMessage(method,(Demo?"https://open-api-vst.bingx.com":"https://open-api.bingx.com")+path+(data.Length==0?"":"?"+data)))
+            using(var request=new HttpRequestMessage(method,Lynx.TradingAdapters.BingX.BingXNativeHttp.VenueOrigin(Demo).ToString().TrimEnd('/')+path+(data.Length==0?"":"?"+data)))
             {
                 using(var timeout=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token))
                 {

@@ -96,13 +96,12 @@ namespace TickTerminalBench.BingX
                     // currentLease turning false may have happened meanwhile.
                     if (!lease.IsCurrent)
                         throw new OperationCanceledException();
-                    // Demo selects the demo host; this one transport, carrying key and secret, is
-                    // shared by the warm service and every adapter built from this owner.
+                    // Demo selects the demo host (LYNX_BINGX_API_URL points it elsewhere); this one
+                    // transport, carrying key and secret, is shared by the warm service and every
+                    // adapter built from this owner.
                     var transport = new BingXNativeHttp(
                         http,
-                        new Uri(Demo
-                            ? "https://open-api-vst.bingx.com"
-                            : "https://open-api.bingx.com"),
+                        BingXNativeHttp.VenueOrigin(Demo),
                         key,
                         secret);
                     // A null entitlement delegate counts as not entitled here, and this currency

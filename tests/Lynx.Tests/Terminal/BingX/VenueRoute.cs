@@ -8,9 +8,9 @@ using Xunit;
 namespace Lynx.Tests.Terminal;
 
 /// <summary>
-/// The session's REST origin is fixed to the exchange's hosts, so the test hands it the transport it
-/// accepts: requests for the VST host go to the BingX venue stand-in, and the last-price read, which
-/// the stand-in does not serve, is answered from the stand-in's mark. The stand-in lists a flat account as
+/// The transport the test hands the session (whose REST origin the venue's LYNX_BINGX_API_URL sets):
+/// requests reach the BingX venue stand-in, and the last-price read, which the stand-in does not serve,
+/// is answered from the stand-in's mark. The stand-in lists a flat account as
 /// one empty BOTH row while the exchange lists open positions only, so empty rows are left out; the leverage
 /// read gains the volume the free margin carries on each side, as the exchange reports it.
 /// </summary>
@@ -21,7 +21,7 @@ sealed class VenueRoute(BingXVenue venue) : HttpMessageHandler
     public string LoseAnswerOf;
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
     {
-        Assert.Equal("open-api-vst.bingx.com", request.RequestUri!.Host);
+        Assert.StartsWith(venue.RestUrl, request.RequestUri!.ToString());
         if (request.RequestUri.AbsolutePath == "/openApi/swap/v2/quote/price")
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{\"code\":0,\"msg\":\"\",\"data\":{\"symbol\":\"" + BingXVenue.Symbol + "\",\"price\":\""
                 + venue.Mark.ToString(CultureInfo.InvariantCulture) + "\",\"time\":" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + "}}", Encoding.UTF8, "application/json") };
