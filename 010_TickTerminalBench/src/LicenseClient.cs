@@ -267,7 +267,7 @@ namespace TickTerminalBench
                 AuthEmail = string.IsNullOrEmpty(reply.email) ? email.Trim() : reply.email;
                 SaveSession();
             }
-            catch (Exception ex) { LastReason = ex is ServerRefusedException ? ex.Message : "Account server unavailable"; return false; }
+            catch (Exception ex) { LastReason = ex is ServerRefusedException ? ex.Message : ex is UnauthorizedAccessException ? "The code was not accepted." : "Account server unavailable"; return false; }
             finally { IsAuthInFlight = false; }
             await ValidateAsync();
             return AccountAuthenticated;
