@@ -18,15 +18,25 @@ namespace TickTerminalBench
 
     public sealed partial class TerminalExchangeSessions : UnityEngine.MonoBehaviour
     {
+        /// <summary>Steps reconciled by the account-scope runs, kept across their per-symbol batches.</summary>
+        int reconciled;
+
+        /// <summary>The tab's live account view; a view that is no longer fresh stops the run.</summary>
+        TabAccountView AccountView(ChartTabContext tab) => TryReadTabAccount(tab, out var view, out var fresh) && fresh
+            ? view : throw new InvalidOperationException("The tab account is no longer fresh; review it.");
+
+        /// <summary>Each step carries its own intent id under the run's, bound to the account revision it read.</summary>
+        static TradingCommand BatchStepIntent(OrderKey intent, TradingCommandKind kind, string exchangeId,
+            PositionSide side, long binding) =>
+            new TradingCommand(new OrderKey(intent.Context, intent.Instrument, intent.ClientOrderId + ":" + kind + ":" + exchangeId),
+                kind, side, exchangeObjectId: exchangeId, expectedAccountRevision: binding);
+
         /// <summary>
         /// Runs a plan in three passes. With ClosePositions it cancels non-reduce orders, closes
         /// each planned position, then cancels the orders still left (the reduce orders). Without
         /// it, the first pass cancels every planned order and the last pass finds nothing. When
         /// ownsLock is false, batchInFlight stays set for the caller.
         /// </summary>
-        /// <summary>Steps reconciled by the account-scope runs, kept across their per-symbol batches.</summary>
-        int reconciled;
-
         private async Task<TradingCommandResult> ExecuteTabBatchAsync(ChartTabContext tab,
             BatchPlan plan, Action<TradingAccountSnapshot> accountGuard,
             HashSet<string> agreedCancelled, bool ownsLock)
@@ -136,14 +146,10 @@ namespace TickTerminalBench
                 session.BatchBeforeSend = null;
                 if (ownsLock) batchInFlight = false;
             }
-            // The tab's live account view; a view that is no longer fresh stops the run.
-            TabAccountView Account() => TryReadTabAccount(tab, out var view, out var fresh) && fresh
-                ? view : throw new InvalidOperationException("The tab account is no longer fresh; review it.");
-            // Each step carries its own intent id under the run's, bound to the account revision it read.
+            TabAccountView Account() => AccountView(tab);
             TradingCommand Intent(TradingCommandKind kind, string exchangeId,
                 PositionSide side = PositionSide.Long, long binding = 0) =>
-                new TradingCommand(new OrderKey(intent.Context, intent.Instrument, intent.ClientOrderId + ":" + kind + ":" + exchangeId),
-                    kind, side, exchangeObjectId: exchangeId, expectedAccountRevision: binding);
+                BatchStepIntent(intent, kind, exchangeId, side, binding);
             // Each close is bound to the revision of the account view read at call time.
             Task<TradingCommandResult> ExecuteAsync(TradingCommandKind kind, string exchangeId,
                 PositionSide side) => ExecuteTabCommandAsync(Commands.Capture(
@@ -292,14 +298,10 @@ namespace TickTerminalBench
                 session.BatchBeforeSend = null;
                 batchInFlight = false;
             }
-            // The tab's live account view; a view that is no longer fresh stops the run.
-            TabAccountView Account() => TryReadTabAccount(tab, out var view, out var fresh) && fresh
-                ? view : throw new InvalidOperationException("The tab account is no longer fresh; review it.");
-            // Each step carries its own intent id under the run's, bound to the account revision it read.
+            TabAccountView Account() => AccountView(tab);
             TradingCommand Intent(TradingCommandKind kind, string exchangeId,
                 PositionSide side = PositionSide.Long, long binding = 0) =>
-                new TradingCommand(new OrderKey(intent.Context, intent.Instrument, intent.ClientOrderId + ":" + kind + ":" + exchangeId),
-                    kind, side, exchangeObjectId: exchangeId, expectedAccountRevision: binding);
+                BatchStepIntent(intent, kind, exchangeId, side, binding);
             TradingCommandResult Review(TradingCommandOutcome outcome, string message)
             {
                 var result = new TradingCommandResult(intent, outcome, message);
