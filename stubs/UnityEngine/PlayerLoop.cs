@@ -14,6 +14,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 
 [assembly: InternalsVisibleTo("UnityPlayer")]
+[assembly: InternalsVisibleTo("Lynx.Tests")]
 
 namespace UnityEngine
 {

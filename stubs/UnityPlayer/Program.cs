@@ -16,9 +16,11 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Lynx.Tests")]
+
 static class Program
 {
-    static Assembly terminal;
+    static readonly Assembly terminal = Assembly.Load("TickTerminalBench");
     static readonly List<string> missing = new List<string>();
 
     static int Main(string[] args)
@@ -26,7 +28,6 @@ static class Program
         int frames = int.Parse(Option(args, "--frames") ?? "0");
         string input = Option(args, "--input"), screen = Option(args, "--screen");
         var script = new Queue<string>(input == null ? Array.Empty<string>() : File.ReadAllLines(input));
-        terminal = Assembly.Load("TickTerminalBench");
         PlayerLoop.Boot(terminal, BuildMainScene);
         if (missing.Count > 0) Console.Error.WriteLine("Scene components not in the build yet: " + string.Join(", ", missing.Distinct()));
         int frame = 0, wait = 0;
@@ -77,7 +78,7 @@ static class Program
     }
 
     /// <summary>The main scene: what the scene file holds and the fields its Inspector sets.</summary>
-    static void BuildMainScene()
+    internal static void BuildMainScene()
     {
         var cameraObject = Root("Main Camera");
         cameraObject.tag = "MainCamera";

@@ -1,0 +1,95 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using Lynx.Stubs;
+using TickTerminalBench;
+using UnityEngine;
+using Xunit;
+
+namespace Lynx.Tests.Terminal;
+
+[CollectionDefinition("Terminal player", DisableParallelization = true)]
+public sealed class TerminalPlayerCollection { }
+
+/// <summary>
+/// The terminal as stubs/UnityPlayer runs it: the same main scene, booted once for the test process on
+/// one player thread, against the account stand-in, with its user data in a folder of its own. Tests
+/// hand work to that thread and run frames there.
+/// </summary>
+public static class TerminalPlayer
+{
+    private static readonly BlockingCollection<Action> work = new();
+    private static readonly Lazy<bool> booted = new(Boot);
+    public static LynxBackend Backend { get; private set; }
+
+    private static bool Boot()
+    {
+        Backend = new LynxBackend(FreePort(), Path.Combine(Path.GetTempPath(), "lynx-player-backend.log"));
+        Backend.Start();
+        Environment.SetEnvironmentVariable("LYNX_ACCOUNT_URL", Backend.Url);
+        Application.persistentDataPath = Directory.CreateTempSubdirectory("lynx-player-").FullName;
+        var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true, Name = "Player" };
+        thread.Start();
+        Post(() => PlayerLoop.Boot(typeof(TerminalOverlay).Assembly, Program.BuildMainScene));
+        return true;
+    }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private static void Post(Action action)
+    {
+        Exception failure = null;
+        using var done = new ManualResetEventSlim();
+        work.Add(() => { try { action(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
+        done.Wait();
+        if (failure != null) throw new TargetInvocationException(failure);
+    }
+
+    /// <summary>Runs code on the player thread, between frames.</summary>
+    public static void Run(Action action) { _ = booted.Value; Post(action); }
+
+    public static T Run<T>(Func<T> function) { T result = default; Run(() => { result = function(); }); return result; }
+
+    public static void Frames(int count) => Run(() => { for (int i = 0; i < count; i++) PlayerLoop.Frame(); });
+
+    /// <summary>One input line a frame, as the player's --input script: "click X Y", "key Return", "type text", "wait N".</summary>
+    public static void Input(params string[] lines)
+    {
+        foreach (string line in lines)
+        {
+            if (line.StartsWith("wait ")) Frames(int.Parse(line.Substring(5)));
+            else { Run(() => PlayerLoop.Script(line)); Frames(1); }
+        }
+    }
+
+    /// <summary>The labels, buttons and fields the last frame drew, with their rectangles.</summary>
+    public static IReadOnlyList<string> Drawn => Run(() => PlayerLoop.Drawn.ToList());
+
+    public static T Find<T>() where T : Component => Run(() => UnityEngine.Object.FindAnyObjectByType<T>());
+
+    /// <summary>
+    /// Opens the licence the way the code's own previews set LicenseClient's state by reflection: a
+    /// validated ACTIVE licence, capped at maxOrderNotionalUsd when given. Tests alone call this.
+    /// </summary>
+    public static void OpenLicenceForTest(decimal? maxOrderNotionalUsd = null) => Licence(true, maxOrderNotionalUsd);
+
+    public static void CloseLicence() => Licence(false, null);
+
+    private static void Licence(bool open, decimal? limit) => Run(() =>
+    {
+        var client = UnityEngine.Object.FindAnyObjectByType<LicenseClient>();
+        const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        typeof(LicenseClient).GetProperty("AccountAuthenticated").SetValue(client, open);
+        typeof(LicenseClient).GetProperty("IsValidated").SetValue(client, open);
+        typeof(LicenseClient).GetField("licenseStatus", all).SetValue(client, open ? "ACTIVE" : string.Empty);
+        typeof(LicenseClient).GetField("tradingLimit", all).SetValue(client, limit);
+    });
+}
