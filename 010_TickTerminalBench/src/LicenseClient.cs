@@ -174,33 +174,97 @@ namespace TickTerminalBench
         }
 
         /// <summary>
-        /// The launcher writes one JSON line into the named pipe; a grant for another install, an
-        /// expired one or one with a foreign origin is ignored and the sign-in screen stays.
+        /// The launcher writes one JSON line into the named pipe and waits for the answer: a grant
+        /// for another install, an expired one or one with a foreign origin is denied and the
+        /// sign-in screen stays; otherwise the session is validated and acknowledged as
+        /// LauncherContextAcknowledgement describes, or, for a personal check, answered with the
+        /// server's check ticket and then the confirmed context.
         /// </summary>
         private async Task ReadLauncherHandoffAsync(string pipe)
         {
             IsRecoveringSession = true;
             try
             {
-                LauncherAccountHandoff handoff;
-                using (var stream = new NamedPipeClientStream(".", pipe, PipeDirection.In))
+                using (var stream = new NamedPipeClientStream(".", pipe, PipeDirection.InOut))
                 {
                     await Task.Run(() => stream.Connect(5000));
-                    using (var reader = new StreamReader(stream, Encoding.UTF8))
-                        handoff = JsonUtility.FromJson<LauncherAccountHandoff>(await LauncherAccountHandoff.ReadLineAsync(reader));
+                    var reader = new StreamReader(stream, Encoding.UTF8, false, 1024, true);
+                    var writer = new StreamWriter(stream, new UTF8Encoding(false), 1024, true) { AutoFlush = true };
+                    string line = await LauncherAccountHandoff.ReadLineAsync(reader);
+                    var handoff = JsonUtility.FromJson<LauncherAccountHandoff>(line);
+                    var hints = JsonUtility.FromJson<TradingContextHandoffHints>(line);
+                    string installRoot = Environment.GetEnvironmentVariable("LYNX_INSTALL_ROOT");
+                    if (string.IsNullOrEmpty(installRoot)) installRoot = Path.GetDirectoryName(Application.dataPath);
+                    if (handoff == null || !handoff.ValidFor(installRoot, DateTimeOffset.UtcNow))
+                    {
+                        LastReason = "Launcher sign-in was refused.";
+                        await writer.WriteLineAsync("denied");
+                        return;
+                    }
+                    AuthServiceUrl = handoff.origin.TrimEnd('/');
+                    AuthEmail = handoff.email;
+                    AuthToken = handoff.token;
+                    DeviceId = handoff.deviceId;
+                    LauncherOwnsWelcome = handoff.welcomeHandled;
+                    await ValidateAsync();
+                    HoldInitialAccountFrame = false;
+                    if (hints.handoffPurpose == "PERSONAL_CHECK") { await AnswerPersonalCheckAsync(reader, writer, hints.selectionRevision); return; }
+                    bool requested = line.Contains("\"selectionRevision\"");
+                    await writer.WriteLineAsync(requested ? ContextAcknowledgement(handoff.tradingContext, handoff.contractId, handoff.attemptId, hints.selectionRevision)
+                        : LauncherContextAcknowledgement.Create(handoff, AccountAuthenticated, ProfitDaysReady && SelectedTradingContext.contractId == handoff.contractId && SelectedTradingContext.attemptId == handoff.attemptId));
                 }
-                string installRoot = Environment.GetEnvironmentVariable("LYNX_INSTALL_ROOT");
-                if (string.IsNullOrEmpty(installRoot)) installRoot = Path.GetDirectoryName(Application.dataPath);
-                if (handoff == null || !handoff.ValidFor(installRoot, DateTimeOffset.UtcNow)) { LastReason = "Launcher sign-in was refused."; return; }
-                AuthServiceUrl = handoff.origin.TrimEnd('/');
-                AuthEmail = handoff.email;
-                AuthToken = handoff.token;
-                DeviceId = handoff.deviceId;
-                LauncherOwnsWelcome = handoff.welcomeHandled;
-                await ValidateAsync();
             }
             catch (Exception ex) { LastReason = "Launcher sign-in unavailable: " + ex.GetType().Name; }
             finally { IsRecoveringSession = false; HoldInitialAccountFrame = false; }
+        }
+
+        /// <summary>The server's selected context, acknowledged only when it is the one the launcher names at that revision.</summary>
+        private string ContextAcknowledgement(string context, string contractId, string attemptId, long revision)
+        {
+            var selected = SelectedTradingContext;
+            if (!AccountAuthenticated || selected == null || selected.contextType != context || selected.contractId != contractId ||
+                (selected.attemptId ?? string.Empty) != (attemptId ?? string.Empty) || selected.selectionRevision != revision)
+                return "denied";
+            return JsonUtility.ToJson(new LauncherServerContextAcknowledgement
+            {
+                status = "authenticated", tradingContext = selected.contextType, contractId = selected.contractId,
+                attemptId = selected.attemptId ?? string.Empty, selectionRevision = selected.selectionRevision
+            });
+        }
+
+        /// <summary>
+        /// Proves the personal accounts flat (TerminalExchangeSessions.CapturePersonalFlatAsync),
+        /// has the server issue a check ticket for that report and hands it to the launcher; once
+        /// the launcher confirms its selection, the server's context is read again and acknowledged.
+        /// Without a session or terminal access the check is blocked with the reason.
+        /// </summary>
+        private async Task AnswerPersonalCheckAsync(StreamReader reader, StreamWriter writer, long revision)
+        {
+            var reply = new PersonalCheckPipeReply { status = "personal_check_blocked", selectionRevision = revision, accountAuthenticated = AccountAuthenticated, terminalAccessAllowed = CanAccessTerminal };
+            try
+            {
+                var sessions = FindAnyObjectByType<TerminalExchangeSessions>();
+                if (!AccountAuthenticated) reply.reason = "ACCOUNT_NOT_AUTHENTICATED";
+                else if (!CanAccessTerminal) reply.reason = "TERMINAL_ACCESS_DENIED";
+                else if (sessions == null) reply.reason = "PERSONAL_ACCOUNT_SCOPE_UNAVAILABLE";
+                else
+                {
+                    reply.stage = "flat";
+                    PersonalFlatReport report = await sessions.CapturePersonalFlatAsync(revision);
+                    reply.stage = "ticket";
+                    var check = JsonUtility.FromJson<PersonalCheckReply>(await SendAsync(HttpMethod.Post, "/api/billing/trading-context/personal-check", report));
+                    reply.personalCheckId = check?.personalCheckId;
+                    reply.validForMs = check?.validForMs ?? 0;
+                    reply.status = "personal_check_ready";
+                }
+            }
+            catch (Exception ex) { reply.reason = ex is InvalidOperationException || ex is ServerRefusedException ? ex.Message : "PERSONAL_STATE_UNKNOWN"; }
+            await writer.WriteLineAsync(JsonUtility.ToJson(reply));
+            if (reply.status != "personal_check_ready") return;
+            var confirmed = JsonUtility.FromJson<TradingContextHandoffHints>(await LauncherAccountHandoff.ReadLineAsync(reader));
+            if (confirmed?.status != "selection_confirmed") return;
+            await RefreshTradingContextAsync();
+            await writer.WriteLineAsync(ContextAcknowledgement(confirmed.tradingContext, confirmed.contractId, confirmed.attemptId, confirmed.selectionRevision));
         }
 
         public void Configure(string url, string licenseKey)

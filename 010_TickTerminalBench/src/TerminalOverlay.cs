@@ -855,9 +855,10 @@ private AudioSource uiAudioSource;
 
         /// <summary>
         /// One static HttpClient shared by every instance and reused for all requests. HttpClient
-        /// is built for reuse, and its settings are shared by all callers.
+        /// is built for reuse, and its settings are shared by all callers. Relative paths go to
+        /// Bybit's REST origin (LYNX_BYBIT_API_URL, read by 007).
         /// </summary>
-        private static readonly System.Net.Http.HttpClient MarketHttp = new System.Net.Http.HttpClient();
+        private static readonly System.Net.Http.HttpClient MarketHttp = new System.Net.Http.HttpClient { BaseAddress = Lynx.TradingAdapters.Bybit.BybitNativeHttp.VenueOrigin(false) };
         /// <summary>
         /// Request timeouts in milliseconds: 2500 for slot tickers and 3500 for symbol resolution.
         /// </summary>

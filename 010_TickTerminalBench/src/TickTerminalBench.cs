@@ -47,6 +47,16 @@ namespace TickTerminalBench
             return true;
         }
         /// <summary>
+        /// Once the main scene has loaded, starts the command-line mode the arguments name, if any;
+        /// each mode deactivates the scene roots itself.
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void StartCommandLineMode()
+        {
+            _ = OrderLifecycleSmoke.TryRun() || TryBuild() || PipelineLoadHarness.TryBuild() || MyLynxPreview.TryBuild()
+                || DropLevelsPreview.TryBuild() || MarketActivityPreview.TryBuild();
+        }
+        /// <summary>
         /// Runs in three nested loops: per trade rate, then per window and budget, then 70 samples.
         /// Each sample adds a CSV row once the 10 warm-up samples are done.
         /// </summary>

@@ -657,7 +657,8 @@ namespace TickTerminalBench.BingX
                 }
                 linked.Token.ThrowIfCancellationRequested();
                 sending?.Invoke();
-                using (var response = await (PublicRulesTransportOverride ?? http).GetAsync("https://open-api.bingx.com" + path, linked.Token))
+                // LYNX_BINGX_API_URL points the public host elsewhere, as it does the private one.
+                using (var response = await (PublicRulesTransportOverride ?? http).GetAsync(Lynx.TradingAdapters.BingX.BingXNativeHttp.VenueOrigin(false).ToString().TrimEnd('/') + path, linked.Token))
                 {
                     // A non-success status throws here; callers turn that into a retry status or a
                     // false result.
@@ -1082,7 +1083,10 @@ namespace TickTerminalBench.BingX
                                 // The connect attempt gets 10 s on its own token; reads afterwards
                                 // use Receive's 15-second limit.
                                 connect.CancelAfter(10000);
-                                await socket.ConnectAsync(new Uri("wss://open-api-swap.bingx.com/swap-market"), connect.Token);
+                                // LYNX_BINGX_WS_URL, the setting 011's private stream reads, points the
+                                // market stream at another address, e.g. a stand-in on this machine.
+                                string configured = Environment.GetEnvironmentVariable("LYNX_BINGX_WS_URL");
+                                await socket.ConnectAsync(new Uri(!string.IsNullOrWhiteSpace(configured) ? configured : "wss://open-api-swap.bingx.com/swap-market"), connect.Token);
                             }
                             // Durable mode subscribes only to depth, so trades reach the chart
                             // from a single source.
@@ -1244,7 +1248,7 @@ namespace TickTerminalBench.BingX
                 try
                 {
                     token.ThrowIfCancellationRequested(); if (stream.Scope.FeedGeneration != scope.FeedGeneration) return;
-                    var url = "https://open-api.bingx.com/openApi/swap/v2/quote/trades?symbol=" + Uri.EscapeDataString(scope.Instrument.Symbol) + "&limit=1000";
+                    var url = Lynx.TradingAdapters.BingX.BingXNativeHttp.VenueOrigin(false).ToString().TrimEnd('/') + "/openApi/swap/v2/quote/trades?symbol=" + Uri.EscapeDataString(scope.Instrument.Symbol) + "&limit=1000";
                     using (var response = await http.GetAsync(url, token))
                     {
                         response.EnsureSuccessStatusCode();
