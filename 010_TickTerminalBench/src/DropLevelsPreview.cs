@@ -101,7 +101,7 @@ namespace TickTerminalBench
             double previousDepth=0; long previousAnchor=0; int[] seconds={62,64,75,80};
             foreach (int second in seconds)
             {
-                bool enabled = second != 80; DumpDepthSettings.TestOverride=enabled;
+                bool enabled = second != 80; DumpDepthSettings.TestOverride=enabled; DumpIndicatorSettings.TestOverride=false;
                 chart.renderClockOverrideMs = epoch+second*1000L;
                 // Lets the chart rebuild at the new clock before its estimate is read.
                 yield return new WaitForSecondsRealtime(1f);
@@ -121,7 +121,7 @@ namespace TickTerminalBench
                 Debug.Log("DYNAMIC_DUMP_SMOKE second="+second+" enabled="+enabled+" depth="+e?.Depth+" anchor="+e?.Anchor.Time);
             }
             // Cleared before quitting so the setting is no longer forced.
-            DumpDepthSettings.TestOverride = null; Application.Quit();
+            DumpDepthSettings.TestOverride = null; DumpIndicatorSettings.TestOverride = null; Application.Quit();
         }
 
         void OnGUI()

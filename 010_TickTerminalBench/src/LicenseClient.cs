@@ -27,6 +27,9 @@ namespace TickTerminalBench
     {
         /// <summary>The address the code names for the account server; LYNX_ACCOUNT_URL points it elsewhere.</summary>
         private const string DefaultAuthServiceUrl = "http://203.0.113.10:4182";
+        /// <summary>The account server before any session names one: LYNX_ACCOUNT_URL, else the address the code names.</summary>
+        internal static string ConfiguredAuthServiceUrl => string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("LYNX_ACCOUNT_URL"))
+            ? DefaultAuthServiceUrl : Environment.GetEnvironmentVariable("LYNX_ACCOUNT_URL").Trim().TrimEnd('/');
         private static readonly HttpClient http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) };
 
         public static LicenseClient Current { get; private set; }
@@ -111,8 +114,7 @@ namespace TickTerminalBench
         private void Awake()
         {
             Current = this;
-            string configured = Environment.GetEnvironmentVariable("LYNX_ACCOUNT_URL");
-            if (string.IsNullOrWhiteSpace(AuthServiceUrl)) AuthServiceUrl = string.IsNullOrWhiteSpace(configured) ? DefaultAuthServiceUrl : configured.Trim().TrimEnd('/');
+            if (string.IsNullOrWhiteSpace(AuthServiceUrl)) AuthServiceUrl = ConfiguredAuthServiceUrl;
             if (string.IsNullOrEmpty(DeviceId)) DeviceId = LoadDeviceId();
             string pipe = Environment.GetEnvironmentVariable(LauncherAccountHandoff.EnvironmentKey);
             if (LauncherAccountHandoff.ValidPipeName(pipe)) { HoldInitialAccountFrame = true; _ = ReadLauncherHandoffAsync(pipe); }

@@ -145,7 +145,9 @@ namespace TickTerminalBench
 
     public sealed class MarketActivityClient : MonoBehaviour
     {
-        public const string DefaultUrl = "http://203.0.113.10/api/market-activity";
+        /// <summary>The market activity server: LYNX_MARKET_ACTIVITY_URL, else the address the code names.</summary>
+        public static string DefaultUrl => string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("LYNX_MARKET_ACTIVITY_URL"))
+            ? "http://203.0.113.10/api/market-activity" : Environment.GetEnvironmentVariable("LYNX_MARKET_ACTIVITY_URL").Trim().TrimEnd('/');
         /// <summary>
         /// Each request times out after 8 seconds; the client is disposed in OnDestroy.
         /// </summary>

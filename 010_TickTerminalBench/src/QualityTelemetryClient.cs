@@ -27,7 +27,7 @@ namespace TickTerminalBench
 {
     public sealed class QualityTelemetryClient : MonoBehaviour
     {
-        public const string Endpoint = "https://203.0.113.10:4185/api/quality/v1/windows";
+        public static readonly string Endpoint = TradeStatsClient.TelemetryServer + "/api/quality/v1/windows";
         /// <summary>
         /// Upload body: the stored window plus device and installation identity; appVersion is
         /// taken from the stored window, so a report keeps the version that produced it.
@@ -63,11 +63,12 @@ namespace TickTerminalBench
             try { var releasePath = Path.Combine(Path.GetFullPath(Path.Combine(Application.dataPath, "..")), "release.json"); if (File.Exists(releasePath)) version = UpdateCore.Read<Release>(releasePath).Version; } catch { Status = "Release metadata unavailable"; }
             session = TelemetrySessionManager.SessionId;
             var handler = new HttpClientHandler { AllowAutoRedirect = false };
-            // Redirects are off, and the server certificate is accepted only for the expected
+            // Redirects are off, and the server certificate is accepted only for the endpoint's
             // host, within its validity period, and when the SHA-256 of its raw bytes equals the
             // built-in fingerprint.
+            string host = new Uri(Endpoint).Host;
             handler.ServerCertificateCustomValidationCallback = (request, cert, chain, errors) => {
-                if (cert == null || request.RequestUri.Host != "203.0.113.10" || DateTime.UtcNow > cert.NotAfter.ToUniversalTime() || DateTime.UtcNow < cert.NotBefore.ToUniversalTime()) return false;
+                if (cert == null || request.RequestUri.Host != host || DateTime.UtcNow > cert.NotAfter.ToUniversalTime() || DateTime.UtcNow < cert.NotBefore.ToUniversalTime()) return false;
                 using var sha = SHA256.Create(); return BitConverter.ToString(sha.ComputeHash(cert.RawData)).Replace("-", "").ToLowerInvariant() == "e69a0dd2ac09c376b8edf043e016e29f9791c2f9b44e90cf7a3b0bc7e2394c29";
             };
             // Reset must run here, because Frame returns early while window is null.

@@ -359,7 +359,7 @@ namespace TickTerminalBench
             LicenseClient license=licenseClient;
             // Polls on every frame with force false, passing null credentials when there is no
             // license client. The Refresh button repeats the call with force true.
-            myLynxBilling.Tick(license?.AuthServiceUrl??"http://203.0.113.10:4182",license?.AuthToken,license?.DeviceId,false);
+            myLynxBilling.Tick(license?.AuthServiceUrl??LicenseClient.ConfiguredAuthServiceUrl,license?.AuthToken,license?.DeviceId,false);
             LynxBillingSnapshot data=myLynxBilling.Snapshot;
             // A new snapshot instance clears the invite notice. A null snapshot also resets the
             // scroll position and the history filter.
@@ -378,7 +378,7 @@ namespace TickTerminalBench
             // Refresh is disabled while a load is running.
             bool enabled=GUI.enabled;GUI.enabled=enabled&&!myLynxBilling.Busy;
             if(GUI.Button(new Rect(area.x+w-96,area.y,96,28),myLynxBilling.Busy?"Loading…":"Refresh",tabInactive))
-                myLynxBilling.Tick(license?.AuthServiceUrl??"http://203.0.113.10:4182",license?.AuthToken,license?.DeviceId,true);
+                myLynxBilling.Tick(license?.AuthServiceUrl??LicenseClient.ConfiguredAuthServiceUrl,license?.AuthToken,license?.DeviceId,true);
             GUI.enabled=enabled;
             // An error message takes precedence over both the loading text and the update time,
             // which is shown in local time.

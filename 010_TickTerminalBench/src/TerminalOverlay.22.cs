@@ -132,14 +132,14 @@ namespace TickTerminalBench
         string TestingLanguage => testingContentLanguage ??
             (testingContentLanguage = UserDataStore.Instance.GetSetting("testing_content_language", "ru"));
         /// <summary>
-        /// Creates the testing client on first use and passes it the current auth details, with a
-        /// fixed service URL when there is no license client. force asks for a fetch now instead of
+        /// Creates the testing client on first use and passes it the current auth details, with the
+        /// configured account server when there is no license client. force asks for a fetch now instead of
         /// waiting.
         /// </summary>
         void TickTestingProgram(bool force = false)
         {
             if (testingProgram == null) testingProgram = new MyLynxTesting(null);
-            testingProgram.Tick(licenseClient?.AuthServiceUrl ?? "http://203.0.113.10:4182",
+            testingProgram.Tick(licenseClient?.AuthServiceUrl ?? LicenseClient.ConfiguredAuthServiceUrl,
                 licenseClient?.AuthToken, licenseClient?.DeviceId, force);
             var snap = testingProgram.Snapshot;
             // The welcome state is written only when it belongs to the signed-in account. It is

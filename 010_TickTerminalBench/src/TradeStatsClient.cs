@@ -26,11 +26,14 @@ namespace TickTerminalBench
     public sealed partial class TradeStatsClient : MonoBehaviour
     {
         /// <summary>
-        /// Every upload goes to this one endpoint; the certificate callback in Awake checks the
-        /// request host against a separate literal, so changing only this constant makes every TLS
-        /// handshake fail.
+        /// Every upload goes to this one endpoint on the telemetry server (LYNX_TELEMETRY_URL points
+        /// it elsewhere); the certificate callback in Awake accepts only that host, and only the
+        /// pinned certificate.
         /// </summary>
-        public const string Endpoint = "https://203.0.113.10:4185/api/trade-stats/v1/batches";
+        public static readonly string Endpoint = TelemetryServer + "/api/trade-stats/v1/batches";
+        /// <summary>The telemetry server both uploads go to: LYNX_TELEMETRY_URL, else the address the code names.</summary>
+        internal static string TelemetryServer => string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("LYNX_TELEMETRY_URL"))
+            ? "https://203.0.113.10:4185" : Environment.GetEnvironmentVariable("LYNX_TELEMETRY_URL").Trim().TrimEnd('/');
         /// <summary>
         /// Compared with the lowercase hex SHA-256 of the certificate's full raw bytes, not its
         /// public key, so a renewed certificate is refused until this value changes, even one with
@@ -127,10 +130,11 @@ namespace TickTerminalBench
             // Redirects are not followed, so a 3xx reply reaches EnsureSuccessStatusCode in Send,
             // which throws, and the file stays queued.
             var handler = new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false };
-            // A certificate is accepted only when the host equals a literal, the current UTC time
+            // A certificate is accepted only when the host is the endpoint's, the current UTC time
             // falls within its validity dates, and its fingerprint equals CertificateSHA256.
+            string host = new Uri(Endpoint).Host;
             handler.ServerCertificateCustomValidationCallback = (request, cert, chain, errors) => {
-                if (cert == null || request.RequestUri.Host != "203.0.113.10" ||
+                if (cert == null || request.RequestUri.Host != host ||
                     DateTime.UtcNow > cert.NotAfter.ToUniversalTime() ||
                     DateTime.UtcNow < cert.NotBefore.ToUniversalTime()) return false;
                 using (var sha = System.Security.Cryptography.SHA256.Create())
