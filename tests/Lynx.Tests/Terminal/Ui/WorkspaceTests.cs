@@ -1,0 +1,130 @@
+using System.Globalization;
+using TickTerminalBench;
+using UnityEngine;
+using Xunit;
+
+namespace Lynx.Tests.Terminal;
+
+/// <summary>The workspace jobs, each driven through the overlay as the player builds it, behind an opened licence.</summary>
+[Collection("Terminal player")]
+public class WorkspaceTests
+{
+    [Fact]
+    public void EveryWorkspaceTabShowsItsContentAndTheHotkeyGuideExplainsASelectedCommand()
+    {
+        Open(() =>
+        {
+            var tabs = new (string Tab, string Content)[]
+            {
+                ("STATS", "PERFORMANCE OVERVIEW"), ("SIGNALS", "DETECT LIBRARY"), ("TRADE SETTINGS", "RISK-BASED SIZING"),
+                ("INDICATORS", "CLASSIC INDICATORS"), ("CONNECTIONS", "Exchange Connections"), ("SOUNDS", "EVENT SOUND MAP"),
+                ("HOTKEYS", "TOTAL SHORTCUTS"),
+            };
+            foreach (var (tab, content) in tabs)
+            {
+                Click(tab);
+                Assert.Contains("Selected " + tab, TerminalPlayer.Drawn.Select(Kind));
+                Assert.True(Shows(content), tab + " shows " + content);
+            }
+            Assert.False(Shows("BACK TO TIPS"));
+            Click("Open search");
+            Assert.True(Shows("Selected command · click another row to learn more."));
+            Assert.True(Shows("BACK TO TIPS"));
+        });
+    }
+
+    [Fact]
+    public void StatsShowClosedTradesExportThemAndArchiveThemForLaterViewing()
+    {
+        Open(() =>
+        {
+            var opened = DateTime.UtcNow.AddMinutes(-30);
+            TerminalPlayer.Run(() => UnityEngine.Object.FindAnyObjectByType<TradeStateSimulator>().ReplaceTradeHistory(new[]
+            {
+                new TradeStateSimulator.TradeRecord(1, "SOLUSDT", true, 100f, 103f, 10f, 100f, 10, 3f, 30f, 0.1f, "TP", opened, opened.AddMinutes(5), 0f, 0f),
+                new TradeStateSimulator.TradeRecord(2, "ETHUSDT", true, 2000f, 1990f, 10f, 100f, 10, -0.5f, -5f, 0.1f, "SL", opened.AddMinutes(10), opened.AddMinutes(12), 0f, 0f),
+            }));
+            Click("STATS");
+            Assert.True(Shows("+2.50$"), "net PnL of both trades");
+            Assert.True(Shows("50.0%"), "one win of two");
+
+            Click("EXPORT");
+            string exports = Path.Combine(Application.persistentDataPath, "TickTerminalBench", "exports");
+            string file = Directory.GetFiles(exports, "trades_*.tsv").OrderBy(File.GetLastWriteTimeUtc).Last();
+            string[] lines = File.ReadAllLines(file);
+            Assert.Equal(3, lines.Length);
+            Assert.Contains(lines, l => l.Contains("SOLUSDT")); Assert.Contains(lines, l => l.Contains("ETHUSDT"));
+            Assert.True(Shows("Exported 2 trades to " + file));
+
+            Click("ARCHIVE+CLEAR");
+            Assert.True(Shows("ARCHIVE TRADE HISTORY?"));
+            Click("ARCHIVE+CLEAR", last: true);
+            Assert.False(Shows("ARCHIVE TRADE HISTORY?"));
+            Assert.Empty(TerminalPlayer.Run(() => UnityEngine.Object.FindAnyObjectByType<TradeStateSimulator>().TradeHistory.ToList()));
+            Assert.True(Shows("+0.00$"));
+
+            Click("ARCHIVES");
+            Assert.True(Shows("TRADE HISTORY ARCHIVES"));
+            Click("OPEN");
+            Assert.True(Shows("Archived trades | REAL + EMU as recorded | Current history preserved."));
+            Assert.True(Shows("+2.50$"));
+            Click("CURRENT STATS");
+        });
+    }
+
+    [Fact]
+    public void TradeSettingsCardsApplyAndSaveTheOrderAndExitValues()
+    {
+        Open(() =>
+        {
+            Click("TRADE SETTINGS");
+            Edit("Margin, USDT", "25");
+            Edit("Leverage, 1-20x", "4");
+            Edit("Take profit, %", "2.5");
+            Assert.True(Shows("100"));
+            Click("APPLY");
+            Assert.True(Shows("APPLIED | Order 100 USDT"));
+            string saved = File.ReadAllText(Path.Combine(Application.persistentDataPath, "TickTerminalBench", "user_data", "settings", "trade_settings_json.txt"));
+            var trade = TerminalPlayer.Find<TradeStateSimulator>();
+            Assert.Equal("(25, 4, 2.5)", TerminalPlayer.Run(() => (trade.defaultOrderMarginUsd, trade.defaultLeverage, trade.defaultTakeProfitPercent).ToString()));
+            Assert.Contains("2.5", saved);
+        });
+    }
+
+    /// <summary>Opens the licence for the test's body and closes it after.</summary>
+    static void Open(Action body)
+    {
+        TerminalPlayer.OpenLicenceForTest();
+        TerminalPlayer.Frames(3);
+        try { body(); }
+        finally { TerminalPlayer.CloseLicence(); TerminalPlayer.Frames(2); }
+    }
+
+    static string Kind(string line) => line.Substring(0, line.IndexOf(" (")) + " " + Text(line);
+
+    static string Text(string line) => line.Substring(line.IndexOf(") ") + 2);
+
+    static bool Shows(string text) => TerminalPlayer.Drawn.Any(line => Text(line) == text);
+
+    static float[] Box(string line) => line.Substring(line.IndexOf('(') + 1, line.IndexOf(')') - line.IndexOf('(') - 1)
+        .Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+
+    /// <summary>Clicks the first control drawn with this text, or the last (a modal draws over what is under it).</summary>
+    static void Click(string text, bool last = false, int clicks = 1)
+    {
+        var drawn = TerminalPlayer.Drawn.Where(l => Text(l) == text);
+        float[] r = Box(last ? drawn.Last() : drawn.First());
+        TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2} {clicks}"), "wait 3");
+    }
+
+    /// <summary>Replaces the text of the field on the row labelled so.</summary>
+    static void Edit(string label, string value)
+    {
+        float[] row = Box(TerminalPlayer.Drawn.Last(l => Text(l) == label));
+        string field = TerminalPlayer.Drawn.First(l => l.StartsWith("TextField") && Math.Abs(Box(l)[1] - row[1]) < 2f && Box(l)[0] > row[0]);
+        float[] r = Box(field);
+        TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"));
+        // The new text goes before the old, which is then deleted, so the field never stands empty.
+        TerminalPlayer.Input(new[] { "key Home", "type " + value }.Concat(Enumerable.Repeat("key Delete", Text(field).Length)).Append("wait 2").ToArray());
+    }
+}
