@@ -23,7 +23,8 @@ namespace TickTerminalBench;
 
 public sealed class BinanceReferencePriceFeed : MonoBehaviour
 {
-    private const string FuturesWsBaseUrl = "wss://fstream.binance.com/ws/";
+    // LYNX_BINANCE_WS_URL points the futures stream at another origin, e.g. a stand-in on this machine.
+    private static readonly string FuturesWsBaseUrl = (Environment.GetEnvironmentVariable("LYNX_BINANCE_WS_URL") ?? "wss://fstream.binance.com") + "/ws/";
     private const string FuturesTradeStreamSuffix = "@trade";
     /// <summary>
     /// One client serves every instance; the 3 s timeout bounds each poll, and a timed-out request
@@ -74,9 +75,9 @@ public sealed class BinanceReferencePriceFeed : MonoBehaviour
     public bool useCacheServer = true;
     /// <summary>
     /// Compared with activeCacheUrl every frame, so changing it at runtime restarts polling against
-    /// the new server.
+    /// the new server. LYNX_MARKET_CACHE_URL points it at another address.
     /// </summary>
-    public string cacheServerUrl = "http://203.0.113.10:4181";
+    public string cacheServerUrl = Environment.GetEnvironmentVariable("LYNX_MARKET_CACHE_URL") ?? "http://203.0.113.10:4181";
 
     /// <summary>
     /// Guards only the samples list; counters, status and timestamps are written without taking it.

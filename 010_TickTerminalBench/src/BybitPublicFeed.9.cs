@@ -29,7 +29,8 @@ namespace TickTerminalBench
     public sealed partial class BybitPublicFeed : MonoBehaviour
     {
         public bool useExternalMarketCacheService = true;
-        public string marketCacheServiceUrl = "http://203.0.113.10:4181";
+        // LYNX_MARKET_CACHE_URL points the market cache service at another address, e.g. a stand-in on this machine.
+        public string marketCacheServiceUrl = Environment.GetEnvironmentVariable("LYNX_MARKET_CACHE_URL") ?? "http://203.0.113.10:4181";
         public bool useGoCacheV2Backend = true;
         public string goCacheV2Url = "http://127.0.0.1:4191";
         public float liveCanvasTicksPerSecond = 48f;
@@ -46,11 +47,11 @@ namespace TickTerminalBench
 
         /// <summary>
         /// Static and shared by every instance; its BaseAddress lets calls pass relative paths to
-        /// the exchange REST API.
+        /// the exchange REST API. LYNX_BYBIT_API_URL (read by 007) points it at another origin.
         /// </summary>
         private static readonly HttpClient Http = new HttpClient
         {
-            BaseAddress = new Uri("https://api.bybit.com")
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("LYNX_BYBIT_API_URL") ?? "https://api.bybit.com")
         };
 
         /// <summary>

@@ -456,6 +456,11 @@ namespace TickTerminalBench
             bingx = session;
             bingxLease = lease;
             bingxRestoreNotice = null;
+            // The session trades only while the licence allows real trading, up to its order cap.
+            var license = GetComponent<LicenseClient>();
+            session.Permission = () => license != null && license.CanUseRealTrading;
+            session.MaximumNotional = () => license == null || !license.CanUseRealTrading ? 0m
+                : license.UnlimitedTrading ? decimal.MaxValue : (decimal)license.MaxOrderNotionalUsd;
             Commands.Register(lease, new BingXExecutionAdapter(session));
             return true;
         }

@@ -137,6 +137,8 @@ namespace TickTerminalBench
             if (title == lastWindowTitle)
                 return;
             lastWindowTitle = title;
+            // The window calls are user32's; outside the Windows player there is no window to title.
+            if (Application.platform != RuntimePlatform.WindowsPlayer) return;
             IntPtr windowHandle = GetActiveWindow();
             if (windowHandle != IntPtr.Zero)
             {
