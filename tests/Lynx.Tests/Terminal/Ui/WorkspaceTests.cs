@@ -91,6 +91,20 @@ public class WorkspaceTests
         });
     }
 
+    [Fact]
+    public void SwitchingToRealTradingNeedsASavedAccountAndLeavesEmulationUntilOneIsVerified()
+    {
+        Open(() =>
+        {
+            Click("TRADE SETTINGS");
+            ClickAfter("Emulation Mode");
+            TerminalPlayer.Frames(5);
+            Assert.True(Shows("Save the original account credentials in Connections."));
+            Assert.True(Shows("Emulation Mode"));
+            Assert.False(TerminalPlayer.Run(() => UnityEngine.Object.FindAnyObjectByType<TradeStateSimulator>().RealExecutionSelected));
+        });
+    }
+
     /// <summary>Opens the licence for the test's body and closes it after.</summary>
     static void Open(Action body)
     {
@@ -115,6 +129,14 @@ public class WorkspaceTests
         var drawn = TerminalPlayer.Drawn.Where(l => Text(l) == text);
         float[] r = Box(last ? drawn.Last() : drawn.First());
         TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2} {clicks}"), "wait 3");
+    }
+
+    /// <summary>Clicks the first button drawn after the line with this text (a switch drawn beside its label).</summary>
+    static void ClickAfter(string text)
+    {
+        var drawn = TerminalPlayer.Drawn.ToList();
+        float[] r = Box(drawn.Skip(drawn.FindIndex(l => Text(l) == text)).First(l => l.StartsWith("Button")));
+        TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"), "wait 3");
     }
 
     /// <summary>Replaces the text of the field on the row labelled so.</summary>
