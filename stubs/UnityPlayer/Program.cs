@@ -140,6 +140,8 @@ static class Program
         var dataWarmup = Add(overlayObject, "MarketDataWarmupService");
         var pipelineHealth = Add(overlayObject, "ChartPipelineHealthMonitor");
         var uiTelemetry = Add(overlayObject, "UiRuntimeTelemetry");
+        // Service singletons the code reads through their Current/Instance and nothing creates.
+        Add(overlayObject, "MarketActivityClient"); Add(overlayObject, "QualityTelemetryClient"); Add(overlayObject, "TradeStatsClient");
         Set(uiTelemetry, "simulator", simulator); Set(uiTelemetry, "bybitFeed", bybitFeed); Set(uiTelemetry, "chart", chart); Set(uiTelemetry, "signalDetector", signalDetector);
         Set(overlay, "simulator", simulator); Set(overlay, "tradingCanvas", canvas); Set(overlay, "chart", chart);
         Set(overlay, "trade", trade); Set(overlay, "depth", depth); Set(overlay, "tradeOverlay", tradeOverlay);

@@ -28,6 +28,7 @@ public static class TerminalPlayer
         Backend = new LynxBackend(FreePort(), Path.Combine(Path.GetTempPath(), "lynx-player-backend.log"));
         Backend.Start();
         Environment.SetEnvironmentVariable("LYNX_ACCOUNT_URL", Backend.Url);
+        Environment.SetEnvironmentVariable("LYNX_MARKET_ACTIVITY_URL", Backend.Url + "/api/market-activity");
         Application.persistentDataPath = Directory.CreateTempSubdirectory("lynx-player-").FullName;
         var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true, Name = "Player" };
         thread.Start();

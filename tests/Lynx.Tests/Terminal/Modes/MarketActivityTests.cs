@@ -15,9 +15,8 @@ public sealed class MarketActivityTests
         TerminalPlayer.OpenLicenceForTest();
         try
         {
-            Environment.SetEnvironmentVariable("LYNX_MARKET_ACTIVITY_URL", TerminalPlayer.Backend.Url + "/api/market-activity");
             // The activity client is a component of the main scene's overlay object.
-            var client = TerminalPlayer.Run(() => MarketActivityClient.Instance ?? UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>().gameObject.AddComponent<MarketActivityClient>());
+            var client = TerminalPlayer.Run(() => MarketActivityClient.Instance);
             TerminalPlayer.Frames(3);
             Click("Activity");
             Assert.True(TerminalPlayer.Run(() => MarketActivityWindow.IsOpen));
