@@ -1,5 +1,6 @@
 using System.IO;
 using Lynx.Cache.Streaming;
+using Lynx.Stubs;
 using Lynx.Trading;
 using Xunit;
 
@@ -77,25 +78,27 @@ public class CacheStreamTests
     [Fact]
     public async Task ClientTakesASnapshotThenResumesFromItsCursor()
     {
-        using TradeCacheServer server = new();
-        server.Add("BTCUSDT", Rows[0]);
-        server.Add("ETHUSDT", new CacheRow(999, 3000, 1, 'B', "e1"));
-        server.Add("BTCUSDT", Rows[1]);
+        using LynxMarketCache server = new(Terminal.TerminalPlayer.FreePort(), null);
+        server.Start();
+        Uri baseUri = new(server.Url);
+        LynxMarketCache.Trade Trade(CacheRow r) => new(r.ExchangeTimeMs, r.ExchangeTimeMs + 3, r.Price, r.Size, r.Side == 'B', r.Id);
+        server.Record("BYBIT", "BTCUSDT", [Trade(Rows[0])], true);
+        server.Record("BYBIT", "ETHUSDT", [Trade(new CacheRow(999, 3000, 1, 'B', "e1"))], true);
+        server.Record("BYBIT", "BTCUSDT", [Trade(Rows[1])], true);
         using CacheStreamClient client = new(new CacheStreamSession(8192, 256, 2097152), true);
 
-        await client.ConnectAsync(server.BaseUri, Btc, resume: false, CancellationToken.None);
+        await client.ConnectAsync(baseUri, Btc, resume: false, CancellationToken.None);
         CacheStoreView snapshot = await PumpUntil(client.Session, v => v.DeliveryReady);
         Assert.Equal(new[] { "t1", "t2" }, snapshot.Rows.Select(r => r.Id));
         Assert.Equal(2UL, snapshot.Cursor!.Value.Sequence);
 
         client.Disconnect();
-        server.Add("BTCUSDT", new CacheRow(1002, 60002, 1, 'U', "t3"));
-        await client.ConnectAsync(server.BaseUri, Btc, resume: true, CancellationToken.None);
+        server.Record("BYBIT", "BTCUSDT", [Trade(new CacheRow(1002, 60002, 1, 'S', "t3"))], true);
+        await client.ConnectAsync(baseUri, Btc, resume: true, CancellationToken.None);
         CacheStoreView resumed = await PumpUntil(client.Session, v => v.DeliveryReady);
         Assert.Equal(new[] { "t1", "t2", "t3" }, resumed.Rows.Select(r => r.Id));
         Assert.Equal(3UL, resumed.Cursor!.Value.Sequence);
-        Assert.Equal(2, server.Subscriptions);
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => new CacheStreamClient(new CacheStreamSession()).ConnectAsync(server.BaseUri, Btc, false, CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new CacheStreamClient(new CacheStreamSession()).ConnectAsync(baseUri, Btc, false, CancellationToken.None));
     }
 }

@@ -1,0 +1,131 @@
+using System.Globalization;
+using System.Reflection;
+using Lynx.Stubs;
+using TickTerminalBench;
+using UnityEngine;
+using Xunit;
+
+namespace Lynx.Tests.Terminal;
+
+/// <summary>
+/// A Bybit chart opened in the terminal as the player runs it, fed by the market cache stand-in: its
+/// trades, book and Binance reference price reach the chart, and a gap the cache repaired is filled.
+/// </summary>
+[Collection("Terminal player")]
+public sealed class BybitLiveChartTests : IDisposable
+{
+    private readonly LynxMarketCache cache = new(TerminalPlayer.FreePort(), null);
+    private readonly long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+    private readonly StringWriter requests = new();
+    private readonly TextWriter log;
+
+    /// <summary>The requests the stand-in has served so far.</summary>
+    private string Served() { lock (log) return requests.ToString(); }
+
+    public BybitLiveChartTests()
+    {
+        cache.Log = log = TextWriter.Synchronized(requests);
+        cache.Start();
+        UseCache(cache.Url);
+        TerminalPlayer.OpenLicenceForTest();
+        TerminalPlayer.Frames(3);
+    }
+
+    public void Dispose()
+    {
+        TerminalPlayer.CloseLicence();
+        UseCache("http://127.0.0.1:4191");
+        TerminalPlayer.Frames(2);
+        cache.Dispose();
+    }
+
+    /// <summary>Points the terminal at the stand-in: the cache setting in runtime_mode_settings.json, read again, and the scene's feed addresses.</summary>
+    private static void UseCache(string url) => TerminalPlayer.Run(() =>
+    {
+        string settings = Path.Combine(Application.persistentDataPath, "TickTerminalBench", "runtime_mode_settings.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(settings));
+        File.WriteAllText(settings, "{\"DefaultHotMode\":true,\"CacheServiceUrl\":\"" + url + "\"}");
+        typeof(TerminalOverlay).GetMethod("LoadRuntimeModeSettings", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>(), null);
+        UnityEngine.Object.FindAnyObjectByType<BybitPublicFeed>().goCacheV2Url = url;
+        UnityEngine.Object.FindAnyObjectByType<BinanceReferencePriceFeed>().cacheServerUrl = url;
+    });
+
+    private List<LynxMarketCache.Trade> Trades(string prefix, long fromMs, long toMs, bool live, string symbol)
+    {
+        var trades = new List<LynxMarketCache.Trade>();
+        for (long t = fromMs, i = 0; t <= toMs; t += 500, i++)
+            trades.Add(new LynxMarketCache.Trade(t, t + 2, 14 + i * 0.01, 1 + i % 3, i % 2 == 0, prefix + i.ToString(CultureInfo.InvariantCulture)));
+        cache.Record("BYBIT", symbol, trades, live);
+        return trades;
+    }
+
+    /// <summary>Adds the symbol's tab (labelled with its base coin) and clicks it, as a trader selects a chart; the terminal then connects its feed.</summary>
+    private static void OpenChart(string symbol)
+    {
+        TerminalPlayer.Run(() => UnityEngine.Object.FindAnyObjectByType<MarketSimulator>().AddOrSelectSymbol(symbol, 0f));
+        TerminalPlayer.Frames(2);
+        string tab = TerminalPlayer.Drawn.First(l => l.StartsWith("Button (") && l.EndsWith(") " + symbol[..^4]));
+        float[] r = tab.Substring(tab.IndexOf('(') + 1, tab.IndexOf(')') - tab.IndexOf('(') - 1).Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+        TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"));
+    }
+
+    /// <summary>Runs frames in real time until the condition holds (the exchange side keeps publishing meanwhile).</summary>
+    private static bool Until(Func<bool> done, Action publish = null)
+    {
+        for (int i = 0; i < 400; i++)
+        {
+            publish?.Invoke();
+            TerminalPlayer.Frames(1);
+            if (done()) return true;
+            Thread.Sleep(25);
+        }
+        return false;
+    }
+
+    private static bool OnChart(string symbol, IEnumerable<LynxMarketCache.Trade> trades) => TerminalPlayer.Run(() =>
+    {
+        var market = UnityEngine.Object.FindAnyObjectByType<MarketSimulator>();
+        return trades.All(t => market.HasExternalTradeForSymbol(symbol, t.TimeMs, (float)t.Price, (float)t.Size, t.Buy, t.Id));
+    });
+
+    [Fact]
+    public void A_chart_shows_the_cache_services_trades_book_volume_and_Binance_reference_price()
+    {
+        const string symbol = "LINKUSDT";
+        var history = Trades("h", now - 30000, now - 1000, true, symbol);
+        void Publish()
+        {
+            cache.Book(symbol, true, [(13.99, 5), (13.98, 7)], [(14.31, 4), (14.32, 6)]);
+            cache.Reference(symbol, 14.35, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        }
+        OpenChart(symbol);
+        Assert.True(Until(() => OnChart(symbol, history), Publish), "the cache's trades reach the chart");
+        var live = Trades("l", now + 200, now + 1200, true, symbol);
+        var binance = TerminalPlayer.Find<BinanceReferencePriceFeed>();
+        var market = TerminalPlayer.Find<MarketSimulator>();
+        var volume = TerminalPlayer.Find<VolumeRenderer>();
+        Assert.True(Until(() => OnChart(symbol, live) && TerminalPlayer.Run(() => market.Bids?.Length > 0 && binance.IsFresh && volume.LastMaxBucketVolume > 0), Publish),
+            "live trades, the book, volume and the reference price reach the chart");
+        Assert.Equal((13.99f, 5f, 14.31f, 4f), TerminalPlayer.Run(() => (market.Bids[0].Price, market.Bids[0].Size, market.Asks[0].Price, market.Asks[0].Size)));
+        Assert.Equal((14.35f, "BINANCE CACHE LIVE " + symbol), TerminalPlayer.Run(() => (binance.LastPrice, binance.Status)));
+        Assert.NotEmpty(TerminalPlayer.Run(() => binance.BuildSnapshot(symbol, float.MinValue, float.MaxValue)));
+    }
+
+    [Fact]
+    public void A_gap_the_cache_repaired_is_filled_on_the_chart()
+    {
+        const string symbol = "DOGEUSDT";
+        var before = Trades("b", now - 30000, now - 20000, true, symbol);
+        OpenChart(symbol);
+        Assert.True(Until(() => OnChart(symbol, before)));
+        var after = Trades("a", now - 8000, now, true, symbol);
+        // The open has loaded its history (the last five minutes' raw tail) once the later trades are on the chart.
+        Assert.True(Until(() => OnChart(symbol, after) && Served().Contains("/api/hot-snapshot?symbol=" + symbol + "&seconds=300")));
+        // The cache fetched what it had missed from the exchange (a repair, not streamed live): the chart has a gap there.
+        var gap = Trades("g", now - 19500, now - 8500, false, symbol);
+        int asked = Served().Length;
+        Assert.False(OnChart(symbol, gap.Take(1)));
+        Assert.True(Until(() => OnChart(symbol, gap)), "the repaired history fills the gap");
+        Assert.Contains("/api/history-window?symbol=" + symbol, Served().Substring(asked));
+    }
+}
