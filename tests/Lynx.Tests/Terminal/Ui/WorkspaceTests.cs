@@ -105,10 +105,13 @@ public class WorkspaceTests
         });
     }
 
-    /// <summary>Opens the licence for the test's body and closes it after.</summary>
+    /// <summary>Opens the licence for the test's body, on the workspace (Esc closes charts other tests left open), and closes it after.</summary>
     static void Open(Action body)
     {
         TerminalPlayer.OpenLicenceForTest();
+        TerminalPlayer.Run(() => GUIUtility.keyboardControl = 0);
+        for (int i = 0; i < 30 && TerminalPlayer.Run(() => UnityEngine.Object.FindAnyObjectByType<MarketSimulator>().HasActiveSymbol); i++)
+            TerminalPlayer.Input("key Escape", "wait 1");
         TerminalPlayer.Frames(3);
         try { body(); }
         finally { TerminalPlayer.CloseLicence(); TerminalPlayer.Frames(2); }
