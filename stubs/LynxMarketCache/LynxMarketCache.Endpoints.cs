@@ -25,7 +25,7 @@ public sealed partial class LynxMarketCache
         try
         {
             if (context.Request.IsWebSocketRequest && path == "/ws/trades" && symbol.Length > 0) { await ServeTrades(context, symbol); return; }
-            if (context.Request.IsWebSocketRequest && path == "/ws/v2/trades") { await ServeStream(context); return; }
+            if (context.Request.IsWebSocketRequest && path.EndsWith("/ws/v2/trades", StringComparison.Ordinal)) { await ServeStream(context); return; }
             if (path.StartsWith("/api/v3/", StringComparison.Ordinal)) { await ServeArchive(context, path); return; }
             long now = Now;
             (int status, string json) = path switch
@@ -333,7 +333,8 @@ public sealed partial class LynxMarketCache
     }
 
     /// <summary>
-    /// /ws/v2/trades: the version 2 hello, one subscription, then a snapshot (without a cursor), a resume
+    /// /ws/v2/trades (also under /archive, the durable consumer's path): the version 2 hello with the
+    /// archive's store id, one subscription, then a snapshot (without a cursor), a resume
     /// from a cursor of this instance and revision, or resync_required; after it every new row as a delta.
     /// </summary>
     private async Task ServeStream(HttpListenerContext context)
@@ -344,7 +345,7 @@ public sealed partial class LynxMarketCache
         try
         {
             await socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new { type = "hello", version = 2, maxRows = StreamMaxRows, maxFrameBytes = StreamMaxFrameBytes,
-                capabilities = new[] { "trades", "snapshot", "resume" } }), WebSocketMessageType.Text, true, CancellationToken.None);
+                storeId = StoreId, capabilities = new[] { "trades", "snapshot", "resume", "durable_observation_ids" } }), WebSocketMessageType.Text, true, CancellationToken.None);
             byte[] buffer = new byte[4096];
             var received = await socket.ReceiveAsync(buffer, CancellationToken.None);
             var request = JsonDocument.Parse(buffer.AsMemory(0, received.Count)).RootElement;

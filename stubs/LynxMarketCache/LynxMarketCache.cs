@@ -11,7 +11,7 @@
  * With --generator-port it also serves the benchmark's load generator: /start?rate=&seconds= makes it
  * publish synthetic LOADUSDT trades, kept and streamed like the exchange's.
  *   dotnet run --project stubs/LynxMarketCache -- --port 4191 --exchange http://127.0.0.1:<exchange port>
- *     [--binance <url, default the exchange's>] [--symbols BTCUSDT,ETHUSDT] [--generator-port 4196]
+ *     [--binance <url, default the exchange's>] [--bingx <BingX market stream url>] [--symbols BTCUSDT,ETHUSDT] [--generator-port 4196]
  */
 using System.Buffers.Binary;
 using System.Globalization;
@@ -54,20 +54,21 @@ public sealed partial class LynxMarketCache : IDisposable
     private readonly List<WebSocket> sockets = [];
     private readonly HashSet<string> binanceFollowed = [];
     private readonly byte[] instance = Guid.NewGuid().ToByteArray();
-    private readonly string? exchange, binance;
+    private readonly string? exchange, binance, bingx;
     private readonly int generatorPort;
     private readonly long startedMs = Now;
     private readonly SemaphoreSlim exchangeSend = new(1, 1);
     private HttpListener? listener, generator;
     private CancellationTokenSource? life;
-    private ClientWebSocket? exchangeSocket;
+    private ClientWebSocket? exchangeSocket, bingxSocket;
     private long accepted, fanoutDrops, validationDrops, timeRegressions, messages, parseErrors;
     public string Url { get; }
     /// <summary>Where each request is written as it arrives (Main: standard output).</summary>
     public TextWriter? Log { get; set; }
 
-    public LynxMarketCache(int port, string? exchangeUrl, IEnumerable<string>? symbols = null, int generatorPort = 0, string? binanceUrl = null)
+    public LynxMarketCache(int port, string? exchangeUrl, IEnumerable<string>? symbols = null, int generatorPort = 0, string? binanceUrl = null, string? bingxUrl = null)
     {
+        bingx = string.IsNullOrWhiteSpace(bingxUrl) ? null : bingxUrl.Trim();
         Url = $"http://127.0.0.1:{port}";
         exchange = string.IsNullOrWhiteSpace(exchangeUrl) ? null : exchangeUrl.Trim().TrimEnd('/');
         binance = string.IsNullOrWhiteSpace(binanceUrl) ? exchange : binanceUrl.Trim().TrimEnd('/');
@@ -81,7 +82,7 @@ public sealed partial class LynxMarketCache : IDisposable
         var symbols = (Option("--symbols") ?? "BTCUSDT,ETHUSDT,SOLUSDT,DOGEUSDT,LINKUSDT").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         int generatorPort = int.Parse(Option("--generator-port") ?? "0", CultureInfo.InvariantCulture);
         using var cache = new LynxMarketCache(int.Parse(Option("--port") ?? "4191", CultureInfo.InvariantCulture), Option("--exchange"),
-            Option("--exchange") == null ? [] : symbols, generatorPort, Option("--binance"));
+            Option("--exchange") == null ? [] : symbols, generatorPort, Option("--binance"), Option("--bingx"));
         cache.Log = Console.Out;
         cache.Start();
         Console.WriteLine($"Lynx market cache stand-in on {cache.Url}, following {cache.exchange ?? "no exchange"}" +
@@ -95,6 +96,7 @@ public sealed partial class LynxMarketCache : IDisposable
         listener = Listen(Url, Serve);
         if (generatorPort > 0) generator = Listen($"http://127.0.0.1:{generatorPort}", ServeGenerator);
         if (exchange != null) _ = FollowExchange(life.Token);
+        if (bingx != null) _ = FollowBingX(life.Token);
         lock (gate) foreach (string key in markets.Keys) FollowBinance(key[(key.IndexOf(':') + 1)..]);
     }
 
@@ -146,6 +148,7 @@ public sealed partial class LynxMarketCache : IDisposable
             _ = RepairAsync(symbol);
             FollowBinance(symbol);
         }
+        if (venue == "BINGX") _ = SendExchange(bingxSocket, BingXSubscription(symbol));
         return known;
     }
 
@@ -341,6 +344,46 @@ public sealed partial class LynxMarketCache : IDisposable
                 try { await Task.Delay(1000, token); } catch (OperationCanceledException) { }
             }
         });
+    }
+
+    private static string BingXSubscription(string symbol) => "{\"id\":\"" + Guid.NewGuid().ToString("N") + "\",\"reqType\":\"sub\",\"dataType\":\"" + symbol + "@trade\"}";
+
+    /// <summary>
+    /// The BingX public market stream (gzip or plain text frames, "Ping" answered "Pong"): the trades of
+    /// every BingX instrument the archive holds. Stream rows carry no trade id, so each gets one from its
+    /// time and the order it arrived in.
+    /// </summary>
+    private async Task FollowBingX(CancellationToken token)
+    {
+        long received = 0;
+        while (!token.IsCancellationRequested)
+        {
+            using var socket = new ClientWebSocket();
+            try
+            {
+                await socket.ConnectAsync(new Uri(bingx!), token);
+                bingxSocket = socket;
+                string[] symbols;
+                lock (gate) symbols = markets.Keys.Where(k => k.StartsWith("BINGX:", StringComparison.Ordinal)).Select(k => k[6..]).ToArray();
+                foreach (string symbol in symbols) await SendExchange(socket, BingXSubscription(symbol));
+                await ReadMessages(socket, bytes =>
+                {
+                    if (bytes.Length > 2 && bytes[0] == 0x1f && bytes[1] == 0x8b)
+                        using (var unpacked = new MemoryStream()) { using (var zip = new GZipStream(new MemoryStream(bytes), CompressionMode.Decompress)) zip.CopyTo(unpacked); bytes = unpacked.ToArray(); }
+                    if (Encoding.UTF8.GetString(bytes) == "Ping") { _ = SendExchange(socket, "Pong"); return; }
+                    using var document = JsonDocument.Parse(bytes);
+                    string channel = Text(document.RootElement, "dataType");
+                    if (!channel.EndsWith("@trade", StringComparison.Ordinal)) return;
+                    string symbol = channel[..^6];
+                    long now = Now;
+                    Record("BINGX", symbol, document.RootElement.GetProperty("data").EnumerateArray().Select(t => new Trade(Millis(t, "T"), now, Number(t, "p"), Number(t, "q"),
+                        Text(t, "m") == "false", "ws-" + Millis(t, "T").ToString(CultureInfo.InvariantCulture) + "-" + Interlocked.Increment(ref received).ToString(CultureInfo.InvariantCulture))).ToList(), true);
+                }, token);
+            }
+            catch (Exception e) when (e is WebSocketException or OperationCanceledException or IOException) { }
+            bingxSocket = null;
+            try { await Task.Delay(1000, token); } catch (OperationCanceledException) { }
+        }
     }
 
     // ---- the benchmark's load generator ----
