@@ -76,13 +76,19 @@ public sealed partial class LynxMarketCache : IDisposable
         foreach (string symbol in symbols ?? []) MarketOf("BYBIT", symbol);
     }
 
+    /// <summary>
+    /// Also takes the arguments the terminal starts the real service with (--bybit --addr 127.0.0.1:PORT
+    /// --symbol-list A,B), following then the exchange LYNX_BYBIT_API_URL names.
+    /// </summary>
     public static void Main(string[] args)
     {
         string? Option(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
-        var symbols = (Option("--symbols") ?? "BTCUSDT,ETHUSDT,SOLUSDT,DOGEUSDT,LINKUSDT").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var symbols = (Option("--symbols") ?? Option("--symbol-list") ?? "BTCUSDT,ETHUSDT,SOLUSDT,DOGEUSDT,LINKUSDT").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         int generatorPort = int.Parse(Option("--generator-port") ?? "0", CultureInfo.InvariantCulture);
-        using var cache = new LynxMarketCache(int.Parse(Option("--port") ?? "4191", CultureInfo.InvariantCulture), Option("--exchange"),
-            Option("--exchange") == null ? [] : symbols, generatorPort, Option("--binance"), Option("--bingx"));
+        string? exchangeUrl = Option("--exchange") ?? Environment.GetEnvironmentVariable("LYNX_BYBIT_API_URL");
+        string port = Option("--port") ?? Option("--addr")?.Split(':')[^1] ?? "4191";
+        using var cache = new LynxMarketCache(int.Parse(port, CultureInfo.InvariantCulture), exchangeUrl,
+            exchangeUrl == null ? [] : symbols, generatorPort, Option("--binance"), Option("--bingx"));
         cache.Log = Console.Out;
         cache.Start();
         Console.WriteLine($"Lynx market cache stand-in on {cache.Url}, following {cache.exchange ?? "no exchange"}" +
