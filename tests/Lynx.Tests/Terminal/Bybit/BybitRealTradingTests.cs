@@ -1,0 +1,71 @@
+using System.Globalization;
+using Lynx.Tests.Adapters;
+using TickTerminalBench;
+using Xunit;
+using static Lynx.Tests.Terminal.PaperChartTradingTests;
+
+namespace Lynx.Tests.Terminal;
+
+/// <summary>
+/// Real-mode Bybit from the main scene's chart, behind an opened licence, against the exchange
+/// stand-in, which checks every request's signature: keys saved and tested, real mode armed, the
+/// order leverage applied, a depth double-click limit with its stop-loss and take-profit, moved by
+/// dragging its line and cancelled with Ctrl+C.
+/// </summary>
+[Collection("Terminal player")]
+public sealed class BybitRealTradingTests : IDisposable
+{
+    readonly BybitVenue venue = new();
+    readonly TradeStateSimulator trade;
+    readonly BybitPrivateClient client = TerminalPlayer.Find<BybitPrivateClient>();
+
+    public BybitRealTradingTests()
+    {
+        Environment.SetEnvironmentVariable("LYNX_BYBIT_API_URL", venue.PlainUrl);
+        trade = Open();
+        Quote(100f, 3);
+    }
+
+    public void Dispose()
+    {
+        Until(() => TerminalPlayer.Run(() => client.TrySetTradingMode(false, out _)));
+        venue.Dispose();
+    }
+
+    /// <summary>Frames with fresh quotes until the condition holds (at most about 5 s).</summary>
+    static bool Until(Func<bool> done)
+    {
+        for (int i = 0; i < 400 && !done(); i++) { Thread.Sleep(10); Quote(Bid); }
+        return done();
+    }
+
+    string VenueOrder(string field) => venue.Orders.Count == 0 ? null : (string)venue.Orders[^1][field];
+
+    [Fact]
+    public void Saved_keys_arm_real_mode_then_a_depth_limit_with_protection_is_placed_amended_by_drag_and_cancelled()
+    {
+        // SAVE and TEST of the Bybit API window.
+        TerminalPlayer.Run(() => client.Configure(BybitVenue.Key, BybitVenue.Secret, false, false));
+        Assert.Contains(BybitVenue.Key, UserDataStore.Instance.GetSetting("bybit_private_json", ""));
+        var tested = TerminalPlayer.Run(() => client.TestConnectionAsync());
+        Assert.True(Until(() => tested.IsCompleted) && tested.Result, client.Status);
+        Assert.True(Until(() => TerminalPlayer.Run(() => client.TrySetTradingMode(true, out _))));
+        Assert.True(TerminalPlayer.Run(() => trade.RealTradingEnabled));
+
+        // TRADE SETTINGS › ORDER: 20 USDT at 7x; the chart's preparation sets the leverage at the venue.
+        Assert.True(TerminalPlayer.Run(() => trade.TryApplyOrderDefaults(20f, 7, LicenseClient.Current, out _)));
+        Assert.True(Until(() => venue.Leverage == 7m));
+
+        Press("click " + AtPrice(99.5f), "click " + AtPrice(99.5f));
+        Assert.True(Until(() => VenueOrder("orderStatus") == "New"), TerminalPlayer.Run(() => trade.OrderFeedback));
+        Assert.Equal(("Buy", "Limit", "99.5"), (VenueOrder("side"), VenueOrder("orderType"), VenueOrder("price")));
+        Assert.True(decimal.Parse(VenueOrder("stopLoss"), CultureInfo.InvariantCulture) < 99.5m && decimal.Parse(VenueOrder("takeProfit"), CultureInfo.InvariantCulture) > 99.5m);
+
+        Press("down " + AtPrice(99.5f), "move " + AtPrice(99.5f, 20f), "move " + AtPrice(99.5f, 40f), "up " + AtPrice(99.5f, 40f));
+        Assert.True(Until(() => decimal.Parse(VenueOrder("price"), CultureInfo.InvariantCulture) < 99.4m), TerminalPlayer.Run(() => trade.OrderFeedback));
+
+        Press("hold LeftControl", "key C", "release LeftControl");
+        Assert.True(Until(() => VenueOrder("orderStatus") == "Cancelled"));
+        Assert.Single(venue.Orders);
+    }
+}
