@@ -170,4 +170,29 @@ public sealed class PaperChartTradingTests
         Press("key F1");
         Assert.Null(Position);
     }
+
+    [Fact]
+    public void Open_paper_position_saved_at_quit_comes_back_at_the_next_start()
+    {
+        Press("hold LeftAlt", "key D", "release LeftAlt", "key F8");
+        var open = Position;
+        TerminalPlayer.Run(() => PlayerLoop.Send(trade, "OnApplicationQuit"));
+
+        // The next start's simulator reads the saved state as it wakes.
+        var restored = TerminalPlayer.Run(() =>
+        {
+            var core = new GameObject("Terminal core");
+            core.SetActive(false);
+            var next = core.AddComponent<TradeStateSimulator>();
+            next.market = trade.market;
+            core.SetActive(true);
+            var trades = next.ActiveTrades.ToList();
+            UnityEngine.Object.DestroyImmediate(core);
+            return trades;
+        });
+        var back = Assert.Single(restored);
+        Assert.Equal((open.Id, open.Symbol, open.EntryPrice, open.StopLossPrice, open.TakeProfitPrice, open.PositionSize, true, false),
+            (back.Id, back.Symbol, back.EntryPrice, back.StopLossPrice, back.TakeProfitPrice, back.PositionSize, back.TrailingHotKey, back.IsReal));
+        Press("key F1");
+    }
 }
