@@ -32,8 +32,8 @@ namespace TickTerminalBench
         /// them.
         /// </summary>
         private static readonly HttpClient Http = new HttpClient();
-        private const string MainnetRestBaseUrl = "https://api.bybit.com";
-        private const string TestnetRestBaseUrl = "https://api-testnet.bybit.com";
+        private static string MainnetRestBaseUrl => Lynx.TradingAdapters.Bybit.BybitNativeHttp.VenueOrigin(false).GetLeftPart(UriPartial.Authority);
+        private static string TestnetRestBaseUrl => Lynx.TradingAdapters.Bybit.BybitNativeHttp.VenueOrigin(true).GetLeftPart(UriPartial.Authority);
         /// <summary>
         /// Deadline in milliseconds applied separately to each catalog page and to each
         /// single-symbol request through RequestDeadline.

@@ -153,7 +153,7 @@ public sealed class ExchangeLatencyMonitor : MonoBehaviour {
 		var wall=Stopwatch.StartNew();
 		try {
 			var start=ExchangeClock.MonotonicMs;
-			using(var response=await http.GetAsync("https://api.bybit.com/v5/market/time",token).ConfigureAwait(false)) {
+			using(var response=await http.GetAsync(new Uri(Lynx.TradingAdapters.Bybit.BybitNativeHttp.VenueOrigin(false),"/v5/market/time"),token).ConfigureAwait(false)) {
 				if(!response.IsSuccessStatusCode)return -1;
 				string body=await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 				long end=ExchangeClock.MonotonicMs;

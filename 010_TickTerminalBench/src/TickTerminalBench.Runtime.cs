@@ -25,8 +25,10 @@ namespace TickTerminalBench
     /// Linear-contract stream used by the trade warmup socket; subscriptions for the active chart
     /// and warmup symbols share this one connection.
     /// </summary>
-    private const string Endpoint = "wss://stream.bybit.com/v5/public/linear";
-    private const string SpotEndpoint = "wss://stream.bybit.com/v5/public/spot";
+    // LYNX_BYBIT_WS_URL (the private stream's setting, read by 007) points the public streams at its origin.
+    private static string StreamOrigin => string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("LYNX_BYBIT_WS_URL")) ? "wss://stream.bybit.com" : new Uri(Environment.GetEnvironmentVariable("LYNX_BYBIT_WS_URL")).GetLeftPart(UriPartial.Authority);
+    private static string Endpoint => StreamOrigin + "/v5/public/linear";
+    private static string SpotEndpoint => StreamOrigin + "/v5/public/spot";
     private const string RestBaseUrl = "https://api.bybit.com";
     private const int RecentTradeLimit = 1000;
     private const int MaxSeenTradeKeys = 20000;

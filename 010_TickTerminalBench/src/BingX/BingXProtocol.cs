@@ -9,8 +9,9 @@
 using System; using System.Collections.Generic; using System.Globalization; using System.IO; using System.Linq; using System.Runtime.Serialization.Json; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Xml; using System.Xml.Linq; using Lynx.Trading;
 namespace TickTerminalBench.BingX {
 public static class BingXProtocol {
-    public const string LiveUrl = "https://open-api.bingx.com";
-    public const string DemoUrl = "https://open-api-vst.bingx.com";
+    // LYNX_BINGX_API_URL points both at another origin, as it does the session's and the adapter's.
+    public static string LiveUrl => Lynx.TradingAdapters.BingX.BingXNativeHttp.VenueOrigin(false).ToString().TrimEnd('/');
+    public static string DemoUrl => Lynx.TradingAdapters.BingX.BingXNativeHttp.VenueOrigin(true).ToString().TrimEnd('/');
     /// <summary>
     /// Prints up to 28 decimals with no exponent, no trailing zeros and an invariant culture:
     /// 1.2500m gives "1.25" and 100m gives "100".
