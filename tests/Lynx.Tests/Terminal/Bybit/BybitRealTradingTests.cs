@@ -29,6 +29,8 @@ public sealed class BybitRealTradingTests : IDisposable
     public void Dispose()
     {
         Until(() => TerminalPlayer.Run(() => client.TrySetTradingMode(false, out _)));
+        TerminalPlayer.Run(() => client.Configure("", "", false, false));
+        Close();
         venue.Dispose();
     }
 

@@ -11,7 +11,7 @@ namespace Lynx.Tests.Terminal;
 /// engine fills against the chart's trades and execution book.
 /// </summary>
 [Collection("Terminal player")]
-public sealed class PaperChartTradingTests
+public sealed class PaperChartTradingTests : IDisposable
 {
     internal const string Symbol = "BTCUSDT";
     static long sequence = 1;
@@ -25,6 +25,22 @@ public sealed class PaperChartTradingTests
         TerminalPlayer.Run(() => { trade.SetExitManagement(false, 0.1f, 0.05f, false, 0f, 0.08f, 1f); trade.SetChaseSettings(0.1f, 0.5f, 10f); });
         Quote(100f, 3);
         TerminalPlayer.Run(() => { trade.CancelAllAndClose(); trade.CancelAllLimits(); });
+    }
+
+    public void Dispose() => Close();
+
+    /// <summary>Paper orders and positions cancelled, the trading context and the licence closed again.</summary>
+    internal static void Close()
+    {
+        TerminalPlayer.Run(() =>
+        {
+            var trade = UnityEngine.Object.FindAnyObjectByType<TradeStateSimulator>();
+            trade.CancelAllAndClose();
+            trade.CancelAllLimits();
+            typeof(LicenseClient).GetProperty("SelectedTradingContext").SetValue(LicenseClient.Current, null);
+        });
+        TerminalPlayer.CloseLicence();
+        TerminalPlayer.Frames(2);
     }
 
     /// <summary>The licence and the Personal trading context opened, and a Bybit chart on screen.</summary>

@@ -1,0 +1,108 @@
+using System.Globalization;
+using Lynx.Tests.Adapters;
+using TickTerminalBench;
+using UnityEngine;
+using Xunit;
+using static Lynx.Tests.Terminal.PaperChartTradingTests;
+
+namespace Lynx.Tests.Terminal;
+
+/// <summary>
+/// A02 one-click depth entry (Lynx.TradingV2) on the main scene's Bybit chart, with its optional
+/// controller and depth pointer placed as a scene holds them, behind an opened licence and against
+/// the exchange stand-in: the A02 panel prepares the tested account, takes the entry settings, is
+/// authorized and armed, and a plain double-click on the depth lane sends one long limit with its
+/// take-profit and stop-loss.
+/// </summary>
+[Collection("Terminal player")]
+public sealed class A02DepthEntryTests : IDisposable
+{
+    readonly BybitVenue venue = new();
+    readonly BybitPrivateClient client = TerminalPlayer.Find<BybitPrivateClient>();
+    readonly A02UnityController controller;
+
+    public A02DepthEntryTests()
+    {
+        Environment.SetEnvironmentVariable("LYNX_BYBIT_API_URL", venue.PlainUrl);
+        Open();
+        Quote(100f, 3);
+        controller = TerminalPlayer.Run(() =>
+        {
+            var depth = UnityEngine.Object.FindAnyObjectByType<DepthRenderer>();
+            var overlay = UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>();
+            var host = UnityEngine.Object.FindAnyObjectByType<TradeOverlayRenderer>();
+            var a02 = client.gameObject.AddComponent<A02UnityController>();
+            a02.Chart = depth.chart; a02.PresentationHost = overlay; overlay.A02Presentation = a02;
+            var pointer = depth.gameObject.AddComponent<A02DepthPointer>();
+            pointer.Depth = depth; pointer.Host = host; pointer.Controller = a02; host.A02Pointer = pointer;
+            return a02;
+        });
+    }
+
+    public void Dispose()
+    {
+        TerminalPlayer.Run(() =>
+        {
+            var pointer = UnityEngine.Object.FindAnyObjectByType<A02DepthPointer>();
+            pointer.Host.A02Pointer = null; controller.PresentationHost.A02Presentation = null;
+            UnityEngine.Object.DestroyImmediate(pointer); UnityEngine.Object.DestroyImmediate(controller);
+            client.Configure("", "", false, false);
+        });
+        Close();
+        venue.Dispose();
+    }
+
+    static bool Until(Func<bool> done)
+    {
+        for (int i = 0; i < 400 && !done(); i++) { Thread.Sleep(10); Quote(Bid); }
+        return done();
+    }
+
+    /// <summary>The centre of the last drawn control whose text starts with the label.</summary>
+    static string Control(string label)
+    {
+        string line = TerminalPlayer.Drawn.LastOrDefault(l => l.Contains(") " + label));
+        if (line == null) return null;
+        float[] r = line[(line.IndexOf('(') + 1)..line.IndexOf(')')].Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+        return string.Create(CultureInfo.InvariantCulture, $"{r[0] + r[2] / 2} {r[1] + r[3] / 2}");
+    }
+
+    static void Field(string label, string text)
+    {
+        string line = TerminalPlayer.Drawn.SkipWhile(l => !l.EndsWith(") " + label)).Skip(1).First();
+        float[] r = line[(line.IndexOf('(') + 1)..line.IndexOf(')')].Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+        Press(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"), "type " + text);
+    }
+
+    [Fact]
+    public void Prepared_authorized_and_armed_A02_sends_one_long_limit_with_take_profit_and_stop_loss_on_a_depth_double_click()
+    {
+        // Bybit account settings: SAVE and TEST; legacy trading stays off.
+        TerminalPlayer.Run(() => client.Configure(BybitVenue.Key, BybitVenue.Secret, false, false));
+        var tested = TerminalPlayer.Run(() => client.TestConnectionAsync());
+        Assert.True(Until(() => tested.IsCompleted) && tested.Result);
+
+        Press("click " + Control("A02 SETUP"));
+        Press("click " + Control("Prepare selected Bybit account"));
+        Assert.True(Until(() => Control("Refresh preflight") != null), TerminalPlayer.Run(() => controller.ReadinessText));
+        Field("NOTIONAL_USDT", "20");
+        Field("TP absolute price", "101");
+        Field("SL absolute price", "99");
+        Press("key Return");
+        Press("click " + Control("Choose explicit basis"));   // TP trigger, then SL trigger
+        Press("click " + Control("Choose explicit basis"));
+        // Double-clicks before the session is armed send nothing.
+        Press("click " + AtPrice(99.5f), "click " + AtPrice(99.5f));
+        Assert.StartsWith("A02 REFUSED", TerminalPlayer.Run(() => controller.InputDiagnostic));
+        Press("click " + Control("Authorize A02 session"));
+        Press("click " + Control("ARM • Enable real A02 orders"));
+        Assert.True(Until(() => TerminalPlayer.Run(() => controller.ReadinessText).Contains("A02 READY")), TerminalPlayer.Run(() => controller.ReadinessText));
+        Assert.Empty(venue.Orders);
+
+        Press("click " + AtPrice(99.5f), "click " + AtPrice(99.5f));
+        Assert.True(Until(() => venue.Orders.Count > 0), TerminalPlayer.Run(() => controller.InputDiagnostic));
+        var order = Assert.Single(venue.Orders);
+        Assert.Equal(("Buy", "Limit", "99.5", "0.201", "101", "99"),
+            ((string)order["side"], (string)order["orderType"], (string)order["price"], (string)order["qty"], (string)order["takeProfit"], (string)order["stopLoss"]));
+    }
+}
