@@ -52,12 +52,6 @@ public sealed class A02DepthEntryTests : IDisposable
         venue.Dispose();
     }
 
-    static bool Until(Func<bool> done)
-    {
-        for (int i = 0; i < 400 && !done(); i++) { Thread.Sleep(10); Quote(Bid); }
-        return done();
-    }
-
     /// <summary>The centre of the last drawn control whose text starts with the label.</summary>
     static string Control(string label)
     {

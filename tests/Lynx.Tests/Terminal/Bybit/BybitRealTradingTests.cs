@@ -34,13 +34,6 @@ public sealed class BybitRealTradingTests : IDisposable
         venue.Dispose();
     }
 
-    /// <summary>Frames with fresh quotes until the condition holds (at most about 5 s).</summary>
-    static bool Until(Func<bool> done)
-    {
-        for (int i = 0; i < 400 && !done(); i++) { Thread.Sleep(10); Quote(Bid); }
-        return done();
-    }
-
     string VenueOrder(string field) => venue.Orders.Count == 0 ? null : (string)venue.Orders[^1][field];
 
     [Fact]

@@ -75,6 +75,13 @@ public sealed class PaperChartTradingTests : IDisposable
         }
     }
 
+    /// <summary>Frames with fresh quotes until the condition holds (at most about 5 s).</summary>
+    internal static bool Until(Func<bool> done)
+    {
+        for (int i = 0; i < 400 && !done(); i++) { Thread.Sleep(10); Quote(Bid); }
+        return done();
+    }
+
     /// <summary>Input lines, each on a frame with a fresh quote.</summary>
     internal static void Press(params string[] lines)
     {
