@@ -92,17 +92,44 @@ public class WorkspaceTests
     }
 
     [Fact]
-    public void SwitchingToRealTradingNeedsASavedAccountAndLeavesEmulationUntilOneIsVerified()
+    public void SwitchingToRealTradingVerifiesTheSavedBybitAccountAndSwitchingBackReturnsToEmulation()
     {
-        Open(() =>
+        using var venue = new Lynx.Tests.TradingV2.BybitVenue();
+        Environment.SetEnvironmentVariable("LYNX_BYBIT_WS_URL", "ws://127.0.0.1:9/"); // the venue has no private stream
+        var trade = TerminalPlayer.Find<TradeStateSimulator>();
+        var bybit = TerminalPlayer.Find<BybitPrivateClient>();
+        try
         {
-            Click("TRADE SETTINGS");
-            ClickAfter("Emulation Mode");
-            TerminalPlayer.Frames(5);
-            Assert.True(Shows("Save the original account credentials in Connections."));
-            Assert.True(Shows("Emulation Mode"));
-            Assert.False(TerminalPlayer.Run(() => UnityEngine.Object.FindAnyObjectByType<TradeStateSimulator>().RealExecutionSelected));
-        });
+            Open(() =>
+            {
+                Click("TRADE SETTINGS");
+                ClickAfter("Emulation Mode");
+                Assert.True(Shows("Save the original account credentials in Connections."));
+                Assert.False(TerminalPlayer.Run(() => trade.RealExecutionSelected));
+
+                Click("CONNECTIONS");
+                Edit("API Key", Lynx.Tests.TradingV2.BybitVenue.Key);
+                Edit("API Secret", Lynx.Tests.TradingV2.BybitVenue.Secret);
+                Click("Save Changes");
+                // The exchange clock, which signing waits for, as the latency monitor sets it from the venue's time.
+                TerminalPlayer.Run(() => ExchangeClock.Observe(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ExchangeClock.MonotonicMs, ExchangeClock.MonotonicMs, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+                Click("TRADE SETTINGS");
+                ClickAfter("Emulation Mode");
+                for (int i = 0; i < 200 && !Shows("Real Mode"); i++) { Thread.Sleep(20); TerminalPlayer.Frames(1); }
+                Assert.True(Shows("Bybit: trading enabled; native readiness is checked before entry"));
+                Assert.True(TerminalPlayer.Run(() => trade.RealExecutionSelected));
+
+                ClickAfter("Real Mode");
+                Assert.True(Shows("Emulation for all venues. Orders execute internally."));
+                Assert.True(Shows("Emulation Mode"));
+                Assert.False(TerminalPlayer.Run(() => trade.RealExecutionSelected || bybit.TradingEnabled));
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LYNX_BYBIT_WS_URL", null);
+            TerminalPlayer.Run(() => bybit.Configure("", "", false, false));
+        }
     }
 
     /// <summary>Opens the licence for the test's body, on the workspace (Esc closes charts other tests left open), and closes it after.</summary>
@@ -142,11 +169,11 @@ public class WorkspaceTests
         TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"), "wait 3");
     }
 
-    /// <summary>Replaces the text of the field on the row labelled so.</summary>
+    /// <summary>Replaces the text of the first field drawn after its label.</summary>
     static void Edit(string label, string value)
     {
-        float[] row = Box(TerminalPlayer.Drawn.Last(l => Text(l) == label));
-        string field = TerminalPlayer.Drawn.First(l => l.StartsWith("TextField") && Math.Abs(Box(l)[1] - row[1]) < 2f && Box(l)[0] > row[0]);
+        var drawn = TerminalPlayer.Drawn.ToList();
+        string field = drawn.Skip(drawn.FindIndex(l => Text(l) == label)).First(l => l.StartsWith("TextField") || l.StartsWith("PasswordField"));
         float[] r = Box(field);
         TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"));
         // The new text goes before the old, which is then deleted, so the field never stands empty.
