@@ -87,7 +87,8 @@ public sealed partial class LynxMarketCache
 
     /// <summary>
     /// One page of an instrument's trades in [startMs, endMs) in archive (arrival) sequence, at most
-    /// 1000 rows after the continuation, below the anchor fixed by the first page (the newest sequence then).
+    /// 1000 rows after the continuation, below the anchor fixed by the first page (the newest sequence then);
+    /// a continuation from before the trades still kept answers 410, so the walk restarts.
     /// </summary>
     private int Page(JsonObject request, JsonObject reply)
     {
@@ -104,11 +105,13 @@ public sealed partial class LynxMarketCache
         bool done = true;
         lock (gate)
         {
-            anchor = continuation.Length > 0 ? ulong.Parse(next[1], CultureInfo.InvariantCulture) : (ulong)market.Arrived.Count;
-            if (anchor > (ulong)market.Arrived.Count) { reply["error"] = "archive_changed"; return 409; }
-            for (ulong seq = after + 1; seq <= anchor; seq++)
+            ulong total = market.Dropped + (ulong)market.Arrived.Count;
+            anchor = continuation.Length > 0 ? ulong.Parse(next[1], CultureInfo.InvariantCulture) : total;
+            if (anchor > total) { reply["error"] = "archive_changed"; return 409; }
+            if (continuation.Length > 0 && after < market.Dropped) { reply["error"] = "retention_truncated"; return 410; }
+            for (ulong seq = Math.Max(after, market.Dropped) + 1; seq <= anchor; seq++)
             {
-                var t = market.Arrived[(int)seq - 1];
+                var t = market.Arrived[(int)(seq - market.Dropped) - 1];
                 if (t.TimeMs < startMs || t.TimeMs >= endMs) continue;
                 if (rows.Count == ArchivePageRows) { done = false; break; }
                 rows.Add(new JsonObject { ["id"] = t.Id, ["sourceId"] = t.Id, ["sequence"] = t.Seq.ToString(CultureInfo.InvariantCulture),
@@ -118,13 +121,14 @@ public sealed partial class LynxMarketCache
             }
             reply["instance"] = Convert.ToHexString(instance).ToLowerInvariant();
             reply["coverage"] = Coverage(market.Arrived.Count > 0 ? market.Arrived[^1].ReceiveMs : 0);
+            reply["retentionTruncated"] = market.Dropped > 0 && startMs < market.Arrived[0].TimeMs;
         }
         reply["startMs"] = startMs.ToString(CultureInfo.InvariantCulture); reply["endMs"] = endMs.ToString(CultureInfo.InvariantCulture);
         reply["order"] = "archive_sequence_ascending";
         reply["next"] = done ? null : last.ToString(CultureInfo.InvariantCulture) + ":" + anchor.ToString(CultureInfo.InvariantCulture);
         reply["instrument"] = Identity(exchangeName, symbol);
         reply["anchor"] = new JsonObject { ["archiveSequence"] = anchor.ToString(CultureInfo.InvariantCulture) };
-        reply["rows"] = rows; reply["done"] = done; reply["retentionTruncated"] = false;
+        reply["rows"] = rows; reply["done"] = done;
         return 200;
     }
 }

@@ -67,7 +67,7 @@ public sealed partial class LynxMarketCache
             bool connected = exchangeSocket?.State == WebSocketState.Open;
             return "{\"status\":\"" + (exchange == null || connected ? "READY" : "DEGRADED") + "\",\"mode\":\"" + (exchange == null ? "generator" : "bybit") +
                 "\",\"symbols\":" + markets.Count + ",\"accepted\":" + accepted + ",\"fanoutDrops\":" + fanoutDrops + ",\"validationDrops\":" + validationDrops +
-                ",\"timeRegressions\":" + timeRegressions + ",\"uptimeMs\":" + (Now - startedMs) + ",\"memoryBounded\":false,\"historyMinutesTotal\":" + minutes +
+                ",\"timeRegressions\":" + timeRegressions + ",\"uptimeMs\":" + (Now - startedMs) + ",\"memoryBounded\":true,\"historyMinutesTotal\":" + minutes +
                 ",\"symbolsWithHistory\":" + withHistory + ",\"bybit\":{\"connected\":" + (connected ? "true" : "false") + ",\"messages\":" + messages +
                 ",\"parseErrors\":" + parseErrors + "}}";
         }
@@ -357,14 +357,15 @@ public sealed partial class LynxMarketCache
             lock (gate)
             {
                 var rows = market.Arrived;
+                ulong total = market.Dropped + (ulong)rows.Count;
                 if (!request.TryGetProperty("cursor", out var cursor) || cursor.ValueKind == JsonValueKind.Null)
                 {
-                    int from = Math.Max(0, rows.Count - maxRows);
-                    output.Writer.TryWrite(StreamFrame(2, instance, 1, exchangeName, symbol, (ulong)from, rows.GetRange(from, rows.Count - from), (ushort)(from > 0 ? 2 : 0)));
+                    ulong from = Math.Max(market.Dropped, total - Math.Min(total, (ulong)maxRows));
+                    output.Writer.TryWrite(StreamFrame(2, instance, 1, exchangeName, symbol, from, rows.GetRange((int)(from - market.Dropped), (int)(total - from)), (ushort)(from > 0 ? 2 : 0)));
                 }
                 else if (cursor.GetProperty("instance").GetString() == Convert.ToHexString(instance).ToLowerInvariant() && cursor.GetProperty("revision").GetString() == "1"
-                    && ulong.Parse(cursor.GetProperty("seq").GetString()!, CultureInfo.InvariantCulture) is ulong seq && seq <= (ulong)rows.Count && (ulong)rows.Count - seq <= (ulong)maxRows)
-                    output.Writer.TryWrite(StreamFrame(3, instance, 1, exchangeName, symbol, seq, rows.GetRange((int)seq, rows.Count - (int)seq), 0));
+                    && ulong.Parse(cursor.GetProperty("seq").GetString()!, CultureInfo.InvariantCulture) is ulong seq && seq >= market.Dropped && seq <= total && total - seq <= (ulong)maxRows)
+                    output.Writer.TryWrite(StreamFrame(3, instance, 1, exchangeName, symbol, seq, rows.GetRange((int)(seq - market.Dropped), (int)(total - seq)), 0));
                 else output.Writer.TryWrite(JsonSerializer.SerializeToUtf8Bytes(new { type = "resync_required", version = 2, reason = "unknown_cursor" }));
                 if (served) market.Stream.Add((output, exchangeName));
                 sockets.Add(socket);

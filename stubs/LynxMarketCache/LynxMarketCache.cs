@@ -38,6 +38,8 @@ public sealed partial class LynxMarketCache : IDisposable
     private sealed class Market
     {
         public readonly List<Trade> ByTime = [], Arrived = [];
+        /// <summary>How many of the earliest arrived trades were let go to keep memory bounded; Arrived[i] has sequence Dropped + i + 1.</summary>
+        public ulong Dropped;
         public readonly HashSet<string> Ids = [];
         public readonly SortedDictionary<double, double> Bids = [], Asks = [];
         public long BookMs;
@@ -47,6 +49,8 @@ public sealed partial class LynxMarketCache : IDisposable
         public (double Price, long ExchangeMs, long ReceiveMs) Reference;
     }
 
+    /// <summary>Trades kept per market; beyond it the earliest arrived tenth is let go.</summary>
+    private const int MaxTradesPerMarket = 300000;
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(5) };
     private static readonly Comparison<Trade> ByTimeOrder = (a, b) => a.TimeMs != b.TimeMs ? a.TimeMs.CompareTo(b.TimeMs) : string.CompareOrdinal(a.Id, b.Id);
     private readonly object gate = new();
@@ -173,11 +177,11 @@ public sealed partial class LynxMarketCache : IDisposable
                 if (trade.TimeMs <= 0 || trade.Price <= 0 || trade.Size <= 0 || string.IsNullOrEmpty(trade.Id)) { validationDrops++; continue; }
                 if (!market.Ids.Add(trade.Id)) continue;
                 market.Arrived.Add(trade);
-                trade.Seq = (ulong)market.Arrived.Count;
+                trade.Seq = market.Dropped + (ulong)market.Arrived.Count;
                 int at = market.ByTime.Count;
                 if (at > 0 && ByTimeOrder(market.ByTime[at - 1], trade) > 0)
                 {
-                    timeRegressions++;
+                    if (live) timeRegressions++;
                     at = market.ByTime.BinarySearch(trade, Comparer<Trade>.Create(ByTimeOrder));
                     if (at < 0) at = ~at;
                 }
@@ -186,6 +190,14 @@ public sealed partial class LynxMarketCache : IDisposable
             }
             accepted += fresh.Count;
             if (fresh.Count == 0) return 0;
+            if (market.Arrived.Count > MaxTradesPerMarket)
+            {
+                var gone = new HashSet<Trade>(market.Arrived.GetRange(0, MaxTradesPerMarket / 10));
+                market.Arrived.RemoveRange(0, gone.Count);
+                market.Dropped += (ulong)gone.Count;
+                market.ByTime.RemoveAll(gone.Contains);
+                foreach (var trade in gone) market.Ids.Remove(trade.Id);
+            }
             if (live) foreach (var subscriber in market.Live) Deliver(subscriber, TradeFrame(1, symbol, fresh));
             foreach (var (output, exchangeName) in market.Stream)
                 foreach (var trade in fresh) Deliver(output, StreamFrame(1, instance, 1, exchangeName, symbol, trade.Seq - 1, [trade], 0));
