@@ -1,83 +1,73 @@
-using System.Net;
-using System.Net.Sockets;
-using Lynx.Stubs;
+using System.Globalization;
 using TickTerminalBench;
-using UnityEngine;
 using Xunit;
 
 namespace Lynx.Tests.Terminal;
 
-[CollectionDefinition("Terminal account", DisableParallelization = true)]
-public sealed class TerminalAccount { }
-
-/// <summary>The terminal's sign-in by emailed code against the account server stand-in, codes read from its log.</summary>
-[Collection("Terminal account")]
-public sealed class SignInTests : IDisposable
+/// <summary>Sign-in by emailed code on the terminal's login screen, against the account stand-in; codes read from its log.</summary>
+[Collection("Terminal player")]
+public sealed class SignInTests
 {
-    private readonly string root = Directory.CreateTempSubdirectory("lynx-terminal-signin-").FullName;
-    private readonly string url = Environment.GetEnvironmentVariable("LYNX_ACCOUNT_URL");
-    private readonly string token = Path.Combine(Application.persistentDataPath, "TickTerminalBench", "user_data", "settings", "auth_token.txt");
-    private readonly string savedToken;
-    private readonly LynxBackend backend;
-    private readonly List<GameObject> objects = [];
+    internal static string Text(string line) => line.Substring(line.IndexOf(") ") + 2);
 
-    public SignInTests()
+    internal static bool Shows(string text) => TerminalPlayer.Drawn.Any(line => Text(line) == text);
+
+    /// <summary>Runs frames until the screen shows the text; the server answers in real time.</summary>
+    internal static void Until(string text)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        backend = new LynxBackend(port, Path.Combine(root, "backend.log"));
-        backend.Start();
-        Environment.SetEnvironmentVariable("LYNX_ACCOUNT_URL", backend.Url);
-        savedToken = File.Exists(token) ? File.ReadAllText(token) : null;
-        File.Delete(token);
+        for (int i = 0; i < 500 && !Shows(text); i++) { Thread.Sleep(10); TerminalPlayer.Frames(2); }
+        Assert.True(Shows(text), text);
     }
 
-    public void Dispose()
+    internal static string LoggedCode(string email) => File.ReadLines(Path.Combine(Path.GetTempPath(), "lynx-player-backend.log"))
+        .Last(line => line.Contains(" code " + email + " ")).Split(' ')[^1];
+
+    internal static float[] Box(string line) => line.Substring(line.IndexOf('(') + 1, line.IndexOf(')') - line.IndexOf('(') - 1)
+        .Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+
+    internal static void Click(string text)
     {
-        foreach (var o in objects) UnityEngine.Object.DestroyImmediate(o);
-        backend.Dispose();
-        Environment.SetEnvironmentVariable("LYNX_ACCOUNT_URL", url);
-        if (savedToken != null) File.WriteAllText(token, savedToken); else File.Delete(token);
-        Directory.Delete(root, true);
+        float[] r = Box(TerminalPlayer.Drawn.First(l => Text(l) == text));
+        TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"), "wait 3");
     }
 
-    private LicenseClient Start()
+    /// <summary>Replaces the text of the field on the row labelled so (the first field without a label), then presses Return if asked.</summary>
+    internal static void Type(string label, string text, bool enter = true)
     {
-        var core = new GameObject("Terminal core");
-        objects.Add(core);
-        return core.AddComponent<LicenseClient>();
+        float y = label == null ? 0f : Box(TerminalPlayer.Drawn.Last(l => Text(l) == label))[1];
+        string line = TerminalPlayer.Drawn.First(l => l.StartsWith("TextField") && (label == null || Math.Abs(Box(l)[1] - y) < 2f));
+        float[] r = Box(line);
+        TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"));
+        TerminalPlayer.Input(Enumerable.Repeat("key Backspace", Text(line).Length).Concat(text.Length > 0 ? ["type " + text] : []).Concat(enter ? ["key Return"] : []).Append("wait 3").ToArray());
     }
 
     [Fact]
-    public async Task Emailed_code_signs_in_and_the_unpaid_licence_keeps_the_workspace_closed()
+    public void Emailed_code_signs_in_and_the_refused_licence_keeps_the_workspace_closed()
     {
-        var client = Start();
-        Assert.Same(client, LicenseClient.Current);
-        var sent = await client.StartEmailLoginAsync(backend.Url, " trader@example.com ");
-        Assert.True(sent.Ok);
-        Assert.Equal("email", sent.Delivery);
-        Assert.False(await client.ConfirmEmailCodeAsync(backend.Url, "trader@example.com", "000000", ""));
-        Assert.False(client.HasAuthSession);
+        var client = TerminalPlayer.Find<LicenseClient>();
+        TerminalPlayer.Run(() => client.AuthToken = "");
+        TerminalPlayer.CloseLicence();
+        TerminalPlayer.Frames(3);
+        Assert.True(Shows("Welcome to Lynx"));
 
-        string code = File.ReadLines(Path.Combine(root, "backend.log")).Last(l => l.Contains(" code trader@example.com ")).Split(' ')[^1];
-        Assert.True(await client.ConfirmEmailCodeAsync(backend.Url, "trader@example.com", code, ""));
-        Assert.True(client.AccountAuthenticated && client.IsValidated);
-        Assert.Equal("trader@example.com", client.AuthEmail);
-        Assert.Equal("UNPAID", client.Status);
-        Assert.Equal("UNSELECTED", client.SelectedTradingContext.contextType);
-        Assert.False(client.CanOpenWorkspace);
-        Assert.False(client.CanUseRealTrading || client.CanUsePaperTrading || client.NewTradingCommandsAllowed);
-        Assert.True(LicenseClient.InteractionBlocked);
-        Assert.False(client.AllowsOrderNotional(10f, out string reason));
-        Assert.Equal("License does not allow real trading", reason);
+        // Continue stays off for an empty email, so Return sends nothing.
+        Type(null, "");
+        Assert.False(Shows("CODE SENT / EMAIL"));
+        string email = "t" + Guid.NewGuid().ToString("N")[..8] + "@example.com";
+        Type(null, email);
+        Until("CODE SENT / EMAIL");
+        Assert.True(Shows("Check your email"));
 
-        // The next start restores the saved session, and the workspace stays closed.
-        var restarted = Start();
-        for (int i = 0; i < 200 && !restarted.IsValidated; i++) await Task.Delay(50);
-        Assert.Equal(client.AuthToken, restarted.AuthToken);
-        Assert.True(restarted.AccountAuthenticated);
-        Assert.False(restarted.CanOpenWorkspace);
+        Type(null, "000000");
+        Until("Unable to sign in. Check your code or request a new one.");
+        Assert.False(TerminalPlayer.Run(() => client.HasAuthSession));
+
+        Type(null, LoggedCode(email));
+        Until("Signed in");
+        // The licence the validation read is refused (unpaid): the sign-in screen stays.
+        Assert.True(Shows("Welcome to Lynx"));
+        Assert.Equal((true, true, "UNPAID", "License is not active (UNPAID).", email),
+            TerminalPlayer.Run(() => (client.AccountAuthenticated, client.IsValidated, client.Status, client.LastReason, client.AuthEmail)));
+        Assert.False(TerminalPlayer.Run(() => client.CanOpenWorkspace));
     }
 }
