@@ -163,15 +163,18 @@ public sealed class AccountTests
     public void Every_entitlement_gate_refuses_while_the_licence_is_refused()
     {
         var client = SignIn(NewEmail());
-        Assert.Equal("UNPAID", TerminalPlayer.Run(() => client.Status));
-        Assert.All(TerminalPlayer.Run(() => new[]
+        try
         {
-            client.CanOpenWorkspace, client.CanAccessTerminal, client.CanUseMarketData, client.CanUseRealTrading, client.CanUsePaperTrading,
-            client.UnlimitedTrading, client.NewTradingCommandsAllowed, client.PersonalCommandsAllowed, !LicenseClient.InteractionBlocked, client.MaxOrderNotionalUsd != 0f
-        }), Assert.False);
-        Assert.False(client.AllowsOrderNotional(1f, out string reason));
-        Assert.Equal("License does not allow real trading", reason);
-        TerminalPlayer.Run(() => client.AuthToken = "");
+            Assert.Equal("UNPAID", TerminalPlayer.Run(() => client.Status));
+            Assert.All(TerminalPlayer.Run(() => new[]
+            {
+                client.CanOpenWorkspace, client.CanAccessTerminal, client.CanUseMarketData, client.CanUseRealTrading, client.CanUsePaperTrading,
+                client.UnlimitedTrading, client.NewTradingCommandsAllowed, client.PersonalCommandsAllowed, !LicenseClient.InteractionBlocked, client.MaxOrderNotionalUsd != 0f
+            }), Assert.False);
+            Assert.False(client.AllowsOrderNotional(1f, out string reason));
+            Assert.Equal("License does not allow real trading", reason);
+        }
+        finally { TerminalPlayer.Run(() => client.AuthToken = ""); TerminalPlayer.CloseLicence(); TerminalPlayer.Frames(2); }
     }
 
     [Fact]

@@ -48,26 +48,30 @@ public sealed class SignInTests
         TerminalPlayer.Run(() => client.AuthToken = "");
         TerminalPlayer.CloseLicence();
         TerminalPlayer.Frames(3);
-        Assert.True(Shows("Welcome to Lynx"));
+        try
+        {
+            Assert.True(Shows("Welcome to Lynx"));
 
-        // Continue stays off for an empty email, so Return sends nothing.
-        Type(null, "");
-        Assert.False(Shows("CODE SENT / EMAIL"));
-        string email = "t" + Guid.NewGuid().ToString("N")[..8] + "@example.com";
-        Type(null, email);
-        Until("CODE SENT / EMAIL");
-        Assert.True(Shows("Check your email"));
+            // Continue stays off for an empty email, so Return sends nothing.
+            Type(null, "");
+            Assert.False(Shows("CODE SENT / EMAIL"));
+            string email = "t" + Guid.NewGuid().ToString("N")[..8] + "@example.com";
+            Type(null, email);
+            Until("CODE SENT / EMAIL");
+            Assert.True(Shows("Check your email"));
 
-        Type(null, "000000");
-        Until("Unable to sign in. Check your code or request a new one.");
-        Assert.False(TerminalPlayer.Run(() => client.HasAuthSession));
+            Type(null, "000000");
+            Until("Unable to sign in. Check your code or request a new one.");
+            Assert.False(TerminalPlayer.Run(() => client.HasAuthSession));
 
-        Type(null, LoggedCode(email));
-        Until("Signed in");
-        // The licence the validation read is refused (unpaid): the sign-in screen stays.
-        Assert.True(Shows("Welcome to Lynx"));
-        Assert.Equal((true, true, "UNPAID", "License is not active (UNPAID).", email),
-            TerminalPlayer.Run(() => (client.AccountAuthenticated, client.IsValidated, client.Status, client.LastReason, client.AuthEmail)));
-        Assert.False(TerminalPlayer.Run(() => client.CanOpenWorkspace));
+            Type(null, LoggedCode(email));
+            Until("Signed in");
+            // The licence the validation read is refused (unpaid): the sign-in screen stays.
+            Assert.True(Shows("Welcome to Lynx"));
+            Assert.Equal((true, true, "UNPAID", "License is not active (UNPAID).", email),
+                TerminalPlayer.Run(() => (client.AccountAuthenticated, client.IsValidated, client.Status, client.LastReason, client.AuthEmail)));
+            Assert.False(TerminalPlayer.Run(() => client.CanOpenWorkspace));
+        }
+        finally { TerminalPlayer.Run(() => client.AuthToken = ""); TerminalPlayer.CloseLicence(); TerminalPlayer.Frames(2); }
     }
 }
