@@ -218,7 +218,7 @@ namespace TickTerminalBench
                     authEmailText,
                     authCodeText,
                     accountOnly ? string.Empty : licenseKeyText);
-                authFlowStatusText = success ? W("Signed in", "Вход выполнен") : W("Unable to sign in. Check your code or request a new one.", "Не удалось войти. Проверьте код или запросите новый.");
+                authFlowStatusText = success ? W("Signed in", "Вход выполнен") + (licenseClient.CanOpenWorkspace || string.IsNullOrEmpty(licenseClient.LastReason) ? string.Empty : " · " + licenseClient.LastReason) : W("Unable to sign in. Check your code or request a new one.", "Не удалось войти. Проверьте код или запросите новый.");
                 // License state is enforced after every attempt, whether it succeeded or failed.
                 // Only on success are the code fields and the loginCodeSent flag cleared.
                 EnforceLicenseState();

@@ -65,8 +65,8 @@ public sealed class SignInTests
             Assert.False(TerminalPlayer.Run(() => client.HasAuthSession));
 
             Type(null, LoggedCode(email));
-            Until("Signed in");
-            // The licence the validation read is refused (unpaid): the sign-in screen stays.
+            // The licence the validation read is refused (unpaid): the sign-in screen stays, with the reason.
+            Until("Signed in · License is not active (UNPAID).");
             Assert.True(Shows("Welcome to Lynx"));
             Assert.Equal((true, true, "UNPAID", "License is not active (UNPAID).", email),
                 TerminalPlayer.Run(() => (client.AccountAuthenticated, client.IsValidated, client.Status, client.LastReason, client.AuthEmail)));
