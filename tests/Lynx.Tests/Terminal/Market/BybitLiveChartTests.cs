@@ -8,23 +8,26 @@ using Xunit;
 namespace Lynx.Tests.Terminal;
 
 /// <summary>
-/// A Bybit chart opened in the terminal as the player runs it, fed by the market cache stand-in: its
-/// trades, book and Binance reference price reach the chart, and a gap the cache repaired is filled.
+/// A Bybit chart opened in the terminal as the player runs it, fed by the market cache stand-in: the
+/// exchange's trades, book and Binance reference price reach the chart through the cache, and a gap
+/// the cache repaired is filled.
 /// </summary>
 [Collection("Terminal player")]
 public sealed class BybitLiveChartTests : IDisposable
 {
-    private readonly LynxMarketCache cache = new(TerminalPlayer.FreePort(), null);
+    private LynxExchange exchange;
+    private LynxMarketCache cache;
     private readonly long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     private readonly StringWriter requests = new();
-    private readonly TextWriter log;
+    private TextWriter log;
 
     /// <summary>The requests the stand-in has served so far.</summary>
     private string Served() { lock (log) return requests.ToString(); }
 
-    public BybitLiveChartTests()
+    /// <summary>Starts the cache stand-in (following the exchange when given) and opens the licence.</summary>
+    private void Start(string exchangeUrl, string symbol)
     {
-        cache.Log = log = TextWriter.Synchronized(requests);
+        cache = new LynxMarketCache(TerminalPlayer.FreePort(), exchangeUrl, [symbol]) { Log = log = TextWriter.Synchronized(requests) };
         cache.Start();
         UseCache(cache.Url);
         TerminalPlayer.OpenLicenceForTest();
@@ -36,7 +39,8 @@ public sealed class BybitLiveChartTests : IDisposable
         TerminalPlayer.CloseLicence();
         UseCache("http://127.0.0.1:4191");
         TerminalPlayer.Frames(2);
-        cache.Dispose();
+        cache?.Dispose();
+        exchange?.Dispose();
     }
 
     /// <summary>Points the terminal at the stand-in: the cache setting in runtime_mode_settings.json, read again, and the scene's feed addresses.</summary>
@@ -69,12 +73,11 @@ public sealed class BybitLiveChartTests : IDisposable
         TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"));
     }
 
-    /// <summary>Runs frames in real time until the condition holds (the exchange side keeps publishing meanwhile).</summary>
-    private static bool Until(Func<bool> done, Action publish = null)
+    /// <summary>Runs frames in real time until the condition holds.</summary>
+    private static bool Until(Func<bool> done)
     {
         for (int i = 0; i < 400; i++)
         {
-            publish?.Invoke();
             TerminalPlayer.Frames(1);
             if (done()) return true;
             Thread.Sleep(25);
@@ -89,25 +92,26 @@ public sealed class BybitLiveChartTests : IDisposable
     });
 
     [Fact]
-    public void A_chart_shows_the_cache_services_trades_book_volume_and_Binance_reference_price()
+    public void A_chart_shows_the_exchanges_trades_book_volume_and_Binance_reference_price_through_the_cache_service()
     {
-        const string symbol = "LINKUSDT";
-        var history = Trades("h", now - 30000, now - 1000, true, symbol);
-        void Publish()
-        {
-            cache.Book(symbol, true, [(13.99, 5), (13.98, 7)], [(14.31, 4), (14.32, 6)]);
-            cache.Reference(symbol, 14.35, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        }
+        const string symbol = "ETHUSDT";
+        exchange = new LynxExchange(0);
+        exchange.Start();
+        Start(exchange.Bybit.PlainUrl, symbol);
         OpenChart(symbol);
-        Assert.True(Until(() => OnChart(symbol, history), Publish), "the cache's trades reach the chart");
-        var live = Trades("l", now + 200, now + 1200, true, symbol);
+        using var http = new HttpClient();
+        // The newest trade the exchange has printed by now, as its public REST tells it.
+        var last = System.Text.Json.Nodes.JsonNode.Parse(http.GetStringAsync(exchange.Bybit.PlainUrl + "/v5/market/recent-trade?category=linear&symbol=" + symbol + "&limit=1").Result)!["result"]!["list"]![0]!;
+        var printed = new LynxMarketCache.Trade(long.Parse((string)last["time"]!), 0, double.Parse((string)last["price"]!, CultureInfo.InvariantCulture),
+            double.Parse((string)last["size"]!, CultureInfo.InvariantCulture), (string)last["side"] == "Buy", (string)last["execId"]!);
         var binance = TerminalPlayer.Find<BinanceReferencePriceFeed>();
         var market = TerminalPlayer.Find<MarketSimulator>();
         var volume = TerminalPlayer.Find<VolumeRenderer>();
-        Assert.True(Until(() => OnChart(symbol, live) && TerminalPlayer.Run(() => market.Bids?.Length > 0 && binance.IsFresh && volume.LastMaxBucketVolume > 0), Publish),
-            "live trades, the book, volume and the reference price reach the chart");
-        Assert.Equal((13.99f, 5f, 14.31f, 4f), TerminalPlayer.Run(() => (market.Bids[0].Price, market.Bids[0].Size, market.Asks[0].Price, market.Asks[0].Size)));
-        Assert.Equal((14.35f, "BINANCE CACHE LIVE " + symbol), TerminalPlayer.Run(() => (binance.LastPrice, binance.Status)));
+        Assert.True(Until(() => OnChart(symbol, [printed]) && TerminalPlayer.Run(() => market.Bids?.Length > 0 && market.Asks?.Length > 0 && binance.IsFresh && volume.LastMaxBucketVolume > 0)),
+            "the exchange's trades, its book, volume and the reference price reach the chart");
+        var (bid, ask, reference, status) = TerminalPlayer.Run(() => (market.Bids[0].Price, market.Asks[0].Price, binance.LastPrice, binance.Status));
+        Assert.True(bid < ask && Math.Abs(bid / printed.Price - 1) < 0.01 && Math.Abs(reference / printed.Price - 1) < 0.01, $"book {bid}/{ask}, reference {reference}, trade {printed.Price}");
+        Assert.Equal("BINANCE CACHE LIVE " + symbol, status);
         Assert.NotEmpty(TerminalPlayer.Run(() => binance.BuildSnapshot(symbol, float.MinValue, float.MaxValue)));
     }
 
@@ -115,6 +119,7 @@ public sealed class BybitLiveChartTests : IDisposable
     public void A_gap_the_cache_repaired_is_filled_on_the_chart()
     {
         const string symbol = "DOGEUSDT";
+        Start(null, symbol);
         var before = Trades("b", now - 30000, now - 20000, true, symbol);
         OpenChart(symbol);
         Assert.True(Until(() => OnChart(symbol, before)));
