@@ -17,6 +17,7 @@ public sealed class BybitRealTradingTests : IDisposable
 {
     readonly BybitVenue venue = new();
     readonly TradeStateSimulator trade;
+    bool selected = true;
     readonly BybitPrivateClient client = TerminalPlayer.Find<BybitPrivateClient>();
 
     public BybitRealTradingTests()
@@ -29,6 +30,7 @@ public sealed class BybitRealTradingTests : IDisposable
     public void Dispose()
     {
         Until(() => TerminalPlayer.Run(() => client.TrySetTradingMode(false, out _)));
+        if (!selected) TerminalPlayer.Run(() => trade.SelectExecutionMode(false));
         TerminalPlayer.Run(() => client.Configure("", "", false, false));
         Close();
         venue.Dispose();
@@ -41,10 +43,13 @@ public sealed class BybitRealTradingTests : IDisposable
     {
         // SAVE and TEST of the Bybit API window.
         TerminalPlayer.Run(() => client.Configure(BybitVenue.Key, BybitVenue.Secret, false, false));
-        Assert.Contains(BybitVenue.Key, UserDataStore.Instance.GetSetting("bybit_private_json", ""));
+        Assert.True(UserDataStore.Instance.GetSetting("bybit_private_json", "").Contains(BybitVenue.Key), client.Status);
         var tested = TerminalPlayer.Run(() => client.TestConnectionAsync());
         Assert.True(Until(() => tested.IsCompleted) && tested.Result, client.Status);
+        // The mode switch: the Bybit connection enables trading, and real execution is selected.
         Assert.True(Until(() => TerminalPlayer.Run(() => client.TrySetTradingMode(true, out _))));
+        selected = TerminalPlayer.Run(() => trade.RealExecutionSelected);
+        if (!selected) TerminalPlayer.Run(() => trade.SelectExecutionMode(true));
         Assert.True(TerminalPlayer.Run(() => trade.RealTradingEnabled));
 
         // TRADE SETTINGS › ORDER: 20 USDT at 7x; the chart's preparation sets the leverage at the venue.

@@ -16,6 +16,7 @@ public sealed class PaperChartTradingTests : IDisposable
     internal const string Symbol = "BTCUSDT";
     static long sequence = 1;
     internal static float Bid = 100f;
+    static bool restoreReal;
     readonly TradeStateSimulator trade;
 
     public PaperChartTradingTests()
@@ -37,6 +38,7 @@ public sealed class PaperChartTradingTests : IDisposable
             var trade = UnityEngine.Object.FindAnyObjectByType<TradeStateSimulator>();
             trade.CancelAllAndClose();
             trade.CancelAllLimits();
+            if (restoreReal) trade.SelectExecutionMode(true);
             typeof(LicenseClient).GetProperty("SelectedTradingContext").SetValue(LicenseClient.Current, null);
         });
         TerminalPlayer.CloseLicence();
@@ -47,10 +49,21 @@ public sealed class PaperChartTradingTests : IDisposable
     internal static TradeStateSimulator Open()
     {
         TerminalPlayer.OpenLicenceForTest();
-        TerminalPlayer.Run(() => typeof(LicenseClient).GetProperty("SelectedTradingContext").SetValue(LicenseClient.Current,
-            new ServerTradingContext { contextType = "PERSONAL", availability = "READY", enforcementEnabled = true }));
-        TerminalPlayer.Find<MarketSimulator>().AddOrSelectSymbol(Symbol, 100f);
-        return TerminalPlayer.Find<TradeStateSimulator>();
+        var trade = TerminalPlayer.Find<TradeStateSimulator>();
+        TerminalPlayer.Run(() =>
+        {
+            typeof(LicenseClient).GetProperty("SelectedTradingContext").SetValue(LicenseClient.Current,
+                new ServerTradingContext { contextType = "PERSONAL", availability = "READY", enforcementEnabled = true });
+            GUIUtility.keyboardControl = 0;
+            trade.bybitPrivate.TrySetTradingMode(false, out _);
+            // Emulation, as the mode switch selects it; Close selects real again for the tests after.
+            restoreReal = trade.RealExecutionSelected;
+            if (restoreReal) trade.SelectExecutionMode(false);
+        });
+        // On the workspace: Esc closes what other tests left open, dialogs first.
+        for (int i = 0; i < 30 && TerminalPlayer.Run(() => trade.market.HasActiveSymbol); i++) TerminalPlayer.Input("key Escape", "wait 1");
+        TerminalPlayer.Run(() => trade.market.AddOrSelectSymbol(Symbol, 100f));
+        return trade;
     }
 
     /// <summary>One public trade at the bid and a fresh book one tick wide, as the feeds hand them to the market.</summary>
