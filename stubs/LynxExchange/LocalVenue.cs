@@ -37,6 +37,8 @@ public abstract class LocalVenue : IDisposable
     readonly List<VenueSocket> sockets = new();
     readonly SemaphoreSlim sending = new(1, 1);
     protected readonly object Gate = new();
+    /// <summary>When set, each request and stream message received is written here (standalone runs).</summary>
+    public TextWriter Log;
     /// <summary>The TLS origin (https; its streams are wss).</summary>
     public string RestUrl { get; }
     /// <summary>The plain port's stream address on the venue's stream path.</summary>
@@ -94,7 +96,7 @@ public abstract class LocalVenue : IDisposable
         while (true)
         {
             TcpClient client; try { client = await listener.AcceptTcpClientAsync(); } catch { return; }
-            _ = Task.Run(async () => { try { await Serve(client, tls); } catch { client.Dispose(); } });
+            _ = Task.Run(async () => { try { await Serve(client, tls); } catch (Exception e) { Log?.WriteLine("connection ended: " + e.Message); client.Dispose(); } });
         }
     }
 
@@ -116,6 +118,7 @@ public abstract class LocalVenue : IDisposable
         var head = await ReadHead(network);
         var headers = Headers(head); var line = head[0].Split(' ');
         var target = line[1].Split('?', 2);
+        Log?.WriteLine(DateTime.UtcNow.ToString("HH:mm:ss.fff") + " " + (tls ? "tls " : "plain ") + head[0]);
         if (headers.ContainsKey("Sec-WebSocket-Key")) { await ServeStream(network, headers, target[0]); return; }
         using (client)
         using (network)
@@ -145,6 +148,7 @@ public abstract class LocalVenue : IDisposable
             {
                 var result = await open.Socket.ReceiveAsync(buffer, CancellationToken.None);
                 if (result.MessageType == WebSocketMessageType.Close) break;
+                Log?.WriteLine(DateTime.UtcNow.ToString("HH:mm:ss.fff") + " " + path + " < " + Encoding.UTF8.GetString(buffer, 0, result.Count));
                 string reply; lock (Gate) reply = Receive(open, Encoding.UTF8.GetString(buffer, 0, result.Count));
                 if (reply != null) await Send(open.Socket, reply);
             }

@@ -4,7 +4,7 @@
  * adapters accept only https origins), plus a plain http/ws port beside it, and does the exchange's
  * work from its own state: accounts per API key, order books, positions and a generated trade flow
  * (see BybitExchange). The certificate is written as PEM; a run trusts it with SSL_CERT_FILE.
- *   dotnet run --project stubs/LynxExchange -- --port 5443 [--key K --secret S]... [--cert lynx-exchange.pem]
+ *   dotnet run --project stubs/LynxExchange -- --port 5190 [--key K --secret S]... [--cert lynx-exchange.pem]
  * As a library (tests): new LynxExchange(0), Start(), Url, Bybit.AddKey(key, secret), Stop().
  */
 namespace Lynx.Stubs;
@@ -33,8 +33,9 @@ public sealed class LynxExchange : IDisposable
     public static void Main(string[] args)
     {
         string? Option(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
-        using var exchange = new LynxExchange(int.Parse(Option("--port") ?? "5443"));
+        using var exchange = new LynxExchange(int.Parse(Option("--port") ?? "5190"));
         exchange.Start();
+        foreach (var venue in exchange.Venues) venue.Log = Console.Out;
         for (int i = 0; i + 1 < args.Length; i++)
             if (args[i] == "--key" && Array.IndexOf(args, "--secret", i) is var s and > 0 && s + 1 < args.Length) exchange.Bybit.AddKey(args[i + 1], args[s + 1]);
         string pem = Path.GetFullPath(Option("--cert") ?? "lynx-exchange.pem");
