@@ -23,7 +23,7 @@ public class WorkspaceTests
             foreach (var (tab, content) in tabs)
             {
                 Click(tab);
-                Assert.Contains("Selected " + tab, TerminalPlayer.Drawn.Select(Kind));
+                Assert.True(Shows("Selected " + tab));
                 Assert.True(Shows(content), tab + " shows " + content);
             }
             Assert.False(Shows("BACK TO TIPS"));
@@ -95,7 +95,7 @@ public class WorkspaceTests
     public void SwitchingToRealTradingVerifiesTheSavedBybitAccountAndSwitchingBackReturnsToEmulation()
     {
         using var venue = new Lynx.Tests.TradingV2.BybitVenue();
-        Environment.SetEnvironmentVariable("LYNX_BYBIT_WS_URL", "ws://127.0.0.1:9/"); // the venue has no private stream
+        Environment.SetEnvironmentVariable("LYNX_BYBIT_WS_URL", "ws://127.0.0.1:9/"); // the switch needs no private stream; this keeps it off the exchange's address
         var trade = TerminalPlayer.Find<TradeStateSimulator>();
         var bybit = TerminalPlayer.Find<BybitPrivateClient>();
         try
@@ -148,7 +148,8 @@ public class WorkspaceTests
 
     static string Text(string line) => line.Substring(line.IndexOf(") ") + 2);
 
-    static bool Shows(string text) => TerminalPlayer.Drawn.Any(line => Text(line) == text);
+    /// <summary>Whether the last frame drew this text, or, given as "Button SOL", a button with it.</summary>
+    static bool Shows(string text) => TerminalPlayer.Drawn.Any(line => Text(line) == text || Kind(line) == text);
 
     static float[] Box(string line) => line.Substring(line.IndexOf('(') + 1, line.IndexOf(')') - line.IndexOf('(') - 1)
         .Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
@@ -161,11 +162,11 @@ public class WorkspaceTests
         TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2} {clicks}"), "wait 3");
     }
 
-    /// <summary>Clicks the first button drawn after the line with this text (a switch drawn beside its label).</summary>
-    static void ClickAfter(string text)
+    /// <summary>Clicks the first control of the kind drawn after the line with this text (a switch or field beside its label).</summary>
+    static void ClickAfter(string text, string kind = "Button")
     {
         var drawn = TerminalPlayer.Drawn.ToList();
-        float[] r = Box(drawn.Skip(drawn.FindIndex(l => Text(l) == text)).First(l => l.StartsWith("Button")));
+        float[] r = Box(drawn.Skip(drawn.FindIndex(l => Text(l) == text)).First(l => l.StartsWith(kind)));
         TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"), "wait 3");
     }
 
