@@ -24,7 +24,7 @@ public sealed class LynxExchange : IDisposable
     public void Start()
     {
         Venues.Add(Bybit = new BybitExchange(port, port == 0 ? 0 : port + 1));
-        // The BingX venue joins here: Venues.Add(...);
+        Venues.Add(BingXExchange.Open(port == 0 ? 0 : port + 2));
     }
 
     public void Stop() { foreach (var venue in Venues) venue.Dispose(); Venues.Clear(); Bybit = null; }

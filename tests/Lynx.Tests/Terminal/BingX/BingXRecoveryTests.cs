@@ -6,18 +6,20 @@ using Xunit;
 
 namespace Lynx.Tests.Terminal;
 
-[Collection("Venue")]
+[Collection("Terminal player")]
 public class BingXRecoveryTests
 {
     [Fact]
     public async Task ACancelWhoseAnswerIsLostStaysJournaledAndARestartedSessionResolvesItFromTheVenue()
     {
-        using var venue = new BingXVenue();
+        using var venue = new BingXVenue { Hedge = true };
+        // Once the terminal runs in this process, its licence gates every exchange write.
+        BingXTradingTests.Licence(true);
         string journals = Path.Combine(Path.GetTempPath(), "lynx-bingx-" + Guid.NewGuid().ToString("N"));
         // A resting LIMIT buy on the account, placed on the venue as the exchange takes it.
         using (var client = venue.Client())
         {
-            var order = new Dictionary<string, string> { ["symbol"] = BingXVenue.Symbol, ["side"] = "BUY", ["positionSide"] = "BOTH", ["type"] = "LIMIT", ["quantity"] = "1",
+            var order = new Dictionary<string, string> { ["symbol"] = BingXVenue.Symbol, ["side"] = "BUY", ["positionSide"] = "LONG", ["type"] = "LIMIT", ["quantity"] = "1",
                 ["price"] = "90", ["timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture), ["recvWindow"] = "5000" };
             var request = new HttpRequestMessage(HttpMethod.Post, venue.RestUrl + "/openApi/swap/v2/trade/order?" + BingXProtocol.SignedQuery(order, BingXVenue.Secret));
             request.Headers.Add("X-BX-APIKEY", BingXVenue.Key);
@@ -56,5 +58,6 @@ public class BingXRecoveryTests
         }
         Assert.Single(venue.Orders); // nothing was resent
         Directory.Delete(journals, true);
+        BingXTradingTests.Licence(false);
     }
 }
