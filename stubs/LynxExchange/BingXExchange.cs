@@ -310,7 +310,8 @@ public class BingXExchange : LocalVenue
         var request = JsonNode.Parse(message);
         string id = (string)request["id"], dataType = (string)request["dataType"] ?? "";
         bool known = dataType == Symbol + "@trade" || dataType == Symbol + "@depth20@500ms";
-        if (known && (string)request["reqType"] == "sub") client.Topics.Add(dataType);
+        // Any subscription marks a market stream, even one refused; nothing is published on an unknown type.
+        if ((string)request["reqType"] == "sub") client.Topics.Add(dataType);
         else if ((string)request["reqType"] == "unsub") client.Topics.Remove(dataType);
         return new JsonObject { ["id"] = id, ["code"] = known ? 0 : 80015, ["msg"] = known ? "" : "dataType not supported", ["dataType"] = "", ["data"] = null }.ToJsonString();
     }
