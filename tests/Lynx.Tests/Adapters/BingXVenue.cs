@@ -17,7 +17,7 @@ public sealed class BingXVenue : BingXExchange
         Point("LYNX_BINGX_WS_URL", StreamUrl);
     }
 
-    static int Claim() { single.Wait(); return 0; }
+    static int Claim() => single.Wait(TimeSpan.FromMinutes(2)) ? 0 : throw new TimeoutException("Another BingX venue is still open in this process.");
 
     public override void Dispose() { base.Dispose(); if (!disposed) { disposed = true; single.Release(); } }
 }

@@ -44,10 +44,15 @@ public class BingXTradingTests
     {
         public readonly BingXVenue Venue = new() { Hedge = true };
         public readonly TerminalExchangeSessions Root = TerminalPlayer.Find<TerminalExchangeSessions>();
-        public readonly ChartTabContext Tab;
+        public ChartTabContext Tab;
         public TabAccountView View;
 
         public Account()
+        {
+            try { Connect(); } catch { Dispose(); throw; }
+        }
+
+        void Connect()
         {
             Licence(true);
             string journals = Path.Combine(Path.GetTempPath(), "lynx-bingx-" + Guid.NewGuid().ToString("N"));
@@ -61,7 +66,7 @@ public class BingXTradingTests
             TerminalPlayer.Run(() => { emulation = trade.EmulationEnabled; trade.SelectExecutionMode(true); });
         }
         readonly TradeStateSimulator trade = TerminalPlayer.Find<TradeStateSimulator>();
-        bool emulation;
+        bool? emulation;
 
         /// <summary>Waits for the terminal's own refreshes to settle, then reads the tab's account view until done holds.</summary>
         public TabAccountView Read(Func<TabAccountView, bool> done)
@@ -82,7 +87,7 @@ public class BingXTradingTests
 
         public void Dispose()
         {
-            TerminalPlayer.Run(() => { Tab.ClearTrading(); trade.SelectExecutionMode(!emulation); });
+            TerminalPlayer.Run(() => { Tab?.ClearTrading(); if (emulation.HasValue) trade.SelectExecutionMode(!emulation.Value); });
             Until(() => TerminalPlayer.Run(() => Root.TryDetachBingX(out _)));
             CloseChart();
             Licence(false);
