@@ -22,6 +22,7 @@ public static class TerminalPlayer
     private static readonly BlockingCollection<Action> work = new();
     private static readonly Lazy<bool> booted = new(Boot);
     public static LynxBackend Backend { get; private set; }
+    public static BybitExchange Exchange { get; private set; }
 
     private static bool Boot()
     {
@@ -29,6 +30,10 @@ public static class TerminalPlayer
         Backend.Start();
         Environment.SetEnvironmentVariable("LYNX_ACCOUNT_URL", Backend.Url);
         Environment.SetEnvironmentVariable("LYNX_MARKET_ACTIVITY_URL", Backend.Url + "/api/market-activity");
+        // The exchange stand-in's Bybit venue (no trade flow): the feed's REST client takes its origin once, as the scene is built.
+        Exchange = new BybitExchange(flow: false);
+        Environment.SetEnvironmentVariable("LYNX_BYBIT_API_URL", Exchange.PlainUrl);
+        Environment.SetEnvironmentVariable("LYNX_BYBIT_WS_URL", Exchange.StreamUrl);
         Application.persistentDataPath = Directory.CreateTempSubdirectory("lynx-player-").FullName;
         var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true, Name = "Player" };
         thread.Start();

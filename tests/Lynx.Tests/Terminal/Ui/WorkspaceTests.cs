@@ -36,13 +36,17 @@ public class WorkspaceTests
     [Fact]
     public void StatsShowClosedTradesExportThemAndArchiveThemForLaterViewing()
     {
+        var trade = TerminalPlayer.Find<TradeStateSimulator>();
+        var found = TerminalPlayer.Run(() => trade.TradeHistory.ToList());
         Open(() =>
         {
             var opened = DateTime.UtcNow.AddMinutes(-30);
-            TerminalPlayer.Run(() => UnityEngine.Object.FindAnyObjectByType<TradeStateSimulator>().ReplaceTradeHistory(new[]
+            // Ids of this run: a store that outlived an earlier run keeps that run's archived ids.
+            int id = (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() % 1_000_000_000);
+            TerminalPlayer.Run(() => trade.ReplaceTradeHistory(new[]
             {
-                new TradeStateSimulator.TradeRecord(1, "SOLUSDT", true, 100f, 103f, 10f, 100f, 10, 3f, 30f, 0.1f, "TP", opened, opened.AddMinutes(5), 0f, 0f),
-                new TradeStateSimulator.TradeRecord(2, "ETHUSDT", true, 2000f, 1990f, 10f, 100f, 10, -0.5f, -5f, 0.1f, "SL", opened.AddMinutes(10), opened.AddMinutes(12), 0f, 0f),
+                new TradeStateSimulator.TradeRecord(id, "SOLUSDT", true, 100f, 103f, 10f, 100f, 10, 3f, 30f, 0.1f, "TP", opened, opened.AddMinutes(5), 0f, 0f),
+                new TradeStateSimulator.TradeRecord(id + 1, "ETHUSDT", true, 2000f, 1990f, 10f, 100f, 10, -0.5f, -5f, 0.1f, "SL", opened.AddMinutes(10), opened.AddMinutes(12), 0f, 0f),
             }));
             Click("STATS");
             Assert.True(Shows("+2.50$"), "net PnL of both trades");
@@ -60,7 +64,7 @@ public class WorkspaceTests
             Assert.True(Shows("ARCHIVE TRADE HISTORY?"));
             Click("ARCHIVE+CLEAR", last: true);
             Assert.False(Shows("ARCHIVE TRADE HISTORY?"));
-            Assert.Empty(TerminalPlayer.Run(() => UnityEngine.Object.FindAnyObjectByType<TradeStateSimulator>().TradeHistory.ToList()));
+            Assert.Empty(TerminalPlayer.Run(() => trade.TradeHistory.ToList()));
             Assert.True(Shows("+0.00$"));
 
             Click("ARCHIVES");
@@ -70,6 +74,7 @@ public class WorkspaceTests
             Assert.True(Shows("+2.50$"));
             Click("CURRENT STATS");
         });
+        TerminalPlayer.Run(() => trade.ReplaceTradeHistory(found));
     }
 
     [Fact]
@@ -78,16 +83,57 @@ public class WorkspaceTests
         Open(() =>
         {
             Click("TRADE SETTINGS");
-            Edit("Margin, USDT", "25");
-            Edit("Leverage, 1-20x", "4");
-            Edit("Take profit, %", "2.5");
+            string[] rows = { "Margin, USDT", "Leverage, 1-20x", "Take profit, %" };
+            string[] found = rows.Select(row => Text(Field(row))).ToArray();
+            Edit(rows[0], "25");
+            Edit(rows[1], "4");
+            Edit(rows[2], "2.5");
             Assert.True(Shows("100"));
             Click("APPLY");
             Assert.True(Shows("APPLIED | Order 100 USDT"));
-            string saved = File.ReadAllText(Path.Combine(Application.persistentDataPath, "TickTerminalBench", "user_data", "settings", "trade_settings_json.txt"));
+            string saved = File.ReadAllText(Path.Combine(UserDataStore.Instance.DatabasePath, "settings", "trade_settings_json.txt"));
             var trade = TerminalPlayer.Find<TradeStateSimulator>();
             Assert.Equal("(25, 4, 2.5)", TerminalPlayer.Run(() => (trade.defaultOrderMarginUsd, trade.defaultLeverage, trade.defaultTakeProfitPercent).ToString()));
             Assert.Contains("2.5", saved);
+            for (int i = 0; i < rows.Length; i++) Edit(rows[i], found[i]);
+            Click("APPLY");
+        });
+    }
+
+    [Fact]
+    public void SymbolSearchOpensChartTabsThatPinAndCloseWithEsc()
+    {
+        Open(() =>
+        {
+            var simulator = TerminalPlayer.Find<MarketSimulator>();
+            string[] Tabs() => TerminalPlayer.Run(() => Enumerable.Range(0, simulator.SymbolCount).Select(simulator.GetSymbol).ToArray());
+            foreach (string query in new[] { "sol", "ETH" })
+            {
+                // The search box keeps the last symbol, so it is cleared first.
+                string box = TerminalPlayer.Drawn.First(l => l.StartsWith("TextField"));
+                ClickAfter("Exch:", "TextField");
+                TerminalPlayer.Input(Enumerable.Repeat("key Backspace", Text(box).Length).Append("type " + query).Append("key Return").ToArray());
+                for (int i = 0; i < 200 && !Tabs().Contains(query.ToUpperInvariant() + "USDT"); i++) { Thread.Sleep(20); TerminalPlayer.Frames(1); }
+            }
+            // Cleared, so the box's own lookup (after a pause in typing) does not open ETH again once closed.
+            TerminalPlayer.Input("key Backspace", "key Backspace", "key Backspace");
+            Assert.True(Shows("Search symbol..."));
+            Assert.True(Shows("Button SOL") && Shows("Button ETH"));
+            Assert.Equal(new[] { "SOLUSDT", "ETHUSDT" }, Tabs());
+            Assert.Equal("ETHUSDT", TerminalPlayer.Run(() => simulator.CurrentSymbol));
+            Assert.False(Shows("TERMINAL WORKSPACE"));
+
+            Click("SOL", clicks: 2);
+            Assert.True(Shows("Button *SOL"));
+            Assert.Contains("SOLUSDT", UserDataStore.Instance.GetSetting("tab_state_json", ""));
+            Click("*SOL");
+            Assert.Equal("SOLUSDT", TerminalPlayer.Run(() => simulator.CurrentSymbol));
+
+            TerminalPlayer.Input("key Escape", "wait 2");
+            Assert.Equal(new[] { "ETHUSDT" }, Tabs());
+            Assert.DoesNotContain("SOLUSDT", UserDataStore.Instance.GetSetting("tab_state_json", ""));
+            TerminalPlayer.Input("key Escape", "wait 2");
+            Assert.True(Shows("TERMINAL WORKSPACE"));
         });
     }
 
@@ -135,13 +181,21 @@ public class WorkspaceTests
     /// <summary>Opens the licence for the test's body, on the workspace (Esc closes charts other tests left open), and closes it after.</summary>
     static void Open(Action body)
     {
+        var trade = TerminalPlayer.Find<TradeStateSimulator>();
         TerminalPlayer.OpenLicenceForTest();
-        TerminalPlayer.Run(() => GUIUtility.keyboardControl = 0);
+        // Emulation, no field focused, whatever earlier tests left; the mode found is restored after.
+        bool real = TerminalPlayer.Run(() =>
+        {
+            GUIUtility.keyboardControl = 0;
+            bool selected = trade.RealExecutionSelected;
+            if (selected) { trade.bybitPrivate.TrySetTradingMode(false, out _); trade.SelectExecutionMode(false); }
+            return selected;
+        });
         for (int i = 0; i < 30 && TerminalPlayer.Run(() => UnityEngine.Object.FindAnyObjectByType<MarketSimulator>().HasActiveSymbol); i++)
             TerminalPlayer.Input("key Escape", "wait 1");
         TerminalPlayer.Frames(3);
         try { body(); }
-        finally { TerminalPlayer.CloseLicence(); TerminalPlayer.Frames(2); }
+        finally { if (real) TerminalPlayer.Run(() => trade.SelectExecutionMode(true)); TerminalPlayer.CloseLicence(); TerminalPlayer.Frames(2); }
     }
 
     static string Kind(string line) => line.Substring(0, line.IndexOf(" (")) + " " + Text(line);
@@ -170,11 +224,17 @@ public class WorkspaceTests
         TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"), "wait 3");
     }
 
+    /// <summary>The first field drawn after its label.</summary>
+    static string Field(string label)
+    {
+        var drawn = TerminalPlayer.Drawn.ToList();
+        return drawn.Skip(drawn.FindIndex(l => Text(l) == label)).First(l => l.StartsWith("TextField") || l.StartsWith("PasswordField"));
+    }
+
     /// <summary>Replaces the text of the first field drawn after its label.</summary>
     static void Edit(string label, string value)
     {
-        var drawn = TerminalPlayer.Drawn.ToList();
-        string field = drawn.Skip(drawn.FindIndex(l => Text(l) == label)).First(l => l.StartsWith("TextField") || l.StartsWith("PasswordField"));
+        string field = Field(label);
         float[] r = Box(field);
         TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"));
         // The new text goes before the old, which is then deleted, so the field never stands empty.
