@@ -20,7 +20,9 @@ public sealed partial class LynxMarketCache
     {
         var query = context.Request.QueryString;
         string path = context.Request.Url!.AbsolutePath, symbol = (query["symbol"] ?? "").Trim().ToUpperInvariant();
-        Log?.WriteLine(DateTime.UtcNow.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture) + " " + context.Request.HttpMethod + " " + context.Request.Url!.PathAndQuery);
+        // A stream is logged as it opens, a request once its answer is made.
+        string line = DateTime.UtcNow.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture) + " " + context.Request.HttpMethod + " " + context.Request.Url!.PathAndQuery;
+        if (context.Request.IsWebSocketRequest) Log?.WriteLine(line);
         long Arg(string name, long fallback) => long.TryParse(query[name], NumberStyles.Integer, CultureInfo.InvariantCulture, out long value) ? value : fallback;
         try
         {
@@ -52,6 +54,7 @@ public sealed partial class LynxMarketCache
         {
             await Reply(context, 400, Encoding.UTF8.GetBytes("{\"error\":\"" + e.GetType().Name + "\"}"), "application/json");
         }
+        finally { if (!context.Request.IsWebSocketRequest) Log?.WriteLine(line); }
     }
 
     private static string Json(string value) => JsonSerializer.Serialize(value);

@@ -20,6 +20,7 @@ public sealed class BybitLiveChartTests : IDisposable
     private readonly long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     private readonly StringWriter requests = new();
     private TextWriter log;
+    private string opened;
 
     /// <summary>The requests the stand-in has served so far.</summary>
     private string Served() { lock (log) return requests.ToString(); }
@@ -36,6 +37,12 @@ public sealed class BybitLiveChartTests : IDisposable
 
     public void Dispose()
     {
+        TerminalPlayer.Run(() =>
+        {
+            var market = UnityEngine.Object.FindAnyObjectByType<MarketSimulator>();
+            int tab = opened == null ? -1 : market.FindInstrumentTab(Lynx.Trading.LegacyBybitMarket.Instrument(opened));
+            if (tab >= 0) market.RemoveSymbol(tab);
+        });
         TerminalPlayer.CloseLicence();
         UseCache("http://127.0.0.1:4191");
         TerminalPlayer.Frames(2);
@@ -64,11 +71,12 @@ public sealed class BybitLiveChartTests : IDisposable
     }
 
     /// <summary>Adds the symbol's tab (labelled with its base coin) and clicks it, as a trader selects a chart; the terminal then connects its feed.</summary>
-    private static void OpenChart(string symbol)
+    private void OpenChart(string symbol)
     {
+        opened = symbol;
         TerminalPlayer.Run(() => UnityEngine.Object.FindAnyObjectByType<MarketSimulator>().AddOrSelectSymbol(symbol, 0f));
-        TerminalPlayer.Frames(2);
-        string tab = TerminalPlayer.Drawn.First(l => l.StartsWith("Button (") && l.EndsWith(") " + symbol[..^4]));
+        string tab = null;
+        Assert.True(Until(() => (tab = TerminalPlayer.Drawn.FirstOrDefault(l => l.StartsWith("Button (") && l.EndsWith(") " + symbol[..^4]))) != null), "the chart's tab is drawn");
         float[] r = tab.Substring(tab.IndexOf('(') + 1, tab.IndexOf(')') - tab.IndexOf('(') - 1).Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
         TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"));
     }
@@ -94,22 +102,30 @@ public sealed class BybitLiveChartTests : IDisposable
     [Fact]
     public void A_chart_shows_the_exchanges_trades_book_volume_and_Binance_reference_price_through_the_cache_service()
     {
-        const string symbol = "ETHUSDT";
+        const string symbol = "LINKUSDT";
         exchange = new LynxExchange(0);
         exchange.Start();
+        exchange.Bybit.List(symbol, 14m, 0.001m, 0.1m);
         Start(exchange.Bybit.PlainUrl, symbol);
         OpenChart(symbol);
         using var http = new HttpClient();
         // The newest trade the exchange has printed by now, as its public REST tells it.
-        var last = System.Text.Json.Nodes.JsonNode.Parse(http.GetStringAsync(exchange.Bybit.PlainUrl + "/v5/market/recent-trade?category=linear&symbol=" + symbol + "&limit=1").Result)!["result"]!["list"]![0]!;
+        System.Text.Json.Nodes.JsonNode last = null;
+        Assert.True(Until(() => (last = System.Text.Json.Nodes.JsonNode.Parse(http.GetStringAsync(exchange.Bybit.PlainUrl + "/v5/market/recent-trade?category=linear&symbol=" + symbol + "&limit=1").Result)!["result"]!["list"]!.AsArray().FirstOrDefault()) != null));
         var printed = new LynxMarketCache.Trade(long.Parse((string)last["time"]!), 0, double.Parse((string)last["price"]!, CultureInfo.InvariantCulture),
             double.Parse((string)last["size"]!, CultureInfo.InvariantCulture), (string)last["side"] == "Buy", (string)last["execId"]!);
         var binance = TerminalPlayer.Find<BinanceReferencePriceFeed>();
         var market = TerminalPlayer.Find<MarketSimulator>();
         var volume = TerminalPlayer.Find<VolumeRenderer>();
-        Assert.True(Until(() => OnChart(symbol, [printed]) && TerminalPlayer.Run(() => market.Bids?.Length > 0 && market.Asks?.Length > 0 && binance.IsFresh && volume.LastMaxBucketVolume > 0)),
-            "the exchange's trades, its book, volume and the reference price reach the chart");
-        var (bid, ask, reference, status) = TerminalPlayer.Run(() => (market.Bids[0].Price, market.Asks[0].Price, binance.LastPrice, binance.Status));
+        float bid = 0, ask = 0, reference = 0;
+        string status = null;
+        Assert.True(Until(() => OnChart(symbol, [printed]) && TerminalPlayer.Run(() =>
+        {
+            // The chart's book: the active symbol's best levels.
+            if (market.CurrentSymbol != symbol || market.Bids.Length == 0 || market.Asks.Length == 0) return false;
+            (bid, ask, reference, status) = (market.Bids[0].Price, market.Asks[0].Price, binance.LastPrice, binance.Status);
+            return bid > 0 && binance.IsFresh && volume.LastMaxBucketVolume > 0;
+        })), "the exchange's trades, its book, volume and the reference price reach the chart");
         Assert.True(bid < ask && Math.Abs(bid / printed.Price - 1) < 0.01 && Math.Abs(reference / printed.Price - 1) < 0.01, $"book {bid}/{ask}, reference {reference}, trade {printed.Price}");
         Assert.Equal("BINANCE CACHE LIVE " + symbol, status);
         Assert.NotEmpty(TerminalPlayer.Run(() => binance.BuildSnapshot(symbol, float.MinValue, float.MaxValue)));
@@ -127,8 +143,8 @@ public sealed class BybitLiveChartTests : IDisposable
         // The open has loaded its history (the last five minutes' raw tail) once the later trades are on the chart.
         Assert.True(Until(() => OnChart(symbol, after) && Served().Contains("/api/hot-snapshot?symbol=" + symbol + "&seconds=300")));
         // The cache fetched what it had missed from the exchange (a repair, not streamed live): the chart has a gap there.
-        var gap = Trades("g", now - 19500, now - 8500, false, symbol);
         int asked = Served().Length;
+        var gap = Trades("g", now - 19500, now - 8500, false, symbol);
         Assert.False(OnChart(symbol, gap.Take(1)));
         Assert.True(Until(() => OnChart(symbol, gap)), "the repaired history fills the gap");
         Assert.Contains("/api/history-window?symbol=" + symbol, Served().Substring(asked));
