@@ -34,12 +34,15 @@ public static class TerminalPlayer
         Exchange = new BybitExchange(flow: false);
         Environment.SetEnvironmentVariable("LYNX_BYBIT_API_URL", Exchange.PlainUrl);
         Environment.SetEnvironmentVariable("LYNX_BYBIT_WS_URL", Exchange.StreamUrl);
-        Application.persistentDataPath = Directory.CreateTempSubdirectory("lynx-player-").FullName;
         var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true, Name = "Player" };
         thread.Start();
         Post(() => PlayerLoop.Boot(typeof(TerminalOverlay).Assembly, Program.BuildMainScene));
         return true;
     }
+
+    /// <summary>The tests' player data stays out of the user's own player folder, whichever test comes first.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void OwnDataFolder() => Application.persistentDataPath = Directory.CreateTempSubdirectory("lynx-player-").FullName;
 
     public static int FreePort()
     {
@@ -63,6 +66,20 @@ public static class TerminalPlayer
     public static void Run(Action action) { _ = booted.Value; Post(action); }
 
     public static T Run<T>(Func<T> function) { T result = default; Run(() => { result = function(); }); return result; }
+
+    /// <summary>
+    /// A fresh start, so a test does not begin where another left the terminal: the scene is closed
+    /// as the player closes it at quit, and built again over user data of its own.
+    /// </summary>
+    public static void Restart() => Run(() =>
+    {
+        foreach (var o in PlayerLoop.objects.ToArray()) o.DestroyNow();
+        PlayerLoop.coroutines.Clear();
+        OwnDataFolder();
+        typeof(UserDataStore).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        typeof(PlayerPrefs).GetField("values", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        PlayerLoop.Boot(typeof(TerminalOverlay).Assembly, Program.BuildMainScene);
+    });
 
     public static void Frames(int count) => Run(() => { for (int i = 0; i < count; i++) PlayerLoop.Frame(); });
 

@@ -16,6 +16,8 @@ namespace Lynx.Tests.Terminal;
 [Collection("Terminal player")]
 public sealed class AccountTests
 {
+    public AccountTests() => TerminalPlayer.Restart();
+
     private static string NewEmail() => "a" + Guid.NewGuid().ToString("N")[..8] + "@example.com";
 
     /// <summary>Runs frames until the task ends: the terminal's awaits continue on the player's frames.</summary>

@@ -9,6 +9,8 @@ namespace Lynx.Tests.Terminal;
 [Collection("Terminal player")]
 public class BingXRecoveryTests
 {
+    public BingXRecoveryTests() => TerminalPlayer.Restart();
+
     [Fact]
     public async Task ACancelWhoseAnswerIsLostStaysJournaledAndARestartedSessionResolvesItFromTheVenue()
     {

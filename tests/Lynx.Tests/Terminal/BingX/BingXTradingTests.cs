@@ -15,6 +15,8 @@ namespace Lynx.Tests.Terminal;
 [Collection("Terminal player")]
 public class BingXTradingTests
 {
+    public BingXTradingTests() => TerminalPlayer.Restart();
+
     static readonly InstrumentKey Btc = new(BingXPublicFeed.Venue, "LINEAR", BingXVenue.Symbol);
 
     /// <summary>Starts async work on the player thread and runs frames until it ends.</summary>

@@ -7,6 +7,8 @@ namespace Lynx.Tests.Terminal;
 [Collection("Terminal player")]
 public sealed class ChartInteractionTests
 {
+    public ChartInteractionTests() => TerminalPlayer.Restart();
+
     [Fact]
     public void TabAutoFitsWheelZoomsDragPansAndSpaceReturnsToTheLiveEdge()
     {

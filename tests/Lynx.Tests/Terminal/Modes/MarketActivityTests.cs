@@ -9,6 +9,8 @@ namespace Lynx.Tests.Terminal;
 [Collection("Terminal player")]
 public sealed class MarketActivityTests
 {
+    public MarketActivityTests() => TerminalPlayer.Restart();
+
     [Fact]
     public void TheActivityPanelOpensTheHeatmapWhoseWeeksAndTimezoneTheServerAnswers()
     {

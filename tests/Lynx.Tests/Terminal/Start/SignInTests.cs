@@ -8,6 +8,8 @@ namespace Lynx.Tests.Terminal;
 [Collection("Terminal player")]
 public sealed class SignInTests
 {
+    public SignInTests() => TerminalPlayer.Restart();
+
     internal static string Text(string line) => line.Substring(line.IndexOf(") ") + 2);
 
     internal static bool Shows(string text) => TerminalPlayer.Drawn.Any(line => Text(line) == text);

@@ -9,6 +9,8 @@ namespace Lynx.Tests.Terminal;
 [Collection("Terminal player")]
 public class WorkspaceTests
 {
+    public WorkspaceTests() => TerminalPlayer.Restart();
+
     [Fact]
     public void EveryWorkspaceTabShowsItsContentAndTheHotkeyGuideExplainsASelectedCommand()
     {
