@@ -22,6 +22,8 @@ public sealed class BybitLiveChartTests : IDisposable
     private TextWriter log;
     private string opened;
 
+    public BybitLiveChartTests() => TerminalPlayer.Restart();
+
     /// <summary>The requests the stand-in has served so far.</summary>
     private string Served() { lock (log) return requests.ToString(); }
 
