@@ -187,22 +187,25 @@ public sealed partial class LynxMarketCache
             ",\"trade\":{\"symbol\":" + Json(symbol) + ",\"price\":" + N(reference.price) + ",\"exchangeTime\":" + reference.exchangeMs + ",\"receiveTime\":" + reference.receiveMs + "}}";
     }
 
-    /// <summary>"LOB2" version 1: symbol length at 6, book time at 8, bid and ask counts at 40 and 42, then the symbol and (price, size) doubles, best first.</summary>
+    /// <summary>"LOB2" version 1: symbol length at 6, receive time at 8, exchange time at 16, update id at 24, sequence at 32, bid and ask counts at 40 and 42, then the symbol and (price, size) doubles, best first.</summary>
     private byte[]? OrderBook(string symbol, int depth)
     {
         var market = MarketOf("BYBIT", symbol);
-        (double, double)[] bids, asks; long bookMs;
+        (double, double)[] bids, asks; long bookMs, exchangeMs, updateId, sequence;
         lock (gate)
         {
             if (market.Bids.Count == 0 || market.Asks.Count == 0) return null;
             bids = market.Bids.Reverse().Take(depth).Select(l => (l.Key, l.Value)).ToArray();
             asks = market.Asks.Take(depth).Select(l => (l.Key, l.Value)).ToArray();
-            bookMs = market.BookMs;
+            (bookMs, exchangeMs, updateId, sequence) = (market.BookMs, market.BookExchangeMs, market.BookUpdateId, market.BookSequence);
         }
         byte[] name = Encoding.ASCII.GetBytes(symbol), frame = new byte[44 + name.Length + (bids.Length + asks.Length) * 16];
         "LOB2"u8.CopyTo(frame); frame[4] = 1;
         BinaryPrimitives.WriteUInt16LittleEndian(frame.AsSpan(6), (ushort)name.Length);
         BinaryPrimitives.WriteInt64LittleEndian(frame.AsSpan(8), bookMs);
+        BinaryPrimitives.WriteInt64LittleEndian(frame.AsSpan(16), exchangeMs);
+        BinaryPrimitives.WriteInt64LittleEndian(frame.AsSpan(24), updateId);
+        BinaryPrimitives.WriteInt64LittleEndian(frame.AsSpan(32), sequence);
         BinaryPrimitives.WriteUInt16LittleEndian(frame.AsSpan(40), (ushort)bids.Length);
         BinaryPrimitives.WriteUInt16LittleEndian(frame.AsSpan(42), (ushort)asks.Length);
         name.CopyTo(frame, 44);

@@ -42,7 +42,7 @@ public sealed partial class LynxMarketCache : IDisposable
         public ulong Dropped;
         public readonly HashSet<string> Ids = [];
         public readonly SortedDictionary<double, double> Bids = [], Asks = [];
-        public long BookMs;
+        public long BookMs, BookExchangeMs, BookUpdateId, BookSequence;
         public readonly List<(ulong Seq, long TimeMs, double Price, double Size, bool Buy)> Liquidations = [];
         public readonly List<Channel<byte[]>> Live = [];
         public readonly List<(Channel<byte[]> Out, string Exchange)> Stream = [];
@@ -207,8 +207,8 @@ public sealed partial class LynxMarketCache : IDisposable
 
     private void Deliver(Channel<byte[]> output, byte[] frame) { if (!output.Writer.TryWrite(frame)) fanoutDrops++; }
 
-    /// <summary>An order book message: a snapshot replaces both sides; in a delta a size of 0 removes the level.</summary>
-    public void Book(string symbol, bool snapshot, IEnumerable<(double Price, double Size)> bids, IEnumerable<(double Price, double Size)> asks)
+    /// <summary>An order book message: a snapshot replaces both sides; in a delta a size of 0 removes the level. The exchange time, update id and sequence of the last one are kept.</summary>
+    public void Book(string symbol, bool snapshot, IEnumerable<(double Price, double Size)> bids, IEnumerable<(double Price, double Size)> asks, long exchangeMs, long updateId, long sequence)
     {
         var market = MarketOf("BYBIT", symbol);
         lock (gate)
@@ -217,6 +217,7 @@ public sealed partial class LynxMarketCache : IDisposable
             foreach (var (side, levels) in new[] { (market.Bids, bids), (market.Asks, asks) })
                 foreach (var (price, size) in levels) { if (size > 0) side[price] = size; else side.Remove(price); }
             market.BookMs = Now;
+            (market.BookExchangeMs, market.BookUpdateId, market.BookSequence) = (exchangeMs, updateId, sequence);
         }
     }
 
@@ -317,7 +318,7 @@ public sealed partial class LynxMarketCache : IDisposable
         {
             IEnumerable<(double, double)> Levels(string side) => data.GetProperty(side).EnumerateArray()
                 .Select(l => (double.Parse(l[0].GetString()!, CultureInfo.InvariantCulture), double.Parse(l[1].GetString()!, CultureInfo.InvariantCulture))).ToList();
-            Book(symbol, Text(root, "type") == "snapshot", Levels("b"), Levels("a"));
+            Book(symbol, Text(root, "type") == "snapshot", Levels("b"), Levels("a"), Millis(root, "cts") > 0 ? Millis(root, "cts") : Millis(root, "ts"), Millis(data, "u"), Millis(data, "seq"));
         }
         else if (topic.StartsWith("allLiquidation.", StringComparison.Ordinal) || topic.StartsWith("liquidation.", StringComparison.Ordinal))
             foreach (var item in data.ValueKind == JsonValueKind.Array ? data.EnumerateArray().ToList() : [data])
