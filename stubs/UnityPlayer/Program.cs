@@ -110,6 +110,8 @@ static class Program
         var bybitFeed = Add(feedObject, "BybitPublicFeed");
         Set(bybitFeed, "simulator", simulator);
         Set(bybitFeed, "dataCache", dataCache);
+        var executionBook = Add(feedObject, "ExecutionBookFeed");
+        Set(executionBook, "Market", simulator); Set(executionBook, "Trade", trade); Set(executionBook, "Feed", bybitFeed);
         var binanceFeed = Add(Root("Binance reference feed"), "BinanceReferencePriceFeed");
         Set(binanceFeed, "simulator", simulator);
 
