@@ -131,6 +131,8 @@ public sealed class BybitLiveChartTests : IDisposable
         Assert.True(bid < ask && Math.Abs(bid / printed.Price - 1) < 0.01 && Math.Abs(reference / printed.Price - 1) < 0.01, $"book {bid}/{ask}, reference {reference}, trade {printed.Price}");
         Assert.Equal("BINANCE CACHE LIVE " + symbol, status);
         Assert.NotEmpty(TerminalPlayer.Run(() => binance.BuildSnapshot(symbol, float.MinValue, float.MaxValue)));
+        // The scene's execution book feed reads the cache's binary book, which paper orders fill against.
+        Assert.True(Until(() => TerminalPlayer.Run(() => market.GetExecutionBook(symbol)) != null), "the execution book is accepted");
     }
 
     [Fact]
