@@ -288,7 +288,7 @@ public class BybitExchange : LocalVenue
         decimal quantity = Number(body["qty"]); bool market = (string)body["orderType"] == "Market";
         return new JsonObject { ["orderId"] = Guid.NewGuid().ToString(), ["orderLinkId"] = (string)body["orderLinkId"] ?? "", ["symbol"] = m.Symbol, ["side"] = (string)body["side"],
             ["orderType"] = (string)body["orderType"], ["price"] = market ? Text(m.Last) : (string)body["price"], ["qty"] = Text(quantity), ["leavesQty"] = Text(quantity), ["cumExecQty"] = "0", ["avgPrice"] = "0",
-            ["timeInForce"] = (string)body["timeInForce"] ?? (market ? "IOC" : "GTC"), ["positionIdx"] = Int(body["positionIdx"]), ["reduceOnly"] = Flag(body["reduceOnly"]), ["orderStatus"] = "New",
+            ["timeInForce"] = (string)body["timeInForce"] ?? (market ? "IOC" : "GTC"), ["positionIdx"] = Int(body["positionIdx"]), ["reduceOnly"] = Flag(body["reduceOnly"]), ["closeOnTrigger"] = Flag(body["closeOnTrigger"]), ["orderStatus"] = "New",
             ["stopLoss"] = (string)body["stopLoss"] ?? "", ["takeProfit"] = (string)body["takeProfit"] ?? "", ["stopOrderType"] = "", ["createdTime"] = Now().ToString(), ["updatedTime"] = Now().ToString() };
     }
 
@@ -298,6 +298,8 @@ public class BybitExchange : LocalVenue
         var order = Order(m, body);
         bool market = (string)order["orderType"] == "Market";
         if ((string)order["orderLinkId"] != "" && account.Orders.Any(o => (string)o["orderLinkId"] == (string)order["orderLinkId"])) return (200, Envelope(110072, "OrderLinkedID is duplicate", null));
+        // A reduce-only market order of qty 0 closes the whole position leg.
+        if (market && Flag(order["reduceOnly"]) && Number(order["qty"]) == 0 && account.Positions.TryGetValue(Leg(m.Symbol, (int)order["positionIdx"]), out var open)) { order["qty"] = (string)open["size"]; order["leavesQty"] = (string)open["size"]; }
         if (Reserve(account, order) > account.Available) return (200, Envelope(110007, "ab not enough for new order", null));
         account.Orders.Add(order);
         if (market) { Fill(account, order, m.Last, true); Print(m, m.Last, Number(order["qty"]), (string)order["side"], Now()); }
@@ -345,9 +347,18 @@ public class BybitExchange : LocalVenue
     }
 
     /// <summary>A private event, to the account's signed-in streams subscribed to its topic.</summary>
-    void Push(Account account, string topic, JsonObject row) =>
-        Push(new JsonObject { ["topic"] = topic, ["id"] = Guid.NewGuid().ToString(), ["creationTime"] = Now(), ["data"] = new JsonArray(row.DeepClone()) }.ToJsonString(),
+    /// <summary>
+    /// Order, execution and position rows carry their category, and a position row its average
+    /// entry under entryPrice (the REST position list names it avgPrice).
+    /// </summary>
+    void Push(Account account, string topic, JsonObject row)
+    {
+        var data = row.DeepClone().AsObject();
+        if (topic != "wallet") data["category"] = "linear";
+        if (topic == "position") { data["entryPrice"] = data["avgPrice"]?.DeepClone(); data.Remove("avgPrice"); }
+        Push(new JsonObject { ["topic"] = topic, ["id"] = Guid.NewGuid().ToString(), ["creationTime"] = Now(), ["data"] = new JsonArray(data) }.ToJsonString(),
             s => s.Key == account.Key && s.Topics.Contains(topic));
+    }
 
     protected override string Receive(VenueSocket socket, string message)
     {

@@ -10,7 +10,7 @@ namespace Lynx.Tests.Terminal;
 /// Real-mode Bybit from the main scene's chart, behind an opened licence, against the exchange
 /// stand-in, which checks every request's signature: keys saved and tested, real mode armed, the
 /// order leverage applied, a depth double-click limit with its stop-loss and take-profit, moved by
-/// dragging its line and cancelled with Ctrl+C.
+/// dragging its line and cancelled with Ctrl+C; then a market entry (Alt+D) that F1 closes.
 /// </summary>
 [Collection("Terminal player")]
 public sealed class BybitRealTradingTests : IDisposable
@@ -67,5 +67,13 @@ public sealed class BybitRealTradingTests : IDisposable
         Press("hold LeftControl", "key C", "release LeftControl");
         Assert.True(Until(() => VenueOrder("orderStatus") == "Cancelled"));
         Assert.Single(venue.Orders);
+
+        // Alt+D enters at market; the private stream brings the position to the terminal, and F1 closes all of it at the venue.
+        Assert.True(Until(() => TerminalPlayer.Run(() => !client.HasPendingCancellation && !client.orderState.Orders.Any(TradeStateSimulator.IsUnresolvedEntry))));
+        Press("hold LeftAlt", "key D", "release LeftAlt");
+        Assert.True(Until(() => TerminalPlayer.Run(() => trade.HasPosition)), TerminalPlayer.Run(() => trade.OrderFeedback));
+        Assert.Single(venue.Positions);
+        Press("key F1");
+        Assert.True(Until(() => venue.Positions.Count == 0 && !TerminalPlayer.Run(() => trade.HasPosition)), TerminalPlayer.Run(() => trade.OrderFeedback));
     }
 }
