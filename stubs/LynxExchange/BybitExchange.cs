@@ -346,10 +346,10 @@ public class BybitExchange : LocalVenue
         Push(account, "wallet", Wallet(account));
     }
 
-    /// <summary>A private event, to the account's signed-in streams subscribed to its topic.</summary>
     /// <summary>
-    /// Order, execution and position rows carry their category, and a position row its average
-    /// entry under entryPrice (the REST position list names it avgPrice).
+    /// A private event, to the account's signed-in streams subscribed to its topic. Order, execution
+    /// and position rows carry their category, and a position row its average entry under entryPrice
+    /// (the REST position list names it avgPrice).
     /// </summary>
     void Push(Account account, string topic, JsonObject row)
     {
