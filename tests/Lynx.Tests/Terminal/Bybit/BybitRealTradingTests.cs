@@ -15,10 +15,11 @@ namespace Lynx.Tests.Terminal;
 [Collection("Terminal player")]
 public sealed class BybitRealTradingTests : IDisposable
 {
+    // The player starts first, so the venue's addresses are the last the settings take.
+    readonly BybitPrivateClient client = TerminalPlayer.Find<BybitPrivateClient>();
     readonly BybitVenue venue = new();
     readonly TradeStateSimulator trade;
     bool selected = true;
-    readonly BybitPrivateClient client = TerminalPlayer.Find<BybitPrivateClient>();
 
     public BybitRealTradingTests()
     {

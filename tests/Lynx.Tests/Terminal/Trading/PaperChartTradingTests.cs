@@ -39,6 +39,7 @@ public sealed class PaperChartTradingTests : IDisposable
             trade.CancelAllAndClose();
             trade.CancelAllLimits();
             if (restoreReal) trade.SelectExecutionMode(true);
+            UnityEngine.Object.FindAnyObjectByType<ExecutionBookFeed>().enabled = true;
             typeof(LicenseClient).GetProperty("SelectedTradingContext").SetValue(LicenseClient.Current, null);
         });
         TerminalPlayer.CloseLicence();
@@ -55,6 +56,8 @@ public sealed class PaperChartTradingTests : IDisposable
             typeof(LicenseClient).GetProperty("SelectedTradingContext").SetValue(LicenseClient.Current,
                 new ServerTradingContext { contextType = "PERSONAL", availability = "READY", enforcementEnabled = true });
             GUIUtility.keyboardControl = 0;
+            // The test hands the chart its trades and book as the cache would; the scene's book feed, with no cache here, stays off.
+            UnityEngine.Object.FindAnyObjectByType<ExecutionBookFeed>().enabled = false;
             trade.bybitPrivate.TrySetTradingMode(false, out _);
             // Emulation, as the mode switch selects it; Close selects real again for the tests after.
             restoreReal = trade.RealExecutionSelected;
