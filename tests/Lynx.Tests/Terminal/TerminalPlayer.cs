@@ -100,6 +100,25 @@ public static class TerminalPlayer
     /// <summary>The labels, buttons and fields the last frame drew, with their rectangles.</summary>
     public static IReadOnlyList<string> Drawn => Run(() => PlayerLoop.Drawn.ToList());
 
+    /// <summary>The text of a drawn line.</summary>
+    public static string Text(string line) => line.Substring(line.IndexOf(") ") + 2);
+
+    /// <summary>The screen rectangle of a drawn line: x, y, width, height.</summary>
+    public static float[] Box(string line) => line.Substring(line.IndexOf('(') + 1, line.IndexOf(')') - line.IndexOf('(') - 1)
+        .Split(',').Select(s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+
+    /// <summary>Runs frames in real time until the condition holds (about 10 s at most).</summary>
+    public static bool Until(Func<bool> done)
+    {
+        for (int i = 0; i < 400; i++)
+        {
+            Frames(1);
+            if (done()) return true;
+            Thread.Sleep(25);
+        }
+        return false;
+    }
+
     public static T Find<T>() where T : Component => Run(() => UnityEngine.Object.FindAnyObjectByType<T>());
 
     /// <summary>

@@ -9,6 +9,7 @@ using TickTerminalBench;
 using UnityEngine;
 using Xunit;
 using static Lynx.Tests.Terminal.SignInTests;
+using static Lynx.Tests.Terminal.TerminalPlayer;
 
 namespace Lynx.Tests.Terminal;
 

@@ -4,6 +4,7 @@ using Lynx.Stubs;
 using TickTerminalBench;
 using UnityEngine;
 using Xunit;
+using static Lynx.Tests.Terminal.TerminalPlayer;
 
 namespace Lynx.Tests.Terminal;
 
@@ -81,18 +82,6 @@ public sealed class BybitLiveChartTests : IDisposable
         Assert.True(Until(() => (tab = TerminalPlayer.Drawn.FirstOrDefault(l => l.StartsWith("Button (") && l.EndsWith(") " + symbol[..^4]))) != null), "the chart's tab is drawn");
         float[] r = tab.Substring(tab.IndexOf('(') + 1, tab.IndexOf(')') - tab.IndexOf('(') - 1).Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
         TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"));
-    }
-
-    /// <summary>Runs frames in real time until the condition holds.</summary>
-    private static bool Until(Func<bool> done)
-    {
-        for (int i = 0; i < 400; i++)
-        {
-            TerminalPlayer.Frames(1);
-            if (done()) return true;
-            Thread.Sleep(25);
-        }
-        return false;
     }
 
     private static bool OnChart(string symbol, IEnumerable<LynxMarketCache.Trade> trades) => TerminalPlayer.Run(() =>

@@ -37,8 +37,7 @@ public sealed class MarketActivityTests
 
     private static void Click(string text)
     {
-        string line = TerminalPlayer.Drawn.First(l => l.EndsWith(") " + text));
-        float[] r = line.Substring(line.IndexOf('(') + 1, line.IndexOf(')') - line.IndexOf('(') - 1).Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+        float[] r = TerminalPlayer.Box(TerminalPlayer.Drawn.First(l => l.EndsWith(") " + text)));
         TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"), "wait 2");
     }
 }

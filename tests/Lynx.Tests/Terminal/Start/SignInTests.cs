@@ -1,6 +1,7 @@
 using System.Globalization;
 using TickTerminalBench;
 using Xunit;
+using static Lynx.Tests.Terminal.TerminalPlayer;
 
 namespace Lynx.Tests.Terminal;
 
@@ -9,8 +10,6 @@ namespace Lynx.Tests.Terminal;
 public sealed class SignInTests
 {
     public SignInTests() => TerminalPlayer.Restart();
-
-    internal static string Text(string line) => line.Substring(line.IndexOf(") ") + 2);
 
     internal static bool Shows(string text) => TerminalPlayer.Drawn.Any(line => Text(line) == text);
 
@@ -23,9 +22,6 @@ public sealed class SignInTests
 
     internal static string LoggedCode(string email) => File.ReadLines(Path.Combine(Path.GetTempPath(), "lynx-player-backend.log"))
         .Last(line => line.Contains(" code " + email + " ")).Split(' ')[^1];
-
-    internal static float[] Box(string line) => line.Substring(line.IndexOf('(') + 1, line.IndexOf(')') - line.IndexOf('(') - 1)
-        .Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
 
     internal static void Click(string text)
     {

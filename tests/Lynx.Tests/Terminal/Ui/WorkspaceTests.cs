@@ -2,6 +2,7 @@ using System.Globalization;
 using TickTerminalBench;
 using UnityEngine;
 using Xunit;
+using static Lynx.Tests.Terminal.TerminalPlayer;
 
 namespace Lynx.Tests.Terminal;
 
@@ -202,13 +203,8 @@ public class WorkspaceTests
 
     static string Kind(string line) => line.Substring(0, line.IndexOf(" (")) + " " + Text(line);
 
-    static string Text(string line) => line.Substring(line.IndexOf(") ") + 2);
-
     /// <summary>Whether the last frame drew this text, or, given as "Button SOL", a button with it.</summary>
     static bool Shows(string text) => TerminalPlayer.Drawn.Any(line => Text(line) == text || Kind(line) == text);
-
-    static float[] Box(string line) => line.Substring(line.IndexOf('(') + 1, line.IndexOf(')') - line.IndexOf('(') - 1)
-        .Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
 
     /// <summary>Clicks the first control drawn with this text, or the last (a modal draws over what is under it).</summary>
     static void Click(string text, bool last = false, int clicks = 1)
