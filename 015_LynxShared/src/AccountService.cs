@@ -47,7 +47,8 @@ public sealed class AccountService(LocalStore store) : IAuthService, IProfileSer
             throw new InvalidOperationException("Адрес сервера должен быть HTTPS (или HTTP на этом компьютере) без пути, параметров и данных входа.");
     }
 
-    private string Origin => store.Preferences.ApiUrl.Trim().TrimEnd('/');
+    /// <summary>The server address as the launcher started; a changed setting applies from the next start.</summary>
+    public string Origin { get; } = store.Preferences.ApiUrl.Trim().TrimEnd('/');
 
     public async Task SendCodeAsync(string email)
     {
@@ -62,8 +63,9 @@ public sealed class AccountService(LocalStore store) : IAuthService, IProfileSer
         var token = Text(reply.RootElement, "token");
         if (token.Length == 0) throw new InvalidOperationException("Сервер не выдал сессию. Повторите вход.");
         Start(token, Text(reply.RootElement, "email", email));
-        // DPAPI exists on Windows only; elsewhere the session lives for this run alone.
-        try { store.SaveSession(SessionToken, Email); } catch (PlatformNotSupportedException) { }
+        // DPAPI exists on Windows only; elsewhere the session lives for this run alone. It is saved
+        // under the address setting, so only while that still names this session's server.
+        try { if (Origin == store.Preferences.ApiUrl.Trim().TrimEnd('/')) store.SaveSession(SessionToken, Email); } catch (PlatformNotSupportedException) { }
     }
 
     /// <summary>

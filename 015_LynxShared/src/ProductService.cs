@@ -218,7 +218,7 @@ public sealed class ProductService(LocalStore store, AccountService account, IAn
     {
         schema = 1,
         product = "Terminal",
-        origin = store.Preferences.ApiUrl,
+        origin = account.Origin,
         email = account.Email,
         token = account.SessionToken,
         deviceId = store.Preferences.DeviceId,

@@ -58,6 +58,19 @@ public sealed class AccountServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task A_changed_server_address_applies_from_the_next_start()
+    {
+        using var second = new LynxBackend(ProductServiceTests.FreePort(), Path.Combine(root, "second.log"));
+        second.Start();
+        var account = await SignedIn();
+        store.Preferences.ApiUrl = second.Url;
+        // The session stays with the server it came from, until the next start reaches the second.
+        Assert.Equal("trader@example.com", (await account.GetProfileAsync()).Email);
+        await new AccountService(store).SendCodeAsync("new@example.com");
+        Assert.Contains(" code new@example.com ", File.ReadAllText(Path.Combine(root, "second.log")));
+    }
+
+    [Fact]
     public async Task Testing_programme_submits_the_current_stage()
     {
         var account = await SignedIn();

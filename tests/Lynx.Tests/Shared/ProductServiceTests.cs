@@ -224,6 +224,8 @@ public sealed class ProductServiceTests : IDisposable
 
         using var backend = new LynxBackend(FreePort(), Path.Combine(root, "backend.log"));
         var account = await SignedIn(backend);
+        // A server address changed since the start applies after a restart: the terminal gets the session's own.
+        store.Preferences.ApiUrl = "http://127.0.0.1:1";
 
         var launch = Products(account).LaunchAsync(terminal);
         var pipe = await Appears(Path.Combine(install, "pipe.txt"));
@@ -231,6 +233,7 @@ public sealed class ProductServiceTests : IDisposable
         await client.ConnectAsync(10000);
         var handoff = await Lynx.AccountTransfer.LauncherAccountHandoff.ReadLineAsync(new StreamReader(client, Encoding.UTF8, false, 1024, true));
         Assert.Contains(account.SessionToken, handoff);
+        Assert.Contains("\"origin\":\"" + backend.Url + "\"", handoff);
         await client.WriteAsync(Encoding.UTF8.GetBytes("authenticated\n"));
         await launch;
         Assert.Contains("product_launched", events);
