@@ -5,9 +5,10 @@
  * tester reads it. Sessions, tokens, trading contexts, contracts and Profit Days attempts are kept
  * in memory and change only by the requests it receives. Billing answers unpaid, and nothing
  * reachable over HTTP changes that (a training-stack order is never paid; the licence stays UNPAID);
- * the testing programme is enrolled only by a test's own call. Telemetry uploads (quality windows,
- * trade statistics) are stored as files under --telemetry DIR, and market activity is counted from
- * the closed trades received. With --updates DIR it also serves that folder's files (the update
+ * the testing programme is enrolled only by a test's own call. As an enforcing account server, it
+ * answers the trading context with enforcementEnabled. Telemetry uploads (quality windows, trade
+ * statistics) are stored as files under --telemetry DIR, and market activity is counted from the
+ * closed trades of the stored batches. With --updates DIR it also serves that folder's files (the update
  * manifest and packages) over HTTPS on --updates-port under a certificate made at start, whose PEM
  * it writes to DIR/../lynx-backend-updates.pem (trust it with SSL_CERT_FILE); package paths
  * (/lynx/preview/...) need a signed-in session as the terminal's download sends it.
@@ -33,7 +34,7 @@ public sealed class LynxBackend : IDisposable
         public long Revision;
         public readonly Dictionary<string, (long Revision, DateTime Expires)> Checks = [];
         public readonly JsonArray CoinHistory = [];
-        public decimal TrainingBalance;
+        public decimal TrainingBalance = 100m;
         public readonly HashSet<string> Settled = [];
         public readonly Dictionary<string, JsonObject> Orders = [];
         public JsonObject Testing = new() { ["status"] = "NOT_ENROLLED", ["milestones"] = new JsonArray(), ["allowedActions"] = new JsonArray() };
@@ -166,7 +167,7 @@ public sealed class LynxBackend : IDisposable
             ("GET", "/api/billing/training/order") => account.Orders.TryGetValue(query["id"] ?? "", out var order) ? (200, order.DeepClone()) : (404, Error("order_not_found")),
             ("POST", "/api/billing/training/claim") => Claim(account, body),
             ("POST", "/api/quality/v1/windows") => Store("quality", body, 1),
-            ("POST", "/api/trade-stats/v1/batches") => Store("trade-stats", body, Trades(body)),
+            ("POST", "/api/trade-stats/v1/batches") => Store("trade-stats", body, Trades(body).Count, () => closedTrades.AddRange(Trades(body))),
             ("GET", "/api/billing/trading-context") => (200, Selection(account)),
             ("POST", "/api/billing/trading-context/personal-check") => Check(account, body),
             ("PUT", "/api/billing/trading-context") => Select(account, body),
@@ -239,7 +240,7 @@ public sealed class LynxBackend : IDisposable
         return new JsonArray(items.Skip(offset).Take(limit).Select(e => e!.DeepClone()).ToArray());
     }
 
-    /// <summary>The server-held practice balance: it grows only by settled results (never below 0) and paid orders, of which there are none.</summary>
+    /// <summary>The server-held practice balance: the free 100 at first, then it changes only by settled results (never below 0) and paid orders, of which there are none.</summary>
     private static JsonObject Training(Account account) => new()
     {
         ["eligible"] = true, ["paymentAvailable"] = true, ["accountId"] = "ts_" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(account.Email)))[..16].ToLowerInvariant(),
@@ -253,14 +254,15 @@ public sealed class LynxBackend : IDisposable
         return (200, Training(account));
     }
 
-    /// <summary>One order per idempotency key, payable by QR for 15 minutes.</summary>
+    /// <summary>One order per idempotency key, payable for 15 minutes by the QR of its payment link (a PNG data URL).</summary>
     private static (int, JsonNode?) Checkout(Account account, string key)
     {
         if (key.Length == 0) return (400, Error("idempotency_key_required"));
         if (!account.Orders.TryGetValue(key, out var order))
         {
             string id = Id("tso_");
-            order = new JsonObject { ["id"] = id, ["status"] = "PENDING", ["qr"] = "lynx-training:" + id + "?amount=4&currency=USDT", ["expiresAt"] = Now + 900 };
+            var qr = QRCoder.PngByteQRCodeHelper.GetQRCode("lynx-training:" + id + "?amount=4&currency=USDT", QRCoder.QRCodeGenerator.ECCLevel.M, 8);
+            order = new JsonObject { ["id"] = id, ["status"] = "PENDING", ["qr"] = "data:image/png;base64," + Convert.ToBase64String(qr), ["expiresAt"] = Now + 900 };
             account.Orders[key] = account.Orders[id] = order;
         }
         return (200, order.DeepClone());
@@ -285,23 +287,19 @@ public sealed class LynxBackend : IDisposable
         return (200, new JsonObject { ["apiVersion"] = 1, ["personalCheckId"] = id, ["assurance"] = "TERMINAL_REPORTED_FLAT", ["validForMs"] = 120000 });
     }
 
-    /// <summary>Stores one upload as a file under TelemetryDirectory/kind and acknowledges its records.</summary>
-    private (int, JsonNode?) Store(string kind, JsonObject body, int records)
+    /// <summary>Stores one upload as a file under TelemetryDirectory/kind, then runs stored, and acknowledges its records.</summary>
+    private (int, JsonNode?) Store(string kind, JsonObject body, int records, Action? stored = null)
     {
         if (records <= 0 || S(body, "ownerSubject").Length == 0) return (400, Error("invalid_upload"));
         string folder = Directory.CreateDirectory(Path.Combine(TelemetryDirectory, kind)).FullName;
         File.WriteAllText(Path.Combine(folder, $"{DateTime.UtcNow:yyyyMMddTHHmmssfff}-{Id("")}.json"), body.ToJsonString());
+        stored?.Invoke();
         return (200, new JsonObject { ["status"] = "accepted", ["acknowledged"] = records });
     }
 
-    /// <summary>Counts the closed trades of a trade-stats batch and keeps their times and symbols for market activity.</summary>
-    private int Trades(JsonObject body)
-    {
-        var trades = (body["trades"] as JsonArray ?? []).OfType<JsonObject>().ToList();
-        foreach (var trade in trades)
-            closedTrades.Add((DateTimeOffset.TryParse(S(trade, "closedAt"), out var closed) ? closed : DateTimeOffset.UtcNow, S(trade, "symbol")));
-        return trades.Count;
-    }
+    /// <summary>The closed trades of a trade-stats batch, by time and symbol; market activity keeps those of stored batches.</summary>
+    private static List<(DateTimeOffset Closed, string Symbol)> Trades(JsonObject body) => (body["trades"] as JsonArray ?? []).OfType<JsonObject>()
+        .Select(trade => (DateTimeOffset.TryParse(S(trade, "closedAt"), out var closed) ? closed : DateTimeOffset.UtcNow, S(trade, "symbol"))).ToList();
 
     private const string Profile = "lynx-base-v3-drop1-100s-ma20-low15m-available-vol0.5";
 
@@ -434,13 +432,13 @@ public sealed class LynxBackend : IDisposable
         return new JsonObject
         {
             ["apiVersion"] = 1, ["contextType"] = account.Context, ["contractId"] = account.ContractId, ["attemptId"] = account.AttemptId,
-            ["selectionRevision"] = account.Revision, ["availability"] = availability, ["unavailableReason"] = reason
+            ["selectionRevision"] = account.Revision, ["availability"] = availability, ["unavailableReason"] = reason, ["enforcementEnabled"] = true
         };
     }
 
     /// <summary>
     /// Applies an explicit choice made against the current revision. Leaving PERSONAL, or choosing
-    /// Profit Days as the first context, needs the terminal's personal check ticket.
+    /// Profit Days as the first context, needs a personal check ticket issued here to the account.
     /// </summary>
     private static (int, JsonNode?) Select(Account account, JsonObject body)
     {
@@ -455,7 +453,9 @@ public sealed class LynxBackend : IDisposable
         }
         else if (type != "PERSONAL") return (400, Error("EXPLICIT_SELECTION_REQUIRED"));
         bool needsCheck = type != account.Context && (account.Context == "PERSONAL" || account.Context == "UNSELECTED" && type == "PROFIT_DAYS");
-        if (needsCheck && !S(body, "personalCheckTicket").StartsWith("tcp_", StringComparison.Ordinal)) return (409, Error("PERSONAL_STATE_UNKNOWN"));
+        // A ticket counts once, for the account and revision it was issued at, until it expires.
+        if (needsCheck && !(account.Checks.Remove(S(body, "personalCheckTicket"), out var check) && check.Revision == account.Revision && check.Expires > DateTime.UtcNow))
+            return (409, Error("PERSONAL_STATE_UNKNOWN"));
         (account.Context, account.ContractId, account.AttemptId, account.LastRequest) = (type, contract, attempt, S(body, "requestId"));
         account.Revision++;
         return (200, Selection(account));

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Lynx.Shared;
 using Lynx.Stubs;
@@ -122,10 +123,17 @@ public sealed class AccountServiceTests : IDisposable
         Assert.True(active.CanTrade && active.CanFinish && active.Preview && !active.MonetaryEligible);
         Assert.Equal(active.AttemptId, await account.GetActiveProfitDaysAttemptIdAsync(active.ContractId));
 
-        // Choosing Profit Days as the first context needs the terminal's personal check ticket.
+        // Choosing Profit Days as the first context needs the personal check ticket the terminal has the server issue.
         var unchecked_ = await Assert.ThrowsAsync<TradingContractApiException>(() => account.SelectTradingContextAsync("p1", 0, "PROFIT_DAYS", active.ContractId, active.AttemptId, null));
         Assert.Equal("PERSONAL_STATE_UNKNOWN", unchecked_.Code);
-        var selection = await account.SelectTradingContextAsync("p2", 0, "PROFIT_DAYS", active.ContractId, active.AttemptId, "tcp_1");
+        using var check = new HttpRequestMessage(HttpMethod.Post, backend.Url + "/api/billing/trading-context/personal-check")
+        { Content = JsonContent.Create(new { selectionRevision = 0, complete = true, quiesced = true, positions = 0, workingOrders = 0, pendingCommands = 0 }) };
+        check.Headers.Authorization = new("Bearer", account.SessionToken);
+        check.Headers.Add("X-Device-ID", store.Preferences.DeviceId);
+        using var http = new HttpClient();
+        using var issued = await http.SendAsync(check);
+        var ticket = JsonNode.Parse(await issued.Content.ReadAsStringAsync())!["personalCheckId"]!.GetValue<string>();
+        var selection = await account.SelectTradingContextAsync("p2", 0, "PROFIT_DAYS", active.ContractId, active.AttemptId, ticket);
         Assert.True(selection.Ready);
 
         // An answer lost on the way leaves a pending finish, which is reconciled under its own id.

@@ -181,6 +181,24 @@ public sealed class AccountTests
     }
 
     [Fact]
+    public async Task New_trading_commands_wait_until_the_launcher_selects_Personal()
+    {
+        string email = NewEmail();
+        var client = SignIn(email);
+        TerminalPlayer.OpenLicenceForTest();
+        try
+        {
+            Until("UNSELECTED");
+            Assert.False(TerminalPlayer.Run(() => client.NewTradingCommandsAllowed));
+            var (account, _) = await LauncherSignIn(TerminalPlayer.Backend.Url, email, () => LoggedCode(email));
+            await account.SelectTradingContextAsync("r1", 0, "PERSONAL", (await account.GetTradingContractsAsync())[0].ContractId, "", null);
+            Assert.True(TerminalPlayer.Until(() => TerminalPlayer.Run(() => client.NewTradingCommandsAllowed)));
+            Assert.False(Shows("UNSELECTED"));
+        }
+        finally { TerminalPlayer.Run(() => client.AuthToken = ""); TerminalPlayer.CloseLicence(); TerminalPlayer.Frames(2); }
+    }
+
+    [Fact]
     public void Order_cap_applies_a_small_order_and_refuses_a_larger_one_with_the_upgrade_offer()
     {
         var trade = TerminalPlayer.Find<TradeStateSimulator>();
