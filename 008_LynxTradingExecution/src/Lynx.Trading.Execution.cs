@@ -41,9 +41,8 @@ namespace Lynx.Trading.Execution
 
         /// <summary>
         /// Passes receipts of non-entry-replace commands through unchanged. For entry-replace it
-        /// keeps an Accepted receipt only with both legs Accepted on the original native id, and a
-        /// Confirmed receipt only with a complete pair. Every other case is rewritten as
-        /// Indeterminate.
+        /// keeps an Accepted receipt only with both legs Accepted on the original native id. Every
+        /// other case is rewritten as Indeterminate.
         /// </summary>
         private Contracts.DispatchReceipt NormalizeEntryReplaceReceipt(Operation op,
             Contracts.DispatchReceipt receipt)
@@ -58,23 +57,13 @@ namespace Lynx.Trading.Execution
                 return receipt;
             if (receipt.Status == Contracts.ReceiptStatus.Unknown)
                 return receipt;
-            // committedPair needs an exact match on the original native id, while completePair
-            // also accepts a null one. For example, a Confirmed receipt with both legs Accepted is
-            // not a complete pair, so it is downgraded to Indeterminate.
+            // committedPair needs an exact match on the original native id.
             bool committedPair = r != null &&
                 r.CancelStatus == Contracts.EntryReplaceLegStatus.Succeeded &&
                 r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Succeeded &&
                 r.OriginalNativeOrderId == op.Command.Amend.NativeOrderId;
-            bool completePair = r != null &&
-                (r.OriginalNativeOrderId == null || r.OriginalNativeOrderId == op.Command.Amend.NativeOrderId) &&
-                ((r.CancelStatus == Contracts.EntryReplaceLegStatus.Unknown &&
-                  r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Succeeded) ||
-                 (r.CancelStatus == Contracts.EntryReplaceLegStatus.Succeeded &&
-                  (r.NewOrderStatus == Contracts.EntryReplaceLegStatus.Unknown || r.NewOrderStatus ==
-                   Contracts.EntryReplaceLegStatus.Succeeded)));
             if (op.WriteAuthorized &&
-                (receipt.Status == Contracts.ReceiptStatus.Accepted && committedPair ||
-                 receipt.Status == Contracts.ReceiptStatus.Accepted && completePair))
+                receipt.Status == Contracts.ReceiptStatus.Accepted && committedPair)
                 return receipt;
             // The pair result r is carried into the Indeterminate receipt so later reconciliation
             // can match proof against what the venue reported.
@@ -428,7 +417,6 @@ namespace Lynx.Trading.Execution
                             op.Command.Amend.Route == Contracts.AmendRoute.NativeEntryReplace) &&
                             !amendConfirmations.ContainsKey(id) ? Contracts.AmendStatus.AcceptedPendingEvidence :
                         Contracts.AmendStatus.Accepted;
-                if (op.Receipt.Status == Contracts.ReceiptStatus.Accepted) return Contracts.AmendStatus.Accepted;
                 if (op.Receipt.Status == Contracts.ReceiptStatus.Unknown) return Contracts.AmendStatus.Unknown;
                 return Contracts.AmendStatus.Rejected;
             }

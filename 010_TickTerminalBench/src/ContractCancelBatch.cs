@@ -37,8 +37,7 @@ namespace TickTerminalBench
                                               o.Target.Context.Equals(context) &&
                                               o.Generation == generation &&
                                               o.OrderKind == ObservedOrderKind.Limit &&
-                                              (o.Role == ObservedOrderRole.Entry ||
-                                               o.Role == ObservedOrderRole.Entry))
+                                              o.Role == ObservedOrderRole.Entry)
                                 .ToArray();
             // Only current market-chase strategies are stopped, and only those that hold no active
             // position and are not in an unknown-outcome or faulted phase.

@@ -56,7 +56,7 @@ namespace TickTerminalBench
             amendments=view.Commands.Where(operation=>operation.Command.Amend!=null && Entries.Any(order=>order.Target.Equals(operation.Command.Amend.OriginalTarget)) && operation.AmendStatus!=TradingAmendStatus.None && operation.AmendStatus!=TradingAmendStatus.NotSent && operation.AmendStatus!=TradingAmendStatus.Rejected).Select(operation=>operation.Command.Id).ToArray();
             // Only the two cancel-replace routes produce a replacement order, and Distinct
             // collapses several amendments that name the same replacement.
-            replacementInitialFills=view.Commands.Where(operation=>amendments.Contains(operation.Command.Id) && (operation.Command.Amend.Route==AmendRoute.CancelReplace || operation.Command.Amend.Route==AmendRoute.CancelReplace))
+            replacementInitialFills=view.Commands.Where(operation=>amendments.Contains(operation.Command.Id) && (operation.Command.Amend.Route==AmendRoute.CancelReplace || operation.Command.Amend.Route==AmendRoute.NativeEntryReplace))
                 .Select(operation=>operation.Command.Amend.ReplacementOrderId).Distinct().Where(id=>!Entries.Any(entry=>entry.Target.Equals(id)))
                 .ToDictionary(id=>id,id=>view.Orders.FirstOrDefault(order=>order.Target.Equals(id))?.Filled??0m);
         }
@@ -73,7 +73,7 @@ namespace TickTerminalBench
                 // absent from the view counts as unsettled.
                 if(operation==null || (operation.AmendStatus!=TradingAmendStatus.Accepted && operation.AmendStatus!=TradingAmendStatus.NotSent && operation.AmendStatus!=TradingAmendStatus.Rejected))return false;
                 // A settled cancel-replace also requires its replacement order to be settled.
-                if(operation.AmendStatus==TradingAmendStatus.Accepted && (operation.Command.Amend.Route==AmendRoute.CancelReplace || operation.Command.Amend.Route==AmendRoute.CancelReplace)
+                if(operation.AmendStatus==TradingAmendStatus.Accepted && (operation.Command.Amend.Route==AmendRoute.CancelReplace || operation.Command.Amend.Route==AmendRoute.NativeEntryReplace)
                     && !SettledOrder(view.Orders.FirstOrDefault(order=>order.Target.Equals(operation.Command.Amend.ReplacementOrderId))))return false;
             }
             foreach(var captured in Entries)

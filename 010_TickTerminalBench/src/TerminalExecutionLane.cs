@@ -912,7 +912,7 @@ namespace TickTerminalBench
                             }
                             earlyAmendTerms[captured.Command.Id] = normalized;
                             if (captured.AmendStatus == AmendStatus.Unknown ||
-                                captured.AmendStatus == AmendStatus.Unknown)
+                                captured.AmendStatus == AmendStatus.AcceptedPendingEvidence)
                                 application.ReconcileAmend(captured.Command.Id, normalized);
                         }
                 }
@@ -949,7 +949,7 @@ namespace TickTerminalBench
                         {
                             final = bound;
                             if (command.AmendStatus == AmendStatus.Unknown ||
-                                command.AmendStatus == AmendStatus.Unknown)
+                                command.AmendStatus == AmendStatus.AcceptedPendingEvidence)
                                 application.ReconcileAmend(command.Command.Id, bound);
                         }
                     adoptions.Add(final);
@@ -960,8 +960,7 @@ namespace TickTerminalBench
                     inventory.Revision, inventory.Source, adoptions, inventory.Complete);
                 InventoryIssueCount = 0;
                 foreach (var result in application.AdoptInventory(restored))
-                    if (result.Status == AdoptionStatus.Conflict || result.Status == AdoptionStatus.Conflict ||
-                        result.Status == AdoptionStatus.Unsupported || result.Status == AdoptionStatus.Conflict)
+                    if (result.Status == AdoptionStatus.Unsupported || result.Status == AdoptionStatus.Conflict)
                         InventoryIssueCount++;
                 // If handing an observation to the host throws, adoptions for that instrument are
                 // invalidated before the exception is rethrown, so no adopted terms are left
@@ -1128,7 +1127,7 @@ namespace TickTerminalBench
             IReadOnlyList<ExecutionOrderView> orders)
         {
             if (command.Command.Amend?.Route != AmendRoute.NativeEntryReplace) return false;
-            if (command.AmendStatus == AmendStatus.Unknown || command.AmendStatus == AmendStatus.Unknown)
+            if (command.AmendStatus == AmendStatus.Unknown || command.AmendStatus == AmendStatus.AcceptedPendingEvidence)
                 return true;
             if (command.AmendStatus == AmendStatus.Accepted && (command.Receipt?.EntryReplace?.CancelStatus !=
                 EntryReplaceLegStatus.Succeeded)) return true;
@@ -1334,7 +1333,7 @@ namespace TickTerminalBench
                     captured.Command.Amend?.Origin == ExecutionOrderOrigin.ExternalObserved &&
                     captured.Command.Amend.Route == AmendRoute.NativeAtomic &&
                     (captured.AmendStatus == AmendStatus.Unknown ||
-                     captured.AmendStatus == AmendStatus.Unknown))
+                     captured.AmendStatus == AmendStatus.AcceptedPendingEvidence))
                     return true;
             return false;
         }
@@ -1467,7 +1466,7 @@ namespace TickTerminalBench
                         // every tick; entries are dropped once the amend is Rejected, NotSupported
                         // or Accepted.
                         if (command.AmendStatus == AmendStatus.Unknown ||
-                            command.AmendStatus == AmendStatus.Unknown)
+                            command.AmendStatus == AmendStatus.AcceptedPendingEvidence)
                             application.ReconcileAmend(command.Command.Id, normalized);
                         else if (command.AmendStatus == AmendStatus.Rejected ||
                             command.AmendStatus == AmendStatus.NotSent ||
@@ -2074,8 +2073,7 @@ namespace TickTerminalBench
             foreach (var view in SnapshotAccountConfiguration())
                 if (view.IsCurrent && view.Intent.Capabilities.Scope ==
                         AccountConfigurationScope.AccountGlobal &&
-                    view.Status != AccountConfigurationStatus.Rejected &&
-                    view.Status != AccountConfigurationStatus.Unknown &&
+                    view.Status != AccountConfigurationStatus.NotSent &&
                     view.Status != AccountConfigurationStatus.Rejected &&
                     view.Status != AccountConfigurationStatus.Confirmed)
                     recoverable.Add(view);
@@ -2113,8 +2111,7 @@ namespace TickTerminalBench
                 if (view.IsCurrent &&
                     view.Intent.Capabilities.Scope != AccountConfigurationScope.AccountGlobal &&
                     view.Intent.Target.Instrument.Equals(instrument) &&
-                    view.Status != AccountConfigurationStatus.Rejected &&
-                    view.Status != AccountConfigurationStatus.Unknown &&
+                    view.Status != AccountConfigurationStatus.NotSent &&
                     view.Status != AccountConfigurationStatus.Rejected &&
                     view.Status != AccountConfigurationStatus.Confirmed)
                 {

@@ -144,7 +144,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour
         // A restart reuses the strategy's own trailing flag rather than choosing a new mode.
         if (GUI.Button(new Rect(0, y + 32, 190, 26), "Review & restart presets", panel)) EnableBingXDynamicExit(tab, position, strategy.Settings.Trailing, true);
         // Stop remains available in every phase except Completed and Stopped, including Pending.
-        GUI.enabled = old && canStop && strategy != null && strategy.Phase != DynamicExitPhase.Stopped && strategy.Phase != DynamicExitPhase.Stopped;
+        GUI.enabled = old && canStop && strategy != null && strategy.Phase != DynamicExitPhase.Stopped;
         if (GUI.Button(new Rect(198, y + 32, 190, 26), "Stop automation", panel)) StopBingXDynamicExit(tab, position.Key);
         GUI.enabled = old;
         // With a strategy present, the text reads like "TRAIL UnsafeRestart · reason": active mode

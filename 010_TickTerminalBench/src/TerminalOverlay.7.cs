@@ -48,7 +48,7 @@ namespace TickTerminalBench
                 {
                     var command=commands.FirstOrDefault(c=>c.Command.Id.Equals(commandId));
                     if(command!=null)
-                        contractOrderNotices[order.Target]=command.AmendStatus==AmendStatus.Accepted?"Quantity change confirmed by order evidence.":command.AmendStatus==AmendStatus.Unknown?"Outcome is being reconciled; repeat submission is blocked.":command.AmendStatus==AmendStatus.Rejected||command.AmendStatus==AmendStatus.Rejected?"Quantity: "+command.AmendStatus+" / "+command.Receipt?.Error:"Quantity change submitted; awaiting native evidence.";
+                        contractOrderNotices[order.Target]=command.AmendStatus==AmendStatus.Accepted?"Quantity change confirmed by order evidence.":command.AmendStatus==AmendStatus.Unknown?"Outcome is being reconciled; repeat submission is blocked.":command.AmendStatus==AmendStatus.Rejected?"Quantity: "+command.AmendStatus+" / "+command.Receipt?.Error:"Quantity change submitted; awaiting native evidence.";
                 }
                 lane.RequestOrdinaryLimitObservation(order);
                 GUI.Label(new Rect(0,y,414,24),"LIMIT "+order.Side+" @ "+order.NativePrice?.ToString(CultureInfo.InvariantCulture),label);
@@ -61,7 +61,7 @@ namespace TickTerminalBench
                 // An AmendLimit counts as in flight until it is Confirmed, Rejected or Diverged.
                 // Unknown therefore keeps the button disabled, which matches the "repeat
                 // submission is blocked" notice.
-                bool submitting=commands.Any(c=>c.Command.Primitive==ExecutionPrimitive.AmendLimit&&c.Command.Target.Equals(order.Target)&&c.AmendStatus!=AmendStatus.Accepted&&c.AmendStatus!=AmendStatus.Rejected&&c.AmendStatus!=AmendStatus.Rejected);
+                bool submitting=commands.Any(c=>c.Command.Primitive==ExecutionPrimitive.AmendLimit&&c.Command.Target.Equals(order.Target)&&c.AmendStatus!=AmendStatus.Accepted&&c.AmendStatus!=AmendStatus.Rejected);
                 string editNotice=lane.ManualLimitEditBlockReason(order,true);
                 // contractOrderEdits covers the gap between the click and the command appearing in
                 // the snapshot. The remaining checks require confirmed terms, a native id, a

@@ -390,7 +390,7 @@ namespace TickTerminalBench
             // For example, a cursor of 5 with 3 unfinished strategies selects index 2. The cursor
             // and the spacing have already advanced even if this view is then skipped.
             var view = unfinished[(strategyCursor++ & int.MaxValue) % unfinished.Length];
-            if (view.Phase == StrategyPhase.Completed || view.Phase == StrategyPhase.Completed) return;
+            if (view.Phase == StrategyPhase.Completed) return;
             strategyStep = StepAsync(view);
         }
 

@@ -818,8 +818,6 @@ namespace TickTerminalBench
                      || managed.Status ==
                          Lynx.Trading.Contracts.PositionProtectionStatus.AcceptedPendingEvidence
                      || managed.Status ==
-                         Lynx.Trading.Contracts.PositionProtectionStatus.Unknown
-                     || managed.Status ==
                          Lynx.Trading.Contracts.PositionProtectionStatus.Unknown))
                     AddDraggedOrderGhost((float)managed.Intent.Trigger.Value);
             }
@@ -2055,7 +2053,6 @@ namespace TickTerminalBench
             var overlay = state == Lynx.Trading.LimitDisplayState.Unknown
                 ? TerminalTheme.Red
                 : (state == Lynx.Trading.LimitDisplayState.Sending
-                   || state == Lynx.Trading.LimitDisplayState.Sending
                     ? TerminalTheme.Amber : LimitColor());
             float y = chart.PriceToY(price);
             float levelStartX = chart.chartRect.xMin;

@@ -761,8 +761,7 @@ namespace TickTerminalBench
             if (order.Status != RealOrderStateManager.RealOrderStatus.Accepted &&
                 order.Status != RealOrderStateManager.RealOrderStatus.CancelRequested &&
                 order.Status != RealOrderStateManager.RealOrderStatus.Error &&
-                order.Status != RealOrderStateManager.RealOrderStatus.PartiallyFilled &&
-                order.Status != RealOrderStateManager.RealOrderStatus.Error) return false;
+                order.Status != RealOrderStateManager.RealOrderStatus.PartiallyFilled) return false;
             return string.Equals(order.OrderType, "Limit", System.StringComparison.OrdinalIgnoreCase)
                 || string.Equals(order.OrderType, "CloseLimit", System.StringComparison.OrdinalIgnoreCase);
         }

@@ -111,7 +111,7 @@ public sealed partial class BingXSession : IDisposable {
         ValidateEntryPreset(command,settings);
         if(!settings.Trailing&&!settings.Decay)return null;
         if(Busy||!Armed||!RecoveryReady||Pending!=null||dynamicExitJournalFailed||!command.Intent.Context.Equals(AccountSnapshot.Context)||
-            command.Kind!=TradingCommandKind.MarketEntry&&command.Kind!=TradingCommandKind.MarketEntry||command.Kind!=TradingCommandKind.MarketEntry&&!AccountFresh||
+            command.Kind!=TradingCommandKind.MarketEntry&&command.Kind!=TradingCommandKind.LimitEntry||command.Kind!=TradingCommandKind.MarketEntry&&!AccountFresh||
             command.ExpectedPositionMode!=TradingPositionMode.Unknown&&command.ExpectedPositionMode!=ObservedPositionMode||Hedge&&command.ExpectedPositionMode!=TradingPositionMode.Hedge)
             throw new InvalidOperationException("Check a new entry on the fresh original account first.");
         // An Add is checked against the exposure already held on this instrument and side.
@@ -305,7 +305,7 @@ public sealed partial class BingXSession : IDisposable {
     /// never when a protection order id or trigger is set.
     /// </summary>
     bool CachedManualLimitExit(TradingCommand command) {
-        return (command.Kind==TradingCommandKind.CloseLimit||command.Kind==TradingCommandKind.CloseLimit&&entryRules.ContainsKey(command.Intent.Instrument.Symbol))
+        return (command.Kind==TradingCommandKind.CloseLimit||command.Kind==TradingCommandKind.CloseMarket&&entryRules.ContainsKey(command.Intent.Instrument.Symbol))
             && string.IsNullOrEmpty(command.ProtectionOrderId)&&string.IsNullOrEmpty(command.ProtectionTriggerBy);
     }
     /// <summary>

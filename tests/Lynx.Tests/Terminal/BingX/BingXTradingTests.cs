@@ -181,6 +181,20 @@ public class BingXTradingTests
     }
 
     [Fact]
+    public void ALimitEntryWithATrailingPresetIsSentAndItsPresetWaitsForTheFill()
+    {
+        using var account = new Account();
+        var root = account.Root; var tab = account.Tab; var venue = account.Venue;
+        account.Read(_ => true);
+        var trailing = new DynamicExitSettings(true, 1f, 0.5f, false, 0f, 0f, 0f);
+        var preview = Await(() => root.PrepareTabEntryAsync(tab, true, 20m, 10, 2m, 4m, 95m, entryPreset: trailing));
+        Assert.Equal(TradingCommandOutcome.Confirmed, Await(() => root.SubmitTabEntryAsync(tab, preview)).Outcome);
+        Assert.Equal(("LIMIT", "NEW"), ((string)venue.Orders[0]["type"], (string)venue.Orders[0]["status"]));
+        var preset = Assert.Single(TerminalPlayer.Run(() => root.MarketSession.EntryPresets.ToArray()));
+        Assert.Equal(((string)venue.Orders[0]["clientOrderId"], true, "Waiting"), (preset.ClientId, preset.Trailing, preset.Phase));
+    }
+
+    [Fact]
     public void AProtectedMarketEntryShowsInTheAccountPanelMovesItsStopClosesAndReachesTheHistory()
     {
         using var account = new Account();
