@@ -339,7 +339,7 @@ namespace TickTerminalBench
                     || replacement.AmendStatus ==
                         Lynx.Trading.Contracts.AmendStatus.NotSent
                     || replacement.AmendStatus ==
-                        Lynx.Trading.Contracts.AmendStatus.Unknown
+                        Lynx.Trading.Contracts.AmendStatus.AcceptedPendingEvidence
                     || replacement.AmendStatus ==
                         Lynx.Trading.Contracts.AmendStatus.Rejected)
                     continue;
