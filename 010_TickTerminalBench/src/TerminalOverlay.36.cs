@@ -301,6 +301,7 @@ namespace TickTerminalBench
             {
                 bybitFeed.useExternalMarketCacheService = true;
                 bybitFeed.marketCacheServiceUrl = cacheServiceUrl;
+                bybitFeed.goCacheV2Url = cacheServiceUrl;
             }
 
             if (!hotAutoStartAttempted)
@@ -351,6 +352,7 @@ namespace TickTerminalBench
             {
                 bybitFeed.useExternalMarketCacheService = true;
                 bybitFeed.marketCacheServiceUrl = cacheServiceUrl;
+                bybitFeed.goCacheV2Url = cacheServiceUrl;
             }
 
             if (save)

@@ -247,7 +247,7 @@ namespace TickTerminalBench
         /// Status texts start in their cold state, before any readiness is reported.
         /// </summary>
         private string cacheServiceStatus = "COLD";
-        private string cacheServiceUrl = "http://127.0.0.1:4191";
+        private string cacheServiceUrl = DefaultMarketCacheServiceUrl;
         private string universeStatus = "UNIVERSE COLD";
         private readonly Dictionary<string, string> symbolUniverse = new();
         private readonly Dictionary<string, UniverseReadinessRow> universeReadinessBySymbol = new(StringComparer.Ordinal);

@@ -149,7 +149,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour {
  }
  [Serializable] sealed class RuntimeModeSettingsStore {
   public bool DefaultHotMode;
-  public string CacheServiceUrl = "http://127.0.0.1:4191";
+  public string CacheServiceUrl;
  }
  readonly struct CacheHistoryMetric {
   public readonly int Minutes, Symbols;

@@ -654,9 +654,9 @@ private Vector2 welcomeScroll;
 private GUIStyle welcomeTitle, welcomeHeading, welcomeCopy, welcomeSmall, welcomeButton;
 private Texture2D welcomeReference, welcomeBackdrop;
 /// <summary>
-/// Compile-time default for the market cache service endpoint, used as a fixed string.
+/// Default of the market cache service endpoint: LYNX_MARKET_CACHE_URL, else the local service.
 /// </summary>
-private const string DefaultMarketCacheServiceUrl = "http://127.0.0.1:4191";
+private static string DefaultMarketCacheServiceUrl => Environment.GetEnvironmentVariable("LYNX_MARKET_CACHE_URL") ?? "http://127.0.0.1:4191";
         /// <summary>
         /// Public fields on a MonoBehaviour are serialized by Unity, so they can be wired in the
         /// Inspector. Any reference left unassigned is null at runtime. DrawAccountPositionTable

@@ -34,10 +34,11 @@ public static class TerminalPlayer
         Exchange = new BybitExchange(flow: false);
         Environment.SetEnvironmentVariable("LYNX_BYBIT_API_URL", Exchange.PlainUrl);
         Environment.SetEnvironmentVariable("LYNX_BYBIT_WS_URL", Exchange.StreamUrl);
-        // The other outside servers the scene reaches point at this machine too (nothing listens on the cache port unless a test starts one).
+        // The other outside servers the scene reaches point at this machine too (nothing listens on the cache port unless a test starts a cache there;
+        // telemetry goes over https only, which the account stand-in does not answer).
         Environment.SetEnvironmentVariable("LYNX_BINANCE_WS_URL", Exchange.StreamUrl[..Exchange.StreamUrl.IndexOf('/', 6)]);
-        Environment.SetEnvironmentVariable("LYNX_MARKET_CACHE_URL", "http://127.0.0.1:4191");
-        Environment.SetEnvironmentVariable("LYNX_TELEMETRY_URL", Backend.Url);
+        Environment.SetEnvironmentVariable("LYNX_MARKET_CACHE_URL", "http://127.0.0.1:" + FreePort());
+        Environment.SetEnvironmentVariable("LYNX_TELEMETRY_URL", "https" + Backend.Url["http".Length..]);
         var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true, Name = "Player" };
         thread.Start();
         Post(() => PlayerLoop.Boot(typeof(TerminalOverlay).Assembly, Program.BuildMainScene));

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Reflection;
 using Lynx.Stubs;
 using TickTerminalBench;
 using UnityEngine;
@@ -21,7 +20,7 @@ public sealed class BybitLiveChartTests : IDisposable
     private readonly long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     private readonly StringWriter requests = new();
     private TextWriter log;
-    private string opened;
+    private string opened, idleCache;
 
     public BybitLiveChartTests() => TerminalPlayer.Restart();
 
@@ -33,7 +32,10 @@ public sealed class BybitLiveChartTests : IDisposable
     {
         cache = new LynxMarketCache(TerminalPlayer.FreePort(), exchangeUrl, [symbol]) { Log = log = TextWriter.Synchronized(requests) };
         cache.Start();
-        UseCache(cache.Url);
+        // The terminal starts again with LYNX_MARKET_CACHE_URL at the stand-in, on a port of its own; the setting is put back after.
+        idleCache = Environment.GetEnvironmentVariable("LYNX_MARKET_CACHE_URL");
+        Environment.SetEnvironmentVariable("LYNX_MARKET_CACHE_URL", cache.Url);
+        TerminalPlayer.Restart();
         TerminalPlayer.OpenLicenceForTest();
         TerminalPlayer.Frames(3);
     }
@@ -47,22 +49,10 @@ public sealed class BybitLiveChartTests : IDisposable
             if (tab >= 0) market.RemoveSymbol(tab);
         });
         TerminalPlayer.CloseLicence();
-        UseCache("http://127.0.0.1:4191");
-        TerminalPlayer.Frames(2);
+        if (idleCache != null) Environment.SetEnvironmentVariable("LYNX_MARKET_CACHE_URL", idleCache);
         cache?.Dispose();
         exchange?.Dispose();
     }
-
-    /// <summary>Points the terminal at the stand-in: the cache setting in runtime_mode_settings.json, read again, and the scene's feed addresses.</summary>
-    private static void UseCache(string url) => TerminalPlayer.Run(() =>
-    {
-        string settings = Path.Combine(Application.persistentDataPath, "TickTerminalBench", "runtime_mode_settings.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(settings));
-        File.WriteAllText(settings, "{\"DefaultHotMode\":true,\"CacheServiceUrl\":\"" + url + "\"}");
-        typeof(TerminalOverlay).GetMethod("LoadRuntimeModeSettings", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>(), null);
-        UnityEngine.Object.FindAnyObjectByType<BybitPublicFeed>().goCacheV2Url = url;
-        UnityEngine.Object.FindAnyObjectByType<BinanceReferencePriceFeed>().cacheServerUrl = url;
-    });
 
     private List<LynxMarketCache.Trade> Trades(string prefix, long fromMs, long toMs, bool live, string symbol)
     {
