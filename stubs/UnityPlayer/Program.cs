@@ -98,6 +98,7 @@ static class Program
         var bybitPrivate = Add(core, "BybitPrivateClient");
         var licenseClient = Add(core, "LicenseClient");
         Add(core, "TerminalExchangeSessions");
+        var a02 = Add(core, "A02UnityController");
         Set(trade, "market", simulator);
         Set(trade, "bybitPrivate", bybitPrivate);
         Set(bybitPrivate, "licenseClient", licenseClient);
@@ -135,6 +136,8 @@ static class Program
         Set(tradeOverlay, "chart", chart); Set(tradeOverlay, "trade", trade); Set(tradeOverlay, "depth", depth); Set(tradeOverlay, "licenseClient", licenseClient);
         Set(crosshair, "chart", chart); Set(crosshair, "trade", trade);
         Set(binanceLine, "chart", chart); Set(binanceLine, "simulator", simulator); Set(binanceLine, "feed", binanceFeed);
+        var a02Pointer = Add(depth.gameObject, "A02DepthPointer");
+        Set(a02Pointer, "Depth", depth); Set(a02Pointer, "Host", tradeOverlay); Set(a02Pointer, "Controller", a02); Set(tradeOverlay, "A02Pointer", a02Pointer);
 
         var overlayObject = Root("Overlay");
         var overlay = Add(overlayObject, "TerminalOverlay");
@@ -152,6 +155,7 @@ static class Program
         Set(overlay, "realOrderState", realOrderState);
         Set(overlay, "privateWebSocket", privateWebSocket);
         Set(overlay, "signalDetector", signalDetector); Set(overlay, "dataWarmup", dataWarmup); Set(overlay, "pipelineHealth", pipelineHealth);
+        Set(overlay, "A02Presentation", a02); Set(a02, "Chart", chart); Set(a02, "PresentationHost", overlay);
         foreach (var root in roots) root.SetActive(true);
     }
 

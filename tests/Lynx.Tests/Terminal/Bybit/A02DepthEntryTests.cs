@@ -8,8 +8,8 @@ using static Lynx.Tests.Terminal.PaperChartTradingTests;
 namespace Lynx.Tests.Terminal;
 
 /// <summary>
-/// A02 one-click depth entry (Lynx.TradingV2) on the main scene's Bybit chart, with its optional
-/// controller and depth pointer placed as a scene holds them, behind an opened licence and against
+/// A02 one-click depth entry (Lynx.TradingV2) on the main scene's Bybit chart, through the scene's
+/// controller and depth pointer, behind an opened licence and against
 /// the exchange stand-in: the A02 panel prepares the tested account, takes the entry settings, is
 /// authorized and armed, and a plain double-click on the depth lane sends one long limit with its
 /// take-profit and stop-loss.
@@ -18,38 +18,25 @@ namespace Lynx.Tests.Terminal;
 public sealed class A02DepthEntryTests : IDisposable
 {
     readonly BybitVenue venue = new();
-    readonly BybitPrivateClient client = TerminalPlayer.Find<BybitPrivateClient>();
+    readonly BybitPrivateClient client;
     readonly A02UnityController controller;
 
     public A02DepthEntryTests()
     {
+        TerminalPlayer.Restart();
         Environment.SetEnvironmentVariable("LYNX_BYBIT_API_URL", venue.PlainUrl);
         Open();
         Quote(100f, 3);
-        controller = TerminalPlayer.Run(() =>
-        {
-            var depth = UnityEngine.Object.FindAnyObjectByType<DepthRenderer>();
-            var overlay = UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>();
-            var host = UnityEngine.Object.FindAnyObjectByType<TradeOverlayRenderer>();
-            var a02 = client.gameObject.AddComponent<A02UnityController>();
-            a02.Chart = depth.chart; a02.PresentationHost = overlay; overlay.A02Presentation = a02;
-            var pointer = depth.gameObject.AddComponent<A02DepthPointer>();
-            pointer.Depth = depth; pointer.Host = host; pointer.Controller = a02; host.A02Pointer = pointer;
-            return a02;
-        });
+        (client, controller) = (TerminalPlayer.Find<BybitPrivateClient>(), TerminalPlayer.Find<A02UnityController>());
     }
 
+    /// <summary>A fresh scene after: the prepared and armed A02 would own the depth input of the tests after.</summary>
     public void Dispose()
     {
-        TerminalPlayer.Run(() =>
-        {
-            var pointer = UnityEngine.Object.FindAnyObjectByType<A02DepthPointer>();
-            pointer.Host.A02Pointer = null; controller.PresentationHost.A02Presentation = null;
-            UnityEngine.Object.DestroyImmediate(pointer); UnityEngine.Object.DestroyImmediate(controller);
-            client.Configure("", "", false, false);
-        });
+        TerminalPlayer.Run(() => client.Configure("", "", false, false));
         Close();
         venue.Dispose();
+        TerminalPlayer.Restart();
     }
 
     /// <summary>The centre of the last drawn control whose text starts with the label.</summary>

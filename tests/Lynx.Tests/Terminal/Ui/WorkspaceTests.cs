@@ -15,6 +15,8 @@ public class WorkspaceTests
     [Fact]
     public void EveryWorkspaceTabShowsItsContentAndTheHotkeyGuideExplainsASelectedCommand()
     {
+        // A fresh start opens the workspace on STATS, whose tab lies under the scene's A02 panel (top left); the other tabs are clicked clear of it.
+        TerminalPlayer.Restart();
         Open(() =>
         {
             var tabs = new (string Tab, string Content)[]
@@ -25,7 +27,7 @@ public class WorkspaceTests
             };
             foreach (var (tab, content) in tabs)
             {
-                Click(tab);
+                if (tab != "STATS") Click(tab, at: 0.95f);
                 Assert.True(Shows("Selected " + tab));
                 Assert.True(Shows(content), tab + " shows " + content);
             }
@@ -206,12 +208,12 @@ public class WorkspaceTests
     /// <summary>Whether the last frame drew this text, or, given as "Button SOL", a button with it.</summary>
     static bool Shows(string text) => TerminalPlayer.Drawn.Any(line => Text(line) == text || Kind(line) == text);
 
-    /// <summary>Clicks the first control drawn with this text, or the last (a modal draws over what is under it).</summary>
-    static void Click(string text, bool last = false, int clicks = 1)
+    /// <summary>Clicks the first control drawn with this text, or the last (a modal draws over what is under it), at its middle or the fraction of its width given.</summary>
+    static void Click(string text, bool last = false, int clicks = 1, float at = 0.5f)
     {
         var drawn = TerminalPlayer.Drawn.Where(l => Text(l) == text);
         float[] r = Box(last ? drawn.Last() : drawn.First());
-        TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2} {clicks}"), "wait 3");
+        TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] * at} {r[1] + r[3] / 2} {clicks}"), "wait 3");
     }
 
     /// <summary>Clicks the first control of the kind drawn after the line with this text (a switch or field beside its label).</summary>
