@@ -345,9 +345,10 @@ namespace TickTerminalBench.BingX
             return Run(move.MoveLimit, true, false);
         }
 
-        /// <summary>A reduce-only GTC LIMIT exit of the reviewed position.</summary>
+        /// <summary>A MARKET exit (CloseMarket) through ClosePosition, otherwise a reduce-only GTC LIMIT exit of the reviewed position.</summary>
         public Task<BingXOperationResult> Exit(TradingCommand command, string clientId, CancellationToken cancellation = default)
         {
+            if (command.Kind == TradingCommandKind.CloseMarket) return Run(() => ClosePosition(command, clientId, cancellation), true, false);
             return Run(() => PlaceProtectedLimitExitAsync(command, clientId, cancellation), true, false);
         }
 

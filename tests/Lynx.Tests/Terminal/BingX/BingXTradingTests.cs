@@ -70,11 +70,12 @@ public class BingXTradingTests
         readonly TradeStateSimulator trade = TerminalPlayer.Find<TradeStateSimulator>();
         bool? emulation;
 
-        /// <summary>Waits for the terminal's own refreshes to settle, then reads the tab's account view until done holds.</summary>
+        /// <summary>Reads the tab's account view, while the terminal's own work on the session (refreshes, SL/TP resizes) is settled, until done holds.</summary>
         public TabAccountView Read(Func<TabAccountView, bool> done)
         {
-            Assert.True(Until(() => !TerminalPlayer.Run(() => Root.BingXCommandInFlight || Root.BingXRefreshing || !Root.BingXConnected)));
-            Assert.True(Until(() => TerminalPlayer.Run(() => Root.TryReadTabAccount(Tab, out View, out bool fresh) && fresh) && done(View)));
+            var session = typeof(TerminalExchangeSessions).GetField("bingx", BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.True(Until(() => TerminalPlayer.Run(() => !(Root.BingXCommandInFlight || Root.BingXRefreshing || ((BingXSession)session.GetValue(Root)).Busy || !Root.BingXConnected) &&
+                Root.TryReadTabAccount(Tab, out View, out bool fresh) && fresh) && done(View)));
             return View;
         }
 
@@ -181,7 +182,7 @@ public class BingXTradingTests
     }
 
     [Fact]
-    public void AProtectedMarketEntryShowsInTheAccountPanelMovesItsStopClosesAndReachesTheHistory()
+    public void AProtectedMarketEntryShowsInTheAccountPanelMovesItsStopClosesHalfAtMarketThenAllAndReachesTheHistory()
     {
         using var account = new Account();
         var root = account.Root; var tab = account.Tab; var venue = account.Venue;
@@ -201,6 +202,11 @@ public class BingXTradingTests
         Assert.Equal(new[] { "STOP_MARKET@97", "TAKE_PROFIT_MARKET@104" }, view.Orders.Select(o => o.OrderType + "@" + o.Price).OrderBy(o => o));
 
         venue.Print(101m, 1m, false);
+        // The panel's half MARKET exit closes half the long at market, the position close the rest.
+        Assert.Equal(TradingCommandOutcome.Confirmed, Await(() => root.ExitTabPositionAsync(tab, view.Positions[0], false, 0m, 0m, half: true)).Outcome);
+        Assert.Equal(("MARKET", 1m), ((string)venue.Orders[^1]["type"], venue.Position));
+        // The terminal then resizes the stop to what is left.
+        view = account.Read(v => v.Positions.Count == 1 && v.Positions[0].Quantity == 1m && v.Orders.Any(o => o.OrderType == "STOP_MARKET" && o.Quantity == 1m));
         Assert.Equal(TradingCommandOutcome.Confirmed, Await(() => root.CloseTabPositionAsync(tab, view.Positions[0])).Outcome);
         Assert.Equal((0m, 2m), (venue.Position, venue.Realized));
         Assert.Empty(account.Read(v => v.Positions.Count == 0 && v.Orders.Count == 0).Positions);
