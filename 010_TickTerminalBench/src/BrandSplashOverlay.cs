@@ -33,6 +33,8 @@ namespace TickTerminalBench
             // Only launcher-started runs hide the window; runInBackground keeps frames coming
             // while the window is hidden and unfocused.
             if (Array.IndexOf(Environment.GetCommandLineArgs(), "--lynx-splash-event") < 0) return;
+            // user32 is Windows-only: elsewhere the window stays as it is (the platform check of AcquireBeforeStartup).
+            if (Application.platform != RuntimePlatform.WindowsPlayer) return;
             Application.runInBackground = true;
             int currentPid = System.Diagnostics.Process.GetCurrentProcess().Id;
             EnumWindows((window, state) =>
@@ -97,6 +99,8 @@ namespace TickTerminalBench
             // When there is no launcher event, the coroutine ends here; the logo screen then
             // relies only on its own fade.
             if (string.IsNullOrEmpty(launcherEvent)) yield break;
+            // The launcher's named events exist on Windows only; elsewhere nothing is signalled and the object goes.
+            if (Application.platform != RuntimePlatform.WindowsPlayer) { Destroy(gameObject); yield break; }
             StartupResourceProgress.Report(launcherEvent, 6);
             try
             {
