@@ -3,7 +3,7 @@
 // [RuntimeInitializeOnLoadMethod] methods in Unity's order around the main scene, builds that scene
 // the way the scene file would (objects, components and the Inspector fields they are wired with; the
 // objects stay inactive until every field is set, so Awake sees a wired scene), then runs frames until
-// Application.Quit or --frames N.
+// Application.Quit or --frames N. Application.version is that of the install's release.json beside the data folder.
 //   --frames N     stop after N frames (the player then quits as a closed window does)
 //   --input FILE   input script, one line a frame: "click X Y", "key Return", "type text", "wait N", ...
 //   --screen FILE  write the last frame's drawn labels, buttons and fields with their rectangles
@@ -28,6 +28,7 @@ static class Program
         int frames = int.Parse(Option(args, "--frames") ?? "0");
         string input = Option(args, "--input"), screen = Option(args, "--screen");
         var script = new Queue<string>(input == null ? Array.Empty<string>() : File.ReadAllLines(input));
+        ReadVersion();
         PlayerLoop.Boot(terminal, BuildMainScene);
         if (missing.Count > 0) Console.Error.WriteLine("Scene components not in the build yet: " + string.Join(", ", missing.Distinct()));
         int frame = 0, wait = 0;
@@ -63,6 +64,14 @@ static class Program
     {
         int at = Array.IndexOf(args, name);
         return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
+    }
+
+    /// <summary>A built player carries its version: Application.version is the Version of the running install's
+    /// release.json (the file the release zip holds beside the player's data folder), when there is one.</summary>
+    internal static void ReadVersion()
+    {
+        string release = Path.Combine(Path.GetFullPath(Path.Combine(Application.dataPath, "..")), "release.json");
+        if (File.Exists(release)) Application.version = Lynx.Updates.UpdateCore.Read<Lynx.Updates.Release>(release).Version;
     }
 
     static readonly List<GameObject> roots = new List<GameObject>();

@@ -41,7 +41,7 @@ public static class TerminalPlayer
         Environment.SetEnvironmentVariable("LYNX_TELEMETRY_URL", "https" + Backend.Url["http".Length..]);
         var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true, Name = "Player" };
         thread.Start();
-        Post(() => PlayerLoop.Boot(typeof(TerminalOverlay).Assembly, Program.BuildMainScene));
+        Post(() => { Program.ReadVersion(); PlayerLoop.Boot(typeof(TerminalOverlay).Assembly, Program.BuildMainScene); });
         return true;
     }
 
@@ -74,7 +74,8 @@ public static class TerminalPlayer
 
     /// <summary>
     /// A fresh start, so a test does not begin where another left the terminal: the scene is closed
-    /// as the player closes it at quit, and built again over user data of its own.
+    /// as the player closes it at quit, and built again over user data of its own (the version read
+    /// again from the install's release.json, as the player starts).
     /// </summary>
     public static void Restart() => Run(() =>
     {
@@ -83,6 +84,7 @@ public static class TerminalPlayer
         OwnDataFolder();
         typeof(UserDataStore).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         typeof(PlayerPrefs).GetField("values", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        Program.ReadVersion();
         PlayerLoop.Boot(typeof(TerminalOverlay).Assembly, Program.BuildMainScene);
     });
 

@@ -1,4 +1,8 @@
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Lynx.Stubs;
+using Lynx.Updates;
 using TickTerminalBench;
 using UnityEngine;
 using Xunit;
@@ -140,6 +144,41 @@ public class WorkspaceTests
             TerminalPlayer.Input("key Escape", "wait 2");
             Assert.True(Shows("TERMINAL WORKSPACE"));
         });
+    }
+
+    [Fact]
+    public void TheWorkspaceHomeOffersASignedReleaseNewerThanTheInstalledOne()
+    {
+        // The player runs from an install at 12-1.4.0 (its release.json) whose channel is a signed manifest served over https here,
+        // under a certificate trusted in a scratch user store.
+        string install = Directory.CreateTempSubdirectory("lynx-install-").FullName, home = Environment.GetEnvironmentVariable("HOME");
+        string data = TerminalPlayer.Run(() => Application.dataPath), site = Directory.CreateDirectory(Path.Combine(install, "site")).FullName;
+        using var signer = RSA.Create(2048);
+        using var server = new LynxBackend(FreePort(), Path.Combine(install, "backend.log"));
+        int port = FreePort();
+        using var certificate = X509Certificate2.CreateFromPem(File.ReadAllText(server.ServeUpdates(site, port)));
+        Environment.SetEnvironmentVariable("HOME", install);
+        using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { roots.Open(OpenFlags.ReadWrite); roots.Add(certificate); }
+        var key = signer.ExportParameters(false);
+        UpdateCore.WriteAtomic(Path.Combine(install, "updates.json"), new UpdateConfig
+            { ManifestUrl = $"https://127.0.0.1:{port}/manifest.json", Modulus = Convert.ToBase64String(key.Modulus), Exponent = Convert.ToBase64String(key.Exponent) });
+        File.WriteAllText(Path.Combine(install, "release.json"), "{\"Version\":\"1.4.0\",\"Sequence\":12}");
+        byte[] release = UpdateCore.Json(new Release { Version = "1.5.0", Sequence = 13, Channel = "stable", Url = "https://127.0.0.1/lynx/preview/Lynx-13-1.5.0.zip",
+            Sha256 = new string('a', 64), Size = 10, UnpackedSize = 20, ExpiresUtc = DateTime.UtcNow.AddDays(1).ToString("O"), Protocol = 1, DataSchema = 1 });
+        File.WriteAllBytes(Path.Combine(site, "manifest.json"), UpdateCore.Json(new SignedRelease
+            { Payload = Convert.ToBase64String(release), Signature = Convert.ToBase64String(signer.SignData(release, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) }));
+        try
+        {
+            TerminalPlayer.Run(() => Application.dataPath = Path.Combine(install, "Lynx_Data"));
+            TerminalPlayer.Restart();
+            Open(() => Assert.True(Until(() => Shows("Button UPDATE TO 1.5.0"))));
+        }
+        finally
+        {
+            TerminalPlayer.Run(() => { Application.dataPath = data; Application.version = ""; });
+            Environment.SetEnvironmentVariable("HOME", home);
+            TerminalPlayer.Restart();
+        }
     }
 
     [Fact]
