@@ -81,7 +81,10 @@ public sealed class MyLynxPreview : MonoBehaviour
             string json;
             // Paths ending in /me get a full billing snapshot; any other path gets a JSON array
             // holding one history event.
-            if(request.RequestUri.AbsolutePath.EndsWith("/me"))
+            // The testing programme's status: not enrolled, so My Lynx draws the billing view.
+            if(request.RequestUri.AbsolutePath.EndsWith("/testing/me"))
+                json="{\"status\":\"NOT_ENROLLED\"}";
+            else if(request.RequestUri.AbsolutePath.EndsWith("/me"))
             {
                 // Scenario 2 reports 100 coins and a lifetimeAt in the past; scenario 1 is the
                 // only one with FOUNDING_MEMBER status. The other scenarios carry the fractional
@@ -239,6 +242,8 @@ public sealed class MyLynxPreview : MonoBehaviour
                 var fixture=new BillingFixture(scenario);
                 var billing=new MyLynxBilling(fixture);
                 typeof(TerminalOverlay).GetField("myLynxBilling",methods).SetValue(overlay,billing);
+                // The testing client reads the same fixture, so DrawMyLynx reaches the billing view.
+                typeof(TerminalOverlay).GetField("testingProgram",methods).SetValue(overlay,new MyLynxTesting(fixture));
                 foreach(var position in new[]{0,1})
                 {
                     typeof(TerminalOverlay).GetField("myLynxScroll",methods)

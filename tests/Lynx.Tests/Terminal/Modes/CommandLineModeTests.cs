@@ -20,7 +20,7 @@ public sealed class CommandLineModeTests : IDisposable
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"));
-        foreach (string arg in new[] { "--frames", "5000" }.Concat(args)) start.ArgumentList.Add(arg);
+        foreach (string arg in args.Concat(new[] { "--frames", "5000" })) start.ArgumentList.Add(arg);
         start.Environment["HOME"] = dir;
         foreach (var (name, value) in environment) start.Environment[name] = value;
         using var player = Process.Start(start);
@@ -50,6 +50,23 @@ public sealed class CommandLineModeTests : IDisposable
         Assert.DoesNotContain("Error: TERMINAL_PRODUCT_SMOKE", log);
         Assert.Contains("DYNAMIC_DUMP_SMOKE second=75 enabled=True depth=", log);
         Assert.All(new[] { 62, 64, 75, 80 }, second => Assert.True(File.Exists(Path.Combine(dir, "dynamic-" + second + ".png"))));
+    }
+
+    [Fact]
+    public void LauncherSplashEventOutsideWindowsSkipsTheWindowsOnlyCalls()
+    {
+        var (exit, log) = Player("--frames", "300", "--lynx-splash-event", "Local\\LynxSplash-" + Guid.NewGuid().ToString("N"));
+        Assert.Equal(0, exit);
+        Assert.DoesNotContain("Exception", log);
+    }
+
+    [Fact]
+    public void BillingContractPreviewDrawsTheBillingFixtures()
+    {
+        // A few frames in, the first fixture's member is on screen (the testing programme reads the same fixture: not enrolled).
+        var (exit, _) = Player("--frames", "5", "--my-lynx-preview", "--billing-contract-preview", "--output", dir, "--screen", Path.Combine(dir, "screen.txt"));
+        Assert.Equal(0, exit);
+        Assert.Contains(File.ReadLines(Path.Combine(dir, "screen.txt")), line => line.EndsWith(") 67.125 / 100 Lynx Coins"));
     }
 
     [Fact]
