@@ -31,9 +31,10 @@ namespace TickTerminalBench
         /// pinned certificate.
         /// </summary>
         public static readonly string Endpoint = TelemetryServer + "/api/trade-stats/v1/batches";
-        /// <summary>The telemetry server both uploads go to: LYNX_TELEMETRY_URL, else the address the code names.</summary>
-        internal static string TelemetryServer => string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("LYNX_TELEMETRY_URL"))
-            ? "https://203.0.113.10:4185" : Environment.GetEnvironmentVariable("LYNX_TELEMETRY_URL").Trim().TrimEnd('/');
+        /// <summary>The telemetry server both uploads go to: LYNX_TELEMETRY_URL when it is an https address (the pin needs
+        /// TLS), else the address the code names.</summary>
+        internal static string TelemetryServer => Environment.GetEnvironmentVariable("LYNX_TELEMETRY_URL")?.Trim() is string url && url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
+            ? url.TrimEnd('/') : "https://203.0.113.10:4185";
         /// <summary>
         /// Compared with the lowercase hex SHA-256 of the certificate's full raw bytes, not its
         /// public key, so a renewed certificate is refused until this value changes, even one with

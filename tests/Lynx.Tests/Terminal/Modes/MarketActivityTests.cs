@@ -35,6 +35,20 @@ public sealed class MarketActivityTests
         finally { TerminalPlayer.CloseLicence(); }
     }
 
+    [Fact]
+    public void TradeStatisticsAndQualityWindowsTakeOnlyAnHttpsTelemetryServerSoThePinStaysInForce()
+    {
+        string set = Environment.GetEnvironmentVariable("LYNX_TELEMETRY_URL");
+        try
+        {
+            Environment.SetEnvironmentVariable("LYNX_TELEMETRY_URL", "http://127.0.0.1:5180");
+            Assert.Equal("https://203.0.113.10:4185", TradeStatsClient.TelemetryServer);
+            Environment.SetEnvironmentVariable("LYNX_TELEMETRY_URL", "https://127.0.0.1:5180/");
+            Assert.Equal("https://127.0.0.1:5180", TradeStatsClient.TelemetryServer);
+        }
+        finally { Environment.SetEnvironmentVariable("LYNX_TELEMETRY_URL", set); }
+    }
+
     private static void Click(string text)
     {
         float[] r = TerminalPlayer.Box(TerminalPlayer.Drawn.First(l => l.EndsWith(") " + text)));
