@@ -174,8 +174,10 @@ public sealed class PaperChartTradingTests : IDisposable
         Press(Drag(limit.Price, 40f));
         float moved = TerminalPlayer.Run(() => trade.PendingLimits.Single().Price);
         Assert.True(moved < limit.Price - 0.1f);
+        // The ask still above it: the limit rests where it was moved, and no position opens.
         Quote(moved + 0.05f, 2);
-        Assert.NotNull(TerminalPlayer.Run(() => trade.PendingLimits.SingleOrDefault()));
+        Assert.Equal(moved, TerminalPlayer.Run(() => trade.PendingLimits.Single().Price));
+        Assert.Null(Position);
         Quote(moved - 0.15f, 2);
         var position = Position;
         Assert.True(position.EntryPrice <= moved);
