@@ -3,7 +3,7 @@
 // [RuntimeInitializeOnLoadMethod] methods in Unity's order around the main scene, builds that scene
 // the way the scene file would (objects, components and the Inspector fields they are wired with; the
 // objects stay inactive until every field is set, so Awake sees a wired scene), then runs frames until
-// Application.Quit or --frames N.
+// Application.Quit or --frames N. Application.version is that of the install's release.json beside the data folder.
 //   --frames N     stop after N frames (the player then quits as a closed window does)
 //   --input FILE   input script, one line a frame: "click X Y", "key Return", "type text", "wait N", ...
 //   --screen FILE  write the last frame's drawn labels, buttons and fields with their rectangles
@@ -28,6 +28,7 @@ static class Program
         int frames = int.Parse(Option(args, "--frames") ?? "0");
         string input = Option(args, "--input"), screen = Option(args, "--screen");
         var script = new Queue<string>(input == null ? Array.Empty<string>() : File.ReadAllLines(input));
+        ReadVersion();
         PlayerLoop.Boot(terminal, BuildMainScene);
         if (missing.Count > 0) Console.Error.WriteLine("Scene components not in the build yet: " + string.Join(", ", missing.Distinct()));
         int frame = 0, wait = 0;
@@ -65,6 +66,14 @@ static class Program
         return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
     }
 
+    /// <summary>A built player carries its version: Application.version is the Version of the running install's
+    /// release.json (the file the release zip holds beside the player's data folder), when there is one.</summary>
+    internal static void ReadVersion()
+    {
+        string release = Path.Combine(Path.GetFullPath(Path.Combine(Application.dataPath, "..")), "release.json");
+        if (File.Exists(release)) Application.version = Lynx.Updates.UpdateCore.Read<Lynx.Updates.Release>(release).Version;
+    }
+
     static readonly List<GameObject> roots = new List<GameObject>();
 
     /// <summary>A scene root, inactive until the scene is complete: as a scene file loads, every
@@ -98,6 +107,7 @@ static class Program
         var bybitPrivate = Add(core, "BybitPrivateClient");
         var licenseClient = Add(core, "LicenseClient");
         Add(core, "TerminalExchangeSessions");
+        var a02 = Add(core, "A02UnityController");
         Set(trade, "market", simulator);
         Set(trade, "bybitPrivate", bybitPrivate);
         Set(bybitPrivate, "licenseClient", licenseClient);
@@ -135,6 +145,8 @@ static class Program
         Set(tradeOverlay, "chart", chart); Set(tradeOverlay, "trade", trade); Set(tradeOverlay, "depth", depth); Set(tradeOverlay, "licenseClient", licenseClient);
         Set(crosshair, "chart", chart); Set(crosshair, "trade", trade);
         Set(binanceLine, "chart", chart); Set(binanceLine, "simulator", simulator); Set(binanceLine, "feed", binanceFeed);
+        var a02Pointer = Add(depth.gameObject, "A02DepthPointer");
+        Set(a02Pointer, "Depth", depth); Set(a02Pointer, "Host", tradeOverlay); Set(a02Pointer, "Controller", a02); Set(tradeOverlay, "A02Pointer", a02Pointer);
 
         var overlayObject = Root("Overlay");
         var overlay = Add(overlayObject, "TerminalOverlay");
@@ -152,6 +164,7 @@ static class Program
         Set(overlay, "realOrderState", realOrderState);
         Set(overlay, "privateWebSocket", privateWebSocket);
         Set(overlay, "signalDetector", signalDetector); Set(overlay, "dataWarmup", dataWarmup); Set(overlay, "pipelineHealth", pipelineHealth);
+        Set(overlay, "A02Presentation", a02); Set(a02, "Chart", chart); Set(a02, "PresentationHost", overlay);
         foreach (var root in roots) root.SetActive(true);
     }
 

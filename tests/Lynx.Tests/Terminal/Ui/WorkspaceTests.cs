@@ -1,4 +1,8 @@
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Lynx.Stubs;
+using Lynx.Updates;
 using TickTerminalBench;
 using UnityEngine;
 using Xunit;
@@ -15,6 +19,8 @@ public class WorkspaceTests
     [Fact]
     public void EveryWorkspaceTabShowsItsContentAndTheHotkeyGuideExplainsASelectedCommand()
     {
+        // A fresh start opens the workspace on STATS, whose tab lies under the scene's A02 panel (top left); the other tabs are clicked clear of it.
+        TerminalPlayer.Restart();
         Open(() =>
         {
             var tabs = new (string Tab, string Content)[]
@@ -25,7 +31,7 @@ public class WorkspaceTests
             };
             foreach (var (tab, content) in tabs)
             {
-                Click(tab);
+                if (tab != "STATS") Click(tab, at: 0.95f);
                 Assert.True(Shows("Selected " + tab));
                 Assert.True(Shows(content), tab + " shows " + content);
             }
@@ -141,6 +147,41 @@ public class WorkspaceTests
     }
 
     [Fact]
+    public void TheWorkspaceHomeOffersASignedReleaseNewerThanTheInstalledOne()
+    {
+        // The player runs from an install at 12-1.4.0 (its release.json) whose channel is a signed manifest served over https here,
+        // under a certificate trusted in a scratch user store.
+        string install = Directory.CreateTempSubdirectory("lynx-install-").FullName, home = Environment.GetEnvironmentVariable("HOME");
+        string data = TerminalPlayer.Run(() => Application.dataPath), site = Directory.CreateDirectory(Path.Combine(install, "site")).FullName;
+        using var signer = RSA.Create(2048);
+        using var server = new LynxBackend(FreePort(), Path.Combine(install, "backend.log"));
+        int port = FreePort();
+        using var certificate = X509Certificate2.CreateFromPem(File.ReadAllText(server.ServeUpdates(site, port)));
+        Environment.SetEnvironmentVariable("HOME", install);
+        using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { roots.Open(OpenFlags.ReadWrite); roots.Add(certificate); }
+        var key = signer.ExportParameters(false);
+        UpdateCore.WriteAtomic(Path.Combine(install, "updates.json"), new UpdateConfig
+            { ManifestUrl = $"https://127.0.0.1:{port}/manifest.json", Modulus = Convert.ToBase64String(key.Modulus), Exponent = Convert.ToBase64String(key.Exponent) });
+        File.WriteAllText(Path.Combine(install, "release.json"), "{\"Version\":\"1.4.0\",\"Sequence\":12}");
+        byte[] release = UpdateCore.Json(new Release { Version = "1.5.0", Sequence = 13, Channel = "stable", Url = "https://127.0.0.1/lynx/preview/Lynx-13-1.5.0.zip",
+            Sha256 = new string('a', 64), Size = 10, UnpackedSize = 20, ExpiresUtc = DateTime.UtcNow.AddDays(1).ToString("O"), Protocol = 1, DataSchema = 1 });
+        File.WriteAllBytes(Path.Combine(site, "manifest.json"), UpdateCore.Json(new SignedRelease
+            { Payload = Convert.ToBase64String(release), Signature = Convert.ToBase64String(signer.SignData(release, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) }));
+        try
+        {
+            TerminalPlayer.Run(() => Application.dataPath = Path.Combine(install, "Lynx_Data"));
+            TerminalPlayer.Restart();
+            Open(() => Assert.True(Until(() => Shows("Button UPDATE TO 1.5.0"))));
+        }
+        finally
+        {
+            TerminalPlayer.Run(() => { Application.dataPath = data; Application.version = ""; });
+            Environment.SetEnvironmentVariable("HOME", home);
+            TerminalPlayer.Restart();
+        }
+    }
+
+    [Fact]
     public void SwitchingToRealTradingVerifiesTheSavedBybitAccountAndSwitchingBackReturnsToEmulation()
     {
         using var venue = new Lynx.Tests.TradingV2.BybitVenue();
@@ -206,12 +247,12 @@ public class WorkspaceTests
     /// <summary>Whether the last frame drew this text, or, given as "Button SOL", a button with it.</summary>
     static bool Shows(string text) => TerminalPlayer.Drawn.Any(line => Text(line) == text || Kind(line) == text);
 
-    /// <summary>Clicks the first control drawn with this text, or the last (a modal draws over what is under it).</summary>
-    static void Click(string text, bool last = false, int clicks = 1)
+    /// <summary>Clicks the first control drawn with this text, or the last (a modal draws over what is under it), at its middle or the fraction of its width given.</summary>
+    static void Click(string text, bool last = false, int clicks = 1, float at = 0.5f)
     {
         var drawn = TerminalPlayer.Drawn.Where(l => Text(l) == text);
         float[] r = Box(last ? drawn.Last() : drawn.First());
-        TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2} {clicks}"), "wait 3");
+        TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] * at} {r[1] + r[3] / 2} {clicks}"), "wait 3");
     }
 
     /// <summary>Clicks the first control of the kind drawn after the line with this text (a switch or field beside its label).</summary>
