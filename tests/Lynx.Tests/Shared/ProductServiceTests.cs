@@ -13,7 +13,7 @@ namespace Lynx.Tests.Shared;
 
 /// <summary>
 /// ProductService over scratch installs: the update check against a signed manifest served over
-/// HTTPS on this machine (its certificate trusted through a scratch HOME), and product starts
+/// HTTPS on this machine (its certificate trusted in the test process's scratch HOME), and product starts
 /// through small shell scripts standing in for the product executables.
 /// </summary>
 [Collection(nameof(UserFolders))]
@@ -26,6 +26,13 @@ public sealed class ProductServiceTests : IDisposable
     public ProductServiceTests() => store = new LocalStore(Path.Combine(root, "store"));
 
     public void Dispose() => Directory.Delete(root, true);
+
+    /// <summary>
+    /// The test process keeps its user certificate store in a scratch HOME from its start: the
+    /// runtime fixes that store's folder at its first TLS check, so a HOME set later is not seen.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void ScratchHome() => Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("lynx-home-").FullName);
 
     private ProductService Products(AccountService account = null) => new(store, account ?? new AccountService(store), new Log(events), () => false, () => false);
 
@@ -47,17 +54,16 @@ public sealed class ProductServiceTests : IDisposable
     }
 
     /// <summary>
-    /// HTTPS on 127.0.0.1 under a certificate trusted through a scratch HOME (restored on
-    /// dispose); each request's head lines go to the answer, which gives the status and body.
+    /// HTTPS on 127.0.0.1 under a certificate trusted in the scratch HOME's store until
+    /// dispose; each request's head lines go to the answer, which gives the status and body.
     /// </summary>
     private sealed class LocalHttps : IDisposable
     {
         private readonly TcpListener listener = new(IPAddress.Loopback, 0);
         private readonly X509Certificate2 trusted;
-        private readonly string home = Environment.GetEnvironmentVariable("HOME");
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
 
-        public LocalHttps(string scratchHome, Func<List<string>, (int Status, byte[] Body)> answer)
+        public LocalHttps(Func<List<string>, (int Status, byte[] Body)> answer)
         {
             using var key = RSA.Create(2048);
             var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -67,7 +73,6 @@ public sealed class ProductServiceTests : IDisposable
             using var issued = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
             var certificate = X509CertificateLoader.LoadPkcs12(issued.Export(X509ContentType.Pfx), null);
             trusted = X509CertificateLoader.LoadCertificate(issued.RawData);
-            Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(scratchHome).FullName);
             using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { roots.Open(OpenFlags.ReadWrite); roots.Add(trusted); }
             listener.Start();
             _ = Task.Run(async () =>
@@ -89,7 +94,6 @@ public sealed class ProductServiceTests : IDisposable
         public void Dispose()
         {
             using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { roots.Open(OpenFlags.ReadWrite); roots.Remove(trusted); }
-            Environment.SetEnvironmentVariable("HOME", home);
             listener.Stop();
         }
     }
@@ -137,7 +141,7 @@ public sealed class ProductServiceTests : IDisposable
     public async Task Update_check_reads_a_signed_manifest()
     {
         byte[] manifest = [];
-        using var server = new LocalHttps(Path.Combine(root, "home"), _ => (200, manifest));
+        using var server = new LocalHttps(_ => (200, manifest));
         using var signer = RSA.Create(2048);
         Installed(signer, server.Port);
         var products = Products();
@@ -164,7 +168,7 @@ public sealed class ProductServiceTests : IDisposable
         var account = await SignedIn(backend);
         byte[] manifest = [], package = Encoding.UTF8.GetBytes("Lynx 1.5.0 package");
         // The package is served only to the signed-in session's bearer token on this device.
-        using var server = new LocalHttps(Path.Combine(root, "home"), head =>
+        using var server = new LocalHttps(head =>
             head[0] == "GET /terminal/manifest.json HTTP/1.1" ? (200, manifest)
             : head[0] != "GET /lynx/preview/Lynx-13-1.5.0.zip HTTP/1.1" ? (404, [])
             : head.Contains("Authorization: Bearer " + account.SessionToken) && head.Contains("X-Device-ID: " + store.Preferences.DeviceId) ? (200, package) : (401, []));

@@ -151,13 +151,12 @@ public class WorkspaceTests
     {
         // The player runs from an install at 12-1.4.0 (its release.json) whose channel is a signed manifest served over https here,
         // under a certificate trusted in a scratch user store.
-        string install = Directory.CreateTempSubdirectory("lynx-install-").FullName, home = Environment.GetEnvironmentVariable("HOME");
+        string install = Directory.CreateTempSubdirectory("lynx-install-").FullName;
         string data = TerminalPlayer.Run(() => Application.dataPath), site = Directory.CreateDirectory(Path.Combine(install, "site")).FullName;
         using var signer = RSA.Create(2048);
         using var server = new LynxBackend(FreePort(), Path.Combine(install, "backend.log"));
         int port = FreePort();
         using var certificate = X509Certificate2.CreateFromPem(File.ReadAllText(server.ServeUpdates(site, port)));
-        Environment.SetEnvironmentVariable("HOME", install);
         using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { roots.Open(OpenFlags.ReadWrite); roots.Add(certificate); }
         var key = signer.ExportParameters(false);
         UpdateCore.WriteAtomic(Path.Combine(install, "updates.json"), new UpdateConfig
@@ -176,7 +175,6 @@ public class WorkspaceTests
         finally
         {
             TerminalPlayer.Run(() => { Application.dataPath = data; Application.version = ""; });
-            Environment.SetEnvironmentVariable("HOME", home);
             TerminalPlayer.Restart();
         }
     }
