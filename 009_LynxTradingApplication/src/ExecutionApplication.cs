@@ -613,10 +613,10 @@ namespace Lynx.Trading.Application
                   if(captured)
                   { if(action==PositionProtectionAction.Set||adoption!.Guarantee!=capabilities.Guarantee||adoption.Identity.Coverage!=capabilities.Coverage)return new PositionProtectionPreparationResult(null,action==PositionProtectionAction.Set?ExecutionError.Conflict:ExecutionError.Unsupported); }
                 }
-                // Uncertain, conflicting or recovery-required views, and an observed but
-                // unverified view with nothing captured, all report AmbiguousTarget.
+                // An uncertain view, and an observed but unverified view with nothing captured,
+                // report Conflict.
                 if(observedProtection!=null)
-                { if(observedProtection.Status==PositionProtectionStatus.Unknown||observedProtection.Status==PositionProtectionStatus.Stale||observedProtection.Status==PositionProtectionStatus.CancelledGap||(adoption==null&&observedProtection.Status==PositionProtectionStatus.Confirmed&&!observedProtection.IdentityVerified))
+                { if(observedProtection.Status==PositionProtectionStatus.Unknown||(adoption==null&&observedProtection.Status==PositionProtectionStatus.Stale&&!observedProtection.IdentityVerified))
                     return new PositionProtectionPreparationResult(null,ExecutionError.Conflict); }
                 // With nothing captured, Place is allowed only when there is no view, the view is
                 // Absent, or it can be set after a gap. Set and Cancel need a verified view whose

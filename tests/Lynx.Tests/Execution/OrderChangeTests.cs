@@ -35,6 +35,9 @@ public class OrderChangeTests
         // A crossing quote no longer fills the cancelled order.
         desk.Quote(97m, 97.5m);
         Assert.Equal(0m, desk.Order(entry.Target).Filled);
+        // The journal holding the in-place amend opens again at the next start.
+        desk.Restart();
+        Assert.Contains(desk.App.Snapshot().Orders, o => o.Target.Equals(entry.Target));
     }
 
     [Fact]
@@ -84,6 +87,13 @@ public class OrderChangeTests
         var resumed = desk.App.ResumeStrategy(desk.Scope, "exit-1");
         Assert.True(resumed.Error == ExecutionError.None, resumed.Error + " " + strategy.Record.Phase);
         Assert.Equal(StrategyPhase.Active, resumed.View!.Record.Phase);
+        // The restored stop stays Stale, and moves on the exchange's fresh observation of it.
+        var move = desk.App.PrepareProtection(desk.Scope, "sl-move", desk.LongPosition, PositionProtectionRole.StopLoss, PositionProtectionAction.Change, 96m,
+            ProtectionTriggerBasis.Last, 30000, desk.Last!.Protection.Observations.Single().Identity);
+        Assert.Equal(ExecutionError.None, move.Error);
+        Assert.Equal(ReceiptStatus.Accepted, (await desk.App.SubmitProtectionAsync(move.Intent!)).Status);
+        desk.Quote(100m, 100.5m);
+        Assert.Equal(96m, desk.Last!.Protection.Observations.Single().Trigger);
     }
 
     /// <summary>

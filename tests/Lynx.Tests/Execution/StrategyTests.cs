@@ -65,6 +65,15 @@ public class StrategyTests
         Assert.Equal(ReceiptStatus.Accepted, step.Receipt!.Status);
         desk.Quote(102m, 102.5m);
         Assert.Equal(102m, desk.Last!.Protection.Observations.Single().Trigger);
+
+        // Once the move is proven, the strategy trails again as the market keeps rising.
+        desk.Clock.Advance(200);
+        desk.Quote(103m, 103.5m);
+        Assert.True(await desk.App.RecoverProtectionAsync(desk.Scope, step.CommandId!.Value));
+        step = await desk.App.StepStrategyAsync(desk.Scope, "trail-1");
+        Assert.True(step.Receipt?.Status == ReceiptStatus.Accepted, step.Error + " " + step.View?.Record.Phase);
+        desk.Quote(103m, 103.5m);
+        Assert.Equal(103m, desk.Last!.Protection.Observations.Single().Trigger);
     }
 
     [Fact]

@@ -661,9 +661,9 @@ namespace Lynx.Trading.Persistence
                         hasOrdinaryProof: ver == "1.6.0" || ver == "1.7.0");
                     ObservedOrderAdoption replacement = null;
                     ProtectionAttachment replacementProtection = null;
-                    TradingPositionMode replacementMode = TradingPositionMode.OneWay;
-                    // The replacement block exists only in 1.7.0. Older confirmations decode with
-                    // no child and OneWay mode.
+                    TradingPositionMode replacementMode = TradingPositionMode.Unknown;
+                    // The replacement block exists only in 1.7.0. Confirmations without one decode
+                    // with no child and Unknown mode.
                     if (ver == "1.7.0" && r.ReadBoolean())
                     {
                         replacement = ReadEvidence(r, target, true, true);
