@@ -56,7 +56,7 @@ namespace TickTerminalBench
             // throws a FormatException, and a missing field throws as a null argument.
             decimal parse(string value) { return decimal.Parse(value,NumberStyles.AllowDecimalPoint,CultureInfo.InvariantCulture); }
             return new PaperAccountSettings(parse(openingBalance),parse(leverage),parse(makerFee),parse(takerFee),
-                Lynx.Trading.TradingPositionMode.Hedge,parse(riskCeiling));
+                Lynx.Trading.TradingPositionMode.OneWay,parse(riskCeiling));
         }
     }
 }

@@ -217,21 +217,21 @@ namespace TickTerminalBench
                     throw new InvalidOperationException(
                         "Pending: original entry take-profit policy is required before starting trailing on this position.");
                 // With no owner, a new protection strategy is started with decay forced on and
-                // trailing taken from the panel toggle; the take and stop identities are both
+                // trailing taken from the panel toggle; the stop and take identities are both
                 // handed over. With one owner, only the chosen preset is enabled on it: trailing
-                // passes the take-profit identity and decay passes the stop-loss identity.
+                // passes the stop-loss identity and decay passes the take-profit identity.
                 var result = existing.Length != 1
                     ? lane.StartPositionStrategy(target,
                         CaptureContractStrategySettings(StrategyKind.DynamicExit, false,
                             trailing ? (bool?)true : null, trailing ? null : (bool?)true),
-                        selectedTake?.Identity, selectedStop?.Identity)
+                        selectedStop?.Identity, selectedTake?.Identity)
                     : lane.EnablePositionExitPreset(existing[0],
                         trailing ? StrategyExitPreset.Trailing((decimal)trade.trailingStopActivationPercent,
                             (decimal)trade.trailingStopDistancePercent) :
                             StrategyExitPreset.Decay(checked((long)(trade.tpDecayAfterSeconds * 1000f)),
                             (decimal)trade.tpDecayToPercent,
                             checked((long)(trade.tpDecayDurationSeconds * 1000f))),
-                        trailing ? selectedTake?.Identity : selectedStop?.Identity);
+                        trailing ? selectedStop?.Identity : selectedTake?.Identity);
                 // The notice shows the error text, which may be empty, and the resulting phase,
                 // whether or not the call succeeded.
                 ShowBingXHotkeyNotice("Strategy: " + result.Error + " / " + result.View?.Phase);
@@ -280,7 +280,7 @@ namespace TickTerminalBench
                 if (GUI.Button(new Rect(0f, y, 204f, 26f), "Stop automation", panel))
                     ChangeContractStrategy(tab, lane, view, false);
                 GUI.enabled = oldEnabled && !contractStrategySubmitting &&
-                    view.Phase == StrategyPhase.Stopped;
+                    view.Phase == StrategyPhase.Unknown;
                 if (GUI.Button(new Rect(210f, y, 204f, 26f), "Review & resume", panel))
                     ChangeContractStrategy(tab, lane, view, true);
                 GUI.enabled = oldEnabled;

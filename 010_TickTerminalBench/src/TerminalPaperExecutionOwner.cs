@@ -395,13 +395,22 @@ namespace TickTerminalBench
         }
 
         /// <summary>
-        /// Cancellation from stopping is swallowed. Any other failure invalidates strategy market
-        /// data for the target instrument. Either way the returned task never faults, so
-        /// DrainAsync's await of it does not throw.
+        /// Every paper market frame raises the position revision, so the target's stale current
+        /// protection is read again from the paper exchange before the step, as the live owners
+        /// recover theirs. Cancellation from stopping is swallowed. Any other failure invalidates
+        /// strategy market data for the target instrument. Either way the returned task never
+        /// faults, so DrainAsync's await of it does not throw.
         /// </summary>
         private async Task StepAsync(StrategyView view)
         {
-            try { await Lane.StepStrategyAsync(view, stop.Token).ConfigureAwait(false); }
+            try
+            {
+                foreach (var protection in Lane.SnapshotProtection())
+                    if (protection.IsCurrent && protection.Intent.Target.Equals(view.Target) &&
+                        protection.Status == PositionProtectionStatus.Stale)
+                        await Lane.RecoverProtectionAsync(protection.Intent.Id, stop.Token).ConfigureAwait(false);
+                await Lane.StepStrategyAsync(view, stop.Token).ConfigureAwait(false);
+            }
             catch (OperationCanceledException) { }
             catch { Lane.InvalidateStrategyMarket(view.Target.Instrument); }
         }

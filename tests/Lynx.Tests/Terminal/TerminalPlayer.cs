@@ -73,13 +73,14 @@ public static class TerminalPlayer
 
     /// <summary>
     /// A fresh start, so a test does not begin where another left the terminal: the scene is closed
-    /// as the player closes it at quit, and built again over user data of its own.
+    /// as the player closes it at quit, and built again over user data of its own (or, keeping the
+    /// data, as the next start after a quit).
     /// </summary>
-    public static void Restart() => Run(() =>
+    public static void Restart(bool keepData = false) => Run(() =>
     {
         foreach (var o in PlayerLoop.objects.ToArray()) o.DestroyNow();
         PlayerLoop.coroutines.Clear();
-        OwnDataFolder();
+        if (keepData) PlayerPrefs.Save(); else OwnDataFolder();
         typeof(UserDataStore).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         typeof(PlayerPrefs).GetField("values", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         PlayerLoop.Boot(typeof(TerminalOverlay).Assembly, Program.BuildMainScene);
