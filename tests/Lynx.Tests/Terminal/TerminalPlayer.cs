@@ -74,14 +74,15 @@ public static class TerminalPlayer
 
     /// <summary>
     /// A fresh start, so a test does not begin where another left the terminal: the scene is closed
-    /// as the player closes it at quit, and built again over user data of its own (the version read
-    /// again from the install's release.json, as the player starts).
+    /// as the player closes it at quit, and built again over user data of its own (or, keeping the
+    /// data, as the next start after a quit); the version is read again from the install's
+    /// release.json, as the player starts.
     /// </summary>
-    public static void Restart() => Run(() =>
+    public static void Restart(bool keepData = false) => Run(() =>
     {
         foreach (var o in PlayerLoop.objects.ToArray()) o.DestroyNow();
         PlayerLoop.coroutines.Clear();
-        OwnDataFolder();
+        if (keepData) PlayerPrefs.Save(); else OwnDataFolder();
         typeof(UserDataStore).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         typeof(PlayerPrefs).GetField("values", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         Program.ReadVersion();
