@@ -30,6 +30,7 @@ public sealed class ProductServiceTests : IDisposable
     /// <summary>
     /// The test process keeps its user certificate store in a scratch HOME from its start: the
     /// runtime fixes that store's folder at its first TLS check, so a HOME set later is not seen.
+    /// Each test's root (all named CN=127.0.0.1) leaves the store when the test ends.
     /// </summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void ScratchHome() => Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("lynx-home-").FullName);

@@ -150,7 +150,7 @@ public class WorkspaceTests
     public void TheWorkspaceHomeOffersASignedReleaseNewerThanTheInstalledOne()
     {
         // The player runs from an install at 12-1.4.0 (its release.json) whose channel is a signed manifest served over https here,
-        // under a certificate trusted in a scratch user store.
+        // under a certificate trusted in the test process's user store until the end (one CN=127.0.0.1 root at a time).
         string install = Directory.CreateTempSubdirectory("lynx-install-").FullName;
         string data = TerminalPlayer.Run(() => Application.dataPath), site = Directory.CreateDirectory(Path.Combine(install, "site")).FullName;
         using var signer = RSA.Create(2048);
@@ -176,6 +176,7 @@ public class WorkspaceTests
         {
             TerminalPlayer.Run(() => { Application.dataPath = data; Application.version = ""; });
             TerminalPlayer.Restart();
+            using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { roots.Open(OpenFlags.ReadWrite); roots.Remove(certificate); }
         }
     }
 
