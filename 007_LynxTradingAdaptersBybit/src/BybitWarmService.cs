@@ -129,7 +129,8 @@ namespace Lynx.TradingAdapters.Bybit
         protected override async Task<Tuple<string, string>> ReadAccountPositionsAsync(InstrumentKey instrument, CancellationToken token, Action sending)
             => Tuple.Create(await Read("/v5/position/list", "category=linear&symbol=" + Uri.EscapeDataString(instrument.Symbol), false, token, sending).ConfigureAwait(false), (string)null);
         /// <summary>
-        /// Reads every open linear USDT order of the account across at most 20 cursor pages. A
+        /// Reads every open linear USDT order of the account (orderFilter Order: the untriggered
+        /// TP/SL children are protection, not orders) across at most 20 cursor pages. A
         /// repeated cursor, a 20th page that still has a next cursor, or a repeated order makes the
         /// whole inventory fail.
         /// </summary>
@@ -140,7 +141,7 @@ namespace Lynx.TradingAdapters.Bybit
             var adoptions = new List<ObservedOrderAdoption>(); var seen = new HashSet<string>(StringComparer.Ordinal); var cursors = new HashSet<string>(); string cursor = "";
             for (int page = 1; ; page++)
             {
-                XElement result = NativeJson.Parse(await Read("/v5/order/realtime", "category=linear&settleCoin=USDT&openOnly=0&limit=50" + (cursor.Length == 0 ? "" : "&cursor=" + Uri.EscapeDataString(cursor)), false, token).ConfigureAwait(false)).Element("result");
+                XElement result = NativeJson.Parse(await Read("/v5/order/realtime", "category=linear&settleCoin=USDT&openOnly=0&orderFilter=Order&limit=50" + (cursor.Length == 0 ? "" : "&cursor=" + Uri.EscapeDataString(cursor)), false, token).ConfigureAwait(false)).Element("result");
                 if (result?.Element("list")?.Attribute("type")?.Value != "array") throw new FormatException("Unproven account-wide order array");
                 foreach (XElement row in result.Element("list").Elements("item"))
                 {

@@ -1279,7 +1279,7 @@ namespace TickTerminalBench
                     target.AttachedProtection != null)
                 {
                     if (target.Filled != 0m) return "Price changes are available only before the first fill.";
-                    if (target.Lifecycle != OrderLifecycle.Pending ||
+                    if (target.Lifecycle != OrderLifecycle.Accepted ||
                         !(transport is IExecutionEntryReplaceEvidence evidence))
                         return "The exchange has not confirmed a state permitting this price change.";
                     if (!warm.TryGetFacts(target.Target.Instrument, out var currentFacts))

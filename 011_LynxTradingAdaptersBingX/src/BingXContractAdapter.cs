@@ -287,14 +287,17 @@ public sealed class BingXContractAdapter : NativeAdapterBase, INativeDealEvidenc
         var modeRoot=await DiscoveryRead("/openApi/swap/v1/positionSide/dual",null,2,2,token).ConfigureAwait(false);
         string mode=NativeJson.Text(modeRoot.Element("data"),"dualSidePosition");
         if(mode!="true"&&mode!="false") throw new FormatException("Native mode absent");
+        decimal longLeverage=NativeJson.Decimal(leverage.Element("data"),"longLeverage"),
+            shortLeverage=NativeJson.Decimal(leverage.Element("data"),"shortLeverage");
+        // In one-way mode the BOTH leverage is the one both sides report.
         var result=new AccountConfigurationEvidence(intent.Id,intent.Target,Generation,
             NextConfigurationEvidenceRevision(),Clock.MonotonicMilliseconds+15000,
             mode=="true"?TradingPositionMode.Hedge:TradingPositionMode.OneWay,
             AccountConfigurationScope.InstrumentShared,mode=="true"?"LONG+SHORT":"BOTH",
-            null,NativeJson.Decimal(leverage.Element("data"),"longLeverage"),
-            NativeJson.Decimal(leverage.Element("data"),"shortLeverage"),
+            null,longLeverage,shortLeverage,
             ConfigurationMargin(margin),"bingx.rest.configuration.query",
-            OrderEvidenceAuthority.AuthoritativeQuery,null,Clock.UtcNow);
+            OrderEvidenceAuthority.AuthoritativeQuery,null,Clock.UtcNow,
+            mode=="false"&&longLeverage==shortLeverage?longLeverage:null);
         return result;
     }
     /// <summary>

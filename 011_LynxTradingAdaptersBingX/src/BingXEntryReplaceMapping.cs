@@ -197,8 +197,8 @@ namespace Lynx.TradingAdapters.BingX
         /// <summary>
         /// Returns true only for a buy limit order with positionSide BOTH, reduceOnly exactly
         /// "false", no close-position flag, a zero or absent stopPrice and no parent order. On
-        /// success it sets rawStatus, sets mode to Hedge, and sets protection only when at least
-        /// one attachment is present.
+        /// success it sets rawStatus, sets mode to OneWay (the mode of a BOTH row), and sets
+        /// protection only when at least one attachment is present.
         /// </summary>
         public static bool TryActualTerms(XElement row, out string rawStatus, out ProtectionAttachment protection, out TradingPositionMode mode)
         {
@@ -247,7 +247,7 @@ namespace Lynx.TradingAdapters.BingX
                 var target = Attachment(row, "takeProfit", "TAKE_PROFIT_MARKET", ref basis);
                 if (basis.HasValue) protection = new ProtectionAttachment(stop, target, basis.Value);
                 rawStatus = status;
-                mode = TradingPositionMode.Hedge;
+                mode = TradingPositionMode.OneWay;
                 return true;
             }
             catch (Exception error) when (error is FormatException || error is InvalidOperationException || error is ArgumentException)

@@ -1157,14 +1157,18 @@ namespace Lynx.TradingAdapters.BingX
                 "bingx.rest.positions.explicit-row/observed-UTC");
         }
         /// <summary>
-        /// Forwards the open-order rows to the adapter only if the inventory being published is
-        /// still the current one, so rows from a superseded read are never applied.
+        /// Forwards the open-order rows to the adapter, as protection and as the entry-replace state
+        /// of its orders, only if the inventory being published is still the current one, so rows
+        /// from a superseded read are never applied.
         /// </summary>
         protected override void InventoryPublished(ObservedOrderInventory value)
         {
             ObservedOrderInventory current;
             if (TryGetInventory(out current) && ReferenceEquals(current, value))
+            {
                 adapter?.ObserveProtectionInventory(pendingProtectionRows, pendingProtectionDeadline, value);
+                adapter?.ObserveEntryReplaceRows(pendingProtectionRows, pendingProtectionDeadline - 20000L, value);
+            }
         }
         /// <summary>
         /// Reads all open orders of the account and maps each row into an adoption. A repeated

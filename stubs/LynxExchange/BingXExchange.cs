@@ -230,9 +230,9 @@ public class BingXExchange : LocalVenue
         bool closing = get("closePosition") == "true", reduceOnly = get("reduceOnly") == "true" || closing || (type != "MARKET" && type != "LIMIT");
         if (closing && quantity == 0m) quantity = Math.Abs(Position);
         var order = new JsonObject { ["symbol"] = get("symbol"), ["orderId"] = (1_900_000_000_000_000_000L + Orders.Count).ToString(), ["clientOrderId"] = get("clientOrderId") ?? "", ["side"] = get("side"),
-            ["positionSide"] = get("positionSide") ?? "BOTH", ["type"] = type, ["origQty"] = Text(quantity), ["price"] = get("price") ?? get("stopPrice") ?? Text(Mark), ["stopPrice"] = get("stopPrice") ?? "",
+            ["positionSide"] = get("positionSide") ?? "BOTH", ["type"] = type, ["origQty"] = Text(quantity), ["price"] = get("price") ?? get("stopPrice") ?? Text(Mark), ["stopPrice"] = get("stopPrice") ?? "0",
             ["executedQty"] = "0", ["avgPrice"] = "0", ["status"] = "NEW", ["reduceOnly"] = reduceOnly, ["closePosition"] = closing ? "true" : "false", ["timeInForce"] = get("timeInForce") ?? "GTC",
-            ["workingType"] = get("workingType") ?? "", ["stopLoss"] = get("stopLoss") ?? "", ["takeProfit"] = get("takeProfit") ?? "", ["time"] = Now(), ["updateTime"] = Now() };
+            ["workingType"] = get("workingType") ?? "", ["stopLoss"] = Attached(get("stopLoss")), ["takeProfit"] = Attached(get("takeProfit")), ["time"] = Now(), ["updateTime"] = Now() };
         if (get("symbol") != Symbol) return (200, Reply(109400, "symbol not exist"));
         if (Hedge != ((string)order["positionSide"] != "BOTH")) return (200, Reply(109400, "positionSide does not match the position mode"));
         if (Orders.Any(o => (string)o["clientOrderId"] != "" && (string)o["clientOrderId"] == (string)order["clientOrderId"])) return (200, Reply(101400, "clientOrderId duplicated"));
@@ -245,6 +245,9 @@ public class BingXExchange : LocalVenue
         else { Available -= Reserve(order); Push(order); }
         return (200, Reply(0, "", new JsonObject { ["order"] = order.DeepClone() }));
     }
+
+    /// <summary>An attached stop-loss or take-profit, sent as JSON text, as the object the order rows echo (null when none).</summary>
+    static JsonNode Attached(string json) => string.IsNullOrEmpty(json) ? null : JsonNode.Parse(json);
 
     /// <summary>Fills an order whole at price, books the fill and income, and leaves an entry's attached SL/TP as conditional close orders.</summary>
     void Fill(JsonObject order, decimal price)
@@ -280,7 +283,7 @@ public class BingXExchange : LocalVenue
             foreach (var protection in Orders.Where(o => Open(o) && (bool)o["reduceOnly"]).ToArray()) Cancel(protection);
         }
         if (!entry) return;
-        foreach (var attached in new[] { (string)order["stopLoss"], (string)order["takeProfit"] }.Where(a => !string.IsNullOrEmpty(a)).Select(a => JsonNode.Parse(a)))
+        foreach (var attached in new[] { order["stopLoss"], order["takeProfit"] }.Where(a => a != null))
             Place(name => name switch { "symbol" => Symbol, "side" => side == "BUY" ? "SELL" : "BUY", "positionSide" => (string)order["positionSide"], "type" => (string)attached["type"],
                 "stopPrice" => attached["stopPrice"].ToString(), "workingType" => (string)attached["workingType"], "closePosition" => "true", _ => null });
     }
@@ -292,7 +295,7 @@ public class BingXExchange : LocalVenue
     void Publish(string dataType, JsonNode data, long? time) => Push(new JsonObject { ["code"] = 0, ["dataType"] = dataType, ["ts"] = time ?? Now(), ["data"] = data }.ToJsonString(),
         client => !Private(client) && client.Topics.Contains(dataType));
 
-    void Push(JsonObject order) => Push(new JsonObject { ["e"] = "ORDER_TRADE_UPDATE", ["E"] = Now(), ["T"] = Now(), ["o"] = new JsonObject { ["s"] = (string)order["symbol"],
+    void Push(JsonObject order) => Push(new JsonObject { ["e"] = "ORDER_TRADE_UPDATE", ["E"] = Now(), ["T"] = (long)order["updateTime"], ["o"] = new JsonObject { ["s"] = (string)order["symbol"],
         ["c"] = (string)order["clientOrderId"], ["i"] = long.Parse((string)order["orderId"]), ["S"] = (string)order["side"], ["o"] = (string)order["type"], ["q"] = (string)order["origQty"],
         ["p"] = (string)order["price"], ["X"] = (string)order["status"], ["z"] = (string)order["executedQty"], ["ps"] = (string)order["positionSide"] } }.ToJsonString(), Private);
 

@@ -7,7 +7,8 @@
 // With the flow on it walks each market's price in random steps and prints the trades itself; a
 // resting limit order fills when a trade reaches its price, a market order fills at the last trade
 // price and is printed as a trade, and a position closes when a trade crosses its stop-loss,
-// take-profit or liquidation price. Every answer and stream event comes from that state.
+// take-profit or liquidation price; a set stop-loss or take-profit is listed as the untriggered
+// child order that closes the leg. Every answer and stream event comes from that state.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -26,6 +27,8 @@ public class BybitExchange : LocalVenue
         public readonly Dictionary<string, JsonObject> Positions = new();
         /// <summary>When each position leg last changed.</summary>
         public readonly Dictionary<string, long> Changed = new();
+        /// <summary>The untriggered child order of each set position stop-loss or take-profit ("BTCUSDT:0:stopLoss").</summary>
+        public readonly Dictionary<string, JsonObject> Children = new();
     }
 
     /// <summary>One linear instrument: its rules, its last price and the trades printed, oldest first.</summary>
@@ -67,7 +70,7 @@ public class BybitExchange : LocalVenue
     static string Envelope(int code, string message, JsonNode result) =>
         new JsonObject { ["retCode"] = code, ["retMsg"] = message, ["result"] = result ?? new JsonObject(), ["retExtInfo"] = new JsonObject(), ["time"] = Now() }.ToJsonString();
     static JsonObject Page(IEnumerable<JsonObject> rows) => new() { ["category"] = "linear", ["list"] = new JsonArray(rows.Select(r => (JsonNode)r.DeepClone()).ToArray()), ["nextPageCursor"] = "" };
-    static bool Open(JsonObject order) => (string)order["orderStatus"] is "New" or "PartiallyFilled";
+    static bool Open(JsonObject order) => (string)order["orderStatus"] is "New" or "PartiallyFilled" or "Untriggered";
     static string Leg(string symbol, int idx) => symbol + ":" + idx;
 
     protected override (int, string) Answer(VenueRequest request)
@@ -90,7 +93,10 @@ public class BybitExchange : LocalVenue
                 return (200, Envelope(0, "OK", Page(symbol != null ? PositionRows(account, symbol) : account.Positions.Values.Select(p => Valued(account, p)).ToList())));
             case "/v5/order/realtime": case "/v5/order/history":
                 string id = request.Param("orderId"), link = request.Param("orderLinkId");
-                var rows = account.Orders.Where(o => (string)o["symbol"] == (symbol ?? (string)o["symbol"]) && (request.Param("orderFilter") ?? "Order") == "Order");
+                // Without an orderFilter every kind is listed; "Order" lists the plain orders, any other the position TP/SL child orders.
+                string filter = request.Param("orderFilter");
+                var rows = (filter is null or "Order" ? account.Orders : []).Concat(filter != "Order" && request.Path == "/v5/order/realtime" ? ChildOrders(account) : [])
+                    .Where(o => (string)o["symbol"] == (symbol ?? (string)o["symbol"]));
                 // Without an id the realtime list holds the open orders and the history the rest.
                 rows = id == null && link == null ? rows.Where(o => Open(o) == (request.Path == "/v5/order/realtime"))
                     : rows.Where(o => (id == null || (string)o["orderId"] == id) && (link == null || (string)o["orderLinkId"] == link));
@@ -125,6 +131,7 @@ public class BybitExchange : LocalVenue
                 if (!account.Positions.TryGetValue(Leg(symbol, Int(body["positionIdx"])), out var position)) return (200, Envelope(10001, "can not set tp/sl/ts for zero position", null));
                 foreach (var slot in new[] { "stopLoss", "takeProfit" }) if (body[slot] != null) position[slot] = (string)body[slot] == "0" ? "" : (string)body[slot];
                 Push(account, "position", Valued(account, position));
+                ChildOrders(account);
                 return (200, Envelope(0, "OK", null));
             case "/v5/position/set-leverage":
                 if (Number(body["buyLeverage"]) == account.Leverage) return (200, Envelope(110043, "leverage not modified", null));
@@ -210,7 +217,7 @@ public class BybitExchange : LocalVenue
     }
 
     /// <summary>Prints a trade on the public and Binance streams, then lets it reach the accounts' orders and positions.</summary>
-    void Print(Market m, decimal price, decimal size, string side, long at)
+    protected void Print(Market m, decimal price, decimal size, string side, long at)
     {
         string id = Guid.NewGuid().ToString(), direction = price > m.Last ? "PlusTick" : price < m.Last ? "MinusTick" : "ZeroPlusTick";
         m.Last = price;
@@ -259,6 +266,37 @@ public class BybitExchange : LocalVenue
         : new JsonObject { ["symbol"] = symbol, ["positionIdx"] = idx, ["side"] = "", ["size"] = "0", ["avgPrice"] = "0", ["leverage"] = Text(account.Leverage), ["stopLoss"] = "", ["takeProfit"] = "",
             ["unrealisedPnl"] = "0", ["positionValue"] = "0", ["markPrice"] = Markets.TryGetValue(symbol, out var m) ? Text(m.Last) : "0", ["liqPrice"] = "",
             ["updatedTime"] = account.Changed.GetValueOrDefault(Leg(symbol, idx), Now()).ToString() });
+
+    /// <summary>
+    /// The untriggered StopLoss/TakeProfit child orders of the positions' set slots, each closing the
+    /// whole leg at its trigger; a child keeps its id and creation time while its slot stays set. A
+    /// new child is pushed on the order stream; one whose slot was cleared or whose position closed
+    /// ends Deactivated, is pushed, and stays among the account's orders.
+    /// </summary>
+    List<JsonObject> ChildOrders(Account account)
+    {
+        var live = new Dictionary<string, JsonObject>();
+        foreach (var (leg, position) in account.Positions)
+            foreach (var (slot, type) in new[] { ("stopLoss", "StopLoss"), ("takeProfit", "TakeProfit") })
+            {
+                if ((string)position[slot] is not { Length: > 0 } trigger) continue;
+                bool known = account.Children.TryGetValue(leg + ":" + slot, out var child);
+                live[leg + ":" + slot] = child ??= new JsonObject { ["orderId"] = Guid.NewGuid().ToString(), ["orderLinkId"] = "",
+                    ["symbol"] = (string)position["symbol"], ["side"] = (string)position["side"] == "Buy" ? "Sell" : "Buy", ["orderType"] = "Market", ["price"] = "0", ["cumExecQty"] = "0", ["avgPrice"] = "0",
+                    ["timeInForce"] = "IOC", ["positionIdx"] = (int)position["positionIdx"], ["reduceOnly"] = true, ["closeOnTrigger"] = true, ["orderStatus"] = "Untriggered", ["stopOrderType"] = type,
+                    ["createdTime"] = Now().ToString() };
+                child["qty"] = (string)position["size"]; child["leavesQty"] = (string)position["size"]; child["triggerPrice"] = trigger; child["updatedTime"] = Now().ToString();
+                if (!known) Push(account, "order", child);
+            }
+        foreach (var ended in account.Children.Where(c => !live.ContainsKey(c.Key)).Select(c => c.Value))
+        {
+            ended["orderStatus"] = "Deactivated"; ended["leavesQty"] = "0"; ended["updatedTime"] = Now().ToString();
+            account.Orders.Add(ended); Push(account, "order", ended);
+        }
+        account.Children.Clear();
+        foreach (var pair in live) account.Children.Add(pair.Key, pair.Value);
+        return live.Values.ToList();
+    }
 
     /// <summary>The position with its mark, value and unrealised PnL at the last price.</summary>
     JsonObject Valued(Account account, JsonObject position)
@@ -344,6 +382,7 @@ public class BybitExchange : LocalVenue
         Push(account, "execution", execution);
         Push(account, "position", account.Positions.TryGetValue(leg, out var now) ? Valued(account, now) : PositionRows(account, symbol).First(r => (int)r["positionIdx"] == idx));
         Push(account, "wallet", Wallet(account));
+        ChildOrders(account);
     }
 
     /// <summary>

@@ -1,7 +1,8 @@
 // The HTTPS and WebSocket plumbing the exchange stand-in's venues answer through, on 127.0.0.1.
-// Each venue has two ports: one over TLS with a certificate made for this run (the adapters'
-// transports accept only https origins; Client() trusts exactly that certificate, and
-// WriteCertificate puts it in a PEM file a run trusts with SSL_CERT_FILE), and one plain. Both
+// Each venue has two ports: one over TLS with the certificate made for this run, the same for
+// every venue (the adapters' transports accept only https origins; Client() trusts exactly that
+// certificate, and WriteCertificate puts it in a PEM file a run trusts with SSL_CERT_FILE, which
+// then covers every venue's TLS port), and one plain. Both
 // answer REST requests and WebSocket upgrades alike. Every request and stream message is handed to
 // the venue under one lock.
 using System.Net;
@@ -33,7 +34,7 @@ public sealed class VenueSocket(string path, WebSocket socket)
 public abstract class LocalVenue : IDisposable
 {
     readonly TcpListener rest, stream;
-    readonly X509Certificate2 certificate;
+    static readonly X509Certificate2 certificate = Certificate();
     readonly List<VenueSocket> sockets = new();
     readonly SemaphoreSlim sending = new(1, 1);
     protected readonly object Gate = new();
@@ -46,15 +47,17 @@ public abstract class LocalVenue : IDisposable
     /// <summary>The plain port's origin (http; its streams are ws).</summary>
     public string PlainUrl { get; }
 
+    static X509Certificate2 Certificate()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder(); names.AddIpAddress(IPAddress.Loopback); request.CertificateExtensions.Add(names.Build());
+        using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
+    }
+
     protected LocalVenue(string streamPath, int port = 0, int plainPort = 0)
     {
-        using (var key = RSA.Create(2048))
-        {
-            var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            var names = new SubjectAlternativeNameBuilder(); names.AddIpAddress(IPAddress.Loopback); request.CertificateExtensions.Add(names.Build());
-            using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
-            certificate = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
-        }
         rest = new(IPAddress.Loopback, port); stream = new(IPAddress.Loopback, plainPort);
         rest.Start(); stream.Start();
         RestUrl = "https://127.0.0.1:" + ((IPEndPoint)rest.LocalEndpoint).Port;

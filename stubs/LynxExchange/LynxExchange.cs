@@ -3,7 +3,8 @@
  * had here. Each venue listens on 127.0.0.1 over HTTPS/WSS under a certificate made at start (the
  * adapters accept only https origins), plus a plain http/ws port beside it, and does the exchange's
  * work from its own state: accounts per API key, order books, positions and a generated trade flow
- * (see BybitExchange). The certificate is written as PEM; a run trusts it with SSL_CERT_FILE.
+ * (see BybitExchange). The certificate, one for every venue, is written as PEM; a run trusts it
+ * with SSL_CERT_FILE.
  *   dotnet run --project stubs/LynxExchange -- --port 5190 [--key K --secret S]... [--cert lynx-exchange.pem]
  * As a library (tests): new LynxExchange(0), Start(), Url, Bybit.AddKey(key, secret), Stop().
  */

@@ -58,7 +58,7 @@ public sealed class BingXAdapterTests : IDisposable
         Assert.Equal((ReceiptStatus.Accepted, EntryReplaceLegStatus.Succeeded, EntryReplaceLegStatus.Succeeded), (replaced.Status, replaced.EntryReplace.CancelStatus, replaced.EntryReplace.NewOrderStatus));
         var replacement = venue.Orders.Last();
         Assert.Equal(("CANCELLED", "NEW", "95", replaced.EntryReplace.ReplacementNativeOrderId), ((string)venue.Orders[0]["status"], (string)replacement["status"], (string)replacement["price"], (string)replacement["orderId"]));
-        Assert.Contains("\"stopPrice\":80", (string)replacement["stopLoss"]);
+        Assert.Equal("80", replacement["stopLoss"]["stopPrice"].ToString());
 
         var cancelled = await Send(new ExecutionCommand(Key("C1"), Key("R1"), 1, ExecutionPrimitive.Cancel, PositionSide.Long, 0m, 0m, clock.UtcNow.AddMinutes(1)), (string)replacement["orderId"]);
         Assert.Equal((ReceiptStatus.Accepted, "CANCELLED", 1000m), (cancelled.Status, (string)replacement["status"], venue.Available));

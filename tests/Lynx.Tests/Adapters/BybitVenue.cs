@@ -13,6 +13,8 @@ public sealed class BybitVenue : BybitExchange
     public decimal Leverage => account.Leverage;
     public int Mode => account.Mode;
     public decimal Mark { get => Markets[Symbol].Last; set => Markets[Symbol].Last = value; }
+    /// <summary>One trade at price, as the venue's flow prints it: resting limits it reaches fill.</summary>
+    public void Trade(decimal price) { lock (Gate) Print(Markets[Symbol], price, 1m, "Sell", Now()); }
     public List<JsonObject> Orders => account.Orders;
     public List<JsonObject> Executions => account.Executions;
     public List<JsonObject> ClosedPnl => account.ClosedPnl;

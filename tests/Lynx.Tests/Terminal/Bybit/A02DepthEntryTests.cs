@@ -12,7 +12,7 @@ namespace Lynx.Tests.Terminal;
 /// controller and depth pointer placed as a scene holds them, behind an opened licence and against
 /// the exchange stand-in: the A02 panel prepares the tested account, takes the entry settings, is
 /// authorized and armed, and a plain double-click on the depth lane sends one long limit with its
-/// take-profit and stop-loss.
+/// take-profit and stop-loss, whose coverage A02 verifies once the limit fills.
 /// </summary>
 [Collection("Terminal player")]
 public sealed class A02DepthEntryTests : IDisposable
@@ -98,5 +98,10 @@ public sealed class A02DepthEntryTests : IDisposable
         var order = Assert.Single(venue.Orders);
         Assert.Equal(("Buy", "Limit", "99.5", "0.201", "101", "99"),
             ((string)order["side"], (string)order["orderType"], (string)order["price"], (string)order["qty"], (string)order["takeProfit"], (string)order["stopLoss"]));
+
+        // A trade fills it; A02 reads the venue's TP/SL child orders covering the whole position.
+        venue.Trade(99.5m);
+        Assert.True(Until(() => TerminalPlayer.Drawn.Any(l => l.Contains("Native coverage TP 0.201 / SL 0.201 • qualified native bundle"))),
+            string.Join("\n", TerminalPlayer.Drawn.Where(l => l.Contains("Native coverage"))));
     }
 }

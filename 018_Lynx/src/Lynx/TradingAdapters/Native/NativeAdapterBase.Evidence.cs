@@ -243,14 +243,15 @@ namespace Lynx.TradingAdapters.Native
             var known = GetCapabilities(instrument);
             if (!known.HasEntryRules) throw new NotSupportedException("Native protection rules not observed");
             // Bybit keeps one stop and one take-profit per position leg; BingX places reduce-only
-            // conditional orders in one-way mode and cancels them by id.
+            // conditional orders in one-way mode and cancels them by id, so a change cancels and
+            // places again once the cancel's final quantity is read.
             return Bybit
                 ? new PositionProtectionCapabilities(mode, ReductionGuarantee.NativeLegClose, PositionProtectionCoverage.NativeWholePosition, known.PriceTick,
                     known.QuantityStep, new[] { ProtectionTriggerBasis.Last, ProtectionTriggerBasis.Mark, ProtectionTriggerBasis.Index },
                     PositionProtectionRoute.NativePositionSlot, PositionProtectionRoute.NativePositionSlot, PositionProtectionRoute.NativePositionSlot)
                 : new PositionProtectionCapabilities(mode == TradingPositionMode.OneWay ? mode : TradingPositionMode.Unknown, ReductionGuarantee.NativeReduceOnly,
                     PositionProtectionCoverage.FixedQuantity, known.PriceTick, known.QuantityStep, new[] { ProtectionTriggerBasis.Last, ProtectionTriggerBasis.Mark },
-                    PositionProtectionRoute.NativeConditionalCreate, PositionProtectionRoute.Unsupported, PositionProtectionRoute.NativeConditionalCancel);
+                    PositionProtectionRoute.NativeConditionalCreate, PositionProtectionRoute.CancelReplace, PositionProtectionRoute.NativeConditionalCancel, true);
         }
         public async Task<DispatchReceipt> DispatchProtectionAsync(PositionProtectionIntent intent, Func<ExecutionError> authorizeWrite, CancellationToken cancellation)
         {
@@ -309,6 +310,9 @@ namespace Lynx.TradingAdapters.Native
         {
             var orders = snapshot?.Element("orders")?.Elements("item") ?? Enumerable.Empty<XElement>();
             var now = Clock.UtcNow;
+            // The snapshot is read against the warm service's current position observation, whose revision it carries.
+            long revision = ConfigurationWarm != null && ConfigurationWarm.TryGetPositionObservation(intent.Target.Instrument, out var positions, out _)
+                ? positions.Positions.Revision : intent.PositionRevision;
             if (intent.Route == PositionProtectionRoute.NativePositionSlot)
             {
                 string index = intent.PositionMode == TradingPositionMode.OneWay ? "0" : intent.Target.Side == PositionSide.Long ? "1" : "2";
@@ -318,28 +322,33 @@ namespace Lynx.TradingAdapters.Native
                 string field = intent.Role == PositionProtectionRole.StopLoss ? "stopLoss" : "takeProfit";
                 decimal trigger = NativeJson.Text(row, field).Length == 0 ? 0 : NativeJson.Decimal(row, field);
                 if (trigger <= 0)
-                    return new PositionProtectionEvidence(intent.Id, intent.Target, Generation, intent.PositionRevision, intent.Role, intent.PositionMode, null, 0m,
+                    return new PositionProtectionEvidence(intent.Id, intent.Target, Generation, revision, intent.Role, intent.PositionMode, null, 0m,
                         null, intent.Basis, intent.Guarantee, true, OrderEvidenceAuthority.AuthoritativeQuery, null, now, intent.Coverage,
-                        explicitSlotCleared: true, nativePositionBinding: index);
+                        nativeLegManaged: true, explicitSlotCleared: true, nativePositionBinding: index);
                 string stopType = intent.Role == PositionProtectionRole.StopLoss ? "StopLoss" : "TakeProfit";
                 string child = orders.Where(item => NativeJson.Text(item, "stopOrderType") == stopType && NativeJson.Text(item, "positionIdx") == index)
                     .Select(NativeOrderId).FirstOrDefault() ?? nativeId;
                 decimal size = NativeJson.Decimal(row, "size");
                 if (string.IsNullOrEmpty(child) || size <= 0) return null;
-                return new PositionProtectionEvidence(intent.Id, intent.Target, Generation, intent.PositionRevision, intent.Role, intent.PositionMode, child, size,
-                    trigger, intent.Basis, intent.Guarantee, false, OrderEvidenceAuthority.AuthoritativeQuery, null, now, intent.Coverage, nativePositionBinding: index);
+                return new PositionProtectionEvidence(intent.Id, intent.Target, Generation, revision, intent.Role, intent.PositionMode, child, size,
+                    trigger, intent.Basis, intent.Guarantee, false, OrderEvidenceAuthority.AuthoritativeQuery, null, now, intent.Coverage, nativeLegManaged: true, nativePositionBinding: index);
             }
             var order = orders.FirstOrDefault(item => !string.IsNullOrEmpty(nativeId) && NativeOrderId(item) == nativeId);
             if (order == null) return null;
             string status = NativeJson.Text(order, Bybit ? "orderStatus" : "status");
             decimal filled = NativeJson.Text(order, Bybit ? "cumExecQty" : "executedQty").Length == 0 ? 0 : NativeJson.Decimal(order, Bybit ? "cumExecQty" : "executedQty");
             bool removed = status is "Cancelled" or "Deactivated" or "Filled" or "CANCELED" or "CANCELLED" or "FILLED" or "EXPIRED";
+            // The order's own side, reduce-only flag and position binding are what the policy checks.
+            string sideText = NativeJson.Text(order, "side"), binding = NativeJson.Text(order, Bybit ? "positionIdx" : "positionSide");
+            var side = sideText is "Buy" or "BUY" ? PositionSide.Long : sideText is "Sell" or "SELL" ? PositionSide.Short : PositionSide.Unknown;
+            bool reduceOnly = NativeJson.Text(order, "reduceOnly") == "true";
             return removed
-                ? new PositionProtectionEvidence(intent.Id, intent.Target, Generation, intent.PositionRevision, intent.Role, intent.PositionMode, nativeId, 0m, null,
-                    intent.Basis, intent.Guarantee, true, OrderEvidenceAuthority.AuthoritativeQuery, null, now, intent.Coverage, filled: filled, finalCumulativeQuantity: true)
-                : new PositionProtectionEvidence(intent.Id, intent.Target, Generation, intent.PositionRevision, intent.Role, intent.PositionMode, nativeId,
+                ? new PositionProtectionEvidence(intent.Id, intent.Target, Generation, revision, intent.Role, intent.PositionMode, nativeId, 0m, null,
+                    intent.Basis, intent.Guarantee, true, OrderEvidenceAuthority.AuthoritativeQuery, null, now, intent.Coverage, side, reduceOnly, filled: filled,
+                    finalCumulativeQuantity: true, nativePositionBinding: binding)
+                : new PositionProtectionEvidence(intent.Id, intent.Target, Generation, revision, intent.Role, intent.PositionMode, nativeId,
                     NativeJson.Decimal(order, Bybit ? "qty" : "origQty"), NativeJson.Decimal(order, Bybit ? "triggerPrice" : "stopPrice"), intent.Basis,
-                    intent.Guarantee, false, OrderEvidenceAuthority.AuthoritativeQuery, null, now, intent.Coverage, filled: filled, reduceOnly: true);
+                    intent.Guarantee, false, OrderEvidenceAuthority.AuthoritativeQuery, null, now, intent.Coverage, side, reduceOnly, filled: filled, nativePositionBinding: binding);
         }
         public async Task<ProtectionObservationInventory> QueryProtectionInventoryAsync(PositionProtectionDiscoveryScope scope, CancellationToken cancellation)
         {
@@ -511,7 +520,7 @@ namespace Lynx.TradingAdapters.Native
         public EntryReplaceEligibility GetCachedEntryReplaceEligibility(ExecutionCommand parent)
         {
             lock (evidenceGate)
-                return parent != null && entryReplacements.TryGetValue(parent.Id, out var value)
+                return parent != null && entryReplacements.TryGetValue(parent.Target, out var value)
                     && Clock.MonotonicMilliseconds < value.DeadlineMilliseconds ? value : null;
         }
         /// <summary>Reads the original order of an entry replacement and caches whether the venue may still replace it.</summary>
@@ -522,8 +531,26 @@ namespace Lynx.TradingAdapters.Native
             var root = await ReadOrderRootAsync(parent.Target, cancellation).ConfigureAwait(false);
             var eligibility = ParseNativeEntryReplaceOrder(parent.Target, root, started, Clock.UtcNow);
             if (eligibility == null) return null;
-            lock (evidenceGate) entryReplacements[parent.Id] = eligibility;
+            lock (evidenceGate) entryReplacements[parent.Target] = eligibility;
             return new AmendConfirmationRecord(parent.Id, parent.Target, eligibility.Original);
+        }
+        /// <summary>
+        /// Open-order rows of an inventory read at startedMilliseconds: a tracked order's row is also the
+        /// venue's answer to whether it may still be replaced, as a read of the order itself gives it,
+        /// and no older than the inventory it came with.
+        /// </summary>
+        public void ObserveEntryReplaceRows(IEnumerable<XElement> rows, long startedMilliseconds, ObservedOrderInventory inventory)
+        {
+            if (rows == null || inventory == null || !inventory.Context.Equals(Context) || inventory.Generation != Generation) return;
+            for (long seen; (seen = Interlocked.Read(ref privateRevision)) < inventory.Revision && Interlocked.CompareExchange(ref privateRevision, inventory.Revision, seen) != seen;) { }
+            foreach (var row in rows)
+            {
+                if (!ResolveObserved(NativeOrderId(row), NativeJson.Text(row, Bybit ? "orderLinkId" : "clientOrderId"), NativeJson.Text(row, "symbol"), out var target)) continue;
+                var root = new XElement("root", new XElement("code", new XAttribute("type", "number"), 0),
+                    new XElement("data", new XAttribute("type", "object"), new XElement("order", row.Attributes(), row.Elements())));
+                var eligibility = ParseNativeEntryReplaceOrder(target, root, startedMilliseconds, Clock.UtcNow);
+                if (eligibility != null) lock (evidenceGate) entryReplacements[target] = eligibility;
+            }
         }
     }
 }

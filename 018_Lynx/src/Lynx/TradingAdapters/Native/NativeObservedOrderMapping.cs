@@ -91,6 +91,12 @@ namespace Lynx.TradingAdapters.Native
             var sideText = NativeJson.Text(row, "side");
             var side = sideText is "Buy" or "BUY" ? PositionSide.Long :
                        sideText is "Sell" or "SELL" ? PositionSide.Short : PositionSide.Unknown;
+            // A plain limit or market order left without a role opens or adds to its position,
+            // unless it sells a hedge long leg or buys a hedge short leg.
+            var leg = NativeJson.Text(row, bybit ? "positionIdx" : "positionSide");
+            if (role == ObservedOrderRole.Unknown && kind is ObservedOrderKind.Limit or ObservedOrderKind.Market &&
+                (side == PositionSide.Long ? leg is not ("2" or "SHORT") : side == PositionSide.Short && leg is not ("1" or "LONG")))
+                role = ObservedOrderRole.Entry;
             // Statuses from both venues share one switch. Any spelling not listed throws, so a new
             // status stops the mapping instead of being guessed.
             var statusText = NativeJson.Text(row, bybit ? "orderStatus" : "status");
