@@ -13,8 +13,8 @@ namespace Lynx.Tests.Adapters;
 /// <summary>
 /// Each adapter joined as the terminal joins it (TerminalExchangeSessions.13): one signed transport
 /// feeding the warm service and the adapter, the private session routed to the adapter, and a
-/// TerminalExecutionLane (an ExecutionApplication with a FileExecutionJournal) over the adapter,
-/// against the exchange stand-in's venues.
+/// TerminalExecutionLane (an ExecutionApplication with a FileExecutionJournal) over the adapter that
+/// also observes the adapter's protection inventory, against the exchange stand-in's venues.
 /// </summary>
 sealed class VenueLane : IDisposable
 {
@@ -56,11 +56,26 @@ sealed class VenueLane : IDisposable
             (Warm, Adapter, session) = (warm, adapter, socket);
         }
         Lane = new TerminalExecutionLane(Adapter, Adapter, Adapter, Warm, new FileExecutionJournal(directory), Clock, 1, Permit);
+        Adapter.ProtectionInventoryReceived += inventory => Lane.ObserveProtectionInventory(inventory, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+    }
+
+    /// <summary>
+    /// Where the terminal runs in this process, the lane submits only under its open licence and the
+    /// Personal trading context (TerminalExecutionLane.SubmitAsync): the test opens them as the
+    /// terminal tests do, and closes them again.
+    /// </summary>
+    static void Licence(bool open)
+    {
+        if (LicenseClient.Current == null) return;
+        if (open) Terminal.TerminalPlayer.OpenLicenceForTest(); else Terminal.TerminalPlayer.CloseLicence();
+        Terminal.TerminalPlayer.Run(() => typeof(LicenseClient).GetProperty("SelectedTradingContext").SetValue(LicenseClient.Current,
+            open ? new ServerTradingContext { contextType = "PERSONAL", availability = "READY", enforcementEnabled = true } : null));
     }
 
     /// <summary>Readiness of the instrument, the private stream and the session permission, as the owner's start-up gives them.</summary>
     public async Task Open()
     {
+        Licence(true);
         await Lane.RefreshInBackgroundAsync(Instrument, default);
         if (session is BybitNativeSession bybit) await bybit.ConnectAsync(false, default); else await ((BingXNativeSession)session).ConnectAsync(default);
         await Lane.RefreshInventoryInBackgroundAsync(default);
@@ -125,6 +140,7 @@ sealed class VenueLane : IDisposable
     public void Dispose()
     {
         frames?.Dispose();
+        Licence(false);
         try { Lane.StopAndDrainAsync().Wait(5000); } catch { }
         session.Dispose(); Warm.Dispose();
         try { Directory.Delete(directory, true); } catch { }
@@ -168,6 +184,22 @@ public sealed class VenueApplicationTests
             Assert.Equal((PositionProtectionStatus.Confirmed, moved.ToString()), (await desk.Protect(role + "-move", role, PositionProtectionAction.Change, moved), AtVenue(role)));
             Assert.Equal((PositionProtectionStatus.Removed, ""), (await desk.Protect(role + "-remove", role, PositionProtectionAction.Remove, null), AtVenue(role)));
         }
+    }
+
+    [Fact]
+    public async Task Bybit_entry_protection_on_the_filled_position_reads_back_confirmed_in_the_protection_panel()
+    {
+        using var venue = new BybitVenue();
+        using var desk = new VenueLane(venue, "BYBIT", BybitVenue.Symbol);
+        await desk.Open();
+        await desk.Submit(desk.Lane.PrepareLimit(desk.Context, desk.Instrument, "E1", PositionSide.Long, 0.5m, 99.5m, TradingPositionMode.OneWay,
+            new ProtectionAttachment(99m, 101m, ProtectionTriggerBasis.Last)));
+        venue.Trade(99.5m);
+        await desk.WarmPass();
+        // What the ACCOUNT / PROTECTION panel (TerminalOverlay.7) reads for the position's stop-loss.
+        var current = TerminalOverlay.SelectContractProtectionResource(desk.Lane.SnapshotCurrentProtection(),
+            new PositionKey(desk.Context, desk.Instrument, PositionSide.Long), PositionProtectionRole.StopLoss, out bool conflict);
+        Assert.Equal(("Confirmed", 99m), (TerminalOverlay.ContractProtectionState(current, conflict), current?.Trigger));
     }
 
     [Fact]

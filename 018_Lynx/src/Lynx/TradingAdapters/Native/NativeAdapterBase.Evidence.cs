@@ -154,7 +154,7 @@ namespace Lynx.TradingAdapters.Native
                     decimal trigger = NativeJson.Text(row, field).Length == 0 ? 0 : NativeJson.Decimal(row, field);
                     if (trigger <= 0) continue;
                     observations.Add(new ProtectionObservation(new NativeProtectionIdentity(target, role, metadata.PositionMode,
-                            PositionProtectionCoverage.NativeWholePosition, binding), ProtectionNativeKind.NativePositionSlot,
+                            PositionProtectionCoverage.NativeWholePosition, binding), ProtectionNativeKind.NativeManagedMarket,
                         ProtectionObservationOrigin.NativeObserved, Generation, NextPrivateObservationRevision(), metadata.Revision,
                         metadata.Positions.DeadlineMilliseconds, "native.rest.positions.slot", null, Clock.UtcNow,
                         OrderEvidenceAuthority.AuthoritativeQuery, quantity, 0m, trigger, Basis(NativeJson.Text(row, field == "stopLoss" ? "slTriggerBy" : "tpTriggerBy")),
