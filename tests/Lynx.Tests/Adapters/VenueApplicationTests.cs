@@ -97,6 +97,10 @@ sealed class VenueLane : IDisposable
         Assert.True(receipt.Status == ReceiptStatus.Accepted, receipt.Status + " " + receipt.Error + " " + receipt.Reason);
     }
 
+    /// <summary>A long limit entry of 0.5, as the chart places it.</summary>
+    public Task Limit(string id, decimal price, ProtectionAttachment protection = null) =>
+        Submit(Lane.PrepareLimit(Context, Instrument, id, PositionSide.Long, 0.5m, price, TradingPositionMode.OneWay, protection));
+
     /// <summary>The terminal's background reads after a command: the instrument's readiness and the order inventory.</summary>
     public async Task Refresh()
     {
@@ -156,7 +160,7 @@ public sealed class VenueApplicationTests
         using var venue = new BybitVenue();
         using var desk = new VenueLane(venue, "BYBIT", BybitVenue.Symbol);
         await desk.Open();
-        await desk.Submit(desk.Lane.PrepareLimit(desk.Context, desk.Instrument, "E1", PositionSide.Long, 0.5m, 90m, TradingPositionMode.OneWay));
+        await desk.Limit("E1", 90m);
         await desk.Refresh();
         await desk.Submit(desk.Lane.PrepareMove(desk.Context, desk.Instrument, "A1", desk.Order("E1"), 95m));
         await desk.Refresh();
@@ -192,8 +196,7 @@ public sealed class VenueApplicationTests
         using var venue = new BybitVenue();
         using var desk = new VenueLane(venue, "BYBIT", BybitVenue.Symbol);
         await desk.Open();
-        await desk.Submit(desk.Lane.PrepareLimit(desk.Context, desk.Instrument, "E1", PositionSide.Long, 0.5m, 99.5m, TradingPositionMode.OneWay,
-            new ProtectionAttachment(99m, 101m, ProtectionTriggerBasis.Last)));
+        await desk.Limit("E1", 99.5m, new ProtectionAttachment(99m, 101m, ProtectionTriggerBasis.Last));
         venue.Trade(99.5m);
         await desk.WarmPass();
         // What the ACCOUNT / PROTECTION panel (TerminalOverlay.7) reads for the position's stop-loss.
@@ -223,8 +226,7 @@ public sealed class VenueApplicationTests
         using var venue = new BingXVenue();
         using var desk = new VenueLane(venue, "BINGX", BingXVenue.Symbol);
         await desk.Open();
-        await desk.Submit(desk.Lane.PrepareLimit(desk.Context, desk.Instrument, "E1", PositionSide.Long, 0.5m, 90m, TradingPositionMode.OneWay,
-            new ProtectionAttachment(80m, null, ProtectionTriggerBasis.Mark)));
+        await desk.Limit("E1", 90m, new ProtectionAttachment(80m, null, ProtectionTriggerBasis.Mark));
         await desk.Refresh();
         var moved = desk.Lane.PrepareMove(desk.Context, desk.Instrument, "A1", desk.Order("E1"), 88m);
         Assert.Equal((ExecutionError.None, AmendRoute.NativeEntryReplace), (moved.Error, moved.Command?.Amend.Route));
