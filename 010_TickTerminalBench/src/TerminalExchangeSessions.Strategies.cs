@@ -449,11 +449,11 @@ namespace TickTerminalBench
                 throw new InvalidOperationException(
                     "Select a fresh original position and enable account trading.");
             }
-            // An inactive binding made from another tab object or an older revision is paused
+            // An active binding made from another tab object or an older revision is paused
             // first. Without `restart` the call then throws; with `restart` it continues and
             // replaces the binding. Bindings in other phases are replaced without a pause.
             if (dynamicExitBindings.TryGetValue(position.Key, out var bound)
-                && bound.State.Phase == DynamicExitPhase.Stopped
+                && bound.State.Phase == DynamicExitPhase.Active
                 && (!ReferenceEquals(bound.Tab, tab)
                     || bound.Revision != tab.TradingRevision))
                 {
@@ -559,9 +559,9 @@ namespace TickTerminalBench
                         % workset.Length];
                     var binding = row.Value;
                     // Only bindings whose state the session still tracks and that are still
-                    // `Inactive` are kept.
+                    // `Active` are kept.
                     if (!session.DynamicExits.Contains(binding.State)
-                        || binding.State.Phase != DynamicExitPhase.Stopped)
+                        || binding.State.Phase != DynamicExitPhase.Active)
                     {
                         dynamicExitBindings.Remove(row.Key);
                         continue;
@@ -645,7 +645,7 @@ namespace TickTerminalBench
                 var state = session.DynamicExits.SingleOrDefault(strategy =>
                     strategy.Position.Equals(key));
             if (state == null
-                || state.Phase != DynamicExitPhase.Stopped) return null;
+                || state.Phase != DynamicExitPhase.Active) return null;
             // Because `&&` binds tighter than `||`, trade prices are requested only when an
             // enabled leg uses the `MarketTrade` basis.
             var needsMarketTrade = state.Settings.Trailing

@@ -282,7 +282,7 @@ public class BingXExchange : LocalVenue
         if (!entry) return;
         foreach (var attached in new[] { (string)order["stopLoss"], (string)order["takeProfit"] }.Where(a => !string.IsNullOrEmpty(a)).Select(a => JsonNode.Parse(a)))
             Place(name => name switch { "symbol" => Symbol, "side" => side == "BUY" ? "SELL" : "BUY", "positionSide" => (string)order["positionSide"], "type" => (string)attached["type"],
-                "stopPrice" => attached["stopPrice"].ToString(), "workingType" => (string)attached["workingType"], "closePosition" => "true", _ => null });
+                "stopPrice" => attached["stopPrice"].ToString(), "workingType" => (string)attached["workingType"], "quantity" => (string)order["origQty"], _ => null });
     }
 
     /// <summary>Market streams subscribe as soon as they open; the private stream (opened with a listen key) never does.</summary>

@@ -42,7 +42,7 @@ namespace TickTerminalBench.BingX
                 TradingCommandKind.MarketEntry, TradingCommandKind.LimitEntry, TradingCommandKind.CleanupProtection,
                 TradingCommandKind.SetLeverage, TradingCommandKind.MoveLimit, TradingCommandKind.SetStopLoss,
                 TradingCommandKind.SetTakeProfit, TradingCommandKind.ResizeProtection, TradingCommandKind.CancelOrder,
-                TradingCommandKind.CloseLimit, TradingCommandKind.CloseMarket
+                TradingCommandKind.CloseLimit, TradingCommandKind.CloseHalfLimit, TradingCommandKind.CloseMarket
             }, true, true);
         }
         /// <summary>
@@ -165,6 +165,7 @@ namespace TickTerminalBench.BingX
                     }, clientId, cancellation, command.ExpectedPositionMode);
                     break;
                 case TradingCommandKind.CloseLimit:
+                case TradingCommandKind.CloseHalfLimit:
                     operation = await session.Exit(command, clientId, cancellation); break;
                 case TradingCommandKind.CloseMarket:
                     // There are three paths. A positive quantity becomes an Exit. Otherwise, a

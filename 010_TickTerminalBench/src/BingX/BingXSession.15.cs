@@ -119,6 +119,15 @@ namespace TickTerminalBench.BingX
                 open.Any(x => string.IsNullOrEmpty(x.Id)))
                 throw new FormatException(
                     "BingX returned an incomplete account snapshot.");
+            // Each position carries the trigger of its one observed
+            // stop and take-profit order.
+            foreach (var p in livePositions)
+            {
+                p.StopLoss = ObservedProtection(p, open,
+                    positionMode.Mode == BingXPositionMode.Hedge, "STOP_MARKET");
+                p.TakeProfit = ObservedProtection(p, open,
+                    positionMode.Mode == BingXPositionMode.Hedge, "TAKE_PROFIT_MARKET");
+            }
             // Prove isolation for every position and order symbol
             // before publishing the snapshot.
             if (positionMode.Mode == BingXPositionMode.Hedge)

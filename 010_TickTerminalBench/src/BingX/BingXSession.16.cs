@@ -238,7 +238,7 @@ namespace TickTerminalBench.BingX
 
         /// <summary>
         /// Lists what the restored account holds. A pending operation, an unreadable journal or a
-        /// strategy in an unknown transition blocks; anything open must be reviewed once.
+        /// strategy in an unknown transition blocks; anything open on it must be reviewed once.
         /// </summary>
         void BuildRecoveryReport()
         {
@@ -254,6 +254,8 @@ namespace TickTerminalBench.BingX
             if (dynamicExitJournalFailed) items.Add("DYNAMIC EXIT JOURNAL INVALID");
             bool blocked = AccountSnapshot == null || Pending != null || chaseJournalFailed || dynamicExitJournalFailed
                 || dynamicExits.Any(s => s.Phase == DynamicExitPhase.Unknown);
+            // A clean restored account is reviewed as it stands: what opens later is the session's own.
+            recoveryReviewed |= !blocked && items.Count == 0;
             Recovery = new BingXRecoveryReport(new TradingContext(Connection, TradingMode.Real), AccountSnapshot?.Revision ?? 0L, blocked,
                 !recoveryReviewed && items.Count > 0, items);
         }

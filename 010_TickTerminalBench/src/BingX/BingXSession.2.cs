@@ -286,14 +286,14 @@ public sealed partial class BingXSession : IDisposable {
         => basis == DynamicExitPriceBasis.Mark ? markQuoteMs : dynamicQuoteMs;
     internal long DynamicQuoteMs => dynamicQuoteMs;
     /// <summary>
-    /// Refreshes the clock, contract rules and last-trade quote, then the mark quote when mark is
-    /// set, all inside a single Run call.
+    /// Refreshes the clock, contract rules, last-trade quote and mark quote, all inside a single
+    /// Run call: the step prices a disabled leg from the mark.
     /// </summary>
     internal Task<BingXOperationResult> ReadDynamicExitMarket(
         string symbol, bool mark = false)
         => Run(async () => { await SyncClock(); await Rules(symbol);
             await Quote(symbol, 2000);
-            if (mark) await MarkQuote(symbol, 2000); }, false, false);
+            await MarkQuote(symbol, 2000); }, false, false);
 
     /// <summary>
     /// Moves the strategy into execution against the current snapshot. For a take-profit move (stop

@@ -195,6 +195,59 @@ public class BingXTradingTests
         Assert.Equal(((string)venue.Orders[0]["clientOrderId"], true, "Waiting"), (preset.ClientId, preset.Trailing, preset.Phase));
     }
 
+    /// <summary>Open orders of one type at the venue, as "price" for limits and "stopPrice" for the others; read while the venue may answer.</summary>
+    static string[] Working(BingXVenue venue, string type) =>
+        venue.Orders.ToArray().Where(o => (string)o["type"] == type && (string)o["status"] == "NEW").Select(o => (string)o[type == "LIMIT" ? "price" : "stopPrice"]).ToArray();
+
+    [Fact]
+    public void AMarketEntryWithATrailingPresetMovesItsStopAtTheVenueAsThePriceRises()
+    {
+        using var account = new Account();
+        var root = account.Root; var tab = account.Tab; var venue = account.Venue;
+        account.Read(_ => true);
+        // F8: trailing 0.5 % behind the best price once 1 % in profit.
+        var preview = Await(() => root.PrepareTabEntryAsync(tab, true, 20m, 10, 2m, 4m, entryPreset: new DynamicExitSettings(true, 1f, 0.5f, false, 0f, 0f, 0f)));
+        Assert.Equal(TradingCommandOutcome.Confirmed, Await(() => root.SubmitTabEntryAsync(tab, preview)).Outcome);
+        var preset = Assert.Single(TerminalPlayer.Run(() => root.MarketSession.EntryPresets.ToArray()));
+        Assert.True(Until(() => TerminalPlayer.Run(() => preset.Phase) == "Activated"), preset.Reason);
+        venue.Print(102m, 1m, false);
+        Assert.True(Until(() => Working(venue, "STOP_MARKET").SequenceEqual(new[] { "101.5" })), root.BingXDynamicExitNotice);
+        Assert.Equal(new[] { "104" }, Working(venue, "TAKE_PROFIT_MARKET"));
+    }
+
+    [Fact]
+    public void AFilledLimitEntryWithADecayPresetLowersItsTakeProfitAtTheVenue()
+    {
+        using var account = new Account();
+        var root = account.Root; var tab = account.Tab; var venue = account.Venue;
+        account.Read(_ => true);
+        // F10: the take-profit decays toward 1 % over 20 s.
+        var preview = Await(() => root.PrepareTabEntryAsync(tab, true, 20m, 10, 2m, 4m, 95m, entryPreset: new DynamicExitSettings(false, 0f, 0f, true, 0f, 1f, 20f)));
+        Assert.Equal(TradingCommandOutcome.Confirmed, Await(() => root.SubmitTabEntryAsync(tab, preview)).Outcome);
+        venue.Print(95m, 3m, false);
+        var preset = Assert.Single(TerminalPlayer.Run(() => root.MarketSession.EntryPresets.ToArray()));
+        Assert.True(Until(() => TerminalPlayer.Run(() => preset.Phase) == "Activated"), preset.Reason);
+        Assert.True(Until(() => Working(venue, "TAKE_PROFIT_MARKET").Select(p => decimal.Parse(p, System.Globalization.CultureInfo.InvariantCulture)).SingleOrDefault() is > 95.95m and < 98.8m), root.BingXDynamicExitNotice);
+        Assert.Equal(new[] { "93.1" }, Working(venue, "STOP_MARKET"));
+    }
+
+    [Fact]
+    public void CloseHalfWithALimitPlacesAReducingLimitForHalfThePosition()
+    {
+        using var account = new Account();
+        var root = account.Root; var tab = account.Tab; var venue = account.Venue;
+        Assert.Equal(TradingCommandOutcome.Confirmed, account.EnterLong().Outcome);
+        var position = account.Read(v => v.Positions.Count == 1).Positions[0];
+        // The session confirms the resting exit; the position's closure is observed later.
+        Assert.Equal("Reducing LIMIT NEW observed; position closure is confirmed separately.", Await(() => root.ExitTabPositionAsync(tab, position, true, 0m, 103m, half: true)).Message);
+        var exit = venue.Orders[^1];
+        Assert.Equal(("SELL", "LONG", "1", "GTC"), ((string)exit["side"], (string)exit["positionSide"], (string)exit["origQty"], (string)exit["timeInForce"]));
+        Assert.Equal(new[] { "103" }, Working(venue, "LIMIT"));
+        // At 103 it fills and closes half the long.
+        venue.Print(103m, 1m, true);
+        Assert.Equal(1m, venue.Position);
+    }
+
     [Fact]
     public void AProtectedMarketEntryShowsInTheAccountPanelMovesItsStopClosesHalfAtMarketThenAllAndReachesTheHistory()
     {
