@@ -733,6 +733,10 @@ namespace TickTerminalBench
                 if (basis == null)
                     throw new InvalidOperationException(
                         "Native trigger basis is unknown.");
+                // The dragged price goes onto the trigger tick as the strategies round theirs: a
+                // long's stop down and take up, a short's the other way.
+                trigger = TerminalOverlay.NormalizeContractLimitPrice(trigger, lane.GetProtectionCapabilities(capture.Target.Instrument, capture.Role, positions.PositionMode)?.TriggerTick ?? 0m,
+                    (capture.Role == Lynx.Trading.Contracts.PositionProtectionRole.StopLoss) == (capture.Target.Side == Lynx.Trading.PositionSide.Long) ? Lynx.Trading.PositionSide.Long : Lynx.Trading.PositionSide.Short);
                 // The same fixed value is passed to PrepareProtection on every call.
                 const long planNowMs = 3000;
                 var plan = lane.PrepareProtection(

@@ -130,8 +130,8 @@ public sealed class ContractPaperTradingTests : IDisposable
         Click("Review & resume");
         Assert.True(Until(100.4f, () => Panel.Contains("DynamicExit / Long / Active")), Panel);
 
-        // The restored stop's line dragged down moves the stop.
-        TerminalPlayer.Input(Drag(100.3f, 100.1f));
+        // The restored stop's line dragged down to a pixel between ticks moves the stop onto the tick below.
+        TerminalPlayer.Input(Drag(100.3f, 100.13f));
         TerminalPlayer.Input("move 1550 400", "scroll 10", "move 700 500");
         Assert.True(Until(100.4f, () => Panel.Contains("SL / Confirmed @ 100.1")), Panel);
     }
