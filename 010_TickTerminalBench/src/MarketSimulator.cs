@@ -3078,7 +3078,8 @@ namespace TickTerminalBench
         /// session or invalid), a corrected one moves to its projected position. A trade already
         /// seen under its dedup key is dropped. Otherwise it joins the trade events, ticks, render
         /// store and two-second aggregates, widens the session range and sets LastPrice; only a
-        /// live trade at least as new as the last tradable one becomes the tradable price.
+        /// live trade at least as new as the last tradable one becomes the tradable price, stamped
+        /// with the chart session and feed generation that produced it.
         /// </summary>
         private bool AddExternalTickToCache(SymbolMarketCache cache, float price, float size, bool isBuy, float visualIndex, float time, bool isAggregated, long timeMs, string tradeId, int chartSessionId, string applySource)
         {
@@ -3118,6 +3119,8 @@ namespace TickTerminalBench
                 cache.LastTradablePrice = price;
                 cache.LastTradablePriceTimeMs = timeMs;
                 cache.LastTradablePriceRealtime = Time.realtimeSinceStartup;
+                cache.LastLiveChartSessionId = chartSessionId;
+                cache.LastLiveFeedGeneration = cache.FeedGeneration;
             }
             cache.ExternalVisualCursor = Mathf.Max(cache.ExternalVisualCursor, visualIndex);
             cache.HasExternalData = true;

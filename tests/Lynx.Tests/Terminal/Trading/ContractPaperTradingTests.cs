@@ -135,4 +135,40 @@ public sealed class ContractPaperTradingTests : IDisposable
         TerminalPlayer.Input("move 1550 400", "scroll 10", "move 700 500");
         Assert.True(Until(100.4f, () => Panel.Contains("SL / Confirmed @ 100.1")), Panel);
     }
+
+    [Fact]
+    public void On_a_live_Bybit_chart_through_the_cache_service_F10_decays_the_take_profit()
+    {
+        // The exchange stand-in's own trade flow and book reach the chart through the cache stand-in; the terminal starts again pointed at both.
+        using var venue = new Lynx.Stubs.BybitExchange();
+        using var cache = new Lynx.Stubs.LynxMarketCache(TerminalPlayer.FreePort(), venue.PlainUrl, [PaperChartTradingTests.Symbol]);
+        cache.Start();
+        string idleCache = Environment.GetEnvironmentVariable("LYNX_MARKET_CACHE_URL");
+        Environment.SetEnvironmentVariable("LYNX_BYBIT_API_URL", venue.PlainUrl);
+        Environment.SetEnvironmentVariable("LYNX_MARKET_CACHE_URL", cache.Url);
+        try
+        {
+            TerminalPlayer.Restart();
+            var trade = PaperChartTradingTests.Open();
+            // TRADE SETTINGS: TP 1 %, SL 1 %; TP decay at once to 0.5 % over 3 s. The scene's book feed reads the cache's book.
+            TerminalPlayer.Run(() => { UnityEngine.Object.FindAnyObjectByType<ExecutionBookFeed>().enabled = true; trade.SetDefaultExitPercents(1f, 1f); trade.SetExitManagement(false, 0.1f, 0.05f, false, 0f, 0.5f, 3f); });
+            TerminalPlayer.Frames(5);
+            Click("BTC");
+            Assert.True(TerminalPlayer.Until(() => TerminalPlayer.Run(() => trade.market.LastTradablePriceAgeSeconds < 1f)));
+            Click("FEED QUALITY  >");
+            Click("Start new simulation");
+            Assert.True(TerminalPlayer.Until(() => TerminalPlayer.Drawn.Any(l => l.EndsWith("Available: 1,000.00 USDT / Fees: 0"))), Panel);
+            TerminalPlayer.Input("hold LeftAlt", "key D", "release LeftAlt");
+            string take = null;
+            Assert.True(TerminalPlayer.Until(() => (take = Panel.Split(" | ").FirstOrDefault(t => t.StartsWith("TP / Confirmed @ "))) != null), Notice + " / " + Panel);
+            // F10: the strategy prices from the live chart's trades, and the take-profit decays.
+            TerminalPlayer.Input("key F10");
+            Assert.True(TerminalPlayer.Until(() => !Panel.Contains(take)), Notice + " / " + Panel);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LYNX_BYBIT_API_URL", TerminalPlayer.Exchange.PlainUrl);
+            Environment.SetEnvironmentVariable("LYNX_MARKET_CACHE_URL", idleCache);
+        }
+    }
 }
