@@ -646,15 +646,8 @@ namespace TickTerminalBench
                     strategy.Position.Equals(key));
             if (state == null
                 || state.Phase != DynamicExitPhase.Active) return null;
-            // Because `&&` binds tighter than `||`, trade prices are requested only when an
-            // enabled leg uses the `MarketTrade` basis.
-            var needsMarketTrade = state.Settings.Trailing
-                && state.StopBasis == DynamicExitPriceBasis.Last
-                || state.Settings.Decay
-                && state.TakeBasis == DynamicExitPriceBasis.Last;
             var marketRead = await session.ReadDynamicExitMarket(
-                key.Instrument.Symbol,
-                needsMarketTrade);
+                key.Instrument.Symbol);
             // Every guard is checked again after the await, because the session, lease, tab
             // revision or busy flags may have changed while the market read ran.
             if (marketRead.Outcome != TradingCommandOutcome.Confirmed

@@ -290,7 +290,7 @@ public sealed partial class BingXSession : IDisposable {
     /// Run call: the step prices a disabled leg from the mark.
     /// </summary>
     internal Task<BingXOperationResult> ReadDynamicExitMarket(
-        string symbol, bool mark = false)
+        string symbol)
         => Run(async () => { await SyncClock(); await Rules(symbol);
             await Quote(symbol, 2000);
             await MarkQuote(symbol, 2000); }, false, false);
