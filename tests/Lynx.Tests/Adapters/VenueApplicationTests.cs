@@ -66,10 +66,7 @@ sealed class VenueLane : IDisposable
     /// </summary>
     static void Licence(bool open)
     {
-        if (LicenseClient.Current == null) return;
-        if (open) Terminal.TerminalPlayer.OpenLicenceForTest(); else Terminal.TerminalPlayer.CloseLicence();
-        Terminal.TerminalPlayer.Run(() => typeof(LicenseClient).GetProperty("SelectedTradingContext").SetValue(LicenseClient.Current,
-            open ? new ServerTradingContext { contextType = "PERSONAL", availability = "READY", enforcementEnabled = true } : null));
+        if (LicenseClient.Current != null) Terminal.BingXTradingTests.Licence(open);
     }
 
     /// <summary>Readiness of the instrument, the private stream and the session permission, as the owner's start-up gives them.</summary>

@@ -70,7 +70,7 @@ public sealed class BybitLiveChartTests : IDisposable
         TerminalPlayer.Run(() => UnityEngine.Object.FindAnyObjectByType<MarketSimulator>().AddOrSelectSymbol(symbol, 0f));
         string tab = null;
         Assert.True(Until(() => (tab = TerminalPlayer.Drawn.FirstOrDefault(l => l.StartsWith("Button (") && l.EndsWith(") " + symbol[..^4]))) != null), "the chart's tab is drawn");
-        float[] r = tab.Substring(tab.IndexOf('(') + 1, tab.IndexOf(')') - tab.IndexOf('(') - 1).Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+        float[] r = Box(tab);
         TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"));
     }
 
