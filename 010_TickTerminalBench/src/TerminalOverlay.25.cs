@@ -181,9 +181,9 @@ namespace TickTerminalBench
             }
         }
 
-        /// <summary>OnGUI fires once per Repaint/Layout/input event. Pointer
-        /// events over the retained A02 panel are ignored by the legacy
-        /// widgets while the panel draws on top.</summary>
+        /// <summary>OnGUI fires once per Repaint/Layout/input event. While a
+        /// chart is open, pointer events over the retained A02 panel are
+        /// ignored by the legacy widgets while the panel draws on top.</summary>
         void OnGUI()
         {
             // BeginGuiPass and EndGuiPass enclose every event the pass handles; EndGuiPass sits in
@@ -191,12 +191,14 @@ namespace TickTerminalBench
             TerminalTextInput.BeginGuiPass();
             Event currentEvent = Event.current;
             EventType eventType = currentEvent.type;
-            // Only pointer events over the A02Presentation panel are hidden, and only while no
-            // modal blocks input; Layout, Repaint and keyboard events always reach the legacy
-            // widgets.
-            bool suppressA02Retained = A02Presentation != null
-                && A02Presentation.isActiveAndEnabled
-                && !UiModalBlocksInput
+            // The A02Presentation panel acts on a depth chart: it is drawn and takes pointer events
+            // only while a chart is open, the venue menu is closed and no modal blocks input, so
+            // the workspace and the venue menu under it keep their clicks.
+            bool showA02 = A02Presentation != null && A02Presentation.isActiveAndEnabled
+                && !UiModalBlocksInput && HasActiveChart() && !searchVenueMenuOpen;
+            // Only pointer events over the shown panel are hidden; Layout, Repaint and keyboard
+            // events always reach the legacy widgets.
+            bool suppressA02Retained = showA02
                 && (eventType == EventType.MouseDown || eventType == EventType.MouseUp
                     || eventType == EventType.MouseDrag || eventType == EventType.ScrollWheel)
                 && A02Presentation.PointerOverPanel(Input.mousePosition);
@@ -221,7 +223,7 @@ namespace TickTerminalBench
                     // still receives the click it sits under.
                     currentEvent.type = eventType;
                 }
-                if (!UiModalBlocksInput && A02Presentation != null && A02Presentation.isActiveAndEnabled)
+                if (showA02)
                 {
                     // Drawn in the finally block and after everything else, the panel appears on
                     // top of the legacy GUI and is still drawn if an earlier draw throws.

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Lynx.Stubs;
+using Lynx.Tests.Adapters;
 using Lynx.Updates;
 using TickTerminalBench;
 using UnityEngine;
@@ -19,19 +20,22 @@ public class WorkspaceTests
     [Fact]
     public void EveryWorkspaceTabShowsItsContentAndTheHotkeyGuideExplainsASelectedCommand()
     {
-        // A fresh start opens the workspace on STATS, whose tab lies under the scene's A02 panel (top left); the other tabs are clicked clear of it.
-        TerminalPlayer.Restart();
         Open(() =>
         {
+            // At 150 % the scale buttons Auto and 75% lie at the top left, where the A02 panel sits over a chart.
+            Click("150%");
+            Click("Auto");
+            Assert.Equal(0, TerminalPlayer.Run(() => TerminalUiScale.Percent));
+            // A fresh start opens on STATS, which is selected again once left.
             var tabs = new (string Tab, string Content)[]
             {
-                ("STATS", "PERFORMANCE OVERVIEW"), ("SIGNALS", "DETECT LIBRARY"), ("TRADE SETTINGS", "RISK-BASED SIZING"),
+                ("SIGNALS", "DETECT LIBRARY"), ("STATS", "PERFORMANCE OVERVIEW"), ("TRADE SETTINGS", "RISK-BASED SIZING"),
                 ("INDICATORS", "CLASSIC INDICATORS"), ("CONNECTIONS", "Exchange Connections"), ("SOUNDS", "EVENT SOUND MAP"),
                 ("HOTKEYS", "TOTAL SHORTCUTS"),
             };
             foreach (var (tab, content) in tabs)
             {
-                if (tab != "STATS") Click(tab, at: 0.95f);
+                Click(tab);
                 Assert.True(Shows("Selected " + tab));
                 Assert.True(Shows(content), tab + " shows " + content);
             }
@@ -39,6 +43,11 @@ public class WorkspaceTests
             Click("Open search");
             Assert.True(Shows("Selected command · click another row to learn more."));
             Assert.True(Shows("BACK TO TIPS"));
+            // A CONNECTIONS row's check box (BingX's, the first button after Bybit's row) selects it for the bulk buttons.
+            Click("CONNECTIONS");
+            ClickAfter("Not configured");
+            Click("Disable trading");
+            Assert.True(Shows("Real trading is already off."));
         });
     }
 
@@ -141,6 +150,26 @@ public class WorkspaceTests
             TerminalPlayer.Input("key Escape", "wait 2");
             Assert.Equal(new[] { "ETHUSDT" }, Tabs());
             Assert.DoesNotContain("SOLUSDT", UserDataStore.Instance.GetSetting("tab_state_json", ""));
+
+            // Over the chart, BingX is chosen in the venue menu under the top bar's "Exch:" button, and the search opens its chart.
+            using (var venue = new BingXVenue())
+            {
+                // The public feed reads with its own client, which trusts no test certificate: its REST goes to the plain port.
+                Environment.SetEnvironmentVariable("LYNX_BINGX_API_URL", venue.PlainUrl);
+                var drawn = TerminalPlayer.Drawn.ToList();
+                float[] exch = Box(drawn[drawn.FindIndex(l => Text(l) == "Exch:") - 1]);
+                TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {exch[0] + exch[2] / 2} {exch[1] + exch[3] / 2}"), "wait 3");
+                Click("BingX", last: true);
+                ClickAfter("Exch:", "TextField");
+                TerminalPlayer.Input("type btc", "key Return");
+                Assert.True(Until(() => Tabs().Contains(BingXVenue.Symbol)), string.Join(", ", Tabs()));
+                Assert.Equal(BingXVenue.Symbol, TerminalPlayer.Run(() => simulator.CurrentSymbol));
+                // The box cleared and the chart's tab clicked, Esc closes the chart.
+                TerminalPlayer.Input("key Backspace", "key Backspace", "key Backspace");
+                Click("BTC");
+                TerminalPlayer.Input("key Escape", "wait 2");
+                Assert.Equal(new[] { "ETHUSDT" }, Tabs());
+            }
             TerminalPlayer.Input("key Escape", "wait 2");
             Assert.True(Shows("TERMINAL WORKSPACE"));
         });
@@ -246,12 +275,12 @@ public class WorkspaceTests
     /// <summary>Whether the last frame drew this text, or, given as "Button SOL", a button with it.</summary>
     static bool Shows(string text) => TerminalPlayer.Drawn.Any(line => Text(line) == text || Kind(line) == text);
 
-    /// <summary>Clicks the first control drawn with this text, or the last (a modal draws over what is under it), at its middle or the fraction of its width given.</summary>
-    static void Click(string text, bool last = false, int clicks = 1, float at = 0.5f)
+    /// <summary>Clicks the first control drawn with this text, or the last (a modal draws over what is under it).</summary>
+    static void Click(string text, bool last = false, int clicks = 1)
     {
         var drawn = TerminalPlayer.Drawn.Where(l => Text(l) == text);
         float[] r = Box(last ? drawn.Last() : drawn.First());
-        TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] * at} {r[1] + r[3] / 2} {clicks}"), "wait 3");
+        TerminalPlayer.Input(string.Create(CultureInfo.InvariantCulture, $"click {r[0] + r[2] / 2} {r[1] + r[3] / 2} {clicks}"), "wait 3");
     }
 
     /// <summary>Clicks the first control of the kind drawn after the line with this text (a switch or field beside its label).</summary>
