@@ -59,6 +59,7 @@ namespace Lynx.Trading.Execution {
                         // Verification needs the operation to be current, not restored and free of
                         // a protocol fault. The evidence and the position must share the live
                         // generation, the position deadline must still be ahead, and the revision
+                        // (unless the evidence is a final removal, which no later read replaces)
                         // and mode must match the evidence.
                         verified = current &&
                             !op.Restored &&
@@ -67,7 +68,7 @@ namespace Lynx.Trading.Execution {
                             positions.TryGetValue(p.Intent.Target, out position) &&
                             position.Generation == generation &&
                             position.DeadlineMilliseconds > clock.MonotonicMilliseconds &&
-                            position.Revision == p.Evidence.PositionRevision &&
+                            (position.Revision == p.Evidence.PositionRevision || p.Evidence.FinalCumulativeQuantity) &&
                             position.PositionMode == p.Evidence.PositionMode;
                         // Evidence overrides every earlier status. Verified removal gives
                         // RemovedVerified, and verified coverage equal to the position quantity

@@ -236,7 +236,7 @@ namespace TickTerminalBench
                     bool was=GUI.enabled;GUI.enabled=was&&!contractProtectionSubmitting&&!protectionConflict&&capabilities!=null&&capabilities.Supports(action,facts.PositionMode,contractProtectionBasis)&&(action==PositionProtectionAction.Set||(observation?.IdentityVerified==true&&evidenceBasis!=null));
                     if(GUI.Button(new Rect(0,y+54,204,26),action+" "+(role==PositionProtectionRole.StopLoss?"SL":"TP"),panel))
                     {
-                        SendContractProtection(tab,lane,pair.Key,role,action,null,observation?.Identity);
+                        SendContractProtection(tab,lane,pair.Key,role,action,null,action==PositionProtectionAction.Set?null:observation?.Identity);
                     }
                     // Removal is checked against the basis recorded in evidence, not the toggle,
                     // and that basis is passed on below.

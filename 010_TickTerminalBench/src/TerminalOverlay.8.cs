@@ -38,13 +38,13 @@ namespace TickTerminalBench
         }
 
         /// <summary>
-        /// A null view makes `current?.Removed == false` false, so it yields `CancelAndSet`. A view
-        /// that is not removed yields `CancelOnly` when it came from an observation, or when its
+        /// A null view makes `current?.Removed == false` false, so it yields `Set`. A view
+        /// that is not removed yields `Remove` when it came from an observation, or when its
         /// managed intent cannot be set again after a gap. A removed view always yields
-        /// `CancelAndSet`.
+        /// `Set`.
         /// </summary>
         internal static PositionProtectionAction ContractProtectionAction(CurrentPositionProtectionView current) => current?.Removed == false && (current.Observation != null || current.Managed?.CanSetAfterGap != true)
-            ? PositionProtectionAction.Remove : PositionProtectionAction.Change;
+            ? PositionProtectionAction.Remove : PositionProtectionAction.Set;
 
         /// <summary>
         /// Picks the single protection view for one position and role, and sets `conflict` when
@@ -76,14 +76,14 @@ namespace TickTerminalBench
                 // An observation is treated as the exchange-side copy of the selected managed
                 // intent, and skipped, in three cases. Its identity equals the one the intent
                 // observed. Its native order id is non-empty and equals the intent's evidence id.
-                // Or it covers the entire position while the intent is routed as conditional
-                // orders.
+                // Or it covers the entire position while the intent is routed to the position's
+                // slot.
                 if (selected?.Managed != null)
                 {
                     if (view.Identity?.Equals(selected.Managed.Intent.ObservedProtection?.Identity) == true ||
                         (!string.IsNullOrEmpty(view.Identity?.NativeOrderId) && view.Identity.NativeOrderId == selected.Managed.Evidence?.NativeId) ||
                         (view.Identity?.Coverage == PositionProtectionCoverage.NativeWholePosition &&
-                            selected.Managed.Intent.Route == PositionProtectionRoute.NativeConditionalCreate)) continue;
+                            selected.Managed.Intent.Route == PositionProtectionRoute.NativePositionSlot)) continue;
                 }
                 // An observation that is not matched either becomes the selection when nothing was
                 // chosen yet, or marks a conflict.

@@ -129,13 +129,20 @@ sealed class VenueLane : IDisposable
     public async Task<PositionProtectionStatus> Protect(string id, PositionProtectionRole role, PositionProtectionAction action, decimal? trigger)
     {
         var target = new PositionKey(Context, Instrument, PositionSide.Long);
-        var identity = TerminalOverlay.SelectContractProtectionResource(Lane.SnapshotCurrentProtection(), target, role, out _)?.Identity;
+        var identity = action == PositionProtectionAction.Set ? null : TerminalOverlay.SelectContractProtectionResource(Lane.SnapshotCurrentProtection(), target, role, out _)?.Identity;
         var plan = Lane.PrepareProtection(Context, Instrument, id, target, role, action, trigger, ProtectionTriggerBasis.Mark, 3000, identity);
         Assert.True(plan.Prepared, id + " " + plan.Error);
         var receipt = await Lane.SubmitProtectionAsync(plan.Intent);
         Assert.True(receipt.Status == ReceiptStatus.Accepted, id + " " + receipt.Status + " " + receipt.Error + " " + receipt.Reason);
         await WarmPass();
         return Lane.SnapshotProtection().Single(v => v.Intent.Id.Equals(plan.Intent.Id)).Status;
+    }
+
+    /// <summary>What the protection panel (TerminalOverlay.7) reads for the long position's role: its first button's action and the state it shows.</summary>
+    public (PositionProtectionAction Action, string State) Panel(PositionProtectionRole role)
+    {
+        var current = TerminalOverlay.SelectContractProtectionResource(Lane.SnapshotCurrentProtection(), new PositionKey(Context, Instrument, PositionSide.Long), role, out bool conflict);
+        return (TerminalOverlay.ContractProtectionAction(current), TerminalOverlay.ContractProtectionState(current, conflict));
     }
 
     public void Dispose()
@@ -181,9 +188,11 @@ public sealed class VenueApplicationTests
                 .Select(o => (string)o["stopPrice"]).SingleOrDefault() ?? "";
         foreach (var (role, at, moved) in new[] { (PositionProtectionRole.StopLoss, 90m, 92m), (PositionProtectionRole.TakeProfit, 120m, 115m) })
         {
-            Assert.Equal((PositionProtectionStatus.Confirmed, at.ToString()), (await desk.Protect(role + "-set", role, PositionProtectionAction.Set, at), AtVenue(role)));
+            // The panel's first button sets the missing trigger, and sets it again after its removal.
+            Assert.Equal((PositionProtectionStatus.Confirmed, at.ToString()), (await desk.Protect(role + "-set", role, desk.Panel(role).Action, at), AtVenue(role)));
             Assert.Equal((PositionProtectionStatus.Confirmed, moved.ToString()), (await desk.Protect(role + "-move", role, PositionProtectionAction.Change, moved), AtVenue(role)));
             Assert.Equal((PositionProtectionStatus.Removed, ""), (await desk.Protect(role + "-remove", role, PositionProtectionAction.Remove, null), AtVenue(role)));
+            Assert.Equal((PositionProtectionStatus.Confirmed, at.ToString(), "Confirmed"), (await desk.Protect(role + "-again", role, desk.Panel(role).Action, at), AtVenue(role), desk.Panel(role).State));
         }
     }
 

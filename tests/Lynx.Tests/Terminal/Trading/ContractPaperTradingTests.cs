@@ -102,6 +102,15 @@ public sealed class ContractPaperTradingTests : IDisposable
         TerminalPlayer.Input("hold LeftAlt", "key D", "release LeftAlt");
         Assert.True(Until(100f, () => Panel.Contains("Long / 1.000 | SL / Confirmed @ 99.9 | TP / Confirmed @ 101.0")), Panel);
 
+        // The stop removed in the protection panel and, while the feed moves the position on, set again there at a typed trigger.
+        Click("Remove SL");
+        Assert.True(Until(100f, () => Panel.Contains("SL / Removed")), Notice + " / " + Panel);
+        Feed(100f, 3);
+        var field = TerminalPlayer.Box(TerminalPlayer.Drawn.SkipWhile(l => !l.EndsWith(") Trigger price")).Skip(1).First());
+        TerminalPlayer.Input(FormattableString.Invariant($"click {field[0] + field[2] / 2} {field[1] + field[3] / 2}"), "type 99.8");
+        Click("Set SL");
+        Assert.True(Until(100f, () => Panel.Contains("SL / Confirmed @ 99.8")), string.Join(" | ", TerminalPlayer.Drawn.Where(l => l.StartsWith("Label (1411.5")).Select(TerminalPlayer.Text)));
+
         // F10: the take-profit decays step by step.
         TerminalPlayer.Input("key F10");
         var takes = new List<string>();
