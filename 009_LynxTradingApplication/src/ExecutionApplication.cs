@@ -302,12 +302,13 @@ namespace Lynx.Trading.Application
         /// Answers without querying when it can. It returns Stopped when not Active and
         /// SessionChanged for a stale scope or a command from another instrument. It returns
         /// InvalidEvidence when the command is missing, is not a replace-entry amend, the transport
-        /// keeps no replace evidence, or the kernel already holds an Accepted receipt.
+        /// keeps no replace evidence, or the kernel already holds the amend Accepted (an Accepted
+        /// receipt still pending evidence is recovered).
         /// </summary>
         public Task<TargetedRecoveryResult> RecoverEntryReplaceAsync(CapturedExecutionScope scope,OrderKey commandId,CancellationToken cancellation=default)
         { ExecutionCommand? command=null; lock(gate){ if(lifecycle!=ExecutionApplicationLifecycle.Active)return Task.FromResult(new TargetedRecoveryResult(RecoveryOutcome.Stopped,0));if(!Current(scope)||!commandId.Context.Equals(scope.Context)||!commandId.Instrument.Equals(scope.Instrument))return Task.FromResult(new TargetedRecoveryResult(RecoveryOutcome.SessionChanged,0));foreach(ExecutionCommand candidate in kernel.SnapshotCommands())if(candidate.Id.Equals(commandId)){command=candidate;break;}
                 if(command==null||command.Primitive!=ExecutionPrimitive.AmendLimit||command.Amend!.Route!=AmendRoute.NativeEntryReplace||!(transport is IExecutionEntryReplaceEvidence))return Task.FromResult(new TargetedRecoveryResult(RecoveryOutcome.InvalidEvidence,0));
-                if(kernel.TryGetReceipt(command.Id,out DispatchReceipt? receipt)&&receipt!.Status==ReceiptStatus.Accepted)return Task.FromResult(new TargetedRecoveryResult(RecoveryOutcome.InvalidEvidence,0));Task<TargetedRecoveryResult> task=RecoverEntryReplace(scope,command,cancellation);Track(task);return task;}}
+                if(kernel.GetAmendStatus(command.Id)==AmendStatus.Accepted)return Task.FromResult(new TargetedRecoveryResult(RecoveryOutcome.InvalidEvidence,0));Task<TargetedRecoveryResult> task=RecoverEntryReplace(scope,command,cancellation);Track(task);return task;}}
         /// <summary>
         /// Any query failure, including cancellation by the caller or by a drain, becomes
         /// QueryFailed. After the await, lifecycle and scope are checked again under the lock,

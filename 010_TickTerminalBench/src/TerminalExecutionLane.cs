@@ -1703,8 +1703,13 @@ namespace TickTerminalBench
                 target.RecoveryRequired || target.IdentityVerified != true ||
                 target.TermsConfirmed != true || target.NativeOrderId == null || target.KnownQuantity == null)
                 throw new InvalidOperationException("Original registered entry identity is unavailable.");
+            // A replacement order keeps the money authority of the entry it replaced.
+            var key = target.Target;
+            for (ExecutionCommand replaced; (replaced = application.Snapshot().Commands.Select(item => item.Command).FirstOrDefault(command =>
+                     command.Primitive == ExecutionPrimitive.AmendLimit && command.Amend.ReplacementOrderId.Equals(key))) != null;)
+                key = replaced.Amend.OriginalTarget;
             var originals = application.Snapshot().Commands
-                .Where(item => item.Command.Id.Equals(target.Target) &&
+                .Where(item => item.Command.Id.Equals(key) &&
                     item.Command.IsEntry && item.Command.Primitive == ExecutionPrimitive.Limit &&
                     item.Command.Amend == null)
                 .Select(item => item.Command).ToArray();

@@ -107,6 +107,7 @@ sealed class VenueLane : IDisposable
             await Task.Delay(50);
             await Lane.RefreshInBackgroundAsync(Instrument, default, true);
             await Lane.RefreshInventoryInBackgroundAsync(default);
+            await Lane.RefreshExternalOrdersInBackgroundAsync(default);
             if (Warm.TryGetPositionObservation(Instrument, out _, out _) && Lane.TryGetFacts(Instrument, out _)) return;
         }
     }
@@ -218,7 +219,7 @@ public sealed class VenueApplicationTests
     }
 
     [Fact]
-    public async Task BingX_resting_protected_limit_is_moved_by_native_replace()
+    public async Task BingX_resting_protected_limit_moved_by_native_replace_settles_then_moves_again_and_cancels()
     {
         using var venue = new BingXVenue();
         using var desk = new VenueLane(venue, "BINGX", BingXVenue.Symbol);
@@ -230,5 +231,14 @@ public sealed class VenueApplicationTests
         var receipt = await desk.Lane.SubmitAsync(moved.Command);
         Assert.Equal((ReceiptStatus.Accepted, EntryReplaceLegStatus.Succeeded, EntryReplaceLegStatus.Succeeded), (receipt.Status, receipt.EntryReplace.CancelStatus, receipt.EntryReplace.NewOrderStatus));
         Assert.Equal(("CANCELLED", "NEW", "88", "80"), ((string)venue.Orders[0]["status"], (string)venue.Orders[^1]["status"], (string)venue.Orders[^1]["price"], venue.Orders[^1]["stopLoss"]["stopPrice"].ToString()));
+        // The replacement's row settles the move, so the new order is moved again and cancelled.
+        await desk.Refresh();
+        Assert.Equal(AmendStatus.Accepted, desk.Amend("A1"));
+        var again = desk.Lane.PrepareMove(desk.Context, desk.Instrument, "A2", desk.Order(moved.Command.Amend.ReplacementOrderId.ClientOrderId), 87m);
+        Assert.Equal(ReceiptStatus.Accepted, (await desk.Lane.SubmitAsync(again.Command)).Status);
+        await desk.Refresh();
+        Assert.Equal(AmendStatus.Accepted, desk.Amend("A2"));
+        await desk.Submit(desk.Lane.PrepareCancel(desk.Context, desk.Instrument, "C1", desk.Order(again.Command.Amend.ReplacementOrderId.ClientOrderId)));
+        Assert.Equal(("87", "CANCELLED"), ((string)venue.Orders[^1]["price"], (string)venue.Orders[^1]["status"]));
     }
 }

@@ -523,7 +523,10 @@ namespace Lynx.TradingAdapters.Native
                 return parent != null && entryReplacements.TryGetValue(parent.Target, out var value)
                     && Clock.MonotonicMilliseconds < value.DeadlineMilliseconds ? value : null;
         }
-        /// <summary>Reads the original order of an entry replacement and caches whether the venue may still replace it.</summary>
+        /// <summary>
+        /// Reads the original order of an entry replacement and the replacement's row with its
+        /// protection and mode, and caches whether the venue may still replace each.
+        /// </summary>
         public async Task<AmendConfirmationRecord> QueryEntryReplaceAsync(ExecutionCommand parent, long generation, CancellationToken cancellation)
         {
             if (parent?.Amend == null || generation != Generation || !parent.Id.Context.Equals(Context)) return null;
@@ -532,7 +535,11 @@ namespace Lynx.TradingAdapters.Native
             var eligibility = ParseNativeEntryReplaceOrder(parent.Target, root, started, Clock.UtcNow);
             if (eligibility == null) return null;
             lock (evidenceGate) entryReplacements[parent.Target] = eligibility;
-            return new AmendConfirmationRecord(parent.Id, parent.Target, eligibility.Original);
+            var replacementId = parent.Amend.ReplacementOrderId;
+            var replacement = ParseNativeEntryReplaceOrder(replacementId, await ReadOrderRootAsync(replacementId, cancellation).ConfigureAwait(false), started, Clock.UtcNow);
+            if (replacement == null) return new AmendConfirmationRecord(parent.Id, parent.Target, eligibility.Original);
+            lock (evidenceGate) entryReplacements[replacementId] = replacement;
+            return new AmendConfirmationRecord(parent.Id, parent.Target, eligibility.Original, replacement.Original, replacement.Protection, replacement.PositionMode);
         }
         /// <summary>
         /// Open-order rows of an inventory read at startedMilliseconds: a tracked order's row is also the
