@@ -98,7 +98,7 @@ sealed class VenueLane : IDisposable
     public Task Limit(string id, decimal price, ProtectionAttachment protection = null) =>
         Submit(Lane.PrepareLimit(Context, Instrument, id, PositionSide.Long, 0.5m, price, TradingPositionMode.OneWay, protection));
 
-    /// <summary>The terminal's background reads after a command: the instrument's readiness and the order inventory.</summary>
+    /// <summary>The terminal's background reads after a command: the instrument's readiness, the order inventory and the exact order recovery (TerminalExchangeSessions.6).</summary>
     public async Task Refresh()
     {
         // The venue's private events of the last command mark readiness stale as they arrive; the reads repeat until it holds.
