@@ -54,8 +54,10 @@ public sealed class BybitRealTradingTests : IDisposable
         Assert.True(TerminalPlayer.Run(() => trade.RealTradingEnabled));
 
         // TRADE SETTINGS › ORDER: 20 USDT at 7x; the chart's preparation sets the leverage at the venue.
+        // An entry also waits for the private event stream, which real mode connects at the same time.
         Assert.True(TerminalPlayer.Run(() => trade.TryApplyOrderDefaults(20f, 7, LicenseClient.Current, out _)));
         Assert.True(Until(() => venue.Leverage == 7m));
+        Assert.True(Until(() => TerminalPlayer.Run(() => client.privateWebSocket.IsExecutionReady)));
 
         Press("click " + AtPrice(99.5f), "click " + AtPrice(99.5f));
         Assert.True(Until(() => VenueOrder("orderStatus") == "New"), TerminalPlayer.Run(() => trade.OrderFeedback));
