@@ -1705,10 +1705,11 @@ namespace TickTerminalBench
                 throw new InvalidOperationException("Original registered entry identity is unavailable.");
             // A replacement order keeps the money authority of the entry it replaced.
             var key = target.Target;
-            for (ExecutionCommand replaced; (replaced = application.Snapshot().Commands.Select(item => item.Command).FirstOrDefault(command =>
+            var commands = application.Snapshot().Commands;
+            for (ExecutionCommand replaced; (replaced = commands.Select(item => item.Command).FirstOrDefault(command =>
                      command.Primitive == ExecutionPrimitive.AmendLimit && command.Amend.ReplacementOrderId.Equals(key))) != null;)
                 key = replaced.Amend.OriginalTarget;
-            var originals = application.Snapshot().Commands
+            var originals = commands
                 .Where(item => item.Command.Id.Equals(key) &&
                     item.Command.IsEntry && item.Command.Primitive == ExecutionPrimitive.Limit &&
                     item.Command.Amend == null)

@@ -200,10 +200,10 @@ namespace Lynx.TradingAdapters.Native
             if (type is "StopLoss" or "PartialStopLoss" or "STOP_MARKET") role = PositionProtectionRole.StopLoss;
             else if (type is "TakeProfit" or "PartialTakeProfit" or "TAKE_PROFIT_MARKET") role = PositionProtectionRole.TakeProfit;
             else return null;
-            string id = NativeOrderId(row), symbol = NativeJson.Text(row, "symbol"), sideText = NativeJson.Text(row, "side");
+            string id = NativeOrderId(row), symbol = NativeJson.Text(row, "symbol");
             if (id.Length == 0 || symbol.Length == 0) return null;
             // The order sells to close a long and buys to close a short.
-            var closing = sideText is "Buy" or "BUY" ? PositionSide.Long : sideText is "Sell" or "SELL" ? PositionSide.Short : PositionSide.Unknown;
+            var closing = NativeObservedOrderMapping.Side(row);
             if (closing == PositionSide.Unknown) return null;
             var instrument = new InstrumentKey(Context.Connection.Venue, "LINEAR", symbol);
             var mode = PositionMode(instrument);
@@ -339,8 +339,8 @@ namespace Lynx.TradingAdapters.Native
             decimal filled = NativeJson.Text(order, Bybit ? "cumExecQty" : "executedQty").Length == 0 ? 0 : NativeJson.Decimal(order, Bybit ? "cumExecQty" : "executedQty");
             bool removed = status is "Cancelled" or "Deactivated" or "Filled" or "CANCELED" or "CANCELLED" or "FILLED" or "EXPIRED";
             // The order's own side, reduce-only flag and position binding are what the policy checks.
-            string sideText = NativeJson.Text(order, "side"), binding = NativeJson.Text(order, Bybit ? "positionIdx" : "positionSide");
-            var side = sideText is "Buy" or "BUY" ? PositionSide.Long : sideText is "Sell" or "SELL" ? PositionSide.Short : PositionSide.Unknown;
+            string binding = NativeJson.Text(order, Bybit ? "positionIdx" : "positionSide");
+            var side = NativeObservedOrderMapping.Side(order);
             bool reduceOnly = NativeJson.Text(order, "reduceOnly") == "true";
             return removed
                 ? new PositionProtectionEvidence(intent.Id, intent.Target, Generation, revision, intent.Role, intent.PositionMode, nativeId, 0m, null,

@@ -88,9 +88,7 @@ namespace Lynx.TradingAdapters.Native
             else if (typeName is "TRAILING_STOP_MARKET" or "TRAILING_TP_SL") role = ObservedOrderRole.OtherProtection;
             else if (typeName is "TRIGGER_LIMIT" or "TRIGGER_MARKET") role = ObservedOrderRole.Conditional;
             else if (NativeJson.Text(row, "reduceOnly") == "true") role = ObservedOrderRole.ReduceOnlyClose;
-            var sideText = NativeJson.Text(row, "side");
-            var side = sideText is "Buy" or "BUY" ? PositionSide.Long :
-                       sideText is "Sell" or "SELL" ? PositionSide.Short : PositionSide.Unknown;
+            var side = Side(row);
             // A plain limit or market order left without a role opens or adds to its position,
             // unless it sells a hedge long leg or buys a hedge short leg.
             var leg = NativeJson.Text(row, bybit ? "positionIdx" : "positionSide");
@@ -129,6 +127,13 @@ namespace Lynx.TradingAdapters.Native
                 clientOrderId, creationText, false, kind, role, side,
                 Positive(row, bybit ? "qty" : "origQty"), Positive(row, "price"),
                 NativeJson.Decimal(row, bybit ? "cumExecQty" : "executedQty"), lifecycle, false, policy, null);
+        }
+        /// <summary>The row's own side as either venue spells it; anything else is Unknown.</summary>
+        internal static PositionSide Side(XElement row)
+        {
+            var sideText = NativeJson.Text(row, "side");
+            return sideText is "Buy" or "BUY" ? PositionSide.Long :
+                   sideText is "Sell" or "SELL" ? PositionSide.Short : PositionSide.Unknown;
         }
         public static ObservedOrderAdoption Bybit(TradingContext context, long generation, long revision,
             string source, DateTimeOffset observed, XElement row, string market,
