@@ -1138,8 +1138,9 @@ namespace Lynx.Trading.Persistence
                         ReceiptStatus status = (ReceiptStatus)r.ReadInt32();
                         ExecutionError error = (ExecutionError)r.ReadInt32();
                         string reason = r.ReadString(), native = r.ReadString();
-                        // An empty stored native ID becomes null.
-                        receipt = new DispatchReceipt(id, status, error, reason,
+                        // An empty stored reason or native ID becomes null.
+                        receipt = new DispatchReceipt(id, status, error,
+                            string.IsNullOrEmpty(reason) ? null : reason,
                             string.IsNullOrEmpty(native) ? null : native);
                     }
                     if (r.ReadBoolean())
