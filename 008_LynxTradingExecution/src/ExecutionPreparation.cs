@@ -113,7 +113,7 @@ namespace Lynx.Trading.Execution
             // deadline of 0 and monotonicNow of 0 this check always fails, so callers must pass a
             // real deadline.
             if (expectedMode == TradingPositionMode.Unknown || expectedMode != facts.PositionMode || marginHeadroom < 1m ||
-                requestedQuantity <= 0m || requestedPrice <= 0m || deadlineMilliseconds <= monotonicNow ||
+                requestedQuantity <= 0m || requestedPrice <= 0m || deadlineMilliseconds <= monotonicNow || expiresAt <= now ||
                 !capabilities.SupportsProtection(protection))
                 throw new InvalidOperationException("Invalid sizing, expiry or position mode.");
             // Only the PostOnly policy adds this check. It requires both the post-only primitive
