@@ -280,7 +280,7 @@ namespace TickTerminalBench
             // The argument after --output is used as a path prefix; the default prefix sits in the
             // temporary cache folder.
             string path = outputArgument >= 0 ? args[outputArgument + 1] : System.IO.Path.Combine(UnityEngine.Application.temporaryCachePath, "activity-preview");
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            string directory = System.IO.Path.GetDirectoryName(path); if (!string.IsNullOrEmpty(directory)) System.IO.Directory.CreateDirectory(directory);
             // A non-null capturePath makes the next repaint in OnGUI write this file.
             capturePath = path + "-weekly.png";
             yield return new UnityEngine.WaitForSecondsRealtime(1);
