@@ -525,7 +525,10 @@ public sealed class BinanceReferencePriceFeed : MonoBehaviour
         finally
         {
             if (activeGeneration == generation)
+            {
                 nextReconnectTime = Time.unscaledTime + ReconnectCooldownSeconds;
+                subscribedSymbol = string.Empty;
+            }
         }
     }
 
