@@ -266,8 +266,8 @@ namespace TickTerminalBench.BingX
             // A single unresolved saved entry blocks every new order.
             foreach (var preset in entryPresets.Where(x => x.Phase == "Waiting"))
             {
-                // The query uses the converted symbol, but the response is later compared with
-                // preset.Symbol as stored.
+                // The query uses the converted symbol, and the response is later compared with
+                // the same converted symbol.
                 var query = Params("symbol",
                     BingXProtocol.Symbol(preset.Symbol));
                 // Saved entries may carry only a clientOrderId.
@@ -287,7 +287,8 @@ namespace TickTerminalBench.BingX
                 // Unexecuted cancellation is the only resolved state.
                 // A nonzero execution may still be the saved entry.
                 if (!string.IsNullOrWhiteSpace(observed) &&
-                    BingXProtocol.Text(data, "symbol") == preset.Symbol &&
+                    BingXProtocol.Text(data, "symbol") ==
+                        BingXProtocol.Symbol(preset.Symbol) &&
                     BingXProtocol.Text(data, "clientOrderId") == preset.ClientId &&
                     (string.IsNullOrEmpty(preset.OrderId) ||
                         observed == preset.OrderId) &&
