@@ -144,6 +144,7 @@ namespace TickTerminalBench
         // A network timeout is ambiguous: Bybit may have accepted the cancel and
         // the reply may have been lost. Keep the exact identity so later checks
         // either confirm removal or send another idempotent cancel.
+        bool cancelLoadFailed;
         public bool HasPendingCancellation { get { LoadCancelJournal(); return cancelStorageFailed || cancelJournal.Entries.Count > 0; } }
         /// <summary>
         /// Returns the first entry's symbol, or an empty string when nothing is queued.
@@ -166,7 +167,7 @@ namespace TickTerminalBench
             cancelPath = CancelJournalOverride ?? Path.Combine(Application.persistentDataPath, "TickTerminalBench", "real_trading", "cancel-" + account + ".json");
             // The journal is reset before reading, so a missing file means an empty list and a bad
             // file leaves an empty list plus the failure flag.
-            cancelJournal = new CancelJournal(); cancelStorageFailed = false;
+            cancelJournal = new CancelJournal(); cancelStorageFailed = false; cancelLoadFailed = false;
             try
             {
                 if (!File.Exists(cancelPath)) return;
@@ -182,7 +183,7 @@ namespace TickTerminalBench
             {
                 // Setting this flag makes HasPendingCancellation stay true until a later save
                 // succeeds.
-                cancelStorageFailed = true;
+                cancelStorageFailed = true; cancelLoadFailed = true;
                 Status = "CANCEL JOURNAL ERROR | " + error.GetType().Name;
             }
         }
@@ -206,6 +207,7 @@ namespace TickTerminalBench
             // Only orders still working are recorded, since closed ones need no retry.
             if (!TradeStateSimulator.IsWorkingOrder(order)) return;
             LoadCancelJournal();
+            if (cancelLoadFailed) return;
             // The exchange order id is preferred and the client link id is used only when it is
             // missing. ExchangeId records which field later queries must use.
             bool exchangeId = !string.IsNullOrEmpty(order.ExchangeOrderId);
