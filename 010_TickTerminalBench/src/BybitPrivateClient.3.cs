@@ -535,7 +535,8 @@ namespace TickTerminalBench
         private void InitializeExchangeSessionTracking()
         {
             if (exchangeSessionObserver != null) return;
-            TerminalExchangeSessions root = GetComponent<TerminalExchangeSessions>() ?? gameObject.AddComponent<TerminalExchangeSessions>();
+            TerminalExchangeSessions root = GetComponent<TerminalExchangeSessions>();
+            if (root == null) root = gameObject.AddComponent<TerminalExchangeSessions>();
             exchangeRoot = root;
             exchangeSessionObserver = new LegacyConnectionObserver(root.Registry);
             if (!BindObservedAccount()) { TradingEnabled = false; IsConnected = false; }
