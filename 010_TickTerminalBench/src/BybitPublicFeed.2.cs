@@ -473,7 +473,7 @@ namespace TickTerminalBench
                 // Trades with a time of 0 or less are skipped. Only trades whose key
                 // RememberTradeKey accepts are cached and counted, so a trade repeated across
                 // frames is taken in only once.
-                if (trade.ExchangeTimeMs <= 0L ||
+                if (trade.ExchangeTimeMs > 0L &&
                     RememberTradeKey(BuildTradeKey(symbol, trade.ExchangeTimeMs, trade.Price, trade.Size, trade.IsBuy, trade.TradeId)))
                 {
                     // The trade is written to the cache and counted before the live backpressure
