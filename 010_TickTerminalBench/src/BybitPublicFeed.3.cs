@@ -447,7 +447,7 @@ namespace TickTerminalBench
                 elapsedMs,
                 budgetMs,
                 1,
-                0);
+                minimumProcessedBeforeYield);
         }
 
         /// <summary>
