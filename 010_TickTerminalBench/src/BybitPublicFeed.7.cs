@@ -198,7 +198,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 		}
 		/// <summary>
 		/// Applies queued warmup trades for at most the given budget of stopwatch milliseconds per
-		/// call. Batches whose feed session is no longer active are rejected by the first callback.
+		/// call. Batches whose chart session has since changed are rejected by the first callback.
 		/// Each finished batch is completed through FinishPrefetchedHotSnapshotApply. The call
 		/// returns how many items were processed.
 		/// </summary>
@@ -211,7 +211,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 			}
 			Stopwatch watch = Stopwatch.StartNew();
 			int processed = warmupSnapshots.Pump(
-				batch => IsActiveFeedSession(batch.Symbol, batch.Session),
+				batch => simulator != null && simulator.GetChartSessionId(batch.Symbol) == batch.Session,
 				(batch, trade) => ApplyHotSnapshotTrade(trade, batch.Symbol, batch.Session),
 				batch => FinishPrefetchedHotSnapshotApply(batch.Symbol, batch.Session, 0, null),
 				() => watch.Elapsed.TotalMilliseconds,
