@@ -243,7 +243,7 @@ namespace TickTerminalBench
             {
                 return false;
             }
-            var text = json.AsSpan(valueStart, valueLength);
+            var text = json.AsSpan(valueStart, valueLength).TrimEnd();
             if (text.SequenceEqual("true".AsSpan()) || text.SequenceEqual("True".AsSpan()))
             {
                 value = true;
