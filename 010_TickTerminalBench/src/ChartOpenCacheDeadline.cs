@@ -37,14 +37,14 @@ namespace TickTerminalBench
             int maxWaitMs,
             int minAttemptMs)
         {
-            // Passing minAttemptMs as the default makes the timeout positive exactly when the
+            // Passing minAttemptMs (at least 1ms) as the default makes the timeout positive exactly when the
             // minimum attempt time still remains; an open that is not low-latency never expires.
             return lowLatencyOpen && GetAttemptTimeoutMs(
                 lowLatencyOpen: true,
                 elapsedMs: elapsedMs,
                 maxWaitMs: maxWaitMs,
                 minAttemptMs: minAttemptMs,
-                defaultTimeoutMs: minAttemptMs) <= 0;
+                defaultTimeoutMs: Math.Max(1, minAttemptMs)) <= 0;
         }
     }
 }
