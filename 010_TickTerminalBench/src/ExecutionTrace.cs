@@ -324,6 +324,7 @@ namespace TickTerminalBench
             else ordered.Sort((a,b)=>a.VisualIndex.CompareTo(b.VisualIndex));
             // Ticks and aggregates are rebuilt from this one ordered model.
             Render.Clear();
+            Ticks.Clear();Aggregates.Clear();Active=default(MarketAggregate);ActiveValid=false;
             // A fresh allocator per Build means spread offsets are assigned again from this
             // ordered pass, not carried over from earlier rebuilds.
             var allocator=new MarketTimestampVisualSpreadAllocator();
