@@ -156,9 +156,9 @@ namespace TickTerminalBench {
                 if (x.Context == null) x.Context = profile.Context;
                 lock (Sync) {
                     Flow flow;
-                    // Marker overflow means latency samples were lost, so the outcome is flagged
-                    // incomplete.
-                    if (Flows.TryGetValue(x.Symbol, out flow) && flow.DroppedMarkers > 0)
+                    // Overflow of a marker received since the outcome started means its latency
+                    // samples were lost, so the outcome is flagged incomplete.
+                    if (Flows.TryGetValue(x.Symbol, out flow) && flow.DroppedMarkers > 0 && flow.LastDroppedReceive >= x.Start)
                         x.TelemetryIncomplete = true;
                 }
                 x.Sample(now, active && x.Symbol == symbol && x.Session == session && x.Context == profile.Context,
@@ -256,7 +256,7 @@ namespace TickTerminalBench {
                 // were lost.
                 if (flow.Markers.Count >= 1024)
                 {
-                    flow.Markers.Dequeue(); flow.DroppedMarkers++;
+                    flow.LastDroppedReceive = flow.Markers.Dequeue().Item2; flow.DroppedMarkers++;
                 }
                 flow.Markers.Enqueue((latestExchange, now));
             }
@@ -351,6 +351,7 @@ namespace TickTerminalBench {
             public long LastExchange;
             public double LastReceive, LastTouched;
             public long DroppedMarkers;
+            public double LastDroppedReceive;
             public readonly long[] Slots = new long[100];
             public readonly int[] Counts = new int[100];
             public readonly Queue<(long, double)> Markers = new Queue<(long, double)>();
