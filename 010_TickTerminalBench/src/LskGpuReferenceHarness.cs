@@ -90,7 +90,8 @@ namespace TickTerminalBench
             var path = Arg("--output");
             // The output directory is created before the CSV, cache, PNG and JSON files are
             // written next to the path.
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var outputDirectory = Path.GetDirectoryName(path);
+            if (!string.IsNullOrEmpty(outputDirectory)) Directory.CreateDirectory(outputDirectory);
             if (calibration && Arg("--minimized") == "1") PerformanceWorkerWindow.Minimize(System.Diagnostics.Process.GetCurrentProcess().Id);
             if (calibration) PublishProgress(path, new FeedTestProgress { Context = Arg("--context"), Seed = seed, Speed = speed,
                 Repeat = IntArg("--repeat", 1), Stage = "Preparing history", Total = 24690 });
