@@ -374,19 +374,22 @@ namespace TickTerminalBench
             low = Mathf.Min(low, Mathf.Min(open, close));
             var cache = GetOrCreateCache(normalized);
             var candle = new CachedMarketCandle(normalized, timeMs, open, high, low, close, Mathf.Max(0f, volume));
-            cache.Candles.Add(candle);
-            cache.LastCandleTimeMs = Math.Max(cache.LastCandleTimeMs, timeMs);
-            cache.BufferedCandleLines.Add(FormatLine(candle));
-
-            // Candle pruning runs at most once per 60 s of candle time.
-            if (timeMs >= cache.NextCandlePruneTimeMs)
+            lock (cache)
             {
-                PruneCandles(cache, RetentionStartMs());
-                cache.NextCandlePruneTimeMs = timeMs + 60000L;
-            }
+                cache.Candles.Add(candle);
+                cache.LastCandleTimeMs = Math.Max(cache.LastCandleTimeMs, timeMs);
+                cache.BufferedCandleLines.Add(FormatLine(candle));
 
-            if (cache.BufferedCandleLines.Count >= MaxBufferedLinesPerSymbol)
-                FlushSymbolCandles(normalized, cache);
+                // Candle pruning runs at most once per 60 s of candle time.
+                if (timeMs >= cache.NextCandlePruneTimeMs)
+                {
+                    PruneCandles(cache, RetentionStartMs());
+                    cache.NextCandlePruneTimeMs = timeMs + 60000L;
+                }
+
+                if (cache.BufferedCandleLines.Count >= MaxBufferedLinesPerSymbol)
+                    FlushSymbolCandles(normalized, cache);
+            }
         }
 
         /// <summary>
@@ -509,11 +512,14 @@ namespace TickTerminalBench
             SymbolCache cache;
             if (string.IsNullOrEmpty(normalized) || !caches.TryGetValue(normalized, out cache)) return 0;
 
-            for (var index = 0; index < cache.Candles.Count; index++)
+            lock (cache)
             {
-                var candle = cache.Candles[index];
-                if (candle.TimeMs >= startMs && candle.TimeMs <= endMs)
-                    output.Add(candle);
+                for (var index = 0; index < cache.Candles.Count; index++)
+                {
+                    var candle = cache.Candles[index];
+                    if (candle.TimeMs >= startMs && candle.TimeMs <= endMs)
+                        output.Add(candle);
+                }
             }
             output.Sort((a, b) => a.TimeMs.CompareTo(b.TimeMs));
             return output.Count;
@@ -544,6 +550,7 @@ namespace TickTerminalBench
             Array.Sort(files, StringComparer.Ordinal);
             // Cancellation before the task starts throws; cancellation during the loop only stops
             // reading, and the partial count is kept.
+            var pending = new List<CachedMarketTrade>();
             await Task.Run(() =>
             {
                 for (var fileIndex = 0; fileIndex < files.Length && !token.IsCancellationRequested; fileIndex++)
@@ -565,17 +572,18 @@ namespace TickTerminalBench
                             if (!RememberTradeKey(cache, BuildTradeKey(trade))) continue;
                             // Loaded trades are not added to BufferedLines, so reloading never
                             // writes them to disk again.
-                            cache.Trades.Add(trade);
+                            pending.Add(trade);
                             cache.LastTradeTimeMs = Math.Max(cache.LastTradeTimeMs, trade.TimeMs);
                         }
                         loaded++;
                     }
                 }
+                lock (cache) MergeLoadedTrades(cache, pending);
             }, token);
 
             // Drops anything older than the memory retention, even when the requested window
             // reaches further back.
-            PruneMemory(cache, RetentionStartMs());
+            lock (cache) PruneMemory(cache, RetentionStartMs());
             lastDiskLoadCount = loaded;
             return loaded;
         }
@@ -637,7 +645,7 @@ namespace TickTerminalBench
                 }
             }, token);
 
-            PruneCandles(cache, RetentionStartMs());
+            lock (cache) PruneCandles(cache, RetentionStartMs());
             lastCandleDiskLoadCount = loaded;
             return loaded;
         }
@@ -834,6 +842,27 @@ namespace TickTerminalBench
             cache.Trades.Clear();
             for (var i = 0; i < scratch.Count; i++)
                 cache.Trades.Add(scratch[i]);
+        }
+
+        /// <summary>
+        /// Merges loaded trades into the trade buffer in time order; callers hold the cache lock.
+        /// </summary>
+        private static void MergeLoadedTrades(SymbolCache cache, List<CachedMarketTrade> loadedTrades)
+        {
+            if (loadedTrades.Count == 0) return;
+            loadedTrades.Sort((a, b) => a.TimeMs.CompareTo(b.TimeMs));
+            var existing = new List<CachedMarketTrade>(cache.Trades.Count);
+            for (var i = 0; i < cache.Trades.Count; i++)
+                existing.Add(cache.Trades[i]);
+            cache.Trades.Clear();
+            int e = 0, l = 0;
+            while (e < existing.Count || l < loadedTrades.Count)
+            {
+                if (l >= loadedTrades.Count || (e < existing.Count && existing[e].TimeMs <= loadedTrades[l].TimeMs))
+                    cache.Trades.Add(existing[e++]);
+                else
+                    cache.Trades.Add(loadedTrades[l++]);
+            }
         }
 
         /// <summary>
