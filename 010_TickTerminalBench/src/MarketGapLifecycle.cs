@@ -226,9 +226,9 @@ namespace TickTerminalBench
                 state = MarketGapLifecycleState.Filled;
             else if (verdict.IsVerified && !verdict.IsBlocking)
                 state = MarketGapLifecycleState.ProvenEmpty;
-            else if (string.Equals(cacheTier, "local", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals((cacheTier ?? string.Empty).Trim(), "local", StringComparison.OrdinalIgnoreCase))
                 state = MarketGapLifecycleState.LocalVerified;
-            else if (string.Equals(cacheTier, "remote", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals((cacheTier ?? string.Empty).Trim(), "remote", StringComparison.OrdinalIgnoreCase))
                 state = MarketGapLifecycleState.RemoteVerified;
             else
                 state = MarketGapLifecycleState.Unverified;
