@@ -62,8 +62,8 @@ namespace TickTerminalBench
             // Matches api key, api-key, api_key or apikey, secret, signature, authorization or
             // token, optionally quoted, followed by = or :. Example: "token=abc123;" becomes
             // "token=[REDACTED];", since the value ends at whitespace, a comma, a semicolon, an
-            // ampersand or a quote.
-            return Regex.Replace(text, @"(?i)([""']?(?:api[-_ ]?key|secret|signature|authorization|token)[""']?\s*[=:]\s*[""']?)[^\s,;&""']+",
+            // ampersand or a quote; a leading scheme word and its space are masked with the value.
+            return Regex.Replace(text, @"(?i)([""']?(?:api[-_ ]?key|secret|signature|authorization|token)[""']?\s*[=:]\s*[""']?)(?:[A-Za-z]+\s+)?[^\s,;&""']+",
                 "$1[REDACTED]");
         }
 
