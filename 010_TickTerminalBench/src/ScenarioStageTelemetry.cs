@@ -111,7 +111,7 @@ namespace TickTerminalBench
             if(ev.StartsWith("http_send")&&open.ContainsKey("S06")){End("S06","transport_dispatched");Begin("S07");}
             if(ev.StartsWith("entry_intent ")||ev.StartsWith("hotkey_state ")||ev.StartsWith("drag_released ")){End("S01","input_parameters_captured");}
             if(ev.StartsWith("local_rejected "))Result("LOCAL_REJECTED");
-            if(ev.StartsWith("entry_ack ")||ev.StartsWith("move_ack ")||ev.StartsWith("protection_ack ")||ev.StartsWith("strategy_accepted "))Point("S07","native_ack_validated");
+            if(ev.StartsWith("entry_ack ")||ev.StartsWith("move_ack ")||ev.StartsWith("protection_ack ")||ev.StartsWith("strategy_accepted ")){End("S07","native_ack_validated");Point("S07","native_ack_validated");}
             // The outcome is CONFIRMED when the text contains "outcome=Confirmed", UNKNOWN for
             // "outcome=Unknown", and REJECTED otherwise. Only a confirmed result adds the S08
             // point.
