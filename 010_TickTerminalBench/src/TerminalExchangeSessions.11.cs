@@ -53,10 +53,16 @@ namespace TickTerminalBench
                     expectedAccountRevision: view.Snapshot.Revision,
                     expectedPositionMode: plan.Scope.Mode);
                 dispatching = true;
-                // The command goes through Commands.Capture before ExecuteTabCommandAsync runs it.
-                var result = await bingx.ExecuteTabCommandAsync(bingx.Commands.Capture(command));
-                dispatching = false;
-                return result;
+                try
+                {
+                    // The command goes through Commands.Capture before ExecuteTabCommandAsync runs it.
+                    var result = await bingx.ExecuteTabCommandAsync(bingx.Commands.Capture(command));
+                    return result;
+                }
+                finally
+                {
+                    dispatching = false;
+                }
             }
         }
 
@@ -144,9 +150,9 @@ namespace TickTerminalBench
                 // Resolving the tab account can rebind the tab, so the scope is checked before,
                 // and original and binding are read again after.
                 await ResolveTabAccountAsync(tab);
-                EnsureCancelScope();
                 original = tab.Trading;
                 binding = tab.TradingRevision;
+                EnsureCancelScope();
                 var wait = Stopwatch.StartNew();
                 // Polls every 50 ms while any sync or command work is running, giving up after
                 // 30000 ms, roughly 600 polls.
