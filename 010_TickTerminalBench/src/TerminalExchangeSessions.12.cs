@@ -85,10 +85,10 @@ namespace TickTerminalBench
                     if (result.Outcome != TradingCommandOutcome.Confirmed)
                         return Review(result.Outcome, result.Message);
                     // Checks the session's own snapshot. Any remaining position with the same
-                    // exchange id or the same side stops the run as Reconciliation before more
+                    // exchange id and the same side stops the run as Reconciliation before more
                     // orders are cancelled.
                     if (session.AccountSnapshot.Positions.Any(q =>
-                        q.ExchangeId == position.ExchangeId || q.Key.Side == position.Key.Side))
+                        q.ExchangeId == position.ExchangeId && q.Key.Side == position.Key.Side))
                         return Review(TradingCommandOutcome.Unknown,
                             "Position still observed; cleanup not sent.");
                     closed.Add(position.ExchangeId);
@@ -255,13 +255,13 @@ namespace TickTerminalBench
                     reconciled++;
                     Journal("Entry reconciled " + target.ExchangeId, false);
                 }
-                // Before any close, the fresh view is checked for in-scope positions not in
-                // closedIds and for in-scope batch entry orders, such as one placed during the
+                // Before any close, the fresh view is checked for in-scope positions not in the
+                // planned list and for in-scope batch entry orders, such as one placed during the
                 // cancel loop; either case stops the run with no close sent.
                 if (closePositions)
                 {
                     TabAccountView latest = Account();
-                    if (latest.Positions.Where(plan.InScope).Any(p => !closedIds.Contains(p.ExchangeId)) ||
+                    if (latest.Positions.Where(plan.InScope).Any(p => !positions.Any(x => x.ExchangeId == p.ExchangeId)) ||
                         latest.Orders.Where(plan.InScope).Any(o => IsBatchEntryOrder(o)))
                         return Review(TradingCommandOutcome.Rejected,
                             "Exposure changed during cancellation; close was not sent. Review fills/new orders.");
