@@ -135,7 +135,7 @@ namespace TickTerminalBench
             void AcceptedByExchange(LimitOrderPresentation order)
             {
                 accepted = order;
-                _ = onAccepted;
+                onAccepted?.Invoke(order);
             }
             session.LimitAccepted += AcceptedByExchange;
             try
