@@ -479,6 +479,7 @@ namespace TickTerminalBench
             OrderKey intent = tab.CaptureIntent(Guid.NewGuid().ToString("N"));
             OrderCommandTrace.BindProfile(intent.Context, lease.Generation);
             long bindingRevision = tab.TradingRevision;
+            string inputs = SizingInputs(settings, stop);
             Stopwatch commandWait = Stopwatch.StartNew();
             while (singleCommandInFlight)
             {
@@ -526,8 +527,11 @@ namespace TickTerminalBench
                 {
                     throw new InvalidOperationException("Account binding changed before sizing.");
                 }
-                return await session.PrepareRiskSizing(intent, settings, stop,
+                BingXSizingPreview preview = await session.PrepareRiskSizing(intent, settings, stop,
                     default, default, default);
+                preparedSizing = new PreparedTabSizing { Tab = tab, Preview = preview,
+                    Revision = bindingRevision, Lease = lease, Inputs = inputs, Created = CommandClock() };
+                return preview;
             }
             finally
             {
