@@ -366,9 +366,13 @@ namespace TickTerminalBench
         {
             foreach (var stop in fullCloseStops.Values.ToArray())
             {
-                // A stop that has faulted is skipped from then on; this loop only removes a stop
-                // after a confirmed flat close.
-                if (stop.Settled.Task.IsFaulted || stop.PositionsReady.Task.IsFaulted) continue;
+                // A stop that has faulted is released so the full close can be retried; otherwise
+                // this loop only removes a stop after a confirmed flat close.
+                if (stop.Settled.Task.IsFaulted || stop.PositionsReady.Task.IsFaulted)
+                {
+                    fullCloseStops.Remove(stop.Capture.Instrument);
+                    continue;
+                }
                 // Stopping, a missing or expired write permission, or a new readiness generation
                 // fails both tasks with the same message.
                 if (stopping || !HasCurrentSessionPermission || Generation != stop.Capture.Generation)
