@@ -174,6 +174,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour
         bingxConnectInFlight = true;
         bingxUiStatus = "Checking " + (vst ? "VST" : "Mainnet") + " with read-only requests...";
         try { bingxUiStatus = await BingxRoot.ChangeBingXEnvironmentAsync(vst, new TickTerminalBench.BingX.BingXCredentialVault(null), Path.Combine(UnityEngine.Application.persistentDataPath, "TickTerminalBench", "bingx", "accounts"), null); }
+        catch (Exception e) { bingxUiStatus = "BingX environment switch failed: " + e.GetType().Name; }
         finally { bingxConnectInFlight = false; }
     }
 
