@@ -473,7 +473,7 @@ namespace TickTerminalBench
             DrawIndicatorCard(CardRect(6), "BOOK DYNAMICS", "Two lines over 15 seconds: FLOW shows aggressive buy/sell balance; BOOK shows liquidity within ±0.5%. Flow: 1 s window, EMA 1.2 s. Book: EMA 0.4 s.", BookDynamicsVisible, v => { bookDynamicsVisible = v; SaveIndicatorVisibility("BookDynamicsVisible", v); });
             // Depth motion is stored on the depth component, not in a PlayerPrefs key. Switching
             // it also sets depth.enabled and saves through SaveUserPreferences.
-            DrawIndicatorCard(CardRect(7), "BOOK DEPTH MOTION", "Shows changes in liquidity across the near, middle and far depth bands. Added volume is brighter; removed volume leaves a fading outline. OFF restores the previous book view.", depth != null && depth.showMotionBook, v => { depth.showMotionBook = v; depth.enabled = true; SaveUserPreferences(); });
+            DrawIndicatorCard(CardRect(7), "BOOK DEPTH MOTION", "Shows changes in liquidity across the near, middle and far depth bands. Added volume is brighter; removed volume leaves a fading outline. OFF restores the previous book view.", depth != null && depth.showMotionBook, v => { if (depth == null) return; depth.showMotionBook = v; depth.enabled = true; SaveUserPreferences(); });
             // Fills the 118 px band reserved above controlsY: a 106 px card plus a 12 px gap.
             Rect systemGroup = new Rect(20f, controlsY - 118f, width - 40f, 106f);
             DrawIndicatorGroup(systemGroup, "wrench", "SYSTEM TOOLS", "Performance testing and diagnostics.");
