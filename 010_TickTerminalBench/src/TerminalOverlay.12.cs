@@ -548,7 +548,8 @@ namespace TickTerminalBench {
             get {
                 if (simulator == null) throw new System.InvalidOperationException("Terminal market root is not initialized.");
                 GameObject root = simulator.gameObject;
-                if (marketRouter == null) marketRouter = root.GetComponent<TerminalMarketRouter>() ?? root.AddComponent<TerminalMarketRouter>();
+                if (marketRouter == null) marketRouter = root.GetComponent<TerminalMarketRouter>();
+                if (marketRouter == null) marketRouter = root.AddComponent<TerminalMarketRouter>();
                 marketRouter.Market = simulator;
                 marketRouter.Bybit = bybitFeed;
                 return marketRouter;
