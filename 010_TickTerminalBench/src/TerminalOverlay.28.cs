@@ -573,7 +573,7 @@ private void DrawFastOrders(float width)
 
             FeedQuality quality = CurrentFeedQuality();
             GUI.Label(new Rect(x + 12, 110, 316, 22),
-                "Now: " + (trade.UsesExecutionBook ? trade.ExecutionBlockReason : quality.Reason),
+                "Now: " + (trade != null && trade.UsesExecutionBook ? trade.ExecutionBlockReason : quality.Reason),
                 label);
             GUI.Label(new Rect(x + 12, 140, 316, 20),
                 "Execution book age: " + FeedAgeText(quality.PriceAgeSeconds), muted);
