@@ -451,10 +451,10 @@ namespace TickTerminalBench
             {
                 nextDecisionHistory = Time.unscaledTime + 1f;
                 decisionHistorySymbol = symbol; decisionHistoryPolicy = policy;
-                // The scam metric counts only when it has data and is flagged as fallback.
+                // The scam metric counts only when it has data and is not a fallback estimate.
                 // Otherwise the history gets 50 and a dump count of 0. An invalid dump snapshot
                 // passes depth 0 and velocity -1.
-                bool metricValid = cachedScamMetric.HasData && cachedScamMetric.IsFallback;
+                bool metricValid = cachedScamMetric.HasData && !cachedScamMetric.IsFallback;
                 decisionHistory = DecisionRuntime.History.Evaluate(
                     DecisionRuntime.LiveScope(LegacyBybitMarket.Instrument(symbol)), now, policy,
                     dumpV3Snapshot.valid ? dumpV3Snapshot.depth : 0.0,
