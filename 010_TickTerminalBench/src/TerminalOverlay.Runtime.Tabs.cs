@@ -72,7 +72,7 @@ namespace TickTerminalBench
             // Evaluated before DrawTextField runs, so the KeyDown is inspected before the field
             // handles the event; the trailing non-empty check makes Enter on an empty box do
             // nothing even when it is focused.
-            bool searchEnterPressed = (searchFieldFocused || !string.IsNullOrEmpty(symbolSearch))
+            bool searchEnterPressed = searchFieldFocused
                 && Event.current.type == EventType.KeyDown
                 && (Event.current.keyCode == KeyCode.Return || Event.current.keyCode == KeyCode.KeypadEnter)
                 && !string.IsNullOrEmpty(symbolSearch);
