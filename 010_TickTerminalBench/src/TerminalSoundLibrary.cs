@@ -115,7 +115,7 @@ namespace TickTerminalBench
             // requested.Add guards against a second coroutine for the same key while the first is
             // still running.
             if(!File.Exists(path)||!requested.Add(sample))return null;
-            if(instance==null)instance=new GameObject("Terminal sound library").AddComponent<TerminalSoundLibrary>();
+            if(instance==null){instance=new GameObject("Terminal sound library").AddComponent<TerminalSoundLibrary>();DontDestroyOnLoad(instance.gameObject);}
             instance.StartCoroutine(instance.LoadFile(sample,path));
             return null;
         }
