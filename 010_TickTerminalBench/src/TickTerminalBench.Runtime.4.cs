@@ -20,9 +20,8 @@ namespace TickTerminalBench {
             symbol = chartSymbol;
             session = market.GetChartSessionId(chartSymbol);
             hasTimebase = market.TryGetSymbolVisualTimebase(chartSymbol, out anchor, out cursor);
-            // Replay counts only while the chart symbol is the current one, compared without case,
-            // yet Matches checks it against the bare IsTradeReplay flag.
-            replay = market.IsTradeReplay && string.Equals(chartSymbol, market.CurrentSymbol, StringComparison.OrdinalIgnoreCase);
+            // Replay is stored as the bare IsTradeReplay flag, the same value Matches checks it against.
+            replay = market.IsTradeReplay;
         }
 
         internal bool Matches(MarketSimulator market) {
