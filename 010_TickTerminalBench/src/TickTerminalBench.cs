@@ -69,8 +69,16 @@ namespace TickTerminalBench
             string[] args = Environment.GetCommandLineArgs();
             // The output path is the argument right after "--output". The hardware description
             // goes beside it with a ".hardware.txt" suffix.
-            string output = args[Array.IndexOf(args, "--output") + 1];
-            Directory.CreateDirectory(Path.GetDirectoryName(output));
+            int outputIndex = Array.IndexOf(args, "--output");
+            if (outputIndex < 0 || outputIndex + 1 >= args.Length)
+            {
+                UnityEngine.Debug.LogError("Benchmark requires \"--output <path>\".");
+                Application.Quit();
+                yield break;
+            }
+            string output = args[outputIndex + 1];
+            string outputDirectory = Path.GetDirectoryName(output);
+            if (!string.IsNullOrEmpty(outputDirectory)) Directory.CreateDirectory(outputDirectory);
             string hardware = output + ".hardware.txt";
             File.WriteAllText(hardware,
                 SystemInfo.processorType + "\n" + SystemInfo.graphicsDeviceName + "\n" +
