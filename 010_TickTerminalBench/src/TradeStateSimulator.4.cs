@@ -786,9 +786,10 @@ namespace TickTerminalBench
 
         /// <summary>
         /// The local TP is clamped so it never sits on the losing side of entry: a long with entry
-        /// 100 asked for 98 keeps 100. A short is held between 0.000001 and entry. In real mode the
-        /// exchange request uses the price as given and the current symbol, and it is sent even
-        /// when no local trade matches.
+        /// 100 asked for 98 keeps 100. A short is held between 0.000001 and entry. In real mode a
+        /// matching trade sends the clamped price for its own symbol, and the local TP changes only
+        /// once the exchange accepts it. With no local match the request uses the price as given
+        /// and the current symbol.
         /// </summary>
         public void SetTakeProfit(int tradeId, float price)
         {
@@ -798,12 +799,10 @@ namespace TickTerminalBench
                 PaperTrade target = FindTrade(tradeId);
                 if (target != null)
                 {
-                    target.TakeProfitPrice = target.IsLong
+                    SetRealTakeProfitAsync(target, target.IsLong
                         ? Mathf.Max(target.EntryPrice, price)
-                        : Mathf.Clamp(price, 0.000001f, target.EntryPrice);
-                    target.InitialTakeProfitPrice = target.TakeProfitPrice;
-                    target.ManualTakeProfitOverride = true; UpdateTradeRisk(target);
-                    RecalculateTotals(); SaveOpenTradeState();
+                        : Mathf.Clamp(price, 0.000001f, target.EntryPrice));
+                    return;
                 }
                 bybitPrivate.SetTradingStopAsync(CurrentSymbol(), price, 0f);
                 LogOperation("LIVE_TP_SET symbol=" + CurrentSymbol() + " price=" + FormatFloat(price));
@@ -820,6 +819,22 @@ namespace TickTerminalBench
             UpdateTradeRisk(trade);
             RecalculateTotals();
             SaveOpenTradeState();
+        }
+
+        /// <summary>
+        /// The local TP changes only after the exchange accepts it and the position is still in the
+        /// active list.
+        /// </summary>
+        private async System.Threading.Tasks.Task SetRealTakeProfitAsync(PaperTrade position, float price)
+        {
+            bool accepted = await bybitPrivate.SetTradingStopAsync(position.Symbol, price, 0f);
+            LogOperation("LIVE_TP_SET symbol=" + position.Symbol + " price=" + FormatFloat(price)
+                + " accepted=" + accepted);
+            if (!accepted || !activeTrades.Contains(position)) return;
+            position.TakeProfitPrice = price;
+            position.InitialTakeProfitPrice = price;
+            position.ManualTakeProfitOverride = true;
+            UpdateTradeRisk(position); RecalculateTotals(); SaveOpenTradeState();
         }
 
         /// <summary>
