@@ -434,7 +434,7 @@ namespace TickTerminalBench
                         lines[i] = lines[i] + ",0,0";
                     // Counts fields on the line as already changed above; for example a 22-field
                     // row that just got ",0,0" has 24 fields and then gets ",EMU" as the 25th.
-                    if (!hasRealFlag && lines[i].Split(',').Length >= 24) lines[i] = lines[i] + ",EMU";
+                    if (!hasRealFlag && fields.Length != 15 && lines[i].Split(',').Length >= 24) lines[i] = lines[i] + ",EMU";
                 }
                 File.WriteAllLines(tradeHistoryPath, lines);
             }
