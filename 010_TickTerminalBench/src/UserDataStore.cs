@@ -553,7 +553,7 @@ namespace TickTerminalBench
                         lines[i] = lines[i] + "\t0\t0";
                     // Columns are counted again after the earlier padding, so a row that just
                     // gained its tilt columns can also get the "EMU" flag in the same pass.
-                    if (!hasReal && lines[i].Split('\t').Length >= 24)
+                    if (!hasReal && (hasFee || parts.Length != 15) && lines[i].Split('\t').Length >= 24)
                         lines[i] = lines[i] + "\tEMU";
                 }
                 File.WriteAllLines(tradesPath, lines);
