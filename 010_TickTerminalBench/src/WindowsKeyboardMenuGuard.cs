@@ -59,6 +59,9 @@ namespace TickTerminalBench
         /// </summary>
         private static int suppressed;
         private static int reported;
+        private static uint searchProcess;
+        private static uint searchThread;
+        private static readonly WindowVisitor Visitor = Visit;
         internal static bool ShouldSuppress(uint message, ulong command, long character)
         {
             // True only for WM_SYSCOMMAND (0x0112) whose command, with its low four bits masked
@@ -103,15 +106,19 @@ namespace TickTerminalBench
             // passed.
             if (installedWindow != IntPtr.Zero || Time.unscaledTime < retryAt) return;
             retryAt = Time.unscaledTime + 2f;
-            uint ownProcess = (uint)Process.GetCurrentProcess().Id;
-            uint ownThread = GetCurrentThreadId();
+            searchProcess = (uint)Process.GetCurrentProcess().Id;
+            searchThread = GetCurrentThreadId();
             // Only a window owned by this process and thread with class UnityWndClass is hooked.
             // Returning false stops the enumeration at the first match, even if installing failed,
             // and the next try comes two seconds later.
-            EnumWindows((window, state) =>
-            {
+            EnumWindows(Visitor, IntPtr.Zero);
+        }
+
+        [MonoPInvokeCallback(typeof(WindowVisitor))]
+        private static bool Visit(IntPtr window, IntPtr state)
+        {
                 uint thread = GetWindowThreadProcessId(window, out uint process);
-                if (process != ownProcess || thread != ownThread) return true;
+                if (process != searchProcess || thread != searchThread) return true;
                 StringBuilder className = new StringBuilder(64);
                 GetClassName(window, className, className.Capacity);
                 if (className.ToString() != "UnityWndClass") return true;
@@ -121,7 +128,6 @@ namespace TickTerminalBench
                     ChartTelemetry.Log("ui_native_menu_guard", "", "installed=true");
                 }
                 return false;
-            }, IntPtr.Zero);
         }
 
         internal static void Release()
