@@ -143,6 +143,8 @@ namespace Lynx.TradingV2
 
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { return Unknown(id, "outcome unavailable before durable send marker"); }
 
+            catch (OperationCanceledException) { return Unknown(id, "5s client timeout before response headers"); }
+
             catch (HttpRequestException ex) { return Unknown(id, ex.Message ?? "no response"); }
 
             try
