@@ -73,6 +73,35 @@ public class PersistenceTests : IDisposable
     }
 
     [Fact]
+    public void ConfigurationAckWithoutReasonCanBeReconciledAfterRestart()
+    {
+        string directory = NewDirectory();
+        var context = Context(TradingMode.Real);
+        var id = new OrderKey(context, Btc, "L1");
+        var target = new PositionKey(context, Btc, PositionSide.Long);
+        var capabilities = new AccountConfigurationCapabilities(target, TradingPositionMode.OneWay, AccountConfigurationScope.InstrumentShared,
+            "BOTH", 1, 1, 60000, "venue", true, 1m, 100m, 1m);
+        var intent = new AccountConfigurationIntent(id, capabilities, 1, 60000, DateTimeOffset.FromUnixTimeMilliseconds(1_700_000_000_000),
+            AccountConfigurationOperation.SetLeverage, 20m);
+        var receipt = new DispatchReceipt(id, ReceiptStatus.Accepted);
+        var journal = new FileExecutionJournal(directory);
+        using (journal.AcquireWriter(context))
+        {
+            Assert.True(journal.TryReserveAccountConfiguration(intent));
+            journal.CommitAccountConfiguration(new AccountConfigurationRecord(intent, JournalCheckpoint.Completed, receipt, null));
+        }
+        var recovered = new FileExecutionJournal(directory);
+        using (recovered.AcquireWriter(context))
+        {
+            var evidence = new AccountConfigurationEvidence(id, target, 1, 2, 60000, TradingPositionMode.OneWay,
+                AccountConfigurationScope.InstrumentShared, "BOTH", null, null, null, TradingMarginMode.Cross, "venue",
+                OrderEvidenceAuthority.AuthoritativeQuery, null, DateTimeOffset.FromUnixTimeMilliseconds(1_700_000_001_000), actualSharedLeverage: 20m);
+            recovered.CommitAccountConfiguration(new AccountConfigurationRecord(intent, JournalCheckpoint.Completed, receipt, evidence));
+            Assert.Same(evidence, recovered.LoadAccountConfiguration(context).Single().Evidence);
+        }
+    }
+
+    [Fact]
     public void PaperLedgerReloadsItsCheckpointAndRefusesStaleOrTamperedOnes()
     {
         string directory = NewDirectory();
