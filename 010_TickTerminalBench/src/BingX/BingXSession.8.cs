@@ -99,7 +99,7 @@ namespace TickTerminalBench.BingX
                 var orderId = OrderId(data);
                 // This successful read resolves only the requested order; it is never a global
                 // absence proof when paginated history is incomplete.
-                if (string.IsNullOrWhiteSpace(orderId) || BingXProtocol.Text(data, "symbol") != entry.Symbol ||
+                if (string.IsNullOrWhiteSpace(orderId) || BingXProtocol.Text(data, "symbol") != BingXProtocol.Symbol(entry.Symbol) ||
                     BingXProtocol.Text(data, "clientOrderId") != entry.ClientId || (!string.IsNullOrEmpty(entry.OrderId) && orderId != entry.OrderId) ||
                     BingXProtocol.Text(data, "status") != "CANCELLED" ||
                     !decimal.TryParse(BingXProtocol.Text(data, "executedQty"), NumberStyles.Float,
