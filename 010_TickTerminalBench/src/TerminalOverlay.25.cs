@@ -367,7 +367,8 @@ namespace TickTerminalBench
             {
                 // The update manager is fetched or added on the first pass that reaches here, so
                 // it exists even while only the sign-in screen is shown.
-                updateManager = GetComponent<TerminalUpdateManager>() ?? gameObject.AddComponent<TerminalUpdateManager>();
+                updateManager = GetComponent<TerminalUpdateManager>();
+                if (updateManager == null) updateManager = gameObject.AddComponent<TerminalUpdateManager>();
             }
 
             float scale = GetGuiScale();
