@@ -36,7 +36,8 @@ namespace TickTerminalBench
 
             // Prefers a simulator on the same GameObject and falls back to any simulator in the
             // scene.
-            var simulator = GetComponent<TradeStateSimulator>() ?? FindAnyObjectByType<TradeStateSimulator>();
+            var simulator = GetComponent<TradeStateSimulator>();
+            if (simulator == null) simulator = FindAnyObjectByType<TradeStateSimulator>();
             if (TerminalUpdateManager.InstallationRequested)
                 reason = "An update is being installed.";
             else if (simulator == null)
