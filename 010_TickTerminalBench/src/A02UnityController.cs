@@ -96,7 +96,7 @@ namespace TickTerminalBench
         /// Prefers a client on this GameObject and otherwise takes any client in the scene.
         /// </summary>
         private BybitPrivateClient Profile =>
-            GetComponent<BybitPrivateClient>() ??
+            GetComponent<BybitPrivateClient>() is BybitPrivateClient own && own != null ? own :
             UnityEngine.Object.FindAnyObjectByType<BybitPrivateClient>();
         private LicenseClient License => GetComponent<LicenseClient>()
             ?? LicenseClient.Current;
@@ -569,13 +569,15 @@ namespace TickTerminalBench
                 if (GUI.Button(new Rect(x + 8, 213, 186, 25), "Bybit account settings"))
                 {
                     panel = false;
-                    var overlay = GetComponent<TerminalOverlay>() ?? UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>();
+                    var overlay = GetComponent<TerminalOverlay>();
+                    if (overlay == null) overlay = UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>();
                     overlay?.OpenA02BybitAccountSettings();
                 }
                 if (GUI.Button(new Rect(x + 204, 213, 182, 25), "Lynx License / Sign in"))
                 {
                     panel = false;
-                    var overlay = GetComponent<TerminalOverlay>() ?? UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>();
+                    var overlay = GetComponent<TerminalOverlay>();
+                    if (overlay == null) overlay = UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>();
                     overlay?.OpenA02LicenseSettings();
                 }
                 if (panel) DrawSettings(x);
