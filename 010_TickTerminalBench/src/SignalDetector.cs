@@ -266,7 +266,8 @@ namespace TickTerminalBench
             if (alertSamples.Length == 0) return;
             AudioClip clip = TerminalSoundLibrary.Load(alertSamples[Mathf.Clamp(soundKind, 0, alertSamples.Length - 1)]);
             if (clip == null) return;
-            if (alertSource == null) alertSource = GetComponent<AudioSource>() ?? gameObject.AddComponent<AudioSource>();
+            if (alertSource == null) alertSource = GetComponent<AudioSource>();
+            if (alertSource == null) alertSource = gameObject.AddComponent<AudioSource>();
             TerminalAudio.Play(alertSource, clip, 1f, "Detect");
         }
 
