@@ -200,7 +200,8 @@ namespace TickTerminalBench
         /// </summary>
         void ShowPerformanceTest()
         {
-            var controller = GetComponent<FeedCalibrationController>() ?? gameObject.AddComponent<FeedCalibrationController>();
+            var controller = GetComponent<FeedCalibrationController>();
+            if (controller == null) controller = gameObject.AddComponent<FeedCalibrationController>();
             controller.Show(chart, () => !signalDetectorEnabled && simulator != null &&
                 simulator.SymbolCount == 0 && (trade == null || !trade.HasAnyOpenExposure) &&
                 (bybitPrivate == null || !bybitPrivate.HasCalibrationExposure));
