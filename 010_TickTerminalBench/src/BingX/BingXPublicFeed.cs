@@ -951,7 +951,8 @@ namespace TickTerminalBench.BingX
                 try { if (File.Exists(configured)) HistoryCacheUrl = File.ReadAllText(configured).Trim(); }
                 catch (IOException) { }
             }
-            if (DataCache == null) DataCache = GetComponent<MarketDataCache>() ?? gameObject.AddComponent<MarketDataCache>();
+            if (DataCache == null) DataCache = GetComponent<MarketDataCache>();
+            if (DataCache == null) DataCache = gameObject.AddComponent<MarketDataCache>();
             if (File.Exists(Path.Combine(Application.dataPath, "bingx-durable-trades.enabled"))) DurableTrades = true;
         }
         /// <summary>
