@@ -21,8 +21,8 @@ namespace TickTerminalBench
         /// Reuses a BingXPublicFeed already on this GameObject or adds one, and caches it for later
         /// calls.
         /// </summary>
-        public BingXPublicFeed BingX => bingx ? bingx : bingx = gameObject.GetComponent<BingXPublicFeed>()
-            ?? gameObject.AddComponent<BingXPublicFeed>();
+        public BingXPublicFeed BingX => bingx ? bingx : (bingx = gameObject.GetComponent<BingXPublicFeed>())
+            ? bingx : bingx = gameObject.AddComponent<BingXPublicFeed>();
 
         public async Task<InstrumentKey> ResolveAsync(VenueKey venue, string query)
         {
