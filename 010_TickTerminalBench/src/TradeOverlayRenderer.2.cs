@@ -1106,7 +1106,8 @@ namespace TickTerminalBench
         /// </summary>
         private void HandleProfitDaysPointerInput()
         {
-            var overlay = GetComponent<TerminalOverlay>() ?? UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>();
+            var overlay = GetComponent<TerminalOverlay>();
+            if (overlay == null) overlay = UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>();
             if (overlay == null || overlay.ChartTradingInputBlocked)
                 return;
             var pd = licenseClient.ProfitDaysState;
@@ -1210,8 +1211,8 @@ namespace TickTerminalBench
         /// </summary>
         private void HandleRealInstrumentEntryInput()
         {
-            var overlay = GetComponent<TerminalOverlay>()
-                ?? UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>();
+            var overlay = GetComponent<TerminalOverlay>();
+            if (overlay == null) overlay = UnityEngine.Object.FindAnyObjectByType<TerminalOverlay>();
             if (overlay == null)
                 return;
             if (overlay.ChartTradingInputBlocked)
