@@ -55,6 +55,22 @@ public sealed class PublicTradeTicksTests : IDisposable
     }
 
     [Fact]
+    public async Task Trades_reloaded_from_disk_sit_before_the_live_trades_already_held()
+    {
+        long t = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 5000;
+        var earlier = Cache();
+        earlier.RecordTrade("SOLUSDT", t, 142.25f, 1.5f, true, "a1");
+        earlier.FlushAll();
+        Assert.True(earlier.DrainWrites());
+
+        var cache = Cache();
+        cache.RecordTrade("SOLUSDT", t + 1000, 142.3f, 0.4f, false, "a2");
+        Assert.Equal(1, await cache.LoadRecentFromDiskAsync("SOLUSDT", t - 10, t + 10, CancellationToken.None));
+        Assert.True(cache.TryGetTradeCoverage("SOLUSDT", out long first, out long last, out int count));
+        Assert.Equal((t, t + 1000, 2), (first, last, count));
+    }
+
+    [Fact]
     public void Cache_snapshots_read_either_layout_and_the_go_cache_layout_alone_when_forced()
     {
         const string snapshot = "{\"symbol\":\"SOLUSDT\",\"trades\":[" +
