@@ -85,4 +85,14 @@ public sealed class PublicTradeTicksTests : IDisposable
         Assert.Equal(1, BybitPublicTradeParser.ParseSnapshotTrades(snapshot, trades, goCacheV2: true));
         Assert.Equal("g1", trades[0].TradeId);
     }
+
+    [Fact]
+    public void A_pretty_printed_cache_snapshot_keeps_the_buy_side()
+    {
+        const string snapshot = "{\n  \"symbol\": \"SOLUSDT\",\n  \"trades\": [\n    {\n      \"timeMs\": 1700000000001,\n" +
+            "      \"price\": \"142.2\",\n      \"size\": \"0.4\",\n      \"isBuy\": true\n    }\n  ]\n}";
+        var trades = new List<BybitPublicTradeParser.Trade>();
+        Assert.Equal(1, BybitPublicTradeParser.ParseSnapshotTrades(snapshot, trades));
+        Assert.True(trades[0].IsBuy);
+    }
 }
