@@ -82,6 +82,25 @@ public sealed class PaperExecutionLaneTests : IDisposable
         Assert.Empty(owner.Lane.Snapshot().Orders);
     }
 
+    [Fact]
+    public async Task AFullCloseLeftUnresolvedPastItsDeadlineNoLongerBlocksNewEntries()
+    {
+        Assert.True(Quote(100m, 100.1m));
+        owner.Tick(armed: true);
+        var settled = owner.Lane.StopEntriesForFullCloseAsync(Instrument);
+        owner.Tick(armed: true);
+        var positions = owner.Lane.AwaitFullClosePositionsAsync(await settled, () => { });
+
+        // Nothing confirms the close within its 10 s; once it has failed, the chart may trade again.
+        clock.Advance(10_000);
+        Assert.True(Quote(100m, 100.1m));
+        owner.Tick(armed: true);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => positions);
+        owner.Tick(armed: true);
+
+        Assert.Equal(ReceiptStatus.Accepted, (await EnterLimit("entry-3", 99m)).Status);
+    }
+
     public void Dispose()
     {
         try { owner.StopAndDrainAsync().Wait(5000); } catch { }
