@@ -249,6 +249,19 @@ public class BingXTradingTests
     }
 
     [Fact]
+    public void CancelEntriesAndCloseClosesTheLongAtMarket()
+    {
+        using var account = new Account();
+        var root = account.Root; var tab = account.Tab; var venue = account.Venue;
+        Assert.Equal(TradingCommandOutcome.Confirmed, account.EnterLong().Outcome);
+        account.Read(v => v.Positions.Count == 1);
+        // The panel's "Cancel entries + close / market": no entry limit rests, so the long alone is closed.
+        var result = Await(() => root.CancelTabEntriesAsync(tab, true, tab.SelectedPositionSide));
+        Assert.True(result.Outcome == TradingCommandOutcome.Confirmed, result.Message);
+        Assert.Equal(0m, venue.Position);
+    }
+
+    [Fact]
     public void AProtectedMarketEntryShowsInTheAccountPanelMovesItsStopClosesHalfAtMarketThenAllAndReachesTheHistory()
     {
         using var account = new Account();
