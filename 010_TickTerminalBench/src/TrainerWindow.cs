@@ -34,6 +34,9 @@ namespace TickTerminalBench
         [DllImport("user32.dll")] static extern bool AdjustWindowRectEx(ref NativeRect rect, uint style, bool menu, uint extendedStyle);
         [DllImport("user32.dll")] static extern bool ShowWindow(IntPtr window, int command);
         [DllImport("user32.dll")] static extern bool SetWindowPos(IntPtr window, IntPtr after, int x, int y, int width, int height, uint flags);
+        static uint searchProcess; static IntPtr found;
+        [AOT.MonoPInvokeCallback(typeof(WindowVisitor))]
+        static bool Visit(IntPtr candidate, IntPtr state){ uint owner; GetWindowThreadProcessId(candidate,out owner); if(owner!=searchProcess) return true; var name=new StringBuilder(128); GetClassName(candidate,name,name.Capacity); if(name.ToString()!="UnityWndClass") return true; found=candidate; return false; }
         System.Collections.IEnumerator Start()
         {
             var window = IntPtr.Zero;
@@ -43,9 +46,9 @@ namespace TickTerminalBench
             for (var frame=0; frame<60 && window==IntPtr.Zero; frame++)
             {
                 // Takes the first top-level window owned by this process whose class is
-                // UnityWndClass and returns false to stop enumerating; the lambda writes the
-                // captured variable.
-                EnumWindows((candidate,state)=>{ uint owner; GetWindowThreadProcessId(candidate,out owner); if(owner!=processId) return true; var name=new StringBuilder(128); GetClassName(candidate,name,name.Capacity); if(name.ToString()!="UnityWndClass") return true; window=candidate; return false; }, IntPtr.Zero);
+                // UnityWndClass and returns false to stop enumerating; Visit writes the static
+                // field.
+                searchProcess=processId; found=IntPtr.Zero; EnumWindows(Visit, IntPtr.Zero); window=found;
                 if (window==IntPtr.Zero) yield return null;
             }
             if (window==IntPtr.Zero) { Debug.LogWarning("Trainer window was not found; using Unity window settings."); Screen.SetResolution(DefaultWidth,DefaultHeight,FullScreenMode.Windowed); yield break; }
