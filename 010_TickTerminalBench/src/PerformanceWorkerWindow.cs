@@ -22,15 +22,24 @@ namespace TickTerminalBench
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         static extern bool ShowWindowAsync(IntPtr window, int command);
 
+        static int searchProcess;
+        static bool found;
+
         public static bool Minimize(int processId)
         {
-            bool found = false;
+            searchProcess = processId;
+            found = false;
             // The callback returns true to keep enumerating and false to stop after the first
-            // match. found is captured by the lambda and becomes the method's result.
-            EnumWindows((window, _) =>
-            {
+            // match. found is set by Visit and becomes the method's result.
+            EnumWindows(Visit, IntPtr.Zero);
+            return found;
+        }
+
+        [AOT.MonoPInvokeCallback(typeof(Visitor))]
+        static bool Visit(IntPtr window, IntPtr data)
+        {
                 GetWindowThreadProcessId(window, out var pid);
-                if (pid != processId) return true;
+                if (pid != searchProcess) return true;
                 var name = new StringBuilder(128);
                 // A class name longer than the 128-character buffer is truncated and will not
                 // match.
@@ -41,8 +50,6 @@ namespace TickTerminalBench
                 ShowWindowAsync(window, 7);
                 found = true;
                 return false;
-            }, IntPtr.Zero);
-            return found;
         }
     }
 }
