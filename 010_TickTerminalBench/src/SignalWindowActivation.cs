@@ -36,23 +36,35 @@ namespace TickTerminalBench
         [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr window);
         [DllImport("user32.dll")] private static extern bool FlashWindowEx(ref FlashInfo info);
 
+        private static uint searchPid;
+        private static IntPtr found;
+
+        [AOT.MonoPInvokeCallback(typeof(WindowVisitor))]
+        private static bool Visit(IntPtr window, IntPtr state)
+        {
+            GetWindowThreadProcessId(window, out uint pid);
+            if (pid != searchPid) return true;
+            var className = new StringBuilder(128);
+            GetClassName(window, className, className.Capacity);
+            // Exact, case-sensitive match; at most 128 characters of the class name are read.
+            if (className.ToString() != "UnityWndClass") return true;
+            found = window;
+            return false;
+        }
+
+        private static IntPtr Find(int processId)
+        {
+            searchPid = (uint)processId;
+            found = IntPtr.Zero;
+            // The callback runs synchronously inside EnumWindows, so found is final once the call
+            // returns.
+            EnumWindows(Visit, IntPtr.Zero);
+            return found;
+        }
+
         public static void RestoreIfMinimized(string symbol)
         {
-            int ownPid = Process.GetCurrentProcess().Id;
-            IntPtr target = IntPtr.Zero;
-            // The callback runs synchronously inside EnumWindows, so target is final once the call
-            // returns.
-            EnumWindows((window, _) =>
-            {
-                GetWindowThreadProcessId(window, out uint pid);
-                if (pid != (uint)ownPid) return true;
-                var className = new StringBuilder(128);
-                GetClassName(window, className, className.Capacity);
-                // Exact, case-sensitive match; at most 128 characters of the class name are read.
-                if (className.ToString() != "UnityWndClass") return true;
-                target = window;
-                return false;
-            }, IntPtr.Zero);
+            IntPtr target = Find(Process.GetCurrentProcess().Id);
             // A window that is found but not minimized is left alone, and nothing is logged.
             if (target == IntPtr.Zero || !IsIconic(target)) return;
             ShowWindow(target, Restore);
@@ -75,18 +87,11 @@ namespace TickTerminalBench
 
         public static void ActivateProcess(int processId)
         {
-            EnumWindows((window, _) =>
-            {
-                GetWindowThreadProcessId(window, out uint pid);
-                if (pid != (uint)processId) return true;
-                var className = new StringBuilder(128);
-                GetClassName(window, className, className.Capacity);
-                if (className.ToString() != "UnityWndClass") return true;
-                // Restores only a minimized window, but asks for the foreground either way.
-                if (IsIconic(window)) ShowWindow(window, Restore);
-                SetForegroundWindow(window);
-                return false;
-            }, IntPtr.Zero);
+            IntPtr window = Find(processId);
+            if (window == IntPtr.Zero) return;
+            // Restores only a minimized window, but asks for the foreground either way.
+            if (IsIconic(window)) ShowWindow(window, Restore);
+            SetForegroundWindow(window);
         }
     }
 }
