@@ -36,9 +36,15 @@ namespace TickTerminalBench
             // user32 is Windows-only: elsewhere the window stays as it is (the platform check of AcquireBeforeStartup).
             if (Application.platform != RuntimePlatform.WindowsPlayer) return;
             Application.runInBackground = true;
-            int currentPid = System.Diagnostics.Process.GetCurrentProcess().Id;
-            EnumWindows((window, state) =>
-            {
+            currentPid = System.Diagnostics.Process.GetCurrentProcess().Id;
+            EnumWindows(HideOwnWindow, IntPtr.Zero);
+        }
+
+        private static int currentPid;
+
+        [AOT.MonoPInvokeCallback(typeof(WindowVisitor))]
+        private static bool HideOwnWindow(IntPtr window, IntPtr state)
+        {
                 uint processId;
                 GetWindowThreadProcessId(window, out processId);
                 var className = new System.Text.StringBuilder(128);
@@ -49,7 +55,6 @@ namespace TickTerminalBench
                 if (processId == currentPid && className.ToString() == "UnityWndClass")
                     ShowWindow(window, 0);
                 return true;
-            }, IntPtr.Zero);
         }
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
