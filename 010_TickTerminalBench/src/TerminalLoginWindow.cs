@@ -120,24 +120,32 @@ namespace TickTerminalBench
                 width, height);
         }
 
+        private static uint searchProcess;
+        private static IntPtr found;
+
+        [AOT.MonoPInvokeCallback(typeof(Visitor))]
+        private static bool Visit(IntPtr candidate, IntPtr state)
+        {
+            GetWindowThreadProcessId(candidate, out uint pid);
+            if (pid != searchProcess) return true;
+            var className = new StringBuilder(64);
+            GetClassName(candidate, className, className.Capacity);
+            if (className.ToString() != "UnityWndClass") return true;
+            found = candidate;
+            return false;
+        }
+
         private bool FindWindow()
         {
             if (window != IntPtr.Zero) return true;
             // The window calls are user32's; outside the Windows player there is no window to find.
             if (Application.platform != RuntimePlatform.WindowsPlayer) return false;
-            uint own = (uint)Process.GetCurrentProcess().Id;
+            searchProcess = (uint)Process.GetCurrentProcess().Id;
+            found = IntPtr.Zero;
             // Walks top-level windows and keeps the first one owned by this process whose class is
-            // UnityWndClass; the callback stores it in the field and returns false to stop.
-            EnumWindows((candidate, state) =>
-            {
-                GetWindowThreadProcessId(candidate, out uint pid);
-                if (pid != own) return true;
-                var className = new StringBuilder(64);
-                GetClassName(candidate, className, className.Capacity);
-                if (className.ToString() != "UnityWndClass") return true;
-                window = candidate;
-                return false;
-            }, IntPtr.Zero);
+            // UnityWndClass; the callback stores it and returns false to stop.
+            EnumWindows(Visit, IntPtr.Zero);
+            window = found;
             // False when nothing matched, so callers do nothing and may try again later.
             return window != IntPtr.Zero;
         }
