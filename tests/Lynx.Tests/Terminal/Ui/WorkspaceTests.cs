@@ -176,6 +176,28 @@ public class WorkspaceTests
     }
 
     [Fact]
+    public void EnterOutsideTheSymbolSearchLeavesTheSelectedChart()
+    {
+        Open(() =>
+        {
+            var simulator = TerminalPlayer.Find<MarketSimulator>();
+            foreach (string query in new[] { "sol", "eth" })
+            {
+                string box = TerminalPlayer.Drawn.First(l => l.StartsWith("TextField"));
+                ClickAfter("Exch:", "TextField");
+                TerminalPlayer.Input(Enumerable.Repeat("key Backspace", Text(box).Length).Append("type " + query).Append("key Return").ToArray());
+                Assert.True(Until(() => TerminalPlayer.Run(() => simulator.CurrentSymbol) == query.ToUpperInvariant() + "USDT"));
+            }
+            // The box still reads ETH, past its own lookup after a pause in typing; the SOL tab is chosen and Enter pressed with the box unfocused.
+            for (int i = 0; i < 40; i++) { Thread.Sleep(25); TerminalPlayer.Frames(1); }
+            Click("SOL");
+            Assert.Equal("SOLUSDT", TerminalPlayer.Run(() => simulator.CurrentSymbol));
+            TerminalPlayer.Input("key Return");
+            Assert.False(Until(() => TerminalPlayer.Run(() => simulator.CurrentSymbol) != "SOLUSDT"));
+        });
+    }
+
+    [Fact]
     public void TheWorkspaceHomeOffersASignedReleaseNewerThanTheInstalledOne()
     {
         // The player runs from an install at 12-1.4.0 (its release.json) whose channel is a signed manifest served over https here,
