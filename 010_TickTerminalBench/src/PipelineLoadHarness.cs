@@ -122,7 +122,8 @@ namespace TickTerminalBench
             outputPath = Arg("--output", "");
             // --output is the CSV path and also the stem for every side file: .cache,
             // .session.txt, .start.txt, .render.json and .ppm.
-            Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
+            string outputDirectory = Path.GetDirectoryName(outputPath);
+            if (!string.IsNullOrEmpty(outputDirectory)) Directory.CreateDirectory(outputDirectory);
             output = new StreamWriter(outputPath);
             File.WriteAllText(outputPath + ".session.txt", TelemetrySessionManager.DiagnosticsDirectory);
             // The column order here must match the order of the values joined in Sample.
