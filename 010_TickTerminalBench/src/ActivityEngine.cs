@@ -279,7 +279,7 @@ namespace TickTerminalBench
             string[] args = Environment.GetCommandLineArgs(); int outputArgument = Array.IndexOf(args, "--output");
             // The argument after --output is used as a path prefix; the default prefix sits in the
             // temporary cache folder.
-            string path = outputArgument >= 0 ? args[outputArgument + 1] : System.IO.Path.Combine(UnityEngine.Application.temporaryCachePath, "activity-preview");
+            string path = outputArgument >= 0 && outputArgument + 1 < args.Length ? args[outputArgument + 1] : System.IO.Path.Combine(UnityEngine.Application.temporaryCachePath, "activity-preview");
             string directory = System.IO.Path.GetDirectoryName(path); if (!string.IsNullOrEmpty(directory)) System.IO.Directory.CreateDirectory(directory);
             // A non-null capturePath makes the next repaint in OnGUI write this file.
             capturePath = path + "-weekly.png";
