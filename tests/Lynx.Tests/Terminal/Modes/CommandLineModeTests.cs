@@ -18,7 +18,7 @@ public sealed class CommandLineModeTests : IDisposable
 
     private (int Exit, string Log) Player(Dictionary<string, string> environment, params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"));
         foreach (string arg in args.Concat(new[] { "--frames", "5000" })) start.ArgumentList.Add(arg);
         start.Environment["HOME"] = dir;
@@ -80,6 +80,15 @@ public sealed class CommandLineModeTests : IDisposable
         Assert.Contains("ACTIVITY_PREVIEW_COMPLETE live=True map=True status=Warming", log);
         Assert.True(File.Exists(Path.Combine(dir, "activity-weekly.png")) && File.Exists(Path.Combine(dir, "activity-history.png")));
         Assert.Contains(File.ReadLines(Path.Combine(dir, "screen.txt")), line => line.EndsWith(" Market Activity"));
+    }
+
+    [Fact]
+    public void ActivityPreviewWritesItsCapturesUnderARelativeOutputPrefix()
+    {
+        var (exit, log) = Player("--frames", "600", "--activity-preview", "--output", "activity");
+        Assert.Equal(0, exit);
+        Assert.Contains("ACTIVITY_PREVIEW_COMPLETE live=False map=True", log);
+        Assert.True(File.Exists(Path.Combine(dir, "activity-weekly.png")) && File.Exists(Path.Combine(dir, "activity-history.png")));
     }
 
     [Fact]
