@@ -124,7 +124,7 @@ sealed class VenueLane : IDisposable
     }
 
     /// <summary>
-    /// One SL/TP change as the protection panel sends it (TerminalOverlay.7): prepared, submitted and
+    /// One SL/TP change as the protection panel sends it (TerminalOverlay.ContractProtectionPanel): prepared, submitted and
     /// read back from the venue; returns the status the application gives it.
     /// </summary>
     public async Task<PositionProtectionStatus> Protect(string id, PositionProtectionRole role, PositionProtectionAction action, decimal? trigger)
@@ -139,7 +139,7 @@ sealed class VenueLane : IDisposable
         return Lane.SnapshotProtection().Single(v => v.Intent.Id.Equals(plan.Intent.Id)).Status;
     }
 
-    /// <summary>What the protection panel (TerminalOverlay.7) reads for the long position's role: its first button's action and the state it shows.</summary>
+    /// <summary>What the protection panel (TerminalOverlay.ContractProtectionPanel) reads for the long position's role: its first button's action and the state it shows.</summary>
     public (PositionProtectionAction Action, string State) Panel(PositionProtectionRole role)
     {
         var current = TerminalOverlay.SelectContractProtectionResource(Lane.SnapshotCurrentProtection(), new PositionKey(Context, Instrument, PositionSide.Long), role, out bool conflict);
@@ -206,7 +206,7 @@ public sealed class VenueApplicationTests
         await desk.Limit("E1", 99.5m, new ProtectionAttachment(99m, 101m, ProtectionTriggerBasis.Last));
         venue.Trade(99.5m);
         await desk.WarmPass();
-        // What the ACCOUNT / PROTECTION panel (TerminalOverlay.7) reads for the position's stop-loss.
+        // What the ACCOUNT / PROTECTION panel (TerminalOverlay.ContractProtectionPanel) reads for the position's stop-loss.
         var current = TerminalOverlay.SelectContractProtectionResource(desk.Lane.SnapshotCurrentProtection(),
             new PositionKey(desk.Context, desk.Instrument, PositionSide.Long), PositionProtectionRole.StopLoss, out bool conflict);
         Assert.Equal(("Confirmed", 99m), (TerminalOverlay.ContractProtectionState(current, conflict), current?.Trigger));
