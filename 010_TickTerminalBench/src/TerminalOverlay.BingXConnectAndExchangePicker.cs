@@ -128,7 +128,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour
         // SingleOrDefault throws if two strategies share a position key, so the manager must hold
         // at most one per position.
         var strategy = BingxRoot.BingXDynamicExits.SingleOrDefault(s => s.Position.Equals(position.Key));
-        // A Pending or Completed strategy counts as free, so both start buttons become available
+        // An Unknown or Stopped strategy counts as free, so both start buttons become available
         // again.
         bool none = strategy == null || strategy.Phase == DynamicExitPhase.Unknown || strategy.Phase == DynamicExitPhase.Stopped;
         var old = GUI.enabled;
@@ -137,17 +137,17 @@ public sealed partial class TerminalOverlay : MonoBehaviour
         GUI.enabled = old && canStart && trade != null && none;
         if (GUI.Button(new Rect(0, y, 190, 26), "F8 / Enable trailing", panel)) EnableBingXDynamicExit(tab, position, true);
         if (GUI.Button(new Rect(198, y, 190, 26), "F10 / Enable TP decay", panel)) EnableBingXDynamicExit(tab, position, false);
-        // Enabled only for the UnsafeRestart phase, which also means strategy is non-null. Because
+        // Enabled only for the ReviewRequired phase, which also means strategy is non-null. Because
         // a disabled IMGUI button never reports a click, the strategy.Settings access on the next
         // line cannot see null.
         GUI.enabled = old && canStart && trade != null && strategy?.Phase == DynamicExitPhase.ReviewRequired;
         // A restart reuses the strategy's own trailing flag rather than choosing a new mode.
         if (GUI.Button(new Rect(0, y + 32, 190, 26), "Review & restart presets", panel)) EnableBingXDynamicExit(tab, position, strategy.Settings.Trailing, true);
-        // Stop remains available in every phase except Completed and Stopped, including Pending.
+        // Stop remains available in every phase except Stopped, including Unknown.
         GUI.enabled = old && canStop && strategy != null && strategy.Phase != DynamicExitPhase.Stopped;
         if (GUI.Button(new Rect(198, y + 32, 190, 26), "Stop automation", panel)) StopBingXDynamicExit(tab, position.Key);
         GUI.enabled = old;
-        // With a strategy present, the text reads like "TRAIL UnsafeRestart · reason": active mode
+        // With a strategy present, the text reads like "TRAIL ReviewRequired · reason": active mode
         // flags first, then phase and reason.
         GUI.Label(new Rect(0, y + 64, 388, 70), strategy == null
             ? "Uses Trade Settings. Start requires observed SL/TP. Stop retains exchange protection."

@@ -68,12 +68,6 @@ namespace TickTerminalBench
         }
 
         /// <summary>
-        /// The first flag selects within the operation's pair. For MarginMode, true means Crossed
-        /// and false means Isolated, and the requested position mode is null. For PositionMode,
-        /// true means OneWay and false means Hedge, and the requested margin mode is null. A new
-        /// hyphen-free GUID ("N" format) identifies each intent.
-        /// </summary>
-        /// <summary>
         /// A late result may still write its notice only while its tab is the selected chart and
         /// the tab's binding revision is the one captured before the await.
         /// </summary>
@@ -82,6 +76,12 @@ namespace TickTerminalBench
                && ReferenceEquals(simulator.GetTabContext(simulator.SelectedSymbolIndex), tab)
                && tab.TradingRevision == revision;
 
+        /// <summary>
+        /// The first flag selects within the operation's pair. For MarginMode, true means Cross
+        /// and false means Isolated, and the requested position mode is null. For PositionMode,
+        /// true means OneWay and false means Hedge, and the requested margin mode is null. A new
+        /// hyphen-free GUID ("N" format) identifies each intent.
+        /// </summary>
         async void SendContractMode(ChartTabContext tab, TerminalExecutionLane lane, PositionKey target, AccountConfigurationOperation operation, bool first)
         {
             // A second click while a change is in flight is dropped instead of queued. The finally
@@ -106,7 +106,7 @@ namespace TickTerminalBench
                 if (!plan.Prepared) { if (TabCanReceive(tab, revision)) contractConfigurationNotice = operation + ": " + plan.Error; return; }
                 var receipt = await lane.SubmitAccountConfigurationAsync(plan.Intent, CancellationToken.None);
                 if (TabCanReceive(tab, revision)) contractConfigurationNotice = operation + ": " + receipt.Status + " / Actual settings pending";
-                // Only Submitted or UnknownOutcome receipts are recovered. A confirmed recovery
+                // Only Accepted or Unknown receipts are recovered. A confirmed recovery
                 // sets the notice to null, so ContractConfigurationState shows the view's own
                 // status instead of a stale message.
                 if (receipt.Status is ReceiptStatus.Accepted or ReceiptStatus.Unknown)
@@ -438,7 +438,7 @@ namespace TickTerminalBench
 
         /// <summary>
         /// Quantity is margin times actual leverage divided by price, for example 50 × 10 / 25000 =
-        /// 0.02. No quantity-step rounding happens here. Only Fibonacci mode requires the actual
+        /// 0.02. No quantity-step rounding happens here. Only Real mode requires the actual
         /// leverage to equal the defaults leverage; other modes ignore defaultsLeverage.
         /// </summary>
         internal static decimal ContractEntryQuantity(

@@ -43,7 +43,7 @@ namespace TickTerminalBench
             {
                 // The notice follows the status of the last command recorded for this target. If
                 // that command has left the snapshot, the previous notice stays. Any status other
-                // than the four named ones reads as still awaiting evidence.
+                // than the three named ones reads as still awaiting evidence.
                 if(contractQuantityCommands.TryGetValue(order.Target,out var commandId))
                 {
                     var command=commands.FirstOrDefault(c=>c.Command.Id.Equals(commandId));
@@ -58,7 +58,7 @@ namespace TickTerminalBench
                 if(!contractOrderQuantities.TryGetValue(order.Target,out var value))value=order.KnownQuantity?.ToString(CultureInfo.InvariantCulture)??"";
                 GUI.Label(new Rect(0,y+51,95,24),"New total",muted);
                 contractOrderQuantities[order.Target]=TerminalTextInput.TextField(new Rect(98,y+51,154,24),value);
-                // An AmendLimit counts as in flight until it is Confirmed, Rejected or Diverged.
+                // An AmendLimit counts as in flight until it is Accepted or Rejected.
                 // Unknown therefore keeps the button disabled, which matches the "repeat
                 // submission is blocked" notice.
                 bool submitting=commands.Any(c=>c.Command.Primitive==ExecutionPrimitive.AmendLimit&&c.Command.Target.Equals(order.Target)&&c.AmendStatus!=AmendStatus.Accepted&&c.AmendStatus!=AmendStatus.Rejected);
@@ -118,7 +118,7 @@ namespace TickTerminalBench
                 contractQuantityCommands[captured.Target]=preparation.Command.Id;
                 if(!Stale())contractOrderNotices[captured.Target]="Quantity change submitted; awaiting native evidence.";
                 var receipt=await lane.SubmitAsync(preparation.Command);
-                // Accepted and Uncertain are not final and wait for native evidence; any other
+                // Accepted and Unknown are not final and wait for native evidence; any other
                 // status shows the receipt error.
                 if(!Stale())contractOrderNotices[captured.Target]="Quantity: "+receipt.Status+(receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Unknown?" / awaiting native evidence":" / "+receipt.Error);
                 // The view is stale if the tab was switched or its trading context or revision
@@ -232,7 +232,7 @@ namespace TickTerminalBench
                     var evidenceBasis=observation?.Observation?.Basis??observation?.Managed?.Evidence?.Basis;
                     // The button requires that no protection request is running, there is no
                     // conflict, and the capability supports the action with the toggled basis. Any
-                    // action other than Add also needs a verified identity and an evidence basis.
+                    // action other than Set also needs a verified identity and an evidence basis.
                     bool was=GUI.enabled;GUI.enabled=was&&!contractProtectionSubmitting&&!protectionConflict&&capabilities!=null&&capabilities.Supports(action,facts.PositionMode,contractProtectionBasis)&&(action==PositionProtectionAction.Set||(observation?.IdentityVerified==true&&evidenceBasis!=null));
                     if(GUI.Button(new Rect(0,y+54,204,26),action+" "+(role==PositionProtectionRole.StopLoss?"SL":"TP"),panel))
                     {
@@ -264,7 +264,7 @@ namespace TickTerminalBench
             GUI.EndScrollView();
         }
         /// <summary>
-        /// A single flag guards all rows, so only one protection request runs at a time. Clear
+        /// A single flag guards all rows, so only one protection request runs at a time. Remove
         /// needs no trigger price.
         /// </summary>
         private async void SendContractProtection(ChartTabContext tab,TerminalExecutionLane lane,PositionKey target,PositionProtectionRole role,PositionProtectionAction action,ProtectionTriggerBasis? capturedBasis=null,NativeProtectionIdentity exactIdentity=null)
@@ -284,7 +284,7 @@ namespace TickTerminalBench
                 if(!plan.Prepared){if(contractProtectionTabId==tab.Id)contractProtectionNotice=role+": "+plan.Error;return;}
                 var receipt=await lane.SubmitProtectionAsync(plan.Intent);
                 if(contractProtectionTabId==tab.Id)contractProtectionNotice=role+": "+receipt.Status+(receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Unknown?" / awaiting native evidence":" / "+receipt.Error);
-                    // After Accepted or Uncertain, recovery is awaited before finally clears the
+                    // After Accepted or Unknown, recovery is awaited before finally clears the
                     // flag, so protection buttons stay disabled until it finishes.
                     if(receipt.Status==ReceiptStatus.Accepted||receipt.Status==ReceiptStatus.Unknown)
                         await lane.RecoverProtectionAsync(plan.Intent.Id);}

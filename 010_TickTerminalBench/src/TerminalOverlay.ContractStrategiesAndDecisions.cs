@@ -274,7 +274,7 @@ namespace TickTerminalBench
                 y += 48f;
                 bool oldEnabled = GUI.enabled;
                 // Stop is offered only for unfinished strategies. Resume is offered only in the
-                // `Interrupted` phase. Both are disabled during any strategy submit.
+                // `Unknown` phase. Both are disabled during any strategy submit.
                 GUI.enabled = oldEnabled && !contractStrategySubmitting &&
                     TerminalExchangeSessions.ContractStrategyUnfinished(view);
                 if (GUI.Button(new Rect(0f, y, 204f, 26f), "Stop automation", panel))

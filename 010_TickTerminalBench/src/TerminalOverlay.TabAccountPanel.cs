@@ -411,7 +411,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour
                     && !exchangeRoot.BingXCommandInFlight);
             y += 428f;
         }
-        // Lists saved strategies for this account and instrument that are not confirmed and whose
+        // Lists saved strategies for this account and instrument that are not active and whose
         // position is no longer in the view. Their stop button does not require trading to be
         // enabled.
         foreach (DynamicExitStrategy strategy in exchangeRoot.BingXDynamicExits)

@@ -240,8 +240,8 @@ namespace TickTerminalBench
                 _=EnableRealTradingAsync(true,null);
         }
         /// <summary>
-        /// Builds the preference key: the testnet flag maps to the Demo environment and anything
-        /// else to Live, combined with the accounting account id and Real mode.
+        /// Builds the preference key: the testnet flag maps to the Testnet environment and anything
+        /// else to Mainnet, combined with the accounting account id and Real mode.
         /// </summary>
         private Lynx.Trading.TradingContext BybitTradingPreferenceContext(){
             return new Lynx.Trading.TradingContext(new Lynx.Trading.ConnectionId(
