@@ -82,7 +82,7 @@ namespace TickTerminalBench
                 return double.TryParse(licenseClient.ProfitDaysState?.tradingBalance, NumberStyles.Float | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out double pdBalance)
                     ? pdBalance
                     : double.NaN;
-            // COR-046: the selected mode decides which balance the denominator
+            // The selected mode decides which balance the denominator
             // uses — Training uses the simulated balance; other modes use the
             // private wallet balance unless the history holds real BINGX records.
             if (performanceModeIndex != 0)
@@ -105,7 +105,7 @@ namespace TickTerminalBench
             // The upper bound starts at the current local time and can only be pulled earlier by a
             // preset period.
             through = DateTime.Now;
-            // COR-038: the user's preview range is an observation epoch, not an
+            // The user's preview range is an observation epoch, not an
             // execution interval.  Keep its selected window stable while orders
             // open/close so the live/aggregate path cannot collapse the balance/
             // PnL chronology into a single automatic point.
@@ -247,9 +247,9 @@ namespace TickTerminalBench
             return FeedCapacityGuard.Record(hit.Symbol, hit.DetectName, reason);
         }
 
-        // COR-036: startup restoration needs actual position or working-order
-        // authority, not the server activity summary.  Keep this as a closed
-        // ALGO10 handoff rather than a server default instrument.
+        // Startup restoration needs actual position or working-order
+        // authority, not the server activity summary, so no server default
+        // instrument is ever returned.
         internal static string ProfitDaysStartupSymbol(ProfitDaysAttempt state) =>
             state?.position?.IsOpen == true ? state.position.symbol :
             state?.workingOrder?.IsWorking == true ? state.workingOrder.symbol : null;
@@ -304,7 +304,7 @@ namespace TickTerminalBench
             // when the symbol changes, or 15 seconds after the last attempt.
             if (rules == null || !rules.TryGetRule(symbol, out BybitInstrumentRules.InstrumentRule rule) || !rules.IsFresh(symbol, bybitPrivate.UseTestnet))
             {
-                // COR-037: rule preparation includes a bounded public REST read and
+                // Rule preparation includes a bounded public REST read and
                 // is never part of a user hotkey gesture.  The UI tick only
                 // starts a non-blocking refresh for the active symbol.
                 if (rules != null && (explicitRetry || profitDaysRulesPreparationSymbol != symbol || Time.unscaledTime >= profitDaysRulesNextPreparation))
@@ -532,7 +532,7 @@ namespace TickTerminalBench
                 // non-positive price stops it.
                 limitPrice = (decimal)simulator.LastTradablePrice;
             }
-            // COR-035: validate raw user limits against fresh Bybit metadata and
+            // Validate raw user limits against fresh Bybit metadata and
             // submit instrument-tick decimals; never submit a locally displayed
             // price converted to float.
             if (rawLimit && commandSide != "CANCEL")
@@ -554,12 +554,12 @@ namespace TickTerminalBench
             licenseClient.SubmitProfitDaysOrderAsync(commandSide, rawLimit ? "LIMIT" : "MARKET", simulator.CurrentSymbol, limitPrice, requestId, started);
         }
 
-        // COR-035: return an exact decimal tick; no rounded binary decimal display.
+        // Return an exact decimal tick; no rounded binary decimal display.
         internal static decimal ProfitDaysPriceTick(float tickSize) =>
             float.IsNaN(tickSize) || float.IsInfinity(tickSize) || tickSize <= 0f
                 ? 0m : Convert.ToDecimal(tickSize);
 
-        // COR-033: the integrated Unity UI has no separate BINGX prototype surface.
+        // The integrated Unity UI has no separate BINGX prototype surface.
         // Map owner-critical validation and authority loss onto the same bottom
         // notice; suppress routine status copy.
         internal static string ProfitDaysFeedbackMessage(bool ready, string protectionIssue, string commandIssue, string notice) =>
@@ -579,7 +579,7 @@ namespace TickTerminalBench
             // feedback.
             if (licenseClient?.CanAccessTerminal == true)
             {
-                // COR-040: owner-critical inactive/unknown states override both PD
+                // Owner-critical inactive/unknown states override both PD
                 // and routine BINGX feedback for the complete frozen context.
                 if (licenseClient.TradingContextFrozen ||
                     (!licenseClient.TradingContextReady && (licenseClient.SelectedTradingContext != null ||
