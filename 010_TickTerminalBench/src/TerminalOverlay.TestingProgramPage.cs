@@ -234,8 +234,8 @@ namespace TickTerminalBench
             // pass.
             testingScroll = GUI.BeginScrollView(new Rect(area.x, area.y + 80, area.width, Mathf.Max(80, area.height - 80)), testingScroll, new Rect(0, 0, width, testingHeight));
             float y = 0;
-            // Stacka summary-korten under bredd 740 px (annars trängs status, dagar
-            // och utbetalning på en rad som klipps i smala fönster).
+            // Below 740 px the summary cards stack (otherwise status, days and
+            // payout crowd onto one row that is clipped in narrow windows).
             bool compactSummary = width < 740;
             float summaryHeight = compactSummary ? 158 : 96;
             TestingCard(new Rect(0, y, width, summaryHeight));
@@ -360,13 +360,13 @@ namespace TickTerminalBench
             {
                 TestingCard(new Rect(0, y, width, 118));
                 LcText(new Rect(16, y + 12, width - 32, 30), TestingLc(p.availableLc) + " LC available", lcTitle, TerminalTheme.Green);
-                // Knappen öppnar My Lynx > History
+                // The button opens My Lynx > History.
                 if (GUI.Button(new Rect(16, y + 65, 200, 32), "Go to My Lynx", tabActive)) testingHistoryAccount = true;
                 y += 128; return;
             }
             LcText(new Rect(12, y, width - 24, 28), p.status == "CASHED_OUT" ? "Reward paid" : p.status == "CASHOUT_REQUESTED" ? "Cash-out Requested" : "Choose your next step", lcTitle); y += 38;
-            // Trånga skärmar (< 740 px): stacka valalternativen i SAMMA kolumn som
-            // summary-korten ovan (x=0, full bredd).
+            // Narrow screens (< 740 px): the options stack in the same column as
+            // the summary cards above (x = 0, full width).
             bool narrow = width < 740;
             // Below 740 px the two option cards stack at full width. That needs 220 px more
             // height, so the block advances 440 instead of 220.
