@@ -347,12 +347,12 @@ namespace TickTerminalBench
             ConnectionText(new Rect(card.x + 140, card.y + 14, card.width - 400, 24), bybitPrivate != null && bybitPrivate.IsConnected ? "Connected" : "Not connected", label, bybitPrivate != null && bybitPrivate.IsConnected ? TerminalTheme.Green : TerminalTheme.Amber);
             GUI.Label(new Rect(card.x + 16, card.y + 42, 200, 22), "Linear futures", connectionCopy);
             DrawTradingModeToggle(new Rect(card.xMax - 242, card.y + 12, 226, 30));
-            float f = card.x + 116, input = card.width - 132; GUI.Label(new Rect(card.x + 16, card.y + 84, 92, 24), "API Key", muted); GUI.Label(new Rect(card.x + 16, card.y + 126, 92, 24), "API Secret", muted);
+            float apiX = card.x + 116, fieldW = card.width - 132; GUI.Label(new Rect(card.x + 16, card.y + 84, 92, 24), "API Key", muted); GUI.Label(new Rect(card.x + 16, card.y + 126, 92, 24), "API Secret", muted);
             bool canEdit = bybitPrivate == null || !bybitPrivate.TradingEnabled;
             GUI.enabled = canEdit && !bybitApiTestInFlight;
-            bybitApiKeyText = DrawPasswordField(new Rect(f, card.y + 76, input, 32), bybitApiKeyText, 128);
-            bybitApiSecretText = ConnectionSecret(new Rect(f, card.y + 118, input, 32), bybitApiSecretText, 160, ref showConnectionSecret);
-            GUI.Label(new Rect(card.x + 16, card.y + 165, 92, 24), "Testnet", muted); DrawCheckbox(new Rect(f, card.y + 164, 18, 18), ref bybitUseTestnet); GUI.Label(new Rect(f + 30, card.y + 162, input - 30, 30), "Use Bybit test environment", connectionCopy);
+            bybitApiKeyText = DrawPasswordField(new Rect(apiX, card.y + 76, fieldW, 32), bybitApiKeyText, 128);
+            bybitApiSecretText = ConnectionSecret(new Rect(apiX, card.y + 118, fieldW, 32), bybitApiSecretText, 160, ref showConnectionSecret);
+            GUI.Label(new Rect(card.x + 16, card.y + 165, 92, 24), "Testnet", muted); DrawCheckbox(new Rect(apiX, card.y + 164, 18, 18), ref bybitUseTestnet); GUI.Label(new Rect(apiX + 30, card.y + 162, fieldW - 30, 30), "Use Bybit test environment", connectionCopy);
             // Save and Test also need a client instance. Saving passes false as the last Configure
             // argument and clears bybitEnableLive.
             GUI.enabled = canEdit && !bybitApiTestInFlight && bybitPrivate != null;

@@ -35,11 +35,11 @@ namespace TickTerminalBench
         void DrawDecisionPanel(float x, float y)
         {
             bool bingx = simulator.CurrentInstrument.Venue.Exchange == "BINGX";
-            // The account, update time, sequence and connection read here are passed to the exit
+            // The account, freshness, generation and binding read here are passed to the exit
             // decision's IsCurrent check, so an exit decision computed against a different account
             // state is not shown.
-            bool accountRead = ReadDecisionAccount(out var account, out var updated,
-                out var sequence, out var connection);
+            bool accountRead = ReadDecisionAccount(out var account, out var fresh,
+                out var generation, out var binding);
             // On the BINGX venue, a failed account read counts as having no position, so the panel
             // falls back to entry mode.
             bool positional = bingx
@@ -61,7 +61,7 @@ namespace TickTerminalBench
                     ? bingxExitDecision != null && bingxExitDecision.HasPosition
                         && bingxExitDecision.IsCurrent(simulator.CurrentInstrument,
                             simulator.GetChartSessionId(simulator.CurrentInstrument),
-                            now, account, updated, sequence, connection)
+                            now, account, fresh, generation, binding)
                     : bingxEntryDecision != null && bingxEntryDecision.IsCurrent(
                         simulator.CurrentInstrument,
                         simulator.GetChartSessionId(simulator.CurrentInstrument), now))

@@ -144,9 +144,9 @@ namespace TickTerminalBench {
             float reportHeight = wrapped.CalcHeight(new GUIContent(report), 390f);
             legacyReviewScroll = GUI.BeginScrollView(new Rect(x + 12f, 218f, 436f, 334f), legacyReviewScroll,
                 new Rect(0, 0, 414f, Math.Max(334f, reportHeight + legacyReviewFiles.Count * 32f)));
-            float represented = 0f;
+            float rowY = 0f;
             foreach (LegacyStrategyFileReview review in legacyReviewFiles) {
-                if (GUI.Button(new Rect(0f, represented, 390f, 24f),
+                if (GUI.Button(new Rect(0f, rowY, 390f, 24f),
                     "Open preserved folder / " + review.Source.Kind.ToString(), panel)) {
                     // Opens the folder that holds the saved file as a file URI, with a trailing
                     // separator added. Nothing happens if the folder no longer exists.
@@ -154,9 +154,9 @@ namespace TickTerminalBench {
                     if (Directory.Exists(folder))
                         Application.OpenURL(new Uri(folder + Path.DirectorySeparatorChar).AbsoluteUri);
                 }
-                represented += 32f;
+                rowY += 32f;
             }
-            GUI.Label(new Rect(0f, represented, 390f, reportHeight), report, wrapped);
+            GUI.Label(new Rect(0f, rowY, 390f, reportHeight), report, wrapped);
             GUI.EndScrollView();
         }
 

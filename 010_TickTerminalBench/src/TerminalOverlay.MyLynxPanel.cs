@@ -186,11 +186,11 @@ namespace TickTerminalBench
             // scroll against a stale height until myLynxHeight is set at the end.
             myLynxScroll=GUI.BeginScrollView(new Rect(area.x,area.y+108,area.width,Mathf.Max(80,area.height-108)),myLynxScroll,new Rect(0,0,w,myLynxHeight));
             // Hero. Long achievement labels must never run outside its card.
-            float heroVisualWidth=Mathf.Max(1f,Mathf.Floor((w-32)/160));
+            float heroBadgesPerRow=Mathf.Max(1f,Mathf.Floor((w-32)/160));
             // Badge rows are computed first so the hero card is tall enough. Each badge needs 160
             // pixels, so w=700 gives floor(668/160)=4 per row, and 6 badges give 2 rows and a card
             // of 154+50=204.
-            float heroBadgeRows=Mathf.Ceil(profile.Badges.Length/heroVisualWidth);
+            float heroBadgeRows=Mathf.Ceil(profile.Badges.Length/heroBadgesPerRow);
             float heroCardHeight=154f+heroBadgeRows*25f;
             LcCard(new Rect(0,y,w,heroCardHeight));
             LcText(new Rect(16,y+12,w-32,30),profile.Lifetime?"Lifetime Unlocked":"Founding Member",lcTitle);
@@ -210,8 +210,8 @@ namespace TickTerminalBench
             Rect milestone=new Rect(16,heroMainY+43,w-32,24);
             // Lifetime takes precedence over an ended program, which in turn takes precedence over
             // the remaining-coins count.
-            string buy=profile.Lifetime?"Founding Member · Lifetime License":profile.Ended(now)?"Founding Program Completed":profile.Remaining+" LC to Lifetime";
-            LcText(milestone,buy,lcHeading);
+            string milestoneText=profile.Lifetime?"Founding Member · Lifetime License":profile.Ended(now)?"Founding Program Completed":profile.Remaining+" LC to Lifetime";
+            LcText(milestone,milestoneText,lcHeading);
             LcBar(16,heroMainY+72,w-32,profile.Total/100f,TerminalTheme.Green);
             LcText(new Rect(16,heroMainY+84,w-32,20),profile.Lifetime?"Unlocked: "+LcDate(profile.LifetimeUtc):profile.Ended(now)?"Your earned Lynx Coins (LC) are permanent.":"Path to Lifetime · Lynx Coins (LC) measure your contribution to Lynx.",lcSmall);
             y+=heroCardHeight+12;
@@ -237,10 +237,10 @@ namespace TickTerminalBench
             y+=foundingRowsHeight+50;
             // Track cards use three columns when w is at least 850, otherwise one. Cards are 298
             // pixels tall on a 310-pixel pitch.
-            int cols=w>=850?3:1;float gap=contributionGap,cardW=(w-gap*(cols-1))/cols;int i2=0;
+            int cols=w>=850?3:1;float gap=contributionGap,cardW=(w-gap*(cols-1))/cols;int trackIndex=0;
             foreach(MyLynxTrack track in myLynx.Tracks)
             {
-                float x=(i2%cols)*(cardW+gap),cy=y+(i2/cols)*310;
+                float x=(trackIndex%cols)*(cardW+gap),cy=y+(trackIndex/cols)*310;
                 LcCard(new Rect(x,cy,cardW,298));
                 LcText(new Rect(x+14,cy+12,cardW-28,24),track.Name+(track.Completed?" Completed":""),lcHeading);
                 LcText(new Rect(x+14,cy+43,cardW-28,28),track.Coins+" / "+track.Cap+" LC",lcTitle,TerminalTheme.Green);
@@ -252,14 +252,14 @@ namespace TickTerminalBench
                 LcText(new Rect(x+14,cy+149,cardW-28,43),goal,lcBody,TerminalTheme.Blue);
                 // Card content depends on position: the first card shows issue counts, the second
                 // shows daily credited trades, and any later card shows the referral invite.
-                if(i2==0)
+                if(trackIndex==0)
                 {
                     LcText(new Rect(x+14,cy+198,cardW-28,46),myLynx.AcceptedIssues+" accepted issues\nNormal "+myLynx.NormalIssues+" · Major "+myLynx.MajorIssues+" · Critical "+myLynx.CriticalIssues,lcSmall);
                     // Switches the history filter to index 1 and scrolls to myLynxHistoryY, the
                     // offset recorded on the previous frame.
                     if(GUI.Button(new Rect(x+14,cy+255,cardW-28,28),"Testing activity",tabInactive)){myLynxFilter=1;myLynxScroll.y=myLynxHistoryY;}
                 }
-                else if(i2==1)
+                else if(trackIndex==1)
                 {
                     LcText(new Rect(x+14,cy+198,cardW-28,40),"Today: "+myLynx.CreditedToday+" / "+myLynx.DailyLimit+" credited trades",lcSmall);
                     bool enabled=GUI.enabled;GUI.enabled=false;GUI.Button(new Rect(x+14,cy+255,cardW-28,28),new GUIContent("Share in community","Unavailable in demo profile."),tabInactive);GUI.enabled=enabled;
@@ -271,7 +271,7 @@ namespace TickTerminalBench
                     // copy notice instead of its label.
                     if(GUI.Button(new Rect(x+14,cy+255,cardW-28,28),myLynxCopyNotice??"Copy Invite Link",tabInactive)){GUIUtility.systemCopyBuffer=profile.ReferralLink;myLynxCopyNotice="Demo link copied";}
                 }
-                i2++;
+                trackIndex++;
             }
             // Space is reserved for three track cards: 930 pixels with one column, 310 with three.
             y+=Mathf.Ceil(3f/(float)cols)*310;

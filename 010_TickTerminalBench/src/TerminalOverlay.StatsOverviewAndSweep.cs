@@ -46,7 +46,7 @@ namespace TickTerminalBench
             float grossProfit = 0f, grossLoss = 0f, net = 0f, fee = 0f, sumSq = 0f;
             float durationSum = 0f;
             int wins = 0, losses = 0;
-            float riskSum = 0f, unsafeLoss = 0f;
+            float disciplineSum = 0f, unsafeLoss = 0f;
             int scoredTrades = 0;
             float riskMax = 0f;
             float winProfit = 0f, lossNet = 0f;
@@ -63,11 +63,11 @@ namespace TickTerminalBench
                 durationSum += Mathf.Max(0f,(float)(rec.ClosedAt-rec.OpenedAt).TotalSeconds);
                 // Only trades carrying some tilt risk are scored. Discipline uses 100 minus the
                 // entry risk, clamped to 0–100. Worst tilt takes the larger of entry and exit. For
-                // example, entry 30 and exit 70 add 70 to riskSum and can raise riskMax to 70.
+                // example, entry 30 and exit 70 add 70 to disciplineSum and can raise riskMax to 70.
                 if(rec.EntryTiltRisk>0f||rec.ExitTiltRisk>0f)
                 {
                     float tradeRisk=Mathf.Max(rec.EntryTiltRisk,rec.ExitTiltRisk);
-                    riskSum+=Mathf.Clamp(100f-rec.EntryTiltRisk,0f,100f);
+                    disciplineSum+=Mathf.Clamp(100f-rec.EntryTiltRisk,0f,100f);
                     scoredTrades++;
                     riskMax=Mathf.Max(riskMax,tradeRisk);
                     // A losing trade entered with tilt risk of 55 or more adds its loss as a
@@ -109,7 +109,7 @@ namespace TickTerminalBench
             // The net total and sum of squared PnL found above are passed on, so this call must
             // come after the loop.
             CalculateStatEdgeMetrics(records, net, sumSq, out float statPlus, out float statMinus, out float projectedRuns);
-            float averageRisk=scoredTrades>0?riskSum/scoredTrades:0f;
+            float averageDiscipline=scoredTrades>0?disciplineSum/scoredTrades:0f;
 
             statsCount = count;
             statsWins = wins;
@@ -160,7 +160,7 @@ namespace TickTerminalBench
             // The drawdown is turned into a percent of the deposit returned by PerformanceDeposit
             // before formatting.
             StatsMetric(ref metricIndex, metricsWidth, "MAX DD", FormatDepositPercent(PerformanceExtraMetrics.PercentOfBalance(extras.MaxDrawdown, PerformanceDeposit())), extras.MaxDrawdown > 0d ? TerminalTheme.Red : TerminalTheme.Muted);
-            StatsMetric(ref metricIndex, metricsWidth, "AVG DISCIPLINE", scoredTrades > 0 ? averageRisk.ToString("0.0", CultureInfo.InvariantCulture) + "%" : "-", scoredTrades > 0 ? GetDisciplineColor(averageRisk) : TerminalTheme.Muted);
+            StatsMetric(ref metricIndex, metricsWidth, "AVG DISCIPLINE", scoredTrades > 0 ? averageDiscipline.ToString("0.0", CultureInfo.InvariantCulture) + "%" : "-", scoredTrades > 0 ? GetDisciplineColor(averageDiscipline) : TerminalTheme.Muted);
             StatsMetric(ref metricIndex, metricsWidth, "TILT LOSS", unsafeLoss.ToString("0.00", CultureInfo.InvariantCulture) + "$", unsafeLoss <= 0.0001f ? TerminalTheme.Green : TerminalTheme.Red);
             // The text comes from PnlPercent, but the colour is chosen by SummedPnlPercent.
             StatsMetric(ref metricIndex, metricsWidth, "PNL %", extras.PnlPercent == null ? "—" : extras.PnlPercent.Value.ToString("+0.00;-0.00;0.00", invariant) + (extras.PnlPercent == null ? string.Empty : "%"), extras.SummedPnlPercent >= 0d ? TerminalTheme.Green : TerminalTheme.Red);

@@ -468,7 +468,7 @@ namespace TickTerminalBench
             // A one-trade series is drawn as a normal trade row with no expand control.
             if (group.Trades.Count == 1) { DrawStatsHistoryTableRow(y, width, group.Trades[0]); return; }
 
-            var completeTrade = group.Trades[0];
+            var firstTrade = group.Trades[0];
             DrawSolidRect(new Rect(0, y, width, 23), TerminalTheme.Rgb(9, 40, 49, 1f));
             var key = CoinTradeKey(group);
             // Expansion is tracked by the series key, and both the "+n" button and the Trades
@@ -478,13 +478,13 @@ namespace TickTerminalBench
             {
                 if (expanded) expandedCoinTrades.Remove(key); else expandedCoinTrades.Add(key);
             }
-            var exchange = HistoryExchange(completeTrade);
+            var exchange = HistoryExchange(firstTrade);
             // The exchange cell reads "Mixed" as soon as any trade in the series is on a different
             // exchange.
             foreach (var item in group.Trades) if (HistoryExchange(item) != exchange) { exchange = "Mixed"; break; }
             var pnlColor = group.Pnl >= 0 ? TerminalTheme.Green : TerminalTheme.Red;
             DrawHistoryCell(55, y + 1, 83, exchange, label);
-            DrawHistoryCell(138, y + 1, 100, PaperInstrumentIdentity.Display(completeTrade.Symbol), label);
+            DrawHistoryCell(138, y + 1, 100, PaperInstrumentIdentity.Display(firstTrade.Symbol), label);
             DrawHistoryCell(238, y + 1, 236, "COIN SERIES ×" + group.Trades.Count, StatsCyan, label);
             DrawHistoryCell(474, y + 1, 81, FormatCompact((float)group.Notional), muted);
             DrawHistoryCell(608, y + 1, 87, group.Pnl.ToString("+0.00;-0.00;0.00", System.Globalization.CultureInfo.InvariantCulture), pnlColor, label);

@@ -147,12 +147,12 @@ namespace TickTerminalBench
         {
             var tab = simulator.GetTabContext(simulator.SelectedSymbolIndex);
             string account = "Bind account in DATA / ACCOUNT";
-            // Only the first balance in the snapshot is shown. A disconnected read is prefixed
+            // Only the first balance in the snapshot is shown. A read that is not fresh is prefixed
             // "STALE · ", and BalanceHidden masks the amount even when a balance exists.
-            if (BingxRoot != null && BingxRoot.TryReadTabAccount(tab, out var view, out var connected))
+            if (BingxRoot != null && BingxRoot.TryReadTabAccount(tab, out var view, out var fresh))
             {
                 var balance = view.Snapshot.Balances.Count > 0 ? view.Snapshot.Balances[0] : null;
-                account = (connected ? "" : "STALE · ")
+                account = (fresh ? "" : "STALE · ")
                     + (BalanceHidden ? "••••" : balance == null
                         ? "Balance unavailable"
                         : AccountNumber(balance.Wallet) + " " + balance.Asset);

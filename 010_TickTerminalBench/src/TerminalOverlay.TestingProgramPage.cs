@@ -313,22 +313,22 @@ namespace TickTerminalBench
                 // Each card grows with its wrapped goal text, to at least 136 px compact or 54 px
                 // wide. Compact cards reserve 90 px for the title and the reward row placed below
                 // the text.
-                float goal = compactSummary
+                float milestoneHeight = compactSummary
                     ? Mathf.Max(136, lcSmall.CalcHeight(new GUIContent(goalText ?? ""), width - 32) + 90)
                     : Mathf.Max(54, lcSmall.CalcHeight(new GUIContent(goalText ?? ""), width - 390) + 36);
-                TestingCard(new Rect(0, y, width, goal));
+                TestingCard(new Rect(0, y, width, milestoneHeight));
                 float milestoneTextWidth = compactSummary ? width - 32 : width - 370;
                 LcText(new Rect(16, y + 8, milestoneTextWidth, 24), content?.title ?? m.name, lcHeading);
-                LcText(new Rect(16, y + 34, milestoneTextWidth, compactSummary ? goal - 90 : goal - 36), goalText, lcSmall);
+                LcText(new Rect(16, y + 34, milestoneTextWidth, compactSummary ? milestoneHeight - 90 : milestoneHeight - 36), goalText, lcSmall);
                 // Wide layouts put reward, status and Details in a right-hand column 340 px from
                 // the edge. Compact layouts move them to the bottom of the card.
                 float rightX = compactSummary ? 16 : width - 340;
-                float rightY = compactSummary ? y + goal - 48 : y + 18;
+                float rightY = compactSummary ? y + milestoneHeight - 48 : y + 18;
                 LcText(new Rect(rightX, rightY, 100, 26), "+" + TestingLc(m.rewardLc) + " LC", lcHeading, m.Completed ? TerminalTheme.Green : TerminalTheme.Muted);
                 string stageStatus = TestingStageContent.Status(m);
                 LcText(new Rect(rightX + 104, rightY, 112, 30), stageStatus, lcSmall, m.Completed ? TerminalTheme.Green : m.status == "REJECTED" ? TerminalTheme.Amber : TerminalTheme.Muted);
                 if (GUI.Button(new Rect(compactSummary ? width - 102 : width - 108, rightY, 92, 28), "Details", tabInactive)) OpenTestingMilestone(snap, m);
-                y += goal + 6;
+                y += milestoneHeight + 6;
             }
             if (snap.milestones.Length == 0) { LcText(new Rect(16, y, width - 32, 36), "No milestones assigned yet.", lcSmall); y += 46; }
             // This preview is only information and has no buttons. The real choices appear in
