@@ -372,7 +372,7 @@ namespace TickTerminalBench
             }
             finally
             {
-                (exitTrace as System.IDisposable)?.Dispose();
+                exitTrace?.Dispose();
             }
         }
 

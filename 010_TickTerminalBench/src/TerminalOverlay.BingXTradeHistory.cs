@@ -128,7 +128,7 @@ namespace TickTerminalBench
             // Falls back to the emulator's own equity or balance when neither the paper portfolio
             // nor real trading mode applies.
             var v = equity ? trade.EquityUsd : trade.balanceUsd;
-            return compact ? FormatCompact((float)v) : v.ToString("N2", System.Globalization.CultureInfo.InvariantCulture) + " USDT";
+            return compact ? FormatCompact(v) : v.ToString("N2", System.Globalization.CultureInfo.InvariantCulture) + " USDT";
         }
 
         /// <summary>

@@ -464,7 +464,7 @@ namespace TickTerminalBench
             double reserve = trade != null && trade.riskSizingSettings != null ? trade.riskSizingSettings.CostReservePercent : .15;
             // A truncated trade feed is replaced by an empty list, so no trade-based score is
             // built from partial data.
-            IReadOnlyList<DumpIndicatorsV3.Trade> trades = truncated ? (IReadOnlyList<DumpIndicatorsV3.Trade>)Array.Empty<DumpIndicatorsV3.Trade>() : dumpV3Trades;
+            IReadOnlyList<DumpIndicatorsV3.Trade> trades = truncated ? Array.Empty<DumpIndicatorsV3.Trade>() : dumpV3Trades;
             DecisionIndicators.Snapshot best = null;
             string mode = "LIVE";
             if (trade != null)

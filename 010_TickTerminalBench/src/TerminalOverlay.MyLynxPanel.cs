@@ -224,7 +224,7 @@ namespace TickTerminalBench
             int[]foundingCaps={40,10,20,30};
             // Two columns need two 48-pixel rows (96 pixels); four columns need one row (48
             // pixels).
-            float foundingRowsHeight=Mathf.Ceil(4f/(float)foundingCols)*48f;
+            float foundingRowsHeight=Mathf.Ceil(4f/foundingCols)*48f;
             LcCard(new Rect(0,y,w,foundingRowsHeight+38));
             for(int i=0;i<4;i++)
             {
@@ -274,7 +274,7 @@ namespace TickTerminalBench
                 trackIndex++;
             }
             // Space is reserved for three track cards: 930 pixels with one column, 310 with three.
-            y+=Mathf.Ceil(3f/(float)cols)*310;
+            y+=Mathf.Ceil(3f/cols)*310;
             bool showGoals=profile.ShowGoals(now);float nextHeight=showGoals?150:96;
             LcCard(new Rect(0,y,w,nextHeight));
             LcText(new Rect(14,y+12,w-28,24),"Next Milestones",lcHeading);

@@ -229,7 +229,7 @@ namespace TickTerminalBench
                 // ceil(20*30)=600, so 600 samples are required. A SampleSeconds value below 1
                 // counts as 1, and the value is capped at int.MaxValue before the cast.
                 requiredSamples = (int)Math.Min(int.MaxValue,
-                    Math.Max((double)evaluationCount, Math.Ceiling(macro * Math.Max(1f, hit.SampleSeconds))));
+                    Math.Max(evaluationCount, Math.Ceiling(macro * Math.Max(1f, hit.SampleSeconds))));
             }
             else bybitFeed?.RequestHotSnapshotPrefetch(hit.Symbol);
             int retainedTrades = simulator != null ? simulator.GetCapacityRetainedTradeCount(hit.Symbol) : 0;
