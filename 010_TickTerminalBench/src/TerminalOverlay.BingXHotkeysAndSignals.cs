@@ -227,8 +227,7 @@ namespace TickTerminalBench
                     : action == "cancel" ? "CANCEL"
                     : action == "entry" || action == "smart-entry" ? "OPEN"
                     : "UNSUPPORTED";
-                bool smart = action == "smart-entry";
-                RequestProfitDaysTrade(command, null, smart);
+                RequestProfitDaysTrade(command, null, action == "smart-entry");
                 return;
             }
             // Close and limit-exit actions get an OrderCommandTrace named after the client-side

@@ -313,8 +313,7 @@ namespace TickTerminalBench
                     await lane.RecoverStrategyAsync(view);
                     result = lane.ResumeStrategy(view);
                 }
-                string prefix = resume ? "Resume" : "Stop";
-                ShowBingXHotkeyNotice(prefix + ": " + result.Error + " / " + result.View?.Phase);
+                ShowBingXHotkeyNotice((resume ? "Resume" : "Stop") + ": " + result.Error + " / " + result.View?.Phase);
             }
             catch (Exception exception)
             {

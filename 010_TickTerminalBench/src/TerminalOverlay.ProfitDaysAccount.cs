@@ -447,11 +447,9 @@ namespace TickTerminalBench
                 string action = TradingHotkeyAction(key, alt, ctrl, shift);
                 if (action == "entry" || action == "smart-entry")
                 {
-                    string intent = "OPEN";
-                    bool requestSmart = action == "smart-entry";
                     // Smart entry differs only in capturing a smart stop for the later default
                     // protection. The order itself is still a plain OPEN.
-                    RequestProfitDaysTrade(intent, smartStop: requestSmart);
+                    RequestProfitDaysTrade("OPEN", smartStop: action == "smart-entry");
                 }
                 else if (action == "close") RequestProfitDaysTrade("CLOSE");
                 else if (action == "limit") RequestProfitDaysTrade("CLOSE_LIMIT");
