@@ -268,9 +268,9 @@ public sealed partial class TerminalOverlay : MonoBehaviour
             }
             GUI.Label(new Rect(body.x + 16, body.y + 74, body.width - 32, 42), summary, connectionCopy);
             GUI.Label(new Rect(body.x + 16, body.y + 116, body.width - 32, 42), root.BingXNotice, connectionCopy);
-            // Jumps to workspace tab 0 and opens account details at section 1.
+            // Jumps to the home workspace tab and opens account details at section 1.
             if (GUI.Button(new Rect(body.xMax - 214, body.y + 162, 198, 28), "Review startup recovery", panel)) {
-                workspaceTab = 0;
+                workspaceTab = WorkspaceHomeTab;
                 showBingxAccountDetails = true;
                 bingxAccountSection = 1;
             }
