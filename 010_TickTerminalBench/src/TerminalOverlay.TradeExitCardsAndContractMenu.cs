@@ -157,7 +157,7 @@ namespace TickTerminalBench
             if(terminalContractLabel==null)terminalContractLabel=new GUIStyle(topBarHeading){alignment=TextAnchor.MiddleCenter,fontSize=11};
             // Profit Days takes priority over real mode for the accent color, and the grey-blue
             // color is used only in emulation.
-            Color accent=licenseClient?.ProfitDaysSelected==true?TerminalTheme.Rgb(0,210,174,1f):realMode?TerminalTheme.Rgb(0,SlotHoverHotPriority,232,1f):TerminalTheme.Rgb(80,115,130,1f);
+            Color accent=licenseClient?.ProfitDaysSelected==true?TerminalTheme.Rgb(0,210,174,1f):realMode?TerminalTheme.Rgb(0,190,232,1f):TerminalTheme.Rgb(80,115,130,1f);
             DrawTopBarActionSurface(rect,accent,TerminalTheme.Rgb(4,22,30,1f));
             // Buttons narrower than 120 px show the short "Personal" label, except in Profit Days,
             // which always shows its own label.
@@ -200,7 +200,7 @@ namespace TickTerminalBench
             // Draws only; clicks are handled in HandleTradingContractMenuInput.
             if(!terminalContractMenuOpen)return;Rect panel=TradingContractDetailsRect();bool realMode=SelectedTradingModeEnabled;
             bool demo=licenseClient?.ProfitDaysSelected==true;
-            GUI.Box(panel,GUIContent.none,panelStatic);DrawSolidRect(new Rect(panel.x+1f,panel.y+1f,2f,panel.height-2f),TerminalTheme.Rgb(0,SlotHoverHotPriority,232,1f));
+            GUI.Box(panel,GUIContent.none,panelStatic);DrawSolidRect(new Rect(panel.x+1f,panel.y+1f,2f,panel.height-2f),TerminalTheme.Rgb(0,190,232,1f));
             GUI.Label(new Rect(panel.x+12f,panel.y+10f,panel.width-24f,20f),demo?"PROFIT DAYS · DEMO":"PERSONAL TRADING",header);
             GUI.Label(new Rect(panel.x+12f,panel.y+34f,panel.width-24f,18f),demo?"SERVER SIMULATION · NO MONETARY ELIGIBILITY":realMode?"REAL · OWN EXCHANGE ACCOUNTS":"EMU · TRAINING BALANCE",topBarCaption);
             DrawSolidRect(new Rect(panel.x+12f,panel.y+58f,panel.width-24f,1f),TerminalTheme.Rgb(34,65,75,1f));
