@@ -91,8 +91,8 @@ public sealed partial class TerminalOverlay : MonoBehaviour
             bookDynamicsScreenRect = new Rect();
         }
         if (!visible || Time.unscaledTime < nextBookDynamics) return;
-        // SlotHoverPrefetchRefreshSeconds sets the sampling interval here.
-        nextBookDynamics = Time.unscaledTime + SlotHoverPrefetchRefreshSeconds;
+        // One sample is taken at most every 0.2 s of unscaled time.
+        nextBookDynamics = Time.unscaledTime + 0.2f;
 
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         string symbol = simulator.CurrentSymbol;

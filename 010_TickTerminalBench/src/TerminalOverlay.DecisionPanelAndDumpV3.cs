@@ -565,7 +565,7 @@ namespace TickTerminalBench
                 return;
             }
             if (Time.unscaledTime < nextDumpV3) return;
-            nextDumpV3 = Time.unscaledTime + SlotHoverPrefetchRefreshSeconds;
+            nextDumpV3 = Time.unscaledTime + 0.2f;
             long started = System.Diagnostics.Stopwatch.GetTimestamp();
             string symbol = simulator.CurrentSymbol;
             dumpV3Trades.Clear();

@@ -498,9 +498,8 @@ namespace TickTerminalBench {
             // Only the active chart's measurement is advanced; the others are just pruned.
             if (!HasActiveChart() || simulator.IsTradeReplay || !manualDumps.TryGetValue(simulator.CurrentSymbol, out ManualDumpState state)) return;
             if (Time.unscaledTime < state.NextUpdate) return;
-            // Updates are throttled to once every SlotHoverPrefetchRefreshSeconds of unscaled
-            // time.
-            state.NextUpdate = Time.unscaledTime + SlotHoverPrefetchRefreshSeconds;
+            // Updates are throttled to once every 0.2 s of unscaled time.
+            state.NextUpdate = Time.unscaledTime + 0.2f;
             string symbol = simulator.CurrentSymbol;
             long now = ExchangeClock.UtcNowMs;
             int session = simulator.GetChartSessionId(symbol);
