@@ -573,7 +573,7 @@ namespace TickTerminalBench
             {
                 GUI.color = new Color(fillColor.r, fillColor.g, fillColor.b, 1f);
                 GUI.DrawTexture(new Rect(x + 1f, y + 1f, fillWidth, height - 2f), Texture2D.whiteTexture);
-                GUI.color = new Color(1f, 1f, 1f, SlotHoverPrefetchRefreshSeconds);
+                GUI.color = new Color(1f, 1f, 1f, 0.2f);
                 GUI.DrawTexture(new Rect(x + 1f, y + 1f, fillWidth, Mathf.Max(1f, (height - 2f) * 0.36f)), Texture2D.whiteTexture);
             }
             GUI.color = previous;

@@ -142,7 +142,7 @@ namespace TickTerminalBench
             // tileH after each row. The colour argument carries each metric's threshold.
             DrawPerformanceMetric(rowX, tileY, tileWidth, "TRADES", total.ToString(CultureInfo.InvariantCulture), TerminalTheme.Text);
             DrawPerformanceMetric(rowX + tileWidth, tileY, tileWidth, "WIN RATE", winRate.ToString("0.0", CultureInfo.InvariantCulture) + "%", winRate >= 50f ? TerminalTheme.Green : TerminalTheme.Amber);
-            DrawPerformanceMetric(rowX + tileWidth * 2f, tileY, tileWidth, "PROFIT FACTOR", profitFactor >= 999f ? "INF" : profitFactor.ToString("0.00", CultureInfo.InvariantCulture), profitFactor >= PendingSlotOpenMaxWaitSeconds ? TerminalTheme.Green : TerminalTheme.Red);
+            DrawPerformanceMetric(rowX + tileWidth * 2f, tileY, tileWidth, "PROFIT FACTOR", profitFactor >= 999f ? "INF" : profitFactor.ToString("0.00", CultureInfo.InvariantCulture), profitFactor >= 1.25f ? TerminalTheme.Green : TerminalTheme.Red);
             tileY += tileH;
             DrawPerformanceMetric(rowX, tileY, tileWidth, "NET", net.ToString("+0.00;-0.00", CultureInfo.InvariantCulture) + "$", net >= 0f ? TerminalTheme.Green : TerminalTheme.Red);
             DrawPerformanceMetric(rowX + tileWidth, tileY, tileWidth, "GROSS PROFIT", grossProfit.ToString("0.00", CultureInfo.InvariantCulture) + "$", TerminalTheme.Green);
@@ -272,7 +272,7 @@ namespace TickTerminalBench
             var tileH = 34f;
             DrawPerformanceMetric(rowX, tileY, tileWidth, "TRADES", total.ToString(CultureInfo.InvariantCulture), TerminalTheme.Text);
             DrawPerformanceMetric(rowX + tileWidth, tileY, tileWidth, "WIN RATE", winRate.ToString("0.0", CultureInfo.InvariantCulture) + "%", winRate >= 50f ? TerminalTheme.Green : TerminalTheme.Amber);
-            DrawPerformanceMetric(rowX + tileWidth * 2f, tileY, tileWidth, "PROFIT FACTOR", profitFactor >= 999f ? "INF" : profitFactor.ToString("0.00", CultureInfo.InvariantCulture), profitFactor >= PendingSlotOpenMaxWaitSeconds ? TerminalTheme.Green : TerminalTheme.Red);
+            DrawPerformanceMetric(rowX + tileWidth * 2f, tileY, tileWidth, "PROFIT FACTOR", profitFactor >= 999f ? "INF" : profitFactor.ToString("0.00", CultureInfo.InvariantCulture), profitFactor >= 1.25f ? TerminalTheme.Green : TerminalTheme.Red);
             tileY += tileH;
             DrawPerformanceMetric(rowX, tileY, tileWidth, "NET", net.ToString("+0.00;-0.00", CultureInfo.InvariantCulture) + "$", net >= 0f ? TerminalTheme.Green : TerminalTheme.Red);
             DrawPerformanceMetric(rowX + tileWidth, tileY, tileWidth, "GROSS PROFIT", grossProfit.ToString("0.00", CultureInfo.InvariantCulture) + "$", TerminalTheme.Green);

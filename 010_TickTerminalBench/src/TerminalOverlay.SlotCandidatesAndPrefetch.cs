@@ -1038,7 +1038,7 @@ namespace TickTerminalBench
             float liquidity = Mathf.Clamp01(Mathf.Log10(Mathf.Max(1f, ticker.Turnover24h)) / 10f);
             float volatility = Mathf.Clamp(ticker.Range24hPercent, 0f, 35f);
             float parabolicPenalty = Mathf.Abs(ticker.Change24hPercent) > volatility * 0.92f ? 0.72f : 1f;
-            return volatility * (0.45f + liquidity * SlotPrewarmRefreshSeconds) * parabolicPenalty + SlotUniversePriority(ticker.Symbol);
+            return volatility * (0.45f + liquidity * 0.75f) * parabolicPenalty + SlotUniversePriority(ticker.Symbol);
         }
 
         /// <summary>

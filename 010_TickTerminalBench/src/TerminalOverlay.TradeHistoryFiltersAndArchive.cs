@@ -182,11 +182,11 @@ namespace TickTerminalBench
 
             float row2 = row1 + 34f;
             GUI.Label(new Rect(x + 10f, row2 + 6f, 46f, 18f), "Filter", muted);
-            historyFilterText = DrawTextField(new Rect(x + 60f, row2, Mathf.Min(170f, width * SlotHoverPrefetchRefreshSeconds), 24f), historyFilterText, 32);
+            historyFilterText = DrawTextField(new Rect(x + 60f, row2, Mathf.Min(170f, width * 0.2f), 24f), historyFilterText, 32);
 
             float filter2X = x + 250f;
             GUI.Label(new Rect(filter2X, row2 + 6f, 48f, 18f), "Filter2", muted);
-            historyFilter2Text = DrawTextField(new Rect(filter2X + 54f, row2, Mathf.Min(170f, width * SlotHoverPrefetchRefreshSeconds), 24f), historyFilter2Text, 32);
+            historyFilter2Text = DrawTextField(new Rect(filter2X + 54f, row2, Mathf.Min(170f, width * 0.2f), 24f), historyFilter2Text, 32);
 
             GUI.color = TerminalTheme.Muted;
             GUI.color = Color.white;
