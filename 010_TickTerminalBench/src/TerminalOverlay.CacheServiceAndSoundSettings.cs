@@ -107,7 +107,7 @@ namespace TickTerminalBench
                 {
                     // A health response within 1800 ms means a service is already listening, so
                     // nothing is launched and ownedCacheServiceProcess stays unset.
-                    await GetStringWithTimeoutAsync(health, 1800);
+                    await GetStringWithTimeoutAsync(health, CacheServiceHealthTimeoutMs);
                     cacheServiceStatus = "READY";
                     cacheServiceReady = true;
                     return;

@@ -393,12 +393,12 @@ namespace TickTerminalBench
             float m = 14f;
             Rect inner = new Rect(content.x + m, content.y + m, content.width - m * 2f, content.height - m * 2f);
             switch (Mathf.Clamp(workspaceTab, 0, workspaceTabLabels.Length - 1)) {
-                case 0: DrawWorkspaceHomeContent(inner); break;
-                case 1: DrawWorkspaceSignalsContent(inner); break;
-                case 2: DrawWorkspaceSettingsContent(inner); break;
-                case 3: DrawWorkspaceIndicatorsContent(inner); break;
-                case 4: DrawWorkspaceApiContent(inner); break;
-                case 5: DrawWorkspaceSoundsContent(inner); break;
+                case WorkspaceHomeTab: DrawWorkspaceHomeContent(inner); break;
+                case WorkspaceSignalsTab: DrawWorkspaceSignalsContent(inner); break;
+                case WorkspaceSettingsTab: DrawWorkspaceSettingsContent(inner); break;
+                case WorkspaceIndicatorsTab: DrawWorkspaceIndicatorsContent(inner); break;
+                case WorkspaceConnectionsTab: DrawWorkspaceApiContent(inner); break;
+                case WorkspaceSoundsTab: DrawWorkspaceSoundsContent(inner); break;
                 default: DrawWorkspaceHotkeysContent(inner); break;
             }
             TraceUiPhase(ref t0, "Workspace/" + workspaceTabLabels[Mathf.Clamp(workspaceTab, 0, workspaceTabLabels.Length - 1)]);

@@ -358,8 +358,8 @@ namespace TickTerminalBench
             }
 
             List<string> symbols = new List<string>(18);
-            // The bound mode < 1 limits this loop to the Active cache at index 0.
-            for (int mode = 0; mode < 1 && mode < slotPickCandidateCache.Length; mode++)
+            // The bound EnabledSlotPickModeCount (1) limits this loop to the Active cache at index 0.
+            for (int mode = 0; mode < EnabledSlotPickModeCount && mode < slotPickCandidateCache.Length; mode++)
             {
                 List<string> cache = slotPickCandidateCache[mode];
                 int take = Mathf.Min(6, cache.Count);
@@ -431,7 +431,7 @@ namespace TickTerminalBench
             }
 
             float now = Time.unscaledTime;
-            for (int index = 0; index < 1 && index < slotPickCandidateCache.Length; index++)
+            for (int index = 0; index < EnabledSlotPickModeCount && index < slotPickCandidateCache.Length; index++)
             {
                 if (now < nextSlotPrewarmRefreshTimes[index])
                 {
@@ -465,7 +465,7 @@ namespace TickTerminalBench
                 if (now >= nextSlotPrewarmHotSnapshotTimes[index])
                 {
                     bybitFeed.RequestHotSnapshotPrefetch(candidate, SlotPrewarmHotPriority - index * 5);
-                    nextSlotPrewarmHotSnapshotTimes[index] = now + 2f;
+                    nextSlotPrewarmHotSnapshotTimes[index] = now + SlotPrewarmHotSnapshotRefreshSeconds;
                     int hotTrades;
                     long hotAgeMs;
                     bool hotReady = bybitFeed.HasFreshHotSnapshot(candidate, out hotTrades, out hotAgeMs);
@@ -623,7 +623,7 @@ namespace TickTerminalBench
             }
 
             int pushed = 0;
-            for (int mode = 0; mode < 1 && mode < slotPickCandidateCache.Length && pushed < maxSymbols; mode++)
+            for (int mode = 0; mode < EnabledSlotPickModeCount && mode < slotPickCandidateCache.Length && pushed < maxSymbols; mode++)
             {
                 List<string> cache = slotPickCandidateCache[mode];
                 int take = Mathf.Min(cache.Count, 8);

@@ -664,7 +664,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour
         {
             return;
         }
-        if (Time.unscaledTime - lockedEmptySlotPreviewStartedAt <= 2f)
+        if (Time.unscaledTime - lockedEmptySlotPreviewStartedAt <= LockedEmptySlotPreviewMaxSeconds)
         {
             return;
         }

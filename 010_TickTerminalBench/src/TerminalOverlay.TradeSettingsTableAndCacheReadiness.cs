@@ -387,7 +387,7 @@ namespace TickTerminalBench
                     RefreshLocalHistoryMetricAsync();
                 }
                 SystemClock probeClock = SystemClock.StartNew();
-                string healthJson = await GetStringWithTimeoutAsync(healthSource + "/api/health-fast", 1800);
+                string healthJson = await GetStringWithTimeoutAsync(healthSource + "/api/health-fast", CacheServiceHealthTimeoutMs);
                 // If the URL changed while the request was pending, the result is discarded. The
                 // finally block still clears the in-flight flag.
                 if (healthSource != cacheServiceUrl.Trim().TrimEnd('/')) return;
@@ -462,7 +462,7 @@ namespace TickTerminalBench
             universeLookupInFlight = true;
             try
             {
-                string json = await GetStringWithTimeoutAsync(cacheServiceUrl.Trim().TrimEnd('/') + "/api/universe", 1800);
+                string json = await GetStringWithTimeoutAsync(cacheServiceUrl.Trim().TrimEnd('/') + "/api/universe", CacheServiceUniverseTimeoutMs);
                 Dictionary<string, string> parsed = ParseUniverseMap(json);
                 if (parsed.Count > 0)
                 {

@@ -49,9 +49,9 @@ namespace TickTerminalBench
             }
             welcomeState.Choose("EXPLORE");
             welcomeState.Save(welcomeAccountKey);
-            // Without an active chart, workspace tab 1 is selected so the user does not land on an
+            // Without an active chart, the signals tab is selected so the user does not land on an
             // empty chart view.
-            if (!HasActiveChart()) workspaceTab = 1;
+            if (!HasActiveChart()) workspaceTab = WorkspaceSignalsTab;
             CloseWelcome();
         }
         void CloseWelcome()
@@ -208,8 +208,8 @@ namespace TickTerminalBench
             // the press that completes it, and is not repeated on later presses. State is saved in
             // both cases.
             if(WelcomeButton(new Rect(20,cardTop+282,width-40,54),!started?W("Start Onboarding","Начать обучение"):welcomeState.onboardingStep==4?W("Finish guide","Завершить знакомство"):W("Continue","Продолжить"),true)){if(!started){welcomeState.onboardingStatus="IN_PROGRESS";WelcomeEvent("onboarding_started");}else{bool done=welcomeState.onboardingStatus=="COMPLETED";welcomeState.Advance();if(!done&&welcomeState.onboardingStatus=="COMPLETED")WelcomeEvent("onboarding_completed");}welcomeState.Save(welcomeAccountKey);}
-            // Opens workspace tab 1 and closes the welcome without changing the chosen mode.
-            if(WelcomeButton(new Rect(20,cardTop+354,width-40,46),W("Open workspace","Открыть терминал")))OpenWelcomeWorkspace(1);
+            // Opens the signals tab and closes the welcome without changing the chosen mode.
+            if(WelcomeButton(new Rect(20,cardTop+354,width-40,46),W("Open workspace","Открыть терминал")))OpenWelcomeWorkspace(WorkspaceSignalsTab);
             if(WelcomeButton(new Rect(20,cardTop+418,width-40,46),W("Skip to Explore Mode","Пропустить и изучить терминал")))EnterExplore();
         }
         void DrawWelcomeTesting(float width){
