@@ -316,18 +316,18 @@ namespace TickTerminalBench
             const float left = 14f;
             const float top = 58f;
             const float launcherDockWidth = 206f;
-            float width_ = Mathf.Max(620f, width - launcherDockWidth - 28f);
-            float height_ = Mathf.Max(430f, height - 118f);
+            float panelWidth = Mathf.Max(620f, width - launcherDockWidth - 28f);
+            float panelHeight = Mathf.Max(430f, height - 118f);
             GUI.color = TerminalTheme.Rgb(6, 10, 12, .94f);
-            GUI.Box(new Rect(left, top, width_, height_), GUIContent.none, darkPanelStatic);
+            GUI.Box(new Rect(left, top, panelWidth, panelHeight), GUIContent.none, darkPanelStatic);
             GUI.color = Color.white;
             // Panels narrower than 800 use a shorter title in a narrower label.
-            GUI.Label(new Rect(left + 18f, top + 10f, width_ < 800f ? 190f : 280f, 24f), width_ < 800f ? "WORKSPACE" : "TERMINAL WORKSPACE", header);
-            updateManager.DrawWorkspaceEntry(new Rect(left + (width_ - 184f) * .5f, top + 8f, 184f, 32f), tabInactive);
+            GUI.Label(new Rect(left + 18f, top + 10f, panelWidth < 800f ? 190f : 280f, 24f), panelWidth < 800f ? "WORKSPACE" : "TERMINAL WORKSPACE", header);
+            updateManager.DrawWorkspaceEntry(new Rect(left + (panelWidth - 184f) * .5f, top + 8f, 184f, 32f), tabInactive);
             // Below 1150 wide, the UI scale setting moves onto its own row, which pushes the
             // controls start from 54 to 90 px below the top.
-            bool compactControls = width_ < 1150f;
-            DrawUiScaleSetting(new Rect(compactControls ? left + 18f : left + width_ - 388f, compactControls ? top + 46f : top + 8f, Mathf.Min(370f, width_ - 36f), 28f));
+            bool compactControls = panelWidth < 1150f;
+            DrawUiScaleSetting(new Rect(compactControls ? left + 18f : left + panelWidth - 388f, compactControls ? top + 46f : top + 8f, Mathf.Min(370f, panelWidth - 36f), 28f));
 
             float controlsTop = top + (compactControls ? 90f : 54f);
             // Each notice shown takes 34 px, pushing the toolbar and content down. The content
@@ -335,26 +335,26 @@ namespace TickTerminalBench
             if (!string.IsNullOrEmpty(updateManager.ActionNotice)) {
                 var notice = new GUIStyle(label) { alignment = TextAnchor.MiddleCenter, wordWrap = true, fontSize = 11 };
                 notice.normal.textColor = TerminalTheme.Amber;
-                GUI.Label(new Rect(left + 18f, controlsTop, width_ - 36f, 30f), updateManager.ActionNotice, notice);
+                GUI.Label(new Rect(left + 18f, controlsTop, panelWidth - 36f, 30f), updateManager.ActionNotice, notice);
                 controlsTop += 34f;
             }
             if (trade != null && !string.IsNullOrEmpty(trade.PendingAccountingNotice)) {
                 // The wide button opens the pending symbol's chart, with its detail as the
                 // tooltip. The narrow button retries the pending accounting.
-                if (GUI.Button(new Rect(left + 18f, controlsTop, width_ - 118f, 30f), new GUIContent(trade.PendingAccountingNotice, trade.PendingAccountingDetail), tabInactive)) OpenSlotSymbol(trade.PendingAccountingSymbol, true, "RESULT SYNC ");
-                if (GUI.Button(new Rect(left + width_ - 96f, controlsTop, 78f, 30f), new GUIContent("RETRY", trade.PendingAccountingDetail), tabInactive)) trade.RetryPendingAccounting();
+                if (GUI.Button(new Rect(left + 18f, controlsTop, panelWidth - 118f, 30f), new GUIContent(trade.PendingAccountingNotice, trade.PendingAccountingDetail), tabInactive)) OpenSlotSymbol(trade.PendingAccountingSymbol, true, "RESULT SYNC ");
+                if (GUI.Button(new Rect(left + panelWidth - 96f, controlsTop, 78f, 30f), new GUIContent("RETRY", trade.PendingAccountingDetail), tabInactive)) trade.RetryPendingAccounting();
                 controlsTop += 34f;
             }
             if (trade != null && !string.IsNullOrEmpty(trade.BackgroundOrderNotice)) {
-                if (GUI.Button(new Rect(left + 18f, controlsTop, width_ - 36f, 30f), new GUIContent(trade.BackgroundOrderNotice, "Open the chart. Closing a tab does not confirm cancellation."), tabInactive)) OpenSlotSymbol(trade.BackgroundOrderSymbol, true, "ORDER CHECK ");
+                if (GUI.Button(new Rect(left + 18f, controlsTop, panelWidth - 36f, 30f), new GUIContent(trade.BackgroundOrderNotice, "Open the chart. Closing a tab does not confirm cancellation."), tabInactive)) OpenSlotSymbol(trade.BackgroundOrderSymbol, true, "ORDER CHECK ");
                 controlsTop += 34f;
             }
             // The stored tab is clamped before it is passed to the toolbar, so an out-of-range
             // value cannot break it. The toolbar's result is then stored back.
-            workspaceTab = GUI.Toolbar(new Rect(left + 18f, controlsTop, width_ - 36f, 30f), Mathf.Clamp(workspaceTab, 0, workspaceTabLabels.Length - 1), workspaceTabLabels, tabInactive);
+            workspaceTab = GUI.Toolbar(new Rect(left + 18f, controlsTop, panelWidth - 36f, 30f), Mathf.Clamp(workspaceTab, 0, workspaceTabLabels.Length - 1), workspaceTabLabels, tabInactive);
             // The content box fills the height that remains below the toolbar, with 50 px reserved
             // for the gap and the bottom margin.
-            Rect content = new Rect(left + 18f, controlsTop + 42f, width_ - 36f, height_ - (controlsTop - top) - 50f);
+            Rect content = new Rect(left + 18f, controlsTop + 42f, panelWidth - 36f, panelHeight - (controlsTop - top) - 50f);
             GUI.Box(content, GUIContent.none, panelStatic);
             DrawWorkspaceTabContent(content);
         }

@@ -440,11 +440,11 @@ namespace TickTerminalBench
             float breathe = visual.Breathe ? 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 2.3f) : 0f;
             // The stronger of the two drives the alphas. Breathe is capped at 0.65, so the icon
             // background ranges 0.14–0.30 and the bar 0.34–0.62.
-            float fancy = Mathf.Max(pulse, breathe * 0.65f);
+            float emphasis = Mathf.Max(pulse, breathe * 0.65f);
             float iconScale = 1f + pulse * 0.12f;
             Color iconColor = Color.Lerp(visual.Color, Color.white, pulse * 0.18f);
-            Color iconBackground = new Color(visual.Color.r, visual.Color.g, visual.Color.b, 0.14f + fancy * 0.16f);
-            Color bar = new Color(visual.Color.r, visual.Color.g, visual.Color.b, 0.34f + fancy * 0.28f);
+            Color iconBackground = new Color(visual.Color.r, visual.Color.g, visual.Color.b, 0.14f + emphasis * 0.16f);
+            Color bar = new Color(visual.Color.r, visual.Color.g, visual.Color.b, 0.34f + emphasis * 0.28f);
             GUI.color = TerminalTheme.Rgb(10, 13, 15, 0.88f);
             GUI.Box(rect, GUIContent.none, panelStatic);
 

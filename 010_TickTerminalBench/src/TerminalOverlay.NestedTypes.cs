@@ -179,30 +179,30 @@ public sealed partial class TerminalOverlay : MonoBehaviour {
  /// Layout runs from the top: caption at y, buttons at y+28, readiness note at y+60. The first
  /// button sends true and the second false for the same operation.
  /// </summary>
- void DrawContractModeRow(float y, string caption, AccountConfigurationCapabilities caps, AccountConfigurationOperation operation, string first, string second, ref ContractModeRowScope a) {
-  GUI.Label(new Rect(a.x+12,y,436,24),caption+" / "+(caps==null?"Unavailable":caps.Scope.ToString()),label);
-  bool enabled=GUI.enabled,current=a.lane.HasCurrentConfigurationReadiness(caps,operation);
+ void DrawContractModeRow(float y, string caption, AccountConfigurationCapabilities caps, AccountConfigurationOperation operation, string first, string second, ref ContractModeRowScope row) {
+  GUI.Label(new Rect(row.x+12,y,436,24),caption+" / "+(caps==null?"Unavailable":caps.Scope.ToString()),label);
+  bool enabled=GUI.enabled,current=row.lane.HasCurrentConfigurationReadiness(caps,operation);
   // Both submission flags block the buttons, so only one contract request of either kind can be
   // started from these rows at a time.
-  GUI.enabled=enabled&&!contractConfigurationSubmitting&&!contractProtectionSubmitting&&a.lane.HasCurrentSessionPermission&&current;
-  if(GUI.Button(new Rect(a.x+12,y+28,208,28),first,panel)) SendContractMode(a.tab,a.lane,a.target,operation,true);
-  if(GUI.Button(new Rect(a.x+232,y+28,208,28),second,panel)) SendContractMode(a.tab,a.lane,a.target,operation,false);
+  GUI.enabled=enabled&&!contractConfigurationSubmitting&&!contractProtectionSubmitting&&row.lane.HasCurrentSessionPermission&&current;
+  if(GUI.Button(new Rect(row.x+12,y+28,208,28),first,panel)) SendContractMode(row.tab,row.lane,row.target,operation,true);
+  if(GUI.Button(new Rect(row.x+232,y+28,208,28),second,panel)) SendContractMode(row.tab,row.lane,row.target,operation,false);
   // Restores the caller's enabled state so controls drawn after this row are not left disabled.
   GUI.enabled=enabled;
-  if(!current) GUI.Label(new Rect(a.x+12,y+60,436,24),"Unsupported or awaiting authoritative configuration evidence.",muted);
+  if(!current) GUI.Label(new Rect(row.x+12,y+60,436,24),"Unsupported or awaiting authoritative configuration evidence.",muted);
  }
  /// <summary>
  /// Any bump of the tab's TradingRevision after capture makes this false. For example, captured
  /// revision 4 against a current 5 fails even if the tab id matches.
  /// </summary>
- bool IsCurrentConfigurationRequest(ref ConfigurationRequestScope a){ return contractConfigurationTabId==a.tab.Id && a.tab.TradingRevision==a.revision; }
- bool IsCurrentConfigurationResult(ref ConfigurationResultScope a){ return contractConfigurationTabId==a.tab.Id && a.tab.TradingRevision==a.revision; }
+ bool IsCurrentConfigurationRequest(ref ConfigurationRequestScope request){ return contractConfigurationTabId==request.tab.Id && request.tab.TradingRevision==request.revision; }
+ bool IsCurrentConfigurationResult(ref ConfigurationResultScope result){ return contractConfigurationTabId==result.tab.Id && result.tab.TradingRevision==result.revision; }
  /// <summary>
  /// Stricter than the configuration checks: it compares the captured tab id rather than tab.Id, and
  /// it also requires the trading context and the instrument to be unchanged.
  /// </summary>
- bool IsCurrentProtectionRequest(ref ProtectionRequestScope a){ return contractProtectionTabId==a.tabId && a.tab.TradingRevision==a.revision
-  && a.tab.Trading.Equals(a.context) && a.tab.Instrument.Equals(a.instrument); }
+ bool IsCurrentProtectionRequest(ref ProtectionRequestScope request){ return contractProtectionTabId==request.tabId && request.tab.TradingRevision==request.revision
+  && request.tab.Trading.Equals(request.context) && request.tab.Instrument.Equals(request.instrument); }
  /// <summary>
  /// A comma becomes a dot, so "1,5" gives 1.5. Only a decimal point is allowed, so signs, spaces
  /// and thousands separators throw FormatException; "12,345.6" becomes "12.345.6" and fails. A null
@@ -213,6 +213,6 @@ public sealed partial class TerminalOverlay : MonoBehaviour {
  /// Keeps the order in which symbols were first seen and drops empty normalized names and
  /// duplicates; Contains makes each add a linear scan.
  /// </summary>
- static void AddNormalizedSymbol(string value, ref SymbolListScope a) { string s = NormalizeSymbolName(value); if (!string.IsNullOrEmpty(s) && !a.symbols.Contains(s)) a.symbols.Add(s); }
+ static void AddNormalizedSymbol(string value, ref SymbolListScope list) { string s = NormalizeSymbolName(value); if (!string.IsNullOrEmpty(s) && !list.symbols.Contains(s)) list.symbols.Add(s); }
 }
 }

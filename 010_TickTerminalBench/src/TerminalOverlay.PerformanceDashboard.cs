@@ -450,11 +450,11 @@ namespace TickTerminalBench
             // the entry index; both bounds are inclusive.
             var start = Mathf.Min(record.EntryVisualIndex, record.ExitVisualIndex);
             var end = Mathf.Max(record.EntryVisualIndex, record.ExitVisualIndex);
-            // bestTrade starts at the real entry and moves to the best possible entry: the lowest
-            // price for a long, the highest for a short. bestHold starts at the exit, or at the
+            // bestEntry starts at the real entry and moves to the best possible entry: the lowest
+            // price for a long, the highest for a short. bestExit starts at the exit, or at the
             // entry if the exit is not positive, and moves the other way.
-            var bestTrade = record.EntryPrice;
-            var bestHold = record.ExitPrice > 0f ? record.ExitPrice : record.EntryPrice;
+            var bestEntry = record.EntryPrice;
+            var bestExit = record.ExitPrice > 0f ? record.ExitPrice : record.EntryPrice;
             var hasRange = false;
             for (var tickIndex = 0; tickIndex < tickData.Ticks.Count; tickIndex++)
             {
@@ -465,13 +465,13 @@ namespace TickTerminalBench
                 hasRange = true;
                 if (record.IsLong)
                 {
-                    bestTrade = Mathf.Min(bestTrade, tick.Price);
-                    bestHold = Mathf.Max(bestHold, tick.Price);
+                    bestEntry = Mathf.Min(bestEntry, tick.Price);
+                    bestExit = Mathf.Max(bestExit, tick.Price);
                 }
                 else
                 {
-                    bestTrade = Mathf.Max(bestTrade, tick.Price);
-                    bestHold = Mathf.Min(bestHold, tick.Price);
+                    bestEntry = Mathf.Max(bestEntry, tick.Price);
+                    bestExit = Mathf.Min(bestExit, tick.Price);
                 }
             }
             if (!hasRange)
@@ -480,22 +480,22 @@ namespace TickTerminalBench
             var leverage = Mathf.Max(1, record.Leverage);
             // Both regrets are price moves as a percent of entry, multiplied by leverage and
             // floored at 0. Example for a long with entry 100, exit 105, leverage 10, range low 98
-            // and high 110: longRegret = (100-98)/100*100*10 = 20 and shortRegret =
+            // and high 110: entryRegret = (100-98)/100*100*10 = 20 and exitRegret =
             // (110-105)/100*100*10 = 50.
-            var longRegret = record.IsLong
-                ? Mathf.Max(0f, (record.EntryPrice - bestTrade) / record.EntryPrice * 100f * leverage)
-                : Mathf.Max(0f, (bestTrade - record.EntryPrice) / record.EntryPrice * 100f * leverage);
-            var shortRegret = record.IsLong
-                ? Mathf.Max(0f, (bestHold - record.ExitPrice) / record.EntryPrice * 100f * leverage)
-                : Mathf.Max(0f, (record.ExitPrice - bestHold) / record.EntryPrice * 100f * leverage);
-            // records is the realized move in the trade's favour and possibleProfit the move from
+            var entryRegret = record.IsLong
+                ? Mathf.Max(0f, (record.EntryPrice - bestEntry) / record.EntryPrice * 100f * leverage)
+                : Mathf.Max(0f, (bestEntry - record.EntryPrice) / record.EntryPrice * 100f * leverage);
+            var exitRegret = record.IsLong
+                ? Mathf.Max(0f, (bestExit - record.ExitPrice) / record.EntryPrice * 100f * leverage)
+                : Mathf.Max(0f, (record.ExitPrice - bestExit) / record.EntryPrice * 100f * leverage);
+            // realizedMove is the move in the trade's favour and possibleProfit the move from
             // best entry to best exit. In the example above these are 5 and 12, so harvest is
             // about 41.7 percent. Harvest is clamped to -100..100 and is 0 when the possible move
             // is not positive.
-            var records = record.IsLong ? record.ExitPrice - record.EntryPrice : record.EntryPrice - record.ExitPrice;
-            var possibleProfit = record.IsLong ? bestHold - bestTrade : bestTrade - bestHold;
-            var harvestPercent = possibleProfit > 0.000001f ? Mathf.Clamp(records / possibleProfit * 100f, -100f, 100f) : 0f;
-            return new RegretMetricSnapshot(true, longRegret, shortRegret, harvestPercent);
+            var realizedMove = record.IsLong ? record.ExitPrice - record.EntryPrice : record.EntryPrice - record.ExitPrice;
+            var possibleProfit = record.IsLong ? bestExit - bestEntry : bestEntry - bestExit;
+            var harvestPercent = possibleProfit > 0.000001f ? Mathf.Clamp(realizedMove / possibleProfit * 100f, -100f, 100f) : 0f;
+            return new RegretMetricSnapshot(true, entryRegret, exitRegret, harvestPercent);
         }
 
         /// <summary>

@@ -148,14 +148,14 @@ namespace TickTerminalBench
                     float feeShare = Mathf.Abs(net) + fees > 0.0001f ? fees / (Mathf.Abs(net) + fees) * 100f : 0f;
                     // Each denominator is floored at 1; its sum is then still 0, so an empty group
                     // averages to 0 instead of dividing by zero.
-                    float feDenominator = Mathf.Max(1, signalCount);
-                    float areDenominator = Mathf.Max(1, regretCount);
-                    float discDenominator = Mathf.Max(1, disciplineCount);
+                    float signalDenominator = Mathf.Max(1, signalCount);
+                    float regretDenominator = Mathf.Max(1, regretCount);
+                    float disciplineDenominator = Mathf.Max(1, disciplineCount);
                     // The statistic-edge values are computed for the records from 0 to i, using
                     // the running net and sum of squared PnL at this sample, so every plotted
                     // point matches its own prefix of trades.
                     CalculateStatEdgeMetrics(records, net, sumNetSq, 0, i, out float statPlus, out float statMinus, out float projection);
-                    output.Add(GetPerformanceChartSample(metricIndex, n, startBalance, net, grossProfit, grossLoss, avgNet, avgWin, avgLoss, expectancy, fees, feeShare, avgDurationSum / n, wins, pf, entryRebound / feDenominator, entryScam / feDenominator, entryQuality / feDenominator, exitRebound / feDenominator, exitScam / feDenominator, exitQuality / feDenominator, entryRegret / areDenominator, exitRegret / areDenominator, regretEffectiveness / areDenominator, statPlus, statMinus, projection, disciplineCount > 0 ? disciplineSum / discDenominator : 0f, worstTilt, tiltLoss));
+                    output.Add(GetPerformanceChartSample(metricIndex, n, startBalance, net, grossProfit, grossLoss, avgNet, avgWin, avgLoss, expectancy, fees, feeShare, avgDurationSum / n, wins, pf, entryRebound / signalDenominator, entryScam / signalDenominator, entryQuality / signalDenominator, exitRebound / signalDenominator, exitScam / signalDenominator, exitQuality / signalDenominator, entryRegret / regretDenominator, exitRegret / regretDenominator, regretEffectiveness / regretDenominator, statPlus, statMinus, projection, disciplineCount > 0 ? disciplineSum / disciplineDenominator : 0f, worstTilt, tiltLoss));
                 }
             }
         }

@@ -592,11 +592,11 @@ private void DrawFastOrders(float width)
             long publishedMs = timing.local;
             // This flag is true only when the cache URL is an absolute loopback address. When it
             // is false, both latency lines report the remote clock as unknown.
-            bool remoteCache = bybitFeed != null &&
+            bool loopbackCache = bybitFeed != null &&
                 Uri.TryCreate(bybitFeed.goCacheV2Url, UriKind.Absolute, out Uri cacheUri) &&
                 cacheUri.IsLoopback;
             string exchangeLatency = "N/A (clock not calibrated)";
-            if (sameSymbol && exchangeMs > 0L && receivedMs > 0L && ExchangeClock.IsReady && remoteCache)
+            if (sameSymbol && exchangeMs > 0L && receivedMs > 0L && ExchangeClock.IsReady && loopbackCache)
             {
                 // The receive time is corrected by the local clock offset. Received 1000050, local
                 // ahead 20 and exchange 1000000 give 30 ms. A result below minus the uncertainty
@@ -607,13 +607,13 @@ private void DrawFastOrders(float width)
                     : Math.Max(0d, earliest).ToString("0") + " В±" +
                       ExchangeClock.UncertaintyMs.ToString("0") + " ms";
             }
-            else if (!remoteCache) exchangeLatency = "N/A (remote clock unknown)";
+            else if (!loopbackCache) exchangeLatency = "N/A (remote clock unknown)";
             // The cache hop uses only the cache's own timestamps, so no clock correction is
             // applied. A hop of exactly 0 is shown as under 1 ms.
             long cacheHop = publishedMs - receivedMs;
             string cacheLatency = !sameSymbol || receivedMs <= 0L || publishedMs <= 0L
                 ? "N/A"
-                : !remoteCache
+                : !loopbackCache
                     ? "N/A (remote clock unknown)"
                 : cacheHop < 0L
                     ? "Clock mismatch"

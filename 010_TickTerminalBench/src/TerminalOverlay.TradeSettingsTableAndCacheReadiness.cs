@@ -23,7 +23,6 @@ using Lynx.TradingAdapters.Bybit;
 using Lynx.TradingAdapters.BingX;
 using UnityEngine;
 using UnityEngine.Networking;
-using SystemClock = System.Diagnostics.Stopwatch;
 
 namespace TickTerminalBench
 {
@@ -386,7 +385,7 @@ namespace TickTerminalBench
                     nextCacheHistoryMetricTime = Time.unscaledTime + 20.0f;
                     RefreshLocalHistoryMetricAsync();
                 }
-                SystemClock probeClock = SystemClock.StartNew();
+                Stopwatch probeClock = Stopwatch.StartNew();
                 string healthJson = await GetStringWithTimeoutAsync(healthSource + "/api/health-fast", CacheServiceHealthTimeoutMs);
                 // If the URL changed while the request was pending, the result is discarded. The
                 // finally block still clears the in-flight flag.

@@ -117,7 +117,7 @@ namespace TickTerminalBench
             if (!LegacyTerminalWelcomeEnabled) { welcomeScreen=null; WelcomeBlocksInput=false; return; }
             // GUI.enabled is saved and forced on so the welcome controls respond even when the
             // caller disabled the GUI; it is restored at the end.
-            EnsureWelcomeStyles(); bool g=GUI.enabled; GUI.enabled=true;
+            EnsureWelcomeStyles(); bool guiWasEnabled=GUI.enabled; GUI.enabled=true;
             DrawSolidRect(new Rect(0,0,width,height),new Color(.008f,.021f,.032f));
             // Only the right 56% of the backdrop texture is stretched over the screen, then dimmed
             // by a 65%-opaque dark overlay so the text stays readable.
@@ -149,7 +149,7 @@ namespace TickTerminalBench
             // above the footer.
             if (!string.IsNullOrEmpty(welcomeNotice)) GUI.Label(new Rect(24,height-90,width-48,45),welcomeNotice,welcomeSmall);
             GUI.Label(new Rect(20,height-38,width-40,26),"Lynx  v"+Application.version+"   ·   "+W("Your account. Your way to start.","Ваш аккаунт. Ваш выбор старта."),welcomeSmall);
-            GUI.enabled=g;
+            GUI.enabled=guiWasEnabled;
         }
         void DrawWelcomeChoices(float width,bool narrow)
         {

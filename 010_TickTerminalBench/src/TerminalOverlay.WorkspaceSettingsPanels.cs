@@ -439,12 +439,12 @@ namespace TickTerminalBench
                 bybitPrivate != null && bybitPrivate.TradingEnabled ? TerminalTheme.Red : TerminalTheme.Muted);
             // The reference feed shows blue when fresh, amber while connecting, and muted when
             // idle or absent.
-            var bingxColor = binanceReferenceFeed != null && binanceReferenceFeed.IsFresh
+            var binanceRefColor = binanceReferenceFeed != null && binanceReferenceFeed.IsFresh
                 ? TerminalTheme.Blue
                 : binanceReferenceFeed != null && binanceReferenceFeed.IsConnecting
                     ? TerminalTheme.Amber
                     : TerminalTheme.Muted;
-            DrawHomeMetric(x + 14f, connectionY + 248f, w - 28f, "BINANCE REF", binanceReferenceFeed != null ? binanceReferenceFeed.Status : "OFF", bingxColor);
+            DrawHomeMetric(x + 14f, connectionY + 248f, w - 28f, "BINANCE REF", binanceReferenceFeed != null ? binanceReferenceFeed.Status : "OFF", binanceRefColor);
         }
 
         void DrawLicenseSettings(float x, float y, float w)
