@@ -382,10 +382,9 @@ namespace TickTerminalBench
         {
             string[] samples = GetSoundSamplesForEvent(eventKey);
             int index = 0;
-            string safeCurrent = current;
             for (int i = 0; i < samples.Length; i++)
             {
-                if (samples[i] == safeCurrent)
+                if (samples[i] == current)
                 {
                     index = i;
                     break;

@@ -136,14 +136,13 @@ namespace TickTerminalBench
                 if (HandleProfitDaysHotkeys()) return;
                 if (HandleContractHotkeys()) return;
                 if (HandleBingXHotkeys()) return;
-                bool altActive = altPending;
                 // F1 and Alt+X are two ways to call ClosePosition; with no open position the key
                 // does nothing.
-                if (Input.GetKeyDown(KeyCode.F1) || (altActive && Input.GetKeyDown(KeyCode.X)))
+                if (Input.GetKeyDown(KeyCode.F1) || (altPending && Input.GetKeyDown(KeyCode.X)))
                 {
                     if (trade != null && trade.HasPosition) trade.ClosePosition();
                 }
-                if (Input.GetKeyDown(KeyCode.F3) || (altActive && Input.GetKeyDown(KeyCode.Z)))
+                if (Input.GetKeyDown(KeyCode.F3) || (altPending && Input.GetKeyDown(KeyCode.Z)))
                 {
                     // F3 and Alt+Z call ClosePositionLimit, again only while a position is open.
                     if (trade != null && trade.HasPosition)
@@ -251,8 +250,7 @@ namespace TickTerminalBench
                     padding = new RectOffset(0, 0, 0, 0)
                 };
                 versionLabelStyle.normal.textColor = new Color(0.55f, 0.55f, 0.55f, 1f);
-                string cached = BuildIdentity.Current().Label;
-                versionLabelText = "v" + cached;
+                versionLabelText = "v" + BuildIdentity.Current().Label;
             }
             // The matrix, colour and enabled flag are saved and restored so a modal that set
             // GUI.enabled to false cannot grey out the badge, and the badge does not leak its

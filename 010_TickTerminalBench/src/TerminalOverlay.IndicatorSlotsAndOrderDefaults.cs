@@ -162,7 +162,6 @@ namespace TickTerminalBench
             if (simulator == null || trade == null) return default;
 
             MarketSimulator.ExitPressureMetric worstMetric = default;
-            string symbol = simulator.CurrentSymbol;
             string instrumentIdentity = PaperInstrumentIdentity.Key(simulator.CurrentInstrument);
             string cacheKey = instrumentIdentity +
                 "|" + simulator.GetChartSessionId(simulator.CurrentInstrument).ToString() +

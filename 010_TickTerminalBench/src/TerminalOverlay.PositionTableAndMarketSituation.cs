@@ -577,7 +577,7 @@ namespace TickTerminalBench
             GUI.color = TerminalTheme.Text;
             for (int i = 0; i <= 8; i++)
             {
-                float ratio = (float)i / 8f;
+                float ratio = i / 8f;
                 float price = Mathf.Lerp(chart.VisibleMinPrice, chart.VisibleMaxPrice, ratio);
                 Rect rect = chart.PriceRect;
                 float worldY = Mathf.Lerp(rect.yMin, rect.yMax, ratio);

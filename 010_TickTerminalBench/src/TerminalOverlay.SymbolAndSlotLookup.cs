@@ -178,8 +178,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour
             // shown.
             for (var i = 0; i < simulator.SymbolCount; i++) excludedBingX.Add(simulator.GetTabContext(i).Instrument);
             // The symbol held by the preview lock, if any, is passed as the preferred pick.
-            string? preferredBingX = lockedEmptySlotPreviewSymbol;
-            _ = PickBingXSlotSymbolAsync(excludedBingX, preferredBingX);
+            _ = PickBingXSlotSymbolAsync(excludedBingX, lockedEmptySlotPreviewSymbol);
             return;
         }
         // The cached path is synchronous and needs no flag; a true result means OpenSlotSymbol
@@ -427,8 +426,7 @@ public sealed partial class TerminalOverlay : MonoBehaviour
             // universe is present.
             ChartTelemetry.Log("slot_lookup_universe_fallback_error", string.Empty, "mode=" + emptySlotModeLabels[(int)mode] + " error=" + ex.GetType().Name);
         }
-        cached = PickUniverseSlotCandidate(mode);
-        return cached;
+        return PickUniverseSlotCandidate(mode);
     }
 
     /// <summary>

@@ -629,10 +629,9 @@ private void DrawFastOrders(float width)
             simulator.TryGetTradableMarkPriceForSymbol(
                 simulator.CurrentSymbol, out _, out _,
                 out float currentPriceAge);
-            float tradeAge = currentPriceAge;
             GUI.Label(new Rect(x + 12, 239, 316, 20),
                 "Last trade age: " + (ExchangeClock.IsReady
-                    ? FeedAgeText(tradeAge)
+                    ? FeedAgeText(currentPriceAge)
                     : "N/A (clock unknown)"), muted);
             GUI.Label(new Rect(x + 12, 262, 316, 20),
                 "Last trade-stream packet: " + FeedAgeText(
