@@ -156,7 +156,8 @@ namespace TickTerminalBench
         private int extraSeriesMode = -1;
         private readonly HashSet<string> profitDaysProtectionAttempted = new(StringComparer.Ordinal);
         /// <summary>
-        /// A FIFO queue of trades, each tagged with its exchange and account names.
+        /// A FIFO queue of trades waiting for regret metrics, each with its cache key and the path of
+        /// its chart snapshot file.
         /// </summary>
         private readonly Queue<(string key, string snapshot, TradeStateSimulator.TradeRecord record)> regretQueue = new();
         private readonly HashSet<string> regretPending = new(StringComparer.Ordinal);

@@ -412,17 +412,17 @@ namespace TickTerminalBench
         }
 
         /// <summary>
-        /// Returns the cached regret snapshot for a trade. On a miss it queues the trade and
-        /// returns a default snapshot, so callers see defaults until a later call finds the key in
-        /// regretMetricCache.
-        /// </summary>
-        /// <summary>
         /// The trade's record key plus its close time, so a record rewritten with a new close
         /// gets measured again.
         /// </summary>
         private static string BuildRegretMetricKey(TradeStateSimulator.TradeRecord record)
             => TradeStateSimulator.BuildTradeRecordKey(record) + "|" + record.ClosedAt.Ticks.ToString(CultureInfo.InvariantCulture);
 
+        /// <summary>
+        /// Returns the cached regret snapshot for a trade. On a miss it queues the trade and
+        /// returns a default snapshot, so callers see defaults until a later call finds the key in
+        /// regretMetricCache.
+        /// </summary>
         private RegretMetricSnapshot GetRegretMetrics(TradeStateSimulator.TradeRecord record)
         {
             var key = BuildRegretMetricKey(record);
