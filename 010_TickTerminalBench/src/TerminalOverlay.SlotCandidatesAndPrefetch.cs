@@ -358,8 +358,8 @@ namespace TickTerminalBench
             }
 
             List<string> symbols = new List<string>(18);
-            // The bound mode < 1 limits this loop to the Active cache at index 0.
-            for (int mode = 0; mode < 1 && mode < slotPickCandidateCache.Length; mode++)
+            // The bound EnabledSlotPickModeCount (1) limits this loop to the Active cache at index 0.
+            for (int mode = 0; mode < EnabledSlotPickModeCount && mode < slotPickCandidateCache.Length; mode++)
             {
                 List<string> cache = slotPickCandidateCache[mode];
                 int take = Mathf.Min(6, cache.Count);
@@ -431,7 +431,7 @@ namespace TickTerminalBench
             }
 
             float now = Time.unscaledTime;
-            for (int index = 0; index < 1 && index < slotPickCandidateCache.Length; index++)
+            for (int index = 0; index < EnabledSlotPickModeCount && index < slotPickCandidateCache.Length; index++)
             {
                 if (now < nextSlotPrewarmRefreshTimes[index])
                 {
@@ -465,7 +465,7 @@ namespace TickTerminalBench
                 if (now >= nextSlotPrewarmHotSnapshotTimes[index])
                 {
                     bybitFeed.RequestHotSnapshotPrefetch(candidate, SlotPrewarmHotPriority - index * 5);
-                    nextSlotPrewarmHotSnapshotTimes[index] = now + 2f;
+                    nextSlotPrewarmHotSnapshotTimes[index] = now + SlotPrewarmHotSnapshotRefreshSeconds;
                     int hotTrades;
                     long hotAgeMs;
                     bool hotReady = bybitFeed.HasFreshHotSnapshot(candidate, out hotTrades, out hotAgeMs);
@@ -623,7 +623,7 @@ namespace TickTerminalBench
             }
 
             int pushed = 0;
-            for (int mode = 0; mode < 1 && mode < slotPickCandidateCache.Length && pushed < maxSymbols; mode++)
+            for (int mode = 0; mode < EnabledSlotPickModeCount && mode < slotPickCandidateCache.Length && pushed < maxSymbols; mode++)
             {
                 List<string> cache = slotPickCandidateCache[mode];
                 int take = Mathf.Min(cache.Count, 8);
@@ -1038,7 +1038,7 @@ namespace TickTerminalBench
             float liquidity = Mathf.Clamp01(Mathf.Log10(Mathf.Max(1f, ticker.Turnover24h)) / 10f);
             float volatility = Mathf.Clamp(ticker.Range24hPercent, 0f, 35f);
             float parabolicPenalty = Mathf.Abs(ticker.Change24hPercent) > volatility * 0.92f ? 0.72f : 1f;
-            return volatility * (0.45f + liquidity * SlotPrewarmRefreshSeconds) * parabolicPenalty + SlotUniversePriority(ticker.Symbol);
+            return volatility * (0.45f + liquidity * 0.75f) * parabolicPenalty + SlotUniversePriority(ticker.Symbol);
         }
 
         /// <summary>

@@ -107,7 +107,7 @@ namespace TickTerminalBench
                 {
                     // A health response within 1800 ms means a service is already listening, so
                     // nothing is launched and ownedCacheServiceProcess stays unset.
-                    await GetStringWithTimeoutAsync(health, 1800);
+                    await GetStringWithTimeoutAsync(health, CacheServiceHealthTimeoutMs);
                     cacheServiceStatus = "READY";
                     cacheServiceReady = true;
                     return;
@@ -382,10 +382,9 @@ namespace TickTerminalBench
         {
             string[] samples = GetSoundSamplesForEvent(eventKey);
             int index = 0;
-            string safeCurrent = current;
             for (int i = 0; i < samples.Length; i++)
             {
-                if (samples[i] == safeCurrent)
+                if (samples[i] == current)
                 {
                     index = i;
                     break;

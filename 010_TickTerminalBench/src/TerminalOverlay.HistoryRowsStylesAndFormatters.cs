@@ -440,11 +440,11 @@ namespace TickTerminalBench
             float breathe = visual.Breathe ? 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 2.3f) : 0f;
             // The stronger of the two drives the alphas. Breathe is capped at 0.65, so the icon
             // background ranges 0.14–0.30 and the bar 0.34–0.62.
-            float fancy = Mathf.Max(pulse, breathe * 0.65f);
+            float emphasis = Mathf.Max(pulse, breathe * 0.65f);
             float iconScale = 1f + pulse * 0.12f;
             Color iconColor = Color.Lerp(visual.Color, Color.white, pulse * 0.18f);
-            Color iconBackground = new Color(visual.Color.r, visual.Color.g, visual.Color.b, 0.14f + fancy * 0.16f);
-            Color bar = new Color(visual.Color.r, visual.Color.g, visual.Color.b, 0.34f + fancy * 0.28f);
+            Color iconBackground = new Color(visual.Color.r, visual.Color.g, visual.Color.b, 0.14f + emphasis * 0.16f);
+            Color bar = new Color(visual.Color.r, visual.Color.g, visual.Color.b, 0.34f + emphasis * 0.28f);
             GUI.color = TerminalTheme.Rgb(10, 13, 15, 0.88f);
             GUI.Box(rect, GUIContent.none, panelStatic);
 
@@ -634,7 +634,7 @@ namespace TickTerminalBench
             tabActive = new GUIStyle(GUI.skin.button) { normal = { background = Solid(TerminalTheme.Rgb(58, 78, 80, 1f)), textColor = Color.white }, hover = { background = Solid(TerminalTheme.Rgb(70, 92, 94, 1f)), textColor = Color.white }, active = { background = Solid(TerminalTheme.Rgb(84, 108, 110, 1f)), textColor = Color.white }, alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 0, 0), fontSize = 12, fontStyle = FontStyle.Bold, clipping = TextClipping.Clip, fixedHeight = 0f };
             tabInactive = new GUIStyle(tabActive) { normal = { background = Solid(TerminalTheme.Rgb(24, 29, 32, 1f)), textColor = Color.white }, hover = { background = Solid(TerminalTheme.Rgb(34, 40, 43, 1f)), textColor = Color.white }, active = { background = Solid(TerminalTheme.Rgb(42, 50, 54, 1f)), textColor = Color.white }, fontStyle = FontStyle.Normal };
             tabCoin = new GUIStyle(tabActive) { normal = { background = Solid(TerminalTheme.Rgb(36, 47, 50, 1f)), textColor = Color.white }, hover = { background = Solid(TerminalTheme.Rgb(48, 62, 66, 1f)), textColor = Color.white }, active = { background = Solid(TerminalTheme.Rgb(60, 76, 80, 1f)), textColor = Color.white }, fontStyle = FontStyle.Bold };
-            tabTradeUniverse = new GUIStyle(tabActive) { normal = { background = Solid(TerminalTheme.Rgb(0, 92, 112, 1f)), textColor = Color.white }, hover = { background = Solid(TerminalTheme.Rgb(0, 126, 152, 1f)), textColor = Color.white }, active = { background = Solid(TerminalTheme.Rgb(0, 160, SlotHoverHotPriority, 1f)), textColor = Color.white }, fontStyle = FontStyle.Bold };
+            tabTradeUniverse = new GUIStyle(tabActive) { normal = { background = Solid(TerminalTheme.Rgb(0, 92, 112, 1f)), textColor = Color.white }, hover = { background = Solid(TerminalTheme.Rgb(0, 126, 152, 1f)), textColor = Color.white }, active = { background = Solid(TerminalTheme.Rgb(0, 160, 190, 1f)), textColor = Color.white }, fontStyle = FontStyle.Bold };
             tabWatchUniverse = new GUIStyle(tabActive) { normal = { background = Solid(TerminalTheme.Rgb(0, 58, 64, 1f)), textColor = Color.white }, hover = { background = Solid(TerminalTheme.Rgb(0, 82, 90, 1f)), textColor = Color.white }, active = { background = Solid(TerminalTheme.Rgb(0, 112, 122, 1f)), textColor = Color.white }, fontStyle = FontStyle.Bold };
             tabEmpty = new GUIStyle(tabActive) { normal = { background = Solid(TerminalTheme.Rgb(11, 15, 17, 1f)), textColor = TerminalTheme.Rgb(92, 102, 108, 0.82f) }, hover = { background = Solid(TerminalTheme.Rgb(22, 28, 31, 1f)), textColor = TerminalTheme.Rgb(154, 166, 172, 1f) }, active = { background = Solid(TerminalTheme.Rgb(30, 38, 42, 1f)), textColor = Color.white }, fontStyle = FontStyle.Normal };
             searchField = new GUIStyle(GUI.skin.textField) { normal = { background = Solid(TerminalTheme.Rgb(12, 16, 18, 1f)), textColor = Color.white }, focused = { background = Solid(TerminalTheme.Rgb(18, 25, 28, 1f)), textColor = Color.white }, hover = { background = Solid(TerminalTheme.Rgb(18, 25, 28, 1f)), textColor = Color.white }, alignment = TextAnchor.MiddleLeft, padding = new RectOffset(10, 8, 0, 0), fontSize = 12, fontStyle = FontStyle.Bold, clipping = TextClipping.Clip, fixedHeight = 0f };

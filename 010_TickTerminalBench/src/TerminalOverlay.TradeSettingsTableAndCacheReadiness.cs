@@ -23,7 +23,6 @@ using Lynx.TradingAdapters.Bybit;
 using Lynx.TradingAdapters.BingX;
 using UnityEngine;
 using UnityEngine.Networking;
-using SystemClock = System.Diagnostics.Stopwatch;
 
 namespace TickTerminalBench
 {
@@ -386,8 +385,8 @@ namespace TickTerminalBench
                     nextCacheHistoryMetricTime = Time.unscaledTime + 20.0f;
                     RefreshLocalHistoryMetricAsync();
                 }
-                SystemClock probeClock = SystemClock.StartNew();
-                string healthJson = await GetStringWithTimeoutAsync(healthSource + "/api/health-fast", 1800);
+                Stopwatch probeClock = Stopwatch.StartNew();
+                string healthJson = await GetStringWithTimeoutAsync(healthSource + "/api/health-fast", CacheServiceHealthTimeoutMs);
                 // If the URL changed while the request was pending, the result is discarded. The
                 // finally block still clears the in-flight flag.
                 if (healthSource != cacheServiceUrl.Trim().TrimEnd('/')) return;
@@ -462,7 +461,7 @@ namespace TickTerminalBench
             universeLookupInFlight = true;
             try
             {
-                string json = await GetStringWithTimeoutAsync(cacheServiceUrl.Trim().TrimEnd('/') + "/api/universe", 1800);
+                string json = await GetStringWithTimeoutAsync(cacheServiceUrl.Trim().TrimEnd('/') + "/api/universe", CacheServiceUniverseTimeoutMs);
                 Dictionary<string, string> parsed = ParseUniverseMap(json);
                 if (parsed.Count > 0)
                 {

@@ -49,9 +49,9 @@ namespace TickTerminalBench
             }
             welcomeState.Choose("EXPLORE");
             welcomeState.Save(welcomeAccountKey);
-            // Without an active chart, workspace tab 1 is selected so the user does not land on an
+            // Without an active chart, the signals tab is selected so the user does not land on an
             // empty chart view.
-            if (!HasActiveChart()) workspaceTab = 1;
+            if (!HasActiveChart()) workspaceTab = WorkspaceSignalsTab;
             CloseWelcome();
         }
         void CloseWelcome()
@@ -117,7 +117,7 @@ namespace TickTerminalBench
             if (!LegacyTerminalWelcomeEnabled) { welcomeScreen=null; WelcomeBlocksInput=false; return; }
             // GUI.enabled is saved and forced on so the welcome controls respond even when the
             // caller disabled the GUI; it is restored at the end.
-            EnsureWelcomeStyles(); bool g=GUI.enabled; GUI.enabled=true;
+            EnsureWelcomeStyles(); bool guiWasEnabled=GUI.enabled; GUI.enabled=true;
             DrawSolidRect(new Rect(0,0,width,height),new Color(.008f,.021f,.032f));
             // Only the right 56% of the backdrop texture is stretched over the screen, then dimmed
             // by a 65%-opaque dark overlay so the text stays readable.
@@ -149,7 +149,7 @@ namespace TickTerminalBench
             // above the footer.
             if (!string.IsNullOrEmpty(welcomeNotice)) GUI.Label(new Rect(24,height-90,width-48,45),welcomeNotice,welcomeSmall);
             GUI.Label(new Rect(20,height-38,width-40,26),"Lynx  v"+Application.version+"   ·   "+W("Your account. Your way to start.","Ваш аккаунт. Ваш выбор старта."),welcomeSmall);
-            GUI.enabled=g;
+            GUI.enabled=guiWasEnabled;
         }
         void DrawWelcomeChoices(float width,bool narrow)
         {
@@ -208,8 +208,8 @@ namespace TickTerminalBench
             // the press that completes it, and is not repeated on later presses. State is saved in
             // both cases.
             if(WelcomeButton(new Rect(20,cardTop+282,width-40,54),!started?W("Start Onboarding","Начать обучение"):welcomeState.onboardingStep==4?W("Finish guide","Завершить знакомство"):W("Continue","Продолжить"),true)){if(!started){welcomeState.onboardingStatus="IN_PROGRESS";WelcomeEvent("onboarding_started");}else{bool done=welcomeState.onboardingStatus=="COMPLETED";welcomeState.Advance();if(!done&&welcomeState.onboardingStatus=="COMPLETED")WelcomeEvent("onboarding_completed");}welcomeState.Save(welcomeAccountKey);}
-            // Opens workspace tab 1 and closes the welcome without changing the chosen mode.
-            if(WelcomeButton(new Rect(20,cardTop+354,width-40,46),W("Open workspace","Открыть терминал")))OpenWelcomeWorkspace(1);
+            // Opens the signals tab and closes the welcome without changing the chosen mode.
+            if(WelcomeButton(new Rect(20,cardTop+354,width-40,46),W("Open workspace","Открыть терминал")))OpenWelcomeWorkspace(WorkspaceSignalsTab);
             if(WelcomeButton(new Rect(20,cardTop+418,width-40,46),W("Skip to Explore Mode","Пропустить и изучить терминал")))EnterExplore();
         }
         void DrawWelcomeTesting(float width){

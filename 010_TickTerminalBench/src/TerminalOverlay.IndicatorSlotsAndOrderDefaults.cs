@@ -162,7 +162,6 @@ namespace TickTerminalBench
             if (simulator == null || trade == null) return default;
 
             MarketSimulator.ExitPressureMetric worstMetric = default;
-            string symbol = simulator.CurrentSymbol;
             string instrumentIdentity = PaperInstrumentIdentity.Key(simulator.CurrentInstrument);
             string cacheKey = instrumentIdentity +
                 "|" + simulator.GetChartSessionId(simulator.CurrentInstrument).ToString() +
@@ -573,7 +572,7 @@ namespace TickTerminalBench
             {
                 GUI.color = new Color(fillColor.r, fillColor.g, fillColor.b, 1f);
                 GUI.DrawTexture(new Rect(x + 1f, y + 1f, fillWidth, height - 2f), Texture2D.whiteTexture);
-                GUI.color = new Color(1f, 1f, 1f, SlotHoverPrefetchRefreshSeconds);
+                GUI.color = new Color(1f, 1f, 1f, 0.2f);
                 GUI.DrawTexture(new Rect(x + 1f, y + 1f, fillWidth, Mathf.Max(1f, (height - 2f) * 0.36f)), Texture2D.whiteTexture);
             }
             GUI.color = previous;
