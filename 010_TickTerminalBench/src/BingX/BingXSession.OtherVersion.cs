@@ -26,7 +26,7 @@ namespace TickTerminalBench.BingX
 {
     public sealed partial class BingXSession : IDisposable
     {
-        // moved from BingXSession.4.cs
+        // moved from BingXSession.MarketEntryAndLimitMoves.cs
         /// <summary>
         /// Sends a market entry with exchange-side protection and confirms it. Exposure is checked
         /// both before and after the account is refreshed from the private stream's snapshot. The
@@ -148,7 +148,7 @@ namespace TickTerminalBench.BingX
             }, false, false);
         }
 
-        // moved from BingXSession.4.cs
+        // moved from BingXSession.MarketEntryAndLimitMoves.cs
         /// <summary>
         /// Replaces a resting limit order through the amend endpoint after proving, from freshly
         /// read state, that the order and position mode still allow it. Private state is drained
@@ -285,7 +285,7 @@ namespace TickTerminalBench.BingX
             }, true, false);
         }
 
-        // moved from BingXSession.3.cs
+        // moved from BingXSession.EntryChecksAndFills.cs
     /// <summary>
     /// Routes to ExitCachedLimit when CachedManualLimitExit holds. Otherwise it runs a MARKET exit:
     /// check the guards, match the observed position exactly, survey open orders by client id, then
@@ -332,7 +332,7 @@ namespace TickTerminalBench.BingX
         return ExitCachedLimit(command,clientId,cancellation);
     }
 
-        // moved from BingXSession.3.cs
+        // moved from BingXSession.EntryChecksAndFills.cs
     /// <summary>
     /// LIMIT exit. The linked token lets either the session lifetime or the caller cancel it. The
     /// steps are: check the guards, sync the clock, match the position exactly, adopt an existing
@@ -382,7 +382,7 @@ namespace TickTerminalBench.BingX
     },true,false);
     }
 
-        // moved from BingXSession.9.cs
+        // moved from BingXSession.RecordsAndCancel.cs
 	/// <summary>
 	/// Close one exact selected BingX position.
 	/// </summary>
@@ -537,7 +537,7 @@ namespace TickTerminalBench.BingX
 		},false,false);
 	}
 
-        // moved from BingXSession.7.cs
+        // moved from BingXSession.ProtectionMovesAndRequest.cs
         /// <summary>
         /// Refreshes the whole account and rebuilds the snapshot and Pending state from it. With
         /// reportRecovery set it also rebuilds the recovery report, picks the management message,
@@ -662,7 +662,7 @@ namespace TickTerminalBench.BingX
         }
         }
 
-        // moved from BingXSession.5.cs
+        // moved from BingXSession.PrivateState.cs
         /// <summary>
         /// Construction is side-effect free. Callers deliberately enable this
         /// after authentication, after falling back transports, or after a
@@ -768,7 +768,7 @@ namespace TickTerminalBench.BingX
             }
         }
 
-        // moved from BingXSession.7.cs (sizing through SizingRequest/RiskSizer/SizePreview)
+        // moved from BingXSession.ProtectionMovesAndRequest.cs (sizing through SizingRequest/RiskSizer/SizePreview)
         /// <summary>
         /// Builds a risk-based size preview. It refreshes clock, account and margins, and falls
         /// back to a minimal snapshot with unknown margin mode if none exists. stopPercent is

@@ -7,7 +7,7 @@ using Xunit;
 namespace Lynx.Tests.Adapters;
 
 /// <summary>
-/// The BingX owner as the terminal builds it (BingXSession.14): one warm service and one adapter on
+/// The BingX owner as the terminal builds it (BingXSession.OrphanCleanupAndSizing): one warm service and one adapter on
 /// one signed transport, the adapter ready while the warm clock is, against the local venue.
 /// </summary>
 [Collection("Venue")]
