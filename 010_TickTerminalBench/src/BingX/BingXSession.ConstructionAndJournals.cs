@@ -272,8 +272,8 @@ namespace TickTerminalBench.BingX
 
         public Task<BingXOperationResult> SetLeverage(TradingCommand command, string clientId, CancellationToken cancellation = default)
         {
-            var operation = new adg { fzf = this, command = command, intentId = clientId, cancellation = cancellation };
-            return Run(operation.fzh);
+            var operation = new SetLeverageScope { session = this, command = command, intentId = clientId, cancellation = cancellation };
+            return Run(operation.RunAsync);
         }
 
         /// <summary>
@@ -534,20 +534,21 @@ namespace TickTerminalBench.BingX
         }
 
         /// <summary>
-        /// Checks an entry without sending it (adh.fzk): the prepared command is kept as one-shot
-        /// evidence for the submit. A leverage mismatch is rethrown for the caller to inspect.
+        /// Checks an entry without sending it (PrepareEntryScope.RunAsync): the prepared command is
+        /// kept as one-shot evidence for the submit. A leverage mismatch is rethrown for the caller to
+        /// inspect.
         /// </summary>
         internal async Task<BingXEntryPreview> PrepareEntry(OrderKey intent, bool isLong, decimal margin, int leverage, decimal stopPercent,
             decimal takePercent, decimal? sizingPrice = null, bool normalizeChartPrice = false, decimal? limitPrice = null,
             SmartStopLossPlan smartStop = null, CancellationToken cancellation = default)
         {
-            var entry = new adh
+            var entry = new PrepareEntryScope
             {
-                fzj = this, intent = intent, isLong = isLong, margin = margin, leverage = leverage, stopPercent = stopPercent,
+                session = this, intent = intent, isLong = isLong, margin = margin, leverage = leverage, stopPercent = stopPercent,
                 takePercent = takePercent, sizingPrice = sizingPrice, normalizeChartPrice = normalizeChartPrice,
                 limitPrice = limitPrice, smartStop = smartStop, cancellation = cancellation
             };
-            var result = await Run(entry.fzk, true);
+            var result = await Run(entry.RunAsync, true);
             if (entry.leverageMismatch != null) throw entry.leverageMismatch;
             return entry.preview ?? throw new InvalidOperationException(result.Message);
         }

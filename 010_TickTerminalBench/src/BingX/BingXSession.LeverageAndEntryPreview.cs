@@ -25,32 +25,32 @@ namespace TickTerminalBench.BingX
     
     {
         
-        private sealed partial class adg
+        private sealed partial class SetLeverageScope
         
         {
-            public BingXSession fzf;
+            public BingXSession session;
             public TradingCommand command;
             public string intentId;
             public CancellationToken cancellation;
             /// <summary>Cached pre-write check handed to Request.</summary>
-            public Action fzg;
+            public Action beforeSend;
 
             /// <summary>
             /// Runs just before the leverage POST: cancellation, arming, permission and account
             /// freshness are checked once more.
             /// </summary>
-            internal void fzi()
+            internal void CheckBeforeSend()
             {
                 cancellation.ThrowIfCancellationRequested();
-                if (!fzf.Armed || fzf.Permission?.Invoke() != true || !fzf.AccountFresh)
+                if (!session.Armed || session.Permission?.Invoke() != true || !session.AccountFresh)
                     throw new InvalidOperationException("Trading permission or account state changed.");
             }
             
             internal async Task
-           fzh ()
+           RunAsync ()
             {
                 cancellation.ThrowIfCancellationRequested();
-                var context = new TradingContext(fzf.Connection, TradingMode.Real);
+                var context = new TradingContext(session.Connection, TradingMode.Real);
                 // A leverage command must target this connection's live context, carry leverage
                 // from 1 to 1000 inclusive, and have zero quantity, price, stop-loss and
                 // take-profit and no exchange object id. Any other shape is rejected before any
@@ -70,118 +70,118 @@ namespace TickTerminalBench.BingX
                 }
                 // The permission callback must return exactly true, so a null callback fails. Any
                 // existing pending operation blocks a new one until it is reconciled.
-                if (!fzf.Armed || fzf.Permission?.Invoke() != true || fzf.Pending != null)
+                if (!session.Armed || session.Permission?.Invoke() != true || session.Pending != null)
                 {
                     throw new InvalidOperationException("Enable trading and reconcile pending operations first.");
                 }
                 // An expected revision of zero or less skips this check; a positive one must equal
                 // the snapshot's revision.
-                if (command.ExpectedAccountRevision > 0L && fzf.AccountSnapshot?.Revision != command.ExpectedAccountRevision)
+                if (command.ExpectedAccountRevision > 0L && session.AccountSnapshot?.Revision != command.ExpectedAccountRevision)
                 {
                     throw new InvalidOperationException("Account changed before leverage dispatch. Review again.");
                 }
                 string symbol = BingXProtocol.Symbol(command.Intent.Instrument.Symbol);
-                bool warm = fzf.WarmEntryCurrent(symbol);
+                bool warm = session.WarmEntryCurrent(symbol);
                 // The warm leverage read is captured before the awaits below. It is used later
                 // only if WarmEntryCurrent still holds after them.
-                XElement warmLeverage = warm ? fzf.warmEntryLeverage : null;
-                await fzf.EntryClock();
-                await fzf.EntryRules(symbol);
+                XElement warmLeverage = warm ? session.warmEntryLeverage : null;
+                await session.EntryClock();
+                await session.EntryRules(symbol);
                 // The account is refreshed when it is not fresh or is 15 seconds or older. For
                 // example, observed at 100 and now 115 gives 15, which is not below 15, so it
                 // refreshes.
-                if (!fzf.AccountFresh || TradingAccountSnapshot.MonotonicSeconds - fzf.AccountSnapshot.ObservedAt >= 15d)
+                if (!session.AccountFresh || TradingAccountSnapshot.MonotonicSeconds - session.AccountSnapshot.ObservedAt >= 15d)
                 {
-                    await fzf.Account(false, false, false);
+                    await session.Account(false, false, false);
                 }
                 // An explicit expected mode must equal the observed mode. In hedge mode the
                 // command must name Hedge itself, because Unknown is not accepted there.
-                if (command.ExpectedPositionMode != TradingPositionMode.Unknown && command.ExpectedPositionMode != fzf.ObservedPositionMode
-                    || fzf.Hedge && command.ExpectedPositionMode != TradingPositionMode.Hedge)
+                if (command.ExpectedPositionMode != TradingPositionMode.Unknown && command.ExpectedPositionMode != session.ObservedPositionMode
+                    || session.Hedge && command.ExpectedPositionMode != TradingPositionMode.Hedge)
                 {
                     throw new InvalidOperationException("Leverage position mode changed or Hedge target was not explicitly captured.");
                 }
-                EntryExposurePolicy.Validate(fzf.AccountSnapshot, command.Intent.Instrument, fzf.ObservedPositionMode, command.Side, null);
-                if (fzf.Hedge && !(warm && fzf.WarmEntryCurrent(symbol)))
+                EntryExposurePolicy.Validate(session.AccountSnapshot, command.Intent.Instrument, session.ObservedPositionMode, command.Side, null);
+                if (session.Hedge && !(warm && session.WarmEntryCurrent(symbol)))
                 {
-                    await fzf.VerifyEntryMarginMode(symbol, false);
+                    await session.VerifyEntryMarginMode(symbol, false);
                 }
                 XElement leverageData;
-                if (warm && fzf.WarmEntryCurrent(symbol))
+                if (warm && session.WarmEntryCurrent(symbol))
                 {
                     leverageData = warmLeverage;
                 }
                 else
                 {
-                    leverageData = await fzf.Request(HttpMethod.Get, "/openApi/swap/v2/trade/leverage", Params("symbol", symbol), true, null, false, false);
+                    leverageData = await session.Request(HttpMethod.Get, "/openApi/swap/v2/trade/leverage", Params("symbol", symbol), true, null, false, false);
                 }
                 // The warm read is cleared on every path, so it serves at most one leverage
                 // command.
-                fzf.warmEntryLeverage = null;
+                session.warmEntryLeverage = null;
                 int leverage = command.ExpectedLeverage;
                 ValidateLeverageRead(leverageData);
                 // In one-way mode both side limits are checked; in hedge mode only the command
                 // side's. For example, at leverage 50 with maxLong 125 and maxShort 20, a hedge
                 // long passes but one-way fails.
-                if ((!fzf.Hedge || command.Side == PositionSide.Long) && BingXProtocol.Decimal(leverageData, "maxLongLeverage") < leverage
-                    || (!fzf.Hedge || command.Side == PositionSide.Short) && BingXProtocol.Decimal(leverageData, "maxShortLeverage") < leverage)
+                if ((!session.Hedge || command.Side == PositionSide.Long) && BingXProtocol.Decimal(leverageData, "maxLongLeverage") < leverage
+                    || (!session.Hedge || command.Side == PositionSide.Short) && BingXProtocol.Decimal(leverageData, "maxShortLeverage") < leverage)
                 {
                     throw new ArgumentException("Requested leverage exceeds the instrument limit.");
                 }
                 // When the venue already reports the target leverage, this returns before any
                 // pending record or POST is created.
-                if (PositionLeveragePolicy.Matches(fzf.ObservedPositionMode, command.Side, leverage, BingXProtocol.Decimal(leverageData, "longLeverage"), BingXProtocol.Decimal(leverageData, "shortLeverage"), null))
+                if (PositionLeveragePolicy.Matches(session.ObservedPositionMode, command.Side, leverage, BingXProtocol.Decimal(leverageData, "longLeverage"), BingXProtocol.Decimal(leverageData, "shortLeverage"), null))
                 {
-                    fzf.Notice = "Both-side leverage already confirmed. Check the entry again; no order sent.";
+                    session.Notice = "Both-side leverage already confirmed. Check the entry again; no order sent.";
                     return;
                 }
                 cancellation.ThrowIfCancellationRequested();
                 // Arming, permission and freshness are checked again because the awaits above
                 // could have changed them.
-                if (!fzf.Armed || fzf.Permission?.Invoke() != true || !fzf.AccountFresh)
+                if (!session.Armed || session.Permission?.Invoke() != true || !session.AccountFresh)
                 {
                     throw new InvalidOperationException("Trading permission or account state changed.");
                 }
                 // The intent and pending record are saved before the POST, so a lost response
                 // still leaves something to reconcile.
-                fzf.RememberIntent(intentId);
-                var pending = fzf.NewPending("leverage", symbol, command.Side, intentId, null, null, leverage);
-                if (fzf.Hedge)
+                session.RememberIntent(intentId);
+                var pending = session.NewPending("leverage", symbol, command.Side, intentId, null, null, leverage);
+                if (session.Hedge)
                 {
                     // In hedge mode the opposite side's current leverage is stored, truncated to
                     // an int by the cast.
                     pending.OtherLeverage = (int)BingXProtocol.Decimal(leverageData, command.Side == PositionSide.Long ? "shortLeverage" : "longLeverage");
                 }
-                fzf.SavePending(pending);
+                session.SavePending(pending);
                 try
                 {
                     Dictionary<string, string> parameters = Params("symbol", symbol);
-                    parameters.Add("side", BingXPositionModePolicy.FromHedge(fzf.Hedge).NativeLeverageSide(command.Side));
+                    parameters.Add("side", BingXPositionModePolicy.FromHedge(session.Hedge).NativeLeverageSide(command.Side));
                     parameters.Add("leverage", leverage.ToString(CultureInfo.InvariantCulture));
                     try
                     {
-                        // The callback delegate is created once and cached in fzg for reuse by
+                        // The callback delegate is created once and cached in beforeSend for reuse by
                         // later calls.
-                        await fzf.Request(HttpMethod.Post, "/openApi/swap/v2/trade/leverage", parameters, true, fzg ?? (fzg = new Action(fzi)), false, false);
+                        await session.Request(HttpMethod.Post, "/openApi/swap/v2/trade/leverage", parameters, true, beforeSend ?? (beforeSend = new Action(CheckBeforeSend)), false, false);
                     }
                     catch (BingXRejectedException)
                     {
                         // A venue rejection is treated as final: the pending record is cleared,
                         // the outcome is marked Rejected, and the exception propagates.
-                        fzf.SavePending(null);
-                        fzf.reconciledOutcome = TradingCommandOutcome.Rejected;
+                        session.SavePending(null);
+                        session.reconciledOutcome = TradingCommandOutcome.Rejected;
                         throw;
                     }
-                    if (!fzf.AccountFresh)
+                    if (!session.AccountFresh)
                     {
-                        await fzf.Account(true, false, false);
+                        await session.Account(true, false, false);
                     }
                     // If reconciliation cannot confirm the new leverage, Pending stays set and the
                     // notice warns against resending.
-                    await fzf.ReconcileLeverage();
-                    if (fzf.Pending != null)
+                    await session.ReconcileLeverage();
+                    if (session.Pending != null)
                     {
-                        fzf.Notice = "Leverage outcome unconfirmed. Refresh status; do not resend.";
+                        session.Notice = "Leverage outcome unconfirmed. Refresh status; do not resend.";
                     }
                 }
                 finally
@@ -189,17 +189,17 @@ namespace TickTerminalBench.BingX
                     // Any exit that leaves a pending operation, thrown or not, disconnects and
                     // disarms the session. Further commands then fail the Armed check until
                     // reconciliation.
-                    if (fzf.Pending != null)
+                    if (session.Pending != null)
                     {
-                        fzf.Connected = false;
-                        fzf.Armed = false;
+                        session.Connected = false;
+                        session.Armed = false;
                     }
                 }
             }
         }
 
         
-        private sealed class adh
+        private sealed class PrepareEntryScope
         
         {
             
@@ -213,7 +213,7 @@ namespace TickTerminalBench.BingX
             /// </summary>
             public decimal? limitPrice;
             
-            public BingXSession fzj;
+            public BingXSession session;
             
             public bool isLong;
             
@@ -249,13 +249,13 @@ namespace TickTerminalBench.BingX
             
             
             internal async Task
-           fzk ()
+           RunAsync ()
             {
                 cancellation.ThrowIfCancellationRequested();
                 // Cleared first so that evidence from an earlier check never survives a failed
                 // one.
-                fzj.entryEvidence = null;
-                if (fzj.Pending != null)
+                session.entryEvidence = null;
+                if (session.Pending != null)
                 {
                     throw new InvalidOperationException("Reconcile the pending operation first.");
                 }
@@ -263,36 +263,36 @@ namespace TickTerminalBench.BingX
                 // A second attempt happens only when private state changed during the first.
                 for (int attempt = 0; attempt < 2; attempt++)
                 {
-                    fzj.DrainPrivateState();
-                    await fzj.EntryClock();
-                    await fzj.EntryRules(symbol);
-                    if (!fzj.AccountFresh || TradingAccountSnapshot.MonotonicSeconds - fzj.AccountSnapshot.ObservedAt >= 15d)
+                    session.DrainPrivateState();
+                    await session.EntryClock();
+                    await session.EntryRules(symbol);
+                    if (!session.AccountFresh || TradingAccountSnapshot.MonotonicSeconds - session.AccountSnapshot.ObservedAt >= 15d)
                     {
-                        await fzj.Account(true, false, false);
+                        await session.Account(true, false, false);
                     }
                     if (!limitPrice.HasValue)
                     {
-                        await fzj.Quote(symbol, 15000);
+                        await session.Quote(symbol, 15000);
                     }
-                    EntryExposurePolicy.Validate(fzj.AccountSnapshot, intent.Instrument, fzj.ObservedPositionMode, isLong ? PositionSide.Long : PositionSide.Short, null);
-                    if (fzj.Hedge && !fzj.WarmEntryCurrent(symbol))
+                    EntryExposurePolicy.Validate(session.AccountSnapshot, intent.Instrument, session.ObservedPositionMode, isLong ? PositionSide.Long : PositionSide.Short, null);
+                    if (session.Hedge && !session.WarmEntryCurrent(symbol))
                     {
-                        await fzj.VerifyEntryMarginMode(symbol, true);
+                        await session.VerifyEntryMarginMode(symbol, true);
                     }
-                    if (margin > fzj.Available)
+                    if (margin > session.Available)
                     {
-                        throw new InvalidOperationException("Insufficient available margin: requested " + BingXProtocol.Number(margin) + " USDT, available " + BingXProtocol.Number(fzj.Available) + " USDT. Reduce entry margin in Trade Settings; no order sent.");
+                        throw new InvalidOperationException("Insufficient available margin: requested " + BingXProtocol.Number(margin) + " USDT, available " + BingXProtocol.Number(session.Available) + " USDT. Reduce entry margin in Trade Settings; no order sent.");
                     }
                     // Chart prices are rounded away from zero to the contract precision; with
                     // precision 2, 101.235 becomes 101.24.
                     if (normalizeChartPrice && limitPrice.HasValue)
                     {
-                        limitPrice = decimal.Round(limitPrice.Value, fzj.Contract.PricePrecision, MidpointRounding.AwayFromZero);
+                        limitPrice = decimal.Round(limitPrice.Value, session.Contract.PricePrecision, MidpointRounding.AwayFromZero);
                     }
-                    decimal price = limitPrice ?? fzj.Price;
+                    decimal price = limitPrice ?? session.Price;
                     // A limit price that was not normalized must already sit at the contract
                     // precision, or it is rejected.
-                    if (limitPrice.HasValue && price != decimal.Round(price, fzj.Contract.PricePrecision))
+                    if (limitPrice.HasValue && price != decimal.Round(price, session.Contract.PricePrecision))
                     {
                         throw new ArgumentException("Limit price does not match contract precision.");
                     }
@@ -300,7 +300,7 @@ namespace TickTerminalBench.BingX
                     {
                         throw new ArgumentException("Invalid Chase sizing ceiling.");
                     }
-                    decimal maximumNotional = fzj.MaximumNotional?.Invoke() ?? decimal.Zero;
+                    decimal maximumNotional = session.MaximumNotional?.Invoke() ?? decimal.Zero;
                     decimal requestedNotional = margin * leverage;
                     // A market entry whose requested notional fits under the maximum is capped at
                     // maximum/1.02. For margin 100 at leverage 10 with maximum 1010, this gives
@@ -311,22 +311,22 @@ namespace TickTerminalBench.BingX
                         : requestedNotional;
                     // Quantity is sized at the Chase ceiling when one is given, otherwise at the
                     // entry price.
-                    decimal quantity = fzj.Contract.QuantityForNotional(notional, sizingPrice ?? price);
+                    decimal quantity = session.Contract.QuantityForNotional(notional, sizingPrice ?? price);
                     // At the ceiling price, the position must still fit within margin times
                     // leverage and within the maximum notional.
                     if (sizingPrice.HasValue
                         && (quantity * sizingPrice.Value > margin * leverage
-                            || quantity * sizingPrice.Value > (fzj.MaximumNotional?.Invoke() ?? decimal.Zero)))
+                            || quantity * sizingPrice.Value > (session.MaximumNotional?.Invoke() ?? decimal.Zero)))
                     {
                         throw new ArgumentException("Chase ceiling exceeds maximum notional.");
                     }
                     // A long stop sits below the price and a short stop above it; for a long at
                     // price 200 with stopPercent 2, the stop is 196.
-                    decimal stopLoss = decimal.Round(price * (decimal.One + (isLong ? -stopPercent : stopPercent) / 100m), fzj.Contract.PricePrecision, MidpointRounding.AwayFromZero);
+                    decimal stopLoss = decimal.Round(price * (decimal.One + (isLong ? -stopPercent : stopPercent) / 100m), session.Contract.PricePrecision, MidpointRounding.AwayFromZero);
                     string stopSource = "Fixed SL";
                     if (smartStop != null)
                     {
-                        stopLoss = decimal.Round(smartStop.Resolve(isLong, price, out bool smartResolved), fzj.Contract.PricePrecision, MidpointRounding.AwayFromZero);
+                        stopLoss = decimal.Round(smartStop.Resolve(isLong, price, out bool smartResolved), session.Contract.PricePrecision, MidpointRounding.AwayFromZero);
                         // The label records whether the smart stop resolved or the fixed fallback
                         // was used.
                         stopSource = smartResolved ? "Smart SL" : "Fixed SL fallback (Smart SL geometry unavailable or outside risk cap)";
@@ -334,18 +334,18 @@ namespace TickTerminalBench.BingX
                     // A takePercent of zero yields a take-profit of zero; for a long at 200 with
                     // 3, it is 206.
                     decimal takeProfit = takePercent != decimal.Zero
-                        ? decimal.Round(price * (decimal.One + (isLong ? takePercent : -takePercent) / 100m), fzj.Contract.PricePrecision, MidpointRounding.AwayFromZero)
+                        ? decimal.Round(price * (decimal.One + (isLong ? takePercent : -takePercent) / 100m), session.Contract.PricePrecision, MidpointRounding.AwayFromZero)
                         : decimal.Zero;
-                    fzj.Contract.Validate(quantity, price, stopLoss, takeProfit, isLong, maximumNotional);
+                    session.Contract.Validate(quantity, price, stopLoss, takeProfit, isLong, maximumNotional);
                     // Market entries are checked at the current quote with 2% added, so the fill
                     // can move without exceeding the maximum.
-                    if (!limitPrice.HasValue && quantity * fzj.Price * 1.02m > maximumNotional)
+                    if (!limitPrice.HasValue && quantity * session.Price * 1.02m > maximumNotional)
                     {
                         throw new ArgumentException("Leave 2% notional headroom for market execution.");
                     }
                     try
                     {
-                        await fzj.VerifyLeverage(symbol, isLong, leverage, quantity);
+                        await session.VerifyLeverage(symbol, isLong, leverage, quantity);
                     }
                     catch (EntryLeverageMismatchException mismatch)
                     {
@@ -356,14 +356,14 @@ namespace TickTerminalBench.BingX
                     // Private state is drained again after the awaits. A change seen on the first
                     // attempt restarts the whole preparation, while on the second attempt it falls
                     // through to the staleness checks.
-                    fzj.DrainPrivateState();
-                    if (fzj.PrivateReconciliationNeeded && attempt == 0)
+                    session.DrainPrivateState();
+                    if (session.PrivateReconciliationNeeded && attempt == 0)
                     {
                         OrderCommandTrace.Note("entry_reprepare", "venue=BINGX reason=private_state_changed_before_intent");
                         continue;
                     }
                     // A stale account always fails; a stale quote fails only for market entries.
-                    if (!fzj.AccountFresh || !limitPrice.HasValue && !fzj.QuoteFresh)
+                    if (!session.AccountFresh || !limitPrice.HasValue && !session.QuoteFresh)
                     {
                         throw new InvalidOperationException("Entry inputs became stale. Check again.");
                     }
@@ -385,32 +385,32 @@ namespace TickTerminalBench.BingX
                             takeProfit,
                             null,
                             leverage,
-                            fzj.AccountSnapshot.Revision,
+                            session.AccountSnapshot.Revision,
                             null,
                             null,
-                            fzj.ObservedPositionMode),
+                            session.ObservedPositionMode),
                         price,
                         stopSource,
                         sizingPrice.HasValue ? requestedNotional : decimal.Zero);
-                    fzj.RememberEntryEvidence(preview.Command);
-                    fzj.Notice = "Entry checked; no order sent. Submit must revalidate account and market state.";
+                    session.RememberEntryEvidence(preview.Command);
+                    session.Notice = "Entry checked; no order sent. Submit must revalidate account and market state.";
                     return;
                 }
             }
         }
 
         
-        private sealed partial class adj
+        private sealed partial class EntryPresetMatch
         
         {
             
             public EntryPreset row;
             
-            public BingXSession fzm;
+            public BingXSession session;
             
-            public Func<Lynx.Trading.AccountPosition, bool> fzn;
+            public Func<Lynx.Trading.AccountPosition, bool> positionFilter;
             
-            public Func<BingXOpenOrder, bool> fzo;
+            public Func<BingXOpenOrder, bool> orderFilter;
             
             
             /// <summary>
@@ -418,7 +418,7 @@ namespace TickTerminalBench.BingX
             /// side.
             /// </summary>
             internal bool
-           fzq (Lynx.Trading.AccountPosition p)
+           MatchesPosition (Lynx.Trading.AccountPosition p)
             {
                 if (p.Key.Instrument.Symbol == row.Symbol)
                 {
@@ -434,13 +434,13 @@ namespace TickTerminalBench.BingX
             /// opposite position side are excluded, so any other side value passes.
             /// </summary>
             internal bool
-           fzr (BingXOpenOrder o)
+           MatchesLimitOrder (BingXOpenOrder o)
             {
                 if (o.Symbol == row.Symbol)
                 {
                     if (o.Type == "LIMIT")
                     {
-                        if (fzm.Hedge)
+                        if (session.Hedge)
                         return o.PositionSide != (row.Side == Lynx.Trading.PositionSide.Long ? "SHORT" : "LONG");
                         return true;
                     }
