@@ -340,10 +340,10 @@ namespace TickTerminalBench.BingX
             return Run(close.RunAsync);
         }
 
-        /// <summary>Moves a resting limit with one cancel-and-replace request (adw.MoveLimit).</summary>
+        /// <summary>Moves a resting limit with one cancel-and-replace request (MoveLimitScope.MoveLimit).</summary>
         public Task<BingXOperationResult> MoveLimit(TradingCommand command, string clientId, CancellationToken cancellation = default)
         {
-            var move = new adw { gaz = this, command = command, clientId = clientId, cancellation = cancellation };
+            var move = new MoveLimitScope { session = this, command = command, clientId = clientId, cancellation = cancellation };
             return Run(move.MoveLimit, true, false);
         }
 

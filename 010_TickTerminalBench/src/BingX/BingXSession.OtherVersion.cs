@@ -3,7 +3,7 @@
  * Key/Identity/ObservedAt/PositionMode/ExpectedAccount, account scope keys, an operation journal
  * with observed outcomes, native transport schemas and the execution engine). Each job they did
  * has a current-version path that the build uses: market entry PlaceProtectedMarketAsync, limit
- * move adw.MoveLimit, limit exit PlaceProtectedLimitExitAsync, position close ClosePositionScope,
+ * move MoveLimitScope.MoveLimit, limit exit PlaceProtectedLimitExitAsync, position close ClosePositionScope,
  * account read ReadAccountCore, private stream PrivateStreamHandler, sizing SizingRequest. This
  * file stays out of the build (TickTerminalBench.csproj Compile Remove).
  */
