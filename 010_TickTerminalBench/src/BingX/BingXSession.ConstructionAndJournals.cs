@@ -608,10 +608,10 @@ namespace TickTerminalBench.BingX
             return null;
         }
 
-        /// <summary>Cancels a tracked protection left behind by a closed position (aep.CleanupOrphan).</summary>
+        /// <summary>Cancels a tracked protection left behind by a closed position (OrphanCleanupScope.CleanupOrphan).</summary>
         public Task<BingXOperationResult> CleanupOrphanProtection(TradingCommand command, string intentId, CancellationToken cancellation = default)
         {
-            var cleanup = new aep { session = this, command = command, intentId = intentId, cancellation = cancellation };
+            var cleanup = new OrphanCleanupScope { session = this, command = command, intentId = intentId, cancellation = cancellation };
             return Run(cleanup.CleanupOrphan);
         }
     }

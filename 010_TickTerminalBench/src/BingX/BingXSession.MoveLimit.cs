@@ -321,7 +321,7 @@ namespace TickTerminalBench.BingX
             }
         }
 
-        private sealed partial class aep
+        private sealed partial class OrphanCleanupScope
         {
             public CancellationToken cancellation;
             public BingXSession session;

@@ -11,7 +11,7 @@
 using System; using System.Collections.Generic; using System.Diagnostics; using System.Globalization; using System.IO; using System.IO.Compression; using System.Linq; using System.Net.Http; using System.Net.WebSockets; using System.Reflection; using System.Security.Cryptography; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Xml.Linq; using Lynx.ChartData.Canonical; using Lynx.ChartData.Contracts; using Lynx.Trading; using Lynx.Trading.Contracts; using Lynx.TradingAdapters.Native; using Lynx.TradingAdapters.BingX; using UnityEngine;
 namespace TickTerminalBench.BingX {
     public sealed partial class BingXSession:IDisposable {
-        sealed partial class aep {
+        sealed partial class OrphanCleanupScope {
             /// <summary>
             /// Each await can change what it checked, so account and permission checks are repeated
             /// after the awaits and again just before the pending record is written.
@@ -66,7 +66,7 @@ namespace TickTerminalBench.BingX {
         sealed class CleanupMatch {
             public string symbol;
             public ProtectionBinding binding;
-            public aep cleanup;
+            public OrphanCleanupScope cleanup;
             /// <summary>
             /// A binding matches only when its symbol, protection order id and position id all
             /// equal the command's values.
@@ -220,7 +220,7 @@ namespace TickTerminalBench.BingX {
             internal bool OwnerEntitled(){return session.nativeExecutionOwnerActive&&session.nativeExecutionOwnerReady&&entitled();}
         }
 
-        sealed partial class afg {
+        sealed partial class ContractAdapterFactory {
             public BingXNativeHttp transport;
             public BingXWarmService warm;
             public NativeExecutionScope scope;
@@ -229,13 +229,13 @@ namespace TickTerminalBench.BingX {
             internal NativeAdapterBase CreateAdapter(IExecutionObserver observer){if(!scope.lease.IsCurrent||!scope.session.ManagedExecutionLeaseCurrent||!scope.session.nativeExecutionOwnerActive||!scope.session.nativeExecutionOwnerReady)throw new InvalidOperationException("Explicit managed execution activation required.");
                 // The readiness and counter delegates are created once and reused, and the adapter
                 // is bound to warm before it is returned.
-                var a=new BingXContractAdapter(scope.context,scope.generation,transport,scope.clock,scope.limiter,ready??(ready=AdapterReady),counter??(counter=gfa),warm.ObservedPositionMode,observer,scope.quota);warm.BindAdapter(a);return a;}
+                var a=new BingXContractAdapter(scope.context,scope.generation,transport,scope.clock,scope.limiter,ready??(ready=AdapterReady),counter??(counter=VerifiedTimestamp),warm.ObservedPositionMode,observer,scope.quota);warm.BindAdapter(a);return a;}
             /// <summary>
             /// Readiness is re-evaluated on every call and also requires a ready verified clock, so
             /// a lost lease or owner disables an adapter that already exists.
             /// </summary>
             /// <summary>Server time from the warm service's verified clock.</summary>
-            internal long gfa(){return warm.VerifiedClock.Timestamp;}
+            internal long VerifiedTimestamp(){return warm.VerifiedClock.Timestamp;}
             internal bool AdapterReady(){return scope.lease.IsCurrent&&scope.session.ManagedExecutionLeaseCurrent&&scope.session.nativeExecutionOwnerActive&&scope.session.nativeExecutionOwnerReady&&warm.VerifiedClock.Ready;}
         }
     }
