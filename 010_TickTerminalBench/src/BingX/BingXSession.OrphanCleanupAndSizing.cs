@@ -230,12 +230,12 @@ namespace TickTerminalBench.BingX {
                 // The readiness and counter delegates are created once and reused, and the adapter
                 // is bound to warm before it is returned.
                 var a=new BingXContractAdapter(scope.context,scope.generation,transport,scope.clock,scope.limiter,ready??(ready=AdapterReady),counter??(counter=VerifiedTimestamp),warm.ObservedPositionMode,observer,scope.quota);warm.BindAdapter(a);return a;}
+            /// <summary>Server time from the warm service's verified clock.</summary>
+            internal long VerifiedTimestamp(){return warm.VerifiedClock.Timestamp;}
             /// <summary>
             /// Readiness is re-evaluated on every call and also requires a ready verified clock, so
             /// a lost lease or owner disables an adapter that already exists.
             /// </summary>
-            /// <summary>Server time from the warm service's verified clock.</summary>
-            internal long VerifiedTimestamp(){return warm.VerifiedClock.Timestamp;}
             internal bool AdapterReady(){return scope.lease.IsCurrent&&scope.session.ManagedExecutionLeaseCurrent&&scope.session.nativeExecutionOwnerActive&&scope.session.nativeExecutionOwnerReady&&warm.VerifiedClock.Ready;}
         }
     }
