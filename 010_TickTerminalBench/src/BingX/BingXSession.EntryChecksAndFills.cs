@@ -252,19 +252,19 @@ public sealed partial class BingXSession : IDisposable {
                 discovered=fills.ToArray();
             }
             // A row that fails to parse throws, and the whole sync fails.
-            var rows0=discovered.Select(ParseExecution).ToArray();
-            if(rows0.Length>=1000)throw new FormatException("Execution response may be truncated; use a smaller window.");
+            var parsedRows=discovered.Select(ParseExecution).ToArray();
+            if(parsedRows.Length>=1000)throw new FormatException("Execution response may be truncated; use a smaller window.");
             // Every fill must fall inside the requested window, with both ends included.
-            if(rows0.Any(r=>r.Time<from||r.Time>through))throw new FormatException("Execution outside requested window.");
+            if(parsedRows.Any(r=>r.Time<from||r.Time>through))throw new FormatException("Execution outside requested window.");
             // The accounting rows returned through the out parameter replace the ones that were
             // read.
-            if(details){accounting=await ReadAccountingRows(from,through);rows0=BindNativeAccounting(rows0,accounting,out accounting);}
+            if(details){accounting=await ReadAccountingRows(from,through);parsedRows=BindNativeAccounting(parsedRows,accounting,out accounting);}
             // Checked after the last request and before any commit, so a session shut down
             // meanwhile commits nothing.
             lifetime.Token.ThrowIfCancellationRequested();
             // The flag is true only on the path with no accounting read; after accounting is
             // committed, an empty call repeats the commit with the flag set.
-            CommitExecutions(rows0,through,accounting==null);
+            CommitExecutions(parsedRows,through,accounting==null);
             if(accounting!=null){
                 CommitAccounting(accounting,from,through);CommitExecutions(Array.Empty<AccountExecution>(),through,true);
                 // A paginated income listing is not a historical account valuation. Keep it as explicit
