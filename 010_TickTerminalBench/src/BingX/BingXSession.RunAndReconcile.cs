@@ -215,8 +215,8 @@ namespace TickTerminalBench.BingX
             var price = BingXProtocol.Decimal(rows[0], "markPrice");
             // The time field is optional; when it is absent only the response-delay check applies.
             var time = rows[0].Element("time") == null ? (long?)null : (long)BingXProtocol.Decimal(rows[0], "time");
-            var localAge = serverAnchor + clock.ElapsedMilliseconds - localAnchor;
-            if (price <= 0 || (time.HasValue && Math.Abs(localAge - time.Value) > maxAgeMs))
+            var serverNow = serverAnchor + clock.ElapsedMilliseconds - localAnchor;
+            if (price <= 0 || (time.HasValue && Math.Abs(serverNow - time.Value) > maxAgeMs))
                 throw new IOException("BingX mark quote is stale or invalid.");
             MarkPrice = price;
             markSymbol = symbol;
@@ -224,7 +224,7 @@ namespace TickTerminalBench.BingX
             // of it is clamped to zero so it never extends freshness. Example: a mark 300 ms older
             // than the estimate sets markQuoteMs to now minus 300, leaving 1700 ms of MarkFresh.
             markQuoteMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() +
-                (time.HasValue ? Math.Min(0, time.Value - localAge) : 0);
+                (time.HasValue ? Math.Min(0, time.Value - serverNow) : 0);
         }
 
         /// <summary>
