@@ -135,8 +135,8 @@ namespace TickTerminalBench.BingX
                     // Without a positive budget, the original notional is used (10 at 100 gives
                     // 1000), and a positive MaximumNotional then caps it.
                     if (configuredBudget <= 0) configuredBudget = state.order.Quantity * state.order.Price;
-                    decimal inverseCap = session.MaximumNotional?.Invoke() ?? 0m;
-                    if (inverseCap > 0) configuredBudget = Math.Min(configuredBudget, inverseCap);
+                    decimal maximumNotional = session.MaximumNotional?.Invoke() ?? 0m;
+                    if (maximumNotional > 0) configuredBudget = Math.Min(configuredBudget, maximumNotional);
                     decimal.TryParse(plan.QuantityCeiling, NumberStyles.Float, CultureInfo.InvariantCulture, out closeQuantity);
                     // A positive ceiling limits the remainder; for example, remainder 7 with
                     // ceiling 5 gives 5, while a zero or unparsable ceiling keeps 7.
