@@ -94,7 +94,7 @@ namespace TickTerminalBench.BingX
                 // The requested price is rounded to the contract's price precision; for example,
                 // 101.237 at precision 2 becomes 101.24.
                 state.price = decimal.Round(command.Price, session.Contract.PricePrecision);
-                decimal stop = 0, take = 0, configuredBudget = 0, closeQuantity = state.quantity;
+                decimal stop = 0, take = 0, configuredBudget = 0, quantityCeiling = state.quantity;
                 // Outside hedge mode, side and reduce-only decide the direction: a reduce-only
                 // SELL means Long, and a plain BUY means Long. In hedge mode the observed order
                 // direction is used instead.
@@ -137,14 +137,14 @@ namespace TickTerminalBench.BingX
                     if (configuredBudget <= 0) configuredBudget = state.order.Quantity * state.order.Price;
                     decimal maximumNotional = session.MaximumNotional?.Invoke() ?? 0m;
                     if (maximumNotional > 0) configuredBudget = Math.Min(configuredBudget, maximumNotional);
-                    decimal.TryParse(plan.QuantityCeiling, NumberStyles.Float, CultureInfo.InvariantCulture, out closeQuantity);
+                    decimal.TryParse(plan.QuantityCeiling, NumberStyles.Float, CultureInfo.InvariantCulture, out quantityCeiling);
                     // A positive ceiling limits the remainder; for example, remainder 7 with
                     // ceiling 5 gives 5, while a zero or unparsable ceiling keeps 7.
-                    closeQuantity = closeQuantity > 0 ? Math.Min(state.quantity, closeQuantity) : state.quantity;
+                    quantityCeiling = quantityCeiling > 0 ? Math.Min(state.quantity, quantityCeiling) : state.quantity;
                     // The entry size is recomputed at the new price from budget, ceiling-limited
                     // quantity and precision. It is then passed with stop and take to
                     // Contract.Validate.
-                    state.quantity = BudgetedMoveQuantity(configuredBudget, state.price, closeQuantity, session.Contract.QuantityPrecision);
+                    state.quantity = BudgetedMoveQuantity(configuredBudget, state.price, quantityCeiling, session.Contract.QuantityPrecision);
                     session.Contract.Validate(state.quantity, state.price, stop, take, state.order.Side == "BUY", session.MaximumNotional?.Invoke() ?? 0m); }
                 // Arming, permission and freshness are checked again because the awaits above may
                 // have changed them.
