@@ -373,7 +373,7 @@ namespace TickTerminalBench.BingX
         public async Task EnablePrivateStateAsync()
         {
             if (!ownsHttp || contractExecutionAtCreation) return;
-            privateAttemptAt = unchecked((long)clock.ElapsedMilliseconds);
+            privateAttemptAt = clock.ElapsedMilliseconds;
             var old = privateStream;
             privateStream = null;
             Volatile.Write(ref privateBaseline, false);

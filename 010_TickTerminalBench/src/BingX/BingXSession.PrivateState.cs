@@ -234,7 +234,7 @@ namespace TickTerminalBench.BingX
             // Retries at most once every 5000 ms after the last attempt, under the same ownership
             // conditions as EnablePrivateStateAsync.
             if (ownsHttp && !contractExecutionAtCreation &&
-                unchecked((long)clock.ElapsedMilliseconds) - privateAttemptAt > 5000)
+                clock.ElapsedMilliseconds - privateAttemptAt > 5000)
                 await EnablePrivateStateAsync();
         }
 
@@ -260,12 +260,12 @@ namespace TickTerminalBench.BingX
                     var root = BingXProtocol.Parse(frame.Json);
                     var eventType = BingXProtocol.Text(root, "e");
                     OrderCommandTrace.Note("ws_event", "venue=BINGX event=" + eventType +
-                        " received_session_ms=" + unchecked((long)frame.Received));
+                        " received_session_ms=" + frame.Received);
                     // Only order events update privateFrameReceived, which each order observation
                     // records as its receipt time.
                     if (eventType == "ORDER_TRADE_UPDATE")
                     {
-                        privateFrameReceived = unchecked((long)frame.Received);
+                        privateFrameReceived = frame.Received;
                         materiallyChanged |= ApplyPrivateOrder(root, frame.Sequence);
                     }
                     else if (eventType == "ACCOUNT_UPDATE")
@@ -468,7 +468,7 @@ namespace TickTerminalBench.BingX
             // Draining first applies earlier events, so only events that arrive after the fence
             // can prove the write.
             DrainPrivateState();
-            privateWriteFence = unchecked((long)Interlocked.Read(ref privateSequence));
+            privateWriteFence = Interlocked.Read(ref privateSequence);
         }
 
         async Task<bool> WaitPrivateProof(Func<bool> proof)
@@ -476,7 +476,7 @@ namespace TickTerminalBench.BingX
             if (!PrivateStateReady) return false;
             // Polls for up to 1200 ms at 10 ms steps and evaluates the proof at least once.
             // Cancelling the session's lifetime token makes Task.Delay throw.
-            var until = unchecked((long)clock.ElapsedMilliseconds) + 1200;
+            var until = clock.ElapsedMilliseconds + 1200;
             do
             {
                 DrainPrivateState();
@@ -485,7 +485,7 @@ namespace TickTerminalBench.BingX
                 if (!PrivateStateReady) return false;
                 if (proof()) return true;
                 await Task.Delay(10, lifetime.Token);
-            } while (unchecked((long)clock.ElapsedMilliseconds) < until);
+            } while (clock.ElapsedMilliseconds < until);
             OrderCommandTrace.Note("ws_fallback", "venue=BINGX reason=event_timeout");
             return false;
         }
