@@ -110,10 +110,10 @@ namespace TickTerminalBench.BingX
                 if (state.price <= 0 || state.price != decimal.Round(state.price, session.Contract.PricePrecision) ||
                     state.quantity < session.Contract.MinQuantity || state.quantity != decimal.Round(state.quantity, session.Contract.QuantityPrecision) ||
                     state.quantity * state.price < session.Contract.MinNotional) throw new ArgumentException("Replacement price or remaining quantity violates contract rules.");
-                // An exit must fit inside the matching position: same symbol, the direction code
+                // An exit must fit inside the matching position: same symbol, the direction
                 // tied to the order side, and the order's position id when it has one.
                 if (closeOrder) { BingXPosition current = session.Positions.FirstOrDefault(p => p.Symbol == state.symbol &&
-                    (int)p.Direction == (state.order.Side == "SELL" ? 1 : 2) && (string.IsNullOrEmpty(state.order.PositionId) || p.Id == state.order.PositionId));
+                    p.Direction == (state.order.Side == "SELL" ? PositionSide.Long : PositionSide.Short) && (string.IsNullOrEmpty(state.order.PositionId) || p.Id == state.order.PositionId));
                     // A false Contract.Close also rejects the exit.
                     if (!session.Contract.Close || current == null || state.quantity > current.Quantity)
                         throw new InvalidOperationException("Exit order exceeds the current position."); }
@@ -215,12 +215,12 @@ namespace TickTerminalBench.BingX
             }
 
             /// <summary>
-            /// Same test as the exit check in MoveLimit: symbol, direction code from the order
+            /// Same test as the exit check in MoveLimit: symbol, direction from the order
             /// side, and the position id when the order has one.
             /// </summary>
             internal bool MatchesPosition(BingXPosition p)
             {
-                if (p.Symbol != symbol || (int)p.Direction != (order.Side == "SELL" ? 1 : 2))
+                if (p.Symbol != symbol || p.Direction != (order.Side == "SELL" ? PositionSide.Long : PositionSide.Short))
                     return false;
                 return string.IsNullOrEmpty(order.PositionId) || p.Id == order.PositionId;
             }
