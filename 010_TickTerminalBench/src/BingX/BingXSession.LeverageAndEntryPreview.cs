@@ -162,7 +162,7 @@ namespace TickTerminalBench.BingX
                     {
                         // The callback delegate is created once and cached in beforeSend for reuse by
                         // later calls.
-                        await session.Request(HttpMethod.Post, "/openApi/swap/v2/trade/leverage", parameters, true, beforeSend ?? (beforeSend = new Action(CheckBeforeSend)), false, false);
+                        await session.Request(HttpMethod.Post, "/openApi/swap/v2/trade/leverage", parameters, true, beforeSend ?? (beforeSend = CheckBeforeSend), false, false);
                     }
                     catch (BingXRejectedException)
                     {
