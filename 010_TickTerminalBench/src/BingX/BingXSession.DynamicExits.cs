@@ -247,8 +247,7 @@ public sealed partial class BingXSession : IDisposable {
         if (!protection.HasValue || protection.Value <= 0m)
             return DynamicExitPriceBasis.Last;
         var matches = AccountSnapshot.Orders.Where(o => {
-            var key = o.Instrument;
-            return key.Equals(position.Key.Instrument)
+            return o.Instrument.Equals(position.Key.Instrument)
                 && PositionOrderPolicy.Reduces(ObservedPositionMode,
                         position.Key.Side, position.ExchangeId,
                         o.Position, o.Side, o.ReduceOnly)

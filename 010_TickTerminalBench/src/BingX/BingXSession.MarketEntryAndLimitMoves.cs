@@ -206,11 +206,9 @@ namespace TickTerminalBench.BingX
             int leverage, decimal stopPercent, decimal takePercent, SmartStopLossPlan smartStop = null,
             decimal? publicPrice = null)
         {
-            TradingContext context = intent.Context;
-            ConnectionId expectedConnection = context.Connection;
             // The intent must come from this session's own connection; an intent from another
             // account is refused outright.
-            if (!expectedConnection.Equals(Connection))
+            if (!intent.Context.Connection.Equals(Connection))
                 throw new ArgumentException("Original account required.");
             RequireNoMarketEntryExposure();
             InstrumentKey instrument = intent.Instrument;
