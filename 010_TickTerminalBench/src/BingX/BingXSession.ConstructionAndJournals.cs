@@ -272,8 +272,8 @@ namespace TickTerminalBench.BingX
 
         public Task<BingXOperationResult> SetLeverage(TradingCommand command, string clientId, CancellationToken cancellation = default)
         {
-            var operation = new adg { fzf = this, command = command, intentId = clientId, cancellation = cancellation };
-            return Run(operation.fzh);
+            var operation = new SetLeverageScope { session = this, command = command, intentId = clientId, cancellation = cancellation };
+            return Run(operation.RunAsync);
         }
 
         /// <summary>
@@ -340,10 +340,10 @@ namespace TickTerminalBench.BingX
             return Run(close.RunAsync);
         }
 
-        /// <summary>Moves a resting limit with one cancel-and-replace request (adw.MoveLimit).</summary>
+        /// <summary>Moves a resting limit with one cancel-and-replace request (MoveLimitScope.MoveLimit).</summary>
         public Task<BingXOperationResult> MoveLimit(TradingCommand command, string clientId, CancellationToken cancellation = default)
         {
-            var move = new adw { gaz = this, command = command, clientId = clientId, cancellation = cancellation };
+            var move = new MoveLimitScope { session = this, command = command, clientId = clientId, cancellation = cancellation };
             return Run(move.MoveLimit, true, false);
         }
 
@@ -373,7 +373,7 @@ namespace TickTerminalBench.BingX
         public async Task EnablePrivateStateAsync()
         {
             if (!ownsHttp || contractExecutionAtCreation) return;
-            privateAttemptAt = unchecked((long)clock.ElapsedMilliseconds);
+            privateAttemptAt = clock.ElapsedMilliseconds;
             var old = privateStream;
             privateStream = null;
             Volatile.Write(ref privateBaseline, false);
@@ -534,20 +534,21 @@ namespace TickTerminalBench.BingX
         }
 
         /// <summary>
-        /// Checks an entry without sending it (adh.fzk): the prepared command is kept as one-shot
-        /// evidence for the submit. A leverage mismatch is rethrown for the caller to inspect.
+        /// Checks an entry without sending it (PrepareEntryScope.RunAsync): the prepared command is
+        /// kept as one-shot evidence for the submit. A leverage mismatch is rethrown for the caller to
+        /// inspect.
         /// </summary>
         internal async Task<BingXEntryPreview> PrepareEntry(OrderKey intent, bool isLong, decimal margin, int leverage, decimal stopPercent,
             decimal takePercent, decimal? sizingPrice = null, bool normalizeChartPrice = false, decimal? limitPrice = null,
             SmartStopLossPlan smartStop = null, CancellationToken cancellation = default)
         {
-            var entry = new adh
+            var entry = new PrepareEntryScope
             {
-                fzj = this, intent = intent, isLong = isLong, margin = margin, leverage = leverage, stopPercent = stopPercent,
+                session = this, intent = intent, isLong = isLong, margin = margin, leverage = leverage, stopPercent = stopPercent,
                 takePercent = takePercent, sizingPrice = sizingPrice, normalizeChartPrice = normalizeChartPrice,
                 limitPrice = limitPrice, smartStop = smartStop, cancellation = cancellation
             };
-            var result = await Run(entry.fzk, true);
+            var result = await Run(entry.RunAsync, true);
             if (entry.leverageMismatch != null) throw entry.leverageMismatch;
             return entry.preview ?? throw new InvalidOperationException(result.Message);
         }
@@ -607,10 +608,10 @@ namespace TickTerminalBench.BingX
             return null;
         }
 
-        /// <summary>Cancels a tracked protection left behind by a closed position (aep.CleanupOrphan).</summary>
+        /// <summary>Cancels a tracked protection left behind by a closed position (OrphanCleanupScope.CleanupOrphan).</summary>
         public Task<BingXOperationResult> CleanupOrphanProtection(TradingCommand command, string intentId, CancellationToken cancellation = default)
         {
-            var cleanup = new aep { session = this, command = command, intentId = intentId, cancellation = cancellation };
+            var cleanup = new OrphanCleanupScope { session = this, command = command, intentId = intentId, cancellation = cancellation };
             return Run(cleanup.CleanupOrphan);
         }
     }
