@@ -11,7 +11,7 @@ using Xunit;
 namespace Lynx.Tests.Adapters;
 
 /// <summary>
-/// Each adapter joined as the terminal joins it (TerminalExchangeSessions.13): one signed transport
+/// Each adapter joined as the terminal joins it (TerminalExchangeSessions.NativePromotion): one signed transport
 /// feeding the warm service and the adapter, the private session routed to the adapter, and a
 /// TerminalExecutionLane (an ExecutionApplication with a FileExecutionJournal) over the adapter that
 /// also observes the adapter's protection inventory, against the exchange stand-in's venues.
@@ -98,7 +98,7 @@ sealed class VenueLane : IDisposable
     public Task Limit(string id, decimal price, ProtectionAttachment protection = null) =>
         Submit(Lane.PrepareLimit(Context, Instrument, id, PositionSide.Long, 0.5m, price, TradingPositionMode.OneWay, protection));
 
-    /// <summary>The terminal's background reads after a command: the instrument's readiness, the order inventory and the exact order recovery (TerminalExchangeSessions.6).</summary>
+    /// <summary>The terminal's background reads after a command: the instrument's readiness, the order inventory and the exact order recovery (TerminalExchangeSessions.ContractOwners).</summary>
     public async Task Refresh()
     {
         // The venue's private events of the last command mark readiness stale as they arrive; the reads repeat until it holds.
@@ -113,7 +113,7 @@ sealed class VenueLane : IDisposable
     }
 
     /// <summary>
-    /// The owner's warm pass (TerminalExchangeSessions.6): readiness, then the configuration and the
+    /// The owner's warm pass (TerminalExchangeSessions.ContractOwners): readiness, then the configuration and the
     /// protection not yet proven at the new position revision are read again.
     /// </summary>
     public async Task WarmPass()
