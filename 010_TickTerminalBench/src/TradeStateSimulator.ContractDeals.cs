@@ -226,10 +226,10 @@ namespace TickTerminalBench
                 new DateTimeOffset(closedAt).ToUnixTimeMilliseconds(),
                 out exitVisual);
             float pnl = (float)value.ClosedResult.NativeNet.Value;
-            float rebound = 0f, scam = 0f, tilt = 0f;
+            float rebound = 0f, scam = 0f, dumpQualityV2 = 0f;
             if (market != null && ContractDealIdentity.Matches(
                 scope, market.GetTabContext(market.SelectedSymbolIndex)))
-                CaptureKeyMetrics(trade.Symbol, out rebound, out scam, out tilt);
+                CaptureKeyMetrics(trade.Symbol, out rebound, out scam, out dumpQualityV2);
             // The record carries scope, cycle and side, which the duplicate checks in both Apply
             // methods search for.
             TradeRecord record = new(
@@ -240,7 +240,7 @@ namespace TickTerminalBench
                 trade.FeeUsd, "NATIVE_CONFIRMED", entryAt, closedAt,
                 trade.EntryVisualIndex, exitVisual, trade.EntryDumpRebound,
                 trade.EntryScamRisk, trade.EntryDumpQualityV2, rebound, scam,
-                tilt, trade.EntryTiltRisk, 0f, true, trade.EntryOrderKind,
+                dumpQualityV2, trade.EntryTiltRisk, 0f, true, trade.EntryOrderKind,
                 closes.Last().OrderType, scope, capture.CycleKey,
                 capture.Context.Connection.Venue.Exchange);
             // The insert must succeed before any in-memory change. On failure the trade stays in
