@@ -115,7 +115,7 @@ namespace TickTerminalBench
             // Both generations are captured before the await. The predicate passed below turns
             // false once the wallet changes, a position appears (which bumps
             // limitPlacementGeneration), or real trading is switched off.
-            int account = bybitPrivate.Wallet.Generation;
+            int accountGeneration = bybitPrivate.Wallet.Generation;
             int generation = limitPlacementGeneration;
             try
             {
@@ -128,7 +128,7 @@ namespace TickTerminalBench
                         sl,
                         price,
                         () => RealTradingEnabled &&
-                              bybitPrivate.Wallet.Generation == account &&
+                              bybitPrivate.Wallet.Generation == accountGeneration &&
                               generation == limitPlacementGeneration &&
                               !HasPositionInCurrentMode,
                         ManualTP(symbol, price, isLong)))
@@ -207,14 +207,14 @@ namespace TickTerminalBench
         async Task CleanupEntryLimitsAsync()
         {
             entryCleanupRunning = true;
-            int account = bybitPrivate.Wallet.Generation;
+            int accountGeneration = bybitPrivate.Wallet.Generation;
             try
             {
                 bool confirmed = await bybitPrivate.CancelEntryLimitsAcrossSymbolsAsync();
                 // If the wallet generation changed during the await, the result belongs to a
                 // different account and is dropped. The flags are left as they were, but the
                 // finally block still runs.
-                if (account != bybitPrivate.Wallet.Generation) return;
+                if (accountGeneration != bybitPrivate.Wallet.Generation) return;
                 entryCleanupRequired = !confirmed || placementVisuals.Count > 0;
                 if (!confirmed)
                 {
