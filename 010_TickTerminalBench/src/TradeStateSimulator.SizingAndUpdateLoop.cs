@@ -67,7 +67,7 @@ namespace TickTerminalBench
                 // Sizing assumes the widest stop the terminal may use: market or limit stop, and
                 // the smart-stop maximum when that feature is on.
                 double stop = System.Math.Max(defaultStopLossPercent, limitStopLossPercent);
-                if (smartStopLossEnabled) stop = System.Math.Max(stop, (double)smartStopLossMaxRiskPercent);
+                if (smartStopLossEnabled) stop = System.Math.Max(stop, smartStopLossMaxRiskPercent);
                 string symbol = CurrentSymbol();
                 float price = 0f;
                 if (real)
