@@ -58,8 +58,8 @@ namespace TickTerminalBench
                 RiskSizingSettings settings = JsonUtility.FromJson<RiskSizingSettings>(JsonUtility.ToJson(riskSizingSettings));
                 // A non-null result from Validate is treated as the error text and surfaced
                 // through the catch block.
-                string valid = RiskSizing.Validate(settings);
-                if (valid != null) throw new System.InvalidOperationException(valid);
+                string validationError = RiskSizing.Validate(settings);
+                if (validationError != null) throw new System.InvalidOperationException(validationError);
 
                 // Paper mode sizes against the local balance for both equity and available margin;
                 // the real branch replaces both with exchange values.
