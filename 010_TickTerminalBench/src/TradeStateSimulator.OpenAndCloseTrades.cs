@@ -796,8 +796,8 @@ namespace TickTerminalBench
                 t.FeeUsd = live.CumulativeFeeUsd;
                 t.HasExchangeUnrealizedPnl = live.HasUnrealizedPnl;
 
-                float defaultTpPercent = defaultTakeProfitPercent * 0.01f;
-                float defaultSlPercent = defaultStopLossPercent * 0.01f;
+                float defaultTpFraction = defaultTakeProfitPercent * 0.01f;
+                float defaultSlFraction = defaultStopLossPercent * 0.01f;
 
                 // TP comes from Bybit, or from the immediate bench entry preset before
                 // Bybit's open-position event arrives.
@@ -814,8 +814,8 @@ namespace TickTerminalBench
                     // earlier pass set one. For example, with a 3% default, a long at 100 gets
                     // 103.
                     t.TakeProfitPrice = isLong
-                        ? entry * (1f + defaultTpPercent)
-                        : entry * Mathf.Max(0.0001f, 1f - defaultTpPercent);
+                        ? entry * (1f + defaultTpFraction)
+                        : entry * Mathf.Max(0.0001f, 1f - defaultTpFraction);
                 }
 
                 // SL owns the correct bench default until Bybit exposes its own SL.
@@ -827,8 +827,8 @@ namespace TickTerminalBench
                 else if (t.StopLossPrice <= 0f)
                 {
                     t.StopLossPrice = isLong
-                        ? entry * Mathf.Max(0.0001f, 1f - defaultSlPercent)
-                        : entry * (1f + defaultSlPercent);
+                        ? entry * Mathf.Max(0.0001f, 1f - defaultSlFraction)
+                        : entry * (1f + defaultSlFraction);
                 }
                 // When the exchange never supplied initial levels, they are seeded from the
                 // current levels.
