@@ -232,15 +232,15 @@ namespace TickTerminalBench
                         // the Max keeps the short factor positive even at 100 percent.
                         if (trade.TakeProfitPrice <= 0f)
                         {
-                            float fallbackPercent = defaultTakeProfitPercent * 0.01f;
-                            trade.TakeProfitPrice = trade.IsLong ? trade.EntryPrice * (1f + fallbackPercent) : trade.EntryPrice * Mathf.Max(0.0001f, 1f - fallbackPercent);
+                            float fallbackFraction = defaultTakeProfitPercent * 0.01f;
+                            trade.TakeProfitPrice = trade.IsLong ? trade.EntryPrice * (1f + fallbackFraction) : trade.EntryPrice * Mathf.Max(0.0001f, 1f - fallbackFraction);
                         }
                         // Mirrors the take-profit fallback: with 0.15 percent a long at 100 gets a
                         // stop at 99.85 and a short gets 100.15.
                         if (trade.StopLossPrice <= 0f)
                         {
-                            float fallbackPercent = defaultStopLossPercent * 0.01f;
-                            trade.StopLossPrice = trade.IsLong ? trade.EntryPrice * Mathf.Max(0.0001f, 1f - fallbackPercent) : trade.EntryPrice * (1f + fallbackPercent);
+                            float fallbackFraction = defaultStopLossPercent * 0.01f;
+                            trade.StopLossPrice = trade.IsLong ? trade.EntryPrice * Mathf.Max(0.0001f, 1f - fallbackFraction) : trade.EntryPrice * (1f + fallbackFraction);
                         }
                         // Any trade with a pending-accounting flag, a contract scope or a snapshot
                         // that passes the validity check goes to the pending-accounting list
