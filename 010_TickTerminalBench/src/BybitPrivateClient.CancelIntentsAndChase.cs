@@ -63,11 +63,11 @@ namespace TickTerminalBench
                 long stateRevision = order.StateRevision;
                 Task<string> request = SendSignedAsync(HttpMethod.Get, "/v5/order/realtime", query, string.Empty);
                 // Each query gets five seconds. On timeout the pending task is passed to
-                // ObserveWalletRequestAsync and the checks end, falling through to the unconfirmed
+                // ObserveAbandonedRequestAsync and the checks end, falling through to the unconfirmed
                 // result.
                 if (await Task.WhenAny(request, Task.Delay(5000)) != request)
                 {
-                    ObserveWalletRequestAsync(request);
+                    ObserveAbandonedRequestAsync(request);
                     break;
                 }
                 string json = await request;
@@ -315,10 +315,10 @@ namespace TickTerminalBench
                     string query = "category=linear&symbol=" + Uri.EscapeDataString(symbol) +
                         (exchangeId ? "&orderId=" : "&orderLinkId=") + Uri.EscapeDataString(id);
                     Task<string> request = SendSignedAsync(HttpMethod.Get, "/v5/order/realtime", query, string.Empty);
-                    // On timeout the pending request is passed to ObserveWalletRequestAsync and
+                    // On timeout the pending request is passed to ObserveAbandonedRequestAsync and
                     // verification fails instead of waiting longer.
                     if (await Task.WhenAny(request, Task.Delay(Math.Min(5000, remainingMs))) != request)
-                    { ObserveWalletRequestAsync(request); return false; }
+                    { ObserveAbandonedRequestAsync(request); return false; }
                     string json = await request;
                     if (generation != connectionGeneration) return false;
                     confirmed = ApplyCancellationReplyByIdentity(json, symbol, id, exchangeId);

@@ -370,7 +370,7 @@ namespace TickTerminalBench
                 Task<string> request = SendSignedAsync(HttpMethod.Get, "/v5/account/wallet-balance", "accountType=UNIFIED&coin=USDT");
                 // After 10 s the request is abandoned but still awaited in the background, so its
                 // eventual exception is observed.
-                if (await Task.WhenAny(request, Task.Delay(10000)) != request) { ObserveWalletRequestAsync(request); throw new TimeoutException(); }
+                if (await Task.WhenAny(request, Task.Delay(10000)) != request) { ObserveAbandonedRequestAsync(request); throw new TimeoutException(); }
                 (double balance, double equity) = ParseDisplayWallet(await request, SignedTimestampMs());
                 // Rechecks after the await, including the Unity destroyed-object comparison,
                 // before applying the balance.
@@ -383,7 +383,7 @@ namespace TickTerminalBench
         /// <summary>
         /// Swallows the abandoned request's result or exception.
         /// </summary>
-        private static async Task ObserveWalletRequestAsync(Task<string> request)
+        private static async Task ObserveAbandonedRequestAsync(Task<string> request)
         {
             try { await request; } catch (Exception) { }
         }
