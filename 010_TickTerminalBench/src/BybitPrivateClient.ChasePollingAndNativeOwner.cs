@@ -47,10 +47,10 @@ namespace TickTerminalBench
                 // Without a stored id the query filters by symbol and a start time in whole
                 // seconds, two seconds before StartedMs; for example StartedMs 10500 gives 10500 /
                 // 1000 - 2 = 8. Once the id is known the query names it directly.
-                string q = string.IsNullOrEmpty(e.StrategyId)
+                string query = string.IsNullOrEmpty(e.StrategyId)
                     ? "category=UTA_USDT&strategyType=chaseOrder&symbol=" + Uri.EscapeDataString(e.Symbol) + "&beginTimeE0=" + (e.StartedMs / 1000 - 2) + "&pageSize=50"
                     : "strategyId=" + Uri.EscapeDataString(e.StrategyId);
-                string json = await SendSignedAsync(HttpMethod.Get, "/v5/strategy/list", q, e.LocalId);
+                string json = await SendSignedAsync(HttpMethod.Get, "/v5/strategy/list", query, e.LocalId);
                 if (generation != connectionGeneration) return;
                 StrategyReply body = JsonUtility.FromJson<StrategyReply>(StrategyScalars(json));
                 // A missing body, nonzero retCode or absent list throws, which the catch turns
@@ -118,8 +118,8 @@ namespace TickTerminalBench
             for (int page = 0; page < 20; ++page)
             {
                 // The cursor is appended only from the second page on.
-                string q = "strategyId=" + Uri.EscapeDataString(e.StrategyId) + "&pageSize=50" + (cursor.Length == 0 ? "" : "&cursor=" + Uri.EscapeDataString(cursor));
-                string json = await SendSignedAsync(HttpMethod.Get, "/v5/strategy/order-list", q, e.LocalId);
+                string query = "strategyId=" + Uri.EscapeDataString(e.StrategyId) + "&pageSize=50" + (cursor.Length == 0 ? "" : "&cursor=" + Uri.EscapeDataString(cursor));
+                string json = await SendSignedAsync(HttpMethod.Get, "/v5/strategy/order-list", query, e.LocalId);
                 if (generation != connectionGeneration) return false;
                 StrategyOrdersReply body = JsonUtility.FromJson<StrategyOrdersReply>(StrategyScalars(json));
                 if (body == null || body.retCode != 0 || body.result?.list == null) return false;
