@@ -82,7 +82,7 @@ namespace TickTerminalBench
         int lastSessionStreamGeneration = int.MinValue;
         internal TimeSpan ExecutionRecoveryTimeout = TimeSpan.FromSeconds(15);
         readonly List<OrderRecovery> orderRecoveries = new List<OrderRecovery>();
-        readonly Dictionary<string, (string accountId,CancellationTokenSource permit)> entryPermits = new Dictionary<string, (string,CancellationTokenSource)>();
+        readonly Dictionary<string, (string symbol,CancellationTokenSource permit)> entryPermits = new Dictionary<string, (string,CancellationTokenSource)>();
         readonly HashSet<string> preparingInstruments = new HashSet<string>();
         readonly Dictionary<string, double> nextPreparation = new Dictionary<string, double>();
         public AccountWalletState Wallet { get; } = new AccountWalletState();
