@@ -207,10 +207,10 @@ namespace TickTerminalBench
                 // interpreted and the journal entry stays pending.
                 if (!OwnsExecutionContext(command.Intent.Context, generation))
                     return Outcome(TradingCommandOutcome.Unknown, "Reconcile protection on the original account.");
-                TradingCommandOutcome ret = ParseEntryAcknowledgement(response, "");
+                TradingCommandOutcome acknowledgement = ParseEntryAcknowledgement(response, "");
                 // Only an explicit rejection completes the entry; every other acknowledgement
                 // waits for snapshot confirmation.
-                if (ret == TradingCommandOutcome.Rejected) { journal.Complete(id, symbol, TradingCommandOutcome.Rejected); return Rejected("Bybit refused protection change."); }
+                if (acknowledgement == TradingCommandOutcome.Rejected) { journal.Complete(id, symbol, TradingCommandOutcome.Rejected); return Rejected("Bybit refused protection change."); }
                 return Outcome(TradingCommandOutcome.Unknown, "Protection sent; waiting for position and protective order confirmation.");
             }
             catch (TradingNotSentException) { if (reserved) journal.Complete(id, symbol, TradingCommandOutcome.Rejected); return Rejected("Protection request was not sent."); }
