@@ -291,7 +291,7 @@ namespace TickTerminalBench
             string url = BaseUrl() + "/v5/market/time";
             // Both warmups are started without awaiting and share the current account token, so
             // InvalidateTransportAccount cancels them.
-            var ownedContext = accountRequests.Token; WarmConnectionAsync(OrderHttp, TradingWorker.Shared, url, ownedContext); WarmConnectionAsync(UrgentHttp, TradingWorker.Urgent, url, ownedContext);
+            var accountToken = accountRequests.Token; WarmConnectionAsync(OrderHttp, TradingWorker.Shared, url, accountToken); WarmConnectionAsync(UrgentHttp, TradingWorker.Urgent, url, accountToken);
         }
 
         /// <summary>
