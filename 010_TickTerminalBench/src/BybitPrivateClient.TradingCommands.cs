@@ -134,18 +134,18 @@ namespace TickTerminalBench
                     A02RecordAuthenticatedUid(response);
                 }
                 LastResponse = TrimResponse(response);
-                bool c = IsBybitOk(response);
-                IsConnected = c;
-                Status = c ? "Connected: API key verified" : "Connect failed: " + ExtractRetMsg(response);
+                bool connected = IsBybitOk(response);
+                IsConnected = connected;
+                Status = connected ? "Connected: API key verified" : "Connect failed: " + ExtractRetMsg(response);
                 // The private socket is started only after a verified key, and not when
                 // contractExecutionAtCreation is set.
-                if (c && !contractExecutionAtCreation && privateWebSocket != null)
+                if (connected && !contractExecutionAtCreation && privateWebSocket != null)
                 {
                     WarmTransportConnections();
                     privateWebSocket.ConnectAsync(ApiKey, ApiSecret, UseTestnet);
                 }
-                if (!c) SaveCredentials();
-                return c;
+                if (!connected) SaveCredentials();
+                return connected;
             }
             catch (Exception ex)
             {
