@@ -671,12 +671,12 @@ namespace TickTerminalBench
             {
                 // The aggregate API values are USD while wallet sizing is USDT.
                 // Convert only when Bybit reports the exact non-zero USDT rate.
-                if (!SizingNumber(usdt.usdValue, out double usdt_usd_price) || usdt_usd_price <= 0d)
+                if (!SizingNumber(usdt.usdValue, out double usdtUsdValue) || usdtUsdValue <= 0d)
                     throw new InvalidOperationException("USDT conversion price is unavailable.");
                 // Derives the rate from the coin's USD value and equity. For example, equity 1000
                 // and usdValue 999 give 0.999, so a totalEquity of 1500 becomes about 1501.5 USDT.
-                double usd_per_usdt = usdt_usd_price / walletEquity;
-                return (equity / usd_per_usdt, available / usd_per_usdt);
+                double usdPerUsdt = usdtUsdValue / walletEquity;
+                return (equity / usdPerUsdt, available / usdPerUsdt);
             }
             // When the aggregate totals are absent, available is computed from the USDT row alone,
             // and every component must parse.
