@@ -56,8 +56,7 @@ namespace TickTerminalBench
                 try
                 {
                     // The command goes through Commands.Capture before ExecuteTabCommandAsync runs it.
-                    var result = await bingx.ExecuteTabCommandAsync(bingx.Commands.Capture(command));
-                    return result;
+                    return await bingx.ExecuteTabCommandAsync(bingx.Commands.Capture(command));
                 }
                 finally
                 {
