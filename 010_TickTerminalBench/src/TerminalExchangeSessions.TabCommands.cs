@@ -158,12 +158,12 @@ namespace TickTerminalBench
             // When contract execution is enabled, leverage goes through the account configuration
             // controls and not through this method.
             if (ContractExecutionEnabled) throw new InvalidOperationException("Use the account configuration controls for this instrument.");
-            // Needs a readable, accepted tab snapshot on the enabled account, with no command or
+            // Needs a readable, fresh tab snapshot on the enabled account, with no command or
             // refresh under way. The leverage value itself is passed through without a range
             // check.
             if (TrainingSession.Enabled || TerminalUpdateManager.InstallationRequested || !BingXTradingEnabled ||
-                BingXCommandInFlight || BingXRefreshing || bingx.Busy || !TryReadTabAccount(tab, out var account, out var accepted) ||
-                !accepted || !account.Snapshot.Context.Equals(BingXContext.Value)) throw new InvalidOperationException("Select a fresh tab on the enabled original account.");
+                BingXCommandInFlight || BingXRefreshing || bingx.Busy || !TryReadTabAccount(tab, out var account, out var fresh) ||
+                !fresh || !account.Snapshot.Context.Equals(BingXContext.Value)) throw new InvalidOperationException("Select a fresh tab on the enabled original account.");
 
             // Each command gets a new 32-character hex GUID as its intent id. The snapshot
             // revision it was built from is passed as the basis, and the position mode follows the
@@ -180,8 +180,8 @@ namespace TickTerminalBench
         public Task<TradingCommandResult> CloseTabPositionAsync(ChartTabContext tab, AccountPosition position)
         {
             if (TrainingSession.Enabled || TerminalUpdateManager.InstallationRequested || !BingXTradingEnabled ||
-                BingXCommandInFlight || BingXRefreshing || bingx.Busy || !TryReadTabAccount(tab, out var account, out var accepted) ||
-                !accepted || position == null || !account.Snapshot.Context.Equals(BingXContext.Value) ||
+                BingXCommandInFlight || BingXRefreshing || bingx.Busy || !TryReadTabAccount(tab, out var account, out var fresh) ||
+                !fresh || position == null || !account.Snapshot.Context.Equals(BingXContext.Value) ||
                 !account.Positions.Any(p => ReferenceEquals(p, position)))
                 throw new InvalidOperationException("Select a fresh position on the enabled original account.");
 
@@ -196,8 +196,8 @@ namespace TickTerminalBench
         public Task<TradingCommandResult> SetTabProtectionAsync(ChartTabContext tab, AccountPosition position, bool stop, decimal price)
         {
             if (TrainingSession.Enabled || TerminalUpdateManager.InstallationRequested || !BingXTradingEnabled ||
-                BingXCommandInFlight || BingXRefreshing || bingx.Busy || !TryReadTabAccount(tab, out var account, out var accepted) ||
-                !accepted || position == null || !account.Snapshot.Context.Equals(BingXContext.Value) ||
+                BingXCommandInFlight || BingXRefreshing || bingx.Busy || !TryReadTabAccount(tab, out var account, out var fresh) ||
+                !fresh || position == null || !account.Snapshot.Context.Equals(BingXContext.Value) ||
                 !account.Positions.Any(p => ReferenceEquals(p, position)))
                 throw new InvalidOperationException("Select a fresh position on the enabled original account.");
             // Nonpositive prices are refused, because zero is what marks the unused protection
@@ -219,8 +219,8 @@ namespace TickTerminalBench
             AccountPosition position, bool limit, decimal quantity, decimal price, bool half = false)
         {
             if (TrainingSession.Enabled || TerminalUpdateManager.InstallationRequested || !BingXTradingEnabled ||
-                BingXCommandInFlight || BingXRefreshing || bingx.Busy || !TryReadTabAccount(tab, out var account, out var accepted) ||
-                !accepted || position == null || !account.Snapshot.Context.Equals(BingXContext.Value) ||
+                BingXCommandInFlight || BingXRefreshing || bingx.Busy || !TryReadTabAccount(tab, out var account, out var fresh) ||
+                !fresh || position == null || !account.Snapshot.Context.Equals(BingXContext.Value) ||
                 !account.Positions.Any(p => ReferenceEquals(p, position)))
                 throw new InvalidOperationException("Select a fresh position on the enabled original account.");
             // A quantity of zero is allowed here, and a positive price is required only for limit
@@ -253,8 +253,8 @@ namespace TickTerminalBench
             // Only orders whose OrderType is exactly "LIMIT" and that are present by reference in
             // the current snapshot can be moved.
             if (TrainingSession.Enabled || TerminalUpdateManager.InstallationRequested || !BingXTradingEnabled ||
-                BingXCommandInFlight || BingXRefreshing || bingx.Busy || !TryReadTabAccount(tab, out var account, out var accepted) ||
-                !accepted || order == null || order.OrderType != "LIMIT" || !account.Snapshot.Context.Equals(BingXContext.Value) ||
+                BingXCommandInFlight || BingXRefreshing || bingx.Busy || !TryReadTabAccount(tab, out var account, out var fresh) ||
+                !fresh || order == null || order.OrderType != "LIMIT" || !account.Snapshot.Context.Equals(BingXContext.Value) ||
                 !account.Orders.Any(o => ReferenceEquals(o, order)))
                 throw new InvalidOperationException("Select a fresh limit order on the enabled original account.");
             if (price <= 0m) throw new ArgumentException("Limit price must be positive.");
@@ -272,8 +272,8 @@ namespace TickTerminalBench
         public Task<TradingCommandResult> CancelTabOrderAsync(ChartTabContext tab, AccountOrder order)
         {
             if (TrainingSession.Enabled || TerminalUpdateManager.InstallationRequested || !BingXTradingEnabled ||
-                BingXCommandInFlight || BingXRefreshing || bingx.Busy || !TryReadTabAccount(tab, out var account, out var accepted) ||
-                !accepted || order == null || !account.Snapshot.Context.Equals(BingXContext.Value) ||
+                BingXCommandInFlight || BingXRefreshing || bingx.Busy || !TryReadTabAccount(tab, out var account, out var fresh) ||
+                !fresh || order == null || !account.Snapshot.Context.Equals(BingXContext.Value) ||
                 !account.Orders.Any(o => ReferenceEquals(o, order)))
                 throw new InvalidOperationException("Select a fresh order on the enabled original account.");
 
