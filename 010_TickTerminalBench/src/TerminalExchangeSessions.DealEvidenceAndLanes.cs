@@ -131,13 +131,13 @@ namespace TickTerminalBench
                     }
                     // TradeStateSimulator is looked up after validation, so evidence is still
                     // cached when no simulator is attached.
-                    var trade = GetComponent<TradeStateSimulator>();
+                    var tradeState = GetComponent<TradeStateSimulator>();
                     // The admission result is ignored here; a refused cache leaves the earlier
                     // AdmittedEvidence in place.
                     CacheAdmittedDealEvidence(cycle, capture, value, contractClock.MonotonicMilliseconds);
-                    if (trade == null) return;
+                    if (tradeState == null) return;
                     // The returned flag decides below whether the cycle is finished.
-                    var fullyOpen = trade.ApplyContractDeal(capture, value,
+                    var recorded = tradeState.ApplyContractDeal(capture, value,
                         contractClock.MonotonicMilliseconds, OriginalDealLeverage(view, cycle), cycle.Reconstructed);
                     // A readable full close defines the cycle boundary. Do not
                     // append an unknown later drawing while reconciliation is
@@ -148,15 +148,15 @@ namespace TickTerminalBench
                         // falls back to the capture window end only when none is set.
                         cycle.ExposureEnded = true;
                         cycle.QueryEnd ??= capture.WindowEnd;
-                        trade.StoreContractExposureEnd(cycle.Target, cycle.Key, cycle.QueryEnd.Value);
+                        tradeState.StoreContractExposureEnd(cycle.Target, cycle.Key, cycle.QueryEnd.Value);
                     }
                     // Protection is applied after the flat check, against the lane's current
                     // protection snapshot.
-                    trade.ApplyContractDealProtection(
+                    tradeState.ApplyContractDealProtection(
                         capture,
                         owner.Lane.SnapshotCurrentProtection(),
                         contractClock.MonotonicMilliseconds);
-                    if (fullyOpen)
+                    if (recorded)
                     {
                         // A finished cycle's entry ids go into CompletedDealEntries, and the cycle
                         // is skipped by later protection retention and baseline proofs.
