@@ -403,7 +403,7 @@ namespace TickTerminalBench
             // Any remaining action needs enabled trading, no command or refresh in progress, and a
             // tab bound to an account whose snapshot context matches the live BingX context.
             if (!BingXTradingEnabled || BingXCommandInFlight || BingXRefreshing || bingx.Busy ||
-                !TryReadTabAccount(tab, out var account, out var bound) || !bound ||
+                !TryReadTabAccount(tab, out var account, out var fresh) || !fresh ||
                 !account.Snapshot.Context.Equals(BingXContext.Value))
                 throw new InvalidOperationException("Bind and enable the original account; a fresh snapshot is required.");
             if (action == "cancel") return await SubmitAccountCancelAsync(tab, preparedAccountCancel);
