@@ -411,12 +411,12 @@ namespace TickTerminalBench
                 throw new NotSupportedException("This BingX hotkey is not implemented.");
             var target = PositionTargetSelection.Select(account.Positions, tab.SelectedPositionSide, bingx.Hedge);
             if (action == "close") return await CloseTabPositionAsync(tab, target);
-            var order = new TradingCommand(tab.CaptureIntent(Guid.NewGuid().ToString("N")), action == "half" ?
+            var command = new TradingCommand(tab.CaptureIntent(Guid.NewGuid().ToString("N")), action == "half" ?
                 TradingCommandKind.CloseHalfLimit : TradingCommandKind.CloseLimit, target.Key.Side, 0, 0, 0, 0,
                 target.ExchangeId, 0, account.Snapshot.Revision, null, null,
                 bingx.Hedge ? TradingPositionMode.Hedge : TradingPositionMode.OneWay);
             preparedEntry = null;
-            return await ExecuteTabCommandAsync(Commands.Capture(order));
+            return await ExecuteTabCommandAsync(Commands.Capture(command));
         }
 
         // Used only to authorize access to a legacy review database. It must
