@@ -51,8 +51,8 @@ namespace TickTerminalBench
                       || entryPreparationInFlight || accountResolutionInFlight
                     : BingXCommandInFlight)
                 || bingxEnvironmentChangeInFlight
-                || !TryReadTabAccount(tab, out TabAccountView view, out bool authorized)
-                || !authorized
+                || !TryReadTabAccount(tab, out TabAccountView view, out bool fresh)
+                || !fresh
                 || (position != null && view.Snapshot.Context.Equals(BingXContext.Value)
                     && view.Positions.Any(p => ReferenceEquals(p, position))) == false)
             {
@@ -214,8 +214,8 @@ namespace TickTerminalBench
                     {
                         Accounts.Publish(bingxLease, bingx.AccountSnapshot);
                     }
-                    if (!TryReadTabAccount(selectedTab, out TabAccountView currentView, out bool authorizedNow)
-                        || !authorizedNow)
+                    if (!TryReadTabAccount(selectedTab, out TabAccountView currentView, out bool freshNow)
+                        || !freshNow)
                     {
                         throw new InvalidOperationException("Chart or account changed during drag. Drag the fresh level again.");
                     }
