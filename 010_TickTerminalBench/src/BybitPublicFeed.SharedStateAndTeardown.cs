@@ -497,13 +497,13 @@ namespace TickTerminalBench
             long timeStartMs,
             long timeEndMs)
         {
-            long halfStep = (long)Math.Floor(visualStart * 10f);
-            long endHalfStep = (long)Math.Floor(visualEnd * 10f);
+            long startTenths = (long)Math.Floor(visualStart * 10f);
+            long endTenths = (long)Math.Floor(visualEnd * 10f);
             return SafeTelemetry(symbol) + "|" +
                    SafeTelemetry(kind) + "|" +
                    SafeTelemetry(reason) + "|" +
-                   halfStep.ToString(CultureInfo.InvariantCulture) + "|" +
-                   endHalfStep.ToString(CultureInfo.InvariantCulture) + "|" +
+                   startTenths.ToString(CultureInfo.InvariantCulture) + "|" +
+                   endTenths.ToString(CultureInfo.InvariantCulture) + "|" +
                    timeStartMs.ToString(CultureInfo.InvariantCulture) + "|" +
                    timeEndMs.ToString(CultureInfo.InvariantCulture);
         }
