@@ -194,15 +194,15 @@ namespace TickTerminalBench
                 // 20000.
                 long recheckStart = anchorMs + (long)((recheckVisualStart - anchorClock) / speed * 1000f);
                 long recheckEnd = anchorMs + (long)((recheckVisualEnd - anchorClock) / speed * 1000f);
-                MarketGapRepairWindow window2 = MarketGapRepairPlanner.BuildWindow(gap, speed, recheckStart, recheckEnd, 1.5f);
+                MarketGapRepairWindow repairWindow = MarketGapRepairPlanner.BuildWindow(gap, speed, recheckStart, recheckEnd, 1.5f);
                 // The gap id is built from the symbol, the kind, the reason and both the visual
                 // and time bounds. Every lifecycle log line for this gap shares it.
                 string gapId = BuildGapId(symbol, gap.Kind, gap.Reason, gap.VisualStart, gap.VisualEnd, gap.TimeStartMs, gap.TimeEndMs);
                 ChartTelemetry.LogGapRepairLifecycle("background_classified", symbol, gapId, string.Empty, gap.Kind,
-                    gap.Reason, window2.Source, window2.StartMs, window2.EndMs, 0, 0, 0, 0, string.Empty);
+                    gap.Reason, repairWindow.Source, repairWindow.StartMs, repairWindow.EndMs, 0, 0, 0, 0, string.Empty);
                 // Every gap is logged as classified, even when its window turns out to be invalid
                 // and nothing more is done.
-                if (!window2.IsValid)
+                if (!repairWindow.IsValid)
                 {
                     continue;
                 }
@@ -210,18 +210,18 @@ namespace TickTerminalBench
                 // Gaps that only need reprojection are handled by re-sorting and rebuilding this
                 // symbol's ticks locally, with no fetch queued. The rebuild is still deferred for
                 // inactive symbols under apply pressure.
-                if (window2.RequiresRenderReprojection)
+                if (repairWindow.RequiresRenderReprojection)
                 {
                     if (!isActive && IsActiveChartApplyPressure())
                     {
                         ChartTelemetry.LogGapRepairLifecycle("background_reproject_deferred", symbol, gapId,
-                            string.Empty, gap.Kind, gap.Reason, window2.Source, 0L, 0L, 0, 0, 0, 0,
+                            string.Empty, gap.Kind, gap.Reason, repairWindow.Source, 0L, 0L, 0, 0, 0, 0,
                             "active chart apply pressure");
                         continue;
                     }
                     simulator.SortAndRebuildExternalTicksForSymbol(symbol);
                     ChartTelemetry.LogGapRepairLifecycle("background_render_reprojected", symbol, gapId,
-                        string.Empty, gap.Kind, gap.Reason, window2.Source, 0L, 0L, 0, 0, 0, 0, string.Empty);
+                        string.Empty, gap.Kind, gap.Reason, repairWindow.Source, 0L, 0L, 0, 0, 0, 0, string.Empty);
                     continue;
                 }
 
@@ -233,11 +233,11 @@ namespace TickTerminalBench
                         ? 700
                         : TickRepairInactivePriority;
                 string trigger = isActive ? "active-nearby-scan" : "inactive-gap-scan";
-                string requestId = BuildRepairRequestId(symbol, window2.StartMs, window2.EndMs, trigger);
+                string requestId = BuildRepairRequestId(symbol, repairWindow.StartMs, repairWindow.EndMs, trigger);
                 // Only active-symbol requests carry the live feed generation; inactive requests
                 // pass 0. The current chart session id is attached to every request.
                 EnqueueTickRepair(symbol, isActive ? activeFeedGeneration : 0,
-                    simulator.GetChartSessionId(symbol), window2.StartMs, window2.EndMs,
+                    simulator.GetChartSessionId(symbol), repairWindow.StartMs, repairWindow.EndMs,
                     priority, trigger, isActive, gap.Kind, gap.Reason, gapId, requestId, 0L, 0L);
             }
         }
