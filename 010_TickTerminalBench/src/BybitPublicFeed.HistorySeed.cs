@@ -251,7 +251,7 @@ namespace TickTerminalBench
                 }
                 // The last argument is true only when the history was just cleared.
                 SetSymbolTimebase(symbol, visualAnchorMs, visualAnchorCursor, !hasCachedExternalWindow);
-                // v179: Apply local Detect setup data before any network repair.
+                // Apply local Detect setup data before any network repair.
                 // This restores a small real signal window immediately, so
                 // marker table -> symbol switch does not wait on cache snapshots.
                 ApplyPrioritySignalSeed(symbol, generation, Time.time - 10f, token);
@@ -273,7 +273,7 @@ namespace TickTerminalBench
             float spawnCompleteTime = Time.time - 10f;
 
 
-            // v205: on first open, first priority is *any* page worth of
+            // On first open, first priority is *any* page worth of
             // prepared data, then immediately hand control back to live. No open
             // path waits for the heavy progressive chart rebuild.
             if (lowLatencyOpen && TryApplyPrefetchedHotSnapshot(symbol, generation, spawnCompleteTime, token, openProfileId))
@@ -293,7 +293,7 @@ namespace TickTerminalBench
                 return;
             }
 
-            // v213: urgent/fast temporal snapshot before basic/progressive.
+            // Urgent/fast temporal snapshot before basic/progressive.
             if (await TrySeedFromMarketCacheServiceFastOpenAsync(symbol, generation, nowMs, spawnCompleteTime, token, openProfileId, seedStart, lowLatencyOpen))
             {
                 // No StartProgressiveHistoryLoad call is needed here, because the fast-open method
@@ -307,7 +307,7 @@ namespace TickTerminalBench
                 return;
             }
 
-            // v159: if this symbol has already been opened in this terminal session,
+            // If this symbol has already been opened in this terminal session,
             // restore from prefetch/session memory before touching the cache service.
             // This is the low-latency path for list switching.
             if (TryApplyPrefetchedHotSnapshot(symbol, generation, spawnCompleteTime, token, openProfileId))
@@ -324,7 +324,7 @@ namespace TickTerminalBench
                 return;
             }
 
-            // v204 enforces a deadline: if the first basic cache attempt has
+            // A deadline applies: if the first basic cache attempt has
             // consumed its low-latency budget, skip the blocking cache restore
             // and let repair continue in the background.
             bool cacheServiceApplied = !IsLowLatencyOpenDeadlineExpired(seedStart, lowLatencyOpen) &&
@@ -343,7 +343,7 @@ namespace TickTerminalBench
                 return;
             }
 
-            // v113: if the basic cache window is empty, do not wait for
+            // If the basic cache window is empty, do not wait for
             // progressive history before returning control. The missing window
             // is filled in the background.
             visualCursor = VisualIndexFromTime(symbol, nowMs);
@@ -449,7 +449,7 @@ namespace TickTerminalBench
             // largest single restore.
             CachedTradeCount += applied;
             RestoredTradeCount = Math.Max(RestoredTradeCount, applied);
-            // v214: progressive history runs after fast paint, not before live.
+            // Progressive history runs after fast paint, not before live.
             StartProgressiveHistoryLoad(symbol, generation, nowMs, token, openProfileId);
             // Trades may already be applied when this returns false because the session changed.
             return IsActiveFeedSession(symbol, generation);
@@ -561,7 +561,7 @@ namespace TickTerminalBench
                     // CacheServiceUrgentRepairTimeoutMs and does not depend on the open deadline.
                     timeout.CancelAfter(CacheServiceUrgentRepairTimeoutMs);
                     var requestWatch = Stopwatch.StartNew();
-                    // v247: repair-now uses the short, dedicated priority
+                    // Repair-now uses the short, dedicated priority
                     // client instead of queuing behind other requests on the
                     // shared HttpClient.
                     using (var response = await CachePriorityHttp.GetAsync(url, timeout.Token))
