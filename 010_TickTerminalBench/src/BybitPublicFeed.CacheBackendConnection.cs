@@ -114,12 +114,12 @@ namespace TickTerminalBench
                 return;
             }
 
-            nextTickRepairBackgroundScanTime = Time.unscaledTime + 2f;
+            nextTickRepairBackgroundScanTime = Time.unscaledTime + TickRepairBackgroundScanIntervalSeconds;
             int symbolCount = simulator.SymbolCount;
             int scanned = 0;
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             string normalizedActiveSymbol = NormalizeSymbolQuery(simulator.CurrentSymbol);
-            while (scanned < 1 && symbolCount > 0)
+            while (scanned < TickRepairBackgroundScanSymbolsPerPass && symbolCount > 0)
             {
                 int index = tickRepairBackgroundScanCursor % symbolCount;
                 // The cursor is advanced before the symbol is checked, so a symbol that is skipped
@@ -175,7 +175,7 @@ namespace TickTerminalBench
                     visualStart,
                     visualEnd,
                     speed,
-                    2f,
+                    TickRepairBackgroundMinGapSeconds,
                     backgroundGapScratch);
                 if (backgroundGapScratch.Count <= 0)
                 {
@@ -230,7 +230,7 @@ namespace TickTerminalBench
                 int priority = isActive
                     ? 950
                     : symbol == previousActiveRepairSymbol
-                        ? 700
+                        ? TickRepairPreviousTabPriority
                         : TickRepairInactivePriority;
                 string trigger = isActive ? "active-nearby-scan" : "inactive-gap-scan";
                 string requestId = BuildRepairRequestId(symbol, repairWindow.StartMs, repairWindow.EndMs, trigger);
@@ -576,7 +576,7 @@ namespace TickTerminalBench
                 {
                     // A linked source adds a 700 ms limit on top of the session token. Either one
                     // cancels the request.
-                    timeout.CancelAfter(700);
+                    timeout.CancelAfter(GoCacheV2OrderBookTimeoutMs);
                     System.Diagnostics.Stopwatch requestWatch = System.Diagnostics.Stopwatch.StartNew();
                     using (var response = await CachePriorityHttp.GetAsync(url, timeout.Token))
                     {
@@ -601,7 +601,7 @@ namespace TickTerminalBench
                         {
                             return;
                         }
-                        if (ageMs > 2500L)
+                        if (ageMs > GoCacheV2OrderBookMaxAgeMs)
                         {
                             ChartTelemetry.Log(
                                 "gocache_v2_orderbook_stale",
@@ -691,7 +691,7 @@ namespace TickTerminalBench
             {
                 ageMs = nowMs - snapshotMs;
             }
-            if (ageMs > 2500L)
+            if (ageMs > GoCacheV2OrderBookMaxAgeMs)
             {
                 return false;
             }
@@ -757,7 +757,7 @@ namespace TickTerminalBench
             }
 
             goCacheV2LiquidationInFlight = true;
-            nextGoCacheV2LiquidationPollTime = Time.unscaledTime + 0.5f;
+            nextGoCacheV2LiquidationPollTime = Time.unscaledTime + GoCacheV2LiquidationPollIntervalSeconds;
             System.Threading.CancellationToken token = goCacheV2Cts != null ? goCacheV2Cts.Token : System.Threading.CancellationToken.None;
             _ = FetchGoCacheV2LiquidationsAsync(symbol, activeFeedGeneration, token);
         }
@@ -779,7 +779,7 @@ namespace TickTerminalBench
                     "&limit=" + GoCacheV2LiquidationMaxEventsPerPoll.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 using (System.Threading.CancellationTokenSource timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(token))
                 {
-                    timeout.CancelAfter(700);
+                    timeout.CancelAfter(GoCacheV2LiquidationTimeoutMs);
                     System.Diagnostics.Stopwatch requestWatch = System.Diagnostics.Stopwatch.StartNew();
                     using (var response = await CachePriorityHttp.GetAsync(url, timeout.Token))
                     {
