@@ -50,13 +50,13 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 				// The symbol is escaped, and the numbers are formatted with the invariant culture
 				// so the query never depends on locale.
 				string url = baseUrl + "/api/hot-snapshot?symbol=" + Uri.EscapeDataString(symbol) +
-					"&seconds=" + 60.ToString(CultureInfo.InvariantCulture) +
-					"&maxTrades=" + 8000.ToString(CultureInfo.InvariantCulture) +
+					"&seconds=" + HotSnapshotPrefetchSeconds.ToString(CultureInfo.InvariantCulture) +
+					"&maxTrades=" + HotSnapshotMaxTrades.ToString(CultureInfo.InvariantCulture) +
 					"&tradesOnly=1";
 				// The 1200 ms token is passed only to the GET call; a timeout lands in the
 				// OperationCanceledException handler. The content read and parsing below do not
 				// take this token.
-				using (var timeout = new CancellationTokenSource(1200))
+				using (var timeout = new CancellationTokenSource(HotSnapshotPrefetchTimeoutMs))
 				using (HttpResponseMessage response = await CacheBackgroundHttp.GetAsync(url, timeout.Token))
 				{
 					// A non-success status throws here and reaches the general catch, which
@@ -240,7 +240,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 				hotSnapshotFailed++;
 				if (!hotSnapshotRequestsQueued.ContainsKey(symbol))
 				{
-					hotSnapshotRequestsQueued[symbol] = new HotSnapshotRequest(-10, nowMs, nowMs + 2500);
+					hotSnapshotRequestsQueued[symbol] = new HotSnapshotRequest(-10, nowMs, nowMs + HotSnapshotPrefetchRetryCooldownMs);
 					TrimHotSnapshotRequestQueueLocked();
 				}
 			}
@@ -350,7 +350,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 		/// </summary>
 		private void TrimHotSnapshotCacheLocked(long nowMs)
 		{
-			const int maxEntries = 128;
+			const int maxEntries = HotSnapshotPrefetchMaxEntries;
 			if (hotSnapshots.Count <= maxEntries)
 			{
 				return;
@@ -381,7 +381,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 		/// </summary>
 		private void TrimHotSnapshotRequestQueueLocked()
 		{
-			const int maxPending = 96;
+			const int maxPending = HotSnapshotPrefetchMaxQueued;
 			while (hotSnapshotRequestsQueued.Count > maxPending)
 			{
 				string weakest = string.Empty;
@@ -609,7 +609,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 				}
 				// Yields every 128 trades so a large restore does not stall a frame. With 300
 				// trades it yields after the 128th and the 256th.
-				if ((index + 1) % 128 == 0)
+				if ((index + 1) % DirectSeedYieldInterval == 0)
 				{
 					await Task.Yield();
 				}
