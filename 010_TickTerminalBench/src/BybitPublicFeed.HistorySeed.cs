@@ -237,7 +237,7 @@ namespace TickTerminalBench
                 ChartTelemetry.StageOpenProfile(openProfileId, "prepare_surface_start", symbol);
                 // The history window starts six hours back: 6 hours of ticks divided by ticks per
                 // millisecond is 21,600,000 ms before nowMs.
-                historyStartMs = nowMs - TimeSpan.FromHours(6).Ticks / TimeSpan.TicksPerMillisecond;
+                historyStartMs = nowMs - TimeSpan.FromHours(TickCacheHours).Ticks / TimeSpan.TicksPerMillisecond;
                 visualAnchorMs = nowMs;
                 // With a cached external window the existing visual cursor is kept. Without one
                 // the cursor starts at 0 and the symbol's history and seen-trade keys are cleared,
@@ -263,7 +263,7 @@ namespace TickTerminalBench
             {
                 // Without surface preparation the anchor is set only when none exists yet, using
                 // the same six-hour window and a zero cursor, and no history is cleared.
-                historyStartMs = nowMs - TimeSpan.FromHours(6).Ticks / TimeSpan.TicksPerMillisecond;
+                historyStartMs = nowMs - TimeSpan.FromHours(TickCacheHours).Ticks / TimeSpan.TicksPerMillisecond;
                 visualAnchorMs = nowMs;
                 visualAnchorCursor = 0f;
                 SetSymbolTimebase(symbol, visualAnchorMs, visualAnchorCursor, false);

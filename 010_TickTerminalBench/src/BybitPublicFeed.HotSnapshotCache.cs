@@ -275,7 +275,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 					return false;
 				}
 				ageMs = Math.Max(nowMs - snapshot.FetchedAtMs, nowMs - snapshot.NewestTradeTimeMs);
-				if (ageMs > 5_000)
+				if (ageMs > HotSnapshotPrefetchTtlMs)
 				{
 					hotSnapshots.Remove(normalized);
 					hotSnapshotMisses++;
@@ -425,7 +425,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 				return default(CachedCandleRestoreResult);
 			}
 			long latestCandleMs = 0;
-			long earliestMs = nowMs - TimeSpan.FromMinutes(60).Ticks / TimeSpan.TicksPerMillisecond;
+			long earliestMs = nowMs - TimeSpan.FromMinutes(CoreChartHistoryMinutes).Ticks / TimeSpan.TicksPerMillisecond;
 			var cachedCandles = new List<CachedMarketCandle>(360);
 			await dataCache.LoadAndCopyRecentCandlesAsync(symbol, earliestMs, nowMs, cachedCandles, token);
 			for (int index = 0; index < cachedCandles.Count && !token.IsCancellationRequested; index++)
@@ -506,7 +506,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 			// The chart session is captured now and stored in the request. The in-flight flag is
 			// raised before delegating to the request-based overload on the active lane.
 			int chartSession = simulator != null ? simulator.GetChartSessionId(symbol) : 0;
-			var request = new TickRepairRequest(symbol, generation, chartSession, startMs, endMs, 1000, "legacy-direct", true, string.Empty, string.Empty, string.Empty, string.Empty, 0, 0);
+			var request = new TickRepairRequest(symbol, generation, chartSession, startMs, endMs, TickRepairActivePriority, "legacy-direct", true, string.Empty, string.Empty, string.Empty, string.Empty, 0, 0);
 			activeTickRepairInFlight = true;
 			await RepairVisibleRangeTicksAsync(request, token, TickRepairLane.Active);
 		}
@@ -531,7 +531,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 				string body = await GetStringAsync("/v5/market/kline?category=linear&symbol=" + Uri.EscapeDataString(symbol) +
 					"&interval=1&start=" + start.ToString(CultureInfo.InvariantCulture) +
 					"&end=" + chunkEnd.ToString(CultureInfo.InvariantCulture) +
-					"&limit=" + 1000.ToString(CultureInfo.InvariantCulture), token);
+					"&limit=" + KlineLimit.ToString(CultureInfo.InvariantCulture), token);
 				string result1 = ExtractObject(body, "\"result\"");
 				result1 = ExtractArray(result1, "\"list\"");
 				// Takes the first six quoted fields of each row as start time, open, high, low,
@@ -580,7 +580,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 			{
 				return;
 			}
-			long earliestMs = nowMs - TimeSpan.FromMinutes(15).Ticks / TimeSpan.TicksPerMillisecond;
+			long earliestMs = nowMs - TimeSpan.FromMinutes(InitialChartSnapshotMinutes).Ticks / TimeSpan.TicksPerMillisecond;
 			var cachedTrades = new List<CachedMarketTrade>(8192);
 			await dataCache.LoadAndCopyRecentAsync(symbol, earliestMs, nowMs, cachedTrades, token);
 			int chartSessionId = simulator.GetChartSessionId(symbol);

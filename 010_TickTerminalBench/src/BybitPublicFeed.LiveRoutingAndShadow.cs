@@ -955,7 +955,7 @@ namespace TickTerminalBench
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             bool retainedReadyHistory = simulator.HasCachedExternalData(symbol);
             // Six hours in milliseconds is 21,600,000.
-            historyStartMs = now - TimeSpan.FromHours(6).Ticks / TimeSpan.TicksPerMillisecond;
+            historyStartMs = now - TimeSpan.FromHours(TickCacheHours).Ticks / TimeSpan.TicksPerMillisecond;
             visualAnchorMs = now;
             visualAnchorCursor = retainedReadyHistory
                 ? simulator.GetExternalVisualCursorForSymbol(symbol)
