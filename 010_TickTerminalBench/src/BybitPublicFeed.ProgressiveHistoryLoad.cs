@@ -550,7 +550,7 @@ namespace TickTerminalBench
                 // must be within 5000 ms. Example: fetched 1000 ms ago with newest trade 6000 ms
                 // ago gives age 6000, so the symbol is queued again.
                 if (hotSnapshots.TryGetValue(normalized, out HotSnapshot cached) &&
-                    Math.Max(now - cached.FetchedAtMs, now - cached.NewestTradeTimeMs) <= 5000)
+                    Math.Max(now - cached.FetchedAtMs, now - cached.NewestTradeTimeMs) <= HotSnapshotPrefetchTtlMs)
                     return;
                 if (hotSnapshotRequestsInFlight.Contains(normalized))
                     return;
@@ -625,7 +625,7 @@ namespace TickTerminalBench
                 if (!hotSnapshots.TryGetValue(normalized, out HotSnapshot cached))
                     return false;
                 ageMs = Math.Max(now - cached.FetchedAtMs, now - cached.NewestTradeTimeMs);
-                if (ageMs > 5000)
+                if (ageMs > HotSnapshotPrefetchTtlMs)
                     return false;
                 tradeCount = cached.TradeCount;
                 return tradeCount > 0;
@@ -665,7 +665,7 @@ namespace TickTerminalBench
                 if (!hotSnapshots.TryGetValue(NormalizeSymbolQuery(symbol), out HotSnapshot snapshot))
                     return false;
                 long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                if (now - snapshot.FetchedAtMs > 2000 || now - snapshot.NewestTradeTimeMs > 2000 || snapshot.TradeCount >= 8000)
+                if (now - snapshot.FetchedAtMs > 2000 || now - snapshot.NewestTradeTimeMs > 2000 || snapshot.TradeCount >= HotSnapshotMaxTrades)
                     return false;
                 count = snapshot.TradeCount;
                 tps = snapshot.PeakSecond;
@@ -690,8 +690,8 @@ namespace TickTerminalBench
             // While a history load is open, prefetching is cut to one start per call and one
             // request in flight. Otherwise the limits are three starts and six in flight.
             bool opening = progressiveHistoryInFlight;
-            int maxStartsThisFrame = opening ? 1 : 3;
-            int maxInFlight = opening ? 1 : 6;
+            int maxStartsThisFrame = opening ? HotSnapshotPrefetchMaxStartsPerFrameDuringActiveHistory : HotSnapshotPrefetchMaxStartsPerFrame;
+            int maxInFlight = opening ? HotSnapshotPrefetchMaxInFlightDuringActiveHistory : HotSnapshotPrefetchMaxInFlight;
             while (started < maxStartsThisFrame)
             {
                 // Reset on each pass so that an empty value below means no request was eligible.
