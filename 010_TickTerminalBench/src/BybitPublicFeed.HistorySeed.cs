@@ -89,7 +89,7 @@ namespace TickTerminalBench
             detectSetupTransactions.Begin(
                 seedRequest,
                 DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                5000L,
+                DetectSetupTransactionDeadlineMs,
                 payload.Trades.Count > 0,
                 true);
             int queued = 0;
@@ -377,7 +377,7 @@ namespace TickTerminalBench
             string baseUrl = marketCacheServiceUrl.Trim().TrimEnd('/');
             string url = baseUrl
                 + "/api/open-setup?symbol=" + Uri.EscapeDataString(symbol)
-                + "&rawSeconds=" + 60.ToString(CultureInfo.InvariantCulture)
+                + "&rawSeconds=" + FastOpenSnapshotSeconds.ToString(CultureInfo.InvariantCulture)
                 + "&contextMinutes=" + InitialChartSnapshotMinutes.ToString(CultureInfo.InvariantCulture)
                 + "&maxRawTrades=" + 8000.ToString(CultureInfo.InvariantCulture)
                 + "&gzip=1";
@@ -388,13 +388,13 @@ namespace TickTerminalBench
             {
                 // The timeout comes from the shared open deadline, with 1200 ms as the default. A
                 // value of 0 or less means the budget is already spent, so no request is sent.
-                int timeoutMs = GetOpenCacheAttemptTimeoutMs(seedStart, lowLatencyOpen, 1200);
+                int timeoutMs = GetOpenCacheAttemptTimeoutMs(seedStart, lowLatencyOpen, CacheServiceFastOpenTimeoutMs);
                 if (timeoutMs <= 0)
                 {
                     ChartTelemetry.StageOpenProfile(openProfileId, "low_latency_cache_deadline", symbol, "endpoint=open-setup");
                     return false;
                 }
-                ChartTelemetry.StageOpenProfile(openProfileId, "fast_open_request_start", symbol, "endpoint=open-setup lane=priority seconds=" + 60.ToString(CultureInfo.InvariantCulture));
+                ChartTelemetry.StageOpenProfile(openProfileId, "fast_open_request_start", symbol, "endpoint=open-setup lane=priority seconds=" + FastOpenSnapshotSeconds.ToString(CultureInfo.InvariantCulture));
                 // The linked source cancels the request when either the caller's token fires or
                 // the timeout elapses.
                 using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(token))
@@ -517,7 +517,7 @@ namespace TickTerminalBench
             return ChartOpenCacheDeadline.GetAttemptTimeoutMs(
                 lowLatencyOpen,
                 elapsedMs,
-                1000,
+                LowLatencyOpenMaxCacheWaitMs,
                 LowLatencyOpenMinAttemptMs,
                 defaultTimeoutMs);
         }
@@ -532,7 +532,7 @@ namespace TickTerminalBench
             return ChartOpenCacheDeadline.IsExpired(
                 lowLatencyOpen,
                 elapsedMs,
-                1000,
+                LowLatencyOpenMaxCacheWaitMs,
                 LowLatencyOpenMinAttemptMs);
         }
 
