@@ -346,7 +346,7 @@ namespace TickTerminalBench
         /// </summary>
         static async Task<List<HistoricalTrade>> FetchRecentTradesAsync(string symbol, CancellationToken token)
         {
-            const int limit = 1000;
+            const int limit = RecentTradeLimit;
             string url = "/v5/market/recent-trade?category=linear&symbol=" + Uri.EscapeDataString(symbol) + "&limit=" + limit.ToString(CultureInfo.InvariantCulture);
             string json = await GetStringAsync(url, token);
             string result = ExtractObject(json, "\"result\"");
