@@ -178,13 +178,13 @@ namespace TickTerminalBench
             // preCutoffCanonicalValues is selected by instrument and session only, and it is the
             // one that feeds the projection.
             var canonicalValues = scopeValid
-                ? canonicalMarketStore.GetTailValueSnapshot(chartScope, 512)
+                ? canonicalMarketStore.GetTailValueSnapshot(chartScope, CanonicalShadowProjectionMaxTrades)
                 : Array.Empty<Lynx.ChartData.Canonical.CanonicalTradeValue>();
             var preCutoffCanonicalValues = scopeValid
                 ? canonicalMarketStore.GetSessionTailValueSnapshot(
                     Lynx.Trading.LegacyBybitMarket.Instrument(symbol),
                     requestedChartSessionId,
-                    512)
+                    CanonicalShadowProjectionMaxTrades)
                 : Array.Empty<Lynx.ChartData.Canonical.CanonicalTradeValue>();
             IReadOnlyList<CanonicalTradeValue> projectionValues = ConvertCanonicalProjectionValues(
                 preCutoffCanonicalValues);
@@ -376,7 +376,7 @@ namespace TickTerminalBench
             }
 
             float now = Time.unscaledTime;
-            const int maxInactiveSnapshotRequestsPerPump = 1;
+            const int maxInactiveSnapshotRequestsPerPump = InactiveChartHotSyncMaxInFlight;
 
             // The loop condition reads the counter without the lock only as a quick exit; the
             // locked check below decides.
@@ -409,7 +409,7 @@ namespace TickTerminalBench
 
                 // Set when the request starts, not when it finishes. For example, a start at
                 // now=10.0 blocks that symbol until 11.0 even if the request fails at once.
-                inactiveHotSyncNextTime[symbol] = now + 1f;
+                inactiveHotSyncNextTime[symbol] = now + InactiveChartHotSyncIntervalSeconds;
                 // Not awaited: the request reports through the inactive queue, telemetry and its
                 // finally block.
                 FetchInactiveChartHotSyncAsync(symbol);
@@ -436,7 +436,7 @@ namespace TickTerminalBench
                 string uri = baseUrl +
                              path + Uri.EscapeDataString(symbol) +
                              "&seconds=" + InactiveChartHotSyncSeconds.ToString(CultureInfo.InvariantCulture) +
-                             "&maxTrades=" + 1200.ToString(CultureInfo.InvariantCulture) +
+                             "&maxTrades=" + InactiveChartHotSyncMaxTrades.ToString(CultureInfo.InvariantCulture) +
                              "&tradesOnly=1";
                 using (var timeout = new System.Threading.CancellationTokenSource(1200))
                 using (var response = await CacheBackgroundHttp.GetAsync(uri, timeout.Token))
@@ -481,7 +481,7 @@ namespace TickTerminalBench
             var parsedTrades = new List<BybitPublicTradeParser.Trade>(GoCacheV2LiquidationMaxEventsPerPoll);
             BybitPublicTradeParser.ParseSnapshotTrades(json, parsedTrades, goBackend);
             int queued = 0;
-            for (int i = Math.Max(0, parsedTrades.Count - 1200); i < parsedTrades.Count; i++)
+            for (int i = Math.Max(0, parsedTrades.Count - InactiveChartHotSyncMaxTrades); i < parsedTrades.Count; i++)
             {
                 if (token.IsCancellationRequested)
                 {
@@ -532,7 +532,7 @@ namespace TickTerminalBench
                 // spent; other refusals leave the schedule unchanged.
                 if (pendingHistoryTrades <= 0 && !frameBudgetAvailable)
                 {
-                    progressiveHistoryNextRebuildTime = Time.unscaledTime + 0.04f;
+                    progressiveHistoryNextRebuildTime = Time.unscaledTime + ProgressiveHistoryRebuildMinIntervalSeconds;
                 }
                 return;
             }
@@ -550,7 +550,7 @@ namespace TickTerminalBench
                 " pending=0");
             progressiveHistoryRebuildPending = false;
             progressiveHistoryAppliedSinceRebuild = 0;
-            progressiveHistoryNextRebuildTime = Time.unscaledTime + 0.04f;
+            progressiveHistoryNextRebuildTime = Time.unscaledTime + ProgressiveHistoryRebuildMinIntervalSeconds;
         }
 
         /// <summary>
