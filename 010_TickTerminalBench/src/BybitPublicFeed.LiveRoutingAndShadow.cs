@@ -932,7 +932,7 @@ namespace TickTerminalBench
 
             // For example, a previous quote at 10.00 and a reference of 10.03 is skipped; 10.04 is
             // accepted.
-            if (referenceVisualIndex - lastQuoteVisualIndex < 0.04f)
+            if (referenceVisualIndex - lastQuoteVisualIndex < MinQuoteTickVisualSpacing)
             {
                 return;
             }
