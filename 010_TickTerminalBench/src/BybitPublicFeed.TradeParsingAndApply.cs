@@ -300,7 +300,7 @@ namespace TickTerminalBench
                 hasChartSession,
                 hasSubscriptionIntent,
                 pendingQueue,
-                enforceHighWatermark ? 8000 : 0);
+                enforceHighWatermark ? LiveTradeQueueHighWatermark : 0);
         }
 
         /// <summary>
