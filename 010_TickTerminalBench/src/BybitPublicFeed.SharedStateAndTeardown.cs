@@ -156,7 +156,7 @@ namespace TickTerminalBench
         private readonly HashSet<string> inactiveHotSyncInFlight = new HashSet<string>(StringComparer.Ordinal);
         private readonly Dictionary<string, float> inactiveHotSyncNextTime =
             new Dictionary<string, float>(StringComparer.Ordinal);
-        private readonly TickRepairRequestQueue tickRepairQueue = new TickRepairRequestQueue(128);
+        private readonly TickRepairRequestQueue tickRepairQueue = new TickRepairRequestQueue(TickRepairMaxQueued);
         private readonly MarketGapLifecycleRegistry gapLifecycleRegistry = new MarketGapLifecycleRegistry(512);
         private readonly List<MarketGap> backgroundGapScratch = new List<MarketGap>(8);
         /// <summary>
