@@ -138,13 +138,13 @@ namespace TickTerminalBench
                         continue;
                     }
 
-                    float apply0 = Time.realtimeSinceStartup;
+                    float applyStart = Time.realtimeSinceStartup;
                     ChartTelemetry.StageOpenProfile(openProfileId, "cache_snapshot_apply_start", symbol, "endpoint=" + endpointKind + " bytes=" + json.Length.ToString(CultureInfo.InvariantCulture));
                     // Applies the trades in newest-first order with no time bounds, capped by
                     // FastOpenDirectApplyMaxTrades, so the freshest trades reach the chart first.
                     int applied = ApplySnapshotTrades(symbol, generation, json, spawnCompleteTime, token, 0, 0, openProfileId, FastOpenDirectApplyMaxTrades, true);
-                    ChartTelemetry.Log("feed_cache_service_snapshot_parsed", symbol, "endpoint=" + endpointKind + " elapsedMs=" + ChartTelemetry.Ms(apply0) + " requestMs=" + requestMs.ToString(CultureInfo.InvariantCulture) + " readMs=" + readMs.ToString(CultureInfo.InvariantCulture) + " bytes=" + json.Length.ToString(CultureInfo.InvariantCulture) + " minutes=" + InitialChartSnapshotMinutes.ToString(CultureInfo.InvariantCulture) + " trades=" + applied.ToString(CultureInfo.InvariantCulture));
-                    ChartTelemetry.StageOpenProfile(openProfileId, "cache_snapshot_apply_done", symbol, "endpoint=" + endpointKind + " applyMs=" + ChartTelemetry.Ms(apply0) + " trades=" + applied.ToString(CultureInfo.InvariantCulture));
+                    ChartTelemetry.Log("feed_cache_service_snapshot_parsed", symbol, "endpoint=" + endpointKind + " elapsedMs=" + ChartTelemetry.Ms(applyStart) + " requestMs=" + requestMs.ToString(CultureInfo.InvariantCulture) + " readMs=" + readMs.ToString(CultureInfo.InvariantCulture) + " bytes=" + json.Length.ToString(CultureInfo.InvariantCulture) + " minutes=" + InitialChartSnapshotMinutes.ToString(CultureInfo.InvariantCulture) + " trades=" + applied.ToString(CultureInfo.InvariantCulture));
+                    ChartTelemetry.StageOpenProfile(openProfileId, "cache_snapshot_apply_done", symbol, "endpoint=" + endpointKind + " applyMs=" + ChartTelemetry.Ms(applyStart) + " trades=" + applied.ToString(CultureInfo.InvariantCulture));
                     if (applied <= 0)
                     {
                         OpenPipelineStatus = "CACHE SERVICE EMPTY " + symbol;
