@@ -532,12 +532,12 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 					"&interval=1&start=" + start.ToString(CultureInfo.InvariantCulture) +
 					"&end=" + chunkEnd.ToString(CultureInfo.InvariantCulture) +
 					"&limit=" + KlineLimit.ToString(CultureInfo.InvariantCulture), token);
-				string result1 = ExtractObject(body, "\"result\"");
-				result1 = ExtractArray(result1, "\"list\"");
+				string klineRows = ExtractObject(body, "\"result\"");
+				klineRows = ExtractArray(klineRows, "\"list\"");
 				// Takes the first six quoted fields of each row as start time, open, high, low,
 				// close and volume; any further fields in a row are ignored. A row is added only
 				// if every field parses.
-				var candleMatches = Regex.Matches(result1, "\\[\\s*\\\"(?<t>\\d+)\\\"\\s*,\\s*\\\"(?<o>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<h>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<l>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<c>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<v>[-0-9.]+)\\\"");
+				var candleMatches = Regex.Matches(klineRows, "\\[\\s*\\\"(?<t>\\d+)\\\"\\s*,\\s*\\\"(?<o>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<h>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<l>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<c>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<v>[-0-9.]+)\\\"");
 				foreach (Match match in candleMatches)
 				{
 					long t;
