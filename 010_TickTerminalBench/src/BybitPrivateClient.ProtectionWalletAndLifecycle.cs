@@ -207,10 +207,10 @@ namespace TickTerminalBench
                 // interpreted and the journal entry stays pending.
                 if (!OwnsExecutionContext(command.Intent.Context, generation))
                     return Outcome(TradingCommandOutcome.Unknown, "Reconcile protection on the original account.");
-                TradingCommandOutcome ret = ParseEntryAcknowledgement(response, "");
+                TradingCommandOutcome acknowledgement = ParseEntryAcknowledgement(response, "");
                 // Only an explicit rejection completes the entry; every other acknowledgement
                 // waits for snapshot confirmation.
-                if (ret == TradingCommandOutcome.Rejected) { journal.Complete(id, symbol, TradingCommandOutcome.Rejected); return Rejected("Bybit refused protection change."); }
+                if (acknowledgement == TradingCommandOutcome.Rejected) { journal.Complete(id, symbol, TradingCommandOutcome.Rejected); return Rejected("Bybit refused protection change."); }
                 return Outcome(TradingCommandOutcome.Unknown, "Protection sent; waiting for position and protective order confirmation.");
             }
             catch (TradingNotSentException) { if (reserved) journal.Complete(id, symbol, TradingCommandOutcome.Rejected); return Rejected("Protection request was not sent."); }
@@ -291,7 +291,7 @@ namespace TickTerminalBench
             string url = BaseUrl() + "/v5/market/time";
             // Both warmups are started without awaiting and share the current account token, so
             // InvalidateTransportAccount cancels them.
-            var ownedContext = accountRequests.Token; WarmConnectionAsync(OrderHttp, TradingWorker.Shared, url, ownedContext); WarmConnectionAsync(UrgentHttp, TradingWorker.Urgent, url, ownedContext);
+            var accountToken = accountRequests.Token; WarmConnectionAsync(OrderHttp, TradingWorker.Shared, url, accountToken); WarmConnectionAsync(UrgentHttp, TradingWorker.Urgent, url, accountToken);
         }
 
         /// <summary>
@@ -370,7 +370,7 @@ namespace TickTerminalBench
                 Task<string> request = SendSignedAsync(HttpMethod.Get, "/v5/account/wallet-balance", "accountType=UNIFIED&coin=USDT");
                 // After 10 s the request is abandoned but still awaited in the background, so its
                 // eventual exception is observed.
-                if (await Task.WhenAny(request, Task.Delay(10000)) != request) { ObserveWalletRequestAsync(request); throw new TimeoutException(); }
+                if (await Task.WhenAny(request, Task.Delay(10000)) != request) { ObserveAbandonedRequestAsync(request); throw new TimeoutException(); }
                 (double balance, double equity) = ParseDisplayWallet(await request, SignedTimestampMs());
                 // Rechecks after the await, including the Unity destroyed-object comparison,
                 // before applying the balance.
@@ -383,7 +383,7 @@ namespace TickTerminalBench
         /// <summary>
         /// Swallows the abandoned request's result or exception.
         /// </summary>
-        private static async Task ObserveWalletRequestAsync(Task<string> request)
+        private static async Task ObserveAbandonedRequestAsync(Task<string> request)
         {
             try { await request; } catch (Exception) { }
         }

@@ -50,13 +50,13 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 				// The symbol is escaped, and the numbers are formatted with the invariant culture
 				// so the query never depends on locale.
 				string url = baseUrl + "/api/hot-snapshot?symbol=" + Uri.EscapeDataString(symbol) +
-					"&seconds=" + 60.ToString(CultureInfo.InvariantCulture) +
-					"&maxTrades=" + 8000.ToString(CultureInfo.InvariantCulture) +
+					"&seconds=" + HotSnapshotPrefetchSeconds.ToString(CultureInfo.InvariantCulture) +
+					"&maxTrades=" + HotSnapshotMaxTrades.ToString(CultureInfo.InvariantCulture) +
 					"&tradesOnly=1";
 				// The 1200 ms token is passed only to the GET call; a timeout lands in the
 				// OperationCanceledException handler. The content read and parsing below do not
 				// take this token.
-				using (var timeout = new CancellationTokenSource(1200))
+				using (var timeout = new CancellationTokenSource(HotSnapshotPrefetchTimeoutMs))
 				using (HttpResponseMessage response = await CacheBackgroundHttp.GetAsync(url, timeout.Token))
 				{
 					// A non-success status throws here and reaches the general catch, which
@@ -240,7 +240,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 				hotSnapshotFailed++;
 				if (!hotSnapshotRequestsQueued.ContainsKey(symbol))
 				{
-					hotSnapshotRequestsQueued[symbol] = new HotSnapshotRequest(-10, nowMs, nowMs + 2500);
+					hotSnapshotRequestsQueued[symbol] = new HotSnapshotRequest(-10, nowMs, nowMs + HotSnapshotPrefetchRetryCooldownMs);
 					TrimHotSnapshotRequestQueueLocked();
 				}
 			}
@@ -275,7 +275,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 					return false;
 				}
 				ageMs = Math.Max(nowMs - snapshot.FetchedAtMs, nowMs - snapshot.NewestTradeTimeMs);
-				if (ageMs > 5_000)
+				if (ageMs > HotSnapshotPrefetchTtlMs)
 				{
 					hotSnapshots.Remove(normalized);
 					hotSnapshotMisses++;
@@ -350,7 +350,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 		/// </summary>
 		private void TrimHotSnapshotCacheLocked(long nowMs)
 		{
-			const int maxEntries = 128;
+			const int maxEntries = HotSnapshotPrefetchMaxEntries;
 			if (hotSnapshots.Count <= maxEntries)
 			{
 				return;
@@ -381,7 +381,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 		/// </summary>
 		private void TrimHotSnapshotRequestQueueLocked()
 		{
-			const int maxPending = 96;
+			const int maxPending = HotSnapshotPrefetchMaxQueued;
 			while (hotSnapshotRequestsQueued.Count > maxPending)
 			{
 				string weakest = string.Empty;
@@ -425,7 +425,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 				return default(CachedCandleRestoreResult);
 			}
 			long latestCandleMs = 0;
-			long earliestMs = nowMs - TimeSpan.FromMinutes(60).Ticks / TimeSpan.TicksPerMillisecond;
+			long earliestMs = nowMs - TimeSpan.FromMinutes(CoreChartHistoryMinutes).Ticks / TimeSpan.TicksPerMillisecond;
 			var cachedCandles = new List<CachedMarketCandle>(360);
 			await dataCache.LoadAndCopyRecentCandlesAsync(symbol, earliestMs, nowMs, cachedCandles, token);
 			for (int index = 0; index < cachedCandles.Count && !token.IsCancellationRequested; index++)
@@ -506,7 +506,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 			// The chart session is captured now and stored in the request. The in-flight flag is
 			// raised before delegating to the request-based overload on the active lane.
 			int chartSession = simulator != null ? simulator.GetChartSessionId(symbol) : 0;
-			var request = new TickRepairRequest(symbol, generation, chartSession, startMs, endMs, 1000, "legacy-direct", true, string.Empty, string.Empty, string.Empty, string.Empty, 0, 0);
+			var request = new TickRepairRequest(symbol, generation, chartSession, startMs, endMs, TickRepairActivePriority, "legacy-direct", true, string.Empty, string.Empty, string.Empty, string.Empty, 0, 0);
 			activeTickRepairInFlight = true;
 			await RepairVisibleRangeTicksAsync(request, token, TickRepairLane.Active);
 		}
@@ -531,13 +531,13 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 				string body = await GetStringAsync("/v5/market/kline?category=linear&symbol=" + Uri.EscapeDataString(symbol) +
 					"&interval=1&start=" + start.ToString(CultureInfo.InvariantCulture) +
 					"&end=" + chunkEnd.ToString(CultureInfo.InvariantCulture) +
-					"&limit=" + 1000.ToString(CultureInfo.InvariantCulture), token);
-				string result1 = ExtractObject(body, "\"result\"");
-				result1 = ExtractArray(result1, "\"list\"");
+					"&limit=" + KlineLimit.ToString(CultureInfo.InvariantCulture), token);
+				string klineRows = ExtractObject(body, "\"result\"");
+				klineRows = ExtractArray(klineRows, "\"list\"");
 				// Takes the first six quoted fields of each row as start time, open, high, low,
 				// close and volume; any further fields in a row are ignored. A row is added only
 				// if every field parses.
-				var candleMatches = Regex.Matches(result1, "\\[\\s*\\\"(?<t>\\d+)\\\"\\s*,\\s*\\\"(?<o>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<h>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<l>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<c>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<v>[-0-9.]+)\\\"");
+				var candleMatches = Regex.Matches(klineRows, "\\[\\s*\\\"(?<t>\\d+)\\\"\\s*,\\s*\\\"(?<o>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<h>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<l>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<c>[-0-9.]+)\\\"\\s*,\\s*\\\"(?<v>[-0-9.]+)\\\"");
 				foreach (Match match in candleMatches)
 				{
 					long t;
@@ -580,7 +580,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 			{
 				return;
 			}
-			long earliestMs = nowMs - TimeSpan.FromMinutes(15).Ticks / TimeSpan.TicksPerMillisecond;
+			long earliestMs = nowMs - TimeSpan.FromMinutes(InitialChartSnapshotMinutes).Ticks / TimeSpan.TicksPerMillisecond;
 			var cachedTrades = new List<CachedMarketTrade>(8192);
 			await dataCache.LoadAndCopyRecentAsync(symbol, earliestMs, nowMs, cachedTrades, token);
 			int chartSessionId = simulator.GetChartSessionId(symbol);
@@ -609,7 +609,7 @@ public sealed partial class BybitPublicFeed : MonoBehaviour
 				}
 				// Yields every 128 trades so a large restore does not stall a frame. With 300
 				// trades it yields after the 128th and the 256th.
-				if ((index + 1) % 128 == 0)
+				if ((index + 1) % DirectSeedYieldInterval == 0)
 				{
 					await Task.Yield();
 				}

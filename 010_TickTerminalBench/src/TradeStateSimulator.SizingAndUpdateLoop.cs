@@ -58,8 +58,8 @@ namespace TickTerminalBench
                 RiskSizingSettings settings = JsonUtility.FromJson<RiskSizingSettings>(JsonUtility.ToJson(riskSizingSettings));
                 // A non-null result from Validate is treated as the error text and surfaced
                 // through the catch block.
-                string valid = RiskSizing.Validate(settings);
-                if (valid != null) throw new System.InvalidOperationException(valid);
+                string validationError = RiskSizing.Validate(settings);
+                if (validationError != null) throw new System.InvalidOperationException(validationError);
 
                 // Paper mode sizes against the local balance for both equity and available margin;
                 // the real branch replaces both with exchange values.
@@ -67,7 +67,7 @@ namespace TickTerminalBench
                 // Sizing assumes the widest stop the terminal may use: market or limit stop, and
                 // the smart-stop maximum when that feature is on.
                 double stop = System.Math.Max(defaultStopLossPercent, limitStopLossPercent);
-                if (smartStopLossEnabled) stop = System.Math.Max(stop, (double)smartStopLossMaxRiskPercent);
+                if (smartStopLossEnabled) stop = System.Math.Max(stop, smartStopLossMaxRiskPercent);
                 string symbol = CurrentSymbol();
                 float price = 0f;
                 if (real)

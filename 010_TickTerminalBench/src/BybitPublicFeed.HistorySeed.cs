@@ -89,7 +89,7 @@ namespace TickTerminalBench
             detectSetupTransactions.Begin(
                 seedRequest,
                 DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                5000L,
+                DetectSetupTransactionDeadlineMs,
                 payload.Trades.Count > 0,
                 true);
             int queued = 0;
@@ -237,7 +237,7 @@ namespace TickTerminalBench
                 ChartTelemetry.StageOpenProfile(openProfileId, "prepare_surface_start", symbol);
                 // The history window starts six hours back: 6 hours of ticks divided by ticks per
                 // millisecond is 21,600,000 ms before nowMs.
-                historyStartMs = nowMs - TimeSpan.FromHours(6).Ticks / TimeSpan.TicksPerMillisecond;
+                historyStartMs = nowMs - TimeSpan.FromHours(TickCacheHours).Ticks / TimeSpan.TicksPerMillisecond;
                 visualAnchorMs = nowMs;
                 // With a cached external window the existing visual cursor is kept. Without one
                 // the cursor starts at 0 and the symbol's history and seen-trade keys are cleared,
@@ -251,7 +251,7 @@ namespace TickTerminalBench
                 }
                 // The last argument is true only when the history was just cleared.
                 SetSymbolTimebase(symbol, visualAnchorMs, visualAnchorCursor, !hasCachedExternalWindow);
-                // v179: Apply local Detect setup data before any network repair.
+                // Apply local Detect setup data before any network repair.
                 // This restores a small real signal window immediately, so
                 // marker table -> symbol switch does not wait on cache snapshots.
                 ApplyPrioritySignalSeed(symbol, generation, Time.time - 10f, token);
@@ -263,7 +263,7 @@ namespace TickTerminalBench
             {
                 // Without surface preparation the anchor is set only when none exists yet, using
                 // the same six-hour window and a zero cursor, and no history is cleared.
-                historyStartMs = nowMs - TimeSpan.FromHours(6).Ticks / TimeSpan.TicksPerMillisecond;
+                historyStartMs = nowMs - TimeSpan.FromHours(TickCacheHours).Ticks / TimeSpan.TicksPerMillisecond;
                 visualAnchorMs = nowMs;
                 visualAnchorCursor = 0f;
                 SetSymbolTimebase(symbol, visualAnchorMs, visualAnchorCursor, false);
@@ -273,7 +273,7 @@ namespace TickTerminalBench
             float spawnCompleteTime = Time.time - 10f;
 
 
-            // v205: on first open, first priority is *any* page worth of
+            // On first open, first priority is *any* page worth of
             // prepared data, then immediately hand control back to live. No open
             // path waits for the heavy progressive chart rebuild.
             if (lowLatencyOpen && TryApplyPrefetchedHotSnapshot(symbol, generation, spawnCompleteTime, token, openProfileId))
@@ -293,7 +293,7 @@ namespace TickTerminalBench
                 return;
             }
 
-            // v213: urgent/fast temporal snapshot before basic/progressive.
+            // Urgent/fast temporal snapshot before basic/progressive.
             if (await TrySeedFromMarketCacheServiceFastOpenAsync(symbol, generation, nowMs, spawnCompleteTime, token, openProfileId, seedStart, lowLatencyOpen))
             {
                 // No StartProgressiveHistoryLoad call is needed here, because the fast-open method
@@ -307,7 +307,7 @@ namespace TickTerminalBench
                 return;
             }
 
-            // v159: if this symbol has already been opened in this terminal session,
+            // If this symbol has already been opened in this terminal session,
             // restore from prefetch/session memory before touching the cache service.
             // This is the low-latency path for list switching.
             if (TryApplyPrefetchedHotSnapshot(symbol, generation, spawnCompleteTime, token, openProfileId))
@@ -324,7 +324,7 @@ namespace TickTerminalBench
                 return;
             }
 
-            // v204 enforces a deadline: if the first basic cache attempt has
+            // A deadline applies: if the first basic cache attempt has
             // consumed its low-latency budget, skip the blocking cache restore
             // and let repair continue in the background.
             bool cacheServiceApplied = !IsLowLatencyOpenDeadlineExpired(seedStart, lowLatencyOpen) &&
@@ -343,7 +343,7 @@ namespace TickTerminalBench
                 return;
             }
 
-            // v113: if the basic cache window is empty, do not wait for
+            // If the basic cache window is empty, do not wait for
             // progressive history before returning control. The missing window
             // is filled in the background.
             visualCursor = VisualIndexFromTime(symbol, nowMs);
@@ -377,7 +377,7 @@ namespace TickTerminalBench
             string baseUrl = marketCacheServiceUrl.Trim().TrimEnd('/');
             string url = baseUrl
                 + "/api/open-setup?symbol=" + Uri.EscapeDataString(symbol)
-                + "&rawSeconds=" + 60.ToString(CultureInfo.InvariantCulture)
+                + "&rawSeconds=" + FastOpenSnapshotSeconds.ToString(CultureInfo.InvariantCulture)
                 + "&contextMinutes=" + InitialChartSnapshotMinutes.ToString(CultureInfo.InvariantCulture)
                 + "&maxRawTrades=" + 8000.ToString(CultureInfo.InvariantCulture)
                 + "&gzip=1";
@@ -388,13 +388,13 @@ namespace TickTerminalBench
             {
                 // The timeout comes from the shared open deadline, with 1200 ms as the default. A
                 // value of 0 or less means the budget is already spent, so no request is sent.
-                int timeoutMs = GetOpenCacheAttemptTimeoutMs(seedStart, lowLatencyOpen, 1200);
+                int timeoutMs = GetOpenCacheAttemptTimeoutMs(seedStart, lowLatencyOpen, CacheServiceFastOpenTimeoutMs);
                 if (timeoutMs <= 0)
                 {
                     ChartTelemetry.StageOpenProfile(openProfileId, "low_latency_cache_deadline", symbol, "endpoint=open-setup");
                     return false;
                 }
-                ChartTelemetry.StageOpenProfile(openProfileId, "fast_open_request_start", symbol, "endpoint=open-setup lane=priority seconds=" + 60.ToString(CultureInfo.InvariantCulture));
+                ChartTelemetry.StageOpenProfile(openProfileId, "fast_open_request_start", symbol, "endpoint=open-setup lane=priority seconds=" + FastOpenSnapshotSeconds.ToString(CultureInfo.InvariantCulture));
                 // The linked source cancels the request when either the caller's token fires or
                 // the timeout elapses.
                 using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(token))
@@ -449,7 +449,7 @@ namespace TickTerminalBench
             // largest single restore.
             CachedTradeCount += applied;
             RestoredTradeCount = Math.Max(RestoredTradeCount, applied);
-            // v214: progressive history runs after fast paint, not before live.
+            // Progressive history runs after fast paint, not before live.
             StartProgressiveHistoryLoad(symbol, generation, nowMs, token, openProfileId);
             // Trades may already be applied when this returns false because the session changed.
             return IsActiveFeedSession(symbol, generation);
@@ -517,7 +517,7 @@ namespace TickTerminalBench
             return ChartOpenCacheDeadline.GetAttemptTimeoutMs(
                 lowLatencyOpen,
                 elapsedMs,
-                1000,
+                LowLatencyOpenMaxCacheWaitMs,
                 LowLatencyOpenMinAttemptMs,
                 defaultTimeoutMs);
         }
@@ -532,7 +532,7 @@ namespace TickTerminalBench
             return ChartOpenCacheDeadline.IsExpired(
                 lowLatencyOpen,
                 elapsedMs,
-                1000,
+                LowLatencyOpenMaxCacheWaitMs,
                 LowLatencyOpenMinAttemptMs);
         }
 
@@ -561,7 +561,7 @@ namespace TickTerminalBench
                     // CacheServiceUrgentRepairTimeoutMs and does not depend on the open deadline.
                     timeout.CancelAfter(CacheServiceUrgentRepairTimeoutMs);
                     var requestWatch = Stopwatch.StartNew();
-                    // v247: repair-now uses the short, dedicated priority
+                    // Repair-now uses the short, dedicated priority
                     // client instead of queuing behind other requests on the
                     // shared HttpClient.
                     using (var response = await CachePriorityHttp.GetAsync(url, timeout.Token))
