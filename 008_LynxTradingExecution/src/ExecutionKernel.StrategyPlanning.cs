@@ -260,7 +260,7 @@ public sealed partial class ExecutionKernel : IDisposable
             if ((stopObserved is not null && r.ExpectedStopLoss > 0m && stopObserved.Trigger != r.ExpectedStopLoss) ||
                 (takeObserved is not null && r.ExpectedTakeProfit > 0m && takeObserved.Trigger != r.ExpectedTakeProfit))
             { SaveStrategy(state, StrategyPhase.ReviewRequired, "Native protection changed outside strategy."); return NoStrategy(state, ExecutionError.Conflict); }
-            bool long_ = reg.Target.Side == PositionSide.Long;
+            bool isLong = reg.Target.Side == PositionSide.Long;
             decimal entryPrice = actual.ActualEntryPrice!.Value;
             // Each reference price follows the order's trigger basis; a null price means that
             // basis has no mark yet.
@@ -270,11 +270,11 @@ public sealed partial class ExecutionKernel : IDisposable
                 return NoStrategy(state, ExecutionError.NotReady);
             // Best is the favourable extreme: it starts from the first reference, then keeps the
             // max for longs and the min for shorts. It stays unchanged when no stop is observed.
-            decimal best = triggerRef is null ? r.BestPrice : r.BestPrice == 0m ? triggerRef.Value : long_ ? Math.Max(r.BestPrice, triggerRef.Value) : Math.Min(r.BestPrice, triggerRef.Value);
+            decimal best = triggerRef is null ? r.BestPrice : r.BestPrice == 0m ? triggerRef.Value : isLong ? Math.Max(r.BestPrice, triggerRef.Value) : Math.Min(r.BestPrice, triggerRef.Value);
             // The first take-profit is kept as the decay anchor, so the decay interpolates from it
             // and does not compound across steps.
-            decimal tp = r.InitialTakeProfit > 0m ? r.InitialTakeProfit : takeObserved?.Trigger ?? 0m;
-            decimal tp2 = takeObserved?.Trigger ?? 0m;
+            decimal takeAnchor = r.InitialTakeProfit > 0m ? r.InitialTakeProfit : takeObserved?.Trigger ?? 0m;
+            decimal decayedTake = takeObserved?.Trigger ?? 0m;
             decimal trigger = stopObserved?.Trigger ?? 0m;
             if (takeObserved != null && elapsed - r.ActivationElapsedMilliseconds >= set.DecayDelayMilliseconds)
             {
@@ -283,22 +283,22 @@ public sealed partial class ExecutionKernel : IDisposable
                 decimal progress = Math.Min(1m, (elapsed - r.ActivationElapsedMilliseconds - set.DecayDelayMilliseconds) / (decimal)set.DecayDurationMilliseconds);
                 // Example: long, entry 100, DecayTargetPercent 2 gives 102. This is clamped so it
                 // never lies beyond the anchor.
-                decimal target = entryPrice * (1m + (long_ ? 1 : -1) * set.DecayTargetPercent / 100m);
-                target = long_ ? Math.Min(tp, target) : Math.Max(tp, target);
-                tp2 = tp + (target - tp) * progress;
-                // With anchor 110, target 102 and progress 0.5, tp2 becomes 106. For a long it
+                decimal target = entryPrice * (1m + (isLong ? 1 : -1) * set.DecayTargetPercent / 100m);
+                target = isLong ? Math.Min(takeAnchor, target) : Math.Max(takeAnchor, target);
+                decayedTake = takeAnchor + (target - takeAnchor) * progress;
+                // With anchor 110, target 102 and progress 0.5, decayedTake becomes 106. For a long it
                 // never rises above the live trigger, so the decay only tightens.
-                tp2 = long_ ? Math.Min(takeObserved.Trigger!.Value, tp2) : Math.Max(takeObserved.Trigger!.Value, tp2);
+                decayedTake = isLong ? Math.Min(takeObserved.Trigger!.Value, decayedTake) : Math.Max(takeObserved.Trigger!.Value, decayedTake);
             }
             // Trailing starts only after best moves ActivationPercent in favour. Example: entry
             // 100 and 3% needs best of at least 103.
-            if (stopObserved != null && (long_ ? best >= entryPrice * (1m + set.ActivationPercent / 100m)
+            if (stopObserved != null && (isLong ? best >= entryPrice * (1m + set.ActivationPercent / 100m)
                 : best <= entryPrice * (1m - set.ActivationPercent / 100m)))
             {
                 // Example: best 105 and DistancePercent 1 gives 103.95. Taking the max for longs
                 // and the min for shorts means the stop only tightens.
-                decimal candidate = best * (1m + (long_ ? -1 : 1) * set.DistancePercent / 100m);
-                trigger = long_ ? Math.Max(trigger, candidate) : Math.Min(trigger, candidate);
+                decimal candidate = best * (1m + (isLong ? -1 : 1) * set.DistancePercent / 100m);
+                trigger = isLong ? Math.Max(trigger, candidate) : Math.Min(trigger, candidate);
             }
             IPositionProtectionTransport? observedTransport = transport as IPositionProtectionTransport;
             decimal triggerTick = observedTransport?.GetProtectionCapabilities(
@@ -308,24 +308,24 @@ public sealed partial class ExecutionKernel : IDisposable
             // role. A missing protection transport or a non-positive tick is a contract error.
             if (triggerTick <= 0m) return NoStrategy(state, ExecutionError.Unsupported);
             // Protection wire triggers must also satisfy the venue tick grid.
-            trigger = trigger > 0m ? (long_ ? decimal.Floor(trigger / triggerTick) : decimal.Ceiling(trigger / triggerTick)) * triggerTick : 0m;
+            trigger = trigger > 0m ? (isLong ? decimal.Floor(trigger / triggerTick) : decimal.Ceiling(trigger / triggerTick)) * triggerTick : 0m;
             // Takes round the other way from stops: up for longs and down for shorts. Example:
             // with tick 0.5, a long stop of 103.95 floors to 103.5.
-            tp2 = tp2 > 0m ? (long_ ? decimal.Ceiling(tp2 / triggerTick) : decimal.Floor(tp2 / triggerTick)) * triggerTick : 0m;
+            decayedTake = decayedTake > 0m ? (isLong ? decimal.Ceiling(decayedTake / triggerTick) : decimal.Floor(decayedTake / triggerTick)) * triggerTick : 0m;
             // Saves the best price, the anchor and the currently observed triggers; the newly
             // computed prices travel only in the returned decision.
-            if (!SaveStrategy(state, r.Phase, r.Reason, best: best, initialTake: tp, stop: stopObserved?.Trigger, take: takeObserved?.Trigger))
+            if (!SaveStrategy(state, r.Phase, r.Reason, best: best, initialTake: takeAnchor, stop: stopObserved?.Trigger, take: takeObserved?.Trigger))
                 return NoStrategy(state, ExecutionError.JournalUnavailable);
             var result = new StrategyDecision { View = new StrategyView(state.Record, true), Market = mark, Position = actual };
             // Priority order is exit, then stop update, then take update. Exit fires when the
-            // reference reaches tp2. A stop update is sent only if it changed and still lies on
+            // reference reaches decayedTake. A stop update is sent only if it changed and still lies on
             // the safe side of the reference, below it for longs.
-            if (takeObserved != null && (long_ ? takeRef!.Value >= tp2 : takeRef!.Value <= tp2))
-            { result.Action = StrategyAction.CrossedExit; result.Price = tp2; }
-            else if (stopObserved != null && trigger != stopObserved.Trigger && (long_ ? trigger < triggerRef!.Value : trigger > triggerRef!.Value))
+            if (takeObserved != null && (isLong ? takeRef!.Value >= decayedTake : takeRef!.Value <= decayedTake))
+            { result.Action = StrategyAction.CrossedExit; result.Price = decayedTake; }
+            else if (stopObserved != null && trigger != stopObserved.Trigger && (isLong ? trigger < triggerRef!.Value : trigger > triggerRef!.Value))
             { result.Action = StrategyAction.TrailStop; result.Price = trigger; result.Basis = stopObserved.Basis!.Value; result.Identity = stopObserved.Identity; }
-            else if (takeObserved != null && tp2 != takeObserved.Trigger)
-            { result.Action = StrategyAction.DecayTake; result.Price = tp2; result.Basis = takeObserved.Basis!.Value; result.Identity = takeObserved.Identity; }
+            else if (takeObserved != null && decayedTake != takeObserved.Trigger)
+            { result.Action = StrategyAction.DecayTake; result.Price = decayedTake; result.Basis = takeObserved.Basis!.Value; result.Identity = takeObserved.Identity; }
             return result;
         }
     }
