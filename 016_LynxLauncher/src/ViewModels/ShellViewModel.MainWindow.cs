@@ -967,7 +967,7 @@ public sealed class ShellViewModel : Observable
             // Terminal and trainer are found by the enum's underlying value, 0 for Terminal and 1
             // for Trainer, and passed to DetailsCommand. "community" reuses InfoCommand. Anything
             // else shows the fixed strategy text.
-            if (kind == "terminal" || kind == "trainer") DetailsCommand.Execute(Products.First(x => (int)x.Product == (kind == "terminal" ? 0 : 1)));
+            if (kind == "terminal" || kind == "trainer") DetailsCommand.Execute(Products.First(x => x.Product == (kind == "terminal" ? LynxProduct.Terminal : LynxProduct.Trainer)));
             else if (kind == "community") InfoCommand.Execute("Сообщество");
             else Show("Стратегия Lynx", "Дамп → Вход → Сопровождение → Откат → Выход\n\nТорговля откатов после импульсных движений. Поиск точки входа, сопровождение сделки и выход по правилам стратегии. Управление риском и торговые лимиты доступны в модели защиты.");
         });
