@@ -696,7 +696,7 @@ namespace TickTerminalBench
                 detectSetupTransactions.Begin(
                     request,
                     DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                    5000L,
+                    DetectSetupFallbackTransactionDeadlineMs,
                     false,
                     true);
                 // The log records identifiers that pass through SafeTelemetry before being
