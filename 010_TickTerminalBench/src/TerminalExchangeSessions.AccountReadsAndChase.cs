@@ -354,12 +354,6 @@ namespace TickTerminalBench
             return preview;
         }
         /// <summary>
-        /// Captures the chase row with a binding check over the values recorded at preparation, and
-        /// stores the tab, revision and session that polling later compares against. The submit is
-        /// bracketed by Begin/CompleteChaseCommand; on an exception the outcome is Rejected if no
-        /// command is pending and Unknown otherwise, and the exception propagates.
-        /// </summary>
-        /// <summary>
         /// Gives the session the typed public feed's best bid and ask for the symbol on its own
         /// venue, with the book's age; false when the market holds no quotable book.
         /// </summary>
@@ -372,6 +366,12 @@ namespace TickTerminalBench
                 session.UseChaseBook(symbol, (decimal)bid, (decimal)ask, book.Age);
         }
 
+        /// <summary>
+        /// Captures the chase row with a binding check over the values recorded at preparation, and
+        /// stores the tab, revision and session that polling later compares against. The submit is
+        /// bracketed by Begin/CompleteChaseCommand; on an exception the outcome is Rejected if no
+        /// command is pending and Unknown otherwise, and the exception propagates.
+        /// </summary>
         async Task<TradingCommandResult> SubmitChaseEntryAsync(PreparedTabEntry prepared)
         {
             var session = bingx!;

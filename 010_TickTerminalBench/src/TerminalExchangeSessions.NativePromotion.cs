@@ -27,10 +27,6 @@ namespace TickTerminalBench
     public sealed partial class TerminalExchangeSessions : MonoBehaviour
     {
         /// <summary>
-        /// Never throws to its caller: the catch takes every exception and turns it into a reason
-        /// and a drain call.
-        /// </summary>
-        /// <summary>
         /// The drain of outside reads handed to an exchange client at activation: the owner's
         /// passive reads stop, a running account refresh is awaited, and the owner must still be
         /// current and permitted afterwards.
@@ -45,6 +41,10 @@ namespace TickTerminalBench
                 throw new InvalidOperationException("Execution promotion permission changed.");
         }
 
+        /// <summary>
+        /// Never throws to its caller: the catch takes every exception and turns it into a reason
+        /// and a drain call.
+        /// </summary>
         async Task PromoteContractOwnerAsync(ContractOwner owner)
         {
             try
