@@ -52,7 +52,7 @@ namespace TickTerminalBench
             return false;
         }
 
-        private static IntPtr Find(int processId)
+        internal static IntPtr Find(int processId)
         {
             searchPid = (uint)processId;
             found = IntPtr.Zero;

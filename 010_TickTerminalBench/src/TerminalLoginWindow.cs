@@ -9,7 +9,6 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Text;
 using UnityEngine;
 
 namespace TickTerminalBench
@@ -29,10 +28,6 @@ namespace TickTerminalBench
         /// </summary>
         internal const string WidthProperty = "Lynx.LoginWindow.Width";
         internal const string HeightProperty = "Lynx.LoginWindow.Height";
-        /// <summary>
-        /// EnumWindows callback; returning false stops the enumeration.
-        /// </summary>
-        private delegate bool Visitor(IntPtr window, IntPtr state);
         [StructLayout(LayoutKind.Sequential)] private struct Point { public int x, y; }
         /// <summary>
         /// Mirrors the Win32 WINDOWPLACEMENT layout; length must hold the struct size before
@@ -48,12 +43,6 @@ namespace TickTerminalBench
         /// </summary>
         [StructLayout(LayoutKind.Sequential)] private struct MonitorInfo {
             public uint size; public NativeRect monitor, work; public uint flags; }
-        [DllImport("user32.dll", EntryPoint = "EnumWindows")] private static extern bool EnumWindows(
-            Visitor visitor, IntPtr state);
-        [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")] private static extern uint
-            GetWindowThreadProcessId(IntPtr window, out uint pid);
-        [DllImport("user32.dll", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)] private static extern int
-            GetClassName(IntPtr window, StringBuilder text, int count);
         [DllImport("user32.dll", EntryPoint = "SetProp", CharSet = CharSet.Unicode)] private static extern bool
             SetProp(IntPtr window, string name, IntPtr value);
         [DllImport("user32.dll", EntryPoint = "RemoveProp", CharSet = CharSet.Unicode)] private static extern IntPtr
@@ -120,32 +109,13 @@ namespace TickTerminalBench
                 width, height);
         }
 
-        private static uint searchProcess;
-        private static IntPtr found;
-
-        [AOT.MonoPInvokeCallback(typeof(Visitor))]
-        private static bool Visit(IntPtr candidate, IntPtr state)
-        {
-            GetWindowThreadProcessId(candidate, out uint pid);
-            if (pid != searchProcess) return true;
-            var className = new StringBuilder(64);
-            GetClassName(candidate, className, className.Capacity);
-            if (className.ToString() != "UnityWndClass") return true;
-            found = candidate;
-            return false;
-        }
-
         private bool FindWindow()
         {
             if (window != IntPtr.Zero) return true;
             // The window calls are user32's; outside the Windows player there is no window to find.
             if (Application.platform != RuntimePlatform.WindowsPlayer) return false;
-            searchProcess = (uint)Process.GetCurrentProcess().Id;
-            found = IntPtr.Zero;
-            // Walks top-level windows and keeps the first one owned by this process whose class is
-            // UnityWndClass; the callback stores it and returns false to stop.
-            EnumWindows(Visit, IntPtr.Zero);
-            window = found;
+            // Keeps the first top-level window owned by this process whose class is UnityWndClass.
+            window = SignalWindowActivation.Find(Process.GetCurrentProcess().Id);
             // False when nothing matched, so callers do nothing and may try again later.
             return window != IntPtr.Zero;
         }
