@@ -768,6 +768,11 @@ namespace Lynx.Trading.Execution
             op.Receipt = receipt;
             ApplyAmendReceipt(op, receipt);
             op.Completion.TrySetResult(op.Receipt);
+            // An order command refused because its key already belongs to another tracked order
+            // leaves that order's state, margin and close commitment alone.
+            OrderState own;
+            if (op.Command.IsOrder && (!orders.TryGetValue(op.Command.Target, out own) ||
+                !ReferenceEquals(own.Command, op.Command))) return;
             // Entry margin is released only when the command was never sent or was rejected.
             // Accepted entries keep it until Apply sees a terminal unfilled order.
             if (op.Command.IsEntry && (receipt.Status == ReceiptStatus.NotSent ||
