@@ -463,8 +463,8 @@ namespace Lynx.Trading.Execution
             // Cancellation wakes the waiters and re-pumps the target, so a still-queued operation
             // is completed with ResultUnknown.
             if (cancellation.CanBeCanceled)
-                cancellation.Register(() => { lock (gate) SignalAmendWaiters();
-                    SignalProtectionWaiters(); Pump(command.Target); });
+                cancellation.Register(() => { lock (gate) { SignalAmendWaiters();
+                    SignalProtectionWaiters(); } Pump(command.Target); });
             return operation.Completion.Task;
         }
         /// <summary>
