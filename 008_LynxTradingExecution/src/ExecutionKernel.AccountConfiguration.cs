@@ -50,8 +50,8 @@ namespace Lynx.Trading.Execution
                 if (ConfigurationAffects(i, o.Target.Instrument) &&
                     (!new ExecutionOrderView(o).Terminal || o.RecoveryRequired))
                     return ExecutionError.Conflict;
-            // A command passes only when Rejected, or when Accepted and its order is known and
-            // terminal; no receipt, Authorized, or Accepted with a missing order all block.
+            // A command passes only when NotSent or Rejected, or when Accepted and its order is
+            // known and terminal; no receipt, Unknown, or Accepted with a missing order all block.
             foreach (var op in operations.Values)
                 if (ConfigurationAffects(i, op.Command.Id.Instrument) &&
                     (op.Receipt == null ||
@@ -60,7 +60,7 @@ namespace Lynx.Trading.Execution
                     (!orders.TryGetValue(op.Command.Target, out var order) ||
                     !new ExecutionOrderView(order).Terminal))))
                     return ExecutionError.Conflict;
-            // An Authorized protection receipt means the send may have happened, so it passes only
+            // An Unknown protection receipt means the send may have happened, so it passes only
             // once its removal is proven.
             foreach (var p in protectionOperations.Values)
                 if (ConfigurationAffects(i, p.Record.Intent.Target.Instrument) &&
