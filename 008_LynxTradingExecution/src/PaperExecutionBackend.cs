@@ -147,7 +147,7 @@ namespace Lynx.Trading.Execution
         {
             lock (Gate)
             {
-                if (ledger == null || !wasRestored || armed || ledgerFenced || !lineageVerified || !truth || !rules.ContainsKey(instrument) || string.IsNullOrWhiteSpace(source) || string.IsNullOrWhiteSpace(lifetimeId) || clock.MonotonicMilliseconds < lastClock) return false;
+                if (ledger == null || !wasRestored || armed || ledgerFenced || !lineageVerified || !truth || revoked || !rules.ContainsKey(instrument) || string.IsNullOrWhiteSpace(source) || string.IsNullOrWhiteSpace(lifetimeId) || clock.MonotonicMilliseconds < lastClock) return false;
                 // Frames from the lifetime already recorded in lastFrames are accepted without a
                 // rebind, so authorizing it again is refused.
                 if (lastFrames.TryGetValue(instrument, out var existing) && existing.Source == source && existing.LifetimeId == lifetimeId) return false;
@@ -199,7 +199,8 @@ namespace Lynx.Trading.Execution
         /// <summary>
         /// Ledger path for commands. The revision is read under Gate, authorize runs outside the
         /// lock, and the second locked section denies the command as ExecutionConflict if any
-        /// change committed meanwhile, so an authorization never applies to state it did not see.
+        /// change committed meanwhile, so an authorization never applies to state it did not see,
+        /// and as NotReady once the session is revoked, since revoked state is never committed.
         /// Duplicates are checked in both sections because another caller may commit the same ID in
         /// between.
         /// </summary>
@@ -212,7 +213,7 @@ namespace Lynx.Trading.Execution
             permission = cancellation.IsCancellationRequested ? ExecutionError.NotReady : authorize();
             lock (Gate)
             {
-                if (Duplicate(c.Id, bytes, out var d)) return d; if (expected != revision || permission != ExecutionError.None) return new Batch { Receipt = Denied(c.Id, permission == ExecutionError.None ? ExecutionError.Conflict : permission) };
+                if (Duplicate(c.Id, bytes, out var d)) return d; if (revoked) return new Batch { Receipt = Denied(c.Id, ExecutionError.NotReady) }; if (expected != revision || permission != ExecutionError.None) return new Batch { Receipt = Denied(c.Id, permission == ExecutionError.None ? ExecutionError.Conflict : permission) };
                 var candidate = Candidate(); var b = candidate.ExecuteAdmitted(c, expected, permission, cancellation);
                 // Only Accepted and Unsafe outcomes keep a digest, matching the only receipt kinds
                 // DecodeState accepts; denials leave no receipt, so the same ID can be submitted
@@ -233,7 +234,7 @@ namespace Lynx.Trading.Execution
             permission = cancellation.IsCancellationRequested ? ExecutionError.NotReady : authorize();
             lock (Gate)
             {
-                if (Duplicate(i.Id, bytes, out var d)) return d; if (expected != revision || permission != ExecutionError.None) return new Batch { Receipt = Denied(i.Id, permission == ExecutionError.None ? ExecutionError.Conflict : permission) };
+                if (Duplicate(i.Id, bytes, out var d)) return d; if (revoked) return new Batch { Receipt = Denied(i.Id, ExecutionError.NotReady) }; if (expected != revision || permission != ExecutionError.None) return new Batch { Receipt = Denied(i.Id, permission == ExecutionError.None ? ExecutionError.Conflict : permission) };
                 var candidate = Candidate(); var b = candidate.ExecuteProtectionAdmitted(i, expected, permission, cancellation);
                 if (b.Receipt.Status == ReceiptStatus.Accepted || b.Receipt.Status == ReceiptStatus.Rejected) candidate.intentDigests[i.Id] = Digest(bytes);
                 return CommitCandidate(candidate, b, "protection:" + i.Id.ClientOrderId);
@@ -244,10 +245,10 @@ namespace Lynx.Trading.Execution
             if (ledger == null) return AdvanceInMemory(frame);
             lock (Gate)
             {
-                // Ignored when fenced or untruthful. A frame that makes the candidate revoke is
-                // not committed, because DecodeState rejects revoked state; instead this instance
-                // is revoked and disarmed directly and null is returned.
-                if (ledgerFenced || !truth) return null; var candidate = Candidate(); var b = candidate.AdvanceInMemory(frame); if (candidate.revoked) { revoked = true; armed = false; snapshots.Clear(); return null; }
+                // Ignored when fenced, untruthful or revoked. A frame that makes the candidate
+                // revoke is not committed, because DecodeState rejects revoked state; instead this
+                // instance is revoked and disarmed directly and null is returned.
+                if (ledgerFenced || !truth || revoked) return null; var candidate = Candidate(); var b = candidate.AdvanceInMemory(frame); if (candidate.revoked) { revoked = true; armed = false; snapshots.Clear(); return null; }
                 // Frames the candidate ignores return null and commit nothing.
                 return b == null ? null : CommitCandidate(candidate, b, "market:" + frame.Instrument.Symbol + ":" + frame.Revision);
             }
@@ -262,7 +263,7 @@ namespace Lynx.Trading.Execution
             if (ledger == null) return RegisterInstrumentInMemory(value, out publication);
             lock (Gate)
             {
-                publication = null; if (ledgerFenced) return false; var candidate = Candidate(); if (!candidate.RegisterInstrumentInMemory(value, out var candidatePublication)) return false;
+                publication = null; if (ledgerFenced || revoked) return false; var candidate = Candidate(); if (!candidate.RegisterInstrumentInMemory(value, out var candidatePublication)) return false;
                 if (candidatePublication == null) return true;
                 publication = CommitCandidate(candidate, candidatePublication, "register:" + value.Instrument.Symbol);
                 return publication != null && publication.AcceptedMarket;

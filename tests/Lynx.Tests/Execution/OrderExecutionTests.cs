@@ -1,6 +1,7 @@
 using Lynx.Trading;
 using Lynx.Trading.Contracts;
 using Lynx.Trading.Execution;
+using Lynx.Trading.Persistence;
 using Xunit;
 
 namespace Lynx.Tests.Execution;
@@ -84,6 +85,35 @@ public class OrderExecutionTests
         var notSent = await desk.App.SubmitAsync(beforeWrite.Command!);
         Assert.Equal(ReceiptStatus.NotSent, notSent.Status);
         Assert.Equal(OrderLifecycle.Rejected, desk.Order(beforeWrite.Command!.Target).Lifecycle);
+    }
+
+    [Fact]
+    public async Task LedgerPaperRefusesFramesCommandsAndRulesOnceEveryMarketIsInvalidated()
+    {
+        var clock = new ManualClock();
+        var context = new TradingContext(new ConnectionId(PaperDesk.Venue, "ledger"), TradingMode.Emulation);
+        string directory = Path.Combine(Path.GetTempPath(), "lynx-ledger-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using var ledger = new FilePaperLedgerStore(directory, context, "session-1");
+            var transport = new PaperExecutionTransport(new PaperExecutionBackend(context, clock, 1,
+                new PaperAccountSettings(10000m, 10m, 0.02m, 0.055m, TradingPositionMode.OneWay, 50000m),
+                new[] { new PaperInstrumentRules(PaperDesk.Instrument, 0.001m, 0.1m, 0.001m, 5m, 100000m) }, "session-1", ledger));
+            PaperMarketFrame Frame(long revision) => new PaperMarketFrame(context, PaperDesk.Instrument, 1, revision,
+                clock.MonotonicMilliseconds + 60000, "feed", "life-1", clock.MonotonicMilliseconds, clock.UtcNow, 100m, 100.5m, 5m, 5m, 100.25m, 100.25m);
+            Assert.True(transport.ObserveMarket(Frame(1)));
+            Assert.True(transport.InvalidateMarket(context, 1));
+
+            clock.Advance(10);
+            Assert.False(transport.ObserveMarket(Frame(2)));
+            var id = new OrderKey(context, PaperDesk.Instrument, "entry-1");
+            var entry = new ExecutionCommand(id, id, 1, ExecutionPrimitive.Limit, PositionSide.Long, 1m, 99m, clock.UtcNow.AddMinutes(1),
+                1, clock.MonotonicMilliseconds + 30000, basis: new PreparationBasis(10m, TradingPositionMode.OneWay, 0.001m, 0.1m, 1.05m));
+            var receipt = await transport.DispatchAsync(entry, null!, () => ExecutionError.None, CancellationToken.None);
+            Assert.Equal(ReceiptStatus.NotSent, receipt.Status);
+            Assert.False(transport.TryRegisterInstrument(new PaperInstrumentRules(new InstrumentKey(PaperDesk.Venue, "LINEAR", "ETHUSDT"), 0.01m, 0.01m, 0.01m, 5m, 100000m)));
+        }
+        finally { try { Directory.Delete(directory, true); } catch { } }
     }
 
     /// <summary>A transport whose send fails, after or before asking for write authorization.</summary>
