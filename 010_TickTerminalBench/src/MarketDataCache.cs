@@ -3,7 +3,8 @@
  * those lines to a background writer that appends them to per-symbol hourly .tsv files under a day
  * folder. Instruments are mapped to a storage key first, and the same normalized key names both
  * the in-memory SymbolCache and the directory on disk. The disk loaders read those files back into
- * the same SymbolCache, filtered by time window and, for trades, by the remembered trade keys.
+ * the same SymbolCache, filtered by time window and by the remembered trade keys or the candles
+ * already held.
  * Update drives a flush about every two seconds and a memory census every minute. The merge
  * helpers compare fetched history against cached trades by a time, price, size and side
  * fingerprint.
@@ -603,7 +604,7 @@ namespace TickTerminalBench
 
         /// <summary>
         /// Candle counterpart of the trade loader, reading from the candle root and recording
-        /// LastCandleDiskLoadCount; candles are added without any key check.
+        /// LastCandleDiskLoadCount; candles are keyed by their open time.
         /// </summary>
         public async Task<int> LoadRecentCandlesFromDiskAsync(string symbol, long startMs, long endMs, CancellationToken token)
         {
@@ -637,6 +638,9 @@ namespace TickTerminalBench
 
                         lock (cache)
                         {
+                            // Candles already held, live or from an earlier load, are skipped by
+                            // open time, so loading the same window twice adds nothing.
+                            if (HoldsCandle(cache, candle.TimeMs)) continue;
                             cache.Candles.Add(candle);
                             cache.LastCandleTimeMs = Math.Max(cache.LastCandleTimeMs, candle.TimeMs);
                         }
@@ -948,6 +952,16 @@ namespace TickTerminalBench
             while (cache.TradeKeyOrder.Count > MaxTradeKeysPerSymbol)
                 cache.TradeKeys.Remove(cache.TradeKeyOrder.Dequeue());
             return true;
+        }
+
+        /// <summary>
+        /// True when a candle with this open time is already held.
+        /// </summary>
+        private static bool HoldsCandle(SymbolCache cache, long timeMs)
+        {
+            for (var i = 0; i < cache.Candles.Count; i++)
+                if (cache.Candles[i].TimeMs == timeMs) return true;
+            return false;
         }
 
         /// <summary>

@@ -71,6 +71,22 @@ public sealed class PublicTradeTicksTests : IDisposable
     }
 
     [Fact]
+    public async Task Candles_reloaded_from_disk_are_held_once_beside_the_live_candles()
+    {
+        long minute = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 60000 * 60000 - 120000;
+        var cache = Cache();
+        cache.RecordCandle("SOLUSDT", minute, 142f, 143f, 141f, 142.5f, 10f);
+        cache.RecordCandle("SOLUSDT", minute + 60000, 142.5f, 144f, 142f, 143f, 12f);
+        cache.FlushAll();
+        Assert.True(cache.DrainWrites());
+
+        var read = new List<CachedMarketCandle>();
+        Assert.Equal(2, await cache.LoadAndCopyRecentCandlesAsync("SOLUSDT", minute, minute + 60000, read, CancellationToken.None));
+        Assert.Equal(2, await cache.LoadAndCopyRecentCandlesAsync("SOLUSDT", minute, minute + 60000, read, CancellationToken.None));
+        Assert.Equal(new[] { minute, minute + 60000 }, read.Select(c => c.TimeMs));
+    }
+
+    [Fact]
     public void Cache_snapshots_read_either_layout_and_the_go_cache_layout_alone_when_forced()
     {
         const string snapshot = "{\"symbol\":\"SOLUSDT\",\"trades\":[" +
