@@ -142,10 +142,10 @@ namespace TickTerminalBench
                     }
                     market.SetServerHistory("LSKUSDT", buckets);
                 }
-                // Outside calibration the reference setup is queued here; in calibration it is
-                // queued only after the warm-up renders.
-                if (!calibration) feed.QueueReferenceSetup(clip.Ticks, preroll, shift);
             }
+            // Outside calibration the reference setup is queued here; in calibration it is
+            // queued only after the warm-up renders.
+            if (!calibration) feed.QueueReferenceSetup(clip.Ticks, preroll, shift);
             var renderer = new GameObject("LSK reference chart").AddComponent<TickChartRenderer>();
             renderer.simulator = market; renderer.bybitFeed = feed;
             renderer.smoothTimeZoomEnabled = true; renderer.smoothTimeWindowMinutes = 5f;
