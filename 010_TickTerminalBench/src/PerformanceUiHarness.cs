@@ -54,6 +54,7 @@ namespace TickTerminalBench
                 yield return new WaitForEndOfFrame(); Capture(Path.Combine(output, "report.png"));
                 yield return new WaitForSecondsRealtime(1f);
                 controller.PreviewForValidation(profile, true);
+                yield return new WaitForSecondsRealtime(1f);
                 yield return new WaitForEndOfFrame(); Capture(Path.Combine(output, "warning.png"));
                 yield return new WaitForSecondsRealtime(1f);
                 Application.Quit(); yield break;
