@@ -181,7 +181,7 @@ namespace TickTerminalBench.BingX
             // logged with whether a write was already dispatched, and the frame is skipped;
             // skipped frames still count toward the 32.
             using (OrderCommandTrace.MeasureStage("S07"))
-            try { await Request(HttpMethod.Get, "/openApi/swap/v2/trade/openOrders", Params("symbol", p.Symbol), true, null, true); }
+            try { var read = await Request(HttpMethod.Get, "/openApi/swap/v2/trade/openOrders", Params("symbol", p.Symbol), true, null, true); Orders = Orders.Where(o => o.Symbol != p.Symbol).Concat(BingXProtocol.Rows(read.Element("orders") ?? read).Select(ParseOpenOrder)).ToArray(); }
             catch (Exception error) { OrderCommandTrace.Note("protection_read_error", "kind=" + error.GetType().Name + " dispatched=" + operationWriteDispatched); continue; }
             // After each read, the current Orders list is checked. Two entries with the pending id
             // and symbol would make SingleOrDefault throw, and that throw is outside the catch

@@ -298,6 +298,20 @@ public class BingXTradingTests
     }
 
     [Fact]
+    public void DraggingTheStopReplacesItAtTheVenueAndTheMoveIsObserved()
+    {
+        using var account = new Account();
+        var root = account.Root; var tab = account.Tab; var venue = account.Venue;
+        Assert.Equal(TradingCommandOutcome.Confirmed, account.EnterLong().Outcome);
+        var position = account.Read(v => v.Positions.Count == 1 && v.Orders.Count == 2).Positions[0];
+        // The stop line dragged from 98 to 97 on the chart and released.
+        var drag = TerminalPlayer.Run(() => root.CaptureProtectionDrag(tab, position, true));
+        var moved = Await(() => root.CommitProtectionDragAsync(drag, tab, 97m));
+        Assert.Equal((TradingCommandOutcome.Confirmed, "normal_account_read"), (moved.Outcome, TerminalPlayer.Run(() => root.MarketSession.LastProtectionObservationSource)));
+        Assert.Equal(new[] { "97" }, Working(venue, "STOP_MARKET"));
+    }
+
+    [Fact]
     public void ARefusedOrderShowsTheVenuesReasonAndTheStaleSessionRefusesTheNextCommand()
     {
         using var account = new Account();
