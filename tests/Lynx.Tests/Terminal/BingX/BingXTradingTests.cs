@@ -45,6 +45,7 @@ public class BingXTradingTests
     sealed class Account : IDisposable
     {
         public readonly BingXVenue Venue = new() { Hedge = true };
+        public VenueRoute Route;
         public readonly TerminalExchangeSessions Root = TerminalPlayer.Find<TerminalExchangeSessions>();
         public ChartTabContext Tab;
         public TabAccountView View;
@@ -58,7 +59,7 @@ public class BingXTradingTests
         {
             Licence(true);
             string journals = Path.Combine(Path.GetTempPath(), "lynx-bingx-" + Guid.NewGuid().ToString("N"));
-            Assert.Null(TerminalPlayer.Run(() => Root.TryAttachBingX(new BingXSession(BingXVenue.Key, BingXVenue.Secret, false, journals, Venue.Client()), out string reason) ? null : reason));
+            Assert.Null(TerminalPlayer.Run(() => Root.TryAttachBingX(new BingXSession(BingXVenue.Key, BingXVenue.Secret, false, journals, new HttpClient(Route = new VenueRoute(Venue))), out string reason) ? null : reason));
             Assert.True(Await(() => Root.RefreshBingXAsync()));
             Tab = TerminalPlayer.Run(() => { var market = UnityEngine.Object.FindAnyObjectByType<MarketSimulator>(); return market.GetTabContext(market.OpenInstrumentTab(Btc)); });
             Assert.Null(TerminalPlayer.Run(() => Root.TryBindTabAccount(Tab, Root.BingXContext.Value, out string reason) ? null : reason));
@@ -295,6 +296,19 @@ public class BingXTradingTests
         Assert.True(Until(() => Await(() => root.RefreshBingXExecutionsAsync())));
         var closed = Assert.Single(TerminalPlayer.Run(() => root.BingXClosedPositions.ToArray()));
         Assert.Equal((true, 2m, 0.201m, 1.799m), (closed.IsLong, closed.Gross, closed.FeeCost, closed.Net));
+    }
+
+    [Fact]
+    public void AStopTheVenueRejectsAfterAcceptingItIsNotReportedAsObserved()
+    {
+        using var account = new Account();
+        var root = account.Root; var tab = account.Tab; var venue = account.Venue;
+        Assert.Equal(TradingCommandOutcome.Confirmed, account.EnterLong().Outcome);
+        var position = account.Read(v => v.Positions.Count == 1 && v.Orders.Count == 2).Positions[0];
+        // The venue takes the replacement stop, then rejects it before the account is read again.
+        account.Route.AfterAnswerOf = ("/openApi/swap/v1/trade/cancelReplace", () => venue.Orders[^1]["status"] = "REJECTED");
+        var result = Await(() => root.SetTabProtectionAsync(tab, position, true, 97m));
+        Assert.Equal((TradingCommandOutcome.Rejected, "Protection NOT VERIFIED. Review original account; no automatic retry."), (result.Outcome, result.Message));
     }
 
     [Fact]
