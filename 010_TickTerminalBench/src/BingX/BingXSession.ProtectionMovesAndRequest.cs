@@ -193,13 +193,13 @@ namespace TickTerminalBench.BingX
             // one-way mode. More than one means the result cannot be matched to a single order, so
             // Pending is cleared without verification and no further move is sent.
             if (Orders.Count(o => o.Symbol == p.Symbol && o.Type == p.ProtectionType && o.Side == p.ProtectionSide && o.PositionSide == (p.Mode == Lynx.Trading.TradingPositionMode.Hedge ? (p.Direction == Lynx.Trading.PositionSide.Long ? "LONG" : "SHORT") : "BOTH") && (Hedge || o.ReduceOnly == true)) > 1)
-            { SavePending(null); ResolveMarketResult(p, "Multiple protected orders observed after move request; no further move sent.", null); return; }
+            { ResolveMarketResult(p, "Multiple protected orders observed after move request; no further move sent.", null); reconciledOutcome = Lynx.Trading.TradingCommandOutcome.Unknown; return; }
             else if (Orders.Any(o => o.Symbol == p.Symbol && ExactProtectionCancellation(o, p)) && Orders.Count(o => o.Symbol == p.Symbol && o.Type == p.ProtectionType && o.Side == p.ProtectionSide && o.PositionSide == (p.Mode == Lynx.Trading.TradingPositionMode.Hedge ? (p.Direction == Lynx.Trading.PositionSide.Long ? "LONG" : "SHORT") : "BOTH") && (Hedge || o.ReduceOnly == true)) == 0)
-            { SavePending(null); ResolveMarketResult(p, "Exact original protection cancellation and no replacement observed; risk-reducing intent blocked.", null); return; }
+            { ResolveMarketResult(p, "Exact original protection cancellation and no replacement observed; risk-reducing intent blocked.", null); reconciledOutcome = Lynx.Trading.TradingCommandOutcome.Unknown; return; }
             }
             // Reached only when none of the 32 frames settled the move; Pending is cleared and the
             // outcome is left unverified.
-            SavePending(null); ResolveMarketResult(p, "Completion window ended; replacement did not match the intent and residual risk may be open.", null);
+            ResolveMarketResult(p, "Completion window ended; replacement did not match the intent and residual risk may be open.", null); reconciledOutcome = Lynx.Trading.TradingCommandOutcome.Unknown;
         }
 
         /// <summary>

@@ -23,7 +23,8 @@ public class BingXTradingTests
     static T Await<T>(Func<Task<T>> start)
     {
         var task = TerminalPlayer.Run(start);
-        for (int i = 0; i < 3000 && !task.IsCompleted; i++) { Thread.Sleep(5); TerminalPlayer.Frames(1); }
+        // A minute covers the longest wait a command makes (a protection move's observation window, about 19 s).
+        for (var waited = System.Diagnostics.Stopwatch.StartNew(); !task.IsCompleted && waited.Elapsed < TimeSpan.FromMinutes(1);) { Thread.Sleep(5); TerminalPlayer.Frames(1); }
         return task.GetAwaiter().GetResult();
     }
 
@@ -312,7 +313,7 @@ public class BingXTradingTests
     }
 
     [Fact]
-    public void DraggingTheStopReplacesItAtTheVenueAndTheMoveIsObserved()
+    public void DraggingTheStopReplacesItAtTheVenueAndOnlyAnObservedReplacementConfirmsTheMove()
     {
         using var account = new Account();
         var root = account.Root; var tab = account.Tab; var venue = account.Venue;
@@ -323,6 +324,14 @@ public class BingXTradingTests
         var moved = Await(() => root.CommitProtectionDragAsync(drag, tab, 97m));
         Assert.Equal((TradingCommandOutcome.Confirmed, "normal_account_read"), (moved.Outcome, TerminalPlayer.Run(() => root.MarketSession.LastProtectionObservationSource)));
         Assert.Equal(new[] { "97" }, Working(venue, "STOP_MARKET"));
+
+        // Dragged on to 96, the replacement is taken and then rejected: the move stays unverified and is journaled so.
+        position = account.Read(v => v.Orders.Any(o => o.Price == 97m)).Positions[0];
+        account.Route.AfterAnswerOf = ("/openApi/swap/v1/trade/cancelReplace", () => venue.Orders[^1]["status"] = "REJECTED");
+        drag = TerminalPlayer.Run(() => root.CaptureProtectionDrag(tab, position, true));
+        moved = Await(() => root.CommitProtectionDragAsync(drag, tab, 96m));
+        Assert.Equal((TradingCommandOutcome.Unknown, "Protection NOT VERIFIED. Review original account; no automatic retry."), (moved.Outcome, moved.Message));
+        Assert.StartsWith("Completion window ended", TerminalPlayer.Run(() => root.MarketSession.Resolutions[^1].Evidence));
     }
 
     [Fact]
