@@ -23,7 +23,8 @@ public class BingXTradingTests
     static T Await<T>(Func<Task<T>> start)
     {
         var task = TerminalPlayer.Run(start);
-        for (int i = 0; i < 3000 && !task.IsCompleted; i++) { Thread.Sleep(5); TerminalPlayer.Frames(1); }
+        // A minute covers the longest wait a command makes (a protection move's observation window, about 19 s).
+        for (var waited = System.Diagnostics.Stopwatch.StartNew(); !task.IsCompleted && waited.Elapsed < TimeSpan.FromMinutes(1);) { Thread.Sleep(5); TerminalPlayer.Frames(1); }
         return task.GetAwaiter().GetResult();
     }
 
@@ -45,6 +46,7 @@ public class BingXTradingTests
     sealed class Account : IDisposable
     {
         public readonly BingXVenue Venue = new() { Hedge = true };
+        public VenueRoute Route;
         public readonly TerminalExchangeSessions Root = TerminalPlayer.Find<TerminalExchangeSessions>();
         public ChartTabContext Tab;
         public TabAccountView View;
@@ -58,7 +60,7 @@ public class BingXTradingTests
         {
             Licence(true);
             string journals = Path.Combine(Path.GetTempPath(), "lynx-bingx-" + Guid.NewGuid().ToString("N"));
-            Assert.Null(TerminalPlayer.Run(() => Root.TryAttachBingX(new BingXSession(BingXVenue.Key, BingXVenue.Secret, false, journals, Venue.Client()), out string reason) ? null : reason));
+            Assert.Null(TerminalPlayer.Run(() => Root.TryAttachBingX(new BingXSession(BingXVenue.Key, BingXVenue.Secret, false, journals, new HttpClient(Route = new VenueRoute(Venue))), out string reason) ? null : reason));
             Assert.True(Await(() => Root.RefreshBingXAsync()));
             Tab = TerminalPlayer.Run(() => { var market = UnityEngine.Object.FindAnyObjectByType<MarketSimulator>(); return market.GetTabContext(market.OpenInstrumentTab(Btc)); });
             Assert.Null(TerminalPlayer.Run(() => Root.TryBindTabAccount(Tab, Root.BingXContext.Value, out string reason) ? null : reason));
@@ -295,6 +297,41 @@ public class BingXTradingTests
         Assert.True(Until(() => Await(() => root.RefreshBingXExecutionsAsync())));
         var closed = Assert.Single(TerminalPlayer.Run(() => root.BingXClosedPositions.ToArray()));
         Assert.Equal((true, 2m, 0.201m, 1.799m), (closed.IsLong, closed.Gross, closed.FeeCost, closed.Net));
+    }
+
+    [Fact]
+    public void AStopTheVenueRejectsAfterAcceptingItIsNotReportedAsObserved()
+    {
+        using var account = new Account();
+        var root = account.Root; var tab = account.Tab; var venue = account.Venue;
+        Assert.Equal(TradingCommandOutcome.Confirmed, account.EnterLong().Outcome);
+        var position = account.Read(v => v.Positions.Count == 1 && v.Orders.Count == 2).Positions[0];
+        // The venue takes the replacement stop, then rejects it before the account is read again.
+        account.Route.AfterAnswerOf = ("/openApi/swap/v1/trade/cancelReplace", () => venue.Orders[^1]["status"] = "REJECTED");
+        var result = Await(() => root.SetTabProtectionAsync(tab, position, true, 97m));
+        Assert.Equal((TradingCommandOutcome.Rejected, "Protection NOT VERIFIED. Review original account; no automatic retry."), (result.Outcome, result.Message));
+    }
+
+    [Fact]
+    public void DraggingTheStopReplacesItAtTheVenueAndOnlyAnObservedReplacementConfirmsTheMove()
+    {
+        using var account = new Account();
+        var root = account.Root; var tab = account.Tab; var venue = account.Venue;
+        Assert.Equal(TradingCommandOutcome.Confirmed, account.EnterLong().Outcome);
+        var position = account.Read(v => v.Positions.Count == 1 && v.Orders.Count == 2).Positions[0];
+        // The stop line dragged from 98 to 97 on the chart and released.
+        var drag = TerminalPlayer.Run(() => root.CaptureProtectionDrag(tab, position, true));
+        var moved = Await(() => root.CommitProtectionDragAsync(drag, tab, 97m));
+        Assert.Equal((TradingCommandOutcome.Confirmed, "normal_account_read"), (moved.Outcome, TerminalPlayer.Run(() => root.MarketSession.LastProtectionObservationSource)));
+        Assert.Equal(new[] { "97" }, Working(venue, "STOP_MARKET"));
+
+        // Dragged on to 96, the replacement is taken and then rejected: the move stays unverified and is journaled so.
+        position = account.Read(v => v.Orders.Any(o => o.Price == 97m)).Positions[0];
+        account.Route.AfterAnswerOf = ("/openApi/swap/v1/trade/cancelReplace", () => venue.Orders[^1]["status"] = "REJECTED");
+        drag = TerminalPlayer.Run(() => root.CaptureProtectionDrag(tab, position, true));
+        moved = Await(() => root.CommitProtectionDragAsync(drag, tab, 96m));
+        Assert.Equal((TradingCommandOutcome.Unknown, "Protection NOT VERIFIED. Review original account; no automatic retry."), (moved.Outcome, moved.Message));
+        Assert.StartsWith("Completion window ended", TerminalPlayer.Run(() => root.MarketSession.Resolutions[^1].Evidence));
     }
 
     [Fact]
